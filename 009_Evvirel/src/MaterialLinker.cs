@@ -1,0 +1,16 @@
+using vim;
+using vim.Vimexp2;
+
+namespace Evvirel
+{
+    /// <summary>
+    /// Adds nothing to the base type.
+    /// </summary>
+    class MaterialLinker : vMaterialLinker
+    {
+        public MaterialLinker()
+            : base()
+        {
+        }
+    }
+}

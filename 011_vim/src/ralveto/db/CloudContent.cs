@@ -1,0 +1,15 @@
+using SQLite;
+
+namespace ralveto.db
+{
+    public class CloudContent
+    {
+        /// <summary>
+        /// Keyed by hash, so there is one location per hash.
+        /// </summary>
+        [PrimaryKey]
+        public long hash { get; set; }
+
+        public byte[] location { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Any item that can show a name as text.
+/// </summary>
+public interface IGotName
+{
+    string nameStr { get; }
+}

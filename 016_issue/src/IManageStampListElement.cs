@@ -1,0 +1,10 @@
+using ui6;
+using UIHelper;
+
+/// <summary>
+/// A list element that also knows its stamp category.
+/// </summary>
+public interface IManageStampListElement : IStampListElement, IDrawable, IFilterable, ITogglable, IHasToggleState, IExist, IHasMultiSelectedState
+{
+    StampsCategory GetCategory();
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Margins that the sheet view keeps free of content.
+/// </summary>
+public interface ISheetViewMargins
+{
+    RectOffset GetMargins();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// A state that can be entered with Go.
+/// </summary>
+public interface IState
+{
+    void Go();
+}

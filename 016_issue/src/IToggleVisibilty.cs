@@ -1,0 +1,7 @@
+/// <summary>
+/// Shows or hides an element.
+/// </summary>
+public interface IToggleVisibilty
+{
+    void ToggleVisible(bool enable);
+}

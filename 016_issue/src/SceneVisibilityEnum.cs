@@ -1,0 +1,11 @@
+/// <summary>
+/// Normal uses the usual visibility. The other values force hiding, showing or transparency.
+/// </summary>
+public enum SceneVisibilityEnum
+{
+    Normal,
+    ForciblyHide,
+    ForciblyVisible,
+    ForciblyMakeTransparentAll,
+    ForciblyMakeTransparentVisibleObjects
+}

@@ -1,0 +1,12 @@
+using System;
+using UnityEngine;
+
+namespace integration.procore.subviews
+{
+	[Serializable]
+	public class ProjectsBlock : SelectableLoadableViewBlock
+	{
+		[Header("Project::Elements")]
+		[SerializeField] public ProjectComboBox comboBox = null;
+	}
+}

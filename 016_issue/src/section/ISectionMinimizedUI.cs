@@ -1,0 +1,10 @@
+namespace section
+{
+	/// <summary>
+	/// Collapsed section UI.
+	/// </summary>
+	public interface ISectionMinimizedUI
+	{
+		void SetHiddenState();
+	}
+}

@@ -1,0 +1,8 @@
+namespace ui6 {
+	/// <summary>
+	/// Read only selection state.
+	/// </summary>
+	public interface IHasSelectedState {
+		bool IsSelected { get; }
+	}
+}

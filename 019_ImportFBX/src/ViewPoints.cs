@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+
+using amazon;
+using amazon.lib;
+using vbr = vib.Utils;
+
+
+
+
+using vim;
+
+using FbxWrapper;
+using System.IO;
+
+namespace ImportFBX {
+internal static class ViewPoints {
+	public static void AddViewPoint(SceneNode node, float scale) {
+		  
+		// Translation comes from row 3; forward and up come from rows 0 and 1. X is negated to
+		// flip handedness, and position is divided by scale.
+		var mtrx = node.World3D;
+
+		var planes = new VSHEETS();
+		 
+		var cameraTransform = new vim.CameraTransform {
+			position	= new vim.Vector3 {x = (float)(-mtrx.m30)/scale,y = (float)(mtrx.m31)/scale, z = (float)(mtrx.m32)/scale},
+			forward		= new vim.Vector3 {x = -(float)mtrx.m00,		y = (float)(mtrx.m01),	z = (float)(mtrx.m02)},
+			up			= new vim.Vector3 {x = -(float)mtrx.m10,		y = (float)(mtrx.m11),	z = (float)(mtrx.m12)},
+			fov = 45f, type = vim.CameraTransform.CameraType.PERSPECTIVE, viewToWorldScale = 1
+		};
+ 
+					
+		var vp = new vim.SViewPoint {
+			guid = node.Name, name = node.Name,
+			camera = cameraTransform, viewType = SViewPoint.ViewType.PERSPECTIVE
+		};
+		vp.sections = new SSections{
+			planes = new List<SPlane>()
+		};
+		// The viewpoint becomes home. Each call replaces InitialProject.planesExp, so only the
+		// last camera is kept.
+		planes.viewpoints.homeGuid = vp.guid;
+		planes.viewpoints.viewpoints.Add(vp);
+
+		Vimexp2.InitialProject.planesExp = planes;
+ 
+	}
+}
+public class VSHEETS :ralveto.IPlansExporter {
+	public vim.SViewPoints viewpoints;
+	public vim.SSheets sheets;
+	public string m_tempPath;
+
+	public string thumbDir;
+
+	public VSHEETS() {
+		viewpoints = new vim.SViewPoints();
+		viewpoints.viewpoints = new List<SViewPoint>();
+		sheets = new vim.SSheets();
+		sheets.sheets = new List<SSheet>();
+		// Temp folder for plan images, with thumbnails in a subfolder.
+		m_tempPath = Path.GetTempPath() + "EvvirelPlans\\";
+		thumbDir = Path.Combine(m_tempPath, ".thumbnails");
+	}
+
+	#region IPlansExporter interface
+
+	public vim.SViewPoints Viewpoints {
+		get {
+			return viewpoints;
+		}
+	}
+
+	public vim.SSheets Sheets {
+		get {
+			return sheets;
+		}
+	}
+
+	public string SheetCategoryName {
+		get {
+			return "Sheet";
+		}
+	}
+
+	public string ImageOptionsFilePath {
+		get {
+			return m_tempPath;
+		}
+	}
+
+	public string SheetExt {
+		get {
+			return ".png";
+		}
+	}
+
+	public bool IsSheetBindingOnly {
+		get {
+			return false;
+		}
+	}
+	#endregion
+}
+
+}
