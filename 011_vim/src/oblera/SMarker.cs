@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
     public partial class SMarker
     {
@@ -20,7 +20,7 @@ namespace oblera
             // repeated entries read here are appended after whatever it already holds rather than
             // replacing them.
             if (instance.lines == null)
-                instance.lines = new List<oblera.SMarker.Line>();
+                instance.lines = new List<vim.SMarker.Line>();
             // Status, visibility and priority are reset on every call, so a record that omits them
             // reads as Open, All and None even on a reused instance. Other scalars such as id or
             // title keep their previous values when absent.
@@ -31,13 +31,13 @@ namespace oblera
             if (instance.tags == null)
                 instance.tags = new List<string>();
             if (instance.comments == null)
-                instance.comments = new List<oblera.SMarker.Comment>();
+                instance.comments = new List<vim.SMarker.Comment>();
             if (instance.selections == null)
-                instance.selections = new List<oblera.SMarker.Selection>();
+                instance.selections = new List<vim.SMarker.Selection>();
             if (instance.sectioncuts == null)
-                instance.sectioncuts = new List<oblera.SMarker.Plane>();
+                instance.sectioncuts = new List<vim.SMarker.Plane>();
             if (instance.markups == null)
-                instance.markups = new List<oblera.SMarker.Markup>();
+                instance.markups = new List<vim.SMarker.Markup>();
             instance.priority = PriorityEnum.None;
             // The stream must support Position. For example, Position 100 and length 40 give a
             // limit of 140. A length of 0 reads no fields but still applies the defaults and runs
@@ -85,15 +85,15 @@ namespace oblera
                         // replacing it, following protobuf merge rules. Every nested single
                         // message below uses the same pattern.
                         if (instance.camera == null)
-                            instance.camera = oblera.SMarker.CameraTransform.DeserializeLengthDelimited(stream);
+                            instance.camera = vim.SMarker.CameraTransform.DeserializeLengthDelimited(stream);
                         else
-                            oblera.SMarker.CameraTransform.DeserializeLengthDelimited(stream, instance.camera);
+                            vim.SMarker.CameraTransform.DeserializeLengthDelimited(stream, instance.camera);
                         continue;
                     case 50:
                         if (instance.snapshot == null)
-                            instance.snapshot = oblera.SMarker.Snapshot.DeserializeLengthDelimited(stream);
+                            instance.snapshot = vim.SMarker.Snapshot.DeserializeLengthDelimited(stream);
                         else
-                            oblera.SMarker.Snapshot.DeserializeLengthDelimited(stream, instance.snapshot);
+                            vim.SMarker.Snapshot.DeserializeLengthDelimited(stream, instance.snapshot);
                         continue;
                     case 56:
                         // Any nonzero varint reads as true.
@@ -112,7 +112,7 @@ namespace oblera
                         // Repeated fields add one element per occurrence. Duplicates are kept and
                         // the order follows the stream. The same holds for watchers, tags,
                         // comments, selections, section cuts and markups.
-                        instance.lines.Add(oblera.SMarker.Line.DeserializeLengthDelimited(stream));
+                        instance.lines.Add(vim.SMarker.Line.DeserializeLengthDelimited(stream));
                         continue;
                     case 96:
                         instance.t_lines = new System.DateTime((long)ProtocolParser.ReadUInt64(stream));
@@ -210,7 +210,7 @@ namespace oblera
                                 case 27:
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
-                                    instance.comments.Add(oblera.SMarker.Comment.DeserializeLengthDelimited(stream));
+                                    instance.comments.Add(vim.SMarker.Comment.DeserializeLengthDelimited(stream));
                                     continue;
                                 case 28:
                                     if (key.WireType != Wire.Varint)
@@ -230,7 +230,7 @@ namespace oblera
                                 case 31:
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
-                                    instance.selections.Add(oblera.SMarker.Selection.DeserializeLengthDelimited(stream));
+                                    instance.selections.Add(vim.SMarker.Selection.DeserializeLengthDelimited(stream));
                                     continue;
                                 case 44:
                                     if (key.WireType != Wire.Varint)
@@ -240,7 +240,7 @@ namespace oblera
                                 case 32:
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
-                                    instance.sectioncuts.Add(oblera.SMarker.Plane.DeserializeLengthDelimited(stream));
+                                    instance.sectioncuts.Add(vim.SMarker.Plane.DeserializeLengthDelimited(stream));
                                     continue;
                                 case 45:
                                     if (key.WireType != Wire.Varint)
@@ -251,9 +251,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.sheet == null)
-                                        instance.sheet = oblera.SMarker.Sheet.DeserializeLengthDelimited(stream);
+                                        instance.sheet = vim.SMarker.Sheet.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.Sheet.DeserializeLengthDelimited(stream, instance.sheet);
+                                        vim.SMarker.Sheet.DeserializeLengthDelimited(stream, instance.sheet);
                                     continue;
                                 case 46:
                                     if (key.WireType != Wire.Varint)
@@ -264,9 +264,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.clash == null)
-                                        instance.clash = oblera.SMarker.Clash.DeserializeLengthDelimited(stream);
+                                        instance.clash = vim.SMarker.Clash.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.Clash.DeserializeLengthDelimited(stream, instance.clash);
+                                        vim.SMarker.Clash.DeserializeLengthDelimited(stream, instance.clash);
                                     continue;
                                 case 47:
                                     if (key.WireType != Wire.Varint)
@@ -281,7 +281,7 @@ namespace oblera
                                 case 36:
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
-                                    instance.markups.Add(oblera.SMarker.Markup.DeserializeLengthDelimited(stream));
+                                    instance.markups.Add(vim.SMarker.Markup.DeserializeLengthDelimited(stream));
                                     continue;
                                 case 37:
                                     if (key.WireType != Wire.Varint)
@@ -297,9 +297,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.vis_select == null)
-                                        instance.vis_select = oblera.SMarker.VisSelect.DeserializeLengthDelimited(stream);
+                                        instance.vis_select = vim.SMarker.VisSelect.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.VisSelect.DeserializeLengthDelimited(stream, instance.vis_select);
+                                        vim.SMarker.VisSelect.DeserializeLengthDelimited(stream, instance.vis_select);
                                     continue;
                                 case 48:
                                     if (key.WireType != Wire.Varint)
@@ -310,9 +310,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.color_select == null)
-                                        instance.color_select = oblera.SMarker.ColorSelect.DeserializeLengthDelimited(stream);
+                                        instance.color_select = vim.SMarker.ColorSelect.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.ColorSelect.DeserializeLengthDelimited(stream, instance.color_select);
+                                        vim.SMarker.ColorSelect.DeserializeLengthDelimited(stream, instance.color_select);
                                     continue;
                                 case 49:
                                     if (key.WireType != Wire.Varint)
@@ -323,9 +323,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.phase_select == null)
-                                        instance.phase_select = oblera.SMarker.PhaseSelect.DeserializeLengthDelimited(stream);
+                                        instance.phase_select = vim.SMarker.PhaseSelect.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.PhaseSelect.DeserializeLengthDelimited(stream, instance.phase_select);
+                                        vim.SMarker.PhaseSelect.DeserializeLengthDelimited(stream, instance.phase_select);
                                     continue;
                                 case 50:
                                     if (key.WireType != Wire.Varint)
@@ -336,17 +336,17 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.selection_storage == null)
-                                        instance.selection_storage = oblera.SMarker.SelectionStorage.DeserializeLengthDelimited(stream);
+                                        instance.selection_storage = vim.SMarker.SelectionStorage.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.SelectionStorage.DeserializeLengthDelimited(stream, instance.selection_storage);
+                                        vim.SMarker.SelectionStorage.DeserializeLengthDelimited(stream, instance.selection_storage);
                                     continue;
                                 case 52:
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.clash_storage == null)
-                                        instance.clash_storage = oblera.SMarker.ClashStorage.DeserializeLengthDelimited(stream);
+                                        instance.clash_storage = vim.SMarker.ClashStorage.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.ClashStorage.DeserializeLengthDelimited(stream, instance.clash_storage);
+                                        vim.SMarker.ClashStorage.DeserializeLengthDelimited(stream, instance.clash_storage);
                                     continue;
                                 case 53:
                                     if (key.WireType != Wire.Varint)
@@ -362,9 +362,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.bind3d == null)
-                                        instance.bind3d = oblera.SMarker.Bind3d.DeserializeLengthDelimited(stream);
+                                        instance.bind3d = vim.SMarker.Bind3d.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
+                                        vim.SMarker.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
                                     continue;
                                 case 56:
                                     if (key.WireType != Wire.Varint)
@@ -375,9 +375,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.internal_properties == null)
-                                        instance.internal_properties = oblera.SMarker.InternalProperties.DeserializeLengthDelimited(stream);
+                                        instance.internal_properties = vim.SMarker.InternalProperties.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.InternalProperties.DeserializeLengthDelimited(stream, instance.internal_properties);
+                                        vim.SMarker.InternalProperties.DeserializeLengthDelimited(stream, instance.internal_properties);
                                     continue;
                                 case 58:
                                     if (key.WireType != Wire.Varint)
@@ -421,9 +421,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.procore == null)
-                                        instance.procore = oblera.SMarker.Procore.DeserializeLengthDelimited(stream);
+                                        instance.procore = vim.SMarker.Procore.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.Procore.DeserializeLengthDelimited(stream, instance.procore);
+                                        vim.SMarker.Procore.DeserializeLengthDelimited(stream, instance.procore);
                                     continue;
                                 case 66:
                                     if (key.WireType != Wire.Varint)
@@ -434,9 +434,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.pin == null)
-                                        instance.pin = oblera.SMarker.Pin.DeserializeLengthDelimited(stream);
+                                        instance.pin = vim.SMarker.Pin.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.Pin.DeserializeLengthDelimited(stream, instance.pin);
+                                        vim.SMarker.Pin.DeserializeLengthDelimited(stream, instance.pin);
                                     continue;
                                 case 68:
                                     if (key.WireType != Wire.Varint)
@@ -447,9 +447,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.zenrovex_links == null)
-                                        instance.zenrovex_links = oblera.SMarker.ZENROVEXLinks.DeserializeLengthDelimited(stream);
+                                        instance.zenrovex_links = vim.SMarker.ZENROVEXLinks.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.ZENROVEXLinks.DeserializeLengthDelimited(stream, instance.zenrovex_links);
+                                        vim.SMarker.ZENROVEXLinks.DeserializeLengthDelimited(stream, instance.zenrovex_links);
                                     continue;
                                 case 70:
                                     if (key.WireType != Wire.Varint)
@@ -460,9 +460,9 @@ namespace oblera
                                     if (key.WireType != Wire.LengthDelimited)
                                         break;
                                     if (instance.compare_sheet == null)
-                                        instance.compare_sheet = oblera.SMarker.CompareSheet.DeserializeLengthDelimited(stream);
+                                        instance.compare_sheet = vim.SMarker.CompareSheet.DeserializeLengthDelimited(stream);
                                     else
-                                        oblera.SMarker.CompareSheet.DeserializeLengthDelimited(stream, instance.compare_sheet);
+                                        vim.SMarker.CompareSheet.DeserializeLengthDelimited(stream, instance.compare_sheet);
                                     continue;
                                 case 72:
                                     if (key.WireType != Wire.Varint)

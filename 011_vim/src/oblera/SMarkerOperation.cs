@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
 	/// <summary>
 	/// One operation on a review marker, read and written in protocol-buffer wire format. The

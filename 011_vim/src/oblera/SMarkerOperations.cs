@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
 	/// <summary>
 	/// A batch of operations, each stored as repeated field 1 (key byte 10) holding a

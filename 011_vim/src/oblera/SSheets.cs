@@ -4,7 +4,7 @@ using SilentOrbit.ProtocolBuffers;
 using System.IO;
 
 
-namespace oblera{
+namespace vim{
 public partial class SSheets
 {
     /// <summary>
@@ -256,4 +256,4 @@ public partial class SSheets
     }
 
 }
-} //oblera
+} //vim

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace oblera
+namespace vim
 {
 	public partial class SSheets
 	{

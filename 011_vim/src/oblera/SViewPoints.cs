@@ -4,7 +4,7 @@ using SilentOrbit.ProtocolBuffers;
 using System.IO;
 
 
-namespace oblera{
+namespace vim{
 /// <summary>
 /// Saved viewpoints plus the id of the one used as the home view.
 /// </summary>
@@ -176,4 +176,4 @@ public class SViewPoints
     }
 
 }
-} //oblera
+} //vim

@@ -1,9 +1,9 @@
 using System.IO;
 using System.Text;
 using SilentOrbit.ProtocolBuffers;
-using oblera;
+using vim;
 
-namespace oblera
+namespace vim
 {
 	public partial class SViewPort
 	{

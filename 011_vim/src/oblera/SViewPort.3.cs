@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
 	public partial class SViewPort
 	{
@@ -24,7 +24,7 @@ namespace oblera
 		public FarClipping farClipping { get; set; }
 		public string ActivePhaseName { get; set; }
 		public int ActivePhaseFilter { get; set; }
-		public oblera.UserViewRange userViewRange { get; set; }
+		public vim.UserViewRange userViewRange { get; set; }
 		public CreationType creationType { get; set; }
 
 		public enum CreationType

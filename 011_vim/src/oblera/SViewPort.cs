@@ -1,6 +1,6 @@
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
-namespace oblera
+namespace vim
 {
 	public partial class SViewPort
 	{

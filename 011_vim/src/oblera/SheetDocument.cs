@@ -3,7 +3,7 @@ using SilentOrbit.ProtocolBuffers;
 using System.IO;
 
 
-namespace oblera{
+namespace vim{
 /// <summary>
 /// A source document that sheets point at by id, carrying the placement transform applied to their
 /// viewport crop boxes.
@@ -194,4 +194,4 @@ public class SheetDocument
     }
 
 }
-} //oblera
+} //vim

@@ -1012,7 +1012,7 @@ namespace ralveto
 				{
 					if (dbc != null)
 					{
-						dbc.OnUpdateRow -= onUpdateRow;
+						dbc.RemoveUpdateRowHandler(onUpdateRow);
 						dbc = null;
 					}
 					if (project.sqliteConnection != null)
@@ -1031,7 +1031,7 @@ namespace ralveto
 								string sql = string.Format("ATTACH DATABASE ':memory:' AS {0}", db_name);
 								project.sqliteConnection.Execute(sql);
 								dbc = project.sqliteConnection;
-								dbc.OnUpdateRow += onUpdateRow;
+								dbc.AddUpdateRowHandler(onUpdateRow);
 							}
 							catch (System.Exception ex)
 							{
@@ -1237,9 +1237,9 @@ namespace ralveto
 			{
 				this.project = project;
 				this.second = second;
-				pContent = SQLiteConnection.GetNullTerminatedUtf8("Content");
-				pDocumentContent = SQLiteConnection.GetNullTerminatedUtf8("DocumentContent");
-				pDocumentPartContent = SQLiteConnection.GetNullTerminatedUtf8("DocumentPartContent");
+				pContent = SQLiteConnectionExtensions.GetNullTerminatedUtf8("Content");
+				pDocumentContent = SQLiteConnectionExtensions.GetNullTerminatedUtf8("DocumentContent");
+				pDocumentPartContent = SQLiteConnectionExtensions.GetNullTerminatedUtf8("DocumentPartContent");
 			}
 		}
 		#endregion

@@ -150,7 +150,7 @@ namespace ralveto
 			return oldestSceneDesc;
 		}
 
-		public ResultInfo Prj4_UpdateSceneDesc(oblera.SceneDescContent desc)
+		public ResultInfo Prj4_UpdateSceneDesc(vim.SceneDescContent desc)
 		{
 			// The main revision is treated as read-only, so changes go only to a working branch.
 			if (CurrentProjectRevIsMain()) return new ResultInfo(Result.SQLError, "currentProjectRevIsMain", null);
@@ -164,7 +164,7 @@ namespace ralveto
 
 			// A null desc stores a row with a null location, which later reads treat as having no
 			// scene description.
-			content.location = desc != null ? oblera.SceneDescContent.SerializeToBytes(desc) : null;
+			content.location = desc != null ? vim.SceneDescContent.SerializeToBytes(desc) : null;
 
 			var responceScheneDesc = new Responce
 			{
@@ -384,10 +384,10 @@ namespace ralveto
 			}
 		}
 
-		public bool Prj4_GetSceneLevelsAndGrids(ulong scene_unique_id, out List<oblera.LevelDef> levels, out List<oblera.GridDef> grids)
+		public bool Prj4_GetSceneLevelsAndGrids(ulong scene_unique_id, out List<vim.LevelDef> levels, out List<vim.GridDef> grids)
 		{
-			List<oblera.LevelDef> levels_ = null;
-			List<oblera.GridDef> grids_ = null;
+			List<vim.LevelDef> levels_ = null;
+			List<vim.GridDef> grids_ = null;
 
 			SceneDesc scene_desc = Prj4_GetSceneDesc();
 
@@ -395,9 +395,9 @@ namespace ralveto
 			{
 				if (cad.link == null || cad.link.root == null) continue;
 
-				oblera.ModelBasePoints cadBasePoints = cad.BasePoints;
-				oblera.Transform_d cadTransform = new oblera.Transform_d(cad.link.root.transform);
-				oblera.SceneDescContent sceneDescContent;
+				vim.ModelBasePoints cadBasePoints = cad.BasePoints;
+				vim.Transform_d cadTransform = new vim.Transform_d(cad.link.root.transform);
+				vim.SceneDescContent sceneDescContent;
 				float farOffsetY;
 				if (scene_desc != null && scene_desc.Data.apply_project_location)
 				{
@@ -419,7 +419,7 @@ namespace ralveto
 				{
 					if (node.unique_id != scene_unique_id) return true;
 
-					oblera.Transform_d tran = new oblera.Transform_d(node.transform);
+					vim.Transform_d tran = new vim.Transform_d(node.transform);
 					if (sceneDescContent != null) sceneDescContent.ApplyProjectLocationAsFarOffset(tran, true);
 
 					var local_fullpath = cad.property.FullLocalPathByIndex(node.index);
@@ -430,7 +430,7 @@ namespace ralveto
 						// The list is created as soon as the file opens, even if LevelData is
 						// missing. Because of that, a found file always makes the method return
 						// true.
-						levels_ = new List<oblera.LevelDef>();
+						levels_ = new List<vim.LevelDef>();
 						var tableInfo = mem.GetTableInfo("LevelData");
 						if (tableInfo != null && tableInfo.Count > 0)
 						{
@@ -439,14 +439,14 @@ namespace ralveto
 							{
 								foreach (var e in levelRows)
 								{
-									var def = new oblera.LevelDef();
-									oblera.LevelDef.Deserialize(e.data, def);
+									var def = new vim.LevelDef();
+									vim.LevelDef.Deserialize(e.data, def);
 									//  according to the Editor
 									double offset = def.project_elevation;
 									if (cadBasePoints != null)
 									{
-										oblera.SProjectLocation survey_point = cadBasePoints.survey_point;
-										oblera.Vector3d project_base_point = cadBasePoints.project_base_point;
+										vim.SProjectLocation survey_point = cadBasePoints.survey_point;
+										vim.Vector3d project_base_point = cadBasePoints.project_base_point;
 
 										// With base points, elevations are relative to the CAD
 										// root. For example, with Orig.y = 10, project_elevation =
@@ -482,12 +482,12 @@ namespace ralveto
 						tableInfo = mem.GetTableInfo("GridData");
 						if (tableInfo != null && tableInfo.Count > 0)
 						{
-							grids_ = new List<oblera.GridDef>();
+							grids_ = new List<vim.GridDef>();
 
 							var gridRows = mem.Table<GridData>();
 							foreach (var e in gridRows)
 							{
-								var def = oblera.GridDef.Deserialize(e.data);
+								var def = vim.GridDef.Deserialize(e.data);
 								def.name = e.name;
 								// The x axis is mirrored before the node transform is applied, for
 								// both the start point and the direction. Doing it after the
@@ -537,7 +537,7 @@ namespace ralveto
 				// because the project may be disposed before the action runs.
 				if(OnLastDateLoadFullCache != null)
 				{
-					oblera.MainThreadActions.Add(() =>
+					vim.MainThreadActions.Add(() =>
 					{
 						if (OnLastDateLoadFullCache != null && !IsDisposed)
 							OnLastDateLoadFullCache(this);
@@ -558,7 +558,7 @@ namespace ralveto
 				Prj4_PropSet(ProjectPropType.lastDateUpdateDB, value);
 				if (OnLastDateUpdateDB != null)
 				{
-					oblera.MainThreadActions.Add(() =>
+					vim.MainThreadActions.Add(() =>
 					{
 						if (OnLastDateUpdateDB != null && !IsDisposed)
 							OnLastDateUpdateDB(this);
@@ -779,7 +779,7 @@ namespace ralveto
 				uuid = Guid.NewGuid().ToString("N"),
 				project_revision_id = currentProjectRev.id,
 				type = ralveto.db.DocumentContentType.path,
-				location = oblera.PathLocation.SerializeToBytes(new oblera.PathLocation { items = path }),
+				location = vim.PathLocation.SerializeToBytes(new vim.PathLocation { items = path }),
 				sub_type = st,
 			};
 

@@ -12,7 +12,7 @@ namespace vim
 
 	public partial class MarkerAPI
 	{
-		public class Web
+		public partial class Web
 		{
 			public virtual void Request_ProjectTags(ProjectReference projectReference, InnerCallback_ProjectTags answer)
 			{

@@ -250,7 +250,7 @@ namespace vim
 
 			#region snapshot
 
-			protected internal void addSnapshot(MarkerAPI.SMarker s, MarkerAPI.SMarker.Snapshot snapshot, bool disposeStream = false)
+			protected internal void addSnapshot(SMarker s, SMarker.Snapshot snapshot, bool disposeStream = false)
 			{
 				if (snapshot == null)
 					return;
@@ -313,7 +313,7 @@ namespace vim
 
 				return null;
 			}
-			public bool GetSnapshotFile(MarkerAPI.SMarker s, bool small, out string full_path)
+			public bool GetSnapshotFile(SMarker s, bool small, out string full_path)
 			{
 				return GetSnapshotFile(s, s.snapshot, small, out full_path);
 			}
@@ -750,9 +750,9 @@ namespace vim
 				{
 					if (cs.errTime != 0)
 					{
-						MarkerAPI.SMarkerOperation diff_op = new MarkerAPI.SMarkerOperation()
+						SMarkerOperation diff_op = new SMarkerOperation()
 						{
-							code = MarkerAPI.SMarkerOperation.Code.Change,
+							code = SMarkerOperation.Code.Change,
 							in_marker = op.in_marker,
 							in_comments = new List<SMarker.Comment>(),
 							out_marker = op.in_marker,
@@ -773,16 +773,16 @@ namespace vim
 						}
 
 						diff_op.uploading_fields = cs.errTime;
-						diff_op.result = new MarkerAPI.SMarkerOperation.Result() { id = 6 };
-						diff_op.results = new List<MarkerAPI.SMarkerOperation.Result>();
+						diff_op.result = new SMarkerOperation.Result() { id = 6 };
+						diff_op.results = new List<SMarkerOperation.Result>();
 						diff_op.results.Add(diff_op.result);
 						ErrorsAdd(diff_op);
 					}
 					if (cs.errPermission != 0)
 					{
-						MarkerAPI.SMarkerOperation diff_op = new MarkerAPI.SMarkerOperation()
+						SMarkerOperation diff_op = new SMarkerOperation()
 						{
-							code = MarkerAPI.SMarkerOperation.Code.Change,
+							code = SMarkerOperation.Code.Change,
 							in_marker = op.in_marker,
 							in_comments = new List<SMarker.Comment>(),
 							out_marker = op.in_marker,
@@ -803,8 +803,8 @@ namespace vim
 						}
 
 						diff_op.uploading_fields = cs.errPermission;
-						diff_op.result = new MarkerAPI.SMarkerOperation.Result() { id = -6 };
-						diff_op.results = new List<MarkerAPI.SMarkerOperation.Result>();
+						diff_op.result = new SMarkerOperation.Result() { id = -6 };
+						diff_op.results = new List<SMarkerOperation.Result>();
 						diff_op.results.Add(diff_op.result);
 						ErrorsAdd(diff_op);
 					}

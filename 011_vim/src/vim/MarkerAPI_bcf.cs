@@ -11,7 +11,6 @@ namespace vim
 
     public partial class MarkerAPI
     {
-        private ralveto.Project project;
 
         /// <summary>
         /// Builds a BCF viewpoint from a marker's camera, markup lines, selections and section

@@ -476,10 +476,10 @@ namespace vim
 					if (fieldJson.TryGetValue("status", out str)) { preset.status = (SMarker.toStatusEnum(str)); preset.fields |= SMarker.Field.Status; }
 					if (fieldJson.TryGetValue("assigned", out str)) { preset.assigned = str; preset.fields |= SMarker.Field.Assigned; }
 					LitJson.JsonData j;
-					if (fieldJson.TryGetValue("watchers", out j)) { preset.watchers = (List<string>)LitJson.JsonMapper.TryToObject<List<string>>(LitJson.JsonMapper.ToJson(j)); preset.fields |= SMarker.Field.WatcherS; }
+					if (fieldJson.TryGetValue("watchers", out j)) { preset.watchers = (List<string>)JsonMapper.TryToObject<List<string>>(LitJson.JsonMapper.ToJson(j)); preset.fields |= SMarker.Field.WatcherS; }
 					// Only the number 0 maps to Watchers; any other integer maps to All.
 					if (fieldJson.TryGetValue("visibility", out i)) { if (0 == i) preset.visibility = SMarker.VisibilityEnum.Watchers; else preset.visibility = SMarker.VisibilityEnum.All; ; preset.fields |= SMarker.Field.Visibility; }
-					if (fieldJson.TryGetValue("tags", out j)) { preset.tags = (List<string>)LitJson.JsonMapper.TryToObject<List<string>>(LitJson.JsonMapper.ToJson(j)); preset.fields |= SMarker.Field.Tags; }
+					if (fieldJson.TryGetValue("tags", out j)) { preset.tags = (List<string>)JsonMapper.TryToObject<List<string>>(LitJson.JsonMapper.ToJson(j)); preset.fields |= SMarker.Field.Tags; }
 
 					if (fieldJson.TryGetValue("deadline", out str))
 					{

@@ -17,14 +17,14 @@ namespace ralveto.db
 		public long EvvirelId { get; set; }
 		public string IfcGuid { get; set; }
 	}
-	[NoRowId]
+	[Table("ObjectData", WithoutRowId = true)]
 	public class ObjectData
 	{
 		[PrimaryKey]
 		public uint Id { get; set; }
 		public byte[] data { get; set; }
 	}
-	[NoRowId]
+	[Table("ObjectPropertiesHierarchy", WithoutRowId = true)]
 	public class ObjectPropertiesHierarchy
 	{
 		[PrimaryKey]
@@ -51,7 +51,7 @@ namespace ralveto.db
 		public uint KeyId { get; set; }
 		public uint ValueId { get; set; }
 	}
-	[NoRowId]
+	[Table("StringsDictionary", WithoutRowId = true)]
 	public class StringsDictionary
 	{
 		[PrimaryKey]
