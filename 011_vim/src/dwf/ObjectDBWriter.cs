@@ -27,7 +27,7 @@ namespace dwf
             {
                 dbc.RunInTransaction(() =>
                     {
-                        ralveto.db.Utils.InitTables(dbc, PropVer.v3, null);
+                        ralveto.db.Utils.InitTables(dbc, PropVer.v2, null);
                     });
 
             }
@@ -325,7 +325,7 @@ namespace dwf
 
                     // One row per property, written every call; the same object written twice gets
                     // duplicate rows.
-                    var pkv = new PropertyKeysValues3 ();
+                    var pkv = new PropertyKeysValues ();
 
                     pkv.Id = hashedId;
                     pkv.GroupKeyId = pr.HashCategory;
@@ -386,7 +386,7 @@ namespace dwf
                         dbc.Insert (oish);
                         objectInSceneHashes.Add(child);
                     } else {
-                        dbc.Update (oish);
+                        dbc.Execute("UPDATE ObjectsInSceneHierarchy SET ParentObject = ? WHERE EvvirelId = ?", (long)hashedId, (long)child);
                     }
                 }
             }

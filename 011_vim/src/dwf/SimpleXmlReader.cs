@@ -42,7 +42,7 @@ namespace dwf
         // Whitespace nodes are dropped so that only Element and EndElement nodes reach the
         // handlers.
         settings.IgnoreWhitespace = true;
-        long stream_size = fstream.Length;
+        long stream_size = fstream.CanSeek ? fstream.Length : 1; // a zip entry's stream has no length
         using (StreamReader textStreamReader = new System.IO.StreamReader(fstream))
         using (XmlReader xmlreader = XmlReader.Create(textStreamReader, settings))
         {
