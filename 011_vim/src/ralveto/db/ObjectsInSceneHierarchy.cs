@@ -143,7 +143,7 @@ namespace ralveto.db
 			var tables = ralveto.db.Utils.GetTables(prop_ver, customTypes);
 			foreach (var table in tables)
 			{
-				dbc.DropTable(dbc.GetMapping(table));
+				dbc.DropTable(table);
 			}
 			foreach (var table in tables)
 			{
