@@ -8,7 +8,7 @@ using System.Linq;
 using amazon.lib;
 using ralveto;
 using Object = System.Object;
-using Utils = vib.Utils;
+using Utils = ralveto.Utils;
 
 namespace ralveto {
 	/// <summary>

@@ -6,7 +6,7 @@ using System.IO;
 using System.Data;
 using amazon.lib;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 
 using StreamCRC;
 using ICSharpCode.SharpZipLib.GZip;

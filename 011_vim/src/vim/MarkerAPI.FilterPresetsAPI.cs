@@ -4,7 +4,7 @@ using System.IO;
 
 using amazon.lib;
 using vib.Sqlite;
-using vib.Utils;
+using static ralveto.Utils;
 
 using static VIB.APProject;
 using static VIB.PanelMarkerAPI;

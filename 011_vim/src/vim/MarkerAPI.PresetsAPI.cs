@@ -4,7 +4,7 @@ using amazon.lib;
 
 using static VIB.APProject;
 using static VIB.PanelMarkerAPI;
-using vib.Utils;
+using static ralveto.Utils;
 using vib.Sqlite;
 
 namespace vim {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace vim
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using ralveto;
 using vib.Io;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 using Newtonsoft.Json;
 
 

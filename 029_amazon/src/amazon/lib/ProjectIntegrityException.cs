@@ -3,7 +3,7 @@ using SilentOrbit.ProtocolBuffers;
 using vim;
 using ralveto;
 using vib.Io;
-using vib.Utils;
+using static ralveto.Utils;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 

@@ -7,9 +7,9 @@ using amazon.lib.v2;
 using ralveto;
 using vim;
 using LitJson;
-using GlobalConfig = vib.Utils.GlobalConfig;
-using ProxySetting = vib.Utils.ProxySetting;
-using LogStopwatch = vib.Utils.LogStopwatch;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
+using ProxySetting = ralveto.Utils.ProxySetting;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 
 namespace amazon.lib.WebStorage
 {

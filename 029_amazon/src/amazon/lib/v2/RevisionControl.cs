@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using Amazon.Util;
 using vim;
-using GlobalConfig = vib.Utils.GlobalConfig;
-using SystemInfo = vib.Utils.SystemInfo;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
+using SystemInfo = ralveto.Utils.SystemInfo;
 
 namespace amazon.lib.v2
 {

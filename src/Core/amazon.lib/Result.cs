@@ -1,0 +1,70 @@
+namespace amazon.lib
+{
+    /// <summary>
+    /// Outcome code of every library call (carried by ResultInfo.res and sent between processes as an int).
+    /// 0 is success; positive codes are outcomes that are no error (nothing changed, cancelled by the user);
+    /// negative codes are errors. Spellings that callers use for the same outcome share its value.
+    /// The fixed values are the ones that callers send as numbers (-1 needs update, -2 not found, -3 failed,
+    /// 4 cancelled, -8 not logged in, -10 busy, -13 unsupported version, -19 out of memory, -21 no connection,
+    /// -31 project inactive).
+    /// </summary>
+    public enum Result
+    {
+        Ok = 0, OK = Ok, ok = Ok, Success = Ok, SUCCESS = Ok, success = Ok, NoError = Ok, None = Ok,
+        NoChanges = 1,
+        NotModified = 2, ERROR_NOT_MODIFIED = NotModified, IsNotModified = NotModified,
+        Canceled = 4, Cancel = Canceled, cancel = Canceled, CANCELED = Canceled, CANCELLED = Canceled, Cancelled = Canceled, CanceledByUser = Canceled, UserCancel = Canceled, UserCanceled = Canceled, UserCancelled = Canceled, ERR_USER_CANCEL = Canceled, RESULT_CANCEL = Canceled, ErrorCanceled = Canceled, ERROR_CANCELED = Canceled,
+        NeedUpdate = -1,
+        NotFound = -2, ERROR_NOT_FOUND = NotFound, ErrorNotFound = NotFound, NotExist = NotFound, DataNotExist = NotFound, DataNotFound = NotFound,
+        Failed = -3, Fail = Failed, fail = Failed, Error = Failed, ERROR = Failed, ERROR_COMMON = Failed, RESULT_FAIL_COMMON = Failed, OTHER_ERROR = Failed,
+        ErrorNotLogged = -8, LoggedOut = ErrorNotLogged, NOT_AUTHORIZED = ErrorNotLogged,
+        BUSY = -10,
+        UnsupportedVersion = -13, INCORRECT_VERSION = UnsupportedVersion, InvalidVersion = UnsupportedVersion,
+        OutOfMemory = -19,
+        NoConnections = -21, NO_CONNECTION = NoConnections, NO_CONNECT = NoConnections, NoConnected = NoConnections, NOT_CONNECTED = NoConnections, ErrorConnection = NoConnections, cant_connect = NoConnections, NoNet = NoConnections, NoInternetConnection = NoConnections, NETWORK_CONNECTION_FAILED = NoConnections, Offline = NoConnections, ErrorOffline = NoConnections,
+        ProjectIsInactive = -31,
+        UnexpectedError = -40, Unexpected = UnexpectedError, ErrorUnexpected = UnexpectedError, E_UNEXPECTED = UnexpectedError, UnknownError = UnexpectedError, ErrorUnknown = UnexpectedError, unknow_error = UnexpectedError, RESULT_UNKNOWN = UnexpectedError,
+        InternalError = -41, INTERNAL_ERROR = InternalError, ErrorInternal = InternalError,
+        InvalidParameters = -42, WrongParameters = InvalidParameters, BadArgument = InvalidParameters, ErrorArgument = InvalidParameters, ErrorInvalidArgument = InvalidParameters, BADPARAM = InvalidParameters, E_PARAMS = InvalidParameters, RES_INCORRECT_PARAMETERS = InvalidParameters, RESULT_INVALID_PARAMETER = InvalidParameters,
+        IOError = -43, IoError = IOError,
+        AccessDenied = -44, NoPremissions = AccessDenied, ERROR_NO_PERMISSION = AccessDenied, PermissionError = AccessDenied, ErrorRights = AccessDenied, AccessError = AccessDenied,
+        Timeout = -45, TIMEOUT = Timeout,
+        BadResponse = -46, InvalidResponseJson = BadResponse, RES_ERROR_JSON_PARSE = BadResponse, RES_ERROR_RESPONSE = BadResponse,
+        SQLError = -47, ErrorDatabase = SQLError,
+        ServerError = -48, ErrorServer = ServerError,
+        Aborted = -49, already_exist = -50, AnotherCadProcess = -51, ApiVersionOutdated = -52, AppServerDown = -53,
+        BadHostName = -54, BadParams_11 = -55, BadParams_3 = -56, BadRequest = -57, CAD = -58, CantExportOffline = -59,
+        ChangedOnStorage = -60, ClientAmazonS3Error = -61, ComondLocal = -62, Conflict = -63, CorruptedLocal = -64,
+        DataCorruption = -65, DataOlder = -66, Deleted = -67, DiffCommentIsEmpty = -68, directory_not_found = -69,
+        DocumentSizeExceeded = -70, E_ACTION = -71, E_API_VERSION = -72, editor_template_read_error = -73, EPrevOperationFailed = -74,
+        ERR_AlreadyOpen = -75, ERR_BelbevikProject_NotFound = -76, ERR_CreateFail = -77, ERR_OpenFail = -78, ERR_PLAY4_API_TIMEOUT = -79,
+        ERR_PLAY4_REQUEST_BAD_REQUEST = -80, ERR_PROCESSING = -81, ERR_PROCESSING_CONFLICT = -82, ERR_PROCESSING_DROPPET_OLD_TASK = -83,
+        ERR_PROJECT_SETTINGS_NEED_NEW_TOKEN = -84, ERR_PROTOCOL = -85, ERR_REFERENCE_PROJECT_BROKEN_SETTINGS = -86,
+        ERR_S3_UPLOAD = -87, ERR_S3_UPLOAD_IS_CORRUPTED = -88, ERR_STORAGE_NOT_ENOUGH_SPACE = -89, ERROR_CLEARED = -90,
+        ERROR_REMOTEMACHINE = -91, ErrorCloudLostAccess = -92, ErrorEvvirelDB = -93, ErrorFile = -94, ErrorFileSize1 = -95,
+        ErrorNoUser = -96, ErrorRpc = -97, ErrorUncorrectData = -98, ErrorUnsupported = -99, EUnhandled = -100,
+        EXCEPTION = -101, ExportError = -102, exportImportException = -103, exportResultDataNull = -104, ExternalConnectionBadStatusException = -105,
+        ExternalConnectionException = -106, ExternalError = -107, FAIL_MARKERS_OFF = -108, FAL_MARKERS_IS_READONLY = -109,
+        Fatal = -110, FileNotFound = -111, FilesAreMissing = -112, Forbidden = -113, HostUnreachable = -114, Ignored = -115,
+        Incorrect = -116, INCORRECT_AUTH = -117, INCORRECT_TICKET = -118, IncorrectProject = -119, Inner = -120,
+        InputError = -121, Interrupted = -122, invalid_url = -123, INVALID_VIEW_VALIDATION_ERROR = -124, invalidProj = -125,
+        InvalidSubscription = -126, IssueStampABBRUniqueViolation = -127, KNOWN_ERROR_P1 = -128, LicenseExpired = -129,
+        LinkedProjectNotExist = -130, LoadModelDatabaseIsLocked = -131, LocalAssert = -132, LocalStorageFailed = -133,
+        LockAppUnavailable = -134, LoggedOutBox = -135, MissingObject = -136, MODEL_NOT_LOADED = -137, ModelContainsNoGeometry = -138,
+        ModificationExpired = -139, ModifyStaleObject = -140, NameIsAlreadyInUse = -141, NeedRepeat = -142, network_error = -143,
+        NO_AUTH_DATA = -144, NO_CURRENT_CREDENTIALS = -145, NO_SCENE = -146, NO_UPDATES_ON_SCENE = -147, NoChangesAftherCheckout = -148,
+        NoData = -149, NoMesh = -150, NoRemoteProject = -151, NoSceneContent = -152, NoSuchMarker = -153, NOT_COMPLETED = -154,
+        NotConfirmed = -155, NothingLetsTry = -156, NoTokenBox = -157, NotSince = -158, NotStarted = -159, NoVersion = -160,
+        O_EXLOCK = -161, OLD_TICKET = -162, OpenCacheFailed = -163, OtherLoadingError = -164, PermissionDenied = -165,
+        PLAY4_DATA_ERROR = -166, PLAY4_REQUEST_ERROR = -167, ProcoreAttachToClosedIssueException = -168, ProcoreCreationIssueException = -169,
+        ProcoreException = -170, PROJECT_IS_WAS_UNLOADED = -171, ProjectError = -172, ProjectIsEmpty = -173, propertyServerDisconnected = -174,
+        ProtocolConflict = -175, ReadingError = -176, RequestEntityTooLarge = -177, RES_AMAZON_AUTHENTICATOR_RATE_LIMIT_EXCEEDED = -178,
+        RES_AUTHENTICATION_OUT_OF_DATE = -179, RES_INCORRECT_LOGIN = -180, RES_INCORRECT_USER_STATUS = -181, RES_LICENSE = -182,
+        RES_UNABLE_CONNECT_TO_REMOTE_SERVER = -183, RES_UNABLE_RESOLVE_HOST = -184, ResultExceptionError = -185,
+        REVISION_NOT_FOUND = -186, Rollback = -187, rpcError = -188, ServerRejectsAccessWithErrorSpecifiedInTokenDecodeError = -189,
+        ServerRejectsCachedCredentials = -190, StatusBreakBeforeEnd = -191, SyncQuotaLimited = -192, TokenInvalid = -193,
+        TwoFactorRequested = -194, TwoFactorRequired = -195, Unvailable = -196, UploadTooLong = -197, UrlError = -198,
+        USE_CACHE = -199, UserCloudStorageInMismatch = -200, UserNotFound = -201, UserRoleDenied = -202, WritingDenied = -203,
+        WrongPassword = -204
+    }
+}

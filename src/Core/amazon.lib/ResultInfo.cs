@@ -1,0 +1,55 @@
+using System;
+
+namespace amazon.lib
+{
+    /// <summary>
+    /// Result of a library call: the code, a message for the log, the exception that caused it and a
+    /// message meant for the user.
+    /// </summary>
+    public class ResultInfo
+    {
+        public Result res;
+        public string info;
+        public Exception ex;
+        public string user_info;
+
+        public ResultInfo() { }
+        public ResultInfo(Result res, string info = null, Exception ex = null)
+        {
+            this.res = res;
+            this.info = info;
+            this.ex = ex;
+        }
+
+        /// <summary>A new success result each time, so callers may change it.</summary>
+        public static ResultInfo Ok { get { return new ResultInfo(Result.Ok); } }
+
+        public bool IsOk { get { return res == Result.Ok; } }
+
+        /// <summary>Success, or an outcome that is no failure: nothing changed or nothing modified.</summary>
+        public bool IsSucceeded { get { return res == Result.Ok || res == Result.NoChanges || res == Result.NotModified; } }
+
+        /// <summary>Negative codes are errors; cancelling is not.</summary>
+        public bool IsError() { return (int)res < 0; }
+
+        public static ResultInfo FromException(Exception ex, string where)
+        {
+            Result code = Result.UnexpectedError;
+            if (ex is OperationCanceledException) code = Result.Canceled;
+            else if (ex is OutOfMemoryException) code = Result.OutOfMemory;
+            else if (ex is UnauthorizedAccessException) code = Result.AccessDenied;
+            else if (ex is System.IO.IOException) code = Result.IOError;
+            else if (ex is SQLite.SQLiteException) code = Result.SQLError;
+            Log.WriteError(where, ex);
+            return new ResultInfo(code, string.IsNullOrEmpty(where) ? ex.Message : where + ": " + ex.Message, ex);
+        }
+
+        public override string ToString()
+        {
+            var s = string.Format("{0}({1})", res, (int)res);
+            if (!string.IsNullOrEmpty(info)) s += " " + info;
+            if (ex != null) s += " [" + ex.GetType().Name + ": " + ex.Message + "]";
+            return s;
+        }
+    }
+}
