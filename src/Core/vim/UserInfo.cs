@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using amazon.lib;
+using LitJson;
+
+namespace vim
+{
+	/// <summary>
+	/// The signed-in user of the cloud service: ticket, region, storage server, capabilities and
+	/// licences, as the web API reported them.
+	/// </summary>
+	public partial class UserInfo
+	{
+		public enum UserState
+		{
+			Anonymous = 0,
+			Pending = 1,
+			OK = 2,
+		}
+
+		/// <summary>
+		/// Role in a licence or project team; the web API sends 0..5.
+		/// </summary>
+		public enum UserRole
+		{
+			NONE = 0,
+			UR_VIEWER = 1,
+			UR_COLLABORATOR = 2,
+			UR_EDITOR = 3,
+			UR_MANAGING_EDITOR = 4,
+			UR_TEAM_OWNER = 5,
+		}
+
+		public struct Capabilities
+		{
+			public bool Issues;
+			public bool ScreenSharing;
+		}
+
+		public class License
+		{
+			public int id;
+			public string name;
+			public UserRole role;
+			public bool frozen;
+		}
+
+		/// <summary>
+		/// Storage server of a region: protocol ("https"), host, port and its buckets by kind.
+		/// </summary>
+		public class ServerInfo
+		{
+			public string protocol = "https";
+			public string host;
+			public int port = 443;
+			public Dictionary<string, string> buckets;
+
+			public string GetBucketName(string kind)
+			{
+				string name;
+				return buckets != null && buckets.TryGetValue(kind, out name) ? name : kind;
+			}
+		}
+
+		static UserInfo currentUser;
+
+		public static event Action OnChange;
+
+		public static UserInfo CurrentUser
+		{
+			get { return currentUser; }
+			set
+			{
+				if (currentUser == value)
+					return;
+				currentUser = value;
+				if (OnChange != null)
+					OnChange();
+			}
+		}
+
+		public static ITicket CurrentTicket { get { return currentUser == null ? null : currentUser.Ticket; } }
+		public static bool IsLogin { get { return currentUser != null && currentUser.State != UserState.Anonymous; } }
+		public static string CurrentUserEMail { get { return currentUser == null ? null : currentUser.EMail; } }
+
+		public ITicket Ticket { get; private set; }
+		public string EMail { get; private set; }
+		public ServerNode ServerRegion { get; private set; }
+		public ServerInfo ServerStorage { get; private set; }
+		public UserState State { get; private set; }
+		public Capabilities Caps;
+		public string FullName { get; private set; }
+		public string AvatarUrl { get; private set; }
+		public string Uuid { get; private set; }
+		public bool pending;
+		List<License> licenses = new List<License>();
+
+		public string Name { get { return ticketField(0); } }
+		public string Token { get { return ticketField(1); } }
+
+		public UserInfo(ITicket ticket, string email, ServerNode region)
+		{
+			Ticket = ticket;
+			EMail = email;
+			ServerRegion = region;
+			AvatarUrl = ticketField(2);
+			Uuid = ticketField(3);
+			State = UserState.Pending;
+		}
+
+		string ticketField(int index)
+		{
+			if (Ticket == null || Ticket.Value == null)
+				return null;
+			var fields = Ticket.Value.Split('&');
+			return index < fields.Length ? fields[index] : null;
+		}
+
+		/// <summary>
+		/// Splits a ticket value (see amazon.lib.Ticket); false when it has fewer than six
+		/// fields. The seventh, a signature, is optional.
+		/// </summary>
+		public static bool ExtractUserNameAndToken(string ticket, out string userName, out string token, out string avatar, out string userId, out string expires, out string validTime, out string sign)
+		{
+			var f = (ticket ?? "").Split('&');
+			bool ok = f.Length >= 6;
+			userName = ok ? f[0] : null;
+			token = ok ? f[1] : null;
+			avatar = ok ? f[2] : null;
+			userId = ok ? f[3] : null;
+			expires = ok ? f[4] : null;
+			validTime = ok ? f[5] : null;
+			sign = ok && f.Length > 6 ? f[6] : null;
+			return ok;
+		}
+
+		/// <summary>
+		/// Takes the answer of regionServices: {"storage": ServerInfo, "caps": {"issues",
+		/// "screenSharing"}, "fullname", "pending"}. The user is then ready (State OK).
+		/// </summary>
+		public void UpdateCaps_v4(JsonData data)
+		{
+			if (data == null)
+				return;
+			if (data.Keys.Contains("storage"))
+				ServerStorage = JsonMapper.ToObject<ServerInfo>(data["storage"].ToJson());
+			if (data.Keys.Contains("caps"))
+			{
+				var caps = data["caps"];
+				Caps.Issues = caps.Keys.Contains("issues") && (bool)caps["issues"];
+				Caps.ScreenSharing = caps.Keys.Contains("screenSharing") && (bool)caps["screenSharing"];
+			}
+			if (data.Keys.Contains("fullname"))
+				FullName = (string)data["fullname"];
+			pending = data.Keys.Contains("pending") && (bool)data["pending"];
+			State = UserState.OK;
+		}
+
+		/// <summary>
+		/// Takes the answer of userLicenses: a list of {"id", "name", "role", "frozen"}.
+		/// </summary>
+		public void SetLicenses(JsonData data)
+		{
+			var list = new List<License>();
+			if (data != null && data.IsArray)
+			{
+				foreach (JsonData item in data)
+				{
+					list.Add(new License
+					{
+						id = (int)item["id"],
+						name = item.Keys.Contains("name") ? (string)item["name"] : null,
+						role = item.Keys.Contains("role") ? (UserRole)(int)item["role"] : UserRole.NONE,
+						frozen = item.Keys.Contains("frozen") && (bool)item["frozen"],
+					});
+				}
+			}
+			lock (this)
+				licenses = list;
+		}
+
+		public List<License> GetLicenses()
+		{
+			lock (this)
+				return new List<License>(licenses);
+		}
+
+		public void UpdateAvatar(string avatar)
+		{
+			AvatarUrl = avatar;
+		}
+
+		public void UpdateUuid(string uuid)
+		{
+			Uuid = uuid;
+		}
+	}
+}
