@@ -1,0 +1,583 @@
+// Stand-in for the vendor's cloud web API: the calls, one handler each.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using Newtonsoft.Json.Linq;
+
+namespace CloudServer
+{
+    public partial class Server
+    {
+        const int PageSize = 100;
+        static readonly Random random = new Random();
+
+        JToken dispatch(string method, Call c)
+        {
+            switch (method)
+            {
+                case "ping": return null;
+                case "regionList": return new JObject { ["auto"] = region(), ["nodes"] = new JArray(region()) };
+                case "userLogin": return login(c);
+                case "userLogin2fa": return login2fa(c);
+                case "userLogin2faResend": return resend(c);
+            }
+            c.user = auth(c);
+            switch (method)
+            {
+                case "userLogout": state.tickets.Remove(token(c)); return null;
+                case "userAuthCheck": return new JObject { ["email"] = c.user.email, ["uid"] = c.user.uid, ["avatar"] = "", ["fullname"] = c.user.email };
+                case "regionServices": return services(c);
+                case "userRegionSetDefault": c.user.region = c["region"] ?? c.user.region; return null;
+                // Licences: this stand-in grants none, so every licence check refuses.
+                case "userLicenses":
+                case "projectCreate":
+                case "licenseTeam":
+                case "licenseRole":
+                case "licenseRoleList":
+                case "licenseRoleCreate":
+                case "licenseRoleEdit":
+                case "licenseRoleDelete":
+                    throw new ApiError(Code.LicenseDenied, "no licence");
+                case "projectGetList": return projectList(c);
+                case "projectGet": return header(project(c, 0), c.user);
+                case "projectEdit": return projectEdit(c);
+                case "projectRemove": project(c, 100).removed = true; return null;
+                case "projectArchive": project(c, 100).archived = true; return null;
+                case "projectGetAccess": project(c, 0); return access();
+                case "projectAddRevision": return addRevision(c);
+                case "projectAddContents": return addRows(c, "contents");
+                case "projectAddDocuments": return addRows(c, "documents");
+                case "projectAddDocumentContents": return addRows(c, "documentContents");
+                case "projectAddDocumentParts": return addRows(c, "documentParts");
+                case "projectAddDocumentPartContents": return addRows(c, "documentPartContents");
+                case "projectCommitRevision": return commit(c);
+                case "projectGetRevisions": return page(c, p => committed(p, c).Select(revisionRow));
+                case "projectGetContents": return page(c, p => rows(p, c, "contents"));
+                case "projectGetDocuments": return page(c, p => rows(p, c, "documents"));
+                case "projectGetDocumentContents": return page(c, p => rows(p, c, "documentContents"));
+                case "projectGetDocumentParts": return page(c, p => rows(p, c, "documentParts"));
+                case "projectGetDocumentPartContents": return page(c, p => rows(p, c, "documentPartContents"));
+                case "projectTeam": return new JArray(project(c, 0).team.Select(memberJson));
+                case "projectTeamRoleInvite": return invite(c);
+                case "projectTeamRoleEdit": member(c).role = c.Int("role_id", 0); return null;
+                case "projectTeamRoleDelete": { var p = project(c, 100); p.team.Remove(member(c)); return null; }
+                case "projectChangeOwner": return changeOwner(c);
+                case "viewpointAdd": return addViewpoint(project(c, 10), formObject(c));
+                case "viewpointAddBatch": return batch(c, (p, vp) => addViewpoint(p, vp));
+                case "viewpointEdit": case "viewpointEditMetaInfo": return editViewpoint(project(c, 10), formObject(c));
+                case "viewpointEditBatch": return batch(c, (p, vp) => editViewpoint(p, vp));
+                case "viewpointGetChanges": return viewpoint(c.Need("viewpoint_id"), c.user).Item2;
+                case "viewpointList": return new JArray(project(c, 0).viewpoints);
+                case "viewpointRemove": { var v = viewpoint(c.Need("viewpoint_id"), c.user); v.Item1.viewpoints.Remove(v.Item2); return null; }
+                case "viewpointRemoveBatch": return removeViewpoints(c);
+                case "trackList": project(c, 0); return new JArray();
+                case "screenShotUploadPreview": return uploadScreenshot(c);
+                case "screenShotList": return new JArray(project(c, 0).screenshots);
+                case "screenShotRemove": return removeScreenshot(c);
+                case "boxTokenInformation": case "forgeTokenInformation": return new JObject { ["token"] = "t" + token(c) };
+                case "projectAttachBox": return link(c, "box", true);
+                case "projectDetachBox": return link(c, "box", false);
+                case "projectChangeShortcutsBox": return link(c, "box", true);
+                case "projectAttachForge": return link(c, "forge", true);
+                case "projectDetachForge": return link(c, "forge", false);
+                case "statisticsSyncProject":
+                case "statisticsTrackEvent":
+                case "statisticsCrashFeedbackBatch":
+                case "projectUploadStatistic":
+                case "errorReport":
+                    var ev = formObject(c);
+                    ev["method"] = method;
+                    state.events.Add(ev);
+                    return new JObject { ["id"] = state.events.Count.ToString() };
+            }
+            throw new ApiError(Code.NotFound, "unknown method " + method, HttpStatusCode.NotFound);
+        }
+
+        JObject region()
+        {
+            return new JObject { ["id"] = "local", ["name"] = "local", ["url"] = Url };
+        }
+
+        static string token(Call c)
+        {
+            var f = (c["ticket"] ?? "").Split('&');
+            return f.Length > 1 ? f[1] : null;
+        }
+
+        /// <summary>The signed-in user of a call; an unknown or expired ticket is refused with 401.</summary>
+        User auth(Call c)
+        {
+            Ticket t;
+            var tk = token(c);
+            if (tk == null || !state.tickets.TryGetValue(tk, out t))
+                throw new ApiError(Code.TicketExpired, "not signed in", HttpStatusCode.Unauthorized);
+            if (t.expires < DateTime.UtcNow.Ticks)
+            {
+                state.tickets.Remove(tk);
+                throw new ApiError(Code.TicketExpired, "ticket expired", HttpStatusCode.Unauthorized);
+            }
+            return state.users[t.email];
+        }
+
+        JObject login(Call c)
+        {
+            User u;
+            if (!state.users.TryGetValue((c["email"] ?? "").ToLowerInvariant(), out u) || u.password != c["password"])
+                throw new ApiError(Code.NotAuthorized, "wrong e-mail or password");
+            if (!u.twoFactor)
+                return ticket(u);
+            var key = Guid.NewGuid().ToString("N");
+            state.pending[key] = new Pending { email = u.email, code = random.Next(100000, 999999).ToString() };
+            mail(u.email, state.pending[key].code);
+            return new JObject { ["twoFactor"] = new JObject { ["key"] = key, ["method"] = "email" } };
+        }
+
+        JObject login2fa(Call c)
+        {
+            Pending p;
+            var key = c.Need("key");
+            if (!state.pending.TryGetValue(key, out p) || p.code != c["code"])
+                throw new ApiError(Code.NotAuthorized, "wrong code");
+            state.pending.Remove(key);
+            return ticket(state.users[p.email]);
+        }
+
+        JToken resend(Call c)
+        {
+            Pending p;
+            if (!state.pending.TryGetValue(c.Need("key"), out p))
+                throw new ApiError(Code.NotFound, "no such sign-in");
+            p.code = random.Next(100000, 999999).ToString();
+            mail(p.email, p.code);
+            return null;
+        }
+
+        /// <summary>Mail is not sent: the code is written to the data folder's mail/ for whoever checks it.</summary>
+        void mail(string email, string code)
+        {
+            Directory.CreateDirectory(Path.Combine(DataDir, "mail"));
+            File.WriteAllText(Path.Combine(DataDir, "mail", email), code);
+        }
+
+        JObject ticket(User u)
+        {
+            var tk = Guid.NewGuid().ToString("N");
+            var expires = DateTime.UtcNow + TicketLifetime;
+            state.tickets[tk] = new Ticket { email = u.email, expires = expires.Ticks };
+            return new JObject
+            {
+                ["token"] = tk, ["avatar"] = "", ["uid"] = u.uid, ["expires"] = (long)TicketLifetime.TotalSeconds,
+                ["expiration"] = expires.Ticks, ["region"] = region(),
+            };
+        }
+
+        JObject services(Call c)
+        {
+            var s3 = S3Url != null ? new Uri(S3Url) : new Uri(Url);
+            return new JObject
+            {
+                ["storage"] = new JObject { ["protocol"] = s3.Scheme, ["host"] = s3.Host, ["port"] = s3.Port, ["buckets"] = new JObject { ["projects"] = "projects" } },
+                ["caps"] = new JObject { ["issues"] = true, ["screenSharing"] = false },
+                ["fullname"] = c.user.email,
+            };
+        }
+
+        JObject access()
+        {
+            return new JObject { ["AccessKeyId"] = "local", ["SecretAccessKey"] = "local-secret", ["SessionToken"] = Guid.NewGuid().ToString("N") };
+        }
+
+        /// <summary>The project of a call ("project_id"), when the user's team access is at least minAccess.</summary>
+        Project project(Call c, int minAccess)
+        {
+            return projectById(c.Need("project_id"), c.user, minAccess);
+        }
+
+        Project projectById(string id, User user, int minAccess)
+        {
+            Project p;
+            if (!state.projects.TryGetValue(id, out p) || p.removed)
+                throw new ApiError(Code.NotFound, "no such project");
+            var m = p.team.FirstOrDefault(x => x.email == user.email);
+            if (m == null || m.access < minAccess)
+                throw new ApiError(Code.Forbidden, "no access to project " + id);
+            return p;
+        }
+
+        static Revision head(Project p)
+        {
+            return p.revisions.Where(r => r.committed).OrderBy(r => r.number).LastOrDefault();
+        }
+
+        JObject header(Project p, User user)
+        {
+            var h = head(p);
+            var m = p.team.First(x => x.email == user.email);
+            return new JObject
+            {
+                ["id"] = p.id, ["uuid"] = p.uuid, ["title"] = p.title, ["accessLevel"] = m.access,
+                ["preview"] = p.preview, ["smallPreview"] = p.preview,
+                ["isLocal"] = S3Url == null, ["localPath"] = S3Url == null ? StorageDir : null,
+                ["frozen"] = false, ["archived"] = p.archived, ["viewpoint"] = viewpointNumber(p),
+                ["license_id"] = 0, ["licenseRole"] = m.role,
+                ["owner"] = new JObject { ["fullname"] = p.owner },
+                ["revision"] = h != null ? revisionJson(h) : new JObject
+                {
+                    ["number"] = 0, ["size"] = 0, ["description"] = "", ["project_version"] = "v4.00",
+                    ["created"] = p.created, ["author"] = new JObject { ["id"] = 0, ["firstname"] = p.owner, ["lastname"] = "" },
+                },
+                ["issueTags"] = new JArray(p.issueTags), ["externalLinks"] = p.externalLinks,
+            };
+        }
+
+        static int viewpointNumber(Project p)
+        {
+            var h = head(p);
+            var vp = h == null ? null : p.viewpoints.FirstOrDefault(v => (string)v["uuid"] == h.home_viewpoint_uuid);
+            return vp == null ? -1 : (int)vp["id"];
+        }
+
+        JObject revisionJson(Revision r)
+        {
+            return new JObject
+            {
+                ["uuid"] = r.uuid, ["number"] = r.number, ["notes"] = r.notes, ["description"] = r.description,
+                ["project_version"] = r.project_version, ["created"] = r.created, ["size"] = 0,
+                ["home_viewpoint_uuid"] = r.home_viewpoint_uuid,
+                ["author"] = new JObject { ["id"] = 0, ["email"] = r.author, ["firstname"] = r.author, ["lastname"] = "" },
+            };
+        }
+
+        /// <summary>A revision as projectGetRevisions lists it (the author by e-mail).</summary>
+        static JObject revisionRow(Revision r)
+        {
+            return new JObject
+            {
+                ["uuid"] = r.uuid, ["number"] = r.number, ["author"] = r.author, ["created"] = r.created, ["notes"] = r.notes,
+                ["description"] = r.description, ["project_version"] = r.project_version, ["home_viewpoint_uuid"] = r.home_viewpoint_uuid,
+            };
+        }
+
+        JObject projectList(Call c)
+        {
+            var mine = state.projects.Values.Where(p => !p.removed && p.team.Any(m => m.email == c.user.email)).OrderBy(p => int.Parse(p.id)).ToList();
+            int limit = c.Int("limit", 20), pg = c.Int("page", 1);
+            var list = mine.Skip(Math.Max(0, pg - 1) * limit).Take(limit).Select(p => header(p, c.user));
+            return new JObject { ["count"] = mine.Count, ["data"] = new JArray(list) };
+        }
+
+        JToken projectEdit(Call c)
+        {
+            var p = project(c, 50);
+            var key = c.Need("key");
+            switch (key)
+            {
+                case "title": p.title = c.Need("value"); break;
+                case "viewpoint":
+                    var vp = p.viewpoints.FirstOrDefault(v => (string)v["id"] == c["value"]);
+                    var h = head(p);
+                    if (vp == null || h == null)
+                        throw new ApiError(Code.NotFound, "no such viewpoint or revision");
+                    h.home_viewpoint_uuid = (string)vp["uuid"];
+                    break;
+                case "issueTags": p.issueTags = JArray.Parse(c.Need("value")).Select(t => (string)t).ToList(); break;
+                default: throw new ApiError(Code.InvalidParams, "field " + key + " cannot be edited");
+            }
+            return null;
+        }
+
+        JToken addRevision(Call c)
+        {
+            var p = project(c, 50);
+            var uuid = c.Need("uuid");
+            if (p.revisions.Any(r => r.uuid == uuid))
+                throw new ApiError(Code.Conflict, "revision " + uuid + " exists");
+            var h = head(p);
+            p.revisions.Add(new Revision
+            {
+                uuid = uuid, notes = c["notes"], description = c["description"], project_version = c["project_version"],
+                author = c.user.email, created = now(), baseNumber = h == null ? 0 : h.number,
+            });
+            return null;
+        }
+
+        /// <summary>The pending revision with this uuid, in a project the user may write.</summary>
+        Revision pending(string uuid, User user, out Project project)
+        {
+            foreach (var p in state.projects.Values)
+            {
+                var r = p.revisions.FirstOrDefault(x => x.uuid == uuid);
+                if (r == null)
+                    continue;
+                projectById(p.id, user, 50);
+                if (r.committed)
+                    throw new ApiError(Code.Conflict, "revision " + uuid + " is already committed");
+                project = p;
+                return r;
+            }
+            throw new ApiError(Code.NotFound, "no such revision " + uuid);
+        }
+
+        JToken addRows(Call c, string kind)
+        {
+            Project p;
+            var r = pending(c.Need("revision_uuid"), c.user, out p);
+            List<JObject> list;
+            if (!r.rows.TryGetValue(kind, out list))
+                r.rows[kind] = list = new List<JObject>();
+            foreach (JObject row in JArray.Parse(c.Need("data")))
+            {
+                row["revision_uuid"] = r.uuid;
+                list.Add(row);
+            }
+            return null;
+        }
+
+        /// <summary>Commits a pending revision (project_id carries its uuid). It gets the next
+        /// number, unless another revision was committed since it was begun: that is a conflict.</summary>
+        JToken commit(Call c)
+        {
+            Project p;
+            var r = pending(c.Need("project_id"), c.user, out p);
+            var h = head(p);
+            int headNumber = h == null ? 0 : h.number;
+            if (headNumber != r.baseNumber)
+                throw new ApiError(Code.Conflict, string.Format("revision {0} was committed meanwhile", headNumber));
+            r.number = headNumber + 1;
+            r.committed = true;
+            if (!string.IsNullOrEmpty(c["home_viewpoint_uuid"]))
+                r.home_viewpoint_uuid = c["home_viewpoint_uuid"];
+            return new JObject { ["number"] = r.number };
+        }
+
+        /// <summary>Committed revisions numbered from "from" (exclusive) to "to" (inclusive; 0 or less: all).</summary>
+        IEnumerable<Revision> committed(Project p, Call c)
+        {
+            int from = c.Int("from", 0), to = c.Int("to", 0);
+            return p.revisions.Where(r => r.committed && r.number > from && (to <= 0 || r.number <= to)).OrderBy(r => r.number);
+        }
+
+        IEnumerable<JObject> rows(Project p, Call c, string kind)
+        {
+            List<JObject> list;
+            return committed(p, c).SelectMany(r => r.rows.TryGetValue(kind, out list) ? list : new List<JObject>());
+        }
+
+        JObject page(Call c, Func<Project, IEnumerable<JObject>> select)
+        {
+            var all = select(project(c, 0)).ToList();
+            int pg = c.Int("page", 0);
+            return new JObject
+            {
+                ["pages"] = Math.Max(1, (all.Count + PageSize - 1) / PageSize),
+                ["data"] = new JArray(all.Skip(pg * PageSize).Take(PageSize)),
+            };
+        }
+
+        static JObject memberJson(Member m)
+        {
+            return new JObject
+            {
+                ["id"] = m.id, ["role"] = m.role, ["access"] = m.access,
+                ["user"] = new JObject { ["email"] = m.email, ["firstname"] = m.email, ["lastname"] = "", ["id"] = m.id },
+            };
+        }
+
+        Member member(Call c)
+        {
+            var p = project(c, 100);
+            int id = c.Int("team_member_id", c.Int("id", -1));
+            var m = p.team.FirstOrDefault(x => x.id == id);
+            if (m == null)
+                throw new ApiError(Code.NotFound, "no such team member");
+            if (m.email == p.owner)
+                throw new ApiError(Code.Forbidden, "the owner's role cannot change");
+            return m;
+        }
+
+        static int accessOfRole(int role)
+        {
+            return role >= 5 ? 100 : role >= 3 ? 50 : 10;
+        }
+
+        /// <summary>Adds known users to the team (added), and keeps the others as invitations (invited).</summary>
+        JObject invite(Call c)
+        {
+            var p = project(c, 100);
+            int role = c.Int("role_id", 1);
+            var added = new JArray();
+            var invited = new JArray();
+            foreach (var e in JArray.Parse(c.Need("invitations")).Select(x => ((string)x).ToLowerInvariant()))
+            {
+                if (p.team.Any(m => m.email == e))
+                    continue;
+                if (state.users.ContainsKey(e))
+                {
+                    p.team.Add(new Member { id = ++state.nextId, email = e, role = role, access = accessOfRole(role) });
+                    added.Add(new JObject { ["email"] = e, ["code"] = 0 });
+                }
+                else
+                {
+                    invited.Add(new JObject { ["email"] = e, ["code"] = 0 });
+                }
+            }
+            return new JObject
+            {
+                ["link"] = Url + "invite/" + p.id, ["slots"] = new JObject { ["busy"] = p.team.Count, ["total"] = 100 },
+                ["added"] = added, ["invited"] = invited,
+            };
+        }
+
+        JToken changeOwner(Call c)
+        {
+            var p = project(c, 100);
+            var m = member(c);
+            var old = p.team.First(x => x.email == p.owner);
+            old.role = c.Int("newOwnerRole_id", 4);
+            old.access = accessOfRole(old.role);
+            m.role = 5;
+            m.access = 100;
+            p.owner = m.email;
+            return null;
+        }
+
+        JObject formObject(Call c)
+        {
+            var o = new JObject();
+            foreach (string k in c.form.AllKeys)
+                if (k != "ticket" && k != "project_id")
+                    o[k] = c.form[k];
+            return o;
+        }
+
+        JObject addViewpoint(Project p, JObject vp)
+        {
+            var uuid = (string)vp["uuid"];
+            if (uuid != null && p.viewpoints.Any(v => (string)v["uuid"] == uuid))
+                throw new ApiError(Code.VpsExist, "viewpoint " + uuid + " exists");
+            vp.Remove("viewpoint_id");
+            vp["id"] = ++state.nextId;
+            vp["created"] = vp["updated"] = now();
+            p.viewpoints.Add(vp);
+            return new JObject { ["id"] = vp["id"], ["uuid"] = uuid };
+        }
+
+        JObject editViewpoint(Project p, JObject changes)
+        {
+            var id = (string)(changes["viewpoint_id"] ?? changes["id"]);
+            var uuid = (string)changes["uuid"];
+            var vp = p.viewpoints.FirstOrDefault(v => (id != null && (string)v["id"] == id) || (id == null && uuid != null && (string)v["uuid"] == uuid));
+            if (vp == null)
+                throw new ApiError(Code.NotFound, "no such viewpoint");
+            foreach (var kv in changes)
+                if (kv.Key != "viewpoint_id" && kv.Key != "id")
+                    vp[kv.Key] = kv.Value;
+            vp["updated"] = now();
+            return new JObject { ["id"] = vp["id"], ["uuid"] = vp["uuid"] };
+        }
+
+        /// <summary>Each item of "viewpoints" gets its own result, so one failure spares the rest.</summary>
+        JArray batch(Call c, Func<Project, JObject, JObject> each)
+        {
+            var p = project(c, 10);
+            var results = new JArray();
+            foreach (JObject vp in JArray.Parse(c.Need("viewpoints")))
+            {
+                try { results.Add(new JObject { ["result"] = 0, ["data"] = each(p, vp) }); }
+                catch (ApiError e) { results.Add(new JObject { ["result"] = (int)e.Code, ["message"] = e.Message }); }
+            }
+            return results;
+        }
+
+        Tuple<Project, JObject> viewpoint(string id, User user)
+        {
+            foreach (var p in state.projects.Values.Where(x => !x.removed))
+            {
+                var vp = p.viewpoints.FirstOrDefault(v => (string)v["id"] == id);
+                if (vp != null)
+                    return Tuple.Create(projectById(p.id, user, 0), vp);
+            }
+            throw new ApiError(Code.NotFound, "no such viewpoint " + id);
+        }
+
+        JArray removeViewpoints(Call c)
+        {
+            var p = project(c, 10);
+            var results = new JArray();
+            foreach (var id in JArray.Parse(c.Need("viewpoints")).Select(x => (string)x))
+            {
+                var vp = p.viewpoints.FirstOrDefault(v => (string)v["id"] == id);
+                if (vp == null)
+                {
+                    results.Add(new JObject { ["result"] = (int)Code.NotFound, ["message"] = "no viewpoint " + id });
+                    continue;
+                }
+                p.viewpoints.Remove(vp);
+                results.Add(new JObject { ["result"] = 0, ["data"] = new JObject { ["id"] = vp["id"], ["uuid"] = vp["uuid"] } });
+            }
+            return results;
+        }
+
+        /// <summary>Keeps the uploaded picture under files/; a title starting with "preview" also sets the project's preview.</summary>
+        JObject uploadScreenshot(Call c)
+        {
+            var p = project(c, 10);
+            if (c.files.Count == 0)
+                throw new ApiError(Code.InvalidParams, "no picture");
+            int id = ++state.nextId;
+            var rel = "files/" + p.id + "/" + id + ".jpg";
+            Directory.CreateDirectory(Path.Combine(DataDir, "files", p.id));
+            File.WriteAllBytes(Path.Combine(DataDir, rel), c.files.Values.First());
+            var shot = new JObject
+            {
+                ["id"] = id, ["title"] = c["title"] ?? "", ["created"] = now(),
+                ["url"] = new JObject { ["small"] = Url + rel, ["original"] = Url + rel },
+            };
+            p.screenshots.Add(shot);
+            if (((string)shot["title"]).StartsWith("preview", StringComparison.OrdinalIgnoreCase))
+                p.preview = Url + rel;
+            return new JObject { ["id"] = id, ["url"] = shot["url"] };
+        }
+
+        JToken removeScreenshot(Call c)
+        {
+            foreach (var p in state.projects.Values)
+            {
+                var s = p.screenshots.FirstOrDefault(x => (string)x["id"] == c.Need("screenshot_id"));
+                if (s == null)
+                    continue;
+                projectById(p.id, c.user, 10);
+                p.screenshots.Remove(s);
+                return null;
+            }
+            throw new ApiError(Code.NotFound, "no such screenshot");
+        }
+
+        /// <summary>Links a project to a folder of a linked service (Box, Forge), or removes the link.</summary>
+        JObject link(Call c, string service, bool attach)
+        {
+            var p = project(c, 50);
+            if (!attach)
+            {
+                p.externalLinks.Remove(service);
+                return new JObject { ["externalLinks"] = p.externalLinks };
+            }
+            var l = p.externalLinks[service] as JObject ?? new JObject { ["shortcuts"] = new JArray() };
+            var shortcuts = (JArray)l["shortcuts"];
+            for (int i = 0; c["shortcuts[" + i + "][path_id]"] != null; i++)
+            {
+                var path = c["shortcuts[" + i + "][path_id]"];
+                if (c["action"] == "remove")
+                    foreach (var s in shortcuts.Where(s => (string)s["path_id"] == path).ToList()) s.Remove();
+                else
+                    shortcuts.Add(new JObject { ["name"] = c["shortcuts[" + i + "][name]"], ["path_id"] = path });
+            }
+            foreach (string k in c.form.AllKeys.Where(k => k != "ticket" && k != "project_id" && !k.StartsWith("shortcuts[")))
+                l[k] = c.form[k];
+            p.externalLinks[service] = l;
+            return new JObject { ["externalLinks"] = p.externalLinks };
+        }
+    }
+}
