@@ -72,10 +72,7 @@ namespace amazon.lib
         {
             IWebRequestWrap wrap = External != null ? External(url) : null;
             if (wrap == null)
-            {
-                ralveto.Web.SecuretyProtocolUpdate();
                 wrap = new WebRequestWrap { Url = url };
-            }
             if (wrap.Timeout <= 0)
                 wrap.Timeout = DEFAULT_TIMEOUT;
             return wrap;
