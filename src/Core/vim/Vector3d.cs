@@ -58,6 +58,11 @@ namespace vim
             return IsEquals(this, other, eps);
         }
 
+        public bool Equals(Vector3d other, double eps)
+        {
+            return IsEquals(this, other, eps);
+        }
+
         public Vector3 ToVector3()
         {
             return new Vector3((float)x, (float)y, (float)z);
