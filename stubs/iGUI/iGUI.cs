@@ -1,0 +1,325 @@
+// Stand-in for the iGUI asset (namespace iGUI): the legacy immediate-mode GUI of the viewer. Elements are
+// MonoBehaviours with a rect, a label, an enabled flag and their callbacks; containers keep their items
+// (the child elements in the hierarchy). Nothing is drawn and no pointer arrives: a click is raised by
+// the code (or a test) through the callbacks.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace iGUI
+{
+    public delegate void iGUIEventCallback(iGUIElement caller);
+
+    [Serializable]
+    public class iGUIContent : GUIContent
+    {
+        public iGUIContent() { }
+        public iGUIContent(string text) : base(text) { }
+    }
+
+    public enum iGUIElementType { Element, Container }
+
+    public class iGUIElement : MonoBehaviour
+    {
+        private bool enabledFlag = true;
+        private Rect positionAndSizeValue = new Rect(0, 0, 1, 1);
+
+        public string variableName;
+        public string type;
+        public int order;
+        public int layer;
+        public bool passive;
+        public float opacity = 1f;
+        public float scale = 1f;
+        public float rotation;
+        public Vector4 padding;
+        public bool ignoreLayout;
+        public bool ignoreTouch;
+        public GUIStyle style = new GUIStyle();
+        public iGUIContent label = new iGUIContent();
+        public Color labelColor = Color.white;
+        public Color backgroundColor = Color.white;
+        public string tooltip = string.Empty;
+        public Rect rect;
+        public object userData;
+
+        public iGUIEventCallback clickCallback;
+        public iGUIEventCallback doubleClickCallback;
+        public iGUIEventCallback enableCallback;
+        public iGUIEventCallback disableCallback;
+        public iGUIEventCallback focusCallback;
+        public iGUIEventCallback unFocusCallback;
+        public iGUIEventCallback valueChangeCallback;
+        public iGUIEventCallback mouseOverCallback;
+        public iGUIEventCallback mouseOutCallback;
+        public iGUIEventCallback dragStartCallback;
+        public iGUIEventCallback dragEndCallback;
+
+        public iGUIContainer container { get { return transform.parent != null ? transform.parent.GetComponent<iGUIContainer>() : null; } }
+
+        public Rect positionAndSize { get { return positionAndSizeValue; } set { positionAndSizeValue = value; refreshRect(); } }
+        public bool visible { get { return enabledFlag && gameObject.activeInHierarchy && (container == null || container.visible); } }
+        public new bool enabled { get { return enabledFlag; } set { setEnabled(value); } }
+
+        public virtual void setEnabled(bool value)
+        {
+            if (enabledFlag == value) return;
+            enabledFlag = value;
+            var cb = value ? enableCallback : disableCallback;
+            if (cb != null) cb(this);
+        }
+
+        public void setPositionAndSize(Rect r) { positionAndSize = r; }
+        public void setPosition(Vector2 p) { var r = positionAndSizeValue; r.x = p.x; r.y = p.y; positionAndSize = r; }
+        public void setX(float x) { var r = positionAndSizeValue; r.x = x; positionAndSize = r; }
+        public void setY(float y) { var r = positionAndSizeValue; r.y = y; positionAndSize = r; }
+        public void setWidth(float w) { var r = positionAndSizeValue; r.width = w; positionAndSize = r; }
+        public void setHeight(float h) { var r = positionAndSizeValue; r.height = h; positionAndSize = r; }
+        public void setLayer(int l) { layer = l; }
+        public void setOrder(int o) { order = o; }
+        public void setOpacity(float o) { opacity = o; }
+        public void setScale(float s) { scale = s; }
+        public void setLabelColor(Color c) { labelColor = c; }
+        public void setBackgroundColor(Color c) { backgroundColor = c; }
+        public void setPassive(bool p) { passive = p; }
+        public void setTooltip(string t) { tooltip = t; }
+        public void setPadding(Vector4 p) { padding = p; }
+        public virtual void setLabel(string text) { label.text = text; }
+
+        private Rect ParentRect()
+        {
+            if (container != null) return container.rect;
+            return new Rect(0, 0, Screen.width, Screen.height);
+        }
+
+        /// <summary>Sizes of 1 or less are fractions of the parent's size; larger ones are pixels.</summary>
+        public virtual void refreshRect()
+        {
+            Rect p = ParentRect();
+            Rect s = positionAndSizeValue;
+            float w = s.width <= 1f ? s.width * p.width : s.width;
+            float h = s.height <= 1f ? s.height * p.height : s.height;
+            float x = s.x <= 1f && s.x >= 0f ? s.x * (p.width - w) : s.x;
+            float y = s.y <= 1f && s.y >= 0f ? s.y * (p.height - h) : s.y;
+            rect = new Rect(x, y, w, h);
+        }
+
+        public Rect getAbsoluteRect()
+        {
+            Rect r = rect;
+            for (var c = container; c != null; c = c.container) { r.x += c.rect.x; r.y += c.rect.y; }
+            return r;
+        }
+        public Rect getAbsoluteRectNonScaled() { return getAbsoluteRect(); }
+
+        public virtual List<string> getEventNames() { return new List<string> { "Click", "Double click", "Enable", "Disable" }; }
+
+        /// <summary>Raises the click as a pointer would.</summary>
+        public void Click()
+        {
+            if (!visible || passive) return;
+            clickCallback?.Invoke(this);
+            foreach (var a in GetComponents<iGUIAction>()) a.act(this);
+        }
+
+        public void addAction(iGUIAction action) { }
+        public virtual void draw() { }
+    }
+
+    public abstract class iGUIAction : MonoBehaviour
+    {
+        public string eventName;
+        public abstract void act(iGUIElement caller);
+    }
+
+    public class iGUIContainer : iGUIElement
+    {
+        public iGUIElement[] items = new iGUIElement[0];
+        public bool clipChildren;
+        public bool ignoreDisabledElements;
+
+        protected virtual void Awake() { fetchItems(false); }
+
+        public virtual void fetchItems(bool ignoreDisabled)
+        {
+            var list = new List<iGUIElement>();
+            foreach (Transform t in transform)
+            {
+                var e = t.GetComponent<iGUIElement>();
+                if (e != null && (!ignoreDisabled || e.enabled)) list.Add(e);
+            }
+            items = list.OrderBy(e => e.order).ToArray();
+        }
+
+        public T addElement<T>() where T : iGUIElement { return addElement<T>(typeof(T).Name); }
+        public T addElement<T>(string name) where T : iGUIElement
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(transform, false);
+            var e = go.AddComponent<T>();
+            e.order = items.Length;
+            fetchItems(false);
+            e.refreshRect();
+            return e;
+        }
+        public T addElement<T>(Rect positionAndSize) where T : iGUIElement
+        {
+            var e = addElement<T>();
+            e.positionAndSize = positionAndSize;
+            return e;
+        }
+        public void removeElement(iGUIElement element)
+        {
+            if (element == null) return;
+            Destroy(element.gameObject);
+            element.transform.SetParent(null);
+            fetchItems(false);
+        }
+        public void removeAll() { foreach (var e in items.ToArray()) removeElement(e); }
+
+        protected virtual void beforeInitItems() { }
+        protected virtual void initItems() { foreach (var e in items) e.refreshRect(); }
+        protected virtual void afterInit() { }
+        protected virtual void afterInitItems() { }
+        protected virtual void beforeDrawItems() { }
+        protected virtual void afterDrawItems() { }
+
+        protected void refreshRectSelf() { base.refreshRect(); }
+
+        public override void refreshRect()
+        {
+            refreshRectSelf();
+            fetchItems(ignoreDisabledElements);
+            beforeInitItems();
+            initItems();
+            afterInit();
+            afterInitItems();
+        }
+
+        public override void draw()
+        {
+            beforeDrawItems();
+            foreach (var e in items) if (e.enabled) e.draw();
+            afterDrawItems();
+        }
+    }
+
+    public class iGUICustomContainer : iGUIContainer
+    {
+        public virtual bool Click(Vector2 mouse) { return false; }
+        public virtual bool DoubleClick(Vector2 mouse) { return false; }
+        protected virtual void customDraw() { }
+    }
+
+    public class iGUIPanel : iGUIContainer { }
+
+    public class iGUIWindow : iGUIContainer
+    {
+        public bool draggable;
+        public iGUIEventCallback closeCallback;
+    }
+
+    public class iGUIScrollView : iGUIContainer
+    {
+        public Vector2 scrollPosition;
+        public Rect areaRect;
+        public float areaHeight;
+        public float areaWidth;
+        public bool showVerticalScrollbar = true;
+        public bool showHorizontalScrollbar;
+        public void setScrollPosition(Vector2 p) { scrollPosition = p; }
+        public void setVerticalScrollPosition(float y) { scrollPosition.y = Mathf.Clamp(y, 0f, Math.Max(0f, areaHeight - rect.height)); }
+        public void setHorizontalScrollPosition(float x) { scrollPosition.x = x; }
+        public void setAreaHeight(float h) { areaHeight = h; }
+        public void setAreaWidth(float w) { areaWidth = w; }
+        public void scrollToBottom() { setVerticalScrollPosition(areaHeight); }
+    }
+
+    public class iGUILabel : iGUIElement { }
+
+    public class iGUIButton : iGUIElement
+    {
+        public Texture image;
+        public void setImage(Texture t) { image = t; }
+    }
+
+    public class iGUIAreaButton : iGUIButton { }
+
+    public class iGUIImage : iGUIElement
+    {
+        public Texture image;
+        public bool scaleMode;
+        public void setImage(Texture t) { image = t; }
+    }
+
+    public class iGUITextarea : iGUIElement
+    {
+        private string valueField = string.Empty;
+        public iGUIEventCallback enterKeyCallback;
+        public iGUIEventCallback keyPressedCallback;
+        public int maxLength;
+        public bool readOnly;
+        public string value { get { return valueField; } set { setValue(value); } }
+        public void setValue(string v)
+        {
+            v = v ?? string.Empty;
+            if (maxLength > 0 && v.Length > maxLength) v = v.Substring(0, maxLength);
+            if (valueField == v) return;
+            valueField = v;
+            valueChangeCallback?.Invoke(this);
+        }
+    }
+
+    public class iGUITextfield : iGUITextarea { }
+    public class iGUIPasswordField : iGUITextarea { }
+
+    /// <summary>Slider with a value clamped to [min, max]; a change raises valueChangeCallback.</summary>
+    public abstract class iGUISlider<T> : iGUIElement where T : IComparable<T>
+    {
+        protected T valueField;
+        public T min;
+        public T max;
+        public T value { get { return valueField; } set { setValue(value); } }
+        public void setValue(T v)
+        {
+            if (v.CompareTo(min) < 0) v = min;
+            if (v.CompareTo(max) > 0 && max.CompareTo(min) > 0) v = max;
+            if (v.CompareTo(valueField) == 0) return;
+            valueField = v;
+            valueChangeCallback?.Invoke(this);
+        }
+    }
+
+    public class iGUIFloatHorizontalSlider : iGUISlider<float> { public iGUIFloatHorizontalSlider() { max = 1f; } }
+    public class iGUIFloatVerticalSlider : iGUISlider<float> { public iGUIFloatVerticalSlider() { max = 1f; } }
+    public class iGUIIntHorizontalSlider : iGUISlider<int> { public iGUIIntHorizontalSlider() { max = 10; } }
+    public class iGUIIntVerticalSlider : iGUISlider<int> { public iGUIIntVerticalSlider() { max = 10; } }
+
+    public class iGUIListManager : MonoBehaviour
+    {
+        public iGUIContainer listContainer;
+    }
+
+    /// <summary>The root of the iGUI tree (one per scene).</summary>
+    public class iGUIRoot : iGUIContainer
+    {
+        private static iGUIRoot instanceValue;
+        public static iGUIRoot instance
+        {
+            get
+            {
+                if (instanceValue == null) instanceValue = FindObjectOfType<iGUIRoot>() ?? new GameObject("iGUIRoot").AddComponent<iGUIRoot>();
+                return instanceValue;
+            }
+        }
+        public float tooltipAppearTime = 1f;
+        public GUISkin skin;
+    }
+
+    public static class iGUILayoutRoot
+    {
+        public static Vector4 margin;
+        public static void setMargin(Vector4 m) { margin = m; }
+    }
+}
