@@ -94,13 +94,15 @@ namespace amazon.lib
 
         static void setConnected(bool connected)
         {
-            bool changed = IsConnected != connected;
+            bool? before = IsConnected;
             LastConnected = connected;
             IsConnected = connected;
-            if (!changed)
+            SharedOnlineStateUpdated = true;
+            if (before == connected)
                 return;
             try
             {
+                if (OnIsConnectedChanged != null) OnIsConnectedChanged(before, connected);
                 if (OnConnectionChanged != null) OnConnectionChanged(connected);
                 var ev = connected ? OnConnectionEstablished : OnConnectionLost;
                 if (ev != null) ev();
@@ -126,13 +128,17 @@ namespace amazon.lib
         /// </summary>
         public static void CheckConnectStart(bool repeat)
         {
-            if (checkConnectTimer != null)
-                checkConnectTimer.Dispose();
+            CheckConnectUpdateStop();
             checkConnectTimer = new Timer(_ => checkConnect(), null, 0, repeat ? 30000 : Timeout.Infinite);
         }
 
         static void checkConnect()
         {
+            if (checkConnectUpdateDelegate != null)
+            {
+                setConnected(checkConnectUpdateDelegate());
+                return;
+            }
             var wrap = WebRequestWrapFactory.New(EvvirelDomain + "api/ping");
             wrap.Timeout = 10000;
             wrap.RequestSync();
