@@ -20,6 +20,8 @@ namespace ralveto
         readonly List<Action> cancelListeners = new List<Action>();
 
         public bool TaskEnded { get; set; }
+        /// <summary>A set is reported (doUpdate) only when the value moved by more than this since the last report; below 0 every set is.</summary>
+        public float Threshold { get; set; }
         /// <summary>Share of the parent bar that this progress covers (ProgressAsyncMerge.add).</summary>
         public float Width { get; internal set; } = 1f;
 
@@ -36,7 +38,9 @@ namespace ralveto
             }
             var ev = ActivitySet;
             if (ev != null) ev(this);
-            doUpdate();
+            bool report;
+            lock (sync) report = Math.Abs(progress - value_reported) > Threshold;
+            if (report) doUpdate();
         }
 
         public void inc(float delta, string info = null)
@@ -71,7 +75,6 @@ namespace ralveto
                 op_current = current;
                 op_total = total;
             }
-            doUpdate();
         }
 
         public int GetOperation(out long current, out long total)

@@ -94,7 +94,7 @@ namespace ralveto
         /// <summary>Seconds to add to the local clock to get the servers' time.</summary>
         public static double LocalClockOffset;
 
-        public static readonly Encoding EncodingUTF = new UTF8Encoding(false);
+        public static readonly Encoding EncodingUTF8 = new UTF8Encoding(false);
 
         public static string ProductVer
         {
@@ -209,6 +209,44 @@ namespace ralveto
                 Log.WriteError(string.Format("TryMove '{0}' -> '{1}'", SafeMakeRelativePath(logBase, from), SafeMakeRelativePath(logBase, to)), ex);
                 return false;
             }
+        }
+
+        public const Microsoft.Win32.RegistryHive HKEY_CURRENT_USER = Microsoft.Win32.RegistryHive.CurrentUser;
+        public const Microsoft.Win32.RegistryHive HKEY_LOCAL_MACHINE = Microsoft.Win32.RegistryHive.LocalMachine;
+
+        /// <summary>A string value of the registry (64-bit view unless view64 is false), or null when absent.</summary>
+        public static string RegGetString(Microsoft.Win32.RegistryHive hive, string path, string name, bool view64 = true)
+        {
+            try
+            {
+                using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
+                using (var key = root.OpenSubKey(path))
+                {
+                    object v = key == null ? null : key.GetValue(name);
+                    return v == null ? null : v.ToString();
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.WriteError(string.Format("RegGetString '{0}\\{1}'", path, name), ex);
+                return null;
+            }
+        }
+
+        /// <summary>Point-cloud files the importer takes (ReCap projects).</summary>
+        public static class PointCloud
+        {
+            static readonly string[] extensions = { ".rcp" };
+
+            public static bool IsPointCloudExt(string pathOrExt)
+            {
+                string ext = string.IsNullOrEmpty(pathOrExt) ? "" : Path.GetExtension(pathOrExt);
+                if (ext == "") ext = pathOrExt;
+                return Array.Exists(extensions, e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
+            }
+
+            public static string GetTypes() { return string.Join(", ", Array.ConvertAll(extensions, e => "*" + e)); }
+            public static string GetFilterString() { return string.Join(";", Array.ConvertAll(extensions, e => "*" + e)); }
         }
 
         /// <summary>Copies a folder's files (and sub-folders when recursive), reporting the share of files copied.</summary>
