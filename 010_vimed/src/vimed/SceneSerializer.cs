@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using vim;
 using vimexp;
+using Vector3 = vimexp.Vector3;
 
 namespace vimed
 {
