@@ -87,7 +87,7 @@ public class ProjectOptimizationTab : ui5.TabScreen
 			}
 			// A null process means the changes were applied synchronously, so success is reported
 			// at once.
-			@async.vibAsyncProcess vibAsyncProcess = Model.ApplyChanges();
+			threading.vibAsyncProcess vibAsyncProcess = Model.ApplyChanges();
 			if (vibAsyncProcess != null)
 			{
 				ApplyChangesProcess(vibAsyncProcess);

@@ -89,7 +89,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
     /// One-shot login wrapper. Run starts the request immediately; Activate does nothing.
     /// ResultObject holds (method, key) from the two-factor reply.
     /// </summary>
-    private sealed class LoginProcess : async.IAsyncProcess, IDisposable
+    private sealed class LoginProcess : threading.IAsyncProcess, IDisposable
     {
         #region IAsyncProcess
 
@@ -118,7 +118,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
 
         private event Action<vim.ServerNode> finalizer;
 
-        public async.IAsyncProcess Run(string login, string password, ServerNode region, bool rememberMe)
+        public threading.IAsyncProcess Run(string login, string password, ServerNode region, bool rememberMe)
         {
             try
             {
@@ -156,7 +156,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         }
     }
 
-    public async.IAsyncProcess LoginAsync(string login, string password, ServerNode region)
+    public threading.IAsyncProcess LoginAsync(string login, string password, ServerNode region)
     {
         var operation = new LoginProcess(node => ReadTicket(node));
         return operation.Run(login, password, region, true);
@@ -165,7 +165,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
     /// <summary>
     /// Unlike LoginProcess, Activate starts the request again.
     /// </summary>
-    private sealed class LogoutProcess : async.IAsyncProcess, IDisposable
+    private sealed class LogoutProcess : threading.IAsyncProcess, IDisposable
     {
         #region IAsyncProcess
 
@@ -191,7 +191,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             Details = string.Empty;
         }
 
-        public async.IAsyncProcess Run()
+        public threading.IAsyncProcess Run()
         {
             try
             {
@@ -231,7 +231,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         }
     }
 
-    public async.IAsyncProcess LogoutAsync()
+    public threading.IAsyncProcess LogoutAsync()
     {
         var operation = new LogoutProcess();
         return operation.Run();

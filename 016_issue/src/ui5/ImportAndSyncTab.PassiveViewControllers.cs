@@ -348,7 +348,7 @@ namespace ui5
          applyButton.interactable = Model != null && Model.WasChanged;
       }
 
-      public event Action<@async.vibAsyncProcess> OnBackgroundProcessWasStarted;
+      public event Action<threading.vibAsyncProcess> OnBackgroundProcessWasStarted;
 
       private readonly System.Text.StringBuilder buffer = new System.Text.StringBuilder();
       private void ApplyButtonHandler()
@@ -368,7 +368,7 @@ namespace ui5
             }
             // A null process means no background work was started, so no listener is notified. The
             // statistic is sent either way.
-            @async.vibAsyncProcess process = Model.ApplyChanges();
+            threading.vibAsyncProcess process = Model.ApplyChanges();
             if (process != null && OnBackgroundProcessWasStarted != null)
             {
                OnBackgroundProcessWasStarted(process);

@@ -104,7 +104,7 @@ namespace ui5
          syncSettingsController.Refresh();
       }
 
-      protected override void ApplyChangesProcess(@async.IAsyncProcess context)
+      protected override void ApplyChangesProcess(threading.IAsyncProcess context)
       {
          Project project = LoadedProject.Instance;
          string projectTitle = project != null ? project.Title : string.Empty;

@@ -226,7 +226,7 @@ namespace project.settings {
         /// Save finds nothing different, the edits are marked clean without being saved and null is
         /// returned.
         /// </summary>
-        public async.vibAsyncProcess ApplyChanges() {
+        public threading.vibAsyncProcess ApplyChanges() {
             if(!IsChanged)
                 return null;
 
@@ -240,7 +240,7 @@ namespace project.settings {
             // Save returns true only if some stored value differed. Only then is the editor
             // launched, with the returned process completing when it finishes.
             if(Save()) {
-                async.vibAsyncProcess process = new async.vibAsyncProcess();
+                threading.vibAsyncProcess process = new threading.vibAsyncProcess();
                 ViewerMaster.instance.LaunchEditorForApplyChanges(process.Finish , process.Process);
                 return process;
             }

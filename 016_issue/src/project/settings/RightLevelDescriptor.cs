@@ -42,7 +42,7 @@ namespace project.settings {
         /// <summary>
         /// Always succeeds at once. Nothing is sent anywhere.
         /// </summary>
-        public async.IAsyncProcess ApplyChanges() {
+        public threading.IAsyncProcess ApplyChanges() {
             return new AsyncProcessRight().setResult(ResultInfo.Ok);
         }
 

@@ -151,7 +151,7 @@ namespace project.settings {
         /// Only clears the dirty flag and notifies listeners. It always returns null, so callers
         /// get no process.
         /// </summary>
-        public async.vibAsyncProcess ApplyChanges() {
+        public threading.vibAsyncProcess ApplyChanges() {
             IsChanged = false;
 
             OnModelWasChanged?.Invoke();

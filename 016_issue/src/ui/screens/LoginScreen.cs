@@ -525,7 +525,7 @@ namespace ui.screens
             confirmationAction = action;
         }
 
-        void ReceiveDecision(async.UserDecisionEnum decision)
+        void ReceiveDecision(MessageBoxWindow.UserDecisionEnum decision)
         {
             Debug.LogError("receive decision is not supported");
         }

@@ -122,7 +122,7 @@ namespace ui.screens
             Debug.LogError("confirmation is not supported");
         }
 
-        void ReceiveDecision(async.UserDecisionEnum decision)
+        void ReceiveDecision(MessageBoxWindow.UserDecisionEnum decision)
         {
             Debug.LogError("receive decision is not supported");
         }
