@@ -174,7 +174,7 @@ namespace vimexp
             if (Utils.CheckBBox(bbox))
                 return bbox;
             BoundingBoxXYZ tbbox = new BoundingBoxXYZ();
-            using (Utils.LogStopwatch lsw = new Utils.LogStopwatch("removing far box points", null, false, false))
+            using (ralveto.Utils.LogStopwatch lsw = new ralveto.Utils.LogStopwatch("removing far box points", null, false, false))
             {
                 double mdist = 0;
                 Vector3d center = new Vector3d();
@@ -234,7 +234,7 @@ namespace vimexp
                     center.z = ctmp.z / num_pts;
                     mdist = tbbox.GetExtent().LenghtSq();
                     max_iter--;
-                } while (max_iter > 0 && num_pts > min_valid && mdist > Utils.maxFarSceneDistSq);
+                } while (max_iter > 0 && num_pts > min_valid && mdist > ralveto.Utils.maxFarSceneDistSq);
 
                 lsw.ExtInfo = string.Format("{0} removed", (boxPoints.Count - num_pts));
              }
@@ -257,7 +257,7 @@ namespace vimexp
 				return closedRes.Value;
 
 			// A hidden scene has no stopwatch, so sw is null there.
-			using (Utils.LogStopwatch sw = IsHidden ? null : new Utils.LogStopwatch(cancel ? "Scene.Cleanup" : "Scene.Close", null, true, true))
+			using (ralveto.Utils.LogStopwatch sw = IsHidden ? null : new ralveto.Utils.LogStopwatch(cancel ? "Scene.Cleanup" : "Scene.Close", null, true, true))
 			{
 				try
 				{

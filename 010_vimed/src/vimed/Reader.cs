@@ -10,6 +10,7 @@ using ralveto;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using vim;
+using ProjectLocation = vimexp.ProjectLocation;
 
 namespace vimed
 {

@@ -191,13 +191,23 @@ namespace amazon.lib
             return s;
         }
 
-        static string sizeString(long size)
+        internal static string sizeString(long size)
         {
             string[] units = { "B", "KB", "MB", "GB", "TB" };
             double v = size;
             int u = 0;
             while (Math.Abs(v) >= 1024 && u < units.Length - 1) { v /= 1024; ++u; }
             return u == 0 ? size + " B" : v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " " + units[u];
+        }
+    }
+
+    public static class SizeExtensions
+    {
+        /// <summary>The size in B, KB, MB, GB; with withBytes, also the exact byte count.</summary>
+        public static string ToSizeString(this long size, bool withBytes = true)
+        {
+            string s = Log.sizeString(size);
+            return withBytes && size >= 1024 ? s + " (" + size + " bytes)" : s;
         }
     }
 }

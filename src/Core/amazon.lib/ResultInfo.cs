@@ -4,24 +4,23 @@ namespace amazon.lib
 {
     /// <summary>
     /// Result of a library call: the code, a message for the log, the exception that caused it and a
-    /// message meant for the user.
+    /// message meant for the user. A value (callers keep an optional one as ResultInfo?); the default is Ok.
     /// </summary>
-    public class ResultInfo
+    public struct ResultInfo
     {
         public Result res;
         public string info;
         public Exception ex;
         public string user_info;
 
-        public ResultInfo() { }
         public ResultInfo(Result res, string info = null, Exception ex = null)
         {
             this.res = res;
             this.info = info;
             this.ex = ex;
+            user_info = null;
         }
 
-        /// <summary>A new success result each time, so callers may change it.</summary>
         public static ResultInfo Ok { get { return new ResultInfo(Result.Ok); } }
 
         public bool IsOk { get { return res == Result.Ok; } }

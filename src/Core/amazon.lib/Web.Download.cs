@@ -90,7 +90,7 @@ namespace amazon.lib
         {
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                ResultInfo res = null;
+                ResultInfo res = new ResultInfo();
                 IWebRequestWrap wrap = null;
                 int attempts = args.numAttemps > 0 ? args.numAttemps : 3;
                 for (int attempt = 1; attempt <= attempts; attempt++)

@@ -390,7 +390,7 @@ namespace amazon.lib
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 JsonData data = null;
-                ResultInfo res = null;
+                ResultInfo res = new ResultInfo();
                 for (int attempt = 1; attempt <= 3; attempt++)
                 {
                     res = sendCaught(method, out data, nameValueStringPairs);

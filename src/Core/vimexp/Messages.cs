@@ -241,6 +241,12 @@ namespace vimexp
                 return Deserialize(ms, new SVector3());
         }
 
+        public static SVector3 Deserialize(byte[] buffer, SVector3 instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
+        }
+
         public static SVector3 Deserialize(Stream stream, SVector3 instance)
         {
             return ReadFields(stream, instance, false, 0);
@@ -317,6 +323,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new SVector3d());
+        }
+
+        public static SVector3d Deserialize(byte[] buffer, SVector3d instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static SVector3d Deserialize(Stream stream, SVector3d instance)
@@ -401,6 +413,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new Matrix3x3());
+        }
+
+        public static Matrix3x3 Deserialize(byte[] buffer, Matrix3x3 instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static Matrix3x3 Deserialize(Stream stream, Matrix3x3 instance)
@@ -529,6 +547,12 @@ namespace vimexp
                 return Deserialize(ms, new Matrix3x3d());
         }
 
+        public static Matrix3x3d Deserialize(byte[] buffer, Matrix3x3d instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
+        }
+
         public static Matrix3x3d Deserialize(Stream stream, Matrix3x3d instance)
         {
             return ReadFields(stream, instance, false, 0);
@@ -648,6 +672,12 @@ namespace vimexp
                 return Deserialize(ms, new StorageDef());
         }
 
+        public static StorageDef Deserialize(byte[] buffer, StorageDef instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
+        }
+
         public static StorageDef Deserialize(Stream stream, StorageDef instance)
         {
             return ReadFields(stream, instance, false, 0);
@@ -715,6 +745,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new ObjBlobDef());
+        }
+
+        public static ObjBlobDef Deserialize(byte[] buffer, ObjBlobDef instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static ObjBlobDef Deserialize(Stream stream, ObjBlobDef instance)
@@ -794,6 +830,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new SurfaceDef());
+        }
+
+        public static SurfaceDef Deserialize(byte[] buffer, SurfaceDef instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static SurfaceDef Deserialize(Stream stream, SurfaceDef instance)
@@ -893,6 +935,12 @@ namespace vimexp
                 return Deserialize(ms, new TextureDesc());
         }
 
+        public static TextureDesc Deserialize(byte[] buffer, TextureDesc instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
+        }
+
         public static TextureDesc Deserialize(Stream stream, TextureDesc instance)
         {
             return ReadFields(stream, instance, false, 0);
@@ -976,6 +1024,12 @@ namespace vimexp
                 return Deserialize(ms, new StringDict());
         }
 
+        public static StringDict Deserialize(byte[] buffer, StringDict instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
+        }
+
         public static StringDict Deserialize(Stream stream, StringDict instance)
         {
             return ReadFields(stream, instance, false, 0);
@@ -1043,6 +1097,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new Level());
+        }
+
+        public static Level Deserialize(byte[] buffer, Level instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static Level Deserialize(Stream stream, Level instance)
@@ -1131,6 +1191,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new Location());
+        }
+
+        public static Location Deserialize(byte[] buffer, Location instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static Location Deserialize(Stream stream, Location instance)
@@ -1238,6 +1304,12 @@ namespace vimexp
                 return Deserialize(ms, new PosCompData());
         }
 
+        public static PosCompData Deserialize(byte[] buffer, PosCompData instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
+        }
+
         public static PosCompData Deserialize(Stream stream, PosCompData instance)
         {
             return ReadFields(stream, instance, false, 0);
@@ -1330,6 +1402,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new SceneDesc());
+        }
+
+        public static SceneDesc Deserialize(byte[] buffer, SceneDesc instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static SceneDesc Deserialize(Stream stream, SceneDesc instance)
@@ -1455,6 +1533,12 @@ namespace vimexp
                 return Deserialize(ms, new ObjectDesc());
         }
 
+        public static ObjectDesc Deserialize(byte[] buffer, ObjectDesc instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
+        }
+
         public static ObjectDesc Deserialize(Stream stream, ObjectDesc instance)
         {
             return ReadFields(stream, instance, false, 0);
@@ -1525,6 +1609,12 @@ namespace vimexp
         {
             using (var ms = new MemoryStream(buffer))
                 return Deserialize(ms, new MeshObject());
+        }
+
+        public static MeshObject Deserialize(byte[] buffer, MeshObject instance)
+        {
+            using (var ms = new MemoryStream(buffer))
+                return Deserialize(ms, instance);
         }
 
         public static MeshObject Deserialize(Stream stream, MeshObject instance)

@@ -57,7 +57,7 @@ namespace Core.Tests.Cloud
             Assert.Equal(HttpStatusCode.Unauthorized, e.Wrap.ResponseStatusCode);
             Assert.Equal(Result.OLD_TICKET, Web.CheckTicket(UserInfo.CurrentTicket.Value));
 
-            ResultInfo answered = null;
+            ResultInfo answered = new ResultInfo();
             var done = new ManualResetEvent(false);
             Web.RequestTry(Web.Methods.projectGetList, (r, data, sync) => { answered = r; done.Set(); });
             Assert.True(done.WaitOne(10000));

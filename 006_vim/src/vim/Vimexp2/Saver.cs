@@ -17,6 +17,7 @@ namespace vim.Vimexp2
     using VimexpLocation = vimexp.Location;
     using VimexpUtils = vimexp.Utils;
     using PosCompData = vimexp.PosCompData;
+    using ComponentType = vimexp.ComponentType;
 
     using IfcGuid = ralveto.db.ObjIfcGuid;
 

@@ -21,7 +21,7 @@ namespace vim.Vimexp2
 
         public vimexp.SceneDesc data = new vimexp.SceneDesc { id = vimexp.Guid.NewGuid() };
 
-        public bool Save(BinaryWriter writer, SceneDef sceneDef)
+        public bool Save(BinaryWriter writer, vimexp.SceneDef sceneDef)
         {
             try
             {

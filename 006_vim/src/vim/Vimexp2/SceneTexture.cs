@@ -34,7 +34,7 @@ namespace vim.Vimexp2
         public vimexp.TextureDesc data = new vimexp.TextureDesc();
 
 
-        public bool Save(BinaryWriter writer, SceneDef sceneDef)
+        public bool Save(BinaryWriter writer, vimexp.SceneDef sceneDef)
         {
             try
             {
@@ -44,7 +44,7 @@ namespace vim.Vimexp2
 
                 // The offset is taken before the length prefix, so it points at the Int32 size
                 // that comes ahead of the bytes.
-                data.storage = new StorageDef {offset = writer.BaseStream.Position};
+                data.storage = new vimexp.StorageDef {offset = writer.BaseStream.Position};
 
                 FileStream stream = null;
 

@@ -316,7 +316,7 @@ namespace vim.Vimexp2
             get { return data.id; }
             set { data.id = value; }
         }
-        public ComponentType ComponentType { get { return ComponentType.MESH; } }
+        public ComponentType ComponentType { get { return ComponentType.LIGHT; } }
         public IComponent Parent { get; set; }
         public SceneObject m_Object { get; set; }
 

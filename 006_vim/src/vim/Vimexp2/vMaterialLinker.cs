@@ -81,7 +81,7 @@ namespace vim.Vimexp2
         /// <summary>
         /// Adds the component description to the scene; nothing is written to the writer here.
         /// </summary>
-        public bool Save( BinaryWriter writer, SceneDef sceneDef )
+        public bool Save( BinaryWriter writer, vimexp.SceneDef sceneDef )
         {
             try
             {

@@ -10,6 +10,7 @@ using vimexp;
 
 namespace vim.Vimexp2
 {
+    using BoundingBoxXYZ = vimexp.BoundingBoxXYZ;
     //! Indexed triangle mesh
     public class vMesh : IVIMEXP_Object
     {
@@ -158,7 +159,7 @@ namespace vim.Vimexp2
 
             // Non-triangle topology keeps only the first surface and gives it a single placeholder
             // triangle 0,1,2.
-            if ( this.data.topology != topologyType.triangles )
+            if ( this.data.topology != MeshDesc.TopologyType.Triangles )
             {
                 if ( this.data.surfaces.Count > 1 )
                     this.data.surfaces.RemoveRange( 1, this.data.surfaces.Count - 1 );
@@ -535,7 +536,7 @@ namespace vim.Vimexp2
         /// <summary>
         /// Normals are cleared first, so an empty normal list is always written.
         /// </summary>
-        public bool Save( BinaryWriter writer, SceneDef sceneDef )
+        public bool Save( BinaryWriter writer, vimexp.SceneDef sceneDef )
         {
             Normals.Clear();
             try
@@ -550,7 +551,7 @@ namespace vim.Vimexp2
                     vimexp.MeshDesc cloned = new vimexp.MeshDesc();
 
                     cloned.id = vimexp.Guid.NewGuid();
-                    cloned.storage = new StorageDef();
+                    cloned.storage = new vimexp.StorageDef();
                     cloned.surfaces = this.data.surfaces;
 
                     sceneDef.meshes.Add( cloned );

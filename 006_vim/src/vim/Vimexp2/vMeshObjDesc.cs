@@ -54,7 +54,7 @@ namespace vim.Vimexp2
         /// <summary>
         /// Adds the descriptor to the scene's object list; nothing is written to the stream.
         /// </summary>
-        public bool Save( BinaryWriter writer, SceneDef sceneDef )
+        public bool Save( BinaryWriter writer, vimexp.SceneDef sceneDef )
         {
             try
             {

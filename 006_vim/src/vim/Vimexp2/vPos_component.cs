@@ -8,9 +8,11 @@ using amazon;
 using amazon.lib;
 using ralveto;
 using Guid = vimexp.Guid;
+using Matrix3x3d = vimexp.Matrix3x3d;
 
 namespace vim.Vimexp2
 {
+    using Vector3 = vimexp.Vector3;
     //! Transformation description
     public class vPos_component : IVIMEXP_Object,
                                   IComponent
@@ -181,7 +183,7 @@ namespace vim.Vimexp2
             data.position = other.data.position;
         }
 
-        public bool Save( BinaryWriter writer, SceneDef sceneDef )
+        public bool Save( BinaryWriter writer, vimexp.SceneDef sceneDef )
         {
             try
             {

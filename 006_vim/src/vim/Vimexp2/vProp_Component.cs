@@ -157,7 +157,7 @@ namespace vim.Vimexp2
             Props2.Remove(new KeyValuePair<string, string>(s_group, s_key));
         }
 
-        public bool Save(BinaryWriter writer, SceneDef sceneDef)
+        public bool Save(BinaryWriter writer, vimexp.SceneDef sceneDef)
         {
             try
             {

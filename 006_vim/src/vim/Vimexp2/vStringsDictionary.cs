@@ -91,13 +91,13 @@ namespace vim.Vimexp2
             }
         }
 
-        public bool Save(BinaryWriter writer, SceneDef sceneDef)
+        public bool Save(BinaryWriter writer, vimexp.SceneDef sceneDef)
         {
             try
             {
                 // Records only the current stream position as the dictionary offset; no string
                 // data is written here.
-                StorageDef stringsDictDef = new StorageDef { offset = writer.BaseStream.Position };
+                vimexp.StorageDef stringsDictDef = new vimexp.StorageDef { offset = writer.BaseStream.Position };
                 sceneDef.string_dict = new StringDict { storage = stringsDictDef };
             }
             catch (Exception e)
