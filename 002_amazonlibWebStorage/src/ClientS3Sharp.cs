@@ -8,16 +8,12 @@ using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
 using System.Net;
-using vim25vzr4;
-using amazon.lib.ConfigFile;
-using amazon.lib.RevisionControl;
-using amazon.lib.WebStorage.S3Sharp;
+using vim;
+using static amazon.lib.RevisionControl;
+using static amazon.lib.WebStorage.S3Sharp;
 using ICSharpCode.SharpZipLib.Core;
-using vib.Trace;
 
-using amazon.lib.Miscellaneous;
 
-using S3Sharp;
 using Amazon.S3.Transfer;
 using Amazon;
 using Amazon.Util;
@@ -25,10 +21,11 @@ using Amazon.Util;
 namespace amazon.lib.WebStorage
 {
 	// ----------------
-	class ClientS3Sharp : Client
+	partial class ClientS3Sharp : Client
 	{
 		/// protected Client Methods
 		protected IAmazonS3 client;
+		bool canceled;
 
 		const int FIVE_MINUTES = 1000 * 60 * 5;
 		/// <summary>
@@ -77,7 +74,7 @@ namespace amazon.lib.WebStorage
 
                 if (config.ClockOffset != TimeSpan.Zero)
                 {
-                    AWSConfigs.ClockOffset = config.ClockOffset;
+                    AWSConfigs.ManualClockCorrection = config.ClockOffset;
                     AWSConfigs.CorrectForClockSkew = true;
                 }
 
@@ -102,17 +99,17 @@ namespace amazon.lib.WebStorage
 		{
 			if (e is AmazonServiceException)
 				return new WebStorageException(e.Message, e.ToString());
-            if (e is AWSSDKUtils.IUserCancelException)
-                return new UserCancelException();
+            if (e is UserCancelException)
+                return e;
 			return null;
 		}
         protected override void DoCancel()
         {
             if(client is AmazonS3Client awsClient)
             {
-                // Setting Canceled on the shared config stops requests of this S3 client. Aliyun
-                // and local clients ignore DoCancel.
-                awsClient.Config.Canceled = true;
+                // The next progress report of a transfer of this S3 client throws, which stops it.
+                // Aliyun and local clients ignore DoCancel.
+                canceled = true;
                 Log.Write("cancelling S3Client...");
             }
         }
@@ -131,9 +128,6 @@ namespace amazon.lib.WebStorage
 					FinishAsyncReadTasks();
 				}
 				catch {}
-                // The dispatcher is reset after pending tasks are ended and before the client is
-                // disposed, so no task still uses it.
-                AWSSDKUtils.ResetDispatcher();
                 client.Dispose();
 			}
 			base.Dispose(disposing);
@@ -185,6 +179,8 @@ namespace amazon.lib.WebStorage
 		//progress
 		void uploadFileProgressCallback(Object sender, TransferProgressArgs e)
 		{
+			if (canceled)
+				throw new UserCancelException();
 			{
 				var o = sender as IBelbevikProgress;
 				if (o != null)
@@ -207,7 +203,7 @@ namespace amazon.lib.WebStorage
 						// v is the fraction transferred so far and v1 is this event's share. For
 						// 300 of 1000 bytes after an increment of 100, v = 0.3 and v1 = 0.1.
 						float v = 1f * e.TransferredBytes / e.TotalBytes;
-						float v1 = 1f * e.IncrementTransferred / e.TotalBytes;
+						float v1 = 1f * e.IncrementTransferred() / e.TotalBytes;
 						// If a transfer starts again, v falls to or below the shown value, so the
 						// shown value is taken off the step to rewind the bar. With Value 0.6, v
 						// 0.1 and v1 0.1, the step is -0.5 and the bar lands at 0.1.
@@ -227,7 +223,7 @@ namespace amazon.lib.WebStorage
 						BelbevikProgressArgs args;
 						if (key2Progress.TryGetValue(p.Key, out args))
 						{
-								args.Increment(((float)e.IncrementTransferred / e.TotalBytes), null, false);
+								args.Increment(((float)e.IncrementTransferred() / e.TotalBytes), null, false);
 						}
 					}
 				}
@@ -235,6 +231,8 @@ namespace amazon.lib.WebStorage
 		}
 		void downloadFileProgressCallback(Object sender, WriteObjectProgressArgs e)
 		{
+			if (canceled)
+				throw new UserCancelException();
 			BelbevikProgressArgs args;
 			if (key2Progress.TryGetValue(e.Key, out args))
 			{
@@ -248,7 +246,7 @@ namespace amazon.lib.WebStorage
 				}
 				if (args.counter != null)
 					args.counter.UpdateTransfered(e.TransferredBytes, args.SizeRatio);
-				args.Increment(((float)e.IncrementTransferred / e.TotalBytes), null, bSetProgressInfo);
+				args.Increment(((float)e.IncrementTransferred() / e.TotalBytes), null, bSetProgressInfo);
 				// The entry is removed once every byte has arrived, so a later download of the
 				// same key must register its progress again through BeginDownloadFile.
 				if (e.TransferredBytes == e.TotalBytes)
@@ -530,7 +528,7 @@ namespace amazon.lib.WebStorage
 						ui.displayMessageBox.Invoke(e.Message, "Error", true);
                     // A user cancel is reported as Fatal and any other failure as AccessError.
                     // Both are rethrown, so EndUploadFile sees the exception and not just ui.res.
-                    if (e is AWSSDKUtils.IUserCancelException)
+                    if (e is UserCancelException)
                         ui.res = Result.Fatal;
                     else
                         ui.res = Result.AccessError;
@@ -1216,7 +1214,7 @@ namespace amazon.lib.WebStorage
 					}
                     score.Size = response.ContentLength;
 
-                    Log.Write((int)response.ContentLength, "Have read {0} #{1}", category, fullKeyName);
+                    Log.Write("Have read {0} #{1} {2}", category, fullKeyName, Log.appendSizeString(null, response.ContentLength));
                     return true;
 				}
 			}

@@ -1,7 +1,7 @@
 using Amazon.Runtime.Internal.Util;
 using Amazon.S3;
 using Amazon.S3.Model;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -19,7 +19,7 @@ namespace amazon.lib.WebStorage
     /// object's metadata lives in a sidecar file next to it, with the same name and the extension
     /// given by MetadataExt.
     /// </summary>
-    internal class S3Sharp
+    internal partial class S3Sharp
     {
         /// <summary>
         /// Sidecar extension. It is swapped in for the object file's own extension, and listing
@@ -28,7 +28,7 @@ namespace amazon.lib.WebStorage
         const string MetadataExt = ".metadata";
 
         /// <summary>
-        /// Reads a sidecar into a collection whose keys always carry amazon.lib.FileInfo._prefix.
+        /// Reads a sidecar into a collection whose keys always carry amazon.lib.WebStorage.FileInfo._prefix.
         /// Returns false and sets metadata to null when the sidecar does not exist. A sidecar that
         /// exists but cannot be parsed throws instead.
         /// </summary>
@@ -45,7 +45,7 @@ namespace amazon.lib.WebStorage
                     foreach (var desc in data.descriptions)
                     {
                         string name = desc.key;
-                        string prefix = amazon.lib.FileInfo._prefix;
+                        string prefix = amazon.lib.WebStorage.FileInfo._prefix;
 
                         // Normalises keys so callers can look them up with the prefix either way.
                         // For example, with prefix "p-", both "p-a" and "a" come out as "p-a". If
@@ -531,7 +531,7 @@ namespace amazon.lib.WebStorage
         /// NotImplementedException. Members an adapter needs are marked virtual and overridden;
         /// every other call fails at run time rather than at compile time.
         /// </summary>
-        internal abstract class EmptyClient : Amazon.S3.IAmazonS3
+        internal abstract partial class EmptyClient : Amazon.S3.IAmazonS3
         {
             public void Dispose()
             {
@@ -1836,7 +1836,7 @@ namespace amazon.lib.WebStorage
                         // Pre-sizes the list for every file found, including sidecars that are
                         // skipped later.
                         lst.S3Objects.Capacity = files.Length;
-                        Utils.Parallel.ForEach(new List<string>(files), (file) =>
+                        System.Threading.Tasks.Parallel.ForEach(new List<string>(files), new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 50 }, (file) =>
                         {
                             var fi = new System.IO.FileInfo(file);
                             // Sidecars are hidden from listings by extension, compared
@@ -1847,8 +1847,9 @@ namespace amazon.lib.WebStorage
                             var obj = new S3Object { Key = key, Size = fi.Length, };
                             // Times are taken from the file system in UTC.
                             obj.LastModified = fi.LastWriteTimeUtc;
-                            lst.S3Objects.Add(obj);
-                        }, 50);
+                            lock (lst)
+                                lst.S3Objects.Add(obj);
+                        });
 
                         return lst;
                     }

@@ -319,13 +319,13 @@ namespace amazon.lib.WebStorage
     public static class ClientFactory
     {
         /// <summary>
-        /// Function must be redefined always!
+        /// ClientS3Sharp.New unless a host sets another, e.g.
         /// 
         /// <code>
         /// ClientFactory.External = (config, credProvider , storagePath) => new amazon.lib.WebStorage.S3.Client(config, credProvider);
         /// </code>
         /// </summary>
-        public static Func<ClientConfig, CredentialsProvider, String, Client> External = null;
+        public static Func<ClientConfig, CredentialsProvider, String, Client> External = ClientS3Sharp.New;
 
         static ClientConfig getConfig(BelbevikProject project)
         {
