@@ -1,0 +1,120 @@
+using System.Collections.Generic;
+using System.IO;
+using SilentOrbit.ProtocolBuffers;
+
+namespace DorviLin
+{
+    /// <summary>
+    /// General argument of RPC calls: each field is optional and callers fill the ones the method
+    /// reads. Fields: 1 asString, 2 asInt, 3 asBool, 4 asUInt64, 5 asStrings, 6 asBinary.
+    /// </summary>
+    public class MsgArg : ProtoMessage<MsgArg>
+    {
+        public string asString { get; set; }
+        public MsgArgInt asInt { get; set; }
+        public MsgArgBool asBool { get; set; }
+        public MsgArgUInt64 asUInt64 { get; set; }
+        public MsgStrings asStrings { get; set; }
+        public byte[] asBinary { get; set; }
+
+        protected override bool ReadField(Key key, Stream stream)
+        {
+            switch (key.Field)
+            {
+                case 1: asString = ProtocolParser.ReadString(stream); return true;
+                case 2: asInt = MsgArgInt.DeserializeLengthDelimited(stream); return true;
+                case 3: asBool = MsgArgBool.DeserializeLengthDelimited(stream); return true;
+                case 4: asUInt64 = MsgArgUInt64.DeserializeLengthDelimited(stream); return true;
+                case 5: asStrings = MsgStrings.DeserializeLengthDelimited(stream); return true;
+                case 6: asBinary = ProtocolParser.ReadBytes(stream); return true;
+            }
+            return false;
+        }
+
+        protected override void Write(Stream stream)
+        {
+            WriteString(stream, 1, asString);
+            WriteBytes(stream, 2, asInt == null ? null : MsgArgInt.SerializeToBytes(asInt));
+            WriteBytes(stream, 3, asBool == null ? null : MsgArgBool.SerializeToBytes(asBool));
+            WriteBytes(stream, 4, asUInt64 == null ? null : MsgArgUInt64.SerializeToBytes(asUInt64));
+            WriteBytes(stream, 5, asStrings == null ? null : MsgStrings.SerializeToBytes(asStrings));
+            WriteBytes(stream, 6, asBinary);
+        }
+    }
+
+    public class MsgArgInt : ProtoMessage<MsgArgInt>
+    {
+        public int val { get; set; }
+
+        protected override bool ReadField(Key key, Stream stream)
+        {
+            if (key.Field != 1)
+                return false;
+            val = (int)ProtocolParser.ReadUInt64(stream);
+            return true;
+        }
+
+        protected override void Write(Stream stream)
+        {
+            // A negative value goes out sign-extended, as ten bytes.
+            WriteVarint(stream, 1, (ulong)(long)val);
+        }
+    }
+
+    public class MsgArgBool : ProtoMessage<MsgArgBool>
+    {
+        public bool val { get; set; }
+
+        protected override bool ReadField(Key key, Stream stream)
+        {
+            if (key.Field != 1)
+                return false;
+            val = ProtocolParser.ReadBool(stream);
+            return true;
+        }
+
+        protected override void Write(Stream stream)
+        {
+            WriteVarint(stream, 1, val ? 1UL : 0UL);
+        }
+    }
+
+    public class MsgArgUInt64 : ProtoMessage<MsgArgUInt64>
+    {
+        public ulong val { get; set; }
+
+        protected override bool ReadField(Key key, Stream stream)
+        {
+            if (key.Field != 1)
+                return false;
+            val = ProtocolParser.ReadUInt64(stream);
+            return true;
+        }
+
+        protected override void Write(Stream stream)
+        {
+            WriteVarint(stream, 1, val);
+        }
+    }
+
+    /// <summary>Field 1, repeated: the strings in order.</summary>
+    public class MsgStrings : ProtoMessage<MsgStrings>
+    {
+        public List<string> list { get; set; } = new List<string>();
+
+        protected override bool ReadField(Key key, Stream stream)
+        {
+            if (key.Field != 1)
+                return false;
+            list.Add(ProtocolParser.ReadString(stream));
+            return true;
+        }
+
+        protected override void Write(Stream stream)
+        {
+            if (list != null)
+                foreach (var s in list)
+                    WriteString(stream, 1, s ?? "");
+        }
+    }
+}
