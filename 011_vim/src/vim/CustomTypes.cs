@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using ralveto;
-using vib.schema.level2;
 
 namespace vim
 {

@@ -31,7 +31,7 @@ namespace amazon.lib
         /// <summary>Negative codes are errors; cancelling is not.</summary>
         public bool IsError() { return (int)res < 0; }
 
-        public static ResultInfo FromException(Exception ex, string where)
+        public static ResultInfo FromException(Exception ex, string where = null)
         {
             Result code = Result.UnexpectedError;
             if (ex is OperationCanceledException) code = Result.Canceled;

@@ -20,7 +20,7 @@ namespace ralveto
         readonly List<Action> cancelListeners = new List<Action>();
 
         public bool TaskEnded { get; set; }
-        /// <summary>A set is reported (doUpdate) only when the value moved by more than this since the last report; below 0 every set is.</summary>
+        /// <summary>A set is reported (doUpdate) when its info changes or the value moved by more than this since the last report; below 0 every set is.</summary>
         public float Threshold { get; set; }
         /// <summary>Share of the parent bar that this progress covers (ProgressAsyncMerge.add).</summary>
         public float Width { get; internal set; } = 1f;
@@ -31,15 +31,15 @@ namespace ralveto
 
         public void set(float progress, string info = null)
         {
+            bool report;
             lock (sync)
             {
+                report = Math.Abs(progress - value_reported) > Threshold || (info != null && info != message);
                 value = progress;
                 if (info != null) message = info;
             }
             var ev = ActivitySet;
             if (ev != null) ev(this);
-            bool report;
-            lock (sync) report = Math.Abs(progress - value_reported) > Threshold;
             if (report) doUpdate();
         }
 

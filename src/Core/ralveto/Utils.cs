@@ -249,6 +249,31 @@ namespace ralveto
             public static string GetFilterString() { return string.Join(";", Array.ConvertAll(extensions, e => "*" + e)); }
         }
 
+        /// <summary>
+        /// Moves a point (Navisworks axes, Z up) between the project's local system and the world: towards
+        /// the world it is rotated about Z by the location's Angle and shifted by (EastWest, NorthSouth,
+        /// Elevation); fromWorld undoes the shift first, then the rotation.
+        /// </summary>
+        public static void ConvertLocationToWorld(vim.SProjectLocation location, ref vim.Vector3d point, bool fromWorld)
+        {
+            if (location == null || point == null) return;
+            if (fromWorld)
+                point = ConvertDirectionToWorld(location, new vim.Vector3d(point.x - location.EastWest, point.y - location.NorthSouth, point.z - location.Elevation), true);
+            else
+            {
+                var r = ConvertDirectionToWorld(location, point, false);
+                point = new vim.Vector3d(r.x + location.EastWest, r.y + location.NorthSouth, r.z + location.Elevation);
+            }
+        }
+
+        /// <summary>Rotates a direction about Z by the location's Angle (by -Angle when fromWorld).</summary>
+        public static vim.Vector3d ConvertDirectionToWorld(vim.SProjectLocation location, vim.Vector3d dir, bool fromWorld)
+        {
+            if (location == null || dir == null) return dir;
+            double a = fromWorld ? -location.Angle : location.Angle, c = Math.Cos(a), s = Math.Sin(a);
+            return new vim.Vector3d(dir.x * c - dir.y * s, dir.x * s + dir.y * c, dir.z);
+        }
+
         /// <summary>Copies a folder's files (and sub-folders when recursive), reporting the share of files copied.</summary>
         public static ResultInfo DirectoryCopy(string src, string dst, bool recursive, ProgressAsyncInterface progress = null)
         {
