@@ -1,5 +1,5 @@
 using amazon.lib;
-using Ifc;
+using vim.Ifc;
 using System;
 using System.Collections.Generic;
 using System.Linq;
