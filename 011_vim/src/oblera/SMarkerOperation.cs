@@ -745,7 +745,10 @@ namespace vim
 			GetComments,
 			AddTags,
 			EditTags,
-			DelTags
+			DelTags,
+			Create,
+			NewIssue,
+			Edit,
 		}
 
 		public enum Src

@@ -6,7 +6,6 @@ using System.Net;
 
 using amazon;
 using amazon.lib;
-using vi;
 using ralveto;
 
 namespace vim
@@ -536,7 +535,7 @@ namespace vim
 				{
 					deleteUnVisibility(true);
 					resetSyncTime();
-					SyncList();
+					SyncList(null);
 				}
 			});
 		}
@@ -556,7 +555,7 @@ namespace vim
 				{
 					deleteUnVisibility(fire_events);
 					resetSyncTime();
-					SyncList();
+					SyncList(null);
 				}
 			}
 			else
@@ -604,7 +603,7 @@ namespace vim
 			}
 			else
 			{
-				SyncList();
+				SyncList(null);
 			}
 
 			FilterPresets.OnConnectionEstablished();

@@ -8,7 +8,6 @@ using amazon.lib;
 using ralveto;
 using static ralveto.Utils;
 
-using StreamCRC;
 using ICSharpCode.SharpZipLib.GZip;
 
 namespace vim
@@ -148,7 +147,7 @@ namespace vim
 
 									addMarkers.Add(m);
 
-									addClash(m, out_noCommitTransaction: true);
+									addClash(m);
 								}
 
 
@@ -171,7 +170,7 @@ namespace vim
 
 						postOnMarkerDeleted(m);
 
-						delClash(m, out_noCommitTransaction: true);
+						delClash(m);
 					}
 					postOnMarkersAdded(addMarkers);
 
@@ -197,7 +196,7 @@ namespace vim
 								markersMap.Remove(m.GUID);
 								markersList.Remove(m);
 								postOnMarkerDeleted(m);
-								delClash(m, out_noCommitTransaction: true);
+								delClash(m);
 							}
 						}
 
@@ -565,7 +564,7 @@ namespace vim
 			markersMap.Add(marker.GUID, marker);
 			markersList.Add(marker);
 
-			addClash(marker, out_noCommitTransaction: true);
+			addClash(marker);
 
 			marker.isPosted = false;
 
@@ -1002,7 +1001,7 @@ namespace vim
 			markersMap.Remove(marker.GUID);
 			markersList.Remove(marker);
 
-			delClash(marker, out_noCommitTransaction: true);
+			delClash(marker);
 
 			beginOperation(op);
 

@@ -86,7 +86,7 @@ namespace vim {
 				if( markupsComment != null ) {
 					marker.updateMarkups( markupsComment );
 					// рассылаем событие измения маркера
-					Change( marker, isUserChange: true, src: src );
+					Change( marker, postDiff: true, src: src );
 				}
 			}
 
@@ -157,7 +157,7 @@ namespace vim {
 						}
 					}
 					if( field != Marker.Field.None ) { // рассылаем событие изменения маркера, т.к. добавился добавился автор как watcher и/или из-за закрытости назначенной задачи
-						Change( marker, isUserChange: true, src: src );
+						Change( marker, postDiff: true, src: src );
 					}
 				}
 			}
@@ -317,7 +317,7 @@ namespace vim {
 		
 		private string tryCopyToTmp( string from, string fileName ) {
 			try {
-				string path = ICSharpCode.SharpZipLib.Zip.ZipConstants.temporaryCachePath;
+				string path = System.IO.Path.GetTempPath();
 				if( string.IsNullOrEmpty( path ) ) path = Path.GetTempPath();
 				// The base path is normalised to end with exactly one separator, so the prefix
 				// check below cannot match a sibling directory such as "tmp2" when the base is

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.IO;
 using ralveto;
-using vib.apisBcf;
 using amazon;
 using ICSharpCode.SharpZipLib.Zip;
 using amazon.lib;
@@ -430,7 +429,7 @@ namespace vim
 			if (list.Count > 0)
 			{
 				//export all in file
-				var tempName = ZipConstants.GetTempFileName();
+				var tempName = System.IO.Path.GetTempFileName();
 				if (!Export(list, tempName))
 				{
 					CloseProject();

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 
 using amazon.lib;
-using vib.Sqlite;
 using static ralveto.Utils;
 
-using static VIB.APProject;
-using static VIB.PanelMarkerAPI;
 
 namespace vim {
 	public partial class MarkerAPI {

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 
-using static VIB.APProject;
-using static VIB.PanelMarkerAPI;
 using static ralveto.Utils;
-using vib.Sqlite;
 
 namespace vim {
 	public partial class MarkerAPI {

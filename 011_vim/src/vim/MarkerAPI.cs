@@ -2,19 +2,14 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine;
 
 using Guid = System.Guid;
-using MindTouch.Dream;
 using MindTouch.IO;
 
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 
 using amazon.lib;
-using amazon.lib.Converter;
-using amazon.CamTB;
-using amazon.dbus;
 
 using bcf;
 
@@ -100,7 +95,7 @@ namespace vim
                                         var marker = Marker.api.getCache().Get(m.GUID);
                                         if (marker == null || !Marker.api.getCache().GetSnapshotFile(marker, true, out f))
                                         {
-                                            Marker.api.RequestSnapshot(m, true);
+                                            Marker.api.RequestSnapshot(m, true, null);
                                             return true;
                                         }
                                     }
@@ -116,7 +111,7 @@ namespace vim
                                         var marker = Marker.api.getCache().Get(m.GUID);
                                         if (marker == null || !Marker.api.getCache().GetSnapshotFile(marker, false, out f))
                                         {
-                                            Marker.api.RequestSnapshot(m, false);
+                                            Marker.api.RequestSnapshot(m, false, null);
                                             return true;
                                         }
                                     }
@@ -171,7 +166,7 @@ namespace vim
                                             if (marker == null || !Marker.api.getCache().GetAttachmentFile(marker,
                                                         scom, true, out f))
                                             {
-                                                Marker.api.RequestAttachment(m, c, true);
+                                                Marker.api.RequestAttachment(m, c, true, null);
                                                 return true;
                                             }
                                         }
@@ -186,7 +181,7 @@ namespace vim
                                             if (marker == null || !Marker.api.getCache().GetSnapshotFile(marker,
                                                         c.Prev.snapshot.create(), true, out f))
                                             {
-                                                Marker.api.requestSnapshot(m, c.Prev.snapshot.create(), true);
+                                                Marker.api.requestSnapshot(m, c.Prev.snapshot.create(), true, null);
                                                 return true;
                                             }
                                         }
@@ -212,7 +207,7 @@ namespace vim
                                             if (marker == null || !Marker.api.getCache().GetAttachmentFile(marker,
                                                         scom, false, out f))
                                             {
-                                                Marker.api.RequestAttachment(m, c, false);
+                                                Marker.api.RequestAttachment(m, c, false, null);
                                                 return true;
                                             }
                                         }
@@ -227,7 +222,7 @@ namespace vim
                                             if (marker == null || !Marker.api.getCache().GetSnapshotFile(marker,
                                                         c.Prev.snapshot.create(), false, out f))
                                             {
-                                                Marker.api.requestSnapshot(m, c.Prev.snapshot.create(), false);
+                                                Marker.api.requestSnapshot(m, c.Prev.snapshot.create(), false, null);
                                                 return true;
                                             }
                                         }

@@ -567,7 +567,7 @@ namespace vim
 					case SMarkerOperation.Code.Add:
 						{
 							var m = new SMarker();
-							m.from(op.in_marker, false, true);
+							m.from(op.in_marker, false, true, true);
 							m.changed = true;
 							// Snapshot streams are disposed only for Import and Convert sources.
 							// Other callers keep ownership of their streams.
@@ -708,7 +708,7 @@ namespace vim
 				// error with result id 6 and uploading_fields narrowed to those fields.
 				if (op.code == SMarkerOperation.Code.Change && op.src != SMarkerOperation.Src.Remote && op.src != SMarkerOperation.Src.Convert && op.in_marker != null && op.out_marker != null && op.uploading_fields != 0)
 				{
-					var diff = op.uploading_fields;
+					var diff = (Marker.Field)op.uploading_fields;
 					// Only lines, metadata and internal properties are compared; other uploaded
 					// fields never cause this error.
 					diff &= (Marker.Field.Lines | Marker.Field.MetaData | Marker.Field.InternalProperties);
@@ -730,7 +730,7 @@ namespace vim
 					}
 					if (diff != 0)
 					{
-						op.uploading_fields = diff;
+						op.uploading_fields = (long)diff;
 						op.result = new SMarkerOperation.Result() { id = 6 };
 						ErrorsAdd(op);
 					}
@@ -772,7 +772,7 @@ namespace vim
 							}
 						}
 
-						diff_op.uploading_fields = cs.errTime;
+						diff_op.uploading_fields = (long)cs.errTime;
 						diff_op.result = new SMarkerOperation.Result() { id = 6 };
 						diff_op.results = new List<SMarkerOperation.Result>();
 						diff_op.results.Add(diff_op.result);
@@ -802,7 +802,7 @@ namespace vim
 							}
 						}
 
-						diff_op.uploading_fields = cs.errPermission;
+						diff_op.uploading_fields = (long)cs.errPermission;
 						diff_op.result = new SMarkerOperation.Result() { id = -6 };
 						diff_op.results = new List<SMarkerOperation.Result>();
 						diff_op.results.Add(diff_op.result);

@@ -1,13 +1,10 @@
 namespace vim
 {
     using A = amazon.lib;
-    using J = Json;
-    using FilePath = amazon.lib.FilePath;
     using System.Collections.Generic;
     using System.IO;
     using bcf;
 
-    using mat4 = amazon.lib.mat4;
 
     public partial class MarkerAPI
     {
@@ -31,11 +28,11 @@ namespace vim
                     // Viewer axes become BCF axes as (-x, -z, y), which flips handedness and turns
                     // Y-up into Z-up. Lines, section cuts and both camera branches must keep the
                     // same mapping, or markups drift from the camera.
-                    var campos = new A.Vector3d(-camera.position_bind.x, -camera.position_bind.z, camera.position_bind.y);
-                    var camfwd = new A.Vector3(-camera.forward_bind.x, -camera.forward_bind.z, camera.forward_bind.y);
-                    var camup = new A.Vector3(-camera.up_bind.x, -camera.up_bind.z, camera.up_bind.y);
+                    var campos = new Vector3d(-camera.position_bind.x, -camera.position_bind.z, camera.position_bind.y);
+                    var camfwd = new Vector3(-camera.forward_bind.x, -camera.forward_bind.z, camera.forward_bind.y);
+                    var camup = new Vector3(-camera.up_bind.x, -camera.up_bind.z, camera.up_bind.y);
                     if (version == 0)
-                        convertToWorld(ref campos, ref camfwd, ref camup, inclWorldOrigin: false); // back out the local <--> world translation+rotation (it's additive back+forth, no need to incl origin)
+                        convertToWorld(ref campos, ref camfwd, ref camup, fromWorld: false); // back out the local <--> world translation+rotation (it's additive back+forth, no need to incl origin)
                     {
                         var persp = vpi.PerspectiveCamera;
                         // Only the position is converted from feet to metres. Direction and up are
@@ -49,11 +46,11 @@ namespace vim
                 else
                 {
                     vpi.OrthogonalCamera = new OrthogonalCamera();
-                    var campos = new A.Vector3d(-camera.position_bind.x, -camera.position_bind.z, camera.position_bind.y);
-                    var camfwd = new A.Vector3(-camera.forward_bind.x, -camera.forward_bind.z, camera.forward_bind.y);
-                    var camup = new A.Vector3(-camera.up_bind.x, -camera.up_bind.z, camera.up_bind.y);
+                    var campos = new Vector3d(-camera.position_bind.x, -camera.position_bind.z, camera.position_bind.y);
+                    var camfwd = new Vector3(-camera.forward_bind.x, -camera.forward_bind.z, camera.forward_bind.y);
+                    var camup = new Vector3(-camera.up_bind.x, -camera.up_bind.z, camera.up_bind.y);
                     if (version == 0)
-                        convertToWorld(ref campos, ref camfwd, ref camup, inclWorldOrigin: false); // back out the local <--> world translation+rotation (it's additive back+forth, no need to incl origin)
+                        convertToWorld(ref campos, ref camfwd, ref camup, fromWorld: false); // back out the local <--> world translation+rotation (it's additive back+forth, no need to incl origin)
                     {
                         var ortho = vpi.OrthogonalCamera;
                         ortho.CameraViewPoint = new bcf.Point() { X = Foot2M(campos.x), Y = Foot2M(campos.y), Z = Foot2M(campos.z) };
@@ -126,15 +123,15 @@ namespace vim
                     var sectionCut = sectioncuts[secI];
 
                     // left <--> right handed coord systems + Z-up <--> Y-up swizzle. Plus, BIM Vision seems to use the inverse direction of the Evvirel Shapemaker Section Cut. So, we flip all the math.
-                    var RevizSectionCutNormal = new SMarker.Plane() { normal_bind = new A.Vector3() { x = -sectionCut.normal_bind.x, y = -sectionCut.normal_bind.y, z = -sectionCut.normal_bind.z }, dist_bind = -sectionCut.dist_bind };
+                    var RevizSectionCutNormal = new SMarker.Plane() { normal_bind = new Vector3() { x = -sectionCut.normal_bind.x, y = -sectionCut.normal_bind.y, z = -sectionCut.normal_bind.z }, dist_bind = -sectionCut.dist_bind };
 
                     // The plane was negated above, and this negates x and z again while swapping y
                     // and z, so the exported normal comes out as (x, z, -y) of the stored
                     // normal_bind.
-                    var normal = new A.Vector3() { x = -RevizSectionCutNormal.normal_bind.x, y = -RevizSectionCutNormal.normal_bind.z, z = RevizSectionCutNormal.normal_bind.y }.Normalise();
+                    var normal = new Vector3() { x = -RevizSectionCutNormal.normal_bind.x, y = -RevizSectionCutNormal.normal_bind.z, z = RevizSectionCutNormal.normal_bind.y }.Normalise();
 
                     // left <--> right handed coord systems
-                    var origin = new A.Vector3d(
+                    var origin = new Vector3d(
                         x: -(RevizSectionCutNormal.normal_bind.x * -RevizSectionCutNormal.dist_bind),
                         y: -(RevizSectionCutNormal.normal_bind.z * -RevizSectionCutNormal.dist_bind),
                         z: RevizSectionCutNormal.normal_bind.y * -RevizSectionCutNormal.dist_bind
@@ -145,7 +142,7 @@ namespace vim
                     // Only version 0 markers are stored in local coordinates. Later versions are
                     // taken as already in world space.
                     if (version == 0)
-                        convertToWorld(ref origin, ref normal, ref up, inclWorldOrigin: false);
+                        convertToWorld(ref origin, ref normal, ref up, fromWorld: false);
 
                     vpi.ClippingPlanes[secI] = new ClippingPlane() { Direction = new bcf.Direction() { X = normal.x, Y = normal.y, Z = normal.z }.Normalise(), Location = new bcf.Point() { X = Foot2M(origin.x), Y = Foot2M(origin.y), Z = Foot2M(origin.z) } };
                 }

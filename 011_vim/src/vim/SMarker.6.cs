@@ -181,7 +181,7 @@ namespace vim
             fromStorage(comments);
         }
         //-----------------------------------------------------------------------------------------
-        public bool from(SMarker s, bool onlyChanges, bool includeUndears, bool includeComments)
+        public bool from(SMarker s, bool onlyChanges, bool includeUndears, bool includeComments = false)
         {
             // Merges fields from s field by field, and returns true if any tracked field changed.
             // With onlyChanges set, a field is taken only when its timestamp in s is set, or when
