@@ -40,7 +40,7 @@ namespace vimexp
 		protected HashSet<Guid> m_mods;
 		public HashSet<Guid> m_meshes;
         public Stats stats;
-		public BoundingBoxXYZ bbox;
+		public vim.BoundingBoxXYZ bbox;
 
 		public HashSet<Guid> m_lights = new HashSet<Guid>();
 
@@ -109,7 +109,7 @@ namespace vimexp
 		protected Scene(Project.Scene sc, bool usePosList = false)
 		{
 			node = sc.node;
-			bbox = new BoundingBoxXYZ();
+			bbox = new vim.BoundingBoxXYZ();
 			// A hidden scene gets a saver with a null path, and Close then skips everything but
 			// closing the saver.
 			m_saver = new Saver(IsHidden ? null : sc.VimexpPath);
@@ -160,8 +160,8 @@ namespace vimexp
         }
 
 
-        BoundingBoxXYZ tmp = new BoundingBoxXYZ();
-        private Dictionary<Guid, BoundingBoxXYZ> mesh_boxes = new Dictionary<Guid, BoundingBoxXYZ>();
+        vim.BoundingBoxXYZ tmp = new vim.BoundingBoxXYZ();
+        private Dictionary<Guid, vim.BoundingBoxXYZ> mesh_boxes = new Dictionary<Guid, vim.BoundingBoxXYZ>();
 
         public List<Vector3d> boxPoints = new List<Vector3d>();
         /// <summary>
@@ -169,11 +169,11 @@ namespace vimexp
         /// boxPoints over up to 10 passes, each keeping only the points within the squared-distance
         /// limit of the previous centre.
         /// </summary>
-        BoundingBoxXYZ checkFarBox(BoundingBoxXYZ bbox)
+        vim.BoundingBoxXYZ checkFarBox(vim.BoundingBoxXYZ bbox)
         {
             if (Utils.CheckBBox(bbox))
                 return bbox;
-            BoundingBoxXYZ tbbox = new BoundingBoxXYZ();
+            vim.BoundingBoxXYZ tbbox = new vim.BoundingBoxXYZ();
             using (ralveto.Utils.LogStopwatch lsw = new ralveto.Utils.LogStopwatch("removing far box points", null, false, false))
             {
                 double mdist = 0;
@@ -186,7 +186,7 @@ namespace vimexp
                 do
                 {
                     Vector3d ctmp = new Vector3d();
-                    tbbox = new BoundingBoxXYZ();
+                    tbbox = new vim.BoundingBoxXYZ();
                     // The limit is compared with squared lengths, so it is 0.7 of the squared
                     // extent and not 0.7 of a distance. An extent of length 10 gives 100, so the
                     // limit is 70, which is a radius of about 8.4.
@@ -303,9 +303,9 @@ namespace vimexp
 		/// The transformed extent is made non-negative so that minPt and maxPt stay ordered after a
 		/// rotation or a mirror. An invalid box gives a new default box.
 		/// </summary>
-		BoundingBoxXYZ transformBox(BoundingBoxXYZ box, Transform_d transform)
+		vim.BoundingBoxXYZ transformBox(vim.BoundingBoxXYZ box, Transform_d transform)
 		{
-			BoundingBoxXYZ nbox = new BoundingBoxXYZ();
+			vim.BoundingBoxXYZ nbox = new vim.BoundingBoxXYZ();
 			if (box.IsValid)
 			{
 				vim.Vector3d pt = transform.TransformPoint(box.GetCenter());
@@ -475,7 +475,7 @@ namespace vimexp
                 stats.faces += (ulong)mesh.Indexes.Count / 3;
                 stats.meshes__repeat++;
                 {
-                    BoundingBoxXYZ b;
+                    vim.BoundingBoxXYZ b;
                     if (mesh_boxes.TryGetValue(mesh.Id, out b))
                     {
                         // The same id with a different box means two different meshes hashed to

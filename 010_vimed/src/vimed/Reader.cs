@@ -11,6 +11,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using vim;
 using ProjectLocation = vimexp.ProjectLocation;
+using Project = ralveto.Project;
 
 namespace vimed
 {

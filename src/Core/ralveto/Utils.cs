@@ -64,6 +64,8 @@ namespace ralveto
             readonly bool indent;
             readonly Stopwatch sw = Stopwatch.StartNew();
             public string ExtInfo;
+            /// <summary>Set when the block ended with an exception; the end line says so.</summary>
+            public bool ExceptionWasThrown;
 
             public LogStopwatch(string name = null, Action onEnd = null, bool logStart = false, bool indent = false)
             {
@@ -86,7 +88,7 @@ namespace ralveto
                 sw.Stop();
                 if (indent) Log.PopIndent();
                 if (name != null)
-                    Log.Write("{0} : {1}{2}", name, MillisecToString(sw.ElapsedMilliseconds), string.IsNullOrEmpty(ExtInfo) ? "" : ", " + ExtInfo);
+                    Log.Write("{0} : {1}{2}{3}", name, MillisecToString(sw.ElapsedMilliseconds), ExceptionWasThrown ? " (exception)" : "", string.IsNullOrEmpty(ExtInfo) ? "" : ", " + ExtInfo);
                 if (onEnd != null) onEnd();
             }
         }

@@ -27,6 +27,9 @@ namespace vimexp
             return Math.Abs(x - other.x) <= eps && Math.Abs(y - other.y) <= eps && Math.Abs(z - other.z) <= eps;
         }
 
+        public static implicit operator vim.Vector3d(Vector3d v) { return new vim.Vector3d(v.x, v.y, v.z); }
+        public static implicit operator Vector3d(vim.Vector3d v) { return v == null ? ZERO : new Vector3d(v.x, v.y, v.z); }
+
         public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
 

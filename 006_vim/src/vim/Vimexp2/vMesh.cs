@@ -10,7 +10,6 @@ using vimexp;
 
 namespace vim.Vimexp2
 {
-    using BoundingBoxXYZ = vimexp.BoundingBoxXYZ;
     //! Indexed triangle mesh
     public class vMesh : IVIMEXP_Object
     {
