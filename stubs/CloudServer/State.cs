@@ -12,6 +12,8 @@ namespace CloudServer
         public Dictionary<string, Pending> pending = new Dictionary<string, Pending>();
         public Dictionary<string, Project> projects = new Dictionary<string, Project>();
         public List<JObject> events = new List<JObject>();
+        /// <summary>Box ids of the files and folders under box/, by id (relative paths).</summary>
+        public Dictionary<string, string> boxIds = new Dictionary<string, string>();
     }
 
     public class User

@@ -166,7 +166,7 @@ namespace amazon.lib
         public class RequestParams : IEnumerable<string>
         {
             readonly List<string> list = new List<string>();
-            public void Add(string s) { list.Add(s); }
+            public void Add(params string[] items) { list.AddRange(items); }
             public string[] Get() { return list.ToArray(); }
             public IEnumerator<string> GetEnumerator() { return list.GetEnumerator(); }
             IEnumerator IEnumerable.GetEnumerator() { return list.GetEnumerator(); }

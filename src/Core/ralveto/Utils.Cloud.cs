@@ -37,8 +37,48 @@ namespace ralveto
 			public static int GetNumAttemps(int def) { return intSetting("EVVIREL_NUM_ATTEMPS", def); }
 			/// <summary>Parallel connections to the storage (setting EVVIREL_CONNECTION_LIMIT).</summary>
 			public static int GetConnectionLimit() { return intSetting("EVVIREL_CONNECTION_LIMIT", 10); }
+			/// <summary>
+			/// This installation's id for usage statistics, kept in HKCU\Software\Daltalia
+			/// LLC\Evvirel4 "DeviceId" (made on first use); si describes this machine.
+			/// </summary>
+			public static string GetDeviceId(ref SystemInfo si)
+			{
+				using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Daltalia LLC\Evvirel4"))
+				{
+					var id = key.GetValue("DeviceId") as string;
+					if (string.IsNullOrEmpty(id))
+					{
+						id = CreateDeviceId(ref si);
+						key.SetValue("DeviceId", id);
+					}
+					if (si == null)
+						si = SystemInfo.Current();
+					return id;
+				}
+			}
+
 			public static int GetMaxUploadTasks() { return intSetting("EVVIREL_MAX_UPLOAD_TASKS", 4); }
 			public static int GetNumUploadAttemps() { return intSetting("EVVIREL_NUM_UPLOAD_ATTEMPS", 3); }
+		}
+
+		/// <summary>The machine a device id stands for.</summary>
+		public class SystemInfo
+		{
+			public string machineName;
+			public string osVersion;
+			public int processorCount;
+
+			public static SystemInfo Current()
+			{
+				return new SystemInfo { machineName = System.Environment.MachineName, osVersion = System.Environment.OSVersion.ToString(), processorCount = System.Environment.ProcessorCount };
+			}
+		}
+
+		/// <summary>A new device id (and si for this machine).</summary>
+		public static string CreateDeviceId(ref SystemInfo si)
+		{
+			si = SystemInfo.Current();
+			return System.Guid.NewGuid().ToString("N");
 		}
 
 		/// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Collections.Generic;
 using ralveto;
-using vib.Io;
 using vim;
 using static ralveto.Utils;
 using Newtonsoft.Json;

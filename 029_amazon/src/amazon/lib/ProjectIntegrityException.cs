@@ -2,7 +2,6 @@ using System;
 using SilentOrbit.ProtocolBuffers;
 using vim;
 using ralveto;
-using vib.Io;
 using static ralveto.Utils;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;

@@ -6,23 +6,19 @@ using vim;
 
 using ralveto;
 using ralveto.db;
-using vib.msg.cloud;
 using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
-using vib.msg;
 using Newtonsoft.Json;
-using vml;
 using ICSharpCode.SharpZipLib.Zip;
 using Ionic.Zlib;
-using vim.MarkerAPI.Cache;
+using static vim.MarkerAPI.Cache;
 
 using System.Runtime.InteropServices;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using DorviLin;
 using System.Security.Cryptography;
-using vib.msg.Apimining;
 
 namespace amazon.lib
 {

@@ -4,13 +4,11 @@ using System.IO;
 using amazon.lib.WebStorage;
 using LitJson;
 using ralveto;
-using Viz.Logging;
 using vim;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Threading;
 
-using vimAPI;
-using Viz.Scheduling;
+using static amazon.lib.Web;
 
 namespace amazon.lib
 {

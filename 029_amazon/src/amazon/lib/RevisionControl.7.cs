@@ -3,17 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.IO;
-using amazon.lib.WWW2;
 using amazon.lib.WebStorage;
 using vim;
 using ralveto;
 using ralveto.db;
-using spctr;
 using LitJson;
 using ICSharpCode.SharpZipLib.Zip;
-using vib.tools;
 using System.Runtime.CompilerServices;
-using vim.MessengerAPI;
 
 
 namespace amazon.lib
@@ -345,11 +341,6 @@ namespace amazon.lib
 				if (answer != null) {
 					answer (res.res, op);
 				}
-			}
-			
-			private class VPParams {
-				public SMiscFileOperation.Code code;
-				public Web.RequestParams prms;
 			}
 		}	
 		/// <summary>

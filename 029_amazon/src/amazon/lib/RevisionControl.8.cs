@@ -12,10 +12,6 @@ using LitJson;
 using ralveto;
 using ralveto.db;
 using vim;
-using vim.ViewerUtils;
-using vim.Web;
-using amazon.lib.CloudAccessAuth;
-using amazon.lib.Mobile;
 namespace amazon.lib
 {
     /// <summary>

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using LitJson;
 using ralveto;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 
 using DateTime = System.DateTime;
 

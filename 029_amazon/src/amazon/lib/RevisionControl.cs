@@ -6,6 +6,8 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using LitJson;
+using vim;
+using amazon.lib.WebStorage;
 
 namespace amazon.lib
 {

@@ -21,8 +21,6 @@ using Newtonsoft.Json.Linq;
 
 using vim;
 using ralveto;
-using i3d;
-using vr.apiwrap;
 
 namespace amazon.lib
 {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using vim;
+using amazon.lib.WebStorage;
 
 namespace amazon.lib
 {
