@@ -8,7 +8,7 @@ namespace vim{
 /// <summary>
 /// Saved viewpoints plus the id of the one used as the home view.
 /// </summary>
-public class SViewPoints
+public partial class SViewPoints
 {
     public List<SViewPoint> viewpoints { get; set; }
     public string homeGuid { get; set; }

@@ -127,7 +127,7 @@ namespace vim
                                         var zenrovex_link = m.zenrovex_links.items[background_currentZENROVEXLink];
                                         background_currentZENROVEXLink++;
 
-                                        Marker.api.RequestZENROVEXLink(zenrovex_link, ralveto.Project.ZENROVEXLink.FileDownloadSrc.Sync);
+                                        Marker.api.RequestZENROVEXLink(zenrovex_link, ralveto.Project.ZENROVEXLink.FileDownloadSrc.Sync, null);
                                         return true;
                                     }
 

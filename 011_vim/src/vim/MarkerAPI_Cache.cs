@@ -178,7 +178,7 @@ namespace vim
 					var exist_map = new Dictionary<string, string>();
 					// Names of the top-level folders under markers_folder, each listed once.
 					// Entries directly in markers_folder with no subfolder are skipped.
-					foreach (var zip_entry in project.zipFile)
+					foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry zip_entry in project.zipFile)
 					{
 						var path = zip_entry.Name;
 						if (path.StartsWith(markers_folder))
@@ -218,7 +218,7 @@ namespace vim
 					var full_path = $@"{markers_folder}{path}";
 					var files = new List<string>();
 
-					foreach (var zip_entry in project.zipFile)
+					foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry zip_entry in project.zipFile)
 					{
 						var rel_path = zip_entry.Name;
 						// This is a plain prefix match, so a folder whose name starts with the

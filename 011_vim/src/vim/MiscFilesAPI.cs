@@ -9,7 +9,7 @@ using ICSharpCode.SharpZipLib.Core;
 
 using ralveto;
 using amazon.lib;
-using FileType = vib.Project.FileType;
+using FileType = ralveto.Project.FileType;
 
 namespace vim
 {
