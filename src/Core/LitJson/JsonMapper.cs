@@ -63,14 +63,14 @@ public class JsonMapper : LitJson.JsonMapper
         }
         writer.WriteObjectStart();
         Type type = obj.GetType();
-        foreach (PropertyInfo property in type.GetProperties())
+        foreach (PropertyInfo property in type.GetProperties(BindingFlags.Instance | BindingFlags.Public))
         {
             if (!property.CanRead || property.GetIndexParameters().Length > 0 || skip(property))
                 continue;
             writer.WritePropertyName(property.Name);
             ToJson(property.GetValue(obj, null), writer);
         }
-        foreach (FieldInfo field in type.GetFields())
+        foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
         {
             if (skip(field))
                 continue;

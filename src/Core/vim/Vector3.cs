@@ -13,6 +13,19 @@ namespace vim
         public float y;
         public float z;
 
+        /// <summary>LitJson writes a Vector3 as {x, y, z}: by reflection it would also walk the static zero and ONE.</summary>
+        static Vector3()
+        {
+            LitJson.JsonMapper.RegisterExporter<Vector3>((v, w) =>
+            {
+                w.WriteObjectStart();
+                w.WritePropertyName("x"); w.Write(v.x);
+                w.WritePropertyName("y"); w.Write(v.y);
+                w.WritePropertyName("z"); w.Write(v.z);
+                w.WriteObjectEnd();
+            });
+        }
+
         public Vector3() { }
 
         public Vector3(float x, float y, float z)

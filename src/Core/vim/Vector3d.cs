@@ -13,6 +13,19 @@ namespace vim
         public double y;
         public double z;
 
+        /// <summary>LitJson writes a Vector3d as {x, y, z}: by reflection it would also walk the static ZERO.</summary>
+        static Vector3d()
+        {
+            LitJson.JsonMapper.RegisterExporter<Vector3d>((v, w) =>
+            {
+                w.WriteObjectStart();
+                w.WritePropertyName("x"); w.Write(v.x);
+                w.WritePropertyName("y"); w.Write(v.y);
+                w.WritePropertyName("z"); w.Write(v.z);
+                w.WriteObjectEnd();
+            });
+        }
+
         public Vector3d() { }
 
         public Vector3d(double x, double y, double z)
