@@ -424,11 +424,19 @@ namespace vim
             public SMarker.Procore create() { return data; }
         }
 
-        public class ZENROVEXLink
+        /// <summary>A link of the issue to a file of a connected service (Box, Procore, Forge).</summary>
+        public class ZENROVEXLink : ralveto.Project.ZENROVEXLink
         {
-            public SMarker.ZENROVEXLink data;
-            public ZENROVEXLink(SMarker.ZENROVEXLink s) { data = s; }
-            public SMarker.ZENROVEXLink create() { return data; }
+            public ZENROVEXLink(SMarker.ZENROVEXLink s)
+            {
+                Provider = s.provider;
+                FileId = s.file_id;
+                Name = s.name;
+                Url = s.url;
+                CompanyId = s.company_id;
+                ProjectId = s.project_id;
+                VersionId = s.version_id;
+            }
         }
 
         public class ZENROVEXLinks
