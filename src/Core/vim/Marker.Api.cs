@@ -19,53 +19,6 @@ namespace vim
         /// <summary>The transform a forced bind gives (scene to local); create() writes bind values through it.</summary>
         Transform_d bindTransform;
 
-        public bool IsExistClash() { return clash != null; }
-
-        #region clash properties
-
-        /// <summary>The distinct values of a clash property over the clash items (both sides of each).</summary>
-        public List<string> getClashPropList(ClashProp prop)
-        {
-            var res = new List<string>();
-            if (clash == null) return res;
-            Action<string> add = v => { if (!string.IsNullOrEmpty(v) && !res.Contains(v)) res.Add(v); };
-            if (prop == ClashProp.test)
-            {
-                add(clash.Test);
-                return res;
-            }
-            foreach (var item in clash.Items)
-            {
-                var i = item.data;
-                switch (prop)
-                {
-                    case ClashProp.discipline: add(i.discipline0.ToString()); add(i.discipline1.ToString()); break;
-                    case ClashProp.category: add(i.category0); add(i.category1); break;
-                    case ClashProp.src: add(i.src0); add(i.src1); break;
-                    case ClashProp.level: add(i.level); break;
-                    case ClashProp.gridx: add(i.grid1); break;
-                    case ClashProp.gridy: add(i.grid2); break;
-                }
-            }
-            return res;
-        }
-
-        /// <summary>The issue has one of the values.</summary>
-        public bool IsExistOneOfClashProps(ClashProp prop, List<string> values)
-        {
-            var own = getClashPropList(prop);
-            return values.Exists(v => own.Contains(v));
-        }
-
-        /// <summary>The issue has every one of the values.</summary>
-        public bool IsExistAllClashProps(ClashProp prop, List<string> values)
-        {
-            var own = getClashPropList(prop);
-            return values.TrueForAll(v => own.Contains(v));
-        }
-
-        #endregion
-
         #region binds
 
         /// <summary>Binds the issue to a scene; with a transform its positions are written relative to that scene.</summary>
@@ -239,38 +192,20 @@ namespace vim
         }
 
         /// <summary>Copies the given fields (with the time of the change) from src into dst.</summary>
-        static void copyFrom(SMarker dst, SMarker src, SMarker.Field f, DateTime t)
+        void copyFrom(SMarker dst, SMarker src, SMarker.Field f, DateTime t)
         {
-            Func<SMarker.Field, bool> has = b => (f & b) != 0;
-            if (has(SMarker.Field.Reporter)) { dst.reporter = src.reporter; dst.t_reporter = t; }
-            if (has(SMarker.Field.Lines)) { dst.lines = src.lines; dst.t_lines = t; }
-            if (has(SMarker.Field.Title)) { dst.title = src.title; dst.t_title = t; }
-            if (has(SMarker.Field.Status)) { dst.status = src.status; dst.t_status = t; }
-            if (has(SMarker.Field.Assigned)) { dst.assigned = src.assigned; dst.t_assigned = t; }
-            if (has(SMarker.Field.WatcherS)) { dst.watchers = src.watchers; dst.t_watchers = t; }
-            if (has(SMarker.Field.Visibility)) { dst.visibility = src.visibility; dst.t_visibility = t; }
-            if (has(SMarker.Field.Tags)) { dst.tags = src.tags; dst.t_tags = t; }
-            if (has(SMarker.Field.Deadline)) { dst.deadline = src.deadline; dst.t_deadline = t; }
-            if (has(SMarker.Field.Markups)) { dst.markups = src.markups; dst.markups_comment_GUID = src.markups_comment_GUID; dst.markups_comment_guid = src.markups_comment_guid; dst.t_markups = t; }
-            if (has(SMarker.Field.Camera)) { dst.camera = src.camera; dst.t_camera = t; }
-            if (has(SMarker.Field.Snapshot)) { dst.snapshot = src.snapshot; dst.t_snapshot = t; }
-            if (has(SMarker.Field.Selections)) { dst.selections = src.selections; dst.t_selections = t; }
-            if (has(SMarker.Field.Sectioncuts)) { dst.sectioncuts = src.sectioncuts; dst.t_sectioncuts = t; }
-            if (has(SMarker.Field.Sheet)) { dst.sheet = src.sheet; dst.t_sheet = t; }
-            if (has(SMarker.Field.Clash)) { dst.clash = src.clash; dst.t_clash = t; }
-            if (has(SMarker.Field.VisSelect)) { dst.vis_select = src.vis_select; dst.t_vis_select = t; }
-            if (has(SMarker.Field.ColorSelect)) { dst.color_select = src.color_select; dst.t_color_select = t; }
-            if (has(SMarker.Field.PhaseSelect)) { dst.phase_select = src.phase_select; dst.t_phase_select = t; }
-            if (has(SMarker.Field.Priority)) { dst.priority = src.priority; dst.t_priority = t; }
-            if (has(SMarker.Field.Bind3d)) { dst.bind3d = src.bind3d; dst._t_bind3d = t; }
-            if (has(SMarker.Field.InternalProperties)) { dst.internal_properties = src.internal_properties; dst.t_internal_properties = t; }
-            if (has(SMarker.Field.StampColor)) { dst.stamp_color = src.stamp_color; dst.t_stamp_color = t; }
-            if (has(SMarker.Field.StampAbbr)) { dst.stamp_abbr = src.stamp_abbr; dst.t_stamp_abbr = t; }
-            if (has(SMarker.Field.StampScale)) { dst.stamp_scale = src.stamp_scale; dst.t_stamp_scale = t; }
-            if (has(SMarker.Field.Procore)) { dst.procore = src.procore; dst.t_procore = t; }
-            if (has(SMarker.Field.Pin)) { dst.pin = src.pin; dst.t_pin = t; }
-            if (has(SMarker.Field.ZENROVEXLinks)) { dst.zenrovex_links = src.zenrovex_links; dst.t_zenrovex_links = t; }
-            if (has(SMarker.Field.CompareSheet)) { dst.compare_sheet = src.compare_sheet; dst.t_compare_sheet = t; }
+            var fields = (Field)f;
+            var from = new Marker { GUID = src.GUID };
+            from.setData(src, fields);
+            // The values go through a Marker so that dst gets copies, not the lists of src.
+            SMarker copy = from.create(false);
+            foreach (var field in dataFields)
+            {
+                if ((fields & field) == 0) continue;
+                copyField(dst, copy, field);
+                setTime(dst, field, t);
+                fieldTimes[field] = t;
+            }
         }
 
         #endregion

@@ -60,14 +60,16 @@ namespace vim
         {
             Func<Field, bool> has = bit => (fields & bit) != 0;
             int v = s.version;
+            foreach (var f in dataFields)
+                if (has(f) && getTime(s, f) != DateTime.MinValue) fieldTimes[f] = getTime(s, f);
             if (has(Field.Reporter)) Reporter = s.reporter;
             if (has(Field.Lines)) Lines = s.lines == null ? null : s.lines.ConvertAll(l => new Line(l));
             if (has(Field.Title)) Title = s.title;
             if (has(Field.Status)) { Status = (StatusEnum)s.status; t_Status = s.t_status; }
             if (has(Field.Assigned)) Assigned = s.assigned;
-            if (has(Field.Watchers)) { Watchers = s.watchers == null ? null : new List<string>(s.watchers); updateWatchersSet(); }
+            if (has(Field.Watchers)) { Watchers = s.watchers == null ? null : new List<string>(s.watchers); }
             if (has(Field.Visibility)) Visibility = (VisibilityEnum)s.visibility;
-            if (has(Field.Tags)) { Tags = s.tags == null ? null : new List<string>(s.tags); updateTagsSet(); }
+            if (has(Field.Tags)) { Tags = s.tags == null ? null : new List<string>(s.tags); }
             if (has(Field.Deadline)) Deadline = s.deadline;
             if (has(Field.Camera)) Camera = s.camera == null ? null : new CameraTransform(true, null, v, s.camera);
             if (has(Field.Snapshot)) { snapshot = Snapshot.New(s.snapshot); t_snapshot = s.t_snapshot; }
@@ -97,6 +99,142 @@ namespace vim
 
         const Field AllData = (Field)(-1) & ~Field.Header;
 
+        /// <summary>The time each field was last set, as the messages carry it.</summary>
+        readonly Dictionary<Field, DateTime> fieldTimes = new Dictionary<Field, DateTime>();
+
+        static readonly Field[] dataFields = {
+            Field.Reporter, Field.Lines, Field.Title, Field.Status, Field.Assigned, Field.Watchers, Field.Visibility, Field.Tags,
+            Field.Deadline, Field.Markups, Field.Camera, Field.Snapshot, Field.Selections, Field.Sectioncuts, Field.Sheet, Field.Clash,
+            Field.VisSelect, Field.ColorSelect, Field.PhaseSelect, Field.Priority, Field.Bind3d, Field.InternalProperties,
+            Field.StampColor, Field.StampAbbr, Field.StampScale, Field.Procore, Field.Pin, Field.ZENROVEXLinks, Field.CompareSheet };
+
+        /// <summary>The change time a message keeps for one field.</summary>
+        static DateTime getTime(SMarker s, Field f)
+        {
+            switch (f)
+            {
+                case Field.Reporter: return s.t_reporter;
+                case Field.Lines: return s.t_lines;
+                case Field.Title: return s.t_title;
+                case Field.Status: return s.t_status;
+                case Field.Assigned: return s.t_assigned;
+                case Field.Watchers: return s.t_watchers;
+                case Field.Visibility: return s.t_visibility;
+                case Field.Tags: return s.t_tags;
+                case Field.Deadline: return s.t_deadline;
+                case Field.Markups: return s.t_markups;
+                case Field.Camera: return s._t_camera;
+                case Field.Snapshot: return s._t_snapshot;
+                case Field.Selections: return s._t_selections;
+                case Field.Sectioncuts: return s._t_sectioncuts;
+                case Field.Sheet: return s._t_sheet;
+                case Field.Clash: return s._t_clash;
+                case Field.VisSelect: return s._t_vis_select;
+                case Field.ColorSelect: return s._t_color_select;
+                case Field.PhaseSelect: return s._t_phase_select;
+                case Field.Priority: return s.t_priority;
+                case Field.Bind3d: return s._t_bind3d;
+                case Field.InternalProperties: return s.t_internal_properties;
+                case Field.StampColor: return s.t_stamp_color;
+                case Field.StampAbbr: return s.t_stamp_abbr;
+                case Field.StampScale: return s.t_stamp_scale;
+                case Field.Procore: return s.t_procore;
+                case Field.Pin: return s.t_pin;
+                case Field.ZENROVEXLinks: return s.t_zenrovex_links;
+                default: return s.t_compare_sheet;
+            }
+        }
+
+        static void setTime(SMarker s, Field f, DateTime t)
+        {
+            switch (f)
+            {
+                case Field.Reporter: s.t_reporter = t; break;
+                case Field.Lines: s.t_lines = t; break;
+                case Field.Title: s.t_title = t; break;
+                case Field.Status: s.t_status = t; break;
+                case Field.Assigned: s.t_assigned = t; break;
+                case Field.Watchers: s.t_watchers = t; break;
+                case Field.Visibility: s.t_visibility = t; break;
+                case Field.Tags: s.t_tags = t; break;
+                case Field.Deadline: s.t_deadline = t; break;
+                case Field.Markups: s.t_markups = t; break;
+                case Field.Camera: s._t_camera = t; break;
+                case Field.Snapshot: s._t_snapshot = t; break;
+                case Field.Selections: s._t_selections = t; break;
+                case Field.Sectioncuts: s._t_sectioncuts = t; break;
+                case Field.Sheet: s._t_sheet = t; break;
+                case Field.Clash: s._t_clash = t; break;
+                case Field.VisSelect: s._t_vis_select = t; break;
+                case Field.ColorSelect: s._t_color_select = t; break;
+                case Field.PhaseSelect: s._t_phase_select = t; break;
+                case Field.Priority: s.t_priority = t; break;
+                case Field.Bind3d: s._t_bind3d = t; break;
+                case Field.InternalProperties: s.t_internal_properties = t; break;
+                case Field.StampColor: s.t_stamp_color = t; break;
+                case Field.StampAbbr: s.t_stamp_abbr = t; break;
+                case Field.StampScale: s.t_stamp_scale = t; break;
+                case Field.Procore: s.t_procore = t; break;
+                case Field.Pin: s.t_pin = t; break;
+                case Field.ZENROVEXLinks: s.t_zenrovex_links = t; break;
+                default: s.t_compare_sheet = t; break;
+            }
+        }
+
+        /// <summary>The value of one field of src put into dst.</summary>
+        static void copyField(SMarker dst, SMarker src, Field f)
+        {
+            switch (f)
+            {
+                case Field.Reporter: dst.reporter = src.reporter; break;
+                case Field.Lines: dst.lines = src.lines; break;
+                case Field.Title: dst.title = src.title; break;
+                case Field.Status: dst.status = src.status; break;
+                case Field.Assigned: dst.assigned = src.assigned; break;
+                case Field.Watchers: dst.watchers = src.watchers; break;
+                case Field.Visibility: dst.visibility = src.visibility; break;
+                case Field.Tags: dst.tags = src.tags; break;
+                case Field.Deadline: dst.deadline = src.deadline; break;
+                case Field.Markups:
+                    dst.markups = src.markups;
+                    dst.markups_comment_GUID = src.markups_comment_GUID;
+                    dst.markups_comment_guid = src.markups_comment_guid;
+                    break;
+                case Field.Camera: dst.camera = src.camera; break;
+                case Field.Snapshot: dst.snapshot = src.snapshot; break;
+                case Field.Selections: dst.selections = src.selections; break;
+                case Field.Sectioncuts: dst.sectioncuts = src.sectioncuts; break;
+                case Field.Sheet: dst.sheet = src.sheet; break;
+                case Field.Clash: dst.clash = src.clash; break;
+                case Field.VisSelect: dst.vis_select = src.vis_select; break;
+                case Field.ColorSelect: dst.color_select = src.color_select; break;
+                case Field.PhaseSelect: dst.phase_select = src.phase_select; break;
+                case Field.Priority: dst.priority = src.priority; break;
+                case Field.Bind3d: dst.bind3d = src.bind3d; break;
+                case Field.InternalProperties: dst.internal_properties = src.internal_properties; break;
+                case Field.StampColor: dst.stamp_color = src.stamp_color; break;
+                case Field.StampAbbr: dst.stamp_abbr = src.stamp_abbr; break;
+                case Field.StampScale: dst.stamp_scale = src.stamp_scale; break;
+                case Field.Procore: dst.procore = src.procore; break;
+                case Field.Pin: dst.pin = src.pin; break;
+                case Field.ZENROVEXLinks: dst.zenrovex_links = src.zenrovex_links; break;
+                default: dst.compare_sheet = src.compare_sheet; break;
+            }
+        }
+
+        /// <summary>Each field that holds a value gets the time it was set (the update time when not known).</summary>
+        void stampTimes(SMarker s)
+        {
+            Field set = Compare(new SMarker(), s);
+            foreach (var f in dataFields)
+            {
+                if ((set & f) == 0) continue;
+                DateTime t;
+                if (!fieldTimes.TryGetValue(f, out t)) t = Updated != DateTime.MinValue ? Updated : Created;
+                setTime(s, f, t);
+            }
+        }
+
         /// <summary>The issue as a message. With withComments its comments go along, in order.</summary>
         public SMarker create(bool withComments = true)
         {
@@ -118,6 +256,7 @@ namespace vim
             };
             s.update_guid();
             if (markups_comment_GUID != Guid.Empty) s.markups_comment_guid = markups_comment_GUID.ToString();
+            stampTimes(s);
             if (Markups != null) s.markups = Markup.Create(Markups);
             if (withComments && orderComments != null)
                 s.comments = orderComments.ConvertAll(c => c.create());
@@ -265,6 +404,53 @@ namespace vim
         {
             markupsComment.GUID = Guid.NewGuid();
             markups_comment_GUID = markupsComment.GUID;
+        }
+
+        #endregion
+
+        public bool IsExistClash() { return clash != null; }
+
+        #region clash properties
+
+        /// <summary>The distinct values of a clash property over the clash items (both sides of each).</summary>
+        public List<string> getClashPropList(ClashProp prop)
+        {
+            var res = new List<string>();
+            if (clash == null) return res;
+            Action<string> add = v => { if (!string.IsNullOrEmpty(v) && !res.Contains(v)) res.Add(v); };
+            if (prop == ClashProp.test)
+            {
+                add(clash.Test);
+                return res;
+            }
+            foreach (var item in clash.Items)
+            {
+                var i = item.data;
+                switch (prop)
+                {
+                    case ClashProp.discipline: add(i.discipline0.ToString()); add(i.discipline1.ToString()); break;
+                    case ClashProp.category: add(i.category0); add(i.category1); break;
+                    case ClashProp.src: add(i.src0); add(i.src1); break;
+                    case ClashProp.level: add(i.level); break;
+                    case ClashProp.gridx: add(i.grid1); break;
+                    case ClashProp.gridy: add(i.grid2); break;
+                }
+            }
+            return res;
+        }
+
+        /// <summary>The issue has one of the values.</summary>
+        public bool IsExistOneOfClashProps(ClashProp prop, List<string> values)
+        {
+            var own = getClashPropList(prop);
+            return values.Exists(v => own.Contains(v));
+        }
+
+        /// <summary>The issue has every one of the values.</summary>
+        public bool IsExistAllClashProps(ClashProp prop, List<string> values)
+        {
+            var own = getClashPropList(prop);
+            return values.TrueForAll(v => own.Contains(v));
         }
 
         #endregion

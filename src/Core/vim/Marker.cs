@@ -169,9 +169,13 @@ namespace vim
         public DateTime t_Status { get; set; }
         public PriorityEnum Priority { get; set; }
         public string Assigned { get; set; }
-        public List<string> Watchers { get; set; }
+        List<string> watchers;
+        /// <summary>Setting the list refreshes watchersSet; after changing it in place call updateWatchersSet.</summary>
+        public List<string> Watchers { get { return watchers; } set { watchers = value; updateWatchersSet(); } }
         public VisibilityEnum Visibility { get; set; }
-        public List<string> Tags { get; set; }
+        List<string> tags;
+        /// <summary>Setting the list refreshes tagsSet; after changing it in place call updateTagsSet.</summary>
+        public List<string> Tags { get { return tags; } set { tags = value; updateTagsSet(); } }
         public DateTime Deadline { get; set; }
         public int StampColor { get; set; }
         public string StampAbbr { get; set; }
