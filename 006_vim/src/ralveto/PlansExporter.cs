@@ -28,7 +28,7 @@ namespace ralveto
             project = prj;
             // The output folder path is fixed when the exporter is built, so a later branch change
             // does not move it.
-            imageOptionsFilePath = Path.Combine(prj.CurrentBranchFolderPath(), Project.MakePath(Project.FileType.SceneDef));
+            imageOptionsFilePath = Path.Combine(prj.CurrentBranchFolderPath(), Project.MakePath(Project.FileType.Sheets, ""));
         }
 
         public void PrepareSheetsFolders()

@@ -141,7 +141,7 @@ namespace vimexp
                         bool isZENROVEXLink = false;
                         if( psheet != null )
                         {
-                            isZENROVEXLink = psheet.Body.IsZENROVEXLink(Project.ContentSubtype.TILE);
+                            isZENROVEXLink = psheet.Body.IsZENROVEXLink(Project.ContentSubtype.Sheet);
                         }
 
                         string imagePath = null, thumbImagePath = null;
@@ -176,7 +176,7 @@ namespace vimexp
 
                         if( psheet != null ) // if escrow - update
                         {
-                            int tileIndex = psheet.Body.GetIndexBySubtype(Project.ContentSubtype.TILE);
+                            int tileIndex = psheet.Body.GetIndexBySubtype(Project.ContentSubtype.Sheet);
                             var tileLoc = psheet.Body.GetLocation(tileIndex);
                             if (tileLoc != null)
                                 s.srcTileDescPath = tileLoc.file_name;

@@ -10,7 +10,7 @@ namespace vimexp
 {
     public partial class Project
     {
-        public ResultInfo CommitProps(IPlansExporter planesExp, SceneDesc sceneDef, SiteLocation siteLocation, bool cancel, bool export3d)
+        public ResultInfo CommitProps(IPlansExporter planesExp, vimexp.SceneDesc sceneDef, SiteLocation siteLocation, bool cancel, bool export3d)
         {
             using (new ralveto.Utils.LogStopwatch(cancel ? "ClosingProps" : "CommitProps", null, false, false))
             {
@@ -151,24 +151,24 @@ namespace vimexp
         /// <summary>
         /// Сохранение дополнительных настроек проекта .e-типа
         /// </summary>
-        private void writeESettings(SceneDesc sceneDef = null, SiteLocation siteLocation = null)
+        private void writeESettings(vimexp.SceneDesc sceneDef = null, SiteLocation siteLocation = null)
         {
             // Settings are written at most once per revision; a second call in the same revision
             // does nothing.
-            if (ExistBranchContent(ralveto.db.ContentType.eSettings, currentProjectRev))
+            if (ExistBranchContent(ralveto.db.ContentType.e_settings, currentProjectRev))
             {
                 Log.Write("writeESettings : already exist in current revision [{0}]", currentProjectRev.branch_type);
                 return; // do nothing
             }
 
             MemoryStream ms = new MemoryStream();
-            var prev = GetContent(ralveto.db.ContentType.eSettings);
+            var prev = GetContent(ralveto.db.ContentType.e_settings);
 
             try
             {
                 if (prev != null)
                 {
-                    using (FileStream fi = File.OpenRead(prev.FullLocalPathByIndex()))
+                    using (FileStream fi = File.OpenRead(prev.FullLocalPathByIndex(0)))
                     {
                         // Starts from the previous settings, so writeProjectSettings can update
                         // them (its last argument is true only when there are none).
@@ -206,7 +206,7 @@ namespace vimexp
                     ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(ms, fo, new byte[65536]);
                 }
 
-                saveContent(ralveto.db.ContentType.eSettings, sqliteConnection, currentProjectRev.id, 0, db_path, fname);
+                saveContent(ralveto.db.ContentType.e_settings, sqliteConnection, currentProjectRev.id, 0, db_path, fname);
             }
             catch (Exception e)
             {
