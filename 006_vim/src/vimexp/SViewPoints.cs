@@ -184,7 +184,7 @@ namespace vimexp
 
                         s.viewPorts.ForEach((svp) =>
                         {
-                            svp.creationType = SViewPort.CreationType.CAD;// Revit
+                            svp.creationType = SViewPort.CreationType.Export;// Revit
                         });
 
                         prj.AddSheet(s, path, imagePath, thumbImagePath);                        
