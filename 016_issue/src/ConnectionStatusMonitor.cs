@@ -3,7 +3,6 @@ using System;
 using vim;
 using aux;
 using emailAuthenticationProject;
-using SimpleJSON;
 using iGUI;
 using amazon.lib;
 

@@ -6,8 +6,6 @@ using aux.APIBinder;
 using aux.ClientAPI;
 using aux.LanguageSystem;
 using aux.MarkupHelper;
-using BestHTTP;
-using JsonFx.Json;
 using UnityEngine;
 using ralveto;
 using vib.Project;

@@ -3,7 +3,6 @@ using amazon.lib;
 using aux;
 using iG;
 using issue;
-using JsonFx.Json;
 using markup.sheet.create;
 using NullGuard;
 using DorviLin;

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using JsonFx.Json;
 using UnityEngine;
 using ralveto;
 using ralveto.db;

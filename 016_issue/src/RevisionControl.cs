@@ -7,7 +7,6 @@ using vim;
 using aux;
 using Newtonsoft.Json;
 using amazon.lib;
-using JsonFx.Json;
 using config;
 using DorviLin;
 using ralveto;

@@ -10,7 +10,6 @@ using aux;
 using vim;
 using ICSharpCode.SharpZipLib.Zip;
 using System.IO;
-using Amazon.Util.ImageUtil;
 using amazon.lib;
 using Object = UnityEngine.Object;
 using Debug = UnityEngine.Debug;

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
-using RTLNetwork;
 using amazon;
 using ralveto;
 using vim;
@@ -21,7 +20,6 @@ using scene.environment;
 using MP;
 using Sublime;
 using ViewpointWatcherService;
-using RTLCore;
 using SettingsManager;
 
 #pragma warning disable 0168

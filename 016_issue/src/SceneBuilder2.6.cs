@@ -1,5 +1,4 @@
 using amazon.lib;
-using JsonFx.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;

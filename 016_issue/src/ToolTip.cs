@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using JetBrains.Annotations;
-using RTLNet;
 using scene;
 using SceneBuilder2;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 
-using RTLNet;
 using scene;
 using ui.common;
 using UnityEngine;

@@ -1,10 +1,8 @@
 using iGUI;
 using settings;
-using DigitalOpus.MB.Core;
 using aux;
 using aux.Unity;
 using application.logic;
-using UniRx;
 using RV.CrossService;
 using ui.extensions;
 using RV.VR;

@@ -323,3 +323,29 @@ namespace iGUI
         public static void setMargin(Vector4 m) { margin = m; }
     }
 }
+
+namespace iTween.Scripts
+{
+    /// <summary>The tween helper that ships with iGUI: its easing curves.</summary>
+    public static class iTweeniGUI
+    {
+        public enum EaseType { linear, easeInQuad, easeOutQuad, easeInOutQuad, easeInCubic, easeOutCubic, easeInOutCubic, spring }
+
+        /// <summary>Eased progress (0..1) for linear progress t (0..1).</summary>
+        public static float Ease(EaseType type, float t)
+        {
+            t = UnityEngine.Mathf.Clamp01(t);
+            switch (type)
+            {
+                case EaseType.easeInQuad: return t * t;
+                case EaseType.easeOutQuad: return t * (2f - t);
+                case EaseType.easeInOutQuad: return t < 0.5f ? 2f * t * t : -1f + (4f - 2f * t) * t;
+                case EaseType.easeInCubic: return t * t * t;
+                case EaseType.easeOutCubic: { float u = t - 1f; return u * u * u + 1f; }
+                case EaseType.easeInOutCubic: return t < 0.5f ? 4f * t * t * t : (t - 1f) * (2f * t - 2f) * (2f * t - 2f) + 1f;
+                case EaseType.spring: return UnityEngine.Mathf.Sin(t * UnityEngine.Mathf.PI * (0.2f + 2.5f * t * t * t)) * UnityEngine.Mathf.Pow(1f - t, 2.2f) + t;
+                default: return t;
+            }
+        }
+    }
+}

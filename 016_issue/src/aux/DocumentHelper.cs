@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System;
 using System.IO;
 using System.Collections.Generic;
-using MimeTypeDetectNS;
 using System.Security.Cryptography;
 using aux;
 using ui5;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text.RegularExpressions;
-using MimeTypeDetectNS;
 using DorviLin;
 
 namespace aux

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using aux;
 
 //json
-using JsonFx.Json;
 using System.Linq;
 using amazon.lib;
 using vim;

@@ -9,7 +9,6 @@ using amazon.lib.lang;
 using iGUI;
 using iGUI.Dialogs;
 using rest;
-using TinyJSON;
 using issue;
 using Markers2;
 using Evvirel.Zenrovex;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using vim;
-using SimpleJSON;
 
 
 //only data classes are here

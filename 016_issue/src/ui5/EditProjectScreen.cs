@@ -7,7 +7,6 @@ using vim.extensions;
 using application.logic;
 using System.Diagnostics.CodeAnalysis;
 using UnityEngine.Events;
-using uiwidgets;
 using ui.screens;
 using services;
 using Debug = UnityEngine.Debug;

@@ -1,5 +1,4 @@
 using System;
-using uiwidgets;
 using System.Linq;
 using UnityEngine;
 using ImportAndSync;

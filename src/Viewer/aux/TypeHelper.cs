@@ -21,7 +21,7 @@ namespace aux
         public static IGetEventedProperty<bool> CreateTrueProp() { return new EventedPropertyGet<bool>(true); }
 
         /// <summary>Subscribes the handler and calls it at once with the current value.</summary>
-        public static void SetHandlerAndRefresh<T>(IGetEventedProperty<T> prop, Action<T> handler)
+        public static void SetHandlerAndRefresh<T>(this IGetEventedProperty<T> prop, Action<T> handler)
         {
             prop.OnChanged += handler;
             handler(prop.Value);

@@ -12,7 +12,6 @@ using ui5;
 using ui5.json;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 using ralveto;
 using EventType = UnityEngine.EventType;
 

@@ -7,7 +7,6 @@ using logic;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 using vim4;
 using Event = UnityEngine.Event;
 

@@ -1,0 +1,3 @@
+// 016 names the process interface of namespace threading also from namespace async (files with
+// `using async;`): one interface under both names.
+global using IAsyncProcess = threading.IAsyncProcess;

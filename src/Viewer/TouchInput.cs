@@ -1,0 +1,31 @@
+using UnityEngine;
+
+/// <summary>The touches of this frame, on platforms with a touch screen (tablets, Windows touch PCs).</summary>
+public static class TouchInput
+{
+    public struct Touch
+    {
+        public int fingerId;
+        public TouchPhase phase;
+        public Vector2 position;
+        public Vector2 deltaPosition;
+        public int tapCount;
+        public float deltaTime;
+    }
+
+    public static bool TouchablePlatform
+    {
+        get
+        {
+            return Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.IPhonePlayer || Win7TouchInput.IsExist;
+        }
+    }
+
+    public static int touchCount { get { return Input.touchCount; } }
+
+    public static Touch GetTouch(int index)
+    {
+        UnityEngine.Touch t = Input.GetTouch(index);
+        return new Touch { fingerId = t.fingerId, phase = t.phase, position = t.position, deltaPosition = t.deltaPosition, tapCount = t.tapCount, deltaTime = t.deltaTime };
+    }
+}
