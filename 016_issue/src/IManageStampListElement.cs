@@ -1,5 +1,5 @@
 using ui6;
-using UIHelper;
+using static UnityEngine.EventSystems.UIHelper;
 
 /// <summary>
 /// A list element that also knows its stamp category.

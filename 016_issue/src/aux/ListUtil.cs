@@ -33,7 +33,7 @@ namespace aux {
 			return result.ToString();
 		}
 
-		public static string FormStringGeneric<T>(List<T> list,
+		public static string FormStringGeneric<T>(this List<T> list,
 														 string separator = null, Func<T, string> converter = null) {
 			if (list == null) { return string.Empty; }
 
