@@ -76,7 +76,14 @@ namespace CloudServer
                 case "screenShotUploadPreview": return uploadScreenshot(c);
                 case "screenShotList": return new JArray(project(c, 0).screenshots);
                 case "screenShotRemove": return removeScreenshot(c);
-                case "boxTokenInformation": case "forgeTokenInformation": return new JObject { ["token"] = "t" + token(c) };
+                case "boxTokenInformation": return linkedToken(c, "box");
+                case "forgeTokenInformation": return linkedToken(c, "forge");
+                // The page a browser opens to connect a linked account (its sign-in is not served: opening it connects).
+                case "boxLoggedIn": c.user.services["box"] = c.user.email; return null;
+                case "forgeLoggedIn": c.user.services["forge"] = c.user.email; return null;
+                case "externalServiceConnections":
+                    return new JArray(c.user.services.Select(kv => new JObject { ["service"] = kv.Key, ["name"] = kv.Value, ["login"] = kv.Value }));
+                case "externalServiceConnectionDelete": c.user.services.Remove(c.Need("service")); return null;
                 case "projectAttachBox": return link(c, "box", true);
                 case "projectDetachBox": return link(c, "box", false);
                 case "projectChangeShortcutsBox": return link(c, "box", true);
@@ -555,6 +562,14 @@ namespace CloudServer
             throw new ApiError(Code.NotFound, "no such screenshot");
         }
 
+        /// <summary>The bearer token for a linked service's API, while the user's account there is connected.</summary>
+        JObject linkedToken(Call c, string service)
+        {
+            if (!c.user.services.ContainsKey(service))
+                throw new ApiError(Code.NotAuthorized, service + " account not connected");
+            return new JObject { ["token"] = "t" + token(c) };
+        }
+
         /// <summary>Links a project to a folder of a linked service (Box, Forge), or removes the link.</summary>
         JObject link(Call c, string service, bool attach)
         {
@@ -577,7 +592,7 @@ namespace CloudServer
             foreach (string k in c.form.AllKeys.Where(k => k != "ticket" && k != "project_id" && !k.StartsWith("shortcuts[")))
                 l[k] = c.form[k];
             p.externalLinks[service] = l;
-            return new JObject { ["externalLinks"] = p.externalLinks };
+            return l;
         }
     }
 }

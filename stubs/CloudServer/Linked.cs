@@ -1,6 +1,7 @@
 // Stand-in for the APIs of the linked services that the client reaches through the cloud server's
 // address: Box ("box/2.0/...") serves the files under the data folder's box/ as folders, files and
-// versions (one version per file); a call needs the bearer token that boxTokenInformation hands out.
+// versions (one version per file); a call needs the bearer token that boxTokenInformation hands out
+// to a user whose Box account is connected.
 // Forge ("forge/...") is not served: every call is answered 404.
 using System;
 using System.Collections.Generic;
@@ -27,7 +28,10 @@ namespace CloudServer
             var auth = ctx.Request.Headers["Authorization"] ?? "";
             bool known;
             lock (sync)
-                known = auth.StartsWith("Bearer t") && state.tickets.ContainsKey(auth.Substring(8));
+            {
+                Ticket t;
+                known = auth.StartsWith("Bearer t") && state.tickets.TryGetValue(auth.Substring(8), out t) && state.users[t.email].services.ContainsKey("box");
+            }
             if (!known)
             {
                 send(ctx, HttpStatusCode.Unauthorized, new JObject { ["type"] = "error", ["code"] = "unauthorized" });

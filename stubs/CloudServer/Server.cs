@@ -90,6 +90,16 @@ namespace CloudServer
             }
         }
 
+        /// <summary>Connects the user's account at a linked service ("box", "forge").</summary>
+        public void ConnectService(string email, string service)
+        {
+            lock (sync)
+            {
+                state.users[email.ToLowerInvariant()].services[service] = email;
+                save();
+            }
+        }
+
         /// <summary>The last code mailed to a user for two-factor sign-in.</summary>
         public string LastMailedCode(string email)
         {

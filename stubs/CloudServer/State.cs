@@ -20,6 +20,8 @@ namespace CloudServer
     {
         public string email, password, uid, region = "local";
         public bool twoFactor;
+        /// <summary>Accounts at linked services ("box", "forge") that the user connected, with their login.</summary>
+        public Dictionary<string, string> services = new Dictionary<string, string>();
     }
 
     public class Ticket

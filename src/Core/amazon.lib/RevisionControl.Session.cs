@@ -21,6 +21,25 @@ namespace amazon.lib
 			return (long)(date.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
 		}
 
+		/// <summary>
+		/// The result of an error of the file system (or similar) during a job: logs it, keeps its
+		/// message in ErrorMessage (format and args when given) and, with closeProject, disposes the
+		/// project.
+		/// </summary>
+		internal static ResultInfo ProcessExceptionInfo(Exception e, Project project, bool closeProject, Result res, string format = null, params object[] args)
+		{
+			ErrorMessage = format == null ? e.Message : string.Format(format, args);
+			Log.Write("{0} : {1}", res, e);
+			if (closeProject && project != null)
+				project.Dispose();
+			return new ResultInfo(res, ErrorMessage, e);
+		}
+
+		internal static Result ProcessException(Exception e, Project project, bool closeProject, Result res, string format = null, params object[] args)
+		{
+			return ProcessExceptionInfo(e, project, closeProject, res, format, args).res;
+		}
+
 		/// <summary>Notes in the session journal that user started action (on project name).</summary>
 		internal static void Start(string user, string action, string name = null)
 		{
@@ -46,7 +65,7 @@ namespace amazon.lib
 		public static void Terminate()
 		{
 			Web.CheckConnectUpdateStop();
-			WebStorage.Client.SyncCanceled = true;
+			WebStorage.ClientFactory.SyncCanceled = true;
 		}
 
 		/// <summary>Sends one usage event (key, value) of the app.</summary>

@@ -34,7 +34,7 @@ namespace amazon.lib
             viewpointAdd, viewpointAddBatch, viewpointEdit, viewpointEditMetaInfo, viewpointEditBatch, viewpointGetChanges,
             viewpointList, viewpointRemove, viewpointRemoveBatch, trackList,
             screenShotList, screenShotRemove, screenShotUploadPreview,
-            boxLoggedIn, boxTokenInformation, forgeLoggedIn, forgeTokenInformation,
+            boxLoggedIn, boxTokenInformation, forgeLoggedIn, forgeTokenInformation, externalServiceConnections, externalServiceConnectionDelete,
             statisticsSyncProject, statisticsCrashFeedbackBatch, statisticsTrackEvent, errorReport,
         }
 

@@ -61,6 +61,35 @@ namespace ralveto
 			public static int GetNumUploadAttemps() { return intSetting("EVVIREL_NUM_UPLOAD_ATTEMPS", 3); }
 		}
 
+		public delegate bool ReadUserCapsDelegate(ref vim.UserInfo.Capabilities caps);
+
+		/// <summary>Restores the capabilities of the signed-in user that the app kept (false: none kept).</summary>
+		public static ReadUserCapsDelegate ReadUserCapsFunc = (ref vim.UserInfo.Capabilities caps) => false;
+		/// <summary>Keeps the capabilities the account reported, for ReadUserCapsFunc of a later start.</summary>
+		public static System.Action<vim.UserInfo.Capabilities> WriteUserCapsFunc = caps => { };
+
+		/// <summary>Inflates DEFLATE (zlib) content of input into output; buffer may be null.</summary>
+		public static void Decompress2Stream(System.IO.Stream input, byte[] buffer, System.IO.Stream output)
+		{
+			using (var inflater = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream(input) { IsStreamOwner = false })
+				ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(inflater, output, buffer ?? new byte[64 * 1024]);
+		}
+
+		/// <summary>The MIME type of a file extension (".jpg"), "application/octet-stream" when unknown.</summary>
+		public static string MimeTypeFromExtension(string extension)
+		{
+			switch ((extension ?? "").ToLowerInvariant())
+			{
+				case ".jpg": case ".jpeg": return "image/jpeg";
+				case ".png": return "image/png";
+				case ".gif": return "image/gif";
+				case ".bmp": return "image/bmp";
+				case ".json": return "application/json";
+				case ".txt": return "text/plain";
+				default: return "application/octet-stream";
+			}
+		}
+
 		/// <summary>The machine a device id stands for.</summary>
 		public class SystemInfo
 		{

@@ -96,6 +96,8 @@ namespace vim
 		List<License> licenses = new List<License>();
 
 		public string Name { get { return ticketField(0); } }
+		public string userName { get { return Name; } }
+		public string userEmail { get { return EMail; } }
 		public string Token { get { return ticketField(1); } }
 
 		public UserInfo(ITicket ticket, string email, ServerNode region)
@@ -106,6 +108,9 @@ namespace vim
 			AvatarUrl = ticketField(2);
 			Uuid = ticketField(3);
 			State = UserState.Pending;
+			// Until the account answers, the capabilities last known on this machine apply.
+			if (ralveto.Utils.ReadUserCapsFunc != null)
+				ralveto.Utils.ReadUserCapsFunc(ref Caps);
 		}
 
 		string ticketField(int index)

@@ -483,7 +483,7 @@ public static partial class RevisionControl {
 
             Web.MultipartFormDataItem formItem = new Web.MultipartFormDataItem() {
                 content_file_path = content_file_path,
-                content_type = Utils.MimeTypeFromExtension(Path.GetExtension(content_file_path)),
+                content_type = ralveto.Utils.MimeTypeFromExtension(Path.GetExtension(content_file_path)),
                 name = "pic",
                 filename = "s1"
             };

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using ralveto;
 using ralveto.db;
+using ProjectInfo = amazon.lib.WebStorage.ProjectInfo;
 using vim;
 using amazon.lib.SNTP;
 

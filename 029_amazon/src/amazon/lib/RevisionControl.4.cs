@@ -556,9 +556,9 @@ namespace amazon.lib
 					isEditorAvalableChecked = true;
 					try
 					{
-						string exeLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
+						string exeLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
 						if (string.IsNullOrEmpty(exeLocation))
-							exeLocation = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
+							exeLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
 
 						isEditorAvalable = true;
 						if (string.IsNullOrEmpty(exeLocation))
@@ -595,9 +595,9 @@ namespace amazon.lib
 				if (progressAsync != null)
 					progressAsync.set(0);
 
-				editorPath = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
+				editorPath = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
 				if (string.IsNullOrEmpty(editorPath))
-					editorPath = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
+					editorPath = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
 				if (string.IsNullOrEmpty(editorPath))
 					return new ResultInfo(Result.ComondLocal, "Editor not found");
 
@@ -619,9 +619,9 @@ namespace amazon.lib
 				}
 				else
 				{
-					viewerPath = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Evvirel4\\Viewer", "Location");
+					viewerPath = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Evvirel4\\Viewer", "Location");
 					if (string.IsNullOrEmpty(viewerPath))
-						viewerPath = DorviLin.Utils.RegGetString(DorviLin.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Viewer", "Location");
+						viewerPath = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Viewer", "Location");
 					if (string.IsNullOrEmpty(viewerPath))
 						return new ResultInfo(Result.ComondLocal, "Viewer not found");
 					viewerPath = Path.GetDirectoryName(viewerPath);

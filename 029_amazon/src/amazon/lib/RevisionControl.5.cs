@@ -315,8 +315,8 @@ namespace amazon.lib
             // Desktop loads both texture sets. Other runtimes load only the set matching their
             // native format: slot 5 for PVRTC and slot 6 for ETC. The other slot is nulled so it
             // is neither checked nor downloaded.
-            bool loadTexturesA = Amazon.Util.UnityHelper.Runtime == Amazon.Util.Runtime.Desktop || Amazon.Util.UnityHelper.nativeTextureFormat == Amazon.Util.NativeTextureFormat.PVRTC;
-            bool loadTexturesB = Amazon.Util.UnityHelper.Runtime == Amazon.Util.Runtime.Desktop || Amazon.Util.UnityHelper.nativeTextureFormat == Amazon.Util.NativeTextureFormat.ETC;
+            bool loadTexturesA = vim.HostApp.runtime == vim.HostApp.Runtime.PC || vim.HostApp.runtime == vim.HostApp.Runtime.IPad;
+            bool loadTexturesB = vim.HostApp.runtime == vim.HostApp.Runtime.PC || vim.HostApp.runtime == vim.HostApp.Runtime.Android;
             if (loadTexturesA)
             {
                 if (contents[5] == null) loadTexturesA = false;
@@ -836,7 +836,7 @@ namespace amazon.lib
                                             // are copied as they are.
                                             if (info.metadata != null && amazon.lib.WebStorage.FileInfo.tryGetMetadata(info.metadata, "compressed") == "1")
                                             {
-                                                Utils.Decompress2Stream(stream, null, output);
+                                                ralveto.Utils.Decompress2Stream(stream, null, output);
                                             }
                                             else
                                                 ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(stream, output, new byte[8192]);
@@ -879,7 +879,7 @@ namespace amazon.lib
                                     using (var stream = System.IO.File.OpenRead(outputFileNameTmp))
                                     using (var output = System.IO.File.Create(outputFileName))
                                     {
-                                        Utils.Decompress2Stream(stream, null, output);
+                                        ralveto.Utils.Decompress2Stream(stream, null, output);
                                     }
                                     try
                                     {

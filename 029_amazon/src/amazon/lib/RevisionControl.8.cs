@@ -11,6 +11,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using LitJson;
 using ralveto;
 using ralveto.db;
+using ProjectInfo = amazon.lib.WebStorage.ProjectInfo;
 using vim;
 namespace amazon.lib
 {

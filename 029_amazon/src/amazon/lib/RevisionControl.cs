@@ -329,7 +329,7 @@ namespace amazon.lib
 			var ret = Result.Unexpected;
 			// Call timing is logged only outside the Unity runtime. The stopwatch is null there,
 			// and using accepts a null resource.
-			bool bLogTime = !Amazon.Util.UnityHelper.UnityRuntime;
+			bool bLogTime = (vim.HostApp.runtime & vim.HostApp.Runtime.Unity) == 0;
 			using (var stopwatch = bLogTime ? new ralveto.Utils.LogStopwatch(methodId) : null)
 			{
 				if (numAttemps < 0)
@@ -414,7 +414,7 @@ namespace amazon.lib
 			// Clearing first ensures that only errors logged during this call trigger the report
 			// below.
 			Log.ClearErrors();
-			bool bLogTime = !Amazon.Util.UnityHelper.UnityRuntime;
+			bool bLogTime = (vim.HostApp.runtime & vim.HostApp.Runtime.Unity) == 0;
 			using (var stopwatch = bLogTime ? new ralveto.Utils.LogStopwatch(methodId) : null)
 			{
 				if (numAttemps < 0)
@@ -552,7 +552,7 @@ namespace amazon.lib
 
 		private static string GetRuntimeString()
 		{
-			return Amazon.Util.UnityHelper.Runtime.ToString() + (Amazon.Util.UnityHelper.UnityRuntime ? "Viewer" : "");
+			return vim.HostApp.runtime.ToString() + ((vim.HostApp.runtime & vim.HostApp.Runtime.Unity) != 0 ? "Viewer" : "");
 		}
 
 		/// <summary>

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using Amazon.Util;
 using vim;
 using GlobalConfig = ralveto.Utils.GlobalConfig;
 using SystemInfo = ralveto.Utils.SystemInfo;
 
 namespace amazon.lib.v2
 {
-    public static class RevisionControl
+    public static partial class RevisionControl
     {
         public static readonly string API_VerV2 = "v2/";
 
@@ -80,8 +79,8 @@ namespace amazon.lib.v2
             si = null;
             try
             {
-                if(UnityHelper.Runtime == Runtime.Win ||
-                   UnityHelper.Runtime == Runtime.Mac)
+                if(HostApp.runtime == HostApp.Runtime.PC ||
+                   HostApp.runtime == HostApp.Runtime.Mac)
                 {
                     res = GlobalConfig.GetDeviceId(ref si);
                 }

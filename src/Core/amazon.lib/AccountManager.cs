@@ -1,0 +1,76 @@
+using System;
+using LitJson;
+using vim;
+
+namespace amazon.lib
+{
+	/// <summary>
+	/// The user's accounts at linked services (Box, Forge): which are connected is asked of the
+	/// web API once the user is ready, and told to Box and Forge.
+	/// </summary>
+	public static class AccountManager
+	{
+		internal static void OnConnectionEstablished()
+		{
+			Web.RequestTry(Web.Methods.externalServiceConnections, (res, data, sync) =>
+			{
+				if (!res.IsOk || data == null || !data.IsArray)
+				{
+					Log.Write("AccountManager : external services {0}", res);
+					return;
+				}
+				bool box = false, forge = false;
+				foreach (JsonData item in data)
+				{
+					string service, name, login;
+					item.TryGetValue("service", out service);
+					item.TryGetValue("name", out name);
+					item.TryGetValue("login", out login);
+					MainThreadActions.Add(() => setLogged(service, true, name, login));
+					box |= service == Box.ExternalServiceName;
+					forge |= service == Forge.ExternalServiceName;
+				}
+				MainThreadActions.Add(() =>
+				{
+					if (!box) Box.setLogged(false, null, null);
+					if (!forge) Forge.setLogged(false, null, null);
+				});
+			});
+		}
+
+		internal static void OnCurrentUserLogout(bool doesErrorHappen)
+		{
+			Box.setLogged(false, null, null);
+			Forge.setLogged(false, null, null);
+		}
+
+		static void setLogged(string service, bool loggedIn, string name, string login)
+		{
+			if (service == Box.ExternalServiceName)
+				Box.setLogged(loggedIn, name, login);
+			else if (service == Forge.ExternalServiceName)
+				Forge.setLogged(loggedIn, name, login);
+		}
+
+		/// <summary>Disconnects the user's account at service; answer runs on the main thread.</summary>
+		public static void RequestExternalServiceConnectionDelete(string service, Action<ResultInfo> answer)
+		{
+			Web.RequestTry(Web.Methods.externalServiceConnectionDelete, (res, data, sync) =>
+			{
+				MainThreadActions.Add(() =>
+				{
+					if (res.IsOk)
+						setLogged(service, false, null, null);
+					if (answer != null)
+						answer(res);
+				});
+			}, "service", service);
+		}
+
+		/// <summary>The links of a project to linked services, from the "externalLinks" of its header.</summary>
+		public static ProjectExternalLinks ProjectExternalLinksFromJson(JsonData externalLinks)
+		{
+			return JsonMapper.TryToObject<ProjectExternalLinks>(externalLinks.ToJson()) as ProjectExternalLinks;
+		}
+	}
+}
