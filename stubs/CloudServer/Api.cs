@@ -257,12 +257,13 @@ namespace CloudServer
             };
         }
 
-        /// <summary>A revision as projectGetRevisions lists it (the author by e-mail).</summary>
+        /// <summary>A revision as projectGetRevisions lists it (date as UTC text).</summary>
         static JObject revisionRow(Revision r)
         {
             return new JObject
             {
-                ["uuid"] = r.uuid, ["number"] = r.number, ["author"] = r.author, ["created"] = r.created, ["notes"] = r.notes,
+                ["uuid"] = r.uuid, ["number"] = r.number, ["author"] = new JObject { ["fullname"] = r.author, ["email"] = r.author },
+                ["created"] = DateTimeOffset.FromUnixTimeSeconds(r.created).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss"), ["notes"] = r.notes,
                 ["description"] = r.description, ["project_version"] = r.project_version, ["home_viewpoint_uuid"] = r.home_viewpoint_uuid,
             };
         }

@@ -156,14 +156,21 @@ namespace amazon.lib.db
     }
 
     /// <summary>
-    /// A committed revision as projectGetRevisions lists it; created is in Unix seconds.
+    /// A committed revision as projectGetRevisions lists it; created is a date text in UTC
+    /// ("yyyy-MM-dd HH:mm:ss"), author names who committed it.
     /// </summary>
     public class ProjectRevJson
     {
+        public class Author
+        {
+            public string fullname;
+            public string email;
+        }
+
         public string uuid;
         public int number;
-        public string author;
-        public long created;
+        public Author author;
+        public string created;
         public string notes;
         public string description;
         public string project_version;
@@ -171,11 +178,13 @@ namespace amazon.lib.db
 
         public ProjectRev get()
         {
+            DateTime date;
+            DateTime.TryParse(created, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out date);
             return new ProjectRev
             {
-                uuid = uuid, number = number, author = author, notes = notes, description = description,
-                project_version = project_version, home_viewpoint_uuid = home_viewpoint_uuid,
-                created = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(created).ToLocalTime(),
+                uuid = uuid, number = number, author = author == null ? null : author.email ?? author.fullname, notes = notes,
+                description = description, project_version = project_version, home_viewpoint_uuid = home_viewpoint_uuid,
+                created = date,
             };
         }
     }
