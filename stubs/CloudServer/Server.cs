@@ -117,8 +117,20 @@ namespace CloudServer
             thread.Start();
         }
 
+        S3Server s3;
+
+        /// <summary>Starts the S3-compatible content store (data folder's s3/) and gives clients its address.</summary>
+        public string StartS3()
+        {
+            s3 = new S3Server(Path.Combine(DataDir, "s3"), freePort());
+            s3.Start();
+            return S3Url = s3.Url;
+        }
+
         public void Dispose()
         {
+            if (s3 != null)
+                s3.Dispose();
             try { listener.Stop(); listener.Close(); } catch (Exception) { }
         }
 
