@@ -90,6 +90,16 @@ namespace CloudServer
             }
         }
 
+        /// <summary>Connects the user's account at a linked service ("box", "forge").</summary>
+        public void ConnectService(string email, string service)
+        {
+            lock (sync)
+            {
+                state.users[email.ToLowerInvariant()].services[service] = email;
+                save();
+            }
+        }
+
         /// <summary>The last code mailed to a user for two-factor sign-in.</summary>
         public string LastMailedCode(string email)
         {
@@ -107,8 +117,20 @@ namespace CloudServer
             thread.Start();
         }
 
+        S3Server s3;
+
+        /// <summary>Starts the S3-compatible content store (data folder's s3/) and gives clients its address.</summary>
+        public string StartS3()
+        {
+            s3 = new S3Server(Path.Combine(DataDir, "s3"), freePort());
+            s3.Start();
+            return S3Url = s3.Url;
+        }
+
         public void Dispose()
         {
+            if (s3 != null)
+                s3.Dispose();
             try { listener.Stop(); listener.Close(); } catch (Exception) { }
         }
 
