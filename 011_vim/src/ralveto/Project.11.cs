@@ -4,24 +4,14 @@ using System.Collections;
 using System.IO;
 using System.Data.Common;
 using System.Linq;
-using SimpleJSON;
-using C5;
-using Ionic.Zlib;
 using ICSharpCode.SharpZipLib.Zip;
 using SQLite;
 using amazon;
 using amazon.lib;
 using LitJson;
-using OpenTK;
-using vd;
-using vdb2;
 using ralveto;
 using vim;
-using vim_cs_api;
-using vim_cs_wifi;
 
-using OpenTKMatrix4 = OpenTK.Matrix4;
-using vim_cs_wifiMatrix4 = vim_cs_wifi.Matrix4;
 
 
 namespace ralveto {

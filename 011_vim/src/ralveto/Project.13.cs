@@ -13,7 +13,6 @@ using amazon;
 using amazon.lib;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
-using ralveto.cs;
 
 namespace ralveto
 {

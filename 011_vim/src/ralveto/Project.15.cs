@@ -28,7 +28,7 @@ namespace ralveto {
 								// current user. The email match ignores case.
 								if(!wa.IsEnable(Marker.OP.Append3d)) dbc.Delete<DocumentContent>(item.id);
 								else {
-									var _doc = dbc.Table<Document>().Where(row => row.id == item.document_id).FirstOrDefault();
+									var _doc = dbc.Table<db.Document>().Where(row => row.id == item.document_id).FirstOrDefault();
 									var prj = dbc.Table<ProjectRev>().Where(row => row.id == _doc.created_project_revision_id).FirstOrDefault();
 									if(!string.Equals(UserInfo.CurrentUserEMail,prj.author,StringComparison.InvariantCultureIgnoreCase)) dbc.Delete<DocumentContent>(item.id);
 								}
@@ -40,11 +40,11 @@ namespace ralveto {
 					// When the imported CAD brought no body, its editor settings and scene
 					// description are dropped as well.
 					if (query_imported_body == null || query_imported_body.Count() == 0) {
-						var settings = dbc.Table<Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type == ContentType.e_settings)).FirstOrDefault();
-						if (settings != null) dbc.Delete<Content>(settings.id);
+						var settings = dbc.Table<db.Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type == ContentType.e_settings)).FirstOrDefault();
+						if (settings != null) dbc.Delete<db.Content>(settings.id);
 
-						settings = dbc.Table<Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type == ContentType.scene_desc)).FirstOrDefault();
-						if (settings != null) dbc.Delete<Content>(settings.id);
+						settings = dbc.Table<db.Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type == ContentType.scene_desc)).FirstOrDefault();
+						if (settings != null) dbc.Delete<db.Content>(settings.id);
 					}
 
 					if(!wa.IsEnable(Marker.OP.EditViewpoints)) {
@@ -69,16 +69,16 @@ namespace ralveto {
 				}
 
 				// Viewer scene
-				var scene_def = dbc.Table<Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type == ContentType.v_scene_definition)).FirstOrDefault();
+				var scene_def = dbc.Table<db.Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type == ContentType.v_scene_definition)).FirstOrDefault();
 				if (scene_def != null) {
 					// Scene contents (types below v_scene_SIZE) are replaced as a whole set. All
 					// of the viewer's are deleted before the import's are moved, so no old scene
 					// pieces stay mixed in.
-					var query = dbc.Table<Content>().Where((row) => (row.project_revision_id == to.id) && (row.content_type < ContentType.v_scene_SIZE));
+					var query = dbc.Table<db.Content>().Where((row) => (row.project_revision_id == to.id) && (row.content_type < ContentType.v_scene_SIZE));
 					if (query != null)
-						foreach (var item in query) dbc.Delete<Content>(item.id);
+						foreach (var item in query) dbc.Delete<db.Content>(item.id);
 
-					var query2 = dbc.Table<Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type < ContentType.v_scene_SIZE));
+					var query2 = dbc.Table<db.Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type < ContentType.v_scene_SIZE));
 					foreach (var item in query2) {
 						item.project_revision_id = to.id;
 						dbc.Update(item);
@@ -96,26 +96,26 @@ namespace ralveto {
 
 				// The test is strictly greater, so a content typed exactly v_scene_SIZE is handled
 				// by neither loop.
-				var query3_ = dbc.Table<Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type > ContentType.v_scene_SIZE));
+				var query3_ = dbc.Table<db.Content>().Where((row) => (row.project_revision_id == from.id) && (row.content_type > ContentType.v_scene_SIZE));
 				if (query3_ != null) {
 					foreach (var item/*move item*/ in query3_) {
 						// An imported thumbnail is discarded whenever the viewer already has one,
 						// and never replaces it.
 						if (item.content_type == ContentType.thumb) {
 							if (thumb_to != null) {
-								dbc.Delete<Content>(item.id);
+								dbc.Delete<db.Content>(item.id);
 								continue;
 							}
 						}
-						var delItem = dbc.Table<Content>().Where((row) => (row.project_revision_id == to.id) && (row.content_type == item.content_type)).FirstOrDefault();
+						var delItem = dbc.Table<db.Content>().Where((row) => (row.project_revision_id == to.id) && (row.content_type == item.content_type)).FirstOrDefault();
 						if (delItem != null) {
 							// Same location means the same file, so the imported row is redundant.
 							// A different location replaces the viewer row of that type.
 							if (Utils.IsEquals(delItem.location, item.location)) {
-								dbc.Delete<Content>(item.id);
+								dbc.Delete<db.Content>(item.id);
 								continue;
 							}
-							dbc.Delete<Content>(delItem.id);
+							dbc.Delete<db.Content>(delItem.id);
 						}
 
 						item.project_revision_id = to.id;
@@ -136,7 +136,7 @@ namespace ralveto {
 				var query4 = dbc.Table<DocumentPartContent>().Where((row) => (row.project_revision_id == from.id) && (row.type == DocumentContentType.path) && (row.location == null));
 				if (query4 != null) {
 					foreach (var item in query4) {
-						var part = dbc.Table<DocumentPart>().Where((row) => row.id == item.document_part_id).First();
+						var part = dbc.Table<db.DocumentPart>().Where((row) => row.id == item.document_part_id).First();
 						addRemovedDocument(part.external_uuid);
 
 						var query5 = dbc.Table<DocumentPartContent>().Where((row) => (row.project_revision_id == from.id) && (row.type != DocumentContentType.path) && (row.document_part_id == item.document_part_id));
@@ -194,7 +194,7 @@ namespace ralveto {
 						{
 							// A document with no other content is still kept while any part refers
 							// to it. Otherwise the document and its marker row are both deleted.
-							var query12 = dbc.Table<DocumentPart>().Where((row) => (row.document_id == item.document_id));
+							var query12 = dbc.Table<db.DocumentPart>().Where((row) => (row.document_id == item.document_id));
 							if (query12 != null) haveOtherContent = query12.Count() > 0;
 							if (haveOtherContent)
 							{
@@ -233,7 +233,7 @@ namespace ralveto {
 						item.project_revision_id = to.id;
 						dbc.Update(item);
 
-						var _doc = dbc.Table<Document>().Where((row) => (row.id == item.document_id)).First();
+						var _doc = dbc.Table<db.Document>().Where((row) => (row.id == item.document_id)).First();
 						addChangedDocument(_doc.external_uuid);
 
 						if (item.location != null) {
@@ -251,7 +251,7 @@ namespace ralveto {
 					}
 				}
 
-				var query14 = dbc.Table<Document>().Where((row) => row.created_project_revision_id == from.id);
+				var query14 = dbc.Table<db.Document>().Where((row) => row.created_project_revision_id == from.id);
 				if (query14 != null)
 					foreach (var item in query14) { item.created_project_revision_id = to.id; dbc.Update(item); }
 
@@ -372,7 +372,7 @@ namespace ralveto {
 				var query16 = dbc.Table<DocumentPartContent>().Where((row) => (row.project_revision_id == from.id) && (row.type == DocumentContentType.body));
 				if (query16 != null) {
 					foreach (var item in query16) {
-						var part = dbc.Table<DocumentPart>().Where((row) => row.id == item.document_part_id).First();
+						var part = dbc.Table<db.DocumentPart>().Where((row) => row.id == item.document_part_id).First();
 						if (part.type == DocumentPartType.sheet)
 						{
 							var pathResp = wa.queryViewDocumentPartContent(item.document_part_id, DocumentContentType.path, to);
@@ -433,7 +433,7 @@ namespace ralveto {
 						item.project_revision_id = to.id;
 						dbc.Update(item);
 
-						var part = dbc.Table<DocumentPart>().Where((row) => (row.id == item.document_part_id)).First();
+						var part = dbc.Table<db.DocumentPart>().Where((row) => (row.id == item.document_part_id)).First();
 						addChangedDocument(part.external_uuid);
 
 						if (item.location != null) {
@@ -464,7 +464,7 @@ namespace ralveto {
 					}
 				}
 
-				var query18 = dbc.Table<DocumentPart>().Where((row) => row.created_project_revision_id == from.id);
+				var query18 = dbc.Table<db.DocumentPart>().Where((row) => row.created_project_revision_id == from.id);
 				if (query18 != null)
 					foreach (var item in query18) { item.created_project_revision_id = to.id; dbc.Update(item); }
 

@@ -170,7 +170,7 @@ namespace ralveto {
       get { return updateMonitor; }
     }
 
-    public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.ZipFile.UpdateEventHandler handler) { }
+    public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.UpdateEventHandler handler) { }
 
     public virtual String GetEntryName(string path, bool showLog) { return null; }
 

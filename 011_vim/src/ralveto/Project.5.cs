@@ -361,7 +361,7 @@ namespace ralveto
 			return all_content;
 		}
 
-		protected IContent createContent(Content dbContent)
+		protected IContent createContent(db.Content dbContent)
 		{
 			return createContent(dbContent.id, dbContent.content_type, dbContent.location, dbContent.project_revision_id, null);
 		}
@@ -546,7 +546,7 @@ namespace ralveto
 				ResultInfo ri = try_transaction_commit(delegate (SQLiteConnection dbc)
 				{
 					var cur = currentProjectRev;
-					var doc = dbc.Table<Document>().Where(row => row.id == id).First();
+					var doc = dbc.Table<db.Document>().Where(row => row.id == id).First();
 					bool exist_other_documentParts = false;
 
 

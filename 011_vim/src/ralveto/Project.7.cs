@@ -10,7 +10,6 @@ using ralveto.db;
 using amazon.lib;
 using Path = System.IO.Path;
 using System.Linq.Expressions;
-using amazon.core;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace ralveto
@@ -155,7 +154,7 @@ namespace ralveto
 			// The main revision is treated as read-only, so changes go only to a working branch.
 			if (CurrentProjectRevIsMain()) return new ResultInfo(Result.SQLError, "currentProjectRevIsMain", null);
 
-			var content = new Content
+			var content = new db.Content
 			{
 				uuid = Guid.NewGuid().ToString("N"),
 				project_revision_id = currentProjectRev.id,
@@ -180,7 +179,7 @@ namespace ralveto
 				var responce = queryContent(content.content_type);
 				if(responce != null && responce.location != null)
 				{
-					var rec_content = dbc.Table<Content>().Where(row => row.id == responce.content_id).First();
+					var rec_content = dbc.Table<db.Content>().Where(row => row.id == responce.content_id).First();
 					// A row is updated in place only if it belongs to the current revision. A row
 					// inherited from another revision is left alone, and a new row is inserted to
 					// override it.
@@ -616,7 +615,7 @@ namespace ralveto
 						dbc.CreateTable<ImportLocalSave>(CreateFlags.None);
 						foreach (var import in dbc.Table<ImportLocal>())
 						{
-							var doc = dbc.Table<Document>().Where(row => row.id == import.document_id).FirstOrDefault();
+							var doc = dbc.Table<db.Document>().Where(row => row.id == import.document_id).FirstOrDefault();
 							if (doc == null) continue;
 
 							var iSave = new ImportLocalSave { document_uuid = doc.uuid, location = import.location };
@@ -664,7 +663,7 @@ namespace ralveto
 				{
 					foreach (var iSave in dbc.Table<ImportLocalSave>())
 					{
-						var doc = dbc.Table<Document>().Where(row => row.uuid == iSave.document_uuid).FirstOrDefault();
+						var doc = dbc.Table<db.Document>().Where(row => row.uuid == iSave.document_uuid).FirstOrDefault();
 						if (doc == null) continue;
 
 						var import = dbc.Table<ImportLocal>().Where(row => row.document_id == doc.id).FirstOrDefault();

@@ -37,7 +37,7 @@ namespace ralveto
 
 			// The document gets fresh internal and external uuids; the external uuid is the key
 			// used for the documents cache.
-			doc = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
+			doc = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
 			path_content = new DocumentContent() { uuid = Guid.NewGuid().ToString("N"), project_revision_id = currentProjectRev.id, type = DocumentContentType.path, location = PathLocation.SerializeToBytes(new PathLocation() { items = path }) };
 
 			SSheet sheet_desc;
@@ -155,7 +155,7 @@ namespace ralveto
 
 			zenrovex_link = new ZENROVEXLink(this, zenrovex_provider, zenrovex_file_id, null);
 
-			doc = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
+			doc = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
 			path_content = new DocumentContent() { uuid = Guid.NewGuid().ToString("N"), project_revision_id = currentProjectRev.id, type = DocumentContentType.path, location = PathLocation.SerializeToBytes(new PathLocation() { items = path }) };
 
 			SSheet sheet_desc;
@@ -261,7 +261,7 @@ namespace ralveto
 					}
 					else
 					{
-						DocumentPart doc_part = new DocumentPart() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sheetDesc.guid, document_id = data.CurrentDocumentId, type = DocumentPartType.sheet, created_project_revision_id = currentProjectRev.id };
+						db.DocumentPart doc_part = new db.DocumentPart() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sheetDesc.guid, document_id = data.CurrentDocumentId, type = DocumentPartType.sheet, created_project_revision_id = currentProjectRev.id };
 						dbc.Insert(doc_part);
 						document_part_id = doc_part.id;
 					}
@@ -773,12 +773,12 @@ namespace ralveto
 					{
 						// Deletes every content type below v_scene_SIZE, so the viewer scene
 						// content types must stay numbered below that value.
-						var table = dbc.Table<Content>().Where(row => row.project_revision_id == rev.id && row.content_type < ContentType.v_scene_SIZE);
+						var table = dbc.Table<db.Content>().Where(row => row.project_revision_id == rev.id && row.content_type < ContentType.v_scene_SIZE);
 						if (table != null)
 						{
 							foreach ( var cont in table )
 							{
-								dbc.Delete<Content>(cont.id);
+								dbc.Delete<db.Content>(cont.id);
 							}
 						}
 
@@ -786,7 +786,7 @@ namespace ralveto
 						if (resp == null || resp.location == null)
 							return ResultInfo.Ok;
 					}
-					Content item = new Content()
+					db.Content item = new db.Content()
 					{
 						uuid = Guid.NewGuid().ToString("N"),
 						project_revision_id = rev.id,

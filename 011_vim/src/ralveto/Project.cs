@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 using SQLite;
 using LitJson;
@@ -916,7 +916,7 @@ namespace ralveto
 			int len;
 			while ((len = stream.Read( buf, 0, buf.Length )) > 0)
 			{
-				crcc.Update( buf, 0, len );
+				crcc.Update( new ArraySegment<byte>( buf, 0, len ) );
 			}
 
 			if (seekToZero && stream.CanSeek)

@@ -7,7 +7,6 @@ using SQLite;
 
 using ICSharpCode.SharpZipLib.Zip;
 
-using amazon.lib.svn;
 
 using amazon.lib;
 

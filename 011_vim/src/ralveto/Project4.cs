@@ -622,7 +622,7 @@ namespace ralveto
             if (CurrentProjectRevIsMain()) return null;
 
             //build content:
-            var doc = new Document()
+            var doc = new db.Document()
             {
                 uuid = Guid.NewGuid().ToString("N"),
                 external_uuid = Guid.NewGuid().ToString("N"),

@@ -33,7 +33,7 @@ namespace ralveto
                             if (project.currentProjectRev.branch_type == ProjectBranchType.import)
                             {
                                 // check first - this document is located in import?
-                                Document qDocument = dbc.Table<Document>().Where(row => row.id == document_id).FirstOrDefault();
+                                db.Document qDocument = dbc.Table<db.Document>().Where(row => row.id == document_id).FirstOrDefault();
                                 if (qDocument != null && qDocument.created_project_revision_id == project.currentProjectRev.id)
                                 {
                                     // A document created in the current import revision is written

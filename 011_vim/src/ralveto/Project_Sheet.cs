@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using SQLite;
 using ralveto.db;
-using ralveto.cs;
 using amazon;
 using amazon.lib;
 

@@ -234,7 +234,7 @@ namespace ralveto
 
             var res = try_transaction_rollback(dbc =>
             {
-                TableQuery<Content> contentsDbQuery = dbc.Table<Content>().Where(row => (row.project_revision_id == cur.id));
+                TableQuery<db.Content> contentsDbQuery = dbc.Table<db.Content>().Where(row => (row.project_revision_id == cur.id));
                 if (contentsDbQuery != null && contentsDbQuery.Count() > 0)
                     return ResultInfo.Ok;
 
@@ -319,12 +319,12 @@ namespace ralveto
 
             var res = try_transaction_commit(dbc =>
             {
-                TableQuery<Content> contentsDbQuery = dbc.Table<Content>().Where(row => (row.project_revision_id == cur.id));
+                TableQuery<db.Content> contentsDbQuery = dbc.Table<db.Content>().Where(row => (row.project_revision_id == cur.id));
                 if (contentsDbQuery != null)
                 {
                     foreach (var content in contentsDbQuery)
                     {
-                        dbc.Delete<Content>(content.id);
+                        dbc.Delete<db.Content>(content.id);
                     }
                 }
 
@@ -339,7 +339,7 @@ namespace ralveto
 
                 // Documents and parts are matched by the revision that created them, while
                 // contents match by the revision they belong to.
-                TableQuery<Document> documentsDbQuery = dbc.Table<Document>().Where(row => (row.created_project_revision_id == cur.id));
+                TableQuery<db.Document> documentsDbQuery = dbc.Table<db.Document>().Where(row => (row.created_project_revision_id == cur.id));
                 if (documentsDbQuery != null)
                 {
                     foreach (var doc in documentsDbQuery)
@@ -360,7 +360,7 @@ namespace ralveto
                     }
                 }
 
-                TableQuery<DocumentPart> documentPartsDbQuery = dbc.Table<DocumentPart>().Where(row => (row.created_project_revision_id == cur.id));
+                TableQuery<db.DocumentPart> documentPartsDbQuery = dbc.Table<db.DocumentPart>().Where(row => (row.created_project_revision_id == cur.id));
                 if (documentPartsDbQuery != null)
                 {
                     foreach (var doc in documentPartsDbQuery)

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using vim;
-using Utils = vim.Utils;
 
 namespace ralveto
 {
@@ -464,7 +463,7 @@ namespace ralveto
           {
             if (inputStream != null)
             {
-              var inputStreamReader = new StreamReader(inputStream, vim.Utils.EncodingUTF8);
+              var inputStreamReader = new StreamReader(inputStream, ralveto.Utils.EncodingUTF8);
               try
               {
                 // Malformed JSON leaves the empty object in place, so the rewritten settings then
@@ -505,7 +504,7 @@ namespace ralveto
           }
 
           var jsonStream = new MemoryStream();
-          var jw = new LitJson.JsonWriter(new StreamWriter(jsonStream, vim.Utils.EncodingUTF8));
+          var jw = new LitJson.JsonWriter(new StreamWriter(jsonStream, ralveto.Utils.EncodingUTF8));
           LitJson.JsonMapper.ToJson(projectSettingsData, jw);
           jw.TextWriter.Flush();
           proj.ReplaceFileInZIP(".jalrinex/settings", jsonStream, modtm, true);

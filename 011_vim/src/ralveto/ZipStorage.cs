@@ -108,7 +108,7 @@ namespace ralveto
         {
             ZipSize = zipStream == null ? 0 : zipStream.Length;
             if ( MemoryStorage ) {
-                if ( ZipSize == 0 && zFile != null ) ZipSize = zFile.BasedStreamLength;
+                if ( ZipSize == 0 && zFile != null ) ZipSize = zFile.BasedStreamLength();
                 return ZipSize;
             } else {
                 Console.WriteLine("before getZipSizeImpl, MemoryStorage: {0}", ZIPFilename);
@@ -156,14 +156,14 @@ namespace ralveto
         public bool IsEntryExist(string entryName)
         {
             if ( zFile == null ) return false;
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 return zFile.GetEntry(entryName) != null;
             }
         }
         public long GetEntrySize(string entryName)
         {
             if ( zFile == null ) return 0;
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 var ze = zFile.GetEntry(entryName);
                 return ze != null ? ze.Size : 0;
             }
@@ -172,7 +172,7 @@ namespace ralveto
         {
             crc = 0;
             if ( zFile == null ) return false;
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 var ze = zFile.GetEntry(entryName);
                 if ( ze == null ) return false;
                 crc = ze.Crc;
@@ -183,7 +183,7 @@ namespace ralveto
         {
             date = new DateTime();
             if ( zFile == null ) return false;
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 var ze = zFile.GetEntry(entryName);
                 if ( ze == null ) return false;
                 date = ze.DateTime;
@@ -202,7 +202,7 @@ namespace ralveto
             date = DateTime.Now;
             zcrc = 0;
             if ( zFile == null ) return null;
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 var ze = zFile.GetEntry(fileName);
                 if ( ze == null ) return null;
                 zcrc = ze.Crc;
@@ -230,7 +230,7 @@ namespace ralveto
             date = DateTime.Now;
             zcrc = 0;
             if ( zFile == null ) return null;
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 var ze = zFile.GetEntry(fileName);
                 if ( ze == null ) return null;
                 zcrc = ze.Crc;
@@ -253,7 +253,7 @@ namespace ralveto
         {
             date = DateTime.Now;
             if ( zFile == null ) return null;
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 var ze = zFile.GetEntry(fileName);
                 if ( ze == null ) return null;
                 // zcrc is a by-value parameter, so the crc assigned here never reaches the caller.
@@ -396,14 +396,14 @@ namespace ralveto
             } else if ( date == null && writeFunc == null ) return false;
 
             if ( date != null ) {
-                lock ( zFile.UpdateMonitor ) {
+                lock ( zFile.UpdateMonitor() ) {
                     if ( zFile.EntryFactory is ZipEntryFactory zefact ) {
                         zefact.Setting = ZipEntryFactory.TimeSetting.Fixed;
                         zefact.FixedDateTime = date.Value;
                     }
                 }
             }
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 // An existing entry is deleted and re-added under the same name; with only a date
                 // given, the timestamp is changed in place.
                 foreach ( ZipEntry e in zFile ) {
@@ -432,7 +432,7 @@ namespace ralveto
         public void ReplaceFileInZIP(string entryPath)  // for commit, not stream
         {
             string entryName = EntryName(zFile, entryPath);
-            lock ( zFile.UpdateMonitor ) {
+            lock ( zFile.UpdateMonitor() ) {
                 foreach ( ZipEntry e in zFile ) {
                     if ( e.Name == entryName ) {
                         zFile.TryBeginUpdate();
@@ -543,7 +543,7 @@ namespace ralveto
             {
                 get {
                     try {
-                        return zf.EntryByIndex(position);
+                        return zf[position];
                     } catch ( IndexOutOfRangeException ) {
                         // Reading Current before MoveNext or after the end throws
                         // InvalidOperationException, following the IEnumerator rules.
@@ -614,12 +614,12 @@ namespace ralveto
 
         public override object UpdateMonitor
         {
-            get { return zipManager.zipFile.UpdateMonitor; }
+            get { return zipManager.zipFile.UpdateMonitor(); }
         }
 
-        public override void AddUpdateEventHandler(ZipFile.UpdateEventHandler handler)
+        public override void AddUpdateEventHandler(UpdateEventHandler handler)
         {
-            zipManager.zipFile.updateEvent += handler;
+            zipManager.zipFile.AddUpdateEventHandler(handler);
         }
 
         public override string GetEntryName(string path, bool showLog)

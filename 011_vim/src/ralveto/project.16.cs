@@ -145,7 +145,7 @@ namespace ralveto {
 
                 // Every document row is visited, including ones created after rev. Their contents
                 // are removed or replaced one type at a time.
-                foreach(Document doc in dbc.Table<ralveto.db.Document>())
+                foreach(db.Document doc in dbc.Table<ralveto.db.Document>())
                 {
                     if (doc.type != DocumentType.cad)
                     {// cad 以外ならパスあるかチェックする
@@ -215,7 +215,7 @@ namespace ralveto {
 
                 // Parts follow the same rules as documents, without the cad exception. Any part
                 // whose path is missing at rev is skipped after its path is removed.
-                foreach (DocumentPart part in dbc.Table<ralveto.db.DocumentPart>())
+                foreach (db.DocumentPart part in dbc.Table<ralveto.db.DocumentPart>())
                 {
                     var path_res = queryViewDocumentPartContent(part.id, DocumentContentType.path, rev);
                     if (path_res == null || path_res.location == null)
@@ -436,7 +436,7 @@ namespace ralveto {
 
                     // First pass over local documents: decide which ones lost their path in the
                     // source.
-                    foreach (Document doc in dbc.Table<ralveto.db.Document>())
+                    foreach (db.Document doc in dbc.Table<ralveto.db.Document>())
                     {
                         // A document that is not cad gets a path-removal row here whenever it has
                         // a path. If the source still has it, the second pass adds its contents
@@ -590,10 +590,10 @@ namespace ralveto {
                                     // A source part is matched within the local document. A new
                                     // part row is created when none exists, and it is recorded
                                     // under cur.id.
-                                    var dbpart = dbc.Table<DocumentPart>().Where(row => row.document_id == doc.id && row.external_uuid == from_part.part_external_uuid).FirstOrDefault();
+                                    var dbpart = dbc.Table<db.DocumentPart>().Where(row => row.document_id == doc.id && row.external_uuid == from_part.part_external_uuid).FirstOrDefault();
                                     if(dbpart == null)
                                     {
-                                        dbpart = new DocumentPart()
+                                        dbpart = new db.DocumentPart()
                                         {
                                             uuid = System.Guid.NewGuid().ToString("N"),
                                             external_uuid = from_part.part_external_uuid,

@@ -4,7 +4,7 @@ using System;
 using System.IO;
 
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 using LitJson;
 
@@ -35,11 +35,11 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
         return null;
     }
 
-    static Vector3 fromViewerVimVector3(vim.Vector3 v)
+    static vim.Vector3 fromViewerVimVector3(vim.Vector3 v)
     {
         // X is negated to convert between the viewer's axis convention and the project's, for
         // position and for direction vectors alike.
-        return new Vector3(-v.x, v.y, v.z);
+        return new vim.Vector3(-v.x, v.y, v.z);
     }
 
     public bool refreshParamsCamposByViewpoint(vim.SViewPoint vp)
@@ -104,7 +104,7 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
                 // recorded in the file index.
                 bool needNewItem = isPreview;
                 
-                ICSharpCode.SharpZipLib.Checksums.Crc32 zipCrypto = null;
+                ICSharpCode.SharpZipLib.Checksum.Crc32 zipCrypto = null;
                 foreach (bool loopPreview in loops) {
                     // check exists
                     var entryPath = MakeItemPath(srcType, it.Id, loopPreview);
@@ -237,7 +237,7 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
             }
         } else {
             if (cache.sheets != null) {        
-                ICSharpCode.SharpZipLib.Checksums.Crc32 Crc = null;                                           
+                ICSharpCode.SharpZipLib.Checksum.Crc32 Crc = null;                                           
                 using (MemoryStream ms = new MemoryStream()) {
                     vim.SSheets.Serialize(ms, cache.sheets); // copy sheets & SheetDesc to .jalrinex/sheets
                     UpdateCRC(ref Crc, ms, true);

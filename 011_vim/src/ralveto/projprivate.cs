@@ -159,7 +159,7 @@ namespace ralveto {
                     // The overlay delta is read once for the whole loop. It sets the match window
                     // for _findMaxMatching and _findMinMatching.
                     double od = Prj4_overlayDelta;
-                    foreach (var doc in dbc.Table<Document>()) {
+                    foreach (var doc in dbc.Table<db.Document>()) {
                         // Unknown and CAD documents are not copied by this path.
                         if (doc.type == DocumentType.unknown || doc.type == DocumentType.cad) {
                             continue;
@@ -329,7 +329,7 @@ namespace ralveto {
         /// document can still be shown and found on disk. It scans content types 0 to 5 only.
         /// </summary>
         private void remove_editor_content(SQLiteConnection dbc) {
-            foreach (var doc in dbc.Table<Document>()) {
+            foreach (var doc in dbc.Table<db.Document>()) {
                 if (doc.type == DocumentType.cad) {
                     for (int dct = 0; dct < 6; ++dct) {
                         if (dct == (int)DocumentContentType.dxvim || dct == (int)DocumentContentType.path) {
@@ -429,7 +429,7 @@ namespace ralveto {
                                     dbc.Delete<Content>(resp.content_id);
                                 }
                                 else {
-                                    var content = dbc.Table<Content>().Where(row => row.id == resp.content_id).First();
+                                    var content = dbc.Table<db.Content>().Where(row => row.id == resp.content_id).First();
                                     content.project_revision_id = cur.id;
                                     dbc.Update(content);
                                     clearCloudFlag(createContent(content));
@@ -447,7 +447,7 @@ namespace ralveto {
                                 dbc.Delete<Content>(resp.content_id);
                             }
                             else {
-                                var content = dbc.Table<Content>().Where(row => row.id == resp.content_id).First();
+                                var content = dbc.Table<db.Content>().Where(row => row.id == resp.content_id).First();
                                 content.project_revision_id = cur.id;
                                 dbc.Update(content);
                                 clearCloudFlag(createContent(content));
@@ -456,13 +456,13 @@ namespace ralveto {
                     }
                     // Anything still tied to another revision is deleted here, so the project
                     // holds rows for cur only before the other revisions are removed.
-                    var contents = dbc.Table<Content>().Where(row => row.project_revision_id != cur.id);
+                    var contents = dbc.Table<db.Content>().Where(row => row.project_revision_id != cur.id);
                     if (contents != null) {
                         foreach (var item in contents) {
-                            dbc.Delete<Content>(item.id);
+                            dbc.Delete<db.Content>(item.id);
                         }
                     }
-                    foreach (DocumentPart doc_part in dbc.Table<DocumentPart>()) {
+                    foreach (db.DocumentPart doc_part in dbc.Table<db.DocumentPart>()) {
                         Responce resp = queryViewDocumentPartContent(doc_part.id, DocumentContentType.path);
                         // A part with no local path file is removed together with its own
                         // contents. The rest of its rows are caught by the sweep for other
@@ -500,7 +500,7 @@ namespace ralveto {
                             dbc.Delete<DocumentPartContent>(item.id);
                         }
                     }
-                    foreach (Document doc in dbc.Table<Document>()) {
+                    foreach (db.Document doc in dbc.Table<db.Document>()) {
                         Responce resp = queryViewDocumentContent(doc.id, DocumentContentType.path);
                         if (resp == null || resp.location == null) {
                             // A non-CAD document without a local file is always deleted. A CAD
@@ -508,7 +508,7 @@ namespace ralveto {
                             // In every case its local import records are removed.
                             bool l_must_be_deleted = doc.type != DocumentType.cad;
                             if (!l_must_be_deleted) {
-                                var remain_doc_part = dbc.Table<DocumentPart>().Where(row => row.document_id != doc.id).FirstOrDefault();
+                                var remain_doc_part = dbc.Table<db.DocumentPart>().Where(row => row.document_id != doc.id).FirstOrDefault();
                                 l_must_be_deleted = remain_doc_part == null;
                                 var loc_imports = dbc.Table<ImportLocal>().Where(row => row.document_id == doc.id);
                                 if (loc_imports != null) {
