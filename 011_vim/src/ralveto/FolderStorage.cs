@@ -154,6 +154,7 @@ namespace ralveto
             dbc.CreateTable<CloudFileFingerprint>(CreateFlags.None);
             dbc.CreateTable<CloudContent>(CreateFlags.None);
             dbc.CreateTable<ImportLocal>(CreateFlags.None);
+            dbc.CreateTable<ProjectInfo>(CreateFlags.None);
         }
 
         /// <summary>

@@ -855,7 +855,7 @@ namespace ralveto
 				// currentCad null.
 				set
 				{
-					var cads = prj.Prj4_GetCads(null as Document);
+					var cads = prj.Prj4_GetCads(null as ProjectRev);
 					currentCad = cads == null ? null : cads.Find(c => c.id == value);
 					Log.Write("setting CurrentDocumentId : {0} cads, cad with id='{1}' {2} found", cads == null ? 0 : cads.Count, value, currentCad == null ? "not" : "");
 					if (currentCad != null)

@@ -335,7 +335,7 @@ namespace ralveto
                         // looks never uploaded and is sent again; other flag bits are kept.
                         n.cloud_hash = 0;
                         n.cloud_size = 0;
-                        n.cloud_flags &= ~(int)vim.Item.Flag.Uploaded;
+                        n.cloud_flags &= ~(int)vim.ItemLocation.Flags.CLOUD_EXIST;
                         // The modified location is written back explicitly; changing n alone is
                         // not relied on to update the content.
                         cnt.UpdateLocation(j, n);

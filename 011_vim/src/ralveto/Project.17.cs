@@ -139,7 +139,7 @@ namespace ralveto {
     }
   }
 
-  public class ProjectEntry {
+  public partial class ProjectEntry {
     public string Name;
     public long Crc;
     public bool IsFile;

@@ -144,6 +144,9 @@ namespace ralveto
 
         public string revitFilePath;
         public bool incompleted;
+        public string mainSceneSourceId;       // CAD document the main scene was exported from
+        public List<string> sourceIdList;      // other CAD documents exported into this project
+        public bool needCommit;
 
 
         public string title;

@@ -140,7 +140,7 @@ namespace ralveto {
                 }
                 if(pp == null) return Ok;
 
-                Slot item = null;
+                vim.ProjectPrefsBlob.Slot item = null;
                 foreach(var slot in pp.slots) {
                     if(string.Equals(key, slot.key)) {
                         item = slot;
@@ -570,7 +570,7 @@ namespace ralveto {
             return
                       Path.Combine(
                           this.CurrentBranchFolderPath(),
-                          this.MakePath(Project.FileType.Sheets, ""));
+                          Project.MakePath(Project.FileType.Sheets, ""));
         }
 
         private void updateLocalParams() {

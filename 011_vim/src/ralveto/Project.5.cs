@@ -28,7 +28,7 @@ namespace ralveto
 
 		protected List<Responce> queryDocumentPartsRevision(DocumentPartType part_type, ProjectRev projectRev)
 		{
-			return query_try<List<Responce>>(
+			return query_try(
 				delegate(SQLiteConnection dbc)
 				{
 					// Reads content stored in exactly this revision, with no fallback to older
@@ -54,7 +54,7 @@ namespace ralveto
 		//----------------- public queryViewDocumentPartContent ------------
         public Responce queryViewDocumentPartContent(int part_id, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -81,7 +81,7 @@ namespace ralveto
 
         public Responce queryDocumentPartContent(int part_id, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -143,7 +143,7 @@ namespace ralveto
 
 		private Responce queryDocumentPartContent(string part_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -172,7 +172,7 @@ namespace ralveto
 
 		private Responce queryDocumentPartContentExternal(string part_external_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -201,7 +201,7 @@ namespace ralveto
 
 		private List<Responce> queryDocumentPartContentExternalList(string part_external_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<List<Responce>>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -236,7 +236,7 @@ namespace ralveto
 
 		private Responce queryDocumentPartContentExternal(int doc_id, string part_external_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;

@@ -22,7 +22,7 @@ namespace ralveto
 		/// </summary>
 		public Sheet AddSheet(List<string> path, string thumbPath, string sheetPath, DocumentContentSubType sub_type, int page_number, string page_ocr, int rotation, string revision, bool useHashCache = false)
 		{
-			Document doc;
+			db.Document doc;
 			DocumentContent path_content;
 			DocumentContent body_content;
 			Sheet sheet;
@@ -140,7 +140,7 @@ namespace ralveto
 		/// </summary>
 		public Sheet AddSheet(List<string> path, string thumbPath, string zenrovex_provider, string zenrovex_file_id, DocumentContentSubType sub_type, int page_number, string page_ocr, int rotation, string revision)
 		{
-			Document doc;
+			db.Document doc;
 			DocumentContent path_content;
 			DocumentContent body_content;
 			Sheet sheet;
@@ -381,11 +381,11 @@ namespace ralveto
 							Utils.UpdateItemLocation(sheet_location.items[tiles_idx], sheet_path_rel, CurrentBranchFolderPath(), false);
 						}
 
-						sheet_location.items[tiles_idx].cloud_flags = ItemLocationCloudFlags.downloaded;
+						sheet_location.items[tiles_idx].cloud_flags = (int)vim.ItemLocation.Flags.CLOUD_EXIST;
 
 						string tumb_path_rel = Utils.SafeMakeRelativePath(CurrentBranchFolderPath(), thumbPath);
 						sheet_location.items[preview_idx] = Utils.LocalItemLocation(tumb_path_rel, CurrentBranchFolderPath());
-						sheet_location.items[preview_idx].cloud_flags = ItemLocationCloudFlags.downloaded;
+						sheet_location.items[preview_idx].cloud_flags = (int)vim.ItemLocation.Flags.CLOUD_EXIST;
 					}
 					else
 					{

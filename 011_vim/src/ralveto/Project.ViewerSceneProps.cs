@@ -644,7 +644,7 @@ namespace ralveto
 					// Accessors are created over a single connection stored under key 0.
 					var dbData = viewerSceneProps.dbPropsConnections[0];
 
-					viewerSceneProps.getPropertiesHier(dbData, propDef, data, hier, ref total_data_length);
+					viewerSceneProps.getPropertiesHier(dbData, propDef, data, hier, ref total_data_length, viewerSceneProps.activeToken);
 
 					return data;
 				}

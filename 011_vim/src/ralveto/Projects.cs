@@ -263,7 +263,7 @@ namespace ralveto
 
                 // Without no_sync_vimed, in standalone or Unity hosts, a CAD path entry that
                 // exists locally and lacks cloud flag bit 2 counts as a change.
-                if (!no_sync_vimed && (HostApp.runtime == HostApp.Runtime.Standalone || HostApp.runtime == HostApp.Runtime.Unity))
+                if (!no_sync_vimed && (HostApp.runtime == HostApp.Runtime.PC || HostApp.runtime == HostApp.Runtime.Unity))
                 {
                     var documents = queryDocuments(DocumentType.cad, DocumentContentType.path, null);
                     if (documents != null)

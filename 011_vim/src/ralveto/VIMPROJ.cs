@@ -97,7 +97,7 @@ namespace ralveto
     {
       try
       {
-        using (var p = Project.Open(projectPath, null, true))
+        using (var p = Project.OpenZIP(projectPath))
         {
           revitFilePath = p.Params.revitFilePath;
           sourceIdList = p.Params.sourceIdList;
@@ -237,7 +237,7 @@ namespace ralveto
           {
             try
             {
-              using (var prj = Project.Open(m_toFilePath, null))
+              using (var prj = Project.OpenZIP(m_toFilePath))
               {
                 //--- rename
                 var p = prj.Params;
@@ -356,7 +356,7 @@ namespace ralveto
         }
         else
         {
-          using (var prj = Project.Create(m_toFilePath, null, FileAccess.ReadWrite))
+          using (var prj = Project.CreateZIP(m_toFilePath))
           {
             var p = prj.Params;
             p.revitFilePath = revitPath;

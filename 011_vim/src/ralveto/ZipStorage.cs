@@ -356,7 +356,7 @@ namespace ralveto
                 // as long; an empty name falls back to the derived name.
                 string entryName = entryNames == null || string.IsNullOrEmpty(entryNames[j]) ? EntryName(zFile, fileName) : entryNames[j];
                 j++;
-                zFile.Add(fileName, entryName, compressionMethod);
+                zFile.Add(new StaticDiskDataSource(fileName), entryName, compressionMethod);
             }
         }
 
@@ -437,13 +437,13 @@ namespace ralveto
                     if ( e.Name == entryName ) {
                         zFile.TryBeginUpdate();
                         zFile.Delete(e.Name);
-                        zFile.Add(entryPath, entryName, compressionMethod);
+                        zFile.Add(new StaticDiskDataSource(entryPath), entryName, compressionMethod);
                         return;
                     }
                 }
             }
             zFile.TryBeginUpdate();
-            zFile.Add(entryPath, entryName, compressionMethod);
+            zFile.Add(new StaticDiskDataSource(entryPath), entryName, compressionMethod);
         }
 
         public event Action<ZipFile> OnWriteToProject;

@@ -284,7 +284,7 @@ namespace ralveto {
         public ResultInfo Copy(Project from, int rev_number, ProjectBranchType fromType) {
             // First() throws before any transaction starts when the source revision does not
             // exist.
-            ralveto.db.ProjectRev from_rev = from.dbc.Table<ProjectRev>().Where(row => row.branch_type == fromType && row.number == rev_number).First();
+            ralveto.db.ProjectRev from_rev = from.sqliteConnection.Table<ProjectRev>().Where(row => row.branch_type == fromType && row.number == rev_number).First();
 
             // 現在のコンテンツ情報をリストアップしなおす
             var copy_contents = new List<IContent>();

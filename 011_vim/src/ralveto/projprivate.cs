@@ -1,6 +1,7 @@
 using amazon.lib;
 using ICSharpCode.SharpZipLib.Zip;
 using SQLite;
+using SQLite.Extensions;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -102,8 +103,8 @@ namespace ralveto {
                     rev.pdf_create_time = DateTime.MinValue;
                     rev.thumbnail_create_time = DateTime.MinValue;
                 });
-                var project = dbc.Table<Project>().First();
-                project.revision_id = cur.id;
+                var project = dbc.Table<ProjectProp>().Where(row => row.id == ProjectPropType.last_revision_id).First();
+                project.asInt = cur.id;
                 dbc.Update(project);
                 return ResultInfo.Ok;
             });
@@ -266,7 +267,7 @@ namespace ralveto {
                             revision_id = 0,
                             project_revision_id = cur.id,
                             type = DocumentContentType.path,
-                            stream = new amazon.lib.FileStream(filename, FileMode.OpenOrCreate)
+                            stream = new DocumentContent.FileStream(filename, FileMode.OpenOrCreate)
                         }, doc.type));
                     }
                 });
@@ -394,7 +395,7 @@ namespace ralveto {
                         if (loc != null) {
                             loc.cloud_hash = 0;
                             loc.cloud_size = 0;
-                            loc.cloud_flags &= ~(int)Project.ItemLocationFlags.IF_CLOUD;
+                            loc.cloud_flags &= ~(int)vim.ItemLocation.Flags.CLOUD_EXIST;
                             cnt.UpdateLocation(i, loc);
                         }
                     }
@@ -666,7 +667,7 @@ namespace ralveto {
                         if (loc != null) {
                             loc.cloud_hash = 0;
                             loc.cloud_size = 0;
-                            loc.cloud_flags &= ~(int)Project.ItemLocationFlags.IF_CLOUD;
+                            loc.cloud_flags &= ~(int)vim.ItemLocation.Flags.CLOUD_EXIST;
                             cnt.UpdateLocation(i, loc);
                         }
                     }
@@ -693,7 +694,7 @@ namespace ralveto {
                                                 if (loc != null) {
                                                     loc.cloud_hash = 0;
                                                     loc.cloud_size = 0;
-                                                    loc.cloud_flags &= ~(int)Project.ItemLocationFlags.IF_CLOUD;
+                                                    loc.cloud_flags &= ~(int)vim.ItemLocation.Flags.CLOUD_EXIST;
                                                     dcn.UpdateLocation(i, loc);
                                                 }
                                             }

@@ -2,7 +2,7 @@ using SQLite;
 
 namespace ralveto.db
 {
-    public class CloudContent
+    public partial class CloudContent
     {
         /// <summary>
         /// Keyed by hash, so there is one location per hash.

@@ -5,7 +5,7 @@ namespace ralveto.db
     /// <summary>
     /// A document; created_project_revision_id records the revision that first added it.
     /// </summary>
-    public class Document
+    public partial class Document
     {
         [PrimaryKey, AutoIncrement]
         public int id { get; set; }

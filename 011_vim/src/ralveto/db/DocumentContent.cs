@@ -5,7 +5,7 @@ namespace ralveto.db
     /// <summary>
     /// Content attached to a whole document, kept per revision.
     /// </summary>
-    public class DocumentContent
+    public partial class DocumentContent
     {
         [PrimaryKey, AutoIncrement]
         public int id { get; set; }

@@ -5,7 +5,7 @@ namespace ralveto.db
     /// <summary>
     /// Content attached to one document part, kept per revision.
     /// </summary>
-    public class DocumentPartContent
+    public partial class DocumentPartContent
     {
         [PrimaryKey, AutoIncrement]
         public int id { get; set; }

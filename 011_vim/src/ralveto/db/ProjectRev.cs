@@ -27,5 +27,10 @@ namespace ralveto.db
         public string project_version { get; set; }
 
         public string home_viewpoint_uuid { get; set; }
+
+        public int pdf_id { get; set; }
+        public string thumbnail { get; set; }
+        public DateTime pdf_create_time { get; set; }
+        public DateTime thumbnail_create_time { get; set; }
     }   
 }

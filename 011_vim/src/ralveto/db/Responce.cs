@@ -6,7 +6,7 @@ namespace ralveto.db
     /// Flat query result combining revision, document, part and content columns; it has no key
     /// attribute.
     /// </summary>
-    public class Responce
+    public partial class Responce
     {
         public int number { get; set; }
         public int project_revision_id { get; set; }

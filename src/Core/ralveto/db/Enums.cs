@@ -69,7 +69,8 @@ namespace ralveto.db
         import,
         props,
         rfa,
-        count
+        count,
+        SIZE = count
     }
 
     public enum DocumentContentSubType
