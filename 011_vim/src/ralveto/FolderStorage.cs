@@ -102,6 +102,17 @@ namespace ralveto
             return true;
         }
 
+        /// <summary>The file at path in the folder, with the CRC-32 of its bytes; null when there is none.</summary>
+        public override ProjectEntry GetEntry(string path)
+        {
+            string fullPath = EntryFullFileName(path);
+            if (!File.Exists(fullPath)) return null;
+            ICSharpCode.SharpZipLib.Checksum.Crc32 crc = null;
+            using (var stream = File.OpenRead(fullPath))
+                Project.UpdateCRC(ref crc, stream);
+            return new ProjectEntry() { Name = path, Crc = crc.Value, DateTime = File.GetLastWriteTime(fullPath), IsFile = true };
+        }
+
         public override bool IsEntryExist(string entryName)
         {
             return GetEntry(entryName) != null;

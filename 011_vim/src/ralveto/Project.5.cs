@@ -579,7 +579,7 @@ namespace ralveto
 					// nothing there breaks.
 					if (doc.created_project_revision_id == cur.id && exist_other_documentParts == false)
 					{
-						dbc.Delete<Document>(id);
+						dbc.Delete<db.Document>(id);
 						var contents = dbc.Table<DocumentContent>().Where(row => row.document_id == id && row.project_revision_id == cur.id);
 						if (contents != null)
 						{

@@ -727,6 +727,10 @@ namespace ralveto
 				storage = null;
 			}
 			storage = ZipStorage.Open( this );
+			ProjectEntry entries = storage == null ? null : storage.GetEntry( ProjectParams.EntriesFileName );
+			if (entries != null)
+				using (Stream stream = storage.OpenEntry( entries.Name ))
+					localParams = ProjectParams.Create( stream, entries.DateTime );
 		}
 
 

@@ -344,7 +344,7 @@ namespace ralveto
                 {
                     foreach (var doc in documentsDbQuery)
                     {
-                        dbc.Delete<Document>(doc.id);
+                        dbc.Delete<db.Document>(doc.id);
                     }
                 }
 
@@ -365,7 +365,7 @@ namespace ralveto
                 {
                     foreach (var doc in documentPartsDbQuery)
                     {
-                        dbc.Delete<DocumentPart>(doc.id);
+                        dbc.Delete<db.DocumentPart>(doc.id);
                     }
                 }
 

@@ -458,7 +458,7 @@ namespace ralveto
         try
         {
           DateTime modtm;
-          var projectSettingsData = new LitJson.JsonData() as dynamic;
+          var projectSettingsData = new LitJson.JsonData();
           using (var inputStream = proj.GetItemStream2(".jalrinex/settings", out modtm))
           {
             if (inputStream != null)
@@ -468,20 +468,20 @@ namespace ralveto
               {
                 // Malformed JSON leaves the empty object in place, so the rewritten settings then
                 // hold only the keys added below.
-                projectSettingsData = LitJson.JsonMapper.ToObject(inputStreamReader) as dynamic;
+                projectSettingsData = LitJson.JsonMapper.ToObject(inputStreamReader);
               }
               catch (LitJson.JsonException)
               { }
             }
           }
 
-          dynamic weatherSettings;
+          LitJson.JsonData weatherSettings;
           if (!projectSettingsData.TryGetValue("weather_settings", out weatherSettings))
           {
             weatherSettings = new LitJson.JsonData();
             projectSettingsData["weather_settings"] = weatherSettings;
           }
-          dynamic location;
+          LitJson.JsonData location;
           if (!weatherSettings.TryGetValue("SiteLocation", out location))
           {
             location = new LitJson.JsonData();
@@ -492,7 +492,7 @@ namespace ralveto
           location["Elevation"] = SiteLocation.Elevation;
           location["PlaceName"] = SiteLocation.PlaceName;
           {
-            dynamic settings;
+            LitJson.JsonData settings;
             // Measure units are written only when no "settings" section exists; an existing
             // section is left unchanged.
             if (!projectSettingsData.TryGetValue("settings", out settings))

@@ -418,7 +418,7 @@ namespace ralveto {
                         for (int dct = 0; dct < (int)ContentType.count; ++dct) {
                             var resp = queryContent((ContentType)dct);
                             if (resp != null && resp.project_revision_id == cur.id) {
-                                dbc.Delete<Content>(resp.content_id);
+                                dbc.Delete<db.Content>(resp.content_id);
                             }
                         }
                     }
@@ -427,7 +427,7 @@ namespace ralveto {
                             var resp = queryContent((ContentType)dct);
                             if (resp != null) {
                                 if (resp.location == null && resp.project_revision_id == cur.id) {
-                                    dbc.Delete<Content>(resp.content_id);
+                                    dbc.Delete<db.Content>(resp.content_id);
                                 }
                                 else {
                                     var content = dbc.Table<db.Content>().Where(row => row.id == resp.content_id).First();
@@ -445,7 +445,7 @@ namespace ralveto {
                         var resp = queryContent((ContentType)dct);
                         if (resp != null) {
                             if (resp.location == null && resp.project_revision_id == cur.id) {
-                                dbc.Delete<Content>(resp.content_id);
+                                dbc.Delete<db.Content>(resp.content_id);
                             }
                             else {
                                 var content = dbc.Table<db.Content>().Where(row => row.id == resp.content_id).First();
@@ -474,7 +474,7 @@ namespace ralveto {
                                 if (dresp != null && dresp.project_revision_id == cur.id)
                                     dbc.Delete<DocumentPartContent>(dresp.content_id);
                             }
-                            dbc.Delete<DocumentPart>(doc_part.id);
+                            dbc.Delete<db.DocumentPart>(doc_part.id);
                         }
                         else {
                             for (int dct = 0; dct < (int)DocumentContentType.count; ++dct) {
@@ -537,7 +537,7 @@ namespace ralveto {
                                 }
                             }
                             if (l_must_be_deleted) {
-                                dbc.Delete<Document>(doc.id);
+                                dbc.Delete<db.Document>(doc.id);
                             }
                             else {
                                 doc.created_project_revision_id = cur.id;
