@@ -57,7 +57,7 @@ namespace vimexp
          *  sourceId - optional for sheet and viewpoint naming.
          */
 
-        public static void SaveToProject( Project prj, IPlansExporter planeExp, String sourceId, bool overwrite )
+        public static void SaveToProject( ralveto.Project prj, IPlansExporter planeExp, String sourceId, bool overwrite )
         {
             // save viewpoints
             if ( planeExp.Viewpoints != null && prj != null )

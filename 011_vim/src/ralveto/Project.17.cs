@@ -86,6 +86,7 @@ namespace ralveto {
       Track = 2,
       Sound = 3,
       Sheet = 4,
+      TILE = Sheet,
 
       NumElems = 5,
     }

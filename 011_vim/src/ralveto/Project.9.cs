@@ -303,7 +303,9 @@ namespace ralveto
 			{
 				Regular,
 				Sync,
-				Link
+				Link,
+				User,
+				Unknown
 			}
 
 			public ZENROVEXLink(Project project, vim.ItemLocation loc)

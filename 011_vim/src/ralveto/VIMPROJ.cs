@@ -425,7 +425,7 @@ namespace ralveto
 
     private void SaveSheetsAndViewpoints(Project prj, IPlansExporter planeExp, string sourceId, bool overwrite)
     {
-      vim.SViewPoints.SaveToProject(prj, planeExp, sourceId, overwrite);
+      vimexp.SViewPoints.SaveToProject(prj, planeExp, sourceId, overwrite);
     }
 
     public void DeleteTempFiles()

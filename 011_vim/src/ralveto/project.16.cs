@@ -21,9 +21,9 @@ namespace ralveto {
         /// </summary>
         public ResultInfo
         Rollback(int rev_number) {
-            // All steps run in one transaction via try_transaction_rollback. A failing result or
+            // All steps run in one transaction via try_transaction_commit. A failing result or
             // exception part way through leaves no partial set of rows behind.
-            return this.try_transaction_rollback((dbc) =>
+            return this.try_transaction_commit((dbc) =>
             {
                 int last_revision_id;
                 // First() throws when no main-branch revision has this number. The throw happens

@@ -23,6 +23,7 @@ namespace ralveto.db
         scene_plane_top,
         scene_desc,
         e_settings,
+        eSettings = e_settings,
         p_settings,
         e_sky,
         e_watermark,

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ralveto;
+using ralveto.db;
+using Xunit;
+
+namespace Core.Tests.Projects
+{
+    // C1: local projects in folder storage, their revisions and branches.
+    public class ProjectTests
+    {
+        /// <summary>A new folder project with its viewer revision selected.</summary>
+        internal static Project NewProject(string dir, string name = "house")
+        {
+            var prj = Project.OpenOrCreate(Path.Combine(dir, name + ".vimproj"));
+            Assert.NotNull(prj.initProjectV4("House"));
+            prj.Prj4_selectViewerRevision();
+            return prj;
+        }
+
+        static List<string> CadPaths(Project prj) => prj.Prj4_GetCads().Select(c => string.Join("/", c.path)).OrderBy(s => s).ToList();
+
+        [Fact]
+        public void FolderProject_KeepsItsCadsAndTitleWhenReopened()
+        {
+            var dir = TestDir.Create();
+            using (var prj = NewProject(dir))
+            {
+                Assert.NotNull(prj.Prj4_AddCad(new List<string> { "Models", "house.rvt" }, "House model"));
+                prj.FlushAndSave();
+            }
+
+            using (var prj = Project.Open(Path.Combine(dir, "house.vimproj")))
+            {
+                prj.Prj4_selectViewerRevision();
+                Assert.Equal("House", prj.Params.title);
+                Assert.Equal(new[] { "Models/house.rvt" }, CadPaths(prj));
+            }
+            Assert.Null(Project.TryOpen(Path.Combine(dir, "none.vimproj")));
+        }
+
+        [Fact]
+        public void ImportBranch_MovesIntoTheViewerBranch()
+        {
+            var dir = TestDir.Create();
+            using (var prj = NewProject(dir))
+            {
+                prj.Prj4_AddCad(new List<string> { "Models", "house.rvt" });
+                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
+                var import = prj.currentProjectRev;
+                Assert.True(Directory.Exists(Path.Combine(prj.Prj4_FolderPath(), import.branch_folder)));
+                prj.Prj4_AddCad(new List<string> { "Models", "site.rvt" });
+
+                Assert.True(prj.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = import.id }).IsOk);
+
+                prj.Prj4_selectViewerRevision();
+                Assert.Equal(new[] { "Models/house.rvt", "Models/site.rvt" }, CadPaths(prj));
+                Assert.Null(prj.Prj4_findRevisionById(import.id));
+                Assert.False(Directory.Exists(Path.Combine(prj.Prj4_FolderPath(), import.branch_folder)));
+                // a revision that is not an import is refused
+                Assert.False(prj.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = prj.currentProjectRev.id }).IsOk);
+            }
+        }
+
+        [Fact]
+        public void DeleteBranches_DropsTheirRowsAndFoldersOnly()
+        {
+            var dir = TestDir.Create();
+            using (var prj = NewProject(dir))
+            {
+                prj.Prj4_AddCad(new List<string> { "Models", "house.rvt" });
+                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
+                string folder = Path.Combine(prj.Prj4_FolderPath(), prj.currentProjectRev.branch_folder);
+                prj.Prj4_AddCad(new List<string> { "Models", "draft.rvt" });
+
+                Assert.True(prj.DeleteBranches(ProjectBranchType.import));
+
+                Assert.False(Directory.Exists(folder));
+                Assert.Equal(0, prj.Prj4_QueryLastRevision(ProjectBranchType.import));
+                prj.Prj4_selectViewerRevision();
+                Assert.Equal(new[] { "Models/house.rvt" }, CadPaths(prj));
+            }
+        }
+
+        static byte[] Location(string file) =>
+            vim.ItemsLocation.SerializeToBytes(new vim.ItemsLocation { items = new List<vim.ItemLocation> { new vim.ItemLocation { file_name = file } } });
+
+        [Fact]
+        public void Rollback_BringsTheOlderMainRevisionIntoTheViewerBranch()
+        {
+            var dir = TestDir.Create();
+            using (var prj = NewProject(dir))
+            {
+                // Two main revisions as a cloud update leaves them: 2 replaced the items and the thumbnail.
+                var db = prj.sqliteConnection;
+                var first = new ProjectRev { uuid = "r1", branch_type = ProjectBranchType.main, number = 1, project_version = "v4.00" };
+                var second = new ProjectRev { uuid = "r2", branch_type = ProjectBranchType.main, number = 2, project_version = "v4.00" };
+                db.Insert(first);
+                db.Insert(second);
+                void Put(ProjectRev rev, ContentType type, string file) =>
+                    db.Insert(new Content { uuid = Guid.NewGuid().ToString("N"), content_type = type, location = Location(file), project_revision_id = rev.id });
+                Put(first, ContentType.v_scene_definition, "1.def");
+                Put(first, ContentType.v_scene_items, "1.items");
+                Put(first, ContentType.thumb, "1.png");
+                Put(second, ContentType.v_scene_definition, "2.def");
+                Put(second, ContentType.v_scene_items, "2.items");
+                Put(second, ContentType.thumb, "2.png");
+                db.Update(new ProjectProp { id = ProjectPropType.last_revision_id, asInt = second.id });
+                Assert.True(prj.UpdateViewerRevizionBranch(false));
+                prj.Prj4_selectViewerRevision();
+                Assert.Equal("2.items", prj.GetContent(ContentType.v_scene_items).GetLocation(0).file_name);
+
+                Assert.True(prj.Rollback(1).IsOk);
+
+                Assert.Equal("1.items", prj.GetContent(ContentType.v_scene_items).GetLocation(0).file_name);
+                Assert.Equal("1.png", prj.GetContent(ContentType.thumb).GetLocation(0).file_name);
+                Assert.False(prj.Rollback(7).IsOk);
+            }
+        }
+    }
+}
