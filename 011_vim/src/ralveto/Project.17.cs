@@ -86,6 +86,7 @@ namespace ralveto {
       Track = 2,
       Sound = 3,
       Sheet = 4,
+      TILE = Sheet,
 
       NumElems = 5,
     }
@@ -139,7 +140,7 @@ namespace ralveto {
     }
   }
 
-  public class ProjectEntry {
+  public partial class ProjectEntry {
     public string Name;
     public long Crc;
     public bool IsFile;
@@ -170,7 +171,7 @@ namespace ralveto {
       get { return updateMonitor; }
     }
 
-    public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.ZipFile.UpdateEventHandler handler) { }
+    public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.UpdateEventHandler handler) { }
 
     public virtual String GetEntryName(string path, bool showLog) { return null; }
 

@@ -28,7 +28,7 @@ namespace ralveto
 
 		protected List<Responce> queryDocumentPartsRevision(DocumentPartType part_type, ProjectRev projectRev)
 		{
-			return query_try<List<Responce>>(
+			return query_try(
 				delegate(SQLiteConnection dbc)
 				{
 					// Reads content stored in exactly this revision, with no fallback to older
@@ -54,7 +54,7 @@ namespace ralveto
 		//----------------- public queryViewDocumentPartContent ------------
         public Responce queryViewDocumentPartContent(int part_id, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -81,7 +81,7 @@ namespace ralveto
 
         public Responce queryDocumentPartContent(int part_id, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -143,7 +143,7 @@ namespace ralveto
 
 		private Responce queryDocumentPartContent(string part_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -172,7 +172,7 @@ namespace ralveto
 
 		private Responce queryDocumentPartContentExternal(string part_external_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -201,7 +201,7 @@ namespace ralveto
 
 		private List<Responce> queryDocumentPartContentExternalList(string part_external_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<List<Responce>>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -236,7 +236,7 @@ namespace ralveto
 
 		private Responce queryDocumentPartContentExternal(int doc_id, string part_external_uuid, DocumentContentType content_type, ProjectRev projectRev = null)
 		{
-			return query_try<Responce>(
+			return query_try(
 				delegate (SQLiteConnection dbc)
 				{
 					if (projectRev == null) projectRev = currentProjectRev;
@@ -361,7 +361,7 @@ namespace ralveto
 			return all_content;
 		}
 
-		protected IContent createContent(Content dbContent)
+		protected IContent createContent(db.Content dbContent)
 		{
 			return createContent(dbContent.id, dbContent.content_type, dbContent.location, dbContent.project_revision_id, null);
 		}
@@ -546,7 +546,7 @@ namespace ralveto
 				ResultInfo ri = try_transaction_commit(delegate (SQLiteConnection dbc)
 				{
 					var cur = currentProjectRev;
-					var doc = dbc.Table<Document>().Where(row => row.id == id).First();
+					var doc = dbc.Table<db.Document>().Where(row => row.id == id).First();
 					bool exist_other_documentParts = false;
 
 
@@ -579,7 +579,7 @@ namespace ralveto
 					// nothing there breaks.
 					if (doc.created_project_revision_id == cur.id && exist_other_documentParts == false)
 					{
-						dbc.Delete<Document>(id);
+						dbc.Delete<db.Document>(id);
 						var contents = dbc.Table<DocumentContent>().Where(row => row.document_id == id && row.project_revision_id == cur.id);
 						if (contents != null)
 						{

@@ -22,7 +22,7 @@ namespace ralveto
 		/// </summary>
 		public Sheet AddSheet(List<string> path, string thumbPath, string sheetPath, DocumentContentSubType sub_type, int page_number, string page_ocr, int rotation, string revision, bool useHashCache = false)
 		{
-			Document doc;
+			db.Document doc;
 			DocumentContent path_content;
 			DocumentContent body_content;
 			Sheet sheet;
@@ -37,7 +37,7 @@ namespace ralveto
 
 			// The document gets fresh internal and external uuids; the external uuid is the key
 			// used for the documents cache.
-			doc = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
+			doc = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
 			path_content = new DocumentContent() { uuid = Guid.NewGuid().ToString("N"), project_revision_id = currentProjectRev.id, type = DocumentContentType.path, location = PathLocation.SerializeToBytes(new PathLocation() { items = path }) };
 
 			SSheet sheet_desc;
@@ -140,7 +140,7 @@ namespace ralveto
 		/// </summary>
 		public Sheet AddSheet(List<string> path, string thumbPath, string zenrovex_provider, string zenrovex_file_id, DocumentContentSubType sub_type, int page_number, string page_ocr, int rotation, string revision)
 		{
-			Document doc;
+			db.Document doc;
 			DocumentContent path_content;
 			DocumentContent body_content;
 			Sheet sheet;
@@ -155,7 +155,7 @@ namespace ralveto
 
 			zenrovex_link = new ZENROVEXLink(this, zenrovex_provider, zenrovex_file_id, null);
 
-			doc = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
+			doc = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = Guid.NewGuid().ToString("N"), type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
 			path_content = new DocumentContent() { uuid = Guid.NewGuid().ToString("N"), project_revision_id = currentProjectRev.id, type = DocumentContentType.path, location = PathLocation.SerializeToBytes(new PathLocation() { items = path }) };
 
 			SSheet sheet_desc;
@@ -261,7 +261,7 @@ namespace ralveto
 					}
 					else
 					{
-						DocumentPart doc_part = new DocumentPart() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sheetDesc.guid, document_id = data.CurrentDocumentId, type = DocumentPartType.sheet, created_project_revision_id = currentProjectRev.id };
+						db.DocumentPart doc_part = new db.DocumentPart() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sheetDesc.guid, document_id = data.CurrentDocumentId, type = DocumentPartType.sheet, created_project_revision_id = currentProjectRev.id };
 						dbc.Insert(doc_part);
 						document_part_id = doc_part.id;
 					}
@@ -381,11 +381,11 @@ namespace ralveto
 							Utils.UpdateItemLocation(sheet_location.items[tiles_idx], sheet_path_rel, CurrentBranchFolderPath(), false);
 						}
 
-						sheet_location.items[tiles_idx].cloud_flags = ItemLocationCloudFlags.downloaded;
+						sheet_location.items[tiles_idx].cloud_flags = (int)vim.ItemLocation.Flags.CLOUD_EXIST;
 
 						string tumb_path_rel = Utils.SafeMakeRelativePath(CurrentBranchFolderPath(), thumbPath);
 						sheet_location.items[preview_idx] = Utils.LocalItemLocation(tumb_path_rel, CurrentBranchFolderPath());
-						sheet_location.items[preview_idx].cloud_flags = ItemLocationCloudFlags.downloaded;
+						sheet_location.items[preview_idx].cloud_flags = (int)vim.ItemLocation.Flags.CLOUD_EXIST;
 					}
 					else
 					{
@@ -773,12 +773,12 @@ namespace ralveto
 					{
 						// Deletes every content type below v_scene_SIZE, so the viewer scene
 						// content types must stay numbered below that value.
-						var table = dbc.Table<Content>().Where(row => row.project_revision_id == rev.id && row.content_type < ContentType.v_scene_SIZE);
+						var table = dbc.Table<db.Content>().Where(row => row.project_revision_id == rev.id && row.content_type < ContentType.v_scene_SIZE);
 						if (table != null)
 						{
 							foreach ( var cont in table )
 							{
-								dbc.Delete<Content>(cont.id);
+								dbc.Delete<db.Content>(cont.id);
 							}
 						}
 
@@ -786,7 +786,7 @@ namespace ralveto
 						if (resp == null || resp.location == null)
 							return ResultInfo.Ok;
 					}
-					Content item = new Content()
+					db.Content item = new db.Content()
 					{
 						uuid = Guid.NewGuid().ToString("N"),
 						project_revision_id = rev.id,

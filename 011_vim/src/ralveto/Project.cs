@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 using SQLite;
 using LitJson;
@@ -727,6 +727,10 @@ namespace ralveto
 				storage = null;
 			}
 			storage = ZipStorage.Open( this );
+			ProjectEntry entries = storage == null ? null : storage.GetEntry( ProjectParams.EntriesFileName );
+			if (entries != null)
+				using (Stream stream = storage.OpenEntry( entries.Name ))
+					localParams = ProjectParams.Create( stream, entries.DateTime );
 		}
 
 
@@ -916,7 +920,7 @@ namespace ralveto
 			int len;
 			while ((len = stream.Read( buf, 0, buf.Length )) > 0)
 			{
-				crcc.Update( buf, 0, len );
+				crcc.Update( new ArraySegment<byte>( buf, 0, len ) );
 			}
 
 			if (seekToZero && stream.CanSeek)

@@ -234,7 +234,7 @@ namespace ralveto
 
             var res = try_transaction_rollback(dbc =>
             {
-                TableQuery<Content> contentsDbQuery = dbc.Table<Content>().Where(row => (row.project_revision_id == cur.id));
+                TableQuery<db.Content> contentsDbQuery = dbc.Table<db.Content>().Where(row => (row.project_revision_id == cur.id));
                 if (contentsDbQuery != null && contentsDbQuery.Count() > 0)
                     return ResultInfo.Ok;
 
@@ -263,7 +263,7 @@ namespace ralveto
 
                 // Without no_sync_vimed, in standalone or Unity hosts, a CAD path entry that
                 // exists locally and lacks cloud flag bit 2 counts as a change.
-                if (!no_sync_vimed && (HostApp.runtime == HostApp.Runtime.Standalone || HostApp.runtime == HostApp.Runtime.Unity))
+                if (!no_sync_vimed && (HostApp.runtime == HostApp.Runtime.PC || HostApp.runtime == HostApp.Runtime.Unity))
                 {
                     var documents = queryDocuments(DocumentType.cad, DocumentContentType.path, null);
                     if (documents != null)
@@ -319,12 +319,12 @@ namespace ralveto
 
             var res = try_transaction_commit(dbc =>
             {
-                TableQuery<Content> contentsDbQuery = dbc.Table<Content>().Where(row => (row.project_revision_id == cur.id));
+                TableQuery<db.Content> contentsDbQuery = dbc.Table<db.Content>().Where(row => (row.project_revision_id == cur.id));
                 if (contentsDbQuery != null)
                 {
                     foreach (var content in contentsDbQuery)
                     {
-                        dbc.Delete<Content>(content.id);
+                        dbc.Delete<db.Content>(content.id);
                     }
                 }
 
@@ -339,12 +339,12 @@ namespace ralveto
 
                 // Documents and parts are matched by the revision that created them, while
                 // contents match by the revision they belong to.
-                TableQuery<Document> documentsDbQuery = dbc.Table<Document>().Where(row => (row.created_project_revision_id == cur.id));
+                TableQuery<db.Document> documentsDbQuery = dbc.Table<db.Document>().Where(row => (row.created_project_revision_id == cur.id));
                 if (documentsDbQuery != null)
                 {
                     foreach (var doc in documentsDbQuery)
                     {
-                        dbc.Delete<Document>(doc.id);
+                        dbc.Delete<db.Document>(doc.id);
                     }
                 }
 
@@ -360,12 +360,12 @@ namespace ralveto
                     }
                 }
 
-                TableQuery<DocumentPart> documentPartsDbQuery = dbc.Table<DocumentPart>().Where(row => (row.created_project_revision_id == cur.id));
+                TableQuery<db.DocumentPart> documentPartsDbQuery = dbc.Table<db.DocumentPart>().Where(row => (row.created_project_revision_id == cur.id));
                 if (documentPartsDbQuery != null)
                 {
                     foreach (var doc in documentPartsDbQuery)
                     {
-                        dbc.Delete<DocumentPart>(doc.id);
+                        dbc.Delete<db.DocumentPart>(doc.id);
                     }
                 }
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using vim;
-using Utils = vim.Utils;
 
 namespace ralveto
 {
@@ -98,7 +97,7 @@ namespace ralveto
     {
       try
       {
-        using (var p = Project.Open(projectPath, null, true))
+        using (var p = Project.OpenZIP(projectPath))
         {
           revitFilePath = p.Params.revitFilePath;
           sourceIdList = p.Params.sourceIdList;
@@ -238,7 +237,7 @@ namespace ralveto
           {
             try
             {
-              using (var prj = Project.Open(m_toFilePath, null))
+              using (var prj = Project.OpenZIP(m_toFilePath))
               {
                 //--- rename
                 var p = prj.Params;
@@ -357,7 +356,7 @@ namespace ralveto
         }
         else
         {
-          using (var prj = Project.Create(m_toFilePath, null, FileAccess.ReadWrite))
+          using (var prj = Project.CreateZIP(m_toFilePath))
           {
             var p = prj.Params;
             p.revitFilePath = revitPath;
@@ -426,7 +425,7 @@ namespace ralveto
 
     private void SaveSheetsAndViewpoints(Project prj, IPlansExporter planeExp, string sourceId, bool overwrite)
     {
-      vim.SViewPoints.SaveToProject(prj, planeExp, sourceId, overwrite);
+      vimexp.SViewPoints.SaveToProject(prj, planeExp, sourceId, overwrite);
     }
 
     public void DeleteTempFiles()
@@ -459,30 +458,30 @@ namespace ralveto
         try
         {
           DateTime modtm;
-          var projectSettingsData = new LitJson.JsonData() as dynamic;
+          var projectSettingsData = new LitJson.JsonData();
           using (var inputStream = proj.GetItemStream2(".jalrinex/settings", out modtm))
           {
             if (inputStream != null)
             {
-              var inputStreamReader = new StreamReader(inputStream, vim.Utils.EncodingUTF8);
+              var inputStreamReader = new StreamReader(inputStream, ralveto.Utils.EncodingUTF8);
               try
               {
                 // Malformed JSON leaves the empty object in place, so the rewritten settings then
                 // hold only the keys added below.
-                projectSettingsData = LitJson.JsonMapper.ToObject(inputStreamReader) as dynamic;
+                projectSettingsData = LitJson.JsonMapper.ToObject(inputStreamReader);
               }
               catch (LitJson.JsonException)
               { }
             }
           }
 
-          dynamic weatherSettings;
+          LitJson.JsonData weatherSettings;
           if (!projectSettingsData.TryGetValue("weather_settings", out weatherSettings))
           {
             weatherSettings = new LitJson.JsonData();
             projectSettingsData["weather_settings"] = weatherSettings;
           }
-          dynamic location;
+          LitJson.JsonData location;
           if (!weatherSettings.TryGetValue("SiteLocation", out location))
           {
             location = new LitJson.JsonData();
@@ -493,7 +492,7 @@ namespace ralveto
           location["Elevation"] = SiteLocation.Elevation;
           location["PlaceName"] = SiteLocation.PlaceName;
           {
-            dynamic settings;
+            LitJson.JsonData settings;
             // Measure units are written only when no "settings" section exists; an existing
             // section is left unchanged.
             if (!projectSettingsData.TryGetValue("settings", out settings))
@@ -505,7 +504,7 @@ namespace ralveto
           }
 
           var jsonStream = new MemoryStream();
-          var jw = new LitJson.JsonWriter(new StreamWriter(jsonStream, vim.Utils.EncodingUTF8));
+          var jw = new LitJson.JsonWriter(new StreamWriter(jsonStream, ralveto.Utils.EncodingUTF8));
           LitJson.JsonMapper.ToJson(projectSettingsData, jw);
           jw.TextWriter.Flush();
           proj.ReplaceFileInZIP(".jalrinex/settings", jsonStream, modtm, true);

@@ -21,9 +21,9 @@ namespace ralveto {
         /// </summary>
         public ResultInfo
         Rollback(int rev_number) {
-            // All steps run in one transaction via try_transaction_rollback. A failing result or
+            // All steps run in one transaction via try_transaction_commit. A failing result or
             // exception part way through leaves no partial set of rows behind.
-            return this.try_transaction_rollback((dbc) =>
+            return this.try_transaction_commit((dbc) =>
             {
                 int last_revision_id;
                 // First() throws when no main-branch revision has this number. The throw happens
@@ -145,7 +145,7 @@ namespace ralveto {
 
                 // Every document row is visited, including ones created after rev. Their contents
                 // are removed or replaced one type at a time.
-                foreach(Document doc in dbc.Table<ralveto.db.Document>())
+                foreach(db.Document doc in dbc.Table<ralveto.db.Document>())
                 {
                     if (doc.type != DocumentType.cad)
                     {// cad 以外ならパスあるかチェックする
@@ -215,7 +215,7 @@ namespace ralveto {
 
                 // Parts follow the same rules as documents, without the cad exception. Any part
                 // whose path is missing at rev is skipped after its path is removed.
-                foreach (DocumentPart part in dbc.Table<ralveto.db.DocumentPart>())
+                foreach (db.DocumentPart part in dbc.Table<ralveto.db.DocumentPart>())
                 {
                     var path_res = queryViewDocumentPartContent(part.id, DocumentContentType.path, rev);
                     if (path_res == null || path_res.location == null)
@@ -284,7 +284,7 @@ namespace ralveto {
         public ResultInfo Copy(Project from, int rev_number, ProjectBranchType fromType) {
             // First() throws before any transaction starts when the source revision does not
             // exist.
-            ralveto.db.ProjectRev from_rev = from.dbc.Table<ProjectRev>().Where(row => row.branch_type == fromType && row.number == rev_number).First();
+            ralveto.db.ProjectRev from_rev = from.sqliteConnection.Table<ProjectRev>().Where(row => row.branch_type == fromType && row.number == rev_number).First();
 
             // 現在のコンテンツ情報をリストアップしなおす
             var copy_contents = new List<IContent>();
@@ -436,7 +436,7 @@ namespace ralveto {
 
                     // First pass over local documents: decide which ones lost their path in the
                     // source.
-                    foreach (Document doc in dbc.Table<ralveto.db.Document>())
+                    foreach (db.Document doc in dbc.Table<ralveto.db.Document>())
                     {
                         // A document that is not cad gets a path-removal row here whenever it has
                         // a path. If the source still has it, the second pass adds its contents
@@ -590,10 +590,10 @@ namespace ralveto {
                                     // A source part is matched within the local document. A new
                                     // part row is created when none exists, and it is recorded
                                     // under cur.id.
-                                    var dbpart = dbc.Table<DocumentPart>().Where(row => row.document_id == doc.id && row.external_uuid == from_part.part_external_uuid).FirstOrDefault();
+                                    var dbpart = dbc.Table<db.DocumentPart>().Where(row => row.document_id == doc.id && row.external_uuid == from_part.part_external_uuid).FirstOrDefault();
                                     if(dbpart == null)
                                     {
-                                        dbpart = new DocumentPart()
+                                        dbpart = new db.DocumentPart()
                                         {
                                             uuid = System.Guid.NewGuid().ToString("N"),
                                             external_uuid = from_part.part_external_uuid,

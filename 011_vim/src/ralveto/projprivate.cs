@@ -1,6 +1,7 @@
 using amazon.lib;
 using ICSharpCode.SharpZipLib.Zip;
 using SQLite;
+using SQLite.Extensions;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -102,8 +103,8 @@ namespace ralveto {
                     rev.pdf_create_time = DateTime.MinValue;
                     rev.thumbnail_create_time = DateTime.MinValue;
                 });
-                var project = dbc.Table<Project>().First();
-                project.revision_id = cur.id;
+                var project = dbc.Table<ProjectProp>().Where(row => row.id == ProjectPropType.last_revision_id).First();
+                project.asInt = cur.id;
                 dbc.Update(project);
                 return ResultInfo.Ok;
             });
@@ -159,7 +160,7 @@ namespace ralveto {
                     // The overlay delta is read once for the whole loop. It sets the match window
                     // for _findMaxMatching and _findMinMatching.
                     double od = Prj4_overlayDelta;
-                    foreach (var doc in dbc.Table<Document>()) {
+                    foreach (var doc in dbc.Table<db.Document>()) {
                         // Unknown and CAD documents are not copied by this path.
                         if (doc.type == DocumentType.unknown || doc.type == DocumentType.cad) {
                             continue;
@@ -266,7 +267,7 @@ namespace ralveto {
                             revision_id = 0,
                             project_revision_id = cur.id,
                             type = DocumentContentType.path,
-                            stream = new amazon.lib.FileStream(filename, FileMode.OpenOrCreate)
+                            stream = new DocumentContent.FileStream(filename, FileMode.OpenOrCreate)
                         }, doc.type));
                     }
                 });
@@ -329,7 +330,7 @@ namespace ralveto {
         /// document can still be shown and found on disk. It scans content types 0 to 5 only.
         /// </summary>
         private void remove_editor_content(SQLiteConnection dbc) {
-            foreach (var doc in dbc.Table<Document>()) {
+            foreach (var doc in dbc.Table<db.Document>()) {
                 if (doc.type == DocumentType.cad) {
                     for (int dct = 0; dct < 6; ++dct) {
                         if (dct == (int)DocumentContentType.dxvim || dct == (int)DocumentContentType.path) {
@@ -394,7 +395,7 @@ namespace ralveto {
                         if (loc != null) {
                             loc.cloud_hash = 0;
                             loc.cloud_size = 0;
-                            loc.cloud_flags &= ~(int)Project.ItemLocationFlags.IF_CLOUD;
+                            loc.cloud_flags &= ~(int)vim.ItemLocation.Flags.CLOUD_EXIST;
                             cnt.UpdateLocation(i, loc);
                         }
                     }
@@ -417,7 +418,7 @@ namespace ralveto {
                         for (int dct = 0; dct < (int)ContentType.count; ++dct) {
                             var resp = queryContent((ContentType)dct);
                             if (resp != null && resp.project_revision_id == cur.id) {
-                                dbc.Delete<Content>(resp.content_id);
+                                dbc.Delete<db.Content>(resp.content_id);
                             }
                         }
                     }
@@ -426,10 +427,10 @@ namespace ralveto {
                             var resp = queryContent((ContentType)dct);
                             if (resp != null) {
                                 if (resp.location == null && resp.project_revision_id == cur.id) {
-                                    dbc.Delete<Content>(resp.content_id);
+                                    dbc.Delete<db.Content>(resp.content_id);
                                 }
                                 else {
-                                    var content = dbc.Table<Content>().Where(row => row.id == resp.content_id).First();
+                                    var content = dbc.Table<db.Content>().Where(row => row.id == resp.content_id).First();
                                     content.project_revision_id = cur.id;
                                     dbc.Update(content);
                                     clearCloudFlag(createContent(content));
@@ -444,10 +445,10 @@ namespace ralveto {
                         var resp = queryContent((ContentType)dct);
                         if (resp != null) {
                             if (resp.location == null && resp.project_revision_id == cur.id) {
-                                dbc.Delete<Content>(resp.content_id);
+                                dbc.Delete<db.Content>(resp.content_id);
                             }
                             else {
-                                var content = dbc.Table<Content>().Where(row => row.id == resp.content_id).First();
+                                var content = dbc.Table<db.Content>().Where(row => row.id == resp.content_id).First();
                                 content.project_revision_id = cur.id;
                                 dbc.Update(content);
                                 clearCloudFlag(createContent(content));
@@ -456,13 +457,13 @@ namespace ralveto {
                     }
                     // Anything still tied to another revision is deleted here, so the project
                     // holds rows for cur only before the other revisions are removed.
-                    var contents = dbc.Table<Content>().Where(row => row.project_revision_id != cur.id);
+                    var contents = dbc.Table<db.Content>().Where(row => row.project_revision_id != cur.id);
                     if (contents != null) {
                         foreach (var item in contents) {
-                            dbc.Delete<Content>(item.id);
+                            dbc.Delete<db.Content>(item.id);
                         }
                     }
-                    foreach (DocumentPart doc_part in dbc.Table<DocumentPart>()) {
+                    foreach (db.DocumentPart doc_part in dbc.Table<db.DocumentPart>()) {
                         Responce resp = queryViewDocumentPartContent(doc_part.id, DocumentContentType.path);
                         // A part with no local path file is removed together with its own
                         // contents. The rest of its rows are caught by the sweep for other
@@ -473,7 +474,7 @@ namespace ralveto {
                                 if (dresp != null && dresp.project_revision_id == cur.id)
                                     dbc.Delete<DocumentPartContent>(dresp.content_id);
                             }
-                            dbc.Delete<DocumentPart>(doc_part.id);
+                            dbc.Delete<db.DocumentPart>(doc_part.id);
                         }
                         else {
                             for (int dct = 0; dct < (int)DocumentContentType.count; ++dct) {
@@ -500,7 +501,7 @@ namespace ralveto {
                             dbc.Delete<DocumentPartContent>(item.id);
                         }
                     }
-                    foreach (Document doc in dbc.Table<Document>()) {
+                    foreach (db.Document doc in dbc.Table<db.Document>()) {
                         Responce resp = queryViewDocumentContent(doc.id, DocumentContentType.path);
                         if (resp == null || resp.location == null) {
                             // A non-CAD document without a local file is always deleted. A CAD
@@ -508,7 +509,7 @@ namespace ralveto {
                             // In every case its local import records are removed.
                             bool l_must_be_deleted = doc.type != DocumentType.cad;
                             if (!l_must_be_deleted) {
-                                var remain_doc_part = dbc.Table<DocumentPart>().Where(row => row.document_id != doc.id).FirstOrDefault();
+                                var remain_doc_part = dbc.Table<db.DocumentPart>().Where(row => row.document_id != doc.id).FirstOrDefault();
                                 l_must_be_deleted = remain_doc_part == null;
                                 var loc_imports = dbc.Table<ImportLocal>().Where(row => row.document_id == doc.id);
                                 if (loc_imports != null) {
@@ -536,7 +537,7 @@ namespace ralveto {
                                 }
                             }
                             if (l_must_be_deleted) {
-                                dbc.Delete<Document>(doc.id);
+                                dbc.Delete<db.Document>(doc.id);
                             }
                             else {
                                 doc.created_project_revision_id = cur.id;
@@ -666,7 +667,7 @@ namespace ralveto {
                         if (loc != null) {
                             loc.cloud_hash = 0;
                             loc.cloud_size = 0;
-                            loc.cloud_flags &= ~(int)Project.ItemLocationFlags.IF_CLOUD;
+                            loc.cloud_flags &= ~(int)vim.ItemLocation.Flags.CLOUD_EXIST;
                             cnt.UpdateLocation(i, loc);
                         }
                     }
@@ -693,7 +694,7 @@ namespace ralveto {
                                                 if (loc != null) {
                                                     loc.cloud_hash = 0;
                                                     loc.cloud_size = 0;
-                                                    loc.cloud_flags &= ~(int)Project.ItemLocationFlags.IF_CLOUD;
+                                                    loc.cloud_flags &= ~(int)vim.ItemLocation.Flags.CLOUD_EXIST;
                                                     dcn.UpdateLocation(i, loc);
                                                 }
                                             }

@@ -5,14 +5,17 @@ namespace vim
     /// <summary>Descriptions (key, value) of an object or sheet; ObjectDescripDataSerializer reads and writes it.</summary>
     public class ObjectDescripData
     {
-        public List<EntryStringString> descriptions;
+        public List<EntryStringString> descriptions { get; set; }
     }
 
-    /// <summary>A key and value; EntryStringStringSerializer reads and writes it. group is kept in memory only.</summary>
+    /// <summary>
+    /// A key and value; EntryStringStringSerializer reads and writes it. group is kept in memory
+    /// only. Properties, so that sqlite-net can fill them from a query.
+    /// </summary>
     public class EntryStringString
     {
-        public string key;
-        public string value;
-        public string group;
+        public string key { get; set; }
+        public string value { get; set; }
+        public string group { get; set; }
     }
 }
