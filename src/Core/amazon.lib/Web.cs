@@ -72,7 +72,7 @@ namespace amazon.lib
             var p = ProxySettings;
             if (p == null || !p.IsOn || string.IsNullOrEmpty(p.host))
                 return null;
-            var proxy = new WebProxy(p.host, p.port);
+            var proxy = new WebProxy(p.host, p.port) { BypassProxyOnLocal = p.BypassOnLocal };
             if (!string.IsNullOrEmpty(p.UserName))
                 proxy.Credentials = new NetworkCredential(p.UserName, p.Password);
             return proxy;

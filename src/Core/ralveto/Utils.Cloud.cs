@@ -14,6 +14,7 @@ namespace ralveto
 			public int port;
 			public string UserName;
 			public string Password;
+			public bool BypassOnLocal;
 		}
 
 		public static partial class GlobalConfig
