@@ -1,8 +1,7 @@
 // Stand-in for the APIs of the linked services that the client reaches through the cloud server's
 // address: Box ("box/2.0/...") serves the files under the data folder's box/ as folders, files and
 // versions (one version per file); a call needs the bearer token that boxTokenInformation hands out
-// to a user whose Box account is connected.
-// Forge ("forge/...") is not served: every call is answered 404.
+// to a user whose Box account is connected. Forge ("forge/...") is in Forge.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +19,11 @@ namespace CloudServer
 
         void serveLinked(HttpListenerContext ctx, string path)
         {
+            if (path.StartsWith("forge/"))
+            {
+                serveForge(ctx, path);
+                return;
+            }
             if (!path.StartsWith("box/2.0/"))
             {
                 send(ctx, HttpStatusCode.NotFound, new JObject { ["type"] = "error", ["message"] = "not served: " + path });
