@@ -1,16 +1,240 @@
+using System;
+using System.Collections.Generic;
+
 namespace amazon.lib.Notifier
 {
+    public enum ClientState { Disconnected, Connecting, Connected, JoinedRoom }
+
     /// <summary>
-    /// The app's connection to the notification server of the cloud service. The host makes its
-    /// subclass, which sets Instance and IsReady and is updated from the app's main loop.
+    /// A user in the project room of the notification service, with the state of camera sharing
+    /// (one master whose camera the slaves follow).
+    /// </summary>
+    public class NetworkUser
+    {
+        public enum CameraShareState { ShareNone, ShareRequestJoin, ShareSlave, ShareMaster, ShareRequestSwap }
+
+        public string UserId { get; private set; }
+        public string FirstName { get; private set; }
+        public string LastName { get; private set; }
+        public string AvatarUrl { get; private set; }
+        public string EMail { get; private set; }
+        public bool IsLocal { get; internal set; }
+
+        public CameraShareState CameraShare_StatePrev { get; internal set; }
+        public CameraShareState CameraShare_State { get; internal set; }
+        public NetworkUser CameraShare_Master { get; internal set; }
+        public int CameraShare_JoinRequests { get; internal set; }
+        public int CameraShare_Slaves { get; internal set; }
+        public bool CameraShare_SwapRequest { get; internal set; }
+
+        public NetworkUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
+        {
+            UserId = userId;
+            FirstName = firstName;
+            LastName = lastName;
+            AvatarUrl = avatarUrl;
+            EMail = eMail;
+        }
+
+        internal void SetCameraShareState(CameraShareState state)
+        {
+            CameraShare_StatePrev = CameraShare_State;
+            CameraShare_State = state;
+        }
+    }
+
+    /// <summary>The project room: its users by id.</summary>
+    public class EvvirelRoom
+    {
+        public readonly Dictionary<string, NetworkUser> Users = new Dictionary<string, NetworkUser>();
+    }
+
+    /// <summary>
+    /// The local player's record in the room: custom properties by number (2 is the project
+    /// access) and flags.
+    /// </summary>
+    public class EvvirelPlayer
+    {
+        public readonly Dictionary<int, global::Notifier.protocol.Obj> CustomProperties = new Dictionary<int, global::Notifier.protocol.Obj>
+        {
+            { 2, new global::Notifier.protocol.Obj(0) },
+        };
+        public global::Notifier.protocol.ActorFlag Flags;
+    }
+
+    /// <summary>
+    /// The app's connection to the notification service of the cloud (presence of the project's
+    /// users, camera sharing). The host makes its subclass once; it becomes Instance, and the app's
+    /// main loop calls Update, which also runs the queued main-thread work of the library
+    /// (vim.WorkersQueue). No notification service is reachable here, so the client stays
+    /// Disconnected (IsReady false), its room stays empty and the camera-share operations only
+    /// answer for users in that room.
     /// </summary>
     public abstract class NetworkBaseClient
     {
         public static NetworkBaseClient Instance { get; protected set; }
         public bool IsReady { get; protected set; }
+        public ClientState State { get; private set; }
+        public NetworkUser LocalUser { get; protected set; }
+        public EvvirelRoom CurrentEvvirelRoom { get; protected set; }
+        public EvvirelPlayer LocalEvvirelPlayer { get; protected set; }
+
+        protected NetworkBaseClient()
+        {
+            Instance = this;
+            LocalEvvirelPlayer = new EvvirelPlayer();
+        }
+
+        /// <summary>Whether the host allows connecting now (signed in, project open).</summary>
+        protected virtual bool IsConnectionEnable { get { return vim.UserInfo.IsLogin; } }
+
+        public abstract NetworkUser CreateUser(string userId, string firstName, string lastName, string avatarUrl, string eMail);
 
         public virtual void Update()
         {
+            vim.WorkersQueue.update();
+        }
+
+        public virtual void LateUpdate()
+        {
+        }
+
+        public virtual void OnApplicationQuit()
+        {
+            setState(ClientState.Disconnected);
+        }
+
+        void setState(ClientState to)
+        {
+            var from = State;
+            if (from == to)
+                return;
+            State = to;
+            IsReady = to == ClientState.JoinedRoom;
+            OnStateChanged(from, to);
+        }
+
+        public virtual void OnStateChanged(ClientState from, ClientState to)
+        {
+        }
+
+        protected virtual void OnNetworkUser_Joined(NetworkUser user) { }
+        protected virtual void OnNetworkUser_Leaved(NetworkUser user) { }
+        protected virtual void OnNetworkUser_SyncStates() { }
+        protected virtual void OnCameraShareSyncStates() { OnNetworkUser_SyncStates(); }
+        protected virtual void OnCameraShare_LocalUser_State(NetworkUser.CameraShareState state) { }
+        protected virtual void OnCameraShare_RequestJoin(NetworkUser master) { }
+        protected virtual void OnCameraShare_AnswerJoin_Ok(NetworkUser slave) { }
+        protected virtual void OnCameraShare_AnswerJoin_Cancel(NetworkUser slave) { }
+        protected virtual void OnCameraShare_RequestSwap(NetworkUser slave) { }
+        protected virtual void OnCameraShare_AnswerSwap_Ok(NetworkUser master) { }
+        protected virtual void OnCameraShare_AnswerSwap_Cancel(NetworkUser master) { }
+        protected virtual void OnSetCameraControl(bool bRemoteControl) { }
+        protected virtual void OnGetCameraPosition(float[] raw) { }
+        protected virtual void OnPostCameraPosition() { }
+
+        bool inRoom(NetworkUser user)
+        {
+            return user != null && CurrentEvvirelRoom != null && CurrentEvvirelRoom.Users.ContainsKey(user.UserId) && LocalUser != null;
+        }
+
+        void localState(NetworkUser.CameraShareState state)
+        {
+            LocalUser.SetCameraShareState(state);
+            OnCameraShare_LocalUser_State(state);
+        }
+
+        /// <summary>Asks master to let the local user follow its camera.</summary>
+        protected void OpCameraShare_Request_Join(NetworkUser master)
+        {
+            if (!inRoom(master))
+                return;
+            master.CameraShare_JoinRequests++;
+            localState(NetworkUser.CameraShareState.ShareRequestJoin);
+        }
+
+        protected void OpCameraShare_Answer_Join_Cancel(NetworkUser slave)
+        {
+            if (!inRoom(slave))
+                return;
+            LocalUser.CameraShare_JoinRequests = Math.Max(0, LocalUser.CameraShare_JoinRequests - 1);
+            OnCameraShare_AnswerJoin_Cancel(slave);
+        }
+
+        protected void OpCameraShare_Request_Swap(NetworkUser slave)
+        {
+            if (!inRoom(slave))
+                return;
+            slave.CameraShare_SwapRequest = true;
+        }
+
+        protected void OpCameraShare_Answer_Swap_Cancel(NetworkUser master)
+        {
+            if (!inRoom(master))
+                return;
+            LocalUser.CameraShare_SwapRequest = false;
+            OnCameraShare_AnswerSwap_Cancel(master);
+        }
+
+        /// <summary>The local user follows master's camera.</summary>
+        protected void OpCameraShare_JoinToMaster(NetworkUser master)
+        {
+            if (!inRoom(master))
+                return;
+            LocalUser.CameraShare_Master = master;
+            master.CameraShare_Slaves++;
+            master.SetCameraShareState(NetworkUser.CameraShareState.ShareMaster);
+            localState(NetworkUser.CameraShareState.ShareSlave);
+            OnSetCameraControl(true);
+        }
+
+        protected void OpCameraShare_BreakFromMaster(NetworkUser master)
+        {
+            if (!inRoom(master) || LocalUser.CameraShare_Master != master)
+                return;
+            LocalUser.CameraShare_Master = null;
+            master.CameraShare_Slaves = Math.Max(0, master.CameraShare_Slaves - 1);
+            localState(NetworkUser.CameraShareState.ShareNone);
+            OnSetCameraControl(false);
+        }
+
+        protected void OpCameraShare_BreakSlave(NetworkUser slave)
+        {
+            if (!inRoom(slave) || slave.CameraShare_Master != LocalUser)
+                return;
+            slave.CameraShare_Master = null;
+            slave.SetCameraShareState(NetworkUser.CameraShareState.ShareNone);
+            LocalUser.CameraShare_Slaves = Math.Max(0, LocalUser.CameraShare_Slaves - 1);
+            if (LocalUser.CameraShare_Slaves == 0)
+                localState(NetworkUser.CameraShareState.ShareNone);
+        }
+
+        /// <summary>The local master lets all its slaves go.</summary>
+        protected void OpCameraShare_BreakMaster()
+        {
+            if (LocalUser == null || CurrentEvvirelRoom == null)
+                return;
+            foreach (var user in CurrentEvvirelRoom.Users.Values)
+                if (user.CameraShare_Master == LocalUser)
+                    OpCameraShare_BreakSlave(user);
+        }
+
+        /// <summary>slave becomes the master of the local user's slaves.</summary>
+        protected void OpCameraShare_SwapSlave(NetworkUser slave)
+        {
+            if (!inRoom(slave) || slave.CameraShare_Master != LocalUser)
+                return;
+            foreach (var user in CurrentEvvirelRoom.Users.Values)
+                if (user.CameraShare_Master == LocalUser && user != slave)
+                    user.CameraShare_Master = slave;
+            slave.CameraShare_Master = null;
+            slave.CameraShare_SwapRequest = false;
+            slave.CameraShare_Slaves = LocalUser.CameraShare_Slaves;
+            slave.SetCameraShareState(NetworkUser.CameraShareState.ShareMaster);
+            LocalUser.CameraShare_Master = slave;
+            LocalUser.CameraShare_Slaves = 0;
+            localState(NetworkUser.CameraShareState.ShareSlave);
+            OnCameraShare_AnswerSwap_Ok(slave);
         }
     }
 }
