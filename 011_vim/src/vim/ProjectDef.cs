@@ -30,7 +30,7 @@ namespace vim {
    {
     foreach(var elem in instance.scenes)
     {
-     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteKey(stream, new global::SilentOrbit.ProtocolBuffers.Key(1, global::SilentOrbit.ProtocolBuffers.WireType.LengthDelimited));
+     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteKey(stream, new global::SilentOrbit.ProtocolBuffers.Key(1, global::SilentOrbit.ProtocolBuffers.Wire.LengthDelimited));
      using (var memStream = new global::System.IO.MemoryStream())
      {
       global::vim.CadVimedScene.Serialize(memStream, elem);
