@@ -209,5 +209,57 @@ namespace vim
         }
 
         #endregion
+
+        #region clash sync and repositioning
+
+        /// <summary>Whether field was changed by a change recorded after the last change of the clash (its last sync).</summary>
+        public bool IsFieldChangedAfterSyncClashes(Field field)
+        {
+            if (orderComments == null) return false;
+            for (int i = orderComments.Count - 1; i >= 0; i--)
+            {
+                var d = orderComments[i] as DiffComment;
+                if (d == null) continue;
+                if ((d.Fields & field) != 0) return true;
+                if ((d.Fields & Field.Clash) != 0) return false;
+            }
+            return false;
+        }
+
+        /// <summary>A clash update may add a markup preview unless the latest comment already is one.</summary>
+        public bool IsTryAddMarkupForUpdateClashes()
+        {
+            return orderComments == null || orderComments.Count == 0 || !(orderComments[orderComments.Count - 1] is MarkupsComment);
+        }
+
+        /// <summary>Moves the positions of the issue from project base point coordinates to shared ones (through pbp towards the world).</summary>
+        public void RepositionFromPBPToShared(ProjectLocation pbp)
+        {
+            if (Camera != null)
+            {
+                Camera.Position = pbp.PointConvert(Camera.Position, false);
+                Camera.Forward = pbp.VectorConvert(Camera.Forward, false);
+                Camera.Up = pbp.VectorConvert(Camera.Up, false);
+                if (Camera.IsExistTarget) Camera.SetTarget(pbp.PointConvert(Camera.Target, false));
+            }
+            if (Sectioncuts != null)
+                foreach (var p in Sectioncuts)
+                {
+                    var w = pbp.PlaneConvert(new Plane3d { normal = p.Normal.ToVector3d(), dist = p.Dist }, false);
+                    p.Normal = w.normal.ToVector3();
+                    p.Dist = (float)w.dist;
+                }
+            if (Lines != null)
+                foreach (var l in Lines)
+                {
+                    l.Start = pbp.PointConvert(l.Start, false);
+                    l.End = pbp.PointConvert(l.End, false);
+                }
+            if (sheet != null && sheet.data.position3d != null)
+                sheet.data.position3d = pbp.PointConvert(sheet.data.position3d, false);
+        }
+
+        #endregion
+
     }
 }

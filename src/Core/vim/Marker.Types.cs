@@ -233,6 +233,8 @@ namespace vim
         {
             public string authoring_tool_id { get; set; }
             public long unique_evvirel_id { get; set; }
+            public string AuthoringToolId { get { return authoring_tool_id; } }
+            public long UniqueEvvirelId { get { return unique_evvirel_id; } }
 
             public Selection(string authoring_tool_id, long unique_evvirel_id)
             {
@@ -413,6 +415,10 @@ namespace vim
         {
             public SMarker.Pin data;
             public Pin(SMarker.Pin s) { data = s; }
+            public Pin(bool visibility, float scale, int index) { data = new SMarker.Pin { visibility = visibility, scale = scale, index = index }; }
+            public bool Visibility { get { return data.visibility; } }
+            public float Scale { get { return data.scale; } }
+            public int Index { get { return data.index; } }
             public SMarker.Pin create() { return data.clone(); }
         }
 
@@ -545,6 +551,19 @@ namespace vim
             public ClashItem(SMarker.ClashItem s) { data = s; }
             public string AuthoringToolId0 { get { return data.authoring_tool_id0; } }
             public string AuthoringToolId1 { get { return data.authoring_tool_id1; } }
+            public string Guid { get { return data.guid; } }
+            public string Name { get { return data.name; } }
+            public Vector3 Center { get { return data.center; } }
+            public float Distance { get { return data.distance; } }
+            public string Src0 { get { return data.src0; } }
+            public string Src1 { get { return data.src1; } }
+            public string Category0 { get { return data.category0; } }
+            public string Category1 { get { return data.category1; } }
+            public int Discipline0 { get { return data.discipline0; } }
+            public int Discipline1 { get { return data.discipline1; } }
+            public string Level { get { return data.level; } }
+            public string Grid1 { get { return data.grid1; } }
+            public string Grid2 { get { return data.grid2; } }
         }
     }
 }

@@ -150,6 +150,15 @@ namespace vim
             box_attach_project = AttachProjectToBox,
             box_detach_project = DetachProjectFromBox,
             box_change_shortcut_project = ChangeConnectedShortcutsToExternalService,
+            MARKER_OP_SCENE_VISIBILITY = ChangeVisibilitySelection,
+            change_status = ChangeStatus,
+            changeStatus = ChangeStatus,
+            assigneeChange = ChangeAssigned,
+            assignedToMeched = WatchMarker,
+            required_sync = ChangeClash,
+            clashMatrixWrite = ChangeClash,
+            voiceWrite = CreateComment,
+            CreateMarkerView = CreateMarker,
         }
 
 
@@ -298,6 +307,9 @@ namespace vim
             watchersSet = Watchers != null ? new HashSet<string>(Watchers) : new HashSet<string>();
         }
 
+
+        /// <summary>The issue came from a BCF topic.</summary>
+        public bool IsBCF { get { Guid g; return InternalPropertyTryGet(SMarker.InternalProperties.BcfGuid, out g); } }
 
         public bool InternalPropertyTryGet(string key, out string value)
         {
