@@ -140,18 +140,20 @@ namespace dwf
             if (currentCollectionProvider == ProviderType.eProvideEntities && name == DwfXml.Element_Entity)
             {
               DwfEntity tempEntity = new DwfEntity();
-              // An empty string is pushed for each container so the refs stack stays the same
-              // height as the container stack.
-              unresolveds.Push(String.Empty);
-              tempEntity.ParseAttributes(reader, unresolveds.Peek());
+              // The container's refs attribute, or an empty string, is pushed for each container
+              // so the refs stack stays the same height as the container stack.
+              string refs = String.Empty;
+              tempEntity.ParseAttributes(reader, ref refs);
+              unresolveds.Push(refs);
               propertyContainer.Push(tempEntity);
             }
             else if (currentCollectionProvider == ProviderType.eProvideObjects && name == DwfXml.Element_Object)
             {
               // First time we've seen a contained element while using Entities... this attempts to clarify what our request is.
               DwfObject tempObject = new DwfObject();
-              unresolveds.Push(String.Empty);
-              tempObject.ParseAttributes(reader, unresolveds.Peek());
+              string refs = String.Empty;
+              tempObject.ParseAttributes(reader, ref refs);
+              unresolveds.Push(refs);
               propertyContainer.Push(tempObject);
             }
             else if (currentCollectionProvider == ProviderType.eProvideSharedProperties && name == DwfXml.Element_Properties)
@@ -164,8 +166,9 @@ namespace dwf
               // overriding only the differences).
 
               DwfPropertySet tempPropertySet = new DwfPropertySet();
-              unresolveds.Push(String.Empty);
-              tempPropertySet.ParseAttributes(reader, unresolveds.Peek());
+              string refs = String.Empty;
+              tempPropertySet.ParseAttributes(reader, ref refs);
+              unresolveds.Push(refs);
               // TempPropertySet is now empty, since we haven't encountered any property data yet.  We'll
               // encounter a "Property" element next, when this pattern repeats.
               propertyContainer.Push(tempPropertySet);
@@ -179,15 +182,17 @@ namespace dwf
             if (currentCollectionProvider == ProviderType.eProvideObjects && name == DwfXml.Element_Object)
             {
               DwfObject tempObject = new DwfObject();
-              unresolveds.Push(String.Empty);
-              tempObject.ParseAttributes(reader, unresolveds.Peek());
+              string refs = String.Empty;
+              tempObject.ParseAttributes(reader, ref refs);
+              unresolveds.Push(refs);
               propertyContainer.Push(tempObject);
             }
             else if (name == DwfXml.Element_Properties)
             {
               DwfPropertySet tempPropertySet = new DwfPropertySet();
-              unresolveds.Push(String.Empty);
-              tempPropertySet.ParseAttributes(reader, unresolveds.Peek());
+              string refs = String.Empty;
+              tempPropertySet.ParseAttributes(reader, ref refs);
+              unresolveds.Push(refs);
               propertyContainer.Push(tempPropertySet);
             }
             else if (name == DwfXml.Element_Property)
@@ -372,9 +377,10 @@ namespace dwf
       public bool IsClosed { get { return closed; } }
 
 
-      public virtual void ParseAttributes(XmlReader reader, string unresolved)
+      public virtual void ParseAttributes(XmlReader reader, ref string unresolved)
       {
         uint nFound = 0;
+        string refs = unresolved;
         Utils.parseAttributes(reader, () =>
         {
           if ((nFound & 0x1) == 0 && (reader.Name == DwfXml.Attribute_ID))
@@ -397,9 +403,10 @@ namespace dwf
           else if ((nFound & 0x20) == 0 && (reader.Name == DwfXml.Attribute_Refs))
           {
             nFound |= 0x20;
-            unresolved = reader.Value;
+            refs = reader.Value;
           }
         });
+        unresolved = refs;
 
       }
 
@@ -417,9 +424,9 @@ namespace dwf
 
     sealed class DwfEntity : DwfContentElement
     {
-      public override void ParseAttributes(XmlReader reader, string unresolved)
+      public override void ParseAttributes(XmlReader reader, ref string unresolved)
       {
-        base.ParseAttributes(reader, unresolved);
+        base.ParseAttributes(reader, ref unresolved);
       }
     }
 
@@ -429,9 +436,9 @@ namespace dwf
       public UInt32 hashEntity;
 
 
-      public override void ParseAttributes(XmlReader reader, string unresolved)
+      public override void ParseAttributes(XmlReader reader, ref string unresolved)
       {
-        base.ParseAttributes(reader, unresolved);
+        base.ParseAttributes(reader, ref unresolved);
         
         uint nFound = 0;
         Utils.parseAttributes(reader, () =>

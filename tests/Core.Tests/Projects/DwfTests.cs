@@ -28,10 +28,13 @@ namespace Core.Tests.Projects
             "<dwf:Instances><dwf:Instance id='I2' object='O1'/><dwf:Instance id='I1' object='O1' children='I2'/></dwf:Instances>" +
             "</dwf:SpaceObjectDefinition>";
 
+        // G1 takes its entity's properties, and both take the shared set they refer to.
         const string GlobalContent =
-            "<eCommon:Content xmlns:eCommon='DWF-Content:7.0' version='7.0'><eCommon:Objects>" +
-            "<eCommon:Object id='G1'><eCommon:Property category='Global' name='Level' value='L2'/></eCommon:Object>" +
-            "</eCommon:Objects></eCommon:Content>";
+            "<eCommon:Content xmlns:eCommon='DWF-Content:7.0' version='7.0'>" +
+            "<eCommon:SharedProperties><eCommon:Properties id='S1'><eCommon:Property category='Shared' name='Fire' value='60'/></eCommon:Properties></eCommon:SharedProperties>" +
+            "<eCommon:Entities><eCommon:Entity id='E1' refs='S1'><eCommon:Property category='Type' name='Family' value='Door'/></eCommon:Entity></eCommon:Entities>" +
+            "<eCommon:Objects><eCommon:Object id='G1' entityRef='E1' refs='S1'><eCommon:Property category='Global' name='Level' value='L2'/></eCommon:Object></eCommon:Objects>" +
+            "</eCommon:Content>";
 
         const string SectionContent =
             "<eModel:SectionContent xmlns:eModel='DWF-eModel:7.0' version='7.0'><eModel:Instances>" +
@@ -89,7 +92,7 @@ namespace Core.Tests.Projects
             using (var db = new SQLiteConnection(dbPath, true))
             {
                 Assert.Equal(new[] { "General/Name=Wall 1", "Identity/Material=Steel" }, Properties(db, "O1"));
-                Assert.Equal(new[] { "Global/Level=L2" }, Properties(db, "G1"));
+                Assert.Equal(new[] { "Global/Level=L2", "Shared/Fire=60", "Type/Family=Door" }, Properties(db, "G1"));
                 Assert.Equal((long)vim.Hash.Int("O1"), Parent(db, "I1"));
                 Assert.Equal((long)vim.Hash.Int("G1"), Parent(db, "R1"));
                 var scene = db.Table<ralveto.db.ObjectsInSceneHierarchy>().ToList();
