@@ -126,6 +126,13 @@ namespace UnityEngine
         public bool isMouse { get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; } }
         public bool isScrollWheel { get { return type == EventType.ScrollWheel; } }
         public void Use() { type = EventType.Used; }
+        /// <summary>The event's type as seen by a control (mouse events go only to the hot control while one holds the mouse).</summary>
+        public EventType GetTypeForControl(int controlID)
+        {
+            if (GUIUtility.hotControl != 0 && GUIUtility.hotControl != controlID && (type == EventType.MouseDrag || type == EventType.MouseUp))
+                return EventType.Ignore;
+            return type;
+        }
         public static Event KeyboardEvent(string key)
         {
             var e = new Event { type = EventType.KeyDown };
@@ -246,6 +253,7 @@ namespace UnityEngine
         }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
+        public void Draw(Rect position, GUIContent content, int controlID) { }
         public static implicit operator GUIStyle(string str) { return new GUIStyle { name = str }; }
     }
 

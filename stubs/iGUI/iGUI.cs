@@ -58,6 +58,61 @@ namespace iGUI
 
         public iGUIContainer container { get { return transform.parent != null ? transform.parent.GetComponent<iGUIContainer>() : null; } }
 
+        /// <summary>The GUI event being handled (an empty layout event outside event handling).</summary>
+        protected Event e { get { return Event.current ?? (Event.current = new Event()); } }
+
+        protected Vector2 m_center;
+        protected Rect scaledRect;
+        protected Vector2 scaledCenter;
+        /// <summary>A static rect is not moved by the scroll offset of its containers.</summary>
+        public bool isRectStatic;
+        public bool ignoreMouseOver;
+
+        public iGUIRoot root { get { return GetComponentInParent<iGUIRoot>(); } }
+
+        /// <summary>The rect of the container this element is laid out in (the screen for a top element).</summary>
+        public Rect containerRect
+        {
+            get
+            {
+                if (container != null) return container.rect;
+                var r = root;
+                return r != null && r != this ? r.containerRect : new Rect(0, 0, Screen.width, Screen.height);
+            }
+        }
+
+        public virtual void onCreate() { }
+        protected virtual void Start() { }
+
+        /// <summary>
+        /// The rect within the container: sizes of 1 or less are fractions of the container's size,
+        /// positions of 0..1 place the element between the container's edges, larger values are pixels.
+        /// </summary>
+        public Rect generateRect(Rect container, Rect positionAndSize)
+        {
+            Rect s = positionAndSize;
+            float w = s.width <= 1f ? s.width * container.width : s.width;
+            float h = s.height <= 1f ? s.height * container.height : s.height;
+            float x = s.x <= 1f && s.x >= 0f ? s.x * (container.width - w) : s.x;
+            float y = s.y <= 1f && s.y >= 0f ? s.y * (container.height - h) : s.y;
+            return new Rect(x, y, w, h);
+        }
+
+        public Vector2 getRectCenter(Rect r) { return r.center; }
+
+        /// <summary>The offset of this element's rect from its absolute position (the containers' positions and scrolls).</summary>
+        public Vector2 getXYDiff(bool ignoreScroll)
+        {
+            Vector2 diff = Vector2.zero;
+            for (var c = container; c != null; c = c.container)
+            {
+                diff += c.rect.position;
+                var scroll = c as iGUIScrollView;
+                if (scroll != null && !ignoreScroll) diff -= scroll.scrollPosition;
+            }
+            return diff;
+        }
+
         public Rect positionAndSize { get { return positionAndSizeValue; } set { positionAndSizeValue = value; refreshRect(); } }
         public bool visible { get { return enabledFlag && gameObject.activeInHierarchy && (container == null || container.visible); } }
         public new bool enabled { get { return enabledFlag; } set { setEnabled(value); } }
@@ -96,13 +151,11 @@ namespace iGUI
         /// <summary>Sizes of 1 or less are fractions of the parent's size; larger ones are pixels.</summary>
         public virtual void refreshRect()
         {
-            Rect p = ParentRect();
-            Rect s = positionAndSizeValue;
-            float w = s.width <= 1f ? s.width * p.width : s.width;
-            float h = s.height <= 1f ? s.height * p.height : s.height;
-            float x = s.x <= 1f && s.x >= 0f ? s.x * (p.width - w) : s.x;
-            float y = s.y <= 1f && s.y >= 0f ? s.y * (p.height - h) : s.y;
-            rect = new Rect(x, y, w, h);
+            rect = generateRect(ParentRect(), positionAndSizeValue);
+            m_center = getRectCenter(rect);
+            float scale = root != null ? root.dpiScale : 1f;
+            scaledRect = rect.scaleRect(Vector2.zero, scale);
+            scaledCenter = m_center.scalePoint(Vector2.zero, scale);
         }
 
         public Rect getAbsoluteRect()
@@ -238,6 +291,20 @@ namespace iGUI
 
     public class iGUILabel : iGUIElement { }
 
+    /// <summary>Scaling of rects and points about a pivot (for the GUI's density scale).</summary>
+    public static class iGUIRectExtensions
+    {
+        public static Rect scaleRect(this Rect r, Vector2 pivot, float scale)
+        {
+            return new Rect(pivot.x + (r.x - pivot.x) * scale, pivot.y + (r.y - pivot.y) * scale, r.width * scale, r.height * scale);
+        }
+
+        public static Vector2 scalePoint(this Vector2 p, Vector2 pivot, float scale)
+        {
+            return pivot + (p - pivot) * scale;
+        }
+    }
+
     public class iGUIButton : iGUIElement
     {
         public Texture image;
@@ -315,6 +382,9 @@ namespace iGUI
         }
         public float tooltipAppearTime = 1f;
         public GUISkin skin;
+        /// <summary>Scale of the whole GUI for the screen's pixel density.</summary>
+        public float dpiScale = 1f;
+        public new Rect containerRect { get { return new Rect(0, 0, Screen.width / dpiScale, Screen.height / dpiScale); } }
     }
 
     public static class iGUILayoutRoot
