@@ -66,6 +66,11 @@ namespace iGUI
         protected Vector2 scaledCenter;
         /// <summary>A static rect is not moved by the scroll offset of its containers.</summary>
         public bool isRectStatic;
+        /// <summary>Space kept free around the element inside its container (left, right, top, bottom pixels).</summary>
+        public RectOffset margin = new RectOffset();
+        /// <summary>The rect as laid out, before position changes made after layout.</summary>
+        public Rect baseRect;
+        private Vector2 positionDiff;
         public bool ignoreMouseOver;
 
         public iGUIRoot root { get { return GetComponentInParent<iGUIRoot>(); } }
@@ -132,6 +137,14 @@ namespace iGUI
         public void setWidth(float w) { var r = positionAndSizeValue; r.width = w; positionAndSize = r; }
         public void setHeight(float h) { var r = positionAndSizeValue; r.height = h; positionAndSize = r; }
         public void setLayer(int l) { layer = l; }
+        public void setMargin(RectOffset m) { margin = m ?? new RectOffset(); refreshRect(); }
+        /// <summary>Moves the element by diff from its laid-out place (kept across layouts).</summary>
+        public void updatePositionDiff(Vector2 diff, bool refresh)
+        {
+            positionDiff += diff;
+            if (refresh) refreshRect();
+            else rect.position += diff;
+        }
         public void setOrder(int o) { order = o; }
         public void setOpacity(float o) { opacity = o; }
         public void setScale(float s) { scale = s; }
@@ -151,7 +164,11 @@ namespace iGUI
         /// <summary>Sizes of 1 or less are fractions of the parent's size; larger ones are pixels.</summary>
         public virtual void refreshRect()
         {
-            rect = generateRect(ParentRect(), positionAndSizeValue);
+            Rect p = margin.Remove(ParentRect());
+            baseRect = generateRect(new Rect(0, 0, p.width, p.height), positionAndSizeValue);
+            baseRect.position += new Vector2(margin.left, margin.top);
+            rect = baseRect;
+            rect.position += positionDiff;
             m_center = getRectCenter(rect);
             float scale = root != null ? root.dpiScale : 1f;
             scaledRect = rect.scaleRect(Vector2.zero, scale);
@@ -184,6 +201,19 @@ namespace iGUI
     {
         public string eventName;
         public abstract void act(iGUIElement caller);
+
+        /// <summary>Runs the action at the end of the frame (after the click that started it is handled).</summary>
+        public void startActRoutine(iGUIElement caller)
+        {
+            if (isActiveAndEnabled) StartCoroutine(ActRoutine(caller));
+            else act(caller);
+        }
+
+        private System.Collections.IEnumerator ActRoutine(iGUIElement caller)
+        {
+            yield return new WaitForEndOfFrame();
+            act(caller);
+        }
     }
 
     public class iGUIContainer : iGUIElement
@@ -387,11 +417,6 @@ namespace iGUI
         public new Rect containerRect { get { return new Rect(0, 0, Screen.width / dpiScale, Screen.height / dpiScale); } }
     }
 
-    public static class iGUILayoutRoot
-    {
-        public static Vector4 margin;
-        public static void setMargin(Vector4 m) { margin = m; }
-    }
 }
 
 namespace iTween.Scripts

@@ -15,10 +15,14 @@ namespace ui.common
 
         public Vector2 mousePosition { get { return Position; } }
 
+        /// <summary>The event itself (to mark it used).</summary>
+        public Event Raw { get; private set; }
+
         public EventWrapper(Event e)
         {
             if (e == null)
                 return;
+            Raw = e;
             Type = e.type;
             KeyCode = e.keyCode;
             Modifiers = e.modifiers;
