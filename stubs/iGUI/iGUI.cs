@@ -58,6 +58,66 @@ namespace iGUI
 
         public iGUIContainer container { get { return transform.parent != null ? transform.parent.GetComponent<iGUIContainer>() : null; } }
 
+        /// <summary>The GUI event being handled (an empty layout event outside event handling).</summary>
+        protected Event e { get { return Event.current ?? (Event.current = new Event()); } }
+
+        protected Vector2 m_center;
+        protected Rect scaledRect;
+        protected Vector2 scaledCenter;
+        /// <summary>A static rect is not moved by the scroll offset of its containers.</summary>
+        public bool isRectStatic;
+        /// <summary>Space kept free around the element inside its container (left, right, top, bottom pixels).</summary>
+        public RectOffset margin = new RectOffset();
+        /// <summary>The rect as laid out, before position changes made after layout.</summary>
+        public Rect baseRect;
+        private Vector2 positionDiff;
+        public bool ignoreMouseOver;
+
+        public iGUIRoot root { get { return GetComponentInParent<iGUIRoot>(); } }
+
+        /// <summary>The rect of the container this element is laid out in (the screen for a top element).</summary>
+        public Rect containerRect
+        {
+            get
+            {
+                if (container != null) return container.rect;
+                var r = root;
+                return r != null && r != this ? r.containerRect : new Rect(0, 0, Screen.width, Screen.height);
+            }
+        }
+
+        public virtual void onCreate() { }
+        protected virtual void Start() { }
+
+        /// <summary>
+        /// The rect within the container: sizes of 1 or less are fractions of the container's size,
+        /// positions of 0..1 place the element between the container's edges, larger values are pixels.
+        /// </summary>
+        public Rect generateRect(Rect container, Rect positionAndSize)
+        {
+            Rect s = positionAndSize;
+            float w = s.width <= 1f ? s.width * container.width : s.width;
+            float h = s.height <= 1f ? s.height * container.height : s.height;
+            float x = s.x <= 1f && s.x >= 0f ? s.x * (container.width - w) : s.x;
+            float y = s.y <= 1f && s.y >= 0f ? s.y * (container.height - h) : s.y;
+            return new Rect(x, y, w, h);
+        }
+
+        public Vector2 getRectCenter(Rect r) { return r.center; }
+
+        /// <summary>The offset of this element's rect from its absolute position (the containers' positions and scrolls).</summary>
+        public Vector2 getXYDiff(bool ignoreScroll)
+        {
+            Vector2 diff = Vector2.zero;
+            for (var c = container; c != null; c = c.container)
+            {
+                diff += c.rect.position;
+                var scroll = c as iGUIScrollView;
+                if (scroll != null && !ignoreScroll) diff -= scroll.scrollPosition;
+            }
+            return diff;
+        }
+
         public Rect positionAndSize { get { return positionAndSizeValue; } set { positionAndSizeValue = value; refreshRect(); } }
         public bool visible { get { return enabledFlag && gameObject.activeInHierarchy && (container == null || container.visible); } }
         public new bool enabled { get { return enabledFlag; } set { setEnabled(value); } }
@@ -77,6 +137,14 @@ namespace iGUI
         public void setWidth(float w) { var r = positionAndSizeValue; r.width = w; positionAndSize = r; }
         public void setHeight(float h) { var r = positionAndSizeValue; r.height = h; positionAndSize = r; }
         public void setLayer(int l) { layer = l; }
+        public void setMargin(RectOffset m) { margin = m ?? new RectOffset(); refreshRect(); }
+        /// <summary>Moves the element by diff from its laid-out place (kept across layouts).</summary>
+        public void updatePositionDiff(Vector2 diff, bool refresh)
+        {
+            positionDiff += diff;
+            if (refresh) refreshRect();
+            else rect.position += diff;
+        }
         public void setOrder(int o) { order = o; }
         public void setOpacity(float o) { opacity = o; }
         public void setScale(float s) { scale = s; }
@@ -96,13 +164,15 @@ namespace iGUI
         /// <summary>Sizes of 1 or less are fractions of the parent's size; larger ones are pixels.</summary>
         public virtual void refreshRect()
         {
-            Rect p = ParentRect();
-            Rect s = positionAndSizeValue;
-            float w = s.width <= 1f ? s.width * p.width : s.width;
-            float h = s.height <= 1f ? s.height * p.height : s.height;
-            float x = s.x <= 1f && s.x >= 0f ? s.x * (p.width - w) : s.x;
-            float y = s.y <= 1f && s.y >= 0f ? s.y * (p.height - h) : s.y;
-            rect = new Rect(x, y, w, h);
+            Rect p = margin.Remove(ParentRect());
+            baseRect = generateRect(new Rect(0, 0, p.width, p.height), positionAndSizeValue);
+            baseRect.position += new Vector2(margin.left, margin.top);
+            rect = baseRect;
+            rect.position += positionDiff;
+            m_center = getRectCenter(rect);
+            float scale = root != null ? root.dpiScale : 1f;
+            scaledRect = rect.scaleRect(Vector2.zero, scale);
+            scaledCenter = m_center.scalePoint(Vector2.zero, scale);
         }
 
         public Rect getAbsoluteRect()
@@ -131,6 +201,19 @@ namespace iGUI
     {
         public string eventName;
         public abstract void act(iGUIElement caller);
+
+        /// <summary>Runs the action at the end of the frame (after the click that started it is handled).</summary>
+        public void startActRoutine(iGUIElement caller)
+        {
+            if (isActiveAndEnabled) StartCoroutine(ActRoutine(caller));
+            else act(caller);
+        }
+
+        private System.Collections.IEnumerator ActRoutine(iGUIElement caller)
+        {
+            yield return new WaitForEndOfFrame();
+            act(caller);
+        }
     }
 
     public class iGUIContainer : iGUIElement
@@ -238,6 +321,20 @@ namespace iGUI
 
     public class iGUILabel : iGUIElement { }
 
+    /// <summary>Scaling of rects and points about a pivot (for the GUI's density scale).</summary>
+    public static class iGUIRectExtensions
+    {
+        public static Rect scaleRect(this Rect r, Vector2 pivot, float scale)
+        {
+            return new Rect(pivot.x + (r.x - pivot.x) * scale, pivot.y + (r.y - pivot.y) * scale, r.width * scale, r.height * scale);
+        }
+
+        public static Vector2 scalePoint(this Vector2 p, Vector2 pivot, float scale)
+        {
+            return pivot + (p - pivot) * scale;
+        }
+    }
+
     public class iGUIButton : iGUIElement
     {
         public Texture image;
@@ -315,13 +412,11 @@ namespace iGUI
         }
         public float tooltipAppearTime = 1f;
         public GUISkin skin;
+        /// <summary>Scale of the whole GUI for the screen's pixel density.</summary>
+        public float dpiScale = 1f;
+        public new Rect containerRect { get { return new Rect(0, 0, Screen.width / dpiScale, Screen.height / dpiScale); } }
     }
 
-    public static class iGUILayoutRoot
-    {
-        public static Vector4 margin;
-        public static void setMargin(Vector4 m) { margin = m; }
-    }
 }
 
 namespace iTween.Scripts
