@@ -1077,7 +1077,7 @@ namespace ralveto
 
 		public static FileType GetTypeFromPath(string path)
 		{
-			for (int i = (int)FileType.Screenshot; i <= (int)FileType.Sound; ++i)
+			for (int i = (int)FileType.Screenshot; i < ItemsInfo.Length; ++i)
 			{
 				// This is a prefix match in type order, so the first directory that matches wins
 				// for overlapping prefixes.

@@ -90,6 +90,10 @@ namespace Core.Tests.Markers
             open();
             Assert.NotNull(MiscFilesAPI.Instance.GetLoaded(a.guid));
             Assert.Null(MiscFilesAPI.Instance.GetLoaded(b.guid));
+            item = Assert.Single(MiscFilesAPI.Instance.GetAllLoaded(Project.FileType.Views));
+            now = MiscFilesAPI.Instance.GetView(item);
+            Assert.Equal("Main entrance", now.name);
+            Assert.Equal(70f, now.camera.fov);
         }
     }
 }
