@@ -87,6 +87,8 @@ namespace ralveto {
       Sound = 3,
       Sheet = 4,
       TILE = Sheet,
+      FirstSubconditionZENROVEX = Sheet,
+      thumb = Preview,
 
       NumElems = 5,
     }
@@ -118,6 +120,7 @@ namespace ralveto {
       Sound = 5,
       Sheets = 6,
       Views  = 7,
+      Sheet = Sheets, kSheet = Sheets, kTrack = Track, kTrackSound = Sound, Viewpoint = Views, kViewpoint = Views,
     }
 
     /// Вернуть путь к файлу, соответствующий данной точке обзора

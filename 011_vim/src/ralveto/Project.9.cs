@@ -305,7 +305,12 @@ namespace ralveto
 				Sync,
 				Link,
 				User,
-				Unknown
+				Unknown,
+				DstContentDirectFromCloud,
+				Forge_Manual,
+				Forge_Sync,
+				Idle,
+				WebBrowser
 			}
 
 			public ZENROVEXLink(Project project, vim.ItemLocation loc)

@@ -21,7 +21,10 @@ namespace vim
 			/// masked by COMPRESS_MASK, not single bits.
 			/// </summary>
 			LZMA2 = 5,
-			COMPRESS_MASK = 13
+			COMPRESS_MASK = 13,
+			CLOUD_CMP_DEFLATE = DEFLATE,
+			CLOUD_CMP_LZMA2 = LZMA2,
+			CLOUD_CMP_DEFLATE2 = 1 << 3
 		}
 
 		public string file_name { get; set; }

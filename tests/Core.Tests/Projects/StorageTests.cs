@@ -54,6 +54,28 @@ namespace Core.Tests.Projects
             }
         }
 
+        [Fact]
+        public void ZipProject_WritesItsParams_AndAbortDropsUnsavedOnes()
+        {
+            var dir = TestDir.Create();
+            string path = Path.Combine(dir, "tower.vimproj");
+            using (var prj = Project.CreateZIP(path))
+            {
+                prj.Params.title = "Tower";
+                prj.WriteProjectParams("ann@local", new DateTime(2024, 5, 1), true);
+                prj.Params.title = "Renamed";
+                prj.AbortChanges();
+                Assert.Equal("Tower", prj.Params.title);
+            }
+            using (var prj = Project.OpenZIP(path))
+            {
+                Assert.Equal("ann@local", prj.Params.author);
+                Assert.Equal("Tower", prj.Params.title);
+                Assert.Equal("2024-05-01T00:00:00", prj.Params.syncDate);
+            }
+            Assert.False(Project.OpenRawFolderStorage(path).IsOpened);
+        }
+
         /// <summary>Reaches the commit transaction every change of a project goes through.</summary>
         class Probe : Project
         {

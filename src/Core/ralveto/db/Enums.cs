@@ -14,8 +14,10 @@ namespace ralveto.db
         v_scene_texs_dxt,
         v_scene_texs_pvrtc,
         v_scene_property,
+        property = v_scene_property,
         v_scene_actors,
         v_scene_extra,
+        viewer_extra = v_scene_extra,
         v_scene_definition,
         v_scene_SIZE,
         // Project contents kept apart from the scene; scene_plane_top up to scene_point_light are
@@ -24,10 +26,13 @@ namespace ralveto.db
         scene_desc,
         e_settings,
         eSettings = e_settings,
+        VIM_SETTINGS = e_settings,
+        vimSettings = e_settings,
         p_settings,
         e_sky,
         e_watermark,
         thumb,
+        ZENROVEX_THUMBNAIL = thumb,
         scene_point_light,
         count
     }
@@ -41,6 +46,10 @@ namespace ralveto.db
         view,
         sheet,
         track,
+        CAD = cad,
+        VIEWPOINT = view,
+        SHEET = sheet,
+        TRACK = track,
         image,
         folder,
         redline,
@@ -54,6 +63,8 @@ namespace ralveto.db
         cad,
         view,
         sheet,
+        VIEWPOINT = view,
+        SHEET = sheet,
         max
     }
 
@@ -64,7 +75,9 @@ namespace ralveto.db
         dxvim,
         order,
         body,
+        BODY = body,
         link,
+        GROUP = link,
         property,
         user_property,
         import,
@@ -93,7 +106,17 @@ namespace ralveto.db
         import,
         branchcomment,
         unstable,
-        cloud
+        cloud,
+        // names of the cloud project code (029)
+        MAIN = main,
+        COMMIT = main,
+        VIEWER = viewer,
+        Viewer = viewer,
+        EDIT = viewer,
+        EDITOR = import,
+        UPDATED = cloud + 1,
+        UPLOADED,
+        BranchTypeBuilding
     }
 
     /// <summary>Ids of the ProjectProp rows; a new storage holds one row for each id below 32.</summary>
@@ -118,7 +141,28 @@ namespace ralveto.db
         bucketNameBeforeDetaching,
         revisionBeforeDetaching,
         lastDateUpdateDB,
-        lastDateLoadFullCache
+        lastDateLoadFullCache,
+        PROP_IsPublished,
+        // names of the cloud project code (029)
+        PROJECT_CREATED = project_created,
+        ZENROVEX_TITLE = title,
+        CHANGES_TITLE = title_changed,
+        MarkWasEdited = title_changed,
+        ZENROVEX_ABBREVIATE = abbreviate,
+        ZENROVEX_PERMISSION = permissions,
+        EXTERNAL_LINKS = external_links,
+        CON_CURRENT_ID = last_revision_id,
+        CurrentProp = last_revision_id,
+        CACHE_LAST_REVISION = last_update_revision_number,
+        LastRevision = last_update_revision_number,
+        CHANGES_IS_HOME_VIEWPOINT = home_viewpoint_changed,
+        ZENROVEX_THUMBNAIL = thumb_url,
+        TrumbImageOriginalUrl = thumb_url,
+        ZENROVEX_URL_REGION = region,
+        PROP_ProjectRegion = region,
+        ZENROVEX_BUCKET_NAME = bucket_name,
+        ZENROVEX_API = cloud_storage_api,
+        LOCAL_STORAGE = cloud_storage_local_dir
     }
 
     /// <summary>
