@@ -668,8 +668,8 @@ namespace vim {
 			// Walks the history backwards from the newest entry down to, but not including, the
 			// target comment. Each difference entry restores the fields it changed from its stored
 			// previous state. Example: with 5 comments and a target at index 2, entries 4 and 3
-			// are undone. With a null comment the index stays at -1, so nothing is undone and the
-			// current state is returned.
+			// are undone. With a null comment the index stays at -1, so every entry is undone and
+			// the state before the first change is returned.
 			for( int i = s_marker.comments.Count - 1; i > commentIx; --i ) {
 				var sc = s_marker.comments[i];
 				if( sc.type == SMarker.Comment.CommentType.Differences ) {

@@ -487,9 +487,9 @@ namespace vim
                                 Log.Write("{0}", ex.ToString());
                             }
                         }
-                        // An issue with comment history is exported as the state computed by
-                        // GetState. Comments and markups are copied over from the full copy, so
-                        // the archive holds the current state plus the history.
+                        // An issue with comment history is exported as its state before the first
+                        // change (GetState with no comment undoes them all), with the comments and
+                        // markups of the full copy: import replays the change comments onto it.
                         if (m.orderComments != null && m.orderComments.Count > 0)
                         {
                             Marker.Comment com0;

@@ -271,13 +271,17 @@ namespace vim
         {
         }
 
-        /// <summary>An issue built from s (its comments too); the flags are those of from().</summary>
+        /// <summary>
+        /// An issue built from s; the flags are those of from(): with isReplaceComments or
+        /// updateComments false for both, the comments of s stay out (import and the server
+        /// answers add them one by one afterwards, replaying their changes).
+        /// </summary>
         public Marker(SMarker s, bool out_noSaveSnapshot, bool out_noCommitTransaction, bool isReplaceComments, bool updateComments)
             : this()
         {
             GUID = s.GUID;
             Created = s.created;
-            from(s, out_noSaveSnapshot, out_noCommitTransaction, true, true, false, true);
+            from(s, out_noSaveSnapshot, out_noCommitTransaction, isReplaceComments, updateComments, false, true);
         }
 
         #endregion

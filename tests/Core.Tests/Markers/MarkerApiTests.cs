@@ -136,5 +136,53 @@ namespace Core.Tests.Markers
             Assert.Null(Marker.api.GetLoaded(a.GUID));
             Assert.NotNull(Marker.api.GetLoaded(b.GUID));
         }
+        [Fact]
+        public void ExportToFile_ThenImportIntoAnotherProject()
+        {
+            Open();
+            Marker a = SMarkerTests.NewIssue(), b = SMarkerTests.NewIssue();
+            b.Tags = new List<string> { "wall" };               // (its title has a history: NewIssue's change comment)
+            Marker.api.Add(a, SMarkerOperation.Src.Regular);
+            Marker.api.Add(b, SMarkerOperation.Src.Regular);
+            a.Title = "Leak in the roof";
+            Marker.api.Change(a);
+
+            string file = Path.Combine(Dir, "issues.export");
+            var task = Marker.api.NewTaskExportFile().DoAsync(null, file_name: file);
+            for (int i = 0; i < 500 && !task.IsCompleted; i++)
+            {
+                WorkersQueue.update();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(task.IsCompleted);
+            Assert.True(task.Result.resInfo.IsOk, task.Result.resInfo.ToString());
+            Assert.True(File.Exists(file));
+            Close();
+
+            // A second (local) project takes the issues in with their guids, current state and comments.
+            project = ralveto.Project.OpenOrCreate(Path.Combine(Dir, "other.vim"));
+            Assert.True(Marker.api.OpenProject(project).IsOk);
+            List<Marker> all;
+            Marker.api.GetAllLoaded(out all);
+            Assert.Empty(all);
+            Marker.api.Import(file);
+            Marker.api.GetAllLoaded(out all);
+            Assert.Equal(2, all.Count);
+            Marker ia = Marker.api.GetLoaded(a.GUID);
+            Assert.NotNull(ia);
+            Assert.Equal("Leak in the roof", ia.Title);
+            Assert.Equal(Marker.StatusEnum.InProgress, ia.Status);
+            Assert.Contains(ia.orderComments, c => c is Marker.TextComment && ((Marker.TextComment)c).Text == "first");
+            Assert.Equal(new List<string> { "wall" }, Marker.api.GetLoaded(b.GUID).Tags);
+            string shot;
+            Assert.True(Marker.api.getCache().GetSnapshotFile(Marker.api.getCache().Get(a.GUID), false, out shot), "snapshot copied");
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2 }, File.ReadAllBytes(shot));
+
+            // and keeps them after a reopen
+            Close();
+            project = ralveto.Project.OpenOrCreate(Path.Combine(Dir, "other.vim"));
+            Assert.True(Marker.api.OpenProject(project).IsOk);
+            Assert.Equal("Leak in the roof", Marker.api.GetLoaded(a.GUID).Title);
+        }
     }
 }
