@@ -5,6 +5,7 @@ using LitJson;
 using ralveto;
 using vim;
 using amazon.lib.WebStorage;
+using User = amazon.lib.WebStorage.User;
 
 namespace amazon.lib
 {

@@ -1,6 +1,7 @@
 using System;
 using LitJson;
 using amazon.lib.WebStorage;
+using User = amazon.lib.WebStorage.User;
 using vim;
 
 namespace amazon.lib

@@ -4,6 +4,7 @@ using vim;
 using System.IO;
 using ralveto;
 using LitJson;
+using ProjectParams = ralveto.ProjectParams;
 
 namespace amazon.lib {
 public static partial class RevisionControl {

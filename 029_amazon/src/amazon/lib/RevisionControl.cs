@@ -8,6 +8,7 @@ using System.Threading;
 using LitJson;
 using vim;
 using amazon.lib.WebStorage;
+using User = amazon.lib.WebStorage.User;
 
 namespace amazon.lib
 {

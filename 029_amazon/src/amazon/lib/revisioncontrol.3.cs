@@ -4,6 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using vim;
 using amazon.lib.WebStorage;
+using User = amazon.lib.WebStorage.User;
 
 namespace amazon.lib
 {
