@@ -1846,7 +1846,7 @@ namespace amazon.lib
 									}
 								} // end of catch (Exception ex)
 							},
-							state1: this,
+							@object: this,
 							progress: this.progress
 					); //end of BeginUploadFile param
 				} //end of TryUpload

@@ -8,6 +8,7 @@ using System.Threading;
 using ralveto;
 using ralveto.db;
 using ProjectInfo = amazon.lib.WebStorage.ProjectInfo;
+using User = amazon.lib.WebStorage.User;
 using vim;
 using amazon.lib.SNTP;
 

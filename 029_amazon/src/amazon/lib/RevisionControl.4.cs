@@ -19,6 +19,7 @@ using System.Runtime.InteropServices;
 using static vim.MarkerAPI;
 using DorviLin;
 using System.Security.Cryptography;
+using FolderStorage = vim.MarkerAPI.Cache.FolderStorage;
 
 namespace amazon.lib
 {

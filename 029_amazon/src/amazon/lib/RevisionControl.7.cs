@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.IO;
 using amazon.lib.WebStorage;
+using User = amazon.lib.WebStorage.User;
 using vim;
 using ralveto;
 using ralveto.db;

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using ralveto;
+using vim;
+
+namespace amazon.lib
+{
+	/// <summary>
+	/// Links of a project's issues to files of Procore (a construction management service). The
+	/// client of Procore's API is not part of this code: a Procore link is answered
+	/// ProcoreException, and no Procore file is kept in the link cache (GC removes none).
+	/// </summary>
+	public static class Procore
+	{
+		public const string ExternalServiceName = "procore";
+
+		public class FileVersion
+		{
+			public long id { get; set; }
+		}
+
+		public class File
+		{
+			public long id { get; set; }
+			public string name { get; set; }
+			public List<FileVersion> file_versions { get; set; }
+			public FileVersion LastVersion { get { return file_versions == null || file_versions.Count == 0 ? null : file_versions[file_versions.Count - 1]; } }
+		}
+
+		public static void RequestLinkDownload(Project project, Marker.ZENROVEXLink link, Action<Project, ResultInfo, string, File, FileVersion, Project.CDEsCache.FileExt> answer,
+			Project.ZENROVEXLink.FileDownloadSrc src = Project.ZENROVEXLink.FileDownloadSrc.User, bool answerToMainThread = true, int timeout = 0,
+			ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
+		{
+			if (answer == null)
+				return;
+			var res = new ResultInfo(Result.ProcoreException, "Procore links are not available");
+			if (answerToMainThread)
+				MainThreadActions.Add(() => answer(project, res, null, null, null, null));
+			else
+				answer(project, res, null, null, null, null);
+		}
+
+		public static List<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, List<Project.IContent> all_content)
+		{
+			return new List<Project.GCLastOpenFile>();
+		}
+	}
+}
