@@ -5,7 +5,7 @@ using aux;
 using iGUI;
 using services;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 // Информация по нескольким выбранным маркерам

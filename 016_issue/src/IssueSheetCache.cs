@@ -8,7 +8,7 @@ using aux.LanguageSystem;
 using aux.MarkupHelper;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 /// <summary>

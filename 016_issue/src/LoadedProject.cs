@@ -5,7 +5,7 @@ using aux;
 using config;
 using UnityEngine;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using DorviLin;
 using vim;
 using vim.Marker;

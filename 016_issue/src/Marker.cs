@@ -4,7 +4,7 @@ using UnityEngine.UI;
 /// <summary>
 /// Selection shows blue and pulses; the status colour is kept so it can be restored on unselect.
 /// </summary>
-public class Marker : SceneIssueGO {
+public class MarkerGO : SceneIssueGO {
 
     MarkerPulseAnimation pulseAnimation;
     bool isSelected;

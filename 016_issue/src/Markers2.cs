@@ -37,13 +37,13 @@ public class Markers2 : MonoBehaviour
     private ClashGameObject clashPrefab = null;
 
     [SerializeField]
-    private Marker markerPrefab = null;
+    private MarkerGO markerPrefab = null;
 
     [SerializeField]
     private stamps_optimization_3d.SceneStamps stampsContainer = null;
 
     private static Transform issuesContainerStatic = null;
-    private static Marker markerPrefabStatic = null;
+    private static MarkerGO markerPrefabStatic = null;
     private static ClashGameObject clashPrefabStatic = null;
     private static stamps_optimization_3d.SceneStamps stampsContainerStatic = null;
 
@@ -728,7 +728,7 @@ public class Markers2 : MonoBehaviour
         return CreateIssue(clashPrefabStatic, issuesContainerStatic);
     }
 
-    public static Marker CreateMarkerGO()
+    public static MarkerGO CreateMarkerGO()
     {
         return CreateIssue(markerPrefabStatic, issuesContainerStatic);
     }

@@ -4,7 +4,7 @@ using unity.vpc;
 using UnityEngine;
 using vim;
 using ralveto;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 using Button = UnityEngine.UI.Button;
 
 public class PickUserModel : ViewModelBase<PickUserView>

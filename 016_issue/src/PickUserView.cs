@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using unity.vpc;
 using ui5;
 using Button = ui5.TextButton5;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 
 public class PickUserView : MonoBehaviour, IView5 
 {

@@ -5,7 +5,7 @@ using amazon.lib;
 using aux;
 using UnityEngine;
 using vim;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 
 /// <summary>
 /// Holds edited title and thumbnail path for a project, compares them with the project's values and

@@ -5,8 +5,8 @@ using UnityEngine.UI;
 using amazon.lib;
 using aux;
 using ui5;
-using Sheet = vib.Project.Sheet;
-using ContentSubtype = vib.Project.ContentSubtype;
+using Sheet = ralveto.Project.Sheet;
+using ContentSubtype = ralveto.Project.ContentSubtype;
 
 /// <summary>
 /// Previews one sheet revision, choosing a legacy tile view or a PDVF view by body type; navigation

@@ -43,13 +43,8 @@ public sealed partial class SceneBuilder2 : SceneBuilder {
 	List<ObjectColliderMem> objectsColliderList;
 	bool bMakeTextureReadOnly = true;
 
-	private vib.Project.ViewerSceneProps sceneProps = null;
+	private ralveto.Project.ViewerSceneProps sceneProps = null;
 
-	public enum ShowMode {
-		Normal = vib.SceneViewer.ShowMode.Normal,
-		ExcludeSelected = vib.SceneViewer.ShowMode.ExcludeSelected,
-		OnlySelected = vib.SceneViewer.ShowMode.OnlySelected
-	}
 
 	int materials_change_tick;
 	private Vector3 envCameraLastPosition;
@@ -102,8 +97,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder {
 
 	private vim.Storage _storage;
 
-	enum ScreenShotState { NONE, START, WAIT };
-	ScreenShotState screenShotState = ScreenShotState.NONE;
+	ScreenShotState screenShotState = ScreenShotState.None;
 	RenderTexture backupTexture = null;
 	int screenShotIntervalStart;
 	int screenShotInterval;
@@ -151,7 +145,6 @@ public sealed partial class SceneBuilder2 : SceneBuilder {
 	long strategy_LowMemoryWarning_available_mem;
 	volatile bool strategy_LowMemoryWarning_activated = false;
 
-	Material skyBoxMaterial;
 
 	Thread thread = null;
 	bool threadRun = false;

@@ -9,7 +9,7 @@ using application.logic;
 using aux;
 using iGUI;
 using showcase;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using ui.common;
 using ui.screens;

@@ -6,7 +6,7 @@ using System.Linq;
 using UnityEngine;
 using ralveto;
 using vim;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 /// <summary>
 /// Draws clickable markers for sheet links on the open sheet; hovering shows a bubble with the

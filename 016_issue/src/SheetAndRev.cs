@@ -1,5 +1,5 @@
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using ralveto.db;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 
 /// <summary>

@@ -26,6 +26,7 @@ using markup.create;
 using ui.screens;
 using FilterMode = UnityEngine.FilterMode;
 
+#if false // second copy of ISheetLogicTest; the one built is ISheetLogicTest.cs
 public interface ISheetLogicTest
 {
     void ClearHistory();
@@ -33,6 +34,7 @@ public interface ISheetLogicTest
     void SimulateMarkupClick(MarkerComponent issue);
     SheetModeBase.SheetMarkupsData GetCurrentMarkupsOnSheet();
 }
+#endif
 
 public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever, ISheetLogicTest, IToggleConsumer
 {

@@ -10,7 +10,7 @@ using ui;
 using ui5;
 using SheetData = SheetsImport.SheetData;
 using aux;
-using ProjectSheet = vib.Project.Sheet;
+using ProjectSheet = ralveto.Project.Sheet;
 
 /// <summary>
 /// Model for one page of a document being imported: preview paths, rotation, name, description and

@@ -7,7 +7,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 //2d issue pins
 public class SheetIssuePins : MonoBehaviour, IGestureHandler

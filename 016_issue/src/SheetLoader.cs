@@ -1,6 +1,6 @@
 using amazon.lib;
 using System;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Loads a sheet body and puts it into the fullscreen view. Results that belong to an older request

@@ -2,7 +2,7 @@ using UnityEngine;
 using aux;
 using application.logic;
 using System.Linq;
-using vib.Project;
+using static ralveto.Project;
 
 public class TestOpenSheetView_Container : TestMonoContainer
 {

@@ -5,7 +5,7 @@ using input2;
 using application.logic;
 using ui;
 using application;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Walks one sheet through the three filter modes, once with the issue tracker hidden and once

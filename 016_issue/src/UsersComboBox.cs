@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Combo box for picking a team user; the drop-down is shown or hidden by enabling its canvas, and

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Text;
-using vib.Project;
+using static ralveto.Project;
 
 namespace documents {
     /// <summary>

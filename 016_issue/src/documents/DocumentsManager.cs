@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using Debug = UnityEngine.Debug;
 
 namespace documents

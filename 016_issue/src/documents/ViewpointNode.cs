@@ -1,7 +1,7 @@
 using documents.ItemDescription;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace documents

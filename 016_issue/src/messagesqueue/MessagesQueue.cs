@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using vim;
 using vim.api;
-using vib.Project;
+using static ralveto.Project;
 using aux;
 
 namespace messagesqueue

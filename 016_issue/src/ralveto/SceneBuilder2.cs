@@ -8,8 +8,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using amazon.lib;
 using iGUI;
 
-namespace ralveto
-{
+using ralveto;
     public sealed partial class SceneBuilder2 : SceneBuilder
     {
         //-------------------------------------------------------------
@@ -1230,4 +1229,3 @@ namespace ralveto
 
 
     }
-}

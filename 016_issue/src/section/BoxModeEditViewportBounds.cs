@@ -3,7 +3,7 @@ using UnityEngine;
 using aux;
 using ui;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using homeCAD;
 
 namespace section

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.Events;
-using vib.Project;
+using static ralveto.Project;
 using ui;
 using vim;
 using aux;

@@ -3,7 +3,7 @@ using vim;
 using System.Linq;
 using aux;
 using services;
-using vib.Project;
+using static ralveto.Project;
 using System.Collections.Generic;
 using vim4;
 using iGUI;

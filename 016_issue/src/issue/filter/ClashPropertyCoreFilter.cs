@@ -4,7 +4,7 @@ using vim;
 using System.Linq;
 using aux;
 using services;
-using vib.Project;
+using static ralveto.Project;
 using System.Collections.Generic;
 using iGUI;
 using vim4;

@@ -1,6 +1,6 @@
 using @async;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 
 namespace project.settings
 {

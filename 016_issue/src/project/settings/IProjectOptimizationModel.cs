@@ -1,5 +1,5 @@
 using System;
-using vib.Project;
+using static ralveto.Project;
 using @async;
 
 namespace project.settings

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 using @async;
 using System;
 

@@ -1,6 +1,6 @@
 using settings;
 using UnityEngine;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace ui.screens {
     public sealed class GeneralSettingsControler : MonoBehaviour {

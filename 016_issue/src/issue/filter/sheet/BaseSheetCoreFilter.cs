@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using aux;
 using daltalia.Meta;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using issue.filter.sheet.view;
 
 namespace issue.filter.sheet
