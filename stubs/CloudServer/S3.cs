@@ -1,6 +1,6 @@
 // Stand-in for the S3-compatible store of project content: a second HttpListener on 127.0.0.1 that
 // answers the path-style S3 requests the AWS SDK sends for the client's storage work (put, also
-// streamed "aws-chunked" and multipart; get; head; list; delete), keeping each object as a file
+// streamed "aws-chunked" and multipart; get; head; list; delete, one or many), keeping each object as a file
 // under the data folder's s3/ with its metadata beside it. Request signatures are not checked.
 using System;
 using System.Collections.Generic;
@@ -77,6 +77,8 @@ namespace CloudServer
                     list(ctx, bucket, q);
                 else if (req.HttpMethod == "POST" && (q["uploads"] != null || (q.GetValues(null) ?? new string[0]).Contains("uploads")))
                     initiate(ctx, bucket, key);
+                else if (req.HttpMethod == "POST" && (q["delete"] != null || (q.GetValues(null) ?? new string[0]).Contains("delete")))
+                    deleteMany(ctx, bucket);
                 else if (req.HttpMethod == "PUT" && q["uploadId"] != null)
                     putPart(ctx, q["uploadId"], int.Parse(q["partNumber"]));
                 else if (req.HttpMethod == "POST" && q["uploadId"] != null)
@@ -224,6 +226,21 @@ namespace CloudServer
                 result.Add(new XElement(ns + "Contents", new XElement(ns + "Key", k),
                     new XElement(ns + "LastModified", fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")),
                     new XElement(ns + "ETag", "\"\""), new XElement(ns + "Size", fi.Length), new XElement(ns + "StorageClass", "STANDARD")));
+            }
+            reply(ctx, 200, result);
+        }
+
+        /// <summary>DeleteObjects: removes the keys listed in the request body.</summary>
+        void deleteMany(HttpListenerContext ctx, string bucket)
+        {
+            var doc = XDocument.Parse(Encoding.UTF8.GetString(body(ctx.Request)));
+            var result = new XElement(ns + "DeleteResult");
+            foreach (var key in doc.Descendants().Where(e => e.Name.LocalName == "Key").Select(e => e.Value))
+            {
+                var file = objectPath(bucket, key);
+                if (File.Exists(file)) File.Delete(file);
+                if (File.Exists(file + ".meta")) File.Delete(file + ".meta");
+                result.Add(new XElement(ns + "Deleted", new XElement(ns + "Key", key)));
             }
             reply(ctx, 200, result);
         }

@@ -693,7 +693,7 @@ namespace amazon.lib
 					if (fileInfo != null && !String.IsNullOrEmpty(fileInfo.body))
 					{
 						var answerItemInfo = new Forge.AnswerItemInfo(fileInfo.body);
-						var ext = cache.ForgeFileName(project_id, answerItemInfo.item.id, answerItemInfo.item.version.id);
+						var ext = cache.ForgeFileName(project_id, answerItemInfo.item.id, answerItemInfo.item.version.id, false);
 						var prcrFolder = Path.Combine(cache.Folder, "forge");
 						path = Path.Combine(prcrFolder, ext);
 					}
@@ -1924,7 +1924,7 @@ namespace amazon.lib
 							}
 
 							// new compressed file calc crc and size
-							contentPath.loc.cloud_hash = vim.Hash.file(0, contentPath.UploadPath, -1, buff, true);
+							contentPath.loc.cloud_hash = vim.Hash.file(0, contentPath.UploadPath, -1, buff);
 							contentPath.loc.cloud_size = new FileInfo(contentPath.UploadPath).Length;
 							// Removes the bytes saved by compression from the score total, e.g.
 							// 100 MB compressed to 60 MB removes 40 MB.
@@ -1993,7 +1993,7 @@ namespace amazon.lib
 						try
 						{
 							string localPath = contentPath.LocalPath;
-							ulong cloud_hash = vim.Hash.file(0, localPath, -1, buff, true);
+							ulong cloud_hash = vim.Hash.file(0, localPath, -1, buff);
 							long cloud_size = new FileInfo(localPath).Length;
 
 							f.size = cloud_size;
@@ -4511,7 +4511,7 @@ namespace amazon.lib
 					// A hash of 0 means nothing to check, so any existing file is accepted.
 					if (item.location.hash != 0)
 					{
-						ulong cloud_hash = vim.Hash.file(0, item.localPath, -1, new byte[16 * 1024], false);
+						ulong cloud_hash = vim.Hash.file(0, item.localPath, -1, new byte[16 * 1024]);
 						if (cloud_hash == item.location.hash)
 						{
 							if (progress != null)
@@ -4662,7 +4662,7 @@ namespace amazon.lib
 
 						if (item.location.cloud_hash != 0)
 						{
-							ulong hash = vim.Hash.file(0, downloadPath, -1, new byte[16 * 1024], false);
+							ulong hash = vim.Hash.file(0, downloadPath, -1, new byte[16 * 1024]);
 							// A downloaded file matching the local hash is already uncompressed,
 							// so the decompress step is skipped.
 							if (hash == item.location.hash) //already located after load uncompressor

@@ -477,7 +477,7 @@ namespace amazon.lib
 			else
 			{
 				cProject.Dispose();
-				project.CloudToLocal();
+				project.CloudToLocal(-1);
 			}
 
 			return resInfo;

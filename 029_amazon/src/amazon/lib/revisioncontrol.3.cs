@@ -847,7 +847,7 @@ namespace amazon.lib
                                 return;
                             }
 
-                            vim.Marker.api.SetPermissions(project.GetProjectReference(), projectInfo.Permisions, doRefresh: true);
+                            vim.Marker.api.SetPermissions(project.GetProjectReference(), projectInfo.Permisions, true);
 
                             bool result = ((BelbevikProject)project).Prj4_RightChangesCheck();
 
@@ -901,7 +901,7 @@ namespace amazon.lib
                                 return;
                             }
 
-                            vim.Marker.api.SetPermissions(project.GetProjectReference(), projectInfo.Permisions, doRefresh: true);
+                            vim.Marker.api.SetPermissions(project.GetProjectReference(), projectInfo.Permisions, true);
 
                             ResultInfo result = ((BelbevikProject)project).Prj4_RightChangesRollback(projectInfo);
                             answer(result);

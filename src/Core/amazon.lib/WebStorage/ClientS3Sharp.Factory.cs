@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Amazon.S3;
+using Amazon.S3.Model;
 
 namespace amazon.lib.WebStorage
 {
@@ -14,6 +17,24 @@ namespace amazon.lib.WebStorage
 			if (!string.IsNullOrEmpty(localStoragePath))
 				return new ClientS3Sharp(config, localStoragePath);
 			return new ClientS3Sharp(config, credentialsProvider);
+		}
+
+		public override ResultInfo DeleteObjects(IList<string> fullKeys)
+		{
+			if (fullKeys.Count == 0)
+				return ResultInfo.Ok;
+			var request = new DeleteObjectsRequest { BucketName = config.ProjectsBucket };
+			foreach (var key in fullKeys)
+				request.AddKey(key);
+			try
+			{
+				client.DeleteObjects(request);
+				return ResultInfo.Ok;
+			}
+			catch (AmazonS3Exception e)
+			{
+				return new ResultInfo(Result.ClientAmazonS3Error, e.Message, e);
+			}
 		}
 
 		/// <summary>

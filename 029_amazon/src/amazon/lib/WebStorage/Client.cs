@@ -18,7 +18,7 @@ namespace amazon.lib.WebStorage
     /// a fixed default, so a subclass overrides only what its backend supports. The constructor
     /// subscribes to a static cancel event, and only Dispose removes that subscription.
     /// </summary>
-    public abstract class Client : IDisposable
+    public abstract partial class Client : IDisposable
     {
         /// <summary>
         /// 125 min × 60 s × 1000 = 7,500,000 ms, the same span as the 2 h 5 min timeout set in
