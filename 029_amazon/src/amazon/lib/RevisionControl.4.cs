@@ -522,7 +522,7 @@ namespace amazon.lib
 		{
 			System.Threading.Tasks.Task.Run(() =>
 			{
-				var task = new TaskDublicate().DoAsync(srcRef, revision, exclude_editor_content, progressAsync, taskSheetsUnlinkFromZENROVEX);
+				var task = TaskDublicate.DoAsyncProjectV1(progressAsync, srcRef, taskSheetsUnlinkFromZENROVEX, revision, exclude_editor_content);
 				task.ContinueWith((t) =>
 				{
 					try

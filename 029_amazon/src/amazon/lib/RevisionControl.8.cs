@@ -581,6 +581,7 @@ namespace amazon.lib
             {
                 string folderPath = null;
                 string folderMarkersPath = null;
+                string folderName = srcRef.FolderName, markersPath = Cache.FolderStorage.folder_path;
                 try
                 {
                     ProgressAsyncInterface progress;
@@ -660,7 +661,7 @@ namespace amazon.lib
                                 progressAsync.@set(progressCopy + prog * (1f - progressCopy - progressUnlinkSheets), act);
                             };
 
-                            System.Threading.Tasks.Task<TaskSheetsUnlinkFromZENROVEXRes> t_sheets_unlink = taskSheetsUnlinkFromZENROVEX.DoAsync(res.Reference, progressSheetsUnlink);
+                            System.Threading.Tasks.Task<TaskSheetsUnlinkFromZENROVEXRes> t_sheets_unlink = taskSheetsUnlinkFromZENROVEX.DoAsync(res.GetListSheets(), false, progressSheetsUnlink);
 
                             // This is attached after the unlink task starts, so a later cancel of
                             // the whole task also reaches the unlink step.
@@ -673,7 +674,7 @@ namespace amazon.lib
 
                             // When unlinking fails, the copy is discarded: both folders are
                             // deleted and Res gets a null project.
-                            if (errZENROVEX.success == false)
+                            if (!errZENROVEX.resInfo.IsOk)
                             {
                                 res = null;
 
