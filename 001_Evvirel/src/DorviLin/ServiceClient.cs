@@ -3,11 +3,9 @@ using System.IO.Pipes;
 using System.Threading;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using AmazonClient;
 using amazon.lib;
 using vim;
-using vib.Utils;
-using DorviLin.Proto;
+using static ralveto.Utils;
 
 namespace DorviLin
 {

@@ -681,7 +681,7 @@ namespace DorviLin
                                       }),
                                       (res, _data) => {
                                           SLog.Write("CmdRequestRetryCancel end");
-                                          if (res == RPC.Result.Succeeded && _data != null) {
+                                          if (res == RPC.Result.Ok && _data != null) {
                                               var msg = MsgArg.Deserialize(_data);
                                               cancel = msg.asBool.val;
                                           }

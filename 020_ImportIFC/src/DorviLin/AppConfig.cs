@@ -11,9 +11,7 @@ using amazon;
 using MessageBox = System.Windows.Forms.MessageBox;
 using Path = System.IO.Path;
 using System.Diagnostics.Contracts;
-using DorviLin.cadMergeApp;
 using Evvirel;
-using ImportIFC;
 using SilentOrbit.ProtocolBuffers;
 
 

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
 
@@ -73,12 +72,7 @@ namespace DorviLin
         {
             switch (key.Field)
             {
-                case 1:
-                    var raw = new byte[4];
-                    if (stream.Read(raw, 0, 4) != 4)
-                        throw new EndOfStreamException();
-                    progress = BitConverter.ToSingle(raw, 0);
-                    return true;
+                case 1: progress = ReadFloat(stream); return true;
                 case 2: info = ProtocolParser.ReadString(stream); return true;
                 case 3: operation = (int)ProtocolParser.ReadUInt64(stream); return true;
                 case 4: complete = (long)ProtocolParser.ReadUInt64(stream); return true;
@@ -89,8 +83,7 @@ namespace DorviLin
 
         protected override void Write(Stream stream)
         {
-            ProtocolParser.WriteKey(stream, new Key(1, Wire.Fixed32));
-            stream.Write(BitConverter.GetBytes(progress), 0, 4);
+            WriteFloat(stream, 1, progress);
             WriteString(stream, 2, info);
             WriteVarint(stream, 3, (ulong)(long)operation);
             WriteVarint(stream, 4, (ulong)complete);

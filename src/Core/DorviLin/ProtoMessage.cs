@@ -86,6 +86,21 @@ namespace DorviLin
             ProtocolParser.WriteUInt64(stream, val);
         }
 
+        protected static float ReadFloat(Stream stream)
+        {
+            var raw = new byte[4];
+            if (stream.Read(raw, 0, 4) != 4)
+                throw new EndOfStreamException();
+            return BitConverter.ToSingle(raw, 0);
+        }
+
+        /// <summary>A float field: fixed32, little-endian.</summary>
+        protected static void WriteFloat(Stream stream, uint field, float val)
+        {
+            ProtocolParser.WriteKey(stream, new Key(field, Wire.Fixed32));
+            stream.Write(BitConverter.GetBytes(val), 0, 4);
+        }
+
         /// <summary>Writes nothing for null.</summary>
         protected static void WriteBytes(Stream stream, uint field, byte[] val)
         {
