@@ -5,6 +5,7 @@ using System.Text;
 using vim;
 using vimexp;
 using Vector3 = vimexp.Vector3;
+using Vector2 = vimexp.Vector2;
 
 namespace vimed
 {

@@ -235,7 +235,7 @@ namespace vim {
                                         // adds one element, keeping the order in which they appear
                                         // in the file.
                                         case 50:
-                        instance.blobs.Add(BlobDef.DeserializeLengthDelimited(stream));
+                        instance.blobs.Add(BlobDefSerializer.DeserializeLengthDelimited(stream));
                         continue;
                                         case 58:
                         instance.objectsCollider.Add(ObjectColliderDef.DeserializeLengthDelimited(stream));
@@ -302,9 +302,9 @@ namespace vim {
                                     // Field 19 is a single message, so a repeated occurrence is
                                     // merged like the fields 3 to 5.
                                     if(instance.project_location == null)
-                                        instance.project_location = SProjectLocation.DeserializeLengthDelimited(stream);
+                                        instance.project_location = SProjectLocationSerializer.DeserializeLengthDelimited(stream);
                                     else
-                                        SProjectLocation.DeserializeLengthDelimited(stream, instance.project_location);
+                                        SProjectLocationSerializer.DeserializeLengthDelimited(stream, instance.project_location);
                                     continue;
                                 }
                                 break;                            case 20:
@@ -359,9 +359,9 @@ namespace vim {
                                 if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.LengthDelimited)
                                 {
                                     if(instance.objectsColliderExt == null)
-                                        instance.objectsColliderExt = StorageDef.DeserializeLengthDelimited(stream);
+                                        instance.objectsColliderExt = StorageDefSerializer.DeserializeLengthDelimited(stream);
                                     else
-                                        StorageDef.DeserializeLengthDelimited(stream, instance.objectsColliderExt);
+                                        StorageDefSerializer.DeserializeLengthDelimited(stream, instance.objectsColliderExt);
                                     continue;
                                 }
                                 break;                            case 28:
@@ -471,7 +471,7 @@ namespace vim {
                             TreeDef.DeserializeLengthDelimited(stream, instance.tree_colliders);
                         continue;
                                         case 50:
-                        instance.blobs.Add(BlobDef.DeserializeLengthDelimited(stream));
+                        instance.blobs.Add(BlobDefSerializer.DeserializeLengthDelimited(stream));
                         continue;
                                         case 58:
                         instance.objectsCollider.Add(ObjectColliderDef.DeserializeLengthDelimited(stream));
@@ -528,9 +528,9 @@ namespace vim {
                                 if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.LengthDelimited)
                                 {
                                     if(instance.project_location == null)
-                                        instance.project_location = SProjectLocation.DeserializeLengthDelimited(stream);
+                                        instance.project_location = SProjectLocationSerializer.DeserializeLengthDelimited(stream);
                                     else
-                                        SProjectLocation.DeserializeLengthDelimited(stream, instance.project_location);
+                                        SProjectLocationSerializer.DeserializeLengthDelimited(stream, instance.project_location);
                                     continue;
                                 }
                                 break;                            case 20:
@@ -582,9 +582,9 @@ namespace vim {
                                 if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.LengthDelimited)
                                 {
                                     if(instance.objectsColliderExt == null)
-                                        instance.objectsColliderExt = StorageDef.DeserializeLengthDelimited(stream);
+                                        instance.objectsColliderExt = StorageDefSerializer.DeserializeLengthDelimited(stream);
                                     else
-                                        StorageDef.DeserializeLengthDelimited(stream, instance.objectsColliderExt);
+                                        StorageDefSerializer.DeserializeLengthDelimited(stream, instance.objectsColliderExt);
                                     continue;
                                 }
                                 break;                            case 28:
@@ -691,7 +691,7 @@ namespace vim {
                             TreeDef.DeserializeLengthDelimited(stream, instance.tree_colliders);
                         continue;
                                         case 50:
-                        instance.blobs.Add(BlobDef.DeserializeLengthDelimited(stream));
+                        instance.blobs.Add(BlobDefSerializer.DeserializeLengthDelimited(stream));
                         continue;
                                         case 58:
                         instance.objectsCollider.Add(ObjectColliderDef.DeserializeLengthDelimited(stream));
@@ -748,9 +748,9 @@ namespace vim {
                                 if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.LengthDelimited)
                                 {
                                     if(instance.project_location == null)
-                                        instance.project_location = SProjectLocation.DeserializeLengthDelimited(stream);
+                                        instance.project_location = SProjectLocationSerializer.DeserializeLengthDelimited(stream);
                                     else
-                                        SProjectLocation.DeserializeLengthDelimited(stream, instance.project_location);
+                                        SProjectLocationSerializer.DeserializeLengthDelimited(stream, instance.project_location);
                                     continue;
                                 }
                                 break;                            case 20:
@@ -802,9 +802,9 @@ namespace vim {
                                 if(key.WireType == SilentOrbit.ProtocolBuffers.Wire.LengthDelimited)
                                 {
                                     if(instance.objectsColliderExt == null)
-                                        instance.objectsColliderExt = StorageDef.DeserializeLengthDelimited(stream);
+                                        instance.objectsColliderExt = StorageDefSerializer.DeserializeLengthDelimited(stream);
                                     else
-                                        StorageDef.DeserializeLengthDelimited(stream, instance.objectsColliderExt);
+                                        StorageDefSerializer.DeserializeLengthDelimited(stream, instance.objectsColliderExt);
                                     continue;
                                 }
                                 break;                            case 28:
@@ -893,7 +893,7 @@ namespace vim {
                     
                     using (var msi0 = new System.IO.MemoryStream())
                     {
-                        BlobDef.Serialize(msi0, kvp);
+                        BlobDefSerializer.Serialize(msi0, kvp);
                         uint length = (uint)msi0.Length;
                         SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
                         stream.Write(msi0.GetBuffer(), 0, (int)length);
@@ -1081,7 +1081,7 @@ namespace vim {
                 
                 using (var msi0 = new System.IO.MemoryStream())
                 {
-                    SProjectLocation.Serialize(msi0, instance.project_location);
+                    SProjectLocationSerializer.Serialize(msi0, instance.project_location);
                     uint length = (uint)msi0.Length;
                     SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
                     stream.Write(msi0.GetBuffer(), 0, (int)length);
@@ -1175,7 +1175,7 @@ namespace vim {
                 
                 using (var msi0 = new System.IO.MemoryStream())
                 {
-                    StorageDef.Serialize(msi0, instance.objectsColliderExt);
+                    StorageDefSerializer.Serialize(msi0, instance.objectsColliderExt);
                     uint length = (uint)msi0.Length;
                     SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, length);
                     stream.Write(msi0.GetBuffer(), 0, (int)length);
