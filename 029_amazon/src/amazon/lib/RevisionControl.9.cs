@@ -131,7 +131,7 @@ namespace amazon.lib
     {
         private partial class TaskDublicate
         {
-            public struct Res
+            public partial struct Res
             {
                 public ResultInfo resInfo;
                 public ProjectReference projectReference;
