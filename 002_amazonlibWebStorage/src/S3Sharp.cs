@@ -1825,7 +1825,7 @@ namespace amazon.lib.WebStorage
             {
                 System.Runtime.Remoting.Messaging.AsyncResult aysncResult = (System.Runtime.Remoting.Messaging.AsyncResult)asyncResult;
                 GetFilesDelegate del = (GetFilesDelegate)aysncResult.AsyncDelegate;
-                using (new Utils.LogStopwatch("EndListObjects"))
+                using (new ralveto.Utils.LogStopwatch("EndListObjects"))
                 {
                     try
                     {

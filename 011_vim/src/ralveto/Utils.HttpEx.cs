@@ -166,7 +166,7 @@ public class ExceptionSubmit {
             }
         }
 
-        Action<amazon.lib.IWebRequestSimpleWrap> bugReportSended = (_req) =>
+        Action<ralveto.IWebRequestSimpleWrap> bugReportSended = (_req) =>
         {
             if (String.IsNullOrEmpty(_req.ExceptionMessage))
             {
@@ -185,7 +185,7 @@ public class ExceptionSubmit {
 
         try
         {
-            var wr = amazon.lib.WebRequestSimpleFactory.New();
+            var wr = ralveto.WebRequestSimpleFactory.New();
             
             wr.Url = url;
             wr.Timeout = 10 * 1000;

@@ -58,6 +58,16 @@ namespace ralveto
 				}
 			}
 
+			/// <summary>This installation's id for usage statistics (see GetDeviceId).</summary>
+			public static string DeviceId
+			{
+				get
+				{
+					SystemInfo si = null;
+					return GetDeviceId(ref si);
+				}
+			}
+
 			public static int GetMaxUploadTasks() { return intSetting("EVVIREL_MAX_UPLOAD_TASKS", 4); }
 			public static int GetNumUploadAttemps() { return intSetting("EVVIREL_NUM_UPLOAD_ATTEMPS", 3); }
 		}

@@ -581,7 +581,7 @@ namespace amazon.lib
             {
                 string folderPath = null;
                 string folderMarkersPath = null;
-                string folderName = srcRef.FolderName, markersPath = Cache.FolderStorage.folder_path;
+                string folderName = srcRef.FolderName, markersPath = vim.MarkerAPI.Cache.FolderStorage.folder_path;
                 try
                 {
                     ProgressAsyncInterface progress;

@@ -12,7 +12,7 @@ using Path = System.IO.Path;
 
 namespace amazon.lib
 {
-    public static class Utils
+    public static partial class Utils
     {
         public static Func<long, string, bool> LowDiskSpaceWarningHandler;
 

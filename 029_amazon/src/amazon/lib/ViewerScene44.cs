@@ -5,6 +5,7 @@ using System.Text;
 using vim;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
+using ralveto;
 
 namespace amazon.lib
 {

@@ -1,0 +1,11 @@
+namespace amazon.lib
+{
+    public static partial class Utils
+    {
+        /// <summary>The product version as the web API is told it ("4.0.62440": version and build).</summary>
+        public static string ProductVerWeb { get { return ralveto.Utils.ProductVer + "." + Evvirel.Revision.revisionN; } }
+
+        /// <summary>User-Agent of the client's web requests.</summary>
+        public static string UserAgent { get { return "Evvirel/" + ProductVerWeb + " (" + System.Environment.OSVersion + ")"; } }
+    }
+}
