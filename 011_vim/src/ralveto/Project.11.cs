@@ -586,11 +586,11 @@ namespace ralveto {
 			}
 
 			public virtual string LocalPath( ContentSubtype subtype, string branchFolder = null ) { return localPath( commonPath( subtype ), branchFolder ); }
-			public virtual string FullLocalPath( ContentSubtype subtype, string branchFolder = null ) { return fullLocalPath( LocalPath( subtype, branchFolder ) ); }
+			public virtual string FullLocalPath( ContentSubtype subtype = ContentSubtype.Preview, string branchFolder = null ) { return fullLocalPath( LocalPath( subtype, branchFolder ) ); }
 
 			public virtual string CloudPath( ContentSubtype subtype ) { return commonPath( subtype ); }
 
-			public virtual bool IsLocalExist( ContentSubtype subtype, string branchFolder = null ) { return isLocalExist( FullLocalPath( subtype, branchFolder ) ); }
+			public virtual bool IsLocalExist( ContentSubtype subtype = ContentSubtype.Preview, string branchFolder = null ) { return isLocalExist( FullLocalPath( subtype, branchFolder ) ); }
 
 			public virtual Stream GetStream( ContentSubtype subtype, string branchFolder = null ) { return getStream( FullLocalPath( subtype, branchFolder ) ); }
 

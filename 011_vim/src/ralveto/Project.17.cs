@@ -19,8 +19,8 @@ namespace ralveto {
       bool isPart { get; }
 
       string LocalPath(Project.ContentSubtype subtype, string branchFolder = null);
-      string FullLocalPath(Project.ContentSubtype subtype, string branchFolder = null);
-      bool IsLocalExist(Project.ContentSubtype subtype, string branchFolder = null);
+      string FullLocalPath(Project.ContentSubtype subtype = Project.ContentSubtype.Preview, string branchFolder = null);
+      bool IsLocalExist(Project.ContentSubtype subtype = Project.ContentSubtype.Preview, string branchFolder = null);
       Stream GetStream(Project.ContentSubtype subtype, string branchFolder = null);
       string CloudPath(Project.ContentSubtype subtype);
       int GetIndexBySubtype(Project.ContentSubtype subtype);

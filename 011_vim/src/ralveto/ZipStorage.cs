@@ -308,6 +308,8 @@ namespace ralveto
                 if ( !MemoryStorage ) {
                     DeleteExistingFile(destinationZIP);
                     zFile = ZipFile.Create(destinationZIP);
+                    zFile.BeginUpdate();    // SharpZipLib writes a new archive only on commit: an empty one is written now
+                    zFile.CommitUpdate();
                     ZIPFilename = destinationZIP;
                 }
 

@@ -74,6 +74,9 @@ namespace Core.Tests.Projects
                 Assert.Equal("2024-05-01T00:00:00", prj.Params.syncDate);
             }
             Assert.False(Project.OpenRawFolderStorage(path).IsOpened);
+            string empty = Path.Combine(dir, "empty.vimproj");
+            Project.CreateZIP(empty).Dispose();
+            using (var prj = Project.OpenZIP(empty)) Assert.True(prj.IsOpened);
         }
 
         /// <summary>Reaches the commit transaction every change of a project goes through.</summary>
