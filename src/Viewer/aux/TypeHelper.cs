@@ -27,7 +27,7 @@ namespace aux
             handler(prop.Value);
         }
 
-        public static bool ContainsCaseInsensitive(string text, string part)
+        public static bool ContainsCaseInsensitive(this string text, string part)
         {
             if (text == null || part == null) return false;
             return text.IndexOf(part, StringComparison.CurrentCultureIgnoreCase) >= 0;
