@@ -59,7 +59,7 @@ namespace CloudServer
                 case "projectGetDocumentContents": return page(c, p => rows(p, c, "documentContents"));
                 case "projectGetDocumentParts": return page(c, p => rows(p, c, "documentParts"));
                 case "projectGetDocumentPartContents": return page(c, p => rows(p, c, "documentPartContents"));
-                case "projectTeam": return new JArray(project(c, 0).team.Select(memberJson));
+                case "projectTeam": return new JObject { ["entities"] = new JArray(project(c, 0).team.Select(memberJson)) };
                 case "projectTeamRoleInvite": return invite(c);
                 case "projectTeamRoleEdit": member(c).role = c.Int("role_id", 0); return null;
                 case "projectTeamRoleDelete": { var p = project(c, 100); p.team.Remove(member(c)); return null; }
@@ -69,10 +69,10 @@ namespace CloudServer
                 case "viewpointEdit": case "viewpointEditMetaInfo": return editViewpoint(project(c, 10), formObject(c));
                 case "viewpointEditBatch": return batch(c, (p, vp) => editViewpoint(p, vp));
                 case "viewpointGetChanges": return viewpoint(c.Need("viewpoint_id"), c.user).Item2;
-                case "viewpointList": return new JArray(project(c, 0).viewpoints);
+                case "viewpointList": return new JObject { ["entities"] = new JArray(project(c, 0).viewpoints) };
                 case "viewpointRemove": { var v = viewpoint(c.Need("viewpoint_id"), c.user); v.Item1.viewpoints.Remove(v.Item2); return null; }
                 case "viewpointRemoveBatch": return removeViewpoints(c);
-                case "trackList": project(c, 0); return new JArray();
+                case "trackList": project(c, 0); return new JObject { ["entities"] = new JArray() };
                 case "screenShotUploadPreview": return uploadScreenshot(c);
                 case "screenShotList": return new JArray(project(c, 0).screenshots);
                 case "screenShotRemove": return removeScreenshot(c);
@@ -389,14 +389,14 @@ namespace CloudServer
             return new JObject
             {
                 ["id"] = m.id, ["role"] = m.role, ["access"] = m.access,
-                ["user"] = new JObject { ["email"] = m.email, ["firstname"] = m.email, ["lastname"] = "", ["id"] = m.id },
+                ["user"] = new JObject { ["id"] = m.id, ["email"] = m.email, ["firstname"] = m.email, ["lastname"] = "", ["avatar"] = "", ["activated"] = true, ["frozen"] = false },
             };
         }
 
         Member member(Call c)
         {
             var p = project(c, 100);
-            int id = c.Int("team_member_id", c.Int("id", -1));
+            int id = c.Int("member_id", c.Int("team_member_id", -1));
             var m = p.team.FirstOrDefault(x => x.id == id);
             if (m == null)
                 throw new ApiError(Code.NotFound, "no such team member");
