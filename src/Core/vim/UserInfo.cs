@@ -190,6 +190,13 @@ namespace vim
 				return new List<License>(licenses);
 		}
 
+		/// <summary>A user signed in in the local service: its capabilities are the service's, and it is ready.</summary>
+		internal void SetShared(Capabilities caps)
+		{
+			Caps = caps;
+			State = UserState.OK;
+		}
+
 		public void UpdateAvatar(string avatar)
 		{
 			AvatarUrl = avatar;

@@ -976,7 +976,7 @@ namespace amazon.lib
             public NameValueCollection metadata;
             public System.IO.FileInfo fi;
         }
-        public static Func<string, string, ReadLocalObjectResult, Stream> ReadLocalObjectExternal = WebStorage.ClientS3Sharp.ReadLocalObject;
+        public static Func<string, string, ReadLocalObjectResult, Stream> ReadLocalObjectExternal = null;
         static private object dirCreateLock = new object();
 
         #region GetMiscFilesLists

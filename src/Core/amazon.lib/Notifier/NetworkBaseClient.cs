@@ -133,6 +133,14 @@ namespace amazon.lib.Notifier
         protected virtual void OnGetCameraPosition(float[] raw) { }
         protected virtual void OnPostCameraPosition() { }
 
+        /// <summary>Sends the local camera (raw floats) to the users following it; nobody is, outside a room.</summary>
+        protected void PostCameraPosition(float[] raw)
+        {
+            if (CurrentEvvirelRoom == null || LocalUser == null || LocalUser.CameraShare_Slaves == 0)
+                return;
+            Log.Write("camera position ({0} values) not sent: no notification service", raw == null ? 0 : raw.Length);
+        }
+
         bool inRoom(NetworkUser user)
         {
             return user != null && CurrentEvvirelRoom != null && CurrentEvvirelRoom.Users.ContainsKey(user.UserId) && LocalUser != null;

@@ -319,13 +319,13 @@ namespace amazon.lib.WebStorage
     public static class ClientFactory
     {
         /// <summary>
-        /// ClientS3Sharp.New unless a host sets another, e.g.
+        /// Function must be redefined always!
         /// 
         /// <code>
         /// ClientFactory.External = (config, credProvider , storagePath) => new amazon.lib.WebStorage.S3.Client(config, credProvider);
         /// </code>
         /// </summary>
-        public static Func<ClientConfig, CredentialsProvider, String, Client> External = ClientS3Sharp.New;
+        public static Func<ClientConfig, CredentialsProvider, String, Client> External = null;
 
         static ClientConfig getConfig(BelbevikProject project)
         {
