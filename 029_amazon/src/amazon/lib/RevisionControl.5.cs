@@ -9,7 +9,7 @@ using vim;
 using amazon.lib.WebStorage;
 using LitJson;
 using DorviLin;
-using DorviLin.RPC;
+using RPCProgressInterface = ralveto.ProgressAsyncInterface;
 using ralveto;
 using ralveto.db;
 using Newtonsoft.Json.Linq;

@@ -640,7 +640,7 @@ namespace amazon.lib
                         using(var f = File.Create(temp_scenedef_file_name)) {
                             SceneDef.Serialize(f, def);
                         }
-                        definition_hash = Hash.file(0, temp_scenedef_file_name, -1, buff, false);
+                        definition_hash = Hash.file(0, temp_scenedef_file_name, -1, buff);
 
                         if(make_hash_name) {
                             // переименовываем по хэшу, если мы только что создали дефиниции
@@ -701,7 +701,7 @@ namespace amazon.lib
                         File.Delete(fileNamePrefix + has_blob.path);
                     } catch { }
                 } else {
-                    has_blob.hash = Hash.file(0, Path.Combine(fileNamePrefix, has_blob.path + fileNameSuffix), -1, null, false);
+                    has_blob.hash = Hash.file(0, Path.Combine(fileNamePrefix, has_blob.path + fileNameSuffix), -1, null);
                 }
             }
             if(blobName == null) {
