@@ -93,7 +93,7 @@ namespace amazon.lib.WebStorage
             // The sidecar sits in the object's own directory. Only the file name of key is used,
             // so a key containing subfolders still resolves next to the data file. For "a/b/c.txt"
             // the sidecar is "a/b/c.metadata".
-            string metapath = Utils.ChangeExtension(Path.Combine(dir, nameWO), MetadataExt);
+            string metapath = ralveto.Utils.ChangeExtension(Path.Combine(dir, nameWO), MetadataExt);
             // The return value is ignored; Metadata being null is the signal that no sidecar
             // exists.
             TryReadMetadata(metapath, out Metadata);
@@ -1713,7 +1713,7 @@ namespace amazon.lib.WebStorage
                             // both agree on where metadata lives.
                             string dir = Path.GetDirectoryName(file);
                             string nameWO = Path.GetFileName(keyVersion.Key);
-                            string metapath = Utils.ChangeExtension(Path.Combine(dir, nameWO), MetadataExt);
+                            string metapath = ralveto.Utils.ChangeExtension(Path.Combine(dir, nameWO), MetadataExt);
                             if (File.Exists(metapath))
                             {
                                 File.Delete(metapath);
@@ -1768,7 +1768,7 @@ namespace amazon.lib.WebStorage
 
                 string dir = Path.GetDirectoryName(file);
                 string nameWO = Path.GetFileName(request.Key); 
-                string metapath = Utils.ChangeExtension(Path.Combine(dir, nameWO), MetadataExt);
+                string metapath = ralveto.Utils.ChangeExtension(Path.Combine(dir, nameWO), MetadataExt);
                 NameValueCollection nameValues;
                 // The bool result is not needed; a null collection already means there is no
                 // sidecar.
@@ -1814,7 +1814,7 @@ namespace amazon.lib.WebStorage
             /// </summary>
             private string GetKey(System.IO.FileInfo fi)
             {
-                return Utils.MakeRelativePath(destDir, fi.FullName).Replace('\\', '/');
+                return ralveto.Utils.MakeRelativePath(destDir, fi.FullName).Replace('\\', '/');
             }
 
             /// <summary>
@@ -1923,7 +1923,7 @@ namespace amazon.lib.WebStorage
                 // sidecar already on disk is left as it is.
                 if (request.Metadata.Count > 0)
                 {
-                    var metapath = Utils.ChangeExtension(Path.Combine(dir, filename), MetadataExt);
+                    var metapath = ralveto.Utils.ChangeExtension(Path.Combine(dir, filename), MetadataExt);
                     // Deleting before File.Create yields a fresh file; File.Create would also
                     // truncate an existing one.
                     if(File.Exists(metapath))

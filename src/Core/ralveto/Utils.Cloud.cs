@@ -101,6 +101,21 @@ namespace ralveto
 			}
 		}
 
+		/// <summary>Separates a property's group from its name in a property key ("group::name").</summary>
+		public const string GROUP_DELIMETER = "::";
+
+		/// <summary>Bytes of the files in folder (matching pattern, "" for all), with subfolders when recursive; 0 for no folder.</summary>
+		public static long DirectorySize(string folder, string pattern, bool recursive)
+		{
+			if (!System.IO.Directory.Exists(folder))
+				return 0;
+			long size = 0;
+			foreach (var file in System.IO.Directory.GetFiles(folder, string.IsNullOrEmpty(pattern) ? "*" : pattern,
+				recursive ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly))
+				size += new System.IO.FileInfo(file).Length;
+			return size;
+		}
+
 		/// <summary>The machine a device id stands for.</summary>
 		public class SystemInfo
 		{

@@ -164,7 +164,7 @@ namespace amazon.lib
 
 					lockProgress = DorviLin.ServiceClient.Singleton.appMaster.appShare.rpc.requestLock("rpcLockHostDB", DorviLin.MsgArg.SerializeToBytes(new DorviLin.MsgArg() { asString = arg }), (DorviLin.RPC.Result res) =>
 					{
-						if (res != DorviLin.RPC.Result.NoError)
+						if (res != DorviLin.RPC.Result.Ok)
 						{
 							string errDescription = string.Format("DorviLin rpc.error {0}", res.ToString());
 							// On RPC failure answer is called directly, bypassing doAnswer,

@@ -662,8 +662,8 @@ namespace amazon.lib
             string path = @"Software\Daltalia LLC\Evvirel4\Service";
             // The exporter location is read from the per-user registry key first, then from the
             // machine-wide key.
-            var exporterPath = Utils.RegGetString(Utils.HKEY_CURRENT_USER, path, "LocationExportIFC");
-            if (string.IsNullOrEmpty(exporterPath)) exporterPath = Utils.RegGetString(Utils.HKEY_LOCAL_MACHINE, path, "LocationExportIFC");
+            var exporterPath = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, path, "LocationExportIFC");
+            if (string.IsNullOrEmpty(exporterPath)) exporterPath = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, path, "LocationExportIFC");
             if (string.IsNullOrEmpty(exporterPath))
             {
                 answer(new ResultInfo(Result.fail, "Exporter IFC Location not found"));

@@ -174,7 +174,7 @@ namespace amazon.lib
                     return res;
                 }
 
-                folderPath = Path.Combine(Utils.GlobalConfig.WorkingFolder, foldername);
+                folderPath = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, foldername);
                 folderMarkersPath = Path.Combine(Cache.FolderStorage.folder_path, foldername);
 
                 // Progress share: project file copy takes 0.6; unlinking sheets takes 0.2 only for
@@ -199,7 +199,7 @@ namespace amazon.lib
                         progress.CancelRequest();
                     });
                 }
-                ResultInfo resInfo = Utils.DirectoryCopy(Path.Combine(Utils.GlobalConfig.WorkingFolder, srcRef.FolderName), folderPath, true, progress);
+                ResultInfo resInfo = ralveto.Utils.DirectoryCopy(Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, srcRef.FolderName), folderPath, true, progress);
                 if (!resInfo.IsOk)
                 {
                     res.resInfo = resInfo;
@@ -226,7 +226,7 @@ namespace amazon.lib
                 var path = Path.Combine(Cache.FolderStorage.folder_path, srcRef.FolderName);
                 if (Directory.Exists(path))
                 {
-                    resInfo = Utils.DirectoryCopy(path, folderMarkersPath, true, progress);
+                    resInfo = ralveto.Utils.DirectoryCopy(path, folderMarkersPath, true, progress);
                     if (!resInfo.IsOk)
                     {
                         res.resInfo = resInfo;

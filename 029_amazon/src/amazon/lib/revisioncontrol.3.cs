@@ -436,7 +436,7 @@ namespace amazon.lib
                     // configured. Downloading into it from a different storage would mix data.
                     if( ! project.Prj4_IsEmpty() && ! Web.CheckSameCloudStorage(project.Params.cloudStorage) )
                     {
-                        result = new ResultInfo(Result.ERR_DifferentCloudStorage, null, null);
+                        result = new ResultInfo(Result.UserCloudStorageInMismatch, null, null);
                         if (enableDispose)
                             project.Dispose();
                         return null;

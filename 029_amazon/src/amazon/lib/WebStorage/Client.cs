@@ -577,7 +577,7 @@ namespace amazon.lib.WebStorage
 
             // Write access is checked only when a user opens the project for commit. Reads and a
             // null user skip the check.
-            if (user != null && !openRead && (Client.RemoteHeader.accessLevel < BelbevikProject.Access.EditFiles))
+            if (user != null && !openRead && (Client.RemoteHeader.accessLevel < BelbevikProjectAccessLevel.WriteAccess))
             {
                 string err = "You have no rigth to commit changes";
                 RevisionControl.ErrorMessage = err;
