@@ -40,7 +40,7 @@ namespace amazon.lib.WebStorage
                 {
                     // Sidecars store keys as PutObject received them, so some may already carry
                     // the prefix and some may not.
-                    var data = ObjectDescripData.Deserialize(stream);
+                    var data = ObjectDescripDataSerializer.Deserialize(stream);
                     metadata = new NameValueCollection(data.descriptions.Count);
                     foreach (var desc in data.descriptions)
                     {
@@ -1941,7 +1941,7 @@ namespace amazon.lib.WebStorage
                             // the prefix when reading them back.
                             data.descriptions.Add(new EntryStringString { key = key, value = metadata[key] });
                         }
-                        ObjectDescripData.Serialize(fileStream, data);
+                        ObjectDescripDataSerializer.Serialize(fileStream, data);
                     }
                 }
 
