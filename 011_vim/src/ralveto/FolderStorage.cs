@@ -45,7 +45,7 @@ namespace ralveto
     /// </code>
     /// </summary>
 
-    public class FolderStorage : Storage
+    public partial class FolderStorage : Storage
     {
 
         /// <summary>

@@ -161,7 +161,7 @@ namespace ralveto {
   /// Default members act as an empty storage: opening or looking up an entry yields null or false,
   /// and updates do nothing.
   /// </summary>
-  public abstract class Storage {
+  public abstract partial class Storage {
     public virtual Stream OpenEntry(String path) { return null; }
 
     private Object updateMonitor = new Object();
