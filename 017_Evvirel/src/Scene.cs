@@ -110,41 +110,41 @@ namespace Evvirel
             switch ( unitsValue )
             {
                 case UnitsValue.Meters:
-                    this.data.units = Units.Meter;
+                    this.data.units = Units.METERS;
                     break;
                 case UnitsValue.Centimeters:
-                    this.data.units = Units.Centimeter;
+                    this.data.units = Units.CENTIMETERS;
                     break;
                 case UnitsValue.Millimeters:
-                    this.data.units = Units.Millimeter;
+                    this.data.units = Units.MILLIMETERS;
                     break;
                 case UnitsValue.Feet:
-                    this.data.units = Units.Foot;
+                    this.data.units = Units.FEET;
                     break;
                 case UnitsValue.Inches:
-                    this.data.units = Units.Inch;
+                    this.data.units = Units.INCHES;
                     break;
                 case UnitsValue.Yards:
-                    this.data.units = Units.Yard;
+                    this.data.units = Units.YARDS;
                     break;
                 case UnitsValue.Kilometers:
-                    this.data.units = Units.Kilometer;
+                    this.data.units = Units.KILOMETERS;
                     break;
                 case UnitsValue.Miles:
-                    this.data.units = Units.Mile;
+                    this.data.units = Units.MILES;
                     break;
                 case UnitsValue.Microns:
-                    this.data.units = Units.Micron;
+                    this.data.units = Units.MICROMETERS;
                     break;
                 case UnitsValue.Mils:
-                    this.data.units = Units.Mil;
+                    this.data.units = Units.MILS;
                     break;
                 case UnitsValue.MicroInches:
-                    this.data.units = Units.Microinch;
+                    this.data.units = Units.MICROINCHES;
                     break;
                 // Unitless and any unlisted INSUNITS value fall back to inches.
                 default:
-                    this.data.units = Units.Inch;
+                    this.data.units = Units.INCHES;
                     break;
             }
         }

@@ -13,22 +13,22 @@ public class FBX_SceneDesc : vim.Vimexp2.SceneDescriptor {
 		// place.
 		string s_units = model.UnitType.ToLower();
 		if(s_units == "feet") {
-			data.units = vimexp.Units.Feet;
+			data.units = vimexp.Units.FEET;
 			return;
 		} else if(s_units == "meters") {
-			data.units = vimexp.Units.Meters;
+			data.units = vimexp.Units.METERS;
 			return;
 		} else if(s_units== "millimeters") {
-			data.units = vimexp.Units.Millimeters;
+			data.units = vimexp.Units.MILLIMETERS;
 			return;
 		} else if(s_units == "inches") {
-			data.units = vimexp.Units.Inches;
+			data.units = vimexp.Units.INCHES;
 			return;
 		} else if(s_units == "centimeters") {
-			data.units = vimexp.Units.Centimeters;
+			data.units = vimexp.Units.CENTIMETERS;
 			return;
 		} else if(s_units== "miles"){
-			data.units = vimexp.Units.Miles;
+			data.units = vimexp.Units.MILES;
 			return;
 		}
 		amazon.lib.Log.Write("unknown units '{0}'", s_units);

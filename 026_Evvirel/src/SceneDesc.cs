@@ -48,7 +48,7 @@ namespace Evvirel
                 }
             }
 
-            data.units = vimexp.Units.Feet;
+            data.units = vimexp.Units.FEET;
 
             if (doc != null)
             {

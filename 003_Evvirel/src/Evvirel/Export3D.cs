@@ -889,16 +889,16 @@ namespace Evvirel {
             data.hour = 12;
             switch(RhinoDoc.ActiveDoc.ModelUnitSystem)
             {
-                case Rhino.UnitSystem.Meters: data.units = vimexp.Units.Meter; m_scale = 0.3047999902464003; break;
-                case Rhino.UnitSystem.Centimeters: data.units = vimexp.Units.Centimeter; m_scale = 30.47999902464; break;
-                case Rhino.UnitSystem.Millimeters: data.units = vimexp.Units.Millimetres; m_scale = 304.7999902464; break;
-                case Rhino.UnitSystem.Inches: data.units = vimexp.Units.Inches; m_scale = 12; break;
-                case Rhino.UnitSystem.Yards: data.units = vimexp.Units.Yard; m_scale = 0.333333; break;
-                case Rhino.UnitSystem.Kilometers: data.units = vimexp.Units.Kilometer; m_scale = 0.0003047999902; break;
-                case Rhino.UnitSystem.Microinches: data.units = vimexp.Units.Microinches; m_scale = 12000; break;
-                case Rhino.UnitSystem.Microns: data.units = vimexp.Units.Microns; m_scale = 304799.9902464; break;
+                case Rhino.UnitSystem.Meters: data.units = vimexp.Units.METERS; m_scale = 0.3047999902464003; break;
+                case Rhino.UnitSystem.Centimeters: data.units = vimexp.Units.CENTIMETERS; m_scale = 30.47999902464; break;
+                case Rhino.UnitSystem.Millimeters: data.units = vimexp.Units.MILLIMETERS; m_scale = 304.7999902464; break;
+                case Rhino.UnitSystem.Inches: data.units = vimexp.Units.INCHES; m_scale = 12; break;
+                case Rhino.UnitSystem.Yards: data.units = vimexp.Units.YARDS; m_scale = 0.333333; break;
+                case Rhino.UnitSystem.Kilometers: data.units = vimexp.Units.KILOMETERS; m_scale = 0.0003047999902; break;
+                case Rhino.UnitSystem.Microinches: data.units = vimexp.Units.MICROINCHES; m_scale = 12000; break;
+                case Rhino.UnitSystem.Microns: data.units = vimexp.Units.MICROMETERS; m_scale = 304799.9902464; break;
 
-                default: data.units = vimexp.Units.Feet; m_scale = 1; break;
+                default: data.units = vimexp.Units.FEET; m_scale = 1; break;
             }
         }
     }

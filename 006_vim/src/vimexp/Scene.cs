@@ -143,7 +143,7 @@ namespace vimexp
             LitJson.JsonWriter jw = new LitJson.JsonWriter();
 
             jw.PrettyPrint = true;
-            LitJson.JsonMapper.ToJson(GetStatsObj(), jw);
+            JsonMapper.ToJson(GetStatsObj(), jw);
             Log.Write(jw.ToString());
 			Log.Write("scene bbox : {0}", bbox);
         }

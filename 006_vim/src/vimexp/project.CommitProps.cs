@@ -179,13 +179,13 @@ namespace vimexp
 
                 {
                     LitJson.JsonWriter jw = new LitJson.JsonWriter();
-                    LitJson.JsonMapper.ToJson(sceneDef, jw);
+                    JsonMapper.ToJson(sceneDef, jw);
                     var sd = jw.ToString();
                     jw.Reset();
                     var sl = "null";
                     if (siteLocation != null)
                     {
-                        LitJson.JsonMapper.ToJson(siteLocation, jw);
+                        JsonMapper.ToJson(siteLocation, jw);
                         sl = jw.ToString();
                     }
                     Log.Write("writeESettings : sceneDef: '{0}'\n sl:'{1}' ", sd, sl);

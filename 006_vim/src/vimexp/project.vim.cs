@@ -313,7 +313,7 @@ namespace vimexp
                     prec_locs = new_locs;
                 }
 
-                data.InsertDocContent(ralveto.db.DocumentContentType.props, VimedsLocation.SerializeToBytes(prec_locs));
+                data.InsertDocContent(ralveto.db.DocumentContentType.property, VimedsLocation.SerializeToBytes(prec_locs));
             }
         }
     }

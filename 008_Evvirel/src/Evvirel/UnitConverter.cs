@@ -24,20 +24,20 @@ namespace Evvirel
             }
             switch (docunits)
             {
-                case Autodesk.Navisworks.Api.Units.Meters: units = vimexp.Units.Meters; break;
-                case Autodesk.Navisworks.Api.Units.Centimeters: units = vimexp.Units.Centimeters; break;
-                case Autodesk.Navisworks.Api.Units.Millimeters: units = vimexp.Units.Millimeters; break;
-                case Autodesk.Navisworks.Api.Units.Feet: units = vimexp.Units.Feet; break;
-                case Autodesk.Navisworks.Api.Units.Inches: units = vimexp.Units.Inches; break;
-                case Autodesk.Navisworks.Api.Units.Yards: units = vimexp.Units.Yards; break;
-                case Autodesk.Navisworks.Api.Units.Kilometers: units = vimexp.Units.Kilometers; break;
-                case Autodesk.Navisworks.Api.Units.Microinches: units = vimexp.Units.UsSurvey; break;
-                case Autodesk.Navisworks.Api.Units.Micrometers: units = vimexp.Units.Micrometers; break;
-                case Autodesk.Navisworks.Api.Units.Miles: units = vimexp.Units.Miles; break;
-                case Autodesk.Navisworks.Api.Units.Mils: units = vimexp.Units.Mils; break;
+                case Autodesk.Navisworks.Api.Units.Meters: units = vimexp.Units.METERS; break;
+                case Autodesk.Navisworks.Api.Units.Centimeters: units = vimexp.Units.CENTIMETERS; break;
+                case Autodesk.Navisworks.Api.Units.Millimeters: units = vimexp.Units.MILLIMETERS; break;
+                case Autodesk.Navisworks.Api.Units.Feet: units = vimexp.Units.FEET; break;
+                case Autodesk.Navisworks.Api.Units.Inches: units = vimexp.Units.INCHES; break;
+                case Autodesk.Navisworks.Api.Units.Yards: units = vimexp.Units.YARDS; break;
+                case Autodesk.Navisworks.Api.Units.Kilometers: units = vimexp.Units.KILOMETERS; break;
+                case Autodesk.Navisworks.Api.Units.Microinches: units = vimexp.Units.MICROINCHES; break;
+                case Autodesk.Navisworks.Api.Units.Micrometers: units = vimexp.Units.MICROMETERS; break;
+                case Autodesk.Navisworks.Api.Units.Miles: units = vimexp.Units.MILES; break;
+                case Autodesk.Navisworks.Api.Units.Mils: units = vimexp.Units.MILS; break;
                 // Unrecognised units fall back to Feet, which matches the initial " ft" suffix.
                 default:
-                    units = vimexp.Units.Feet;
+                    units = vimexp.Units.FEET;
                     break;
             }
 
@@ -49,24 +49,24 @@ namespace Evvirel
             vimexp.Units units = this.units;
             switch (units)
             {
-                case vimexp.Units.Meters:
+                case vimexp.Units.METERS:
                     {
                         suffix = sufForClashes = " m";
                         break;
                     }
-                case vimexp.Units.Centimeters:
+                case vimexp.Units.CENTIMETERS:
                     {
                         suffix = sufForClashes = " cm";
-                        this.units = vimexp.Units.Centimeters;
+                        this.units = vimexp.Units.CENTIMETERS;
                         break;
                     }
-                case vimexp.Units.Millimeters:
+                case vimexp.Units.MILLIMETERS:
                     {
                         suffix = sufForClashes = " mm";
-                        this.units = vimexp.Units.Millimeters;
+                        this.units = vimexp.Units.MILLIMETERS;
                         break;
                     }
-                case vimexp.Units.Feet:
+                case vimexp.Units.FEET:
                     {
                         // The short clash-style suffix is kept apart from suffix for feet and
                         // inches. The metric units use the same text for both.
@@ -74,38 +74,38 @@ namespace Evvirel
                         suffix = " ft";
                         break;
                     }
-                case vimexp.Units.Inches:
+                case vimexp.Units.INCHES:
                     {
                         sufForClashes = " \"";
                         suffix = " in";
                         break;
                     }
-                case vimexp.Units.Yards:
+                case vimexp.Units.YARDS:
                     {
                         suffix = " yd";
                         break;
                     }
-                case vimexp.Units.Kilometers:
+                case vimexp.Units.KILOMETERS:
                     {
                         suffix = " km";
                         break;
                     }
-                case vimexp.Units.UsSurvey:
+                case vimexp.Units.MICROINCHES:
                     {
                         suffix = " ui";
                         break;
                     }
-                case vimexp.Units.Micrometers:
+                case vimexp.Units.MICROMETERS:
                     {
                         suffix = " um";
                         break;
                     }
-                case vimexp.Units.Miles:
+                case vimexp.Units.MILES:
                     {
                         suffix = " mi";
                         break;
                     }
-                case vimexp.Units.Mils:
+                case vimexp.Units.MILS:
                     {
                         suffix = " Mils";
                         break;

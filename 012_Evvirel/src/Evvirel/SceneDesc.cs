@@ -34,7 +34,7 @@ namespace Evvirel
                 z = 0f,
             };
 
-            this.data.units = vimexp.Units.Meters;
+            this.data.units = vimexp.Units.METERS;
 
             this.data.location = new vimexp.ProjectLocation();
             this.data.location.Angle = 0;
@@ -67,7 +67,7 @@ namespace Evvirel
                 this.data.cam_pos = new vimexp.Vector3 { x = (float)(double)cam_array.GetValue(0), y = (float)(double)cam_array.GetValue(1), z = (float)(double)cam_array.GetValue(2) };
                 this.data.cam_dir = new vimexp.Vector3 { x = (float)(double)cam_array.GetValue(3), y = (float)(double)cam_array.GetValue(4), z = (float)(double)cam_array.GetValue(5) };
                 this.data.cam_up = new vimexp.Vector3 { x = (float)(double)cam_array.GetValue(6), y = (float)(double)cam_array.GetValue(7), z = (float)(double)cam_array.GetValue(8) };
-                this.data.units = Units.Meters;
+                this.data.units = Units.METERS;
                 this.data.location = new vimexp.ProjectLocation();
                 this.data.location.Angle = (double)cam_array.GetValue(9);
                 int day = (int)(double)(cam_array.GetValue(13));

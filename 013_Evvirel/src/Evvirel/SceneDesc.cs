@@ -19,7 +19,7 @@ namespace Evvirel
             this.data.cam_pos = new Vector3() { x = 0.0f, y = 0.0f, z = 0.0f };
             this.data.cam_dir = new Vector3() { x = 1.0f, y = 0.0f, z = 0.0f };
             this.data.cam_up = new Vector3() { x = 0.0f, y = 1.0f, z = 0.0f };
-            this.data.units = Units.MILLIMETER;
+            this.data.units = Units.MILLIMETERS;
             this.data.location = new ProjectLocation();
             this.data.location.Angle = 0.0f;
 

@@ -15,19 +15,19 @@ public class IFC_SceneDesc: SceneDescriptor {
         // Each factor counts model units per that length; a factor near 1, within 0.001 for
         // rounding, marks the model unit. If no factor matches, data.units is left unchanged.
         if (Math.Abs(model.ModelFactors.OneMetre - 1) < 0.001) {
-            data.units = vimexp.Units.Meter;
+            data.units = vimexp.Units.METERS;
         } else if (Math.Abs(model.ModelFactors.OneMilliMeter - 1) < 0.001) {
-            data.units = vimexp.Units.Millimeter;
+            data.units = vimexp.Units.MILLIMETERS;
         } else if (Math.Abs(model.ModelFactors.OneMilliMeter*10 - 1) < 0.001) {
-            data.units = vimexp.Units.Centimeter;
+            data.units = vimexp.Units.CENTIMETERS;
         } else if (Math.Abs(model.ModelFactors.OneFoot - 1) < 0.001) {
-            data.units = vimexp.Units.Foot;
+            data.units = vimexp.Units.FEET;
         } else if (Math.Abs(model.ModelFactors.OneInch - 1) < 0.001) {
-            data.units = vimexp.Units.Inch;
+            data.units = vimexp.Units.INCHES;
         } else if (Math.Abs(model.ModelFactors.OneKilometer - 1) < 0.001) {
-            data.units = vimexp.Units.Kilometer;
+            data.units = vimexp.Units.KILOMETERS;
         } else if (Math.Abs(model.ModelFactors.OneMile - 1) < 0.001) {
-            data.units = vimexp.Units.Mile;
+            data.units = vimexp.Units.MILES;
         }
     }
 }

@@ -1521,11 +1521,12 @@ namespace vimexp
         }
     }
 
-    /// <summary>An object of the scene: the ids of its components.</summary>
+    /// <summary>An object of the scene: its mesh and the ids of its components (materials linker, properties).</summary>
     public partial class ObjectDesc
     {
         public Guid id;
         public List<Guid> components;
+        public Guid mesh_id;
 
         public static ObjectDesc Deserialize(byte[] buffer)
         {
@@ -1573,6 +1574,11 @@ namespace vimexp
                             return false;
                         instance.components.Add(Guid.DeserializeLengthDelimited(stream));
                         return true;
+                    case 3:
+                        if (key.WireType != Wire.LengthDelimited)
+                            return false;
+                        Guid.DeserializeLengthDelimited(stream, ref instance.mesh_id);
+                        return true;
                 }
                 return false;
             });
@@ -1589,6 +1595,8 @@ namespace vimexp
                     MessageWriter.WriteKey(stream, 2, Wire.LengthDelimited);
                     MessageWriter.WriteLengthDelimited(stream, ms => Guid.Serialize(ms, item));
                 }
+            MessageWriter.WriteKey(stream, 3, Wire.LengthDelimited);
+            MessageWriter.WriteLengthDelimited(stream, ms => Guid.Serialize(ms, instance.mesh_id));
         }
 
         public static byte[] SerializeToBytes(ObjectDesc instance)

@@ -163,7 +163,7 @@ namespace vim.Vimexp2
                 if ( this.data.surfaces.Count > 1 )
                     this.data.surfaces.RemoveRange( 1, this.data.surfaces.Count - 1 );
 
-                foreach ( SurfaceDef sd in this.data.surfaces )
+                foreach ( vimexp.SurfaceDef sd in this.data.surfaces )
                 {
                     Indexes.AddRange( new uint [] { 0, 1, 2 } );
                     sd.face_count = 1;
@@ -380,7 +380,7 @@ namespace vim.Vimexp2
 
             ulong indexHash = Hash.Long( this.Indexes.ToArray() );
 
-            foreach ( SurfaceDef sd in data.surfaces )
+            foreach ( vimexp.SurfaceDef sd in data.surfaces )
             {
                 indexHash = Hash.incLong( indexHash, sd.face_count );
                 indexHash = Hash.incLong( indexHash, sd.first_face );
@@ -682,7 +682,7 @@ namespace vim.Vimexp2
             }
 
             this.data.surfaces.Clear();
-            SurfaceDef sd = new SurfaceDef();
+            vimexp.SurfaceDef sd = new vimexp.SurfaceDef();
             sd.first_face = 0;
             sd.face_count = this.Indexes.Count / 3;
             data.surfaces.Add( sd );
