@@ -225,6 +225,8 @@ namespace CloudServer
             return new JObject
             {
                 ["id"] = p.id, ["uuid"] = p.uuid, ["title"] = p.title, ["accessLevel"] = m.access,
+                ["created"] = p.created, ["updated"] = h != null ? h.created : p.created,
+                ["deleteProject"] = m.access >= 100, ["archiveProject"] = m.access >= 100, ["shareProject"] = m.access >= 50,
                 ["preview"] = p.preview, ["smallPreview"] = p.preview,
                 ["isLocal"] = S3Url == null, ["localPath"] = S3Url == null ? StorageDir : null,
                 ["frozen"] = false, ["archived"] = p.archived, ["viewpoint"] = viewpointNumber(p),
@@ -276,23 +278,32 @@ namespace CloudServer
             return new JObject { ["count"] = mine.Count, ["data"] = new JArray(list) };
         }
 
+        /// <summary>Changes the fields given (title, viewpoint: the home viewpoint's id, issueTags: JSON list).</summary>
         JToken projectEdit(Call c)
         {
             var p = project(c, 50);
-            var key = c.Need("key");
-            switch (key)
+            bool any = false;
+            if (c["title"] != null)
             {
-                case "title": p.title = c.Need("value"); break;
-                case "viewpoint":
-                    var vp = p.viewpoints.FirstOrDefault(v => (string)v["id"] == c["value"]);
-                    var h = head(p);
-                    if (vp == null || h == null)
-                        throw new ApiError(Code.NotFound, "no such viewpoint or revision");
-                    h.home_viewpoint_uuid = (string)vp["uuid"];
-                    break;
-                case "issueTags": p.issueTags = JArray.Parse(c.Need("value")).Select(t => (string)t).ToList(); break;
-                default: throw new ApiError(Code.InvalidParams, "field " + key + " cannot be edited");
+                p.title = c.Need("title");
+                any = true;
             }
+            if (c["viewpoint"] != null)
+            {
+                var vp = p.viewpoints.FirstOrDefault(v => (string)v["id"] == c["viewpoint"]);
+                var h = head(p);
+                if (vp == null || h == null)
+                    throw new ApiError(Code.NotFound, "no such viewpoint or revision");
+                h.home_viewpoint_uuid = (string)vp["uuid"];
+                any = true;
+            }
+            if (c["issueTags"] != null)
+            {
+                p.issueTags = JArray.Parse(c["issueTags"]).Select(t => (string)t).ToList();
+                any = true;
+            }
+            if (!any)
+                throw new ApiError(Code.InvalidParams, "no field that can be edited");
             return null;
         }
 

@@ -84,7 +84,7 @@ namespace amazon.lib
 		internal static ResultInfo changeHomeViewpoint(ProjectReference projectReference, string id)
 		{
 			ResultInfo res;
-			Web.Request(Web.Methods.projectEdit, out res, Web.PROJECT_ID_TAG, projectReference.BucketName, "key", "viewpoint", "value", id);
+			Web.Request(Web.Methods.projectEdit, out res, Web.PROJECT_ID_TAG, projectReference.BucketName, "viewpoint", id);
 			if (res.IsOk)
 				BelbevikProject.ClearProjectInfoCache();
 			return res;

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using amazon.lib;
+using amazon.lib.WebStorage;
+using ralveto;
+using vim;
+using Xunit;
+
+namespace Core.Tests.Cloud
+{
+    /// <summary>
+    /// The cloud jobs through RevisionControl against the local cloud server: the answers come on
+    /// the main-thread queue, which the test runs (vim.WorkersQueue.update) like an app's loop.
+    /// </summary>
+    public class CloudJobTests : IDisposable
+    {
+        readonly CloudFixture cloud = new CloudFixture();
+
+        /// <summary>What a desktop program does once at start: its host and the library's storage.</summary>
+        static CloudJobTests()
+        {
+            if (HostApp.id == HostApp.Id.Unknown)
+                HostApp.set(HostApp.Runtime.PC, HostApp.Id.Console, false);
+            Win.Configure();
+        }
+
+        public void Dispose()
+        {
+            cloud.Dispose();
+        }
+
+        /// <summary>Starts a call and runs the main-thread queue until it answers.</summary>
+        static T call<T>(Action<Action<T>> start)
+        {
+            bool done = false;
+            T result = default(T);
+            start(r => { result = r; done = true; });
+            var sw = Stopwatch.StartNew();
+            while (!done)
+            {
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "no answer");
+                WorkersQueue.update();
+                System.Threading.Thread.Sleep(5);
+            }
+            return result;
+        }
+
+        static void pumpUntil(Func<bool> condition)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "condition not reached");
+                WorkersQueue.update();
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+
+        static ResultInfo signIn(string email, string password)
+        {
+            return call<ResultInfo>(done => RevisionControl.RequestLogin(email, password.ToCharArray(), null, false, (region, res) => done(res)));
+        }
+
+        [Fact]
+        public void SignInChecksTicketsAndSignsOut()
+        {
+            Assert.Equal(Result.INCORRECT_AUTH, signIn(CloudFixture.Email, "wrong").res);
+            Assert.False(UserInfo.IsLogin);
+
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            Assert.Equal(CloudFixture.Email, UserInfo.CurrentUserEMail);
+            pumpUntil(() => UserInfo.CurrentUser.State == UserInfo.UserState.OK);
+            Assert.NotNull(UserInfo.CurrentUser.ServerStorage);
+
+            // The same ticket again is the current one; an expired ticket is refused before any call.
+            ResultInfo res;
+            var value = UserInfo.CurrentTicket.Value;
+            Assert.Same(UserInfo.CurrentTicket, RevisionControl.CreateTicket(value, CloudFixture.Email, UserInfo.CurrentUser.ServerRegion, out res));
+            var expired = string.Join("&", value.Split('&').Take(5)) + "&" + DateTime.UtcNow.AddDays(-1).Ticks;
+            Assert.Null(RevisionControl.CreateTicket(expired, CloudFixture.Email, new ServerNode(), out res));
+            Assert.Equal(Result.OLD_TICKET, res.res);
+
+            // Licences are never granted by this service.
+            Assert.Equal(Result.UserRoleDenied, call<Result>(done => RevisionControl.UpdateUserLicensesAsync(done)));
+
+            bool loggedOut = false;
+            RevisionControl.OnCurrentUserLogout += error => loggedOut = true;
+            Assert.True(call<ResultInfo>(done => RevisionControl.RequestLogout(done)).IsOk);
+            Assert.True(loggedOut);
+            Assert.Null(UserInfo.CurrentUser);
+            Assert.Equal(Result.OLD_TICKET, amazon.lib.Web.CheckTicket(value));
+        }
+
+        [Fact]
+        public void TwoFactorSignInFinishesWithTheMailedCode()
+        {
+            cloud.Server.AddUser("bob@example.test", "pw-2", twoFactor: true);
+            var first = call<Tuple<string, string, ResultInfo>>(done =>
+                RevisionControl.RequestLogin2fa("bob@example.test", "pw-2".ToCharArray(), null, false, (r, key, method, res) => done(Tuple.Create(key, method, res))));
+            Assert.True(first.Item3.IsOk);
+            Assert.NotNull(first.Item1);
+            Assert.Equal("email", first.Item2);
+            Assert.False(UserInfo.IsLogin);
+
+            Assert.NotEqual(Result.Ok, call<ResultInfo>(done => RevisionControl.Request2fa("bob@example.test", null, false, first.Item1, "000000", "email", done)).res);
+            var code = cloud.Server.LastMailedCode("bob@example.test");
+            Assert.True(call<ResultInfo>(done => RevisionControl.Request2fa("bob@example.test", null, false, first.Item1, code, "email", done)).IsOk);
+            Assert.Equal("bob@example.test", UserInfo.CurrentUserEMail);
+        }
+
+        [Fact]
+        public void ProjectsAreListedEditedAndTheirTeamsManaged()
+        {
+            cloud.Server.AddUser("carl@example.test", "pw-3");
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+
+            var list = call<Tuple<ResultInfo, ICollection<ProjectInfo>>>(done =>
+                RevisionControl.RequestListProjects(1, 20, true, (res, l, total) => done(Tuple.Create(res, l))));
+            Assert.True(list.Item1.IsOk);
+            var info = list.Item2.Single();
+            Assert.Equal("Tower", info.name);
+            Assert.Equal(cloud.ProjectId, info.bucketName);
+
+            var reference = new ProjectReference(cloud.ProjectId, null);
+            Assert.Equal(Result.Ok, call<Result>(done => RevisionControl.Request_ProjectEditField(reference, "title", "Tower B", done)));
+            BelbevikProjectInfo header;
+            Assert.True(RevisionControl.GetProjectInfo(reference, out header).IsOk);
+            Assert.Equal("Tower B", header.Name);
+
+            var invite = call<Tuple<ResultInfo, RevisionControl.ProjectTeamRoleInviteResult>>(done =>
+                RevisionControl.Request_ProjectTeamRoleInvite(reference, new List<string> { "carl@example.test", "new@example.test" }, 3, (res, r) => done(Tuple.Create(res, r))));
+            Assert.True(invite.Item1.IsOk);
+            var team = call<List<Project.TeamUser>>(done => RevisionControl.Request_ProjectTeam(reference, (res, r, t) => done(t)));
+            Assert.Contains(team, u => u.EMail == "carl@example.test");
+        }
+    }
+}
