@@ -13,7 +13,7 @@ public static partial class RevisionControl {
         // While the list request worker is queued or running, this event is dropped rather than
         // queued. The same guard opens each of the four handlers that take a Project, and it
         // checks only the worker stored by Request_GetProjectsList.
-        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.inQueue || projectsList_worker.state == WorkersQueue.Worker.State.inWork)) {
+        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.Queue || projectsList_worker.state == WorkersQueue.Worker.State.Busy)) {
             // ... work in progress, ignore changes
             return;
         }
@@ -73,7 +73,7 @@ public static partial class RevisionControl {
 
     public static void OpProjectListProjectUploaded(Project project)
     {
-        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.inQueue || projectsList_worker.state == WorkersQueue.Worker.State.inWork)) {
+        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.Queue || projectsList_worker.state == WorkersQueue.Worker.State.Busy)) {
             // ... work in progress, ignore changes
             return;
         }
@@ -132,7 +132,7 @@ public static partial class RevisionControl {
 
     static void OpLastDateLoadFullCache(Project project)
     {
-        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.inQueue || projectsList_worker.state == WorkersQueue.Worker.State.inWork)) {
+        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.Queue || projectsList_worker.state == WorkersQueue.Worker.State.Busy)) {
             // ... work in progress, ignore changes
             return;
         }
@@ -161,7 +161,7 @@ public static partial class RevisionControl {
 
     static void OpLastDateUpdateDB(Project project)
     {
-        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.inQueue || projectsList_worker.state == WorkersQueue.Worker.State.inWork)) {
+        if(projectsList_worker != null && (projectsList_worker.state == WorkersQueue.Worker.State.Queue || projectsList_worker.state == WorkersQueue.Worker.State.Busy)) {
             // ... work in progress, ignore changes
             return;
         }

@@ -301,7 +301,7 @@ namespace amazon.lib
                             // stopping at the first sheet that fails.
                             foreach (var by in sheetsToBreak)
                             {
-                                res.resInfo = by.UpdateRegular(null, null, by.BodyType, by.PageNumber, by.PageOCR, by.Rotation, by.sheet, by.sheet != null ? by.sheet.GetRevision() : string.Empty, false);
+                                res.resInfo = by.UpdateRegular(null, null, (ralveto.db.DocumentContentSubType)by.BodyType, by.PageNumber, by.PageOCR, by.Rotation, by.sheet, by.sheet != null ? by.sheet.GetRevision() : string.Empty, false);
                                 if (!res.resInfo.IsOk)
                                     break;
                             }
