@@ -41,6 +41,13 @@ namespace Core.Tests.Scenes
             }
         }
 
+        class HostPlans : ralveto.PlansExporter
+        {
+            public HostPlans(vimexp.Project prj) : base(prj) { SheetExt = ".png"; }
+            public override string SheetCategoryName => "Sheets";
+            public override string SheetExt { get; protected set; }
+        }
+
         internal static string WorkingFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "core-scenes-" + Path.GetRandomFileName());
@@ -49,14 +56,13 @@ namespace Core.Tests.Scenes
         }
 
         /// <summary>The project and CAD document that the host creates before it starts the exporter (as ShareGUI's export does).</summary>
-        internal static ExportArgs PrepareExport(string name, bool importBranch = true)
+        internal static ExportArgs PrepareExport(string name)
         {
             using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(name)))
             {
                 Assert.NotNull(prj.initProjectV4("House"));
                 prj.Prj4_selectViewerRevision();
-                if (importBranch)
-                    Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
+                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
                 var cad = prj.Prj4_AddCad(new List<string> { "Models", "house.rvt" });
                 return new ExportArgs
                 {
@@ -83,6 +89,19 @@ namespace Core.Tests.Scenes
             var sceneDesc = new vimexp.SceneDesc { id = vimexp.Guid.NewGuid(), units = vimexp.Units.METERS, location = new vimexp.ProjectLocation() };
             var prj = InitialProject.OpenProject(args, sceneDesc, new SiteLocation { Latitude = 59.9, Longitude = 10.7 });
             Assert.NotNull(prj);
+            InitialProject.WritePreview(new MemoryStream(new byte[] { 0xFF, 0xD8, 9, 0xFF, 0xD9 }));
+            // The host's views and sheet images, collected during the export and saved into the project on commit.
+            var plans = new HostPlans(prj);
+            plans.PrepareSheetsFolders();
+            plans.Add(new SViewPoint { guid = "vp-1", name = "Entrance", viewType = SViewPoint.ViewType.CAD,
+                camera = new CameraTransform { position = new Vector3 { x = 1, y = 2, z = 3 }, forward = new Vector3 { y = 1 }, up = new Vector3 { z = 1 } } });
+            plans.Viewpoints.homeGuid = "vp-1";
+            var sheet = new SSheet { guid = "sh-1", name = "Ground floor", number = "A101", viewPorts = new List<SViewPort>() };
+            string image = plans.MakeSheetFilePath(sheet);
+            File.WriteAllBytes(image, new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' });
+            File.WriteAllBytes(Path.Combine(plans.ImageOptionsFilePath, ".thumbnails", Path.GetFileName(image)), new byte[] { 1 });
+            plans.Add(sheet);
+            InitialProject.planesExp = plans;
             var scene = new HostScene(prj.AddScene("house.rvt", "/models/house.rvt", null));
             scene.SceneDesc = new SceneDescriptor { data = sceneDesc };
 
@@ -157,6 +176,9 @@ namespace Core.Tests.Scenes
                     using (var settings = new StreamReader(back.GetContent(ContentType.e_settings).FullLocalPathByIndex(0)))
                         Assert.Contains("59.9", settings.ReadToEnd());
                     Assert.Equal(PositioningType.PROJECT_BASE, back.Prj4_GetSceneDesc().Data.positioning);
+                    Assert.Equal(new byte[] { 0xFF, 0xD8, 9, 0xFF, 0xD9 }, File.ReadAllBytes(back.Prj4_GetTrumbUrlOrFilePath()));
+                    Assert.Equal("Entrance", back.GetViewPoint("vp-1").sViewPoint.name);
+                    Assert.Equal(new[] { "house.rvt", "A101" }, back.GetSheet("sh-1").path);
                 }
             }
             finally

@@ -88,7 +88,8 @@ namespace Core.Tests.Scenes
             return ms.ToArray();
         }
 
-        /// <summary>Adds the scene archive as the CAD's body (what the converter of an export records).</summary>
+        /// <summary>Adds the scene archive as the CAD's body (what the converter of an export records), then brings the
+        /// import into the viewer branch, as the host does once the export is done.</summary>
         static string AddBody(ExportArgs args, byte[] archive)
         {
             using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
@@ -100,7 +101,9 @@ namespace Core.Tests.Scenes
                 var body = new VimedsLocation { list = new List<ItemLocation> { ralveto.Utils.LocalItemLocation(rel, prj.CurrentBranchFolderPath()) } };
                 prj.sqliteConnection.Insert(new DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = args.document_cad_id, type = DocumentContentType.body,
                     location = VimedsLocation.SerializeToBytes(body), project_revision_id = args.project_revision_id });
-                return path;
+                Assert.True(prj.MoveImportToViewer(new MoveImportToViewerArgs { import_revision_id = args.project_revision_id, imported_cad_id = args.document_cad_id }).IsOk);
+                prj.Prj4_selectViewerRevision();
+                return prj.Prj4_GetCads().Single().body.FullLocalPathByIndex(0);
             }
         }
 
@@ -111,7 +114,7 @@ namespace Core.Tests.Scenes
             ralveto.Utils.GlobalConfig.WorkingFolder = ExportTests.WorkingFolder();
             try
             {
-                var args = ExportTests.PrepareExport("house", importBranch: false);
+                var args = ExportTests.PrepareExport("house");
                 var house = ExportTests.ExportHouse(args);
                 string vimed = AddBody(args, Archive(house, units: 0));
                 string projectPath = ralveto.ProjectReference.MakeFilePath("house");
