@@ -343,9 +343,9 @@ namespace ralveto {
                 return ResultInfo.Ok;
             });
 
-            // The source transaction is nested inside the target transaction. A failure in either
-            // one discards both before anything is kept.
-            var ret = this.try_transaction_rollback((dbc) =>
+            // The source transaction is nested inside the target transaction, which commits. A
+            // failure in either one discards both before anything is kept.
+            var ret = this.try_transaction_commit((dbc) =>
             {
                 return from.try_transaction_rollback((from_dbc) =>
                 {

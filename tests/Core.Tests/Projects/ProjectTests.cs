@@ -87,37 +87,63 @@ namespace Core.Tests.Projects
         static byte[] Location(string file) =>
             vim.ItemsLocation.SerializeToBytes(new vim.ItemsLocation { items = new List<vim.ItemLocation> { new vim.ItemLocation { file_name = file } } });
 
+        /// <summary>Two main revisions as a cloud update leaves them: 2 replaced the definition, the items and the thumbnail.</summary>
+        static void AddMainRevisions(Project prj)
+        {
+            var db = prj.sqliteConnection;
+            var first = new ProjectRev { uuid = "r1", branch_type = ProjectBranchType.main, number = 1, project_version = "v4.00" };
+            var second = new ProjectRev { uuid = "r2", branch_type = ProjectBranchType.main, number = 2, project_version = "v4.00" };
+            db.Insert(first);
+            db.Insert(second);
+            foreach (var rev in new[] { first, second })
+                foreach (var kind in new Dictionary<ContentType, string> { [ContentType.v_scene_definition] = "def", [ContentType.v_scene_items] = "items", [ContentType.thumb] = "png" })
+                    db.Insert(new Content { uuid = Guid.NewGuid().ToString("N"), content_type = kind.Key,
+                        location = Location(rev.number + "." + kind.Value), project_revision_id = rev.id });
+            db.Update(new ProjectProp { id = ProjectPropType.last_revision_id, asInt = second.id });
+            File.WriteAllText(Path.Combine(prj.Prj4_FolderPath(), "1.items"), "items");
+        }
+
+        static string FileOf(Project prj, ContentType type) => prj.GetContent(type).GetLocation(0).file_name;
+
         [Fact]
         public void Rollback_BringsTheOlderMainRevisionIntoTheViewerBranch()
         {
             var dir = TestDir.Create();
             using (var prj = NewProject(dir))
             {
-                // Two main revisions as a cloud update leaves them: 2 replaced the items and the thumbnail.
-                var db = prj.sqliteConnection;
-                var first = new ProjectRev { uuid = "r1", branch_type = ProjectBranchType.main, number = 1, project_version = "v4.00" };
-                var second = new ProjectRev { uuid = "r2", branch_type = ProjectBranchType.main, number = 2, project_version = "v4.00" };
-                db.Insert(first);
-                db.Insert(second);
-                void Put(ProjectRev rev, ContentType type, string file) =>
-                    db.Insert(new Content { uuid = Guid.NewGuid().ToString("N"), content_type = type, location = Location(file), project_revision_id = rev.id });
-                Put(first, ContentType.v_scene_definition, "1.def");
-                Put(first, ContentType.v_scene_items, "1.items");
-                Put(first, ContentType.thumb, "1.png");
-                Put(second, ContentType.v_scene_definition, "2.def");
-                Put(second, ContentType.v_scene_items, "2.items");
-                Put(second, ContentType.thumb, "2.png");
-                db.Update(new ProjectProp { id = ProjectPropType.last_revision_id, asInt = second.id });
+                AddMainRevisions(prj);
                 Assert.True(prj.UpdateViewerRevizionBranch(false));
                 prj.Prj4_selectViewerRevision();
-                Assert.Equal("2.items", prj.GetContent(ContentType.v_scene_items).GetLocation(0).file_name);
+                Assert.Equal("2.items", FileOf(prj, ContentType.v_scene_items));
 
                 Assert.True(prj.Rollback(1).IsOk);
 
-                Assert.Equal("1.items", prj.GetContent(ContentType.v_scene_items).GetLocation(0).file_name);
-                Assert.Equal("1.png", prj.GetContent(ContentType.thumb).GetLocation(0).file_name);
+                Assert.Equal("1.items", FileOf(prj, ContentType.v_scene_items));
+                Assert.Equal("1.def", FileOf(prj, ContentType.v_scene_definition));
+                Assert.Equal("2.png", FileOf(prj, ContentType.thumb));
                 Assert.False(prj.Rollback(7).IsOk);
             }
+        }
+
+        [Fact]
+        public void CopyFrom3D_MakesALocalProjectOfAMainRevision()
+        {
+            var dir = TestDir.Create();
+            string source;
+            using (var prj = NewProject(dir, "source"))
+            {
+                AddMainRevisions(prj);
+                source = prj.ProjectPath;
+            }
+
+            using (var copy = Project.CopyAsync_from3D(new ProjectReference(source), Path.Combine(dir, "copies"), "dup", "Dup", 1, false, null).Result)
+            {
+                Assert.Equal("Dup", copy.Params.title);
+                Assert.Equal("1.items", FileOf(copy, ContentType.v_scene_items));
+                Assert.Equal("1.def", FileOf(copy, ContentType.v_scene_definition));
+                Assert.Equal("items", File.ReadAllText(Path.Combine(copy.Prj4_FolderPath(), "1.items")));
+            }
+            Assert.Null(Project.CopyAsync_from3D(new ProjectReference(source), dir, "dup2", "Dup", 7, false, null).Result);
         }
     }
 }

@@ -6,7 +6,9 @@ namespace ralveto.db
     /// <summary>Project-wide content (Content.content_type).</summary>
     public enum ContentType
     {
-        // Viewer scene contents: all below v_scene_SIZE (replaced together with the scene).
+        // Viewer scene contents: all below v_scene_SIZE (replaced together with the scene). On
+        // rollback and copy, movie up to v_scene_definition follow the definition, and
+        // scene_plane_top up to scene_point_light (the definition among them) are compared one by one.
         movie,
         v_scene_items,
         ITEMS = v_scene_items,
@@ -24,12 +26,12 @@ namespace ralveto.db
         v_scene_actors,
         v_scene_extra,
         viewer_extra = v_scene_extra,
+        scene_plane_top,
         v_scene_definition,
         RESOURCE = v_scene_definition,
+        scene_point_light,
         v_scene_SIZE,
-        // Project contents kept apart from the scene; scene_plane_top up to scene_point_light are
-        // compared one by one on rollback.
-        scene_plane_top,
+        // Project contents kept apart from the scene.
         scene_desc,
         e_settings,
         eSettings = e_settings,
@@ -43,7 +45,6 @@ namespace ralveto.db
         WATERMARK = e_watermark,
         thumb,
         ZENROVEX_THUMBNAIL = thumb,
-        scene_point_light,
         count
     }
 
