@@ -10,7 +10,7 @@ namespace DorviLin
     /// Keeps the last sent value of each user field, so update() writes only the fields that
     /// changed into data.
     /// </summary>
-    class NetworkUserExt : amazon.lib.Notifier.NetworkUser
+    public class NetworkUserExt : amazon.lib.Notifier.NetworkUser
     {
         public NetworkUserExt(string userId, string firstName, string lastName, string avatarUrl, string eMail) :
                         base(userId, firstName, lastName, avatarUrl, eMail)
@@ -105,7 +105,7 @@ namespace DorviLin
         }
     }
 
-    class NetworkClient : amazon.lib.Notifier.NetworkBaseClient
+    public class NetworkClient : amazon.lib.Notifier.NetworkBaseClient
     {
         public static NetworkClient Client
         {

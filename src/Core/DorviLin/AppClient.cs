@@ -101,7 +101,7 @@ namespace DorviLin
 
         void webShareOnlineApply(MsgOnline msg)
         {
-            // TODO(core-cloud): take the state into Web/UserInfo.
+            amazon.lib.Web.ShareOnlineSetMsg(msg);
         }
 
         public AppMasterClient(AppConfig config) : base(config)
