@@ -252,8 +252,8 @@ namespace CloudServer
         {
             return new JObject
             {
-                ["uuid"] = r.uuid, ["number"] = r.number, ["notes"] = r.notes, ["description"] = r.description,
-                ["project_version"] = r.project_version, ["created"] = r.created, ["size"] = 0,
+                ["uuid"] = r.uuid, ["number"] = r.number, ["notes"] = r.notes ?? "", ["description"] = r.description ?? "",
+                ["project_version"] = r.project_version ?? "", ["created"] = r.created, ["size"] = 0,
                 ["home_viewpoint_uuid"] = r.home_viewpoint_uuid,
                 ["author"] = new JObject { ["id"] = 0, ["email"] = r.author, ["firstname"] = r.author, ["lastname"] = "" },
             };
@@ -366,9 +366,11 @@ namespace CloudServer
                 throw new ApiError(Code.Conflict, string.Format("revision {0} was committed meanwhile", headNumber));
             r.number = headNumber + 1;
             r.committed = true;
+            r.created = now();
             if (!string.IsNullOrEmpty(c["home_viewpoint_uuid"]))
                 r.home_viewpoint_uuid = c["home_viewpoint_uuid"];
-            return new JObject { ["number"] = r.number };
+            // The committed revision as the list gives it: the client takes its number, author and time.
+            return revisionRow(r);
         }
 
         /// <summary>Committed revisions numbered from "from" (exclusive) to "to" (inclusive; 0 or less: all).</summary>

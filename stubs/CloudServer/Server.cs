@@ -83,6 +83,9 @@ namespace CloudServer
             {
                 var p = new Project { id = (++state.nextId).ToString(), uuid = Guid.NewGuid().ToString("N"), title = title, owner = owner.ToLowerInvariant(), created = now() };
                 p.team.Add(new Member { id = ++state.nextId, email = p.owner, role = 5, access = 100 });
+                // A project made on the web starts with an empty first revision: the client
+                // opens a project at its last revision and commits on top of it.
+                p.revisions.Add(new Revision { uuid = Guid.NewGuid().ToString("N"), number = 1, author = p.owner, created = p.created, committed = true, notes = "created", project_version = "v4.00" });
                 state.projects[p.id] = p;
                 Directory.CreateDirectory(Path.Combine(StorageDir, p.id));
                 save();

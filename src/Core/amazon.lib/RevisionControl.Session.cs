@@ -47,8 +47,10 @@ namespace amazon.lib
 			AddLogEntry(user, name == null ? action : action + " " + name);
 		}
 
+		/// <summary>Starts an operation of this cloud user: PutProject4 takes its author from it.</summary>
 		internal static void Start(User user, string action, string name = null)
 		{
+			CurrentUser = user;
 			Start(user != null ? user.Name : "Not logged in", action, name);
 		}
 

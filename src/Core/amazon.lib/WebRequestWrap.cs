@@ -275,6 +275,8 @@ namespace amazon.lib
                 }
                 else if (ResponseFilePath != null)
                 {
+                    // A content's folder (.sheets/.pdfs ...) may not exist yet in a fresh download.
+                    ralveto.Utils.EnsureDirectory(ResponseFilePath);
                     using (var dst = new FileStream(ResponseFilePath, FileMode.Create, FileAccess.Write))
                         copy(src, dst, response.ContentLength);
                 }

@@ -135,5 +135,56 @@ namespace Core.Tests.Cloud
             var team = call<List<Project.TeamUser>>(done => RevisionControl.Request_ProjectTeam(reference, (res, r, t) => done(t)));
             Assert.Contains(team, u => u.EMail == "carl@example.test");
         }
+
+        /// <summary>Points the cloud projects of "this computer" at a folder of its own.</summary>
+        string useComputer(string name)
+        {
+            var dir = System.IO.Path.Combine(cloud.Dir, name);
+            System.IO.Directory.CreateDirectory(dir);
+            ralveto.Utils.GlobalConfig.WorkingFolder = dir;
+            RevisionControl.cloudProjectsPath = dir;
+            return dir;
+        }
+
+        static Project sync(ProjectReference reference, Project open)
+        {
+            var r = call<Tuple<Project, ResultInfo>>(done => RevisionControl.SyncV4(open, reference, -1, false, (p, res, updated) => done(Tuple.Create(p, res)), new ProgressAsync()));
+            Assert.True(r.Item2.IsOk, r.Item2.ToString());
+            return r.Item1;
+        }
+
+        [Fact]
+        public void ARevisionCommittedOnOneComputerIsDownloadedOnAnother()
+        {
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            var dirA = useComputer("a");
+            var project = sync(new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId)), null);
+            Assert.NotNull(project);
+
+            // A sheet added in the editable (viewer) branch goes up with the next sync.
+            project.Prj4_SelectRevisonById(project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.VIEWER));
+            string pdf = System.IO.Path.Combine(dirA, "A101.pdf"), png = System.IO.Path.Combine(dirA, "A101.png");
+            System.IO.File.WriteAllText(pdf, "%PDF-1.4 ground floor");
+            System.IO.File.WriteAllBytes(png, new byte[] { 137, 80, 78, 71 });
+            Assert.NotNull(project.AddSheet(new List<string> { "Sheets", "A101" }, png, pdf, ralveto.db.DocumentContentSubType.sheet_pdf, 1, "ground floor", 0, "B"));
+            project = sync(project.GetProjectReference(), project);
+            project.Dispose();
+
+            useComputer("b");
+            var copy = sync(new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId)), null);
+            try
+            {
+                var sheet = copy.GetListSheets().Single();
+                Assert.Equal(new[] { "Sheets", "A101" }, sheet.path);
+                Assert.False(sheet.Body.IsLocalExist(Project.ContentSubtype.Sheet));
+                var got = call<Tuple<ResultInfo, string>>(done => RevisionControl.Prj4_RequestContent(sheet.Body, Project.ContentSubtype.Sheet, (res, path) => done(Tuple.Create(res, path))));
+                Assert.True(got.Item1.IsOk, got.Item1.ToString());
+                Assert.Equal("%PDF-1.4 ground floor", System.IO.File.ReadAllText(got.Item2));
+            }
+            finally
+            {
+                copy.Dispose();
+            }
+        }
     }
 }

@@ -182,7 +182,7 @@ namespace amazon.lib
             }
             if (!host.StartsWith(server.protocol))
             {
-                UriBuilder uri = new UriBuilder(server.protocol, host);
+                UriBuilder uri = new UriBuilder(server.protocol, server.host, server.port);
                 host = uri.ToString();
             }
             WebStorage.Client.settings.set(host, server.GetBucketName("projects"));
