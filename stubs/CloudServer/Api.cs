@@ -238,7 +238,45 @@ namespace CloudServer
                     ["created"] = p.created, ["author"] = new JObject { ["id"] = 0, ["firstname"] = p.owner, ["lastname"] = "" },
                 },
                 ["issueTags"] = new JArray(p.issueTags), ["externalLinks"] = p.externalLinks,
+                ["permissions"] = permissions(m),
             };
+        }
+
+        static readonly string[] permissionNames =
+        {
+            "createMarker", "createTag", "createComment", "deleteMarker", "changeReporter", "changeTitle", "changeStatus",
+            "changePriority", "changeAssigned", "changeWatchers", "watchMarker", "changeVisibility", "changeTags",
+            "changeDeadline", "changeMarkup", "closeIssue", "edit3d", "append3d", "edit2d", "append2d", "changeVideotracks",
+            "changeViewpoints", "viewPublicIssue", "manageProjectRights", "revertProjectToOlderRevision", "changeProjectOwner",
+            "createProject", "deleteProject", "inviteNewLicenseMember", "changeGuest", "changeCollaborator",
+            "changeContentCreator", "changeAdministrate", "changeSuperAdministrate", "changeMetadata", "controlSyncVimed",
+            "archiveProject", "manageIssueTagsAcrossProject", "changeCamera", "changeSelections", "changeSectioncuts",
+            "changeClash", "changeVisibilitySelection", "changePhaseSelection", "changeColorSelection", "changeSheet",
+            "manageIssueFilterSet", "manageExportSheetsToPdf", "manageExportProjectToExe", "changeInternalProperties",
+            "editIssueStampColor", "editIssueStampAbbr", "editIssueStampScale", "manageIssuePreset",
+            "attachProjectToProcore", "attachIssueToProcore", "detachIssueFromProcore", "detachProjectFromProcore",
+            "editIssuePin", "changeProjectConnectionToProcore", "attachProjectToBox", "detachProjectFromBox",
+            "changeConnectedShortcutsToExternalService", "attachZENROVEXLink", "detachZENROVEXLink",
+            "attachProjectToForge", "detachProjectFromForge",
+        };
+
+        static readonly HashSet<string> memberPermissions = new HashSet<string>
+        {
+            "createMarker", "createComment", "watchMarker", "viewPublicIssue", "changeCamera", "changeSelections",
+            "changeSectioncuts", "changeVisibilitySelection", "changePhaseSelection", "changeColorSelection",
+        };
+
+        /// <summary>
+        /// What a member may do, per operation as bits (1 on issues they reported, 2 on issues
+        /// assigned to them, 4 on any): editors (access 50 and up) may do everything; other members
+        /// raise and comment issues and change the rest of their own issues only.
+        /// </summary>
+        static JObject permissions(Member m)
+        {
+            var json = new JObject();
+            foreach (var name in permissionNames)
+                json[name] = m.access >= 50 || memberPermissions.Contains(name) ? 7 : 1;
+            return json;
         }
 
         static int viewpointNumber(Project p)

@@ -186,5 +186,52 @@ namespace Core.Tests.Cloud
                 copy.Dispose();
             }
         }
+
+        [Fact]
+        public void BoxAndForgeFilesAreLinkedToTheProjectAndDownloaded()
+        {
+            cloud.Server.ConnectService(CloudFixture.Email, "box");
+            cloud.Server.ConnectService(CloudFixture.Email, "forge");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(cloud.Server.BoxDir, "Docs"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(cloud.Server.BoxDir, "Docs", "spec.txt"), "box spec");
+            var plans = System.IO.Path.Combine(cloud.Server.DataDir, "forge", "Site A", "Plans");
+            System.IO.Directory.CreateDirectory(plans);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(plans, "plan.dwg"), "forge plan");
+
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            pumpUntil(() => Box.IsLoggedIn && Forge.IsLoggedIn);
+            useComputer("a");
+            var project = sync(new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId)), null);
+            UserInfo.ProjectOpen(project);
+            try
+            {
+                // Box: the project gets a shortcut to a folder, whose file is fetched into the project's cache.
+                var root = call<Box.Folder>(done => Box.RequestFolderInfo(project, "0", (p, res, f) => done(f)));
+                var docs = root.item_collection.entries.Single(e => e.name == "Docs");
+                Assert.True(call<ResultInfo>(done => Box.RequestAttachCurrentProjectToBox(new ProjectExternalLinks.Shortcut { name = "Docs", path_id = docs.id }, done)).IsOk);
+                Assert.Equal(docs.id, project.Params.ExternalLinks.box.shortcuts.Single().path_id);
+                var spec = call<Box.Folder>(done => Box.RequestFolderInfo(project, docs.id, (p, res, f) => done(f))).item_collection.entries.Single();
+                var boxFile = call<Tuple<ResultInfo, string>>(done => Box.RequestFileDownload(project, spec.id, null, (p, res, path, file, version, ext) => done(Tuple.Create(res, path))));
+                Assert.True(boxFile.Item1.IsOk, boxFile.Item1.ToString());
+                Assert.Equal("box spec", System.IO.File.ReadAllText(boxFile.Item2));
+
+                // Forge: the project is attached to a hub's project, browsed down to a file's version and that version fetched.
+                var hub = call<Forge.AnswerHubs>(done => Forge.RequestHubs((res, a) => done(a))).hubs.Single();
+                var site = call<Forge.AnswerProjects>(done => Forge.RequestProjects(hub.id, (res, a) => done(a))).projects.Single(x => x.name == "Site A");
+                Assert.True(call<ResultInfo>(done => Forge.RequestAttachCurrentProjectToForge(hub, site, done)).IsOk);
+                var top = call<Forge.AnswerTopFolders>(done => Forge.RequestTopFolders(project, (p, res, a) => done(a))).folders.Single();
+                var plansFolder = call<Forge.AnswerFolderContents>(done => Forge.RequestFolderContents(project, top.id, (p, res, a) => done(a))).folders.Single(f => f.name == "Plans");
+                var item = call<Forge.AnswerFolderContents>(done => Forge.RequestFolderContents(project, plansFolder.id, (p, res, a) => done(a))).items.Single();
+                Assert.Equal("plan.dwg", item.name);
+                var forgeFile = call<Tuple<ResultInfo, string>>(done => Forge.RequestFileDownload(project, item.version, (p, res, path, ext) => done(Tuple.Create(res, path))));
+                Assert.True(forgeFile.Item1.IsOk, forgeFile.Item1.ToString());
+                Assert.Equal("forge plan", System.IO.File.ReadAllText(forgeFile.Item2));
+            }
+            finally
+            {
+                UserInfo.ProjectOpen(null);
+                project.Dispose();
+            }
+        }
     }
 }
