@@ -81,6 +81,9 @@ namespace CloudServer
                 // The page a browser opens to connect a linked account (its sign-in is not served: opening it connects).
                 case "boxLoggedIn": c.user.services["box"] = c.user.email; return null;
                 case "forgeLoggedIn": c.user.services["forge"] = c.user.email; return null;
+                // The notification room of a project (presence of the users who have it open).
+                case "notifierJoin": return roomJoin(c);
+                case "notifierLeave": project(c, 0).room.Remove(c.user.email); return null;
                 case "externalServiceConnections":
                     return new JArray(c.user.services.Select(kv => new JObject { ["service"] = kv.Key, ["name"] = kv.Value, ["login"] = kv.Value }));
                 case "externalServiceConnectionDelete": c.user.services.Remove(c.Need("service")); return null;
@@ -239,6 +242,20 @@ namespace CloudServer
                 },
                 ["issueTags"] = new JArray(p.issueTags), ["externalLinks"] = p.externalLinks,
                 ["permissions"] = permissions(m),
+            };
+        }
+
+        /// <summary>The user enters the room of a project they are a member of; the answer lists who is in it.</summary>
+        JObject roomJoin(Call c)
+        {
+            var p = project(c, 0);
+            if (p.room == null)
+                p.room = new HashSet<string>();
+            p.room.Add(c.user.email);
+            return new JObject
+            {
+                ["room"] = p.id,
+                ["users"] = new JArray(p.room.OrderBy(e => e).Select(e => new JObject { ["email"] = e, ["firstname"] = e, ["lastname"] = "", ["avatar"] = "" })),
             };
         }
 
@@ -511,8 +528,21 @@ namespace CloudServer
             return o;
         }
 
+        /// <summary>A viewpoint's fields as the API keeps them: its view type a number, synchronizable a flag (forms send text).</summary>
+        static JObject typed(JObject vp)
+        {
+            int type;
+            if (vp["type"] != null && vp["type"].Type == JTokenType.String && int.TryParse((string)vp["type"], out type))
+                vp["type"] = type;
+            bool sync;
+            if (vp["synchronizable"] != null && vp["synchronizable"].Type == JTokenType.String && bool.TryParse((string)vp["synchronizable"], out sync))
+                vp["synchronizable"] = sync;
+            return vp;
+        }
+
         JObject addViewpoint(Project p, JObject vp)
         {
+            typed(vp);
             var uuid = (string)vp["uuid"];
             if (uuid != null && p.viewpoints.Any(v => (string)v["uuid"] == uuid))
                 throw new ApiError(Code.VpsExist, "viewpoint " + uuid + " exists");
@@ -525,6 +555,7 @@ namespace CloudServer
 
         JObject editViewpoint(Project p, JObject changes)
         {
+            typed(changes);
             var id = (string)(changes["viewpoint_id"] ?? changes["id"]);
             var uuid = (string)changes["uuid"];
             var vp = p.viewpoints.FirstOrDefault(v => (id != null && (string)v["id"] == id) || (id == null && uuid != null && (string)v["uuid"] == uuid));

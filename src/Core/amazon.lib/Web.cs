@@ -36,6 +36,7 @@ namespace amazon.lib
             screenShotList, screenShotRemove, screenShotUploadPreview,
             boxLoggedIn, boxTokenInformation, forgeLoggedIn, forgeTokenInformation, externalServiceConnections, externalServiceConnectionDelete,
             statisticsSyncProject, statisticsCrashFeedbackBatch, statisticsTrackEvent, errorReport,
+            notifierJoin, notifierLeave,
         }
 
         public const string PROJECT_ID_TAG = "project_id";

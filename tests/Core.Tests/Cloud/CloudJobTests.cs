@@ -187,6 +187,59 @@ namespace Core.Tests.Cloud
             }
         }
 
+        /// <summary>The host's client of the notification rooms (the console's and the service's are 018's NetworkClient).</summary>
+        sealed class RoomClient : amazon.lib.Notifier.NetworkBaseClient
+        {
+            public override amazon.lib.Notifier.NetworkUser CreateUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
+            {
+                return new amazon.lib.Notifier.NetworkUser(userId, firstName, lastName, avatarUrl, eMail);
+            }
+        }
+
+        [Fact]
+        public void AViewpointSavedOnOneComputerIsListedOnAnother()
+        {
+            var room = new RoomClient();
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            var reference = new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId));
+            MiscFilesAPI.Instance.SetWebAPI(new RevisionControl.MiscFilesWeb());
+            try
+            {
+                MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(useComputer("a"));
+                var project = sync(reference, null);
+                UserInfo.ProjectOpen(project);
+                MiscFilesAPI.Instance.OpenProject(project.GetProjectReference(), null);
+                var view = new SViewPoint
+                {
+                    name = "Entrance",
+                    camera = new CameraTransform { position = new Vector3(1, 2, 3), forward = new Vector3(0, 0, 1), up = new Vector3(0, 1, 0), fov = 50 },
+                    viewType = SViewPoint.ViewType.view3d,
+                };
+                Assert.Equal(Result.Ok, call<Result>(done => MiscFilesAPI.Instance.AddView(view, (res, item) => done(res))));
+                MiscFilesAPI.Instance.CloseProject();
+                UserInfo.ProjectOpen(null);
+                project.Dispose();
+
+                // The other computer lists the project's views once it is in the project's room.
+                MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(useComputer("b"));
+                var copy = sync(reference, null);
+                UserInfo.ProjectOpen(copy);
+                MiscFilesAPI.Instance.OpenProject(copy.GetProjectReference(), null);
+                pumpUntil(() => { room.Update(); return room.IsReady; });
+                Assert.Equal(Result.Ok, call<Result>(done => MiscFilesAPI.Instance.SyncList(Project.FileType.Views, (res, progress) => { if (progress == 100 || res != Result.Ok) done(res); })));
+                var listed = MiscFilesAPI.Instance.GetAllLoaded(Project.FileType.Views).Select(i => MiscFilesAPI.Instance.GetView(i)).Single();
+                Assert.Equal("Entrance", listed.name);
+                Assert.Equal(view.guid, listed.guid);
+                MiscFilesAPI.Instance.CloseProject();
+                UserInfo.ProjectOpen(null);
+                copy.Dispose();
+            }
+            finally
+            {
+                MiscFilesAPI.Instance.SetWebAPI(new MiscFilesAPI.Web());
+            }
+        }
+
         [Fact]
         public void BoxAndForgeFilesAreLinkedToTheProjectAndDownloaded()
         {

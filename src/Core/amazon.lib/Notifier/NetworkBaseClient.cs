@@ -66,9 +66,10 @@ namespace amazon.lib.Notifier
     /// The app's connection to the notification service of the cloud (presence of the project's
     /// users, camera sharing). The host makes its subclass once; it becomes Instance, and the app's
     /// main loop calls Update, which also runs the queued main-thread work of the library
-    /// (vim.WorkersQueue). No notification service is reachable here, so the client stays
-    /// Disconnected (IsReady false), its room stays empty and the camera-share operations only
-    /// answer for users in that room.
+    /// (vim.WorkersQueue) and keeps the client in the room of the open cloud project while the
+    /// host allows it: the cloud server keeps the rooms (who has which project open), and the
+    /// client is ready (IsReady) once it is in one. The camera-share operations answer for users
+    /// in that room.
     /// </summary>
     public abstract class NetworkBaseClient
     {
@@ -93,6 +94,63 @@ namespace amazon.lib.Notifier
         public virtual void Update()
         {
             vim.WorkersQueue.update();
+            updateRoom();
+        }
+
+        /// <summary>Project whose room the client is in or entering (null: none).</summary>
+        string roomProject;
+        DateTime retryAt;
+
+        /// <summary>
+        /// Enters the room of the open cloud project, leaves it when the project closes or the
+        /// user may no longer connect; a refused entry is tried again after a few seconds.
+        /// </summary>
+        void updateRoom()
+        {
+            var project = vim.UserInfo.Project;
+            string want = IsConnectionEnable && project != null && !project.IsLocal ? project.GetProjectReference().BucketName : null;
+            if (want == roomProject && (want == null || State != ClientState.Disconnected || DateTime.UtcNow < retryAt))
+                return;
+            if (roomProject != null && want != roomProject)
+            {
+                if (State == ClientState.JoinedRoom)
+                    Web.RequestTry(Web.Methods.notifierLeave, null, Web.PROJECT_ID_TAG, roomProject);
+                CurrentEvvirelRoom = null;
+                setState(ClientState.Disconnected);
+            }
+            roomProject = want;
+            if (want == null)
+                return;
+            setState(ClientState.Connecting);
+            Web.RequestTry(Web.Methods.notifierJoin, (res, data, sync) => vim.MainThreadActions.Add(() =>
+            {
+                if (roomProject != want || State != ClientState.Connecting)
+                    return;
+                if (!res.IsOk)
+                {
+                    Log.Write("notification room of project {0} : {1}", want, res);
+                    retryAt = DateTime.UtcNow.AddSeconds(5);
+                    setState(ClientState.Disconnected);
+                    return;
+                }
+                setState(ClientState.Connected);
+                var room = new EvvirelRoom();
+                var joined = new List<NetworkUser>();
+                foreach (LitJson.JsonData u in data["users"])
+                {
+                    string email = u["email"].GetString();
+                    var user = CreateUser(email, u["firstname"].GetString(), u["lastname"].GetString(), u["avatar"].GetString(), email);
+                    room.Users[email] = user;
+                    if (string.Equals(email, vim.UserInfo.CurrentUserEMail, StringComparison.OrdinalIgnoreCase))
+                        LocalUser = user;
+                    else
+                        joined.Add(user);
+                }
+                CurrentEvvirelRoom = room;
+                setState(ClientState.JoinedRoom);
+                foreach (var user in joined)
+                    OnNetworkUser_Joined(user);
+            }), Web.PROJECT_ID_TAG, want);
         }
 
         public virtual void LateUpdate()
