@@ -21,6 +21,13 @@ namespace amazon.lib
             user_info = null;
         }
 
+        /// <summary>The outcome of a DorviLin RPC call: a lost service connection is NoConnections, any other failure Failed.</summary>
+        public ResultInfo(DorviLin.RPC.Result rpc, string info = null)
+            : this(rpc == DorviLin.RPC.Result.Ok ? Result.Ok : rpc == DorviLin.RPC.Result.Disconnected ? Result.NoConnections
+                  : rpc == DorviLin.RPC.Result.NotFound ? Result.NotFound : Result.Failed, info)
+        {
+        }
+
         public static ResultInfo Ok { get { return new ResultInfo(Result.Ok); } }
 
         public bool IsOk { get { return res == Result.Ok; } }
