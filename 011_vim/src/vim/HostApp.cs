@@ -21,6 +21,8 @@ public class HostApp
         IPad = 0x08 | 0x01,
         Android = 0x10 | 0x01,
         Linux = 0x20 | 0x01,
+        // 029's names: a desktop Unity build (Windows standalone, editor) and the CAD hosts it tests
+        Win = Unity, Standalone = Unity, Editor = Unity, REVIT = 0x40, BIM360 = 0x80,
     };
 
     public enum Id
@@ -48,7 +50,8 @@ public class HostApp
         ImportOBJ,
         Inventor,
         VectorWorks,
-        Bentley
+        Bentley,
+        A360, IssueTrackerStandAlone, IssueTrackerAutoCAD, IssueTrackerNavisworks, IssueTrackerRevit // 029's products
     };
 
     /// <summary>

@@ -930,7 +930,7 @@ namespace vim
                 }
 
                 if (isJpg) {
-                    Utils.ConvertToPng(fs, stream);
+                    ralveto.Utils.ConvertToPng(fs, stream);
                 } else {
                     StreamUtils.Copy(fs, stream, new byte[56636]);
                 }

@@ -19,7 +19,8 @@ namespace vim
 			Track = 1,
 			Unknown = 2,
 			Sheet = 3,
-			Viewpoint = 4
+			Viewpoint = 4,
+			kSoundNarrationPair = Track, kSheet = Sheet, kViewPoint = Viewpoint // 029's names
 		}
 
 		[Flags]

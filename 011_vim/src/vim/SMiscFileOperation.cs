@@ -35,6 +35,10 @@ namespace vim
             DeleteBatch = 7,
             HideBatch = 8,
             ChangeBatch = 9,
+            // the names 029's MiscFilesWeb uses for these codes
+            None = Add, kAdd = Add, Remove = Delete, Request = GetChanges, ViewpointGetChanges = GetInfo,
+            ViewpointEdit = Change, kUpdate = Change, ViewpointNew = AddBatch, kAddJsonOnly = AddBatch,
+            ViewpointRemoveBatch = DeleteBatch, RemovePack = DeleteBatch, ViewpointEditBatch = ChangeBatch, kUpdateJsonOnly = ChangeBatch,
         }
 
         private vim.SMiscFileItem _in_marker;

@@ -736,7 +736,7 @@ namespace amazon.lib
                          reqArgs,
                          (_prs, resp, _res2) =>
                          {
-                             _prs.Complete();
+                             _prs.TaskEnded = true;
                              // The exporter reports failure in its message text as "-1" even when
                              // the RPC call itself succeeded, so this is mapped to Fail.
                              if (_res2 == RPC.Result.Ok && resp.args.asMessage == "-1") _res2 = RPC.Result.Fail;
@@ -753,7 +753,7 @@ namespace amazon.lib
                          );
                 };
                 // If the lock wait was cancelled, no export is started and no answer is sent.
-                if (lockProgress == null || !lockProgress.IsCancelled()) _answer(lockProgress, lockResult);
+                if (lockProgress == null || !lockProgress.isCancelRequest()) _answer(lockProgress, lockResult);
             };
 
             string folderName;
