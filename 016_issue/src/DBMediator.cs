@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using SceneBuilder2;
+using static SceneBuilder2;
 using ui5;
 using vim;
 

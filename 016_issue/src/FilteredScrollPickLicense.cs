@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using ui5;
 using vim;
-using vim.UserInfo;
+using static vim.UserInfo;
 using Button = UnityEngine.UI.Button;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ui.common;
 using ui.text;
-using vim.Marker;
+using static vim.Marker;
 using UnityEngine;
 using input2;
 

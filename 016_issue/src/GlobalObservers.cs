@@ -1,4 +1,4 @@
-using vim.Marker;
+using static vim.Marker;
 using aux;
 using UnityEngine;
 using util;

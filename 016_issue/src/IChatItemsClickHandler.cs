@@ -1,4 +1,4 @@
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Handles clicks on chat items. The overload is chosen by the comment type clicked.

@@ -1,5 +1,5 @@
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// One attachment shown under a marker's chat.

@@ -1,4 +1,4 @@
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// A sheet revision stored in a document-management service.

@@ -5,7 +5,7 @@ using zenrovex.homefolder;
 using zenrovex.maingallery;
 using UnityEngine;
 using ralveto;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// A document-management service the client opens files and revisions from. Each implementation

@@ -8,7 +8,7 @@ using ralveto;
 using static ralveto.Utils;
 using DorviLin;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vim.UI;
 using vim.UI.Panel.Documents;
 using vim4;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SceneBuilder2;
+using static SceneBuilder2;
 using UnityEngine;
 using aux;
 

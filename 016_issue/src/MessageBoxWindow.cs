@@ -129,8 +129,8 @@ public class MessageBoxWindow : MonoBehaviour, IToggleConsumer
 	const float panelHeight = 512;
 	const float toolbarsHeight = 98;
 	/// <summary>
-	/// Several names share a value, so Ok and Continue both mean 0, and Cancel and Abort both mean
-	/// 1.
+	/// Several names share a value, so Ok and Continue both mean 0, and Cancel, Abort and No all
+	/// mean 1.
 	/// </summary>
 	public enum UserDecisionEnum
 	{
@@ -139,6 +139,7 @@ public class MessageBoxWindow : MonoBehaviour, IToggleConsumer
 		Continue = 0,
 		Cancel = 1,
 		Abort = 1,
+		No = 1,
 		Terminate = 2,
 		Decision3 = 3,
 		Decision4 = 4

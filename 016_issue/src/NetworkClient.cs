@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 public partial class NetworkClient : amazon.lib.Notifier.NetworkBaseClient
 {

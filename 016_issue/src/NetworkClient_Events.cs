@@ -6,7 +6,7 @@ using project.settings;
 using System.Collections.Generic;
 using UnityEngine;
 using ui.screens.gallery.mvc;
-using vim.Marker;
+using static vim.Marker;
 using ralveto;
 
 public partial class NetworkClient

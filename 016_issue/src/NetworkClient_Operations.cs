@@ -1,7 +1,7 @@
 using Notifier.protocol;
 using aux;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using ralveto;
 using ui.screens.gallery.mvc;
 using project.settings;

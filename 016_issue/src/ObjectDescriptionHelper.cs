@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using SceneBuilder2;
+using static SceneBuilder2;
 
 public static class ObjectDescriptionHelper
 {

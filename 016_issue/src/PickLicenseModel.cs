@@ -3,7 +3,7 @@ using unity.vpc;
 using UnityEngine;
 using UnityEngine.UI;
 using aux;
-using vim.UserInfo;
+using static vim.UserInfo;
 
 public class PickLicenseModel : ViewModelBase<PickLicenseView>
 {

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using unity.vpc;
 using aux;
 using ui5;
-using vim.UserInfo;
+using static vim.UserInfo;
 
 public class PickLicenseView : MonoBehaviour, IView5 {
     #region Fields

@@ -4,7 +4,7 @@ using amazon.lib;
 using aux;
 using ralveto;
 using UnityEngine;
-using vim.WorkersQueue;
+using static vim.WorkersQueue;
 using DorviLin;
 using config;
 using vim4;

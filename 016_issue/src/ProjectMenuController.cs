@@ -4,7 +4,7 @@ using ui.common;
 using System;
 using UnityEngine;
 using ui.screens;
-using vim.Marker;
+using static vim.Marker;
 using ralveto;
 using config;
 

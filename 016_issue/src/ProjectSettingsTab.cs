@@ -7,7 +7,7 @@ using System;
 using @async;
 using ralveto;
 using project.settings;
-using vim.Marker;
+using static vim.Marker;
 using UnityEngine.EventSystems;
 
 /// <summary>

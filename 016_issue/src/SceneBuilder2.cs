@@ -10,7 +10,6 @@ using Debug = UnityEngine.Debug;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-using vim = Vim.Format;
 
 using vib = VIZCore3D;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using vim.Marker;
+using static vim.Marker;
 using vim.Stamps;
 
 /// <summary>

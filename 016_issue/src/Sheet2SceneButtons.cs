@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Screen = UnityEngine.Screen;
 using UnityEngine.SceneManagement;
 
 using application.logic;

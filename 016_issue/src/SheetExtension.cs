@@ -1,5 +1,5 @@
 using System;
-using ralveto.Project;
+using static ralveto.Project;
 
 public static class SheetExtension
 {

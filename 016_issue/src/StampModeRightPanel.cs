@@ -8,7 +8,7 @@ using ui.common;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 /// <summary>
 /// Side panel for one issue that switches between info and chat; only the current panel is
 /// refreshed.

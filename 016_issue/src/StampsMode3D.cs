@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using vim.Stamps;
 
 /// <summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using JetBrains.Annotations;
 using scene;
-using SceneBuilder2;
+using static SceneBuilder2;
 using UnityEngine;
 using application.logic;
 

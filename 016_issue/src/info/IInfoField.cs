@@ -1,5 +1,5 @@
 using amazon.lib;
-using Markers2;
+using static Markers2;
 using ui.clashgroup;
 using System;
 using System.Collections.Generic;

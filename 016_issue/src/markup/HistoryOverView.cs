@@ -10,7 +10,7 @@ using iGUI;
 using iGUI.Dialogs;
 using rest;
 using issue;
-using Markers2;
+using static Markers2;
 using Evvirel.Zenrovex;
 using DataServices;
 using loader;

@@ -4,7 +4,7 @@ using UnityEngine;
 using aux;
 using System.Linq;
 using ProtoBuf;
-using Platform;
+using static Platform;
 using ScreenshotML;
 using ScreenshotML.HelpStrucs;
 using vim;

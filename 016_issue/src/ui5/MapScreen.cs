@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ui5
 {

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ui5
 {

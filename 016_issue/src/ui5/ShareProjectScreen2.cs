@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using application.logic;
 using project.settings;
 using authorization;

@@ -4,6 +4,6 @@ namespace ui6 {
 	/// </summary>
 	public interface ITogglable : IHasToggleState {
 		/// Don't use Toggle from interface, cause it can be implemented like "Select"
-		void Toggle();
+		void Toggle(bool state);
 	}
 }

@@ -37,8 +37,11 @@ namespace ralveto
 		[DllImport(lib)] static extern int lzma_code(ref lzma_stream strm, int action);
 		[DllImport(lib)] static extern void lzma_end(ref lzma_stream strm);
 
-		/// <summary>Runs an initialised coder over src into dst; progress gets the share of src read.</summary>
-		static ResultInfo run(ref lzma_stream strm, string src, string dst, ProgressAsyncInterface progress)
+		/// <summary>
+		/// Runs an initialised coder over src into dst; progress gets the share of src read, and hook (the
+		/// application's progress callback) the bytes read and written so far: a non-zero answer stops it.
+		/// </summary>
+		static ResultInfo run(ref lzma_stream strm, string src, string dst, ProgressAsyncInterface progress, CompressProgress hook)
 		{
 			var inBuf = new byte[1 << 16];
 			var outBuf = new byte[1 << 16];
@@ -62,6 +65,8 @@ namespace ralveto
 							strm.avail_in = (UIntPtr)n;
 							if (n == 0)
 								action = LZMA_FINISH;
+							if (hook != null && hook(strm.total_in, strm.total_out) != 0)
+								return new ResultInfo(Result.Cancelled);
 							if (progress != null)
 							{
 								if (progress.isCancelRequest())
@@ -103,7 +108,7 @@ namespace ralveto
 			int ret = lzma_easy_encoder(ref strm, 6, LZMA_CHECK_CRC64);
 			if (ret != LZMA_OK)
 				return new ResultInfo(Result.ErrorInternal, "lzma encoder " + ret);
-			var res = run(ref strm, src, dst, progress);
+			var res = run(ref strm, src, dst, progress, unityProgressCompress);
 			if (!res.IsOk)
 				Utils.TryDeleteFile(dst);
 			return res;
@@ -115,7 +120,7 @@ namespace ralveto
 			int ret = lzma_stream_decoder(ref strm, ulong.MaxValue, 0);
 			if (ret != LZMA_OK)
 				return new ResultInfo(Result.ErrorInternal, "lzma decoder " + ret);
-			var res = run(ref strm, src, dst, progress);
+			var res = run(ref strm, src, dst, progress, unityProgressUncompress);
 			if (!res.IsOk)
 				Utils.TryDeleteFile(dst);
 			return res;

@@ -5,7 +5,7 @@ using amazon.lib;
 using amazon.lib.RevisionControl;
 using aux;
 using loader;
-using vim.WorkersQueue;
+using static vim.WorkersQueue;
 
 namespace settings.transfer
 {
