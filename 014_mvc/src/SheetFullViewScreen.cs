@@ -14,6 +14,7 @@ using UnityEngine;
 /// </summary>
 public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
 {
+    public static SheetFullViewScreen Instance { get { return aux.Singleton<SheetFullViewScreen>.Instance; } }
     [SerializeField]
     GestureSystem gestureSystem;
     [SerializeField]

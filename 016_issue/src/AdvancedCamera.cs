@@ -11,6 +11,7 @@ using UnityEngine;
 [RequireComponent(typeof(CharacterMotorAdvanced))]
 public class AdvancedCamera : MonoBehaviour
 {
+    public static AdvancedCamera Instance { get { return aux.Singleton<AdvancedCamera>.Instance; } }
 	public enum SceneNavigationSubModeEnum
 	{
 		None,
@@ -608,7 +609,7 @@ public class AdvancedCamera : MonoBehaviour
                 // only position moves. The final SetCameraTransformation still applies the target
                 // orientation.
                 if (aux.Singleton<ViewerIglooControllerBridge>.Instance.iglooModeIsActive &&
-                    aux.Singleton<ViewerIglooControllerBridge>.Instance.IglooController != CameraControllerCore.Nothing)
+                    aux.Singleton<ViewerIglooControllerBridge>.Instance.IglooController != ViewerIglooControllerBridge.state.Nothing)
                     rot = startingRotation;
                 if (toFOV != Mathf.Infinity)
                 {

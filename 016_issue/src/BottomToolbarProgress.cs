@@ -4,6 +4,7 @@ using iGUI;
 
 public class BottomToolbarProgress : MonoBehaviour
 {
+    public static BottomToolbarProgress Instance { get { return aux.Singleton<BottomToolbarProgress>.Instance; } }
     [SerializeField]
     iGUIElement roomsProgressContainer;
 

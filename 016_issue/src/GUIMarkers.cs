@@ -19,6 +19,7 @@ using ui.screens;
 [RequireComponent(typeof(GUIMarkersAnimation))]
 public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 {
+    public static GUIMarkers Instance { get { return aux.Singleton<GUIMarkers>.Instance; } }
     private IssueTrackerToolbar currentToolbar;
     private GUIMarkersAnimation animationController;
 

@@ -13,6 +13,7 @@ using UnityEngine;
 
 public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 {
+	public static GUIMarkersList Instance { get { return aux.Singleton<GUIMarkersList>.Instance; } }
 	public MarkerComparer MarkerComparer { get; private set; }
 
 	public MarkerElement2 lastMarkerToggled { get; private set; }

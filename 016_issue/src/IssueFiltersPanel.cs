@@ -9,6 +9,7 @@ using aux;
 /// </summary>
 [RequireComponent(typeof(iGUIElement))]
 public class IssueFiltersPanel : MonoBehaviour, FilterRequest<MarkerElement2> {
+    public static IssueFiltersPanel Instance { get { return aux.Singleton<IssueFiltersPanel>.Instance; } }
 
     #region Public but intended for internal use
 

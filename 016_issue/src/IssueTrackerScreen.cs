@@ -14,6 +14,7 @@ using vim;
 /// </summary>
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
 {
+    public static IssueTrackerScreen Instance { get { return aux.Singleton<IssueTrackerScreen>.Instance; } }
     /// <summary>
     /// Current issue tracker handler.
     /// </summary>

@@ -11,6 +11,7 @@ using System;
 /// </summary>
 public class MapGrid : MonoBehaviour
 {
+    public static MapGrid Instance { get { return aux.Singleton<MapGrid>.Instance; } }
   private Transform gridContainerDown;
   private Transform gridContainerUp;
 

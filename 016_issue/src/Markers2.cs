@@ -28,6 +28,7 @@ using ui.clashgroup;
 
 public class Markers2 : MonoBehaviour
 {
+    public static Markers2 Instance { get { return aux.Singleton<Markers2>.Instance; } }
     public int lastNotificationsCount { get; private set; }
 
     [SerializeField]

@@ -16,6 +16,7 @@ using aux;
 [RequireComponent(typeof(Area))]
 public class MessageBoxWindow : MonoBehaviour, IToggleConsumer
 {
+	public static MessageBoxWindow Instance { get { return aux.Singleton<MessageBoxWindow>.Instance; } }
 	[SerializeField]
 	Element title;
 

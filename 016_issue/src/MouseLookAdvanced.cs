@@ -143,7 +143,7 @@ public class MouseLookAdvanced : MonoBehaviour
 		
 		ViewerIglooControllerBridge igloo = Singleton<ViewerIglooControllerBridge>.Instance;
 		// In igloo mode, look rotation runs only under the first-person controller.
-		if(igloo.iglooModeIsActive && igloo.IglooController != ViewerIglooControllerBridge.IglooControllerTypeEnum.FirstPerson)
+		if(igloo.iglooModeIsActive && igloo.IglooController != ViewerIglooControllerBridge.state.FirstPerson)
 			return;
 		if (axes == RotationAxes.MouseX)
 		{

@@ -15,6 +15,7 @@ using ui.screens;
 
 public sealed class RevisionControl : MonoBehaviour, IDisposable
 {
+    public static RevisionControl Instance { get { return aux.Singleton<RevisionControl>.Instance; } }
     private ResultInfo result = new ResultInfo(amazon.lib.Result.Ok);
     private object resultLoker = new object();
 

@@ -4,6 +4,7 @@ using aux;
 
 public class RoomsManager : MonoBehaviour
 {
+    public static RoomsManager Instance { get { return aux.Singleton<RoomsManager>.Instance; } }
     [System.NonSerialized]
     private SceneRoomsBase current;
 

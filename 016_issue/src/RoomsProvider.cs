@@ -5,6 +5,7 @@ using VectorVisualization.Scene;
 
 public class RoomsProvider : MonoBehaviour
 {
+    public static RoomsProvider Instance { get { return aux.Singleton<RoomsProvider>.Instance; } }
     /// <summary>
     /// Starts with an empty handler so raising the event never needs a null check.
     /// </summary>

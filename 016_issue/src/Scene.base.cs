@@ -21,6 +21,7 @@ using vim;
 /// </summary>
 public abstract class Scene : MonoBehaviour
 {
+	public static Scene Instance { get { return vimRoot; } }
 	protected SceneVisibilityEnum _sceneVisibility = SceneVisibilityEnum.Normal;
 	private SViewPoint.ViewDiscipline _disciplineFilter = 0;
 	/// <summary>

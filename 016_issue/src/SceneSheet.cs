@@ -26,6 +26,7 @@ using Trace = aux.Trace;
 /// </summary>
 public class SceneSheet : MonoBehaviour
 {
+    public static SceneSheet Instance { get { return aux.Singleton<SceneSheet>.Instance; } }
     private readonly List<SheetParams> zoom2sheetParams = new List<SheetParams>();
 
     [SerializeField]

@@ -38,6 +38,7 @@ public interface ISheetLogicTest
 
 public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever, ISheetLogicTest, IToggleConsumer
 {
+    public static SheetFullscreenLogic Instance { get { return aux.LSingleton<SheetFullscreenLogic>.Instance; } }
     /// <summary>
     /// OVERLAY_MODE and SINGLE_MODE are opposite values of one flag, so passing false selects
     /// overlay and true selects single.

@@ -225,7 +225,8 @@ public class SheetIssuePins : MonoBehaviour, IGestureHandler
     }
 
     private Mode currentMode;
-    public enum Mode { SHOW_ALL, SHOW_ONLY_SELECTED };
+    /// <summary>ALL and ONLY_USERS are the issue tracker's names of the same two modes.</summary>
+    public enum Mode { SHOW_ALL, SHOW_ONLY_SELECTED, ALL = SHOW_ALL, ONLY_USERS = SHOW_ONLY_SELECTED };
 
     /// <summary>
     /// The mode is stored before the early refresh, so the private Refresh below filters by the new

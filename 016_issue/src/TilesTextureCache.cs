@@ -12,6 +12,7 @@ using System.Collections;
 /// </summary>
 public class TilesTextureCache
 {
+    public static TilesTextureCache Instance { get { return aux.LSingleton<TilesTextureCache>.Instance; } }
 
 	public struct PairString : IEquatable<PairString>
 	{

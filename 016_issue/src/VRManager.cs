@@ -13,6 +13,7 @@ using vim;
 /// </summary>
 public class VRManager : MonoBehaviour
 {
+    public static VRManager Instance { get { return aux.Singleton<VRManager>.Instance; } }
     public static string oculusFlag = "-force-oculus";
     public static string viveFlag = "-force-htcvive";
 

@@ -9,6 +9,7 @@ namespace layers
 {
 	public class RoomsWindow : ui.screens.PanelChild
 	{
+		public static RoomsWindow Instance { get { return aux.Singleton<RoomsWindow>.Instance; } }
 		#region Interface declarations
 		public ui.common.ExpandableComboBox sortingComboBox;
 

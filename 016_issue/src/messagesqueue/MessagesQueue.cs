@@ -13,6 +13,7 @@ namespace messagesqueue
     /// </summary>
     public class MessagesQueue 
     {
+        public static MessagesQueue Instance { get { return aux.LSingleton<MessagesQueue>.Instance; } }
         private ProcoreDetachErrorAggregate procoreDetachErrors;
 
         public event Action<IMessage> OnMessageAdded;

@@ -14,6 +14,7 @@ namespace application.logic
     /// </summary>
     public sealed class FeaturesController : MonoBehaviour, IFiniteStateMachine<ScreensEnum>
     {
+        public static FeaturesController Instance { get { return aux.Singleton<FeaturesController>.Instance; } }
         private ScreensEnum _state;       
         private Stack<ScreensEnum> history = new Stack<ScreensEnum>();
 

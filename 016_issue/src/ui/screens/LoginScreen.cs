@@ -15,6 +15,7 @@ namespace ui.screens
 {
     public class LoginScreen : common.Screen
     {
+        public static LoginScreen Instance { get { return aux.Singleton<LoginScreen>.Instance; } }
         #region Common - Serialized fields
 
         [Header("Common")]

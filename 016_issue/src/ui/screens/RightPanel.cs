@@ -5,6 +5,7 @@ namespace ui.screens
 {
 	public sealed class RightPanel : ChildHolderPanel
 	{
+		public static RightPanel Instance { get { return aux.Singleton<RightPanel>.Instance; } }
 		#region Logic
 
 		protected override void ProcessStateChanging(ScreensEnum from, ScreensEnum to)

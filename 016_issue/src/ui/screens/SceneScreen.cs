@@ -30,6 +30,7 @@ namespace ui.screens
 {
     public class SceneScreen : Screen, ITHandler, IToggleConsumer, IConsumer
     {
+        public static SceneScreen Instance { get { return aux.Singleton<SceneScreen>.Instance; } }
         [SerializeField] private iGUIElement commonContent;
         [SerializeField] private iGUIElement markupIssueTrackerToolbar;
         [SerializeField] private iGUIElement sceneIssueTrackerToolbar;
