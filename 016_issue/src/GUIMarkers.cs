@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using marker.ui;
-using IssueFilter = aux.FilterRequest<markui.MarkerElement2>;
+using IssueFilter = FilterRequest<MarkerElement2>;
 using newscript;
 using input2;
 using ui.common;

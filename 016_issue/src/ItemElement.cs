@@ -183,9 +183,9 @@ using vim;
 		private void OnTitleClick()
 		{
 			// A tooltip still open from an earlier object is closed before the camera moves.
-			if (vim.ToolTip.Instance.IsActive)
+			if (ToolTip.Instance.IsActive)
 			{
-				vim.ToolTip.Instance.IsActive = false;
+				ToolTip.Instance.IsActive = false;
 			}
 			Select(true);
 		}
@@ -194,6 +194,6 @@ using vim;
 		{
 			Select(true);
 			// Runs after Select so the tooltip describes the object just selected.
-			vim.ToolTip.Instance.SetSceneObject(ObjectLink, 0, false);
+			ToolTip.Instance.SetSceneObject(ObjectLink, 0, false);
 		}
 	}

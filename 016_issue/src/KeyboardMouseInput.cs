@@ -53,7 +53,7 @@ public class KeyboardMouseInput : InteractiveCamera.StandalongPlatfornInput
     // The wheel passes when this navigation mode is active; otherwise it needs a loaded scene, no
     // focused or hovered UI element and a compatible navigation state.
     if (!NavigationManager.IsThisNavigationMode &&
-      (vim.Scene.vimRoot == null || UIHelper.IsAnyElementFocusedOrHovered || !NavigationManager.IsThisNavigationCompatibleState))
+      (Scene.vimRoot == null || UIHelper.IsAnyElementFocusedOrHovered || !NavigationManager.IsThisNavigationCompatibleState))
       return;
 
     advancedCamera.InjectMouseWheel(ev.delta);

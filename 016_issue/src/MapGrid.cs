@@ -234,9 +234,9 @@ public class SceneGrid
   {
     Clear();
     this.currentMode2d = currentMode2d;
-    if (vim.Scene.vimRoot == null)
+    if (Scene.vimRoot == null)
       return;
-    gridData = vim.Scene.vimRoot.DBScenesManager.AppliedGrids;
+    gridData = Scene.vimRoot.DBScenesManager.AppliedGrids;
 
     if (gridData == null)
       return;

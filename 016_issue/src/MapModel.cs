@@ -70,18 +70,18 @@ public sealed class MapModel
   private void Subscribe()
   {
     // Without a scene at construction, later scene changes are never picked up.
-    if (vim.Scene.vimRoot == null) return;
-    vim.Scene.vimRoot.DBScenesManager.OnWasChanged += UpdateModel;
+    if (Scene.vimRoot == null) return;
+    Scene.vimRoot.DBScenesManager.OnWasChanged += UpdateModel;
   }
 
   private void UpdateModel()
   {
-    DBModel.Scenes = vim.Scene.vimRoot != null ? vim.Scene.vimRoot.DBScenesManager.Scenes : null;
+    DBModel.Scenes = Scene.vimRoot != null ? Scene.vimRoot.DBScenesManager.Scenes : null;
     // ulong.MaxValue marks no applied scene.
-    DBModel.AppliedGridAndLayersSceneId.Value = vim.Scene.vimRoot != null ? (ulong)vim.Scene.vimRoot.DBScenesManager.AppliedGridAndLayersSceneId : ulong.MaxValue;
-    DBModel.OrderedAppliedLevels.Value = vim.Scene.vimRoot != null ? vim.Scene.vimRoot.DBScenesManager.OrderedAppliedLevels : null;
-    DBModel.AppliedGrids.Value = vim.Scene.vimRoot != null ? vim.Scene.vimRoot.DBScenesManager.AppliedGrids : null;
-    DBModel.Rooms.Value = vim.Scene.vimRoot != null ? vim.Scene.vimRoot.DBScenesManager.Rooms : null;
+    DBModel.AppliedGridAndLayersSceneId.Value = Scene.vimRoot != null ? (ulong)Scene.vimRoot.DBScenesManager.AppliedGridAndLayersSceneId : ulong.MaxValue;
+    DBModel.OrderedAppliedLevels.Value = Scene.vimRoot != null ? Scene.vimRoot.DBScenesManager.OrderedAppliedLevels : null;
+    DBModel.AppliedGrids.Value = Scene.vimRoot != null ? Scene.vimRoot.DBScenesManager.AppliedGrids : null;
+    DBModel.Rooms.Value = Scene.vimRoot != null ? Scene.vimRoot.DBScenesManager.Rooms : null;
     UpdateCurrentLevelData();
   }
 

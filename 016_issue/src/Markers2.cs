@@ -788,7 +788,7 @@ public class Markers2 : MonoBehaviour
             return null;
         }
 
-        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : aux.CameraOptimizer.Instance.GetCamera();
+        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : CameraOptimizer.Instance.GetCamera();
         if (cam == null)
         {
             return null;
@@ -872,7 +872,7 @@ public class Markers2 : MonoBehaviour
 
     public void UserFinished2DMarkerUpdate(MarkerComponent issue, aux.MarkupHelper.IIssuePinUpdateData pinData, SheetMarkerData? sheetData, SheetCompare.AllData? compareDataP, List<vim.Marker.Markup> markups, issue.TextureInfo? newIssueBackground, aux.SnapshotAndPreview snapshot)
     {
-        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : aux.CameraOptimizer.Instance.GetCamera();
+        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : CameraOptimizer.Instance.GetCamera();
         if (cam == null)
         {
             return;
@@ -967,7 +967,7 @@ public class Markers2 : MonoBehaviour
         issue.TextureInfo? newIssueBackground, 
         aux.ITextureObject snapshot)
     {
-        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : aux.CameraOptimizer.Instance.GetCamera();
+        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : CameraOptimizer.Instance.GetCamera();
         if (cam == null)
         {
             return;
@@ -998,7 +998,7 @@ public class Markers2 : MonoBehaviour
         }
         updateCameraTransform = true;
 
-        application.logic.SceneSheet sheet3d = application.logic.SceneSheet.Instance;
+        SceneSheet sheet3d = SceneSheet.Instance;
         vim.Marker.Sheet sheetPass = null;
         if (sheet3d.IsVisible())
         {
@@ -1129,7 +1129,7 @@ public class Markers2 : MonoBehaviour
         List<vim.Marker.Selection> selections = null,
         CreatedByHelper createdByHelper = CreatedByHelper.NONE)
     {
-        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : aux.CameraOptimizer.Instance.GetCamera();
+        Camera cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : CameraOptimizer.Instance.GetCamera();
         if (cam == null)
         {
             return null;
@@ -1225,7 +1225,7 @@ public class Markers2 : MonoBehaviour
         }
 
         // sheet pass
-        application.logic.SceneSheet sheet3d = application.logic.SceneSheet.Instance;
+        SceneSheet sheet3d = SceneSheet.Instance;
         vim.Marker.Sheet sheetPass = null;
         if (isOnSheet)
         {
@@ -1615,7 +1615,7 @@ public class Markers2 : MonoBehaviour
 
         return null;
     }
-    private vim.Marker.Sheet GetSheetPassForSheetPalcedIn3D(application.logic.SceneSheet sheet3d)
+    private vim.Marker.Sheet GetSheetPassForSheetPalcedIn3D(SceneSheet sheet3d)
     {
         bool is3d = true;
         var sheet = sheet3d.currentSSheet;
@@ -2006,7 +2006,7 @@ public class Markers2 : MonoBehaviour
     {
     }
 
-    public void HandleMarkerMouseDown(application.investigation3d.SceneIssueBase gObj)
+    public void HandleMarkerMouseDown(SceneIssueBase gObj)
     {
         if (!IsMarkersEnabled())
         {
@@ -2471,7 +2471,7 @@ public class Markers2 : MonoBehaviour
                 if (port != null)
                 {
                     sheetShown = true;
-                    application.logic.SceneSheet.Instance.SetSheet(sheetDoc, port, sheetData.Position3d.ToV3(), false);
+                    SceneSheet.Instance.SetSheet(sheetDoc, port, sheetData.Position3d.ToV3(), false);
                 }
             }
         }

@@ -46,7 +46,7 @@ public class MicrophoneList : MonoBehaviour
 
 	void AddMicrophones(string[] devices)
 	{
-		var chosenDevice = aux.Singleton<application.ui.settings.SettingsService>.Instance.CurrentSettings.SoundDevice;
+		var chosenDevice = aux.Singleton<SettingsService>.Instance.CurrentSettings.SoundDevice;
 		
 		foreach (var device in devices)
 		{			
@@ -88,7 +88,7 @@ public class MicrophoneList : MonoBehaviour
 		}
 		
 		selectedItem = item;
-		aux.Singleton<application.ui.settings.SettingsService>.Instance.CurrentSettings.SoundDevice = selectedName;
+		aux.Singleton<SettingsService>.Instance.CurrentSettings.SoundDevice = selectedName;
 		Show(false);
 	}
 

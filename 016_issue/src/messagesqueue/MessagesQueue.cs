@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using vim;
-using vim.api;
 using static ralveto.Project;
 using aux;
 
@@ -212,7 +211,7 @@ namespace messagesqueue
         {
             // Errors already present are replayed through the normal handler before the live event
             // is subscribed.
-            vim.api.SMarkers errors = Marker.api.Errors;
+            List<vim.MarkerError> errors = Marker.api.Errors;
             foreach (vim.MarkerError error in errors)
             {
                 HandleMarkerErrorAdded(error);

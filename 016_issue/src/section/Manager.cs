@@ -375,7 +375,7 @@ namespace section
 
 		public void AddViewpoint()
 		{
-			vim.Statistics.AddStat(StatActionType.AddViewpoint, "initiator", "section_cut");
+			Statistics.AddStat(StatActionType.AddViewpoint, "initiator", "section_cut");
 			aux.DocumentHelper.CreateNewViewpoint();
 		}
 

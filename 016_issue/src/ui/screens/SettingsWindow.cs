@@ -6,7 +6,7 @@ using ui.common;
 using ui.text;
 using System;
 using settings;
-using SettingsService = settings.SettingsService;
+using SettingsService = global::SettingsService;
 
 namespace ui.screens
 {
