@@ -187,6 +187,48 @@ namespace Core.Tests.Cloud
             }
         }
 
+        static int serverRevision(ProjectReference reference)
+        {
+            RevisionControl.ClearProjectInfoCache();
+            BelbevikProjectInfo header;
+            Assert.True(RevisionControl.GetProjectInfo(reference, out header).IsOk);
+            return header.revision.number;
+        }
+
+        [Fact]
+        public void ACommitWhoseUploadFailsLeavesTheServerAsItWasAndTheNextSyncSendsIt()
+        {
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            var dir = useComputer("a");
+            var reference = new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId));
+            var project = sync(reference, null);
+            try
+            {
+                project.Prj4_SelectRevisonById(project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.VIEWER));
+                string pdf = System.IO.Path.Combine(dir, "A101.pdf"), png = System.IO.Path.Combine(dir, "A101.png");
+                System.IO.File.WriteAllText(pdf, "%PDF-1.4");
+                System.IO.File.WriteAllBytes(png, new byte[] { 137, 80, 78, 71 });
+                Assert.NotNull(project.AddSheet(new List<string> { "A101" }, png, pdf, ralveto.db.DocumentContentSubType.sheet_pdf, 1, null, 0, null));
+
+                // The project's storage cannot be written (a file stands where its folder was).
+                var storage = System.IO.Path.Combine(cloud.Server.StorageDir, cloud.ProjectId);
+                System.IO.Directory.Delete(storage, true);
+                System.IO.File.WriteAllText(storage, "");
+                var failed = call<Tuple<Project, ResultInfo>>(done => RevisionControl.SyncV4(project, reference, -1, false, (p, res, updated) => done(Tuple.Create(p, res)), new ProgressAsync()));
+                Assert.False(failed.Item2.IsOk);
+                Assert.Equal(1, serverRevision(reference));
+
+                System.IO.File.Delete(storage);
+                System.IO.Directory.CreateDirectory(storage);
+                project = sync(reference, failed.Item1 ?? project);
+                Assert.Equal(2, serverRevision(reference));
+            }
+            finally
+            {
+                project.Dispose();
+            }
+        }
+
         /// <summary>The host's client of the notification rooms (the console's and the service's are 018's NetworkClient).</summary>
         sealed class RoomClient : amazon.lib.Notifier.NetworkBaseClient
         {
