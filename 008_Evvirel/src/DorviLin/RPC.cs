@@ -6,7 +6,7 @@ using ralveto;
 
 namespace DorviLin
 {
-    public class RPC
+    public partial class RPC
     {
         private const byte rpcPostType = 62;
         private const byte rpcRouterType = 190;
@@ -38,7 +38,7 @@ namespace DorviLin
             methodInfo.Invoke(owner, new object[] { from, msgRPC.data });
         }
         // request
-        public enum Result { Ok=0, Disconnected = -1, NotFound = -2, Dublicate = -3, Exception = -4 }
+        public enum Result { Ok=0, Disconnected = -1, NotFound = -2, Dublicate = -3, Exception = -4, Fail = -5 }
         public class ProgressAsync : ProgressAsyncBase
         {
             override protected void doUpdate()

@@ -10,7 +10,13 @@ namespace DorviLin
     /// the SilentOrbit generated messages of the suite have them. A message reads its known fields
     /// in ReadField (unknown ones are skipped) and writes them in Write.
     /// </summary>
-    public abstract class ProtoMessage<T> where T : ProtoMessage<T>, new()
+    /// <summary>Any message of the service protocol (MsgArg.asObject carries one).</summary>
+    public abstract class ProtoMessage
+    {
+        public abstract byte[] SerializeToBytes();
+    }
+
+    public abstract class ProtoMessage<T> : ProtoMessage where T : ProtoMessage<T>, new()
     {
         /// <summary>Reads the value of one field; false for a field this message does not know.</summary>
         protected abstract bool ReadField(Key key, Stream stream);
@@ -70,7 +76,7 @@ namespace DorviLin
             }
         }
 
-        public byte[] SerializeToBytes()
+        public override byte[] SerializeToBytes()
         {
             return SerializeToBytes((T)this);
         }
