@@ -1409,7 +1409,7 @@ public class Markers2 : MonoBehaviour
 
         return component;
     }
-    public static SheetRevision TryGetRevisionByVimData(vim.Marker.SheetRevision revision)
+    public static SheetRevision TryGetRevisionByVimData(vim.SMarker.SheetRevision revision)
     {
         SheetRevision sheetRev = null;
         if (revision != null)
@@ -1692,7 +1692,7 @@ public class Markers2 : MonoBehaviour
         bool is3d,
         float aspect,
         string UUID,
-        vim.Marker.SheetRevision revision
+        vim.SMarker.SheetRevision revision
         )
     {
         // When a revision is given, the sheet is linked by revision. Otherwise it is linked by the
@@ -3210,7 +3210,7 @@ public class Markers2 : MonoBehaviour
         OnMarkersSynced?.Invoke();
     }
 
-    private void API_HandleMarkersChangedOnSceneReload(List<vim.MarkerAPI.MarkerChanged> changes)
+    private void API_HandleMarkersChangedOnSceneReload(List<vim.MarkerChanged> changes)
     {
         this.issueSheetCache.Clear();
         this.marker2bestPosCache.Clear();
@@ -3224,11 +3224,11 @@ public class Markers2 : MonoBehaviour
 
     private void API_HandleMarkerChanged(vim.Marker data, vim.Marker.Field changes)
     {
-        var change = new vim.MarkerAPI.MarkerChanged() { marker = data, filds = changes };
-        HandleMarkersChanged(new List<vim.MarkerAPI.MarkerChanged>() { change });
+        var change = new vim.MarkerChanged() { marker = data, filds = changes };
+        HandleMarkersChanged(new List<vim.MarkerChanged>() { change });
     }
 
-    private void HandleMarkersChanged(List<vim.MarkerAPI.MarkerChanged> changes)
+    private void HandleMarkersChanged(List<vim.MarkerChanged> changes)
     {
         var result = new List<IssueChange>();
         for (int i = 0; i < changes.Count; i++)

@@ -749,6 +749,7 @@ namespace vim
 			Create,
 			NewIssue,
 			Edit,
+			Comment = AddComments,
 		}
 
 		public enum Src
@@ -758,7 +759,9 @@ namespace vim
 			Remote,
 			Import,
 			ClashImport,
-			Convert
+			Convert,
+			// The viewer's names of a change made by the user on this computer.
+			LOCAL = Regular, User = Regular, UI_EDIT = Regular, USER_ACTION = Regular,
 		}
 	}
 }

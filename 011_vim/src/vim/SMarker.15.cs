@@ -53,6 +53,7 @@ namespace vim
             Pin = 1 << 27,// 128MB
             ZENROVEXLinks = 1 << 28,//256MB
             CompareSheet = 1 << 29, //512MB
+            Noop = None, ZenrovexLinks = ZENROVEXLinks,
         };
 
 

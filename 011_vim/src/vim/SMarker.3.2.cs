@@ -20,6 +20,7 @@ namespace vim
 				Attachment = 1, 
 				Differences = 2, 
 				Markups = 3,
+				Comment = Text, File = Attachment, Pin = Markups,
 			}
 
 			/// <summary>

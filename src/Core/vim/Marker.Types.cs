@@ -229,7 +229,7 @@ namespace vim
             }
         }
 
-        public class Selection
+        public partial class Selection
         {
             public string authoring_tool_id { get; set; }
             public long unique_evvirel_id { get; set; }
@@ -260,7 +260,7 @@ namespace vim
             }
         }
 
-        public class Plane
+        public partial class Plane
         {
             public Vector3 Normal { get; set; }
             public float Dist { get; set; }
@@ -360,7 +360,7 @@ namespace vim
             }
         }
 
-        public class Sheet
+        public partial class Sheet
         {
             public SMarker.Sheet data;
             public bool Is3d { get { return data.is3d; } }
@@ -383,28 +383,28 @@ namespace vim
             }
         }
 
-        public class CompareSheet
+        public partial class CompareSheet
         {
             public SMarker.CompareSheet data;
             public CompareSheet(SMarker.CompareSheet s) { data = s; }
             public SMarker.CompareSheet create() { return data; }
         }
 
-        public class VisSelect
+        public partial class VisSelect
         {
             public SMarker.VisSelect data;
             public VisSelect(SMarker.VisSelect s) { data = s; }
             public SMarker.VisSelect create() { return data.clone(); }
         }
 
-        public class ColorSelect
+        public partial class ColorSelect
         {
             public SMarker.ColorSelect data;
             public ColorSelect(SMarker.ColorSelect s) { data = s; }
             public SMarker.ColorSelect create() { return data.clone(); }
         }
 
-        public class PhaseSelect
+        public partial class PhaseSelect
         {
             public SMarker.PhaseSelect data;
             public PhaseSelect(SMarker.PhaseSelect s) { data = s; }
@@ -422,7 +422,7 @@ namespace vim
             public SMarker.Pin create() { return data.clone(); }
         }
 
-        public class Procore
+        public partial class Procore
         {
             public string id { get { return data.id; } }
             public SMarker.Procore data;
@@ -431,7 +431,7 @@ namespace vim
         }
 
         /// <summary>A link of the issue to a file of a connected service (Box, Procore, Forge).</summary>
-        public class ZENROVEXLink : ralveto.Project.ZENROVEXLink
+        public partial class ZENROVEXLink : ralveto.Project.ZENROVEXLink
         {
             public ZENROVEXLink(SMarker.ZENROVEXLink s)
             {
@@ -464,7 +464,7 @@ namespace vim
         }
 
         /// <summary>The clash properties an issue list is grouped by (slots of the clash property tables).</summary>
-        public enum ClashProp { discipline, category, level, src, test, gridx, gridy }
+        public enum ClashProp { discipline, category, level, src, test, gridx, gridy, Discipline = discipline, Category = category, Level = level, Source = src, SourceFile = src, Test = test, GridX = gridx, GridY = gridy }
 
         public class Clash
         {
@@ -545,7 +545,7 @@ namespace vim
             }
         }
 
-        public class ClashItem
+        public partial class ClashItem
         {
             public SMarker.ClashItem data;
             public ClashItem(SMarker.ClashItem s) { data = s; }

@@ -47,16 +47,21 @@ namespace vim
             Pin = SMarker.Field.Pin,
             ZENROVEXLinks = SMarker.Field.ZENROVEXLinks,
             CompareSheet = SMarker.Field.CompareSheet,
+            // The viewer's names of the same bits.
+            NONE = None, TITLE = Title, Name = Title, NAME = Title, CAPTION = Title, TASK = Header, STATUS = Status, TAGS = Tags,
+            markup = Markups, stamp_type = StampAbbr, sheet = Sheet, ImpactSheets = Sheet, pin1 = Sheet, pin2 = Pin,
+            position3d = Camera, forward3d = Camera, camTransform = Camera, bindcam = Bind3d, pinnedBinding = Bind3d,
+            section_cuts = Sectioncuts, zenrovex_links = ZENROVEXLinks,
         }
 
         /// <summary>The same values as SMarker.StatusEnum.</summary>
-        public enum StatusEnum { Open, InProgress, Solved, Closed, Deleted }
+        public enum StatusEnum { Open, InProgress, Solved, Closed, Deleted, OPEN = Open, INPROGRESS = InProgress, SOLVED = Solved, InReview = Solved, CLOSED = Closed, Close = Closed, CLOSE = Closed }
 
         /// <summary>The same values as SMarker.PriorityEnum.</summary>
         public enum PriorityEnum { None, Trivial, Minor, Major, Critical, Blocker }
 
         /// <summary>The same values as SMarker.VisibilityEnum.</summary>
-        public enum VisibilityEnum { All, Watchers }
+        public enum VisibilityEnum { All, Watchers, Public = All, PUBLIC = All, Visible = All, Private = Watchers, PRIVATE = Watchers }
 
         /// <summary>The role a user has towards an issue, for the permission checks.</summary>
         public enum PermissionRole { User, Author, Assigned }
@@ -159,6 +164,27 @@ namespace vim
             clashMatrixWrite = ChangeClash,
             voiceWrite = CreateComment,
             CreateMarkerView = CreateMarker,
+            // The viewer's names of the same operations.
+            CREATE = CreateMarker, MARKER_CREATE_NEW_MARKER = CreateMarker, ENTITY_TAG_CREATE_NEW_TAG = CreateTag,
+            DELETE = DeleteMarker, REMOVE = DeleteMarker, CLOSE = CloseIssue,
+            CHANGE = ChangeTitle, EDIT_TITLE = ChangeTitle, Reporter = ChangeReporter,
+            STATUS = ChangeStatus, CHANGE_STATUS = ChangeStatus, PRIORITY = ChangePriority,
+            Assignee = ChangeAssigned, EDIT_ASSIGNEE = ChangeAssigned, AddWatcher = WatchMarker, Unwatch = WatchMarker,
+            SetAccess = ChangeVisibility, Tag = ChangeTags, CHANGE_TAGS = ChangeTags, EDIT_TAGS = ChangeTags,
+            Deadline = ChangeDeadline, EDIT_DEADLINE = ChangeDeadline,
+            MARKUP = ChangeMarkup, MODIFY = ChangeMarkup, UPDATE = ChangeMarkup, EDIT_BODY = ChangeMarkup,
+            EDIT_POINT = EditIssuePin, EDIT_TYPE = EditIssueStampAbbr,
+            APPEND_2D_ISSUES = Append2d, EDIT_2D_ISSUES = Edit2d,
+            CAMERAS_CH = ChangeViewpoints, CAMERAS_OPEN = ChangeViewpoints,
+            MARKER_MAP_VIEW = ViewPublicIssue, revision006_6_photo_version_annotation = ViewPublicIssue,
+            SHARE_PROJECT = ManageProjectRights, PROJECT_EDIT_SHARING = ManageProjectRights, CHANGE_PROJ_OWNER = ChangeProjectOwner,
+            ProjectSync = ControlSyncVimed, BackCadByHeroes = ControlSyncVimed, UploadSublimeBoard = ControlSyncVimed,
+            NEW_SME_DATA = ManageExportProjectToExe, EXPORT_CAMERA_MARKER = ManageExportSheetsToPdf,
+            MARKER_STAMPS_MANAGE = ManageIssuePreset, MARKER_MANAGE_BUILDING_ISSUE_TAGS = ManageIssueTagsAcrossProject,
+            INTEGRATION_PROCORE_ATTACH_PROJECT = AttachProjectToProcore, INTEGRATION_PROCORE_DETACH_PROJECT = DetachProjectFromProcore,
+            INTEGRATION_FORGE_ATTACH_PROJECT = AttachProjectToForge, INTEGRATION_FORGE_DETACH_PROJECT = DetachProjectFromForge,
+            INTEGRATION_BOX_ATTACH_FOLDER = AttachProjectToBox, INTEGRATION_BOX_MANAGE_BUTTON = ChangeConnectedShortcutsToExternalService,
+            INTEGRATION_BOX_MODIFY_ALLOW_UPLOAD = ChangeConnectedShortcutsToExternalService,
         }
 
 
