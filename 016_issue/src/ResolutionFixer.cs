@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using Events = info.Events;
 
 /// <summary>
 /// Keeps the window at or above a DPI-scaled minimum size and re-applies the mode the platform

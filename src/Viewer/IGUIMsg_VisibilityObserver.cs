@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Whether any message window is shown: message windows register their visibility, and Value is true
-/// while any of them is visible (the clicks blocker covers the screen then).
+/// Whether any of a kind of message window is shown: the windows register their visibility, and Value
+/// is true while any of them is visible.
 /// </summary>
-public sealed class IGUIMsg_VisibilityObserver : IGetEventedProperty<bool>
+public abstract class MessagesVisibilityObserver : IGetEventedProperty<bool>
 {
     private readonly List<IGetEventedProperty<bool>> messages = new List<IGetEventedProperty<bool>>();
     private bool state;
@@ -13,11 +13,6 @@ public sealed class IGUIMsg_VisibilityObserver : IGetEventedProperty<bool>
     public event Action<bool> OnChanged;
 
     public bool Value { get { return state; } }
-
-    public static void RegisterS(IGetEventedProperty<bool> visible)
-    {
-        aux.LSingleton<IGUIMsg_VisibilityObserver>.Instance.Register(visible);
-    }
 
     public void Register(IGetEventedProperty<bool> visible)
     {
@@ -36,5 +31,32 @@ public sealed class IGUIMsg_VisibilityObserver : IGetEventedProperty<bool>
         state = any;
         if (OnChanged != null)
             OnChanged(state);
+    }
+}
+
+/// <summary>Any message window shown (the clicks blocker covers the screen then).</summary>
+public sealed class IGUIMsg_VisibilityObserver : MessagesVisibilityObserver
+{
+    public static void RegisterS(IGetEventedProperty<bool> visible)
+    {
+        aux.LSingleton<IGUIMsg_VisibilityObserver>.Instance.Register(visible);
+    }
+}
+
+/// <summary>
+/// Any message window with a scroll view shown: while one is, the scroll views behind it are passive, so
+/// the mouse wheel scrolls only the message.
+/// </summary>
+public sealed class IGUIMsgWithScroll_VisibilityObserver : MessagesVisibilityObserver
+{
+    public static void RegisterS(IGetEventedProperty<bool> visible)
+    {
+        aux.LSingleton<IGUIMsgWithScroll_VisibilityObserver>.Instance.Register(visible);
+    }
+
+    public static event Action<bool> OnChangedS
+    {
+        add { aux.LSingleton<IGUIMsgWithScroll_VisibilityObserver>.Instance.OnChanged += value; }
+        remove { aux.LSingleton<IGUIMsgWithScroll_VisibilityObserver>.Instance.OnChanged -= value; }
     }
 }

@@ -14,7 +14,7 @@ namespace aux
         public static vim.Vector3d ToVimVector3d(this Vector3 v) { return new vim.Vector3d { x = v.x, y = v.y, z = v.z }; }
 
         /// <summary>An issue's point on a sheet (vim) as the engine's, and back.</summary>
-        public static Vector2 ToV2(this vim.SMarker.Vector2 v) { return v == null ? Vector2.zero : new Vector2(v.x, v.y); }
+        public static Vector2 ToV2(this vim.SMarker.Vector2 v) { return new Vector2(v.x, v.y); }
         public static vim.SMarker.Vector2 ToMrkrV2(this Vector2 v) { return new vim.SMarker.Vector2 { x = v.x, y = v.y }; }
     }
 }

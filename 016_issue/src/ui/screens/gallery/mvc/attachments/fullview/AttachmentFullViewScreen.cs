@@ -10,7 +10,6 @@ namespace ui.screens.gallery.mvc.attachments.fullview
     using vim;
     using ui.screens.gallery.mvc.attachments.fullview.modes;
     using view360;
-    using Events = RTL.Events;
 
     /// <summary>
     /// Full-screen viewer for one image attachment of a marker at a time, delegating display to an
