@@ -16,6 +16,7 @@ using vim;
 using ralveto;
 using scene;
 using Debug = UnityEngine.Debug;
+using Runtime = vim.HostApp.Runtime;
 
 public sealed class Platform : MonoBehaviour
 {
@@ -178,7 +179,7 @@ public sealed class Platform : MonoBehaviour
             viewport.pos.x = -viewport.pos.x;
             viewport.dir.x = -viewport.dir.x;
             viewport.up.x = -viewport.up.x;
-            aux.UnityHelpers.SetCameraTransformation(viewport.pos.toUnity(), viewport.dir.toUnity(), viewport.up.toUnity(), adjust_camera: false);
+            aux.UnityHelpers.SetCameraTransformation(viewport.pos.toUnity(), viewport.dir.toUnity(), viewport.up.toUnity(), false);
         }
         catch (Exception e)
         {
@@ -327,10 +328,9 @@ public sealed class Platform : MonoBehaviour
     InitializeCache();
     ralveto.Utils.GlobalConfig.WorkingFolder = CachePath;
     vim.MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(CachePath);
-    RevisionControl.cloudProjectsPath = CachePath;
+    amazon.lib.RevisionControl.cloudProjectsPath = CachePath;
     Web.SetCachedDownloadFolder(CachePath);
 
-    ICSharpCode.SharpZipLib.Zip.ZipConstants.temporaryCachePath = CachePath;
 
     vim.MarkerAPI.Cache.FolderStorage.folder_path = Path.Combine(CachePath, ".markers_cache");
 
@@ -416,7 +416,7 @@ public sealed class Platform : MonoBehaviour
       
     if (!config.StartupSettings.IsBinaryConsolidated)
     {
-      amazon.lib.Web.CheckConnectStart(standAlone);
+      amazon.lib.Web.CheckConnectStart(standAlone == true);
     }
     
     // When the service is started, standAlone is true and the statistic waits for the first
@@ -509,7 +509,7 @@ public sealed class Platform : MonoBehaviour
       else
       {
           displayed_name = bucketName;
-          reference = new ProjectReference(bucketName, RevisionControl.ProjectCachePath(bucketName), null);
+          reference = new ProjectReference(bucketName, RevisionControl.ProjectCachePath(bucketName, -1), null);
       }
 
       Debug.LogFormat("Open projectReference: {0}", reference);
@@ -522,12 +522,12 @@ public sealed class Platform : MonoBehaviour
   /// </summary>
   public static void OnAppQuit()
   {
-      try { LoadedProject.Close(ignore_failed_savings: true); } catch (Exception e) { }
+      try { LoadedProject.Close(true); } catch (Exception e) { }
       try { TextureCache.OnAppQuit(); } catch (Exception e) { }
       try { if (Singleton<NetworkControl>.Instance.Client != null) { Singleton<NetworkControl>.Instance.Client.OnApplicationQuit(); } } catch (Exception e) { }
       try { SpellChecker.Instance.Dispose(); } catch (Exception e) { }
       try { if (IsDorviLinRunning) DorviLin.ViewerMaster.OnAppQuit(); } catch (Exception e) { }
-      try { RevisionControl.Terminate(); } catch (Exception e) { }
+      try { amazon.lib.RevisionControl.Terminate(); } catch (Exception e) { }
       try { WebWrap.Terminate(); } catch (Exception e) { }
   }
 
@@ -769,7 +769,7 @@ public sealed class Platform : MonoBehaviour
         if (Directory.Exists(destinationPath))
           Directory.Delete(destinationPath, true);
 
-        string copingResult = UnityHelpers.CopyDirectory(sourcePath, destinationPath);
+        string copingResult = UnityHelpers.CopyDirectory(sourcePath, destinationPath, true);
         Debug.LogFormat("demo project has copied: {0} => {1},\n{2}", sourcePath, destinationPath, copingResult);
       }
       catch (Exception e)

@@ -23,6 +23,8 @@ public class HostApp
         Linux = 0x20 | 0x01,
         // 029's names: a desktop Unity build (Windows standalone, editor) and the CAD hosts it tests
         Win = Unity, Standalone = Unity, Editor = Unity, REVIT = 0x40, BIM360 = 0x80,
+        // the viewer's names (Platform): macOS desktop, iPad/iPhone, Linux, and other (Windows) Unity builds
+        Desktop = Mac, Apple = IPad, Apple_TV = Linux, Undefined = Unity,
     };
 
     public enum Id
