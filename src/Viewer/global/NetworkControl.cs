@@ -1,0 +1,10 @@
+using UnityEngine;
+
+/// <summary>
+/// The scene's holder of the viewer's connection to the project's notification room (camera sharing,
+/// who else has the project open): Client is the network client Platform made at start-up.
+/// </summary>
+public sealed class NetworkControl : MonoBehaviour
+{
+    public NetworkClient Client { get { return amazon.lib.Notifier.NetworkBaseClient.Instance as NetworkClient; } }
+}
