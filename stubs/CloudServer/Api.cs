@@ -24,6 +24,8 @@ namespace CloudServer
                 case "userLogin2faResend": return resend(c);
             }
             c.user = auth(c);
+            if (method.StartsWith("issue"))
+                return dispatchIssue(method, c);
             switch (method)
             {
                 case "userLogout": state.tickets.Remove(token(c)); return null;

@@ -63,6 +63,8 @@ namespace CloudServer
         public List<Revision> revisions = new List<Revision>();
         public List<JObject> viewpoints = new List<JObject>();
         public List<JObject> screenshots = new List<JObject>();
+        /// <summary>Issues (Issues.cs), with their comments and read marks inside.</summary>
+        public List<JObject> issues = new List<JObject>();
         /// <summary>Who has the project open now (its notification room); not kept on disk.</summary>
         [Newtonsoft.Json.JsonIgnore] public HashSet<string> room = new HashSet<string>();
         public List<string> issueTags = new List<string>();

@@ -37,12 +37,14 @@ namespace amazon.lib
             boxLoggedIn, boxTokenInformation, forgeLoggedIn, forgeTokenInformation, externalServiceConnections, externalServiceConnectionDelete,
             statisticsSyncProject, statisticsCrashFeedbackBatch, statisticsTrackEvent, errorReport,
             notifierJoin, notifierLeave,
+            issueAdd, issueGet, issueEdit, issueRemove, issueGetChanges, issueCommentsAdd, issueGetComments, issueRead, issueTagsEdit,
         }
 
         public const string PROJECT_ID_TAG = "project_id";
         public const string LICENSE_ID_TAG = "license_id";
         public const string VIEWPOINT_ID_TAG = "viewpoint_id";
         public const string SCREENSHOT_ID_TAG = "screenshot_id";
+        public const string ISSUE_ID_TAG = "issue_uuid";
         public const string TICKET_TAG = "ticket";
         public const int DEFAULT_TIMEOUT = 100000;
         public const int MAX_UPLOAD_SIZE = 50 * 1024 * 1024;

@@ -44,12 +44,16 @@ namespace vim
             return new BelbevikProgressArgs(message, this, 0, scale, SizeRatio * scale);
         }
 
-        /// <summary>Adds delta to this progress and its share of delta to each parent up the tree.</summary>
+        /// <summary>
+        /// Adds delta to this progress and its share of delta to each parent up the tree; with
+        /// setProgressInfo the root tells RevisionControl.progressCallback (the caller's bar).
+        /// </summary>
         public void Increment(float delta, string message = null, bool setProgressInfo = true)
         {
             lock (this) Value += delta;
             if (message != null) Message = message;
             if (parent != null) parent.Increment(delta * scale, null, setProgressInfo);
+            else if (setProgressInfo) amazon.lib.RevisionControl.RaiseProgress(this, message);
         }
 
         public void SetValue(float value)

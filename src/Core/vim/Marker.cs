@@ -147,6 +147,9 @@ namespace vim
             EditDecides = ChangeAssigned,
             EditViewpoints = ChangeViewpoints,
             EditVideotracks = ChangeVideotrack,
+            // 029 BelbevikProject's rights of a commit: metadata (title, home view, thumbnail), tracks, views, 2D, 3D.
+            PROJECT_ZENROVEX_THUMBNAIL = ChangeMetadata, VIEWER_USER_ENTRY_SKY = ChangeVideotrack,
+            VIEWER_USER_ENTRY_WATERMARK = ChangeViewpoints, VIEWER_VIMSCRIPT = Edit2d, VIEWER_AVATAR = Edit3d,
             ExportSheetsToPdf = ManageExportSheetsToPdf,
             ExportProjectToExe = ManageExportProjectToExe,
             ChangeSelection = ChangeSelections,

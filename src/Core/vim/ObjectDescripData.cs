@@ -17,5 +17,7 @@ namespace vim
         public string key { get; set; }
         public string value { get; set; }
         public string group { get; set; }
+        /// <summary>The key without its group (029 Utils splits it off); in memory only.</summary>
+        public string key0 { get; set; }
     }
 }

@@ -146,6 +146,12 @@ namespace Core.Tests.Cloud
             return dir;
         }
 
+        /// <summary>The project's reference on the computer in use (its copy in that computer's working folder).</summary>
+        ProjectReference here()
+        {
+            return new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId));
+        }
+
         static Project sync(ProjectReference reference, Project open)
         {
             var r = call<Tuple<Project, ResultInfo>>(done => RevisionControl.SyncV4(open, reference, -1, false, (p, res, updated) => done(Tuple.Create(p, res)), new ProgressAsync()));
@@ -158,7 +164,7 @@ namespace Core.Tests.Cloud
         {
             Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
             var dirA = useComputer("a");
-            var project = sync(new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId)), null);
+            var project = sync(here(), null);
             Assert.NotNull(project);
 
             // A sheet added in the editable (viewer) branch goes up with the next sync.
@@ -171,7 +177,7 @@ namespace Core.Tests.Cloud
             project.Dispose();
 
             useComputer("b");
-            var copy = sync(new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId)), null);
+            var copy = sync(here(), null);
             try
             {
                 var sheet = copy.GetListSheets().Single();
@@ -195,12 +201,26 @@ namespace Core.Tests.Cloud
             return header.revision.number;
         }
 
+        /// <summary>Revisions begun on the server and not committed (what it keeps in state.json).</summary>
+        int openRevisions()
+        {
+            try
+            {
+                var state = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(cloud.Server.DataDir, "state.json")));
+                return state["projects"][cloud.ProjectId]["revisions"].Count(r => !(bool)r["committed"]);
+            }
+            catch (System.IO.IOException)
+            {
+                return -1;
+            }
+        }
+
         [Fact]
-        public void ACommitWhoseUploadFailsLeavesTheServerAsItWasAndTheNextSyncSendsIt()
+        public void ACommitWhoseUploadFailsOrThatIsOvertakenLeavesTheServerAsItWasAndTheNextSyncSendsIt()
         {
             Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
             var dir = useComputer("a");
-            var reference = new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId));
+            var reference = here();
             var project = sync(reference, null);
             try
             {
@@ -222,6 +242,27 @@ namespace Core.Tests.Cloud
                 System.IO.Directory.CreateDirectory(storage);
                 project = sync(reference, failed.Item1 ?? project);
                 Assert.Equal(2, serverRevision(reference));
+
+                // Another computer commits while this one's revision is going up (seen from the
+                // progress, told on the transfer's thread): the server refuses this one as a conflict.
+                Assert.NotNull(project.AddSheet(new List<string> { "A102" }, png, pdf, ralveto.db.DocumentContentSubType.sheet_pdf, 1, null, 0, null));
+                int open = openRevisions();
+                bool overtaken = false;
+                var progress = new ProgressAsync(p =>
+                {
+                    if (overtaken || openRevisions() <= open) return;
+                    overtaken = true;
+                    ResultInfo r;
+                    var other = Guid.NewGuid().ToString("N");
+                    amazon.lib.Web.Request(amazon.lib.Web.Methods.projectAddRevision, out r, amazon.lib.Web.PROJECT_ID_TAG, cloud.ProjectId, "uuid", other, "project_version", "v4.00");
+                    amazon.lib.Web.Request(amazon.lib.Web.Methods.projectCommitRevision, out r, amazon.lib.Web.PROJECT_ID_TAG, other);
+                }, false);
+                var refused = call<Tuple<Project, ResultInfo>>(done => RevisionControl.SyncV4(project, reference, -1, false, (p, res, updated) => done(Tuple.Create(p, res)), progress));
+                Assert.True(overtaken);
+                Assert.Equal(Result.ChangedOnStorage, refused.Item2.res);
+                Assert.Equal(3, serverRevision(reference));
+                project = sync(reference, refused.Item1 ?? project);
+                Assert.Equal(4, serverRevision(reference));
             }
             finally
             {
@@ -243,12 +284,9 @@ namespace Core.Tests.Cloud
         {
             var room = new RoomClient();
             Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
-            var reference = new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId));
-            MiscFilesAPI.Instance.SetWebAPI(new RevisionControl.MiscFilesWeb());
-            try
             {
                 MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(useComputer("a"));
-                var project = sync(reference, null);
+                var project = sync(here(), null);
                 UserInfo.ProjectOpen(project);
                 MiscFilesAPI.Instance.OpenProject(project.GetProjectReference(), null);
                 var view = new SViewPoint
@@ -264,7 +302,7 @@ namespace Core.Tests.Cloud
 
                 // The other computer lists the project's views once it is in the project's room.
                 MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(useComputer("b"));
-                var copy = sync(reference, null);
+                var copy = sync(here(), null);
                 UserInfo.ProjectOpen(copy);
                 MiscFilesAPI.Instance.OpenProject(copy.GetProjectReference(), null);
                 pumpUntil(() => { room.Update(); return room.IsReady; });
@@ -276,9 +314,74 @@ namespace Core.Tests.Cloud
                 UserInfo.ProjectOpen(null);
                 copy.Dispose();
             }
+        }
+
+        /// <summary>Computer <paramref name="name"/> has its copy of the project open, with its issue list, in the project's room.</summary>
+        void openIssues(string name, Project project, RoomClient room)
+        {
+            MarkerAPI.Cache.FolderStorage.SetWorkingFolder(useComputer(name));
+            UserInfo.ProjectOpen(project);
+            Assert.True(Marker.api.OpenProject(project).IsOk);
+            pumpUntil(() => { room.Update(); return room.IsReady; });
+        }
+
+        static ResultInfo syncIssues()
+        {
+            return call<ResultInfo>(done => Marker.api.SyncList((res, progress) => { if (progress == 100) done(res); }));
+        }
+
+        [Fact]
+        public void AnIssueRaisedOnOneComputerReachesAnotherWithItsCommentsChangesAndDeletion()
+        {
+            var room = new RoomClient();
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            useComputer("a");
+            var a = sync(here(), null);
+            useComputer("b");
+            var b = sync(here(), null);
+            try
+            {
+                openIssues("a", a, room);
+                var raised = new Marker(CloudFixture.Email, null, new Marker.CameraTransform(Marker.CameraTransform.CameraType.Perspective, new Vector3(1, 2, 3), new Vector3(0, 0, 1), new Vector3(0, 1, 0), 60, 1), null, null, null, null, null, null);
+                raised.Title = "Crack in the slab";
+                raised.Tags = new List<string> { "slab" };
+                Assert.True(Marker.api.Add(raised, SMarkerOperation.Src.Regular));
+                Marker.api.AddComments(raised, new List<Marker.Comment> { new Marker.TextComment(CloudFixture.Email, "seen on level 2") });
+                pumpUntil(() => !Marker.api.IsUploading());
+                Assert.True(raised.isPosted);
+                Assert.Equal(1, raised.Id);                          // the server's number
+                Marker.api.CloseProject();
+
+                // The other computer lists it, fetches its comments and closes it.
+                openIssues("b", b, room);
+                Assert.True(syncIssues().IsOk);
+                var listed = Marker.api.GetLoaded(raised.GUID);
+                Assert.Equal("Crack in the slab", listed.Title);
+                Assert.Equal(new List<string> { "slab" }, listed.Tags);
+                Assert.True(call<ResultInfo>(done => Marker.api.SyncComments(listed, (res, progress, m) => { if (progress == 100) done(res); })).IsOk);
+                Assert.Contains(listed.orderComments, c => c is Marker.TextComment && ((Marker.TextComment)c).Text == "seen on level 2");
+                listed.Status = Marker.StatusEnum.Closed;
+                Marker.api.Change(listed);
+                pumpUntil(() => !Marker.api.IsUploading());
+                Marker.api.CloseProject();
+
+                // The first computer's next sync brings the change; its deletion reaches the other one.
+                openIssues("a", a, room);
+                Assert.True(syncIssues().IsOk);
+                Assert.Equal(Marker.StatusEnum.Closed, Marker.api.GetLoaded(raised.GUID).Status);
+                Marker.api.Delete(Marker.api.GetLoaded(raised.GUID));
+                pumpUntil(() => !Marker.api.IsUploading());
+                Marker.api.CloseProject();
+                openIssues("b", b, room);
+                Assert.True(syncIssues().IsOk);
+                Assert.Null(Marker.api.GetLoaded(raised.GUID));
+            }
             finally
             {
-                MiscFilesAPI.Instance.SetWebAPI(new MiscFilesAPI.Web());
+                Marker.api.CloseProject();
+                UserInfo.ProjectOpen(null);
+                a.Dispose();
+                b.Dispose();
             }
         }
 
@@ -296,7 +399,7 @@ namespace Core.Tests.Cloud
             Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
             pumpUntil(() => Box.IsLoggedIn && Forge.IsLoggedIn);
             useComputer("a");
-            var project = sync(new ProjectReference(cloud.ProjectId, ProjectReference.MakeFilePath("P_" + cloud.ProjectId)), null);
+            var project = sync(here(), null);
             UserInfo.ProjectOpen(project);
             try
             {

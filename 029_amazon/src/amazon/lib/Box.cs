@@ -2339,7 +2339,7 @@ namespace amazon.lib
 										// A file linked from a closed marker is deleted when
 										// UnloadClosedIssuesContent is set. It is still removed
 										// from the map, so the final pass never touches it again.
-										if(settings.UnloadClosedIssuesContent&&marker.Status==Marker.StatusEnum.close)
+										if(settings.UnloadClosedIssuesContent&&marker.Status==Marker.StatusEnum.Closed)
 										{
 											var item=fileMap[temp_path];
 											try{item.file.Delete();}catch(Exception ex){Log.Write(ex.ToString());}

@@ -3085,7 +3085,7 @@ namespace amazon.lib
                                 string name = cache.ForgeFileName(link.ProjectId, link.FileId, file.item.version.id, false);
                                 if (fileMap.ContainsKey(name))
                                 {
-                                    if (settings.UnloadClosedIssuesContent && marker.Status == Marker.StatusEnum.CLOSED)
+                                    if (settings.UnloadClosedIssuesContent && marker.Status == Marker.StatusEnum.Closed)
                                     {
                                         GCItem gc = fileMap[name];
                                         try
