@@ -18,8 +18,8 @@ namespace Core.Tests.Cloud
     {
         readonly CloudFixture cloud = new CloudFixture();
 
-        /// <summary>What a desktop program does once at start: its host and the library's storage.</summary>
-        static CloudJobTests()
+        /// <summary>What a desktop program does at start: its host and the library's storage and cloud sync.</summary>
+        public CloudJobTests()
         {
             if (HostApp.id == HostApp.Id.Unknown)
                 HostApp.set(HostApp.Runtime.PC, HostApp.Id.Console, false);

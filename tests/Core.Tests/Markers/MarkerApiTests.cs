@@ -18,7 +18,10 @@ namespace Core.Tests.Markers
         public MarkerApiTests()
         {
             Directory.CreateDirectory(Dir);
-            // As the programs do at start-up: the working folder holds the marker cache.
+            // As the programs do at start-up: the working folder holds the marker cache; no cloud
+            // library is configured (Win.Configure), so issues and views stay local.
+            Marker.api.SetWebAPI(new MarkerAPI.Web());
+            MiscFilesAPI.Instance.SetWebAPI(new MiscFilesAPI.Web());
             ralveto.Utils.GlobalConfig.WorkingFolder = Dir;
             MarkerAPI.Cache.FolderStorage.SetWorkingFolder(Dir);
             ResultInfo res;
