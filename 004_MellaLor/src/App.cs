@@ -43,7 +43,7 @@ namespace MellaLor
             // on the machine's settings.
             System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
-            vim.HostApp.@set(vim.HostApp.Runtime.Generic, vim.HostApp.Id.ImportOBJ, false);
+            vim.HostApp.@set(vim.HostApp.Runtime.PC, vim.HostApp.Id.ImportOBJ, false);
             LogHelper.InitializeLog("obj");
             SLog.Write($"OBJ plugin revizion: {typeof(ralveto.Utils).Assembly.GetName().Version}");
             ServiceClient.Singleton.Init(new AppMaster());

@@ -4,7 +4,7 @@ using System;
 using System.IO;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.MeshDesc;
+using static vimexp.MeshDesc;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace MellaLor
@@ -19,7 +19,7 @@ namespace MellaLor
         {
             // Passing true resets the shared position, normal and UV caches that every Mesh uses.
             Mesh mesh = new Mesh(true);
-            mesh.data.topology = TopologyType.Point;
+            mesh.data.topology = TopologyType.Points;
             SurfaceDef surf = new SurfaceDef();
             // The mesh is new, so Indexes is empty and the first face is 0.
             surf.first_face = mesh.Indexes.Count / 3;
@@ -28,9 +28,9 @@ namespace MellaLor
             mesh.Indexes.Add(2);
             // The three points are a fixed stub triangle. The real cloud data is identified by
             // sourceFile, partIndex and pointCloudSource.
-            mesh.AddPoint(0, 0, 1, isParse: true);
-            mesh.AddPoint(0, 0, 2, isParse: true);
-            mesh.AddPoint(0, 0, 3, isParse: true);
+            mesh.AddPoint(0, 0, 1, updateBox: true);
+            mesh.AddPoint(0, 0, 2, updateBox: true);
+            mesh.AddPoint(0, 0, 3, updateBox: true);
             surf.face_count = 1;
             mesh.data.surfaces.Add(surf);
             mesh.data.sourceFile = file_path;
@@ -69,7 +69,7 @@ namespace MellaLor
                 // 150000 points give three objects, numbered 0, 1 and 2.
                 while (points_left < point_count[0]) 
                 {
-                    var mesh = createPointMesh(path, nPropNumber, PointCloudSource.File);
+                    var mesh = createPointMesh(path, nPropNumber, PointCloudSource.Recap);
                     var masterProp = new Propetry("Object" + nPropNumber, scene, sHierStruct1, mainProp);
                     scene.HandleObect(mesh, linker, masterProp, origin_pos);
                     points_left += 64000;

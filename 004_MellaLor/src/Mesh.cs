@@ -126,7 +126,7 @@ namespace MellaLor
                         {
                             foreach (int idx in indexes)
                             {
-                                AddPoint(cache_Positions[idx],isParse: true);
+                                AddPoint(cache_Positions[idx],updateBox: true);
                                 // The UV is looked up by the position index, which assumes UVs
                                 // line up one-to-one with positions.
                                 if (cache_UVS.Count > 0)
@@ -152,7 +152,7 @@ namespace MellaLor
                             if (int.TryParse(vw[0], out index))
                             {
                                 index -= 1;
-                                AddPoint(cache_Positions[index],isParse: true);
+                                AddPoint(cache_Positions[index],updateBox: true);
                                 Indexes.Add((uint)Indexes.Count);
                             }
                         }
@@ -160,7 +160,7 @@ namespace MellaLor
                         {
                             int.TryParse(vw[0], out index);
                             index -= 1;
-                            AddPoint(cache_Positions[index],isParse: true);
+                            AddPoint(cache_Positions[index],updateBox: true);
                             int.TryParse(vw[1], out index);
                             index -= 1;
                             // UVs are taken only when no normals have been read.
@@ -177,7 +177,7 @@ namespace MellaLor
                             {
                                 int.TryParse(vw[0], out index); // position
                                 index -= 1;
-                                AddPoint(cache_Positions[index], isParse: true);
+                                AddPoint(cache_Positions[index], updateBox: true);
                             }
                             if (!string.IsNullOrEmpty(vw[1]))
                             {
@@ -221,7 +221,7 @@ namespace MellaLor
                         if (int.TryParse(vw[0], out index))
                         {
                             index -= 1;
-                            AddPoint(cache_Positions[index],isParse: true);
+                            AddPoint(cache_Positions[index],updateBox: true);
                             positionIndexCount++;
                             Indexes.Add((uint)Indexes.Count);
                         }
@@ -231,7 +231,7 @@ namespace MellaLor
                     {
                         int.TryParse(vw[0], out index);
                         index -= 1;
-                        AddPoint(cache_Positions[index], isParse: true);
+                        AddPoint(cache_Positions[index], updateBox: true);
                         int.TryParse(vw[1], out index);
                         index -= 1;
                         if (cache_Normals.Count <= 0)
@@ -248,7 +248,7 @@ namespace MellaLor
                         {
                             int.TryParse(vw[0], out index); // position
                             index -= 1;
-                            AddPoint(cache_Positions[index],isParse: true);
+                            AddPoint(cache_Positions[index],updateBox: true);
                         }
                         if (!string.IsNullOrEmpty(vw[1]))
                         {
@@ -272,9 +272,9 @@ namespace MellaLor
                 {
                     // use two last points for the second trinagle face
                     Vector3d vp = Positions[Positions.Count - 4];
-                    AddPoint(vp, isParse: true);
+                    AddPoint(vp, updateBox: true);
                     vp = Positions[Positions.Count - 3];
-                    AddPoint(vp, isParse: true);
+                    AddPoint(vp, updateBox: true);
                     Indexes.Add((uint)Indexes.Count);
                     Indexes.Add((uint)Indexes.Count);
 

@@ -5,5 +5,10 @@ namespace vim
     {
         /// <summary>Description key of a CAD document's model name.</summary>
         public const string ModelName = "ModelName";
+
+        /// <summary>Keys of an object's name, category and family properties, as the exporters write them.</summary>
+        public const string Name = "Name";
+        public const string CategoryName = "Category";
+        public const string FamilyName = "Family Name";
     }
 }

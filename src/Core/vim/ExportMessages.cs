@@ -119,6 +119,9 @@ namespace vim
         public bool night_suppress_all_popups { get; set; }
         public ObjectDescripData file_descrip { get; set; }
         public ExportFlags exportFlags { get; set; }
+        /// <summary>The user's model origin (ShareGUI's export options) and its rotation in degrees, that importers move the model by.</summary>
+        public Vector3d origin_position { get; set; }
+        public double origin_angle { get; set; }
 
         [System.Flags]
         public enum ExportFlags
@@ -308,6 +311,17 @@ namespace vim
                             return false;
                         instance.exportFlags = (ExportFlags)ProtocolParser.ReadUInt64(stream);
                         return true;
+                    case 27:
+                        if (key.WireType != Wire.LengthDelimited)
+                            return false;
+                        var origin = instance.origin_position;
+                        instance.origin_position = Vector3d.DeserializeLengthDelimited(stream, ref origin);
+                        return true;
+                    case 28:
+                        if (key.WireType != Wire.Fixed64)
+                            return false;
+                        instance.origin_angle = new BinaryReader(stream).ReadDouble();
+                        return true;
                 }
                 return false;
             });
@@ -385,6 +399,13 @@ namespace vim
             }
             MessageWriter.WriteKey(stream, 26, Wire.Varint);
             ProtocolParser.WriteUInt64(stream, (ulong)instance.exportFlags);
+            if (instance.origin_position != null)
+            {
+                MessageWriter.WriteKey(stream, 27, Wire.LengthDelimited);
+                MessageWriter.WriteLengthDelimited(stream, ms => Vector3d.Serialize(ms, instance.origin_position));
+            }
+            MessageWriter.WriteKey(stream, 28, Wire.Fixed64);
+            new BinaryWriter(stream).Write(instance.origin_angle);
         }
 
         public static byte[] SerializeToBytes(ExportParams instance)

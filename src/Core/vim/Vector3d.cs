@@ -59,6 +59,18 @@ namespace vim
             return a.x * b.x + a.y * b.y + a.z * b.z;
         }
 
+        public Vector3d Cross(Vector3d v)
+        {
+            return new Vector3d(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x);
+        }
+
+        /// <summary>This vector scaled to length 1 (a zero vector stays zero).</summary>
+        public Vector3d Normalise()
+        {
+            double len = Math.Sqrt(LenghtSq());
+            return len == 0 ? new Vector3d(x, y, z) : new Vector3d(x / len, y / len, z / len);
+        }
+
         public static bool IsEquals(Vector3d a, Vector3d b, double eps)
         {
             if (a == null || b == null)
