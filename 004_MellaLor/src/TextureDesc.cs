@@ -20,7 +20,7 @@ namespace MellaLor
             path = _path;
             if (File.Exists(this.path))
             {
-                Id = Utils.IntToGUID(path.GetHashCode());
+                Id = vimexp.Utils.IntToGUID(path.GetHashCode());
             }
         }
     }

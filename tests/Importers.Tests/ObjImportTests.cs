@@ -9,19 +9,10 @@ namespace Importers.Tests
     /// <summary>004: an OBJ file (with its MTL and a texture) and a ReCap point cloud imported into a project scene.</summary>
     public class ObjImportTests
     {
+        /// <summary>The scene definition of the .vimexp beside a scene's property database.</summary>
         static vimexp.SceneDef ReadSceneDef(string dbPath)
         {
-            string path = Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single();
-            using (var br = new BinaryReader(File.OpenRead(path)))
-            {
-                br.BaseStream.Seek(-8, SeekOrigin.End);
-                br.BaseStream.Position = br.ReadInt64();
-                Assert.Equal("VXP2", new string(br.ReadChars(4)));
-                br.ReadInt32();
-                int versions = br.ReadInt32();
-                br.BaseStream.Position += versions * 4;
-                return vimexp.SceneDef.Deserialize(br.ReadBytes(br.ReadInt32()));
-            }
+            return Core.Tests.Scenes.ExportTests.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
         }
 
         /// <summary>

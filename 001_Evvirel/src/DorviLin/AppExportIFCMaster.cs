@@ -2,7 +2,6 @@ using System;
 using vim;
 
 using ralveto;
-using vib.Utils;
 using DorviLin;
 
 namespace DorviLin

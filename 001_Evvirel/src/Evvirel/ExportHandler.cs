@@ -10,7 +10,6 @@ using Xbim.Ifc4.GeometryResource;
 using Xbim.Ifc4.GeometricModelResource;
 using Xbim.Ifc4.RepresentationResource;
 using Xbim.Ifc4.PresentationAppearanceResource;
-using Xbim.Ifc4.MaterialResource;
 using Xbim.Ifc4.MeasureResource;
 using Xbim.Ifc4.Interfaces;
 using Xbim.Ifc4.ProductExtension;
@@ -18,7 +17,6 @@ using Xbim.Ifc4.PropertyResource;
 using Xbim.Ifc4.UtilityResource;
 using Xbim.Ifc;
 using Xbim.Ifc2x3;
-using Xbim.Ifc2x3.SharedBldgElements;
 using Xbim.Ifc2x3.Kernel;
 using Xbim.Ifc2x3.Interfaces;
 using Xbim.Ifc2x3.ProductExtension;
@@ -26,12 +24,9 @@ using vim;
 using vimexp;
 using vimed;
 using Xbim.Ifc2x3.PropertyResource;
-using Xbim.Ifc4.QuantityResource;
-using Spi;
 using System.Threading;
-using vimlib;
-using amazon.dummy;
 
+using MeshObject = vimed.MeshObject;
 namespace Evvirel
 {
     internal class ExportHandler4 : IExporHandler, vimed.IExporter

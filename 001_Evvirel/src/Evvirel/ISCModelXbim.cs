@@ -1,22 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Xbim.Common.Geometry;
 using Xbim.Ifc2x3.GeometricModelResource;
 using Xbim.Ifc2x3.GeometryResource;
 using Xbim.Ifc2x3.Interfaces;
 using Xbim.Ifc2x3.Kernel;
-using Xbim.Ifc2x3.MaterialResource;
 using Xbim.Ifc2x3.MeasureResource;
 using Xbim.Ifc2x3.ProductExtension;
-using Xbim.Ifc2x3.ProfileResource;
-using Xbim.Ifc2x3.SharedBldgElements;
 using vimed;
 using vim;
 using Xbim.Ifc2x3.PropertyResource;
 using Xbim.Ifc;
 using vimexp;
 
+using MeshObject = vimed.MeshObject;
+using Guid = System.Guid;
 namespace Evvirel
 {
     class iProps

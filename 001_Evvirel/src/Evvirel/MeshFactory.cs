@@ -12,7 +12,6 @@ using vimed;
 using Xbim.Ifc;
 using Xbim.Ifc2x3.GeometricModelResource;
 using Xbim.Ifc2x3.TopologyResource;
-using Xbim.Ifc4.TopologyResource;
 
 namespace Evvirel
 {

@@ -8,7 +8,6 @@ using vimed;
 using Xbim.Ifc;
 using Xbim.Ifc2x3.GeometricModelResource;
 using Xbim.Ifc2x3.TopologyResource;
-using Xbim.Ifc2x3.SharedBldgElements;
 using Xbim.Ifc2x3.ProductExtension;
 using Xbim.Ifc2x3.PresentationAppearanceResource;
 using Xbim.Ifc2x3.PresentationResource;

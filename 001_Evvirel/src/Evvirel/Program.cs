@@ -219,7 +219,7 @@ namespace Evvirel
             ralveto.Utils.LogHelper.InitializeLog("ExportToIfc");
             SLog.Write(@"Export to IFC, plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);
 
-            HostApp.set(HostApp.Runtime.None, HostApp.Id.Vectorworks, false);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.VectorWorks, false);
         }
 
         static void stopRuntime()

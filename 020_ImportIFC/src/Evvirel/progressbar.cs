@@ -143,7 +143,7 @@ namespace Evvirel
                     try
                     {
                         string stackTrace = Log.FullLog(0);
-                        string device_id = Utils.GlobalConfig.DeviceId;
+                        string device_id = ralveto.Utils.GlobalConfig.DeviceId;
                         ExceptionSubmit.Send($"{cadNameForBugReport}: Export failed", stackTrace, "", "", device_id, false);
                     }
                     catch (Exception)

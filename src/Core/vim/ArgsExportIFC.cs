@@ -20,7 +20,10 @@ namespace vim
         public int timeoutSec { get; set; }
         public long min_date_ticks { get; set; }
         public long max_date_ticks { get; set; }
-        public enum IFCType { IFC2x3 = 0, IFC4 = 1, IFC = IFC4, IFC4_xml = 2 }
+        /// <summary>The IFC exporter's answer (001): 0, or -3 with the error's message.</summary>
+        public int res { get; set; }
+        public string error_message { get; set; }
+        public enum IFCType { IFC2x3 = 0, IFC4 = 1, IFC = IFC4, IFC4_xml = 2, kFederateXML = 3 }
 
         /// <summary>The issue dates the export keeps (by date_by); null for no bound. Carried as ticks, 0 for none.</summary>
         public DateTime? minDate { get { return min_date_ticks == 0 ? (DateTime?)null : new DateTime(min_date_ticks); } set { min_date_ticks = value.HasValue ? value.Value.Ticks : 0; } }
@@ -127,6 +130,12 @@ namespace vim
                     case 10:
                         instance.max_date_ticks = (long)ProtocolParser.ReadUInt64(stream);
                         continue;
+                    case 11:
+                        instance.res = (int)ProtocolParser.ReadUInt64(stream);
+                        continue;
+                    case 12:
+                        instance.error_message = ProtocolParser.ReadString(stream);
+                        continue;
                     default:
                         if (key.Field == 0)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -184,6 +193,13 @@ namespace vim
             ProtocolParser.WriteUInt64(stream, (ulong)instance.min_date_ticks);
             ProtocolParser.WriteUInt32(stream, 80);
             ProtocolParser.WriteUInt64(stream, (ulong)instance.max_date_ticks);
+            ProtocolParser.WriteUInt32(stream, 88);
+            ProtocolParser.WriteUInt64(stream, (ulong)instance.res);
+            if (instance.error_message != null)
+            {
+                ProtocolParser.WriteUInt32(stream, 98);
+                ProtocolParser.WriteBytes(stream, Encoding.UTF8.GetBytes(instance.error_message));
+            }
         }
 
         public static byte[] SerializeToBytes(ArgsExportIFC instance)

@@ -188,7 +188,7 @@ namespace Core.Tests.Scenes
         }
 
         /// <summary>Reads the scene definition from the trailer of a .vimexp: header at the offset in the last 8 bytes, versions chunk, length-prefixed SceneDef.</summary>
-        static vimexp.SceneDef ReadSceneDef(string path)
+        internal static vimexp.SceneDef ReadSceneDef(string path)
         {
             using (var br = new BinaryReader(File.OpenRead(path)))
             {

@@ -7,6 +7,9 @@ using vim;
 using vimed;
 using Xunit;
 
+// The importers' tests make their input projects with these scene helpers.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Importers.Tests")]
+
 namespace Core.Tests.Scenes
 {
     // C2: scene archives (.vimed) of a local project and their property databases, streamed to an exporter's callbacks.
@@ -36,7 +39,7 @@ namespace Core.Tests.Scenes
 
         /// <summary>A scene archive as the reader expects it (version 43): magic, version, scene id, offset of its definition,
         /// project location, then the materials, meshes and object families that the definition points at.</summary>
-        static byte[] Archive(ExportTests.House house, int units)
+        internal static byte[] Archive(ExportTests.House house, int units)
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
@@ -90,7 +93,7 @@ namespace Core.Tests.Scenes
 
         /// <summary>Adds the scene archive as the CAD's body (what the converter of an export records), then brings the
         /// import into the viewer branch, as the host does once the export is done.</summary>
-        static string AddBody(ExportArgs args, byte[] archive)
+        internal static string AddBody(ExportArgs args, byte[] archive)
         {
             using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
             {
