@@ -20,7 +20,7 @@ namespace BelteRel
 
         public CmdChangeSceneBindingFromNavisToRevit(string name) : base(name) { }
 
-        public override HostApp.Id AsHostApp => HostApp.Id.VIEWER;
+        public override HostApp.Id AsHostApp => HostApp.Id.Viewer;
 
         private string argProject;
 
@@ -194,7 +194,7 @@ namespace BelteRel
 
                 mark.ForceBind(new Marker.Bind3d(newBind));
 
-                Marker.api.Change(mark, SMarkerOperation.Src.VIEWER);
+                Marker.api.Change(mark, SMarkerOperation.Src.Regular);
             }
 
             Marker.api.FlushCache();

@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +22,7 @@ namespace BelteRel
         static readonly Regex reFindNameWithoutDetached = new Regex(@"(.+?)(?:|_.+)\.rvt$");
 
         public CmdFixSceneBinding(string name) : base(name) { }
-        public override HostApp.Id AsHostApp => HostApp.Id.VIEWER;
+        public override HostApp.Id AsHostApp => HostApp.Id.Viewer;
 
         private string argProject;
 
@@ -178,7 +178,7 @@ namespace BelteRel
 
                 mark.ForceBind(new Marker.Bind3d(newBind));
 
-                Marker.api.Change(mark, SMarkerOperation.Src.VIEWER);
+                Marker.api.Change(mark, SMarkerOperation.Src.Regular);
             }
 
             Marker.api.FlushCache();

@@ -15,7 +15,7 @@ namespace BelteRel
         private string argProject;
         private string argForceBindScene;
 
-        public override HostApp.Id AsHostApp { get { return HostApp.Id.VIEWER; } }
+        public override HostApp.Id AsHostApp { get { return HostApp.Id.Viewer; } }
 
         public override bool ParseArgs(ParsedArgs args)
         {
@@ -127,7 +127,7 @@ namespace BelteRel
             foreach (var xx in all)
             {
                 xx.ForceBind(bind3d, transf);
-                Marker.api.Change(xx, SMarkerOperation.Src.VIEWER);
+                Marker.api.Change(xx, SMarkerOperation.Src.Regular);
             }
 
             Marker.api.FlushCache();

@@ -13,7 +13,7 @@ namespace BelteRel
     {
         public CmdRepositionIssuesFromOriginToShared(string name) : base(name) { }
 
-        public override vim.HostApp.Id AsHostApp { get { return HostApp.Id.VIEWER; } }
+        public override vim.HostApp.Id AsHostApp { get { return HostApp.Id.Viewer; } }
 
         private string argProject;
         private List<string> argPosition;
@@ -114,7 +114,7 @@ namespace BelteRel
             foreach (var xx in all)
             {
                 xx.RepositionFromPBPToShared(pbp);
-                Marker.api.Change(xx, SMarkerOperation.Src.VIEWER);
+                Marker.api.Change(xx, SMarkerOperation.Src.Regular);
             }
 
             Marker.api.FlushCache();

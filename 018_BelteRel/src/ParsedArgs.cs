@@ -76,7 +76,7 @@ namespace BelteRel
         protected List<RevisionControl.ProjectItem> projects = new List<RevisionControl.ProjectItem>();
         protected bool isRuning = false;
 
-		public virtual HostApp.Id AsHostApp { get { return HostApp.Id.Common; } } 
+		public virtual HostApp.Id AsHostApp { get { return HostApp.Id.Console; } } 
 
         public Cmd(string name)
         {
@@ -365,7 +365,7 @@ namespace BelteRel
 								}
 								bool suspended = false;
 								bool archived = false;
-								var access = ProjectAccess.AdminOrViewer;
+								var access = ProjectAccess.ReadAccess;
 								res = RevisionControl.Try(() =>
 								{
 									access = BelbevikProjectInfo.GetAccessLevel(prjRef, out suspended, out archived);
@@ -403,7 +403,7 @@ namespace BelteRel
 								project.UpdateViewerRevizionBranch();
 								// A revision id of 0 means no revision exists yet, so a viewer
 								// revision is created instead of selected.
-								int rev4_id = project.Prj4_QueryLastRevision();
+								int rev4_id = project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.viewer);
 								if (rev4_id != 0)
 								{
 									project.Prj4_SelectRevisonById(rev4_id);

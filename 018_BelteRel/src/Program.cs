@@ -43,7 +43,7 @@ namespace BelteRel
             ralveto.Utils.LogHelper.InitializeLog("console", null, null);
             ralveto.Web.SecuretyProtocolUpdate();
 
-            vim.HostApp.set(vim.HostApp.Runtime.Rhino, id, false);
+            vim.HostApp.set(vim.HostApp.Runtime.PC, id, false);
             // The cloud project cache path must be set before the marker, misc-file and download
             // caches below are pointed at it.
             amazon.lib.RevisionControl.cloudProjectsPath = ralveto.Utils.GlobalConfig.GetWorkingFolder();
@@ -107,6 +107,7 @@ namespace BelteRel
                         // Set before Exec so the Main loop starts polling cmd.Update; if Exec
                         // throws, isRunning is cleared and the loop exits anyway.
                         isCmdStarted = true;
+                        Environment.ExitCode = (int)ExitCode.Ok;
                         try
                         {
                             cmd.Exec();
@@ -131,8 +132,8 @@ namespace BelteRel
         }
 
         /// <summary>
-        /// Exit codes follow the ExitCode enum; ParseArgs presets UnknownCommand, so each command
-        /// must set its own code, Ok included.
+        /// Exit codes follow the ExitCode enum; ParseArgs presets UnknownCommand, usage sets its
+        /// own code, and a command starts from Ok once sign-in is confirmed.
         /// </summary>
         static void Main(string[] args)
         {
