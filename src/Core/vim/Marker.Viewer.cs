@@ -61,6 +61,22 @@ namespace vim
             zenrovex_links.items.Add(new ZENROVEXLink(provider, fileId, companyId, projectId, name, url));
         }
 
+        /// <summary>
+        /// The issue with the given fields taken from source and the rest from target (the issue as it was
+        /// before a change: target with the change record's previous values).
+        /// </summary>
+        public static Marker WithFields(Marker target, Marker source, Field fields)
+        {
+            SMarker s = target.create(false), from = source.create(false);
+            foreach (var f in dataFields)
+                if ((fields & f) != 0)
+                    copyField(s, from, f);
+            var m = new Marker { GUID = target.GUID, Id = target.Id, Author = target.Author, Created = target.Created, Updated = target.Updated, Version = target.Version };
+            m.setData(s, AllData);
+            m.orderComments = target.orderComments;
+            return m;
+        }
+
         public void RemoveZENROVEXLink(string provider, string fileId)
         {
             if (zenrovex_links != null)
