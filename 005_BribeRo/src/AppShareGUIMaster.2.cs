@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Windows;
 using amazon.lib;
-using EvvirelExport;
 using DorviLin;
 using ralveto;
 using LocResources;
@@ -27,6 +26,7 @@ namespace BribeRo
         /// dbIsLocked the current clash branch is deleted and, for Link and Markers exports, a
         /// fresh branch is created and the editor launched.
         /// </summary>
+#if false
         private void tryUpdate(ralveto.ProjectReference projectReference, ExportType exportType, bool dbIsLocked, Action<DorviLin.RPC.Result, amazon.lib.ResultInfo, ralveto.ProgressAsyncInterface, ralveto.Project> answer)
         {
             Action<ralveto.ProgressAsyncInterface, ralveto.Project> viewerUpdate = (progress, project) =>
@@ -55,13 +55,13 @@ namespace BribeRo
                     }
                     else
                     {
-                        answer(RPC.Result.ok, new ResultInfo(), progress, project);
+                        answer(RPC.Result.Ok, new ResultInfo(), progress, project);
                     }
                 }
                 else
                 {
                     App.THIS.markersWindow?.close();
-                    answer(RPC.Result.ok, new amazon.lib.ResultInfo(), progress, project);
+                    answer(RPC.Result.Ok, new amazon.lib.ResultInfo(), progress, project);
                 }
             };
 
@@ -92,7 +92,7 @@ namespace BribeRo
             // Посылаем асинхронный запрос, чтоб освободить DB, сразу отвечаем для выполнения других задач
             void dbLocked(RPC.Result rpcRes, ralveto.ProgressAsyncInterface progress)
             {
-                if (rpcRes == RPC.Result.ok)
+                if (rpcRes == RPC.Result.Ok)
                 {
                     if (OpLockDB(() =>
                     {
@@ -106,12 +106,12 @@ namespace BribeRo
                     {
                         // A project that cannot be locked and read is still answered as ok with a
                         // null project.
-                        answer(RPC.Result.ok, new ResultInfo(), progress, null);
+                        answer(RPC.Result.Ok, new ResultInfo(), progress, null);
                     }
                 }
                 else
                 {
-                    answer(RPC.Result.error, new ResultInfo { res = ResultInfo.Result.Error, info = "Error request, rpcRes: " + rpcRes.ToString() }, progress, null);
+                    answer(RPC.Result.Exception, new ResultInfo { res = ResultInfo.Result.Error, info = "Error request, rpcRes: " + rpcRes.ToString() }, progress, null);
                 }
             }
             ThreadPool.QueueUserWorkItem(_ =>
@@ -135,16 +135,17 @@ namespace BribeRo
                     }
                     else
                     {
-                        lockAnswer(RPC.Result.ok, null);
+                        lockAnswer(RPC.Result.Ok, null);
                     }
                 }
                 catch (Exception ex)
                 {
                     SLog.Write("Exception: {0}", ex);
-                    answer(RPC.Result.error, new ResultInfo { res = ResultInfo.Result.Error, info = "Exception" }, null, null);
+                    answer(RPC.Result.Exception, new ResultInfo { res = ResultInfo.Result.Error, info = "Exception" }, null, null);
                 }
             });
         }
+#endif // rival of AppShareGuiMaster.8.cs tryUpdate (the fuller copy is built)
 
         public string projectFolder(ralveto.ProjectReference projectReference)
         {
@@ -268,7 +269,7 @@ namespace BribeRo
             {
                 using (var wdb = new ralveto.WorkingFolderDB())
                 {
-                    wdb.UpdateCadLink(import, ref updated, ref inserted);
+                    wdb.UpdateCadLink(import, out updated, out inserted);
                 }
             }
             catch (Exception e)
@@ -373,7 +374,7 @@ namespace BribeRo
             {
                 vim.MainThreadActions.Add(new Action(() =>
                 {
-                    if (rpcRes != DorviLin.RPC.Result.ok)
+                    if (rpcRes != DorviLin.RPC.Result.Ok)
                     {
                         SLog.Write("OpClashesGetPreview rpc error: " + rpcRes.ToString());
                         App.THIS.markersWindow?.close();
@@ -415,7 +416,7 @@ namespace BribeRo
                 // Работаем в основном потоке, т.к. экраны указывают родительское окно
                 vim.MainThreadActions.Add(new Action(() =>
                 {
-                    if (rpcRes != DorviLin.RPC.Result.ok)
+                    if (rpcRes != DorviLin.RPC.Result.Ok)
                     {
                         SLog.Write("OpClashesGet rpc error: " + rpcRes.ToString());
                         App.THIS.markersWindow?.close();
@@ -452,7 +453,7 @@ namespace BribeRo
             {
                 vim.MainThreadActions.Add(new Action(() =>
                 {
-                    if (rpcRes != DorviLin.RPC.Result.ok)
+                    if (rpcRes != DorviLin.RPC.Result.Ok)
                     {
                         SLog.Write("OpClashesUpdate rpc error: " + rpcRes.ToString());
                         App.THIS.markersWindow?.close();
@@ -478,6 +479,7 @@ namespace BribeRo
             App.ShareGUI = this;
         }
 
+#if false
         private void doLaunchEditor(ralveto.Project project, vim.MoveImportToViewerArgs moveImportToViewerArgs, MsgArg args, ProgressAsyncInterface progress, Action<RPC.Result, ResultInfo, string> doAnswer, bool low_mem = false)
         {
             bool silent = args.asBool.val;
@@ -503,7 +505,9 @@ namespace BribeRo
                 }
             );
         }
+#endif // rival of AppShareGuiMaster.8.cs doLaunchEditor (the fuller copy is built)
 
+#if false
         public void rpcTaskEdit(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
         {
             SLog.Write("rpcTaskEdit");
@@ -543,7 +547,7 @@ namespace BribeRo
                 var project_dir = project.GetFullTempDir();
                 PastExport.export(project, project_dir, MapTo.App(from), null, false, progress, out var export_params, out var error_message);
                 Usings.instance.Dispose();
-                doAnswer(RPC.Result.ok, new ResultInfo { res = ResultInfo.Result.Ok, info = project.ToJSON() }, error_message);
+                doAnswer(RPC.Result.Ok, new ResultInfo { res = ResultInfo.Result.Ok, info = project.ToJSON() }, error_message);
             };
             System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
             {
@@ -558,7 +562,7 @@ namespace BribeRo
                     var res = MessageBox.Show($"{LocResources.Resources.StopWarn}\n Rel: {data.parseString()}", "Evvirel", MessageBoxButton.OKCancel, MessageBoxImage.Question);
                     if (res != MessageBoxResult.OK)
                     {
-                        doAnswer(RPC.Result.ok, new ResultInfo { res = ResultInfo.Result.Canceled }, null);
+                        doAnswer(RPC.Result.Ok, new ResultInfo { res = ResultInfo.Result.Canceled }, null);
                         return;
                     }
                 }
@@ -581,18 +585,19 @@ namespace BribeRo
                             }
                             else
                             {
-                                doAnswer(RPC.Result.error, new ResultInfo { res = ResultInfo.Result.Error, info = "Project not found remotely" }, null);
+                                doAnswer(RPC.Result.Exception, new ResultInfo { res = ResultInfo.Result.Error, info = "Project not found remotely" }, null);
                             }
                         });
                     }
                     catch (Exception ex)
                     {
                         SLog.Write("Exception: {0}", ex);
-                        doAnswer(RPC.Result.error, new ResultInfo { res = ResultInfo.Result.Error, info = "Exception" }, null);
+                        doAnswer(RPC.Result.Exception, new ResultInfo { res = ResultInfo.Result.Error, info = "Exception" }, null);
                     }
                 });
             }));
         }
+#endif // rival of AppShareGuiMaster.8.cs rpcTaskEdit (the edit job there is built)
 
         public static vim.HostApp.Id HostAppId(DorviLin.AppType appType)
         {
@@ -1073,7 +1078,7 @@ namespace BribeRo
                                 SLog.Write("preview_render: Host Cad ended");
                                 if (active)
                                 {
-                                    EvvirelExport.VectorSheetPreviewGenerator.CloseInstance();
+                                    VectorSheetPreviewGenerator.CloseInstance();
                                 }
                                 App.OpAppExit(-1);
                             });
@@ -1141,7 +1146,7 @@ namespace BribeRo
             {
                 if (active)
                 {
-                    EvvirelExport.VectorSheetPreviewGenerator.CloseInstance();
+                    VectorSheetPreviewGenerator.CloseInstance();
                 }
                 DorviLin.SLog.Write("Close");
                 // Closing previews always exits with code 0, even when the generator was never

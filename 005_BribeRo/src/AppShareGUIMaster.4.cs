@@ -5,6 +5,7 @@ using System.IO;
 using System.Collections.Generic;
 using vim;
 using ralveto;
+using DorviLin;
 
 namespace BribeRo
 {
@@ -176,7 +177,7 @@ namespace BribeRo
                             SMarker.Comment snapshot_comment = null;
                             foreach(var c in sm.comments)
                             {
-                                if(c.type == SMarker.Comment.CommentType.SNAPSHOT)
+                                if(c.type == SMarker.Comment.CommentType.Markups)
                                     snapshot_comment = c;
                             }
                             if(snapshot_comment != null)
@@ -254,9 +255,9 @@ namespace BribeRo
                                 bool skip = false;
                                 switch((int)c.type)
                                 {
-                                case (int)SMarker.Comment.CommentType.COMMENT:
-                                case (int)SMarker.Comment.CommentType.SNAPSHOT:
-                                    if(c.type == SMarker.Comment.CommentType.SNAPSHOT)
+                                case (int)SMarker.Comment.CommentType.Attachment:
+                                case (int)SMarker.Comment.CommentType.Markups:
+                                    if(c.type == SMarker.Comment.CommentType.Markups)
                                         sheet.Cells[row,8].Value = first_comment_row ? "Original Markup" : "Markup changed";
                                     else
                                         sheet.Cells[row,8].Value = c.filename;
@@ -270,10 +271,10 @@ namespace BribeRo
                                         catch{}
                                     }
                                     break;
-                                case (int)SMarker.Comment.CommentType.DIFF:
+                                case (int)SMarker.Comment.CommentType.Differences:
                                     skip = true;
                                     break;
-                                case (int)SMarker.Comment.CommentType.TEXT:
+                                case (int)SMarker.Comment.CommentType.Text:
                                     sheet.Cells[row,8].Value = c.text;
                                     break;
                                 default:
@@ -362,7 +363,7 @@ namespace BribeRo
                             SMarker.Comment snapshot_comment = null;
                             foreach(var c in sm.comments)
                             {
-                                if(c.type == SMarker.Comment.CommentType.SNAPSHOT)
+                                if(c.type == SMarker.Comment.CommentType.Markups)
                                     snapshot_comment = c;
                             }
                             if(snapshot_comment != null)
@@ -417,7 +418,7 @@ namespace BribeRo
                                 sheet.Cells[row,13].Value = sm.stamp_abbr;
                                 sheet.Cells[row,14].Value = findStampCategoryByAbbr(cache, sm.stamp_abbr);
                             }
-                            sheet.Cells[row,15].Value = sm.visibility == SMarker.VisibilityEnum.PUBLIC ? "true" : "false";
+                            sheet.Cells[row,15].Value = sm.visibility == SMarker.VisibilityEnum.All ? "true" : "false";
                             DateTime last_updated_date = DateTime.MinValue;
                             if(sm.comments.Count > 0)
                                 last_updated_date = sm.comments[sm.comments.Count-1].created;
@@ -429,9 +430,9 @@ namespace BribeRo
                             int number_of_comments = 0;
                             foreach(var c in sm.comments)
                             {
-                                if(c.type == SMarker.Comment.CommentType.DIFF &&
+                                if(c.type == SMarker.Comment.CommentType.Differences &&
                                     c.new_marker != null &&
-                                    (c.differences & SMarker.DifferenceFlags.STATUS) != 0)
+                                    (c.differences & SMarker.Field.Status) != 0)
                                 {
                                     switch(c.new_marker.status)
                                     {
@@ -446,7 +447,7 @@ namespace BribeRo
                                         break;
                                     }
                                 }
-                                if(c.type == SMarker.Comment.CommentType.TEXT || c.type == SMarker.Comment.CommentType.COMMENT)
+                                if(c.type == SMarker.Comment.CommentType.Text || c.type == SMarker.Comment.CommentType.Attachment)
                                 {
                                     ++number_of_comments;
                                 }
@@ -458,7 +459,7 @@ namespace BribeRo
                             SMarker.Comment last_text_comment = null;
                             foreach(var c in sm.comments)
                             {
-                                if(c.type == SMarker.Comment.CommentType.TEXT)
+                                if(c.type == SMarker.Comment.CommentType.Text)
                                     last_text_comment = c;
                             }
                             if(last_text_comment != null)

@@ -5,29 +5,22 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System.IO;
 using amazon.lib;
-using DorviLin.RevizdiffService;
-using BribeRo.Wizard;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Windows.Controls;
 using ralveto.db;
-using ralveto.db.Context;
-using vib.Utils;
 using vim;
 using vimexp;
-using DorviLin.Auth;
 using amazon.lib.WebSocketWrap;
-using amazon.lib.Web;
+using static amazon.lib.Web;
 using ralveto;
-using vib.Duo;
 using WebSocketSharp;
-using vib.Web;
 using LitJson;
-using vim.Plugins.ACCMaterialExport;
 using Result = amazon.lib.Result;
+using Utils = amazon.lib.Utils;
 
 namespace BribeRo
 {
@@ -663,7 +656,7 @@ namespace BribeRo
                 
                 if ( !convert)
                 {
-                    answer(DorviLin.RPC.Result.ok, ResultInfo.Ok);
+                    answer(DorviLin.RPC.Result.Ok, ResultInfo.Ok);
                     return;
                 }
                 
@@ -689,7 +682,7 @@ namespace BribeRo
                     MainThreadActions.Add(() =>
                     {
                         ResultInfo res;
-                        if (rpcRes != DorviLin.RPC.Result.ok)
+                        if (rpcRes != DorviLin.RPC.Result.Ok)
                         {
                             SLog.Write("LaunchEditorForApplyChanges rpc.error: {0}", rpcRes);
                             res = new ResultInfo(Result.rpcError, rpcRes.ToString());
@@ -721,6 +714,7 @@ namespace BribeRo
             /// exported CAD. low_mem selects the hidden low-memory mode and is used on a retry
             /// after a template read error.
             /// </summary>
+#if false
             void doLaunchEditor(ExportArgs exportArgs, DorviLin.RPC.ProgressAsync progress, Action<DorviLin.RPC.Result, ResultInfo, string> doAnswer, bool low_mem )
             {
                 var export_params = exportArgs.export_params;
@@ -892,7 +886,7 @@ namespace BribeRo
                                                                 if (data4 == null)
                                                                 {
                                                                     SLog.Write("RequestExport.Stage: doExport exporter return data == null");
-                                                                    doAnswer( DorviLin.RPC.Result.ok, new ResultInfo(Result.exportResultDataNull, "exporter return data == null"), null);
+                                                                    doAnswer( DorviLin.RPC.Result.Ok, new ResultInfo(Result.exportResultDataNull, "exporter return data == null"), null);
                                                                 }
                                                                 else
                                                                 {
@@ -903,7 +897,7 @@ namespace BribeRo
                                                                         {
                                                                             SLog.Write("RequestExport.Stage: doExport cancel");
 
-                                                                            doAnswer( DorviLin.RPC.Result.ok,
+                                                                            doAnswer( DorviLin.RPC.Result.Ok,
                                                                                 new ResultInfo(Result.cancel, exportArgsRes.error_message), null);
                                                                         }
                                                                         else
@@ -913,7 +907,7 @@ namespace BribeRo
                                                                                 (Result) exportArgsRes.res, exportArgsRes.error_message,
                                                                                 exportArgsRes.user_message);
 
-                                                                            doAnswer( DorviLin.RPC.Result.ok,
+                                                                            doAnswer( DorviLin.RPC.Result.Ok,
                                                                                 new ResultInfo((Result) exportArgsRes.res,
                                                                                     exportArgsRes.error_message), exportArgsRes.user_message);
                                                                         }
@@ -923,12 +917,12 @@ namespace BribeRo
                                                                         SLog.Write("RequestExport.Stage: doImport");
                                                                         try
                                                                         {
-                                                                            doAnswer(DorviLin.RPC.Result.ok, ResultInfo.Ok, null);
+                                                                            doAnswer(DorviLin.RPC.Result.Ok, ResultInfo.Ok, null);
                                                                         }
                                                                         catch( Exception e)
                                                                         {
                                                                             Log.Write(e.ToString());
-                                                                            doAnswer( DorviLin.RPC.Result.ok, new ResultInfo(Result.exportImportException, e.Message + " \n " + e.ToString()), null);
+                                                                            doAnswer( DorviLin.RPC.Result.Ok, new ResultInfo(Result.exportImportException, e.Message + " \n " + e.ToString()), null);
                                                                         }
                                                                     }
                                                                 }
@@ -951,7 +945,7 @@ namespace BribeRo
                                                 else
                                                 {
                                                     SLog.Write("RequestExport.Stage: doExport openCad error {0} {1}", _resInfo3.res, _resInfo3.stringData);
-                                                    doAnswer( DorviLin.RPC.Result.ok, _resInfo3,
+                                                    doAnswer( DorviLin.RPC.Result.Ok, _resInfo3,
                                                         _resInfo3.stringData);
                                                 }
                                             }
@@ -970,6 +964,7 @@ namespace BribeRo
 
 
             }
+#endif // rival of AppShareGuiMaster.8.cs doLaunchEditor (the editor launch there is built)
             /// <summary>
             /// The params objects are taken out while logging so they stay out of the JSON, then
             /// put back, leaving exportArgs unchanged.
@@ -1017,7 +1012,7 @@ namespace BribeRo
                 {
                     float exportTime = Convert.ToSingle((DateTime.UtcNow - startExportTime).TotalSeconds);
 
-                    if (rpcRes != DorviLin.RPC.Result.ok)
+                    if (rpcRes != DorviLin.RPC.Result.Ok)
                     {
                         // statProps is shared across the run, so a second doAnswer call would
                         // throw on the duplicate key in Add.
@@ -1035,7 +1030,7 @@ namespace BribeRo
                     }
 
                     // A user message counts as failure even when both result codes are ok.
-                    if (rpcRes == DorviLin.RPC.Result.ok && resInfo.IsOk && string.IsNullOrEmpty(custom))
+                    if (rpcRes == DorviLin.RPC.Result.Ok && resInfo.IsOk && string.IsNullOrEmpty(custom))
                     {
                         exportOk(export_params);
                     }
@@ -1048,7 +1043,7 @@ namespace BribeRo
 
                 tryConvertEditorSceneTo44(cadScene, progress, (DorviLin.RPC.Result _rpcRes, ResultInfo _resInfo) =>
                 {
-                    if (_rpcRes != DorviLin.RPC.Result.ok)
+                    if (_rpcRes != DorviLin.RPC.Result.Ok)
                     {
                         SLog.Write("export covert44 rpc.error: {0}", _rpcRes);
                         doAnswer(_rpcRes, ResultInfo.Ok, null);
@@ -1058,7 +1053,7 @@ namespace BribeRo
                     if (!_resInfo.IsOk)
                     {
                         SLog.Write("export covert44 error: {0}", _resInfo);
-                        doAnswer(DorviLin.RPC.Result.ok, _resInfo,  null);
+                        doAnswer(DorviLin.RPC.Result.Ok, _resInfo,  null);
                         return;
                     }
 
@@ -1098,7 +1093,7 @@ namespace BribeRo
                             THIS.OnAppDisconnected = null;
                             MainThreadActions.Add(() =>
                             {
-                                if (res != DorviLin.RPC.Result.ok)
+                                if (res != DorviLin.RPC.Result.Ok)
                                 {
                                     SLog.Write("export plugin rpc.error: {0}", res);
                                     doAnswer(res, ResultInfo.Ok, null);
@@ -1108,7 +1103,7 @@ namespace BribeRo
                                     if (data == null)
                                     {
                                         SLog.Write("RequestExport.Stage: doExport exporter return data == null");
-                                        doAnswer(DorviLin.RPC.Result.ok, new ResultInfo(Result.exportResultDataNull, "exporter return data == null"), null);
+                                        doAnswer(DorviLin.RPC.Result.Ok, new ResultInfo(Result.exportResultDataNull, "exporter return data == null"), null);
                                     }
                                     else
                                     {
@@ -1122,7 +1117,7 @@ namespace BribeRo
                                             {
                                                 SLog.Write("RequestExport.Stage: doExport cancel");
 
-                                                doAnswer(DorviLin.RPC.Result.ok,
+                                                doAnswer(DorviLin.RPC.Result.Ok,
                                                     new ResultInfo(Result.cancel, exportArgsRes.error_message), null);
                                             }
                                             else
@@ -1131,14 +1126,14 @@ namespace BribeRo
                                                     (Result) exportArgsRes.res, exportArgsRes.error_message,
                                                     exportArgsRes.user_message);
 
-                                                doAnswer(DorviLin.RPC.Result.ok,
+                                                doAnswer(DorviLin.RPC.Result.Ok,
                                                     new ResultInfo((Result) exportArgsRes.res, exportArgsRes.error_message), exportArgsRes.user_message);
                                             }
                                         }
                                         else
                                         {
                                             SLog.Write("RequestExport.Stage: doImport");
-                                            doLaunchEditor(exportArgs, progress, doAnswer, false);
+                                            THIS.doLaunchEditor(project, moveImportToViewerArgs, new MsgArg { asBool = new MsgArgBool { val = !exportArgs.export_params.show_editor } }, progress, doAnswer, false);
                                         }
                                     }
                                 }

@@ -201,7 +201,7 @@ namespace BribeRo
                                 vim.MainThreadActions.Add(() => {
                                     // A failed read or an empty payload ends the session without
                                     // showing any message.
-                                    if (resCmt != RPC.Result.OK || dataCmt == null) {
+                                    if (resCmt != RPC.Result.Ok || dataCmt == null) {
                                         State = StateEnum.Finished;
                                         return;
                                     }
@@ -245,7 +245,7 @@ namespace BribeRo
                                            vim.Id_holder.SerializeToBytes(new vim.Id_holder(0, (ulong)issueId)),
                                            (DorviLin.RPC.Result res, byte[] data) => {
                             vim.MainThreadActions.Add(() => {
-                                if (res == RPC.Result.OK) {
+                                if (res == RPC.Result.Ok) {
                                     doAction?.Invoke(res, data);
                                 }
                                 else viewer.rpc.request("rpcRequestCloseControlPanel", null, (DorviLin.RPC.Result res1, byte[] data1) => {

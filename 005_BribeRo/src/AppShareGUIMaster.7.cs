@@ -7,9 +7,7 @@ using amazon.lib;
 using DorviLin;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
-using amazon.lib.win;
 using System.Windows.Controls;
-using Microsoft.Win32.TaskScheduler;
 using Microsoft.Win32;
 
 

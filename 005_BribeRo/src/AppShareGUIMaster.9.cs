@@ -1,17 +1,13 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Vision.Package;
-using Vision.Package.Properties;
 using ralveto;
-using vib.Cartridge;
-using vib.Auth;
 using DorviLin;
 using System.Diagnostics.Contracts;
 
 namespace BribeRo
 {
-    public class AppShareGUIMaster : AppMasterClient
+    public partial class AppShareGUIMaster : AppMasterClient
     {
         /// <summary>
         /// Sequential layout mirrors the Win32 BITMAPINFOHEADER. Field order and widths must stay

@@ -6,7 +6,8 @@ using System.Linq;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using ralveto;
-using vib.Utils;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
+using LogHelper = ralveto.Utils.LogHelper;
 using MainThreadActions = vim.MainThreadActions;
 
 namespace BribeRo
@@ -31,6 +32,7 @@ namespace BribeRo
         /// Locks the project for the CAD peer, then loads its markers. The answer always runs on
         /// the main thread and gets the lock progress so the caller can release it.
         /// </summary>
+#if false
         void loadMarkers(AppCadMirrorClient appCad, Project project, Action<RPC.Result, ResultInfo, ralveto.ProgressAsyncInterface> answer)
         {
             ProgressAsyncInterface lockProgress = null;
@@ -50,7 +52,7 @@ namespace BribeRo
                             // error. The message is only cleared on full success.
                             if (resInfo.IsOk || res == RPC.Result.LoadModelInterrupted)
                             {
-                                if (res == RPC.Result.Success)
+                                if (res == RPC.Result.Ok)
                                 {
                                     App.THIS.markersWindow.show_message(null);
                                 }
@@ -66,7 +68,7 @@ namespace BribeRo
                                 SLog.Write("loadMarkers.lockMarkers.DoCadMirrorLoadMarkers: {0}", resInfo);
                                 // Any other failure is logged and reported as an RPC success. The
                                 // caller sees the failure only through resInfo.
-                                answer.Invoke(RPC.Result.Success, resInfo, lockProgress);
+                                answer.Invoke(RPC.Result.Ok, resInfo, lockProgress);
                             }
                         }
                     }));
@@ -79,7 +81,7 @@ namespace BribeRo
                 {
                     if (lockProgress == null || !lockProgress.isCancelRequest())
                     {
-                        if (res == RPC.Result.Success)
+                        if (res == RPC.Result.Ok)
                         {
                             lockMarkers();
                         }
@@ -91,6 +93,7 @@ namespace BribeRo
                 }));
             }));
         }
+#endif // rival of AppShareGUIMaster.7.cs loadMarkers (the fuller copy is built)
 
         /// <summary>
         /// Saves marker changes. When this process holds the lock they go to the project file. When
@@ -194,11 +197,11 @@ namespace BribeRo
                                     }
                                 }), _viewer, false);
 
-                            answer(RPC.Result.Success, ResultInfo.Ok, _viewer.PeerID);
+                            answer(RPC.Result.Ok, ResultInfo.Ok, _viewer.PeerID);
                         }
                         else
                         {
-                            answer(RPC.Result.Success, ResultInfo.Ok, -1);
+                            answer(RPC.Result.Ok, ResultInfo.Ok, -1);
                         }
                     });
             });
@@ -256,7 +259,7 @@ namespace BribeRo
                         },
                         (RPC.Result res) =>
                         {
-                            if (res != RPC.Result.Success)
+                            if (res != RPC.Result.Ok)
                             {
                                 MainThreadActions.Add(new Action(() =>
                                 {
@@ -287,7 +290,7 @@ namespace BribeRo
                                     else if ("end".Equals(message))
                                     {
                                         prs.CancelRequest();
-                                        answer(RPC.Result.Success, ResultInfo.Ok, -1);                                        
+                                        answer(RPC.Result.Ok, ResultInfo.Ok, -1);                                        
                                     }
                                     
                                 }));
@@ -325,7 +328,7 @@ namespace BribeRo
                                         {
                                             ResultInfo resInfo = new ResultInfo(Result.LoadModelDatabaseIsLocked, "project locked not viewer process");
                                             SLog.Write("saveMarkers.requestLock: {0}", resInfo);
-                                            answer(RPC.Result.Success, resInfo, -1);
+                                            answer(RPC.Result.Ok, resInfo, -1);
                                         }
                                     }
                                     else
@@ -355,7 +358,7 @@ namespace BribeRo
                         {
                             MainThreadActions.Add(new Action(() =>
                             {
-                                if (res != RPC.Result.Success)
+                                if (res != RPC.Result.Ok)
                                 {
                                     SLog.Write("saveMarkers.requestLock: rpc.error: {0}", res);
                                     viewer = null;
@@ -731,7 +734,7 @@ namespace BribeRo
 
         public void showError(string custom)
         {
-            showError(RPC.Result.Success, ResultInfo.Ok, custom);
+            showError(RPC.Result.Ok, ResultInfo.Ok, custom);
         }
 
         public void showError(RPC.Result rpcRes)
@@ -741,7 +744,7 @@ namespace BribeRo
 
         public void showError(ResultInfo resInfo)
         {
-            showError(RPC.Result.Success, resInfo, null);
+            showError(RPC.Result.Ok, resInfo, null);
         }
 
         public void showError(RPC.Result rpcRes, ResultInfo resInfo, string custom)
@@ -852,7 +855,7 @@ namespace BribeRo
             // gets null.
             lockProgress = appShare.rpc.requestLock("rpcLockHostDB", MsgArg.SerializeToBytes(new MsgArg() { asString = folder }), (RPC.Result res) =>
             {
-                if (res != RPC.Result.Success)
+                if (res != RPC.Result.Ok)
                 {
                     SLog.Write("BribeRo: Lock DB rpc.error {0}", res.ToString());
                     answer(res, null);
@@ -879,7 +882,7 @@ namespace BribeRo
                                 {
                                     // When the viewer fails or refuses the move, the import is
                                     // moved locally instead. The viewer is still passed on.
-                                    if (res != RPC.Result.Success)
+                                    if (res != RPC.Result.Ok)
                                     {
                                         SLog.Write("MoveImportToViewer rpc.error {0} - try move local", res.ToString());
                                     }
@@ -932,11 +935,10 @@ namespace BribeRo
                     // When no viewer holds the project, one is started with the EDITOR id and the
                     // log arguments. After 2 seconds it is looked up once more. If it still is not
                     // found, a "can't start" error is reported.
-                    ResultInfo resInfo = amazon.lib.WinServices.CreateProcess(Dispatcher.viewer_name,
-                        String.Format("--custom_id:EDITOR --log_cach:{0}{1}{2}{3} \"{4}\"",
-                        LogHelper.LogFilePath, LogHelper.EmbeddedImagesFolder,
-                        LogHelper.CrashThumbPath, ExceptionManager.CustomIdArg,
-                        reference.FilePath + reference.NameInFolder),
+                    ResultInfo resInfo = amazon.lib.WinServices.CreateProcess(amazon.lib.WinServices.ViewerLocation(),
+                        String.Format("--custom_id:EDITOR --log_cach:{0} \"{1}\"",
+                        LogHelper.LogFilePath,
+                        reference.FilePath),
                         1);
                     if (!resInfo.IsOk)
                     {

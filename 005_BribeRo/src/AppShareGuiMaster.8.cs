@@ -6,10 +6,9 @@ using System;
 using System.Collections.Generic;
 using ralveto;
 using amazon.lib;
+using Web = amazon.lib.Web;
 using DorviLin;
-using amazon.lib.Text;
 using System.Threading;
-using md.stdl;
 using System.Windows;
 
 #endregion
@@ -46,7 +45,7 @@ namespace BribeRo
                             {
                                 // A transport error from the viewer is only logged; the local
                                 // branch update below still decides the outcome.
-                                if (res != RPC.Result.OK)
+                                if (res != RPC.Result.Ok)
                                 {
                                     SLog.Write("rpcRequestUpdateViewerRevizionBranch rpc.error {0} -  ignore", res.ToString());
                                 }
@@ -56,7 +55,7 @@ namespace BribeRo
                                     var resInfo = new ResultInfo((amazon.lib.Result)res_args.asInt.val, res_args.asString);
                                     if (resInfo.IsOk)
                                     {
-                                        answer(RPC.Result.OK, ResultInfo.Ok, lockProgress, project);
+                                        answer(RPC.Result.Ok, ResultInfo.Ok, lockProgress, project);
                                         return;
                                     }
                                     SLog.Write("rpcRequestUpdateViewerRevizionBranch error {0} -  ignore", resInfo.ToString());
@@ -69,10 +68,10 @@ namespace BribeRo
                                     SLog.Write("UpdateViewerRevizionBranch error {0}", resInfoBranch.ToString());
                                     // The project is not returned on failure, so the caller does
                                     // not go on to edit with a stale branch.
-                                    answer(RPC.Result.OK, resInfoBranch, lockProgress, null);
+                                    answer(RPC.Result.Ok, resInfoBranch, lockProgress, null);
                                     return;
                                 }
-                                answer(RPC.Result.OK, ResultInfo.Ok, lockProgress, project);
+                                answer(RPC.Result.Ok, ResultInfo.Ok, lockProgress, project);
                             });
                         });
                         return;
@@ -81,10 +80,10 @@ namespace BribeRo
                     // directly.
                     if (!project.UpdateViewerRevizionBranch(false))
                     {
-                        answer(RPC.Result.OK, new ResultInfo((amazon.lib.Result)(-29), "can't update viewer revision"), lockProgress, null);
+                        answer(RPC.Result.Ok, new ResultInfo((amazon.lib.Result)(-29), "can't update viewer revision"), lockProgress, null);
                         return;
                     }
-                    answer(RPC.Result.OK, ResultInfo.Ok, lockProgress, project);
+                    answer(RPC.Result.Ok, ResultInfo.Ok, lockProgress, project);
                 });
             };
 
@@ -95,7 +94,7 @@ namespace BribeRo
             {
                 vim.MainThreadActions.Add(() =>
                 {
-                    if (rpcRes != RPC.Result.OK)
+                    if (rpcRes != RPC.Result.Ok)
                     {
                         answer(rpcRes, ResultInfo.Ok, lockProgress, null);
                     }
@@ -112,7 +111,7 @@ namespace BribeRo
                                 project = ralveto.Project.TryOpen(projectReference.FilePath, null, false);
                                 if (project == null)
                                 {
-                                    answer(RPC.Result.OK, new ResultInfo((amazon.lib.Result)(-2), "Local evvirel project not found"), lockProgress, null);
+                                    answer(RPC.Result.Ok, new ResultInfo((amazon.lib.Result)(-2), "Local evvirel project not found"), lockProgress, null);
                                     return;
                                 }
                                 // This is an ordinal string comparison against "v4.00". For
@@ -120,13 +119,13 @@ namespace BribeRo
                                 // orders versions correctly while they share the "vN.NN" shape.
                                 if (string.Compare(project.Params.version, "v4.00") >= 0)
                                 {
-                                    answer(RPC.Result.OK, ResultInfo.Ok, lockProgress, project);
+                                    answer(RPC.Result.Ok, ResultInfo.Ok, lockProgress, project);
                                 }
                                 else
                                 {
                                     // In this case the project is still handed back along with the
                                     // -13 error. The cloud paths return null for the same error.
-                                    answer(RPC.Result.OK, new ResultInfo((amazon.lib.Result)(-13), string.Format("Not supported project version: {0}", project.Params.version)), lockProgress, project);
+                                    answer(RPC.Result.Ok, new ResultInfo((amazon.lib.Result)(-13), string.Format("Not supported project version: {0}", project.Params.version)), lockProgress, project);
                                 }
                                 return;
                             }
@@ -145,23 +144,23 @@ namespace BribeRo
                                             project = RevisionControl.TryOpenProject(projectReference, false);
                                             if (project == null)
                                             {
-                                                answer(RPC.Result.OK, new ResultInfo((amazon.lib.Result)(-2), "Local evvirel project not found"), lockProgress, null);
+                                                answer(RPC.Result.Ok, new ResultInfo((amazon.lib.Result)(-2), "Local evvirel project not found"), lockProgress, null);
                                             }
                                             else if (project.IsCleared == true)
                                             {
                                                 var resInfo = new ResultInfo((amazon.lib.Result)(-1), "Project cleared. Needs Update");
                                                 SLog.Write("BribeRo: Sync error {0}", resInfo.ToString());
-                                                answer(RPC.Result.OK, resInfo, lockProgress, null);
+                                                answer(RPC.Result.Ok, resInfo, lockProgress, null);
                                             }
                                             else if (string.Compare(project.Params.version, "v4.00") >= 0)
                                             {
-                                                answer(RPC.Result.OK, ResultInfo.Ok, lockProgress, project);
+                                                answer(RPC.Result.Ok, ResultInfo.Ok, lockProgress, project);
                                             }
                                             else
                                             {
                                                 var resInfo = new ResultInfo((amazon.lib.Result)(-13), string.Format("Not supported project version: {0}", project.Params.version));
                                                 SLog.Write("BribeRo: Sync error {0}", resInfo.ToString());
-                                                answer(RPC.Result.OK, resInfo, lockProgress, null);
+                                                answer(RPC.Result.Ok, resInfo, lockProgress, null);
                                             }
                                             return;
                                         }
@@ -176,7 +175,7 @@ namespace BribeRo
                             {
                                 App.THIS.markersWindow.show_wait(() =>
                                 {
-                                    answer(RPC.Result.OK, ResultInfo.Ok, lockProgress, null);
+                                    answer(RPC.Result.Ok, ResultInfo.Ok, lockProgress, null);
                                 }, MarkersWindow.WaitMessageId.UpdateProject, true);
                             }
                             // The network work runs on a pool thread so the main thread stays
@@ -197,7 +196,7 @@ namespace BribeRo
                                         {
                                             var resInfo = new ResultInfo((Result)(-21));
                                             SLog.Write("BribeRo: Sync error {0}", resInfo.ToString());
-                                            answer(RPC.Result.OK, resInfo, lockProgress, null);
+                                            answer(RPC.Result.Ok, resInfo, lockProgress, null);
                                             break;
                                         }
                                         // A copy is made so a generated FilePath and the storage
@@ -218,7 +217,7 @@ namespace BribeRo
                                         if (!resInfoSync.IsOk)
                                         {
                                             SLog.Write("BribeRo: WaitUpdateUserCapsInfo error {0}", resInfoSync.ToString());
-                                            answer(RPC.Result.OK, resInfoSync, lockProgress, null);
+                                            answer(RPC.Result.Ok, resInfoSync, lockProgress, null);
                                             break;
                                         }
                                         var access = ProjectAccess.Unknown;
@@ -234,7 +233,7 @@ namespace BribeRo
                                         if(!resInfoSync.IsOk)
                                         {
                                             SLog.Write("BribeRo: GetAccessLevel error {0}", resInfoSync.ToString());
-                                            answer(RPC.Result.OK, resInfoSync, lockProgress, null);
+                                            answer(RPC.Result.Ok, resInfoSync, lockProgress, null);
                                             break;
                                         }
                                         // Suspended takes precedence over archived in the message.
@@ -247,7 +246,7 @@ namespace BribeRo
 
                                             resInfoSync = new ResultInfo((amazon.lib.Result)(-31), msg);
                                             SLog.Write("BribeRo: Sync error {0}", resInfoSync.ToString());
-                                            answer(RPC.Result.OK, resInfoSync, lockProgress, null);
+                                            answer(RPC.Result.Ok, resInfoSync, lockProgress, null);
                                             break;
                                         }
 
@@ -274,7 +273,7 @@ namespace BribeRo
                                                 resInfoSync.res != (amazon.lib.Result)2 && !resInfoSync.IsOk)
                                             {
                                                 SLog.Write("BribeRo: Sync error {0}", resInfoSync.ToString());
-                                                answer(RPC.Result.OK, resInfoSync, lockProgress, null);
+                                                answer(RPC.Result.Ok, resInfoSync, lockProgress, null);
                                                 return;
                                             }
                                             if (string.Compare(project.Params.version, "v4.00") >= 0)
@@ -285,7 +284,7 @@ namespace BribeRo
                                             {
                                                 resInfoSync = new ResultInfo((Result)(-13), string.Format("Not supported project version: {0}", project.Params.version));
                                                 SLog.Write("BribeRo: Sync error {0}", resInfoSync.ToString());
-                                                answer(RPC.Result.OK, resInfoSync, lockProgress, null);
+                                                answer(RPC.Result.Ok, resInfoSync, lockProgress, null);
                                             }
                                         });
                                     }
@@ -294,7 +293,7 @@ namespace BribeRo
                                 catch (Exception exc)
                                 {
                                     SLog.Write(exc.ToString());
-                                    answer(RPC.Result.OK, new ResultInfo(Result.EXCEPTION, exc.Message), lockProgress, null);
+                                    answer(RPC.Result.Ok, new ResultInfo(Result.EXCEPTION, exc.Message), lockProgress, null);
                                 }
                             });
 
@@ -302,7 +301,7 @@ namespace BribeRo
                         catch (Exception exc)
                         {
                             SLog.Write(exc.ToString());
-                            answer(RPC.Result.OK, new ResultInfo(Result.EXCEPTION, exc.Message), lockProgress, null);
+                            answer(RPC.Result.Ok, new ResultInfo(Result.EXCEPTION, exc.Message), lockProgress, null);
                         }
                     }
                 });
@@ -314,7 +313,7 @@ namespace BribeRo
             {
                 rpcRequestCheckDBState((rpcRes, data) =>
                 {
-                    if (rpcRes == RPC.Result.OK)
+                    if (rpcRes == RPC.Result.Ok)
                     {
                         dbIsLocked = amazon.lib.Text.Uncompress.ByteArrayToBool(data);
                     }
@@ -329,7 +328,7 @@ namespace BribeRo
                         if (dbIsLocked)
                         {
                             DBG("dbIsLocked");
-                            dbLocked(RPC.Result.OK, null);
+                            dbLocked(RPC.Result.Ok, null);
                             return;
                         }
                         lockDB(projectReference, (rpcRes_cdb, cancelProgress) =>
@@ -363,7 +362,7 @@ namespace BribeRo
             {
                 vim.MainThreadActions.Add(() =>
                 {
-                    if (res_launch != DorviLin.RPC.Result.OK)
+                    if (res_launch != DorviLin.RPC.Result.Ok)
                     {
                         SLog.Write("editor rpc.error: {0}", res_launch);
                         doAnswer(res_launch, ResultInfo.Ok, null);
@@ -375,7 +374,7 @@ namespace BribeRo
                     if (editorId < 0)
                     {
                         SLog.Write("editor not found");
-                        doAnswer(RPC.Result.REMOTE_CALL_FAILED, ResultInfo.Ok, null);
+                        doAnswer(RPC.Result.NotFound, ResultInfo.Ok, null);
                         return;
                     }
 
@@ -398,7 +397,7 @@ namespace BribeRo
                         {
                             vim.MainThreadActions.Add(() =>
                             {
-                                if (res_edit != DorviLin.RPC.Result.OK)
+                                if (res_edit != DorviLin.RPC.Result.Ok)
                                 {
                                     SLog.Write("editor import rpc.error: {0}", res_edit);
                                     doAnswer(res_edit, ResultInfo.Ok, null);
@@ -422,7 +421,7 @@ namespace BribeRo
                                         return;
                                     }
 
-                                    doAnswer(DorviLin.RPC.Result.OK, resInfo, null);
+                                    doAnswer(DorviLin.RPC.Result.Ok, resInfo, null);
 
                                     return;
                                 }
@@ -437,7 +436,7 @@ namespace BribeRo
                                             SLog.Write("commit changes error: {0}", res.ToString());
                                         }
 
-                                        doAnswer(DorviLin.RPC.Result.OK, resInfo, null);
+                                        doAnswer(DorviLin.RPC.Result.Ok, resInfo, null);
                                     });
                                 });
                             });
@@ -471,7 +470,7 @@ namespace BribeRo
                         }
                         if (App.THIS.markersWindow != null)
                         {
-                            App.THIS.markersWindow.show_progress();
+                            App.THIS.markersWindow.show_progress(null);
                         }
 
                         MsgArg args = new MsgArg();
@@ -507,7 +506,7 @@ namespace BribeRo
                         }
                         if (App.THIS.markersWindow != null)
                         {
-                            App.THIS.markersWindow.show_progress();
+                            App.THIS.markersWindow.show_progress(null);
                         }
 
                         MsgArg args = new MsgArg();
@@ -567,7 +566,7 @@ namespace BribeRo
         /// Handles an edit request: sync or open the project, launch the editor and reply, then
         /// exit the process. Exit code 0 means success and -1 means any failure.
         /// </summary>
-        private void rpcRequest_cbServerAnswer(
+        public void rpcTaskEdit(AppCommon from,
             byte[] data,
             Action<byte[]> answer,
             ProgressAsyncInterface progress)
@@ -580,7 +579,7 @@ namespace BribeRo
             {
                 var res = new MsgArg();
                 res.asInt = new MsgArgInt() { val = (int)resInfo.res };
-                res.asString = resInfo.msg;
+                res.asString = resInfo.info;
                 return MsgArg.SerializeToBytes(res);
             };
             // This is the single exit point. Success disposes the project and releases the lock
@@ -588,7 +587,7 @@ namespace BribeRo
             // ResultInfo is reported as EXCEPTION "rpc error".
             doAnswer = (rpcRes, resInfo, custom) =>
             {
-                if (rpcRes == RPC.Result.OK && resInfo.IsOk)
+                if (rpcRes == RPC.Result.Ok && resInfo.IsOk)
                 {
                     // Success is only reported after a project was set, so project is not null
                     // here.
@@ -632,7 +631,7 @@ namespace BribeRo
                 {
                     var resInfoBranch = new ResultInfo((amazon.lib.Result)(-29), "Not create import branch");
                     SLog.Write(resInfoBranch.ToString());
-                    doAnswer(RPC.Result.OK, resInfoBranch, null);
+                    doAnswer(RPC.Result.Ok, resInfoBranch, null);
                     return;
                 }
                 var args = MsgArg.Deserialize(data);
@@ -664,7 +663,7 @@ namespace BribeRo
                         {
                             // A user who is not logged in gets -8 before any lock or sync is
                             // attempted.
-                            doAnswer(RPC.Result.OK, new ResultInfo((amazon.lib.Result)(-8)), null);
+                            doAnswer(RPC.Result.Ok, new ResultInfo((amazon.lib.Result)(-8)), null);
                             return;
                         }
                         // The viewer mirror is searched for only when the request did not come

@@ -11,6 +11,7 @@ namespace BribeRo
     using System.Collections.ObjectModel;
     using System.Windows.Data;
     using System.Threading.Tasks;
+    using Statistic = amazon.lib.Statistic;
 
     /// <summary>
     /// Interaction logic for ClashesWindow.xaml
@@ -154,7 +155,7 @@ namespace BribeRo
                     user.email = info.EMail;
                     user.id = -1;
                     int id;
-                    if (int.TryParse(info.UserId, out id))
+                    if (int.TryParse(info.Uuid, out id))
                     {
                         user.id = id;
                     }
@@ -1127,7 +1128,7 @@ namespace BribeRo
             {
                 return;
             }
-            tclashes_filter.clashes = (vim.MarkerFilter.Clashes.auto);
+            tclashes_filter.clashes = (vim.MarkerFilter.Clashes.Only);
             for (int iprop = 0; iprop < vim.Marker.Clash.numClashProps; ++iprop)
             {
                 tclashes_filter.clash_lists[iprop].Clear();
@@ -1492,14 +1493,15 @@ namespace BribeRo
                     {
                         clash = new vim.Marker.Clash(m.clash);
                     }
-                    vim.Marker mm = new vim.Marker(m.GUID, m.reporter, bind: null,
+                    vim.Marker mm = new vim.Marker(m.GUID, m.reporter, binding: null,
                             camera: camera, snapshot: snapshot, selections: selections, sectioncuts: sectioncuts,
-                            sheet: sheet, clash: clash, comments: null)
+                            sheet: sheet, lines: null, markups: null)
                     {
+                        clash = clash,
                         Assigned = m.assigned,
                         Title = m.title,
-                        Status = m.status,
-                        Priority = m.priority,
+                        Status = (vim.Marker.StatusEnum)m.status,
+                        Priority = (vim.Marker.PriorityEnum)m.priority,
                     };
                     if (m.tags != null && m.tags.Count > 0)
                     {
@@ -2829,7 +2831,7 @@ namespace BribeRo
                                 }
                                 else
                                 {
-                                    vim.Marker.api.Add(cur.m, vim.SMarkerOperation.Src.clashes);
+                                    vim.Marker.api.Add(cur.m, vim.SMarkerOperation.Src.ClashImport);
                                 }
 
                                 vim.SMarker smarker = cur.m.data as vim.SMarker;
@@ -2844,14 +2846,14 @@ namespace BribeRo
                                         }
                                         comments.Add(new vim.Marker.TextComment(comment.author, comment.text));
                                     }
-                                    vim.Marker.api.AddComments(cur.m, comments, vim.SMarkerOperation.Src.clashes, true);
+                                    vim.Marker.api.AddComments(cur.m, comments, vim.SMarkerOperation.Src.ClashImport, true);
                                 }
 
                                 vim.Marker.StatusEnum status = statusREnum2R(evvirel_status_enum);
                                 if (cur.m.Status != status)
                                 {
                                     cur.m.Status = status;
-                                    vim.Marker.api.Change(cur.m, vim.SMarkerOperation.Src.clashes);
+                                    vim.Marker.api.Change(cur.m, vim.SMarkerOperation.Src.ClashImport);
                                 }
                                 log.nStatusPrev = log.nStatusNew = navis_status_enum;
                                 log.rStatusPrev = log.rStatusNew = evvirel_status_enum;
@@ -2868,12 +2870,12 @@ namespace BribeRo
                                     // Without the change_clash right, the geometry is not
                                     // replaced. The pair is still saved as changed, and the
                                     // else-if branch then stores cur.m.clash on it.
-                                    if (clashChanged && !vim.Marker.api.IsEnable(pair, vim.Marker.OP.change_clash))
+                                    if (clashChanged && !vim.Marker.api.IsEnable(pair, vim.Marker.OP.ChangeClash))
                                     {
                                         clashChanged = false;
                                         changed = true;
                                     }
-                                    if (!string.Equals(pair.Title, cur.m.Title) && vim.Marker.api.IsEnable(pair, vim.Marker.OP.change_title))
+                                    if (!string.Equals(pair.Title, cur.m.Title) && vim.Marker.api.IsEnable(pair, vim.Marker.OP.ChangeTitle))
                                     {
                                         log.oldName = pair.Title;
                                         log.newName = cur.m.Title;
@@ -2960,7 +2962,7 @@ namespace BribeRo
                                         // Moving an issue to Closed needs the separate close
                                         // right. Without it both sides keep their current status.
                                         if (gotEvvirel != vim.SyncClashesOptions.StatusREnum.Ignore && gotEvvirel != evvirel_status_enum
-                                            && statusREnum2R(gotEvvirel) == vim.Marker.StatusEnum.Closed && !vim.Marker.api.IsEnable(pair, vim.Marker.OP.close))
+                                            && statusREnum2R(gotEvvirel) == vim.Marker.StatusEnum.Closed && !vim.Marker.api.IsEnable(pair, vim.Marker.OP.CloseIssue))
                                         {
                                             gotEvvirel = evvirel_status_enum;
                                             gotNavis = navis_status_enum;
@@ -3004,14 +3006,14 @@ namespace BribeRo
                                                 {
                                                     comment.reporter = vim.UserInfo.CurrentUserEMail;
                                                 }
-                                                vim.Marker.Comment textComment = new vim.Marker.TextComment(comment.text);
+                                                var textComment = new vim.Marker.TextComment(comment.text);
                                                 textComment.from(comment);
                                                 comments.Add(textComment);
                                             }
                                         }
                                         if (comments.Count > 0)
                                         {
-                                            vim.Marker.api.AddComments(pair, comments, vim.SMarkerOperation.Src.clashes, true);
+                                            vim.Marker.api.AddComments(pair, comments, vim.SMarkerOperation.Src.ClashImport, true);
                                         }
                                     }
 
@@ -3068,24 +3070,24 @@ namespace BribeRo
                                             if (cur.m.snapshot != null)
                                             {
                                                 log.updateScreenshot = true;
-                                                vim.Marker.api.ChangeSnapshot(pair, cur.m.snapshot.Data_original, cur.m.snapshot.Data_small, cur.m.snapshot.sub_markups_type, vim.SMarkerOperation.Src.clashes);
+                                                vim.Marker.api.ChangeSnapshot(pair, cur.m.snapshot.Data_original, cur.m.snapshot.Data_small, cur.m.snapshot.sub_markups_type, vim.SMarkerOperation.Src.ClashImport);
                                                 addMarkup(pair, data_small, data_original);
                                             }
                                             else
                                             {
-                                                vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.clashes);
+                                                vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.ClashImport);
                                             }
                                         }
                                         else
                                         {
-                                            vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.clashes);
+                                            vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.ClashImport);
                                             tclashes_deleteSnapshotFiles(cur.m);
                                         }
                                     }
                                     else if (changed)
                                     {
                                         pair.clash = cur.m.clash;
-                                        vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.clashes);
+                                        vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.ClashImport);
                                         tclashes_deleteSnapshotFiles(cur.m);
                                     }
                                     else
@@ -3112,11 +3114,11 @@ namespace BribeRo
                                 {
                                     LogSync log = new LogSync();
                                     log.rStatusPrev = statusR2REnum(loaded.Status);
-                                    if (vim.Marker.api.IsEnable(loaded, vim.Marker.OP.close))
+                                    if (vim.Marker.api.IsEnable(loaded, vim.Marker.OP.CloseIssue))
                                     {
                                         loaded.Status = vim.Marker.StatusEnum.Closed;
                                         log.rStatusNew = statusR2REnum(loaded.Status);
-                                        vim.Marker.api.Change(loaded, vim.SMarkerOperation.Src.clashes);
+                                        vim.Marker.api.Change(loaded, vim.SMarkerOperation.Src.ClashImport);
                                     }
                                     else
                                     {
@@ -3197,7 +3199,7 @@ namespace BribeRo
                                                     {
                                                         translateStatus(false, true, ref gotEvvirel, ref gotNavis);
                                                         if (gotEvvirel != vim.SyncClashesOptions.StatusREnum.Ignore && gotEvvirel != evvirel_status_enum
-                                                            && statusREnum2R(gotEvvirel) == vim.Marker.StatusEnum.Closed && !vim.Marker.api.IsEnable(pair, vim.Marker.OP.close))
+                                                            && statusREnum2R(gotEvvirel) == vim.Marker.StatusEnum.Closed && !vim.Marker.api.IsEnable(pair, vim.Marker.OP.CloseIssue))
                                                         {
                                                             gotEvvirel = evvirel_status_enum;
                                                             gotNavis = navis_status_enum;
@@ -3210,7 +3212,7 @@ namespace BribeRo
                                                                 pair.Status = statusREnum2R(gotEvvirel);
                                                             }
                                                             pair.clash = new vim.Marker.Clash(updated.clash);
-                                                            vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.clashes);
+                                                            vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.ClashImport);
                                                         }
                                                     }
                                                     log.nStatusChanged = true;
@@ -3241,7 +3243,7 @@ namespace BribeRo
                                                 if (!vim.Marker.Clash.IsEquals(pair.clash, clash, true))
                                                 {
                                                     pair.clash = clash;
-                                                    vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.clashes);
+                                                    vim.Marker.api.Change(pair, vim.SMarkerOperation.Src.ClashImport);
                                                 }
                                                 LogSync log = new LogSync();
                                                 log.nAssPrev = clash.assigned;
@@ -3345,14 +3347,14 @@ namespace BribeRo
         void addMarker(vim.Marker m, byte[] data_small, byte[] data_original)
         {
             vim.Marker.MarkupsComment markup = newMarkup(m, data_small, data_original);
-            vim.Marker.api.Add(m, markup, vim.SMarkerOperation.Src.clashes);
+            vim.Marker.api.Add(m, markup, vim.SMarkerOperation.Src.ClashImport);
         }
 
         void addMarkup(vim.Marker m, byte[] data_small, byte[] data_original)
         {
             List<vim.Marker.Comment> comments = new List<vim.Marker.Comment>(1);
             comments.Add(newMarkup(m, data_small, data_original));
-            vim.Marker.api.AddComments(m, comments, vim.SMarkerOperation.Src.clashes, true);
+            vim.Marker.api.AddComments(m, comments, vim.SMarkerOperation.Src.ClashImport, true);
         }
 
         private void tclashes_AutoAssign_Click(object sender, RoutedEventArgs e)

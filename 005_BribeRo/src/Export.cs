@@ -9,7 +9,6 @@ using ralveto;
 using ralveto.db;
 using vim;
 using LocResources;
-using amazon.services;
 
 namespace BribeRo
 {
@@ -205,17 +204,9 @@ namespace BribeRo
             }
             Action<RPC.Result, byte[]> doShowOptions = (RPC.Result res, byte[] data) => 
             {
-                MsgArg dmg = MsgArg.Deserialize(data);
-                FileDesc model_file_desc = dmg.Find("modelFileDesc").asFileDesc;
-                AppType appType = this.appCad.config.type;
-                // The model path from the host is used only when the file exists on disk;
-                // otherwise the scene's body file name is shown. The larger of the scene's and the
-                // host's cluster values is passed.
-                App.THIS.markersWindow.show_export(exp_prms, access.enable3d, access.enable2d, access.enableView,
-                    enablePositioning, model_file_desc, HostAppId(appType), appType,
-                    model_file_desc != null && model_file_desc.path != null && File.Exists(model_file_desc.path) ? model_file_desc.path : cadScene.GetBodyFileName(),
-                    Math.Max((int)cadScene.Claster, (int)MyExeProcess.GetAppClaster(appType)),
-                    (bool? next_step, bool renew, vim.ExportParams vim_exp_prms, ExportParams export_params) =>
+                App.THIS.markersWindow.show_options(appCad, project.Title, exp_prms, null, access.enable3d, access.enable2d, access.enableView,
+                    enablePositioning,
+                    (bool? next_step, ExportParams export_params, bool renew) =>
                     {
                         App.THIS.markersWindow.IsEnabled = true;
                         if (renew)
@@ -320,7 +311,7 @@ namespace BribeRo
                         }
                     });
             };
-            appCad.rpc.request("rpcRequestGetFileDesc", null, (RPC.Result res, byte[] data) => doShowOptions(res, data));
+            doShowOptions(RPC.Result.Ok, null);
         }
 
         /// <summary>
@@ -339,13 +330,9 @@ namespace BribeRo
             App.THIS.markersWindow.show_wait(() => { }, MarkersWindow.WaitMessageId.GetViewes, false);
             Action<RPC.Result, byte[]> doShowOptions = (RPC.Result res, byte[] data) =>
             {
-                MsgArg dmg = MsgArg.Deserialize(data);
-                FileDesc model_file_desc = dmg.Find("modelFileDesc").asFileDesc;
-                AppType appType = this.appCad.config.type;
-                App.THIS.markersWindow.show_night(model_file_desc,
-                    model_file_desc != null && model_file_desc.path != null && File.Exists(model_file_desc.path) ? model_file_desc.path : cadScene.GetBodyFileName(),
-                    Math.Max((int)cadScene.Claster, (int)MyExeProcess.GetAppClaster(appType)),
-                    (bool? export, bool relink) =>
+                App.THIS.markersWindow.show_night(appCad, project.Title, this.moveImportToViewerArgs.import_local, !project.GetProjectReference().IsCloudProject(), null,
+                    access.enable3d, access.enable2d, access.enableView, enablePositioning,
+                    (bool? export, vim.ImportLocalLocation night_params, bool relink) =>
                     {
                         App.THIS.markersWindow.IsEnabled = true;
                         if (relink)
@@ -369,7 +356,7 @@ namespace BribeRo
                         }
                     });
             };
-            appCad.rpc.request("rpcRequestGetFileDesc", null, (RPC.Result res, byte[] data) => doShowOptions(res, data));
+            doShowOptions(RPC.Result.Ok, null);
         }
 
         /// <summary>
@@ -389,7 +376,7 @@ namespace BribeRo
             {
                 MainThreadActions.Add(() =>
                 {
-                    if (res != global::DorviLin.RPC.Result.ok)
+                    if (res != global::DorviLin.RPC.Result.Ok)
                         answer(true, false);
                     else if (data != null)
                     {
@@ -472,7 +459,7 @@ namespace BribeRo
             appCad.rpc.request("rpcRequestIsUnsavedChanges", null, (RPC.Result res, byte[] data) =>
             {
                 // An RPC failure, missing data or a false reply counts as no unsaved changes.
-                if (res != global::DorviLin.RPC.Result.ok || data == null || MsgArg.Deserialize(data).asBool.val == false)
+                if (res != global::DorviLin.RPC.Result.Ok || data == null || MsgArg.Deserialize(data).asBool.val == false)
                     answer(true, saveParams);
                 else
                     App.THIS.markersWindow.show_retrycancel(Resources.Info_Export_UnsavedRevitChanges, (MarkersWindow.OutOfMemoryRes retryRes) =>
@@ -665,7 +652,7 @@ namespace BribeRo
                     }
                     // A null merge result, for example after a parse failure, skips the merge
                     // dialog and exports with null merge parameters.
-                    ScenesMerger sceneMerger = cadMergeData != null ? new ScenesMerger(cadScene, cadMergeData, (cadAddId == (int)HostAppClasters.Max)) : null;
+                    ScenesMerger sceneMerger = cadMergeData != null ? new ScenesMerger(cadScene, cadMergeData, (cadAddId == (int)vim.HostApp.Id.Max)) : null;
                     if (sceneMerger != null && sceneMerger.HasUnmatched)
                     {
                         SLog.Write("Merge scenes: Some cad scenes are unmatched with evvirel scenes, showing dialog...");
@@ -692,7 +679,7 @@ namespace BribeRo
                 });
             };
 
-            if (cadAddId == (int)HostAppClasters.Max || cadAddId == (int)HostAppClasters.Inventor || cadAddId == (int)HostAppClasters.AutoCAD)
+            if (cadAddId == (int)vim.HostApp.Id.Max || cadAddId == (int)vim.HostApp.Id.Inventor || cadAddId == (int)vim.HostApp.Id.AutoCAD)
             {
                 if (appCad == null)
                 {
@@ -1024,7 +1011,7 @@ namespace BribeRo
 
                             MainThreadActions.Add(() =>
                             {
-                                if (rpc_result != RPC.Result.ok)
+                                if (rpc_result != RPC.Result.Ok)
                                 {
                                     THIS.showError(rpc_result);
                                     end(-1);
@@ -1072,7 +1059,7 @@ namespace BribeRo
             bool showExclamationMark = false;
             bool askRetryRenew = false;
             // An RPC failure takes precedence over resInfo, which is not read in that case.
-            if (rpcRes != global::DorviLin.RPC.Result.ok)
+            if (rpcRes != global::DorviLin.RPC.Result.Ok)
                 errorMessage = String.Format(Resources.Error_Internal + ". Rpc: {0}", rpcRes.ToString());
             else
             {

@@ -11,22 +11,21 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Win;
+using Web = amazon.lib.Web;
+using static amazon.lib.Win;
 using System.Collections.ObjectModel;
 using vim;
 
 using ralveto;
-using DorviLin.RPC;
+using static ralveto.Utils;
+using static DorviLin.RPC;
+using Vector3d = vim.Vector3d;
+using ProgressAsync = DorviLin.RPC.ProgressAsync;
 using vimexp;
-using amazon.lib.Net;
 using DorviLin;
-using DorviLin.Helpers;
-using BribeRo.Markers;
-using DorviLin.Config;
 using System.Diagnostics;
 using System.Globalization;
 using Microsoft.Win32;
-using vib.Utils;
 using LocResources;
 
 namespace BribeRo
@@ -810,7 +809,7 @@ namespace BribeRo
         /// </summary>
         private void proxyInit()
         {
-            ProxySetting p = GlobalConfig.GetProxySettings();
+            ProxySetting p = Web.ProxySettings;
             UseProxy.IsChecked = p.IsOn;
             UseSystem.IsChecked = false;
             Address.Text = p.host;
@@ -1360,13 +1359,13 @@ namespace BribeRo
                     return LocResources.Resources.Centimeters;
                 case Units.FEET:
                     return LocResources.Resources.Feet;
-                case Units.INCHS:
+                case Units.INCHES:
                     return LocResources.Resources.Inches;
                 case Units.KILOMETERS:
                     return LocResources.Resources.Kilometers;
                 case Units.METERS:
                     return LocResources.Resources.Meters;
-                case Units.MICROINCHS:
+                case Units.MICROINCHES:
                     return LocResources.Resources.Microinches;
                 case Units.MICROMETERS:
                     return LocResources.Resources.Micrometers;
@@ -1665,7 +1664,7 @@ namespace BribeRo
                 options_appCad.rpc.request("rpcRequestGetViews", null, (res, data) =>
                 {
                     vim.ExportNightViewsAndWorksets exportViews = null;
-                    if (res == DorviLin.RPC.Result.OK && data != null)
+                    if (res == DorviLin.RPC.Result.Ok && data != null)
                     {
                         try
                         {
@@ -1759,7 +1758,7 @@ namespace BribeRo
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (res != DorviLin.RPC.Result.OK)
+                        if (res != DorviLin.RPC.Result.Ok)
                         {
                             SLog.Write("RequestExport.Stage: requestExportSheetOptions rpc error cancel");
                         }
@@ -2178,7 +2177,7 @@ namespace BribeRo
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (res != DorviLin.RPC.Result.OK)
+                        if (res != DorviLin.RPC.Result.Ok)
                         {
                             SLog.Write("RequestExportNight.Stage: requestExportSheetOptions rpc error cancel");
                         }

@@ -17,9 +17,8 @@ using System.IO;
 using DorviLin;
 using System.Runtime.CompilerServices;
 using System.Collections.ObjectModel;
-using AppShareGUIMaster;
+using static BribeRo.AppShareGUIMaster;
 using System.Diagnostics;
-using BribeRo.Utils;
 using LocResources;
 
 namespace BribeRo {
@@ -666,7 +665,7 @@ namespace BribeRo {
                 App.ShareGUI.rpc.request(App.ShareGUI.appShare, "rpcRequestLaunchCad", arg.SerializeToBytes(), (res_launch, data_launch) => {
                     // The reply arrives on another thread, so handling moves to the main thread.
                     vim.MainThreadActions.Add(() => {
-                        if(res_launch != RPC.Result.Res_Ok) {
+                        if(res_launch != RPC.Result.Ok) {
                             SLog.Write(String.Format("OptionsTask: Error launch {0}: {1} {2}", cad.import_local.cad_id, cadPath, cad.import_local.cad_file_path));
                             return;
                         }
@@ -1060,7 +1059,7 @@ namespace BribeRo {
         //==================================================================
 
         public class UITask : INotifyPropertyChanged {
-            public db.Import import;
+            public ralveto.db.Import import;
             public DateTime date { get; set; }
             /// <summary>
             /// date_day is the local midnight of date. It is both the list's grouping key and the
@@ -1110,19 +1109,19 @@ namespace BribeRo {
                 date = ts;
                 date_day = new DateTime(date.Year, date.Month, date.Day);
                 switch(import.result) {
-                    case (int)RPC.Result.Res_Ok:
+                    case (int)amazon.lib.Result.Ok:
                         status = Status.Ended;
                         break;
-                    case (int)RPC.Result.Res_UserAbort:
+                    case (int)amazon.lib.Result.Canceled:
                         status = Status.UserCanceled;
                         break;
-                    case (int)RPC.Result.Err_Offline:
+                    case (int)amazon.lib.Result.NoConnections:
                         status = Status.OfflineCanceled;
                         break;
-                    case (int)RPC.Result.Err_AccessDenied:
+                    case (int)amazon.lib.Result.AccessDenied:
                         status = Status.ErrorAccessDenied;
                         break;
-                    case (int)RPC.Result.Err_Version:
+                    case (int)amazon.lib.Result.UnsupportedVersion:
                         status = Status.ErrorVersion;
                         break;
                     // Every result not listed above is shown as a generic failure.

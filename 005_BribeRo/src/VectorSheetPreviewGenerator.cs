@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Security;
 using System.Text;
+using DorviLin;
 
 namespace BribeRo
 {

@@ -53,7 +53,10 @@ public class HostApp
         Inventor,
         VectorWorks,
         Bentley,
-        A360, IssueTrackerStandAlone, IssueTrackerAutoCAD, IssueTrackerNavisworks, IssueTrackerRevit // 029's products
+        A360, IssueTrackerStandAlone, IssueTrackerAutoCAD, IssueTrackerNavisworks, IssueTrackerRevit, // 029's products
+        // 005's names: hosts that only 005 names, and the same hosts under other names
+        ProcessingFramework, Unreal, Python, CMD, CLI, Shotgrid, Tremble, Subworks, OpenProject, ProjectWise, SolidWorks, BIM360, Civil3D, Max,
+        AutoCAD = Autocad, RevitPlugin = Revit, Navis = Navisworks, navisworks = Navisworks, NavisAged = Navisworks, NiaviworksLite = Navisworks, MicroStation = Bentley, Invalid = Unknown, Other = Unknown
     };
 
     /// <summary>

@@ -26,6 +26,11 @@ namespace DorviLin
         ImportOBJ = 17,
         Inventor = 18,
         VectorWorks = 19,
-        Bentley = 20
+        Bentley = 20,
+        // 005's names: the same apps under other names, and hosts that only 005 names (never connected here)
+        AutoCAD = Autocad, MicroStation = Bentley, Navis = Navisworks, NavisAgedTimestamp = Navisworks, NavisworksPlugIn = Navisworks, NavisworksViewer = Navisworks, NavisworksWebExport = Navisworks,
+        CADPlugIn = 21, CLI = 22, CMD = 23, Calc = 24, Expert = 25, OpenProject = 26, PlantPersonal = 27, Positioning = 28, Processing = 29, ProjectWise = 30, Python = 31, Schedule = 32,
+        Shotgrid = 33, SoftPM = 34, Subworks = 35, SyncHost = 36, Task = 37, Tremble = 38, Unreal = 39, appClassicEditor = 40, appClassicEditorLocalServer = 41, appSnapshotModelCompare = 42, Editor3D = 46, Editor360 = 47, Editorphoto360 = 48,
+        dRofus = 43, BIM360 = 44, Civil3D = 45
     }
 }

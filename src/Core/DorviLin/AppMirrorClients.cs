@@ -79,11 +79,16 @@ namespace DorviLin
     {
         /// <summary>The document open in the CAD program, as it last announced it.</summary>
         public string documentActive;
+        /// <summary>The model name the CAD program announced with its active document.</summary>
+        public string ModelName;
 
         public override void OnInputMsg(AppCommon from, Router.Msg msg)
         {
             base.OnInputMsg(from, msg);
-            documentActive = DocumentActive(documentActive, msg);
+            var active = DocumentActive(documentActive, msg);
+            if (active != documentActive)
+                ModelName = active == null ? null : vim.SMarkerApi.Deserialize(msg.buf).model_name ?? System.IO.Path.GetFileName(active);
+            documentActive = active;
         }
 
         /// <summary>

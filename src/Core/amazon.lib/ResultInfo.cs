@@ -50,6 +50,12 @@ namespace amazon.lib
             return new ResultInfo(code, string.IsNullOrEmpty(where) ? ex.Message : where + ": " + ex.Message, ex);
         }
 
+        /// <summary>A result as an RPC answer: MsgArg {asInt = code, asString = info}.</summary>
+        public static byte[] SerializeToBytes(ResultInfo resInfo)
+        {
+            return DorviLin.MsgArg.SerializeToBytes(new DorviLin.MsgArg { asInt = new DorviLin.MsgArgInt { val = (int)resInfo.res }, asString = resInfo.info });
+        }
+
         public override string ToString()
         {
             var s = string.Format("{0}({1})", res, (int)res);

@@ -122,6 +122,8 @@ namespace ralveto
 			public string machineName;
 			public string osVersion;
 			public int processorCount;
+			/// <summary>Physical memory in MB (GetHardwareInfo fills it).</summary>
+			public long system_memory;
 
 			public static SystemInfo Current()
 			{

@@ -70,6 +70,9 @@ namespace ralveto
             static string file;
             static TraceListener traceListener;
 
+            /// <summary>The log file of this process; null before InitializeLog.</summary>
+            public static string LogFilePath { get { return file; } }
+
             public static void InitializeLog(string name, string folder = null, TraceListener listener = null)
             {
                 CloseLog();

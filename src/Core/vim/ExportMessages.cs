@@ -15,6 +15,8 @@ namespace vim
     {
         public string name { get; set; }
         public string uuid { get; set; }
+        /// <summary>Whether the workset is open in the CAD (a night export defaults to the open ones).</summary>
+        public bool open { get; set; }
 
         public static ExportWorkset Deserialize(byte[] buffer)
         {
@@ -60,6 +62,11 @@ namespace vim
                             return false;
                         instance.uuid = ProtocolParser.ReadString(stream);
                         return true;
+                    case 3:
+                        if (key.WireType != Wire.Varint)
+                            return false;
+                        instance.open = ProtocolParser.ReadBool(stream);
+                        return true;
                 }
                 return false;
             });
@@ -77,6 +84,11 @@ namespace vim
             {
                 MessageWriter.WriteKey(stream, 2, Wire.LengthDelimited);
                 ProtocolParser.WriteBytes(stream, Encoding.UTF8.GetBytes(instance.uuid));
+            }
+            if (instance.open)
+            {
+                MessageWriter.WriteKey(stream, 3, Wire.Varint);
+                ProtocolParser.WriteBool(stream, instance.open);
             }
         }
 
@@ -323,7 +335,7 @@ namespace vim
                         instance.origin_angle = new BinaryReader(stream).ReadDouble();
                         return true;
                 }
-                return false;
+                return instance.readOptionField(key, stream);
             });
             return instance;
         }
@@ -406,6 +418,7 @@ namespace vim
             }
             MessageWriter.WriteKey(stream, 28, Wire.Fixed64);
             new BinaryWriter(stream).Write(instance.origin_angle);
+            instance.writeOptionFields(stream);
         }
 
         public static byte[] SerializeToBytes(ExportParams instance)
@@ -697,7 +710,7 @@ namespace vim
                         instance.ClashBoxScale = (int)ProtocolParser.ReadUInt64(stream);
                         return true;
                 }
-                return false;
+                return instance.readMapping(key, stream);
             });
             return instance;
         }
@@ -718,6 +731,7 @@ namespace vim
             ProtocolParser.WriteBool(stream, instance.ClashBoxHeightAsLevel);
             MessageWriter.WriteKey(stream, 7, Wire.Varint);
             ProtocolParser.WriteUInt64(stream, (ulong)instance.ClashBoxScale);
+            instance.writeMapping(stream);
         }
 
         public static byte[] SerializeToBytes(SyncClashesOptions instance)

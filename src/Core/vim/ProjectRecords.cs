@@ -251,7 +251,11 @@ namespace vim
         }
     }
 
-    /// <summary>A CAD model exported into the project: host, document, file and the export settings.</summary>
+    /// <summary>
+    /// A CAD model exported into the project: host, document, file and the export settings, and its
+    /// night-export schedule: days_of_week (bit 0 Sunday ... bit 6 Saturday, 128 active), time_of_day
+    /// (ticks after midnight) and the days skipped (days_exclude, ticks of each day).
+    /// </summary>
     public class ImportLocalLocation : ProjectRecord<ImportLocalLocation>
     {
         public int cad_host_app_id;
@@ -261,6 +265,9 @@ namespace vim
         public string product_ver;
         public ExportParams export_params;
         public CadMergeData scene_merge_params;
+        public int days_of_week;
+        public long time_of_day;
+        public List<long> days_exclude;
 
         protected override void Write(Stream stream)
         {
@@ -271,6 +278,11 @@ namespace vim
             WriteString(stream, 5, product_ver);
             if (export_params != null) WriteBytes(stream, 6, ExportParams.SerializeToBytes(export_params));
             if (scene_merge_params != null) WriteBytes(stream, 7, CadMergeData.SerializeToBytes(scene_merge_params));
+            WriteInt(stream, 8, days_of_week);
+            WriteInt(stream, 9, time_of_day);
+            if (days_exclude != null)
+                foreach (var day in days_exclude)
+                    WriteInt(stream, 10, day);
         }
 
         protected override bool Read(int field, Stream stream)
@@ -283,6 +295,9 @@ namespace vim
                 case 5: product_ver = ReadString(stream); return true;
                 case 6: export_params = ExportParams.Deserialize(ReadBytes(stream)); return true;
                 case 7: scene_merge_params = CadMergeData.Deserialize(ReadBytes(stream)); return true;
+                case 8: days_of_week = (int)ReadInt(stream); return true;
+                case 9: time_of_day = ReadInt(stream); return true;
+                case 10: Add(ref days_exclude, ReadInt(stream)); return true;
             }
             return false;
         }

@@ -43,6 +43,7 @@ namespace vim
 			public string name;
 			public UserRole role;
 			public bool frozen;
+			public string region;
 		}
 
 		/// <summary>
@@ -90,6 +91,8 @@ namespace vim
 		public UserState State { get; private set; }
 		public Capabilities Caps;
 		public string FullName { get; private set; }
+		public string FirstName { get { return FullName == null ? null : FullName.Split(' ')[0]; } }
+		public string LastName { get { int space = FullName == null ? -1 : FullName.IndexOf(' '); return space < 0 ? string.Empty : FullName.Substring(space + 1); } }
 		public string AvatarUrl { get; private set; }
 		public string Uuid { get; private set; }
 		public bool pending;

@@ -135,6 +135,9 @@ namespace ralveto.db
         Viewer = viewer,
         EDIT = viewer,
         EDITOR = import,
+        // names of the ShareGUI (005): the import branch an edit or export works in
+        ClashInBranch = import,
+        Test = import,
         UPDATED = cloud + 1,
         UPLOADED,
         BranchTypeBuilding
