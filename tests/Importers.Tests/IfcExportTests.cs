@@ -16,7 +16,7 @@ namespace Importers.Tests
         /// A project whose viewer revision holds one exported scene, "house.rvt" (two walls on "Level 1"), and
         /// its archive; the scene is shown as "House" (its display name, which the exporting host sets).
         /// </summary>
-        static string HouseProject(TestProject prj)
+        internal static string HouseProject(TestProject prj)
         {
             var house = ExportTests.ExportHouse(prj.Args);
             ReaderTests.AddBody(prj.Args, ReaderTests.Archive(house, units: 0));

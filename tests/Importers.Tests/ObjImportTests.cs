@@ -15,19 +15,6 @@ namespace Importers.Tests
             return Core.Tests.Scenes.ExportTests.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
         }
 
-        /// <summary>
-        /// Runs the importer's export as its OnExport does once the request is read (OnExport itself
-        /// needs WPF's dispatcher): DoExport on the imported file, answered through the progress bar.
-        /// </summary>
-        static Host Export(TestProject prj, string file)
-        {
-            var importer = (MellaLor.Importer)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MellaLor.Importer));
-            var host = new Host();
-            typeof(MellaLor.Importer).GetMethod("DoExport", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(importer, new object[] { prj.Input(file), prj.Args, host.NewBar() });
-            return host;
-        }
-
         [Fact]
         public void AnObjFileBecomesASceneWithItsObjectsMaterialsAndTexture()
         {
@@ -45,7 +32,7 @@ namespace Importers.Tests
                     "vt 0 0", "vt 1 0", "vt 1 1", "vt 0 1",
                     "o Box", "usemtl Brick",
                     "f 1/1 2/2 3/3 4/4", "f 5/1 8/4 7/3 6/2", "f 1/1 5/2 6/3 2/4", "f 2/1 6/2 7/3 3/4", "f 3/1 7/2 8/3 4/4", "f 4/1 8/2 5/3 1/4", ""));
-                var host = Export(prj, "house.obj");
+                var host = Host.Export<MellaLor.Importer>(prj, "house.obj");
 
                 Assert.Equal(0, host.Answer.res);
                 Assert.True(host.ExitedOk);
@@ -86,7 +73,7 @@ namespace Importers.Tests
                     zip.PutNextEntry(new ZipEntry("preview/site.jpg"));
                     zip.Write(jpg, 0, jpg.Length);
                 }
-                var host = Export(prj, "site.rcp");
+                var host = Host.Export<MellaLor.Importer>(prj, "site.rcp");
 
                 Assert.Equal(0, host.Answer.res);
                 prj.Read((back, cad) =>
@@ -110,12 +97,12 @@ namespace Importers.Tests
                 File.WriteAllText(prj.Input("house.dwg"), "AC1032");
                 File.WriteAllText(prj.Input("broken.rcp"), "not a zip");
 
-                var host = Export(prj, "house.dwg");
+                var host = Host.Export<MellaLor.Importer>(prj, "house.dwg");
                 Assert.Equal((int)amazon.lib.Result.ReadingError, host.Answer.res);
                 Assert.Equal("Unknown file extension : '.dwg'", host.Answer.error_message);
                 Assert.False(host.ExitedOk);
 
-                host = Export(prj, "broken.rcp");
+                host = Host.Export<MellaLor.Importer>(prj, "broken.rcp");
                 Assert.Equal((int)amazon.lib.Result.OtherLoadingError, host.Answer.res);
                 Assert.Equal("getProjectInfo failed", host.Answer.error_message);
             }

@@ -74,5 +74,18 @@ namespace Importers.Tests
         {
             ExitedOk = isOk;
         }
+
+        /// <summary>
+        /// Runs an importer's export as its OnExport does once the request is read (OnExport itself needs
+        /// WPF's dispatcher): DoExport on the project's input file, answered through the progress bar.
+        /// </summary>
+        public static Host Export<TImporter>(TestProject prj, string file)
+        {
+            var importer = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(TImporter));
+            var host = new Host();
+            typeof(TImporter).GetMethod("DoExport", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(importer, new object[] { prj.Input(file), prj.Args, host.NewBar() });
+            return host;
+        }
     }
 }

@@ -6,11 +6,9 @@ using System.Windows;
 using amazon;
 using amazon.lib;
 using ralveto;
-using vSocket;
 using DorviLin;
 using Evvirel;
 using vim;
-using vizCommon;
 using System.Net.Sockets;
 
 namespace ImportIFC
@@ -49,7 +47,7 @@ namespace ImportIFC
             // written or parsed, whatever the machine locale.
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US"); // use to keep ".", "-" in numbers   
 
-            HostApp.set( HostApp.Runtime.connector, HostApp.Id.ifc );
+            HostApp.set( HostApp.Runtime.PC, HostApp.Id.ImportIFC );
 
             ralveto.Utils.LogHelper.InitializeLog("ifc");
             SLog.Write( $"IFC plugin revizion: { typeof(ralveto.Utils).Assembly.GetName().Version }" );
@@ -57,7 +55,7 @@ namespace ImportIFC
             /// connect to master
             ServiceClient.Singleton.Init(new AppMaster(), null);
             // Connection runs in the background; the import waits for it on the dispatcher below.
-            ServiceClient.Singleton.Begin();
+            ServiceClient.Singleton.Begin(30, true);
 
             // start import after connect
             Current.Dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new Action(  

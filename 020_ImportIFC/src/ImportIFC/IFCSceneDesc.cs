@@ -7,7 +7,7 @@ using System.Text;
 
 namespace ImportIFC
 {
-  public class IFCSceneDesc : SceneDescriptor
+  public partial class IFCSceneDesc : SceneDescriptor
     {
 
         /// <summary>
@@ -50,28 +50,28 @@ namespace ImportIFC
                 switch ((lengthUnit.Prefix + lengthUnit.Name).ToUpper())
                 {
                     case "MILLIMETRE":
-                        data.units = Units.MILLIMETER;
+                        data.units = Units.MILLIMETERS;
                         // 1000 / 3.2808 gives about 304.8, the number of millimetres in one foot.
                         scale = (1000 / toMeters );
                         break;
                     case "METRE":
-                        data.units = Units.METER;
+                        data.units = Units.METERS;
                         scale = (1 / toMeters);
                         break;
                     case "CENTIMETRE":
-                        data.units = Units.CENTIMETER;
+                        data.units = Units.CENTIMETERS;
                         scale = (100 / toMeters);
                         break;
                     case "KILOMETRE":
-                        data.units = Units.KILOMETER;
+                        data.units = Units.KILOMETERS;
                         scale = (0.001 / toMeters);
                         break;
                     case "INCH":
-                        data.units = Units.INCH;
+                        data.units = Units.INCHES;
                         scale = 12.0;
                         break;
                     default:
-                        data.units = Units.FOOT;
+                        data.units = Units.FEET;
                         scale = 1;
                         break;
                 }

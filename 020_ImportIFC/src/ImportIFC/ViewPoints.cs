@@ -1,8 +1,6 @@
 using amazon;
 using amazon.lib;
-using vdb;
 using vim;
-using vimd;
 
 namespace ImportIFC
 {
@@ -85,7 +83,7 @@ namespace ImportIFC
                 sheetInfo.viewpoints.viewpoints.Add(vp);
             }
             // Replaces any view points and sheets set earlier on the initial project.
-            Vimexp2.InitialProject.planesExp = sheetInfo;
+            vim.Vimexp2.InitialProject.planesExp = sheetInfo;
         }
     }
 }

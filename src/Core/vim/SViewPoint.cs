@@ -367,6 +367,8 @@ namespace vim
             Orthogonal = 1,
             Orthographic = Orthogonal,
             Ortho = Orthogonal,
+            perspective = Perspective,
+            orthographic = Orthogonal,
         }
 
         public CameraTransform() { }

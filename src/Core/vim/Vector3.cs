@@ -55,6 +55,11 @@ namespace vim
             return IsEquals(this, other, eps);
         }
 
+        public float LengthSquared()
+        {
+            return Dot(this, this);
+        }
+
         /// <summary>This vector scaled to length 1 (a zero vector stays zero).</summary>
         public Vector3 Normalise()
         {

@@ -59,6 +59,8 @@ namespace vim
             return a.x * b.x + a.y * b.y + a.z * b.z;
         }
 
+        public double Lengh() { return Math.Sqrt(LenghtSq()); }
+
         public Vector3d Cross(Vector3d v)
         {
             return new Vector3d(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x);
@@ -110,6 +112,7 @@ namespace vim
         public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3d operator *(Vector3d v, double f) { return new Vector3d(v.x * f, v.y * f, v.z * f); }
+        public static Vector3d operator /(Vector3d v, double f) { return new Vector3d(v.x / f, v.y / f, v.z / f); }
 
         public override string ToString()
         {

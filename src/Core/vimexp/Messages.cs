@@ -1397,6 +1397,8 @@ namespace vimexp
         public int day { get; set; }
         public int hour { get; set; }
         public int minutes { get; set; }
+        /// <summary>The host's view when the scene was written: camera position, up and forward (Y up).</summary>
+        public Vector3 cam_pos, cam_up, cam_dir;
 
         public static SceneDesc Deserialize(byte[] buffer)
         {
@@ -1480,6 +1482,15 @@ namespace vimexp
                             return false;
                         instance.minutes = (int)ProtocolParser.ReadUInt64(stream);
                         return true;
+                    case 10:
+                    case 11:
+                    case 12:
+                        if (key.WireType != Wire.LengthDelimited)
+                            return false;
+                        if (key.Field == 10) Vector3.DeserializeLengthDelimited(stream, ref instance.cam_pos);
+                        else if (key.Field == 11) Vector3.DeserializeLengthDelimited(stream, ref instance.cam_up);
+                        else Vector3.DeserializeLengthDelimited(stream, ref instance.cam_dir);
+                        return true;
                 }
                 return false;
             });
@@ -1509,6 +1520,12 @@ namespace vimexp
             ProtocolParser.WriteUInt64(stream, (ulong)instance.hour);
             MessageWriter.WriteKey(stream, 9, Wire.Varint);
             ProtocolParser.WriteUInt64(stream, (ulong)instance.minutes);
+            MessageWriter.WriteKey(stream, 10, Wire.LengthDelimited);
+            MessageWriter.WriteLengthDelimited(stream, ms => Vector3.Serialize(ms, instance.cam_pos));
+            MessageWriter.WriteKey(stream, 11, Wire.LengthDelimited);
+            MessageWriter.WriteLengthDelimited(stream, ms => Vector3.Serialize(ms, instance.cam_up));
+            MessageWriter.WriteKey(stream, 12, Wire.LengthDelimited);
+            MessageWriter.WriteLengthDelimited(stream, ms => Vector3.Serialize(ms, instance.cam_dir));
         }
 
         public static byte[] SerializeToBytes(SceneDesc instance)
