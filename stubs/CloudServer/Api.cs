@@ -74,7 +74,7 @@ namespace CloudServer
                 case "viewpointList": return new JObject { ["entities"] = new JArray(project(c, 0).viewpoints) };
                 case "viewpointRemove": { var v = viewpoint(c.Need("viewpoint_id"), c.user); v.Item1.viewpoints.Remove(v.Item2); return null; }
                 case "viewpointRemoveBatch": return removeViewpoints(c);
-                case "trackList": project(c, 0); return new JObject { ["entities"] = new JArray() };
+                case "trackList": return new JObject { ["entities"] = new JArray(tracks(project(c, 0))) };
                 case "screenShotUploadPreview": return uploadScreenshot(c);
                 case "screenShotList": return new JArray(project(c, 0).screenshots);
                 case "screenShotRemove": return removeScreenshot(c);
@@ -613,6 +613,23 @@ namespace CloudServer
         }
 
         /// <summary>Keeps the uploaded picture under files/; a title starting with "preview" also sets the project's preview.</summary>
+        /// <summary>
+        /// The project's camera paths as the clients stored them (.tracks/name, a JSON "cameraStream" of
+        /// frames with a "timer" in seconds): name, whole seconds to the last frame, the first frame.
+        /// </summary>
+        IEnumerable<JObject> tracks(Project p)
+        {
+            var dir = Path.Combine(S3Url == null ? StorageDir : Path.Combine(DataDir, "s3", "projects"), p.id, ".tracks");
+            foreach (var f in Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0])
+            {
+                JArray frames;
+                try { frames = JObject.Parse(File.ReadAllText(f))["cameraStream"] as JArray; }
+                catch (Newtonsoft.Json.JsonException) { continue; }
+                if (frames != null && frames.Count > 0)
+                    yield return new JObject { ["name"] = Path.GetFileName(f), ["duration"] = (int)Math.Round((double)frames.Last["timer"]), ["preview"] = frames[0].ToString(Newtonsoft.Json.Formatting.None) };
+            }
+        }
+
         JObject uploadScreenshot(Call c)
         {
             var p = project(c, 10);

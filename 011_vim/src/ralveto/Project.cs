@@ -658,6 +658,9 @@ namespace ralveto
 			date = DateTime.Now;
 			if (storage == null)
 				return null;
+			// A missing entry is null, as in a zip (a folder's OpenEntry throws for a missing file).
+			if (storage is FolderStorage && !File.Exists( (storage as FolderStorage).EntryFullFileName( fileName ) ))
+				return null;
 
 				Stream stream = storage.OpenEntry( fileName );
 			return stream;
@@ -882,7 +885,10 @@ namespace ralveto
 		{
 			if (storage is ZipStorage)
 				return new ZipEnumerator( storage as ZipStorage );
-			throw new NotImplementedException( "GetEnumerator folder storage" );
+			// A folder project's entries are its files, named relative to the folder with '/' as in a zip.
+			var folder = (FolderStorage)storage;
+			return Directory.EnumerateFiles( folder.folderPath, "*", SearchOption.AllDirectories )
+				.Select( f => folder.GetEntry( f.Substring( folder.folderPath.Length ).TrimStart( '/', '\\' ).Replace( '\\', '/' ) ) ).GetEnumerator();
 		}
 
 		#endregion

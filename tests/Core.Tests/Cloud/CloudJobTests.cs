@@ -316,6 +316,46 @@ namespace Core.Tests.Cloud
             }
         }
 
+        [Fact]
+        public void ATrackCommittedOnOneComputerIsListedOnAnotherWithItsDurationAndFetched()
+        {
+            var room = new RoomClient();
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            useComputer("a");
+            var a = sync(here(), null);
+            MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(useComputer("b"));
+            var b = sync(here(), null);
+            try
+            {
+                // A camera path recorded on the first computer goes up with its next commit.
+                const string walk = "{\"cameraStream\":[{\"timer\":0.0,\"x\":1},{\"timer\":4.0,\"x\":2}]}";
+                a.Prj4_SelectRevisonById(a.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.VIEWER));
+                Assert.True(a.Prj4_AddTrack("Walk", new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(walk)), new System.IO.MemoryStream(new byte[] { 137, 80, 78, 71 }), new System.IO.MemoryStream(new byte[] { 73, 68, 51 })));
+                useComputer("a");
+                a = sync(a.GetProjectReference(), a);
+
+                // The other computer, without updating its copy, lists the project's tracks from the server and fetches one.
+                useComputer("b");
+                UserInfo.ProjectOpen(b);
+                MiscFilesAPI.Instance.OpenProject(b);
+                pumpUntil(() => { room.Update(); return room.IsReady; });
+                Assert.Equal(Result.Ok, call<Result>(done => MiscFilesAPI.Instance.SyncList(Project.FileType.Track, (res, progress) => { if (progress == 100 || res != Result.Ok) done(res); })));
+                var track = MiscFilesAPI.Instance.GetAllLoaded(Project.FileType.Track).Single();
+                Assert.Equal(4, track.durationMS);                  // the listing gives whole seconds (first commit: no conversion)
+                Assert.True(track.hasSound);
+                var got = call<Tuple<Result, string>>(done => MiscFilesAPI.Instance.RequestItem(track, MiscFilesAPI.ItemSubtype.Track, (res, path, item) => done(Tuple.Create(res, path))));
+                Assert.Equal(Result.Ok, got.Item1);
+                Assert.Equal(walk, System.IO.File.ReadAllText(got.Item2));
+            }
+            finally
+            {
+                MiscFilesAPI.Instance.CloseProject();
+                UserInfo.ProjectOpen(null);
+                a.Dispose();
+                b.Dispose();
+            }
+        }
+
         /// <summary>Computer <paramref name="name"/> has its copy of the project open, with its issue list, in the project's room.</summary>
         void openIssues(string name, Project project, RoomClient room)
         {

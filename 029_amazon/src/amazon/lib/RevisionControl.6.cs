@@ -212,6 +212,11 @@ namespace amazon.lib
                             }
                         }
 
+                        // A track's sound lies beside the tracks (.sounds), outside the listing above.
+                        IMiscFileInfoHolder sounds;
+                        if (op.fileType == Project.FileType.kTrack && (op.project as BelbevikProject).client.ListingObjectsInProject(out sounds, ListingObjectsFlags.SkipEmpty, Project.MakePath(Project.FileType.kTrackSound, "")).res == Result.Success)
+                            resM.AddRange(sounds.GetList().Values);
+
                         op.out_items = new List<SMiscFileItem>(resD.Count);
                         foreach (var it in resD)
                         {
