@@ -92,10 +92,19 @@ namespace BribeRo
             ServiceClient.Singleton.Init(new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1 }), ServiceClient.NewAppMirror);
         }
 
-        /// <summary>Joins the service (started by it, so it is not started from here).</summary>
+        /// <summary>
+        /// Joins the service (started by it, so it is not started from here) and takes the
+        /// service's sign-in state into this process (later changes come with its broadcasts).
+        /// </summary>
         public static void Connect(Action<bool> connected)
         {
-            ServiceClient.Singleton.Begin(ralveto.Utils.GlobalConfig.GetTimeoutLoadingService(30), false, connected);
+            ServiceClient.Singleton.Begin(ralveto.Utils.GlobalConfig.GetTimeoutLoadingService(30), false, ok =>
+            {
+                if (ok)
+                    ShareGUI.webShareOnlineRequestState(() => connected(true));
+                else
+                    connected(false);
+            });
         }
 
         /// <summary>The main-thread pump: network client, queued main-thread actions and workers.</summary>

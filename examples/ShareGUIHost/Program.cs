@@ -1,0 +1,34 @@
+using System;
+using System.Globalization;
+using System.Threading;
+using BribeRo;
+
+namespace ShareGUIHost
+{
+    /// <summary>
+    /// Does what BribeRo.App does at start-up and on its timer, without WPF: joins the service
+    /// (started by it, which sets EVVIREL_CLIENT) as the ShareGUI and serves the jobs that show no
+    /// window, such as the issue spreadsheet. Ends when the service is gone or on Ctrl+C; exit
+    /// code -1 when it could not join.
+    /// </summary>
+    static class Program
+    {
+        static int Main()
+        {
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            ralveto.Utils.LogHelper.InitializeLog("gui_host");
+            App.Init();
+            bool? connected = null;
+            App.Connect(ok => connected = ok);
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+            // The App's 0.1 s timer.
+            while (!stop.WaitOne(100) && connected != false && (connected == null || App.ShareGUI.appShare != null))
+                App.Tick();
+            DorviLin.ServiceClient.Singleton.End();
+            ralveto.Utils.LogHelper.CloseLog();
+            return connected == true ? 0 : -1;
+        }
+    }
+}
