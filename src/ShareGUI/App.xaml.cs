@@ -33,6 +33,7 @@ namespace BribeRo
         public NightWindow nightWindow { get { return (NightWindow)night; } set { night = value; } }
         public ClashesWindow clashesWindow { get { return (ClashesWindow)clashes; } set { clashes = value; } }
         public ProjectsWindow projectsWindow { get { return (ProjectsWindow)projects; } set { projects = value; } }
+        public bool HasNightWindow { get { return night != null; } }
 
         /// <summary>Name of the job's session (its log file name); null until HostStartup.</summary>
         public string HostMode { get; private set; }

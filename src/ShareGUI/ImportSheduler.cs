@@ -171,7 +171,7 @@ namespace BribeRo
                 CurrentTask = new ImportTask(taskDefine);
                 startedTaskSet.Add(taskDefine.Key);
                 SLog.Write("ImportSheduler.Stage: task {0} {1} at {2}", taskDefine.folderName, taskDefine.cad_file_path, taskDefine.date);
-                notifyWindow(nw => nw.OnExportStarted(true));
+                notifyWindow(true);
                 launchCad(CurrentTask, (res, resInfo) => taskEnded(res, resInfo));
             }
 
@@ -180,8 +180,8 @@ namespace BribeRo
                 this.activateGUI = activateGUI;
                 if (isEnded() || CurrentTask != null)
                     return;
-                if (activateGUI && App.THIS.nightWindow == null)
-                    new NightWindow().Show();
+                if (activateGUI && !hasNightWindow)
+                    showNightWindow();
                 state = State.start;
                 if (periodEnd == DateTime.MinValue)
                     periodEnd = DateTime.Now;
@@ -210,11 +210,11 @@ namespace BribeRo
                 setMarker(periodEnd);
                 periodEnd = DateTime.MinValue;
                 startedTaskSet.Clear();
-                notifyWindow(nw => nw.OnExportEnded());
+                notifyWindow(false);
                 state = State.timeout;
                 if (wakeup == DateTime.MaxValue)
                     tryEnd();
-                else if ((App.THIS.nightWindow != null) && App.THIS.nightWindow.IsVisible)
+                else if (hasNightWindow && nightWindowVisible())
                     state = State.sleep;
                 else
                     tryEnd(wakeup);
@@ -330,7 +330,7 @@ namespace BribeRo
                 SLog.Write("ImportSheduler.Stage: task ended {0}: {1}", td.cad_file_path, row.result_info);
                 withDB(db => db.try_transaction_commit(dbc => { dbc.Insert(row); return ResultInfo.Ok; }));
                 CurrentTask = null;
-                notifyWindow(nw => nw.OnExportEnded());
+                notifyWindow(false);
                 loop(activateGUI);
             }
 
@@ -355,11 +355,36 @@ namespace BribeRo
                     action(db);
             }
 
-            static void notifyWindow(Action<NightWindow> action)
+            // The night window's parts stand in methods of their own: Mono loads a method's types
+            // when it compiles it, and the scheduler runs without WPF when no window is shown.
+            static bool hasNightWindow { get { return App.THIS != null && App.THIS.HasNightWindow; } }
+
+            static void showNightWindow()
             {
-                var nw = App.THIS == null ? null : App.THIS.nightWindow;
-                if (nw != null)
-                    System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => action(nw)));
+                new NightWindow().Show();
+            }
+
+            static bool nightWindowVisible()
+            {
+                return App.THIS.nightWindow.IsVisible;
+            }
+
+            static void notifyWindow(bool started)
+            {
+                if (hasNightWindow)
+                    notifyNightWindow(started);
+            }
+
+            static void notifyNightWindow(bool started)
+            {
+                var nw = App.THIS.nightWindow;
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (started)
+                        nw.OnExportStarted(true);
+                    else
+                        nw.OnExportEnded();
+                }));
             }
         }
     }

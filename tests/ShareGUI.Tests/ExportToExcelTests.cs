@@ -14,26 +14,8 @@ namespace ShareGUI.Tests
     /// Issues to a spreadsheet (rpcRequestExportToExcel), as the console's issues --export xlsx
     /// asks the ShareGUI: a local project's issues written to an .xlsx, read back with EPPlus.
     /// </summary>
-    public class ExportToExcelTests : IDisposable
+    public class ExportToExcelTests : Jobs
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "sharegui-" + Path.GetRandomFileName());
-        readonly AppShareGUIMaster gui;
-
-        public ExportToExcelTests()
-        {
-            Directory.CreateDirectory(dir);
-            ralveto.Utils.GlobalConfig.WorkingFolder = dir;
-            MarkerAPI.Cache.FolderStorage.SetWorkingFolder(dir);
-            UserInfo.CurrentUser = new UserInfo(new Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
-            gui = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1 });
-        }
-
-        public void Dispose()
-        {
-            UserInfo.CurrentUser = null;
-            try { Directory.Delete(dir, true); } catch (Exception) { }
-        }
-
         static Marker issue(string title, Marker.StatusEnum status, string assigned)
         {
             var m = new Marker("ann@example.test", null, null, null, null, null, null, null, null);
@@ -67,13 +49,8 @@ namespace ShareGUI.Tests
         UpdaterArgs export(UpdaterArgs args)
         {
             byte[] answer = null;
-            gui.rpcRequestExportToExcel(null, UpdaterArgs.SerializeToBytes(args), data => answer = data);
-            for (int i = 0; i < 500 && answer == null; ++i)
-            {
-                WorkersQueue.update();
-                System.Threading.Thread.Sleep(10);
-            }
-            Assert.NotNull(answer);
+            Gui.rpcRequestExportToExcel(null, UpdaterArgs.SerializeToBytes(args), data => answer = data);
+            Pump(() => answer != null);
             return UpdaterArgs.Deserialize(answer);
         }
 
@@ -81,7 +58,7 @@ namespace ShareGUI.Tests
         public void IssuesOfALocalProject_AreWrittenToTheSpreadsheet()
         {
             var guids = makeProject();
-            string xlsx = Path.Combine(dir, "issues.xlsx");
+            string xlsx = Path.Combine(Dir, "issues.xlsx");
 
             var res = export(new UpdaterArgs { folder = "Tower", path = xlsx, cr_name = "Tower" });
             Assert.True(res.result == 0, res.result_info);
@@ -116,7 +93,7 @@ namespace ShareGUI.Tests
         public void OnlyTheNamedIssues_AndAFileThatCannotBeWrittenAnswersAnError()
         {
             var guids = makeProject();
-            string xlsx = Path.Combine(dir, "one.xlsx");
+            string xlsx = Path.Combine(Dir, "one.xlsx");
             var res = export(new UpdaterArgs { folder = "Tower", path = xlsx, cr_name = "Tower", names = new List<string> { guids[1].ToString() } });
             Assert.Equal(0, res.result);
             using (var package = new ExcelPackage(new FileInfo(xlsx)))
@@ -126,7 +103,7 @@ namespace ShareGUI.Tests
                 Assert.Null(raw.Cells[3, 7].Value);
             }
 
-            res = export(new UpdaterArgs { folder = "Tower", path = Path.Combine(dir, "no", "such", "dir", "x.xlsx"), cr_name = "Tower" });
+            res = export(new UpdaterArgs { folder = "Tower", path = Path.Combine(Dir, "no", "such", "dir", "x.xlsx"), cr_name = "Tower" });
             Assert.Equal((int)Result.Failed, res.result);
             Assert.False(string.IsNullOrEmpty(res.result_info));
         }
