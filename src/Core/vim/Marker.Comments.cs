@@ -119,7 +119,7 @@ namespace vim
             }
         }
 
-        public abstract class BaseAttachmentComment : Comment
+        public abstract partial class BaseAttachmentComment : Comment
         {
             /// <summary>The kinds of attached data: any file, a JPEG and a PNG image.</summary>
             public static readonly string[] Mime = { "application/octet-stream", "image/jpeg", "image/png" };

@@ -179,6 +179,12 @@ namespace vim
             public string status { get { return data.status; } }
         }
 
+        public abstract partial class BaseAttachmentComment
+        {
+            /// <summary>The kinds of Mime, by index.</summary>
+            public enum MimeEnum { Binary = 0, Jpeg = 1, Png = 2 }
+        }
+
         public partial class ClashItem
         {
             public Clash.NavisworksClashStatus navisworks_status { get { return (Clash.NavisworksClashStatus)data.navisworks_status; } }
