@@ -33,7 +33,7 @@ public class App : System.Windows.Application{
 		System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
 		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
-		vim.HostApp.set(vim.HostApp.Runtime.Standalone, vim.HostApp.Id.Fbx);
+		vim.HostApp.set(vim.HostApp.Runtime.Standalone, vim.HostApp.Id.ImportFBX);
 
 		ralveto.Utils.LogHelper.InitializeLog("fbx", null, null);
 

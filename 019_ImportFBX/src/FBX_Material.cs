@@ -42,7 +42,7 @@ public class FBX_Material : vim.Vimexp2.SceneMaterial {
 
 				// The bump map is read as an object-space normal map or as a height bump,
 				// depending on the flag.
-				data.normalmap_type = fmat.isNormalMap ? vimexp.MaterialDesc.NormalMapType.Object : vimexp.MaterialDesc.NormalMapType.Bump;
+				data.normalmap_type = fmat.isNormalMap ? vimexp.MaterialDesc.NormalMapType.NMT_NORMALMAP : vimexp.MaterialDesc.NormalMapType.NMT_HEIGHTMAP;
 			}
 		}
 

@@ -7,14 +7,14 @@ using System.Diagnostics;
 
 using amazon;
 using amazon.lib;
-using vbr = vib.Utils;
+using vbr = ralveto.Utils;
 using FbxWrapper;
 using System.IO;
 using vim;
 
 namespace ImportFBX {
 	// memory mapped file provider
-	internal class MMF_Storage : Vimexp2.vMesh.IStorage {
+	internal class MMF_Storage : vim.Vimexp2.vMesh.IStorage {
 		/// <summary>
 		/// Writes the element count and then the mapped bytes in 64 KiB chunks. The temp file is
 		/// deleted afterwards; errors are only logged.
@@ -54,7 +54,7 @@ namespace ImportFBX {
 		internal long offset;
 	}
 
-public class FBX_Mesh : Vimexp2.vMesh{
+public class FBX_Mesh : vim.Vimexp2.vMesh{
 
 		private FBX_Mesh():base() { }
 

@@ -3,7 +3,7 @@ using FbxWrapper;
 using amazon;
 using amazon.lib;
 
-using vbr = vib.Utils;
+using vbr = ralveto.Utils;
 
 namespace ImportFBX {
 public class FBX_Prop_component : vim.Vimexp2.vProp_Component {

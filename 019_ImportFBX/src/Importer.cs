@@ -26,7 +26,7 @@ public class Importer : Evvirel.IProgressBarHolder{
 	/// </summary>
 	void doSendReport(StringBuilder error_sb, bool isInfo){
 		string subj = "FBX import";
-		ralveto.ExceptionSubmit.Send(isInfo ? ralveto.ExceptionSubmit.MakeSubjectString(subj, isAutomatic:true) : null, error_sb.ToString(), subj, isAutomatic:true);
+		ralveto.ExceptionSubmit.Send(isInfo ? ralveto.ExceptionSubmit.MakeSubjectString(subj, isInfo:true) : null, error_sb.ToString(), subj, attachLogs:true);
 	}
 
 

@@ -3,7 +3,7 @@ using FbxWrapper;
 
 using amazon;
 using amazon.lib;
-using vbr = vib.Utils;
+using vbr = ralveto.Utils;
 
 namespace ImportFBX {
 public class Light_Component : vim.Vimexp2.vLight_Component {

@@ -4,7 +4,7 @@ using System.Text;
 
 using FbxWrapper;
 
-using vbr = vib.Utils;
+using vbr = ralveto.Utils;
 
 namespace ImportFBX {
 public class MeshObjectDesc : vim.Vimexp2.vMeshObjDesc {

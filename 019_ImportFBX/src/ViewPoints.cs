@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 using amazon;
 using amazon.lib;
-using vbr = vib.Utils;
+using vbr = ralveto.Utils;
 
 
 
@@ -26,13 +26,13 @@ internal static class ViewPoints {
 			position	= new vim.Vector3 {x = (float)(-mtrx.m30)/scale,y = (float)(mtrx.m31)/scale, z = (float)(mtrx.m32)/scale},
 			forward		= new vim.Vector3 {x = -(float)mtrx.m00,		y = (float)(mtrx.m01),	z = (float)(mtrx.m02)},
 			up			= new vim.Vector3 {x = -(float)mtrx.m10,		y = (float)(mtrx.m11),	z = (float)(mtrx.m12)},
-			fov = 45f, type = vim.CameraTransform.CameraType.PERSPECTIVE, viewToWorldScale = 1
+			fov = 45f, type = vim.CameraTransform.CameraType.Perspective, viewToWorldScale = 1
 		};
  
 					
 		var vp = new vim.SViewPoint {
 			guid = node.Name, name = node.Name,
-			camera = cameraTransform, viewType = SViewPoint.ViewType.PERSPECTIVE
+			camera = cameraTransform, viewType = SViewPoint.ViewType.view3d
 		};
 		vp.sections = new SSections{
 			planes = new List<SPlane>()
@@ -42,7 +42,7 @@ internal static class ViewPoints {
 		planes.viewpoints.homeGuid = vp.guid;
 		planes.viewpoints.viewpoints.Add(vp);
 
-		Vimexp2.InitialProject.planesExp = planes;
+		vim.Vimexp2.InitialProject.planesExp = planes;
  
 	}
 }

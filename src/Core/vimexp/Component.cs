@@ -27,7 +27,7 @@ namespace vimexp
         public float range { get; set; }
         public float spot_angle { get; set; }
         public Vector3d light_source_pos;
-        public Matrix3x3 rotation { get; set; }
+        public Matrix3x3 rotation { get; set; } = new Matrix3x3();
         public Vector3 color;
 
         public enum LightType
