@@ -55,6 +55,7 @@ namespace Importers.Tests
         public void Dispose()
         {
             ralveto.Utils.GlobalConfig.WorkingFolder = savedFolder;
+            try { Directory.Delete(Folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
 
