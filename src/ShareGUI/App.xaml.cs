@@ -134,16 +134,32 @@ namespace BribeRo
                 ralveto.Utils.LogHelper.InitializeLog(mode);
                 ShareGUI.OnHostInited();
             }
-            if (withWindows && WpfApplication != null)
-                WpfApplication.ShutdownMode = ShutdownMode.OnLastWindowClose;
+            if (withWindows && wpf != null)
+                closeWithLastWindow();
             if (online)
                 amazon.lib.Web.CheckConnectStart(true);
         }
+
+        void closeWithLastWindow()
+        {
+            WpfApplication.ShutdownMode = ShutdownMode.OnLastWindowClose;
+        }
+
+        /// <summary>What ends the process when no WPF application runs it (ShareGUIHost ends its loop).</summary>
+        public static Action<int> Exit;
 
         /// <summary>Ends the process with exitCode, from any thread.</summary>
         public static void OpAppExit(int exitCode)
         {
             SLog.Write("OpAppExit({0})", exitCode);
+            if (THIS != null && THIS.wpf != null)
+                shutdown(exitCode);
+            else if (Exit != null)
+                Exit(exitCode);
+        }
+
+        static void shutdown(int exitCode)
+        {
             Application.Current.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown(exitCode)));
         }
 
