@@ -8,16 +8,13 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI.Selection;
 using vimexp;
+using Guid = System.Guid;
 using amazon.lib;
 using Autodesk.Revit.Attributes;
-using LocNameSpaceResourceManager = LocResources.SheetsExporter2020;
-using vi.Exporter.Revit;
 
 namespace Evvirel
 {

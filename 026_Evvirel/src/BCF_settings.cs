@@ -1,9 +1,6 @@
-using LibraryDocProj.Properties;
 
-using vi.Utils.Auto;
-using vib.Utils;
+using static ralveto.Utils;
 
-using vi.Web.Components;
 
 using System.Web.Script.Serialization;
 

@@ -240,7 +240,7 @@ namespace Evvirel
 
             // A category in no list still returns "0"; it is only logged as a debug message.
             if (res == (int)discipline_type.NONE)
-                amazon.lib.Log.WriteOnce(amazon.lib.Log.LogType.Dbg, string.Format("No discipline for cat : '{0}'", cat.ToString()));
+                amazon.lib.Log.WriteOnce(string.Format("No discipline for cat : '{0}'", cat.ToString()));
             return res.ToString();
         }
     }

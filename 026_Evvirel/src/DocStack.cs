@@ -108,7 +108,7 @@ namespace Evvirel
             var guid = Utils.GetDocId(doc);
             var sceneId = Utils.GetDocSceneId(guid);
             var docTransform = Utils.fromTransform(trans);
-            var scene = m_vib_project.FindScene(sceneId, docTransform);
+            var scene = m_vib_project.FindScene(sceneId, docTransform, false);
             if (scene == null)
             {
                 Log.Write("Warning: Scene {0} not found in the VIB Project", sceneId);

@@ -10,7 +10,7 @@ using Autodesk.Revit.DB;
 using vim;
 using vimexp;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 
 using Guid = vimexp.Guid;
 

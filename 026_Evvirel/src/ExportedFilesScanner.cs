@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 
-using vib.Utils;
+using static ralveto.Utils;
 using Path = System.IO.Path;
 
 namespace Evvirel

@@ -2,8 +2,10 @@ using System.Collections.Generic;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using Vector3d = vimexp.Vector3d;
+using Vector3 = vimexp.Vector3;
 using Autodesk.Revit.DB;
-using vib.Utils;
+using static ralveto.Utils;
 using Autodesk.Revit.DB.Structure;
 
 

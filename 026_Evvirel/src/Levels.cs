@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ARENA;
-using LibraryDocProj;
 using amazon.lib;
 using Autodesk.Revit.UI;
 
@@ -40,7 +38,7 @@ namespace Evvirel
 
 			FilteredElementCollector geometryElements = new FilteredElementCollector(DocStack.GetCurrent());
 			IList<Element> elements = geometryElements.OfClass(typeof(Level)).ToElements();
-			vimexp.vLevels vLevelsObj = new vimexp.vLevels();
+			vim.Vimexp2.vLevels vLevelsObj = new vim.Vimexp2.vLevels();
 			foreach (Element elt in elements)
 			{
 				Level level = elt as Level;

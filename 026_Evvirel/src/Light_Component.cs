@@ -112,7 +112,7 @@ namespace Evvirel
 					}
 					catch (Exception ex)
 					{
-						if (Log.WriteOnce(Log.eLogTo.WBF, "FBX_LIGHT_PHOTOMETRIC_FILE_CACHE:\n{0}", photometricInfo))
+						if (Log.WriteOnce("FBX_LIGHT_PHOTOMETRIC_FILE_CACHE:\n{0}", photometricInfo))
 							Log.WriteError("ParseLightInfo", ex);
 					}
 				}

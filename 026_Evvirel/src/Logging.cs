@@ -1,6 +1,5 @@
 using amazon.lib;
-using amazon.lib.Abs;
-using vib.Utils;
+using static ralveto.Utils;
 using Autodesk.Revit;
 
 namespace Evvirel

@@ -1,6 +1,5 @@
 using amazon.lib;
 using Autodesk.Revit.DB;
-using MenuBuilder;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -373,10 +372,10 @@ namespace Evvirel
                 this.data.material_type = 0;
                 return;
             }
-            // The scan runs from mtRubber down to 0, so when the class contains several type
+            // The scan runs from the last type down to 0, so when the class contains several type
             // names, the highest enum value wins. A match on value 0 does not end the search,
             // because it keeps looking for a more specific type.
-            for (MaterialType i = MaterialType.mtRubber; i >= (MaterialType)0; --i)
+            for (MaterialType i = MaterialType.GRASS_HIGH; i >= (MaterialType)0; --i)
             {
                 if (materialClass.Contains(i.ToString()))
                 {
@@ -388,7 +387,7 @@ namespace Evvirel
             }
             // The asset name is checked only when no nonzero type was found in the class. Here the
             // first match is taken, even if it is 0.
-            for (MaterialType i = MaterialType.mtRubber; i >= (MaterialType)0; --i)
+            for (MaterialType i = MaterialType.GRASS_HIGH; i >= (MaterialType)0; --i)
             {
                 if (assetName.Contains(i.ToString()))
                 {

@@ -2,7 +2,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using amazon.lib;
 using vim;
-using vimdbLog;
 using vimexp;
 using System.Windows.Forms;
 using WinForms = System.Windows.Forms;

@@ -15,7 +15,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.Exceptions;
 
 using vim;
-using vib.vex;
 
 namespace Evvirel
 {
@@ -1361,7 +1360,7 @@ namespace Evvirel
 				ElementId curRevId = vsheet.GetCurrentRevision();
 				if (curRevId != ElementId.InvalidElementId)
 				{
-					Revision rev = doc.GetElement(curRevId) as Revision;
+					Autodesk.Revit.DB.Revision rev = doc.GetElement(curRevId) as Autodesk.Revit.DB.Revision;
 					if (rev != null)
 					{
 						string revNum = String.Empty;
@@ -1422,7 +1421,7 @@ namespace Evvirel
 
 						SViewPort svp = new SViewPort();
 						svp.viewGuid = placedView.UniqueId;
-						svp.rotation = vport.Rotation;
+						svp.rotation = (SViewPort.ViewportRotation)vport.Rotation;
 						fillViewport(placedView, vport, svp);
 
 						result.viewPorts.Add(svp);
@@ -2145,7 +2144,7 @@ namespace Evvirel
 		bool isSheetZENROVEXLinked(string s_guid)
 		{
 				ralveto.Project.Sheet s = ((ralveto.Project)project).GetSheet(s_guid, null);
-				return (s != null) && s.Body.IsZENROVEXLink(ralveto.Project.ContentSubtype.SheetImageFormat);
+				return (s != null) && s.Body.IsZENROVEXLink(ralveto.Project.ContentSubtype.Sheet);
 		}
 
 		bool exportDWFX(List<SheetInfo> views_for_export, DWFXExportOptions dwfxOpt, Document doc_for_export, Func<SheetInfo, ViewSheet, bool, bool> beforePrint, Action afterPrint, ExportParams.ExportFlags exportFlags)
@@ -2523,7 +2522,7 @@ namespace Evvirel
 					guid = vplan.UniqueId,
 					name = vplan.Name,
 					camera = camera,
-					viewType = vplan.ViewType,
+					viewType = vim.SViewPoint.ViewType.Sheet,
 					discipline = vplan.HasViewDiscipline() ? (vim.SViewPoint.ViewDiscipline)(int)vplan.Discipline : vim.SViewPoint.ViewDiscipline.Architectural,
 					itemPosition = viewIndex,
 					owningSourceId = id,

@@ -8,8 +8,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.PointClouds;
 
 using vimexp;
+using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
 using vim.Vimexp2;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 
 namespace Evvirel
@@ -130,7 +131,7 @@ namespace Evvirel
                     return CONTINUE_TRAVERSE;
 
                 MeshComponent mesh = new MeshComponent();
-                mesh.data.topology = vimexp.MeshDesc.TopologyType.eTriangles;
+                mesh.data.topology = vimexp.MeshDesc.TopologyType.Triangles;
 
                 SurfaceDef ss = new SurfaceDef();
                 ss.first_face = mesh.Indexes.Count / 3;
@@ -290,7 +291,7 @@ namespace Evvirel
                 return CONTINUE_TRAVERSE;
 
             MeshComponent mesh = new MeshComponent();
-            mesh.data.topology = MeshDesc.TopologyType.eTriangles;
+            mesh.data.topology = MeshDesc.TopologyType.Triangles;
 
             SurfaceDef ss = new SurfaceDef();
             ss.first_face = mesh.Indexes.Count / 3;

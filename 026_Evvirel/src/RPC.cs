@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using System.Diagnostics;
 
-using WPFD3DRendererDX10;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using DorviLin;

@@ -7,6 +7,7 @@ namespace Evvirel
 
     using amazon.lib;
     using vim;
+    using Color = Autodesk.Revit.DB.Color;
 
     class RV_Filter
     {

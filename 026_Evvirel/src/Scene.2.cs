@@ -12,7 +12,6 @@ using amazon;
 using amazon.lib;
 using vim;
 using vimexp;
-using vib.Export;
 using System.Diagnostics.CodeAnalysis;
 using vim.Vimexp2;
 using Guid = vimexp.Guid;
@@ -36,7 +35,7 @@ namespace Evvirel
         public List<string> m_AdditionalTexturePathes = new List<string>();
 
         public Guid m_current_decal_textureId = Guid.Empty;
-        public Dictionary<string, Vector2> m_current_decal = new Dictionary<string, Vector2>();
+        public Dictionary<string, vim.Vector2> m_current_decal = new Dictionary<string, vim.Vector2>();
         internal Dictionary<ElementId, List<MeshSource>> noMeshInstances = new Dictionary<ElementId, List<MeshSource>>();
         internal int stats_prev_objs = 0;
 
@@ -49,7 +48,7 @@ namespace Evvirel
             m_createdPropComponents.Clear();
             m_instances = new Dictionary<int, Guid>();
             RPCs = new Dictionary<string, MeshObjectDesc>();
-            m_sceneDesc = SceneDesc.NewSceneDesc();
+            m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc();
             // Must be set in the constructor because MakeGuid reads it and the field is readonly.
             sceneIdHash = vim.Hash.Long(SceneId);
             rstats = new RevitStats { stats = stats };

@@ -15,10 +15,11 @@ using vimexp;
 using lib = vim.Vimexp2;
 using system = System;
 using Guid = vimexp.Guid;
+using Units = Autodesk.Revit.DB.Units;
+using Level = Autodesk.Revit.DB.Level;
 
 using syst = vimexp;
 using system2 = vim;
-using vim_utils;
 
 namespace Evvirel
 {

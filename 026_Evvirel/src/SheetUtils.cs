@@ -1,10 +1,9 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 using vim;
 

@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Media;
 using LocResources;
 using amazon;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

@@ -3,10 +3,8 @@ using vimexp;
 using System.Windows;
 using amazon.lib;
 using System.Collections.Generic;
-using GELM_utils;
 using Autodesk.Revit.DB.Architecture;
 using amazon;
-using amazon.lib.Utils;
 
 namespace Evvirel
 {

@@ -15,6 +15,11 @@ using vim.Vimexp2;
 
 using ralveto;
 using vimexp;
+using Units = Autodesk.Revit.DB.Units;
+using Level = Autodesk.Revit.DB.Level;
+using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
+using SViewPoints = vim.SViewPoints;
+using Guid = System.Guid;
 
 namespace Evvirel
 {
@@ -1308,7 +1313,7 @@ namespace Evvirel
 			guid = view.UniqueId,
 			name = view.Name,
 			camera = camera,
-			viewType = view.ViewType,
+			viewType = SViewPoint.ViewType.CAD,
 			discipline = SViewPoint.ViewDiscipline.All,
 			itemPosition = 0, // -> SetPositions 
 			owningSourceId = owningSourceId,
@@ -1731,7 +1736,7 @@ namespace Evvirel
 	}
 
 
-	private static void CalculateCameraAs3dView(Autodesk.Revit.UI.UIApplication app, vim.SMarker m, Autodesk.Revit.DB.View3D view3d)
+	internal static void CalculateCameraAs3dView(Autodesk.Revit.UI.UIApplication app, vim.SMarker m, Autodesk.Revit.DB.View3D view3d)
 	{
 	    Document doc = app.ActiveUIDocument.Document;
 	    Phases.SetUpPhaseSelectInMarker(view3d, doc, m);
@@ -1748,7 +1753,7 @@ namespace Evvirel
 
 	    m.camera = new vim.SMarker.CameraTransform
 	    {
-		type = (view3d.IsPerspective ? vim.SMarker.CameraTransform.CameraType.Perspective : vim.SMarker.CameraTransform.CameraType.Orthographic),
+		type = (view3d.IsPerspective ? vim.SMarker.CameraTransform.CameraType.Perspective : vim.SMarker.CameraTransform.CameraType.Orthogonal),
 		position_bind = new vim.Vector3d
 		{
 		    x = -position.X,
@@ -1932,7 +1937,7 @@ namespace Evvirel
 		BasisZ = toSVector3d(R.BasisZ, false)
 	    };
 	}
-	public static vim.Transform_d fromTransform(Autodesk.Revit.DB.Transform m, bool viewer)
+	public static vim.Transform_d fromTransform(Autodesk.Revit.DB.Transform m, bool viewer = false)
 	{
 	    // Null or identity yields null, which callers read as no transform.
 	    if (m == null || m == Autodesk.Revit.DB.Transform.Identity)

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using amazon.lib;
 using System.Windows.Media.Animation;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel
 {

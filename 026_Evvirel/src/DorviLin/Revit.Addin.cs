@@ -1,9 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
 using System;
 using System.ComponentModel;
@@ -14,6 +12,7 @@ using System.Windows;
 
 namespace DorviLin
 {
+#if false // shared client copy: Core builds DorviLin.ServiceClient (001's)
     /// <summary>
     /// Tracks the connection to the local service router and the peer applications it announces.
     /// Shared state is guarded by lock(this), and callbacks into apps run while that lock is held.
@@ -465,6 +464,7 @@ namespace DorviLin
         }
     }
 
+#endif
     class AppRevitMaster : AppCadMasterClient
     {
         public string UserEMail { get; private set; }

@@ -68,16 +68,18 @@ namespace amazon.lib
             Write("Warning: " + text);
         }
 
-        /// <summary>Writes a format the first time it comes.</summary>
-        public static void WriteOnce(string format, params object[] args)
+        /// <summary>Writes a format the first time it comes; true when it was written.</summary>
+        public static bool WriteOnce(string format, params object[] args)
         {
-            WriteOnce(1, format, args);
+            return WriteOnce(1, format, args);
         }
 
         /// <summary>Writes a format its first maxCount times; later repeats are only counted (FlushRepeats).</summary>
-        public static void WriteOnce(int maxCount, string format, params object[] args)
+        public static bool WriteOnce(int maxCount, string format, params object[] args)
         {
-            if (countOnce(format) <= maxCount) Write(format, args);
+            if (countOnce(format) > maxCount) return false;
+            Write(format, args);
+            return true;
         }
 
         public static void WarningOnce(int maxCount, string text)

@@ -335,7 +335,7 @@ namespace vim
                         instance.origin_angle = new BinaryReader(stream).ReadDouble();
                         return true;
                 }
-                return instance.readOptionField(key, stream);
+                return instance.readOptionField(key, stream) || instance.readSheetChoiceField(key, stream);
             });
             return instance;
         }
@@ -419,6 +419,7 @@ namespace vim
             MessageWriter.WriteKey(stream, 28, Wire.Fixed64);
             new BinaryWriter(stream).Write(instance.origin_angle);
             instance.writeOptionFields(stream);
+            instance.writeSheetChoiceFields(stream);
         }
 
         public static byte[] SerializeToBytes(ExportParams instance)

@@ -65,6 +65,8 @@ namespace vim
         public string file_name { get; set; }
         public string file_name_prev { get; set; }
         public string model_name { get; set; }
+        /// <summary>MARKER_VIEW: what the CAD app is to do with the rest of the model (SMarkerViewFlags).</summary>
+        public int changed_fields { get; set; }
 
         protected override bool ReadField(Key key, Stream stream)
         {
@@ -81,6 +83,7 @@ namespace vim
                 case 9: file_name = ProtocolParser.ReadString(stream); return true;
                 case 10: file_name_prev = ProtocolParser.ReadString(stream); return true;
                 case 11: model_name = ProtocolParser.ReadString(stream); return true;
+                case 12: changed_fields = (int)ProtocolParser.ReadUInt64(stream); return true;
             }
             return false;
         }
@@ -102,6 +105,7 @@ namespace vim
             WriteString(stream, 9, file_name);
             WriteString(stream, 10, file_name_prev);
             WriteString(stream, 11, model_name);
+            WriteVarint(stream, 12, (ulong)(long)changed_fields);
         }
     }
 

@@ -326,7 +326,8 @@ namespace vim.Vimexp2
             light_type = vimexp.Component.LightType.POINT,
             intensity = 20,
             range = 10,
-            spot_angle = (float)(Math.PI)
+            spot_angle = (float)(Math.PI),
+            rotation = new vimexp.Matrix3x3()
         };
 
         /// <summary>
