@@ -89,6 +89,8 @@ namespace ralveto {
       TILE = Sheet,
       FirstSubconditionZENROVEX = Sheet,
       thumb = Preview,
+      // The viewer's names: a sheet's file, and the large and small pictures of an image.
+      SHEET = Sheet, FULLVIEW = Sheet, ST_EDITED_FILE = Sheet, REQ_SHEET_FILE = Sheet, FullscreenResolution = Image, ThumbnailResolution = Preview,
 
       NumElems = 5,
     }
