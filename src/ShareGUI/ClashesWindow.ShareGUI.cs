@@ -80,21 +80,12 @@ namespace BribeRo
                 r2n[r].SelectedIndex = (int)options.GetR2N((Options.StatusREnum)r, Options.StatusNEnum.NUM);
                 addRow("Issue " + (Options.StatusREnum)r + " ->", r2n[r]);
             }
-            var ok = new Button { Content = "OK", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsDefault = true };
-            var cancel = new Button { Content = "Cancel", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsCancel = true };
-            ok.Click += (s, e) =>
+            Content = Dialog.Page(grid, Dialog.Button("OK", () =>
             {
                 options.n2r = n2r.Select(b => b.SelectedIndex).ToList();
                 options.r2n = r2n.Select(b => b.SelectedIndex).ToList();
                 DialogResult = true;
-            };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            var panel = new StackPanel();
-            panel.Children.Add(grid);
-            panel.Children.Add(buttons);
-            Content = panel;
+            }, true), Dialog.Button("Cancel", null, false, true));
         }
     }
 }

@@ -35,6 +35,30 @@ namespace BribeRo
         }
     }
 
+    /// <summary>The dialogs' parts: a button, and a page with its buttons in a row at the bottom right.</summary>
+    public static class Dialog
+    {
+        public static Button Button(string text, Action click, bool isDefault = false, bool isCancel = false)
+        {
+            var button = new Button { Content = text, Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsDefault = isDefault, IsCancel = isCancel };
+            if (click != null)
+                button.Click += (s, e) => click();
+            return button;
+        }
+
+        public static DockPanel Page(UIElement content, params Button[] buttons)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            foreach (var button in buttons)
+                row.Children.Add(button);
+            var page = new DockPanel();
+            DockPanel.SetDock(row, Dock.Bottom);
+            page.Children.Add(row);
+            page.Children.Add(content);
+            return page;
+        }
+    }
+
     /// <summary>The busy indicator of the wait page.</summary>
     public class CircularProgressBar : ProgressBar
     {
@@ -60,10 +84,6 @@ namespace BribeRo
 
         public MarkersDialogList()
         {
-            var ok = new Button { Content = "OK", Margin = new Thickness(4), Padding = new Thickness(12, 2, 12, 2), IsDefault = true };
-            var cancel = new Button { Content = "Cancel", Margin = new Thickness(4), Padding = new Thickness(12, 2, 12, 2), IsCancel = true };
-            ok.Click += (s, e) => end(true);
-            cancel.Click += (s, e) => end(false);
             newItem.KeyDown += (s, e) =>
             {
                 if (e.Key == System.Windows.Input.Key.Enter && !string.IsNullOrWhiteSpace(newItem.Text))
@@ -72,18 +92,15 @@ namespace BribeRo
                     newItem.Text = null;
                 }
             };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            var panel = new DockPanel { Background = System.Windows.Media.Brushes.White };
-            DockPanel.SetDock(buttons, Dock.Bottom);
+            var list = new DockPanel();
             DockPanel.SetDock(crossBox, Dock.Top);
             DockPanel.SetDock(newItem, Dock.Top);
-            panel.Children.Add(buttons);
-            panel.Children.Add(crossBox);
-            panel.Children.Add(newItem);
-            panel.Children.Add(new ScrollViewer { Content = items });
-            Content = panel;
+            list.Children.Add(crossBox);
+            list.Children.Add(newItem);
+            list.Children.Add(new ScrollViewer { Content = items });
+            var page = Dialog.Page(list, Dialog.Button("OK", () => end(true), true), Dialog.Button("Cancel", () => end(false), false, true));
+            page.Background = System.Windows.Media.Brushes.White;
+            Content = page;
         }
 
         protected void init(List<string> all, List<string> selected, bool single, bool allowNew, Action<bool> done)

@@ -33,18 +33,7 @@ namespace BribeRo
             list.ItemsSource = projects;
             list.SelectionMode = SelectionMode.Single;
             list.MouseDoubleClick += (s, e) => open();
-            var ok = new Button { Content = "Open", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsDefault = true };
-            var back = new Button { Content = "Back", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2) };
-            ok.Click += (s, e) => open();
-            back.Click += (s, e) => end(null, false);
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(back);
-            buttons.Children.Add(ok);
-            var panel = new DockPanel();
-            DockPanel.SetDock(buttons, Dock.Bottom);
-            panel.Children.Add(buttons);
-            panel.Children.Add(list);
-            Content = panel;
+            Content = Dialog.Page(list, Dialog.Button("Back", () => end(null, false)), Dialog.Button("Open", open, true));
             Closing += (s, e) => end(null, null);
         }
 

@@ -26,19 +26,8 @@ namespace BribeRo
             MaxHeight = 600;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             Topmost = true;
-            var ok = new Button { Content = "OK", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsDefault = true };
-            var exit = new Button { Content = "Exit", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsCancel = true };
-            ok.Click += (s, e) => btnOkClick?.Invoke();
-            exit.Click += (s, e) => btnExitClick?.Invoke();
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(exit);
             scroll.Content = tblMessage;
-            var panel = new DockPanel();
-            DockPanel.SetDock(buttons, Dock.Bottom);
-            panel.Children.Add(buttons);
-            panel.Children.Add(scroll);
-            Content = panel;
+            Content = Dialog.Page(scroll, Dialog.Button("OK", () => btnOkClick?.Invoke(), true), Dialog.Button("Exit", () => btnExitClick?.Invoke(), false, true));
         }
 
         /// <summary>Scrolls a long message by pixels rather than by lines.</summary>
@@ -66,22 +55,12 @@ namespace BribeRo
             var chosen = new HashSet<string>((exportParams.night_worksets ?? new List<ExportWorkset>()).Select(w => w.uuid));
             foreach (var workset in worksets ?? new List<ExportWorkset>())
                 items.Children.Add(new CheckBox { Content = workset.name, Tag = workset.uuid, IsChecked = chosen.Contains(workset.uuid), Margin = new Thickness(4, 2, 4, 2) });
-            var ok = new Button { Content = "OK", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsDefault = true };
-            var cancel = new Button { Content = "Cancel", Margin = new Thickness(6), Padding = new Thickness(16, 2, 16, 2), IsCancel = true };
-            ok.Click += (s, e) =>
+            Content = Dialog.Page(new ScrollViewer { Content = items }, Dialog.Button("OK", () =>
             {
                 exportParams.night_worksets = items.Children.OfType<CheckBox>().Where(c => c.IsChecked == true)
                     .Select(c => new ExportWorkset { uuid = (string)c.Tag }).ToList();
                 DialogResult = true;
-            };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            var panel = new DockPanel();
-            DockPanel.SetDock(buttons, Dock.Bottom);
-            panel.Children.Add(buttons);
-            panel.Children.Add(new ScrollViewer { Content = items });
-            Content = panel;
+            }, true), Dialog.Button("Cancel", null, false, true));
         }
     }
 }
