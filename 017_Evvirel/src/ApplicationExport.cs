@@ -12,7 +12,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Interop;
 using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.EditorInput;
 
 
@@ -381,7 +380,7 @@ namespace Evvirel
         {
           // ByLayer colour is resolved to the layer's actual colour.
           if (ent.EntityColor.IsByLayer)
-            myColor = Utils.GetColorByLayer(ent);
+            myColor = Utils.GetColorByLayer(ent, null);
           else
             myColor = ent.Color;
 
@@ -421,10 +420,10 @@ namespace Evvirel
             TransformStack.PopTransform();
           }
           else if (ent is Autodesk.AutoCAD.DatabaseServices.Solid3d)
-            Utils.ExportSolid(ent, myColor);
+            Utils.ExportSolid(ent, myColor, null);
           else
           {
-            int nbTris = Utils.ExportImpEntity(ent, myColor, tr);
+            Utils.ExportImpEntity(ent, myColor, tr);
           }
 
           // The progress step is labelled with the DXF class name.

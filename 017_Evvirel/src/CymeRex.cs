@@ -375,7 +375,7 @@ namespace Evvirel
         public void AddBody(Autodesk.Aec.Modeler.Body body, vimexp.Guid maiId)
         {
             body.TriangulateAllFaces();
-            vimexp.MaterialLinker materialLinker = new vimexp.MaterialLinker();
+            vimexp.Component materialLinker = new vimexp.Component();
             vimexp.SurfaceDef surfaceDef = new vimexp.SurfaceDef();
             // This body's surface starts after any triangles already in the mesh.
             surfaceDef.first_face = base.NumPoints / 3;

@@ -12,6 +12,7 @@ using Autodesk.Aec.DatabaseServices;
 using amazon.lib;
 using vim.Vimexp2;
 using vimexp;
+using Vector3d = Autodesk.AutoCAD.Geometry.Vector3d;
 
 
 namespace Evvirel

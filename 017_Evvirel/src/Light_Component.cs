@@ -13,13 +13,11 @@ using Autodesk.AutoCAD.Interop.Common;
 
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Windows;
 
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.PlottingServices;
 
 #if !ACAD2017
-using Autodesk.DWF;
 #endif 
 
 #endregion

@@ -13,10 +13,7 @@ using Autodesk.AutoCAD.Colors;
 
 using vim;
 using vimexp;
-using vimexp.Geometry;
-using vimexp.global;
-using vimexp.Project;
-using vimexp.Mesh.Scene;
+using Color = Autodesk.AutoCAD.Colors.Color;
 
 namespace Evvirel
 {

@@ -4,16 +4,12 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.PointClouds;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 
 using vim;
 using vimexp;
-using vimexp.Geometry;
-using vimexp.global;
-using vimexp.Project;
-using vimexp.Mesh.Scene;
+using SurfaceDef = vimexp.SurfaceDef;
 
 using Letvek = Autodesk.AutoCAD.Geometry.Vector3d;
 
@@ -88,7 +84,7 @@ namespace Evvirel
                     // The product applies the displacement first, then the rotation about world Z
                     // through the origin.
                     Matrix3d cqf = ffq * Matrix3d.Displacement( m_pc.Location.GetAsVector() );
-                    Component_position postransform = new Component_position( cqf );
+                    Component_position postransform = new Component_position( cqf, null );
                     vimexpProject.m_current_scene.Add( postransform );
 
                     // The origin is scaled by the cloud scale after the axis swap.
@@ -102,7 +98,7 @@ namespace Evvirel
                     // One part per 64000 points, rounded up: 150000 points give parts 0, 1 and 2.
                     while ( numPoints < m_numPoints )
                     {
-                        Component_Mesh mesh = createPointMesh( m_pc.ActiveFileName, index, MeshDesc.PointCloudSource.FAT_STRUCTURE );
+                        Component_Mesh mesh = createPointMesh( m_pc.ActiveFileName, index, MeshDesc.PointCloudSource.Recap );
 
                         PropComponent pobj_part = new PropComponent( "Object" + index, "Point Clouds", pobj );
                         vimexpProject.m_current_scene.Add( pobj_part );
@@ -140,7 +136,7 @@ namespace Evvirel
         private Component_Mesh createPointMesh( string file_path, int part_index, MeshDesc.PointCloudSource src )
         {
             Component_Mesh mesh = new Component_Mesh();
-            mesh.data.topology = MeshDesc.TopologyType.MESH_TOPOLOGY_POINTS;
+            mesh.data.topology = MeshDesc.TopologyType.Points;
 
             SurfaceDef surface = new SurfaceDef();
             surface.first_face = mesh.Indexes.Count / 3;

@@ -12,15 +12,11 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.PointClouds;
 
 using Autodesk.Aec.Modeler;
 
 using vim;
 using vimexp;
-using vimexp.Geometry;
-using vimexp.Project;
-using vimexp.Mesh.Scene;
 
 
 namespace Evvirel
@@ -61,7 +57,7 @@ namespace Evvirel
         {
             m_sceneDesc = sd;
             m_ExportArg = exp_args;
-            this.TransformStack.Clear();
+            TransformStack.Clear();
 
             HostApplicationServices hostApplicationServices = HostApplicationServices.Current;
             try

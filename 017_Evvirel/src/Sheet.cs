@@ -12,11 +12,8 @@ using Autodesk.AutoCAD.Colors;
 
 using vim;
 using vimexp;
-using vimexp.Geometry;
 
-using vimexp.Project;
 
-using vimexp.Mesh.Scene;
 
 using System.Drawing.Imaging;
 

@@ -11,6 +11,7 @@ namespace Evvirel
     using Autodesk.ProcessPower.ProjectManager;
     using Autodesk.ProcessPower.PlantInstance;
     using Autodesk.Aec.Project;
+    using ProjectFile = Autodesk.Aec.Project.ProjectFile;
     using ACSMCOMPONENTS23Lib;
     using System.Runtime.InteropServices;
     using System.Reflection;

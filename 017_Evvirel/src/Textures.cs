@@ -10,8 +10,6 @@ namespace Evvirel
     using Image = System.Drawing.Image;
     using Color = System.Drawing.Color;
     using Imaging = System.Drawing.Imaging;
-    using applocale = Cultures.Cultures;
-    using vimexpFile = TX.vimexpFileIO;
     using Encoding = System.Text.Encoding;
     internal class Textures {
         /// <summary>

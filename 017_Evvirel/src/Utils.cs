@@ -10,24 +10,16 @@ using amazon.lib;
 using vim.Vimexp2;
 using System.Security.Cryptography;
 using vimexp;
+using Vector3d = Autodesk.AutoCAD.Geometry.Vector3d;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Windows;
 using ACSMCOMPONENTS23Lib;
-using static CommonSettingsUi.AppSettings;
 using Autodesk.AutoCAD.GraphicsSystem;
-using PnP3DConnectWrapper;
 
 using Autodesk.ProcessPower.ProjectManager;
-using Autodesk.ProcessPower.PnP3dObjects;
-using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.PnP3dProjectData;
 using System.Reflection;
 using System.Linq;
 using Color = Autodesk.AutoCAD.Colors.Color;
-using Autodesk.AutoCAD.BlockEditor;
-using vimax;
 using static vim.SSheet;
-using static vim.SSheet.Measurement;
 
 namespace Evvirel
 {
@@ -407,7 +399,7 @@ namespace Evvirel
                 // resulting solid is thrown away after drawing.
                 solid.Extrude(region, 0.001f, 0);
 
-                solid.WorldDraw(new EvvirelWorldDraw(br_color, region));
+                solid.WorldDraw(new EvvirelWorldDraw(br_color, region, null));
                 solid.Dispose();
             }
             catch (Exception e)
@@ -476,7 +468,7 @@ namespace Evvirel
                     // while being drawn.
                     if (curve is Spline) return;
                     var geo = (curve as Geo);
-                    curve.ViewportDraw(new EvvirelViewportDraw(br_color, curve: curve, geo: geo, tr: vimexpProject.m_current_scene.current_transaction));
+                    curve.ViewportDraw(new EvvirelViewportDraw(br_color, ent: curve, geo: geo, tr: vimexpProject.m_current_scene.current_transaction));
 
                 }
                 catch (Exception e)
@@ -542,7 +534,7 @@ namespace Evvirel
             }
             else
             {
-                MaterialDesc mdesc = new MaterialDesc(ent, br_color);
+                MaterialDesc mdesc = new MaterialDesc(ent, br_color, ObjectId.Null);
                 vimexpProject.m_current_scene.Add(mdesc);
                 for (int i = 0; i < mesh.data.surfaces.Count; i++)
                     mlink.data.materials.Add(mdesc.Id);

@@ -9,7 +9,6 @@ using amazon.lib;
 using amazon.lib.Notifier;
 using System.Linq;
 using ralveto;
-using Utils = ralveto.Utils;
 using System.Windows.Forms;
 using System.Globalization;
 
@@ -215,7 +214,7 @@ namespace DorviLin
 			System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
 			System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 
-			HostApp.set(HostApp.Runtime.PC, HostApp.Id.DorviLin, false);
+			HostApp.set(HostApp.Runtime.None, HostApp.Id.Service, false);
 			initUserCapsReadWriteCallbacks();
 
 			System.Windows.Threading.Dispatcher.CurrentDispatcher.UnhandledException += Dispatcher_UnhandledException;
@@ -232,7 +231,7 @@ namespace DorviLin
 
 			// Init Network client
 			new NetworkClient();
-			new ralveto.ProjectParams();
+			new ProjectParams();
 
 			timerTick = new System.Windows.Threading.DispatcherTimer(DispatcherPriority.Normal);
 			timerTick.Tick += new EventHandler(Timer_Tick);

@@ -14,8 +14,6 @@ using ralveto;
 using LitJson;
 
 using amazon.lib;
-using Web = amazon.lib.Web;
-using Utils = ralveto.Utils;
 using System.Windows;
 
 namespace DorviLin
@@ -769,7 +767,7 @@ namespace DorviLin
                     // from later calls.
                     this.importSheduler.rpc.request("rpcRequestImportShedule", MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = activateGUI } }), delegate (RPC.Result res, byte[] _data)
                     {
-                        if (res != RPC.Result.Ok)
+                        if (res != RPC.Result.OK)
                         {
                             SLog.Write("ImportSheduler rpc.error: {0}", res);
                         }
@@ -875,7 +873,7 @@ namespace DorviLin
 
         public AppShareMasterServer(RouterServer.Peer peer) : base(peer, new AppConfig
         {
-            type = AppType.Share,
+            type = AppType.SHARE,
             minor_version = 1,
             major_version = 0,
         })

@@ -5,7 +5,7 @@ namespace DorviLin
 	/// <summary>
 	/// Sends Trace output into SLog. Each Write becomes a separate log entry.
 	/// </summary>
-	class SLogTraceListener : TraceListener
+	public class SLogTraceListener : TraceListener
 	{
 		public override string Name
 		{

@@ -3,7 +3,6 @@ using Autodesk.Aec.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.LayerManager;
 using Autodesk.AutoCAD.GraphicsInterface;
 
 using System;
@@ -250,6 +249,7 @@ namespace Evvirel
         public override Autodesk.AutoCAD.Geometry.Vector3d ViewDirection => base.ViewDirection;
     }
 
+#if false // rival copies: 017 EvvirelViewGeometry.cs (fuller), EvvirelContextV.cs, EvvirelSubVEntityTraits.cs are built
     // Custom implemented geometry class derived from ViewportGeometry
     class EvvirelViewGeometry : Autodesk.AutoCAD.GraphicsInterface.ViewportGeometry
     {
@@ -795,4 +795,5 @@ namespace Evvirel
         public override Autodesk.AutoCAD.DatabaseServices.ObjectId VisualStyle { get; set; }
     }
 
+#endif
 }

@@ -31,7 +31,7 @@ namespace Evvirel
         {
             ralveto.Utils.SetUnitScale(Utils.GetScale());
             m_SceneDesc = new SceneDesc();
-            m_vib_project = Vimexp2.InitialProject.OpenProject(export_args, m_SceneDesc.data, null);
+            m_vib_project = vim.Vimexp2.InitialProject.OpenProject(export_args, m_SceneDesc.data, null);
 
             vim.SProjectLocation projectLocation = GetProjectLocation();
             var base_points = new ModelBasePoints
@@ -86,13 +86,13 @@ namespace Evvirel
                     catch (System.Exception ex)
                     {
                         Log.WriteError("vimexpProject.Close", ex);
-                        scenes_result = new public_lib.ResultInfo(public_lib.Result.failure, ex.Message);
+                        scenes_result = new public_lib.ResultInfo(public_lib.Result.Failed, ex.Message);
                         cancel = true;
                     }
                 }
             }
 
-            public_lib.ResultInfo result = Vimexp2.InitialProject.Close(cancel, export3d);
+            public_lib.ResultInfo result = vim.Vimexp2.InitialProject.Close(cancel, export3d);
 
             // A scene failure takes precedence; the project close result is reported only when the
             // scenes were Ok.

@@ -41,6 +41,8 @@ namespace vim
             ThreeD = view3d,
             Sheet = 2,
             CAD = 3,
+            // The AutoCAD exporter's name of its home view (a host view: CAD).
+            DEFAULT = CAD,
         }
 
         /// <summary>Revit's discipline numbers; the All* values are masks.</summary>

@@ -24,6 +24,16 @@ namespace vimexp
             Topography,
             Pads,
             Levels,
+            // The AutoCAD (017) and Navisworks (008) exporters' names.
+            OT_Unknown = None,
+            unknown = None,
+            OT_MeshObject = 100,
+            Element,
+            MOT_KEY,
+            GEOMETRY,
+            SE_GEOM_SCENE,
+            STRING,
+            Ceiling = Ceilings,
         }
 
         public ObjectType object_type;

@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
+using SQLite;
+using vim;
+using Color = Autodesk.AutoCAD.Colors.Color;
+using Vector3d = Autodesk.AutoCAD.Geometry.Vector3d;
+using Xunit;
+
+namespace AutocadPlugin.Tests
+{
+    /// <summary>The model export: the EvvirelExport4 command on a drawing built here, read back from the project.</summary>
+    [Collection("autocad")]
+    public class ExportTests
+    {
+        readonly Host host;
+        public ExportTests(Host host) { this.host = host; }
+
+        /// <summary>
+        /// A drawing in millimetres: a brick wall (box solid on layer Walls), a green line with
+        /// thickness, a window block (one 3D face) inserted twice, a lamp, and a solid on a layer
+        /// that is off.
+        /// </summary>
+        internal static Document HouseDrawing(string name)
+        {
+            var doc = Application.DocumentManager.Add(null);
+            var db = doc.Database;
+            db.Insunits = UnitsValue.Millimeters;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
+                layers.Add(new LayerTableRecord { Name = "Walls", Color = Color.FromColorIndex(ColorMethod.ByAci, 1) });
+                layers.Add(new LayerTableRecord { Name = "Hidden", IsOff = true });
+                var materials = (DBDictionary)tr.GetObject(db.MaterialDictionaryId, OpenMode.ForWrite);
+                var brick = materials.SetAt("Brick", new Material
+                {
+                    Name = "Brick",
+                    Diffuse = new MaterialDiffuseComponent(new MaterialColor(Method.Override, 1, new EntityColor(200, 100, 50)), null),
+                });
+                var blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                var window = new BlockTableRecord { Name = "Window" };
+                var windowId = blocks.Add(window);
+                window.AppendEntity(new Face(new Point3d(0, 0, 1000), new Point3d(800, 0, 1000), new Point3d(800, 0, 2200), new Point3d(0, 0, 2200), true, true, true, true));
+                var model = (BlockTableRecord)tr.GetObject(blocks[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+
+                var wall = new Solid3d();
+                wall.CreateBox(4000, 200, 3000);
+                wall.TransformBy(Matrix3d.Displacement(new Vector3d(2000, 0, 1500)));
+                model.AppendEntity(wall);
+                wall.Layer = "Walls";
+                wall.MaterialId = brick;
+                var line = new Line(new Point3d(0, 1000, 0), new Point3d(4000, 1000, 0)) { Thickness = 500, ColorIndex = 3 };
+                model.AppendEntity(line);
+                model.AppendEntity(new BlockReference(new Point3d(500, 0, 0), windowId));
+                model.AppendEntity(new BlockReference(new Point3d(2500, 0, 0), windowId));
+                model.AppendEntity(new Light { Name = "Lamp", Position = new Point3d(2000, 2000, 2500) });
+                var hidden = new Solid3d();
+                hidden.CreateBox(100, 100, 100);
+                model.AppendEntity(hidden);
+                hidden.Layer = "Hidden";
+                tr.Commit();
+            }
+            string path = Path.Combine(Host.Current.WorkingFolder, name);
+            db.SaveAs(path, DwgVersion.Current);
+            doc.CloseAndDiscard();
+            return Application.DocumentManager.Open(path, false);
+        }
+
+        [Fact]
+        public void ExportCommand_WritesTheDrawingAsAProjectScene()
+        {
+            var args = host.PrepareExport("house", "house.dwg", new ExportParams { model3d = true });
+            host.Run(() => HouseDrawing("house.dwg"));
+
+            var answer = host.ExportBy("EvvirelExport4", args);
+
+            Assert.Equal(0, answer.res);
+            Assert.False(host.WaitHeard("rpcRequestExport").asBool.val);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("house")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
+                var node = cad.link.root;
+                Assert.Equal("house.dwg", node.source_id);
+                string dbPath = cad.property.FullLocalPathByIndex(node.index);
+                var def = ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
+                // The wall takes its material; the line and the window their colours (green, the layer's white).
+                var brick = def.materials.Single(m => m.name == "Brick");
+                Assert.Equal(200f / 255, brick.diffuse_color.x, 3);
+                Assert.Contains(def.materials, m => m.diffuse_color.x == 0 && m.diffuse_color.y == 1);
+                // Box, line strip and window face (the two inserts share it); the hidden layer's box is left out.
+                Assert.Equal(3, def.mesh_blobs.count);
+                using (var db = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true))
+                {
+                    Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = '3DSOLID'"));
+                    Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'Walls'"));
+                    Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'Lamp'"));
+                    Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'INSERT'"));
+                }
+                Assert.True(File.Exists(back.Prj4_GetTrumbUrlOrFilePath()));
+                // The home view looks down, as the drawing's current (top) view.
+                var home = back.HomeViewPoint.sViewPoint;
+                Assert.Equal("Home view", home.name);
+                Assert.Equal(-1, home.camera.forwardBind.y, 3);
+            }
+        }
+
+        /// <summary>The scene definition from the trailer of a .vimexp (header offset in the last 8 bytes).</summary>
+        internal static vimexp.SceneDef ReadSceneDef(string path)
+        {
+            using (var br = new BinaryReader(File.OpenRead(path)))
+            {
+                br.BaseStream.Seek(-8, SeekOrigin.End);
+                br.BaseStream.Position = br.ReadInt64();
+                Assert.Equal("VXP2", new string(br.ReadChars(4)));
+                br.ReadInt32();
+                int versions = br.ReadInt32();
+                br.BaseStream.Position += versions * 4;
+                return vimexp.SceneDef.Deserialize(br.ReadBytes(br.ReadInt32()));
+            }
+        }
+    }
+}
