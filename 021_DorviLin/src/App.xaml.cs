@@ -9,6 +9,7 @@ using amazon.lib;
 using amazon.lib.Notifier;
 using System.Linq;
 using ralveto;
+using Utils = ralveto.Utils;
 using System.Windows.Forms;
 using System.Globalization;
 
@@ -214,7 +215,7 @@ namespace DorviLin
 			System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
 			System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 
-			HostApp.set(HostApp.Runtime.None, HostApp.Id.Service, false);
+			HostApp.set(HostApp.Runtime.PC, HostApp.Id.DorviLin, false);
 			initUserCapsReadWriteCallbacks();
 
 			System.Windows.Threading.Dispatcher.CurrentDispatcher.UnhandledException += Dispatcher_UnhandledException;
@@ -231,7 +232,7 @@ namespace DorviLin
 
 			// Init Network client
 			new NetworkClient();
-			new ProjectParams();
+			new ralveto.ProjectParams();
 
 			timerTick = new System.Windows.Threading.DispatcherTimer(DispatcherPriority.Normal);
 			timerTick.Tick += new EventHandler(Timer_Tick);

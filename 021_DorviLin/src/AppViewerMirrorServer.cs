@@ -139,7 +139,7 @@ namespace DorviLin
                     asBinary = bins
                 }), (RPC.Result res, byte[] _data) =>
                 {
-                    if (res == RPC.Result.OK)
+                    if (res == RPC.Result.Ok)
                         answer(_data);
                     else
                         answer(resInfoToMsgArg(new ResultInfo(Result.Error, "rpc error", null)));

@@ -14,6 +14,8 @@ using ralveto;
 using LitJson;
 
 using amazon.lib;
+using Web = amazon.lib.Web;
+using Utils = ralveto.Utils;
 using System.Windows;
 
 namespace DorviLin
@@ -767,7 +769,7 @@ namespace DorviLin
                     // from later calls.
                     this.importSheduler.rpc.request("rpcRequestImportShedule", MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = activateGUI } }), delegate (RPC.Result res, byte[] _data)
                     {
-                        if (res != RPC.Result.OK)
+                        if (res != RPC.Result.Ok)
                         {
                             SLog.Write("ImportSheduler rpc.error: {0}", res);
                         }
@@ -873,7 +875,7 @@ namespace DorviLin
 
         public AppShareMasterServer(RouterServer.Peer peer) : base(peer, new AppConfig
         {
-            type = AppType.SHARE,
+            type = AppType.Share,
             minor_version = 1,
             major_version = 0,
         })
