@@ -84,109 +84,19 @@ namespace Evvirel
       return IntPtr.Zero;
     }
 
-    System.Collections.Generic.List<SheetInfo> treeSelection { get; set; }
-    System.Collections.Generic.List<SheetInfo> treeSelection0 { get; set; }
-    System.Collections.Generic.List<SheetInfo> treeSelectionSet { get; set; }
-
-    /// <summary>
-    /// The sheet-set view and the parameter view each keep their own selection and raster lists.
-    /// The first time the parameter lists are needed, they are copied from the set lists so the
-    /// user's choice carries over.
-    /// </summary>
-    void selectTreeSelection(bool useSet)
-    {
-      if (useSet)
-      {
-        if (treeSelectionSet == null)
-        {
-          treeSelectionSet = new List<SheetInfo>();
-        }
-        treeSelection = treeSelectionSet;
-
-        if (imageSheetIdsSet == null)
-        {
-          imageSheetIdsSet = new List<SheetInfo>();
-        }
-        imageSheetIds = imageSheetIdsSet;
-      }
-      else
-      {
-        if (treeSelection0 == null)
-        {
-          if (treeSelectionSet != null)
-            treeSelection0 = new List<SheetInfo>(treeSelectionSet);
-          else
-            treeSelection0 = new List<SheetInfo>();
-        }
-        treeSelection = treeSelection0;
-
-        if (imageSheetIds0 == null)
-        {
-          if (imageSheetIdsSet != null)
-            imageSheetIds0 = new List<SheetInfo>(imageSheetIdsSet);
-          else
-            imageSheetIds0 = new List<SheetInfo>();
-        }
-        imageSheetIds = imageSheetIds0;
-      }
-    }
-
-    void prepareSheetData(List<ViewSheet> vsheets, bool fillSelection)
-    {
-      sheets_list = vsheets;
-      if (exportParams.all_sheets)
-      {
-        // When "all sheets" is set, the stored selection is rebuilt from every sheet passed in
-        // before it is copied into the tree selection.
-        exportParams.int_sheets = new List<int>(vsheets.Count);
-        exportParams.int_sheets_doc_id = new List<int>(vsheets.Count);
-        foreach (var sh in vsheets)
-        {
-          exportParams.int_sheets.Add(sh.Id.IntegerValue);
-          exportParams.int_sheets_doc_id.Add(exportParams.getOrAddDocIndex(Evvirel.Utils.GetDocName(sh.Document)));
-        }
-      }
-
-      //prepare selection, we divide data into two parts: sheetOrSheetSet parameter was changed or not
-      //for each case we should have list of selected sheet id's, so if this parameter wasn't changed - we 
-      //just use last prepared list and no list copy are needed
-      selectTreeSelection(ParameterExtension.IsSheetSetUsed(exportParams));
-
-      if (fillSelection)
-      {
-        treeSelection.Clear();
-        imageSheetIds.Clear();
-
-        // int_sheets_doc_id is read with ElementAtOrDefault, so a short or missing index list maps
-        // to index 0 rather than throwing.
-        for (int j = 0; j < exportParams.int_sheets.Count; ++j)
-        {
-          var doc_id_index = exportParams.int_sheets_doc_id.ElementAtOrDefault(j);
-          treeSelection.Add(new SheetInfo(exportParams.int_sheets[j], exportParams.docs_sheets.ElementAtOrDefault(doc_id_index)));
-        }
-        if (exportParams.int_image_sheets == null)
-        {
-          exportParams.int_image_sheets = new List<int>();
-        }
-        else
-        {
-          for (int j = 0; j < exportParams.int_image_sheets.Count; ++j)
-          {
-            var doc_id_index = exportParams.int_image_doc_id.ElementAtOrDefault(j);
-            imageSheetIds.Add(new SheetInfo(exportParams.int_image_sheets[j], exportParams.docs_sheets.ElementAtOrDefault(doc_id_index)));
-          }
-        }
-      }
-    }
-
-    SheetsComparer sheetsComparer = new SheetsComparer();
-    List<ViewSheet> linked_sheets = new List<ViewSheet>();
-
-    internal const string SheetSetCategory = "SheetSets";
-    internal static readonly string SheetSetPrefix = LocResources.Resources.SheetSet + " : ";
-    private const bool oneSheetSetCat = false;
-    private IList<Element> allSheetSets;
-    public VisGroup rootVis = new VisGroup();
+    /// <summary>The sheets, the tree and the choice; the window shows them and hands the user's clicks on.</summary>
+    readonly SheetsChoice choice;
+    System.Collections.Generic.List<SheetsChoice.SheetInfo> treeSelection => choice.treeSelection;
+    public ObservableCollection<SNode> Nodes { get { return choice.Nodes; } private set { choice.Nodes = value; } }
+    List<ViewSheet> sheets_list => choice.sheets_list;
+    List<ViewSheet> linked_sheets => choice.linked_sheets;
+    List<string> selectableCategories => choice.selectableCategories;
+    VisGroup rootVis => choice.rootVis;
+    bool bCategoriesFilled { get { return choice.bCategoriesFilled; } set { choice.bCategoriesFilled = value; } }
+    void prepareSheetData(List<ViewSheet> vsheets, bool fillSelection) => choice.prepareSheetData(vsheets, fillSelection);
+    void UpdateSelectedNodesAndImageIds() => choice.UpdateSelectedNodesAndImageIds();
+    Task Async_CollectUISheets(List<SheetsChoice.SheetInfo> prevSelectedList) => choice.Async_CollectUISheets(prevSelectedList);
+    internal void makeResult2(ExportParams exportParams) => choice.makeResult2(exportParams);
 
     bool ShiftPressed
     {
@@ -206,37 +116,15 @@ namespace Evvirel
       node.BorderBrush = select ? Brushes.LightBlue : null;
     }
 
-    readonly List<string> selectableCategories = new List<string>();
-    readonly List<UISheet> uiSheets = new List<UISheet>();
-    readonly Dictionary<string, Dictionary<SheetCategoryValue, List<UISheet>>> sheetsByCategories = new Dictionary<string, Dictionary<SheetCategoryValue, List<UISheet>>>();
-    readonly Dictionary<string, SNode> nodeTreesByCategories = new Dictionary<string, SNode>();
-
     public SheetsWindow(List<ViewSheet> sheets, UIDocument uidocument, ExportParams exportParams)
     {
       InitializeComponent();
-      vsheets_Count = sheets.Count;
-      if (!exportParams.sheets_from_linked_docs)
+      choice = new SheetsChoice(sheets, uidocument, exportParams)
       {
-        // Linked sheets are still recorded even when excluded, so the linked-docs checkbox can add
-        // them back without a new query.
-        sheets.RemoveAll(sh =>
-        {
-          if (!sh.Document.Equals(uidocument.Document))
-          {
-            linked_sheets.Add(sh);
-            return true;
-          }
-          return false;
-        });
-      }
-      else
-      {
-        sheets.ForEach(sh =>
-        {
-          if (!sh.Document.Equals(uidocument.Document))
-            linked_sheets.Add(sh);
-        });
-      }
+        invoke = a => Dispatcher.BeginInvoke(a, System.Windows.Threading.DispatcherPriority.Background).Task,
+        progress = v => progress_progress.Value = v,
+        isClosed = () => IsClosed,
+      };
 
       // The handler is a static shared by all SNodes, so the last window constructed receives
       // every check event.
@@ -280,10 +168,6 @@ namespace Evvirel
       multithreaded_export.Visibility = System.Windows.Visibility.Visible;
       exportDwfToPdf = exportParams.export_dwf_to_pdf;
       exportSheetCoordinatesOnly = exportParams.HasExportFlag(ExportParams.ExportFlags.FlagCoordinatesPdfExport);
-
-      Doc = uidocument;
-
-      this.exportParams = exportParams;
 
       prepareSheetData(sheets, true);
 
@@ -367,9 +251,6 @@ namespace Evvirel
       private set { export_sheet_coordinates_only.IsChecked = value; }
     }
 
-    public ObservableCollection<SNode> Nodes { get; private set; } = null;
-    UIDocument Doc { get; set; } = null;
-    List<ViewSheet> sheets_list { get; set; } = null;
 
     /// <summary>
     /// This runs once per window, guarded by _makeResult. OK and Back call it before Close, so the
@@ -380,6 +261,443 @@ namespace Evvirel
       if (_makeResult) return;
       _makeResult = true;
 
+      choice.overwriteMatchingName = overwriteMatchingName;
+      choice.multithreadedExport = multithreadedExport;
+      choice.proceedLinkedDocs = proceedLinkedDocs;
+      choice.exportDwfToPdf = exportDwfToPdf;
+      choice.exportSheetCoordinatesOnly = exportSheetCoordinatesOnly;
+      choice.makeResult();
+
+      DialogResult = res;
+    }
+    bool IsClosed { get { return _makeResult; } }
+
+    public bool prev = false;
+    private bool _makeResult = false;
+
+    void buttonOk_Click(object sender, RoutedEventArgs e)
+    {
+      makeResult(true);
+      Close();
+    }
+    void buttonCancel_Click(object sender, RoutedEventArgs e)
+    {
+      prev = true;
+      makeResult(true);
+      Close();
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+      makeResult(false);
+      base.OnClosing(e);
+    }
+
+    void PrintTree()
+    {
+      string res = "";
+      if (Nodes.Count > 0)
+      {
+        res += Nodes[0].Text + "\n";
+        if (Nodes[0].Children.Count > 0)
+        {
+          foreach (var subnode in Nodes[0].Children)
+          {
+            res += "    " + subnode.Text + "\n";
+            if (subnode.Children.Count > 0)
+            {
+              foreach (var subsubnode in subnode.Children)
+              {
+                res += "        " + subsubnode.Text + "\n";
+              }
+            }
+          }
+        }
+        MessageBox.Show(res);
+      }
+    }
+
+    void updateTree()
+    {
+      var differentCategories = choice.updateTree(categories.SelectedItem as string);
+      if (differentCategories.HasValue)
+        differentCategoriesLabel.Visibility = differentCategories.Value ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    void categories_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+      if (categories.SelectedItem == null)
+        return;
+
+      updateTree();
+    }
+
+    private void CheckBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+      CheckBoxId.checkBoxId = ((UIElement)sender).Uid;
+      if (sender is System.Windows.Controls.Primitives.ToggleButton)
+        e.Handled = false;
+    }
+
+
+    private void treeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+    {
+    }
+
+    bool bInit = false;
+
+    private void bProceedLinkedDocs(object sender, RoutedEventArgs e)
+    {
+      choice.proceedLinkedDocs = proceedLinkedDocs;
+      if (sheets_list == null || linked_sheets.Count == 0)
+        return;
+
+      var sheets = new List<ViewSheet>(sheets_list);
+      if (proceed_linked_docs.IsChecked == true)
+      {
+        sheets.AddRange(linked_sheets);
+      }
+      else
+      {
+        sheets = sheets.Except(linked_sheets).ToList();
+      }
+
+      prepareSheetData(sheets, false);
+
+      bInit = false;
+      main_grid.Visibility = System.Windows.Visibility.Collapsed;
+      progress_grid.Visibility = System.Windows.Visibility.Visible;
+
+      // The current tree is captured into the selection before it is rebuilt for the changed sheet
+      // list.
+      UpdateSelectedNodesAndImageIds();
+      CollectSheetData(true);
+    }
+
+    private void CanHelpExecute(object sender, CanExecuteRoutedEventArgs e)
+    {
+      e.CanExecute = true;
+    }
+
+    private void HelpExecuted(object sender, ExecutedRoutedEventArgs e)
+    {
+      ShowHelp();
+    }
+
+    private void ShowHelp()
+    {
+      Process.Start("https://help.example/user_manual/export_sheets");
+    }
+
+    bool traverseNodesFindPath(IList<SNode> nodes, Func<SNode, bool> action, List<int> path, int depth = 0)
+    {
+      if (nodes == null) return false;
+      int itemStart = 0;
+      // The search resumes from the previous hit path, starting one past the last index at each
+      // depth. This lets repeated searches walk forward, and the result is clamped to the last
+      // node.
+      if (path.Count > depth)
+      {
+        itemStart = path[depth] + 1;
+        if (itemStart >= nodes.Count)
+          itemStart = nodes.Count - 1;
+      }
+
+      for (int i = itemStart; i < nodes.Count; ++i)
+      {
+        var child = nodes[i];
+
+        if (path.Count > depth)
+          path[depth] = i;
+        else
+          path.Add(i);
+
+        if (action(child))
+          return true;
+
+        if (traverseNodesFindPath(child.Children, action, path, depth + 1))
+          return true;
+
+        path.RemoveAt(path.Count - 1);
+      }
+      return false;
+    }
+
+    private static TreeViewItem FindTviFromObjectRecursive(ItemsControl ic, object o)
+    {
+      //Search for the object model in first level children (recursively)
+      TreeViewItem tvi = ic.ItemContainerGenerator.ContainerFromItem(o) as TreeViewItem;
+      if (tvi != null)
+      {
+        return tvi;
+      }
+      //Loop through user object models
+      foreach (object i in ic.Items)
+      {
+        //Get the TreeViewItem associated with the iterated object model
+        TreeViewItem tvi2 = ic.ItemContainerGenerator.ContainerFromItem(i) as TreeViewItem;
+
+        if (tvi2 != null)
+        {
+          tvi = FindTviFromObjectRecursive(tvi2, o);
+          if (tvi != null) return tvi;
+        }
+      }
+      return null;
+    }
+
+    private T FindVisualChild<T>(Visual visual) where T : Visual
+    {
+      for (int i = 0; i < VisualTreeHelper.GetChildrenCount(visual); i++)
+      {
+        Visual child = VisualTreeHelper.GetChild(visual, i) as Visual;
+        if (child != null)
+        {
+          T correctlyTyped = child as T;
+          if (correctlyTyped != null)
+          {
+            return correctlyTyped;
+          }
+
+          T descendent = FindVisualChild<T>(child);
+          if (descendent != null)
+          {
+            return descendent;
+          }
+        }
+      }
+      return null;
+    }
+
+    private void sheetFind_TextChanged(object sender, TextChangedEventArgs e)
+    {
+      var edit = sender as TextBox;
+      // Searching starts only at three characters, which avoids walking the whole tree on every
+      // early keystroke.
+      if (edit == null || edit.Text.Length < 3)
+        return;
+
+      var item = treeView.SelectedItem as SNode;
+
+      if (item != null)
+      {
+        var item2 = FindTviFromObjectRecursive(treeView, item);
+        if (item2 != null)
+          item2.IsSelected = false;
+      }
+
+      bool matchCase = false;
+      {
+        List<int> path = new List<int>();
+        if (traverseNodesFindPath(Nodes, (n) => (n.Text.IndexOf(edit.Text, matchCase ? StringComparison.CurrentCulture : StringComparison.OrdinalIgnoreCase) >= 0), path))
+        {
+          ItemsControl parentControl = treeView;
+          for (int i = 0; i < path.Count; ++i)
+          {
+            bool bWasManualScroll = false;
+
+            var indexPath = path[i];
+            var itemsPanel = FindVisualChild<MyVirtualizingStackPanel>(parentControl);
+            if (itemsPanel != null && indexPath >= 0 && indexPath < parentControl.Items.Count)
+            {
+              ItemsControl parentControlNext = null;
+              // Virtualized containers exist only after being scrolled into view, so the loop
+              // scrolls and pumps the dispatcher until the container at this index is generated.
+              while (parentControlNext == null)
+              {
+                bWasManualScroll = true;
+                itemsPanel.BringIntoView(indexPath);
+                Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background,
+                        (DispatcherOperationCallback)delegate (object unused)
+                        {
+                          parentControlNext = (ItemsControl)parentControl.ItemContainerGenerator.ContainerFromIndex(indexPath);
+                          return null;
+                        }, null);
+              }
+              parentControl = parentControlNext;
+            }
+            if (!bWasManualScroll || parentControl == null)
+              return;
+          }
+
+          if (parentControl is TreeViewItem)
+          {
+            ((TreeViewItem)parentControl).IsSelected = true;
+          }
+        }
+      }
+    }
+
+    private void tclashes_TextFilter_remove_Click(object sender, RoutedEventArgs e)
+    {
+
+    }
+
+  }
+
+  /// <summary>
+  /// What the sheets window shows and returns, apart from the window: the model's sheets grouped by each
+  /// parameter with more than one value and by sheet set, the tree of the chosen grouping, the sheets
+  /// checked in it (and those exported as images), and the choice written back into ExportParams.
+  /// </summary>
+  internal class SheetsChoice
+  {
+    internal Func<Action, Task> invoke = a => { a(); return Task.CompletedTask; };
+    internal Action<double> progress;
+    internal Func<bool> isClosed;
+    bool IsClosed { get { return isClosed != null && isClosed(); } }
+    internal bool overwriteMatchingName, multithreadedExport, proceedLinkedDocs, exportDwfToPdf, exportSheetCoordinatesOnly;
+
+    internal SheetsChoice(List<ViewSheet> sheets, UIDocument uidocument, ExportParams exportParams)
+    {
+      vsheets_Count = sheets.Count;
+      if (!exportParams.sheets_from_linked_docs)
+      {
+        // Linked sheets are still recorded even when excluded, so the linked-docs checkbox can add
+        // them back without a new query.
+        sheets.RemoveAll(sh =>
+        {
+          if (!sh.Document.Equals(uidocument.Document))
+          {
+            linked_sheets.Add(sh);
+            return true;
+          }
+          return false;
+        });
+      }
+      else
+      {
+        sheets.ForEach(sh =>
+        {
+          if (!sh.Document.Equals(uidocument.Document))
+            linked_sheets.Add(sh);
+        });
+      }
+      overwriteMatchingName = exportParams.overwrite_sheets_with_same_name;
+      multithreadedExport = exportParams.multithreaded_export;
+      proceedLinkedDocs = exportParams.sheets_from_linked_docs;
+      exportDwfToPdf = exportParams.export_dwf_to_pdf;
+      exportSheetCoordinatesOnly = exportParams.HasExportFlag(ExportParams.ExportFlags.FlagCoordinatesPdfExport);
+      Doc = uidocument;
+      this.exportParams = exportParams;
+    }
+
+    internal System.Collections.Generic.List<SheetInfo> treeSelection { get; set; }
+    System.Collections.Generic.List<SheetInfo> treeSelection0 { get; set; }
+    System.Collections.Generic.List<SheetInfo> treeSelectionSet { get; set; }
+
+    /// <summary>
+    /// The sheet-set view and the parameter view each keep their own selection and raster lists.
+    /// The first time the parameter lists are needed, they are copied from the set lists so the
+    /// user's choice carries over.
+    /// </summary>
+    void selectTreeSelection(bool useSet)
+    {
+      if (useSet)
+      {
+        if (treeSelectionSet == null)
+        {
+          treeSelectionSet = new List<SheetInfo>();
+        }
+        treeSelection = treeSelectionSet;
+
+        if (imageSheetIdsSet == null)
+        {
+          imageSheetIdsSet = new List<SheetInfo>();
+        }
+        imageSheetIds = imageSheetIdsSet;
+      }
+      else
+      {
+        if (treeSelection0 == null)
+        {
+          if (treeSelectionSet != null)
+            treeSelection0 = new List<SheetInfo>(treeSelectionSet);
+          else
+            treeSelection0 = new List<SheetInfo>();
+        }
+        treeSelection = treeSelection0;
+
+        if (imageSheetIds0 == null)
+        {
+          if (imageSheetIdsSet != null)
+            imageSheetIds0 = new List<SheetInfo>(imageSheetIdsSet);
+          else
+            imageSheetIds0 = new List<SheetInfo>();
+        }
+        imageSheetIds = imageSheetIds0;
+      }
+    }
+
+    internal void prepareSheetData(List<ViewSheet> vsheets, bool fillSelection)
+    {
+      sheets_list = vsheets;
+      if (exportParams.all_sheets)
+      {
+        // When "all sheets" is set, the stored selection is rebuilt from every sheet passed in
+        // before it is copied into the tree selection.
+        exportParams.int_sheets = new List<int>(vsheets.Count);
+        exportParams.int_sheets_doc_id = new List<int>(vsheets.Count);
+        foreach (var sh in vsheets)
+        {
+          exportParams.int_sheets.Add(sh.Id.IntegerValue);
+          exportParams.int_sheets_doc_id.Add(exportParams.getOrAddDocIndex(Evvirel.Utils.GetDocName(sh.Document)));
+        }
+      }
+
+      //prepare selection, we divide data into two parts: sheetOrSheetSet parameter was changed or not
+      //for each case we should have list of selected sheet id's, so if this parameter wasn't changed - we 
+      //just use last prepared list and no list copy are needed
+      selectTreeSelection(ParameterExtension.IsSheetSetUsed(exportParams));
+
+      if (fillSelection)
+      {
+        treeSelection.Clear();
+        imageSheetIds.Clear();
+
+        // int_sheets_doc_id is read with ElementAtOrDefault, so a short or missing index list maps
+        // to index 0 rather than throwing.
+        for (int j = 0; j < exportParams.int_sheets.Count; ++j)
+        {
+          var doc_id_index = exportParams.int_sheets_doc_id.ElementAtOrDefault(j);
+          treeSelection.Add(new SheetInfo(exportParams.int_sheets[j], exportParams.docs_sheets.ElementAtOrDefault(doc_id_index)));
+        }
+        if (exportParams.int_image_sheets == null)
+        {
+          exportParams.int_image_sheets = new List<int>();
+        }
+        else
+        {
+          for (int j = 0; j < exportParams.int_image_sheets.Count; ++j)
+          {
+            var doc_id_index = exportParams.int_image_doc_id.ElementAtOrDefault(j);
+            imageSheetIds.Add(new SheetInfo(exportParams.int_image_sheets[j], exportParams.docs_sheets.ElementAtOrDefault(doc_id_index)));
+          }
+        }
+      }
+    }
+
+    SheetsComparer sheetsComparer = new SheetsComparer();
+    internal List<ViewSheet> linked_sheets = new List<ViewSheet>();
+
+    internal const string SheetSetCategory = "SheetSets";
+    internal static readonly string SheetSetPrefix = LocResources.Resources.SheetSet + " : ";
+    private const bool oneSheetSetCat = false;
+    private IList<Element> allSheetSets;
+    internal VisGroup rootVis = new VisGroup();
+
+    internal readonly List<string> selectableCategories = new List<string>();
+    readonly List<UISheet> uiSheets = new List<UISheet>();
+    readonly Dictionary<string, Dictionary<SheetCategoryValue, List<UISheet>>> sheetsByCategories = new Dictionary<string, Dictionary<SheetCategoryValue, List<UISheet>>>();
+    readonly Dictionary<string, SNode> nodeTreesByCategories = new Dictionary<string, SNode>();
+
+    internal ObservableCollection<SNode> Nodes { get; set; } = null;
+    UIDocument Doc { get; set; } = null;
+    internal List<ViewSheet> sheets_list { get; set; } = null;
+
+    /// <summary>The checked sheets of the tree (and the sheet-set tree of the choice), when the window closes.</summary>
+    internal void makeResult()
+    {
       sheets_list.Clear();
       using (var sw = new LogStopwatch("sheetsDlg.makeResult"))
       {
@@ -392,8 +710,6 @@ namespace Evvirel
             sheets_list.Add(uisheet.sheet);
         }
       }
-
-      DialogResult = res;
     }
     internal void makeResult2(ExportParams exportParams)
     {
@@ -429,28 +745,6 @@ namespace Evvirel
       exportParams.sheets_from_linked_docs = proceedLinkedDocs;
       exportParams.export_dwf_to_pdf = exportDwfToPdf;
       exportParams.SetExportFlag(ExportParams.ExportFlags.FlagCoordinatesPdfExport, exportSheetCoordinatesOnly);
-    }
-    bool IsClosed { get { return _makeResult; } }
-
-    public bool prev = false;
-    private bool _makeResult = false;
-
-    void buttonOk_Click(object sender, RoutedEventArgs e)
-    {
-      makeResult(true);
-      Close();
-    }
-    void buttonCancel_Click(object sender, RoutedEventArgs e)
-    {
-      prev = true;
-      makeResult(true);
-      Close();
-    }
-
-    protected override void OnClosing(CancelEventArgs e)
-    {
-      makeResult(false);
-      base.OnClosing(e);
     }
 
     static string defaultFilePathCat;
@@ -821,31 +1115,7 @@ namespace Evvirel
       }
       return null;
     }
-
-    void PrintTree()
-    {
-      string res = "";
-      if (Nodes.Count > 0)
-      {
-        res += Nodes[0].Text + "\n";
-        if (Nodes[0].Children.Count > 0)
-        {
-          foreach (var subnode in Nodes[0].Children)
-          {
-            res += "    " + subnode.Text + "\n";
-            if (subnode.Children.Count > 0)
-            {
-              foreach (var subsubnode in subnode.Children)
-              {
-                res += "        " + subsubnode.Text + "\n";
-              }
-            }
-          }
-        }
-        MessageBox.Show(res);
-      }
-    }
-    void UpdateSelectedNodesAndImageIds(List<UISheet> _uiSheets = null)
+    internal void UpdateSelectedNodesAndImageIds(List<UISheet> _uiSheets = null)
     {
       rootVis = new VisGroup();
       rootVis.type = VisGroup.GroupType.GROUP_ROOT;
@@ -1012,7 +1282,7 @@ namespace Evvirel
     List<SheetInfo> imageSheetIds { get; set; }
     List<SheetInfo> imageSheetIds0 { get; set; }
     List<SheetInfo> imageSheetIdsSet { get; set; }
-    private async Task Async_CollectUISheets(List<SheetInfo> prevSelectedList)
+    internal async Task Async_CollectUISheets(List<SheetInfo> prevSelectedList)
     {
       using (var sw = new LogStopwatch("Async_CollectUISheets"))
       {
@@ -1035,7 +1305,7 @@ namespace Evvirel
         {
           // One dispatcher call is made per sheet at Background priority, so the progress bar can
           // repaint between sheets. Closing the window stops collection after the current item.
-          await this.Dispatcher.BeginInvoke(new Action(() =>
+          await invoke(new Action(() =>
           {
             if (IsClosed) { return; }
             var uiSheet = new UISheet { sheet = sheet };
@@ -1073,9 +1343,9 @@ namespace Evvirel
               uiSheet.IsSelected = true;
 
             uiSheets.Add(uiSheet);
-            progress_progress.Value = (double)(++progressCurrent) / (double)(progressTotal);
+            progress?.Invoke((double)(++progressCurrent) / (double)(progressTotal));
 
-          }), System.Windows.Threading.DispatcherPriority.Background);
+          }));
           if (IsClosed) { return; }
         }
 
@@ -1113,8 +1383,10 @@ namespace Evvirel
       }
     }
 
-    void updateTree()
+    /// <summary>Shows the tree of the category chosen; answers whether the checked sheets may lie in several groups (null for a sheet set).</summary>
+    internal bool? updateTree(string category)
     {
+      bool? differentCategories = null;
       // Printer-setting messages are suppressed only while the tree is rebuilt. The stopwatch's
       // dispose callback clears the flag again.
       using (var sw = new LogStopwatch("updateTree", () => MarkersApp.Instance.ignoreIncompatiblePrinterSettingMessage = false))
@@ -1125,7 +1397,7 @@ namespace Evvirel
           prevIsSheetSetCategory = IsSheetSetCategory();
         }
 
-        UISheet.CategorySelected = categories.SelectedItem as string;
+        UISheet.CategorySelected = category;
 
         bool isSheetSetCategory = IsSheetSetCategory();
         if (!prevIsSheetSetCategory.HasValue)
@@ -1201,222 +1473,16 @@ namespace Evvirel
 
         if (!isSheetSetCategory)
         {
-          differentCategoriesLabel.Visibility = treeSelection.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+          differentCategories = treeSelection.Count > 0;
           ExpandTree(Nodes, true);
         }
       }
+      return differentCategories;
     }
 
-    void categories_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
-    {
-      if (categories.SelectedItem == null)
-        return;
-
-      updateTree();
-    }
-
-    private void CheckBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
-    {
-      CheckBoxId.checkBoxId = ((UIElement)sender).Uid;
-      if (sender is System.Windows.Controls.Primitives.ToggleButton)
-        e.Handled = false;
-    }
-
-
-    private void treeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
-    {
-    }
-
-    bool bInit = false;
-    bool bCategoriesFilled = false;
+    internal bool bCategoriesFilled = false;
     private int vsheets_Count;
     private ExportParams exportParams;
-
-    private void bProceedLinkedDocs(object sender, RoutedEventArgs e)
-    {
-      if (sheets_list == null || linked_sheets.Count == 0)
-        return;
-
-      var sheets = new List<ViewSheet>(sheets_list);
-      if (proceed_linked_docs.IsChecked == true)
-      {
-        sheets.AddRange(linked_sheets);
-      }
-      else
-      {
-        sheets = sheets.Except(linked_sheets).ToList();
-      }
-
-      prepareSheetData(sheets, false);
-
-      bInit = false;
-      main_grid.Visibility = System.Windows.Visibility.Collapsed;
-      progress_grid.Visibility = System.Windows.Visibility.Visible;
-
-      // The current tree is captured into the selection before it is rebuilt for the changed sheet
-      // list.
-      UpdateSelectedNodesAndImageIds();
-      CollectSheetData(true);
-    }
-
-    private void CanHelpExecute(object sender, CanExecuteRoutedEventArgs e)
-    {
-      e.CanExecute = true;
-    }
-
-    private void HelpExecuted(object sender, ExecutedRoutedEventArgs e)
-    {
-      ShowHelp();
-    }
-
-    private void ShowHelp()
-    {
-      Process.Start("https://help.example/user_manual/export_sheets");
-    }
-
-    bool traverseNodesFindPath(IList<SNode> nodes, Func<SNode, bool> action, List<int> path, int depth = 0)
-    {
-      if (nodes == null) return false;
-      int itemStart = 0;
-      // The search resumes from the previous hit path, starting one past the last index at each
-      // depth. This lets repeated searches walk forward, and the result is clamped to the last
-      // node.
-      if (path.Count > depth)
-      {
-        itemStart = path[depth] + 1;
-        if (itemStart >= nodes.Count)
-          itemStart = nodes.Count - 1;
-      }
-
-      for (int i = itemStart; i < nodes.Count; ++i)
-      {
-        var child = nodes[i];
-
-        if (path.Count > depth)
-          path[depth] = i;
-        else
-          path.Add(i);
-
-        if (action(child))
-          return true;
-
-        if (traverseNodesFindPath(child.Children, action, path, depth + 1))
-          return true;
-
-        path.RemoveAt(path.Count - 1);
-      }
-      return false;
-    }
-
-    private static TreeViewItem FindTviFromObjectRecursive(ItemsControl ic, object o)
-    {
-      //Search for the object model in first level children (recursively)
-      TreeViewItem tvi = ic.ItemContainerGenerator.ContainerFromItem(o) as TreeViewItem;
-      if (tvi != null)
-      {
-        return tvi;
-      }
-      //Loop through user object models
-      foreach (object i in ic.Items)
-      {
-        //Get the TreeViewItem associated with the iterated object model
-        TreeViewItem tvi2 = ic.ItemContainerGenerator.ContainerFromItem(i) as TreeViewItem;
-
-        if (tvi2 != null)
-        {
-          tvi = FindTviFromObjectRecursive(tvi2, o);
-          if (tvi != null) return tvi;
-        }
-      }
-      return null;
-    }
-
-    private T FindVisualChild<T>(Visual visual) where T : Visual
-    {
-      for (int i = 0; i < VisualTreeHelper.GetChildrenCount(visual); i++)
-      {
-        Visual child = VisualTreeHelper.GetChild(visual, i) as Visual;
-        if (child != null)
-        {
-          T correctlyTyped = child as T;
-          if (correctlyTyped != null)
-          {
-            return correctlyTyped;
-          }
-
-          T descendent = FindVisualChild<T>(child);
-          if (descendent != null)
-          {
-            return descendent;
-          }
-        }
-      }
-      return null;
-    }
-
-    private void sheetFind_TextChanged(object sender, TextChangedEventArgs e)
-    {
-      var edit = sender as TextBox;
-      // Searching starts only at three characters, which avoids walking the whole tree on every
-      // early keystroke.
-      if (edit == null || edit.Text.Length < 3)
-        return;
-
-      var item = treeView.SelectedItem as SNode;
-
-      if (item != null)
-      {
-        var item2 = FindTviFromObjectRecursive(treeView, item);
-        if (item2 != null)
-          item2.IsSelected = false;
-      }
-
-      bool matchCase = false;
-      {
-        List<int> path = new List<int>();
-        if (traverseNodesFindPath(Nodes, (n) => (n.Text.IndexOf(edit.Text, matchCase ? StringComparison.CurrentCulture : StringComparison.OrdinalIgnoreCase) >= 0), path))
-        {
-          ItemsControl parentControl = treeView;
-          for (int i = 0; i < path.Count; ++i)
-          {
-            bool bWasManualScroll = false;
-
-            var indexPath = path[i];
-            var itemsPanel = FindVisualChild<MyVirtualizingStackPanel>(parentControl);
-            if (itemsPanel != null && indexPath >= 0 && indexPath < parentControl.Items.Count)
-            {
-              ItemsControl parentControlNext = null;
-              // Virtualized containers exist only after being scrolled into view, so the loop
-              // scrolls and pumps the dispatcher until the container at this index is generated.
-              while (parentControlNext == null)
-              {
-                bWasManualScroll = true;
-                itemsPanel.BringIntoView(indexPath);
-                Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background,
-                        (DispatcherOperationCallback)delegate (object unused)
-                        {
-                          parentControlNext = (ItemsControl)parentControl.ItemContainerGenerator.ContainerFromIndex(indexPath);
-                          return null;
-                        }, null);
-              }
-              parentControl = parentControlNext;
-            }
-            if (!bWasManualScroll || parentControl == null)
-              return;
-          }
-
-          if (parentControl is TreeViewItem)
-          {
-            ((TreeViewItem)parentControl).IsSelected = true;
-          }
-        }
-      }
-    }
-
-    private void tclashes_TextFilter_remove_Click(object sender, RoutedEventArgs e)
-    {
-
-    }
 
     internal struct SheetInfo : IEquatable<SheetInfo>
     {
@@ -1496,7 +1562,7 @@ namespace Evvirel
       internal static bool useDocName = true;
     }
 
-    private class UISheet : INotifyPropertyChanged
+    internal class UISheet : INotifyPropertyChanged
     {
       private static string categorySelected;
       private static string defaultFilePathCat;

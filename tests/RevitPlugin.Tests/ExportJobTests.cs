@@ -17,8 +17,12 @@ using Xunit;
 namespace RevitPlugin.Tests
 {
     /// <summary>A Revit session that has loaded the add-in (once per process, as the host does).</summary>
-    public class RevitSession
+    public class RevitSession : IDisposable
     {
+        /// <summary>Where the add-in records this program as a CAD the service may start (it adds it when missing).</summary>
+        const string CadKey = @"SOFTWARE\Daltalia LLC\Evvirel4\CADs\Revit 2020";
+        readonly bool hadCadKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CadKey) != null;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "revit-" + Path.GetRandomFileName());
         public readonly UIApplication Session = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
         public readonly UIControlledApplication Host;
         public readonly RevitToEvvirel Addin = new RevitToEvvirel();
@@ -27,16 +31,25 @@ namespace RevitPlugin.Tests
         {
             // No service runs here: the add-in's connection attempts fail at once.
             Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", "1");
+            ralveto.Utils.GlobalConfig.WorkingFolder = Folder;
             Host = new UIControlledApplication(Session);
             Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, Addin.OnStartup(Host));
+        }
+
+        public void Dispose()
+        {
+            Addin.OnShutdown(Host);
+            ralveto.Utils.LogHelper.CloseLog();
+            if (!hadCadKey)
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(CadKey, false);
+            Directory.Delete(Folder, true);
         }
     }
 
     /// <summary>The Revit add-in as the host loads it: its application starts, the Export button is pressed, the export request arrives from the ShareGUI.</summary>
     public class ExportJobTests : IClassFixture<RevitSession>, IDisposable
     {
-        readonly string savedFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
-        readonly string folder = Path.Combine(Path.GetTempPath(), "revit-" + Path.GetRandomFileName());
+        readonly string folder;
         readonly RevitSession revit;
         readonly RevitToEvvirel addin;
         readonly House house;
@@ -45,15 +58,14 @@ namespace RevitPlugin.Tests
         {
             this.revit = revit;
             addin = revit.Addin;
+            folder = Path.Combine(revit.Folder, Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
-            ralveto.Utils.GlobalConfig.WorkingFolder = folder;
             house = new House(revit.Session, folder);
         }
 
         public void Dispose()
         {
             house.Doc.Close(false);
-            ralveto.Utils.GlobalConfig.WorkingFolder = savedFolder;
         }
 
         /// <summary>The project and CAD document the ShareGUI makes before it asks the CAD app to export.</summary>
@@ -82,17 +94,24 @@ namespace RevitPlugin.Tests
             byte[] answer = null;
             var master = (AppCadMasterClient)ServiceClient.Singleton.appMaster;
             master.rpcExport(null, ExportArgs.SerializeToBytes(args), a => answer = a, new ralveto.ProgressAsync(null, false));
+            Pump();
+            Assert.NotNull(answer);
+            return ExportArgs.Deserialize(answer);
+        }
+
+        /// <summary>Runs what the add-in queued on Revit's dispatcher.</summary>
+        void Pump()
+        {
             var frame = new DispatcherFrame();
             addin.dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
             Dispatcher.PushFrame(frame);
-            Assert.NotNull(answer);
-            return ExportArgs.Deserialize(answer);
         }
 
         [Fact]
         public void ExportButton_ThenTheShareGuiRequest_WritesTheModelAsAProjectScene()
         {
             Assert.Equal(5, revit.Host.Panels.Values.Single().Items.Count);
+            Assert.StartsWith("revit_", Path.GetFileName(ralveto.Utils.LogHelper.LogFilePath));
             PressExport();
             Assert.Same(house.Session, addin.uiApp);
 
@@ -135,6 +154,75 @@ namespace RevitPlugin.Tests
                 Assert.Equal("Level 1", sheet.sheet.viewPorts.Single().viewRange.LevelCut.Name);
                 Assert.True(File.Exists(sheet.LocalPath));
             }
+        }
+
+        /// <summary>
+        /// The sheets window as the ShareGUI's rpcRequestSheets opens it (its screen does not run here,
+        /// its choice does): sheets grouped by a parameter, one group checked and its sheet set to go
+        /// out as an image; the choice, sent to the ShareGUI and back, exports that sheet alone.
+        /// </summary>
+        [Fact]
+        public void SheetsWindowChoice_GoesThroughTheShareGuiIntoTheExport()
+        {
+            house.Sheet.AddParameter(new Parameter("Discipline", StorageType.String, "Architecture"));
+            var upper = house.Doc.Add(new ViewSheet { Name = "First floor", SheetNumber = "A102" });
+            upper.AddParameter(new Parameter("Discipline", StorageType.String, "Structure"));
+            PressExport();
+            var p = ExportParams.Deserialize(new byte[0]);
+            p.sheets = true;
+
+            var sheets = new List<ViewSheet>();
+            Evvirel.Utils.getDocsSheets(house.Doc, sheets);
+            var choice = new SheetsChoice(sheets, house.Session.ActiveUIDocument, p);
+            choice.prepareSheetData(sheets, true);
+            choice.Async_CollectUISheets(choice.treeSelection).Wait();
+            Assert.Contains("Discipline", choice.selectableCategories);
+            choice.Nodes = new System.Collections.ObjectModel.ObservableCollection<SNode>();
+            Assert.Equal(false, choice.updateTree("Discipline"));
+            var structure = choice.Nodes.Single().Children.Single(n => n.Text == "Structure");
+            CheckBoxId.checkBoxId = "IsChecked";
+            structure.IsChecked = true;
+            CheckBoxId.checkBoxId = "IsVectorChecked";
+            structure.Children.Single().IsVectorChecked = false;
+            Assert.Null(choice.Nodes.Single().IsChecked);
+            choice.makeResult();
+            choice.makeResult2(p);
+
+            var back = ExportParams.Deserialize(ExportParams.SerializeToBytes(p));
+            Assert.Equal(new[] { upper.Id.IntegerValue }, back.int_sheets);
+            Assert.False(back.all_sheets);
+            Assert.Equal("Discipline", back.sheetGroup.name);
+            Assert.False(back.IsSheetSetUsed());
+            var args = PrepareExport("chosen", back);
+            var reply = RequestExport(args);
+            Assert.True(reply.res == 0, reply.error_message);
+            using (var project = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("chosen")))
+            {
+                project.Prj4_SelectRevisonById(args.project_revision_id);
+                Assert.Equal("A102", project.GetListSheets().Single().sheet.number);
+            }
+        }
+
+        /// <summary>An issue the viewer shows in Revit (rpcRequestMarker): its element is framed by the active 3D view's section box, the rest of the model made transparent.</summary>
+        [Fact]
+        public void IssueFromTheViewer_FramesItsElementInThe3DView()
+        {
+            PressExport();
+            var marker = new SMarker { guid = "issue", selections = new List<SMarker.Selection> { new SMarker.Selection { authoring_tool_id = house.Wall.Id.IntegerValue.ToString() } } };
+            var master = (AppCadMasterClient)ServiceClient.Singleton.appMaster;
+            byte[] answer = null;
+            master.rpcRequestMarker(null, SMarkerApi.SerializeToBytes(new SMarkerApi { code = SMarkerApi.Code.MarkerView, marker = marker, changed_fields = (int)SMarkerViewFlags.HIDE_SCENE }), a => answer = a);
+            Pump();
+
+            Assert.Equal(0, SMarkerApi.Deserialize(answer).result);
+            Assert.True(house.View.IsSectionBoxActive);
+            Assert.True(house.View.GetSectionBox().Max.IsAlmostEqualTo(new XYZ(10, 1, 8)));
+            Assert.Contains(house.View.GetFilters(), id => house.Doc.GetElement(id).Name.StartsWith("Evvirel"));
+
+            house.Doc.ActiveView = house.Sheet;
+            master.rpcRequestMarker(null, SMarkerApi.SerializeToBytes(new SMarkerApi { code = SMarkerApi.Code.MarkerView, marker = marker }), a => answer = a);
+            Pump();
+            Assert.Equal(-1, SMarkerApi.Deserialize(answer).result);
         }
 
         /// <summary>Reads the scene definition from the trailer of a .vimexp: header at the offset in the last 8 bytes, versions chunk, length-prefixed SceneDef.</summary>

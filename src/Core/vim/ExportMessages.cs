@@ -186,6 +186,7 @@ namespace vim
                 instance.string_sheets = new List<string>();
             if (instance.night_worksets == null)
                 instance.night_worksets = new List<ExportWorkset>();
+            instance.initSheetChoice();
             MessageReader.ReadFields(stream, bounded, limit, key =>
             {
                 switch (key.Field)

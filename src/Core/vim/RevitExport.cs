@@ -57,13 +57,13 @@ namespace vim
 
     public partial class VisGroup
     {
-        /// <summary>The sheet selection was made by sheet sets (the export dialog's sheet-set category).</summary>
-        public bool IsSheetSet;
+        /// <summary>The sheet selection was made by sheet sets (the sheets window's sheet-set category).</summary>
+        public bool IsSheetSet { get { return (flags & Flags.FLAG_SELECT_SHEET_SETS) != 0; } }
     }
 
     public partial class ExportParams
     {
-        /// <summary>The rest of the export dialog's sheet choice (fields 37-41; int_sheets is field 29): each chosen sheet's document (index in docs_sheets), the sheets exported as images and theirs, and the multithreaded export; sheetGroup is kept in memory only.</summary>
+        /// <summary>The rest of the sheets window's choice (fields 37-42; int_sheets is field 29): each chosen sheet's document (index in docs_sheets), the sheets exported as images and theirs, the multithreaded export, and the tree the sheets were chosen in (sheetGroup: by sheet set or by a parameter).</summary>
         public List<int> int_sheets_doc_id;
         public List<int> int_image_sheets;
         public List<int> int_image_doc_id;
@@ -108,6 +108,7 @@ namespace vim
                 case 39: (int_image_doc_id = int_image_doc_id ?? new List<int>()).Add((int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream)); return true;
                 case 40: (docs_sheets = docs_sheets ?? new List<string>()).Add(SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream)); return true;
                 case 41: multithreaded_export = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream); return true;
+                case 42: sheetGroup = VisGroup.DeserializeLengthDelimited(stream); return true;
             }
             return false;
         }
@@ -125,6 +126,21 @@ namespace vim
                 }
             vimexp.MessageWriter.WriteKey(stream, 41, SilentOrbit.ProtocolBuffers.Wire.Varint);
             SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, multithreaded_export);
+            if (sheetGroup != null)
+            {
+                vimexp.MessageWriter.WriteKey(stream, 42, SilentOrbit.ProtocolBuffers.Wire.LengthDelimited);
+                SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, VisGroup.SerializeToBytes(sheetGroup));
+            }
+        }
+
+        /// <summary>After reading, the sheet choice's lists are there (empty when not sent), as every repeated field of a message.</summary>
+        void initSheetChoice()
+        {
+            int_sheets = int_sheets ?? new List<int>();
+            int_sheets_doc_id = int_sheets_doc_id ?? new List<int>();
+            int_image_sheets = int_image_sheets ?? new List<int>();
+            int_image_doc_id = int_image_doc_id ?? new List<int>();
+            docs_sheets = docs_sheets ?? new List<string>();
         }
 
         static void WriteInts(System.IO.Stream stream, uint field, List<int> list)

@@ -32,10 +32,14 @@ namespace vim
             AllVisible = Visible | GroupVisible,
             /// <summary>001's IFC export: the scenes listed under a VISIBILITY_INVISIBLE_PROPETIES group are the only ones exported.</summary>
             WhiteList = 128,
+            /// <summary>The Revit sheets window's sheet tree (ExportParams.sheetGroup): a sheet taken into the export, one exported as an image, a choice made by sheet sets.</summary>
+            FLAG_HIDDEN = Hidden,
+            FLAG_RASTERIZED = 256,
+            FLAG_SELECT_SHEET_SETS = 512,
         }
 
         /// <summary>VISIBILITY_INVISIBLE_PROPETIES: a group listing scenes by unique id (001's IFC export filter).</summary>
-        public enum GroupType { None = 0, Root = 1, Scene = 2, Level = 3, Category = 4, Family = 5, Object = 6, VISIBILITY_INVISIBLE_PROPETIES = 7 }
+        public enum GroupType { None = 0, Root = 1, Scene = 2, Level = 3, Category = 4, Family = 5, Object = 6, VISIBILITY_INVISIBLE_PROPETIES = 7, GROUP_ROOT = Root, GROUP_SHEET = 8 }
 
         /// <summary>The state of the group; proto3_flags and proto3_type are what the message carries.</summary>
         public Flags flags { get { return proto3_flags; } set { proto3_flags = value; } }

@@ -52,6 +52,7 @@ namespace Evvirel
             Instance = this;
             dispatcher = Dispatcher.CurrentDispatcher;
             HostApp.set(HostApp.Runtime.REVIT, HostApp.Id.Revit, false);
+            Logging.InitializeTraceListener();
 
             application.CreateRibbonTab("Evvirel");
             RibbonPanel panel = application.CreateRibbonPanel("Evvirel", "Evvirel");
@@ -243,14 +244,30 @@ namespace Evvirel
                 ?? views.FirstOrDefault(v => v.CanBePrinted);
         }
 
-        /// <summary>The sheets chosen in the export dialog (ids or unique ids), or all of them.</summary>
+        /// <summary>
+        /// The sheets chosen in the sheets window (ids in their documents, or unique ids), or all of
+        /// them; those of linked models when the choice takes them.
+        /// </summary>
         static List<ViewSheet> SelectedSheets(Document doc, ExportParams p)
         {
-            var sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().ToList();
-            if (!p.sheets || p.all_sheets)
-                return p.sheets ? sheets : new List<ViewSheet>();
-            return sheets.Where(s => (p.int_sheets != null && p.int_sheets.Contains(s.Id.IntegerValue))
-                || (p.string_sheets != null && p.string_sheets.Contains(s.UniqueId))).ToList();
+            var sheets = new List<ViewSheet>();
+            if (!p.sheets)
+                return sheets;
+            Utils.getDocsSheets(doc, sheets, !p.sheets_from_linked_docs, (s, docName, percent) => !p.all_sheets && !IsChosen(p, s, docName));
+            return sheets;
+        }
+
+        static bool IsChosen(ExportParams p, ViewSheet sheet, string docName)
+        {
+            if (p.string_sheets != null && p.string_sheets.Contains(sheet.UniqueId))
+                return true;
+            for (int j = 0; p.int_sheets != null && j < p.int_sheets.Count; ++j)
+            {
+                int doc = p.int_sheets_doc_id != null && j < p.int_sheets_doc_id.Count ? p.int_sheets_doc_id[j] : -1;
+                if (p.int_sheets[j] == sheet.Id.IntegerValue && (doc < 0 || p.docs_sheets == null || doc >= p.docs_sheets.Count || p.docs_sheets[doc] == docName))
+                    return true;
+            }
+            return false;
         }
 
         /// <summary>The 3D views the export may use and the user worksets (for the night export's options).</summary>
@@ -294,17 +311,25 @@ namespace Evvirel
             answer(CadMergeData.SerializeToBytes(merge));
         }
 
-        /// <summary>The sheet choice of the export dialog: every printable sheet of the model (no sheets window runs here).</summary>
+        /// <summary>The sheets window: the sheets of the model and its links; the user's choice goes back in the export's parameters.</summary>
         public void OnSheets(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             var args = ExportSheetsDialog.Deserialize(data);
-            var p = args.export_params ?? new ExportParams();
+            var p = args.export_params ?? ExportParams.Deserialize(new byte[0]);
             var doc = ActiveDocument;
-            var sheets = doc == null ? new List<ViewSheet>() : new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Where(s => s.CanBePrinted).ToList();
-            p.int_sheets = sheets.Select(s => s.Id.IntegerValue).ToList();
-            p.string_sheets = sheets.Select(s => s.UniqueId).ToList();
-            p.all_sheets = sheets.Count > 0;
-            answer(ExportSheetsDialog.SerializeToBytes(new ExportSheetsDialog { export_params = p, is_cancel = sheets.Count == 0 }));
+            if (doc == null)
+            {
+                answer(ExportSheetsDialog.SerializeToBytes(new ExportSheetsDialog { export_params = p, is_cancel = true }));
+                return;
+            }
+            var sheets = new List<ViewSheet>();
+            Utils.getDocsSheets(doc, sheets);
+            var window = new SheetsWindow(sheets, uiApp.ActiveUIDocument, p);
+            window.sing0.updateProperties(args.is_online, args.avatarUrl);
+            bool? ok = window.ShowDialog();
+            if (window.CaughtException == null)
+                window.makeResult2(p);
+            answer(ExportSheetsDialog.SerializeToBytes(new ExportSheetsDialog { export_params = p, is_cancel = ok != true || window.CaughtException != null, is_prev = window.prev }));
         }
 
         /// <summary>An issue the viewer shows in Revit: its camera, section box, phase and element filters on the active 3D view.</summary>
