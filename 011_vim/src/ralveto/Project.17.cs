@@ -91,6 +91,7 @@ namespace ralveto {
       thumb = Preview,
       // The viewer's names: a sheet's file, and the large and small pictures of an image.
       SHEET = Sheet, FULLVIEW = Sheet, ST_EDITED_FILE = Sheet, REQ_SHEET_FILE = Sheet, FullscreenResolution = Image, ThumbnailResolution = Preview,
+      ORIGINAL = Sheet, // 025's name: the sheet's own file
 
       NumElems = 5,
     }
@@ -123,6 +124,7 @@ namespace ralveto {
       Sheets = 6,
       Views  = 7,
       Sheet = Sheets, kSheet = Sheets, kTrack = Track, kTrackSound = Sound, Viewpoint = Views, kViewpoint = Views,
+      sheet = Sheets, viewpoint = Views, // 025's names
     }
 
     /// Вернуть путь к файлу, соответствующий данной точке обзора

@@ -25,6 +25,8 @@ public class HostApp
         Win = Unity, Standalone = Unity, Editor = Unity, REVIT = 0x40, BIM360 = 0x80,
         // the viewer's names (Platform): macOS desktop, iPad/iPhone, Linux, and other (Windows) Unity builds
         Desktop = Mac, Apple = IPad, Apple_TV = Linux, Undefined = Unity,
+        // 025's name: a Windows process embedded in a native host (the Belbevik bridge)
+        Embedded = PC,
     };
 
     public enum Id
@@ -56,7 +58,8 @@ public class HostApp
         A360, IssueTrackerStandAlone, IssueTrackerAutoCAD, IssueTrackerNavisworks, IssueTrackerRevit, // 029's products
         // 005's names: hosts that only 005 names, and the same hosts under other names
         ProcessingFramework, Unreal, Python, CMD, CLI, Shotgrid, Tremble, Subworks, OpenProject, ProjectWise, SolidWorks, BIM360, Civil3D, Max,
-        AutoCAD = Autocad, RevitPlugin = Revit, Navis = Navisworks, navisworks = Navisworks, NavisAged = Navisworks, NiaviworksLite = Navisworks, MicroStation = Bentley, Invalid = Unknown, Other = Unknown
+        AutoCAD = Autocad, RevitPlugin = Revit, Navis = Navisworks, navisworks = Navisworks, NavisAged = Navisworks, NiaviworksLite = Navisworks, MicroStation = Bentley, Invalid = Unknown, Other = Unknown,
+        Vim = Editor // 025's name: the editor's saver
     };
 
     /// <summary>

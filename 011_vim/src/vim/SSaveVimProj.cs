@@ -13,7 +13,9 @@ namespace vim
       UnknownError = 3,
       DeserializeError = 4,
       Cancelled = 5,
-      Skip = 6
+      Skip = 6,
+      // 025's names (Belbevik's pipe)
+      UserCanceled = Cancelled, DataError = UnknownError, ParseError = DeserializeError
     }
 
     public enum Code
@@ -27,7 +29,10 @@ namespace vim
       OpenProject = 6,
       Progress = 7,
       DoEdit = 8,
-      AnswerRequest = 9
+      AnswerRequest = 9,
+      // 025's names (Belbevik's pipe); the host's quit and its open of a .vim file
+      SAVE_PROJECT_INFO = Save, SPLIT_VIMED = SplitVimed, EXPORT_PROJECT = DoImport, OPEN_PROJECT = OpenProject, SEND_PROGRESS = Progress, EDIT_PROJECT = DoEdit,
+      QUIT = 10, OPEN_PROJECT_FROM_VIM = 11
     }
 
     /// <summary>

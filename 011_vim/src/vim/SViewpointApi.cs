@@ -384,7 +384,10 @@ namespace vim
 /// The numeric values are the wire values and must stay fixed. The value 3 is not used.
 /// </summary>
 public enum Code
-{GetLoaded=0, GetAllLoaded=1, SyncList=2, Add=4, Change=5, Delete=6, OnAdded=7, OnDeleted=8, OnChanged=9, SetHomeViewpoint=10, GetHomeViewpoint=11, OnChangeHomeViewpoint=12, DeleteBatch=13, SyncSheets=14, GetSheetsDesc=15, SetSheetsDesc=16, SyncSheetsOverwriteLocal=17, OnCacheChanged=18, EditBatch=19, AddBatch=20, }
+{GetLoaded=0, GetAllLoaded=1, SyncList=2, Add=4, Change=5, Delete=6, OnAdded=7, OnDeleted=8, OnChanged=9, SetHomeViewpoint=10, GetHomeViewpoint=11, OnChangeHomeViewpoint=12, DeleteBatch=13, SyncSheets=14, GetSheetsDesc=15, SetSheetsDesc=16, SyncSheetsOverwriteLocal=17, OnCacheChanged=18, EditBatch=19, AddBatch=20,
+// 025's names (Belbevik's pipe)
+ADD=Add, ADD_LIST=AddBatch, DELETE=Delete, DELETE_LIST=DeleteBatch, CHANGE=Change, CHANGED_LIST=EditBatch, HOME_VIEWPOINT=SetHomeViewpoint, GET_ALL=GetAllLoaded, SYNC=SyncList, SYNC_SHEETS=SyncSheets, RESYNC_SHEETS=SyncSheetsOverwriteLocal, GET_SHEETS=GetSheetsDesc, SET_SHEETS_ADD_INFO=SetSheetsDesc,
+ADDED=OnAdded, DELETED=OnDeleted, CHANGED=OnChanged, HOME_VIEWPOINT_CHANDED=OnChangeHomeViewpoint, CACHE_CHANGED=OnCacheChanged, }
 
     }
 }

@@ -31,6 +31,8 @@ namespace DorviLin
         AutoCAD = Autocad, MicroStation = Bentley, Navis = Navisworks, NavisAgedTimestamp = Navisworks, NavisworksPlugIn = Navisworks, NavisworksViewer = Navisworks, NavisworksWebExport = Navisworks,
         CADPlugIn = 21, CLI = 22, CMD = 23, Calc = 24, Expert = 25, OpenProject = 26, PlantPersonal = 27, Positioning = 28, Processing = 29, ProjectWise = 30, Python = 31, Schedule = 32,
         Shotgrid = 33, SoftPM = 34, Subworks = 35, SyncHost = 36, Task = 37, Tremble = 38, Unreal = 39, appClassicEditor = 40, appClassicEditorLocalServer = 41, appSnapshotModelCompare = 42, Editor3D = 46, Editor360 = 47, Editorphoto360 = 48,
-        dRofus = 43, BIM360 = 44, Civil3D = 45
+        dRofus = 43, BIM360 = 44, Civil3D = 45,
+        // 025's name: the editor companion (Belbevik's EditorMaster)
+        WEB = Editor
     }
 }

@@ -20,6 +20,7 @@ using vim;
 using ralveto;
 using static ralveto.Utils;
 using amazon.lib;
+using amazon.lib.Notifier;
 
 namespace Belbevik
 {
@@ -165,6 +166,8 @@ namespace Belbevik
 			{
 				JsonData js_data = new JsonData();
 				js_data["working_folder"] = ralveto.Utils.GlobalConfig.WorkingFolder;
+				// The local file server (started on the first call) and its port.
+				js_data["http_port"] = Belbevik.HTTP.Server.Begin();
 				Post(LighterID.CFlag, js_data);
 			}
 
@@ -204,7 +207,7 @@ namespace Belbevik
 					// res takes the ticket's result, so a failed ticket shows up in the final
 					// reply of commands that do not overwrite res.
 					ResultInfo re = default(ResultInfo);
-					ticket = RevisionControl.CreateTicket(msg, email, region, ref re, true);
+					ticket = RevisionControl.CreateTicket(msg, email, region, out re, true);
 					res = re.res;
 				}
 			}
@@ -228,7 +231,7 @@ namespace Belbevik
 						string msgId;
 						args.TryGetValue("userId", out msgId);
 
-						ResultInfo res1 = amazon.lib.Web.GetAvatar(out string avatarUrl, msgId);
+						ResultInfo res1 = amazon.lib.Web.GetAvatar(out string avatarUrl, out string avatarUserId);
 
 						res = res1.res;
 
@@ -640,7 +643,7 @@ namespace Belbevik
 			if (thr == null && code != LighterID.Unknown)
 			{
 				ret["result"] = (int)res;
-				ret["userMessage"] = resInfo.UserInfo;
+				ret["userMessage"] = resInfo.user_info;
 				ret["belbevik_id"] = (int)id;
 				if (isSend)
 				{
@@ -804,7 +807,7 @@ namespace Belbevik
 											vim.SViewPoint vsp = vp.sViewPoint;
 											if (vsp != null)
 											{
-												if (vsp.viewType == SViewPoint.ViewType.Viewpoint)
+												if (vsp.viewType == SViewPoint.ViewType.ThreeD)
 													Out.views.Add(vsp);
 											}
 											else
@@ -987,21 +990,21 @@ namespace Belbevik
 											string file_path = Path.Combine(curProject.CurrentBranchFolderPath(), kv.Key);
 											if (File.Exists(file_path))
 											{
-												List<vim.ItemLocation> list = new List<vim.ItemLocation>();
+												List<vim.ItemLocation> locations = new List<vim.ItemLocation>();
 												foreach (ralveto.Project.Sheet s in kv.Value)
 												{
 													int bodyIndex = ((ralveto.Project.Document)s).Body.GetIndexBySubtype(ralveto.Project.ContentSubtype.ORIGINAL);
 													vim.ItemLocation loc = ((ralveto.Project.Document)s).Body.GetLocation(bodyIndex);
-													list.Add(loc);
+													locations.Add(loc);
 												}
-												ralveto.Utils.UpdateItemLocations(list, kv.Key, curProject.CurrentBranchFolderPath());
+												ralveto.Utils.UpdateItemLocations(locations, kv.Key, curProject.CurrentBranchFolderPath());
 												// The list order matches kv.Value, so the updated
 												// locations are written back by index.
 												for (int i = 0; i < kv.Value.Count; ++i)
 												{
 													ralveto.Project.Sheet s = kv.Value[i];
 													int bodyIndex = ((ralveto.Project.Document)s).Body.GetIndexBySubtype(ralveto.Project.ContentSubtype.ORIGINAL);
-													vim.ItemLocation loc = list[i];
+													vim.ItemLocation loc = locations[i];
 													((ralveto.Project.Document)s).Body.UpdateLocation(bodyIndex, loc);
 
 												}
@@ -1252,7 +1255,7 @@ namespace Belbevik
 					float value = prs.Get(out string msg);
 
 					ScoreCounter.ScoreInfo si = new ScoreCounter.ScoreInfo { operation = SyncOperation.Import_project };
-					int op = prs.GetOperation(ref si.transferredBytes, ref si.totalBytes);
+					int op = prs.GetOperation(out si.transferredBytes, out si.totalBytes);
 					postProgressEvent(value * 100.0f, msg, type: 3, si);
 
 					if (_progress != null)
@@ -1265,7 +1268,7 @@ namespace Belbevik
 				// A pending edit request switches opening into merge mode.
 				bool isMerge = _doEditAnswer != null;
 
-				ResultInfo re = amazon.lib.Utils.OpenProject4(pathInfo, ref projectDef, ref project, progress, vIn.export_args?.scene_merge_params, isMerge);
+				ResultInfo re = amazon.lib.Utils.OpenProject4(pathInfo, out projectDef, ref project, progress, vIn.export_args?.scene_merge_params, isMerge);
 				curProject = project;
 
 				Log.Write("thread '{0}' completed, {1}", vIn.code, re);
@@ -1277,7 +1280,7 @@ namespace Belbevik
 							SSaveVimProj.ResultCode.DataError,
 					res2 = (int)re.res,
 					code = vIn.code,
-					ErrorMessage = re.UserInfo
+					ErrorMessage = re.user_info
 				});
 			}
 		}

@@ -3,9 +3,10 @@ using amazon.lib.Notifier;
 using System;
 using System.Windows.Threading;
 using vim;
-using vim.MarkerAPI;
-using vim.MiscFilesAPI;
+using MarkerAPI = vim.MarkerAPI;
+using MiscFilesAPI = vim.MiscFilesAPI;
 using ralveto;
+using Web = amazon.lib.Web;
 
 namespace BelbevikGUI
 {
@@ -68,8 +69,8 @@ namespace BelbevikGUI
                 MainThreadActions.Add(() =>
                 {
                     msg += Log.FullLog(0 /* form beginning */);
-                    ralveto.Utils.SystemInfo systemInfo;
-                    string hardware_id = ralveto.Utils.GlobalConfig.GetDeviceId(out systemInfo);
+                    ralveto.Utils.SystemInfo systemInfo = null;
+                    string hardware_id = ralveto.Utils.GlobalConfig.GetDeviceId(ref systemInfo);
                     ExceptionSubmit.Send(
                         "EvvirelMarkers " + TargetApp + " UnhandledException",
                         msg,

@@ -95,7 +95,7 @@ namespace DorviLin
             }), (res, _data) =>
             {
                 SLog.Write("CmdRequestLowDiskSpace end, res=[{0}]", res);
-                if (res == RPC.Result.Success && _data != null)
+                if (res == RPC.Result.Ok && _data != null)
                 {
                     var resArg = MsgArg.Deserialize(_data);
                     cancel = resArg.asBool.val;

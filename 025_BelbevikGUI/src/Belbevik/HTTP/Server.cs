@@ -53,7 +53,8 @@ namespace Belbevik.HTTP
 
 		public override void OnResponse(ref RequestStruct rq, ref ResponseStruct rp)
 		{
-            string url = rq.URL.Replace("/", "\\");
+            // Paths take this system's separator (on Windows the leading one, before the drive, goes).
+            string url = rq.URL.Replace('/', Path.DirectorySeparatorChar);
 			if (url.StartsWith("\\"))
 			{
 				url = url.Substring(1);
@@ -63,7 +64,7 @@ namespace Belbevik.HTTP
 			if (!Path.IsPathRooted(url) && rq.Headers.ContainsKey("Referer"))
 			{
 				Uri u = new Uri(rq.Headers["Referer"] as string);
-				string path = u.AbsolutePath.Replace("/", "\\");
+				string path = Uri.UnescapeDataString(u.AbsolutePath).Replace('/', Path.DirectorySeparatorChar);
 				if (path.StartsWith("\\"))
 				{
 					path = path.Substring(1);

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace ralveto
+{
+    // ralveto.Utils members that Belbevik (025) uses.
+    public static partial class Utils
+    {
+        /// <summary>
+        /// Sets each location (a new one where null) to the file folder/fileName that they all
+        /// share, as UpdateItemLocation does for one.
+        /// </summary>
+        public static void UpdateItemLocations(List<vim.ItemLocation> locations, string fileName, string folder)
+        {
+            for (int i = 0; i < locations.Count; ++i)
+                locations[i] = UpdateItemLocation(locations[i], fileName, folder, false);
+        }
+    }
+}
