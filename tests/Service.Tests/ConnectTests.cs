@@ -72,11 +72,15 @@ namespace Service.Tests
             AppMirrorClient viewer;
             var process = service.StartApp(AppType.Viewer, out viewer);
             // The app holds no lock and waits for one held here: its answer never comes.
-            var held = service.Me.appShare.rpc.requestLock("rpcLockHostProject", new MsgArg { asString = "/tmp/drop" }.SerializeToBytes(), res => { });
+            var locked = new System.Threading.ManualResetEvent(false);
+            var asked = new System.Threading.ManualResetEvent(false);
+            var held = service.Me.appShare.rpc.requestLock("rpcLockHostProject", new MsgArg { asString = "/tmp/drop" }.SerializeToBytes(),
+                (p, peer) => { }, p => locked.Set(), (p, peer) => { if (peer == viewer.PeerID) asked.Set(); }, res => { });
+            Assert.True(locked.WaitOne(ServiceFixture.Wait));
             var pending = new System.Threading.ManualResetEvent(false);
             RPC.Result result = RPC.Result.Ok;
             viewer.rpc.request("rpcRequestLock", new MsgArg { asString = "/tmp/drop" }.SerializeToBytes(), (r, data) => { result = r; pending.Set(); });
-            System.Threading.Thread.Sleep(300);
+            Assert.True(asked.WaitOne(ServiceFixture.Wait));
             process.Kill();
             Assert.True(pending.WaitOne(ServiceFixture.Wait));
             Assert.Equal(RPC.Result.Disconnected, result);

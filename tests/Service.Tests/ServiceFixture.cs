@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DorviLin;
 using Xunit;
@@ -26,14 +27,21 @@ namespace Service.Tests
 
         public ServiceFixture()
         {
+            // Mono keeps the current user's registry in $HOME/.mono/registry, which every process of the
+            // user shares (other runs of these tests too): the paths the tests set there are this run's own.
+            var userStore = typeof(Microsoft.Win32.RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic);
+            if (userStore != null)
+                userStore.SetValue(null, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Program), "registry"));
+            cloud = new CloudServer.Server(cloudDir);
+            cloud.AddUser(Email, Password);
+            cloud.Start();
+            // The apps' setting, which this process and the apps it starts read.
+            Environment.SetEnvironmentVariable("EVVIREL_CLOUD_URL", cloud.Url);
+
             // As the App starts: the service's identity, a working folder of its own.
             vim.HostApp.set(vim.HostApp.Runtime.PC, vim.HostApp.Id.DorviLin, false);
             ralveto.Utils.GlobalConfig.WorkingFolder = System.IO.Path.Combine(cloudDir, "work");
             amazon.lib.RevisionControl.cloudProjectsPath = ralveto.Utils.GlobalConfig.WorkingFolder;
-            cloud = new CloudServer.Server(cloudDir);
-            cloud.AddUser(Email, Password);
-            cloud.Start();
-            amazon.lib.Web.EvvirelDomain = cloud.Url;
 
             // A port below the system's ephemeral range, which other tests take their "free ports" from.
             var random = new Random();
@@ -68,7 +76,11 @@ namespace Service.Tests
         /// <summary>Starts Program as another app of the given type and waits until it has joined.</summary>
         public Process StartApp(AppType type, out AppMirrorClient mirror)
         {
-            int[] before = Apps(type).Select(a => a.PeerID).ToArray();
+            // The app is the next of its type to join (a peer id may be the one of an app that is still leaving).
+            var joined = new System.Collections.Concurrent.BlockingCollection<AppMirrorClient>();
+            Action<AppClient> onJoin = app => { if (app is AppMirrorClient && app.config.type == type) joined.Add((AppMirrorClient)app); };
+            lock (ServiceClient.Singleton)
+                Me.ActionOnConnected += onJoin;
             var output = new System.Text.StringBuilder();
             var process = new Process { StartInfo = new ProcessStartInfo("mono", "\"" + Program + "\" " + type) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
             DataReceivedEventHandler log = (sender, e) => { lock (output) output.AppendLine(e.Data); };
@@ -77,17 +89,14 @@ namespace Service.Tests
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            try
-            {
-                mirror = WaitFor(() => Apps(type).FirstOrDefault(a => !before.Contains(a.PeerID)));
-            }
-            catch (TimeoutException)
-            {
+            bool ok = joined.TryTake(out mirror, Wait);
+            lock (ServiceClient.Singleton)
+                Me.ActionOnConnected -= onJoin;
+            if (!ok)
                 lock (output)
                     throw new TimeoutException(type + " did not join" + (process.HasExited ? " (exit " + process.ExitCode + ")" : "") + " port " + Router.Port + " peers "
                         + string.Join(",", ServiceServer.Singleton.router.peers.Where(p => p != null).Select(p => p.ID + ":" + (p.app == null ? "-" : p.app.config.type.ToString())))
-                        + " mine " + string.Join(",", Apps(type).Select(a => a.PeerID)) + ":\n" + output);
-            }
+                        + ":\n" + output);
             return process;
         }
 

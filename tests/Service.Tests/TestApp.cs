@@ -41,10 +41,10 @@ namespace Service.Tests
             answer(UpdaterArgs.SerializeToBytes(new UpdaterArgs { result = 0 }));
         }
 
-        /// <summary>As the ShareGUI's import scheduler: the next run is in a second.</summary>
+        /// <summary>As the ShareGUI's import scheduler: the next run is in two seconds.</summary>
         public void rpcRequestImportShedule(AppCommon from, byte[] data, Action<byte[]> answer)
         {
-            answer(MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64 { val = (ulong)DateTime.Now.AddSeconds(1).Ticks } }));
+            answer(MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64 { val = (ulong)DateTime.Now.AddSeconds(2).Ticks } }));
         }
 
         MsgOnline lastOnline = new MsgOnline();
