@@ -148,6 +148,12 @@ namespace Autodesk.Revit.ApplicationServices
             var open = documents.FirstOrDefault(d => string.Equals(d.PathName, p, StringComparison.OrdinalIgnoreCase));
             if (open == null)
                 throw new Exceptions.FileNotFoundException("No model at " + p);
+            // A workshared model opens with the user worksets the options name to open (only those), else
+            // all but those they close (none when they close all; as last viewed when they say so).
+            var ws = options?.GetOpenWorksetsConfiguration();
+            if (open.IsWorkshared && ws != null && (ws.opened.Count > 0 || ws.Option != WorksetConfigurationOption.OpenLastViewed))
+                foreach (var w in open.WorksetTable.worksets.Where(w => w.Kind == WorksetKind.UserWorkset))
+                    w.IsOpen = ws.opened.Count > 0 ? ws.opened.Contains(w.Id) : ws.Option == WorksetConfigurationOption.OpenAllWorksets && !ws.closed.Contains(w.Id);
             return open;
         }
         public Document OpenDocumentFile(string path) => OpenDocumentFile(new ModelPath(path), new OpenOptions());

@@ -45,7 +45,8 @@ namespace Autodesk.Revit.DB
             var view = doc.GetElement(viewId) as View;
             items = doc.AllElements.Where(e => !(e is ElementType) && !(e is View) && e.Category != null
                 && (!e.ViewSpecific || e.OwnerViewId == viewId)
-                && (view == null || !view.HiddenElements.Contains(e.Id.IntegerValue)));
+                && (view == null || !view.HiddenElements.Contains(e.Id.IntegerValue))
+                && (e.WorksetId == null || doc.WorksetTable.GetWorkset(e.WorksetId)?.IsOpen != false));
         }
 
         public FilteredElementCollector(Document doc, ICollection<ElementId> ids)

@@ -203,6 +203,49 @@ namespace RevitPlugin.Tests
             }
         }
 
+        /// <summary>
+        /// A night export (asked by the ShareGUI's schedule) of a workshared model opens it with the
+        /// worksets the night options chose among those the add-in listed, exports what they hold, and
+        /// gives back what it borrowed from the central model.
+        /// </summary>
+        [Fact]
+        public void NightExport_OpensTheChosenWorksetsAndRelinquishes()
+        {
+            house.Doc.IsWorkshared = true;
+            var walls = house.Doc.WorksetTable.Add("Walls");
+            var lights = house.Doc.WorksetTable.Add("Lights");
+            house.Wall.WorksetId = walls.Id;
+            new FilteredElementCollector(house.Doc).OfClass(typeof(FamilyInstance)).First().WorksetId = lights.Id;
+            string message = null;
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, new NightCommand().Execute(new ExternalCommandData(house.Session), ref message, new ElementSet()));
+            byte[] views = null;
+            addin.OnGetViews(null, null, a => views = a);
+            var options = ExportNightViewsAndWorksets.Deserialize(views);
+
+            var args = PrepareExport("night", new ExportParams { model3d = true, positioning = PositioningType.PROJECT_BASE, view_uuid = options.current_view.uuid,
+                night_worksets = options.worksets.Where(w => w.name == "Walls").ToList(), night_sync_with_central_relinquish = true });
+            args.is_night = true;
+            var reply = RequestExport(args);
+
+            Assert.True(reply.res == 0, reply.error_message);
+            Assert.False(lights.IsOpen, amazon.lib.Log.FullLog(0));
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("night")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                Assert.Equal(1u, back.Prj4_GetCads().Single(c => c.id == args.document_cad_id).link.root.stats.objects);
+            }
+            Assert.Contains("Document Relinquish: " + house.Doc.PathName, amazon.lib.Log.FullLog(0));
+        }
+
+        /// <summary>An export into a project that is not on this computer ends with an error answer.</summary>
+        [Fact]
+        public void ExportIntoAMissingProject_AnswersAnError()
+        {
+            PressExport();
+            var reply = RequestExport(new ExportArgs { project_folder_name = "missing", export_params = new ExportParams { model3d = true } });
+            Assert.NotEqual(0, reply.res);
+        }
+
         /// <summary>An issue the viewer shows in Revit (rpcRequestMarker): its element is framed by the active 3D view's section box, the rest of the model made transparent.</summary>
         [Fact]
         public void IssueFromTheViewer_FramesItsElementInThe3DView()

@@ -175,6 +175,8 @@ namespace Evvirel
                 return new ResultInfo(amazon.lib.Result.NotFound, "No model is open");
             ExportParams p = args.export_params ?? new ExportParams { model3d = true };
             Utils.UIApp = uiApp;
+            if (args.is_night && doc.IsWorkshared)
+                doc = OpenForNight(doc, p);
             Utils.UIDoc = uiApp.ActiveUIDocument;
             Utils.ClearDocNameCache();
 
@@ -231,7 +233,27 @@ namespace Evvirel
             }
 
             var closed = InitialProject.Close(cancel, p.model3d);
+            if (args.is_night && p.night_sync_with_central_relinquish)
+                Utils.RelinqishAllWorkSharedDocuments();
             return result.IsSucceeded ? closed : result;
+        }
+
+        /// <summary>
+        /// A night export of a workshared model opens it again as the night options ask: with the
+        /// worksets chosen (ids as OnGetViews lists them) and the latest of the central model.
+        /// </summary>
+        Document OpenForNight(Document doc, ExportParams p)
+        {
+            var env = new ExportNightEnv
+            {
+                path = doc.PathName,
+                view_uuid = p.view_uuid,
+                worksetUUIDs = (p.night_worksets ?? new List<ExportWorkset>()).Select(w => w.uuid).ToList(),
+                suppress_popups = p.night_suppress_all_popups,
+                sync_with_central_relinquish = p.night_sync_with_central_relinquish,
+            };
+            var opened = SheetUtils.OpenAndActivate(env, uiApp);
+            return opened != null ? opened.Document : doc;
         }
 
         /// <summary>The 3D view the export asks for (by unique id, then name), else the active one, else the first printable 3D view.</summary>
@@ -283,7 +305,7 @@ namespace Evvirel
                     info.current_view = new ExportWorkset { name = active.Name, uuid = active.UniqueId };
                 if (doc.IsWorkshared)
                     foreach (Workset w in new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset))
-                        info.worksets.Add(new ExportWorkset { name = w.Name, uuid = w.UniqueId.ToString() });
+                        info.worksets.Add(new ExportWorkset { name = w.Name, uuid = w.Id.IntegerValue.ToString() });
             }
             answer(info.SerializeToBytes());
         }
