@@ -64,9 +64,14 @@ namespace Autodesk.Revit.UI
         /// <summary>Makes a loaded document the active one (as the host does when a model is opened).</summary>
         public UIDocument Activate(Document doc)
         {
+            var previous = ActiveUIDocument?.Document.ActiveView;
             ActiveUIDocument = new UIDocument(doc);
+            ViewActivated?.Invoke(this, new Events.ViewActivatedEventArgs(doc, doc.ActiveView, previous));
             return ActiveUIDocument;
         }
+
+        /// <summary>A view of a document became the active one (a model opened or switched to).</summary>
+        public event EventHandler<Events.ViewActivatedEventArgs> ViewActivated;
 
         public UIDocument OpenAndActivateDocument(string path) => OpenAndActivateDocument(ModelPathUtils.ConvertUserVisiblePathToModelPath(path), new OpenOptions(), false);
 
@@ -148,6 +153,8 @@ namespace Autodesk.Revit.UI
         public List<string> Tabs { get; } = new List<string>();
         public ApplicationServices.ControlledApplication ControlledApplication => new ApplicationServices.ControlledApplication(Session.Application);
 
+        public event EventHandler<Events.ViewActivatedEventArgs> ViewActivated { add { Session.ViewActivated += value; } remove { Session.ViewActivated -= value; } }
+
         public void CreateRibbonTab(string name) { if (!Tabs.Contains(name)) Tabs.Add(name); }
         public RibbonPanel CreateRibbonPanel(string tab, string name) => Panels[tab + "/" + name] = new RibbonPanel(name);
         public RibbonPanel CreateRibbonPanel(string name) => Panels[name] = new RibbonPanel(name);
@@ -207,5 +214,16 @@ namespace Autodesk.Revit.ApplicationServices
         internal ControlledApplication(Application app) { this.app = app; }
         public string VersionName => app.VersionName;
         public string VersionNumber => app.VersionNumber;
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class ViewActivatedEventArgs : EventArgs
+    {
+        public ViewActivatedEventArgs(Document document, View current, View previous) { Document = document; CurrentActiveView = current; PreviousActiveView = previous; }
+        public Document Document { get; }
+        public View CurrentActiveView { get; }
+        public View PreviousActiveView { get; }
     }
 }

@@ -204,13 +204,15 @@ namespace RevitPlugin.Tests
         }
 
         /// <summary>
-        /// A night export (asked by the ShareGUI's schedule) of a workshared model opens it with the
+        /// A night export (asked by the ShareGUI's schedule once the model it names is the one open
+        /// here, which the add-in tells on each view activated) of a workshared model opens it with the
         /// worksets the night options chose among those the add-in listed, exports what they hold, and
         /// gives back what it borrowed from the central model.
         /// </summary>
         [Fact]
         public void NightExport_OpensTheChosenWorksetsAndRelinquishes()
         {
+            Assert.Equal(house.Doc.PathName, ((AppCadMasterClient)ServiceClient.Singleton.appMaster).documentActive);
             house.Doc.IsWorkshared = true;
             var walls = house.Doc.WorksetTable.Add("Walls");
             var lights = house.Doc.WorksetTable.Add("Lights");

@@ -64,6 +64,8 @@ namespace Evvirel
             ServiceClient.Singleton.Init(appMaster);
             DorviLin.MarkersApp.Instance = this;
             ServiceClient.Singleton.Begin(30, false);
+            // The other apps follow the model open here (a night export waits for its model to be the active one).
+            application.ViewActivated += (s, e) => PostActiveDocument(e.Document);
             return Result.Succeeded;
         }
 
@@ -78,9 +80,9 @@ namespace Evvirel
         Document ActiveDocument => uiApp?.ActiveUIDocument?.Document;
 
         /// <summary>Tells the other apps which model is open here (the ShareGUI offers it for export).</summary>
-        void PostActiveDocument()
+        void PostActiveDocument(Document doc = null)
         {
-            var doc = ActiveDocument;
+            doc = doc ?? ActiveDocument;
             if (doc != null)
                 appMaster?.PostAsBroadcast(new SMarkerApi { code = SMarkerApi.Code.CD_ACTIVE_FILE, file_name = doc.PathName, model_name = doc.Title });
         }
