@@ -159,8 +159,13 @@ namespace Evvirel
 
             exportProgress = new ProgressBar(this, answer, progress);
             ResultInfo result;
+            // A night export deletes what fails a transaction (Utils.OnFailuresProcessing) and, if its
+            // options say so, answers the host's dialogs by itself (HookManager).
+            Utils.IsNightExport = args.is_night;
+            HookManager.m_force_suppress_enabled = args.export_params != null && args.export_params.night_suppress_all_popups;
             try
             {
+                Utils.Hook_Wnd = new HookManager();
                 result = Export(args, ActiveDocument);
             }
             catch (Exception ex)
@@ -168,6 +173,8 @@ namespace Evvirel
                 Log.WriteError("OnExport", ex);
                 result = ResultInfo.FromException(ex, "Export");
             }
+            Utils.Hook_Wnd?.UnHook();
+            Utils.IsNightExport = false;
             exportProgress.End(result, "Revit");
         }
 
