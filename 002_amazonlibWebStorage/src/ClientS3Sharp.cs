@@ -420,11 +420,11 @@ namespace amazon.lib.WebStorage
 			{
 				this.ui = ui;
 				func = threadedUploadFile;
-				// The delegate is started before the wrapper is added to listWriteTasks, so
-				// InnerAsyncResult is already set whenever FromInnerAsyncResult finds this entry.
-				asyncResult = func.BeginInvoke(ui, callback, state);
+				// The delegate is started and the wrapper added under the list's lock, so a
+				// completion callback's FromInnerAsyncResult waits until it finds this entry.
 				lock (ui.THIS.listWriteTasksLockObj)
 				{
+					asyncResult = func.BeginInvoke(ui, callback, state);
 					ui.THIS.listWriteTasks.Add(this);
 				}
 			}
