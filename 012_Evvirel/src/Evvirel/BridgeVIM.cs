@@ -22,7 +22,7 @@ namespace Evvirel
      ClassInterface(ClassInterfaceType.None),
      ComDefaultInterface(typeof(IBridgeVIM)), Guid("0490E147-F2D2-4909-A4B8-3533D2F264D1")]
 
-    public class BridgeVIM : IBridgeVIM, IProgressBarHolder
+    public partial class BridgeVIM : IBridgeVIM, IProgressBarHolder, IMarkersApp
     {
         /// <summary>
         /// Set in OnStartUp. Other code reaches this bridge through this field.
@@ -30,7 +30,7 @@ namespace Evvirel
         public static BridgeVIM Instance = null;
         static private VSHEETS vsheets;
 
-        public System.Windows.Threading.Dispatcher dispatcher = null;
+        public System.Windows.Threading.Dispatcher dispatcher { get; private set; }
 
         private static AppArchiCADMaster appMaster;
         private static ProgressBar s_exportProgress;
@@ -66,7 +66,7 @@ namespace Evvirel
         private static bool   m_export_rooms      = true;
 
         private vim.ExportArgs export_args = null;
-        private ResultInfo exportRes = null;
+        private ResultInfo exportRes;
         private static ArchMarker m_arch_marker = null;
 
         static private vim.SSheets m_sheetComponents = null;
@@ -92,6 +92,7 @@ namespace Evvirel
             dispatcher = Dispatcher.CurrentDispatcher;
 
             BridgeVIM.Instance = this;
+            MarkersApp.Instance = this;
             appMaster = new DorviLin.AppArchiCADMaster();
 
             // The client must be initialized with the master before Begin starts it.
@@ -238,7 +239,7 @@ namespace Evvirel
             jArgsExport["is3dExport"] = export_args.export_params.model3d;
             // Invoke is synchronous, so the 3D export callback has returned before sheet printing
             // starts. It is only called when model3d is set.
-            MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal,
+            MarkersApp.Instance.dispatcher.InvokeAndWait(DispatcherPriority.Normal,
                new Action(() =>
                {
                    if (export_args.export_params.model3d)
@@ -274,7 +275,7 @@ namespace Evvirel
                         break;
                     }
                     
-                    MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal,
+                    MarkersApp.Instance.dispatcher.InvokeAndWait(DispatcherPriority.Normal,
                         new Action(() =>
                         {
                             res = Sheets.OpenSheetInCAD(sheet_for_open);
@@ -293,7 +294,7 @@ namespace Evvirel
                             // The receiving side gets one final chance to print whatever state the
                             // sheet is in.
                             jArgsOpenSheet["force_export"] = attemps == attemp;
-                            MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal,
+                            MarkersApp.Instance.dispatcher.InvokeAndWait(DispatcherPriority.Normal,
                                 new Action(() =>
                             {
                                 res = isSheetOpenCallback(jArgsOpenSheet.ToJson());
@@ -671,11 +672,11 @@ namespace Evvirel
             // marker coordinates as they are.
             if (iProjectPositioning == 0) // no export, update local coordinate
             {
-                MarkersApp.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal,
+                MarkersApp.Instance.dispatcher.InvokeAndWait(DispatcherPriority.Normal,
                 new Action(() =>
                 {
                     marker.ConvertPositioning(new vim.ProjectLocation(Utilites.GetProjectLocation()), false);
-                })).Wait();
+                }));
             }
         }
 
@@ -851,7 +852,7 @@ namespace Evvirel
                     // copy camera
                     marker.camera = new vim.SMarker.CameraTransform
                     {
-                        type = vim.SMarker.CameraTransform.CameraType.IDENTITY,
+                        type = vim.SMarker.CameraTransform.CameraType.Perspective,
                         position_bind = new vim.Vector3d
                         {
                             x = m_arch_marker.CamPos.x,

@@ -99,11 +99,13 @@ namespace Evvirel
         public static string checkBoxId;
     }
 
+#if false // shared client copy: Core builds Evvirel.IProgressBarHolder
     public interface IProgressBarHolder
     {
         ProgressBar exportProgress { get; set; }
         void ExitApp(bool isOk);
     }
+#endif
 
     /// <summary>
     /// The order sets the numeric values, which may be passed as the command argument of

@@ -1,4 +1,4 @@
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel
 {

@@ -2,6 +2,7 @@ namespace Evvirel
 {
     using System.Collections.Generic;
     using L = LitJson;
+    using amazon.lib;
 
     class Utilites
     {
@@ -254,7 +255,7 @@ namespace Evvirel
             double x = 0, y = 0, z = 0, angle = 0;
             try
             {
-                MarkersApp.Instance.dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() =>
+                DorviLin.MarkersApp.Instance.dispatcher.InvokeAndWait(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() =>
                 {
                     BridgeVIM.GetProjectLocation(ref x, ref y, ref z, ref angle);
                 }));

@@ -52,7 +52,7 @@ namespace Evvirel
                     name = names.GetValue(i * 2) as string,
                     guid = names.GetValue(i * 2 + 1) as string,
                     camera = camera,
-                    viewType = vim.SViewPoint.ViewType.Sheet,
+                    viewType = is3D ? vim.SViewPoint.ViewType.CAD : vim.SViewPoint.ViewType.Sheet,
                     phaseFilter = 0,
                     existBind = true,
                     sceneBind = sceneId,

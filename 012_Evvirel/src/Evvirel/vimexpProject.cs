@@ -19,7 +19,7 @@ namespace Evvirel
     static class vimexpProject
     {
         static private Dictionary<string, Scene> m_scenes;
-        static public Project m_vib_project;
+        static public vimexp.Project m_vib_project;
         static private ExportArgs export_args;
 
         static public void InitProject(string scene_name, ExportArgs axport_args, SProjectLocation pl, out UInt64 sceneId)
@@ -28,13 +28,13 @@ namespace Evvirel
             // would fail on a null reference.
             export_args = axport_args;
 
-            Vimexp2.SceneDescriptor scene_data = new Vimexp2.SceneDescriptor();
+            vim.Vimexp2.SceneDescriptor scene_data = new vim.Vimexp2.SceneDescriptor();
             scene_data.data.units = Units.FEET;
             // The unit scale must be set before the project opens so that later geometry is scaled
             // from feet.
-            Utils.SetUnitScale(scene_data.GetUnitScale());
+            ralveto.Utils.SetUnitScale(scene_data.GetUnitScale());
 
-            m_vib_project = Vimexp2.InitialProject.OpenProject(axport_args, scene_data.data, null);
+            m_vib_project = vim.Vimexp2.InitialProject.OpenProject(axport_args, scene_data.data, null);
 
             // Clears property components left from an earlier export in the same process.
             m_ProjectProps.Clear();
@@ -43,7 +43,7 @@ namespace Evvirel
             ModelBasePoints cpt = new ModelBasePoints {
                 survey_point = pl };
             m_vib_project.UpdateCurrentCadBasePoints(cpt);
-            m_vib_project.BaseTransform = Utils.GetModelAbsoluteLocation(cpt, export_args.export_params.positioning);
+            m_vib_project.BaseTransform = ralveto.Utils.GetModelAbsoluteLocation(cpt, export_args.export_params.positioning);
 
             string scene_id;
             // The scene id comes from the file name only, so two paths with the same file name
@@ -54,7 +54,7 @@ namespace Evvirel
             CadModelMergeData md = export_args.scene_merge_params != null ?
                 export_args.scene_merge_params.models[0] : null;
 
-            Project.Scene sc = m_vib_project.AddScene(scene_id, scene_name, Transform_d.CreateIdentity(), null, md);
+            vimexp.Project.Scene sc = m_vib_project.AddScene(scene_id, scene_name, Transform_d.CreateIdentity(), null, md);
             m_current_scene = new Scene(sc);
             m_current_scene.SceneDesc = new SceneDesc();
             // Dictionary.Add throws on a duplicate key, which guards against the same scene being
@@ -95,7 +95,7 @@ namespace Evvirel
                 }
             }
             // The project is saved only when the total is Ok; otherwise it is closed as cancelled.
-            ResultInfo save_res = Vimexp2.InitialProject.Close(!total_close_res.IsOk, export_args.export_params.model3d);
+            ResultInfo save_res = vim.Vimexp2.InitialProject.Close(!total_close_res.IsOk, export_args.export_params.model3d);
 
             // A save error only replaces a success, so an earlier scene error is kept.
             if (total_close_res.IsOk && (!save_res.IsOk))

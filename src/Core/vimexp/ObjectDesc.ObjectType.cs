@@ -33,6 +33,11 @@ namespace vimexp
             GEOMETRY,
             SE_GEOM_SCENE,
             STRING,
+            // The ArchiCAD (012) and SketchUp (009) bridges' names.
+            Light,
+            Room,
+            Mesh,
+            HelpGeometry,
             Ceiling = Ceilings,
         }
 
