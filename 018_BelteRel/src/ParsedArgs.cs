@@ -340,6 +340,9 @@ namespace BelteRel
 									openError("OpenProject: Local evvirel project version < v4.00");
 									return;
 								}
+								// Edits are refused on a main revision: the local project is worked on in
+								// its viewer revision, as a cloud project is below.
+								project.Prj4_selectViewerRevision();
 								openOk();
 							}
 							else

@@ -83,6 +83,12 @@ namespace amazon.lib
         /// <summary>The storage a project's content is kept in now: S3 service and bucket.</summary>
         static string currentCloudStorage()
         {
+            // An app that took its sign-in from the service has not asked for the user's storage
+            // server (regionServices) nor pointed the storage client at it yet.
+            var usr = UserInfo.CurrentUser;
+            User account;
+            if (Client.settings.S3ServiceURL == null && usr != null && User.GetUser(out account, true, null).IsOk && usr.ServerStorage != null)
+                RevisionControl.ApplyEndpoint_v4(usr.ServerRegion != null ? usr.ServerRegion.id : null);
             return (Client.settings.S3ServiceURL ?? "") + "/" + Client.settings.ProjectsBucket;
         }
 

@@ -166,9 +166,9 @@ namespace ralveto.db
         revisionBeforeDetaching,
         lastDateUpdateDB,
         lastDateLoadFullCache,
-        PROP_IsPublished,
-        // names of the cloud project code (029)
+        // names of the cloud project code (029); a project is listed ("published") once created
         PROJECT_CREATED = project_created,
+        PROP_IsPublished = project_created,
         ZENROVEX_TITLE = title,
         CHANGES_TITLE = title_changed,
         MarkWasEdited = title_changed,
