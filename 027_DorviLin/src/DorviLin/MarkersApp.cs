@@ -8,24 +8,24 @@ using ralveto;
 using vimexp;
 using vim;
 using Microsoft.Win32;
-using vim.Markers;
 using BribeRo;
 using System.Diagnostics;
 using LitJson;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using amazon.lib2.Networking;
-using Api;
 using LocResources;
 using Evvirel;
+using Utils = ralveto.Utils;
 
 namespace DorviLin {
+#if false // Core's DorviLin.MarkersApp is the hook that AppCadMasterClient hands the calls to; this master hands itself in there
 	public class MarkersApp {
 		public static AppWelraRioMaster Instance
 		{
 			get { return AppWelraRioMaster.Instance; }
 		}
 	}
+#endif
 
 /// <summary>
 /// Holds the single in-flight export; Exit sends the answer and shuts the application down, so it
@@ -64,10 +64,10 @@ struct ExportRequest {
 	}
 }
 
-public class AppWelraRioMaster : AppCadMasterClient
+public partial class AppWelraRioMaster : AppCadMasterClient
 {
 	public static AppWelraRioMaster Instance;
-	public Dispatcher dispatcher;
+	public Dispatcher dispatcher { get; set; }
 	public string UserEMail { get; private set; }
 	void webShareOnlineOnConnected(AppClient app)
 	{
@@ -151,7 +151,7 @@ public class AppWelraRioMaster : AppCadMasterClient
 		if (this.export_request.appCad != null)
 		{
 			this.export_request.appCad.rpc.request ("rpcRequestProcessMemory", null, (RPC.Result res, byte[] data) => {
-				if (res == RPC.Result.OK)
+				if (res == RPC.Result.Ok)
 					this.lastRevitMemMB = MsgArgInt.Deserialize(data).val;
 
 				autoEvent.Set();
@@ -386,7 +386,7 @@ public class AppWelraRioMaster : AppCadMasterClient
 
 					export_params_state.ReOpen();
 					SLog.Write ($"rpcExport answer : res = {res}, commited:{export_params_state.commited}, change:{export_params_state.changedOnReopen}");
-					if (res != RPC.Result.OK) {
+					if (res != RPC.Result.Ok) {
 						// After an RPC failure a restart is tried only if the exporter made
 						// progress.
 						tryRestartCad (export_params_state.changedOnReopen, $"RPC error: {res}");
@@ -552,7 +552,7 @@ public class AppWelraRioMaster : AppCadMasterClient
 			dispatcher.BeginInvoke (
 				DispatcherPriority.Normal,
 				(Action)(() => {
-					if (res_launch != RPC.Result.OK) {
+					if (res_launch != RPC.Result.Ok) {
 						export_request.Exit (Result.Error, 
 							$"Error launch {export_request.args.cad_id}: {cadPath} {export_request.args.cad_file_path}");
 					} else {

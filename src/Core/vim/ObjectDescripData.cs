@@ -6,6 +6,16 @@ namespace vim
     public class ObjectDescripData
     {
         public List<EntryStringString> descriptions { get; set; }
+
+        /// <summary>The descriptions by key (a later key wins); empty for none.</summary>
+        public static Dictionary<string, string> ToDictionary(ObjectDescripData data)
+        {
+            var dict = new Dictionary<string, string>();
+            if (data != null && data.descriptions != null)
+                foreach (var e in data.descriptions)
+                    dict[e.key] = e.value;
+            return dict;
+        }
     }
 
     /// <summary>

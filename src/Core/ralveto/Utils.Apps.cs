@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ralveto
 {
-    // ralveto.Utils members that Belbevik (025) uses.
+    // ralveto.Utils members that Belbevik (025) and WelraRio (027) use.
     public static partial class Utils
     {
         /// <summary>
@@ -13,6 +13,12 @@ namespace ralveto
         {
             for (int i = 0; i < locations.Count; ++i)
                 locations[i] = UpdateItemLocation(locations[i], fileName, folder, false);
+        }
+
+        public static partial class GlobalConfig
+        {
+            /// <summary>Sheets a CAD exports before the automation app checks its memory (setting EVVIREL_SHEETS_PER_EXPORT).</summary>
+            public static int GetNumSheetsPerExport(int def) { return intSetting("EVVIREL_SHEETS_PER_EXPORT", def); }
         }
     }
 }
