@@ -16,7 +16,7 @@ namespace Apps.Tests
     public class WelraRioTests
     {
         /// <summary>Runs an export request; returns its answer once the app has ended.</summary>
-        static ExportArgs export(ExportHandlerArgs request)
+        static ExportArgs export(ExportHandlerArgs request, bool joinService = false)
         {
             AppWelraRioMaster master = null;
             var made = new ManualResetEvent(false);
@@ -24,7 +24,13 @@ namespace Apps.Tests
             {
                 new System.Windows.Application();
                 master = new AppWelraRioMaster();
-                made.Set();
+                if (joinService)
+                {
+                    ServiceClient.Singleton.Init(master);
+                    ServiceClient.Singleton.Begin(60, false, ok => { if (ok) made.Set(); });
+                }
+                else
+                    made.Set();
                 Dispatcher.Run();
             });
             app.Start();
@@ -36,7 +42,48 @@ namespace Apps.Tests
             // The answer ends the app (Application.Shutdown), as it ends the automation process.
             Assert.True(app.Join(30000), "the app did not end");
             Assert.NotNull(answer);
+            if (joinService)
+                ServiceClient.Singleton.End();
             return ExportArgs.Deserialize(answer);
+        }
+
+        [Fact]
+        public void RevitIsStartedAndExportsTheModel()
+        {
+            string cadId = "Revit-" + Guid.NewGuid().ToString("N");
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "welrario-" + cadId);
+            System.IO.Directory.CreateDirectory(dir);
+            string script = System.IO.Path.Combine(dir, "revit.sh");
+            string started = System.IO.Path.Combine(dir, "started");
+            System.IO.File.WriteAllText(script, "#!/bin/sh\necho \"$EVVIREL_EXPORT_FILE\" > \"" + started + "\"\nexec mono \"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Apps.Tests.exe") + "\" revit\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
+            string key = @"Software\Daltalia LLC\Evvirel4\CADs\" + cadId;
+            using (var k = Registry.CurrentUser.CreateSubKey(key))
+                k.SetValue("Location", script);
+            try
+            {
+                using (new LocalService())
+                {
+                    string model = System.IO.Path.Combine(dir, "House.rvt");
+                    ExportArgs answer = export(new ExportHandlerArgs
+                    {
+                        cad_host_app_id = (int)HostApp.Id.Revit,
+                        cad_id = cadId,
+                        cad_file_path = model,
+                        exportArgs = new ExportArgs { branch_folder = dir, export_params = new ExportParams { model3d = true } }
+                    }, joinService: true);
+                    Assert.Equal((int)amazon.lib.Result.OK, answer.res);
+                    // Revit was started with the model in its night-export environment; the export
+                    // state file says the 3D model is done.
+                    Assert.Equal(model, LitJson.JsonMapper.ToObject<ExportNightEnv>(System.IO.File.ReadAllText(started)).path);
+                    Assert.True(new vimexp.ExportStateFile(dir).model3d_completed);
+                }
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(key, false);
+                System.IO.Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
