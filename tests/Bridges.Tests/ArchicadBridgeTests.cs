@@ -71,6 +71,7 @@ namespace Bridges.Tests
         void PressExport(string pln)
         {
             archicad.Host.Run(() => bridge.ShowExportDialog(OnExportCallback, OnMarkerView, OnProjectLocation, OnOpenSheet, OnIsSheetOpen, pln));
+            Service.WaitCommandEnded();
         }
 
         /// <summary>The project and CAD document the ShareGUI makes before it asks the CAD app to export.</summary>
@@ -229,6 +230,7 @@ namespace Bridges.Tests
         {
             // The user opens the issue tracker from the add-on's toolbar.
             archicad.Host.Run(() => bridge.BR_IssueTrackerStart(OnMarkerView, OnProjectLocation));
+            Service.WaitCommandEnded();
             var marker = new SMarker { GUID = Guid.NewGuid(), version = 1, camera = new SMarker.CameraTransform { position = new Vector3(1, 2, 3), forward = new Vector3(0, 0, -1), up = new Vector3(0, 1, 0), fov = 45 } };
 
             var reply = RequestMarker(new SMarkerApi { code = SMarkerApi.Code.MARKER_VIEW, marker = marker });
@@ -249,6 +251,7 @@ namespace Bridges.Tests
                 ",\"BoundingBox_Max\":{\"x\":4,\"y\":3,\"z\":4},\"BoundingBox_Min\":{\"x\":0,\"y\":0,\"z\":0}}";
             // The user presses the add-on's New issue button; the viewer then asks for the new marker.
             archicad.Host.Run(() => bridge.OnButtonNewIssue(json, OnMarkerView, OnProjectLocation));
+            Service.WaitCommandEnded();
 
             var reply = RequestMarker(new SMarkerApi { code = SMarkerApi.Code.MARKER_NEW });
 
@@ -259,7 +262,7 @@ namespace Bridges.Tests
         }
 
         /// <summary>Reads the scene definition from the trailer of a .vimexp: header at the offset in the last 8 bytes, versions chunk, length-prefixed SceneDef.</summary>
-        static vimexp.SceneDef ReadSceneDef(string path)
+        internal static vimexp.SceneDef ReadSceneDef(string path)
         {
             using (var br = new BinaryReader(File.OpenRead(path)))
             {

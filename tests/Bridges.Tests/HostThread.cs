@@ -13,6 +13,8 @@ namespace Bridges.Tests
 
         public HostThread()
         {
+            // The run's own temporary folder (bridges.runsettings) may not exist yet.
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetTempPath());
             Dispatcher d = null;
             using (var ready = new ManualResetEventSlim())
             {
@@ -39,6 +41,20 @@ namespace Bridges.Tests
             // The host closes: its loop ends (Mono's InvokeShutdown from another thread does not return).
             Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Dispatcher.ExitAllFrames));
             thread.Join();
+        }
+    }
+
+    public static class Service
+    {
+        /// <summary>
+        /// Waits until the CAD app's command to the service (export dialog, new issue, activate) has
+        /// ended: with no service it ends once its connection attempt fails, on the client's thread.
+        /// </summary>
+        public static void WaitCommandEnded()
+        {
+            var master = (DorviLin.AppCadMasterClient)DorviLin.ServiceClient.Singleton.appMaster;
+            if (!SpinWait.SpinUntil(() => !master.isCmdBusy, TimeSpan.FromSeconds(90)))
+                throw new TimeoutException("the command to the service did not end");
         }
     }
 

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using LitJson09;
+using LitJson;
 using DorviLin;
+using amazon.lib;
 using vim;
 
 namespace Evvirel
@@ -85,7 +86,7 @@ namespace Evvirel
                     // camera
                     marker.camera = new vim.SMarker.CameraTransform
                     {
-                        type = vim.SMarker.CameraTransform.CameraType.CameraType_Perspective,
+                        type = vim.SMarker.CameraTransform.CameraType.Perspective,
                         position_bind = new vim.Vector3d
                         {
                             x = -(double)mIssue["POS_X"] / SCALE_INCH_TO_MM,
@@ -197,10 +198,10 @@ namespace Evvirel
         {
             if (iProjectPositioning == 0 /*isLocal*/)
             {
-                MarkersApp.Instance.dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
+                MarkersApp.Instance.dispatcher.InvokeAndWait(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
                     marker.ConvertPositioning(new ProjectLocation(Utils.GetProjectLocation(null)), false /*to world*/);
-                })).Wait();
+                }));
             }
         }
         

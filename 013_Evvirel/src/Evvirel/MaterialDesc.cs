@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using LitJson09;
+using LitJson;
 using System.Drawing;
 
 using vim.Vimexp2;

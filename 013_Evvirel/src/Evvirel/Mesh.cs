@@ -1,4 +1,4 @@
-using LitJson09;
+using LitJson;
 using System;
 using System.Collections.Generic;
 using System.Linq;

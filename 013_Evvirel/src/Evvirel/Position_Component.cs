@@ -22,7 +22,7 @@ namespace Evvirel
         /// jmat needs four rows with X, Y and Z keys: rows 0 to 2 are the X, Y and Z axes, and row
         /// 3 is the origin.
         /// </summary>
-        public Position_Component(LitJson09.JsonData jmat, string authoring_tool_id)
+        public Position_Component(LitJson.JsonData jmat, string authoring_tool_id)
         {
             base.Id = vimexp.Guid.NewGuid();
             this.data.authoring_tool_id = authoring_tool_id;

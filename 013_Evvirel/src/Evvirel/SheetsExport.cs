@@ -4,7 +4,7 @@ using amazon.lib;
 using System.IO;
 using vim.Vimexp2;
 using vimexp;
-using LitJson09;
+using LitJson;
 using DorviLin;
 using System.Text;
 using System.Windows;
@@ -270,9 +270,9 @@ namespace Evvirel
         {
         }
 
-        static private vim.Vector2 GetPdfSize(String sheetPath)
+        static private vimexp.Vector2 GetPdfSize(String sheetPath)
         {
-            vim.Vector2 data;
+            vimexp.Vector2 data;
             data.x = data.y = 0;
             IntPtr pageHandle = IntPtr.Zero;
             float ox = 0, oy = 0;

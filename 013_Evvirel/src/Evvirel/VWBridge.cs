@@ -68,6 +68,7 @@ namespace Evvirel
                 // later runs on that thread.
                 dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
                 Instance = this;
+                MarkersApp.Instance = this;
 
 
 
@@ -148,7 +149,7 @@ namespace Evvirel
                 m_view_list = new List<string>();
                 m_sheets_list = new List<string>();
                 m_plans_list = new List<string>();
-                LitJson09.JsonData Jreader = LitJson09.JsonMapper.ToObject(json_source);
+                LitJson.JsonData Jreader = LitJson.JsonMapper.ToObject(json_source);
                 for (int i = 0; i < Jreader["VIEW"].Count; i++)
                 {
                     m_view_list.Add((string)Jreader["VIEW"][i]);
@@ -176,13 +177,13 @@ namespace Evvirel
                 // Elevations arrive in millimetres; dividing by 304.8 gives feet, so 3048 mm
                 // becomes 10 ft.
                 double cutter = 304.8; // Convert to foot mm->ft
-                LitJson09.JsonData Jreader = LitJson09.JsonMapper.ToObject(json_source);
+                LitJson.JsonData Jreader = LitJson.JsonMapper.ToObject(json_source);
 
                 vim.Vimexp2.vLevels level = new vim.Vimexp2.vLevels();
                 // Only the first story with a given name becomes a level; later stories with the
                 // same name are dropped.
                 HashSet<string> table = new HashSet<string>();
-                foreach (LitJson09.JsonData DataItem in Jreader["STORIES"])
+                foreach (LitJson.JsonData DataItem in Jreader["STORIES"])
                 {
                     string s = (string)DataItem["NAME"];
                     if (!table.Contains(s))
@@ -394,7 +395,7 @@ namespace Evvirel
         public void OnExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
         {
             SLog.Write("OnExport");
-            LitJson09.JsonData Jwriter = new LitJson09.JsonData();
+            LitJson.JsonData Jwriter = new LitJson.JsonData();
             SLog.Flush();
             // A progress bar that is still set means an export is already running; the second
             // request is rejected with -3 and does not start.
@@ -434,9 +435,9 @@ namespace Evvirel
             vsheets = new VSHEETS(vimexpProject.m_vib_project);
             string folderPath = vimexpProject.m_vib_project.GetSheetFolderPath();
             string thumbnails_folder = System.IO.Path.Combine(folderPath, ".thumbnails");
-            Jwriter["IS3DEXPORT"] = (LitJson09.JsonData)export_args.export_params.model3d;
-            Jwriter["VIEW_FOR_EXPORT"] = (LitJson09.JsonData)export_args.export_params.view;
-            Jwriter["EXPORT_ONLY_SELECTED"] = (LitJson09.JsonData)export_args.only_selected;
+            Jwriter["IS3DEXPORT"] = (LitJson.JsonData)export_args.export_params.model3d;
+            Jwriter["VIEW_FOR_EXPORT"] = (LitJson.JsonData)export_args.export_params.view;
+            Jwriter["EXPORT_ONLY_SELECTED"] = (LitJson.JsonData)export_args.only_selected;
             
             this.tmp_textures = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EvvirelTextures");
             MaterialDesc.m_merged_images = new HashSet<string>();
@@ -447,15 +448,15 @@ namespace Evvirel
                 System.IO.Directory.Delete(this.tmp_textures, true);
             }
             System.IO.Directory.CreateDirectory(this.tmp_textures);
-            Jwriter["TEXTURE_PATH"] = (LitJson09.JsonData)this.tmp_textures;
+            Jwriter["TEXTURE_PATH"] = (LitJson.JsonData)this.tmp_textures;
             System.IO.Directory.CreateDirectory(folderPath);
             System.IO.Directory.CreateDirectory(thumbnails_folder);
-            Jwriter["PDF_PATH"] = (LitJson09.JsonData)folderPath;
-            Jwriter["THUMB_PATH"] = (LitJson09.JsonData)thumbnails_folder;
+            Jwriter["PDF_PATH"] = (LitJson.JsonData)folderPath;
+            Jwriter["THUMB_PATH"] = (LitJson.JsonData)thumbnails_folder;
 
-            Jwriter["SHEETS"] = new LitJson09.JsonData();
-            Jwriter["IS_ALL_SHEETS_EXPORT"] = (LitJson09.JsonData)export_args.export_params.all_sheets;
-            Jwriter["IS_SHEETS_EXPORT"] = (LitJson09.JsonData)export_args.export_params.sheets;
+            Jwriter["SHEETS"] = new LitJson.JsonData();
+            Jwriter["IS_ALL_SHEETS_EXPORT"] = (LitJson.JsonData)export_args.export_params.all_sheets;
+            Jwriter["IS_SHEETS_EXPORT"] = (LitJson.JsonData)export_args.export_params.sheets;
             // With all sheets selected, the names come from the last OnGetListOfViews call, which
             // must have run before this point. "none" is sent when there are none.
             if (export_args.export_params.all_sheets && export_args.export_params.sheets)

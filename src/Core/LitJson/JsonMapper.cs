@@ -37,7 +37,8 @@ public class JsonMapper : LitJson.JsonMapper
     public static new void ToJson(object obj, JsonWriter writer)
     {
         Func<MemberInfo, bool> skip = IsMemberSkiped;
-        if (skip == null || obj == null || obj is IJsonWrapper || obj is IConvertible)
+        // A Guid goes to LitJson too, whose exporter writes it as text (SMarker registers it).
+        if (skip == null || obj == null || obj is IJsonWrapper || obj is IConvertible || obj is Guid)
         {
             LitJson.JsonMapper.ToJson(obj, writer);
             return;

@@ -33,11 +33,12 @@ namespace vimexp
             GEOMETRY,
             SE_GEOM_SCENE,
             STRING,
-            // The ArchiCAD (012) and SketchUp (009) bridges' names.
+            // The ArchiCAD (012), Vectorworks (013) and SketchUp (009) bridges' names.
             Light,
             Room,
             Mesh,
             HelpGeometry,
+            XREF,
             Ceiling = Ceilings,
         }
 
