@@ -8,6 +8,7 @@ using DorviLin;
 
 namespace DorviLin
 {
+#if false // rival copy: Core builds ServiceClient (001 ServiceClient.cs)
     /// <summary>
     /// Process-wide connection to the local collaboration service through a router. Keeps the list
     /// of known applications (the master first, then mirrors of remote peers) and a map from peer
@@ -384,6 +385,7 @@ namespace DorviLin
             }
         }
     }
+#endif
 
 
 
@@ -415,7 +417,7 @@ namespace DorviLin
                     }
                     from.rpc.request("rpcAnswerClashes", SMarkerApi.SerializeToBytes(a), (rpcRes, data) =>
                     {
-                        if (rpcRes != RPC.Result.OK)
+                        if (rpcRes != RPC.Result.Ok)
                             return;
                         post();
                     });
@@ -460,6 +462,7 @@ namespace DorviLin
                     switch (recv.code)
                     {
                         case SMarkerApi.Code.ClashesGetShort:
+                        case SMarkerApi.Code.GetHtmlClashesPreview: // the ShareGUI's name of the same request
                             Evvirel.MarkersApp.Instance.OpClashesGet(
                                 Evvirel.NavisToEvvirel.ClashesGetPass.Short,
                                 null, false, false, 1,
@@ -477,6 +480,7 @@ namespace DorviLin
                             break;
 
                         case SMarkerApi.Code.ClashesGetFull:
+                        case SMarkerApi.Code.GetHtmlClashes:
                             Evvirel.MarkersApp.Instance.OpClashesGet(
                                 Evvirel.NavisToEvvirel.ClashesGetPass.Full,
                                 recv.markers, recv.clash_import_xml, recv.clash_box_height_as_level, recv.clash_box_scale,
@@ -493,6 +497,7 @@ namespace DorviLin
                             break;
 
                         case SMarkerApi.Code.ClashesGetUpd:
+                        case SMarkerApi.Code.FinalizeImportExport:
                             Evvirel.MarkersApp.Instance.OpClashesUpdate(
                                 recv.markers,
                                 recv.clash_tests,

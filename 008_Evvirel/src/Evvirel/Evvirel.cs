@@ -10,7 +10,7 @@ using Autodesk.Navisworks.Api.Plugins;
 using System.IO;
 using System.Text;
 using amazon.lib;
-using GlobalConfig = vib.Utils.GlobalConfig;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 using vimexp;
 
 using dt = Autodesk.Navisworks.Api.DataTools;

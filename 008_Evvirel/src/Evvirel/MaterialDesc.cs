@@ -6,7 +6,7 @@ using System.IO;
 using amazon.lib;
 using vim.Vimexp2;
 using vimexp;
-using vimexpProject = vim.Vimexp2.vimexpProject;
+using vimexpProject = Evvirel.vimexpProject;
 
 namespace Evvirel
 {
@@ -16,7 +16,7 @@ namespace Evvirel
     /// </summary>
     public class MaterialDesc : SceneMaterial
     {
-        public MaterialDesc(vim.Vimexp2.rMaterial rmat)
+        public MaterialDesc(rMaterial rmat)
         {
             this.Id = rmat.Id;
             data.diffuse_color = rmat.diffuse;

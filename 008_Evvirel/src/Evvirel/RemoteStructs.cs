@@ -32,7 +32,7 @@ namespace Evvirel
         public List<Guid> parents { get; set; }   // list of parents
         public Vector3 scale { get; set; }
         public vimexp.Vector3d position { get; set; }
-        public Matrix3x3d rotation { get; set; }
+        public vimexp.Matrix3x3d rotation { get; set; }
         public string authoring_tool_id { get; set; }
 
         public List<Guid> data_model_ids { get; set; }

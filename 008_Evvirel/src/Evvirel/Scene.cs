@@ -5,7 +5,7 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.Utils;
+using static vimexp.Utils;
 
 namespace Evvirel
 {

@@ -1,7 +1,7 @@
 using Autodesk.Navisworks.Api;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.Utils;
+using static vimexp.Utils;
 
 namespace Evvirel
 {

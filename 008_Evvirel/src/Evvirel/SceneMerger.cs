@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 using vim;
 using vimexp;
-using vimexp.Project;
+using static vimexp.Project;
 
 namespace Evvirel
 {

@@ -4,7 +4,7 @@ using System.ServiceModel;
 using amazon.lib;
 using vim.Vimexp2;
 using vimexp;
-using vimexpProject = vim.Vimexp2.vimexpProject;
+using vimexpProject = Evvirel.vimexpProject;
 
 namespace Evvirel
 {

@@ -1,6 +1,6 @@
 using Autodesk.Navisworks.Api;
 using System;
-using vimexp.Utils;
+using static vimexp.Utils;
 
 namespace Evvirel
 {

@@ -109,6 +109,7 @@ namespace Evvirel
         }
     }
 
+#if false // rival copy: Core builds ProgressBar (020 progressbar.cs)
     /// <summary>
     /// Reports export progress to an async progress interface and tracks cancellation. The
     /// constructor subscribes a cancel listener that End removes.
@@ -293,4 +294,5 @@ namespace Evvirel
                 Step(0, info);
         }
     }
+#endif
 }
