@@ -210,6 +210,8 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
     public class InwOaPath3 : InwOaPath
     {
         internal InwOaPath3(ModelItem item) : base(item) { }
+        /// <summary>The next path showing the same geometry (another instance); items here are not instanced, so there is none.</summary>
+        public object GetNextInstance() => null;
     }
 
     public class InwFragmentsColl : IEnumerable

@@ -11,7 +11,14 @@ namespace Autodesk.Navisworks.Api
     /// <summary>The running host: one main document (ActiveDocument is the same one).</summary>
     public static class Application
     {
-        public static Document MainDocument { get; set; }
+        static Document mainDocument;
+        /// <summary>The open document; opening another one raises ActiveDocumentChanged.</summary>
+        public static Document MainDocument
+        {
+            get { return mainDocument; }
+            set { mainDocument = value; ActiveDocumentChanged?.Invoke(null, EventArgs.Empty); }
+        }
+        public static event EventHandler<EventArgs> ActiveDocumentChanged;
         public static Document ActiveDocument => MainDocument;
         public static ApplicationVersion Version { get; } = new ApplicationVersion();
     }
@@ -31,10 +38,10 @@ namespace Autodesk.Navisworks.Api
         public DocumentSavedViewpoints SavedViewpoints { get; } = new DocumentSavedViewpoints();
         public DocumentCurrentViewpoint CurrentViewpoint { get; } = new DocumentCurrentViewpoint();
         public View ActiveView { get; }
-        public DocumentInfoPart DocumentInfo { get; } = new DocumentInfoPart();
+        /// <summary>The document's info; its children are the sheets (open sheets and viewpoint sheets).</summary>
+        public DocumentInfo DocumentInfo { get; } = new DocumentInfo();
         public DocumentGrids Grids { get; } = new DocumentGrids();
         public DocumentClash Clash { get; } = new DocumentClash();
-        public List<SheetInfo> Sheets { get; } = new List<SheetInfo>();
         public SheetInfo ActiveSheet { get; private set; }
         public bool IsClear => Models.Count == 0;
 
@@ -46,9 +53,18 @@ namespace Autodesk.Navisworks.Api
 
         public DocumentClash GetClash() => Clash;
 
-        public void SetActiveSheet(SheetInfo sheet)
+        /// <summary>Adds a sheet; the first one added is the active sheet.</summary>
+        public SheetInfo AddSheet(SheetInfo sheet)
         {
-            if (!Sheets.Contains(sheet))
+            DocumentInfo.Children.Add(sheet);
+            if (ActiveSheet == null) ActiveSheet = sheet;
+            return sheet;
+        }
+
+        public void SetActiveSheet(string sheetId)
+        {
+            var sheet = DocumentInfo.Children.OfType<SheetInfo>().FirstOrDefault(s => s.Id == sheetId);
+            if (sheet == null)
                 throw new ArgumentException("The sheet is not in the document");
             ActiveSheet = sheet;
         }
@@ -88,16 +104,8 @@ namespace Autodesk.Navisworks.Api
 
     public enum ImageGenerationStyle { Scene, SceneAndOverlay }
 
-    public class DocumentInfoPart
+    public class DocumentInfo : GroupItem
     {
-        public DocumentInfo Value { get; } = new DocumentInfo();
-    }
-
-    public class DocumentInfo
-    {
-        public Guid Guid { get; set; } = Guid.NewGuid();
-        public string DisplayName { get; set; } = "";
-        public string CurrentSheetId { get; set; }
     }
 
     public class DocumentModels : IEnumerable<Model>
@@ -110,9 +118,14 @@ namespace Autodesk.Navisworks.Api
         public ModelItemEnumerableCollection RootItems => new ModelItemEnumerableCollection(models.Select(m => m.RootItem));
         public Model First => models.FirstOrDefault();
 
-        /// <summary>Appends a model (what opening or appending a file does).</summary>
+        /// <summary>Appends a model (what opening or appending a file does): its root item is the file's partition.</summary>
         public Model Add(Model model)
         {
+            if (string.IsNullOrEmpty(model.RootItem.ClassName))
+            {
+                model.RootItem.ClassName = "LcOaPartition";
+                model.RootItem.ClassDisplayName = "File";
+            }
             model.RootItem.SetModel(model);
             models.Add(model);
             return model;
@@ -224,6 +237,8 @@ namespace Autodesk.Navisworks.Api
         public Transform3D Transform => model == null ? new Transform3D() : model.Transform;
 
         public ModelGeometry FindFirstGeometry() => DescendantsAndSelf.Select(i => i.Geometry).FirstOrDefault(g => g != null);
+
+        public BoundingBox3D BoundingBox(bool ignoreHidden) => ignoreHidden && IsHidden ? new BoundingBox3D() : BoundingBox();
 
         public BoundingBox3D BoundingBox()
         {
@@ -338,6 +353,9 @@ namespace Autodesk.Navisworks.Api
         public bool IsDateTime => DataType == VariantDataType.DateTime;
         public bool IsNamedConstant => DataType == VariantDataType.NamedConstant;
         public bool IsPoint3D => DataType == VariantDataType.Point3D;
+        public bool IsPoint2D => DataType == VariantDataType.Point2D;
+        public static VariantData FromPoint2D(Point2D p) => new VariantData(VariantDataType.Point2D, p);
+        public Point2D ToPoint2D() => (Point2D)value;
         public bool IsAnyDouble => IsDouble || IsDoubleLength || IsDoubleAngle || IsDoubleArea || IsDoubleVolume;
         public double ToAnyDouble() => Convert.ToDouble(value);
         public string ToDisplayString() => value is NamedConstant c ? c.DisplayName : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);

@@ -20,6 +20,8 @@ namespace Autodesk.Navisworks.Api
         public double HeightField { get; set; } = Math.PI / 4;
         public double AspectRatio { get; set; } = 4.0 / 3.0;
         public double FocalDistance { get; set; } = 1;
+        public UnitVector3D WorldUpVector { get; set; } = new UnitVector3D(0, 0, 1);
+        public bool HasWorldUpVector => WorldUpVector != null;
         public bool HasFocalDistance => true;
         public Viewpoint CreateCopy() => (Viewpoint)MemberwiseClone();
     }
@@ -85,11 +87,17 @@ namespace Autodesk.Navisworks.Api
         public FolderItem(string name) { DisplayName = name; }
     }
 
-    /// <summary>The colour/transparency a saved viewpoint applies to items.</summary>
+    /// <summary>The colour and/or transparency a saved viewpoint gives an item.</summary>
+    public class MaterialOverride
+    {
+        public ModelItem Item { get; set; }
+        public Color Color { get; set; }
+        public double? Transparency { get; set; }
+    }
+
     public class AppearanceOverrides
     {
-        public List<KeyValuePair<ModelItemCollection, Color>> ColorOverrides { get; } = new List<KeyValuePair<ModelItemCollection, Color>>();
-        public List<KeyValuePair<ModelItemCollection, double>> TransparencyOverrides { get; } = new List<KeyValuePair<ModelItemCollection, double>>();
+        public List<MaterialOverride> MaterialOverrides { get; } = new List<MaterialOverride>();
     }
 
     public class SavedViewpoint : SavedItem

@@ -64,7 +64,7 @@ namespace NavisPlugin.Tests
             var result = (ClashResult)test.Children.Single();
 
             // The clash button asks the ShareGUI to open its clash window.
-            Assert.Equal(0, host.Run(() => PluginHost.Press(new Evvirel.EvvirelRibbonHandler(), "ID_Tab_1_Panel_1_Button_4")));
+            Assert.Equal(0, host.Press("ID_Tab_1_Panel_1_Button_4"));
             host.WaitHeard("rpcRequestExportClashes");
 
             var list = Ask(new SMarkerApi { code = SMarkerApi.Code.GetHtmlClashesPreview });

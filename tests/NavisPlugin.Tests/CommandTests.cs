@@ -15,13 +15,9 @@ namespace NavisPlugin.Tests
         public void ExportAndLinkButtons_AskTheService()
         {
             host.Run(() => ClashTests.Model());
-            Assert.Equal(0, host.Run(() => PluginHost.Press(new Evvirel.EvvirelRibbonHandler(), "ID_Tab_1_Panel_1_Button_1")));
+            Assert.Equal(0, host.Press("ID_Tab_1_Panel_1_Button_1"));
             host.WaitHeard("rpcRequestExport");
-            // A command runs once the one before it has its answer.
-            var until = System.DateTime.UtcNow + Host.Wait;
-            while (Evvirel.NavisToEvvirel.Instance.appMaster.isCmdBusy && System.DateTime.UtcNow < until)
-                System.Threading.Thread.Sleep(20);
-            Assert.Equal(0, host.Run(() => PluginHost.Press(new Evvirel.EvvirelRibbonHandler(), "ID_Tab_1_Panel_1_Button_7")));
+            Assert.Equal(0, host.Press("ID_Tab_1_Panel_1_Button_7"));
             host.WaitHeard("rpcRequestProjectLink");
         }
 

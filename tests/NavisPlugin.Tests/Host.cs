@@ -24,11 +24,18 @@ namespace NavisPlugin.Tests
         public static Host Current;
         public NavisMirror Mirror;
         public readonly List<string> Requests = new List<string>();
+        public readonly string WorkingFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "navis-tests-" + System.IO.Path.GetRandomFileName());
+        /// <summary>The export the ShareGUI's side starts when asked (rpcRequestExport), and the plug-in's answer.</summary>
+        public vim.ExportArgs NextExport;
+        public vim.ExportArgs ExportAnswer;
+        public readonly AutoResetEvent Exported = new AutoResetEvent(false);
         public readonly AutoResetEvent Heard = new AutoResetEvent(false);
 
         public Host()
         {
             Current = this;
+            System.IO.Directory.CreateDirectory(WorkingFolder);
+            ralveto.Utils.GlobalConfig.WorkingFolder = WorkingFolder;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
@@ -91,6 +98,39 @@ namespace NavisPlugin.Tests
             return answer;
         }
 
+        /// <summary>Presses a ribbon button once the command before it has its answer (the plug-in runs one at a time).</summary>
+        public int Press(string commandId)
+        {
+            var until = DateTime.UtcNow + Wait;
+            while (Evvirel.NavisToEvvirel.Instance.appMaster.isCmdBusy && DateTime.UtcNow < until)
+                Thread.Sleep(20);
+            return Run(() => Autodesk.Navisworks.Api.Plugins.PluginHost.Press(new Evvirel.EvvirelRibbonHandler(), commandId));
+        }
+
+        /// <summary>A local project with a revision ready for a CAD document's scene (as the ShareGUI prepares one).</summary>
+        public vim.ExportArgs PrepareExport(string project, string fileName, vim.ExportParams exportParams)
+        {
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(project)))
+            {
+                Assert.NotNull(prj.initProjectV4(project));
+                prj.Prj4_selectViewerRevision();
+                Assert.True(prj.CreateRevisionBranch(ralveto.db.ProjectBranchType.import, true, false));
+                var cad = prj.Prj4_AddCad(new List<string> { "Models", fileName });
+                return new vim.ExportArgs { project_folder_name = project, project_revision_id = prj.currentProjectRev.id, document_cad_id = cad.id, export_params = exportParams };
+            }
+        }
+
+        /// <summary>Presses the export button; the service's side starts the export asked for and the plug-in answers it.</summary>
+        public vim.ExportArgs ExportByButton(vim.ExportArgs args)
+        {
+            NextExport = args;
+            ExportAnswer = null;
+            Assert.Equal(0, Press("ID_Tab_1_Panel_1_Button_1"));
+            Assert.True(Exported.WaitOne(Wait), "no export answer");
+            NextExport = null;
+            return ExportAnswer;
+        }
+
         public void WaitHeard(string method)
         {
             var until = DateTime.UtcNow + Wait;
@@ -125,9 +165,26 @@ namespace NavisPlugin.Tests
             answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = -1 } }));
         }
 
-        public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer) { Heard("rpcRequestExport", answer); }
+        /// <summary>The ShareGUI's export: the options the test set are exported by the plug-in (rpcExport).</summary>
+        public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var args = Host.Current.NextExport;
+            if (args == null)
+            {
+                Heard("rpcRequestExport", answer);
+                return;
+            }
+            rpc.task("rpcExport", vim.ExportArgs.SerializeToBytes(args), (res, result) =>
+            {
+                Host.Current.ExportAnswer = result == null ? null : vim.ExportArgs.Deserialize(result);
+                Host.Current.Exported.Set();
+                answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = -1 } }));
+            }, new RPC.ProgressAsync(null, false));
+        }
         public void rpcRequestProjectLink(AppCommon from, byte[] data, Action<byte[]> answer) { Heard("rpcRequestProjectLink", answer); }
         public void rpcRequestExportClashes(AppCommon from, byte[] data, Action<byte[]> answer) { Heard("rpcRequestExportClashes", answer); }
+        /// <summary>No viewer runs here.</summary>
+        public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer) { Heard("rpcRequestLinkViewer", answer); }
     }
 
     /// <summary>The service's own app (peer 0): what apps address to it is handed to it.</summary>

@@ -348,6 +348,7 @@ namespace vimexp
             NMT_UNKNOWN = 0,
             NMT_HEIGHTMAP = 1,
             NMT_NORMALMAP = 2,
+            None = NMT_UNKNOWN, NormalBump = NMT_HEIGHTMAP, NormalMap = NMT_NORMALMAP, // the Navisworks exporter's names (008)
         }
 
     }

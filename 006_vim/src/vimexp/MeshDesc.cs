@@ -229,7 +229,8 @@ namespace vimexp
         /// </summary>
         public enum TopologyType
         {
-            Triangles, Points, Quads, Lines, LineStrip
+            Triangles, Points, Quads, Lines, LineStrip,
+            PointCloud = Points, // the Navisworks exporter's name (008)
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace Evvirel
                     circle_mesh.UV0.Add(0.0);
                 }
             }
-            SurfaceDef surface = new SurfaceDef();
+            vimexp.SurfaceDef surface = new vimexp.SurfaceDef();
             surface.first_face = 0;
             // One surface covers all points, taken as consecutive triangles.
             surface.face_count = circle_mesh.NumPoints / 3;

@@ -577,7 +577,7 @@ namespace Evvirel
     /// The walk goes up the parents to the first component whose node type matches. If none
     /// matches, the starting component's id and type are returned.
     /// </summary>
-    public static vimexp.Guid GetPropertyForNodeType( vim.Vimexp2.NodeType ntype, PosComponent pos, out ObjectDesc.ObjectType objType)
+    public static vimexp.Guid GetPropertyForNodeType( NodeType ntype, PosComponent pos, out ObjectDesc.ObjectType objType)
     {
       vimexp.Guid property_id = pos.data_prop_id;
       objType = pos.m_ObjectType;

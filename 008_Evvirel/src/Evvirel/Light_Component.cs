@@ -14,7 +14,7 @@ namespace Evvirel
 		public Light_Component(InwOaCommonLight nwLight, vimexp.Guid propId)
 		{
 			data.prop_id = propId;
-			data.color = new Vector3
+			data.color = new vimexp.Vector3
 			{
 				x = (float)nwLight.DiffuseColor.data1,
 				y = (float)nwLight.DiffuseColor.data2,

@@ -326,7 +326,7 @@ namespace Evvirel
             {
                 if(data.surfaces.Count > 0)
                 {
-                    data.topology = data.surfaces[0].topology;
+                    data.topology = (MeshDesc.TopologyType)data.surfaces[0].topology;
                 }
                 return;
             }
@@ -341,11 +341,11 @@ namespace Evvirel
             foreach (var surf in data.surfaces)
             {
                 int pc = 0;
-                if (numPointByTopologyType.TryGetValue(surf.topology, out pc))
+                if (numPointByTopologyType.TryGetValue((MeshDesc.TopologyType)surf.topology, out pc))
                     pc += surf.numPoints;
                 else
                     pc = surf.numPoints;
-                numPointByTopologyType[surf.topology] = pc;
+                numPointByTopologyType[(MeshDesc.TopologyType)surf.topology] = pc;
 
                 // Compares running totals, so the winner is the first topology whose running total
                 // beats the previous best. Example: lines 10, triangles 6 and then 6 more gives
@@ -353,11 +353,11 @@ namespace Evvirel
                 if (pc > maxPointCount)
                 {
                     maxPointCount = pc;
-                    maxTopology = surf.topology;
+                    maxTopology = (MeshDesc.TopologyType)surf.topology;
                 }
 
                 
-                if (surf.topology != MeshDesc.TopologyType.Triangles)
+                if ((MeshDesc.TopologyType)surf.topology != MeshDesc.TopologyType.Triangles)
                     surfacesByTopology[(int)surf.topology].Add(surf);
                 else
                     trianglesNumPoints++;
@@ -378,19 +378,19 @@ namespace Evvirel
                 {
                     // pointIdx and colorIdx advance for every surface, including the ones that
                     // stay, so the ranges copied always line up with the original buffers.
-                    if (surf.topology != maxTopology)
+                    if ((MeshDesc.TopologyType)surf.topology != maxTopology)
                     {
                         surfacesIndices.Add(surfCnt);
                         MeshComponent mesh;
-                        if(!meshByTopology.TryGetValue(surf.topology, out mesh))
+                        if(!meshByTopology.TryGetValue((MeshDesc.TopologyType)surf.topology, out mesh))
                         {
                             mesh = new MeshComponent(); // create mesh for this topology type
-                            mesh.data.topology = surf.topology;
-                            meshByTopology.Add(surf.topology, mesh);
+                            mesh.data.topology = (MeshDesc.TopologyType)surf.topology;
+                            meshByTopology.Add((MeshDesc.TopologyType)surf.topology, mesh);
                         }
                         // add surface to topology mesh
                         mesh.Positions.AddRange(Positions.GetRange(pointIdx, surf.numPoints)); 
-                        mesh.AddSurface(null, surf.numPoints, surf.numColors, surf.topology); // adding surface in data.surfaces
+                        mesh.AddSurface(null, surf.numPoints, surf.numColors, (MeshDesc.TopologyType)surf.topology); // adding surface in data.surfaces
                         if (surf.numColors > 0)
                             mesh.Colors.AddRange(Colors.GetRange(colorIdx * 3, surf.numColors * 3));
                     }
@@ -465,7 +465,7 @@ namespace Evvirel
                     {
                         first_face = 0,
                         face_count = face_count, // only this mesh coord added
-                        topology = topology,
+                        topology = (int)topology,
                         startPointIndex = 0,
                         numPoints = numPoints,
                         numColors = numColors
@@ -485,7 +485,7 @@ namespace Evvirel
                     {
                         face_count = face_count,   // only this mesh coord added
                         startPointIndex = first_vertex,
-                        topology = topology,
+                        topology = (int)topology,
                         numPoints = numPoints,
                         numColors = numColors
                     };

@@ -61,7 +61,7 @@ namespace Evvirel
             else
             {
                 data.rotationD = Matrix3x3d.CreateIdentity();
-                data.scale = Vector3.ONE;
+                data.scale = vimexp.Vector3.ONE;
             }
         }
 
@@ -286,7 +286,7 @@ namespace Evvirel
                 data.rotationD = Utils.ToEvvirel(transf.Linear, vimexpProject.currentModelMatrix);
                 Utils.ToEvvirel(pos.X, pos.Y, pos.Z, out data.position);
             }
-            data.scale = Vector3.ONE;
+            data.scale = vimexp.Vector3.ONE;
         }
 
         public void SetGeometryTransform(Matrix4 m)

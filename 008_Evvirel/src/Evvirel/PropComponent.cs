@@ -248,7 +248,7 @@ namespace Evvirel
 					SetUpElementId(mi);
 					// Properties are nested only under layer or group parents, which lets item
 					// properties inherit through that hierarchy.
-					if (base.m_Object != null && base.m_Object.pos.Parent != null && (base.m_Object.pos.Parent.m_Object.NodeType == NodeType.ND_LAYER || base.m_Object.pos.Parent.m_Object.NodeType == NodeType.ND_GROUP))
+					if (base.m_Object != null && base.m_Object.pos.Parent != null && ((NodeType)base.m_Object.pos.Parent.m_Object.NodeType == NodeType.ND_LAYER || (NodeType)base.m_Object.pos.Parent.m_Object.NodeType == NodeType.ND_GROUP))
 					{
 						SetParent(base.m_Object.pos.Parent.m_Object.prop);
 					}

@@ -30,7 +30,7 @@ namespace Evvirel
         public Guid Id { get; set; }             // Guid for serialization
         public Guid propId { get; set; }             // prop. Child of PropertyComponent
         public List<Guid> parents { get; set; }   // list of parents
-        public Vector3 scale { get; set; }
+        public vimexp.Vector3 scale { get; set; }
         public vimexp.Vector3d position { get; set; }
         public vimexp.Matrix3x3d rotation { get; set; }
         public string authoring_tool_id { get; set; }
@@ -78,7 +78,7 @@ namespace Evvirel
     {
         public Guid Id { get; set; }
         public string name { get; set; }
-        public Vector3 diffuse { get; set; }
+        public vimexp.Vector3 diffuse { get; set; }
         public float trancparency { get; set; }
         public float roughness { get; set; }
 

@@ -98,7 +98,7 @@ namespace Evvirel
             m_matStringsStore = new vim.Vimexp2.vStringsDictionary(sc, new vim.Vimexp2.Saver((string)null));
             m_StartedExportTime = DateTime.Now;
 
-            m_sceneDesc = SceneDesc.NewSceneDesc();
+            m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc();
 
             if(IsHidden == false)
             {
@@ -335,9 +335,9 @@ namespace Evvirel
             // unchanged Id means no match was found.
             if (state.st == SceneType.NWD)
             {
-                propId = Utils.GetPropertyForNodeType(vim.Vimexp2.NodeType.Element, pos_component, out objType);
+                propId = Utils.GetPropertyForNodeType(NodeType.Element, pos_component, out objType);
                 if (state.isRoom && propId == pos_component.data_prop_id)
-                    propId = Utils.GetPropertyForNodeType(vim.Vimexp2.NodeType.Room, pos_component, out objType);
+                    propId = Utils.GetPropertyForNodeType(NodeType.Room, pos_component, out objType);
             }
 
             // Generic metadata is the fallback for every scene type except NWC, which keeps its
@@ -345,7 +345,7 @@ namespace Evvirel
             if (propId == pos_component.data_prop_id && (state.st != SceneType.NWC))
             {
                 //если у нас не получилось использовать свойства для NodeType.Element то формируем код для generic metadata
-                propId = Utils.GetPropertyForNodeType(vim.Vimexp2.NodeType.GenericMetadata, pos_component, out objType);
+                propId = Utils.GetPropertyForNodeType(NodeType.GenericMetadata, pos_component, out objType);
             }
 
             MeshComponent.MODInfo modInfo = new MeshComponent.MODInfo { propId = propId, matLinkerId = mesh.m_matLinkerId };

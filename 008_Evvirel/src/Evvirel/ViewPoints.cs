@@ -650,7 +650,7 @@ namespace Evvirel
             up = up.Cross(forwDir);
             up = up.Normalize();
 
-            vim.Vector3d position;
+            vim.Vector3d position = new vim.Vector3d();
             position.x = viewPos.X ;
             position.y = viewPos.Y ;
             position.z = viewPos.Z ;

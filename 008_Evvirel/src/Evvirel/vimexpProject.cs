@@ -657,11 +657,11 @@ namespace Evvirel
                         var prop_id = pos_from.data_prop_id;
                         if(state.st == SceneType.ALL)
                         {
-                            prop_id = Utils.GetPropertyForNodeType(vim.Vimexp2.NodeType.VIBNT_CONTAINER_NODE, pos_to, out otyp);
+                            prop_id = Utils.GetPropertyForNodeType(NodeType.VIBNT_CONTAINER_NODE, pos_to, out otyp);
                         }
                         if (prop_id == pos_to.data_prop_id && state.st != SceneType.NWC)
                         {
-                            prop_id = Utils.GetPropertyForNodeType(vim.Vimexp2.NodeType.VIBNT_MAPPING_NODE, pos_to, out otyp);
+                            prop_id = Utils.GetPropertyForNodeType(NodeType.VIBNT_MAPPING_NODE, pos_to, out otyp);
                         }
 
                         MeshObjectDesc new_mod = new MeshObjectDesc(obj.data.mesh_id, obj.m_matlinkerId, 
@@ -806,7 +806,7 @@ namespace Evvirel
                 {
                     try
                     {
-                        state.nodeType = vim.Vimexp2.NodeType.VIBNT_INVALID;
+                        state.nodeType = NodeType.VIBNT_INVALID;
                         vimexp.Project.Scene scene = null;
                         if (isScene)
                         {
@@ -826,7 +826,7 @@ namespace Evvirel
                                 return RetFlags.Ok;
                             }
                             state.current_scene = m_current_scene;
-                            state.nodeType = vim.Vimexp2.NodeType.VIBNT_SHEET_NODE;
+                            state.nodeType = NodeType.VIBNT_SHEET_NODE;
                             PropComponent prop = new PropComponent("model root", ref state);
                             state.current_scene.Add(prop);
 
@@ -875,9 +875,9 @@ namespace Evvirel
                             {
                                 PropComponent prop = new PropComponent(modelItem, ref state, null);
 
-                                PosComponent posobj = new PosComponent(parent, modelItem, prop, state, false);
+                                PosComponent posobj_inst = new PosComponent(parent, modelItem, prop, state, false);
                                 if (modelItem.HasGeometry)
-                                    posobj.SetTransformFromOtherInstance(_mic);
+                                    posobj_inst.SetTransformFromOtherInstance(_mic);
 
                                     // For IFC, properties are reparented under the nearest
                                     // mapping-node ancestor of the original instance.
@@ -886,29 +886,29 @@ namespace Evvirel
                                         var p = _mic.Parent as PosComponent;
                                         while (p != null)
                                         {
-                                            if (p.m_node_type == vim.Vimexp2.NodeType.VIBNT_MAPPING_NODE)
+                                            if (p.m_node_type == NodeType.VIBNT_MAPPING_NODE)
                                             {
                                                 var guid = prop.Id;
                                                 prop.SetParent(p.PropComp);
-                                                posobj.data_prop_id = prop.Id;
-                                                posobj.PropComp = prop;
+                                                posobj_inst.data_prop_id = prop.Id;
+                                                posobj_inst.PropComp = prop;
                                                 break;
                                             }
                                             p = p.Parent as PosComponent;
                                         }
                                     }
-                                    else if(parent.m_node_type == vim.Vimexp2.NodeType.VIBNT_RESERVOIR_NODE
-                                        || parent.m_node_type == vim.Vimexp2.NodeType.VIBNT_NAMED_CONTAINER_NODE)
+                                    else if(parent.m_node_type == NodeType.VIBNT_RESERVOIR_NODE
+                                        || parent.m_node_type == NodeType.VIBNT_NAMED_CONTAINER_NODE)
                                     {
                                         var guid = prop.Id;
                                         prop.SetParent(state.parentProps);
-                                        posobj.data_prop_id = prop.Id;
-                                        posobj.PropComp = prop;
+                                        posobj_inst.data_prop_id = prop.Id;
+                                        posobj_inst.PropComp = prop;
                                     }
-                                    CopyPositionsHierarhy(posobj, _mic, prop, state);
-                                    posobj.data_prop_id = prop.Id;
+                                    CopyPositionsHierarhy(posobj_inst, _mic, prop, state);
+                                    posobj_inst.data_prop_id = prop.Id;
                                     state.current_scene.Add(prop);
-                                state.current_scene.Add(posobj, posobj.IfcGuid);
+                                state.current_scene.Add(posobj_inst, posobj_inst.IfcGuid);
                                 state.current_scene.stats.instance_repeat++;
                                 return RetFlags.Ok;
                             }
@@ -952,13 +952,13 @@ namespace Evvirel
                             else if (className == "Family") 
                             {
                                 state.familyName = displayName;
-                                state.nodeType = vim.Vimexp2.NodeType.VIBNT_CONTAINER_NODE;
+                                state.nodeType = NodeType.VIBNT_CONTAINER_NODE;
                             }
                         }
                         else if (modelItem.IsLayer)
                         {
                             state.levelName = displayName;
-                            state.nodeType = vim.Vimexp2.NodeType.VIBNT_LAYER_NODE;
+                            state.nodeType = NodeType.VIBNT_LAYER_NODE;
                             state.setCategory(null);
                         }
                         else if(state.IsPointCloudType && isScene)
@@ -1046,11 +1046,11 @@ namespace Evvirel
                         // container's property ids are final.
                         bool deferredComps = state.deferredComps == null 
                             && (((state.st == SceneType.ALL || state.st == SceneType.AUTOCAD) 
-                               && (posobj.m_node_type == vim.Vimexp2.NodeType.VIBNT_RESERVOIR_NODE
+                               && (posobj.m_node_type == NodeType.VIBNT_RESERVOIR_NODE
                                    && modelItem.InstanceGuid != System.Guid.Empty
-                                   || posobj.m_node_type == vim.Vimexp2.NodeType.VIBNT_NAMED_CONTAINER_NODE))
+                                   || posobj.m_node_type == NodeType.VIBNT_NAMED_CONTAINER_NODE))
                             || exportSettings.DWFCompositeProps && state.st == SceneType.DWF
-                               && posobj.m_node_type == vim.Vimexp2.NodeType.VIBNT_MAPPING_NODE
+                               && posobj.m_node_type == NodeType.VIBNT_MAPPING_NODE
                                && modelItem.ClassName == "lclddwf_SEGMENT");
 
                         if (deferredComps)
@@ -1109,7 +1109,7 @@ namespace Evvirel
                                 var p = posobj.Parent as PosComponent;
                                 while (p != null)
                                 {
-                                    if (p.m_node_type == vim.Vimexp2.NodeType.VIBNT_MAPPING_NODE)
+                                    if (p.m_node_type == NodeType.VIBNT_MAPPING_NODE)
                                     {
                                         var guid = prop1.Id;
                                         prop1.SetParent(p.PropComp);
@@ -1125,9 +1125,9 @@ namespace Evvirel
                             {
                                 if (posobj.Parent != null)
                                 {
-                                    if ((posobj.Parent as PosComponent).m_node_type == vim.Vimexp2.NodeType.VIBNT_RESERVOIR_NODE
-                                        || (posobj.Parent as PosComponent).m_node_type == vim.Vimexp2.NodeType.VIBNT_MAPPING_NODE
-                                        || (posobj.Parent as PosComponent).m_node_type == vim.Vimexp2.NodeType.VIBNT_NAMED_CONTAINER_NODE)
+                                    if ((posobj.Parent as PosComponent).m_node_type == NodeType.VIBNT_RESERVOIR_NODE
+                                        || (posobj.Parent as PosComponent).m_node_type == NodeType.VIBNT_MAPPING_NODE
+                                        || (posobj.Parent as PosComponent).m_node_type == NodeType.VIBNT_NAMED_CONTAINER_NODE)
                                     {
                                         matProp = true;
                                     }

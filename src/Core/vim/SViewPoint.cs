@@ -43,6 +43,9 @@ namespace vim
             CAD = 3,
             // The AutoCAD exporter's name of its home view (a host view: CAD).
             DEFAULT = CAD,
+            // The Navisworks exporter's names (008).
+            EViewTypePerspective = CAD,
+            ViewType_sheet = Sheet,
         }
 
         /// <summary>Revit's discipline numbers; the All* values are masks.</summary>
@@ -371,6 +374,11 @@ namespace vim
             Ortho = Orthogonal,
             perspective = Perspective,
             orthographic = Orthogonal,
+            // The Navisworks exporter's names (008).
+            CameraPerspective = Perspective,
+            CameraOrtographic = Orthogonal,
+            PERSPECTIVE = Perspective,
+            ORTHOGRAPHIC = Orthogonal,
         }
 
         public CameraTransform() { }

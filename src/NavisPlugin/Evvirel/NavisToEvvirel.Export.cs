@@ -147,7 +147,7 @@ namespace Evvirel
             ExportParams ep = args.export_params;
             var window = new SheetsWindow(Sheets.GetPreviewSheets(), ep.string_sheets);
             bool? ok = window.ShowDialog();
-            ep.string_sheets = window.GetSelectedSheets();
+            ep.string_sheets = window.SheetsList.Where(s => s.IsChecked).Select(s => s.Id).ToList();
             ep.all_sheets = false;
             answer(ExportSheetsDialog.SerializeToBytes(new ExportSheetsDialog { export_params = ep, is_cancel = ok != true }));
         }

@@ -60,6 +60,23 @@ namespace Evvirel
             appMaster = new AppNavisMaster(AppType.Navisworks, AppCadMasterClient.GetClientRegestryName());
             ServiceClient.Singleton.Init(appMaster);
             ServiceClient.Singleton.Begin(30);
+
+            // The other apps follow the model open here (the issue tracker links to it).
+            Application.ActiveDocumentChanged += (s, e) => DocumentActivated();
+            DocumentActivated();
+        }
+
+        string activeFile;
+
+        void DocumentActivated()
+        {
+            Document doc = Application.ActiveDocument;
+            string file = doc == null || string.IsNullOrEmpty(doc.FileName) ? null : Path.GetFileName(doc.FileName);
+            if (activeFile != null && activeFile != file)
+                appMaster.PostAsBroadcast(new SMarkerApi { code = SMarkerApi.Code.CD_CLOSED_FILE, file_name = activeFile, result = (int)Result.Ok });
+            activeFile = file;
+            if (file != null)
+                appMaster.PostAsBroadcast(new SMarkerApi { code = SMarkerApi.Code.CD_ACTIVE_FILE, file_name = file, result = (int)Result.Ok });
         }
 
         /// <summary>Hands the plug-in to DorviLin.MarkersApp (the export part, NavisToEvvirel.Export.cs, answers its calls).</summary>

@@ -36,7 +36,7 @@ namespace Evvirel
                         w = (float)(plane.BaseDistance + plane.Plane.distance()),
                     });
                 SPlane svpPlaneFloat = new SPlane();
-                svpPlaneFloat.normalBind = new Vector3();
+                svpPlaneFloat.normalBind = new vim.Vector3();
                 svpPlaneFloat.normalBind.x = -(float)_normal.data1;
                 svpPlaneFloat.normalBind.y = (float)_normal.data3;
                 svpPlaneFloat.normalBind.z = -(float)_normal.data2;

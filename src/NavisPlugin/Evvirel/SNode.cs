@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 
@@ -12,18 +13,9 @@ namespace Evvirel
         public string Text { get; set; }
         public string Id { get; set; }
         public string ThumbStr { get; set; }
-        public SNode Parent { get; private set; }
+        /// <summary>The nodes this one is listed under (SheetsWindow adds its parent here).</summary>
+        public List<SNode> Parent { get; } = new List<SNode>();
         public ObservableCollection<SNode> Children { get; } = new ObservableCollection<SNode>();
-
-        public SNode()
-        {
-            Children.CollectionChanged += (s, e) =>
-            {
-                if (e.NewItems != null)
-                    foreach (SNode n in e.NewItems)
-                        n.Parent = this;
-            };
-        }
 
         bool? isChecked = false;
         public bool? IsChecked
