@@ -61,7 +61,7 @@ namespace Service.Tests
             {
                 lock (ServiceServer.Singleton)
                     ServiceServer.Singleton.appShare.launchImportSheduler(false);
-                // The ShareGUI answers "next run in two seconds": the service starts it again then.
+                // The ShareGUI answers "next run in four seconds": the service starts it again then.
                 Assert.True(SpinWait.SpinUntil(() => gui.Starts.Length >= 2, ServiceFixture.Wait));
                 Assert.NotEqual(gui.Starts[0].Split('|')[0], gui.Starts[1].Split('|')[0]);
             }

@@ -17,7 +17,8 @@ namespace Service.Tests
     /// </summary>
     public class ServiceFixture : IDisposable
     {
-        public static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+        /// <summary>How long a test waits for an event: long, as the CI runs many test programs at once on two cores.</summary>
+        public static readonly TimeSpan Wait = TimeSpan.FromMinutes(3);
         public const string Email = "ann@example.test";
         public const string Password = "secret-1";
         readonly Thread pump;
@@ -63,8 +64,14 @@ namespace Service.Tests
                 }
             }) { IsBackground = true };
             pump.Start();
+            // The service asks the cloud whether it is there; apps sign in through it once it is.
+            var reached = new ManualResetEvent(false);
+            Action<bool?, bool?> onConnected = (before, now) => { if (now == true) reached.Set(); };
+            amazon.lib.Web.OnIsConnectedChanged += onConnected;
             lock (ServiceServer.Singleton)
                 ServiceServer.Singleton.appShare.OnlineStart();
+            Assert.True(reached.WaitOne(Wait), "the service did not reach the cloud");
+            amazon.lib.Web.OnIsConnectedChanged -= onConnected;
             Assert.True(TestApp.Connect(AppType.Viewer));
         }
 

@@ -41,10 +41,10 @@ namespace Service.Tests
             answer(UpdaterArgs.SerializeToBytes(new UpdaterArgs { result = 0 }));
         }
 
-        /// <summary>As the ShareGUI's import scheduler: the next run is in two seconds.</summary>
+        /// <summary>As the ShareGUI's import scheduler: the next run is in four seconds.</summary>
         public void rpcRequestImportShedule(AppCommon from, byte[] data, Action<byte[]> answer)
         {
-            answer(MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64 { val = (ulong)DateTime.Now.AddSeconds(2).Ticks } }));
+            answer(MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64 { val = (ulong)DateTime.Now.AddSeconds(4).Ticks } }));
         }
 
         MsgOnline lastOnline = new MsgOnline();
@@ -74,7 +74,7 @@ namespace Service.Tests
             var connected = new ManualResetEvent(false);
             ServiceClient.Singleton.Init(new TestApp(type));
             ServiceClient.Singleton.Begin(60, false, ok => { if (ok) connected.Set(); });
-            return connected.WaitOne(60000);
+            return connected.WaitOne(ServiceFixture.Wait);
         }
 
         public TestApp(AppType type) : base(type.ToString(), 0)
