@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 
 using vimexp;
-using vimexp.Matrix;
 
 namespace Evvirel
 {

@@ -1,6 +1,5 @@
 using System;
 using vimexp;
-using vimexp.Matrix;
 using vim.Vimexp2;
 using Guid = vimexp.Guid;
 using Vector3 = vimexp.Vector3;
@@ -70,7 +69,7 @@ namespace Evvirel
 
             data.color = new Vector3 { x = 0.8f, y = 0.8f, z = 0.8f };
             data.light_type = vimexp.Component.LightType.Directional;
-            data.light_source_pos = l_pos;
+            data.light_source_pos = new Vector3d { x = l_pos.x, y = l_pos.y, z = l_pos.z };
         }
     }
 }

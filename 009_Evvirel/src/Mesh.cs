@@ -5,6 +5,7 @@ using vimexp;
 using Vector2 = vimexp.Vector2;
 using Vector3 = vimexp.Vector3;
 using Guid = vimexp.Guid;
+using SurfaceDef = vimexp.SurfaceDef;
 using vim.Vimexp2;
 using System.Linq;
 

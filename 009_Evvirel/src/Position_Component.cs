@@ -5,8 +5,9 @@ using vim;
 using vim.Vimexp2;
 
 using vimexp;
-using vimexp.Matrix;
 using Guid = vimexp.Guid;
+using Vector3d = vimexp.Vector3d;
+using Matrix3x3 = vimexp.Matrix3x3;
 
 namespace Evvirel
 {

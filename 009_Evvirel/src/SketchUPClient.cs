@@ -11,7 +11,7 @@ using ralveto;
 
 namespace Evvirel
 {
-    public class SketchUPClient : IProgressBarHolder
+    public partial class SketchUPClient : IProgressBarHolder
     {
         public static SketchUPClient Instance;
         public Dispatcher dispatcher;
@@ -32,6 +32,7 @@ namespace Evvirel
         public void OnStartUP()
         {
             SketchUPClient.Instance = this;
+            DorviLin.MarkersApp.Instance = this;
             dispatcher = Dispatcher.CurrentDispatcher;
 
             appMaster = new AppSketchupMaster();
@@ -131,7 +132,7 @@ namespace Evvirel
             this.Longitude = _Longitude;
             this.NorthAngle = _NorthAngle;
 
-            string res_path = Path.GetDirectoryName(Application.ExecutablePath);
+            string res_path = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
             m_addin = addin;
             // Two progress steps are counted for each face.
             m_max_progress = number_faces_in_model * 2;

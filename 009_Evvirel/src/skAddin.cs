@@ -14,7 +14,6 @@ using System.Diagnostics;
 using ralveto;
 
 using vimexp;
-using vimexp.Matrix;
 using amazon.lib;
 using DorviLin;
 using Trace = System.Diagnostics.Trace;
@@ -52,7 +51,7 @@ namespace Evvirel
         {
             // Host settings and logging are set up before the client starts, so its startup is
             // logged.
-            HostApp.set(HostApp.Runtime.General, HostApp.Id.Sketchup); //set custom host application parameters
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.Sketchup); //set custom host application parameters
             Logging.InitializeTraceListener();
             Log.Write("Sketchup plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);
 

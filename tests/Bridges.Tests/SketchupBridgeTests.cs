@@ -1,0 +1,145 @@
+extern alias SU;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DorviLin;
+using ralveto.db;
+using SQLite;
+using vim;
+using Xunit;
+using skAddin = SU::Evvirel.skAddin;
+
+namespace Bridges.Tests
+{
+    /// <summary>SketchUp with the extension loaded: the extension creates the add-in on SketchUp's thread and starts it.</summary>
+    public class SketchupSession : IDisposable
+    {
+        public readonly HostThread Host = new HostThread();
+        public readonly skAddin Addin = new skAddin();
+
+        public SketchupSession()
+        {
+            // No service runs here: the add-in's connection attempts fail at once.
+            Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", "1");
+            Host.Run(Addin.OnStartUp);
+            Host.Run(() => Addin.OnOpen("/models/cabin.skp"));
+        }
+
+        public void Dispose()
+        {
+            Host.Run(Addin.OnQuit);
+            Host.Dispose();
+        }
+    }
+
+    /// <summary>The SketchUp add-in as the extension drives it: Export button, the ShareGUI's request, the extension's dll_ calls on the export event.</summary>
+    public class SketchupBridgeTests : IClassFixture<SketchupSession>, IDisposable
+    {
+        readonly string savedFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
+        readonly string folder = Path.Combine(Path.GetTempPath(), "sketchup-" + Path.GetRandomFileName());
+        readonly SketchupSession sketchup;
+        readonly skAddin addin;
+
+        public SketchupBridgeTests(SketchupSession sketchup)
+        {
+            this.sketchup = sketchup;
+            addin = sketchup.Addin;
+            Directory.CreateDirectory(folder);
+            ralveto.Utils.GlobalConfig.WorkingFolder = folder;
+        }
+
+        public void Dispose()
+        {
+            ralveto.Utils.GlobalConfig.WorkingFolder = savedFolder;
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+
+        static ExportArgs PrepareExport(string name)
+        {
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(name)))
+            {
+                Assert.NotNull(prj.initProjectV4("Cabin"));
+                prj.Prj4_selectViewerRevision();
+                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
+                var cad = prj.Prj4_AddCad(new List<string> { "Models", "cabin.skp" });
+                return new ExportArgs { project_folder_name = name, project_revision_id = prj.currentProjectRev.id, document_cad_id = cad.id,
+                    export_params = new ExportParams { model3d = true, positioning = PositioningType.ORIGIN } };
+            }
+        }
+
+        static double[] Triangle(double z) { return new double[] { 0, 0, z, 0, 0, 120, 0, z, 1, 0, 120, 120, z, 1, 1 }; }
+
+        /// <summary>What the extension does on the export event: camera, materials, a group with two walls' faces, a lamp, a scene, the preview, the end.</summary>
+        void StreamCabin(int code)
+        {
+            addin.dll_AddCamera(new double[] { 240, -240, 66 }, new double[] { -0.7, 0.7, 0 }, new double[] { 0, 0, 1 }, 1466164800);
+            Assert.False(addin.dll_hasMaterial("Pine"));
+            addin.dll_AddMaterial(new object[] { "Pine", null, 200, 160, 100, 255, 0.0 });
+            Assert.True(addin.dll_hasMaterial("Pine"));
+            addin.dll_CreatePositionComponent(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 24, 0, 0, 1 }, "Cabin");
+            addin.dll_AddFace(1, Triangle(0), "def-wall");
+            addin.dll_AddFace(1, Triangle(96), "def-wall");
+            addin.dll_CreateLight(new double[] { 60, 60, 90 }, "lamp-1");
+            addin.dll_PopTransform();
+            addin.dll_CreateViewpoints(new object[] { "Porch", 100.0, -300.0, 60.0, 0.0, 1.0, 0.0, 0.0, 0.0, 1.0 });
+            string preview = Path.Combine(folder, "preview.jpg");
+            File.WriteAllBytes(preview, new byte[] { 0xFF, 0xD8, 0x02, 0xFF, 0xD9 });
+            addin.dll_CreatePreview(preview);
+            addin.dll_CreatePositionComponent(null, "end");
+            addin.dll_Finish();
+        }
+
+        [Fact]
+        public void ExportButton_ThenTheShareGuiRequest_StreamsTheModelIntoAProjectScene()
+        {
+            sketchup.Host.Run(() => addin.OnButtonExport(2, 1466164800, 59.9, 30.3, 10));
+            Service.WaitCommandEnded();
+            var args = PrepareExport("cabin");
+            addin.OnExportEvent += StreamCabin;
+            byte[] bytes;
+            try
+            {
+                var answer = new Answer<byte[]>();
+                ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, ExportArgs.SerializeToBytes(args), answer.Set, new ralveto.ProgressAsync(null, false));
+                bytes = answer.Wait();
+            }
+            finally
+            {
+                addin.OnExportEvent -= StreamCabin;
+            }
+
+            var reply = ExportArgs.Deserialize(bytes);
+            Assert.True(reply.res == 0, reply.error_message + "\n" + amazon.lib.Log.FullLog(0));
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("cabin")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
+                string dbPath = cad.property.FullLocalPathByIndex(cad.link.root.index);
+                var def = ArchicadBridgeTests.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
+                Assert.Contains(def.materials, m => m.name == "Pine");
+                Assert.Equal(1, def.mesh_blobs.count);
+                using (var db = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true))
+                {
+                    Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'Cabin'"));
+                    Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'lamp-1'"));
+                }
+                Assert.Equal("Porch", back.GetViewPoint("scene-Porch").sViewPoint.name);
+                Assert.Equal("Camera", back.HomeViewPoint.sViewPoint.name);
+                Assert.Equal(new byte[] { 0xFF, 0xD8, 0x02, 0xFF, 0xD9 }, File.ReadAllBytes(back.Prj4_GetTrumbUrlOrFilePath()));
+            }
+        }
+
+        [Fact]
+        public void ExportRequest_ThatCannotBeRead_IsAnsweredWithTheError()
+        {
+            sketchup.Host.Run(() => addin.OnButtonExport(0, 0, 0, 0, 0));
+            Service.WaitCommandEnded();
+            var answer = new Answer<byte[]>();
+
+            ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, new byte[] { 0x0A, 0x05, 0x01 }, answer.Set, new ralveto.ProgressAsync(null, false));
+
+            Assert.Equal(-3, ExportArgs.Deserialize(answer.Wait()).res);
+        }
+    }
+}
