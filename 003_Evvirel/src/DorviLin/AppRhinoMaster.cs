@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using ralveto;
-using vib.Utils;
 using vim;
 using Evvirel;
 

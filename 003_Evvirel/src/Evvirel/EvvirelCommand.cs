@@ -3,8 +3,6 @@ using System.Xml.Serialization;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
-using Rhino.Input;
-using Rhino.Input.Custom;
 using Rhino.UI;
 using DorviLin;
 

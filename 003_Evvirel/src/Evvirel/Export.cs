@@ -8,8 +8,8 @@ using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
 using vimexp;
 using vim;
+using vim.Vimexp2;
 using amazon.lib;
-using DorviLin_PluginCS;
 using DorviLin;
 
 namespace Evvirel

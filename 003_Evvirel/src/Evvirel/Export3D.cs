@@ -19,16 +19,12 @@ using System.Windows.Threading;
 using ralveto;
 using vim;
 using vimexp;
-using vimexp.dataexporting;
-using vimexp.Properties;
 using amazon.lib;
-using amazon.lib.props;
-using vim.Hasher;
 using DorviLin;
 
 namespace Evvirel
 {
-    public class RhinoToEvvirel : IProgressBarHolder
+    public partial class RhinoToEvvirel : IProgressBarHolder
     {
         public static RhinoToEvvirel Instance = null;
 
@@ -52,8 +48,9 @@ namespace Evvirel
             {
                 Instance = this;
                 dispatcher = Dispatcher.CurrentDispatcher;
+                DorviLin.MarkersApp.Instance = this;
                 
-                HostApp.set(HostApp.Runtime.Native, HostApp.Id.Igorevna, false);
+                HostApp.set(HostApp.Runtime.PC, HostApp.Id.Rhino, false);
 
                 Logging.InitializeTraceListener();
 

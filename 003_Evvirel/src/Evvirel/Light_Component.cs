@@ -14,7 +14,7 @@ namespace Evvirel
         public Light_Component (LightObject lobj)
 	    {
             // Colour channels go from 0–255 to 0–1. For example, R 255 gives 1.0.
-            data.color = new Vector3 { x = (float)lobj.LightGeometry.Diffuse.R/255, y = (float)lobj.LightGeometry.Diffuse.G/255, z = (float)lobj.LightGeometry.Diffuse.B/255 };
+            data.color = new vimexp.Vector3 { x = (float)lobj.LightGeometry.Diffuse.R/255, y = (float)lobj.LightGeometry.Diffuse.G/255, z = (float)lobj.LightGeometry.Diffuse.B/255 };
 
             // Intensity is scaled by 1000.
             data.intensity = (float)lobj.LightGeometry.Intensity*1000;
@@ -36,7 +36,7 @@ namespace Evvirel
                 // Rectangular lights are exported as spots. The rotation is built from the X axis
                 // to the light direction, then rows and columns are swapped and signs flipped to
                 // fit the scene axes.
-                Transform t = Transform.Rotation(Vector3d.XAxis, lobj.LightGeometry.Direction, Point3d.Origin);
+                Transform t = Transform.Rotation(Rhino.Geometry.Vector3d.XAxis, lobj.LightGeometry.Direction, Point3d.Origin);
                 data.rotation.m00 = -(float)t.M00; data.rotation.m01 = -(float)t.M02; data.rotation.m02 = (float)t.M01;
                 data.rotation.m10 = -(float)t.M20; data.rotation.m11 = -(float)t.M22; data.rotation.m12 = (float)t.M21;
                 data.rotation.m20 = (float)t.M10; data.rotation.m21 = (float)t.M12; data.rotation.m22 = -(float)t.M11;

@@ -1,6 +1,5 @@
 using amazon;
 using amazon.lib;
-using amazon.lib.serialisation;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +7,6 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.DocObjects;
 using Rhino.Commands;
-using Rhino.Input.Custom;
 using Rhino.UI;
 using Rhino.Display;
 
@@ -92,7 +90,7 @@ namespace Evvirel
                 guid = vport.Id.ToString(),
                 name = vport.Name,
                 camera = toCamera(vport),
-                viewType = SViewPoint.ViewType.Html
+                viewType = SViewPoint.ViewType.CAD
             };
 
             // Each viewpoint gets an empty section list instead of null.
@@ -147,7 +145,7 @@ namespace Evvirel
 
             CameraTransform ct = new CameraTransform
             {
-                type = vport.IsPerspectiveProjection ? CameraTransform.CameraType.Perspective : CameraTransform.CameraType.Ortographic,
+                type = vport.IsPerspectiveProjection ? CameraTransform.CameraType.Perspective : CameraTransform.CameraType.Orthogonal,
                 position = pos,
                 positionBind = new vim.Vector3d(pos.x, pos.y, pos.z),
                 forward = forward,

@@ -7,7 +7,6 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.DocObjects;
 using Rhino.Commands;
-using Rhino.Input.Custom;
 
 using vim;
 using vimexp;
