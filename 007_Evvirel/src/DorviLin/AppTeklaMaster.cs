@@ -5,7 +5,6 @@ namespace DorviLin
     using amazon.lib;
     using vim;
     using Evvirel;
-    using RPC;
     using ralveto;
 
     /// <summary>
@@ -35,10 +34,10 @@ namespace DorviLin
                     {
                         _res.markers.Add(res.markers[cur++]);
                     }
-                    from.rpc.request("rpcAnswerClashes", vim.SMarkerApi.SerializeToBytes(_res), delegate (Result aRes, byte[] aRes_) {
+                    from.rpc.request("rpcAnswerClashes", vim.SMarkerApi.SerializeToBytes(_res), delegate (RPC.Result aRes, byte[] aRes_) {
                         // Any reply other than AnswerOK stops the chain, and answer is then never
                         // called.
-                        if (aRes == RPC.Result.AnswerOK)
+                        if (aRes == RPC.Result.Ok)
                         {
                             post();
                         }

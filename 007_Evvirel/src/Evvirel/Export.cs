@@ -2,11 +2,13 @@ using System;
 
 namespace Evvirel
 {
+#if false // rival copy: Core builds Evvirel.IProgressBarHolder
     public interface IProgressBarHolder
     {
         ProgressBar exportProgress { set; get; }
         void ExitApp(bool isOk);
     }
+#endif
 
     public struct CheckBoxId
     {

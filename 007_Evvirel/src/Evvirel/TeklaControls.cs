@@ -11,7 +11,6 @@ namespace Evvirel
 
     using vim;
     using vimexp;
-    using vib.Utils;
     using amazon.lib;
     using DorviLin;
 
@@ -20,7 +19,7 @@ namespace Evvirel
     using System.Text;
     using System.Globalization;
 
-    class vimGrid : GridDef
+    class vimGrid : vimexp.GridDef
     {
         public Vector origin { get; set; }
         public vimGrid(String _name, Vector _origin) { name = _name; origin = _origin; }
@@ -73,8 +72,8 @@ namespace Evvirel
                     _orig = new Vector(_orig - (grid_plane.Plane.AxisY.GetNormal() * labelOffset));
                     // Converts to the scene frame: model Z becomes up (y), model Y becomes
                     // negative z, all divided by the scene scale.
-                    vimgrid.start = new Vector3 { x = (float)(_orig.X / scale), y = (float)(_orig.Z / scale), z = -(float)(_orig.Y / scale) };
-                    vimgrid.dir = new Vector3 { x = (float)grid_plane.Plane.AxisY.GetNormal().X, y = (float)grid_plane.Plane.AxisY.GetNormal().Z, z = -(float)grid_plane.Plane.AxisY.GetNormal().Y };
+                    vimgrid.start = new vimexp.Vector3 { x = (float)(_orig.X / scale), y = (float)(_orig.Z / scale), z = -(float)(_orig.Y / scale) };
+                    vimgrid.dir = new vimexp.Vector3 { x = (float)grid_plane.Plane.AxisY.GetNormal().X, y = (float)grid_plane.Plane.AxisY.GetNormal().Z, z = -(float)grid_plane.Plane.AxisY.GetNormal().Y };
                     vimgrid.length = (float)(Math.Abs(grid_plane.Plane.AxisY.Y + 2 * labelOffset) / scale);
                     vim_grids.Add(vimgrid);
                 }
@@ -88,8 +87,8 @@ namespace Evvirel
                     vimGrid vimgrid = new vimGrid(nameY.ElementAt<string>(n), origin);
                     var _orig = new Vector(origin + (grid_plane.Plane.AxisY.GetNormal() * summ));
                     _orig = new Vector(_orig - (grid_plane.Plane.AxisX.GetNormal() * labelOffset));
-                    vimgrid.start = new Vector3 { x = (float)(_orig.X / scale), y = (float)(_orig.Z / scale), z = -(float)(_orig.Y / scale) };
-                    vimgrid.dir = new Vector3 { x = (float)grid_plane.Plane.AxisX.GetNormal().X, y = (float)grid_plane.Plane.AxisX.GetNormal().Z, z = -(float)grid_plane.Plane.AxisX.GetNormal().Y };
+                    vimgrid.start = new vimexp.Vector3 { x = (float)(_orig.X / scale), y = (float)(_orig.Z / scale), z = -(float)(_orig.Y / scale) };
+                    vimgrid.dir = new vimexp.Vector3 { x = (float)grid_plane.Plane.AxisX.GetNormal().X, y = (float)grid_plane.Plane.AxisX.GetNormal().Z, z = -(float)grid_plane.Plane.AxisX.GetNormal().Y };
                     vimgrid.length = (float)(Math.Abs(grid_plane.Plane.AxisX.X + 2 * labelOffset) / scale);
                     vim_grids.Add(vimgrid);
                 }
@@ -177,7 +176,7 @@ namespace Evvirel
         public MaterialDesc() : base()
         {
             data.name = string.Format("test material");
-            data.diffuse_color = new Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
+            data.diffuse_color = new vimexp.Vector3 { x = 1.0f, y = 1.0f, z = 1.0f };
             data.glossness = 0.9f;
 
             // The id is a hash of the material's visible properties, so materials that look the
@@ -197,13 +196,13 @@ namespace Evvirel
                     data.name = p.Material.MaterialString;
                 }
 
-                data.diffuse_color = new Vector3 { x = (float)clr.Red, y = (float)clr.Green, z = (float)clr.Blue };
+                data.diffuse_color = new vimexp.Vector3 { x = (float)clr.Red, y = (float)clr.Green, z = (float)clr.Blue };
                 // Stored as one minus the representation's transparency value.
                 data.transparency = 1.0f - (float)clr.Transparency;
 
                 GuidCalculate();
 
-                vimexp.vimexpProject.m_scene.Add(this);
+                vimexpProject.m_scene.Add(this);
             }
         }
         public MaterialDesc(Tekla.Structures.Catalogs.CatalogHandler CatalogHandler, Material m) : base()

@@ -7,7 +7,6 @@ using Tekla.Structures.Geometry3d;
 
 using amazon.lib;
 using DorviLin;
-using amazon.lib.RPC;
 using ralveto;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
@@ -18,14 +17,14 @@ using System.Windows;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using DorviLin.RPC;
+using ProgressAsync = DorviLin.RPC.ProgressAsync;
 using vim;
 using System.Windows.Threading;
 using Result = amazon.lib.Result;
 
 namespace Evvirel
 {
-    public class TeklaPlugin : IProgressBarHolder
+    public partial class TeklaPlugin : IProgressBarHolder
     {
         public static TeklaPlugin Instance = null;
         public Dispatcher dispatcher = null;
@@ -44,7 +43,7 @@ namespace Evvirel
 
         public TeklaPlugin(TalbeRexExport TalbeRex)
         {
-            HostApp.set(HostApp.Runtime.UNKNOWN, HostApp.Id.TESLA, false);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.Tekla, false);
 
             // Registers the embedded-assembly resolver first, before any later step loads a
             // dependency.
@@ -55,6 +54,7 @@ namespace Evvirel
             m_TalbeRex = TalbeRex;
 
             dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            DorviLin.MarkersApp.Instance = this;
 
             Logging.InitializeTraceListener();
 
@@ -65,7 +65,7 @@ namespace Evvirel
             // Starts the service client after Init has given it appMaster.
             ServiceClient.Singleton.Begin(30, false);
 
-            var exec_asm = Assembly.GetExecutingAssembly();
+            var exec_asm = System.Reflection.Assembly.GetExecutingAssembly();
         }
 
         public void ExportReferenceModels(List<ReferenceModel> ref_models, ExportArgs current_args, ProgressBar pb)
@@ -201,7 +201,7 @@ namespace Evvirel
 
                             if (export_args.export_params.sheets)
                             {
-                                VSHEETS exp = Vimexp2.InitialProject.planesExp as VSHEETS;
+                                VSHEETS exp = vim.Vimexp2.InitialProject.planesExp as VSHEETS;
 
                                 if (exp == null)
                                     exp = new VSHEETS(vimexpProject.m_vib_project);
@@ -224,7 +224,7 @@ namespace Evvirel
                                             // The sheet exporter is kept on the initial project,
                                             // so the next export reuses it instead of building a
                                             // new VSHEETS.
-                                            Vimexp2.InitialProject.planesExp = exp;
+                                            vim.Vimexp2.InitialProject.planesExp = exp;
                                             syncEvent.Set();
                                         }
                                     )
@@ -344,7 +344,7 @@ namespace Evvirel
                 // running.
                 doThread(() =>
                 {
-                    if (res_launch != DorviLin.RPC.Result.OK)
+                    if (res_launch != DorviLin.RPC.Result.Ok)
                     {
                         do_answer.Invoke(Result.CAD, string.Format("DoPartExport: Error launch {0} '{1}'", impoter_location, ifc_file));
                         return;
@@ -385,7 +385,7 @@ namespace Evvirel
                                         appCad = null; // to exclude repeat call
                                     }
 
-                                    if (export_rpc_res != DorviLin.RPC.Result.OK)
+                                    if (export_rpc_res != DorviLin.RPC.Result.Ok)
                                     {
                                         do_answer.Invoke(Result.CAD, string.Format("DoPartExport: {0} '{1}' RPC error: {2}", impoter_location, ifc_file, export_rpc_res));
                                         return;
@@ -446,7 +446,7 @@ namespace Evvirel
         {
             Log.Write("OnIsSelected");
             // Answers true when at least one model object is selected in the model.
-            bool isAnythingSelected = new ModelObjectSelector().GetSelectedObjects().GetSize() > 0;
+            bool isAnythingSelected = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects().GetSize() > 0;
             answer.Invoke(MsgArg.SerializeToBytes(new MsgArg() { asBool = new MsgArgBool() { val = isAnythingSelected } }));
         }
 
@@ -620,7 +620,7 @@ namespace Evvirel
             ThreadPool.QueueUserWorkItem((object _state) =>
             {
                 ExceptionSubmit.Send(report_subject, error_sb.ToString(),
-                   product: product, is_trace_log: true);
+                   product: product, attachLogs: true);
             });
         }
     }

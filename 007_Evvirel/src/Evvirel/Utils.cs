@@ -100,7 +100,7 @@ namespace Evvirel
           bnd.Add(new PolygonPoint(((Point) pt).Z, ((Point) pt).Y));
         }
 
-        var p = new Polygon(bnd);
+        var p = new Poly2Tri.Polygon(bnd);
 
         for (int j = 1; j < loops.Count; j++)
         {
@@ -111,7 +111,7 @@ namespace Evvirel
             var pt = new Vector(minv * (Point) hole_pt);
             hole_bnd.Add(new PolygonPoint(((Point) pt).Z, ((Point) pt).Y));
           }
-          var p_hole = new Polygon(hole_bnd);
+          var p_hole = new Poly2Tri.Polygon(hole_bnd);
           p.AddHole(p_hole);
         }
         P2T.Triangulate(p);

@@ -217,7 +217,7 @@ namespace Evvirel
           guid = view.Identifier.ID.ToString(),
           name = view.Name,
           camera = toCamera(view),
-          viewType = vim.SViewPoint.ViewType.Model,
+          viewType = vim.SViewPoint.ViewType.CAD,
           owningSourceId = Utils.GetModelPath(),
           existBind = true,
           sceneBind = evvirelSceneUniqueId
