@@ -51,6 +51,14 @@ namespace Tekla.Structures.Model
         }
 
         public bool IsModelOpened() => Open.Path != null;
+
+        /// <summary>Closes the open model: nothing is open afterwards.</summary>
+        public bool Close()
+        {
+            Open.Name = Open.Path = null;
+            Open.Objects.Clear(); Open.Views.Clear(); Open.Selected.Clear();
+            return true;
+        }
     }
 
     public class ModelInfo

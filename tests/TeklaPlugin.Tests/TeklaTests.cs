@@ -151,6 +151,17 @@ namespace TeklaPlugin.Tests
         }
 
         [Fact]
+        public void Export_WithNoModelOpen_AnswersTheHostError()
+        {
+            var args = host.PrepareExport("tekla-closed", "closed", new ExportParams { model3d = true, view = "3D" });
+            host.Run(() => new ModelHandler().Close());
+
+            var answer = host.Export(args);
+
+            Assert.Equal((int)amazon.lib.Result.CAD, answer.res);
+        }
+
+        [Fact]
         public void Export_WithAnUnreadableRequest_AnswersAConflict()
         {
             var answer = host.Export(new byte[] { 0x0A, 0x10, 0x01 });

@@ -244,9 +244,13 @@ namespace Evvirel
                         finally
                             {
                                 // Closing the project runs even when the model or sheet export
-                                // throws, and it is told whether res failed. Reference models are
+                                // throws, and it is told whether res failed; a failed res, the first
+                                // error, is the answer (the close then reports only its cancel).
+                                // Reference models are
                                 // exported only after the close.
                                 end_info = vimexpProject.Close(res != Result.OK);
+                                if (res != Result.OK)
+                                    end_info = new ResultInfo(res, string.Format("Export: {0}", res));
 
                             // ref_models is filled by ExportModel through its ref parameter. If
                             // model3d was off or the export threw first, the list is still empty
