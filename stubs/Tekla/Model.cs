@@ -44,6 +44,7 @@ namespace Tekla.Structures.Model
             Open.Path = System.IO.Path.Combine(ModelPath, ModelName);
             System.IO.Directory.CreateDirectory(Open.Path);
             Open.Objects.Clear(); Open.Phases.Clear(); Open.Selected.Clear(); Open.Views.Clear();
+            Tekla.Structures.Drawing.DrawingHandler.drawings.Clear();
             Open.Phases.Add(new Phase(1, "Phase 1"));
             Open.BasePoint = null;
             Open.NorthDirection = 0;

@@ -209,6 +209,12 @@ namespace HostPlugins.Tests
                 answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = -1 } }));
             }, new RPC.ProgressAsync(null, false));
         }
+
+        /// <summary>The service's own app makes the previews here.</summary>
+        public void rpcRequestPreviewGenerator(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = 0 }));
+        }
     }
 
     /// <summary>The service's own app (peer 0): what apps address to it is handed to it.</summary>
@@ -225,10 +231,18 @@ namespace HostPlugins.Tests
         }
     }
 
-    /// <summary>The service's app, which CAD apps broadcast to (the open document).</summary>
+    /// <summary>The service's app; it also plays the ShareGUI's preview generator (a sheet's thumbnail from its PDF).</summary>
     public class ServiceApp : AppServer
     {
         public ServiceApp(RouterServer.Peer peer) : base(peer, new AppConfig { type = AppType.Share }) { }
+
+        public void rpcMakePreview(AppCommon from, byte[] data)
+        {
+            var paths = MsgArg.Deserialize(data).asStrings.list;
+            if (File.Exists(paths[0]))
+                using (var thumb = new System.Drawing.Bitmap(248, 175))
+                    thumb.Save(paths[1], System.Drawing.Imaging.ImageFormat.Png);
+        }
 
         public void rpcWaitPreview(AppCommon from, byte[] data, Action<byte[]> answer)
         {

@@ -112,6 +112,48 @@ namespace TeklaPlugin.Tests
             }
         }
 
+        /// <summary>
+        /// The sheets: the model's drawings are printed (Tekla's printer program) into the project as PDF
+        /// sheets, found by their mark; the printer's options file is in the Evvirel installation.
+        /// </summary>
+        [Fact]
+        public void ExportAction_PrintsTheDrawingsAsProjectSheets()
+        {
+            string install = Path.Combine(host.WorkingFolder, "Evvirel");
+            Directory.CreateDirectory(Path.Combine(install, "Bin"));
+            File.WriteAllText(Path.Combine(install, "Bin", "PdfPrintOptions.xml"), "<PdfPrintOptions />");
+            const string key = @"SOFTWARE\Daltalia LLC\Evvirel4";
+            using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key))
+                k.SetValue("Location", install);
+            try
+            {
+                var args = host.PrepareExport("tekla-sheets", "frame", new ExportParams { model3d = true, view = "3D", sheets = true, all_sheets = true });
+                host.Run(() =>
+                {
+                    Frame(host.WorkingFolder);
+                    var drawing = new Tekla.Structures.Drawing.Drawing { Mark = "A-1", Name = "Frame", Title1 = "Elevation" };
+                    drawing.AddView(new Tekla.Structures.Drawing.View { Width = 400, Height = 200, Origin = new Point(100, 100, 0) });
+                    drawing.Insert();
+                });
+
+                var answer = host.ExportBy(() => Assert.True(host.RunPlugin(TalbeRex.UserAction.Expor)), args);
+
+                Assert.Equal(0, answer.res);
+                using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("tekla-sheets")))
+                {
+                    back.Prj4_SelectRevisonById(args.project_revision_id);
+                    var sheet = back.GetSheet("A-1");
+                    Assert.NotNull(sheet);
+                    Assert.Equal("%PDF-", File.ReadAllText(sheet.LocalPath).Substring(0, 5));
+                }
+            }
+            finally
+            {
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(key, true))
+                    k?.DeleteValue("Location", false);
+            }
+        }
+
         [Fact]
         public void ViewsRequest_ListsThePerspectiveViews()
         {
