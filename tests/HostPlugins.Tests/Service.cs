@@ -210,6 +210,13 @@ namespace HostPlugins.Tests
             }, new RPC.ProgressAsync(null, false));
         }
 
+        /// <summary>No viewer runs here.</summary>
+        public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            Hear("rpcRequestLinkViewer");
+            answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = -1 } }));
+        }
+
         /// <summary>The service's own app makes the previews here.</summary>
         public void rpcRequestPreviewGenerator(AppCommon from, byte[] data, Action<byte[]> answer)
         {

@@ -166,6 +166,17 @@ namespace TeklaPlugin.Tests
             Assert.Equal(new[] { "3D" }, views.views.Select(v => v.name));
         }
 
+        /// <summary>The issue tracker and new issue actions ask the service for the viewer linked to the model (none runs here).</summary>
+        [Fact]
+        public void IssueActions_AskForTheLinkedViewer()
+        {
+            host.Run(() => Frame(host.WorkingFolder));
+            Assert.True(host.RunPlugin(TalbeRex.UserAction.IssueTracker));
+            host.WaitHeard("rpcRequestLinkViewer");
+            Assert.True(host.RunPlugin(TalbeRex.UserAction.NewIssue));
+            host.WaitHeard("rpcRequestLinkViewer");
+        }
+
         [Fact]
         public void IssueShown_TurnsTheViewToItsCamera()
         {
