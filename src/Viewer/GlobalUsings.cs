@@ -9,3 +9,5 @@ global using UIHelper = UnityEngine.EventSystems.UIHelper;
 global using Vector3 = UnityEngine.Vector3;
 global using Color = UnityEngine.Color;
 global using Web = amazon.lib.Web;
+// Core now holds vim.Vector4 (a section plane); 016's bare Vector4 beside `using vim;` is the engine's.
+global using Vector4 = UnityEngine.Vector4;

@@ -38,6 +38,8 @@ namespace iGUI
         public bool ignoreTouch;
         public GUIStyle style = new GUIStyle();
         public iGUIContent label = new iGUIContent();
+        /// <summary>The child elements (a container's; none for a plain element).</summary>
+        public iGUIElement[] items = new iGUIElement[0];
         public Color labelColor = Color.white;
         public Color backgroundColor = Color.white;
         public string tooltip = string.Empty;
@@ -218,7 +220,6 @@ namespace iGUI
 
     public class iGUIContainer : iGUIElement
     {
-        public iGUIElement[] items = new iGUIElement[0];
         public bool clipChildren;
         public bool ignoreDisabledElements;
 
@@ -377,9 +378,15 @@ namespace iGUI
         protected T valueField;
         public T min;
         public T max;
+        /// <summary>When set, the value stays within allowedMin..allowedMax (a part of the track).</summary>
+        public bool restrictValue;
+        public T allowedMin;
+        public T allowedMax;
         public T value { get { return valueField; } set { setValue(value); } }
         public void setValue(T v)
         {
+            if (restrictValue && v.CompareTo(allowedMin) < 0) v = allowedMin;
+            if (restrictValue && v.CompareTo(allowedMax) > 0) v = allowedMax;
             if (v.CompareTo(min) < 0) v = min;
             if (v.CompareTo(max) > 0 && max.CompareTo(min) > 0) v = max;
             if (v.CompareTo(valueField) == 0) return;

@@ -17,6 +17,12 @@ namespace UnityEngine.EventSystems
             bool isExist { get; set; }
         }
 
+        /// <summary>A passive control is shown but takes no clicks (greyed out).</summary>
+        public static void SetPassive(Selectable element, bool passive)
+        {
+            element.interactable = !passive;
+        }
+
         private static int lastFocusedFrame = -10;
         private static bool ignoreInput;
 

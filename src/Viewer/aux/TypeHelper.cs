@@ -77,6 +77,12 @@ namespace aux
         }
 
         /// <summary>The extension without the dot, in lower case ("" when there is none).</summary>
+        /// <summary>A project document's path in the document tree: its folders and its name, joined by '/'.</summary>
+        public static string FullPath(ralveto.Project.IDocument document)
+        {
+            return document.path == null ? string.Empty : string.Join("/", document.path);
+        }
+
         public static string GetFileExtensionNoDot(string path)
         {
             string ext = Path.GetExtension(path ?? string.Empty);
