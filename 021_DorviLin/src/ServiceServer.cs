@@ -736,7 +736,7 @@ namespace DorviLin
             MainThreadActions.Add(0.2, delegate()
             {
                 this.LaunchViewer(null, null, app => { });
-                (Application.Current as App).OnServerExit(-1);
+                ServiceServer.Singleton.Exit(-1);
             });
         }
         #endregion access_control

@@ -16,6 +16,9 @@ namespace ServiceHost
         {
             if (!ServiceServer.Singleton.Begin())
                 return -1;
+            var stop = new ManualResetEvent(false);
+            int exitCode = 0;
+            ServiceServer.Singleton.Exit = code => { exitCode = code; stop.Set(); };
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
             HostApp.set(HostApp.Runtime.PC, HostApp.Id.DorviLin, false);
@@ -31,7 +34,6 @@ namespace ServiceHost
             MainThreadActions.Add(() => ServiceServer.Singleton.appShare.launchImportSheduler(false));
             SLog.Write("ServiceHost: listening on 127.0.0.1:{0}", Router.Port);
 
-            var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
             // The App's 0.1 s timer.
             while (!stop.WaitOne(100))
@@ -53,7 +55,7 @@ namespace ServiceHost
             NetworkClient.Client.OnApplicationQuit();
             amazon.lib.RevisionControl.Terminate();
             ralveto.Utils.LogHelper.CloseLog();
-            return 0;
+            return exitCode;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using DorviLin;
 using Xunit;
@@ -66,6 +67,32 @@ namespace Service.Tests
                 Assert.Equal("", gui.Starts[0].Split('|')[1]);
                 ServiceServer.Singleton.router.peers[guiPeer].abort();
             }
+        }
+
+        [Fact]
+        public void AnAppEndsTheServiceWhichStartsTheViewerFirst()
+        {
+            var exit = ServiceServer.Singleton.Exit;
+            var exited = new BlockingCollection<int>();
+            ServiceServer.Singleton.Exit = exited.Add;
+            var joined = new BlockingCollection<AppClient>();
+            Action<AppClient> onJoin = app => { if (app != service.Me && app.config.type == AppType.Viewer) joined.Add(app); };
+            lock (ServiceClient.Singleton)
+                service.Me.ActionOnConnected += onJoin;
+            using (var viewer = new LaunchedProgram(AppType.Viewer, @"Software\Daltalia LLC\Evvirel4\Viewer"))
+            {
+                service.Me.appShare.rpc.action("rpcOnExitServiceAndStartViewer", null, service.Me.appShare, false);
+                int code;
+                Assert.True(exited.TryTake(out code, ServiceFixture.Wait));
+                Assert.Equal(-1, code);
+                AppClient app;
+                Assert.True(joined.TryTake(out app, ServiceFixture.Wait));
+                Assert.Equal("", viewer.Starts[0].Split('|')[2]);
+                ServiceServer.Singleton.router.peers[app.PeerID].abort();
+            }
+            lock (ServiceClient.Singleton)
+                service.Me.ActionOnConnected -= onJoin;
+            ServiceServer.Singleton.Exit = exit;
         }
 
         [Fact]

@@ -15,6 +15,8 @@ namespace DorviLin
 
         public RouterServer router;
         public AppShareMasterServer appShare;
+        /// <summary>Ends the service's process with the exit code: the App's shutdown, unless the host runs the service without WPF.</summary>
+        public Action<int> Exit = exitCode => ((App)System.Windows.Application.Current).OnServerExit(exitCode);
 
         /// <summary>Starts listening; false when another service holds the port.</summary>
         public bool Begin()
