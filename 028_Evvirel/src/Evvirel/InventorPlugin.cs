@@ -21,7 +21,7 @@ namespace Evvirel
     /// Handles export, views, sheets and document events for the service; only one export may run
     /// at a time.
     /// </summary>
-    public class InventorPlugin : IProgressBarHolder
+    public partial class InventorPlugin : IProgressBarHolder
     {
         private const int FailedResult = -3;
         private const int CanceledResult = 4;
@@ -37,6 +37,7 @@ namespace Evvirel
         {
             // The newest instance replaces Instance, and MarkersApp reads it.
             Instance = this;
+            DorviLin.MarkersApp.Instance = this;
             m_appSite = addInSiteObject;
 
             // Saves the UI thread's dispatcher so that exports started from service callbacks run
@@ -190,7 +191,7 @@ namespace Evvirel
             // name and as the model name.
             if (beforeOrAfter == EventTimingEnum.kAfter) {
                 SLog.Write("OnDocumentClosed: {0}", fullDocName);
-                appMaster.PostAsBroadcast(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.file_close, file_name = fullDocName, model_name = fullDocName, result = vim.SMarkerApi.Result.success });
+                appMaster.PostAsBroadcast(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.file_close, file_name = fullDocName, model_name = fullDocName, result = (int)vim.SMarkerApi.Result.success });
             }
         }
 
@@ -206,7 +207,7 @@ namespace Evvirel
             // first open.
             if (beforeOrAfter == EventTimingEnum.kAfter && doc.DisplayName != null) {
                 SLog.Write("OnDocumentActivated: {0}", doc.FullDocumentName);
-                appMaster.PostAsBroadcast(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.file_open, file_name = doc.DisplayName, result = vim.SMarkerApi.Result.success });
+                appMaster.PostAsBroadcast(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.file_open, file_name = doc.DisplayName, result = (int)vim.SMarkerApi.Result.success });
             }
         }
 
@@ -283,10 +284,10 @@ namespace Evvirel
 
             // The short pause gives preview generation time to start before waiting on it.
             Thread.Sleep(500);
-            (((DorviLin.ServiceClient.Singleton.appMaster) as DorviLin.AppCadMasterClient).CmdWaitPreview(() =>
+            ((DorviLin.ServiceClient.Singleton.appMaster) as DorviLin.AppCadMasterClient).CmdWaitPreview(() =>
                 {
                     inventor_mkcad_canceled_or_finished = true;
-                }));
+                });
                                         // until inventor_mkcad_canceled_or_finished
             while (!inventor_mkcad_canceled_or_finished)
             { 

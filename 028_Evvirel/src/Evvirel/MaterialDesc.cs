@@ -4,10 +4,8 @@ using amazon.lib;
 using Inventor;
 using vim.Vimexp2;
 using vimexp;
-using Assembly = vim.Vimexp2.Assembly;
 using Color = Inventor.Color;
 using Guid = vimexp.Guid;
-using Object = vim.Vimexp2.Object;
 
 namespace Evvirel
 {

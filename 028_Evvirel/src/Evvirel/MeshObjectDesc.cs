@@ -4,7 +4,6 @@ using vim;
 using vim.Vimexp2;
 using vimexp;
 using Guid = vimexp.Guid;
-using Object = vim.Vimexp2.Object;
 
 namespace Evvirel
 {

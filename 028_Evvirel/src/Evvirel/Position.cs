@@ -4,7 +4,6 @@ using Inventor;
 using vim.Vimexp2;
 using vimexp;
 using Guid = vimexp.Guid;
-using Octree = amazon.lib.Octree;
 using Settings = Evvirel.Properties.Settings;
 
 namespace Evvirel

@@ -7,9 +7,7 @@ using vim;
 using vim.Vimexp2;
 using vimexp;
 using Attribute = Inventor.Attribute;
-using Octree = amazon.lib.Octree;
 using PropertySet = Inventor.PropertySet;
-using Object = vim.Vimexp2.Object;
 
 namespace Evvirel
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using vim;
 using vimexp;
-using vimexp.Project;
 
 namespace Evvirel
 {

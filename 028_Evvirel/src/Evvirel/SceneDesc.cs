@@ -22,7 +22,7 @@ namespace Evvirel
 			m_scale = 1 / scale;
 			if(addInSiteObject.Application.ActiveDocument != null)
 			{
-				data.units = Units.Feet;
+				data.units = Units.FEET;
 				m_scale = 100 / scale;
 			}
             SetCoordinateSystem(addInSiteObject);

@@ -6,7 +6,7 @@ namespace VelraLia
     /// Base for ribbon buttons; the Inventor application is shared through a static field by every
     /// button.
     /// </summary>
-    abstract class Button
+    abstract partial class Button
     {
         static Application m_inventorApplication;
         ButtonDefinition m_buttonDefinition;

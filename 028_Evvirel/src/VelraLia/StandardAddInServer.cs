@@ -5,7 +5,7 @@ using Inventor;
 namespace VelraLia
 {
     [GuidAttribute("f409fa58-7b49-4c96-a10b-c389d58fb9df")]   // CLSID of the add-in in Inventor - do not change it
-    public class StandardAddInServer : ApplicationAddInServer
+    public partial class StandardAddInServer : ApplicationAddInServer
     {
         // Inventor application object.
         Application m_inventorApplication;
@@ -25,7 +25,7 @@ namespace VelraLia
                 // "{f409fa58-7b49-4c96-a10b-c389d58fb9df}", when it tags ribbon panels with their
                 // owning add-in.
                 string ret =
-                    "{" + ((GuidAttribute)Attribute.GetCustomAttribute(typeof(StandardAddInServer),
+                    "{" + ((GuidAttribute)System.Attribute.GetCustomAttribute(typeof(StandardAddInServer),
                         typeof(GuidAttribute))).Value + "}";
 
                 return ret;

@@ -40,6 +40,9 @@ namespace vimexp
             HelpGeometry,
             XREF,
             Ceiling = Ceilings,
+            // The Inventor add-in's (028) names: a mesh, with its own header (adds no kind).
+            MESH = Mesh,
+            CUSTOM_HEADER = None,
         }
 
         public ObjectType object_type;
