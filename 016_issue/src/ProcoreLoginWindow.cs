@@ -1,4 +1,4 @@
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using aux;
 using input2;
 using System;

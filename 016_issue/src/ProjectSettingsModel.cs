@@ -259,6 +259,7 @@ public sealed class ProjectSettingsModel : IDisposable
         
         public string Details { get; private set; }
         
+        public string Information { get { return Details; } }
         public ResultInfo Result { get; private set; }
         
         public bool IsCompleted { get; private set; }

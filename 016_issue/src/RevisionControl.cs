@@ -97,6 +97,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         public float Progress { get; private set; }
         public string Operation { get; private set; }
         public string Details { get; private set; }
+        public string Information { get { return Details; } }
         public ResultInfo Result { get; private set; }
 
         public void Activate() { }
@@ -173,6 +174,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         public float Progress { get; private set; }
         public string Operation { get; private set; }
         public string Details { get; private set; }
+        public string Information { get { return Details; } }
         public ResultInfo Result { get; private set; }
 
         public void Activate() { Run(); }

@@ -73,6 +73,7 @@ public abstract class SearchRequest5<T> : FilterRequest<T>
 {
     private readonly SimpleFilterViewImpl5 view;
     private readonly bool trim;
+    private string value = string.Empty;
 
     public event Action OnFilterValueChanged;
 
@@ -81,19 +82,28 @@ public abstract class SearchRequest5<T> : FilterRequest<T>
         this.view = view;
         this.trim = trim;
         OrderID = orderId;
+        RefreshValue();
         if (view != null)
-            view.OnFilterValueChanged += () => { if (OnFilterValueChanged != null) OnFilterValueChanged(); };
+            view.OnFilterValueChanged += () =>
+            {
+                RefreshValue();
+                if (OnFilterValueChanged != null) OnFilterValueChanged();
+            };
     }
 
     public int OrderID { get; private set; }
 
+    /// <summary>The field's text as last read (on a change of the field, or by RefreshValue).</summary>
     public string StringRequest
     {
-        get
-        {
-            string text = view != null ? view.Value ?? string.Empty : string.Empty;
-            return trim ? text.Trim() : text;
-        }
+        get { return value; }
+    }
+
+    /// <summary>Reads the field's text again (a list rebuilt from new items filters on the current text).</summary>
+    public void RefreshValue()
+    {
+        string text = view != null ? view.Value ?? string.Empty : string.Empty;
+        value = trim ? text.Trim() : text;
     }
 
     public bool IsActive { get { return StringRequest.Length > 0; } }

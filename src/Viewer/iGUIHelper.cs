@@ -5,9 +5,15 @@ using UnityEngine;
 public static class iGUIHelper
 {
     /// <summary>Shown: enabled in an active hierarchy with every container enabled.</summary>
-    public static bool IsVisible(iGUIElement element)
+    public static bool IsVisible(this iGUIElement element)
     {
         return element != null && element.visible;
+    }
+
+    /// <summary>Shown: active in the hierarchy, on the screen (UIHelper's rule for uGUI objects).</summary>
+    public static bool IsVisible(this Transform transform)
+    {
+        return UIHelper.IsVisible(transform);
     }
 
     /// <summary>The height the text takes at this width in this style (word wrap on).</summary>

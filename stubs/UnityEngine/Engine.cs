@@ -527,3 +527,18 @@ namespace UnityEngine.Rendering
         public static implicit operator RenderTargetIdentifier(Texture tex) { return new RenderTargetIdentifier(tex); }
     }
 }
+
+namespace UnityEngine.Assertions
+{
+    public class AssertionException : Exception
+    {
+        public AssertionException(string message) : base(message) { }
+    }
+
+    /// <summary>Unity's assertions: a failed one throws (the engine's behaviour with exceptions raised).</summary>
+    public static class Assert
+    {
+        public static void IsTrue(bool condition, string message = null) { if (!condition) throw new AssertionException(message ?? "Value was False"); }
+        public static void IsNotNull(object value, string message = null) { if (value == null) throw new AssertionException(message ?? "Value was Null"); }
+    }
+}

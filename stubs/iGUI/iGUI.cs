@@ -302,6 +302,17 @@ namespace iGUI
     {
         public bool draggable;
         public iGUIEventCallback closeCallback;
+
+        /// <summary>Puts the window above its siblings (iGUI does it after the frame's drawing).</summary>
+        public void bringToFrontLate()
+        {
+            var parent = container;
+            if (parent == null)
+                return;
+            foreach (var e in parent.items)
+                if (e != this && e.layer >= layer)
+                    layer = e.layer + 1;
+        }
     }
 
     public class iGUIScrollView : iGUIContainer

@@ -9,7 +9,7 @@ using project.settings;
 using authorization;
 using System.Collections.Generic;
 using aux;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using vi;
 using Network;
 using ui5.authorization.login;

@@ -16,5 +16,11 @@ namespace aux
         /// <summary>An issue's point on a sheet (vim) as the engine's, and back.</summary>
         public static Vector2 ToV2(this vim.SMarker.Vector2 v) { return new Vector2(v.x, v.y); }
         public static vim.SMarker.Vector2 ToMrkrV2(this Vector2 v) { return new vim.SMarker.Vector2 { x = v.x, y = v.y }; }
+
+        /// <summary>
+        /// The engine's vector on the model's own axes (z up, x mirrored: the swap weather.Sun makes the
+        /// other way; the swap is its own inverse).
+        /// </summary>
+        public static Vector3 ConvertToNative(Vector3 v) { return new Vector3(-v.x, v.z, v.y); }
     }
 }

@@ -2,9 +2,6 @@ using aux;
 
 namespace issue
 {
-    /// <summary>What an issue's picture shows: any picture, or a view of the 3D scene without or with the issue's pin in it.</summary>
-    public enum BackgroundType { UNKNOWN, EVVIREL_SCENE_3D_NO_ISSUE_PIN, EVVIREL_SCENE_3D_WITH_ISSUE_PIN }
-
     /// <summary>The picture an issue's markups are drawn over, and what it shows.</summary>
     public struct TextureInfo
     {

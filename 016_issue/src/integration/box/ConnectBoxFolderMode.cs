@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 
 using aux;
 using loader;

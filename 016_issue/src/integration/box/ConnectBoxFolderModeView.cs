@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 
 using ui;
 using ui5;

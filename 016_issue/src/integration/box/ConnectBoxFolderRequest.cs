@@ -1,7 +1,7 @@
 using System;
 using loader;
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using aux;
 
 namespace integration.box

@@ -1,4 +1,4 @@
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using UnityEngine;
 
 namespace integration.forge

@@ -2,7 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using ralveto;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using aux;
 using amazon.lib;
 using services;

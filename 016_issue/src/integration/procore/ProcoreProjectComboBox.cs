@@ -1,4 +1,4 @@
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using UnityEngine;
 
 

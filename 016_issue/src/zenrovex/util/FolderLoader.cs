@@ -1,10 +1,11 @@
 using System;
 using amazon.lib;
-using amazon.lib.Box;
-using amazon.lib.Forge;
-using amazon.lib.Procore;
+using static amazon.lib.Box;
+using static amazon.lib.Forge;
+using static amazon.lib.Procore;
 using loader;
 using ralveto;
+using Project = ralveto.Project;
 
 namespace zenrovex.util {
 	public class BoxFolderLoader : FolderLoader<String, amazon.lib.Box.Folder> {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Box;
-using amazon.lib.Procore;
-using amazon.lib.Forge;
+using static amazon.lib.Box;
+using static amazon.lib.Procore;
+using static amazon.lib.Forge;
 
 namespace zenrovex.util {
 	public class BoxFoldersCache : FoldersCache<String, amazon.lib.Box.Folder>, IBoxFoldersCacheReadOnly {

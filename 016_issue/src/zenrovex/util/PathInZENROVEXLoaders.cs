@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using amazon.lib.Forge;
-using amazon.lib.Procore;
+using static amazon.lib.Forge;
+using static amazon.lib.Procore;
 
 namespace zenrovex.util {
 	/// <summary>

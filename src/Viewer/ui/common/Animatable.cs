@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using application.logic;
 using iGUI;
@@ -50,6 +51,16 @@ namespace ui.common
             }
         }
 
+        /// <summary>Shown: not in the original state (the original state of a show/hide animation is hidden).</summary>
+        public bool Visible
+        {
+            get { return !OriginalState; }
+            set { OriginalState = !value; }
+        }
+
+        /// <summary>An animation reached its end; the argument is OriginalState there.</summary>
+        public event Action<bool> AnimationFinished;
+
         public bool OriginalState
         {
             get { return _originalState; }
@@ -92,7 +103,11 @@ namespace ui.common
             SetFrom();
             running = isActiveAndEnabled ? StartCoroutine(Run(From, Target)) : null;
             if (running == null)
+            {
                 Reset();
+                if (AnimationFinished != null)
+                    AnimationFinished(OriginalState);
+            }
         }
 
         private IEnumerator Run(object from, object target)
@@ -109,6 +124,8 @@ namespace ui.common
             running = null;
             SetTarget();
             ApplyVisibility();
+            if (AnimationFinished != null)
+                AnimationFinished(OriginalState);
         }
 
         private void ApplyVisibility()

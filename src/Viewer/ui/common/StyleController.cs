@@ -135,8 +135,16 @@ namespace ui.common
             var element = VisibleElement;
             if (element == null || set == null)
                 return;
-            element.backgroundColor = set.background;
-            element.labelColor = set.text;
+            SetColor(set.text, set.background);
+        }
+
+        protected virtual void SetColor(Color labelColor, Color backgroundColor)
+        {
+            var element = VisibleElement;
+            if (element == null)
+                return;
+            element.backgroundColor = backgroundColor;
+            element.labelColor = labelColor;
         }
 
         protected void SetTexture(Texture2D texture)

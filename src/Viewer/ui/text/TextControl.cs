@@ -21,12 +21,20 @@ namespace ui.text
         private int caret;
 
         public new event Action<TextControl> valueChangeCallback;
-        public new event Action<TextControl> enterKeyCallback;
+        /// <summary>Enter confirmed the input (raised by the one-line and multiline fields).</summary>
+        public new Action<TextControl> enterKeyCallback;
         public new event Action<TextControl> focusCallback;
         public new event Action<TextControl> unFocusCallback;
         public event Func<string, string, bool> ShouldChangeValue;
 
         public bool Focused { get; private set; }
+
+        /// <summary>The colour of the typed text.</summary>
+        public Color DefaultTextColor
+        {
+            get { return labelColor; }
+            set { labelColor = value; }
+        }
         public int Caret { get { return caret; } }
 
         public string Value
