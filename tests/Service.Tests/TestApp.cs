@@ -92,11 +92,12 @@ namespace Service.Tests
         /// </summary>
         static int Main(string[] args)
         {
+            // Before connecting: the service may drop the app as soon as it has joined.
+            ServiceClient.Singleton.router.OnDisconnect += () => Environment.Exit(0);
             if (!TestApp.Connect((AppType)Enum.Parse(typeof(AppType), args[0])))
                 return 2;
             if (args.Length > 1)
                 ServiceClient.Singleton.appMaster.PostBroadcast(new vim.SMarkerApi { code = vim.SMarkerApi.Code.CD_ACTIVE_FILE, file_name = args[1] }.SerializeToBytes());
-            ServiceClient.Singleton.router.OnDisconnect += () => Environment.Exit(0);
             for (;;)
             {
                 vim.WorkersQueue.update();
