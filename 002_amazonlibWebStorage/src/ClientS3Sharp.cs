@@ -161,7 +161,7 @@ namespace amazon.lib.WebStorage
 			else
 				request.Key = string.Format("{0}/{1}", config.BucketName, Key).Replace('\\', '/');
 			request.Expires = expires;
-			request.Protocol = Protocol.HTTPS;
+			request.Protocol = config.ServiceURL.StartsWith("http://") ? Protocol.HTTP : Protocol.HTTPS;
 			request.Verb = upload ? HttpVerb.PUT : HttpVerb.GET;
 			try
 			{

@@ -193,6 +193,36 @@ namespace Core.Tests.Cloud
             }
         }
 
+        [Fact]
+        public void ARevisionGoesUpAndComesDownThroughTheS3Store()
+        {
+            cloud.Server.StartS3();
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            var dirA = useComputer("a");
+            var project = sync(here(), null);
+            project.Prj4_SelectRevisonById(project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.VIEWER));
+            string pdf = System.IO.Path.Combine(dirA, "A101.pdf"), png = System.IO.Path.Combine(dirA, "A101.png");
+            System.IO.File.WriteAllText(pdf, "%PDF-1.4 by S3");
+            System.IO.File.WriteAllBytes(png, new byte[] { 137, 80, 78, 71 });
+            Assert.NotNull(project.AddSheet(new List<string> { "A101" }, png, pdf, ralveto.db.DocumentContentSubType.sheet_pdf, 1, null, 0, null));
+            sync(project.GetProjectReference(), project).Dispose();
+            Assert.NotEmpty(System.IO.Directory.GetFiles(System.IO.Path.Combine(cloud.Server.DataDir, "s3", "projects", cloud.ProjectId), "*", System.IO.SearchOption.AllDirectories));
+
+            useComputer("b");
+            var copy = sync(here(), null);
+            try
+            {
+                var body = copy.GetListSheets().Single().Body;
+                var got = call<Tuple<ResultInfo, string>>(done => RevisionControl.Prj4_RequestContent(body, Project.ContentSubtype.Sheet, (res, path) => done(Tuple.Create(res, path))));
+                Assert.True(got.Item1.IsOk, got.Item1.ToString());
+                Assert.Equal("%PDF-1.4 by S3", System.IO.File.ReadAllText(got.Item2));
+            }
+            finally
+            {
+                copy.Dispose();
+            }
+        }
+
         static int serverRevision(ProjectReference reference)
         {
             RevisionControl.ClearProjectInfoCache();
