@@ -223,6 +223,39 @@ namespace Core.Tests.Cloud
             }
         }
 
+        [Fact]
+        public void AThumbnailCommittedOnOneComputerIsListedAsAScreenshotOnAnotherAndFetched()
+        {
+            var room = new RoomClient();
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            useComputer("a");
+            var project = sync(here(), null);
+            project.Prj4_SelectRevisonById(project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.VIEWER));
+            var jpeg = new byte[] { 255, 216, 255, 217 };
+            Assert.Equal(Result.Ok, call<Result>(done => RevisionControl.Request_EditThumbnail(new System.IO.MemoryStream(jpeg), "image/jpeg", project, done)));
+            sync(project.GetProjectReference(), project).Dispose();
+
+            MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(useComputer("b"));
+            var copy = sync(here(), null);
+            try
+            {
+                UserInfo.ProjectOpen(copy);
+                MiscFilesAPI.Instance.OpenProject(copy);
+                pumpUntil(() => { room.Update(); return room.IsReady; });
+                Assert.Equal(Result.Ok, call<Result>(done => MiscFilesAPI.Instance.SyncList(Project.FileType.Screenshot, (res, progress) => { if (progress == 100 || res != Result.Ok) done(res); })));
+                var shot = MiscFilesAPI.Instance.GetAllLoaded(Project.FileType.Screenshot).Single();
+                var got = call<Tuple<Result, string>>(done => MiscFilesAPI.Instance.RequestItem(shot, MiscFilesAPI.ItemSubtype.Image, (res, path, item) => done(Tuple.Create(res, path))));
+                Assert.Equal(Result.Ok, got.Item1);
+                Assert.Equal(jpeg, System.IO.File.ReadAllBytes(got.Item2));
+            }
+            finally
+            {
+                MiscFilesAPI.Instance.CloseProject();
+                UserInfo.ProjectOpen(null);
+                copy.Dispose();
+            }
+        }
+
         static int serverRevision(ProjectReference reference)
         {
             RevisionControl.ClearProjectInfoCache();
