@@ -19,8 +19,17 @@ namespace NavisPlugin.Tests
         [Fact]
         public void IssueButtons_LinkTheViewer_AndAnIssueTurnsTheViewToItsCameraAndSections()
         {
-            host.Run(() => ClashTests.Model());
+            // In feet the viewer's scene units are the model's.
+            host.Run(() =>
+            {
+                ClashTests.Model();
+                Application.MainDocument.Units = Units.Feet;
+            });
             Assert.Equal(0, host.Press("ID_Tab_1_Panel_1_Button_2"));
+            host.WaitHeard("rpcRequestLinkViewer");
+            // A new issue (the current view with its sections) waits for the viewer it asks for.
+            host.Run(() => Autodesk.Navisworks.Api.ComApi.ComApiBridge.State.CurrentView = new InwOpAnonView(new Viewpoint { Position = new Point3D(1, 1, 1) }, new[] { new[] { 0.0, 0, 1, 2 } }));
+            Assert.Equal(0, host.Press("ID_Tab_1_Panel_1_Button_3"));
             host.WaitHeard("rpcRequestLinkViewer");
 
             // An issue seen from (2, -8, 3) (the viewer's axes are -x, z, -y), looking north, cut by a plane (its normal goes back as -x, -z, y).

@@ -609,7 +609,7 @@ namespace Evvirel
             return h;
         }
 
-        private static CameraTransform toSCameraCOM(InwOpAnonView anonView)
+        internal static CameraTransform toSCameraCOM(InwOpAnonView anonView)
         {
             InwNvViewPoint viewpoint = anonView.ViewPoint;
 

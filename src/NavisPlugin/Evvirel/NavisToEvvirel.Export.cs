@@ -12,44 +12,42 @@ using Application = Autodesk.Navisworks.Api.Application;
 namespace Evvirel
 {
     /// <summary>
-    /// The plug-in's part that runs on the exporter (vimexpProject, ViewPoints, Sheets): the model
-    /// export, the sheet picker, night views, merge data, new issues from the current view and
-    /// issues shown back in the view; the other apps' calls reach it through DorviLin.MarkersApp.
+    /// The plug-in's part that runs the exporter (vimexpProject, ViewPoints, Sheets): the model
+    /// export, the sheet picker, night views, merge data, the view of a new issue, issues shown back
+    /// in the view and the location of clash issues.
     /// </summary>
-    public partial class NavisToEvvirel : IMarkersApp
+    public partial class NavisToEvvirel
     {
-        partial void JoinMarkersApp()
-        {
-            DorviLin.MarkersApp.Instance = this;
-        }
-
         #region issues
 
         /// <summary>The issue's camera and section planes: the current view, as the viewpoints export writes it.</summary>
-        partial void MarkerOfView(SMarker marker)
+        void MarkerOfView(SMarker marker)
         {
-            // The current view as the viewpoints export writes it: camera and section planes.
-            var view = new VSHEETS(null);
-            ViewPoints.Export(view, null, false);
-            SViewPoint current = view.Viewpoints.viewpoints.LastOrDefault();
-            if (current != null)
+            double scale = Scale();
+            var cam = ViewPoints.toSCameraCOM(Autodesk.Navisworks.Api.ComApi.ComApiBridge.State.CurrentView);
+            marker.camera = new SMarker.CameraTransform
             {
-                var cam = current.camera;
-                marker.camera = new SMarker.CameraTransform
-                {
-                    type = SMarker.CameraTransform.CameraType.Perspective,
-                    position_bind = cam.positionBind,
-                    forward_bind = cam.forwardBind,
-                    up_bind = cam.upBind,
-                    fov = cam.fov,
-                    viewToWorldScale = cam.viewToWorldScale,
-                    exist_bind = true,
-                };
-                marker.camera.position = marker.camera.position_bind.ToVector3();
-                marker.camera.forward = marker.camera.forward_bind;
-                marker.camera.up = marker.camera.up_bind;
-                marker.sectioncuts = current.sections.planes.Select(p => new SMarker.Plane { normal = p.normalBind, dist = (float)p.distBind }).ToList();
-            }
+                type = cam.type == CameraTransform.CameraType.Orthogonal ? SMarker.CameraTransform.CameraType.Orthogonal : SMarker.CameraTransform.CameraType.Perspective,
+                position_bind = cam.positionBind,
+                forward_bind = cam.forwardBind,
+                up_bind = cam.upBind,
+                fov = cam.fov,
+                viewToWorldScale = cam.viewToWorldScale,
+                exist_bind = true,
+            };
+            marker.camera.position = marker.camera.position_bind.ToVector3();
+            marker.camera.forward = marker.camera.forward_bind;
+            marker.camera.up = marker.camera.up_bind;
+            var planes = new List<SPlane>();
+            SB17Tools.GetSection(planes, scale, true);
+            marker.sectioncuts = planes.Select(p => new SMarker.Plane { normal = p.normalBind, dist = (float)p.distBind }).ToList();
+        }
+
+        /// <summary>Model units per foot of the open document (issues are written in the scene's scale, as the export writes it).</summary>
+        static double Scale()
+        {
+            vimexp.Utils.UnitInfo.Create<Utils.UnitInfo>();
+            return Utils.GetScale();
         }
 
         /// <summary>Shows an issue sent by the viewer: the view turns to its camera and takes its sections.</summary>
@@ -60,7 +58,7 @@ namespace Evvirel
                 answer(new SMarkerApi { code = In.code, marker = In.marker, result = -1 });
                 return;
             }
-            double scale = Utils.GetScale();
+            double scale = Scale();
             var cam = In.marker.camera;
             var p = cam.position_bind;
             var f = cam.forward_bind;
@@ -92,9 +90,9 @@ namespace Evvirel
         #endregion
 
         /// <summary>A clash issue's location: the clash centre and a camera on its enlarged box, in the viewer's axes and scale.</summary>
-        partial void PlaceClash(SMarker marker, Autodesk.Navisworks.Api.Clash.ClashResult result, bool box_height_as_level, float clash_box_scale)
+        void PlaceClash(SMarker marker, Autodesk.Navisworks.Api.Clash.ClashResult result, bool box_height_as_level, float clash_box_scale)
         {
-            double scale = Utils.GetScale();
+            double scale = Scale();
             var c = result.Center;
             var item = marker.clash.items[0];
             item.center = new vim.Vector3 { x = (float)(-c.X / scale), y = (float)(c.Z / scale), z = (float)(-c.Y / scale) };

@@ -25,7 +25,7 @@ namespace Evvirel
     /// DorviLin.MarkersApp and answers the other apps' requests (export, views, issues, clashes)
     /// on that thread.
     /// </summary>
-    public partial class NavisToEvvirel : IProgressBarHolder
+    public partial class NavisToEvvirel : IMarkersApp, IProgressBarHolder
     {
         /// <summary>The two clash requests of the ShareGUI: the list of tests and results, then the results chosen, in full.</summary>
         public enum ClashesGetPass { Short, Full }
@@ -54,7 +54,7 @@ namespace Evvirel
         {
             instance = this;
             dispatcher = Dispatcher.CurrentDispatcher;
-            JoinMarkersApp();
+            DorviLin.MarkersApp.Instance = this;
             HostApp.set(HostApp.Runtime.PC, HostApp.Id.Navisworks, false);
             SLog.Write("Navisworks plugin, API {0}.{1}", Application.Version.ApiMajor, Application.Version.ApiMinor);
             appMaster = new AppNavisMaster(AppType.Navisworks, AppCadMasterClient.GetClientRegestryName());
@@ -78,9 +78,6 @@ namespace Evvirel
             if (file != null)
                 appMaster.PostAsBroadcast(new SMarkerApi { code = SMarkerApi.Code.CD_ACTIVE_FILE, file_name = file, result = (int)Result.Ok });
         }
-
-        /// <summary>Hands the plug-in to DorviLin.MarkersApp (the export part, NavisToEvvirel.Export.cs, answers its calls).</summary>
-        partial void JoinMarkersApp();
 
         public void ExitApp(bool isOk)
         {
@@ -116,8 +113,6 @@ namespace Evvirel
             MarkerOfView(marker);
             return marker;
         }
-
-        partial void MarkerOfView(SMarker marker);
 
         static byte[] Png(System.Drawing.Bitmap image)
         {
@@ -258,8 +253,6 @@ namespace Evvirel
             }).ToList();
             return marker;
         }
-
-        partial void PlaceClash(SMarker marker, ClashResult result, bool box_height_as_level, float clash_box_scale);
 
         static string SourceFile(ModelItem item)
         {
