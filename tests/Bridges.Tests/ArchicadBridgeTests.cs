@@ -74,19 +74,6 @@ namespace Bridges.Tests
             Service.WaitCommandEnded();
         }
 
-        /// <summary>The project and CAD document the ShareGUI makes before it asks the CAD app to export.</summary>
-        static ExportArgs PrepareExport(string name, ExportParams exportParams)
-        {
-            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(name)))
-            {
-                Assert.NotNull(prj.initProjectV4("House"));
-                prj.Prj4_selectViewerRevision();
-                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
-                var cad = prj.Prj4_AddCad(new List<string> { "Models", "house.pln" });
-                return new ExportArgs { project_folder_name = name, project_revision_id = prj.currentProjectRev.id, document_cad_id = cad.id, export_params = exportParams };
-            }
-        }
-
         /// <summary>What the service does with the ShareGUI's export request: the ArchiCAD app's rpcExport; the answer comes from the bridge's export thread.</summary>
         static ExportArgs RequestExport(byte[] request)
         {
@@ -119,7 +106,7 @@ namespace Bridges.Tests
         public void ExportButton_ThenTheShareGuiRequest_WritesTheModelAsAProjectScene()
         {
             PressExport("/projects/house.pln");
-            var args = PrepareExport("house", new ExportParams { model3d = true, views_within_model = true, positioning = PositioningType.ORIGIN });
+            var args = Projects.PrepareExport("house", "house.pln", new ExportParams { model3d = true, views_within_model = true, positioning = PositioningType.ORIGIN });
             pushModel = PushHouse;
 
             var reply = RequestExport(ExportArgs.SerializeToBytes(args));
@@ -133,7 +120,7 @@ namespace Bridges.Tests
                 back.Prj4_SelectRevisonById(args.project_revision_id);
                 var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
                 string dbPath = cad.property.FullLocalPathByIndex(cad.link.root.index);
-                var def = ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
+                var def = Projects.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
                 Assert.Contains(def.materials, m => m.name == "Brick");
                 Assert.Equal(new[] { "Ground floor", "First floor" }, def.levels.Select(l => l.name));
                 using (var db = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true))
@@ -152,7 +139,7 @@ namespace Bridges.Tests
             // The add-on hands over its layout book when the document opens: a root, and a folder with one layout.
             archicad.Host.Run(() => bridge.CreateSheetsArray(new object[] { "<new object>", "-1", "0", "Project", "<new object>", "0", "1", "Plans", "A101 Ground floor", "sh-1" }));
             PressExport("/projects/sheets.pln");
-            var args = PrepareExport("sheets", new ExportParams { model3d = true, sheets = true, all_sheets = true, positioning = PositioningType.ORIGIN });
+            var args = Projects.PrepareExport("sheets", "sheets.pln", new ExportParams { model3d = true, sheets = true, all_sheets = true, positioning = PositioningType.ORIGIN });
             pushModel = PushHouse;
             var polls = new List<string>();
             // The add-on prints the open layout and its thumbnail into the folders it was given, hands the sheet over and reports it printed.
@@ -185,7 +172,7 @@ namespace Bridges.Tests
         public void ExportRequest_WhileAnExportRuns_IsRefused()
         {
             PressExport("/projects/busy.pln");
-            var args = PrepareExport("busy", new ExportParams { model3d = true, positioning = PositioningType.ORIGIN });
+            var args = Projects.PrepareExport("busy", "busy.pln", new ExportParams { model3d = true, positioning = PositioningType.ORIGIN });
             var second = new Answer<byte[]>();
             // While the add-on is still pushing the model, another export request reaches the bridge.
             pushModel = () =>
@@ -259,21 +246,6 @@ namespace Bridges.Tests
             Assert.Equal("W-1", reply.marker.selections.Single().authoring_tool_id);
             Assert.Equal(new byte[] { 1, 2, 3 }, reply.marker.snapshot.buffer_original);
             Assert.Equal(1.0, reply.marker.camera.forward_bind.z);
-        }
-
-        /// <summary>Reads the scene definition from the trailer of a .vimexp: header at the offset in the last 8 bytes, versions chunk, length-prefixed SceneDef.</summary>
-        internal static vimexp.SceneDef ReadSceneDef(string path)
-        {
-            using (var br = new BinaryReader(File.OpenRead(path)))
-            {
-                br.BaseStream.Seek(-8, SeekOrigin.End);
-                br.BaseStream.Position = br.ReadInt64();
-                Assert.Equal("VXP2", new string(br.ReadChars(4)));
-                br.ReadInt32();
-                int versions = br.ReadInt32();
-                br.BaseStream.Position += versions * 4;
-                return vimexp.SceneDef.Deserialize(br.ReadBytes(br.ReadInt32()));
-            }
         }
     }
 }

@@ -55,19 +55,6 @@ namespace Bridges.Tests
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
 
-        static ExportArgs PrepareExport(string name)
-        {
-            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(name)))
-            {
-                Assert.NotNull(prj.initProjectV4("Cabin"));
-                prj.Prj4_selectViewerRevision();
-                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
-                var cad = prj.Prj4_AddCad(new List<string> { "Models", "cabin.skp" });
-                return new ExportArgs { project_folder_name = name, project_revision_id = prj.currentProjectRev.id, document_cad_id = cad.id,
-                    export_params = new ExportParams { model3d = true, positioning = PositioningType.ORIGIN } };
-            }
-        }
-
         static double[] Triangle(double z) { return new double[] { 0, 0, z, 0, 0, 120, 0, z, 1, 0, 120, 120, z, 1, 1 }; }
 
         /// <summary>What the extension does on the export event: camera, materials, a group with two walls' faces, a lamp, a scene, the preview, the end.</summary>
@@ -95,7 +82,7 @@ namespace Bridges.Tests
         {
             sketchup.Host.Run(() => addin.OnButtonExport(2, 1466164800, 59.9, 30.3, 10));
             Service.WaitCommandEnded();
-            var args = PrepareExport("cabin");
+            var args = Projects.PrepareExport("cabin", "cabin.skp", new ExportParams { model3d = true, positioning = PositioningType.ORIGIN });
             addin.OnExportEvent += StreamCabin;
             byte[] bytes;
             try
@@ -116,7 +103,7 @@ namespace Bridges.Tests
                 back.Prj4_SelectRevisonById(args.project_revision_id);
                 var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
                 string dbPath = cad.property.FullLocalPathByIndex(cad.link.root.index);
-                var def = ArchicadBridgeTests.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
+                var def = Projects.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
                 Assert.Contains(def.materials, m => m.name == "Pine");
                 Assert.Equal(1, def.mesh_blobs.count);
                 using (var db = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true))

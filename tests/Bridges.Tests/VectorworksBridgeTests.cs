@@ -70,18 +70,6 @@ namespace Bridges.Tests
             Service.WaitCommandEnded();
         }
 
-        static ExportArgs PrepareExport(string name, ExportParams exportParams)
-        {
-            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(name)))
-            {
-                Assert.NotNull(prj.initProjectV4("Office"));
-                prj.Prj4_selectViewerRevision();
-                Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
-                var cad = prj.Prj4_AddCad(new List<string> { "Models", "office.vwx" });
-                return new ExportArgs { project_folder_name = name, project_revision_id = prj.currentProjectRev.id, document_cad_id = cad.id, export_params = exportParams };
-            }
-        }
-
         static byte[] Request(Action<AppCadMasterClient, Action<byte[]>> rpc)
         {
             var answer = new Answer<byte[]>();
@@ -117,7 +105,7 @@ namespace Bridges.Tests
         {
             vectorworks.Host.Run(() => bridge.OnGetListOfViews(@"{""VIEW"":[""Top/Plan""],""SHEETS"":[""A-101""],""PLANS2D"":[]}"));
             PressExport();
-            var args = PrepareExport("office", new ExportParams { model3d = true, sheets = true, all_sheets = true, positioning = PositioningType.ORIGIN });
+            var args = Projects.PrepareExport("office", "office.vwx", new ExportParams { model3d = true, sheets = true, all_sheets = true, positioning = PositioningType.ORIGIN });
             pushModel = PushOffice;
 
             var reply = ExportArgs.Deserialize(Request((m, a) => m.rpcExport(null, ExportArgs.SerializeToBytes(args), a, new ralveto.ProgressAsync(null, false))));
@@ -130,7 +118,7 @@ namespace Bridges.Tests
                 back.Prj4_SelectRevisonById(args.project_revision_id);
                 var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
                 string dbPath = cad.property.FullLocalPathByIndex(cad.link.root.index);
-                var def = ArchicadBridgeTests.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
+                var def = Projects.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
                 Assert.Contains(def.materials, m => m.name == "Plaster");
                 Assert.Equal(new[] { "Ground", "Roof" }, def.levels.Select(l => l.name));
                 using (var db = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true))
