@@ -101,6 +101,15 @@ namespace InventorPlugin.Tests
             }
         }
 
+        /// <summary>The export dialog's views: a document with a single view offers it as the current view.</summary>
+        [Fact]
+        public void ViewsRequest_OfADocumentWithOneView_ListsTheCurrentView()
+        {
+            host.Run(() => host.App.Activate(Bracket(host.WorkingFolder)));
+            var views = ExportNightViewsAndWorksets.Deserialize(host.Ask("rpcRequestGetViews", null));
+            Assert.Equal(new[] { "Current View" }, views.views.Select(v => v.name));
+        }
+
         [Fact]
         public void Export_WithAnUnreadableRequest_AnswersTheFailure()
         {
