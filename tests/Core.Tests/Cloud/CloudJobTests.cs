@@ -450,8 +450,8 @@ namespace Core.Tests.Cloud
                 raised.Tags = new List<string> { "slab" };
                 Assert.True(Marker.api.Add(raised, SMarkerOperation.Src.Regular));
                 Marker.api.AddComments(raised, new List<Marker.Comment> { new Marker.TextComment(CloudFixture.Email, "seen on level 2") });
-                pumpUntil(() => !Marker.api.IsUploading());
-                Assert.True(raised.isPosted);
+                // The upload starts on the queue: wait for the marker to be posted, not only for an idle queue.
+                pumpUntil(() => raised.isPosted && !Marker.api.IsUploading());
                 Assert.Equal(1, raised.Id);                          // the server's number
                 Marker.api.CloseProject();
 
