@@ -107,7 +107,7 @@ namespace BribeRo
 	/// and the callback is kept.
 	/// </summary>
 	void tryEnd() {	
-	  if ((App.THIS.nightWindow != null) && App.THIS.nightWindow.IsVisible) {
+	  if (hasNightWindow && nightWindowVisible()) {
 		state = State.sleep;
 		return;
 	  };

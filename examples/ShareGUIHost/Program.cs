@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Threading;
+using System.Windows.Threading;
 using BribeRo;
 
 namespace ShareGUIHost
@@ -19,6 +20,10 @@ namespace ShareGUIHost
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
             ralveto.Utils.LogHelper.InitializeLog("gui_host");
             new App();
+            // WPF's Application (the stand-in beside this program, as Mono has none): the jobs post
+            // their work to its dispatcher (Application.Current.Dispatcher), run by the timer below.
+            new System.Windows.Application();
+            var dispatcher = Dispatcher.CurrentDispatcher;
             App.Init();
             bool? connected = null;
             App.Connect(ok => connected = ok);
@@ -29,7 +34,12 @@ namespace ShareGUIHost
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
             // The App's 0.1 s timer.
             while (!stop.WaitOne(100) && connected != false && (connected == null || App.ShareGUI.appShare != null))
+            {
                 App.Tick();
+                var frame = new DispatcherFrame();
+                dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                Dispatcher.PushFrame(frame);
+            }
             DorviLin.ServiceClient.Singleton.End();
             ralveto.Utils.LogHelper.CloseLog();
             return connected == true ? exitCode : -1;

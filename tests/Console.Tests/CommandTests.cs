@@ -56,6 +56,8 @@ namespace BelteRel.Tests
                 var titles = Enumerable.Range(2, sheet.Dimension.End.Row - 1).Select(row => sheet.Cells[row, 6].Value).Where(v => v != null);
                 Assert.Equal(new object[] { "on 101", "on 201", "on 302" }, titles.OrderBy(t => t).ToArray());
             }
+            // the ShareGUI started for the job has ended with it
+            env.WaitFor(() => env.Apps(DorviLin.AppType.ShareGUI) == 0);
         }
 
         [Fact]

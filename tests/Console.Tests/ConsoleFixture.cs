@@ -93,6 +93,30 @@ namespace BelteRel.Tests
             return held;
         }
 
+        /// <summary>How many apps of the type the service has joined.</summary>
+        public int Apps(AppType type)
+        {
+            int count = 0;
+            ServiceClient.Singleton.EnumerateApps(app =>
+            {
+                if (app is AppMirrorClient && app.config.type == type)
+                    count++;
+                return true;
+            });
+            return count;
+        }
+
+        /// <summary>Waits until the condition holds (the service's news arrive on its own thread).</summary>
+        public void WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.UtcNow + Wait;
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
         /// <summary>Runs the console in the service's HOME.</summary>
         public (int code, string output) Run(params string[] args)
         {

@@ -42,13 +42,10 @@ namespace DorviLin
                 };
                 gui.rpc.request("rpcRequestExportToExcel", UpdaterArgs.SerializeToBytes(args), (exportRes, answer) =>
                 {
-                    if (answer == null)
-                    {
-                        done(new ResultInfo(Result.Error, "rpcRequestExportToExcel: " + exportRes));
-                        return;
-                    }
-                    var result = UpdaterArgs.Deserialize(answer);
-                    done(new ResultInfo((Result)result.result, result.result_info));
+                    var result = answer == null ? null : UpdaterArgs.Deserialize(answer);
+                    var resultInfo = result == null ? new ResultInfo(Result.Error, "rpcRequestExportToExcel: " + exportRes) : new ResultInfo((Result)result.result, result.result_info);
+                    // The ShareGUI was started for this job: it ends with it.
+                    gui.rpc.request("rpcRequestUploaderStop", null, (stopRes, stopAnswer) => done(resultInfo));
                 });
             });
         }
