@@ -8,8 +8,8 @@ namespace BelteRel.Tests
     public class UsageTests : IDisposable
     {
         readonly string home = Path.Combine(Path.GetTempPath(), "console-" + Guid.NewGuid().ToString("N"));
-        // no service listens here
-        readonly string port = Programs.FreePort().ToString();
+        // no service listens here: a free port found now may be taken by another test run's server before the console connects
+        readonly string port = "1";
 
         public UsageTests() { Directory.CreateDirectory(home); }
 
