@@ -412,7 +412,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
     {
         // Opening always closes the current scene first, even when the new open fails.
         close();
-        storage = vim.FolderStorage.Open( project.Prj4_FolderPath(), project.Prj4_ViewerScene_DefinitionLocalFileName() );
+        storage = ralveto.FolderStorage.Open( project.Prj4_FolderPath(), project.Prj4_ViewerScene_DefinitionLocalFileName() );
         if ( storage == null ){
             return new ResultInfo( Result.Failed, "failed to open project", null );
         }
@@ -561,7 +561,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
             ThreadPool.QueueUserWorkItem( ( _state ) => {
                 try {
                     ViewerScene44 converter = new ViewerScene44();
-                    res = converter.prepare44( LoadedProject.Instance, storage as vim.FolderStorage );
+                    res = converter.prepare44( LoadedProject.Instance, storage as ralveto.FolderStorage );
                 } finally {
                     converted = true;
                 }

@@ -266,7 +266,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
     #endregion Raycast
 
     #region iOSUpdateEventHandler
-    public vim.Storage storage
+    public ralveto.Storage storage
     {
         get
         { return _storage; }

@@ -94,7 +94,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder {
 	const string TransparencyShaderSuffix = "_alphablend";
 	public const bool IsInstancingModeEnabledByDefault = false;
 
-	private vim.Storage _storage;
+	private ralveto.Storage _storage;
 
 	ScreenShotState screenShotState = ScreenShotState.None;
 	RenderTexture backupTexture = null;

@@ -36,7 +36,11 @@ namespace vim
 
 			Export = 1,
 
-			Manual = 2
+			Manual = 2,
+			MANUAL = Manual,
+
+			/// <summary>Placed by the viewer's assisted viewport creation.</summary>
+			AUTO_ASSISTED = 3
 		}
 
 		public enum ViewportRotation

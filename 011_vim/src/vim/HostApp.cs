@@ -59,7 +59,9 @@ public class HostApp
         // 005's names: hosts that only 005 names, and the same hosts under other names
         ProcessingFramework, Unreal, Python, CMD, CLI, Shotgrid, Tremble, Subworks, OpenProject, ProjectWise, SolidWorks, BIM360, Civil3D, Max,
         AutoCAD = Autocad, RevitPlugin = Revit, Navis = Navisworks, navisworks = Navisworks, NavisAged = Navisworks, NiaviworksLite = Navisworks, MicroStation = Bentley, Invalid = Unknown, Other = Unknown,
-        Vim = Editor // 025's name: the editor's saver
+        Vim = Editor, // 025's name: the editor's saver
+        // 016's names: the import sources of a project's models
+        Navisworks2017, Navisworks2016 = Navisworks, ArchiCAD = Archicad, SketchUp = Sketchup, FBX = ImportFBX, IFC = ImportIFC, OBJ = ImportOBJ
     };
 
     /// <summary>

@@ -30,6 +30,25 @@ namespace amazon.lib
 
         public static ResultInfo Ok { get { return new ResultInfo(Result.Ok); } }
 
+        /// <summary>The message meant for the user (user_info).</summary>
+        public string UserInfo { get { return user_info; } set { user_info = value; } }
+
+        /// <summary>The viewer's names of the codes of external services (CDE links, network).</summary>
+        public static class ERes
+        {
+            public const Result CDESCException = Result.ExternalConnectionException;
+            public const Result ENET_CONNECT_ERROR = Result.RES_UNABLE_CONNECT_TO_REMOTE_SERVER;
+            public const Result NETWORK_ERROR = Result.network_error;
+        }
+
+        /// <summary>The viewer's names of the codes of Procore calls.</summary>
+        public static class Code
+        {
+            public const Result PROCORE_NO_PERMISSION = Result.Forbidden;
+            public const Result PROCORE_UNAUTHORREACHED = Result.TokenInvalid;
+            public const Result AUTHREQUIRED = Result.ErrorNotLogged;
+        }
+
         public bool IsOk { get { return res == Result.Ok; } }
 
         /// <summary>Success, or an outcome that is no failure: nothing changed or nothing modified.</summary>

@@ -15,7 +15,13 @@ namespace amazon.lib
 	/// </summary>
 	public static partial class RevisionControl
 	{
-		public static string BuildNumber { get { return Evvirel.Revision.revisionN; } }
+		static string buildNumber, buildHash;
+
+		/// <summary>Build of the running program: this library's own unless the program sets its own (the viewer does).</summary>
+		public static string BuildNumber { get { return buildNumber ?? Evvirel.Revision.revisionN; } set { buildNumber = value; } }
+
+		/// <summary>Source revision hash of the running program's build, when the program sets it; else null.</summary>
+		public static string BuildHash { get { return buildHash; } set { buildHash = value; } }
 
 		internal static long ConvertToUnixTimestamp(DateTime date)
 		{

@@ -21,12 +21,13 @@ namespace amazon.lib
         public enum Methods
         {
             userLogin, userLogin2fa, userLogin2faResend, userLogout, userAuthCheck, userLicenses,
-            userRegionSetDefault, regionServices, regionList,
+            userRegionSetDefault, regionServices, regionList, userGet,
             projectCreate, projectGetList, projectGet, projectEdit, projectRemove, projectArchive, projectGetAccess,
             projectGetRevisions, projectAddRevision, projectCommitRevision,
             projectGetDocuments, projectAddDocuments, projectGetDocumentParts, projectAddDocumentParts,
             projectGetContents, projectAddContents, projectGetDocumentContents, projectAddDocumentContents,
             projectGetDocumentPartContents, projectAddDocumentPartContents,
+            projectUnsubscribe, projectSettingsTransferRights, projectSettingsTransferRightsNewProject,
             projectTeam, projectTeamRoleInvite, projectTeamRoleEdit, projectTeamRoleDelete, projectChangeOwner,
             projectReportMembersGet, projectReportMembersEdit, projectReportMembersDelete, projectReportSend, projectReportHistorySend,
             projectUploadStatistic, projectAttachBox, projectDetachBox, projectChangeShortcutsBox, projectAttachForge, projectDetachForge,

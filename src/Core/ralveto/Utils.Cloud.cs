@@ -124,6 +124,17 @@ namespace ralveto
 			public int processorCount;
 			/// <summary>Physical memory in MB (GetHardwareInfo fills it).</summary>
 			public long system_memory;
+			// what the viewer reports of the device (016 Statistics.CollectSystemInfo)
+			public string uniqId;
+			public string device_model;
+			public string os;
+			public string processor;
+			public string system_language;
+			public string video_memory;
+			public string video_name;
+			public string video_opengl;
+			public string video_resolution;
+			public string word_length;
 
 			public static SystemInfo Current()
 			{

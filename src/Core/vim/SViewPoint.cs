@@ -46,6 +46,7 @@ namespace vim
             // The Navisworks exporter's names (008).
             EViewTypePerspective = CAD,
             ViewType_sheet = Sheet,
+            View3DPerspective = view3d,
         }
 
         /// <summary>Revit's discipline numbers; the All* values are masks.</summary>
@@ -62,6 +63,17 @@ namespace vim
             Any = AllValues,
             All = 4095,
             Coordination = All,
+            // names of the viewer (016): its discipline filter and the disciplines of scene objects
+            Undefined = None,
+            eArch = Architectural,
+            eStruct = Structural,
+            eMep = Mechanical | Electrical | Plumbing,
+            eCivil = 32,
+            eFiredept = 64,
+            eNone = 128,
+            AllIgnoreNone = eArch | eStruct | eMep | eCivil | eFiredept,
+            AnyNoTrivialAll = All,
+            Automatically = All,
         }
 
         public Vector3 SheetPosition { get { return sheetPosition; } set { sheetPosition = value; } }

@@ -36,6 +36,19 @@ namespace vim
             FLAG_HIDDEN = Hidden,
             FLAG_RASTERIZED = 256,
             FLAG_SELECT_SHEET_SETS = 512,
+            // names of the viewer (016): node states of its object tree
+            Normal = Default,
+            Show = Visible,
+            VISIBLE = Visible,
+            HIDDEN = Hidden,
+            Invisible = Hidden,
+            /// <summary>Visible itself while its group is hidden.</summary>
+            VISIBLE_BLOCKED = Visible | GroupHidden,
+            IsTransparent = Ghost,
+            /// <summary>Turns ghosted nodes back to visible, leaving the others as they are.</summary>
+            Opaque = 1024,
+            AllOpaque = AllVisible | Opaque,
+            AllTransparent = Ghost | GroupVisible,
         }
 
         /// <summary>VISIBILITY_INVISIBLE_PROPETIES: a group listing scenes by unique id (001's IFC export filter).</summary>

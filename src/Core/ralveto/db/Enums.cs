@@ -38,11 +38,17 @@ namespace ralveto.db
         VIM_SETTINGS = e_settings,
         SETTINGS = e_settings,
         vimSettings = e_settings,
+        Editor_settings = e_settings,
+        EDITOR_SETTINGS = e_settings,
         p_settings,
+        // the viewer's scene settings (a JSON database)
+        JsonDb = p_settings,
         e_sky,
         SKYBOX = e_sky,
         e_watermark,
         WATERMARK = e_watermark,
+        // files attached to the project's settings (the watermark image)
+        Attachments = e_watermark,
         thumb,
         ZENROVEX_THUMBNAIL = thumb,
         count
@@ -113,7 +119,10 @@ namespace ralveto.db
         _default,
         sheet_tiles,
         sheet_pdf,
-        sheet_dwf
+        sheet_dwf,
+        // names of the viewer's sheet import: a paged document (PDF) and a drawing (DWF)
+        PaperSpace = sheet_pdf,
+        Modelspace = sheet_dwf
     }
 
     /// <summary>
@@ -138,6 +147,9 @@ namespace ralveto.db
         // names of the ShareGUI (005): the import branch an edit or export works in
         ClashInBranch = import,
         Test = import,
+        // names of the viewer (016): the main branch, and the cloud's revision timeline
+        ProjectBranchTypeMain = main,
+        Timeline = cloud,
         UPDATED = cloud + 1,
         UPLOADED,
         BranchTypeBuilding
@@ -179,6 +191,7 @@ namespace ralveto.db
         CurrentProp = last_revision_id,
         CACHE_LAST_REVISION = last_update_revision_number,
         LastRevision = last_update_revision_number,
+        Revision = last_update_revision_number,
         CHANGES_IS_HOME_VIEWPOINT = home_viewpoint_changed,
         ZENROVEX_THUMBNAIL = thumb_url,
         TrumbImageOriginalUrl = thumb_url,
