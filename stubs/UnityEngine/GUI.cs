@@ -444,6 +444,8 @@ namespace UnityEngine
         public string text { get; set; } = string.Empty;
         public int cursorIndex { get; set; }
         public int selectIndex { get; set; }
+        /// <summary>Where the caret is drawn, in the control's pixels (no text is laid out here: stays where it is set).</summary>
+        public Vector2 graphicalCursorPos;
         public void SelectAll() { selectIndex = 0; cursorIndex = text.Length; }
         public void Copy() { GUIUtility.systemCopyBuffer = text; }
         public bool Paste() { text += GUIUtility.systemCopyBuffer; return true; }

@@ -966,6 +966,9 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
+        /// <summary>The viewer's fork: a passive button shows and acts as not interactable.</summary>
+        public void SetPassive(bool passive) { interactable = !passive; }
+
         private void Press()
         {
             if (!IsActive() || !IsInteractable()) return;
@@ -1463,6 +1466,13 @@ namespace UnityEngine.UI
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public List<OptionData> options { get { return optionsValue; } set { optionsValue = value ?? new List<OptionData>(); RefreshShownValue(); } }
         public bool IsExpanded { get; private set; }
+
+        // The viewer's fork: the expanded state and interactability as overridable properties, and
+        // whether the current click lies outside the dropdown (no pointer here: while it is expanded
+        // every click the code reports counts as outside).
+        public virtual bool Expanded { get { return IsExpanded; } set { if (value) Show(); else Hide(); } }
+        public virtual bool Interactable { get { return interactable; } set { interactable = value; if (!value) Hide(); } }
+        protected virtual bool IsExternalClick { get { return IsExpanded; } }
 
         public int value { get { return valueField; } set { Set(value, true); } }
         public void SetValueWithoutNotify(int input) { Set(input, false); }

@@ -43,6 +43,8 @@ namespace UnityEngine
         /// <summary>Null while downloading and after a download that succeeded.</summary>
         public string error { get { return done ? errorText : null; } }
         public byte[] bytes { get { return data; } }
+        /// <summary>Decodes the downloaded image into the given texture.</summary>
+        public void LoadImageIntoTexture(Texture2D tex) { if (tex != null && data != null) tex.LoadImage(data); }
         public string text { get { return data == null ? string.Empty : Encoding.UTF8.GetString(data); } }
 
         public Texture2D texture

@@ -33,6 +33,14 @@ public class OVRInputModule : MonoBehaviour
     public bool useOnlyOVRInput;
 }
 
+/// <summary>A pointer event of the OVR input module, with the world-space ray the pointer casts.</summary>
+public class OVRPointerEventData : UnityEngine.EventSystems.PointerEventData
+{
+    public OVRPointerEventData(UnityEngine.EventSystems.EventSystem eventSystem) : base(eventSystem) { }
+
+    public Ray worldSpaceRay;
+}
+
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
 public struct ovrAvatarTransform
 {

@@ -23,7 +23,6 @@ namespace iGUI
     public class iGUIElement : MonoBehaviour
     {
         private bool enabledFlag = true;
-        private Rect positionAndSizeValue = new Rect(0, 0, 1, 1);
 
         public string variableName;
         public string type;
@@ -33,7 +32,9 @@ namespace iGUI
         public float opacity = 1f;
         public float scale = 1f;
         public float rotation;
-        public Vector4 padding;
+        public RectOffset padding = new RectOffset();
+        /// <summary>Position and size in the container (fractions up to 1, else pixels); refreshRect applies a change.</summary>
+        public Rect positionAndSize = new Rect(0, 0, 1, 1);
         public bool ignoreLayout;
         public bool ignoreTouch;
         public GUIStyle style = new GUIStyle();
@@ -120,7 +121,8 @@ namespace iGUI
             return diff;
         }
 
-        public Rect positionAndSize { get { return positionAndSizeValue; } set { positionAndSizeValue = value; refreshRect(); } }
+        /// <summary>The layer the element is drawn in.</summary>
+        public int Layer() { return layer; }
         public bool visible { get { return enabledFlag && gameObject.activeInHierarchy && (container == null || container.visible); } }
         public new bool enabled { get { return enabledFlag; } set { setEnabled(value); } }
 
@@ -132,12 +134,12 @@ namespace iGUI
             if (cb != null) cb(this);
         }
 
-        public void setPositionAndSize(Rect r) { positionAndSize = r; }
-        public void setPosition(Vector2 p) { var r = positionAndSizeValue; r.x = p.x; r.y = p.y; positionAndSize = r; }
-        public void setX(float x) { var r = positionAndSizeValue; r.x = x; positionAndSize = r; }
-        public void setY(float y) { var r = positionAndSizeValue; r.y = y; positionAndSize = r; }
-        public void setWidth(float w) { var r = positionAndSizeValue; r.width = w; positionAndSize = r; }
-        public void setHeight(float h) { var r = positionAndSizeValue; r.height = h; positionAndSize = r; }
+        public void setPositionAndSize(Rect r) { positionAndSize = r; refreshRect(); }
+        public void setPosition(Vector2 p) { positionAndSize.x = p.x; positionAndSize.y = p.y; refreshRect(); }
+        public void setX(float x) { positionAndSize.x = x; refreshRect(); }
+        public void setY(float y) { positionAndSize.y = y; refreshRect(); }
+        public void setWidth(float w) { positionAndSize.width = w; refreshRect(); }
+        public void setHeight(float h) { positionAndSize.height = h; refreshRect(); }
         public void setLayer(int l) { layer = l; }
         public void setMargin(RectOffset m) { margin = m ?? new RectOffset(); refreshRect(); }
         /// <summary>Moves the element by diff from its laid-out place (kept across layouts).</summary>
@@ -154,7 +156,7 @@ namespace iGUI
         public void setBackgroundColor(Color c) { backgroundColor = c; }
         public void setPassive(bool p) { passive = p; }
         public void setTooltip(string t) { tooltip = t; }
-        public void setPadding(Vector4 p) { padding = p; }
+        public void setPadding(RectOffset p) { padding = p; }
         public virtual void setLabel(string text) { label.text = text; }
 
         private Rect ParentRect()
@@ -167,7 +169,7 @@ namespace iGUI
         public virtual void refreshRect()
         {
             Rect p = margin.Remove(ParentRect());
-            baseRect = generateRect(new Rect(0, 0, p.width, p.height), positionAndSizeValue);
+            baseRect = generateRect(new Rect(0, 0, p.width, p.height), positionAndSize);
             baseRect.position += new Vector2(margin.left, margin.top);
             rect = baseRect;
             rect.position += positionDiff;
@@ -202,6 +204,9 @@ namespace iGUI
     public abstract class iGUIAction : MonoBehaviour
     {
         public string eventName;
+        private iGUIElement callerValue;
+        /// <summary>The element the action sits on (its game object's element, unless set).</summary>
+        public iGUIElement caller { get { return callerValue != null ? callerValue : (callerValue = GetComponent<iGUIElement>()); } set { callerValue = value; } }
         public abstract void act(iGUIElement caller);
 
         /// <summary>Runs the action at the end of the frame (after the click that started it is handled).</summary>
@@ -222,6 +227,8 @@ namespace iGUI
     {
         public bool clipChildren;
         public bool ignoreDisabledElements;
+        /// <summary>Space kept around each item of the container.</summary>
+        public RectOffset itemsMargin = new RectOffset();
 
         protected virtual void Awake() { fetchItems(false); }
 
@@ -251,6 +258,7 @@ namespace iGUI
         {
             var e = addElement<T>();
             e.positionAndSize = positionAndSize;
+            e.refreshRect();
             return e;
         }
         public void removeElement(iGUIElement element)
@@ -329,6 +337,11 @@ namespace iGUI
         public void setAreaHeight(float h) { areaHeight = h; }
         public void setAreaWidth(float w) { areaWidth = w; }
         public void scrollToBottom() { setVerticalScrollPosition(areaHeight); }
+        /// <summary>Hides both scroll bars (content that fits needs none).</summary>
+        public bool hideScrollBars;
+        public void scrollTo(Vector2 p) { setScrollPosition(p); }
+        /// <summary>Scrolls to y; the time of the animation is not kept (nothing is drawn).</summary>
+        public void scrollToVertical(float y, float time) { setVerticalScrollPosition(y); }
     }
 
     public class iGUILabel : iGUIElement { }
@@ -414,6 +427,10 @@ namespace iGUI
     public class iGUIListManager : MonoBehaviour
     {
         public iGUIContainer listContainer;
+        /// <summary>The item last chosen in the list.</summary>
+        public MonoBehaviour selectedItem;
+        /// <summary>An item of the list was clicked: it becomes the selected one.</summary>
+        public virtual void ProcessItem(MonoBehaviour item) { selectedItem = item; }
     }
 
     /// <summary>The root of the iGUI tree (one per scene).</summary>

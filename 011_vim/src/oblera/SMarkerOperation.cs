@@ -750,6 +750,8 @@ namespace vim
 			NewIssue,
 			Edit,
 			Comment = AddComments,
+			/// <summary>The operation failed (the viewer's messages queue lists these).</summary>
+			error = -1,
 		}
 
 		public enum Src

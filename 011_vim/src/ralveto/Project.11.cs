@@ -269,7 +269,7 @@ namespace ralveto {
 			}
 		}
 
-		public class TeamUser
+		public partial class TeamUser
 		{
 			public string AvatarUrl { get; private set; }
 

@@ -125,6 +125,7 @@ namespace ralveto {
       Views  = 7,
       Sheet = Sheets, kSheet = Sheets, kTrack = Track, kTrackSound = Sound, Viewpoint = Views, kViewpoint = Views,
       sheet = Sheets, viewpoint = Views, // 025's names
+      Static = Screenshot, // 016's name: the project's still images (screenshots)
     }
 
     /// Вернуть путь к файлу, соответствующий данной точке обзора

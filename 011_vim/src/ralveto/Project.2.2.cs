@@ -81,6 +81,18 @@ namespace ralveto {
 				Path = 1,
 				Body = 2,
 			}
+
+			/// <summary>016's names of the Field bits: a new body, and changed details (name, path).</summary>
+			public static class Bits {
+				public const Field Body = Field.Body;
+				public const Field Details = Field.Path;
+			}
+
+			/// <summary>016's names of the Field bits: the document's name (path) and a new revision of its body.</summary>
+			public static class Fields {
+				public const Field DOC_NAME = Field.Path;
+				public const Field DOC_REVISION = Field.Body;
+			}
 		}
 
 		public abstract class DocumentPart : Document {

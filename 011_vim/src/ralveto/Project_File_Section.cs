@@ -124,7 +124,7 @@ namespace ralveto
         /// <remarks>DocumentType.view</remarks>
         public class Folder : DocumentPart
         {
-            public enum SubTypeEnum : int { View, Sheet }
+            public enum SubTypeEnum : int { View, Sheet, ViewPointFolder = View }
             public Folder.SubTypeEnum SubType
             {
                 get

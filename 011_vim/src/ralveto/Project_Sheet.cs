@@ -16,7 +16,11 @@ namespace ralveto
 				UNKNOWN = 0,
 				Tiles = 1,
 				PDF = 2,
-				DWF = 3
+				DWF = 3,
+				// 016's names: the older tiled sheets, and sheets of a document file (PDF) or drawing data (DWF)
+				Legacy = Tiles,
+				File = PDF,
+				Data = DWF
 			}
 
 			/// <summary>

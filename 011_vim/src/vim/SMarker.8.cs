@@ -434,7 +434,7 @@ namespace vim
         /// A reference to a file in a common data environment. All members are optional strings,
         /// and only the non-null ones are written.
         /// </summary>
-        public class ZENROVEXLink
+        public partial class ZENROVEXLink
 		{
 			public string provider { get; set; }
 			public string file_id { get; set; }

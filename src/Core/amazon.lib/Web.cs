@@ -27,7 +27,7 @@ namespace amazon.lib
             projectGetDocuments, projectAddDocuments, projectGetDocumentParts, projectAddDocumentParts,
             projectGetContents, projectAddContents, projectGetDocumentContents, projectAddDocumentContents,
             projectGetDocumentPartContents, projectAddDocumentPartContents,
-            projectUnsubscribe, projectSettingsTransferRights, projectSettingsTransferRightsNewProject,
+            projectUnsubscribe, projectSettingsTransferShow, projectSettingsTransferNewProject, projectSettingsTransferRequest,
             projectTeam, projectTeamRoleInvite, projectTeamRoleEdit, projectTeamRoleDelete, projectChangeOwner,
             projectReportMembersGet, projectReportMembersEdit, projectReportMembersDelete, projectReportSend, projectReportHistorySend,
             projectUploadStatistic, projectAttachBox, projectDetachBox, projectChangeShortcutsBox, projectAttachForge, projectDetachForge,

@@ -64,7 +64,7 @@ namespace vim
         public enum VisibilityEnum { All, Watchers, Public = All, PUBLIC = All, Visible = All, Private = Watchers, PRIVATE = Watchers }
 
         /// <summary>The role a user has towards an issue, for the permission checks.</summary>
-        public enum PermissionRole { User, Author, Assigned }
+        public enum PermissionRole { User, Author, Assigned, OWNER_ONLY = Author }
 
         /// <summary>
         /// Operations whose rights SPermissions decides: the same numbers as vim.Permissions (the

@@ -454,7 +454,8 @@ namespace vim
     {
         public StorageDef storage { get; set; }
         public Format format { get; set; }
-        public Topology topology { get; set; }
+        /// <summary>A Topology value (the viewer compares it as a number).</summary>
+        public int topology { get; set; }
         public int verticesCount { get; set; }
         public int exist { get; set; }
         public List<SurfaceDef> surfaces { get; set; }
@@ -544,7 +545,7 @@ namespace vim
                     case 3:
                         if (key.WireType != Wire.Varint)
                             return false;
-                        instance.topology = (Topology)ProtocolParser.ReadUInt64(stream);
+                        instance.topology = (int)ProtocolParser.ReadUInt64(stream);
                         return true;
                     case 4:
                         if (key.WireType != Wire.Varint)
@@ -604,6 +605,13 @@ namespace vim
     public partial class MeshDef
     {
         public List<LodDef> lods { get; set; }
+
+        /// <summary>The viewer's names of LodDef.Topology, as the numbers LodDef.topology holds.</summary>
+        public static class MeshTopology
+        {
+            public const int Triangles = (int)LodDef.Topology.Triangles;
+            public const int Points = (int)LodDef.Topology.Points;
+        }
 
         public static MeshDef Deserialize(byte[] buffer)
         {

@@ -44,7 +44,25 @@ namespace vim
 			public UserRole role;
 			public bool frozen;
 			public string region;
+			public string uuid;
+			/// <summary>Projects of this license may not be kept on the cloud / shared with others.</summary>
+			public bool disallowCloud;
+			public bool disallowShared;
+
+			/// <summary>The viewer's names of the roles (UserRole values).</summary>
+			public static class Role
+			{
+				public const UserRole NONE = UserRole.NONE;
+				public const UserRole VIEWER = UserRole.UR_VIEWER;
+				public const UserRole COLABORATE = UserRole.UR_COLLABORATOR;
+				public const UserRole EDITOR = UserRole.UR_EDITOR;
+				public const UserRole MANAGING_EDITOR = UserRole.UR_MANAGING_EDITOR;
+				public const UserRole OWNER = UserRole.UR_TEAM_OWNER;
+			}
 		}
+
+		/// <summary>The issue list of the open project (Marker.api): its team, tags and issues.</summary>
+		public static MarkerAPI api { get { return Marker.api; } }
 
 		/// <summary>
 		/// Storage server of a region: protocol ("https"), host, port and its buckets by kind.
@@ -165,7 +183,7 @@ namespace vim
 		}
 
 		/// <summary>
-		/// Takes the answer of userLicenses: a list of {"id", "name", "role", "frozen"}.
+		/// Takes the answer of userLicenses: a list of {"id", "name", "role", "frozen", "uuid", "disallowCloud", "disallowShared"}.
 		/// </summary>
 		public void SetLicenses(JsonData data)
 		{
@@ -180,6 +198,9 @@ namespace vim
 						name = item.Keys.Contains("name") ? (string)item["name"] : null,
 						role = item.Keys.Contains("role") ? (UserRole)(int)item["role"] : UserRole.NONE,
 						frozen = item.Keys.Contains("frozen") && (bool)item["frozen"],
+						uuid = item.Keys.Contains("uuid") ? (string)item["uuid"] : null,
+						disallowCloud = item.Keys.Contains("disallowCloud") && (bool)item["disallowCloud"],
+						disallowShared = item.Keys.Contains("disallowShared") && (bool)item["disallowShared"],
 					});
 				}
 			}

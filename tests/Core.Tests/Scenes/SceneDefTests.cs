@@ -28,7 +28,7 @@ namespace Core.Tests.Scenes
                 tree_objects = new TreeDef { storage = Stored(0, 16, 400), format = TreeDef.Format.RT },
                 blobs = new List<BlobDef> { new BlobDef { path = "items_0", format = BlobDef.Format.SCENEDEF_VIEWER_BLOB_LZMA, hash = 77 } },
                 meshes = new List<MeshDef> { new MeshDef { lods = new List<LodDef> { new LodDef {
-                    storage = Stored(0, 1024, 96), format = LodDef.Format.SCENEDEF_MD3, topology = LodDef.Topology.Points, verticesCount = 4,
+                    storage = Stored(0, 1024, 96), format = LodDef.Format.SCENEDEF_MD3, topology = (int)LodDef.Topology.Points, verticesCount = 4,
                     exist = (int)(LodDef.Exist.Normals | LodDef.Exist.Lights),
                     surfaces = new List<SurfaceDef> { new SurfaceDef { material_index = 0, indicesCount = 6, lightmap_index = -1 } } } } } },
                 materials = new List<MaterialDef> { new MaterialDef {
@@ -69,7 +69,7 @@ namespace Core.Tests.Scenes
 
             var lod = back.meshes[0].lods[0];
             Assert.Equal(LodDef.Format.SCENEDEF_MD3, lod.format);
-            Assert.Equal(LodDef.Topology.Points, lod.topology);
+            Assert.Equal((int)LodDef.Topology.Points, lod.topology);
             Assert.Equal(1024, lod.storage.offset);
             Assert.True(lod.exist_normals && lod.exist_lights);
             Assert.False(lod.exist_colors || lod.exist_uv1 || lod.exist_uv2 || lod.exist_tangents);
