@@ -13,7 +13,7 @@ using ralveto;
 using messagesqueue;
 using ui.screens;
 
-public sealed class RevisionControl : MonoBehaviour, IDisposable
+public sealed partial class RevisionControl : MonoBehaviour, IDisposable
 {
     public static RevisionControl Instance { get { return aux.Singleton<RevisionControl>.Instance; } }
     private ResultInfo result = new ResultInfo(amazon.lib.Result.Ok);

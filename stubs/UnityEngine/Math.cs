@@ -880,6 +880,18 @@ namespace UnityEngine
         public Matrix4x4 inverse { get { return Inverse(this); } }
         public Matrix4x4 transpose { get { return Transpose(this); } }
 
+        /// <summary>The plane transformed by this matrix (its normal and distance by the inverse transpose).</summary>
+        public Plane TransformPlane(Plane plane)
+        {
+            Matrix4x4 it = inverse;
+            float x = plane.normal.x, y = plane.normal.y, z = plane.normal.z, w = plane.distance;
+            float a = it.m00 * x + it.m10 * y + it.m20 * z + it.m30 * w;
+            float b = it.m01 * x + it.m11 * y + it.m21 * z + it.m31 * w;
+            float c = it.m02 * x + it.m12 * y + it.m22 * z + it.m32 * w;
+            float d = it.m03 * x + it.m13 * y + it.m23 * z + it.m33 * w;
+            return new Plane(new Vector3(a, b, c), d);
+        }
+
         public static Matrix4x4 Transpose(Matrix4x4 m)
         {
             Matrix4x4 r = zero;

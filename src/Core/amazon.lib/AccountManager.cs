@@ -19,7 +19,7 @@ namespace amazon.lib
 					Log.Write("AccountManager : external services {0}", res);
 					return;
 				}
-				bool box = false, forge = false;
+				bool box = false, forge = false, procore = false;
 				foreach (JsonData item in data)
 				{
 					string service, name, login;
@@ -29,11 +29,13 @@ namespace amazon.lib
 					MainThreadActions.Add(() => setLogged(service, true, name, login));
 					box |= service == Box.ExternalServiceName;
 					forge |= service == Forge.ExternalServiceName;
+					procore |= service == Procore.ExternalServiceName;
 				}
 				MainThreadActions.Add(() =>
 				{
 					if (!box) Box.setLogged(false, null, null);
 					if (!forge) Forge.setLogged(false, null, null);
+					if (!procore) Procore.setLogged(false, null, null);
 				});
 			});
 		}
@@ -42,6 +44,7 @@ namespace amazon.lib
 		{
 			Box.setLogged(false, null, null);
 			Forge.setLogged(false, null, null);
+			Procore.setLogged(false, null, null);
 		}
 
 		static void setLogged(string service, bool loggedIn, string name, string login)
@@ -50,6 +53,8 @@ namespace amazon.lib
 				Box.setLogged(loggedIn, name, login);
 			else if (service == Forge.ExternalServiceName)
 				Forge.setLogged(loggedIn, name, login);
+			else if (service == Procore.ExternalServiceName)
+				Procore.setLogged(loggedIn, name, login);
 		}
 
 		/// <summary>Disconnects the user's account at service; answer runs on the main thread.</summary>

@@ -7,10 +7,10 @@ namespace amazon.lib
 {
 	/// <summary>
 	/// Links of a project's issues to files of Procore (a construction management service). The
-	/// client of Procore's API is not part of this code: a Procore link is answered
+	/// download of Procore's files is not part of this code: a Procore link is answered
 	/// ProcoreException, and no Procore file is kept in the link cache (GC removes none).
 	/// </summary>
-	public static class Procore
+	public static partial class Procore
 	{
 		public const string ExternalServiceName = "procore";
 
@@ -27,8 +27,8 @@ namespace amazon.lib
 			public FileVersion LastVersion { get { return file_versions == null || file_versions.Count == 0 ? null : file_versions[file_versions.Count - 1]; } }
 		}
 
-		public static void RequestLinkDownload(Project project, Marker.ZENROVEXLink link, Action<Project, ResultInfo, string, File, FileVersion, Project.CDEsCache.FileExt> answer,
-			Project.ZENROVEXLink.FileDownloadSrc src = Project.ZENROVEXLink.FileDownloadSrc.User, bool answerToMainThread = true, int timeout = 0,
+		public static void RequestLinkDownload(ralveto.Project project, Marker.ZENROVEXLink link, Action<ralveto.Project, ResultInfo, string, File, FileVersion, ralveto.Project.CDEsCache.FileExt> answer,
+			ralveto.Project.ZENROVEXLink.FileDownloadSrc src = ralveto.Project.ZENROVEXLink.FileDownloadSrc.User, bool answerToMainThread = true, int timeout = 0,
 			ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
 		{
 			if (answer == null)
@@ -40,9 +40,9 @@ namespace amazon.lib
 				answer(project, res, null, null, null, null);
 		}
 
-		public static List<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, List<Project.IContent> all_content)
+		public static List<ralveto.Project.GCLastOpenFile> GC(ralveto.Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, List<ralveto.Project.IContent> all_content)
 		{
-			return new List<Project.GCLastOpenFile>();
+			return new List<ralveto.Project.GCLastOpenFile>();
 		}
 	}
 }

@@ -63,7 +63,7 @@ namespace ralveto
         /// the given listener, goes to "name_date_time_pid.log" in the Logs folder of the working
         /// folder (or in the folder given).
         /// </summary>
-        public static class LogHelper
+        public static partial class LogHelper
         {
             static readonly object sync = new object();
             static StreamWriter writer;

@@ -4,7 +4,7 @@ using UnityEngine;
 /// The engine's forms of the scene definitions' values (vim vectors, colours and rotation matrices, with
 /// the same axes), and the component-wise vector operations of the scene's bounding volume code.
 /// </summary>
-public static class Extension
+public static partial class Extension
 {
     public static Vector3 toUnity2(this vim.Vector3 v) { return new Vector3(v.x, v.y, v.z); }
     public static Vector3 toUnity2(this vim.Vector3d v) { return new Vector3((float)v.x, (float)v.y, (float)v.z); }

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 
 namespace amazon.lib.Notifier
 {
-    public enum ClientState { Disconnected, Connecting, Connected, JoinedRoom }
+    /// <summary>Connection state; in a room, the first user to enter it is its master (RoomReadyMaster).</summary>
+    public enum ClientState { Disconnected, Connecting, Connected, JoinedRoom, RoomReadyMaster }
 
     /// <summary>
     /// A user in the project room of the notification service, with the state of camera sharing
@@ -11,7 +12,9 @@ namespace amazon.lib.Notifier
     /// </summary>
     public class NetworkUser
     {
-        public enum CameraShareState { ShareNone, ShareRequestJoin, ShareSlave, ShareMaster, ShareRequestSwap }
+        public enum CameraShareState { ShareNone, ShareRequestJoin, ShareSlave, ShareMaster, ShareRequestSwap,
+            // the viewer's names
+            Free = ShareNone, Slave = ShareSlave, Master = ShareMaster }
 
         public string UserId { get; private set; }
         public string FirstName { get; private set; }
@@ -26,6 +29,10 @@ namespace amazon.lib.Notifier
         public int CameraShare_JoinRequests { get; internal set; }
         public int CameraShare_Slaves { get; internal set; }
         public bool CameraShare_SwapRequest { get; internal set; }
+        /// <summary>Swap requests of slaves waiting for this (master) user's answer.</summary>
+        public int CameraShare_SwapRequests { get; internal set; }
+        /// <summary>Number of the user's player in the room (0 outside one).</summary>
+        public int ActorID { get; internal set; }
 
         public NetworkUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
         {
@@ -43,10 +50,25 @@ namespace amazon.lib.Notifier
         }
     }
 
-    /// <summary>The project room: its users by id.</summary>
+    /// <summary>The project room: its users by id and their players by actor number.</summary>
     public class EvvirelRoom
     {
         public readonly Dictionary<string, NetworkUser> Users = new Dictionary<string, NetworkUser>();
+        public readonly Dictionary<int, EvvirelPlayer> Players = new Dictionary<int, EvvirelPlayer>();
+
+        /// <summary>The player with the actor number; null when none is in the room.</summary>
+        public EvvirelPlayer GetPlayer(int actorId)
+        {
+            EvvirelPlayer player;
+            return Players.TryGetValue(actorId, out player) ? player : null;
+        }
+
+        /// <summary>The user with the id; null when the user is not in the room.</summary>
+        public NetworkUser GetUser(string userId)
+        {
+            NetworkUser user;
+            return userId != null && Users.TryGetValue(userId, out user) ? user : null;
+        }
     }
 
     /// <summary>
@@ -60,6 +82,25 @@ namespace amazon.lib.Notifier
             { 2, new global::Notifier.protocol.Obj(0) },
         };
         public global::Notifier.protocol.ActorFlag Flags;
+        /// <summary>Number of the player in the room.</summary>
+        public int ActorID;
+        /// <summary>Actor number of the camera-share master this player follows; -1 when it follows none.</summary>
+        public int MasterCameraActorID = -1;
+
+        /// <summary>Raised with the properties a change set (after they are stored).</summary>
+        public event Action<EvvirelPlayer, Dictionary<int, global::Notifier.protocol.Obj>> PropertiesChanged;
+
+        /// <summary>Sets (adds or replaces) the custom properties given.</summary>
+        public void SetCustomProperties(Dictionary<int, global::Notifier.protocol.Obj> properties)
+        {
+            if (properties == null || properties.Count == 0)
+                return;
+            foreach (var p in properties)
+                CustomProperties[p.Key] = p.Value;
+            var changed = PropertiesChanged;
+            if (changed != null)
+                changed(this, properties);
+        }
     }
 
     /// <summary>
@@ -79,6 +120,23 @@ namespace amazon.lib.Notifier
         public NetworkUser LocalUser { get; protected set; }
         public EvvirelRoom CurrentEvvirelRoom { get; protected set; }
         public EvvirelPlayer LocalEvvirelPlayer { get; protected set; }
+
+        /// <summary>Connected to the notification service (in a room or entering one).</summary>
+        public bool IsConnected { get { return State == ClientState.Connected || IsReady; } }
+
+        public event Action OnConnectEstablished;
+        public event Action OnConnectLost;
+        /// <summary>Raised when the client is in its room and ready.</summary>
+        public event Action OnRoomReadyEstablished;
+
+        public event Action<NetworkUser> NetworkUser_Joined;
+        public event Action<NetworkUser> NetworkUser_Leaved;
+        public event Action NetworkUser_SyncStates;
+        public event Action<NetworkUser> CameraShare_RequestSwap;
+        public event Action<NetworkUser> CameraShare_RequestSwap_Cancel;
+        public event Action<NetworkUser> CameraShare_AnswerSwap_Ok;
+        public event Action<NetworkUser> CameraShare_AnswerSwap_Cancel;
+        public event Action<NetworkUser.CameraShareState> CameraShare_LocalUser_State;
 
         protected NetworkBaseClient()
         {
@@ -116,6 +174,7 @@ namespace amazon.lib.Notifier
                 if (State == ClientState.JoinedRoom)
                     Web.RequestTry(Web.Methods.notifierLeave, null, Web.PROJECT_ID_TAG, roomProject);
                 CurrentEvvirelRoom = null;
+                LocalEvvirelPlayer.MasterCameraActorID = -1;
                 setState(ClientState.Disconnected);
             }
             roomProject = want;
@@ -136,18 +195,31 @@ namespace amazon.lib.Notifier
                 setState(ClientState.Connected);
                 var room = new EvvirelRoom();
                 var joined = new List<NetworkUser>();
+                int actor = 0;
                 foreach (LitJson.JsonData u in data["users"])
                 {
                     string email = u["email"].GetString();
                     var user = CreateUser(email, u["firstname"].GetString(), u["lastname"].GetString(), u["avatar"].GetString(), email);
+                    user.ActorID = ++actor;
                     room.Users[email] = user;
                     if (string.Equals(email, vim.UserInfo.CurrentUserEMail, StringComparison.OrdinalIgnoreCase))
+                    {
                         LocalUser = user;
+                        user.IsLocal = true;
+                        LocalEvvirelPlayer.ActorID = actor;
+                        room.Players[actor] = LocalEvvirelPlayer;
+                    }
                     else
+                    {
+                        var player = new EvvirelPlayer { ActorID = actor };
+                        player.PropertiesChanged += onPlayerPropertiesChanged;
+                        room.Players[actor] = player;
                         joined.Add(user);
+                    }
                 }
                 CurrentEvvirelRoom = room;
-                setState(ClientState.JoinedRoom);
+                // The first user listed entered the room first: it is the room's master.
+                setState(LocalUser != null && LocalUser.ActorID == 1 ? ClientState.RoomReadyMaster : ClientState.JoinedRoom);
                 foreach (var user in joined)
                     OnNetworkUser_Joined(user);
             }), Web.PROJECT_ID_TAG, want);
@@ -168,25 +240,84 @@ namespace amazon.lib.Notifier
             if (from == to)
                 return;
             State = to;
-            IsReady = to == ClientState.JoinedRoom;
+            bool wasConnected = from != ClientState.Disconnected && from != ClientState.Connecting;
+            bool wasReady = IsReady;
+            IsReady = to == ClientState.JoinedRoom || to == ClientState.RoomReadyMaster;
             OnStateChanged(from, to);
+            if (to == ClientState.Connected && !wasConnected && OnConnectEstablished != null)
+                OnConnectEstablished();
+            if (to == ClientState.Disconnected && wasConnected && OnConnectLost != null)
+                OnConnectLost();
+            if (IsReady && !wasReady && OnRoomReadyEstablished != null)
+                OnRoomReadyEstablished();
         }
+
+        /// <summary>A property of the followed master's player changed: the matching OnUpdate* runs.</summary>
+        void onPlayerPropertiesChanged(EvvirelPlayer player, Dictionary<int, global::Notifier.protocol.Obj> properties)
+        {
+            if (player == null || player.ActorID != LocalEvvirelPlayer.MasterCameraActorID)
+                return;
+            foreach (var p in properties)
+            {
+                var v = p.Value;
+                if (v == null)
+                    continue;
+                switch (p.Key)
+                {
+                    case 14: if (v.asFloat != null) OnUpdateFOV(v.asFloat.val); break;
+                    case 15: if (v.asFloat != null) OnUpdateVisibilityDistance(v.asFloat.val); break;
+                    case 16: if (v.asFloat != null) OnUpdateCameraHeight(v.asFloat.val); break;
+                    case 17: if (v.asInt != null) OnUpdateBacklightObject(v.asInt.val); break;
+                    case 18: if (v.asInt != null) OnUpdateShowObjectInfo(v.asInt.val); break;
+                    case 19: OnUpdateClipping(v.asBytes); break;
+                    case 22: OnUpdateSheetPort(v.asBytes); break;
+                    case 23: OnUpdateSheetPortPosition(v.asBytes); break;
+                    case 24: OnUpdateBacklightObjects(v.asBytes); break;
+                    case 25: if (v.asBool != null) OnUpdateIsolate(v.asBool.val); break;
+                    case 27: OnUpdateVisSelect(v.asBytes); break;
+                    case 28: OnUpdateColorSelect(v.asBytes); break;
+                    case 29: OnUpdatePhaseSelect(v.asBytes); break;
+                }
+            }
+        }
+
+        // What the followed master shares, by its player's custom property (key in brackets).
+        public virtual void OnUpdateFOV(float fov) { }                          // 14
+        public virtual void OnUpdateVisibilityDistance(float dist) { }          // 15
+        public virtual void OnUpdateCameraHeight(float height) { }              // 16
+        public virtual void OnUpdateBacklightObject(int indx) { }               // 17
+        public virtual void OnUpdateShowObjectInfo(int state) { }               // 18
+        public virtual void OnUpdateClipping(byte[] buf) { }                    // 19
+        public virtual void OnUpdateSheetPort(byte[] buf) { }                   // 22
+        public virtual void OnUpdateSheetPortPosition(byte[] buf) { }           // 23
+        public virtual void OnUpdateBacklightObjects(byte[] buf) { }            // 24
+        public virtual void OnUpdateIsolate(bool isolate) { }                   // 25
+        public virtual void OnUpdateVisSelect(byte[] bytes) { }                 // 27
+        public virtual void OnUpdateColorSelect(byte[] bytes) { }               // 28
+        public virtual void OnUpdatePhaseSelect(byte[] bytes) { }               // 29
+
+        // Operations the service announces on the open project, the user's licenses and mail.
+        protected virtual void OnProject_Operation(global::Notifier.protocol.ProjectOperation op) { }
+        protected virtual void OnLicense_Operation(global::Notifier.protocol.LicenseOperation op) { }
+        protected virtual void OnMail_Operation(global::Notifier.protocol.MailOperation op) { }
 
         public virtual void OnStateChanged(ClientState from, ClientState to)
         {
         }
 
-        protected virtual void OnNetworkUser_Joined(NetworkUser user) { }
-        protected virtual void OnNetworkUser_Leaved(NetworkUser user) { }
-        protected virtual void OnNetworkUser_SyncStates() { }
+        // The base of each hook raises its event; an override calls it to keep the listeners informed.
+        protected virtual void OnNetworkUser_Joined(NetworkUser user) { if (NetworkUser_Joined != null) NetworkUser_Joined(user); }
+        protected virtual void OnNetworkUser_Leaved(NetworkUser user) { if (NetworkUser_Leaved != null) NetworkUser_Leaved(user); }
+        protected virtual void OnNetworkUser_SyncStates() { if (NetworkUser_SyncStates != null) NetworkUser_SyncStates(); }
         protected virtual void OnCameraShareSyncStates() { OnNetworkUser_SyncStates(); }
-        protected virtual void OnCameraShare_LocalUser_State(NetworkUser.CameraShareState state) { }
+        protected virtual void OnCameraShare_LocalUser_State(NetworkUser.CameraShareState state) { if (CameraShare_LocalUser_State != null) CameraShare_LocalUser_State(state); }
         protected virtual void OnCameraShare_RequestJoin(NetworkUser master) { }
         protected virtual void OnCameraShare_AnswerJoin_Ok(NetworkUser slave) { }
         protected virtual void OnCameraShare_AnswerJoin_Cancel(NetworkUser slave) { }
-        protected virtual void OnCameraShare_RequestSwap(NetworkUser slave) { }
-        protected virtual void OnCameraShare_AnswerSwap_Ok(NetworkUser master) { }
-        protected virtual void OnCameraShare_AnswerSwap_Cancel(NetworkUser master) { }
+        protected virtual void OnCameraShare_RequestSwap(NetworkUser slave) { if (CameraShare_RequestSwap != null) CameraShare_RequestSwap(slave); }
+        protected virtual void OnCameraShare_RequestSwap_Cancel(NetworkUser slave) { if (CameraShare_RequestSwap_Cancel != null) CameraShare_RequestSwap_Cancel(slave); }
+        protected virtual void OnCameraShare_AnswerSwap_Ok(NetworkUser master) { if (CameraShare_AnswerSwap_Ok != null) CameraShare_AnswerSwap_Ok(master); }
+        protected virtual void OnCameraShare_AnswerSwap_Cancel(NetworkUser master) { if (CameraShare_AnswerSwap_Cancel != null) CameraShare_AnswerSwap_Cancel(master); }
         protected virtual void OnSetCameraControl(bool bRemoteControl) { }
         protected virtual void OnGetCameraPosition(float[] raw) { }
         protected virtual void OnPostCameraPosition() { }
@@ -232,6 +363,7 @@ namespace amazon.lib.Notifier
             if (!inRoom(slave))
                 return;
             slave.CameraShare_SwapRequest = true;
+            LocalUser.CameraShare_SwapRequests++;
         }
 
         protected void OpCameraShare_Answer_Swap_Cancel(NetworkUser master)
@@ -239,6 +371,7 @@ namespace amazon.lib.Notifier
             if (!inRoom(master))
                 return;
             LocalUser.CameraShare_SwapRequest = false;
+            master.CameraShare_SwapRequests = Math.Max(0, master.CameraShare_SwapRequests - 1);
             OnCameraShare_AnswerSwap_Cancel(master);
         }
 
@@ -248,6 +381,7 @@ namespace amazon.lib.Notifier
             if (!inRoom(master))
                 return;
             LocalUser.CameraShare_Master = master;
+            LocalEvvirelPlayer.MasterCameraActorID = master.ActorID;
             master.CameraShare_Slaves++;
             master.SetCameraShareState(NetworkUser.CameraShareState.ShareMaster);
             localState(NetworkUser.CameraShareState.ShareSlave);
@@ -259,6 +393,7 @@ namespace amazon.lib.Notifier
             if (!inRoom(master) || LocalUser.CameraShare_Master != master)
                 return;
             LocalUser.CameraShare_Master = null;
+            LocalEvvirelPlayer.MasterCameraActorID = -1;
             master.CameraShare_Slaves = Math.Max(0, master.CameraShare_Slaves - 1);
             localState(NetworkUser.CameraShareState.ShareNone);
             OnSetCameraControl(false);
@@ -298,7 +433,9 @@ namespace amazon.lib.Notifier
             slave.CameraShare_Slaves = LocalUser.CameraShare_Slaves;
             slave.SetCameraShareState(NetworkUser.CameraShareState.ShareMaster);
             LocalUser.CameraShare_Master = slave;
+            LocalEvvirelPlayer.MasterCameraActorID = slave.ActorID;
             LocalUser.CameraShare_Slaves = 0;
+            LocalUser.CameraShare_SwapRequests = 0;
             localState(NetworkUser.CameraShareState.ShareSlave);
             OnCameraShare_AnswerSwap_Ok(slave);
         }
