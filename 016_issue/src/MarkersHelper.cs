@@ -364,7 +364,7 @@ public static class MarkersHelper
         return !IsMarkerCreatedOnSheet(data) && data.Camera != null;
     }
 
-    public static bool IsMarkerCreatedOnSheet(vim.Marker data)
+    public static bool IsMarkerCreatedOnSheet(this vim.Marker data)
     {
         return data.sheet != null && !data.sheet.Is3d;
     }

@@ -67,6 +67,19 @@ namespace UnityEngine
     public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
     public enum ApplicationInstallMode { Unknown, Store, DeveloperBuild, Adhoc, Enterprise, Editor }
 
+    /// <summary>The stack trace of the calling code, as text.</summary>
+    public static class StackTraceUtility
+    {
+        public static string ExtractStackTrace() { return new System.Diagnostics.StackTrace(1, true).ToString(); }
+    }
+
+    /// <summary>The on-screen keyboard of touch devices: none is shown here.</summary>
+    public class TouchScreenKeyboard
+    {
+        public static bool visible { get { return false; } }
+        public static Rect area { get { return new Rect(0, 0, 0, 0); } }
+    }
+
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);

@@ -14,7 +14,7 @@ namespace vim
 {
 	public partial class MarkerAPI
 	{
-		public void SyncList(Action<ResultInfo, int> answer, bool detach = false)
+		public void SyncList(Action<ResultInfo, int> answer = null, bool detach = false)
 		{
 			if (projectReference == null) return;
 

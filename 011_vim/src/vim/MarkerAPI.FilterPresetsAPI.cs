@@ -159,7 +159,7 @@ namespace vim {
 				}
 			}
 
-			public void SyncList (Action<ResultInfo> answer, bool detach = false) {
+			public void SyncList (Action<ResultInfo> answer = null, bool detach = false) {
 				if (THIS.projectReference == null) return;
 				if (syncList_execute) {
 					doSyncListEvent(new ResultInfo(Result.Conflict), answer);

@@ -132,7 +132,7 @@ namespace vim {
 			/// Same flow as the filter-preset sync, except that the server may answer GetAll in
 			/// several parts.
 			/// </summary>
-			public void SyncList (Action<ResultInfo> answer, bool detach = false) {
+			public void SyncList (Action<ResultInfo> answer = null, bool detach = false) {
 				if (THIS.projectReference == null) return;
 				if (syncList_execute) {
 					doSyncListEvent (new ResultInfo (Result.Conflict), answer);

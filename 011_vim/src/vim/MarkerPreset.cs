@@ -46,7 +46,7 @@ namespace vim
             Unknown = 0,
             Node = 1,
             Folder = 2,
-            NODE_TEMPLATE = Node, NODE_PRESET = Folder,
+            NODE_PRESET = Node, NODE_TEMPLATE = Folder,
         }
         public NodeRole Role
         {

@@ -312,7 +312,7 @@ namespace aux {
       return cameraPoint;
     }
 
-    public static Vector2 AdoptCameraToUI(Vector2 cameraPoint) {
+    public static Vector2 AdoptCameraToUI(this Vector2 cameraPoint) {
       return AdoptScreenToUI(AdoptCameraToScreen(cameraPoint));
     }
 

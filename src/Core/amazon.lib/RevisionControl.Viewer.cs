@@ -124,5 +124,30 @@ namespace amazon.lib
 					MainThreadActions.Add(() => answer(res.res, info));
 			});
 		}
+			/// <summary>
+		/// Edits the signed-in user's account: the fields given (firstname, lastname, email, receiveemails;
+		/// a new password goes as "password" with "oldpassword"); answered on the main thread.
+		/// </summary>
+		public static void RequestUserEdit(System.Collections.Generic.Dictionary<string, string> fields, Action<ResultInfo> answer)
+		{
+			var pairs = new System.Collections.Generic.List<string>();
+			if (fields != null)
+				foreach (var f in fields)
+				{
+					pairs.Add(f.Key);
+					pairs.Add(f.Value ?? "");
+				}
+			Web.RequestTry(Web.Methods.userEdit, (res, data, completedSynchronously) =>
+			{
+				if (res.IsOk && data != null && data.IsObject)
+				{
+					var info = new UserDataInfo();
+					info.set(data);
+					InvokeOnCurrentUserDataCanged(info);
+				}
+				if (answer != null)
+					MainThreadActions.Add(() => answer(res));
+			}, pairs.ToArray());
+		}
 	}
 }

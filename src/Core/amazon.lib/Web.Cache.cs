@@ -132,10 +132,18 @@ namespace amazon.lib
 
         public static void RequestCachedDowloadUrl(string url, Action<Result, string> answer, bool force = false)
         {
+            RequestCachedDowloadUrl(url, answer, force, null);
+        }
+
+        /// <summary>The file of url in the download cache (fetched when missing or with force); progress ends with the download.</summary>
+        public static void RequestCachedDowloadUrl(string url, Action<Result, string> answer, bool force, ralveto.ProgressAsyncInterface progress)
+        {
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 Result res = Result.Ok;
                 var path = cachedDownloadUrl(url, ref res, force);
+                if (progress != null)
+                    progress.TaskEnded = true;
                 if (answer != null)
                     answer(res, path);
             });

@@ -21,7 +21,7 @@ namespace amazon.lib
         public enum Methods
         {
             userLogin, userLogin2fa, userLogin2faResend, userLogout, userAuthCheck, userLicenses,
-            userRegionSetDefault, regionServices, regionList, userGet,
+            userRegionSetDefault, regionServices, regionList, userGet, userEdit,
             projectCreate, projectGetList, projectGet, projectEdit, projectRemove, projectArchive, projectGetAccess,
             projectGetRevisions, projectAddRevision, projectCommitRevision,
             projectGetDocuments, projectAddDocuments, projectGetDocumentParts, projectAddDocumentParts,
@@ -39,6 +39,7 @@ namespace amazon.lib
             procoreLoggedIn, procoreCompanies, procoreProjects, procoreFolder, projectAttachProcore, projectDetachProcore, projectChangeSettingsProcore, externalServiceConnections, externalServiceConnectionDelete,
             statisticsSyncProject, statisticsCrashFeedbackBatch, statisticsTrackEvent, errorReport,
             notifierJoin, notifierLeave,
+            issueRfiAccess, issueRfiSearch, issueRfiElevate,
             issueAdd, issueGet, issueEdit, issueRemove, issueGetChanges, issueCommentsAdd, issueGetComments, issueRead, issueTagsEdit,
         }
 

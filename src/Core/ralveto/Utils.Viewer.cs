@@ -22,6 +22,31 @@ namespace ralveto
 			}
 		}
 
+		/// <summary>
+		/// Size in bytes of the project's local data (the folder of its file, or of its cache for a cloud
+		/// project; 0 when there is none), counted in the background and answered on the main thread.
+		/// </summary>
+		public static void RequestProjectCacheSize(ProjectReference reference, Action<ProjectReference, long> callback)
+		{
+			System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+			{
+				long size = 0;
+				try
+				{
+					string path = reference == null ? null : !string.IsNullOrEmpty(reference.FilePath) ? reference.FilePath : ProjectReference.MakeFilePath(reference.BucketName);
+					string dir = string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path);
+					if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
+						size = new DirectoryInfo(dir).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+				}
+				catch (Exception e)
+				{
+					amazon.lib.Log.Write("RequestProjectCacheSize : {0}", e.Message);
+				}
+				if (callback != null)
+					vim.MainThreadActions.Add(() => callback(reference, size));
+			});
+		}
+
 		public static partial class LogHelper
 		{
 			/// <summary>

@@ -97,11 +97,11 @@ namespace vim
     {
         public int id { get; set; }
         public string name { get; set; }
-        public double elevation { get; set; }
+        public float elevation { get; set; }
         public double project_elevation { get; set; }
         public string original_name { get; set; }
-        public double offsetToBase { get; set; }
-        public double offsetToSurvey { get; set; }
+        public float offsetToBase { get; set; }
+        public float offsetToSurvey { get; set; }
 
         public static LevelDef Deserialize(byte[] buffer)
         {
@@ -151,7 +151,7 @@ namespace vim
                     case 3:
                         if (key.WireType != Wire.Fixed64)
                             return false;
-                        instance.elevation = reader.ReadDouble();
+                        instance.elevation = (float)reader.ReadDouble();
                         return true;
                     case 4:
                         if (key.WireType != Wire.Fixed64)
@@ -166,12 +166,12 @@ namespace vim
                     case 6:
                         if (key.WireType != Wire.Fixed64)
                             return false;
-                        instance.offsetToBase = reader.ReadDouble();
+                        instance.offsetToBase = (float)reader.ReadDouble();
                         return true;
                     case 7:
                         if (key.WireType != Wire.Fixed64)
                             return false;
-                        instance.offsetToSurvey = reader.ReadDouble();
+                        instance.offsetToSurvey = (float)reader.ReadDouble();
                         return true;
                 }
                 return false;
@@ -190,7 +190,7 @@ namespace vim
                 ProtocolParser.WriteBytes(stream, Encoding.UTF8.GetBytes(instance.name));
             }
             MessageWriter.WriteKey(stream, 3, Wire.Fixed64);
-            writer.Write(instance.elevation);
+            writer.Write((double)instance.elevation);
             MessageWriter.WriteKey(stream, 4, Wire.Fixed64);
             writer.Write(instance.project_elevation);
             if (instance.original_name != null)
@@ -199,9 +199,9 @@ namespace vim
                 ProtocolParser.WriteBytes(stream, Encoding.UTF8.GetBytes(instance.original_name));
             }
             MessageWriter.WriteKey(stream, 6, Wire.Fixed64);
-            writer.Write(instance.offsetToBase);
+            writer.Write((double)instance.offsetToBase);
             MessageWriter.WriteKey(stream, 7, Wire.Fixed64);
-            writer.Write(instance.offsetToSurvey);
+            writer.Write((double)instance.offsetToSurvey);
         }
 
         public static byte[] SerializeToBytes(LevelDef instance)

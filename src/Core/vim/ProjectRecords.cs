@@ -325,11 +325,25 @@ namespace vim
         public bool UnloadClosedIssuesContent;
         public ZENROVEXSettings zenrovex = new ZENROVEXSettings();
 
+        /// <summary>The choices of the document-service settings, by name (the settings keep them as numbers).</summary>
+        public static class ZENROVEX
+        {
+            public enum IssueFilterEnum { None, OnlyOpenIssues, OnlyCurrentIssue }
+            /// <summary>Age of a document for RemoveBySyncOpenDate: from the later of its sync and open (NextSync), or from its open only.</summary>
+            public enum RemoveBySyncOpenDateEnum { NextSync, LastOpen }
+        }
+
         public class ZENROVEXSettings : ProjectRecord<ZENROVEXSettings>
         {
-            public enum Filter { None, OnlyOpenIssues, OnlyCurrentIssue }
+            /// <summary>Values of IssueFilter: which issues' documents are loaded (ZENROVEX.IssueFilterEnum by name).</summary>
+            public static class Filter
+            {
+                public const int None = (int)ZENROVEX.IssueFilterEnum.None;
+                public const int OnlyOpenIssues = (int)ZENROVEX.IssueFilterEnum.OnlyOpenIssues;
+                public const int OnlyCurrentIssue = (int)ZENROVEX.IssueFilterEnum.OnlyCurrentIssue;
+            }
 
-            public Filter IssueFilter;
+            public int IssueFilter;
             public int IssueMaxFileSizeMB;
             /// <summary>Whether IssueMaxFileSizeMB was stored (records written before it existed lack it).</summary>
             public bool existIssueMaxFileSize;
@@ -343,7 +357,7 @@ namespace vim
 
             protected override void Write(Stream stream)
             {
-                WriteInt(stream, 1, (int)IssueFilter);
+                WriteInt(stream, 1, IssueFilter);
                 if (existIssueMaxFileSize) WriteInt(stream, 2, IssueMaxFileSizeMB);
                 WriteInt(stream, 3, EnableMaxFileSize ? 1 : 0);
                 WriteInt(stream, 4, MaxFileSizeMB);
@@ -357,7 +371,7 @@ namespace vim
             protected override bool Read(int field, Stream stream)
             {
                 switch (field) {
-                    case 1: IssueFilter = (Filter)ReadInt(stream); return true;
+                    case 1: IssueFilter = (int)ReadInt(stream); return true;
                     case 2: IssueMaxFileSizeMB = (int)ReadInt(stream); existIssueMaxFileSize = true; return true;
                     case 3: EnableMaxFileSize = ReadInt(stream) != 0; return true;
                     case 4: MaxFileSizeMB = (int)ReadInt(stream); return true;

@@ -58,8 +58,8 @@ namespace vim
         public Flags flags { get { return proto3_flags; } set { proto3_flags = value; } }
         public GroupType type { get { return proto3_type; } set { proto3_type = value; } }
 
-        /// <summary>The children by name and by unique id, filled by the callers that look them up.</summary>
-        public Dictionary<string, VisGroup> childsMap;
+        /// <summary>The children by hash (or by the hash of the lowercased name) and by unique id, filled by the callers that look them up.</summary>
+        public Dictionary<ulong, VisGroup> childsMap;
         public Dictionary<ulong, VisGroup> childsMapUnique;
 
         public VisGroup clone()
@@ -246,8 +246,8 @@ namespace vim
 
         public GroupType type { get { return proto3_type; } set { proto3_type = value; } }
 
-        /// <summary>The children by name and by unique id, filled by the callers that look them up.</summary>
-        public Dictionary<string, ColorGroup> childsMap;
+        /// <summary>The children by hash (or by the hash of the lowercased name) and by unique id, filled by the callers that look them up.</summary>
+        public Dictionary<ulong, ColorGroup> childsMap;
         public Dictionary<ulong, ColorGroup> childsMapUnique;
 
         public ColorGroup clone()

@@ -49,7 +49,7 @@ namespace aux
             return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
         }
 
-        public static void DestroyTexture(Texture texture)
+        public static void DestroyTexture(this Texture texture)
         {
             if (texture == null)
                 return;

@@ -35,7 +35,7 @@ namespace aux
         }
 
         /// <summary>The middle of the texture with the shape of width x height, scaled to that size.</summary>
-        public static Texture2D CropAndResize(Texture2D texture, int width, int height)
+        public static Texture2D CropAndResize(this Texture2D texture, int width, int height)
         {
             float k = Mathf.Min((float)texture.width / width, (float)texture.height / height);
             float w = width * k, h = height * k;

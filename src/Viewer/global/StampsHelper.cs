@@ -32,7 +32,7 @@ public static class StampsHelper
         get { return Enum.GetValues(typeof(ColorTypeEnum)).Cast<ColorTypeEnum>(); }
     }
 
-    public static bool IsStamp(Marker marker)
+    public static bool IsStamp(this Marker marker)
     {
         return marker != null && !string.IsNullOrEmpty(marker.StampAbbr);
     }

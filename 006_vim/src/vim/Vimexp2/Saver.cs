@@ -435,7 +435,7 @@ namespace vim.Vimexp2
                                     id = (int)VimexpUtils.GUIDToLong(iterlevel.Id),
                                     name = iterlevel.name,
                                     original_name = iterlevel.name,
-                                    elevation = iterlevel.elevation,
+                                    elevation = (float)iterlevel.elevation,
                                     project_elevation = iterlevel.project_elevation
                                 };
 

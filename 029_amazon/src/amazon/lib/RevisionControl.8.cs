@@ -1041,7 +1041,7 @@ namespace amazon.lib
 
             public class Member
             {
-                public enum Category {Invited, Added, Guests, Changed}
+                public enum Category {Invited, Added, Guests, Changed, Guest = Guests}
                 public Category category;
 
                 public string email;
