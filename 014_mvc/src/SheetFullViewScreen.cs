@@ -12,36 +12,36 @@ using UnityEngine;
 /// modes for the issue tracker, new-issue, crop-viewport and jump-to-3D. Each mode drives gesture
 /// and toolbar visibility through the flag sets below.
 /// </summary>
-public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
+public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
 {
     public static SheetFullViewScreen Instance { get { return aux.Singleton<SheetFullViewScreen>.Instance; } }
     [SerializeField]
-    GestureSystem gestureSystem;
+    public GestureSystem gestureSystem;
     [SerializeField]
-    ui.common.Area backToGallery;
+    public ui.common.Area backToGallery;
     [SerializeField]
-    ui.common.Element positionOn3d;
+    public ui.common.Element positionOn3d;
     [SerializeField]
-    ui.common.Element jumpTo3d;
+    public ui.common.Element jumpTo3d;
     [SerializeField]
-    ui.common.Element zoomIn;
+    public ui.common.Element zoomIn;
     [SerializeField]
-    ui.common.Element fitToScreen;
+    public ui.common.Element fitToScreen;
     [SerializeField]
-    ui.common.Element zoomOut;
+    public ui.common.Element zoomOut;
     [SerializeField]
-    ui.common.Element title;
+    public ui.common.Element title;
     [SerializeField]
-    ui.common.Element next;
+    public ui.common.Element next;
     [SerializeField]
-    ui.common.Element prev;
+    public ui.common.Element prev;
     [SerializeField]
-    ui.common.ToggleButton toggleIssues;
+    public ui.common.ToggleButton toggleIssues;
     [SerializeField]
     ui.common.Element progressFullView;
 
     [SerializeField]
-    AddMarkerButton addMarker;
+    public AddMarkerButton addMarker;
 
     [SerializeField]
     List<iGUI.iGUIElement> toggleOnScreenShot;
@@ -53,23 +53,23 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     PDVFSheetView pdvfView;
 
     [SerializeField]
-    GUIGesturesHandler guiBlockers;
+    public GUIGesturesHandler guiBlockers;
 
     [SerializeField]
-    iGUI.iGUIElement standartTopBars;
+    public iGUI.iGUIElement standartTopBars;
     [SerializeField]
     iGUI.iGUIElement toolbar2;
     [SerializeField]
-    MarkerFullscreenToolbar fullscreenToolbar;
+    public MarkerFullscreenToolbar fullscreenToolbar;
 
     [SerializeField]
-    MarkerSnapshotPreview markerLargePreview;
+    public MarkerSnapshotPreview markerLargePreview;
 
 
     [SerializeField]
-    CreateSheetPortManager createSheetPortManager;
+    public CreateSheetPortManager createSheetPortManager;
     [SerializeField]
-    SheetJumpTo3D jumpTo3dManager;    
+    public SheetJumpTo3D jumpTo3dManager;    
 
     [SerializeField]
     MarkupManager markups;
@@ -81,7 +81,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     Sheet2SceneButtons viewport2SceneButtons;
 
     [SerializeField]
-    ui.common.Element editMarkup;
+    public ui.common.Element editMarkup;
 
     [SerializeField]
     MyLayoutElement editMarkupLayoutElement;
@@ -130,7 +130,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     /// </summary>
     FlagsAllFalse toolbar2VisibleFlags;
 
-	bool moveSheetOnMarkerSelect = true;
+	public bool moveSheetOnMarkerSelect = true;
 
     ralveto.Project.Sheet _sheetDocument;
     public ralveto.Project.Sheet sheetDocument
@@ -954,7 +954,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         RefreshEditMarkupVisibility();
     }
 
-    private void ClearMarkups()
+    public void ClearMarkups()
     {
         markups.Visible = false;
         markups.Clear();
@@ -1063,7 +1063,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         RefreshEditMarkupVisibility();
     }
 
-    void ToggleIssuesSheilds(bool visible)
+    public void ToggleIssuesSheilds(bool visible)
     {
         issuesSheilds.Visible = visible;
         if (visible && currentSheetView != null)

@@ -8,6 +8,8 @@ using UnityEngine;
 public interface ISheetView : IBasicSheetView, IGestureHandler, IZoomButtonsHandler
 {
     event Action OnDoubleClick;
+    new void ZoomIn();
+    new void ZoomOut();
 
     void MoveToPosition(Vector2 pos);
     /// <summary>

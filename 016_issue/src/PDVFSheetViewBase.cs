@@ -12,7 +12,7 @@ using Object=UnityEngine.Object;
 /// Base for a sheet view that shows a vector document through one DocumentView; subclasses supply
 /// the image rect, the texture and visibility.
 /// </summary>
-public abstract class PDVFSheetViewBase : MonoBehaviour, ISheetView, IVectorTexureView, IBasicSheetView, IGestureHandler
+public abstract partial class PDVFSheetViewBase : MonoBehaviour, ISheetView, IVectorTexureView, IBasicSheetView, IGestureHandler
 {
     public event System.Action OnDoubleClick = () => { };
     /// <summary>

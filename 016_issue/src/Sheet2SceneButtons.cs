@@ -32,9 +32,9 @@ public abstract class CommonSheetButtonsContainer : iGUICustomContainer, IGestur
 
 	public bool                       ZoomGesture(Vector2 center, float value)
     {
-        return ZoomWheel(center, value);
+        return Wheel(center, value);
     }
-	public bool                       ZoomWheel(Vector2 center, float value)
+	public bool                       Wheel(Vector2 center, float value)
     {
         return false;
     }

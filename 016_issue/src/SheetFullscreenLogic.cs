@@ -36,7 +36,7 @@ public interface ISheetLogicTest
 }
 #endif
 
-public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever, ISheetLogicTest, IToggleConsumer
+public partial class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever, ISheetLogicTest, IToggleConsumer
 {
     public static SheetFullscreenLogic Instance { get { return aux.LSingleton<SheetFullscreenLogic>.Instance; } }
     /// <summary>
