@@ -1,5 +1,6 @@
 using System;
 using amazon.lib;
+using loader;
 using zenrovex.messageBox;
 using UnityEngine;
 using Sheet = ralveto.Project.Sheet;
@@ -77,7 +78,7 @@ public class AnySheetPresenter
     public void LoadVector(SheetLoadInputG<NN<string>> input)
     {
         var id = StartLoad();
-        Open(id, input.source.Value, input.page ?? new Page(0, 0), input.tryLoadFirstPage, input.handler);
+        Open(id, input.source.nn, input.page ?? new Page(0, 0), input.tryLoadFirstPage, input.handler);
     }
 
     int StartLoad()
