@@ -5,7 +5,7 @@ using aux;
 using aux.APIBinder;
 using aux.ClientAPI;
 using aux.LanguageSystem;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using UnityEngine;
 using ralveto;
 using static ralveto.Project;

@@ -1,5 +1,5 @@
 using aux;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using System;
 using System.Collections;
 using System.Collections.Generic;
