@@ -17,7 +17,7 @@ public class TestSheetViews_Container : TestMonoContainer {
     {
         if (runForAllSheets)
         {
-            var sheets = aux.SheetsHelper.GetSheets();
+            var sheets = SheetsHelper.GetSheets();
             var tests = new List<ITest>();
 
             foreach (var sheet in sheets)

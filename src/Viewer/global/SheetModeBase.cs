@@ -159,7 +159,11 @@ public abstract class SheetModeBase : ISheetMode
     /// <summary>The next/previous sheet and history states the logic last gave this mode.</summary>
     protected bool nextInteractable, prevInteractable, historyBackInteractable, historyForwardInteractable;
 
-    public abstract void Exit();
+    /// <summary>Leaving the mode: it stops following the issue tracker.</summary>
+    public virtual void Exit()
+    {
+        Unsubscribe();
+    }
 
     public virtual List<IGestureHandler> GetGestureHandlers()
     {
@@ -235,11 +239,22 @@ public abstract class SheetModeBase : ISheetMode
             sheetView.Fit();
     }
 
-    /// <summary>The sheet keeps the width of the issue tracker's visible panels free on the right.</summary>
+    /// <summary>The width kept free on the right of the sheet: the issue tracker's visible panels.</summary>
+    public virtual int rightViewOffset
+    {
+        get { return issueTracker.Visible ? guiMarkers.VisiblePanelsCount() * trackerPanelWidth : 0; }
+    }
+
+    /// <summary>The height kept free above the sheet (toolbars over it).</summary>
+    public virtual int topViewOffset
+    {
+        get { return 0; }
+    }
+
+    /// <summary>The sheet keeps the offsets of the mode free (right and top).</summary>
     public virtual RectOffset GetMargins()
     {
-        int right = issueTracker.Visible ? guiMarkers.VisiblePanelsCount() * trackerPanelWidth : 0;
-        return new RectOffset(0, right, 0, 0);
+        return new RectOffset(0, rightViewOffset, topViewOffset, 0);
     }
 
     /// <summary>The mode itself consumes no input; the view's gesture handlers take it.</summary>

@@ -31,6 +31,7 @@ public partial class SheetFullViewScreen : ISheetViewTest
     [SerializeField] public ui.common.Element forward;
     [SerializeField] public ui.common.Element ruler2d;
     [SerializeField] public AddMarkerButton stampsBtn;
+    [SerializeField] public SheetRuler sheetRuler;
     [SerializeField] public ui.common.Area refreshBtn;
     [SerializeField] public ui.common.Area detachZenrovexBtn;
     [SerializeField] public ui.common.Area exportBtn;
