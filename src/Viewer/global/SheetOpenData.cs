@@ -33,6 +33,12 @@ public class SheetOpenData
     {
         Rect = new Rect(pos, Vector2.zero);
     }
+
+    /// <summary>The area to show; null for the whole sheet.</summary>
+    public void SetPosition(Rect? area)
+    {
+        Rect = area;
+    }
 }
 
 /// <summary>The issue tracker mode to open the sheet's tracker in.</summary>
