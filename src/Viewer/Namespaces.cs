@@ -62,7 +62,6 @@ namespace authorization { }
 namespace aux.APIBinder { }
 namespace aux.ClientAPI { }
 namespace aux.LanguageSystem { }
-namespace aux.MarkupHelper { }
 namespace aux.Unity { }
 namespace cacheData { }
 namespace checkpoints { }
