@@ -261,7 +261,7 @@ public partial class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionR
         CurrentModeAllows_Viewports = new EventedProperty<bool>();
         CurrentModeAllows_Links = new EventedProperty<bool>();
         CurrentModeAllows_CompareControls = new EventedProperty<bool>();
-        CurrentModeAllows_CompareControlsLink = new LinkedProps<bool>(null, CurrentModeAllows_CompareControls);
+        CurrentModeAllows_CompareControlsLink = new LinkedProps<bool>(null, CurrentModeAllows_CompareControls, false);
         CurrentModeAllows_Halftone = new EventedProperty<bool>();
 
         // Viewports, issue pins and links are hidden while the compare sheet is still loading.
@@ -365,7 +365,7 @@ public partial class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionR
         hasZenrovexProp = new EventedProperty<bool>(false);
         // hasZenrovexLink re-points hasZenrovexProp to each opened revision's ZENROVEX-link property. With a null
         // source the value stays false.
-        hasZenrovexLink = new LinkedProps<bool>(null, hasZenrovexProp);
+        hasZenrovexLink = new LinkedProps<bool>(null, hasZenrovexProp, false);
         view.InitRefreshConnection(new IconButtonConnection(hasZenrovexProp, TypeHelper.CreateTrueProp(), HandleZenrovexRefresh));
 
         view.InitDetachZenrovexConnection(new IconButtonConnection(new AllTrueProps(hasZenrovexProp, hasEditRights), TypeHelper.CreateTrueProp(), HandleZenrovexDetach));
@@ -566,7 +566,7 @@ public partial class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionR
             return;
         view.moveSheetOnMarkerSelect = false;
         var trackerIsOpen = false;
-        markers2.MarkerClicked(new Markers2.IssueClick(issue), trackerIsOpen, Markers2.Reposition.REPOSITION_BY_DEFAULT_BEHAVIOUR);
+        markers2.MarkerClicked(new Markers2.IssueClick(issue, false), trackerIsOpen, Markers2.Reposition.REPOSITION_BY_DEFAULT_BEHAVIOUR);
 
         SetIssueTrackerModeWithCheck();
     }
@@ -1848,7 +1848,7 @@ public partial class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionR
             {
                 var uuid = doc.UUID;
 
-                success = Markers2.TryOpenIssueOnSheet(uuid, sm, markersList.selectedClashId);
+                success = Markers2.TryOpenIssueOnSheet(uuid, sm, markersList.selectedClashId, false);
             }
         }
 

@@ -216,7 +216,7 @@ public class SheetIssuePins : MonoBehaviour, IGestureHandler
         Refresh(sheetDoc, forceClear, delayClusterisationResults, currentMode);
     }
 
-    public void RefreshIfModeChange(Mode mode, Project.Sheet sheetDoc, bool forceClear, bool delayClusterisationResults)
+    public void RefreshIfModeChange(Mode mode, Project.Sheet sheetDoc, bool forceClear = false, bool delayClusterisationResults = false)
     {
         if (currentMode != mode)
         {

@@ -135,7 +135,7 @@ public class TestSheetViews : TestBase
             yield break;
         }
 
-        markers2.MarkerClicked(new Markers2.IssueClick(marker));
+        markers2.MarkerClicked(new Markers2.IssueClick(marker, false));
 
         yield return new WaitForSeconds(delta);
 

@@ -140,6 +140,13 @@ public class AnySheetPresenter
         hasContent.Value = false;
     }
 
+    /// <summary>The vector document of the sheet shown; null while none (or an image) is shown.</summary>
+    public VectorDocumentData GetCurrentVectorData()
+    {
+        var view = sheetView as PDVFSheetViewBase;
+        return view != null ? view.DocumentData : null;
+    }
+
     public void AbortLoadingAndClear()
     {
         ++loadId;

@@ -32,4 +32,10 @@ public abstract partial class PDVFSheetViewBase
     {
         get { return GetPointsWidth(); }
     }
+
+    /// <summary>The vector document shown; null while none is open.</summary>
+    public VectorDocumentData DocumentData
+    {
+        get { return docView != null ? docView.DocumentDesc : null; }
+    }
 }
