@@ -168,7 +168,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         addMarker.onCreateMarker += StartMarkerCreation;
         aux.Singleton<MarkerFilers>.Instance.OnSelectedSheetsChanged += HandleOnSelectedSheetsChanged;
 
-        LoadedProject.OnProjectWasChanged += (ralveto.Project proj) => 
+        LoadedProject.OnProjectWasChanged += (from, to) => 
         {
             // lastSheetUUID is static, so it is reset on project change to avoid reopening a sheet
             // from another project.
@@ -204,7 +204,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         gestureEnableFlags.Set((int)eGestureEnableFlags.SheetLoaded, false);
         gestureEnableFlags.Set((int)eGestureEnableFlags.NotNewIssue, true);
         gestureEnableFlags.Set((int)eGestureEnableFlags.NotSnapshotView, true);
-        gestureEnableFlags.OnStateChanged += (bool state) => 
+        gestureEnableFlags.OnChanged += (bool state) => 
         {
             gestureSystem.SetActive(state);
         };
@@ -215,7 +215,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.FullScreen, false);
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.CropViewPort, false);
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.JumpTo3D, false);
-        toolbar2VisibleFlags.OnStateChanged += (bool state) => 
+        toolbar2VisibleFlags.OnChanged += (bool state) => 
         {
             toolbar2.setEnabled(state);
         };
@@ -227,7 +227,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.Markers, false);
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.CropViewPort, false);
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.JumpTo3D, false);
-        standartTopBarVisibleFlags.OnStateChanged += (bool state) => 
+        standartTopBarVisibleFlags.OnChanged += (bool state) => 
         {
             standartTopBars.setEnabled(state);
         };
@@ -304,7 +304,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 aux.Singleton<AdvancedCamera>.Instance.FlyCamera(data.scenePos, data.viewDir, Vector3.up, true);
             }
         };
-        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(WhenSceneLoadedHandler);
+        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(state => WhenSceneLoadedHandler(state == SceneLoader.StateEnum.Loaded));
     }
     void JumpTo3D_OnCancel()
     {
@@ -407,7 +407,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             }
         };
 
-        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(SceneIsLoadedHandler);
+        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(state => SceneIsLoadedHandler(state == SceneLoader.StateEnum.Loaded));
     }
     void CreateSheetPortManager_OnCancel()
     {
@@ -425,7 +425,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             sheetDocument.sheet.viewPorts = new System.Collections.Generic.List<vim.SViewPort>();
             sheetDocument.UpdateSSheet(sheetDocument.sheet);
 
-            viewport2SceneButtons.CreateOpenSheetBtns(sheetDocument, currentSheetView);
+            viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
         }
     }
     void RestoreFromCropPortMode()
@@ -711,7 +711,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 
 				issuesSheilds.Init(sheetDocument, null);
 
-                viewport2SceneButtons.CreateOpenSheetBtns(sheetDocument, currentSheetView);
+                viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
                 fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
                 jumpTo3d.Passive = !SheetHasViewports(sheetDocument);
 
@@ -1118,7 +1118,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         MarkerElement2 selected = guiMarkers.selectedMarker;
         if (selected != null)
         {
-            var sheets = markers2.GetMarkerSheets(selected.markerComponent);
+            var sheets = markers2.GetMarkerSheets(selected.markerComponent, null);
             // A selected marker that is not on the new sheet is deselected and the mode falls back
             // to 2D.
             bool on = sheets.Exists(s => s.UUID == sheetDoc.UUID);
@@ -1410,7 +1410,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         if (mrk2 != null && sheetDocument != null)
         {
             MarkerComponent marker = mrk2.markerComponent;
-            var sheets = aux.Singleton<Markers2>.Instance.GetMarkerSheets(marker);
+            var sheets = aux.Singleton<Markers2>.Instance.GetMarkerSheets(marker, null);
             // In 2D mode the current sheet is preferred. Otherwise the marker's only sheet is
             // used, then the sheet it was created on. If none applies, the markup opens.
             if (issueModes.current == ToggleIssueModes.Mode.Mode2D)
@@ -1486,7 +1486,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 {
                     // The tracker handler is closed before the marker opens in 3D.
                     issueTracker.CallCloseOnHandler();
-                    markers2.OpenIn3D(selectedMarkerComp);                        
+                    markers2.OpenIn3D(selectedMarkerComp, null);                        
                 }
                 else if (mode == ToggleIssueModes.Mode.Mode2D)
                 {
@@ -1504,7 +1504,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 if (mode == ToggleIssueModes.Mode.Mode2D)
                 {
                     // Clicking the active 2D mode again jumps to the marker's sheet.
-                    markers2.OpenMarkerSheet(selectedMarkerComp, false);
+                    Markers2.OpenMarkerSheet(selectedMarkerComp, null, false);
                 }
             }
         }

@@ -8,7 +8,7 @@ using ui.common;
 /// <summary>
 /// Document sheet panel whose image is hidden until the document view finishes rendering.
 /// </summary>
-public class PDVFSheetView : PDVFSheetViewBase
+public partial class PDVFSheetView : PDVFSheetViewBase
 {
     [SerializeField]
     public iGUIPanel panel;
