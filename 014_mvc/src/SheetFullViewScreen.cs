@@ -1486,7 +1486,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 {
                     // The tracker handler is closed before the marker opens in 3D.
                     issueTracker.CallCloseOnHandler();
-                    markers2.OpenIn3D(selectedMarkerComp, null);                        
+                    Markers2.OpenIn3D(selectedMarkerComp, null);                        
                 }
                 else if (mode == ToggleIssueModes.Mode.Mode2D)
                 {

@@ -5,7 +5,7 @@ using UnityEngine;
 /// The issue pins of a sheet as the older sheet screen names them: a click on the pin of one issue
 /// raises OnMarkerClicked with it (the pins themselves are the sheet issue pins).
 /// </summary>
-public class SheetMarkers : MonoBehaviour
+public class SheetMarkers : MonoBehaviour, IGestureHandler
 {
     [SerializeField] public SheetIssuePins pins;
 
@@ -50,4 +50,17 @@ public class SheetMarkers : MonoBehaviour
         if (pins != null)
             pins.SetImageRect(rect);
     }
+
+    IGestureHandler Pins { get { return pins; } }
+
+    public bool BlockMouseDown(Vector2 mouse) { return pins != null && Pins.BlockMouseDown(mouse); }
+    public bool Click(Vector2 mouse) { Hook(); return pins != null && Pins.Click(mouse); }
+    public bool DoubleClick(Vector2 mouse) { return pins != null && Pins.DoubleClick(mouse); }
+    public bool Press(Vector2 mouse) { return pins != null && Pins.Press(mouse); }
+    public bool Hover(Vector2 mouse) { return pins != null && Pins.Hover(mouse); }
+    public bool DragStart(Vector2 mouseFrom, Vector2 delta) { return pins != null && Pins.DragStart(mouseFrom, delta); }
+    public void Drag(Vector2 mouseFrom, Vector2 delta) { if (pins != null) Pins.Drag(mouseFrom, delta); }
+    public void FinishDrag() { if (pins != null) Pins.FinishDrag(); }
+    public bool Wheel(Vector2 center, float value) { return pins != null && Pins.Wheel(center, value); }
+    public bool ZoomGesture(Vector2 center, float value) { return pins != null && Pins.ZoomGesture(center, value); }
 }
