@@ -9,7 +9,7 @@ using ui.common;
 using UnityEngine;
 using Daltalia.Localization;
 
-public class SheetRuler : MarkupsShapeDrawer5WithUI<IEditableMarkup>, IGestureHandler, IHoverable, input2.IConsumer
+public partial class SheetRuler : MarkupsShapeDrawer5WithUI<IEditableMarkup>, IGestureHandler, IHoverable, input2.IConsumer
 {
     #region Defines
     const float mul = 0.4f;

@@ -56,7 +56,7 @@ public class AnySheetPresenter
         }
         var page = input.page ?? new Page(sheet.PageNumber, sheet.Rotation);
         var id = StartLoad();
-        RevisionControl.Prj4_RequestContent(sheet.Body, ralveto.Project.ContentSubtype.FULLVIEW, (ResultInfo res, string path) =>
+        amazon.lib.RevisionControl.Prj4_RequestContent(sheet.Body, ralveto.Project.ContentSubtype.FULLVIEW, (ResultInfo res, string path) =>
         {
             if (id != loadId)
                 return;

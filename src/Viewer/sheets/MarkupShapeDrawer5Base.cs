@@ -22,6 +22,63 @@ public abstract class MarkupShapeDrawer5Base<T> : MonoBehaviour, IMarkupTextureH
     IVectorTexureView drawWith;
     bool visible;
 
+    /// <summary>A render part of a shape that gives its render data but does not push it itself.</summary>
+    class RenderPart : IVectorMarkupDrawablePart
+    {
+        static int lastId = 1 << 24;
+        public VectorDocumentProcessor.MarkupData data;
+
+        public RenderPart()
+        {
+            Id = System.Threading.Interlocked.Increment(ref lastId);
+        }
+
+        public int Id { get; private set; }
+
+        public void UpdateRenderData(ref VectorDocumentProcessor.MarkupData target)
+        {
+            target = data;
+        }
+    }
+
+    readonly Dictionary<T, List<RenderPart>> parts = new Dictionary<T, List<RenderPart>>();
+
+    /// <summary>Draws a shape: it pushes its parts itself, or its render data is pushed here.</summary>
+    void Push(T shape, bool force)
+    {
+        if (mupView == null)
+            return;
+        var changed = shape.UpdateIn(this, mupView);
+        if (shape is IVectorMarkupDrawablePart || !(changed || force))
+            return;
+        List<RenderPart> list;
+        if (!parts.TryGetValue(shape, out list))
+            parts[shape] = list = new List<RenderPart>();
+        var data = shape.GetRenderData() ?? new List<VectorDocumentProcessor.MarkupData>();
+        while (list.Count > data.Count)
+        {
+            mupView.RemoveMarkup(list[list.Count - 1]);
+            list.RemoveAt(list.Count - 1);
+        }
+        for (int i = 0; i < data.Count; ++i)
+        {
+            if (i == list.Count)
+                list.Add(new RenderPart());
+            list[i].data = data[i];
+            mupView.UpdateMarkup(list[i]);
+        }
+    }
+
+    void Unpush(T shape)
+    {
+        List<RenderPart> list;
+        if (mupView == null || !parts.TryGetValue(shape, out list))
+            return;
+        foreach (var part in list)
+            mupView.RemoveMarkup(part);
+        parts.Remove(shape);
+    }
+
     protected virtual void Awake()
     {
     }
@@ -86,7 +143,7 @@ public abstract class MarkupShapeDrawer5Base<T> : MonoBehaviour, IMarkupTextureH
         shape.ChangeImageSize(currentImageRect.size);
         if (mupView != null)
         {
-            shape.UpdateIn(this, mupView);
+            Push(shape, true);
             if (layer >= 0)
                 shape.ChangeMarkupLayerIn(this, mupView, layer);
         }
@@ -101,6 +158,7 @@ public abstract class MarkupShapeDrawer5Base<T> : MonoBehaviour, IMarkupTextureH
             return;
         if (mupView != null)
             shape.RemoveMarkupPartsIn(this, mupView);
+        Unpush(shape);
         shape.ClearView();
         Render();
     }
@@ -111,7 +169,7 @@ public abstract class MarkupShapeDrawer5Base<T> : MonoBehaviour, IMarkupTextureH
         if (shape == null || mupView == null)
             return;
         shape.OnBeforeRender();
-        shape.UpdateIn(this, mupView);
+        Push(shape, false);
         Render();
     }
 
@@ -124,6 +182,7 @@ public abstract class MarkupShapeDrawer5Base<T> : MonoBehaviour, IMarkupTextureH
             m.ClearView();
         }
         markups.Clear();
+        parts.Clear();
         if (mupView != null)
             mupView.ClearMarkups();
     }
@@ -142,7 +201,10 @@ public abstract class MarkupShapeDrawer5Base<T> : MonoBehaviour, IMarkupTextureH
     {
         if (changedSize)
             foreach (var m in markups)
+            {
                 m.ChangeImageSize(currentImageRect.size);
+                Push(m, false);
+            }
         if (mupView != null)
             mupView.InvalidateRender();
         Render();

@@ -21,7 +21,7 @@ public class UIDocumentPreview : MonoBehaviour
         if (doc == null || doc.Body == null)
             return;
         SetProgress(true);
-        RevisionControl.Prj4_RequestContent(doc.Body, ralveto.Project.ContentSubtype.ThumbnailResolution, (ResultInfo res, string path) =>
+        amazon.lib.RevisionControl.Prj4_RequestContent(doc.Body, ralveto.Project.ContentSubtype.ThumbnailResolution, (ResultInfo res, string path) =>
         {
             if (shown != doc)
                 return;
