@@ -293,6 +293,7 @@ public class SheetNamingPicker : MonoBehaviour
     public enum eNaming
     {
         PageLabel = 0,
+        SheetName = PageLabel,
         Default = 1,
         Filename = 2,
     }

@@ -61,6 +61,18 @@ public static class SheetsHelper
 
     #region sheets of the loaded project
 
+    /// <summary>The content kind a sheet file of this document type is stored as.</summary>
+    public static DocumentContentSubType ContentSubType(VectorDocumentProcessor.DocumentType documentType)
+    {
+        switch (documentType)
+        {
+            case VectorDocumentProcessor.DocumentType.PaperSpace: return DocumentContentSubType.PaperSpace;
+            case VectorDocumentProcessor.DocumentType.Modelspace: return DocumentContentSubType.Modelspace;
+            case VectorDocumentProcessor.DocumentType.Raster: return DocumentContentSubType.sheet_tiles;
+            default: return DocumentContentSubType._default;
+        }
+    }
+
     public static List<Sheet> GetSheets()
     {
         var project = LoadedProject.Instance;
