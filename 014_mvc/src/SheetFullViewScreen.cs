@@ -536,7 +536,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         // follows in the same frame does not pan the sheet to the marker the user just clicked on
         // it.
         moveSheetOnMarkerSelect = false;
-        guiMarkers.SelectMarker(comp);
+        issueTracker.markersList.SelectMarker(comp, false, null);
     }
     
     public void OnSheetPositionUpdated()
@@ -712,7 +712,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 				issuesSheilds.Init(sheetDocument, null);
 
                 viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
-                fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+                fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
                 jumpTo3d.Passive = !SheetHasViewports(sheetDocument);
 
                 RefreshMarkups();
@@ -805,9 +805,9 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 							progressContainer.setEnabled(false);
 							// When loading fails with the tracker open and a marker selected, the
 							// marker is shown in 3D instead of going back to the gallery.
-							if (showIssueTracker && guiMarkers.selectedVimMarker != null)
+							if (showIssueTracker && issueTracker.markersList.GetSelectedNotHistoryIssueData() != null)
 							{
-									aux.Singleton<Markers2>.Instance.OpenMarkupIn3D(guiMarkers.selectedMarker.markerComponent);
+									aux.Singleton<Markers2>.Instance.OpenMarkupIn3D(issueTracker.markersList.selectedIssueElem.markerComponent);
 							}
 							else
 							{
@@ -836,7 +836,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             BackToGallery();
         }
         RefreshNextPrevState();
-        fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+        fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         RefreshEditMarkupVisibility();
         RefreshLayout();
     }
@@ -915,7 +915,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             return;
         }
 
-        vim.Marker marker = guiMarkers.selectedVimMarker;
+        vim.Marker marker = issueTracker.markersList.GetSelectedNotHistoryIssueData();
         var vimMarkups = issueTracker.selectedMarkups;
         if (issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup)
         {
@@ -1034,7 +1034,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     {
         aux.Singleton<ToggleIssueModes>.Instance.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
         ToggleMarkersMode(true);
-        HandleSelectedMarkerChanged(guiMarkers.selectedMarker);
+        HandleSelectedMarkerChanged(issueTracker.markersList.selectedIssueElem);
     }
     public void CloseIssueTracker()
     {
@@ -1115,7 +1115,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     
     void ClearSelectedMarkerIfItsNotOnTheSheet(ralveto.Project.Sheet sheetDoc)
     {
-        MarkerElement2 selected = guiMarkers.selectedMarker;
+        MarkerElement2 selected = issueTracker.markersList.selectedIssueElem;
         if (selected != null)
         {
             var sheets = markers2.GetMarkerSheets(selected.markerComponent, null);
@@ -1159,7 +1159,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     {
         // The edit button leaves the layout unless a marker is selected, the tracker is in markup
         // mode and markers are enabled.
-        editMarkupLayoutElement.IgnoreLayout = !(guiMarkers.selectedMarker != null && issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup && markers2.IsMarkersEnabled());
+        editMarkupLayoutElement.IgnoreLayout = !(issueTracker.markersList.selectedIssueElem != null && issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup && markers2.IsMarkersEnabled());
         if (editMarkupLayoutElement.IgnoreLayout)
         {
             editMarkupLayoutElement.element.setEnabled(false);
@@ -1268,9 +1268,9 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     public void HandleOnEditMarkup()
     {
         if (isLoadingSheet) return;
-        if (!issueTracker.Visible || issueModes.current != ToggleIssueModes.Mode.ModeMarkup || guiMarkers.selectedMarker == null) return;
+        if (!issueTracker.Visible || issueModes.current != ToggleIssueModes.Mode.ModeMarkup || issueTracker.markersList.selectedIssueElem == null) return;
 
-        var marker = guiMarkers.selectedMarker.markerComponent.data;
+        var marker = issueTracker.markersList.selectedIssueElem.markerComponent.data;
 
         // Read before ToggleMarkersMode(false) closes the preview.
         ImageGestureHandler.ImgProps screenshotProps = null;
@@ -1359,7 +1359,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     {
         if (isLoadingSheet) return;
 
-        if (!issueTracker.Visible || guiMarkers.selectedMarker == null)
+        if (!issueTracker.Visible || issueTracker.markersList.selectedIssueElem == null)
         {
             return;
         }
@@ -1399,13 +1399,13 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         // Only name changes affect the fullscreen title.
         if ((arg2 & vim.Marker.Field.Name) != 0)
         {
-            fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+            fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         }
     }
     
     public void HandleSelectedMarkerChanged (MarkerElement2 mrk2)
     {
-        fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+        fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         RefreshEditMarkupAccessability();
         if (mrk2 != null && sheetDocument != null)
         {
@@ -1466,7 +1466,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     void RefreshEditMarkupAccessability()
     {
         // Editing needs a selected marker with UPDATE permission.
-        var available = guiMarkers.selectedVimMarker != null && markers2.IsEnabled(vim.Marker.OP.UPDATE, guiMarkers.selectedVimMarker);
+        var available = issueTracker.markersList.GetSelectedNotHistoryIssueData() != null && markers2.IsEnabled(vim.Marker.OP.UPDATE, issueTracker.markersList.GetSelectedNotHistoryIssueData());
         editMarkup.Passive = !available;
     }
 
@@ -1477,9 +1477,9 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 
     public void HandleIssueModeClicked(ToggleIssueModes.Mode mode)
     {
-        if (guiMarkers.selectedMarker != null)
+        if (issueTracker.markersList.selectedIssueElem != null)
         {
-            MarkerComponent selectedMarkerComp = guiMarkers.selectedMarker.markerComponent;
+            MarkerComponent selectedMarkerComp = issueTracker.markersList.selectedIssueElem.markerComponent;
             if (mode != issueModes.current)
             {
                 if (mode == ToggleIssueModes.Mode.Mode3D)
