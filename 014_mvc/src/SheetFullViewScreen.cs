@@ -247,7 +247,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         prev.clickCallback += OpenPrevSheet;
         next.clickCallback += OpenNextSheet;
 
-        markers2.OnMarkerChanged += markers2_OnMarkerChanged;
+        markers2.OnMarkersChanged += changes => changes.ForEach(c => markers2_OnMarkerChanged(c.issue, c.fields));
         markers2.OnPermissionsChanged += RefreshAccess;
         markers2.OnLoadedProjectChanged += (ralveto.Project p) => 
         {
@@ -284,8 +284,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         
         // Markups are drawn above viewports only on the legacy view.
         var markupAreAbovePorts = !currentSheetView.IsPDVF();
-        jumpTo3dManager.ShowMarkups(sheetDocument, usedPortUVs, sheetSize, markupAreAbovePorts, currentSheetView.GetDocumentRect(), currentSheetView.GetPointsWidth(), false);
-        jumpTo3dManager.Show(JumpTo3D_Handler, JumpTo3D_OnCancel);
+        jumpTo3dManager.Show(JumpTo3D_Handler, JumpTo3D_OnCancel, sheetDocument, usedPortUVs, sheetSize, currentSheetView.GetVectorTexureView(), currentSheetView.GetDocumentRect(), currentSheetView.GetPointsWidth());
         RefreshViewPortShieldsVisibility();
     }
     bool SheetHasViewports(ralveto.Project.Sheet sheetDoc)
@@ -398,7 +397,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             if(isLoaded)
             {
                 SceneBuilder2.Instance.DisableSectionClipping(false);
-                aux.Singleton<SectionCut>.Instance.PlaceThisSheetIn3D (sheetDocument, sheetSize, portsUV);
+                aux.LSingleton<section.Manager>.Instance.PlaceThisSheetIn3D(new section.SheetEditInput(sheetDocument, sheetSize, portsUV));
                 aux.Singleton<application.logic.FeaturesController>.Instance.CurrentState = application.logic.ScreensEnum.SECTION_CUT;
             }
             else
@@ -1434,7 +1433,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                     {
                         sheetToMoveViewTo = sheets[0];
                     }
-                    else if (IssueSheetCache.MarkerCreatedOnSheet(marker.data))
+                    else if (MarkersHelper.IsMarkerCreatedOnSheet(marker.data))
                     {
                         sheetToMoveViewTo = sheets.Find(s => s.UUID == marker.data.sheet.UUID);
                     }
@@ -1449,12 +1448,12 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 if (!handled)
                 {
                     handled = true;
-                    markers2.OpenIssueMarkup(marker);
+                    Markers2.OpenSelectedIssueMarkup();
                 }
             }
             else if(issueModes.current == ToggleIssueModes.Mode.ModeMarkup)
             {
-                markers2.OpenIssueMarkup(marker);
+                Markers2.OpenSelectedIssueMarkup();
             }
         }
         else
@@ -1496,7 +1495,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 else if (mode == ToggleIssueModes.Mode.ModeMarkup)
                 {
                     issueModes.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
-                    markers2.OpenIssueMarkup(selectedMarkerComp);
+                    Markers2.OpenSelectedIssueMarkup();
                 }
             }
             else
