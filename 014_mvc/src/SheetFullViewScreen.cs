@@ -12,36 +12,36 @@ using UnityEngine;
 /// modes for the issue tracker, new-issue, crop-viewport and jump-to-3D. Each mode drives gesture
 /// and toolbar visibility through the flag sets below.
 /// </summary>
-public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
+public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
 {
     public static SheetFullViewScreen Instance { get { return aux.Singleton<SheetFullViewScreen>.Instance; } }
     [SerializeField]
-    GestureSystem gestureSystem;
+    public GestureSystem gestureSystem;
     [SerializeField]
-    ui.common.Area backToGallery;
+    public ui.common.Area backToGallery;
     [SerializeField]
-    ui.common.Element positionOn3d;
+    public ui.common.Element positionOn3d;
     [SerializeField]
-    ui.common.Element jumpTo3d;
+    public ui.common.Element jumpTo3d;
     [SerializeField]
-    ui.common.Element zoomIn;
+    public ui.common.Element zoomIn;
     [SerializeField]
-    ui.common.Element fitToScreen;
+    public ui.common.Element fitToScreen;
     [SerializeField]
-    ui.common.Element zoomOut;
+    public ui.common.Element zoomOut;
     [SerializeField]
-    ui.common.Element title;
+    public ui.common.Element title;
     [SerializeField]
-    ui.common.Element next;
+    public ui.common.Element next;
     [SerializeField]
-    ui.common.Element prev;
+    public ui.common.Element prev;
     [SerializeField]
-    ui.common.ToggleButton toggleIssues;
+    public ui.common.ToggleButton toggleIssues;
     [SerializeField]
     ui.common.Element progressFullView;
 
     [SerializeField]
-    AddMarkerButton addMarker;
+    public AddMarkerButton addMarker;
 
     [SerializeField]
     List<iGUI.iGUIElement> toggleOnScreenShot;
@@ -53,23 +53,23 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     PDVFSheetView pdvfView;
 
     [SerializeField]
-    GUIGesturesHandler guiBlockers;
+    public GUIGesturesHandler guiBlockers;
 
     [SerializeField]
-    iGUI.iGUIElement standartTopBars;
+    public iGUI.iGUIElement standartTopBars;
     [SerializeField]
     iGUI.iGUIElement toolbar2;
     [SerializeField]
-    MarkerFullscreenToolbar fullscreenToolbar;
+    public MarkerFullscreenToolbar fullscreenToolbar;
 
     [SerializeField]
-    MarkerSnapshotPreview markerLargePreview;
+    public MarkerSnapshotPreview markerLargePreview;
 
 
     [SerializeField]
-    CreateSheetPortManager createSheetPortManager;
+    public CreateSheetPortManager createSheetPortManager;
     [SerializeField]
-    SheetJumpTo3D jumpTo3dManager;    
+    public SheetJumpTo3D jumpTo3dManager;    
 
     [SerializeField]
     MarkupManager markups;
@@ -81,7 +81,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     Sheet2SceneButtons viewport2SceneButtons;
 
     [SerializeField]
-    ui.common.Element editMarkup;
+    public ui.common.Element editMarkup;
 
     [SerializeField]
     MyLayoutElement editMarkupLayoutElement;
@@ -130,7 +130,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     /// </summary>
     FlagsAllFalse toolbar2VisibleFlags;
 
-	bool moveSheetOnMarkerSelect = true;
+	public bool moveSheetOnMarkerSelect = true;
 
     ralveto.Project.Sheet _sheetDocument;
     public ralveto.Project.Sheet sheetDocument
@@ -168,7 +168,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         addMarker.onCreateMarker += StartMarkerCreation;
         aux.Singleton<MarkerFilers>.Instance.OnSelectedSheetsChanged += HandleOnSelectedSheetsChanged;
 
-        LoadedProject.OnProjectWasChanged += (ralveto.Project proj) => 
+        LoadedProject.OnProjectWasChanged += (from, to) => 
         {
             // lastSheetUUID is static, so it is reset on project change to avoid reopening a sheet
             // from another project.
@@ -204,7 +204,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         gestureEnableFlags.Set((int)eGestureEnableFlags.SheetLoaded, false);
         gestureEnableFlags.Set((int)eGestureEnableFlags.NotNewIssue, true);
         gestureEnableFlags.Set((int)eGestureEnableFlags.NotSnapshotView, true);
-        gestureEnableFlags.OnStateChanged += (bool state) => 
+        gestureEnableFlags.OnChanged += (bool state) => 
         {
             gestureSystem.SetActive(state);
         };
@@ -215,7 +215,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.FullScreen, false);
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.CropViewPort, false);
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.JumpTo3D, false);
-        toolbar2VisibleFlags.OnStateChanged += (bool state) => 
+        toolbar2VisibleFlags.OnChanged += (bool state) => 
         {
             toolbar2.setEnabled(state);
         };
@@ -227,7 +227,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.Markers, false);
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.CropViewPort, false);
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.JumpTo3D, false);
-        standartTopBarVisibleFlags.OnStateChanged += (bool state) => 
+        standartTopBarVisibleFlags.OnChanged += (bool state) => 
         {
             standartTopBars.setEnabled(state);
         };
@@ -304,7 +304,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                 aux.Singleton<AdvancedCamera>.Instance.FlyCamera(data.scenePos, data.viewDir, Vector3.up, true);
             }
         };
-        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(WhenSceneLoadedHandler);
+        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(state => WhenSceneLoadedHandler(state == SceneLoader.StateEnum.Loaded));
     }
     void JumpTo3D_OnCancel()
     {
@@ -407,7 +407,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             }
         };
 
-        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(SceneIsLoadedHandler);
+        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(state => SceneIsLoadedHandler(state == SceneLoader.StateEnum.Loaded));
     }
     void CreateSheetPortManager_OnCancel()
     {
@@ -425,7 +425,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             sheetDocument.sheet.viewPorts = new System.Collections.Generic.List<vim.SViewPort>();
             sheetDocument.UpdateSSheet(sheetDocument.sheet);
 
-            viewport2SceneButtons.CreateOpenSheetBtns(sheetDocument, currentSheetView);
+            viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
         }
     }
     void RestoreFromCropPortMode()
@@ -711,7 +711,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
 
 				issuesSheilds.Init(sheetDocument, null);
 
-                viewport2SceneButtons.CreateOpenSheetBtns(sheetDocument, currentSheetView);
+                viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
                 fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
                 jumpTo3d.Passive = !SheetHasViewports(sheetDocument);
 
@@ -954,7 +954,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         RefreshEditMarkupVisibility();
     }
 
-    private void ClearMarkups()
+    public void ClearMarkups()
     {
         markups.Visible = false;
         markups.Clear();
@@ -1063,7 +1063,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         RefreshEditMarkupVisibility();
     }
 
-    void ToggleIssuesSheilds(bool visible)
+    public void ToggleIssuesSheilds(bool visible)
     {
         issuesSheilds.Visible = visible;
         if (visible && currentSheetView != null)
@@ -1118,7 +1118,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         MarkerElement2 selected = guiMarkers.selectedMarker;
         if (selected != null)
         {
-            var sheets = markers2.GetMarkerSheets(selected.markerComponent);
+            var sheets = markers2.GetMarkerSheets(selected.markerComponent, null);
             // A selected marker that is not on the new sheet is deselected and the mode falls back
             // to 2D.
             bool on = sheets.Exists(s => s.UUID == sheetDoc.UUID);
@@ -1410,7 +1410,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         if (mrk2 != null && sheetDocument != null)
         {
             MarkerComponent marker = mrk2.markerComponent;
-            var sheets = aux.Singleton<Markers2>.Instance.GetMarkerSheets(marker);
+            var sheets = aux.Singleton<Markers2>.Instance.GetMarkerSheets(marker, null);
             // In 2D mode the current sheet is preferred. Otherwise the marker's only sheet is
             // used, then the sheet it was created on. If none applies, the markup opens.
             if (issueModes.current == ToggleIssueModes.Mode.Mode2D)
@@ -1486,7 +1486,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                 {
                     // The tracker handler is closed before the marker opens in 3D.
                     issueTracker.CallCloseOnHandler();
-                    markers2.OpenIn3D(selectedMarkerComp);                        
+                    Markers2.OpenIn3D(selectedMarkerComp, null);                        
                 }
                 else if (mode == ToggleIssueModes.Mode.Mode2D)
                 {
@@ -1504,7 +1504,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                 if (mode == ToggleIssueModes.Mode.Mode2D)
                 {
                     // Clicking the active 2D mode again jumps to the marker's sheet.
-                    markers2.OpenMarkerSheet(selectedMarkerComp, false);
+                    Markers2.OpenMarkerSheet(selectedMarkerComp, null, false);
                 }
             }
         }
