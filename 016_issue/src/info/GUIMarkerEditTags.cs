@@ -93,8 +93,8 @@ namespace info
                     _itemsList = new GroupsListGeneric<TagInGroupPresenter>(listBuilder, DelimeterBuilder);
 
                     _itemsList.OnItemsSelectedByEnter += HandleItemsSelectedByEnter;
-                    _itemsList.SetGroup(COMMON_GROUP_ID, new Group(COMMON_GROUP_ORDER));
-                    _itemsList.SetGroup(NEW_TAG_GROUP_ID, new Group(NEW_TAG_GROUP_ORDER));
+                    _itemsList.SetGroup(COMMON_GROUP_ID, new Group(COMMON_GROUP_ORDER), false, false);
+                    _itemsList.SetGroup(NEW_TAG_GROUP_ID, new Group(NEW_TAG_GROUP_ORDER), false, false);
                     _itemsList.ReOrder();
                 }
 
@@ -118,7 +118,7 @@ namespace info
 
             // The new-tag row is alone in its group, so its in-group order never matters.
             const string orderInNewTagGroup = "";
-            var newTagInitData = new TagInGroupPresenter.InitData(orderInNewTagGroup, NEW_TAG_GROUP_ID, "", tagPrefab);
+            var newTagInitData = new TagInGroupPresenter.InitData(orderInNewTagGroup, NEW_TAG_GROUP_ID, "", tagPrefab, false, true);
 
             // Created once and reused. Refresh and Clear only rebuild the presenters list, and
             // newTag is appended separately by GetAllPresenters.

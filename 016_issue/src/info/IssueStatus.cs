@@ -1,3 +1,4 @@
+using aux;
 using vim;
 
 namespace info

@@ -7,7 +7,7 @@ namespace info
     /// provides its data: the field shows the provider's data, follows its changes, and is shown while
     /// it has a provider; Clear hides it and forgets the provider.
     /// </summary>
-    public class FieldController<UI, DATA> : ISetProvider<IDataProvider<DATA>>, IClearable
+    public class FieldController<UI, DATA> : IClearableSetHandler<DATA>
         where UI : IRefreshableBy<DATA>, IClearable
     {
         readonly UI ui;
