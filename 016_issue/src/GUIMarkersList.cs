@@ -672,7 +672,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 				// When the open clash group's issue changed in its ARRAY_1 field, the clash list
 				// is rebuilt with force refresh, keeping the current clash. That call already
 				// raises OnStateChanged, so FireListChanged is then skipped.
-				if (issueChange2 != null && (issueChange2.fields & Markers2.IssueField.ARRAY_1) != Markers2.IssueField.NONE)
+				if (issueChange2 != null && (issueChange2.fields & vim.Marker.Field.Clash) != vim.Marker.Field.NONE)
 				{
 					this.SelectMarkerInternal(this.selectedIssueElem, this.isClashGroupMode, this.selectedClashId, true, flag);
 					flag2 = true;

@@ -9,7 +9,7 @@ using ui6;
 /// Row model for one marker in the list panel, bound to at most one MarkerElementView at a time
 /// through SetView and ForgetView.
 /// </summary>
-public class MarkerElement2 : IViewLogic<MarkerElementView>, IHasToggleState, ui6.IFilterable, ui6.IHasHeight
+public partial class MarkerElement2 : IViewLogic<MarkerElementView>, IHasToggleState, ui6.IFilterable, ui6.IHasHeight
 {
     public enum State
     {

@@ -378,7 +378,7 @@ public class Markers2 : MonoBehaviour
     void LoadStamps()
     {
         var presets = new List<vim.MarkerPreset>();
-        vim.Marker.api.Presets.GetAllLoaded(ref presets);
+        vim.Marker.api.Presets.GetAllLoaded(out presets);
         Stamps.Instance.Reload(presets);
         Stamps.Instance.LoadRecent();
     }
@@ -433,7 +433,7 @@ public class Markers2 : MonoBehaviour
     private void RefreshTags()
     {
         tagsHashset.Clear();
-        vim.Marker.api.GetTags(ref allTags);
+        vim.Marker.api.GetTags(out allTags);
         foreach (var t in allTags)
         {
             tagsHashset.Add(t);
@@ -1214,7 +1214,7 @@ public class Markers2 : MonoBehaviour
         if (textureBackground.HasValue)
         {
             var newScreenshot = textureBackground.Value.texture; 
-            var snapshotAndPreview = new aux.SnapshotAndPreview(newScreenshot, false, true);
+            var snapshotAndPreview = new aux.SnapshotAndPreview(newScreenshot.texture, false, true);
 
             UnityEngine.Debug.LogWarning("bytes screenshot: " + snapshotAndPreview.Snapshot.Length / 1024 + " KB");
 
@@ -1415,13 +1415,13 @@ public class Markers2 : MonoBehaviour
         if (revision != null)
         {
             var sheetUUID = revision.uuid;
-            var sheetNN = NN.GeneralHelper.CreateNN(SheetsHelper.GetSheetDocByUUID(sheetUUID));
+            var sheetNN = GeneralHelper.CreateNN(SheetsHelper.GetSheetDocByUUID(sheetUUID));
             if (sheetNN.HasValue)
             {
                 var sheetDoc = sheetNN.Value;
                 // Returns null unless the sheet document and its project revision are both found.
                 // A ZENROVEX revision is attached only when a ZENROVEX with the same provider is registered.
-                var projRevNN = NN.GeneralHelper.CreateNN(sheetDoc.nn.Revisions().Find(pr => pr?.uuid == revision.project_revision_uuid));
+                var projRevNN = GeneralHelper.CreateNN(sheetDoc.nn.Revisions().Find(pr => pr?.uuid == revision.project_revision_uuid));
                 if (projRevNN.HasValue)
                 {
                     var projRev = projRevNN.Value;
@@ -1431,7 +1431,7 @@ public class Markers2 : MonoBehaviour
                         var index = ZenrovexHelper.CDEs.FindIndex(zenrovex => zenrovex.nn.Provider() == revision.zenrovex_link.Provider);
                         if (index >= 0)
                         {
-                            zenrovexRevision = new SheetZenrovexRevizion(ZenrovexHelper.CDEs[index].nn.TryCreateFile(revision.zenrovex_link));
+                            zenrovexRevision = new SheetZenrovexRevizion(ZenrovexHelper.CDEs[index].nn.TryCreateFile(new vim.Marker.ZENROVEXLink(revision.zenrovex_link)));
                         }
                     }
                     sheetRev = new SheetRevision(sheetDoc, projRev, zenrovexRevision);
@@ -2140,7 +2140,7 @@ public class Markers2 : MonoBehaviour
         else
         if (mode == eGoBackToChatModes.Stamps3D)
         {
-            ui.screens.SceneScreen.LoadSceneAndOpenStamps3D();
+            ui.screens.SceneScreen.LoadSceneAndOpenStamps3D(new SelectStampMode3D.SpecificOpenData());
         }
         else
         {
@@ -2997,7 +2997,7 @@ public class Markers2 : MonoBehaviour
         if (newIssueBackground.HasValue)
         {
             var newScreenshot = newIssueBackground.Value.texture; 
-            var snapshotAndPreview = new aux.SnapshotAndPreview(newScreenshot, false, true);
+            var snapshotAndPreview = new aux.SnapshotAndPreview(newScreenshot.texture, false, true);
 
             System.IO.MemoryStream snapshotStream = new System.IO.MemoryStream(snapshotAndPreview.Snapshot);
             System.IO.MemoryStream previewStream = new System.IO.MemoryStream(snapshotAndPreview.Preview);

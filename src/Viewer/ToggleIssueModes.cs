@@ -4,7 +4,7 @@ using UnityEngine;
 /// The issue tracker's mode switch: issues of the 3D view, of a sheet (2D), of markups, or the
 /// overview. The mode's highlight is shown on the toolbar; the screens read current.
 /// </summary>
-public class ToggleIssueModes : MonoBehaviour
+public partial class ToggleIssueModes : MonoBehaviour
 {
     public enum Mode { Mode3D, Mode2D, ModeMarkup, ModeOverview }
 

@@ -12,7 +12,8 @@ public class BestLookAt2DIssue
     const float viewDistance = 10f;
     const float minDistance = 0.5f;
 
-    public struct LookTransform
+    /// <summary>A class: callers use null for "no best position".</summary>
+    public class LookTransform
     {
         public Vector3 bestPos;
         public Vector3 forward;

@@ -3,7 +3,7 @@
 /// change records after that comment undone, newest first); picking its last comment, none, or starting
 /// a new markup shows it as it is again (every field counts as changed then).
 /// </summary>
-public class IssueInHistory
+public partial class IssueInHistory
 {
     public static IssueInHistory Instance { get { return aux.LSingleton<IssueInHistory>.Instance; } }
 

@@ -97,6 +97,10 @@ public struct SheetMarkerMappingData
 
     public string portId { get { return port != null ? port.Id : null; } }
 
+    /// <summary>The scene point and the direction the viewport looks in (Markers2's names).</summary>
+    public UnityEngine.Vector3 position3d { get { return scenePos; } }
+    public UnityEngine.Vector3 forward3d { get { return viewDir; } }
+
     public SheetMarkerMappingData(vim.SViewPort port, UnityEngine.Vector2 portUV, UnityEngine.Vector3 scenePos, UnityEngine.Vector3 viewDir)
     {
         this.port = port;

@@ -8,6 +8,9 @@ namespace issue
         public readonly ITextureObject texture;
         public readonly BackgroundType type;
 
+        /// <summary>The type (Markers2's name, stored as the snapshot's background type).</summary>
+        public BackgroundType etype { get { return type; } }
+
         public TextureInfo(ITextureObject texture, BackgroundType type)
         {
             this.texture = texture;
