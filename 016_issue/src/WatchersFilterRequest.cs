@@ -9,7 +9,7 @@ public class WatchersFilterRequest : SearchRequest<CollaborationUserElement2>
 {
 	public override bool MatchFilter(CollaborationUserElement2 item)
 	{
-		Notifier.NetworkUser user = item.person;
+		amazon.lib.Notifier.NetworkUser user = item.person;
 
 		// Editor users are always hidden, even when the search text is empty.
 		if (Singleton<CollaborationManager>.Instance.IsEditorUser(user))
