@@ -7,6 +7,7 @@ using services;
 using UnityEngine;
 using static ralveto.Project;
 using vim;
+using info;
 
 // Информация по нескольким выбранным маркерам
 public class iGUIMarkerInfoMultiple : iGUIMarkerInfoBase
@@ -262,7 +263,7 @@ public class iGUIMarkerInfoMultiple : iGUIMarkerInfoBase
         // in place.
         foreach (var marker in markerComponents)
         {
-            Marker.api.Change(marker.data, true);
+            Marker.api.Change(marker.data, SMarkerOperation.Src.UI_EDIT);
         }
     }
 

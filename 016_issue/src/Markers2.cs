@@ -26,7 +26,7 @@ using Matrix4x4d = vim.Matrix4x4d;
 using ralveto;
 using ui.clashgroup;
 
-public class Markers2 : MonoBehaviour
+public partial class Markers2 : MonoBehaviour
 {
     public static Markers2 Instance { get { return aux.Singleton<Markers2>.Instance; } }
     public int lastNotificationsCount { get; private set; }

@@ -12,11 +12,10 @@ using services;
 using UnityEngine;
 using ralveto;
 using Daltalia.Localization;
-using Mark = Markers2.MarkerWrapper;
 using Markup = vim.Marker.Markup;
 using Plane = vim.Marker.Plane;
 
-public static class MarkersHelper
+public static partial class MarkersHelper
 {
     [CanBeNull] private static Dictionary<vim.Marker.StatusEnum, Status> _statuses;
     [CanBeNull] private static Dictionary<vim.Marker.PriorityEnum, IssuePriorityData> _priorities;

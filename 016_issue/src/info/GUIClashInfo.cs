@@ -5,10 +5,8 @@ using iGUI;
 using System.Collections.Generic;
 using ui.clashgroup;
 using aux;
-using ClashData = vimapi.ApiTypes.ClashData;
 using System;
 using vim;
-using BcfCommentController = ui.commentgroup.BcfCommentController;
 
 namespace info
 {

@@ -20,7 +20,7 @@ namespace info
     /// itself.
     /// </summary>
     [RequireComponent ( typeof ( iGUIElement ) )]
-    public class GUIMarkerEditTags: MonoBehaviour, iEditInfo, IToggleVisibilty, input2.IToggleConsumer, IConsumer, IRefreshableBy<GUIMarkerEditTags.RefreshData>, IClearable
+    public partial class GUIMarkerEditTags: MonoBehaviour, iEditInfo, IToggleVisibilty, input2.IToggleConsumer, IConsumer, IRefreshableBy<GUIMarkerEditTags.RefreshData>, IClearable
     {
         [SerializeField] private iGUIElement container;
         [SerializeField] private iGUILabel selectedCount;

@@ -21,7 +21,7 @@ namespace info
     /// the data of the toggled users.
     /// </summary>
     [RequireComponent ( typeof ( iGUIElement ) )]
-    public class GUIMarkerEditWatchers: MonoBehaviour, iEditInfo, IToggleVisibilty, input2.IToggleConsumer, IConsumer, IRefreshableBy<GUIMarkerEditWatchers.RefreshData>, IClearable
+    public partial class GUIMarkerEditWatchers: MonoBehaviour, iEditInfo, IToggleVisibilty, input2.IToggleConsumer, IConsumer, IRefreshableBy<GUIMarkerEditWatchers.RefreshData>, IClearable
     {
         public struct RefreshData
         {

@@ -19,6 +19,12 @@ public class SheetRevision
     /// <summary>Opens the file in the service's gallery; null for a sheet kept in the project.</summary>
     public readonly IIconButtonConnection openInZenrovexConnection;
 
+    /// <summary>A revision found for an issue's sheet record (Markers2.TryGetRevisionByVimData).</summary>
+    public SheetRevision(NN<Sheet> sheetDoc, NN<ProjectRev> projRev, ISheetZenrovexRevision zenrovex)
+        : this(sheetDoc, projRev.nn, zenrovex)
+    {
+    }
+
     public SheetRevision(NN<Sheet> sheetDoc, ProjectRev projRev, ISheetZenrovexRevision zenrovex)
     {
         this.sheetDoc = sheetDoc;

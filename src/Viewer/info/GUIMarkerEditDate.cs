@@ -63,11 +63,20 @@ namespace info
             SetDate(data.date);
         }
 
-        /// <summary>Opens the editor in its old form on the given date.</summary>
+        /// <summary>The old form's result: whether a date was chosen, and the date.</summary>
+        public event Action<bool, DateTime> onFinish;
+
+        /// <summary>Opens the editor in its old form on the given date (restore raises onRestore).</summary>
         public void Refresh(DateTime date)
         {
-            onReturn = null;
-            canSelectNone = true;
+            onReturn = value =>
+            {
+                if (onFinish != null)
+                    onFinish(value != null, value != null ? value.Value : DateTime.MinValue);
+            };
+            canSelectNone = false;
+            if (restoreButton != null)
+                restoreButton.setEnabled(true);
             SetDate(date);
         }
 

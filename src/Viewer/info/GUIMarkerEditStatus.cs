@@ -45,6 +45,36 @@ namespace info
             return MarkersHelper.statuses.TryGetValue(value, out look) ? look.text : value.ToString();
         }
 
+        /// <summary>The old form's result: whether a status was chosen, and the status.</summary>
+        public event Action<bool, Marker.StatusEnum> onFinish;
+
+        /// <summary>Opens the editor in its old form on a status.</summary>
+        public void Refresh(Marker.StatusEnum status, bool canClose)
+        {
+            ShowOld(new RefNullable<Marker.StatusEnum>(status), canClose);
+        }
+
+        /// <summary>Opens the editor in its old form with no status chosen (the issues differ).</summary>
+        public void Refresh(bool canClose)
+        {
+            ShowOld(null, canClose);
+        }
+
+        private void ShowOld(RefNullable<Marker.StatusEnum> status, bool canClose)
+        {
+            Show(new RefreshData
+            {
+                canClose = canClose,
+                canSelectNone = true,
+                toSelect = status,
+                OnReturn = value =>
+                {
+                    if (onFinish != null)
+                        onFinish(value != null, value != null ? value.Value : default(Marker.StatusEnum));
+                }
+            });
+        }
+
         protected override void Show(RefreshData data)
         {
             bool canClose = data.canClose;

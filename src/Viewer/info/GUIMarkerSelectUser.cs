@@ -27,6 +27,26 @@ namespace info
             return a.Email == b.Email;
         }
 
+        /// <summary>The old form's result: the team user picked (null: none).</summary>
+        public event Action<ralveto.Project.TeamUser> onUserPicked;
+
+        /// <summary>Opens the editor in its old form on team users.</summary>
+        public void Refresh(List<ralveto.Project.TeamUser> team, ralveto.Project.TeamUser selected)
+        {
+            var users = team ?? new List<ralveto.Project.TeamUser>();
+            Show(new RefreshData
+            {
+                users = UserSelectableData.FromTeam(users),
+                selectedEmail = selected != null ? selected.EMail : null,
+                canSelectNone = true,
+                OnReturn = picked =>
+                {
+                    if (onUserPicked != null)
+                        onUserPicked(picked == null ? null : users.Find(u => u.EMail == picked.Email));
+                }
+            });
+        }
+
         protected override void Show(RefreshData data)
         {
             var users = data.users != null ? new List<UserSelectableData>(data.users) : new List<UserSelectableData>();

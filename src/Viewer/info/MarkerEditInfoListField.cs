@@ -47,6 +47,15 @@ namespace info
             ShowLists();
         }
 
+        /// <summary>Shows users (the multi-issue panel's watchers to add) by name.</summary>
+        public void Refresh(List<ralveto.Project.TeamUser> users)
+        {
+            MainItems = users != null ? users.ConvertAll(u => u.FullName) : new List<string>();
+            InheritedItems = new List<string>();
+            ShowLists();
+            CallHeightChanged();
+        }
+
         protected override void ClearView()
         {
             MainItems = new List<string>();

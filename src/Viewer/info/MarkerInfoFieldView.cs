@@ -21,6 +21,12 @@ namespace info
                 editField.Refresh(baseData);
         }
 
+        /// <summary>Binds the edit button directly (the multi-issue panel of 014).</summary>
+        public void SetEditHandler(Action handler, bool editable)
+        {
+            RefreshEditField(new GUIEditInfoFiled.Data { EditHandler = handler, isEditable = editable });
+        }
+
         protected void CallHeightChanged()
         {
             if (OnHeightChanged != null)
