@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace info
 {
     /// <summary>
-    /// The info panel's fields of one issue: its id, title, status and tags; each edit is sent at
-    /// once.
+    /// The info panel's fields of one issue (id, title, status, priority, dates, people, tags,
+    /// visibility); each edit is sent at once.
     /// </summary>
     public class IssueSingleEditItem : ISingleEditItem, IRespondToIssueTagsTeamChanges
     {
@@ -24,6 +24,14 @@ namespace info
             changeHandlers.Add(idInfo);
             Add(new IssueTitleSingleInfo(issue));
             Add(new IssueStatusSingleInfo(issue));
+            Add(new IssuePrioritySingleInfo(issue));
+            Add(new IssueCreatedInfo(issue));
+            Add(new IssueDeadlineSingleInfo(issue));
+            Add(new IssueAssigneeSingleInfo(issue));
+            Add(new IssueReporterSingleInfo(issue));
+            Add(new IssueIsPublicSingleInfo(issue));
+            Add(new IssueIAmWatchingSingleInfo(issue));
+            Add(new IssueWatchersSingleInfo(issue));
             Add(new IssueTagsSingleEditableInfo(issue));
         }
 
