@@ -49,7 +49,19 @@ namespace zenrovex.maingallery
 		void SetAvailableOffline(bool value);
 
 		/// <summary>The link an issue keeps to this file; null for folders.</summary>
-		ZenrovexFileLink TryGetFileLink();
+		ZenrovexFileLink? TryGetFileLink();
+
+		/// <summary>What opening a folder shows in the gallery; null for files.</summary>
+		BaseOpenData GetFolderOpenData();
+
+		/// <summary>Opens a file in the viewer, at the given revision or the last one.</summary>
+		void OpenFile(IRevisionItem revision);
+
+		/// <summary>Opens the file as a document (sheet) rather than by its own kind.</summary>
+		void OpenAsDocument();
+
+		/// <summary>Shows the folder holding the item (e.g. from a search over subfolders).</summary>
+		void OpenContainingFolder();
 
 		/// <summary>The breadcrumb element standing for this item as the selected one.</summary>
 		ElementWithTitle Convert(TreeTraceItemConverter converter);

@@ -191,8 +191,8 @@ namespace zenrovex.multioperations
 			foreach (var item in items)
 			{
 				var link = item.TryGetFileLink();
-				if (link != null)
-					links.Add(new Markers2.VimZenrovexLinkData(item.Title, link, item.WebUrl));
+				if (link.HasValue)
+					links.Add(new Markers2.VimZenrovexLinkData(item.Title, link.Value, item.WebUrl));
 			}
 			Singleton<Markers2>.Instance.UserRequestedMarkerZENROVEXLinksAttach(attachTarget, attachLastView, links);
 			attachTarget = null;

@@ -87,7 +87,7 @@ namespace issue.filter.procore
       if (!selected.Any ())
         return true;
 
-      var procoreStatus = ProcoreHelper.GetProcoreStatus (data);
+      var procoreStatus = ProcoreHelper.GetProcoreRFIStatus (data);
       // Issues with no RFI status never match once a status is selected, even in NOT mode.
       if (procoreStatus == null || !procoreStatus.Value.HasValue)
         return false;
