@@ -16,6 +16,7 @@ using info;
 using aux;
 
 using UTGameObject = aux.UTGameObject;
+using application.logic;
 
 using ui.groups_list;
 

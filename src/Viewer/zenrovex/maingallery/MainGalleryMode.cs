@@ -278,13 +278,13 @@ namespace zenrovex.maingallery
 
 		public void Open(BoxRootElement element)
 		{
-			LSingleton<Gallery>.Instance.ShowMainGallery(BoxOpenData.GetForFolder(element.RootItem != null ? element.RootItem.id : treetrace.ConnectBoxPathBuilder.RootFolderId));
+			LSingleton<Gallery>.Instance.ShowMainGallery(BoxOpenData.GetForFolder(element.RootItem != null ? element.RootItem.id : treetrace.ConnectBoxPathBuilder.RootFolderId, (openData as BoxOpenData)?.Shortcut));
 		}
 
 		public void Open(BoxFolderElement element)
 		{
 			if (element.FolderItem != null)
-				LSingleton<Gallery>.Instance.ShowMainGallery(BoxOpenData.GetForFolder(element.FolderItem.id));
+				LSingleton<Gallery>.Instance.ShowMainGallery(BoxOpenData.GetForFolder(element.FolderItem.id, (openData as BoxOpenData)?.Shortcut));
 		}
 
 		public void Open(ProcoreRootElement element)
