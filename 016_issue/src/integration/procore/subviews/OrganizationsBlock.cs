@@ -7,6 +7,6 @@ namespace integration.procore.subviews
 	public class OrganizationsBlock : SelectableLoadableViewBlock
 	{
 		[Header("Organization::Elements")]
-		[SerializeField] public OrganizationComboBox comboBox = null;
+		[SerializeField] public ProcoreOrganizationComboBox comboBox = null;
 	}
 }

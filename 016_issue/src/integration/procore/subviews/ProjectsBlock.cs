@@ -7,6 +7,6 @@ namespace integration.procore.subviews
 	public class ProjectsBlock : SelectableLoadableViewBlock
 	{
 		[Header("Project::Elements")]
-		[SerializeField] public ProjectComboBox comboBox = null;
+		[SerializeField] public ProcoreProjectComboBox comboBox = null;
 	}
 }
