@@ -236,7 +236,7 @@ namespace aux
                 var viewpointsManager = Scene.vimRoot.ViewpointsManager;
 
                 var viewpointsCatalogNode = viewpointsManager.Root as ViewpointCatalogNode;
-                createdViewpoint = viewpointsManager.CreateNewViewpoint(viewpointsCatalogNode);
+                createdViewpoint = viewpointsManager.CreateNewViewpoint(viewpointsCatalogNode, viewpointsCatalogNode != null ? viewpointsCatalogNode.ChildrenCount : 0);
                 if(createdViewpoint == null) { return null; }
 
                 NotificationModel notification = Singleton<NotificationBuilder>.Instance.BuildNewViewPointNotification(createdViewpoint);

@@ -93,7 +93,7 @@ namespace documents
                             _viewpointFilterType |= SceneChangeTypeEnum.Visibility;
                     // A phase filter counts only when a phase resolves to an index.
                     if (ActivePhaseId != -1 && 
-                        PhaseFilter != PhaseFilterEnum.Normal && 
+                        PhaseFilter != PhaseFilterEnum.None && 
                         PhaseFilter != PhaseFilterEnum.All)
                         _viewpointFilterType |= SceneChangeTypeEnum.Visibility;
                     if (SceneObjectHelper.IsColorGroupChangeScene(ColorGroup))

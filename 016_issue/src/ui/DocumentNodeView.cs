@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 namespace ui
 {
-	public abstract class DocumentNodeView : TreeNodeView
+	public abstract class DocumentNodeView : ui5.TreeNodeView
 	{
 		[Header("Document attributes")]
 		[SerializeField]
