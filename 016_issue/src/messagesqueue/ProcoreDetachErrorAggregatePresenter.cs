@@ -23,7 +23,7 @@ namespace messagesqueue
 		}
 	}
 	
-	public class ProcoreDetachErrorAggregateView : BaseMessageView
+	public class ProcoreDetachErrorAggregateView : ProcoreAttachErrorAggregateView
 	{
     }
 }

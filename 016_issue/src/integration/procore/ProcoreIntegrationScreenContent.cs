@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using ralveto;
 using static amazon.lib.Procore;
+using Project = amazon.lib.Procore.Project;
 using aux;
 using amazon.lib;
 using services;

@@ -9,7 +9,7 @@ namespace issue.filter
     public class ProcoreStatusFilter : BaseListFilter<LocalizableStringElement, string, LocalizableStringElementView>
     {
         public ProcoreStatusFilter()
-            : base(IssueFilterRuleType.ByProcoreStatus, IssueFilterSet.OR_NOT)
+            : base(IssueFilterRuleType.ByProcoreCoordinationIssueStatus, IssueFilterSet.OR_NOT)
         {
         }
 
@@ -23,7 +23,7 @@ namespace issue.filter
 
         public override string GetHeaderCaptionLocaleKey()
         {
-            return IssueFiltersHelper.GetLocalizationString(IssueFilterRuleType.ByProcoreStatus);
+            return IssueFiltersHelper.GetLocalizationString(IssueFilterRuleType.ByProcoreCoordinationIssueStatus);
         }
 
         override public void LogUsageStat()

@@ -9,7 +9,7 @@ namespace issue.filter
     public class ProcoreTypeFilter : BaseListFilter<LocalizableStringElement, string, LocalizableStringElementView>
     {
         public ProcoreTypeFilter()
-            : base(IssueFilterRuleType.ByProcoreType, IssueFilterSet.OR_NOT)
+            : base(IssueFilterRuleType.ByProcoreCoordinationIssueType, IssueFilterSet.OR_NOT)
         {
         }
 
@@ -23,7 +23,7 @@ namespace issue.filter
 
         public override string GetHeaderCaptionLocaleKey()
         {
-            return IssueFiltersHelper.GetLocalizationString(IssueFilterRuleType.ByProcoreType);
+            return IssueFiltersHelper.GetLocalizationString(IssueFilterRuleType.ByProcoreCoordinationIssueType);
         }
 
         override public void LogUsageStat()
