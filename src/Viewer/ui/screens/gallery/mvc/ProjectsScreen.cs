@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
+using ProjectInfo = amazon.lib.WebStorage.ProjectInfo;
+using RevisionControl = amazon.lib.RevisionControl;
 using application.logic;
 using aux;
 using UnityEngine;
