@@ -1,4 +1,5 @@
 using System;
+using aux;
 using System.Collections.Generic;
 using amazon.lib;
 using vim;

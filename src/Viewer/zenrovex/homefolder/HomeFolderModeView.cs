@@ -1,4 +1,5 @@
 using System;
+using aux;
 using System.Collections.Generic;
 using input2;
 using UnityEngine;

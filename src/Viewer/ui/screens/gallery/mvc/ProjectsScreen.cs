@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 using ProjectInfo = amazon.lib.WebStorage.ProjectInfo;
-using RevisionControl = amazon.lib.RevisionControl;
 using application.logic;
 using aux;
 using UnityEngine;
@@ -44,7 +43,7 @@ namespace ui.screens.gallery.mvc
 		{
 			var generation = ++rebuildGeneration;
 			IsLoading = true;
-			RevisionControl.RequestListProjects(0, pageSize, true, (result, list, total) =>
+			amazon.lib.RevisionControl.RequestListProjects(0, pageSize, true, (result, list, total) =>
 			{
 				if (generation != rebuildGeneration)
 					return;
