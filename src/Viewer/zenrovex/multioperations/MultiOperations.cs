@@ -72,7 +72,6 @@ namespace zenrovex.multioperations
 		public void StartMAOOperation()
 		{
 			Start(MultiOperationType.MAO);
-			// The items already offline start picked, so Apply leaves exactly the picked ones offline.
 		}
 
 		public void StartExportOperation()
@@ -118,7 +117,8 @@ namespace zenrovex.multioperations
 			switch (current.Value)
 			{
 				case MultiOperationType.MAO:
-					return true;
+					// Picked items are made available offline; those already offline need no pick.
+					return !item.IsAvailableOffline;
 				case MultiOperationType.Attach:
 				case MultiOperationType.Export:
 				case MultiOperationType.To2D:
