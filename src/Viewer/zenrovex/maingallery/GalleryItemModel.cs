@@ -32,6 +32,7 @@ namespace zenrovex.maingallery
 		public long? Size { get; }
 
 		public abstract bool IsAvailableOffline { get; }
+		public virtual bool CanBeAvailableOffline => true;
 		public abstract string WebUrl { get; }
 		public abstract void SetAvailableOffline(bool value);
 		public abstract BaseOpenData GetFolderOpenData();

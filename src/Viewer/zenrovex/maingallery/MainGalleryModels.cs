@@ -42,6 +42,8 @@ namespace zenrovex.maingallery
 		long? Size { get; }
 		/// <summary>Whether the item is kept available offline (MAO).</summary>
 		bool IsAvailableOffline { get; }
+		/// <summary>Whether the service lets the viewer keep the item offline.</summary>
+		bool CanBeAvailableOffline { get; }
 		/// <summary>Link to the item in the service's web app; null when it has none.</summary>
 		string WebUrl { get; }
 

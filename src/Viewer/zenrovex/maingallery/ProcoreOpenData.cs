@@ -149,11 +149,15 @@ namespace zenrovex.maingallery
 
 		/// <summary>Procore's files are not kept offline by the viewer.</summary>
 		public override bool IsAvailableOffline => false;
+		public override bool CanBeAvailableOffline => false;
 
 		public override string WebUrl => null;
 
+		/// <summary>Not offered (CanBeAvailableOffline is false); asking for it is a caller's error.</summary>
 		public override void SetAvailableOffline(bool value)
 		{
+			if (value)
+				throw new NotSupportedException("Procore items are not kept offline");
 		}
 
 		public override BaseOpenData GetFolderOpenData()

@@ -118,7 +118,7 @@ namespace zenrovex.multioperations
 			{
 				case MultiOperationType.MAO:
 					// Picked items are made available offline; those already offline need no pick.
-					return !item.IsAvailableOffline;
+					return item.CanBeAvailableOffline && !item.IsAvailableOffline;
 				case MultiOperationType.Attach:
 				case MultiOperationType.Export:
 				case MultiOperationType.To2D:
