@@ -76,6 +76,7 @@ namespace zenrovex.maingallery
 			modifiedLabel.text = model.ModifiedDate.HasValue ? model.ModifiedDate.Value.ToZENROVEXDateTimeString() : string.Empty;
 			sizeLabel.text = model.Size.HasValue ? MainGalleryTableRow.FormatSize(model.Size.Value) : string.Empty;
 			availableOfflineToggle.isOn = model.IsAvailableOffline;
+			availableOfflineToggle.gameObject.SetActive(model.CanBeAvailableOffline);
 			openAsDocBtn.gameObject.SetActive(!model.IsFolder);
 			refreshing = false;
 			content.SetActive(true);

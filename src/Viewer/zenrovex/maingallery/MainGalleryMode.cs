@@ -221,6 +221,8 @@ namespace zenrovex.maingallery
 
 		void HandleChangeAvailableOffline(IMainGalleryItemModel item, bool value)
 		{
+			if (!item.CanBeAvailableOffline)
+				return;
 			item.SetAvailableOffline(value);
 			view?.RefreshSingleItemByData(item);
 		}
