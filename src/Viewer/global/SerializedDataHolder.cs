@@ -12,6 +12,8 @@ public class IssuePriorityData
     public Color backgroundColor;
     public Texture2D texture;
     public Color textureColor;
+    /// <summary>The localization key of the priority's caption (its name).</summary>
+    public string localizationKey { get { return name; } }
 }
 
 /// <summary>

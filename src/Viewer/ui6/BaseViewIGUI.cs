@@ -4,7 +4,7 @@ using UnityEngine;
 namespace ui6
 {
     /// <summary>A list row view made of iGUI elements; it is placed by moving its root element.</summary>
-    public abstract class BaseViewIGUI : MonoBehaviour, IViewPrefab
+    public abstract partial class BaseViewIGUI : MonoBehaviour, IViewPrefab
     {
         public void SetPosition(float x, float y)
         {

@@ -8,7 +8,7 @@ namespace issue.filter
 	/// Header row of one filter in the panel: caches caption, count and toggle state, and redraws
 	/// only when one of them changes.
 	/// </summary>
-	public class FilterHeader : IFilterHeader
+	public partial class FilterHeader : IFilterHeader
 	{
 		#region IFilterHeader implementation
 		FilterHeaderView viewPrefab;
