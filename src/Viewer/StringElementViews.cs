@@ -18,6 +18,12 @@ public class LocalizableStringElementView : BaseElementView<string>
 
     public override void RefreshFromData(string value)
     {
-        label.Title = aux.UserText.GetLocalizedString(value);
+        RefreshLocale(value);
+    }
+
+    /// <summary>Shows the text of the key in the current language (after a language change).</summary>
+    public void RefreshLocale(string key)
+    {
+        label.Title = aux.UserText.GetLocalizedString(key);
     }
 }

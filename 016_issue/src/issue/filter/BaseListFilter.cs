@@ -1,4 +1,5 @@
 using System;
+using Tumbler = ui6.Tumbler;
 using System.Collections.Generic;
 using System.Linq;
 using aux;

@@ -1,4 +1,5 @@
 using System;
+using Tumbler = ui6.Tumbler;
 using vim;
 using issue.filter.sheet.view;
 
