@@ -345,7 +345,7 @@ public class StampsMode3D : IGestureHandler, input2.IToggleConsumer {
 		stampsList.ClearSelection();
 
 		var stampData = mode.stamp;
-		var templateData = stampData.CreateIssueTemplate();
+		var templateData = stampData.CreateIssueTemplate(null);
 
 		var camPos = aux.Singleton<Markers2>.Instance.GetCameraTransformForIssue();
 		var selections = aux.Singleton<Markers2>.Instance.GetHighlghtedObjects();
