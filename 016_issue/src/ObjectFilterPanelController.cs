@@ -176,15 +176,15 @@ public sealed class ObjectFilterPanelController :
 
             // The activity marker shows when a grouping's root has non-normal mixing, non-normal
             // flags, or any per-child colors.
-            categoryIsActiveElement.gameObject.SetActive(categoryMixingMode != MixingModeEnum.Normal ||
+            categoryIsActiveElement.gameObject.SetActive(categoryMixingMode != MixingModeEnum.None ||
                                                          categoryFlags != VisGroup.Flags.Normal ||
                                                          categoryHasNotNormalStates);
 
-            levelIsActiveElement.gameObject.SetActive(levelMixingMode != MixingModeEnum.Normal ||
+            levelIsActiveElement.gameObject.SetActive(levelMixingMode != MixingModeEnum.None ||
                                                       levelFlags != VisGroup.Flags.Normal ||
                                                       levelHasNotNormalStates);
 
-            sceneIsActiveElement.gameObject.SetActive(sceneMixingMode != MixingModeEnum.Normal ||
+            sceneIsActiveElement.gameObject.SetActive(sceneMixingMode != MixingModeEnum.None ||
                                                       sceneFlags != VisGroup.Flags.Normal ||
                                                       sceneHasNotNormalStates);
         }
@@ -198,7 +198,7 @@ public sealed class ObjectFilterPanelController :
         var hasEnabledTree = isCategoryTreeAvail || isLevelTreeAvail || isSceneTreeAvail;
 
         // Discipline filtering needs scene format 65538 or later and at least one available tree.
-        disciplineGroupBlocker.interactable = ((Scene.vimRoot != null) && (Scene.vimRoot.SceneFormatVersion >= 65538)) && hasEnabledTree;
+        disciplineGroupBlocker.interactable = ((Scene.vimRoot != null) && (Scene.vimRoot.SceneFormatVersion >= SceneFormatVersionEnum.v44)) && hasEnabledTree;
 
         treeTypeGroup.SelectedItemId = (ulong) TreeType;
 

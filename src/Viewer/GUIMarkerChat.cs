@@ -350,7 +350,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IToggleConsumer
     {
         if (issue == null || OnTexturePasted == null)
         {
-            texture.DestroyTexture();
+            aux.TextureHelper.DestroyTexture(texture);
             return;
         }
         OnTexturePasted(new PastedTextureData(issue, new LocalTexture(texture)), messageController.GetCurrentData());

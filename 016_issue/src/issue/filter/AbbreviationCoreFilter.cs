@@ -1,7 +1,7 @@
 namespace issue.filter
 {
 using markup;
-using services;
+using global::services;
 using vim;
 using vim4;
 using System.Collections.Generic;

@@ -2,7 +2,7 @@ namespace issue.filter {
 using vim;
 using System.Linq;
 using aux;
-using services;
+using global::services;
 using static ralveto.Project;
 using System.Collections.Generic;
 using vim4;

@@ -65,6 +65,7 @@ namespace issue.filter
 		ByDeadline = 26,
 		ByCreatedDate = 27,
 		ByClosedDate = 28,
+		ByTypeOBSOLETE = ByType,
 	}
 
     public interface IFilterHeader : ISelectable

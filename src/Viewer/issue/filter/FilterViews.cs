@@ -119,7 +119,7 @@ public class ListFilterView : MonoBehaviour
     }
 
     [SerializeField] ui.common.Area container;
-    [SerializeField] SimpleFilterViewImpl6 searchField;
+    [SerializeField] ui6.SimpleFilterViewImpl6 searchField;
     [SerializeField] ui.common.Element clearButton;
     [SerializeField] ui.common.ToggleButton[] modeButtons;
     [SerializeField] ui6.CustomHeightListBuilderIGUI listBuilder;
