@@ -8,7 +8,7 @@ namespace issue.filter {
   /// Holds the data and toggle state of one filter list entry. Its view is created on demand and
   /// recycled, so the state stays in place while the view does not.
   /// </summary>
-  public abstract class BaseFilterElement<SPECIFIC_DATA, VIEW> : IFilterElement where VIEW : BaseElementView<SPECIFIC_DATA> {
+  public abstract class BaseFilterElement<SPECIFIC_DATA, VIEW> : IFilterElement, IHasToggleState, UnityEngine.EventSystems.UIHelper.IExist where VIEW : BaseElementView<SPECIFIC_DATA> {
     protected abstract VIEW GetPrefab();
 
     public float height { get { return GetPrefab().height; } }
