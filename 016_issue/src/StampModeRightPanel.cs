@@ -137,7 +137,7 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
     void InitHotkeys()
     {
         // Hotkeys pass into the info panel only; the chat is not registered.
-        queue = new ConsumersQueueAll("stamps panel", growThrought: true);
+        queue = new ConsumersQueueAll("stamps panel", true);
         queue.Register((infoPanel));
     }
 
@@ -237,7 +237,7 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
     {
         if (SetCurrentPanel(GetPanel(info)) && issue != null)
         {
-            currentPanel.Refresh(issue);
+            currentPanel.Refresh(issue, null);
         }
     }
 
@@ -252,7 +252,7 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
 
         if (issue != null)
         {
-            currentPanel.Refresh(issue);
+            currentPanel.Refresh(issue, null);
 
             // Move and edit-markup follow the EDIT_BODY permission and delete follows REMOVE,
             // checked again for each issue.
