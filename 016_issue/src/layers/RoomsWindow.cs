@@ -367,7 +367,7 @@ namespace layers
 				var categoryLayer = new CategoryRoomLayerWrapper(new LayerState(level.id, level.name) { Passive = false })
 				{
 					LayerPrefab = layerPrefab,
-					Elevation = level.elevation
+					Elevation = (float)level.elevation
 				};
 
 				List<SceneBuilder2.ObjectColliderMem> roomObjects = RoomsProvider.Instance.GetObjectsForLevel(level.id);

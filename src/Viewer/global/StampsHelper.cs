@@ -69,12 +69,13 @@ public static class StampsHelper
         return value != null ? new RefNullable<ColorTypeEnum>((ColorTypeEnum)value.Value) : null;
     }
 
-    public static Color? GetColorOrDefault(MarkerPreset template, MarkerPreset category)
+    /// <summary>A template's colour for showing it: red when it sets none; null without a template.</summary>
+    public static ColorTypeEnum? GetColorOrDefault(MarkerPreset template, MarkerPreset category)
     {
         if (template == null)
             return null;
         var color = GetColor(template, category);
-        return ColorsDef.ConvertToColor(color != null ? color.Value : ColorTypeEnum.Red);
+        return color != null ? color.Value : ColorTypeEnum.Red;
     }
 
     public static T GetTotalClassSingleValue<T>(Marker.Field field, Func<MarkerPreset, T> get, MarkerPreset template, MarkerPreset category) where T : class

@@ -10,7 +10,7 @@ namespace issue.filter.date
 	/// <summary>
 	/// Base date filter logic.
 	/// </summary>
-    public abstract class BaseDateCoreFilter : IRuleBasedCoreFilter, IDateFilterDataAccessor  
+    public abstract class BaseDateCoreFilter : IRuleBasedCoreFilter, IDateFilterDataAccessor, IDateFilterDataProvider
 	{
 		public IDateFilterRule SelectedRule { get; private set; }
 

@@ -12,7 +12,7 @@ namespace issue.filter.sheet
   /// Sheet filter with two modes: CreatedOn delegates matching to the base filter, SeenOn checks
   /// whether the issue's marker appears among each selected sheet's markers.
   /// </summary>
-  public class SheetCoreFilter : IRuleBasedCoreFilter, ISheetFilterDataAccessor
+  public class SheetCoreFilter : IRuleBasedCoreFilter, ISheetFilterDataAccessor, ISheetFilterDataProvider
   {
     private static readonly List<SheetFilterMode> _modes = new List<SheetFilterMode>
     {
