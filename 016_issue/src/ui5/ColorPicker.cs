@@ -87,7 +87,7 @@ namespace ui5
         public void Fill(Input2Log log)
         {
             log.Add("Color Picker");
-            TriggerData.Fill(log, hotkeys, important: true);
+            TriggerData.Fill(log, hotkeys, true);
         }
 
         #endregion
