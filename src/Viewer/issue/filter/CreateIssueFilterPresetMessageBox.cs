@@ -140,18 +140,9 @@ public class CreateIssueFilterPresetMessageBox : MonoBehaviour, IToggleConsumer
 /// <summary>The "Filters" button of the issues panel: its background is full while filters differ from the preset.</summary>
 public class FiltersButton : MonoBehaviour
 {
-    [SerializeField] ui.common.Element button;
     [SerializeField] iGUI.iGUIElement fullBackground;
 
-    public event Action OnClick;
-
     public bool IsFullBackground { get; private set; }
-
-    void Awake()
-    {
-        if (button != null)
-            button.clickCallback += () => { if (OnClick != null) OnClick(); };
-    }
 
     public void ShowFullBackground(bool full)
     {
