@@ -55,6 +55,9 @@ namespace zenrovex
             this.name = name;
         }
 
+        /// <summary>The linked document's file name (what the attached-documents filter lists).</summary>
+        public string zenrovexFileName { get { return name; } }
+
         /// <summary>True when the issue was not there yet (or its data changed).</summary>
         public bool Add(MarkerComponent issue)
         {
