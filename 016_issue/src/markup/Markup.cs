@@ -10,7 +10,7 @@ using vim;
 using vim.data_schema;
 using vim.processors;
 using K = vim.data_schema.Constants;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using input2;
 
 namespace markup
