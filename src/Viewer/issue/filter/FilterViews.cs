@@ -164,7 +164,6 @@ public class ListFilterView : MonoBehaviour
         {
             listBuilder.LinkList(elements);
             listBuilder.IsActive = true;
-            listBuilder.ScrollToTop();
         }
     }
 
