@@ -11,14 +11,16 @@ public class StampType : IStampDataForList
     public readonly MarkerPreset vimStampData;
     public StampsCategory category { get; private set; }
 
+    /// <summary>A stamp of the category (joins its list); without one it is in StampNoCategory.Instance.</summary>
     public StampType(MarkerPreset vimStampData, StampsCategory category)
     {
         this.vimStampData = vimStampData;
-        this.category = category;
+        this.category = category ?? StampNoCategory.Instance;
+        this.category.Add(this);
     }
 
     /// <summary>The category's preset; null for stamps without a category.</summary>
-    public MarkerPreset vimCategoryData { get { return category != null ? category.vimData : null; } }
+    public MarkerPreset vimCategoryData { get { return category.vimData; } }
 
     public string ABR { get { return vimStampData.StampAbbr ?? string.Empty; } }
     public string desc { get { return vimStampData.Title ?? string.Empty; } }
@@ -36,11 +38,6 @@ public class StampType : IStampDataForList
 
     /// <summary>The title of an issue made from the stamp: its description, else its abbreviation.</summary>
     public string IssueTitle { get { return string.IsNullOrEmpty(desc) ? ABR : desc; } }
-
-    internal void SetCategory(StampsCategory category)
-    {
-        this.category = category;
-    }
 
     public StampType TryGetStamp()
     {
@@ -60,7 +57,7 @@ public class StampType : IStampDataForList
     }
 }
 
-/// <summary>A category of stamps: its preset (the defaults of its stamps) and its stamps in order.</summary>
+/// <summary>A category of stamps: its preset (the defaults of its stamps) and its stamps in the order they were made.</summary>
 public class StampsCategory : IGotName
 {
     public readonly MarkerPreset vimData;
@@ -77,26 +74,12 @@ public class StampsCategory : IGotName
     public string id { get { return vimData != null ? vimData.guid : nameStr; } }
     public IList<StampType> Stamps { get { return stamps; } }
 
-    public StampType AddStamp(MarkerPreset stampData)
+    /// <summary>A stamp made for the category takes the next place in it (a stamp of the same abbreviation is replaced).</summary>
+    internal virtual void Add(StampType stamp)
     {
-        var stamp = new StampType(stampData, this);
+        stamps.RemoveAll(s => s.ABR == stamp.ABR);
         stamp.order = stamps.Count;
         stamps.Add(stamp);
-        return stamp;
-    }
-
-    public void AddStamp(StampType stamp)
-    {
-        if (stamp.category != null && stamp.category != this)
-            stamp.category.stamps.Remove(stamp);
-        stamp.SetCategory(this);
-        stamp.order = stamps.Count;
-        stamps.Add(stamp);
-    }
-
-    public bool RemoveStamp(StampType stamp)
-    {
-        return stamps.Remove(stamp);
     }
 
     public StampType FindByABR(string abr)
@@ -113,9 +96,17 @@ public class StampNoCategory : StampsCategory
 {
     public const string NoCategoryCaption = "No category";
 
-    public StampNoCategory() : base(null, StampCategoryType.NoCategory)
+    /// <summary>The category of the stamps that have none.</summary>
+    public static readonly StampNoCategory Instance = new StampNoCategory();
+
+    StampNoCategory() : base(null, StampCategoryType.NoCategory)
     {
     }
 
     public override string nameStr { get { return NoCategoryCaption; } }
+
+    /// <summary>Shared by every catalogue, so it keeps no list (the catalogue lists its stamps).</summary>
+    internal override void Add(StampType stamp)
+    {
+    }
 }

@@ -7,9 +7,9 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// The list of stamps to place: the copied stamps, then each category's stamps. A click on a stamp
-/// starts placing it (OnStampClickedForCreation); the list mode (collapsed, list, grid) is kept in
-/// the settings.
+/// The list of stamps to place: the copied stamps, the recent ones, then the project's stamps. A
+/// click on a stamp starts placing it (OnStampClickedForCreation); the list mode (collapsed, list,
+/// grid) is kept in the settings.
 /// </summary>
 public class StampsListUI : MonoBehaviour
 {
@@ -68,6 +68,7 @@ public class StampsListUI : MonoBehaviour
             }
         }
         CopiedStamps.Instance.OnChanged += Refresh;
+        LSingleton<Stamps>.Instance.OnChanged += Refresh;
     }
 
     public ListMode GetCurrentMode()
@@ -107,13 +108,15 @@ public class StampsListUI : MonoBehaviour
         {
             entries.Add(new Entry { data = copy, stamp = null, categoryType = StampCategoryType.Copy });
         }
-        foreach (StampsCategory category in LSingleton<Stamps>.Instance.GetCategories())
+        var stamps = LSingleton<Stamps>.Instance;
+        foreach (var stamp in stamps.GetRecent())
         {
-            var type = category is StampNoCategory ? StampCategoryType.NoCategory : StampCategoryType.Regular;
-            foreach (var stamp in category.Stamps)
-            {
-                entries.Add(new Entry { data = stamp, stamp = stamp, categoryType = type });
-            }
+            entries.Add(new Entry { data = stamp, stamp = stamp, categoryType = StampCategoryType.Recent });
+        }
+        foreach (var stamp in stamps.GetStamps())
+        {
+            var type = stamp.category is StampNoCategory ? StampCategoryType.NoCategory : StampCategoryType.Regular;
+            entries.Add(new Entry { data = stamp, stamp = stamp, categoryType = type });
         }
         selectedIndex = selected != null ? entries.FindIndex(e => e.data == selected) : -1;
         if (addDemoButton != null)
