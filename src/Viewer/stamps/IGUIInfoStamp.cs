@@ -92,7 +92,7 @@ public class IGUIInfoStamp : MonoBehaviour, iMarkerPanel, IConsumer
 
     void IConsumer.Consume(IReusableData inputData)
     {
-        // The panel has no hotkeys of its own; it is queued so the panel's owner can add them.
+        // The panel has no hotkeys of its own.
     }
 
     void IConsumer.Fill(Input2Log log)

@@ -125,6 +125,7 @@ public class ListFilterView : MonoBehaviour
     [SerializeField] ui6.CustomHeightListBuilderIGUI listBuilder;
 
     public event Action<string> FilterValueChanged;
+    /// <summary>The view's modes go through the accessor ActivateTumblerFor gives; kept for its listeners.</summary>
     public event Action<IssueFilterMode> FilterModeClicked;
     public event Action ClearClicked;
 
@@ -238,13 +239,6 @@ public class ListFilterView : MonoBehaviour
     {
         if (IsActive && ClearClicked != null)
             ClearClicked();
-    }
-
-    /// <summary>Kept for filters that report the AND / OR / NOT choice as a click.</summary>
-    public void ClickMode(IssueFilterMode mode)
-    {
-        if (FilterModeClicked != null)
-            FilterModeClicked(mode);
     }
 }
 
