@@ -34,12 +34,5 @@ namespace UnityEngine.EventSystems
             }
             return newIndices;
         }
-
-        /// <summary>Whether the selected (focused) UI object is the element or one of its children.</summary>
-        public static bool IsElementInChildrenFocused(Transform element)
-        {
-            var selected = Selected;
-            return element != null && selected != null && selected.transform.IsChildOf(element);
-        }
     }
 }
