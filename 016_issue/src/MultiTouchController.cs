@@ -64,10 +64,10 @@ public class MultiTouchController : TouchController
 		currentTouches.Clear();
 		for (int i = 0; i < TouchInput.touchCount; i++)
 		{
-			TouchInput.Touch touch = TouchInput.GetTouch(i);
-			if (touch.phase != TouchPhase.Ended && touch.phase != TouchPhase.Canceled)
+			TouchInput.Touch current = TouchInput.GetTouch(i);
+			if (current.phase != TouchPhase.Ended && current.phase != TouchPhase.Canceled)
 			{
-				currentTouches.Add(touch);
+				currentTouches.Add(current);
 			}
 		}
 

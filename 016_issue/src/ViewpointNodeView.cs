@@ -2,6 +2,8 @@ using aux;
 using documents;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using ui;
+using ui5;
 
 //# VIEWPOINTS NODE
 

@@ -10,6 +10,7 @@ using aux;
 using vim;
 using documents;
 using ui5;
+using ui;
 using Object = UnityEngine.Object;
 
 public sealed class ViewpointsTreeController
@@ -1131,7 +1132,7 @@ public sealed class ViewpointsTreeController
 				parent = FirstSelectedNode.Parent as ViewpointCatalogNode;
 		}
 		else
-			parent = viewpointsManager.Root;
+			parent = viewpointsManager.Root as ViewpointCatalogNode;
 		// A new viewpoint goes after the selected item, or at the end of a selected catalog or the
 		// root, and its parent is opened so it shows.
 		int index = parent == FirstSelectedNode || FirstSelectedNode == null ? parent.ChildrenCount : parent.IndexOf( FirstSelectedNode ) + 1;
@@ -1162,7 +1163,7 @@ public sealed class ViewpointsTreeController
 				parent = FirstSelectedNode.Parent as ViewpointCatalogNode;
 		}
 		else
-			parent = viewpointsManager.Root;
+			parent = viewpointsManager.Root as ViewpointCatalogNode;
 
 		int index = parent == FirstSelectedNode ? parent.ChildrenCount : parent.IndexOf( FirstSelectedNode ) + 1;
 		var newNode = viewpointsManager.CreateNewFolder( parent, index );

@@ -3,7 +3,11 @@ using UnityEngine;
 /// <summary>The touches of this frame, on platforms with a touch screen (tablets, Windows touch PCs).</summary>
 public static class TouchInput
 {
-    public struct Touch
+    /// <summary>
+    /// One finger's state; a reference type, so controllers keep a touch in several lists and move it
+    /// (Position) in place.
+    /// </summary>
+    public class Touch
     {
         public int fingerId;
         public TouchPhase phase;
@@ -11,6 +15,8 @@ public static class TouchInput
         public Vector2 deltaPosition;
         public int tapCount;
         public float deltaTime;
+
+        public Vector2 Position { get { return position; } set { position = value; } }
     }
 
     public static bool TouchablePlatform

@@ -20,6 +20,15 @@ public class TouchEvent { public TouchInput.Touch touch; }
 public class ResolutionChange { }
 /// <summary>A look rotation from touch or gyro, as a share of the screen's larger side.</summary>
 public class RotationAxesChange { public Vector2 stateAxes; }
+/// <summary>A touch movement (the on-screen stick) as a share of its range.</summary>
+public class MovementAxesChange { public Vector2 stateAxes; }
+/// <summary>A look rotation read from the device's gyroscope.</summary>
+public class GyroAxesChange { public Vector2 stateAxes; }
+/// <summary>
+/// A 3Dconnexion (SpaceWare) device report: translation and rotation of the cap, and the mask of the
+/// buttons pressed (fit, front, right, top views and the device's navigation modes).
+/// </summary>
+public class SpaceWareEvent { public Vector3 move; public Vector3 rotate; public int buttons; }
 
 /// <summary>
 /// Reads the devices each frame and sends what happened as input messages: mouse moves and wheel, the
