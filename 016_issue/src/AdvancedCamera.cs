@@ -207,7 +207,7 @@ public class AdvancedCamera : MonoBehaviour
             if (VRManager.VRForced)
                 ray = aux.Singleton<VRManager>.Instance.RayCast();
             Vector3 scrollTo;
-            bool hit = aux.UnityHelpers.Raycast(ray, out scrollTo, 30);
+            bool hit = aux.UnityHelpers.Raycast(ray, out scrollTo, 30, -1);
             if (hit)
                 dist = clamp((scrollTo - _cameraTransform.position).magnitude * 3 * 0.2f, 3, 90);
             Vector3 delta = ray.direction * (dist * _deltaWheel);
@@ -218,7 +218,7 @@ public class AdvancedCamera : MonoBehaviour
         {
             Ray navigatesRay = aux.UnityHelpers.Camera3d.ScreenPointToRay(aux.UnityHelpers.camera3dMousePosition);
             Vector3 scrollTo;
-            var hit = aux.UnityHelpers.Raycast(navigatesRay, out scrollTo, 30);
+            var hit = aux.UnityHelpers.Raycast(navigatesRay, out scrollTo, 30, -1);
             if (hit)
                 dist = clamp((scrollTo - _cameraTransform.position).magnitude * 3 * 0.2f, 3, 90);
             deltaWheel += navigatesRay.direction * dist * _deltaWheel;
@@ -1374,7 +1374,7 @@ public class AdvancedCamera : MonoBehaviour
         Vector3 hitPos;
         var camera = aux.UnityHelpers.Camera3d;
         var ray = camera.ScreenPointToRay(pos);
-        if (aux.UnityHelpers.Raycast(ray, out hitPos, controlledCamera.farClipPlane))
+        if (aux.UnityHelpers.Raycast(ray, out hitPos, controlledCamera.farClipPlane, -1))
         {
             // One screen pixel is converted to a world distance at the hit depth through the
             // inverse view-projection matrix. With no hit, the scale stays at 0.1 per pixel.

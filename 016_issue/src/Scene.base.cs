@@ -73,7 +73,7 @@ public abstract class Scene : MonoBehaviour
 	{
 		get
 		{
-			return SceneFormatVersion >= SceneFormatVersionEnum.ManagedObj;
+			return SceneFormatVersion >= SceneFormatVersionEnum.v42;
 		}
 	}
 	/// <summary>
@@ -197,7 +197,7 @@ public abstract class Scene : MonoBehaviour
 				{
 					return true;
 				}
-				if (SceneFormatVersion < SceneFormatVersionEnum.ManagedObj)
+				if (SceneFormatVersion < SceneFormatVersionEnum.v42)
 				{
 					return false;
 				}

@@ -968,8 +968,8 @@ public partial class SceneBuilder
 		public bool		backface;
 	}
 
-	protected	static	int	strategy_red_zone_mem = 30*1024*1024;
-	protected	static	int	strategy_yellow_zone_mem = 40*1024*1024;
+	protected	static	long	strategy_red_zone_mem = 30*1024*1024;
+	protected	static	long	strategy_yellow_zone_mem = 40*1024*1024;
 	
 
 	protected	static	int		strategy_max_mem_buf	= 20*1024*1024;

@@ -823,7 +823,7 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
                         Singleton<ViewerIglooControllerBridge>.Instance.iglooModeIsActive ||
                         Singleton<SublimeViewerBridge>.Instance.IsActive;
 
-                    envBoxPlanes = SceneBuilder2.GenerateBoxPlanesAroundPoint(envCameraPos, envFarClipPlane);
+                    envBoxPlanes = GenerateBoxPlanesAroundPoint(envCameraPos, envFarClipPlane);
                     envVPMatrix = camera.projectionMatrix * camera.worldToCameraMatrix;
 
                     if (this.showMode_changed)

@@ -651,7 +651,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
             return;
         }
 
-        VimRoot seceneVimRoot = Scene.vimRoot;
+        Scene seceneVimRoot = Scene.vimRoot;
         seceneVimRoot.LightingType = environment.type;
 
         lightingType = vim.EnvironmentDef.LightingType.Advanced == environment.type ? "FullLight" : "Ambient";
@@ -666,7 +666,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
 
         RenderSettings.ambientLight = Color.white * sun.Ambient;
         tryStartSketch(project);
-        Settings settings = Singleton<SettingsService>.Instance.CurrentSettings;
+        var settings = Singleton<SettingsService>.Instance.CurrentSettings;
         settings.RefreshRealTimeShadows();
     }
 
@@ -898,14 +898,14 @@ public sealed partial class SceneBuilder2 : SceneBuilder
     {
         if (bvhObjects == null)
             return;
-        bvhObjects.reportNodex(scanObjectNode);
+        bvhObjects.reportNodex(setObjectBvhNodeIndex);
     }
 
     private void threadScanObjectsCollider()
     {
         if (bvhColliders == null)
             return;
-        bvhColliders.reportNodex(scanColliderNode);
+        bvhColliders.reportNodex(setObjectColliderBvhNodeIndex);
     }
 
     private void threadStep0()
@@ -1016,7 +1016,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
         {
             // The load state and the mesh are swapped together under renderLock, so rendering
             // never sees one without the other.
-            obj.loadState = haveUnityMesh ? ObjectBaseMem.LoadState.Pure : ObjectBaseMem.LoadState.Clean;
+            obj.loadState = haveUnityMesh ? ObjectBaseMem.LoadState.Loaded : ObjectBaseMem.LoadState.None;
             obj.meshMem = mm;
         }
 

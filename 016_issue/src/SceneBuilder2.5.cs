@@ -59,7 +59,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
             threadMapSelected_changed = true;
             // Leaving the highlight mode clears the selection, and every highlight mesh is
             // removed. The selection is then rebuilt below if the mode still needs it.
-            if (threadShowMode == ShowMode.NORMAL)
+            if (threadShowMode == ShowMode.Normal)
             {
                 threadMapSelected.clear();
             }
@@ -75,7 +75,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
         if (threadMapSelected_changed)
         {
             threadMapSelected_changed = false;
-            if (threadShowMode != ShowMode.NORMAL)
+            if (threadShowMode != ShowMode.Normal)
             {
                 HashMapExt mapNewSelected = new HashMapExt();           // Map<ObjectMem, Map<ObjectColliderMem>>
                 HashMapExt.IEntry iter = threadMapSelected.nextEntry(null);
@@ -212,7 +212,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
         {
             int verticesCount = 0;
             int indicesMaxCount = 0;
-            foreach (SceneBuilder.MeshMem m in this.meshes)
+            foreach (MeshMem m in this.meshes)
             {
                 vim.LodDef ld = m.def.lods[0];
                 if(verticesCount < ld.verticesCount)
@@ -275,7 +275,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
         for (int i = 0; i < ld.surfaces.Count; i++)
         {
             vim.SurfaceDef sd = ld.surfaces[i];
-            MaterialsMem mm = obj.materialsMem[i];
+            MaterialMem mm = obj.materialsMem[i];
             switch (mm.def.materialType)
             {
                 case vim.MaterialDef.MaterialType.Opaque:

@@ -2494,7 +2494,7 @@ public sealed class SceneBuilder3 : SceneBuilder {
 							matrix = instanceCadPart.world_matrix * objectMem.matrix;
 						}
 
-						Material material = materialMem.Instance(VisibleColor.Transparent(visible_color) ? MaterialBuilder3.ShaderCategory.Transparent : MaterialBuilder3.ShaderCategory.Solid);
+						Material material = materialMem.Instance(VisibleColor.Transparent(visible_color) ? MaterialBuilder3.ShaderCategory.Alphablend : MaterialBuilder3.ShaderCategory.Normal);
 						MaterialPropertyBlock materialPropertyBlock = GetMaterialPropertyBlock(visible_color);
 						Mesh mesh = fragment.mesh;
 						// Billboard shaders never cast or receive shadows. Non-triangle meshes are

@@ -391,21 +391,21 @@ public class VRManager : MonoBehaviour
         QualityLevel level = Singleton<SettingsService>.Instance.CurrentSettings.OverallQuality;
         switch(level)
         {
-            case QualityLevel.VeryLow:
-            case QualityLevel.Low:
+            case QualityLevel.Fastest:
+            case QualityLevel.Fast:
             {
                 // Low qualities render eyes at 0.8 scale, high at 1.5 and everything else at 1.0;
                 // for example, a 1000-pixel eye texture becomes 800 or 1500.
                 XRSettings.eyeTextureResolutionScale = 0.8f;
                 break;
             }
-            case QualityLevel.High:
-            case QualityLevel.VeryHigh:
+            case QualityLevel.Beautiful:
+            case QualityLevel.Fantastic:
             {
                 XRSettings.eyeTextureResolutionScale = 1.5f;
                 break;
             }
-            case QualityLevel.Medium:
+            case QualityLevel.Good:
             default:
             {
                 XRSettings.eyeTextureResolutionScale = 1.0f;

@@ -1036,7 +1036,7 @@ using ralveto;
                 // The show filter only applies outside ShowAll. Hidden-by-selection objects return
                 // early before the visibility and intersection work.
                 if (ok) // show filtrator
-                    if (SB.showMode != ShowMode.ShowAll)
+                    if (SB.showMode != ShowMode.Normal)
                     {
                         bool selected = SB.mapSelected.containsKey(obj);
                         switch (SB.showMode)

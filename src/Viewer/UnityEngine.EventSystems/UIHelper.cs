@@ -176,5 +176,11 @@ namespace UnityEngine.EventSystems
             float k = t < 0.5f ? 4f * t * t * t : 1f - Mathf.Pow(-2f * t + 2f, 3f) / 2f;
             return from + (to - from) * k;
         }
+
+        /// <summary>The opaque color of a 0xRRGGBB number (16728128 is 0xFF4040).</summary>
+        public static Color32 HexToRGB(int rgb)
+        {
+            return new Color32((byte)((rgb >> 16) & 0xFF), (byte)((rgb >> 8) & 0xFF), (byte)(rgb & 0xFF), 255);
+        }
     }
 }
