@@ -144,7 +144,7 @@ public class CameraOptimizer : MonoBehaviour
 	{
 		switch (state)
 		{
-			case ui.screens.SettingsWindow.WindowStateEnum.Hide:
+			case ui.screens.SettingsWindow.WindowStateEnum.Opaque:
 				{    
 				    disableEnumerator = DisableCamera();
 					StartCoroutine(disableEnumerator);

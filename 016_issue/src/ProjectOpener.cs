@@ -99,7 +99,7 @@ public sealed class ProjectOpener : MonoBehaviour {
         // project, and nothing happens.
         string path = Platform.ReplacePathes(StartupSettings.DefaultProject);
         if( !string.IsNullOrEmpty(path)) {
-            path = path.ToACanonicalForm();
+            path = aux.ProjectHelper.ToACanonicalForm(path);
             ProjectReference pr = new ProjectReference( path);
             if( Open(pr)) {
                 // Input stays enabled when the open already raised a message box, so the user can
