@@ -53,7 +53,7 @@ namespace input2
             // Registration order is priority order: popups and the context menu see input before
             // blockers, main logic and toolbars, so what they consume never reaches later entries.
             queue.Register(MessageBoxPopup.Instance);
-            queue.Register(SuggesionContextMenu.Instance);
+            queue.Register(ui.SuggesionContextMenu.Instance);
             queue.Register(blockersQueueWrapper);
             queue.Register(mainLogicsQueue);
             queue.Register(ui.common.HotkeysController.Instance);

@@ -36,6 +36,8 @@ namespace ui.text
             set { labelColor = value; }
         }
         public int Caret { get { return caret; } }
+        /// <summary>The culture numbers typed in the field are read and written in (null: the current one).</summary>
+        public IFormatProvider FormatProvider { get; set; }
 
         public string Value
         {
