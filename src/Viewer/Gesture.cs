@@ -17,6 +17,17 @@ public abstract class Gesture : MonoBehaviour
 
     public virtual void TouchesBegan(List<TouchInput.Touch> touches)
     {
+        Follow(touches);
+    }
+
+    /// <summary>The current touches (a recognized gesture follows the fingers it gets, also those begun unrecognized).</summary>
+    public virtual void TouchesMoved(List<TouchInput.Touch> touches)
+    {
+        Follow(touches);
+    }
+
+    private void Follow(List<TouchInput.Touch> touches)
+    {
         foreach (TouchInput.Touch touch in touches)
         {
             int index = activeTouches.FindIndex(t => t.fingerId == touch.fingerId);
@@ -24,16 +35,6 @@ public abstract class Gesture : MonoBehaviour
                 activeTouches[index] = touch;
             else
                 activeTouches.Add(touch);
-        }
-    }
-
-    public virtual void TouchesMoved(List<TouchInput.Touch> touches)
-    {
-        foreach (TouchInput.Touch touch in touches)
-        {
-            int index = activeTouches.FindIndex(t => t.fingerId == touch.fingerId);
-            if (index >= 0)
-                activeTouches[index] = touch;
         }
     }
 

@@ -29,7 +29,10 @@ public class ZoomSheetsHandler : Gesture
     {
         base.TouchesMoved(touches);
         if (activeTouches.Count != 2)
+        {
+            lastDistance = -1f;
             return;
+        }
         float distance = Distance();
         if (lastDistance >= 0f && OnZoom != null)
         {
