@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using application.logic;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace ViewerHost
+{
+    /// <summary>
+    /// Starts the Viewer as its Unity scene would: the scene's objects with Platform and Initializer
+    /// are created inactive, then activated (Awake and OnEnable of each, in order), and the engine
+    /// plays frames (Start of every behaviour before the first Update, then Update, Invokes,
+    /// coroutines, LateUpdate). FeaturesController reaches its first screen (INITIALIZATiON, set by
+    /// Platform's Awake); then the example does what the user's clicks would: it goes forward to the
+    /// gallery, the settings and a message box, back through the history, into a loaded project's
+    /// scene (ProjectOpener.AfterLoad rebuilds the history) and back to the gallery and the start.
+    /// Exit code 0 when every screen came in the expected order, 1 otherwise.
+    /// </summary>
+    static class Program
+    {
+        static readonly List<ScreensEnum> visited = new List<ScreensEnum>();
+
+        static int Main(string[] args)
+        {
+            // The engine's console shows errors only; the screens are printed below.
+            Debug.ConsoleLevel = args.Length > 0 && args[0] == "--log" ? LogType.Log : LogType.Error;
+
+            // The scene's objects (in Unity, the scene file holds them). Inactive, so nothing wakes
+            // before the scene is complete.
+            GameObject logic = Inactive("Logic");
+            FeaturesController features = logic.AddComponent<FeaturesController>();
+            GameObject app = Inactive("Application");
+            Platform platform = app.AddComponent<Platform>();
+            Initializer initializer = app.AddComponent<Initializer>();
+            GameObject sheetsTouch = Inactive("SheetsTouch");
+            ZoomSheetsHandler zoom = sheetsTouch.AddComponent<ZoomSheetsHandler>();
+            // The scene's reference from the Initializer to the pinch gesture.
+            Wire(initializer, "_zoomGesture", zoom);
+
+            features.CurrentStateChanged += (from, to) =>
+            {
+                visited.Add(to);
+                Console.WriteLine("screen: {0} -> {1}", from, to);
+            };
+
+            // Loading the scene: each object wakes (Awake, OnEnable of its components).
+            foreach (GameObject go in new[] { logic, app, sheetsTouch })
+            {
+                go.SetActive(true);
+                Console.WriteLine("awake: {0}", go.name);
+            }
+            Console.WriteLine("first screen: {0}", features.CurrentState);
+
+            // A few frames: Start of Platform (its Run coroutine) and Initializer (the logic singletons).
+            for (int frame = 1; frame <= 3; frame++)
+            {
+                EngineLoop.Frame();
+                Console.WriteLine("frame {0}: screen {1}, platform initialized: {2}", frame, features.CurrentState, platform.Initialized);
+            }
+
+            // Forward, as the user opens the gallery, the settings, and a message comes up.
+            Forward(features, ScreensEnum.PROJECTS_GALLERY_SCREEN);
+            Forward(features, ScreensEnum.SETTINGS_SCREEN);
+            Forward(features, ScreensEnum.MEASSAGE_BOX);
+            // Back through the history (a message box keeps the screen under it).
+            Back(features);
+            Back(features);
+            Back(features);
+
+            // A project loaded in 3D: the scene screen comes up, then ProjectOpener.AfterLoad makes
+            // the history initialization, gallery, scene; back goes to the gallery and the start.
+            Forward(features, ScreensEnum.SCENE_SCREEN);
+            aux.Singleton<ProjectOpener>.Instance.FireAfterLoad();
+            Back(features);
+            Back(features);
+            EngineLoop.Frame();
+
+            var expected = new[]
+            {
+                ScreensEnum.INITIALIZATiON,
+                ScreensEnum.PROJECTS_GALLERY_SCREEN, ScreensEnum.SETTINGS_SCREEN, ScreensEnum.MEASSAGE_BOX,
+                ScreensEnum.SETTINGS_SCREEN, ScreensEnum.PROJECTS_GALLERY_SCREEN, ScreensEnum.INITIALIZATiON,
+                ScreensEnum.SCENE_SCREEN, ScreensEnum.PROJECTS_GALLERY_SCREEN, ScreensEnum.INITIALIZATiON,
+            };
+            bool asExpected = visited.Count == expected.Length;
+            for (int i = 0; asExpected && i < expected.Length; i++)
+                asExpected = visited[i] == expected[i];
+            Console.WriteLine(asExpected ? "screens as expected" : "screens NOT as expected: " + string.Join(", ", visited));
+
+            // The player quits: every object is destroyed (OnDisable, OnDestroy).
+            EngineLoop.Reset();
+            return asExpected ? 0 : 1;
+        }
+
+        static GameObject Inactive(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>Sets a [SerializeField] reference, as the engine does when it loads the scene.</summary>
+        static void Wire(Object component, string field, Object value)
+        {
+            FieldInfo info = component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            info.SetValue(component, value);
+        }
+
+        static void Forward(FeaturesController features, ScreensEnum to)
+        {
+            bool changed = features.ChangeCurrentState(to);
+            Console.WriteLine("forward to {0}: {1}", to, changed ? "ok" : "refused");
+        }
+
+        static void Back(FeaturesController features)
+        {
+            ScreensEnum from = features.CurrentState;
+            bool more = features.RevertState();
+            Console.WriteLine("back from {0} to {1}{2}", from, features.CurrentState, more ? "" : " (history used up)");
+        }
+    }
+}
