@@ -16,6 +16,7 @@ using ui5.authorization.login;
 using services;
 using amazon.lib;
 using @async;
+using TeamUser = ralveto.Project.TeamUser;
 
 namespace ui5
 {
