@@ -9,7 +9,7 @@ namespace UnityEngine.EventSystems
     /// The viewer's uGUI helpers: visibility on screen, focus and hover of the UI (which keeps navigation
     /// and hotkeys off the 3D view), shift-range toggling of lists, scroll offsets and names in the hierarchy.
     /// </summary>
-    public static class UIHelper
+    public static partial class UIHelper
     {
         /// <summary>An element that may or may not be present in the current data.</summary>
         public interface IExist

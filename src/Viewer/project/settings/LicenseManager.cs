@@ -65,7 +65,7 @@ namespace project.settings
 		}
 
 		/// <summary>Descriptors of known ids are kept (with their edited names) and get the new header.</summary>
-		private void UpdateRights()
+		public void UpdateRights()
 		{
 			if (disposed || LicenseId == 0)
 				return;

@@ -103,6 +103,13 @@ namespace project.settings
 			});
 		}
 
+		/// <summary>Reloads the licence's right levels.</summary>
+		public void requestUpdateRights()
+		{
+			if (!disposed)
+				licenseManager.UpdateRights();
+		}
+
 		/// <summary>Reloads the team and the licence's users and rights.</summary>
 		public void requestUpdateUsersAndRights()
 		{

@@ -61,6 +61,9 @@ namespace ui.common
         /// <summary>An animation reached its end; the argument is OriginalState there.</summary>
         public event Action<bool> AnimationFinished;
 
+        /// <summary>OriginalState changed (raised as its animation starts); the argument is the new value.</summary>
+        public event Action<bool> OriginalStateChanged;
+
         public bool OriginalState
         {
             get { return _originalState; }
@@ -70,6 +73,8 @@ namespace ui.common
                     return;
                 _originalState = value;
                 Animate();
+                if (OriginalStateChanged != null)
+                    OriginalStateChanged(value);
             }
         }
 
