@@ -23,6 +23,7 @@ using vim;
 using Application = UnityEngine.Application;
 using Object = UnityEngine.Object;
 using Screen = ui.common.Screen;
+using Element = ui.common.Element;
 
 #endregion
 
