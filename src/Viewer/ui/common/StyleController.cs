@@ -138,6 +138,12 @@ namespace ui.common
             SetColor(set.text, set.background);
         }
 
+        /// <summary>The visible element took new colours (label, background).</summary>
+        public event Action<Color, Color> ColorsChanged;
+
+        /// <summary>The visible element took a new font (font, size).</summary>
+        public event Action<Font, int> FontChanged;
+
         protected virtual void SetColor(Color labelColor, Color backgroundColor)
         {
             var element = VisibleElement;
@@ -145,6 +151,8 @@ namespace ui.common
                 return;
             element.backgroundColor = backgroundColor;
             element.labelColor = labelColor;
+            if (ColorsChanged != null)
+                ColorsChanged(labelColor, backgroundColor);
         }
 
         protected void SetTexture(Texture2D texture)
@@ -161,6 +169,8 @@ namespace ui.common
                 return;
             element.style.font = font;
             element.style.fontSize = size;
+            if (FontChanged != null)
+                FontChanged(font, size);
         }
 
         protected void SetTitle(string title)

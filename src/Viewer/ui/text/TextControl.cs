@@ -26,6 +26,12 @@ namespace ui.text
         public new event Action<TextControl> focusCallback;
         public new event Action<TextControl> unFocusCallback;
         public event Func<string, string, bool> ShouldChangeValue;
+        /// <summary>A key went down while the field had the focus (before the field handles it).</summary>
+        public event Action<EventWrapper> keyPressedCallback;
+
+        /// <summary>While set the text cannot be typed over (the caret still moves).</summary>
+        [NonSerialized]
+        public bool readOnly;
 
         public bool Focused { get; private set; }
 
@@ -97,6 +103,8 @@ namespace ui.text
         {
             if (!Focused)
                 return base.ProcessKeyDown(currentEvent);
+            if (keyPressedCallback != null)
+                keyPressedCallback(currentEvent);
             switch (currentEvent.KeyCode)
             {
                 case KeyCode.Backspace:
@@ -135,6 +143,8 @@ namespace ui.text
 
         private void Edit(string next, int nextCaret)
         {
+            if (readOnly)
+                return;
             if (ShouldChangeValue != null)
                 foreach (Func<string, string, bool> check in ShouldChangeValue.GetInvocationList())
                     if (!check(value, next))
