@@ -48,20 +48,20 @@ namespace ui.common
 
         protected override bool ProcessClick(EventWrapper currentEvent)
         {
-            if (!Passive && !Blocked)
+            if (Active)
                 IsUnfolded = !IsUnfolded;
             return base.ProcessClick(currentEvent);
         }
 
         private void Update()
         {
-            if (!isUnfolded || Passive || Blocked)
+            if (!isUnfolded || !Active)
             {
                 StopDrag();
                 return;
             }
             var rect = getAbsoluteRect();
-            var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+            var mouse = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             if (Input.GetMouseButtonDown(0) && rect.Contains(mouse))
                 dragging = true;
             if (!dragging)
