@@ -82,7 +82,7 @@ namespace ui5
                     IsInteractable = true;
                 };
 
-            ProgressScreen.Information = context.Details ?? String.Empty;
+            ProgressScreen.Information = context.Information ?? String.Empty;
             using (new ActionDisposer(clean))
             {
                 Screen.IsBackgroundTaskInProgress = true;
@@ -91,7 +91,7 @@ namespace ui5
                 // screen always gets one update.
                 do
                 {
-                    ProgressScreen.Information = context.Details;
+                    ProgressScreen.Information = context.Information;
                     yield return context.Progress;
                 } while (!context.IsCompleted);
 

@@ -208,6 +208,17 @@ public class FilteredScroll<B, M, V> : MonoBehaviour
         filter.ConnectRequest(request);
     }
 
+    /// <summary>The list lays out and takes input only while active (its screen is shown).</summary>
+    public bool IsActive
+    {
+        get { return listBuilder != null && listBuilder.IsActive; }
+        set
+        {
+            if (listBuilder != null)
+                listBuilder.IsActive = value;
+        }
+    }
+
     /// <summary>Hands the models to the list builder and starts it; the requests filter from here on.</summary>
     public virtual void Init()
     {

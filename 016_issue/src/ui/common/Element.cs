@@ -8,7 +8,7 @@ using UnityEngine;
 namespace ui.common
 {
     [ExecuteInEditMode]
-    public class Element : Area
+    public partial class Element : Area
     {
         public event System.Action<string> TitleChanged;
         [SerializeField]

@@ -24,6 +24,7 @@ using Application = UnityEngine.Application;
 using Object = UnityEngine.Object;
 using Screen = ui.common.Screen;
 using Element = ui.common.Element;
+using IMarkupsPack = markup.IMarkupsPack;
 
 #endregion
 
