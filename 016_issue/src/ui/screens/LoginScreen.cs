@@ -434,12 +434,12 @@ namespace ui.screens
                     
                     // A pending user on an enterprise host is taken straight to the profile
                     // screen.
-                    if (HostApp.IsEnterprise && UserInfo.CurrentUser.pending)
+                    if (HostApp.IsEnterprise && vim.UserInfo.CurrentUser.pending)
                         Singleton<ProfileScreen>.Instance.Minimized = false;
                     
                     if (loginSaver != null)
                     {
-                        loginSaver.SaveLastUser(slogin, UserInfo.CurrentUserEMail);
+                        loginSaver.SaveLastUser(slogin, vim.UserInfo.CurrentUserEMail);
                         PlayerPrefs.Save();
                     }
                 }
@@ -449,7 +449,7 @@ namespace ui.screens
                     
                     if (process.Result.res == amazon.lib.Result.UrlError || process.Result.res == amazon.lib.Result.BadHostName)
                     {
-                        error = config.StartupSettings.ServerMode == ServerModeEnum.Cloud ? UserText.EvvirelServerIsDown : string.Format(UserText.WrongCloudServer, Singleton<SettingsService>.Instance.CurrentSettings.ServerUrl);
+                        error = config.StartupSettings.ServerMode == settings.ServerModeEnum.Cloud ? UserText.EvvirelServerIsDown : string.Format(UserText.WrongCloudServer, Singleton<SettingsService>.Instance.CurrentSettings.ServerUrl);
                         if (amazon.lib.Web.ProxySettings.IsOn)
                             error += " \n\n" + UserText.proxyError;
                     }
