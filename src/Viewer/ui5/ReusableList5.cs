@@ -208,15 +208,11 @@ public class FilteredScroll<B, M, V> : MonoBehaviour
         filter.ConnectRequest(request);
     }
 
-    /// <summary>The list lays out and takes input only while active (its screen is shown).</summary>
+    /// <summary>Whether the list lays its rows out (a hidden list keeps its rows until shown again).</summary>
     public bool IsActive
     {
         get { return listBuilder != null && listBuilder.IsActive; }
-        set
-        {
-            if (listBuilder != null)
-                listBuilder.IsActive = value;
-        }
+        set { if (listBuilder != null) listBuilder.IsActive = value; }
     }
 
     /// <summary>Hands the models to the list builder and starts it; the requests filter from here on.</summary>
