@@ -45,6 +45,12 @@ public class FilterImpl<T>
         FireChanged();
     }
 
+    /// <summary>Some request is active (the list is searched or filtered).</summary>
+    public bool IsActive
+    {
+        get { return requests.Any(r => r.IsActive); }
+    }
+
     public bool PassFilter(T item)
     {
         foreach (var r in requests)

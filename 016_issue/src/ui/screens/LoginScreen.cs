@@ -449,7 +449,7 @@ namespace ui.screens
                     
                     if (process.Result.res == amazon.lib.Result.UrlError || process.Result.res == amazon.lib.Result.BadHostName)
                     {
-                        error = config.StartupSettings.ServerMode == settings.ServerModeEnum.Cloud ? UserText.EvvirelServerIsDown : string.Format(UserText.WrongCloudServer, Singleton<SettingsService>.Instance.CurrentSettings.ServerUrl);
+                        error = config.StartupSettings.ServerMode == settings.ServerModeEnum.Production ? UserText.EvvirelServerIsDown : string.Format(UserText.WrongCloudServer, Singleton<SettingsService>.Instance.CurrentSettings.ServerUrl);
                         if (amazon.lib.Web.ProxySettings.IsOn)
                             error += " \n\n" + UserText.proxyError;
                     }

@@ -10,6 +10,7 @@ using UnityEngine;
 using aux;
 using settings;
 using ui.common;
+using LevelDef = vim.LevelDef;
 
 namespace ui.controlls.minimap
 {
