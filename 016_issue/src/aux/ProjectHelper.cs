@@ -658,7 +658,7 @@ namespace aux
         /// <summary>
         /// Multi-line dump of a project item for log output.
         /// </summary>
-        public static string ToString2(this RevisionControl.ProjectItem project)
+        public static string ToString2(this amazon.lib.RevisionControl.ProjectItem project)
         {
             if(project == null) { return "null"; }
             return string.Format("project Id: {0}\n Title: {1}\n FilePath: {2}\n IsCloud: {3}\n HasCache: {4}\n SmallPreviewLink: {5}",

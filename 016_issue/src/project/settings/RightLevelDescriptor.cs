@@ -76,12 +76,12 @@ namespace project.settings {
             name = Name;
         }
 
-        public RightLevelDescriptor(RevisionControl.EdAccessRoleHeader ed) {
+        public RightLevelDescriptor(amazon.lib.RevisionControl.EdAccessRoleHeader ed) {
             this.ed = ed;
             name = ed.Name;
         }
 
-        public RevisionControl.EdAccessRoleHeader ed { get; private set; }
+        public amazon.lib.RevisionControl.EdAccessRoleHeader ed { get; private set; }
         public bool IsChanged
         {
             get
@@ -95,7 +95,7 @@ namespace project.settings {
         /// Replaces the header but keeps the edited name, so IsChanged is then measured against the
         /// new header's name.
         /// </summary>
-        public void set(RevisionControl.EdAccessRoleHeader ed) {
+        public void set(amazon.lib.RevisionControl.EdAccessRoleHeader ed) {
             this.ed = ed;
         }
     }

@@ -9,7 +9,7 @@ namespace settings.transfer
     /// Toggle for one option type, adding warning and blocked buttons and swapping views by
     /// interactability.
     /// </summary>
-    public class OptionPicker : TextButtonToggle5
+    public partial class OptionPicker : TextButtonToggle5
     {
         [Header("Warning display")]
         [SerializeField] private Button blockedBtn = null;

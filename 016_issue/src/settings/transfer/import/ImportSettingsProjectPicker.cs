@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
+using aux;
 using loader;
 using ui5.dropdown;
 using UnityEngine;
