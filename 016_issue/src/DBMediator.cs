@@ -3,6 +3,7 @@ using System.Linq;
 using static SceneBuilder2;
 using ui5;
 using vim;
+using aux;
 
 public sealed class DBMediator
 {

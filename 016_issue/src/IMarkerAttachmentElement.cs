@@ -1,5 +1,6 @@
 using UnityEngine;
 using static vim.Marker;
+using Marker = vim.Marker;
 
 /// <summary>
 /// One attachment shown under a marker's chat.

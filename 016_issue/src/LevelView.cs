@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using aux;
 using vim;
+using ui5;
 
 public sealed class LevelView : ListNodeView
 {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using aux;
+using ui5;
 
 public sealed class LevelViewBuilder : NodeViewBuilder
 {

@@ -1,4 +1,5 @@
 using UnityEngine;
+using ui.controlls.minimap;
 
 public class MinimapRenderer : MonoBehaviour
 {

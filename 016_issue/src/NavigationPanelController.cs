@@ -4,6 +4,7 @@ using aux;
 using input2;
 using iGUI;
 using UnityEngine;
+using Lib.Src.InputActionsBasedInput;
 
 [Serializable]
 internal sealed class NavigationPanelController : IConsumer

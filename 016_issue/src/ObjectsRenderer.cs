@@ -122,7 +122,7 @@ public class ObjectsRenderer : MonoBehaviour
         // Cancels only while a scene is open, and not while screenshot settings are being changed.
         if (SceneBuilder.Instance != null && (SceneBuilder.Instance.IsOpened) && !SceneBuilder.Instance.InScreenShotSetting)
         {
-            model.DisableScreenshot.Call();
+            DisableScreenshot.Call();
         }
     }
 

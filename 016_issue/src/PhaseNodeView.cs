@@ -1,4 +1,5 @@
 using UnityEngine;
+using ui5;
 
 public sealed class PhaseNodeView : ListNodeView
 {

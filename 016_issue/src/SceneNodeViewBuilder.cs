@@ -1,6 +1,7 @@
 using vim;
 using scene;
 using UnityEngine;
+using ui5;
 
 public sealed class SceneNodeViewBuilder : NodeViewBuilder
 {

@@ -8,6 +8,7 @@ using System.Threading;
 using UnityEngine;
 using vim;
 using aux;
+using FolderStorage = ralveto.FolderStorage;
 
 namespace scene
 {

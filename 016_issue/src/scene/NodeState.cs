@@ -8,7 +8,7 @@ namespace scene
 /// Identifies a tree node by its scene, level, category, family and object indices, where -1 means
 /// unset.
 /// </summary>
-public struct NodeId
+public partial struct NodeId
 {
 	public TreeTypeEnum TreeType { get; private set; }
 	public int SceneId { get; private set; }
