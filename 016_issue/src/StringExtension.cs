@@ -63,7 +63,7 @@ public static class StringExtension {
         return m.Index + m.Length;
     }
 
-    public static int FindCurrentWordEnd(string text, int caretPosition)
+    public static int FindCurrentWordEnd(this string text, int caretPosition)
     {
         if (text == null)
             return 0;
