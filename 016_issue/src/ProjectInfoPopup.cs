@@ -254,7 +254,7 @@ public sealed class ProjectInfoPopup : ui.common.Screen, IToggleConsumer {
 
             IsGettingSizeProcessActive = true;
 
-            Utils.RequestProjectCacheSize(_adapter.item.Reference, getDataSizeCallback);
+            ralveto.Utils.RequestProjectCacheSize(_adapter.item.Reference, getDataSizeCallback);
         }
 
         // An offline cloud project with no clearable cache has nothing to show, so the popup stays
