@@ -47,7 +47,7 @@ public class iGUIToggleButtonController : MonoBehaviour
 
     public bool Passive
     {
-        get { return area.Passive; }
+        get { return !area.Interactable; }
         set { area.Passive = value; }
     }
 
