@@ -1,5 +1,6 @@
 using amazon.lib;
 using ui5;
+using MarkerWebAPI = amazon.lib.MarkerWebAPI;
 
 public sealed class RFIManagerMediator : IUnique<ulong>, INamed
 {
