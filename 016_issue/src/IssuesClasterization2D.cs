@@ -11,7 +11,7 @@ public class IssuesClasterization2D
     private const int fireResultsEveryMilliseconds = 450;
 
 
-    public void Run(int proccessId, List<IssueSheetCache.MarkerCreateData> issues, float clusterPixelRadius, Vector2 imgSize, bool delayResults)
+    public void Run(int proccessId, List<IssueSheetCache.MarkerCreateData> issues, float clusterPixelRadius, Vector2 imgSize, bool delayResults = false)
     {
         this.lastIssues = issues;
         this.lastclusterPixelRadius = clusterPixelRadius;

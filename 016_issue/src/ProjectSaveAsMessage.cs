@@ -104,7 +104,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 	void IConsumer.Fill(Input2Log log)
 	{
 		log.Add("Save Project As");
-		TriggerData.Fill(log, triggers, saveNotConsumed: true);
+		TriggerData.Fill(log, triggers, true);
 	}
 
 	private void InitHotkeys()
@@ -154,7 +154,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 	{
 	}
 
-	public void Show(string str, System.Action<string> onFinish, System.Action onCancel)
+	public void Show(string str, System.Action<string> onFinish, System.Action onCancel = null)
 	{
 		this.onFinish = onFinish;
 		this.onCancel = onCancel;

@@ -81,6 +81,6 @@ public sealed class SimpleWaitingWindowLogic : IToggleConsumer, IConsumer
 	public void Fill(Input2Log log)
 	{
 		log.Add("SimpleWaitingWindow");
-		TriggerData.Fill(log, triggers, include_empty: true);
+		TriggerData.Fill(log, triggers, true);
 	}
 }

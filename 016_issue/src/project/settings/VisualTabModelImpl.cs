@@ -106,7 +106,7 @@ namespace project.settings
                     _waterMarkPath = null;
                 }
 
-                if (jset.TryGetValue("appliedGridAndLayersSceneId", out var sappliedGridAndLayersSceneId))
+                if (jset.TryGetValue("appliedGridAndLayersSceneId", out string sappliedGridAndLayersSceneId))
                 {
                     // TryParse writes zero on failure, so the id is reset to the "all" value
                     // explicitly.
@@ -120,7 +120,7 @@ namespace project.settings
             {
                 lmSet.TryGetValue("bSketchMode", out _isSketchModeActive);
 
-                if (lmSet.TryGetValue("SketchColor", out var sskcol))
+                if (lmSet.TryGetValue("SketchColor", out string sskcol))
                 {
                     sskcol = sskcol.Trim();
                     // Throws on an empty string after trimming; the exception is not caught here.
@@ -133,7 +133,7 @@ namespace project.settings
                 }
 
                 if (lmSet.TryGetValue("bSketchThickLine", out bool bSketchThickLine))
-                    _linwWidth = bSketchThickLine ? LineWidthEnum.Thick : LineWidthEnum.Thin;
+                    _linwWidth = bSketchThickLine ? LineWidthEnum.Thick : LineWidthEnum.Thing;
 
                 lmSet.TryGetValue("bRetainBackground", out _doesRetainBackground);
                 lmSet.TryGetValue("isRealtimeShadows", out _areShadowsActive);
