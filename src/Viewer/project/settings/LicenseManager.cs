@@ -1,161 +1,202 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using amazon.lib;
 using ralveto;
 using threading;
-using static amazon.lib.RevisionControl;
 using static ralveto.Project;
+using EdAccessRole = amazon.lib.RevisionControl.EdAccessRole;
+using EdAccessRoleHeader = amazon.lib.RevisionControl.EdAccessRoleHeader;
 
 namespace project.settings
 {
-	/// <summary>
-	/// The right levels and users of the loaded project's licence. Update reloads both; OnWasChanged
-	/// follows each answer. Level edits go to the server and reload the levels when they answer.
-	/// </summary>
-	public sealed class LicenseManager : ILicenseManager, IDisposable
-	{
-		private readonly Project project;
-		private readonly ProjectReference reference;
-		private Dictionary<int, IRightLevelDescriptor> rightsMap;
-		private List<TeamUser> users;
-		private Dictionary<string, TeamUser> usersMap;
-		private bool disposed;
+    /// <summary>
+    /// The right levels (access roles) and the users of the licence a cloud project belongs to, as
+    /// the server lists them. A level renamed locally is a pending change, sent by ApplyChanges.
+    /// </summary>
+    public class LicenseManager : ILicenseManager
+    {
+        readonly ProjectReference reference;
+        readonly int licenseId;
+        readonly Dictionary<int, IRightLevelDescriptor> rightsMap = new Dictionary<int, IRightLevelDescriptor>();
 
-		public LicenseManager(Project project)
-		{
-			this.project = project;
-			reference = project.GetProjectReference();
-		}
+        public LicenseManager(ProjectReference reference, int licenseId)
+        {
+            this.reference = reference;
+            this.licenseId = licenseId;
+            Users = new List<TeamUser>();
+            UsersMap = new Dictionary<string, TeamUser>();
+            AssignableRights = new List<IRightLevelDescriptor>();
+        }
 
-		private int LicenseId
-		{
-			get { return project.Params == null ? 0 : project.Params.license_id; }
-		}
+        public IDictionary<int, IRightLevelDescriptor> RightsMap
+        {
+            get { return rightsMap; }
+        }
 
-		public IDictionary<int, IRightLevelDescriptor> RightsMap { get { return rightsMap; } }
+        public List<IRightLevelDescriptor> AssignableRights { get; private set; }
+        public List<TeamUser> Users { get; private set; }
+        public Dictionary<string, TeamUser> UsersMap { get; private set; }
 
-		public List<IRightLevelDescriptor> AssignableRights
-		{
-			get { return rightsMap == null ? null : rightsMap.Values.Where(r => r.IsAssignable).ToList(); }
-		}
+        public event Action OnWasChanged;
 
-		public List<TeamUser> Users { get { return users; } }
+        void FireWasChanged()
+        {
+            OnWasChanged?.Invoke();
+        }
 
-		public Dictionary<string, TeamUser> UsersMap { get { return usersMap; } }
+        /// <summary>Asks the server for the licence's levels; the answer replaces them.</summary>
+        public void RequestRights()
+        {
+            amazon.lib.RevisionControl.Request_LicenseRoleList(licenseId, (res, id, headers) =>
+            {
+                if (!res.IsOk || headers == null)
+                {
+                    return;
+                }
+                foreach (var descriptor in rightsMap.Values)
+                {
+                    descriptor.OnWasChanged -= FireWasChanged;
+                }
+                rightsMap.Clear();
+                foreach (var header in headers)
+                {
+                    var descriptor = new RightLevelDescriptor(header);
+                    descriptor.OnWasChanged += FireWasChanged;
+                    rightsMap[header.Id] = descriptor;
+                }
+                AssignableRights = rightsMap.Values.Where(x => x.IsAssignable).ToList();
+                FireWasChanged();
+            });
+        }
 
-		public void Update()
-		{
-			UpdateRights();
-			UpdateUsers();
-		}
+        /// <summary>Asks the server for the licence's users; the answer replaces them.</summary>
+        public void RequestUsers()
+        {
+            amazon.lib.RevisionControl.Request_LicenseTeam(reference, (res, r, team) =>
+            {
+                if (res != Result.SUCCESS || team == null)
+                {
+                    return;
+                }
+                Users = team;
+                UsersMap = new Dictionary<string, TeamUser>();
+                foreach (var user in team)
+                {
+                    if (!string.IsNullOrEmpty(user.EMail))
+                    {
+                        UsersMap[user.EMail] = user;
+                    }
+                }
+                FireWasChanged();
+            });
+        }
 
-		private void UpdateUsers()
-		{
-			if (disposed)
-				return;
-			Request_LicenseTeam(reference, (res, projectReference, list) =>
-			{
-				if (disposed || res != Result.Ok || list == null)
-					return;
-				users = list;
-				usersMap = ProjectTeamManager.MapByEMail(list);
-				FireWasChanged();
-			});
-		}
+        /// <summary>The level's permissions; the process's ResultObject is the server's EdAccessRole.</summary>
+        public IAsyncProcess GetRightLevel(IRightLevelDescriptor header)
+        {
+            var process = new AsyncProcessRight();
+            amazon.lib.RevisionControl.Request_LicenseRole(licenseId, new EdAccessRoleHeader(header.Id, header.Name), (res, role) =>
+            {
+                process.setResult(res, role);
+            });
+            return process;
+        }
 
-		/// <summary>Descriptors of known ids are kept (with their edited names) and get the new header.</summary>
-		public void UpdateRights()
-		{
-			if (disposed || LicenseId == 0)
-				return;
-			Request_LicenseRoleList(LicenseId, (res, licenseId, headers) =>
-			{
-				if (disposed || !res.IsOk || headers == null)
-					return;
-				var map = new Dictionary<int, IRightLevelDescriptor>();
-				foreach (var header in headers)
-				{
-					if (!header.IsValid())
-						continue;
-					IRightLevelDescriptor known;
-					if (rightsMap != null && rightsMap.TryGetValue(header.Id, out known) && known is RightLevelDescriptor)
-					{
-						((RightLevelDescriptor)known).set(header);
-						map[header.Id] = known;
-					}
-					else
-						map[header.Id] = new RightLevelDescriptor(header);
-				}
-				rightsMap = map;
-				FireWasChanged();
-			});
-		}
+        /// <summary>Creates a level with the given name and permissions; the lists are asked again after it.</summary>
+        public IAsyncProcess CreateRightLevel(IRightLevel level)
+        {
+            var process = new AsyncProcessRight();
+            var role = new EdAccessRole(new EdAccessRoleHeader(0, level.HeaderModifieredName ?? level.Header.Name));
+            role.set(PermissionsOf(level));
+            amazon.lib.RevisionControl.Request_LicenseRoleCreate(licenseId, role, (res, created) =>
+            {
+                process.setResult(res, created);
+                if (res.IsOk)
+                {
+                    RequestRights();
+                }
+            });
+            return process;
+        }
 
-		/// <summary>Loads a level's permissions; ResultObject is the IRightLevel.</summary>
-		public IAsyncProcess GetRightLevel(IRightLevelDescriptor header)
-		{
-			var process = new RequestProcess();
-			var descriptor = header as RightLevelDescriptor;
-			var ed = descriptor != null && descriptor.ed != null ? descriptor.ed : new EdAccessRoleHeader(header.Id, header.Name);
-			int licenseId = LicenseId;
-			Request_LicenseRole(licenseId, ed, (res, role) =>
-			{
-				process.Finish(res, res.IsOk && role != null ? new RightLevel(licenseId, header, role) : null);
-			});
-			return process;
-		}
+        /// <summary>Removes a level; its users move to the replacement level.</summary>
+        public IAsyncProcess RemoveRightLevel(IRightLevelDescriptor header, IRightLevelDescriptor replacementLevel)
+        {
+            var process = new AsyncProcessRight();
+            amazon.lib.RevisionControl.Request_LicenseRoleDelete(licenseId, header.Id, replacementLevel != null ? replacementLevel.Id : 0, res =>
+            {
+                process.setResult(res);
+                if (res.IsOk)
+                {
+                    RequestRights();
+                    RequestUsers();
+                }
+            });
+            return process;
+        }
 
-		public IAsyncProcess CreateRightLevel(IRightLevel level)
-		{
-			var process = new RequestProcess();
-			var role = RightLevel.ToRole(level);
-			Request_LicenseRoleCreate(LicenseId, role, (res, created) =>
-			{
-				process.Finish(res, created);
-				UpdateRights();
-			});
-			return process;
-		}
+        /// <summary>The permissions of a level: each flag of IRightLevel copied to the field of the same name.</summary>
+        static EdAccessRole.Permissions PermissionsOf(IRightLevel level)
+        {
+            var permissions = new EdAccessRole.Permissions();
+            foreach (var field in typeof(EdAccessRole.Permissions).GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                var property = typeof(IRightLevel).GetProperty(field.Name);
+                if (field.FieldType == typeof(bool) && property != null && property.PropertyType == typeof(bool))
+                {
+                    field.SetValue(permissions, property.GetValue(level, null));
+                }
+            }
+            return permissions;
+        }
 
-		/// <summary>Members of the removed level move to replacementLevel.</summary>
-		public IAsyncProcess RemoveRightLevel(IRightLevelDescriptor header, IRightLevelDescriptor replacementLevel)
-		{
-			var process = new RequestProcess();
-			Request_LicenseRoleDelete(LicenseId, header.Id, replacementLevel == null ? 0 : replacementLevel.Id, res =>
-			{
-				process.Finish(res);
-				UpdateRights();
-				UpdateUsers();
-			});
-			return process;
-		}
+        #region IChangeable
 
-		#region IChangeable: nothing waits to be applied here
+        public bool IsChanged
+        {
+            get { return rightsMap.Values.Any(x => x.IsChanged); }
+        }
 
-		public bool IsChanged { get { return false; } }
+        /// <summary>Sends the renamed levels; the process ends when every answer came (with the first error, if any).</summary>
+        public IAsyncProcess ApplyChanges()
+        {
+            var process = new AsyncProcessRight();
+            var changed = rightsMap.Values.Where(x => x.IsChanged).ToList();
+            if (changed.Count == 0)
+            {
+                return process.setResult(ResultInfo.Ok);
+            }
+            int pending = changed.Count;
+            ResultInfo? firstError = null;
+            foreach (var descriptor in changed)
+            {
+                var role = new EdAccessRole(new EdAccessRoleHeader(descriptor.Id, descriptor.ModifieredName));
+                amazon.lib.RevisionControl.Request_LicenseRoleEdit(licenseId, role, (res, edited) =>
+                {
+                    if (!res.IsOk && !firstError.HasValue)
+                    {
+                        firstError = res;
+                    }
+                    if (--pending == 0)
+                    {
+                        process.setResult(firstError ?? ResultInfo.Ok);
+                        RequestRights();
+                    }
+                });
+            }
+            return process;
+        }
 
-		public event Action OnWasChanged;
+        public void Revert()
+        {
+            foreach (var descriptor in rightsMap.Values)
+            {
+                descriptor.Revert();
+            }
+        }
 
-		public IAsyncProcess ApplyChanges()
-		{
-			return new RequestProcess().Finish(ResultInfo.Ok);
-		}
-
-		public void Revert() { }
-
-		private void FireWasChanged()
-		{
-			if (!disposed && OnWasChanged != null)
-				OnWasChanged();
-		}
-
-		#endregion
-
-		public void Dispose()
-		{
-			disposed = true;
-			OnWasChanged = null;
-		}
-	}
+        #endregion
+    }
 }

@@ -8,221 +8,206 @@ using static ralveto.Project;
 
 namespace project.settings
 {
-	/// <summary>
-	/// The team of the loaded cloud project and the licence's rights (LicenseManager). One manager lives
-	/// per loaded project: Instance makes it on first use and drops it when the project unloads or
-	/// changes. Team edits are sent at once; each answer reloads the team, which raises OnTeamChanged
-	/// (members came or left), OnTeamUserChanged (a member's level changed) and OnWasChanged.
-	/// </summary>
-	public sealed class ProjectTeamManager : IProjectTeamManager
-	{
-		private static ProjectTeamManager instance;
-		private static bool unloadHooked;
+    /// <summary>
+    /// The team of the loaded cloud project and the right levels of its licence, as the server lists
+    /// them, with the team operations (invite, remove, change level, change owner). There is one for
+    /// the loaded project: Instance follows LoadedProject and is null for a local project or none.
+    /// </summary>
+    public class ProjectTeamManager : IProjectTeamManager
+    {
+        static ProjectTeamManager instance;
 
-		private readonly Project project;
-		private readonly ProjectReference reference;
-		private readonly LicenseManager licenseManager;
-		private List<TeamUser> team;
-		private Dictionary<string, TeamUser> teamMap;
-		private bool disposed;
+        /// <summary>The manager of the loaded cloud project (made on first use after a project change).</summary>
+        public static ProjectTeamManager Instance
+        {
+            get
+            {
+                var project = LoadedProject.Instance;
+                if (instance != null && instance.project == project)
+                {
+                    return instance;
+                }
+                if (instance != null)
+                {
+                    instance.Dispose();
+                    instance = null;
+                }
+                if (project != null && !project.IsLocal)
+                {
+                    instance = new ProjectTeamManager(project);
+                    instance.requestUpdateUsersAndRights();
+                }
+                return instance;
+            }
+        }
 
-		public static ProjectTeamManager Instance
-		{
-			get
-			{
-				var project = LoadedProject.Instance;
-				if (instance != null && instance.project != project)
-					Drop();
-				if (project == null || !project.GetProjectReference().IsCloudProject())
-					return null;
-				if (instance == null)
-				{
-					if (!unloadHooked)
-					{
-						LoadedProject.OnProjectDidUnloaded += Drop;
-						unloadHooked = true;
-					}
-					instance = new ProjectTeamManager(project);
-					instance.requestUpdateUsersAndRights();
-				}
-				return instance;
-			}
-		}
+        public static ILicenseManager LicenseManagerInstance
+        {
+            get { return Instance != null ? Instance.LicenseManager : null; }
+        }
 
-		/// <summary>A manager exists for the loaded project (none is made here).</summary>
-		public static bool IsActive
-		{
-			get { return instance != null && !instance.disposed && instance.project == LoadedProject.Instance; }
-		}
+        public static bool IsActive
+        {
+            get { return Instance != null; }
+        }
 
-		public static ILicenseManager LicenseManagerInstance
-		{
-			get { return Instance == null ? null : Instance.LicenseManager; }
-		}
+        readonly Project project;
+        readonly ProjectReference reference;
+        readonly LicenseManager licenseManager;
+        bool disposed;
 
-		private static void Drop()
-		{
-			if (instance != null)
-				instance.Dispose();
-			instance = null;
-		}
+        ProjectTeamManager(Project project)
+        {
+            this.project = project;
+            reference = project.GetProjectReference();
+            licenseManager = new LicenseManager(reference, project.Params != null ? project.Params.license_id : 0);
+            licenseManager.OnWasChanged += FireWasChanged;
+            Team = new List<TeamUser>();
+            TeamMap = new Dictionary<string, TeamUser>();
+        }
 
-		private ProjectTeamManager(Project project)
-		{
-			this.project = project;
-			reference = project.GetProjectReference();
-			licenseManager = new LicenseManager(project);
-			licenseManager.OnWasChanged += FireWasChanged;
-		}
+        public ILicenseManager LicenseManager
+        {
+            get { return licenseManager; }
+        }
 
-		public ILicenseManager LicenseManager { get { return licenseManager; } }
+        public TeamUser Owner
+        {
+            get { return Team.FirstOrDefault(u => u.IsOwner); }
+        }
 
-		public TeamUser Owner
-		{
-			get { return team == null ? null : team.Find(u => u.IsOwner); }
-		}
+        public List<TeamUser> Team { get; private set; }
+        public Dictionary<string, TeamUser> TeamMap { get; private set; }
 
-		public List<TeamUser> Team { get { return team; } }
+        public Action<TeamUser> OnTeamUserChanged { get; set; }
+        public Action OnTeamChanged { get; set; }
 
-		public Dictionary<string, TeamUser> TeamMap { get { return teamMap; } }
+        /// <summary>Asks the server for the team; the answer replaces it and raises OnTeamChanged.</summary>
+        public void requestUpdateUsers()
+        {
+            amazon.lib.RevisionControl.Request_ProjectTeam(reference, (res, r, team) =>
+            {
+                if (disposed || res != Result.SUCCESS || team == null)
+                {
+                    return;
+                }
+                Team = team;
+                TeamMap = new Dictionary<string, TeamUser>();
+                foreach (var user in team)
+                {
+                    if (!string.IsNullOrEmpty(user.EMail))
+                    {
+                        TeamMap[user.EMail] = user;
+                    }
+                }
+                OnTeamChanged?.Invoke();
+            });
+        }
 
-		public Action<TeamUser> OnTeamUserChanged { get; set; }
-		public Action OnTeamChanged { get; set; }
+        /// <summary>The licence's levels (after a level was changed on the server).</summary>
+        public void requestUpdateRights()
+        {
+            licenseManager.RequestRights();
+        }
 
-		#region Requests
+        /// <summary>The team, and the licence's users and levels.</summary>
+        public void requestUpdateUsersAndRights()
+        {
+            requestUpdateUsers();
+            licenseManager.RequestUsers();
+            licenseManager.RequestRights();
+        }
 
-		public void requestUpdateUsers()
-		{
-			if (disposed)
-				return;
-			amazon.lib.RevisionControl.Request_ProjectTeam(reference, (res, projectReference, users) =>
-			{
-				if (disposed || res != Result.Ok || users == null)
-					return;
-				SetTeam(users);
-			});
-		}
+        public IAsyncProcess Invite(IList<string> invitees, IRightLevelDescriptor level)
+        {
+            var process = new AsyncProcessRight();
+            amazon.lib.RevisionControl.Request_ProjectTeamRoleInvite(reference, invitees, level.Id, (res, result) =>
+            {
+                process.setResult(res, result);
+                if (res.IsOk)
+                {
+                    requestUpdateUsers();
+                }
+            });
+            return process;
+        }
 
-		/// <summary>Reloads the licence's right levels.</summary>
-		public void requestUpdateRights()
-		{
-			if (!disposed)
-				licenseManager.UpdateRights();
-		}
+        public IAsyncProcess RemoveInvitee(TeamUser invitee)
+        {
+            var process = new AsyncProcessRight();
+            amazon.lib.RevisionControl.Request_ProjectTeamRoleDelete(reference, invitee.MemberId.ToString(), res =>
+            {
+                process.setResult(res);
+                if (res.IsOk)
+                {
+                    requestUpdateUsers();
+                }
+            });
+            return process;
+        }
 
-		/// <summary>Reloads the team and the licence's users and rights.</summary>
-		public void requestUpdateUsersAndRights()
-		{
-			requestUpdateUsers();
-			licenseManager.Update();
-		}
+        public IAsyncProcess Change(TeamUser user, IRightLevelDescriptor level)
+        {
+            var process = new AsyncProcessRight();
+            amazon.lib.RevisionControl.Request_ProjectTeamRoleEdit(reference, user.MemberId.ToString(), level.Id, res =>
+            {
+                process.setResult(res);
+                if (res.IsOk)
+                {
+                    OnTeamUserChanged?.Invoke(user);
+                    requestUpdateUsers();
+                }
+            });
+            return process;
+        }
 
-		public IAsyncProcess Invite(IList<string> invitees, IRightLevelDescriptor level)
-		{
-			var process = new RequestProcess();
-			amazon.lib.RevisionControl.Request_ProjectTeamRoleInvite(reference, invitees, level.Id, (res, result) =>
-			{
-				process.Finish(res, result);
-				requestUpdateUsersAndRights();
-			});
-			return process;
-		}
+        /// <summary>Makes user the owner; the former owner gets level.</summary>
+        public IAsyncProcess ChangeOwner(TeamUser user, IRightLevelDescriptor level)
+        {
+            var process = new AsyncProcessRight();
+            amazon.lib.RevisionControl.Request_ProjectChangeOwner(reference, user.MemberId.ToString(), level != null ? level.Id : 0, res =>
+            {
+                process.setResult(res);
+                if (res.IsOk)
+                {
+                    requestUpdateUsersAndRights();
+                }
+            });
+            return process;
+        }
 
-		public IAsyncProcess RemoveInvitee(TeamUser invitee)
-		{
-			var process = new RequestProcess();
-			amazon.lib.RevisionControl.Request_ProjectTeamRoleDelete(reference, invitee.MemberId.ToString(), res =>
-			{
-				process.Finish(res);
-				requestUpdateUsers();
-			});
-			return process;
-		}
+        #region IChangeable
 
-		public IAsyncProcess Change(TeamUser user, IRightLevelDescriptor level)
-		{
-			var process = new RequestProcess();
-			amazon.lib.RevisionControl.Request_ProjectTeamRoleEdit(reference, user.MemberId.ToString(), level.Id, res =>
-			{
-				process.Finish(res);
-				requestUpdateUsers();
-			});
-			return process;
-		}
+        public event Action OnWasChanged;
 
-		/// <summary>The former owner keeps the team with the given level.</summary>
-		public IAsyncProcess ChangeOwner(TeamUser user, IRightLevelDescriptor level)
-		{
-			var process = new RequestProcess();
-			amazon.lib.RevisionControl.Request_ProjectChangeOwner(reference, user.MemberId.ToString(), level == null ? 0 : level.Id, res =>
-			{
-				process.Finish(res);
-				requestUpdateUsersAndRights();
-			});
-			return process;
-		}
+        void FireWasChanged()
+        {
+            OnWasChanged?.Invoke();
+        }
 
-		#endregion
+        public bool IsChanged
+        {
+            get { return licenseManager.IsChanged; }
+        }
 
-		/// <summary>
-		/// Members are matched by e-mail: a new or missing one changes the team, a kept one whose level
-		/// changed is reported alone.
-		/// </summary>
-		private void SetTeam(List<TeamUser> users)
-		{
-			var previous = teamMap;
-			team = users;
-			teamMap = MapByEMail(users);
+        public IAsyncProcess ApplyChanges()
+        {
+            return licenseManager.ApplyChanges();
+        }
 
-			bool teamChanged = previous == null || previous.Count != teamMap.Count || teamMap.Keys.Any(k => !previous.ContainsKey(k));
-			var changedUsers = previous == null ? new List<TeamUser>()
-				: users.FindAll(u => u.EMail != null && previous.ContainsKey(u.EMail) && previous[u.EMail].AccessRoleId != u.AccessRoleId);
+        public void Revert()
+        {
+            licenseManager.Revert();
+        }
 
-			if (teamChanged && OnTeamChanged != null)
-				OnTeamChanged();
-			if (OnTeamUserChanged != null)
-				foreach (var user in changedUsers)
-					OnTeamUserChanged(user);
-			FireWasChanged();
-		}
+        #endregion
 
-		internal static Dictionary<string, TeamUser> MapByEMail(List<TeamUser> users)
-		{
-			var map = new Dictionary<string, TeamUser>(StringComparer.OrdinalIgnoreCase);
-			foreach (var user in users)
-				if (!string.IsNullOrEmpty(user.EMail))
-					map[user.EMail] = user;
-			return map;
-		}
-
-		#region IChangeable: edits are sent at once, nothing waits to be applied
-
-		public bool IsChanged { get { return false; } }
-
-		public event Action OnWasChanged;
-
-		public IAsyncProcess ApplyChanges()
-		{
-			return new RequestProcess().Finish(ResultInfo.Ok);
-		}
-
-		public void Revert() { }
-
-		private void FireWasChanged()
-		{
-			if (!disposed && OnWasChanged != null)
-				OnWasChanged();
-		}
-
-		#endregion
-
-		public void Dispose()
-		{
-			disposed = true;
-			licenseManager.Dispose();
-			OnWasChanged = null;
-			OnTeamChanged = null;
-			OnTeamUserChanged = null;
-		}
-	}
+        public void Dispose()
+        {
+            disposed = true;
+            licenseManager.OnWasChanged -= FireWasChanged;
+            OnTeamChanged = null;
+            OnTeamUserChanged = null;
+        }
+    }
 }
