@@ -9,7 +9,7 @@ namespace UnityEngine.EventSystems
     /// The viewer's uGUI helpers: visibility on screen, focus and hover of the UI (which keeps navigation
     /// and hotkeys off the 3D view), shift-range toggling of lists, scroll offsets and names in the hierarchy.
     /// </summary>
-    public static class UIHelper
+    public static partial class UIHelper
     {
         /// <summary>An element that may or may not be present in the current data.</summary>
         public interface IExist
@@ -175,6 +175,12 @@ namespace UnityEngine.EventSystems
             t = Mathf.Clamp01(t);
             float k = t < 0.5f ? 4f * t * t * t : 1f - Mathf.Pow(-2f * t + 2f, 3f) / 2f;
             return from + (to - from) * k;
+        }
+
+        /// <summary>The opaque color of a 0xRRGGBB number (16728128 is 0xFF4040).</summary>
+        public static Color32 HexToRGB(int rgb)
+        {
+            return new Color32((byte)((rgb >> 16) & 0xFF), (byte)((rgb >> 8) & 0xFF), (byte)(rgb & 0xFF), 255);
         }
     }
 }

@@ -23,6 +23,8 @@ using vim;
 using Application = UnityEngine.Application;
 using Object = UnityEngine.Object;
 using Screen = ui.common.Screen;
+using Element = ui.common.Element;
+using IMarkupsPack = markup.IMarkupsPack;
 
 #endregion
 
