@@ -24,7 +24,7 @@ using Trace = aux.Trace;
 /// holds on the pivot point.
 /// The sheet's position is used for building a section cut view for the project. For details please see SectionPlaneModel.cs.
 /// </summary>
-public class SceneSheet : MonoBehaviour
+public partial class SceneSheet : MonoBehaviour
 {
     public static SceneSheet Instance { get { return aux.Singleton<SceneSheet>.Instance; } }
     private readonly List<SheetParams> zoom2sheetParams = new List<SheetParams>();
@@ -478,7 +478,7 @@ public class SceneSheet : MonoBehaviour
             }
         };
 
-        RevisionControl.Prj4_RequestContent(sheetDoc.Body, ContentSubtype.ST_EDITED_FILE, onContentReceived, null, -1, 1);
+        if (!TryUseDocumentLink(onContentReceived)) RevisionControl.Prj4_RequestContent(sheetDoc.Body, ContentSubtype.ST_EDITED_FILE, onContentReceived, null, -1, 1);
     }
 
     //VIM-10169
