@@ -12,36 +12,36 @@ using UnityEngine;
 /// modes for the issue tracker, new-issue, crop-viewport and jump-to-3D. Each mode drives gesture
 /// and toolbar visibility through the flag sets below.
 /// </summary>
-public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
+public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
 {
     public static SheetFullViewScreen Instance { get { return aux.Singleton<SheetFullViewScreen>.Instance; } }
     [SerializeField]
-    GestureSystem gestureSystem;
+    public GestureSystem gestureSystem;
     [SerializeField]
-    ui.common.Area backToGallery;
+    public ui.common.Area backToGallery;
     [SerializeField]
-    ui.common.Element positionOn3d;
+    public ui.common.Element positionOn3d;
     [SerializeField]
-    ui.common.Element jumpTo3d;
+    public ui.common.Element jumpTo3d;
     [SerializeField]
-    ui.common.Element zoomIn;
+    public ui.common.Element zoomIn;
     [SerializeField]
-    ui.common.Element fitToScreen;
+    public ui.common.Element fitToScreen;
     [SerializeField]
-    ui.common.Element zoomOut;
+    public ui.common.Element zoomOut;
     [SerializeField]
-    ui.common.Element title;
+    public ui.common.Element title;
     [SerializeField]
-    ui.common.Element next;
+    public ui.common.Element next;
     [SerializeField]
-    ui.common.Element prev;
+    public ui.common.Element prev;
     [SerializeField]
-    ui.common.ToggleButton toggleIssues;
+    public ui.common.ToggleButton toggleIssues;
     [SerializeField]
     ui.common.Element progressFullView;
 
     [SerializeField]
-    AddMarkerButton addMarker;
+    public AddMarkerButton addMarker;
 
     [SerializeField]
     List<iGUI.iGUIElement> toggleOnScreenShot;
@@ -53,23 +53,23 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     PDVFSheetView pdvfView;
 
     [SerializeField]
-    GUIGesturesHandler guiBlockers;
+    public GUIGesturesHandler guiBlockers;
 
     [SerializeField]
-    iGUI.iGUIElement standartTopBars;
+    public iGUI.iGUIElement standartTopBars;
     [SerializeField]
     iGUI.iGUIElement toolbar2;
     [SerializeField]
-    MarkerFullscreenToolbar fullscreenToolbar;
+    public MarkerFullscreenToolbar fullscreenToolbar;
 
     [SerializeField]
-    MarkerSnapshotPreview markerLargePreview;
+    public MarkerSnapshotPreview markerLargePreview;
 
 
     [SerializeField]
-    CreateSheetPortManager createSheetPortManager;
+    public CreateSheetPortManager createSheetPortManager;
     [SerializeField]
-    SheetJumpTo3D jumpTo3dManager;    
+    public SheetJumpTo3D jumpTo3dManager;    
 
     [SerializeField]
     MarkupManager markups;
@@ -81,7 +81,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     Sheet2SceneButtons viewport2SceneButtons;
 
     [SerializeField]
-    ui.common.Element editMarkup;
+    public ui.common.Element editMarkup;
 
     [SerializeField]
     MyLayoutElement editMarkupLayoutElement;
@@ -130,7 +130,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     /// </summary>
     FlagsAllFalse toolbar2VisibleFlags;
 
-	bool moveSheetOnMarkerSelect = true;
+	public bool moveSheetOnMarkerSelect = true;
 
     ralveto.Project.Sheet _sheetDocument;
     public ralveto.Project.Sheet sheetDocument
@@ -168,7 +168,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         addMarker.onCreateMarker += StartMarkerCreation;
         aux.Singleton<MarkerFilers>.Instance.OnSelectedSheetsChanged += HandleOnSelectedSheetsChanged;
 
-        LoadedProject.OnProjectWasChanged += (ralveto.Project proj) => 
+        LoadedProject.OnProjectWasChanged += (from, to) => 
         {
             // lastSheetUUID is static, so it is reset on project change to avoid reopening a sheet
             // from another project.
@@ -204,7 +204,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         gestureEnableFlags.Set((int)eGestureEnableFlags.SheetLoaded, false);
         gestureEnableFlags.Set((int)eGestureEnableFlags.NotNewIssue, true);
         gestureEnableFlags.Set((int)eGestureEnableFlags.NotSnapshotView, true);
-        gestureEnableFlags.OnStateChanged += (bool state) => 
+        gestureEnableFlags.OnChanged += (bool state) => 
         {
             gestureSystem.SetActive(state);
         };
@@ -215,7 +215,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.FullScreen, false);
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.CropViewPort, false);
         toolbar2VisibleFlags.Set((int)eToolbar2VisibleFlags.JumpTo3D, false);
-        toolbar2VisibleFlags.OnStateChanged += (bool state) => 
+        toolbar2VisibleFlags.OnChanged += (bool state) => 
         {
             toolbar2.setEnabled(state);
         };
@@ -227,7 +227,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.Markers, false);
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.CropViewPort, false);
         standartTopBarVisibleFlags.Set((int)eStandartTopBarVisibleFlags.JumpTo3D, false);
-        standartTopBarVisibleFlags.OnStateChanged += (bool state) => 
+        standartTopBarVisibleFlags.OnChanged += (bool state) => 
         {
             standartTopBars.setEnabled(state);
         };
@@ -247,7 +247,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         prev.clickCallback += OpenPrevSheet;
         next.clickCallback += OpenNextSheet;
 
-        markers2.OnMarkerChanged += markers2_OnMarkerChanged;
+        markers2.OnMarkersChanged += changes => changes.ForEach(c => markers2_OnMarkerChanged(c.issue, c.fields));
         markers2.OnPermissionsChanged += RefreshAccess;
         markers2.OnLoadedProjectChanged += (ralveto.Project p) => 
         {
@@ -284,8 +284,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         
         // Markups are drawn above viewports only on the legacy view.
         var markupAreAbovePorts = !currentSheetView.IsPDVF();
-        jumpTo3dManager.ShowMarkups(sheetDocument, usedPortUVs, sheetSize, markupAreAbovePorts, currentSheetView.GetDocumentRect(), currentSheetView.GetPointsWidth(), false);
-        jumpTo3dManager.Show(JumpTo3D_Handler, JumpTo3D_OnCancel);
+        jumpTo3dManager.Show(JumpTo3D_Handler, JumpTo3D_OnCancel, sheetDocument, usedPortUVs, sheetSize, currentSheetView.GetVectorTexureView(), currentSheetView.GetDocumentRect(), currentSheetView.GetPointsWidth());
         RefreshViewPortShieldsVisibility();
     }
     bool SheetHasViewports(ralveto.Project.Sheet sheetDoc)
@@ -304,7 +303,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                 aux.Singleton<AdvancedCamera>.Instance.FlyCamera(data.scenePos, data.viewDir, Vector3.up, true);
             }
         };
-        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(WhenSceneLoadedHandler);
+        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(state => WhenSceneLoadedHandler(state == SceneLoader.StateEnum.Loaded));
     }
     void JumpTo3D_OnCancel()
     {
@@ -398,7 +397,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             if(isLoaded)
             {
                 SceneBuilder2.Instance.DisableSectionClipping(false);
-                aux.Singleton<SectionCut>.Instance.PlaceThisSheetIn3D (sheetDocument, sheetSize, portsUV);
+                aux.LSingleton<section.Manager>.Instance.PlaceThisSheetIn3D(new section.SheetEditInput(sheetDocument, sheetSize, portsUV));
                 aux.Singleton<application.logic.FeaturesController>.Instance.CurrentState = application.logic.ScreensEnum.SECTION_CUT;
             }
             else
@@ -407,7 +406,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             }
         };
 
-        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(SceneIsLoadedHandler);
+        ui.screens.SceneScreen.LoadTheSceneIfNotLoaded(state => SceneIsLoadedHandler(state == SceneLoader.StateEnum.Loaded));
     }
     void CreateSheetPortManager_OnCancel()
     {
@@ -425,7 +424,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             sheetDocument.sheet.viewPorts = new System.Collections.Generic.List<vim.SViewPort>();
             sheetDocument.UpdateSSheet(sheetDocument.sheet);
 
-            viewport2SceneButtons.CreateOpenSheetBtns(sheetDocument, currentSheetView);
+            viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
         }
     }
     void RestoreFromCropPortMode()
@@ -536,7 +535,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         // follows in the same frame does not pan the sheet to the marker the user just clicked on
         // it.
         moveSheetOnMarkerSelect = false;
-        guiMarkers.SelectMarker(comp);
+        issueTracker.markersList.SelectMarker(comp, false, null);
     }
     
     public void OnSheetPositionUpdated()
@@ -711,8 +710,8 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
 
 				issuesSheilds.Init(sheetDocument, null);
 
-                viewport2SceneButtons.CreateOpenSheetBtns(sheetDocument, currentSheetView);
-                fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+                viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
+                fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
                 jumpTo3d.Passive = !SheetHasViewports(sheetDocument);
 
                 RefreshMarkups();
@@ -805,9 +804,9 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
 							progressContainer.setEnabled(false);
 							// When loading fails with the tracker open and a marker selected, the
 							// marker is shown in 3D instead of going back to the gallery.
-							if (showIssueTracker && guiMarkers.selectedVimMarker != null)
+							if (showIssueTracker && issueTracker.markersList.GetSelectedNotHistoryIssueData() != null)
 							{
-									aux.Singleton<Markers2>.Instance.OpenMarkupIn3D(guiMarkers.selectedMarker.markerComponent);
+									aux.Singleton<Markers2>.Instance.OpenMarkupIn3D(issueTracker.markersList.selectedIssueElem.markerComponent);
 							}
 							else
 							{
@@ -836,7 +835,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             BackToGallery();
         }
         RefreshNextPrevState();
-        fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+        fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         RefreshEditMarkupVisibility();
         RefreshLayout();
     }
@@ -915,7 +914,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             return;
         }
 
-        vim.Marker marker = guiMarkers.selectedVimMarker;
+        vim.Marker marker = issueTracker.markersList.GetSelectedNotHistoryIssueData();
         var vimMarkups = issueTracker.selectedMarkups;
         if (issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup)
         {
@@ -954,7 +953,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         RefreshEditMarkupVisibility();
     }
 
-    private void ClearMarkups()
+    public void ClearMarkups()
     {
         markups.Visible = false;
         markups.Clear();
@@ -1034,7 +1033,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     {
         aux.Singleton<ToggleIssueModes>.Instance.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
         ToggleMarkersMode(true);
-        HandleSelectedMarkerChanged(guiMarkers.selectedMarker);
+        HandleSelectedMarkerChanged(issueTracker.markersList.selectedIssueElem);
     }
     public void CloseIssueTracker()
     {
@@ -1063,7 +1062,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         RefreshEditMarkupVisibility();
     }
 
-    void ToggleIssuesSheilds(bool visible)
+    public void ToggleIssuesSheilds(bool visible)
     {
         issuesSheilds.Visible = visible;
         if (visible && currentSheetView != null)
@@ -1115,10 +1114,10 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     
     void ClearSelectedMarkerIfItsNotOnTheSheet(ralveto.Project.Sheet sheetDoc)
     {
-        MarkerElement2 selected = guiMarkers.selectedMarker;
+        MarkerElement2 selected = issueTracker.markersList.selectedIssueElem;
         if (selected != null)
         {
-            var sheets = markers2.GetMarkerSheets(selected.markerComponent);
+            var sheets = markers2.GetMarkerSheets(selected.markerComponent, null);
             // A selected marker that is not on the new sheet is deselected and the mode falls back
             // to 2D.
             bool on = sheets.Exists(s => s.UUID == sheetDoc.UUID);
@@ -1159,7 +1158,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     {
         // The edit button leaves the layout unless a marker is selected, the tracker is in markup
         // mode and markers are enabled.
-        editMarkupLayoutElement.IgnoreLayout = !(guiMarkers.selectedMarker != null && issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup && markers2.IsMarkersEnabled());
+        editMarkupLayoutElement.IgnoreLayout = !(issueTracker.markersList.selectedIssueElem != null && issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup && markers2.IsMarkersEnabled());
         if (editMarkupLayoutElement.IgnoreLayout)
         {
             editMarkupLayoutElement.element.setEnabled(false);
@@ -1268,9 +1267,9 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     public void HandleOnEditMarkup()
     {
         if (isLoadingSheet) return;
-        if (!issueTracker.Visible || issueModes.current != ToggleIssueModes.Mode.ModeMarkup || guiMarkers.selectedMarker == null) return;
+        if (!issueTracker.Visible || issueModes.current != ToggleIssueModes.Mode.ModeMarkup || issueTracker.markersList.selectedIssueElem == null) return;
 
-        var marker = guiMarkers.selectedMarker.markerComponent.data;
+        var marker = issueTracker.markersList.selectedIssueElem.markerComponent.data;
 
         // Read before ToggleMarkersMode(false) closes the preview.
         ImageGestureHandler.ImgProps screenshotProps = null;
@@ -1359,7 +1358,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     {
         if (isLoadingSheet) return;
 
-        if (!issueTracker.Visible || guiMarkers.selectedMarker == null)
+        if (!issueTracker.Visible || issueTracker.markersList.selectedIssueElem == null)
         {
             return;
         }
@@ -1399,18 +1398,18 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         // Only name changes affect the fullscreen title.
         if ((arg2 & vim.Marker.Field.Name) != 0)
         {
-            fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+            fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         }
     }
     
     public void HandleSelectedMarkerChanged (MarkerElement2 mrk2)
     {
-        fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+        fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         RefreshEditMarkupAccessability();
         if (mrk2 != null && sheetDocument != null)
         {
             MarkerComponent marker = mrk2.markerComponent;
-            var sheets = aux.Singleton<Markers2>.Instance.GetMarkerSheets(marker);
+            var sheets = aux.Singleton<Markers2>.Instance.GetMarkerSheets(marker, null);
             // In 2D mode the current sheet is preferred. Otherwise the marker's only sheet is
             // used, then the sheet it was created on. If none applies, the markup opens.
             if (issueModes.current == ToggleIssueModes.Mode.Mode2D)
@@ -1434,7 +1433,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                     {
                         sheetToMoveViewTo = sheets[0];
                     }
-                    else if (IssueSheetCache.MarkerCreatedOnSheet(marker.data))
+                    else if (MarkersHelper.IsMarkerCreatedOnSheet(marker.data))
                     {
                         sheetToMoveViewTo = sheets.Find(s => s.UUID == marker.data.sheet.UUID);
                     }
@@ -1449,12 +1448,12 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                 if (!handled)
                 {
                     handled = true;
-                    markers2.OpenIssueMarkup(marker);
+                    Markers2.OpenSelectedIssueMarkup();
                 }
             }
             else if(issueModes.current == ToggleIssueModes.Mode.ModeMarkup)
             {
-                markers2.OpenIssueMarkup(marker);
+                Markers2.OpenSelectedIssueMarkup();
             }
         }
         else
@@ -1466,7 +1465,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     void RefreshEditMarkupAccessability()
     {
         // Editing needs a selected marker with UPDATE permission.
-        var available = guiMarkers.selectedVimMarker != null && markers2.IsEnabled(vim.Marker.OP.UPDATE, guiMarkers.selectedVimMarker);
+        var available = issueTracker.markersList.GetSelectedNotHistoryIssueData() != null && markers2.IsEnabled(vim.Marker.OP.UPDATE, issueTracker.markersList.GetSelectedNotHistoryIssueData());
         editMarkup.Passive = !available;
     }
 
@@ -1477,16 +1476,16 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
 
     public void HandleIssueModeClicked(ToggleIssueModes.Mode mode)
     {
-        if (guiMarkers.selectedMarker != null)
+        if (issueTracker.markersList.selectedIssueElem != null)
         {
-            MarkerComponent selectedMarkerComp = guiMarkers.selectedMarker.markerComponent;
+            MarkerComponent selectedMarkerComp = issueTracker.markersList.selectedIssueElem.markerComponent;
             if (mode != issueModes.current)
             {
                 if (mode == ToggleIssueModes.Mode.Mode3D)
                 {
                     // The tracker handler is closed before the marker opens in 3D.
                     issueTracker.CallCloseOnHandler();
-                    markers2.OpenIn3D(selectedMarkerComp);                        
+                    Markers2.OpenIn3D(selectedMarkerComp, null);                        
                 }
                 else if (mode == ToggleIssueModes.Mode.Mode2D)
                 {
@@ -1496,7 +1495,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                 else if (mode == ToggleIssueModes.Mode.ModeMarkup)
                 {
                     issueModes.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
-                    markers2.OpenIssueMarkup(selectedMarkerComp);
+                    Markers2.OpenSelectedIssueMarkup();
                 }
             }
             else
@@ -1504,7 +1503,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                 if (mode == ToggleIssueModes.Mode.Mode2D)
                 {
                     // Clicking the active 2D mode again jumps to the marker's sheet.
-                    markers2.OpenMarkerSheet(selectedMarkerComp, false);
+                    Markers2.OpenMarkerSheet(selectedMarkerComp, null, false);
                 }
             }
         }
