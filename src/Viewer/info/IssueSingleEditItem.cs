@@ -16,7 +16,7 @@ namespace info
         private readonly List<ISingleInfoField> infoFields = new List<ISingleInfoField>();
         private readonly List<IRespondToIssueFieldChange> changeHandlers = new List<IRespondToIssueFieldChange>();
 
-        public IssueSingleEditItem(MarkerComponent issue)
+        public IssueSingleEditItem(MarkerComponent issue, ClashId clashId = null)
         {
             this.issue = issue;
             Id = "issue" + issue.GuidString;
@@ -33,6 +33,8 @@ namespace info
             Add(new IssueIAmWatchingSingleInfo(issue));
             Add(new IssueWatchersSingleInfo(issue));
             Add(new IssueTagsSingleEditableInfo(issue));
+            if (clashId != null)
+                Add(new IssueClashInfo(issue, clashId));
         }
 
         private void Add<T>(T field) where T : ISingleInfoField, IRespondToIssueFieldChange

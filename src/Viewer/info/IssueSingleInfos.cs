@@ -298,3 +298,64 @@ namespace info
         public void HandleFieldChanged(List<Markers2.IssueChange> changes) { }
     }
 }
+
+namespace info
+{
+    /// <summary>
+    /// The clash of an issue's clash group the user picked (read only): its items, the side each is
+    /// on, and its status.
+    /// </summary>
+    public class IssueClashInfo : GenericBaseInfo<GUIClashInfo.RefreshData, MarkerInfoGuiElements.ClashFieldController>, ISingleInfoField, IHasClashInfo, IRespondToIssueFieldChange
+    {
+        private readonly MarkerComponent issue;
+        private readonly ClashId clashId;
+
+        public IssueClashInfo(MarkerComponent issue, ClashId clashId)
+        {
+            this.issue = issue;
+            this.clashId = clashId;
+            Init();
+        }
+
+        protected override MarkerInfoGuiElements.ClashFieldController Controller
+        {
+            get { return ge.clashFieldController; }
+        }
+
+        protected override GUIClashInfo.RefreshData GetViewData()
+        {
+            return new GUIClashInfo.RefreshData { comp = this, clashId = clashId };
+        }
+
+        protected override bool HasDataForController()
+        {
+            return issue != null && clashId != null && issue.selectedData.GetClashItem(clashId) != null;
+        }
+
+        public vim.Marker.ClashItem GetClashItem(ClashId id)
+        {
+            return issue.selectedData.GetClashItem(id);
+        }
+
+        public bool GetClashIDs(int indx, out string id1, out string id2)
+        {
+            return issue.selectedData.GetClashIDs(indx, out id1, out id2);
+        }
+
+        public System.Collections.Generic.HashSet<string> DetermineClashRedIds()
+        {
+            return Markers2.Instance.DetermineClashRedIds(issue.selectedData);
+        }
+
+        public ui.clashgroup.ClashView.Status GetClashStatusData(vim.Marker.ClashItem clashItem)
+        {
+            return ui.clashgroup.ClashView.GetClashStatusData(issue.selectedData, clashItem);
+        }
+
+        public void HandleFieldChanged(System.Collections.Generic.List<Markers2.IssueChange> changes)
+        {
+            if (issue != null && MarkersHelper.HasChange(changes, issue, vim.Marker.Field.Clash))
+                RefreshViewData(true);
+        }
+    }
+}

@@ -26,6 +26,7 @@ namespace info
 
         private ISingleEditItem singleItem;
         private IssuesMultiEditItem multiItem;
+        private List<MarkerComponent> multiIssues = new List<MarkerComponent>();
 
         public bool IsBlocked { get; private set; }
         public bool IsMultiple { get { return multiItem != null; } }
@@ -78,7 +79,7 @@ namespace info
             ShowMultiEditBar(false);
             ge.CloseEditInfo();
             ge.ClearPresenters();
-            singleItem = issue != null ? new IssueSingleEditItem(issue) : null;
+            singleItem = issue != null ? new IssueSingleEditItem(issue, clashId) : null;
             if (singleItem != null)
                 singleItem.View(ge);
             ge.RecalculateScrollArea();
@@ -88,6 +89,7 @@ namespace info
         public void RefreshMultipleView(List<MarkerComponent> issues)
         {
             singleItem = null;
+            multiIssues = issues ?? new List<MarkerComponent>();
             if (multiItem == null)
             {
                 ge.CloseEditInfo();
@@ -112,11 +114,14 @@ namespace info
             ((IMultiEditItem)multiItem).TryApply();
         }
 
+        /// <summary>The pending changes are dropped; the selected issues are shown again.</summary>
         public void Cancel()
         {
             if (multiItem == null)
                 return;
             ge.CloseEditInfo();
+            DropMultiItem();
+            RefreshMultipleView(multiIssues);
             if (OnCanceledMultiEdit != null)
                 OnCanceledMultiEdit();
         }
