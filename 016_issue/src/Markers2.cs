@@ -131,7 +131,7 @@ public partial class Markers2 : MonoBehaviour
     public event Action<MarkerComponent, List<vim.Marker.Comment>> OnMarkerCommentsAdded;
     public event Action<List<MarkerComponent>> OnMarkersAdded;
     public event Action<List<IssueChange>> OnMarkersChanged;
-    public class IssueChange
+    public partial class IssueChange
     {
         public MarkerComponent issue;
         public vim.Marker.Field fields;

@@ -74,4 +74,19 @@ public partial class Markers2
     {
         MarkersHelper.ChangeDeadline(marker, date, applyImmediately);
     }
+
+    /// <summary>A date as the issue tracker shows it, with today and yesterday named.</summary>
+    public static string GetDateStringNoLocalConvert(DateTime date)
+    {
+        return GetDateStringNoLocalConvert(date, false, true);
+    }
+
+    public partial class IssueChange
+    {
+        /// <summary>Issue fields by the names of the sheet screens.</summary>
+        public static class Fields
+        {
+            public const vim.Marker.Field SHEET_GUID = vim.Marker.Field.Sheet;
+        }
+    }
 }
