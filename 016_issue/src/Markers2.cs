@@ -2039,10 +2039,10 @@ public partial class Markers2 : MonoBehaviour
         return false;
     }
 
-    public void MarkerClicked(IssueClick clickData, bool setView = true, Reposition reposition = Reposition.REPOSITION_BY_DEFAULT_BEHAVIOUR)
+    public void MarkerClicked(IssueClick clickData, bool canOpenMarkup = true, Reposition reposition = Reposition.REPOSITION_BY_DEFAULT_BEHAVIOUR)
     {
         OnMarkerClicked?.Invoke(clickData);
-        if (setView)
+        if (canOpenMarkup)
         {
             // The default reposition is turned into DONT for clash clicks, so selecting a clash
             // does not move the camera.
@@ -2104,7 +2104,9 @@ public partial class Markers2 : MonoBehaviour
         REPOSITION_BY_DEFAULT_BEHAVIOUR,
         DONT,
         IMMEDIATELY,
-        FLY_CAMERA
+        FLY_CAMERA,
+        IF_NOT_VISIBLE_ONLY_BY_CLICK_IN_SCENE,
+        IF_NOT_VISIBLE_ONLY_BY_CLICK_IN_ISSUE_LIST
     }
 
     public struct SetViewFromMarkerData
@@ -2428,6 +2430,7 @@ public partial class Markers2 : MonoBehaviour
         }
 
         vim.Marker data = viewParams.overrideWithThis != null ? viewParams.overrideWithThis : component.selectedData;
+        viewParams.reposition = ResolveReposition(viewParams.reposition, component);
 
         // section cuts
         List<vim.Marker.Plane> cuts = data.Sectioncuts;

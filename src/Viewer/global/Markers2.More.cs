@@ -89,4 +89,29 @@ public partial class Markers2
             public const vim.Marker.Field SHEET_GUID = vim.Marker.Field.Sheet;
         }
     }
+
+    /// <summary>
+    /// The "if not visible" repositions: the camera stays when the issue is in view (anywhere on the
+    /// screen after a click on it in the scene, away from the screen's edges after a click in the
+    /// issue list), else it moves as by default.
+    /// </summary>
+    private static Reposition ResolveReposition(Reposition reposition, MarkerComponent component)
+    {
+        if (reposition != Reposition.IF_NOT_VISIBLE_ONLY_BY_CLICK_IN_SCENE && reposition != Reposition.IF_NOT_VISIBLE_ONLY_BY_CLICK_IN_ISSUE_LIST)
+            return reposition;
+        float margin = reposition == Reposition.IF_NOT_VISIBLE_ONLY_BY_CLICK_IN_SCENE ? 0f : 0.1f;
+        return IsIssueInView(component, margin) ? Reposition.DONT : Reposition.REPOSITION_BY_DEFAULT_BEHAVIOUR;
+    }
+
+    /// <summary>Whether the issue's scene point is in front of the 3D camera, margin (0..0.5) inside the screen's edges.</summary>
+    public static bool IsIssueInView(MarkerComponent component, float margin)
+    {
+        if (component == null || !component.issuePos.HasValue)
+            return false;
+        var cam = aux.UnityHelpers.Camera3d != null ? aux.UnityHelpers.Camera3d : UnityEngine.Camera.main;
+        if (cam == null)
+            return false;
+        var p = cam.WorldToViewportPoint(component.issuePos.Value);
+        return p.z > 0f && p.x >= margin && p.x <= 1f - margin && p.y >= margin && p.y <= 1f - margin;
+    }
 }
