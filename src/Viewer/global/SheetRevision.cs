@@ -19,6 +19,12 @@ public class SheetRevision
     /// <summary>Opens the file in the service's gallery; null for a sheet kept in the project.</summary>
     public readonly IIconButtonConnection openInZenrovexConnection;
 
+    /// <summary>A revision found for an issue's sheet record (Markers2.TryGetRevisionByVimData).</summary>
+    public SheetRevision(NN<Sheet> sheetDoc, NN<ProjectRev> projRev, ISheetZenrovexRevision zenrovex)
+        : this(sheetDoc, projRev.nn, zenrovex)
+    {
+    }
+
     public SheetRevision(NN<Sheet> sheetDoc, ProjectRev projRev, ISheetZenrovexRevision zenrovex)
     {
         this.sheetDoc = sheetDoc;
@@ -96,6 +102,10 @@ public struct SheetMarkerMappingData
     public readonly UnityEngine.Vector3 viewDir;
 
     public string portId { get { return port != null ? port.Id : null; } }
+
+    /// <summary>The scene point and the direction the viewport looks in (Markers2's names).</summary>
+    public UnityEngine.Vector3 position3d { get { return scenePos; } }
+    public UnityEngine.Vector3 forward3d { get { return viewDir; } }
 
     public SheetMarkerMappingData(vim.SViewPort port, UnityEngine.Vector2 portUV, UnityEngine.Vector3 scenePos, UnityEngine.Vector3 viewDir)
     {
