@@ -379,7 +379,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
             {
                 // Only triangle and point topologies can be built; any other makes the LOD
                 // unusable.
-                if (def.topology != vim.LodDef.Topology.Triangles && def.topology != vim.LodDef.Topology.Points)
+                if (def.topology != (int)vim.LodDef.Topology.Triangles && def.topology != (int)vim.LodDef.Topology.Points)
                     return false;
                 materialsMem = new MaterialMem[def.surfaces.Count];
                 for (int i = 0; i < materialsMem.Length; i++)
@@ -442,9 +442,9 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                     return false;
 
                 MeshTopology topology = MeshTopology.Triangles;
-                if (def.topology == vim.LodDef.Topology.Points)
+                if (def.topology == (int)vim.LodDef.Topology.Points)
                     topology = MeshTopology.Points;
-                else if (def.topology != vim.LodDef.Topology.Triangles)
+                else if (def.topology != (int)vim.LodDef.Topology.Triangles)
                     return false;
                 // After the mesh is built the CPU buffer is released and its memory moved from the
                 // load counter to the real counter.
