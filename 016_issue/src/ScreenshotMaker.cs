@@ -87,7 +87,7 @@ public class ScreenshotMaker : MonoBehaviour
 
         bool prevTCENabled = targetCamera.enabled;
         var toneMapper = targetCamera.GetComponent<ToneMapping>();
-        float prevExp = toneMapper != null ? toneMapper.Exposure : 0.001f;
+        float prevExp = toneMapper != null ? toneMapper.dK : 0.001f;
         var oldRT = RenderTexture.active;
         var oldCamTarget = targetCamera.targetTexture;
         try
@@ -95,7 +95,7 @@ public class ScreenshotMaker : MonoBehaviour
             targetCamera.enabled = true;
             if (toneMapper != null)
             {
-                toneMapper.Exposure = 1f;
+                toneMapper.dK = 1f;
             }
 
             RenderTexture.active = texture;
@@ -123,7 +123,7 @@ public class ScreenshotMaker : MonoBehaviour
 
             if (toneMapper != null)
             {
-                toneMapper.Exposure = prevExp;
+                toneMapper.dK = prevExp;
             }
         }
     }
@@ -162,7 +162,7 @@ public class ScreenshotMaker : MonoBehaviour
 
         Singleton<AudioPlayer>.Instance.PlayScreenShot();
         // The preview keeps the aspect ratio. For example, 1920×1080 at width 128 gives 128×72.
-        var preview = screenshot.Resize(previewWidth, previewWidth * screenshot.height / screenshot.width);
+        var preview = TextureOperations.CropAndResize(screenshot, previewWidth, previewWidth * screenshot.height / screenshot.width);
 
         yield return new WaitForEndOfFrame();
         TextureHelper.DestroyTexture(preview);
@@ -202,7 +202,7 @@ public class ScreenshotMaker : MonoBehaviour
         if (screenshot == null)
         { yield break; }
 
-        var preview = screenshot.Resize(previewWidth, previewWidth * screenshot.height / screenshot.width);
+        var preview = TextureOperations.CropAndResize(screenshot, previewWidth, previewWidth * screenshot.height / screenshot.width);
         yield return new WaitForEndOfFrame();
         TextureHelper.DestroyTexture(screenshot);
 

@@ -7,6 +7,6 @@ namespace ui6 {
 		void LinkList(IElementsHolderCustom elementsHolderCustom);
 		void SetDirty();
 		void ScrollToTop();
-		void FocusOnElem(IDrawableCustomHeight elem, float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement);
+		void FocusOnElem(IDrawableCustomHeight elem, float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = false, bool centerOnElement = false);
 	}
 }

@@ -48,7 +48,7 @@ namespace aux
                 Singleton<MessageBoxWindow>.Instance.ShowInformation(message);
         }
 
-        public static void Confirmation(string message, string okTitle, string cancelTitle, Action<bool> answer)
+        public static void Confirmation(string message, string okTitle, string cancelTitle, Action<bool> answer = null)
         {
             if (ConfirmationReceiver != null)
                 ConfirmationReceiver(message, okTitle, cancelTitle, answer);

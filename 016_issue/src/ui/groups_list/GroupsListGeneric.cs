@@ -112,7 +112,7 @@ namespace ui.groups_list
 
         #region groups
 
-        public void SetGroup(string groupid, Group group, bool refreshOrder, bool refreshDelimeters)
+        public void SetGroup(string groupid, Group group, bool refreshOrder = true, bool refreshDelimeters = true)
         {
             // Wrappers keep the groupOrder computed when they were created. A changed group order
             // affects only items added after this call.

@@ -227,15 +227,22 @@ namespace ui.screens.gallery.mvc.attachments.fullview
         /// With no marker or no current attachment, the deleted-marker path is used. The go-back
         /// mode is reset afterwards so the next open defaults to the issue tracker.
         /// </summary>
+        static Markers2.eGoBackToChatModes ToMarkersMode(eGoBackToChatModes mode)
+        {
+            return mode == eGoBackToChatModes.Stamps3D ? Markers2.eGoBackToChatModes.Stamps3D
+                : mode == eGoBackToChatModes.StampsMarkup2D ? Markers2.eGoBackToChatModes.Stamps2D
+                : Markers2.eGoBackToChatModes.IssueTracker;
+        }
+
         void TryReturnToMarker()
         {
             if (this.context.Marker == null || this.context.Model == null)
             {
-                Markers2.Instance.ToDeletedMarkerFromGallery(goBackMode);
+                Markers2.Instance.ToDeletedMarkerFromGallery(ToMarkersMode(goBackMode));
             }
             else
             {
-                Markers2.Instance.ToMarkerFromGallery(this.context.Marker.GUID, this.context.Model.Attachment, goBackMode);
+                Markers2.Instance.ToMarkerFromGallery(this.context.Marker.GUID, new VimAttachmentId(this.context.Marker.GUID, this.context.Model.Attachment.GUID), ToMarkersMode(goBackMode));
             }
 
             goBackMode = eGoBackToChatModes.IssueTrackerMarkup;
