@@ -55,9 +55,9 @@ namespace ui.screens
         }
 
         /// <summary>answer handles the user's decision and tells whether it did; onFinal runs when the operation ends.</summary>
-        public static void Run(IEnumerable<float> process, Func<MessageBoxWindow.UserDecisionEnum, bool> answer, Action onFinal)
+        public static void Run(IEnumerable<float> process, Func<MessageBoxWindow.UserDecisionEnum, bool> answer, Action onFinal, bool abortable = true)
         {
-            Instance.Begin(process, decision => answer(decision), proc => { if (onFinal != null) onFinal(); }, true);
+            Instance.Begin(process, decision => answer(decision), proc => { if (onFinal != null) onFinal(); }, abortable);
         }
 
         void Awake()
