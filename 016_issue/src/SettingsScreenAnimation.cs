@@ -74,7 +74,7 @@ public class SettingsScreenAnimation : MonoBehaviour
 					case Settings.GRAPHICS: Singleton<SettingsService>.Instance.ResetGraphics(); break;
 					case Settings.NAVIGATION: Singleton<SettingsService>.Instance.ResetInput(); break;
                     case Settings.IGLOO: Singleton<SettingsIgloo>.Instance.Reset(); break;
-					case Settings.BCF: Singleton<SettingsService>.Instance.ResetBCF(); break;
+					case Settings.BCF: Singleton<SettingsService>.Instance.ResetIssueTracker(); break;
 					case Settings.GENERAL: Singleton<SettingsService>.Instance.ResetGeneral(); break;
 				}
 			}

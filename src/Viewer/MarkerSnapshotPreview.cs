@@ -25,7 +25,8 @@ public class MarkerSnapshotPreview : MonoBehaviour
     private float marginFromRight;
     private int requestId;
 
-    public event Action doubleClick;
+    /// <summary>A double click on the preview, at the pointer.</summary>
+    public event Action<Vector2> doubleClick;
 
     /// <summary>The markups shown over the snapshot (null: none).</summary>
     public IMarkupsPack Markups { get; private set; }
@@ -244,7 +245,7 @@ public class MarkerSnapshotPreview : MonoBehaviour
         {
             if (owner.doubleClick == null || !owner.Visible)
                 return false;
-            owner.doubleClick();
+            owner.doubleClick(mouse);
             return true;
         }
     }
