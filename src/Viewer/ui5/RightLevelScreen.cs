@@ -28,6 +28,7 @@ namespace ui5
         [SerializeField] protected Button closeButton;
 
         private IAsyncProcess loading;
+        private IRightLevelDescriptor loadingHeader;
         private bool refreshing;
 
         protected IRightLevel Level { get; private set; }
@@ -54,6 +55,7 @@ namespace ui5
         {
             SetLevel(null);
             var manager = ProjectTeamManager.LicenseManagerInstance;
+            loadingHeader = level;
             loading = level != null && manager != null ? manager.GetRightLevel(level) : null;
             if (FeaturesController.Instance.CurrentState != State)
                 FeaturesController.Instance.CurrentState = State;
@@ -65,7 +67,20 @@ namespace ui5
                 return;
             var done = loading;
             loading = null;
-            SetLevel(done.Result.IsOk ? done.ResultObject as IRightLevel : null);
+            SetLevel(done.Result.IsOk ? AsLevel(done.ResultObject) : null);
+        }
+
+        /// <summary>The loaded level: the manager gives it as an IRightLevel or as the server's EdAccessRole.</summary>
+        private IRightLevel AsLevel(object loaded)
+        {
+            var level = loaded as IRightLevel;
+            if (level != null)
+                return level;
+            var role = loaded as amazon.lib.RevisionControl.EdAccessRole;
+            var project = LoadedProject.Instance;
+            if (role == null || loadingHeader == null || project == null || project.Params == null)
+                return null;
+            return new RightLevel(project.Params.license_id, loadingHeader, role);
         }
 
         private void SetLevel(IRightLevel level)
