@@ -10,7 +10,7 @@ namespace ui5
     /// path (a mapped drive is turned into its \\server\share form), keeps it as the preference and
     /// raises OnSharedLocationPathAccepted. Errors are shown in the panel (Message).
     /// </summary>
-    public class SharedLocationSettings : MonoBehaviour
+    public partial class SharedLocationSettings : MonoBehaviour
     {
         /// <summary>The preference the shared folder is kept under (ProjectOpener writes it too).</summary>
         public const string PathPrefsKey = "NewProjectSharedLocationPathKey";
