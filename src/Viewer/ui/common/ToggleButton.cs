@@ -10,6 +10,13 @@ namespace ui.common
             public const int On = 1;
         }
 
+        /// <summary>The same two state numbers under the name the settings toggles use.</summary>
+        public static class State
+        {
+            public const int Off = ToggleState.Off;
+            public const int On = ToggleState.On;
+        }
+
         public bool IsOn { get { return CurrentState == ToggleState.On; } }
         public bool IsOff { get { return CurrentState == ToggleState.Off; } }
 

@@ -75,14 +75,22 @@ namespace ui.text
             return true;
         }
 
-        public void focus()
+        public override void focus()
         {
+            base.focus();
             if (Focused)
                 return;
             Focused = true;
             caret = value.Length;
             if (focusCallback != null)
                 focusCallback(this);
+        }
+
+        /// <summary>The height the whole text needs at the field's width (in its style).</summary>
+        public float RequiredHeight()
+        {
+            var content = new GUIContent(value);
+            return style != null ? style.CalcHeight(content, rect.width) : rect.height;
         }
 
         public void unFocus()
