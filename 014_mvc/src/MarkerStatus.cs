@@ -8,7 +8,7 @@ using Daltalia.Localization;
 [ExecuteInEditMode]
 public class MarkerStatus : MonoBehaviour
 {
-    public MarkerElement2.Status statusData {
+    public MarkersHelper.Status statusData {
         get;
         private set;
     }
@@ -38,7 +38,7 @@ public class MarkerStatus : MonoBehaviour
     /// <summary>
     /// data must not be null, because its color and text are read without a check.
     /// </summary>
-    public void Refresh (MarkerElement2.Status data)
+    public void Refresh (MarkersHelper.Status data)
     {
         statusData = data;
 
