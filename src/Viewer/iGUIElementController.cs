@@ -4,12 +4,13 @@ using ui.common;
 using UnityEngine;
 
 /// <summary>
-/// Drives an iGUI area as a plain button: a click raises clickCallback2 and runs the iGUI actions on
+/// Drives an iGUI area as a plain button: a click raises clickCallback and clickCallback2 and runs the iGUI actions on
 /// the object.
 /// </summary>
 [RequireComponent(typeof(Area))]
 public class iGUIElementController : MonoBehaviour
 {
+    public event iGUIEventCallback clickCallback;
     public event Action clickCallback2;
 
     public Area area { get { return GetComponent<Area>(); } }
@@ -24,6 +25,8 @@ public class iGUIElementController : MonoBehaviour
 
     void HandleClick()
     {
+        if (clickCallback != null)
+            clickCallback(area);
         if (clickCallback2 != null)
             clickCallback2();
         foreach (var action in GetComponents<iGUIAction>())

@@ -37,7 +37,7 @@ public static class iGUIHelper
     /// Registers a message window's visibility with the message observer. With onlyEnable the window
     /// counts only while its observer component is enabled.
     /// </summary>
-    public static void RegisterMsg(this IGetEventedProperty<bool> visibleProp, bool onlyEnable, Object observer)
+    public static void RegisterMsg(this IGetEventedProperty<bool> visibleProp, bool onlyEnable, object observer)
     {
         var behaviour = observer as Behaviour;
         if (onlyEnable && behaviour != null)

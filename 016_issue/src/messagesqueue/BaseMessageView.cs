@@ -9,7 +9,7 @@ namespace messagesqueue
     /// A single message row in the queue dialog. The header color shows read or unread state, and
     /// one icon is shown per severity.
     /// </summary>
-    public class BaseMessageView : BaseViewIGUI
+    public partial class BaseMessageView : BaseViewIGUI
     {
         [SerializeField, Header("Labels")]
         private Element sourceLabel = null;

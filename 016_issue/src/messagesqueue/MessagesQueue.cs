@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using vim;
 using static ralveto.Project;
+using Project = ralveto.Project;
 using aux;
 
 namespace messagesqueue

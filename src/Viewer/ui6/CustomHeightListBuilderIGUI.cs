@@ -78,9 +78,37 @@ namespace ui6
 
         public void SetScrollContainerPassive(bool passive)
         {
-            if (content != null)
+            var scrollView = ScrollView;
+            if (scrollView != null)
+            {
+                iGUIHelper.SetScrollsContainerPassive(scrollView, !passive);
+            }
+            else if (content != null)
             {
                 content.setPassive(passive);
+            }
+        }
+
+        /// <summary>The scroll view the rows scroll in: the content itself or its container.</summary>
+        iGUIScrollView ScrollView
+        {
+            get
+            {
+                if (content == null)
+                {
+                    return null;
+                }
+                return content as iGUIScrollView ?? content.container as iGUIScrollView;
+            }
+        }
+
+        /// <summary>Scrolls back to the first row.</summary>
+        public void ScrollToTop()
+        {
+            var scrollView = ScrollView;
+            if (scrollView != null)
+            {
+                scrollView.setScrollPosition(Vector2.zero);
             }
         }
 
