@@ -85,7 +85,7 @@ namespace messagesqueue
 				case SMarkerOperation.Code.Change:
 					result = GetFailedChangesString(op);
 					break;
-				case SMarkerOperation.Code.Remove:
+				case SMarkerOperation.Code.Delete:
 					result = UserText.MarkerErrorActionDeleteIssue;
 					break;
 			}
