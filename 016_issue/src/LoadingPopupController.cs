@@ -204,7 +204,7 @@ public sealed class LoadingPopupController : MonoBehaviour, IToggleConsumer
         CurrentProcess = new LoadingProcess(rawData);
     }
 
-    public void Load(ralveto.core.zenrovex.IZenrovexFile zenrovexFile)
+    public void Load(IZenrovexFile zenrovexFile)
     {
         if (CurrentProcess != null)
         {
