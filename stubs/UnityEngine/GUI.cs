@@ -392,6 +392,7 @@ namespace UnityEngine
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { return false; }
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return value; }
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return value; }
+        public static bool Toggle(bool value, Texture image, GUIStyle style, params GUILayoutOption[] options) { return value; }
         public static string TextField(string text, params GUILayoutOption[] options) { return text; }
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { return text; }
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) { return value; }
@@ -444,6 +445,8 @@ namespace UnityEngine
         public string text { get; set; } = string.Empty;
         public int cursorIndex { get; set; }
         public int selectIndex { get; set; }
+        /// <summary>Where the caret is drawn, in the control's pixels (no text is laid out here: stays where it is set).</summary>
+        public Vector2 graphicalCursorPos;
         public void SelectAll() { selectIndex = 0; cursorIndex = text.Length; }
         public void Copy() { GUIUtility.systemCopyBuffer = text; }
         public bool Paste() { text += GUIUtility.systemCopyBuffer; return true; }

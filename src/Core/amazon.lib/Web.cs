@@ -21,12 +21,13 @@ namespace amazon.lib
         public enum Methods
         {
             userLogin, userLogin2fa, userLogin2faResend, userLogout, userAuthCheck, userLicenses,
-            userRegionSetDefault, regionServices, regionList,
+            userRegionSetDefault, regionServices, regionList, userGet, userEdit,
             projectCreate, projectGetList, projectGet, projectEdit, projectRemove, projectArchive, projectGetAccess,
             projectGetRevisions, projectAddRevision, projectCommitRevision,
             projectGetDocuments, projectAddDocuments, projectGetDocumentParts, projectAddDocumentParts,
             projectGetContents, projectAddContents, projectGetDocumentContents, projectAddDocumentContents,
             projectGetDocumentPartContents, projectAddDocumentPartContents,
+            projectUnsubscribe, projectSettingsTransferShow, projectSettingsTransferNewProject, projectSettingsTransferRequest,
             projectTeam, projectTeamRoleInvite, projectTeamRoleEdit, projectTeamRoleDelete, projectChangeOwner,
             projectReportMembersGet, projectReportMembersEdit, projectReportMembersDelete, projectReportSend, projectReportHistorySend,
             projectUploadStatistic, projectAttachBox, projectDetachBox, projectChangeShortcutsBox, projectAttachForge, projectDetachForge,
@@ -34,9 +35,11 @@ namespace amazon.lib
             viewpointAdd, viewpointAddBatch, viewpointEdit, viewpointEditMetaInfo, viewpointEditBatch, viewpointGetChanges,
             viewpointList, viewpointRemove, viewpointRemoveBatch, trackList,
             screenShotList, screenShotRemove, screenShotUploadPreview,
-            boxLoggedIn, boxTokenInformation, forgeLoggedIn, forgeTokenInformation, externalServiceConnections, externalServiceConnectionDelete,
+            boxLoggedIn, boxTokenInformation, forgeLoggedIn, forgeTokenInformation,
+            procoreLoggedIn, procoreCompanies, procoreProjects, procoreFolder, projectAttachProcore, projectDetachProcore, projectChangeSettingsProcore, externalServiceConnections, externalServiceConnectionDelete,
             statisticsSyncProject, statisticsCrashFeedbackBatch, statisticsTrackEvent, errorReport,
             notifierJoin, notifierLeave,
+            issueRfiAccess, issueRfiSearch, issueRfiElevate,
             issueAdd, issueGet, issueEdit, issueRemove, issueGetChanges, issueCommentsAdd, issueGetComments, issueRead, issueTagsEdit,
         }
 

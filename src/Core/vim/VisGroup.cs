@@ -36,6 +36,19 @@ namespace vim
             FLAG_HIDDEN = Hidden,
             FLAG_RASTERIZED = 256,
             FLAG_SELECT_SHEET_SETS = 512,
+            // names of the viewer (016): node states of its object tree
+            Normal = Default,
+            Show = Visible,
+            VISIBLE = Visible,
+            HIDDEN = Hidden,
+            Invisible = Hidden,
+            /// <summary>Visible itself while its group is hidden.</summary>
+            VISIBLE_BLOCKED = Visible | GroupHidden,
+            IsTransparent = Ghost,
+            /// <summary>Turns ghosted nodes back to visible, leaving the others as they are.</summary>
+            Opaque = 1024,
+            AllOpaque = AllVisible | Opaque,
+            AllTransparent = Ghost | GroupVisible,
         }
 
         /// <summary>VISIBILITY_INVISIBLE_PROPETIES: a group listing scenes by unique id (001's IFC export filter).</summary>
@@ -45,8 +58,8 @@ namespace vim
         public Flags flags { get { return proto3_flags; } set { proto3_flags = value; } }
         public GroupType type { get { return proto3_type; } set { proto3_type = value; } }
 
-        /// <summary>The children by name and by unique id, filled by the callers that look them up.</summary>
-        public Dictionary<string, VisGroup> childsMap;
+        /// <summary>The children by hash (or by the hash of the lowercased name) and by unique id, filled by the callers that look them up.</summary>
+        public Dictionary<ulong, VisGroup> childsMap;
         public Dictionary<ulong, VisGroup> childsMapUnique;
 
         public VisGroup clone()
@@ -233,8 +246,8 @@ namespace vim
 
         public GroupType type { get { return proto3_type; } set { proto3_type = value; } }
 
-        /// <summary>The children by name and by unique id, filled by the callers that look them up.</summary>
-        public Dictionary<string, ColorGroup> childsMap;
+        /// <summary>The children by hash (or by the hash of the lowercased name) and by unique id, filled by the callers that look them up.</summary>
+        public Dictionary<ulong, ColorGroup> childsMap;
         public Dictionary<ulong, ColorGroup> childsMapUnique;
 
         public ColorGroup clone()
