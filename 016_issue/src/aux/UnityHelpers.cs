@@ -438,6 +438,8 @@ namespace aux {
 
     #region RTL
 
+    public static bool development_TouchSupport { get { return Win7TouchInput.IsExist; } }
+
     public static bool IsRTLEnabled {
       get { return SettingsService.Instance != null && SettingsService.Instance.CurrentSettings.IsRTLEnabled; }
     }

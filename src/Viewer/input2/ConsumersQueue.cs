@@ -28,10 +28,13 @@ namespace input2
         private readonly List<ConsumerInteracted> consumers = new List<ConsumerInteracted>();
         private int lastPriority;
 
-        public ConsumersQueueAll(string name = "", bool orderByInteraction = false)
+        private readonly bool useGlobalLogger;
+
+        public ConsumersQueueAll(string name = "", bool orderByInteraction = false, bool useGlobalLogger = false)
         {
             this.name = name;
             this.orderByInteraction = orderByInteraction;
+            this.useGlobalLogger = useGlobalLogger;
         }
 
         public bool IsActive { get { return true; } }
@@ -40,6 +43,8 @@ namespace input2
         {
             if (consumer == null)
                 return;
+            if (useGlobalLogger)
+                UnityEngine.Debug.Log(name + ": registered " + consumer.GetType().Name);
             var entry = new ConsumerInteracted(consumer, 0);
             consumers.Add(entry);
             var interactable = consumer as IInteractableConsumer;

@@ -17,6 +17,8 @@ namespace markup
             this.isNormal = isNormal;
         }
 
+        public int val { get { return index; } }
+
         public static implicit operator int(HandleIndex handleIndex)
         {
             return handleIndex.index;

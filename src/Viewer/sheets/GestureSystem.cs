@@ -21,6 +21,14 @@ public class GestureSystem : MonoBehaviour
             StopDrag();
     }
 
+    /// <summary>Switches the system; with finishDrag a drag in progress ends even when it stays on.</summary>
+    public void SetActive(bool value, bool finishDrag)
+    {
+        SetActive(value);
+        if (finishDrag)
+            StopDrag();
+    }
+
     /// <summary>Replaces the handlers; a drag in progress ends.</summary>
     public void Refresh(List<IGestureHandler> newHandlers)
     {

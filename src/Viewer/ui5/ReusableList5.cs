@@ -197,7 +197,7 @@ public class FilteredScroll<B, M, V> : MonoBehaviour
     where M : ViewModelBase<V>
     where V : Component, IView5
 {
-    [SerializeField] protected B listBuilder;
+    [SerializeField] public B listBuilder;
     [SerializeField] protected SimpleFilterViewImpl5 filterInput;
 
     protected readonly List<M> items = new List<M>();
