@@ -436,9 +436,9 @@ namespace aux {
 
     #endregion
 
-    #region RTL
-
     public static bool development_TouchSupport { get { return Win7TouchInput.IsExist; } }
+
+    #region RTL
 
     public static bool IsRTLEnabled {
       get { return SettingsService.Instance != null && SettingsService.Instance.CurrentSettings.IsRTLEnabled; }
