@@ -806,7 +806,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 							// marker is shown in 3D instead of going back to the gallery.
 							if (showIssueTracker && issueTracker.markersList.GetSelectedNotHistoryIssueData() != null)
 							{
-									aux.Singleton<Markers2>.Instance.OpenMarkupIn3D(issueTracker.markersList.selectedIssueElem.markerComponent);
+									Markers2.OpenSelectedMarkupIn3D();
 							}
 							else
 							{
