@@ -44,6 +44,12 @@ public abstract class SheetModeBase : ISheetMode
             SetOpaqueMarkups(new List<IssueMarkups> { new IssueMarkups(issue, markups) });
         }
 
+        /// <summary>The markups of an issue's pack (the pack of an issue made on the sheet: the sheet's markups).</summary>
+        public void SetOpaqueMarkups(MarkerComponent issue, markup.IMarkupsPack pack)
+        {
+            SetOpaqueMarkups(issue, UnpackForSave(pack));
+        }
+
         public void SetOpaqueMarkups(List<IssueMarkups> markups)
         {
             opaqueMarkups.Clear();
@@ -77,6 +83,11 @@ public abstract class SheetModeBase : ISheetMode
         public vim.Marker.Comment comment;
         public List<vim.Marker.Markup> markups = new List<vim.Marker.Markup>();
 
+        public void SetMarkups(markup.IMarkupsPack pack)
+        {
+            SetMarkups(UnpackForSave(pack));
+        }
+
         public void SetMarkups(List<vim.Marker.Markup> value)
         {
             markups = value ?? new List<vim.Marker.Markup>();
@@ -101,6 +112,12 @@ public abstract class SheetModeBase : ISheetMode
             markupsOverSheet.Clear();
             markupsOverTexture.Clear();
         }
+    }
+
+    /// <summary>The vim markups of a pack (none for no pack).</summary>
+    public static List<vim.Marker.Markup> UnpackForSave(markup.IMarkupsPack pack)
+    {
+        return pack != null ? aux.MarkupHelper.ConvertMarkupsForIssueSave(pack.Unpack(Vector2.one)) : new List<vim.Marker.Markup>();
     }
 
     protected readonly SheetFullscreenLogic.SharedData shared;
