@@ -108,7 +108,7 @@ namespace ui.screens.gallery.mvc
             string fileExtensionList = string.Empty;
             fileExtensionList = "MOV|*.mov|AVI|*.avi||";
             string newName = Title.Replace(':', '.');
-            NativeDialogs.OpenSaveVideoDialog(OnApprove, newName, fileExtensionList, "mov");
+            NativeDialogs.ShowSaveVideoDialog(OnApprove, newName, fileExtensionList, "mov");
         }
 
 
