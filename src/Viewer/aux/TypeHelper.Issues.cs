@@ -1,4 +1,3 @@
-using System.Linq;
 using vim;
 
 namespace aux
@@ -24,18 +23,6 @@ namespace aux
                 case SMarker.Field.Snapshot: return UserText.GetLocalizedString("screenshot");
                 default: return UserText.GetLocalizedString(field.ToString().ToLowerInvariant());
             }
-        }
-
-        /// <summary>The name of a room object: its "Name" property (empty when it has none).</summary>
-        public static string GetRoomName(this SceneBuilder2.ObjectColliderMem room)
-        {
-            if (room == null || SceneBuilder.Instance == null)
-            {
-                return string.Empty;
-            }
-            var properties = SceneBuilder.Instance.Obj_LoadProperties(room);
-            var name = properties != null ? properties.FirstOrDefault(p => p.key == "Name") : null;
-            return name != null && name.value != null ? name.value.Trim() : string.Empty;
         }
     }
 }
