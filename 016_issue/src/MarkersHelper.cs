@@ -363,7 +363,7 @@ public static partial class MarkersHelper
         return !IsMarkerCreatedOnSheet(data) && data.Camera != null;
     }
 
-    public static bool IsMarkerCreatedOnSheet(vim.Marker data)
+    public static bool IsMarkerCreatedOnSheet(this vim.Marker data)
     {
         return data.sheet != null && !data.sheet.Is3d;
     }
