@@ -125,7 +125,7 @@ namespace ui.screens {
                     continue;
                 }
 
-                Language language = aux.Singleton<Daltalia.Localization.LocalizationImpl>.Instance.Language(lang.ToString());
+                var language = aux.Singleton<Daltalia.Localization.LocalizationImpl>.Instance.Language(lang.ToString());
                 if(language == null) {
                     continue;
                 }

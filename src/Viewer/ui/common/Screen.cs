@@ -30,7 +30,8 @@ namespace ui.common
 
         protected virtual void Start()
         {
-            Reset();
+            if (Holder != null)
+                Reset();
         }
     }
 }
