@@ -81,17 +81,17 @@ namespace ui5 {
                 FireImportSettingsRequest (rights);
 			}
             void ImportSettingsResponceHandler (ResultInfo result, List<TransferSettings.Responce> responces) {
-                if (result.res == Result.ERR_PLAY4_API_TIMEOUT || result.res == Result.NETWORK_CONNECTION_FAILED) {
+                if (result.res == amazon.lib.Result.ERR_PLAY4_API_TIMEOUT || result.res == amazon.lib.Result.NETWORK_CONNECTION_FAILED) {
 					Trace.Error (UserText.SettingsTransferFailedNetworkError);
 					Progress = 0.75f;
 					return;
 				}
-                else if (result.res == Result.ERR_STORAGE_NOT_ENOUGH_SPACE || result.res == Result.ERR_PLAY4_REQUEST_BAD_REQUEST) {
+                else if (result.res == amazon.lib.Result.ERR_STORAGE_NOT_ENOUGH_SPACE || result.res == amazon.lib.Result.ERR_PLAY4_REQUEST_BAD_REQUEST) {
 					Trace.Error (UserText.SettingsTransferFailedServerError);
 					Progress = 0.75f;
 					return;
 				}
-                else if (result.res == Result.ERR_PROJECT_SETTINGS_NEED_NEW_TOKEN && responces != null && responces.Count > 0 &&
+                else if (result.res == amazon.lib.Result.ERR_PROJECT_SETTINGS_NEED_NEW_TOKEN && responces != null && responces.Count > 0 &&
 				    attemptCounter < maxAttemptNumber) {
 					attemptCounter++;
 					FireImportSettingsRequest (responces[0]);

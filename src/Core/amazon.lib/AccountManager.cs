@@ -57,6 +57,29 @@ namespace amazon.lib
 				Procore.setLogged(loggedIn, name, login);
 		}
 
+		/// <summary>
+		/// The name, avatar and e-mail of a user of the service (by id); answer runs on the main thread
+		/// (its last argument: answered at once, always false here), with null on failure.
+		/// </summary>
+		public static void RequestGetUserInfo(string userId, Action<ResultInfo, UserInfo, bool> answer)
+		{
+			Web.RequestTry(Web.Methods.userGet, (res, data, sync) =>
+			{
+				UserInfo user = null;
+				if (res.IsOk && data != null && data.IsObject)
+				{
+					string first, last, avatar, email;
+					data.TryGetValue("firstname", out first);
+					data.TryGetValue("lastname", out last);
+					data.TryGetValue("avatar", out avatar);
+					data.TryGetValue("email", out email);
+					user = new UserInfo(userId, first, last, avatar, email ?? userId);
+				}
+				if (answer != null)
+					MainThreadActions.Add(() => answer(res, user, false));
+			}, "user_id", userId);
+		}
+
 		/// <summary>Disconnects the user's account at service; answer runs on the main thread.</summary>
 		public static void RequestExternalServiceConnectionDelete(string service, Action<ResultInfo> answer)
 		{

@@ -35,7 +35,7 @@ namespace vim
         }
 
         /// <summary>The binding of a new issue to the model: the scene it lies in and its correction.</summary>
-        public class Bind
+        public partial class Bind
         {
             public Bind3d bind3d;
             public Transform_d transform;
@@ -63,7 +63,7 @@ namespace vim
             }
         }
 
-        public class CameraTransform
+        public partial class CameraTransform
         {
             public enum CameraType { Perspective = 0, Orthogonal = 1 }
 

@@ -55,7 +55,7 @@ namespace vim
         }
 
         /// <summary>The same values as SMarker.StatusEnum.</summary>
-        public enum StatusEnum { Open, InProgress, Solved, Closed, Deleted, OPEN = Open, INPROGRESS = InProgress, SOLVED = Solved, InReview = Solved, CLOSED = Closed, Close = Closed, CLOSE = Closed }
+        public enum StatusEnum { Open, InProgress, Solved, Closed, Deleted, OPEN = Open, INPROGRESS = InProgress, SOLVED = Solved, InReview = InProgress, CLOSED = Closed, Close = Closed, CLOSE = Closed }
 
         /// <summary>The same values as SMarker.PriorityEnum.</summary>
         public enum PriorityEnum { None, Trivial, Minor, Major, Critical, Blocker }

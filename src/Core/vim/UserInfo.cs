@@ -134,6 +134,16 @@ namespace vim
 				ralveto.Utils.ReadUserCapsFunc(ref Caps);
 		}
 
+		/// <summary>Another user as the service describes it (no ticket: not signed in here).</summary>
+		public UserInfo(string uuid, string firstName, string lastName, string avatarUrl, string email)
+		{
+			Uuid = uuid;
+			FullName = ((firstName ?? string.Empty) + " " + (lastName ?? string.Empty)).Trim();
+			AvatarUrl = avatarUrl;
+			EMail = email;
+			State = UserState.Anonymous;
+		}
+
 		string ticketField(int index)
 		{
 			if (Ticket == null || Ticket.Value == null)
