@@ -31,9 +31,17 @@ public sealed partial class RevisionControl
         amazon.lib.RevisionControl.Prj4_RequestContentByIndex(content, indx, answer, progress, numAttemps, priority);
     }
 
-    public static void Request_EditThumbnail(MemoryStream screenshotStream, string contentType, Project project, Action<Result> answer)
+    public static void Request_EditThumbnail(Stream screenshotStream, string contentType, Project project, Action<Result> answer)
     {
-        amazon.lib.RevisionControl.Request_EditThumbnail(screenshotStream, contentType, project, answer);
+        // The library sends a memory stream: another stream is read into one first.
+        var memory = screenshotStream as MemoryStream;
+        if (memory == null)
+        {
+            memory = new MemoryStream();
+            screenshotStream.CopyTo(memory);
+            memory.Position = 0;
+        }
+        amazon.lib.RevisionControl.Request_EditThumbnail(memory, contentType, project, answer);
     }
 
     public static vim.WorkersQueue.Worker Request_GetProjectsList(ITicket ticket) { return amazon.lib.RevisionControl.Request_GetProjectsList(ticket); }

@@ -11,8 +11,8 @@ namespace Notifier.protocol
     public class ProjectOperation
     {
         public int code { get; set; }
-        public long oldLicense { get; set; }
-        public long newLicense { get; set; }
+        public int oldLicense { get; set; }
+        public int newLicense { get; set; }
 
         public static ProjectOperation Deserialize(byte[] buffer)
         {
@@ -34,10 +34,10 @@ namespace Notifier.protocol
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
                         continue;
                     case 16:
-                        instance.oldLicense = (long)ProtocolParser.ReadUInt64(stream);
+                        instance.oldLicense = (int)ProtocolParser.ReadUInt64(stream);
                         continue;
                     case 24:
-                        instance.newLicense = (long)ProtocolParser.ReadUInt64(stream);
+                        instance.newLicense = (int)ProtocolParser.ReadUInt64(stream);
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
