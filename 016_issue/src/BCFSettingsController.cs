@@ -75,6 +75,6 @@ public sealed class BCFSettingsController : MonoBehaviour
         var sectionBoxSizeMultiplicator = Singleton<SettingsService>.Instance.CurrentSettings.BCFSectionBoxSizeMultiplicator;
         this.sliderElement.setValue(sectionBoxSizeMultiplicator);
 
-        useCameraPositionInBCFElement.CurrentState = Singleton<SettingsService>.Instance.CurrentSettings.IsUseCameraPosiontFromBCFEnabled ? ToggleButton.State.On : ToggleButton.State.Off;
+        useCameraPositionInBCFElement.CurrentState = Singleton<SettingsService>.Instance.CurrentSettings.IsUseCameraPosiontFromBCFEnabled ? ToggleButton.ToggleState.On : ToggleButton.ToggleState.Off;
     } 
 }

@@ -66,7 +66,7 @@ public sealed class IntegrationsTabController
     {
         // Height is the vertical margin plus all panel heights plus one gap between each pair,
         // e.g. 3 panels of 50 with margin 10 and gap 5 give 170.
-        var height = this.scrollElement.margin.vertical;
+        float height = this.scrollElement.margin.vertical;
         foreach (var integration in collection)
         {
             integration.Repaint();

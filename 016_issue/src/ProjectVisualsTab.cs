@@ -355,7 +355,7 @@ public class ProjectVisualsTab : TabScreen
 		
 		// Default sketch colour when there is no model; alpha is forced opaque for the swatch.
 		var gui_color = UnityHelpers.argb2color(Model != null ? Model.SketchModeColor : -392556545);
-        gui_color.a = 1f;
+        gui_color.a = 255;
         sketchModeColorElement.color = gui_color;
 		
 		retainBackgroundElement.SelectedItemId = (uint)(Model != null && Model.DoesRetainBackground ? 0 : 1);

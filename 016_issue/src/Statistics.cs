@@ -215,7 +215,7 @@ public static class Statistics {
             res.processor = UnityEngine.SystemInfo.processorType;
             // Two-letter ISO code of the current culture, such as "en".
             res.system_language = CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
-            res.system_memory = string.Format("{0}", UnityEngine.SystemInfo.systemMemorySize);
+            res.system_memory = UnityEngine.SystemInfo.systemMemorySize;
             res.video_memory = string.Format("{0}", UnityEngine.SystemInfo.graphicsMemorySize);
             res.video_name = UnityEngine.SystemInfo.graphicsDeviceName;
             res.video_opengl = UnityEngine.SystemInfo.graphicsDeviceVersion;
