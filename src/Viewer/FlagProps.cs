@@ -8,6 +8,7 @@ using System.Collections.Generic;
 public abstract class FlagProps : IGetEventedProperty<bool>, IHasValue<bool>
 {
     protected readonly IList<IGetEventedProperty<bool>> flags;
+    private readonly Action<bool> onFlagChanged;
     private bool state;
 
     public event Action<bool> OnChanged;
@@ -15,9 +16,18 @@ public abstract class FlagProps : IGetEventedProperty<bool>, IHasValue<bool>
     protected FlagProps(IList<IGetEventedProperty<bool>> props)
     {
         flags = new List<IGetEventedProperty<bool>>(props);
+        onFlagChanged = v => Refresh();
         foreach (var p in flags)
-            p.OnChanged += v => Refresh();
+            p.OnChanged += onFlagChanged;
         state = CalculateState();
+    }
+
+    /// <summary>Stops following the properties and forgets them (the value stays as it was).</summary>
+    public void UnsubscribeAndClear()
+    {
+        foreach (var p in flags)
+            p.OnChanged -= onFlagChanged;
+        flags.Clear();
     }
 
     protected FlagProps(List<IGetEventedProperty<bool>> props) : this((IList<IGetEventedProperty<bool>>)props) { }
