@@ -124,7 +124,7 @@ public class PhasesListController : ListController
 
 	private void RepaintNode(int nodeId, float y, int siblingIndex)
 	{
-		ListNodeView listNodeView = Spawn(nodeId) as ListNodeView;
+		ListNodeView listNodeView = Spawn(nodeId, 0) as ListNodeView;
 		if (listNodeView != null)
 		{
 			bool isHighlighted = nodeId == HighlightedNodeId;
