@@ -136,7 +136,7 @@ public class Scene2 : Scene
         GetHit(ray, out hit);
 
 		bool hitNotEmpy = false;
-		if (Scene.IsMultiselectClick)
+		if (IsMultiselectClick)
 		{
 			hitNotEmpy = HandleMultiselect(hit);
 		}
