@@ -247,7 +247,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         prev.clickCallback += OpenPrevSheet;
         next.clickCallback += OpenNextSheet;
 
-        markers2.OnMarkerChanged += markers2_OnMarkerChanged;
+        markers2.OnMarkersChanged += changes => changes.ForEach(c => markers2_OnMarkerChanged(c.issue, c.fields));
         markers2.OnPermissionsChanged += RefreshAccess;
         markers2.OnLoadedProjectChanged += (ralveto.Project p) => 
         {
@@ -284,8 +284,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         
         // Markups are drawn above viewports only on the legacy view.
         var markupAreAbovePorts = !currentSheetView.IsPDVF();
-        jumpTo3dManager.ShowMarkups(sheetDocument, usedPortUVs, sheetSize, markupAreAbovePorts, currentSheetView.GetDocumentRect(), currentSheetView.GetPointsWidth(), false);
-        jumpTo3dManager.Show(JumpTo3D_Handler, JumpTo3D_OnCancel);
+        jumpTo3dManager.Show(JumpTo3D_Handler, JumpTo3D_OnCancel, sheetDocument, usedPortUVs, sheetSize, currentSheetView.GetVectorTexureView(), currentSheetView.GetDocumentRect(), currentSheetView.GetPointsWidth());
         RefreshViewPortShieldsVisibility();
     }
     bool SheetHasViewports(ralveto.Project.Sheet sheetDoc)
@@ -398,7 +397,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             if(isLoaded)
             {
                 SceneBuilder2.Instance.DisableSectionClipping(false);
-                aux.Singleton<SectionCut>.Instance.PlaceThisSheetIn3D (sheetDocument, sheetSize, portsUV);
+                aux.LSingleton<section.Manager>.Instance.PlaceThisSheetIn3D(new section.SheetEditInput(sheetDocument, sheetSize, portsUV));
                 aux.Singleton<application.logic.FeaturesController>.Instance.CurrentState = application.logic.ScreensEnum.SECTION_CUT;
             }
             else
@@ -536,7 +535,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         // follows in the same frame does not pan the sheet to the marker the user just clicked on
         // it.
         moveSheetOnMarkerSelect = false;
-        guiMarkers.SelectMarker(comp);
+        issueTracker.markersList.SelectMarker(comp, false, null);
     }
     
     public void OnSheetPositionUpdated()
@@ -712,7 +711,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 				issuesSheilds.Init(sheetDocument, null);
 
                 viewport2SceneButtons.Refresh(sheetDocument, currentSheetView);
-                fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+                fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
                 jumpTo3d.Passive = !SheetHasViewports(sheetDocument);
 
                 RefreshMarkups();
@@ -805,9 +804,9 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 							progressContainer.setEnabled(false);
 							// When loading fails with the tracker open and a marker selected, the
 							// marker is shown in 3D instead of going back to the gallery.
-							if (showIssueTracker && guiMarkers.selectedVimMarker != null)
+							if (showIssueTracker && issueTracker.markersList.GetSelectedNotHistoryIssueData() != null)
 							{
-									aux.Singleton<Markers2>.Instance.OpenMarkupIn3D(guiMarkers.selectedMarker.markerComponent);
+									Markers2.OpenSelectedMarkupIn3D();
 							}
 							else
 							{
@@ -836,7 +835,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             BackToGallery();
         }
         RefreshNextPrevState();
-        fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+        fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         RefreshEditMarkupVisibility();
         RefreshLayout();
     }
@@ -915,7 +914,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             return;
         }
 
-        vim.Marker marker = guiMarkers.selectedVimMarker;
+        vim.Marker marker = issueTracker.markersList.GetSelectedNotHistoryIssueData();
         var vimMarkups = issueTracker.selectedMarkups;
         if (issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup)
         {
@@ -1034,7 +1033,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     {
         aux.Singleton<ToggleIssueModes>.Instance.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
         ToggleMarkersMode(true);
-        HandleSelectedMarkerChanged(guiMarkers.selectedMarker);
+        HandleSelectedMarkerChanged(issueTracker.markersList.selectedIssueElem);
     }
     public void CloseIssueTracker()
     {
@@ -1115,7 +1114,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     
     void ClearSelectedMarkerIfItsNotOnTheSheet(ralveto.Project.Sheet sheetDoc)
     {
-        MarkerElement2 selected = guiMarkers.selectedMarker;
+        MarkerElement2 selected = issueTracker.markersList.selectedIssueElem;
         if (selected != null)
         {
             var sheets = markers2.GetMarkerSheets(selected.markerComponent, null);
@@ -1159,7 +1158,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     {
         // The edit button leaves the layout unless a marker is selected, the tracker is in markup
         // mode and markers are enabled.
-        editMarkupLayoutElement.IgnoreLayout = !(guiMarkers.selectedMarker != null && issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup && markers2.IsMarkersEnabled());
+        editMarkupLayoutElement.IgnoreLayout = !(issueTracker.markersList.selectedIssueElem != null && issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup && markers2.IsMarkersEnabled());
         if (editMarkupLayoutElement.IgnoreLayout)
         {
             editMarkupLayoutElement.element.setEnabled(false);
@@ -1268,9 +1267,9 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     public void HandleOnEditMarkup()
     {
         if (isLoadingSheet) return;
-        if (!issueTracker.Visible || issueModes.current != ToggleIssueModes.Mode.ModeMarkup || guiMarkers.selectedMarker == null) return;
+        if (!issueTracker.Visible || issueModes.current != ToggleIssueModes.Mode.ModeMarkup || issueTracker.markersList.selectedIssueElem == null) return;
 
-        var marker = guiMarkers.selectedMarker.markerComponent.data;
+        var marker = issueTracker.markersList.selectedIssueElem.markerComponent.data;
 
         // Read before ToggleMarkersMode(false) closes the preview.
         ImageGestureHandler.ImgProps screenshotProps = null;
@@ -1359,7 +1358,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     {
         if (isLoadingSheet) return;
 
-        if (!issueTracker.Visible || guiMarkers.selectedMarker == null)
+        if (!issueTracker.Visible || issueTracker.markersList.selectedIssueElem == null)
         {
             return;
         }
@@ -1399,13 +1398,13 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         // Only name changes affect the fullscreen title.
         if ((arg2 & vim.Marker.Field.Name) != 0)
         {
-            fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+            fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         }
     }
     
     public void HandleSelectedMarkerChanged (MarkerElement2 mrk2)
     {
-        fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
+        fullscreenToolbar.RefreshIssueTitle(issueTracker.markersList.selectedIssue);
         RefreshEditMarkupAccessability();
         if (mrk2 != null && sheetDocument != null)
         {
@@ -1434,7 +1433,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                     {
                         sheetToMoveViewTo = sheets[0];
                     }
-                    else if (IssueSheetCache.MarkerCreatedOnSheet(marker.data))
+                    else if (MarkersHelper.IsMarkerCreatedOnSheet(marker.data))
                     {
                         sheetToMoveViewTo = sheets.Find(s => s.UUID == marker.data.sheet.UUID);
                     }
@@ -1449,12 +1448,12 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 if (!handled)
                 {
                     handled = true;
-                    markers2.OpenIssueMarkup(marker);
+                    Markers2.OpenSelectedIssueMarkup();
                 }
             }
             else if(issueModes.current == ToggleIssueModes.Mode.ModeMarkup)
             {
-                markers2.OpenIssueMarkup(marker);
+                Markers2.OpenSelectedIssueMarkup();
             }
         }
         else
@@ -1466,7 +1465,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
     void RefreshEditMarkupAccessability()
     {
         // Editing needs a selected marker with UPDATE permission.
-        var available = guiMarkers.selectedVimMarker != null && markers2.IsEnabled(vim.Marker.OP.UPDATE, guiMarkers.selectedVimMarker);
+        var available = issueTracker.markersList.GetSelectedNotHistoryIssueData() != null && markers2.IsEnabled(vim.Marker.OP.UPDATE, issueTracker.markersList.GetSelectedNotHistoryIssueData());
         editMarkup.Passive = !available;
     }
 
@@ -1477,9 +1476,9 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 
     public void HandleIssueModeClicked(ToggleIssueModes.Mode mode)
     {
-        if (guiMarkers.selectedMarker != null)
+        if (issueTracker.markersList.selectedIssueElem != null)
         {
-            MarkerComponent selectedMarkerComp = guiMarkers.selectedMarker.markerComponent;
+            MarkerComponent selectedMarkerComp = issueTracker.markersList.selectedIssueElem.markerComponent;
             if (mode != issueModes.current)
             {
                 if (mode == ToggleIssueModes.Mode.Mode3D)
@@ -1496,7 +1495,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 else if (mode == ToggleIssueModes.Mode.ModeMarkup)
                 {
                     issueModes.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
-                    markers2.OpenIssueMarkup(selectedMarkerComp);
+                    Markers2.OpenSelectedIssueMarkup();
                 }
             }
             else

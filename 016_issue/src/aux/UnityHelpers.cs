@@ -436,6 +436,8 @@ namespace aux {
 
     #endregion
 
+    public static bool development_TouchSupport { get { return Win7TouchInput.IsExist; } }
+
     #region RTL
 
     public static bool IsRTLEnabled {
