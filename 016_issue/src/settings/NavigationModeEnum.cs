@@ -11,5 +11,8 @@ namespace settings
 		SketchUp  = 2,
 		Hybrid    = 3,
 		Naviswork = 4,
+		AutoCAD   = 5,
+		WalkThrough = 6,
+		MODEL     = 7,
 	}
 }

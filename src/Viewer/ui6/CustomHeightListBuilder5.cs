@@ -8,7 +8,7 @@ namespace ui6
     /// content rect: the views of the unfiltered ones are created and placed, filtered ones released.
     /// Changes are gathered with SetDirty and laid out once per frame while active.
     /// </summary>
-    public class CustomHeightListBuilder5 : MonoBehaviour
+    public class CustomHeightListBuilder5 : MonoBehaviour, IListBuilder
     {
         [SerializeField]
         RectTransform content;
@@ -103,10 +103,96 @@ namespace ui6
             }
             isDirty = false;
             Layout();
+            ApplyFocus();
+        }
+
+        /// <summary>The visible height of the list: the content's parent (the scroll viewport).</summary>
+        float ViewHeight
+        {
+            get
+            {
+                var viewport = content != null ? content.parent as RectTransform : null;
+                return viewport != null ? viewport.rect.height : 0f;
+            }
+        }
+
+        /// <summary>Scrolls back to the first row.</summary>
+        public void ScrollToTop()
+        {
+            if (content != null)
+            {
+                content.anchoredPosition = new Vector2(content.anchoredPosition.x, 0f);
+            }
+        }
+
+        void ApplyFocus()
+        {
+            if (!pendingFocus.HasValue)
+            {
+                return;
+            }
+            var focus = pendingFocus.Value;
+            pendingFocus = null;
+            float y;
+            if (content == null || !positions.TryGetValue(focus.elem, out y))
+            {
+                return;
+            }
+            // The content moves up by the scroll offset.
+            var offset = FocusOffset(content.anchoredPosition.y, y, focus.elem.height, ViewHeight, focus.onTop, focus.center);
+            content.anchoredPosition = new Vector2(content.anchoredPosition.x, offset);
+        }
+
+        /// <summary>
+        /// Scrolls so that elem shows: at the top with forceFocusOnTop, centred with centerOnElement,
+        /// else only as far as needed. A list not laid out yet focuses after its next layout (at
+        /// once with tryExecuteThisFrame). The stand-in engine scrolls at once (time is not animated).
+        /// </summary>
+        public void FocusOnElem(IDrawableCustomHeight elem, float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = false, bool centerOnElement = false)
+        {
+            if (elem == null)
+            {
+                return;
+            }
+            pendingFocus = new PendingFocus { elem = elem, onTop = forceFocusOnTop, center = centerOnElement };
+            if (tryExecuteThisFrame && isDirty && isActive && list != null)
+            {
+                isDirty = false;
+                Layout();
+            }
+            if (!isDirty)
+            {
+                ApplyFocus();
+            }
+        }
+
+        struct PendingFocus
+        {
+            public IDrawableCustomHeight elem;
+            public bool onTop;
+            public bool center;
+        }
+
+        PendingFocus? pendingFocus;
+        readonly System.Collections.Generic.Dictionary<IDrawableCustomHeight, float> positions = new System.Collections.Generic.Dictionary<IDrawableCustomHeight, float>();
+
+        /// <summary>The scroll offset that shows the row at y of height h in a viewport of viewHeight, from the current offset.</summary>
+        static float FocusOffset(float current, float y, float h, float viewHeight, bool onTop, bool center)
+        {
+            if (onTop)
+                return y;
+            if (center)
+                return Mathf.Max(0f, y + h / 2f - viewHeight / 2f);
+            if (y < current)
+                return y;
+            if (y + h > current + viewHeight)
+                return y + h - viewHeight;
+            return current;
         }
 
         void Layout()
         {
+            positions.Clear();
             var parent = content != null ? content.transform : transform;
             float y = topPadding;
             bool first = true;
@@ -135,6 +221,7 @@ namespace ui6
                     item.Create(parent);
                 }
                 item.SetPosition(0f, y);
+                positions[item] = y;
                 y += item.height;
             }
             ContentHeight = y;

@@ -8,7 +8,7 @@ namespace ui6
     /// container: the views of the unfiltered ones are created and placed, filtered ones released.
     /// Changes are gathered with SetDirty and laid out once per frame while active.
     /// </summary>
-    public class CustomHeightListBuilderIGUI : MonoBehaviour
+    public class CustomHeightListBuilderIGUI : MonoBehaviour, IListBuilder
     {
         [SerializeField]
         iGUIContainer content;
@@ -130,10 +130,77 @@ namespace ui6
             }
             isDirty = false;
             Layout();
+            ApplyFocus();
+        }
+
+        void ApplyFocus()
+        {
+            if (!pendingFocus.HasValue)
+            {
+                return;
+            }
+            var focus = pendingFocus.Value;
+            pendingFocus = null;
+            float y;
+            var scrollView = ScrollView;
+            if (scrollView == null || !positions.TryGetValue(focus.elem, out y))
+            {
+                return;
+            }
+            var offset = FocusOffset(scrollView.scrollPosition.y, y, focus.elem.height, scrollView.rect.height, focus.onTop, focus.center);
+            scrollView.setScrollPosition(new Vector2(scrollView.scrollPosition.x, offset));
+        }
+
+        /// <summary>
+        /// Scrolls so that elem shows: at the top with forceFocusOnTop, centred with centerOnElement,
+        /// else only as far as needed. A list not laid out yet focuses after its next layout (at
+        /// once with tryExecuteThisFrame). The stand-in engine scrolls at once (time is not animated).
+        /// </summary>
+        public void FocusOnElem(IDrawableCustomHeight elem, float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = false, bool centerOnElement = false)
+        {
+            if (elem == null)
+            {
+                return;
+            }
+            pendingFocus = new PendingFocus { elem = elem, onTop = forceFocusOnTop, center = centerOnElement };
+            if (tryExecuteThisFrame && isDirty && isActive && list != null)
+            {
+                isDirty = false;
+                Layout();
+            }
+            if (!isDirty)
+            {
+                ApplyFocus();
+            }
+        }
+
+        struct PendingFocus
+        {
+            public IDrawableCustomHeight elem;
+            public bool onTop;
+            public bool center;
+        }
+
+        PendingFocus? pendingFocus;
+        readonly System.Collections.Generic.Dictionary<IDrawableCustomHeight, float> positions = new System.Collections.Generic.Dictionary<IDrawableCustomHeight, float>();
+
+        /// <summary>The scroll offset that shows the row at y of height h in a viewport of viewHeight, from the current offset.</summary>
+        static float FocusOffset(float current, float y, float h, float viewHeight, bool onTop, bool center)
+        {
+            if (onTop)
+                return y;
+            if (center)
+                return Mathf.Max(0f, y + h / 2f - viewHeight / 2f);
+            if (y < current)
+                return y;
+            if (y + h > current + viewHeight)
+                return y + h - viewHeight;
+            return current;
         }
 
         void Layout()
         {
+            positions.Clear();
             var parent = content != null ? content.transform : transform;
             float y = topPadding;
             bool first = true;
@@ -162,6 +229,7 @@ namespace ui6
                     item.Create(parent);
                 }
                 item.SetPosition(0f, y);
+                positions[item] = y;
                 y += item.height;
             }
             ContentHeight = y;
