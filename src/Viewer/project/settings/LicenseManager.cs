@@ -93,13 +93,13 @@ namespace project.settings
             });
         }
 
-        /// <summary>The level's permissions; the process's ResultObject is the server's EdAccessRole.</summary>
+        /// <summary>The level with its permissions; the process's ResultObject is the IRightLevel (a RightLevel).</summary>
         public IAsyncProcess GetRightLevel(IRightLevelDescriptor header)
         {
             var process = new AsyncProcessRight();
             amazon.lib.RevisionControl.Request_LicenseRole(licenseId, new EdAccessRoleHeader(header.Id, header.Name), (res, role) =>
             {
-                process.setResult(res, role);
+                process.setResult(res, res.IsOk && role != null ? new RightLevel(licenseId, header, role) : null);
             });
             return process;
         }
