@@ -234,7 +234,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 
         markerLargePreview.doubleClick += HandleMarkerPreviewDoubleClick;
 
-        markerLargePreview.SetGuiBliockers(new List<GUIGesturesHandler>() { issueTracker.guiGestureBlocker, guiBlockers });
+        markerLargePreview.SetGuiBliockers(new List<IGestureHandler>() { issueTracker.guiGestureBlocker, guiBlockers });
 
         pdvfView.SetMarkupContainer(this);
         legacyView.SetMarkupContainer(this);
@@ -666,7 +666,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 	{
 		// Stored before any check, so it is kept even when the project or sheet cannot be found.
 		lastSheetUUID = sheetUUID;
-		issueTracker.LinkHandler (this);
+		if (issueTracker.Visible) issueTracker.Open(this);
 
 		var project = LoadedProject.Instance;
         if (project == null) return;
@@ -915,7 +915,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         }
 
         vim.Marker marker = issueTracker.markersList.GetSelectedNotHistoryIssueData();
-        var vimMarkups = issueTracker.selectedMarkups;
+        var vimMarkups = SelectedIssueMarkups;
         if (issueTracker.Visible && issueModes.current == ToggleIssueModes.Mode.ModeMarkup)
         {
             if (marker != null)
@@ -998,7 +998,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         if (currentSheetView == null) return;
 
         var rect = GetFitRect();
-        if (markerLargePreview.Visible) markerLargePreview.FitToScreen(rect);
+        if (markerLargePreview.Visible) markerLargePreview.Fit(rect);
         else currentSheetView.FitToScreen(rect);
     }
 
@@ -1221,8 +1221,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                 sheetDoc = sheetDocument,
                 viewCenter = issuePos,
                 viewZoom = 1,
-                markerPosSheet = issuePos,
-                mapsOn3D = false
+                markerPosSheet = issuePos
             };
 
             SheetsHelper.Transfrom2SceneData data;
@@ -1231,11 +1230,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             if (sheetDocument.sheet != null && SheetsHelper.TransformSheetPosition2Scene(sheetDocument, issuePos, out data))
             {
                 Debug.LogWarning("mapsOn3D");
-                markersSheetData.mapsOn3D = true;
-                markersSheetData.portId = data.portId;
-                markersSheetData.markerPosPort = data.portUV;
-                markersSheetData.position3d = data.scenePos;
-                markersSheetData.forward3d = data.viewDir;
+                markersSheetData.Set3dData(new SheetMarkerMappingData(data.port, data.portUV, data.scenePos, data.viewDir));
             }
             // The new-issue state is cleared before the tracker reopens, so toolbars and shields
             // are refreshed in that order.
@@ -1243,7 +1238,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             ToggleMarkersMode(true);
             aux.Singleton<ToggleIssueModes>.Instance.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
 
-            aux.Singleton<Markers2>.Instance.UserFinishedMarkerCreation(returnData.title, returnData.screenShotTexture, returnData.issuePosition3D, externalSMarker, returnData.texture, markersSheetData, returnData.vimMarkups, null, null);
+            aux.Singleton<Markers2>.Instance.UserFinishedMarkerCreation(NN<IssueTemplateData>.TryCreate(new IssueTemplateData(returnData.title)).Value, new aux.SnapshotAndPreview(returnData.screenShotTexture), returnData.issuePosition3D, externalSMarker, returnData.texture, markersSheetData, null, returnData.vimMarkups, null, null);
         };
 
         Action OnCancel = () =>
@@ -1298,8 +1293,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
             Action<GUICreateIssueMarkup.ReturnData> OnDone = (GUICreateIssueMarkup.ReturnData returnData) =>
             {
                 restore();
-                var viewPoint = Markers2.CreateMarkupComment(returnData.screenShotTexture, returnData.vimMarkups);
-                issueTracker.SendNewMarkup(marker, viewPoint);
+                aux.Singleton<Markers2>.Instance.SendMarkup(marker, returnData.vimMarkups, returnData.texture, new aux.SnapshotAndPreview(returnData.screenShotTexture));
             };
             
             Action OnCancel = () =>
@@ -1310,7 +1304,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 
             var openData = new GUICreateIssueMarkup.OpenData(GUICreateIssueMarkup.OpenData.Mode.eEDIT, OnDone, OnCancel)
                            {
-                               markups2edt = new List<vim.Marker.Markup>((issueTracker.selectedMarkups == null ? new List<vim.Marker.Markup>() : issueTracker.selectedMarkups)),
+                               markups2edt = new List<vim.Marker.Markup>((SelectedIssueMarkups == null ? new List<vim.Marker.Markup>() : SelectedIssueMarkups)),
                                zoomHandler = this,
                                texture = tex,
                                sheetVIew = currentSheetView,
@@ -1331,7 +1325,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
 
         if (marker.snapshot != null)
         {
-            Action<ResultInfo, string> OnPNGDownloaded = delegate(ResultInfo result, string path)
+            Action<ResultInfo, string, string, int> OnPNGDownloaded = delegate(ResultInfo result, string path, string backgroundName, int backgroundType)
                                                          {
                                                              if (!string.IsNullOrEmpty(path))
                                                              {
@@ -1343,7 +1337,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
                                                                                                                  }
                                                                                                              };
 
-                                                                 aux.ProjectHelper.RequestToDownloadImage(path, doCache: true, filterMode: UnityEngine.FilterMode.Point, OnCompleted: PNGDownloaded);
+                                                                 aux.ProjectHelper.RequestToDownloadImage(path, false, UnityEngine.FilterMode.Point, PNGDownloaded);
                                                              }
                                                          };
             vim.Marker.api.RequestSnapshot(marker, false, OnPNGDownloaded, null);
@@ -1354,7 +1348,7 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         }
     }
 
-    public void HandleTexturePastedInChat(ChatMessageController.PasteTextureData pasteData)
+    public void HandleTexturePastedInChat(GUIMarkerChat.PastedTextureData pasteData, ChatMessageController.Data inputData)
     {
         if (isLoadingSheet) return;
 
@@ -1375,19 +1369,19 @@ public partial class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetCo
         Action<GUICreateIssueMarkup.ReturnData> OnDone = (GUICreateIssueMarkup.ReturnData returnData) =>
         {
             restore();
-            pasteData.whenEditFinished(true, returnData.screenShotTexture);
+            Markers2.CameBackFromEditionPasteTexture(pasteData, inputData, new markup.create.ReturnData { screenShotTexture = returnData.screenShotTexture }, Markers2.eGoBackToChatModes.IssueTracker);
         };
         
         Action OnCancel = () =>
         {
             restore();
-            pasteData.whenEditFinished(false, null);
+            Markers2.Instance.OpenIssueChat(pasteData.marker, inputData, Markers2.eGoBackToChatModes.IssueTracker);
         };
 
         var openData = new GUICreateIssueMarkup.OpenData(GUICreateIssueMarkup.OpenData.Mode.eEDIT, OnDone, OnCancel)
                        {
                            cropMode = true,
-                           texture = pasteData.pastedTexture
+                           texture = pasteData.texture.texture
                        };
 
         aux.Singleton<GUICreateIssueMarkup>.Instance.Open(openData);

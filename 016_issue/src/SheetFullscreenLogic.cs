@@ -1530,7 +1530,7 @@ public partial class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionR
 
         var marker = issue.selectedData;
         var lastSelectedComment = issue.selectedComment;
-        var lastHasMarkupsOverSheet = issue.selectedMarkups;
+        var lastHasMarkupsOverSheet = marker.GetMarkupsPack();
         Action<TextureInfo?, string> OpenEditGui = (tex, backgroundName) =>
         {
             if (!IsLoaded)

@@ -409,4 +409,18 @@ public partial class SheetFullViewScreen : ISheetViewTest
     public int GetVisibleOpaqueMarkupsCount { get { return markupsOpaqueView5.Visible ? markupsOpaqueView5.Markups.Count : 0; } }
     public int GetVisibleTransparentMarkupsCount { get { return markupsTransparentView5.Visible ? markupsTransparentView5.Markups.Count : 0; } }
     public int GetVisibleMarkupsCount { get { return GetVisibleOpaqueMarkupsCount + GetVisibleTransparentMarkupsCount; } }
+
+    /// <summary>The markups of the issue selected in the tracker as shown (over its picture or over the sheet); null without one.</summary>
+    List<vim.Marker.Markup> SelectedIssueMarkups
+    {
+        get
+        {
+            var issue = issueTracker.markersList.selectedIssue;
+            if (issue == null)
+                return null;
+            var markups = new List<vim.Marker.Markup>(issue.selectedMarkups.markupsOverTexture);
+            markups.AddRange(issue.selectedMarkups.markupsOverSheet);
+            return markups;
+        }
+    }
 }
