@@ -315,7 +315,7 @@ public class Sheet2SceneButtons : CommonSheetButtonsContainer
         SheetsHelper.GetSheetPlaneExtended(sheetDoc, port, out plane, out centerPos);
 
         Singleton<SectionPlaneModel>.Instance.SetSectionPlane(plane, centerPos);
-        Singleton<SceneSheet>.Instance.SetSheet( sheetDoc, port, true, true );
+        Singleton<SceneSheet>.Instance.SetSheet( sheetDoc, port, true );
         Singleton<Markers2>.Instance.SetViewPhaseFromViewport(port);
     }
 }

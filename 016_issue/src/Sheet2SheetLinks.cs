@@ -162,7 +162,7 @@ public class Sheet2SheetLinks : MarkupShapeDrawer5Base<SingleShapeData>
                         Edge[] edges = new Edge[sheetLink.lines.Count];
                         for (int i = 0; i < sheetLink.lines.Count; i++)
                         {
-                            Vector3d _point0 = sheetLink.lines[i].end0,
+                            Vector2d _point0 = sheetLink.lines[i].end0,
                                 _point1 = sheetLink.lines[i].end1;
 
                             var point0 = MapPortUVToSheet(_point0.toUnity2(), Vmin, Vmax, portRect, aspect);
@@ -186,7 +186,7 @@ public class Sheet2SheetLinks : MarkupShapeDrawer5Base<SingleShapeData>
                         // is not used.
                         for (int i = 0; i < sheetLink.lines.Count; i++)
                         {
-                            Vector3d _point0 = sheetLink.lines[i].end0;
+                            Vector2d _point0 = sheetLink.lines[i].end0;
 
                             var point0 = MapPortUVToSheet(_point0.toUnity2(), Vmin, Vmax, portRect, aspect);
 

@@ -569,7 +569,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
             else if (mode == ToggleIssueModes.Mode.Mode2D)
             {
                 // trying to jump within the sheet
-                Markers2.OpenMarkerSheet(issue, markersList.selectedClashId, focusOnMarkups: false);
+                Markers2.OpenMarkerSheet(issue, markersList.selectedClashId, false);
                 returnedToSameMarkup = true;
             }
         }

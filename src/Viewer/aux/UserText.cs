@@ -7,7 +7,7 @@ namespace aux
     /// translation (LocalizationImpl) when one is loaded, else it stays English. Format texts take their
     /// values in the order the callers pass them.
     /// </summary>
-    public static class UserText
+    public static partial class UserText
     {
         /// <summary>The text in the current language (the text itself when no translation is loaded).</summary>
         public static string GetLocalizedString(string text)
