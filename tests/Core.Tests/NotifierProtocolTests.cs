@@ -30,5 +30,32 @@ namespace Core.Tests
 
             Assert.Throws<EndOfStreamException>(() => MailOperation.Deserialize(new byte[] { 18, 5, (byte)'x' }));
         }
+            [Fact]
+        public void ProjectOperation_RoundTripsThroughTheWireFormat()
+        {
+            var back = ProjectOperation.Deserialize(ProjectOperation.SerializeToBytes(new ProjectOperation { code = 4, oldLicense = 12, newLicense = 300 }));
+            Assert.Equal(4, back.code);
+            Assert.Equal(12, back.oldLicense);
+            Assert.Equal(300, back.newLicense);
+        }
+
+        // A room player's custom properties are set one change at a time; listeners hear each change.
+        [Fact]
+        public void PlayerPropertiesAreMergedAndAnnounced()
+        {
+            var room = new amazon.lib.Notifier.EvvirelRoom();
+            var player = new amazon.lib.Notifier.EvvirelPlayer { ActorID = 2 };
+            room.Players[2] = player;
+            System.Collections.Generic.Dictionary<int, Obj> heard = null;
+            player.PropertiesChanged += (p, changed) => heard = changed;
+            player.SetCustomProperties(new System.Collections.Generic.Dictionary<int, Obj> { { 25, new Obj(true) }, { 14, new Obj(60f) } });
+            Assert.Same(player, room.GetPlayer(2));
+            Assert.Null(room.GetPlayer(3));
+            Assert.True(player.CustomProperties[25].asBool.val);
+            Assert.Equal(60f, player.CustomProperties[14].asFloat.val);
+            Assert.Equal(0, player.CustomProperties[2].asInt.val);
+            Assert.Equal(2, heard.Count);
+            Assert.Equal(-1, player.MasterCameraActorID);
+        }
     }
 }
