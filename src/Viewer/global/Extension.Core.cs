@@ -17,9 +17,20 @@ public static partial class Extension
         setMaterialType(material, (int)type);
     }
 
-    /// <summary>The material type kept by setMaterialType, as the enum T (0 when none was kept).</summary>
+    /// <summary>
+    /// The material's kind as the enum T: the member named after its shader (the last part of the shader's
+    /// name) when T has one, else the type setMaterialType kept (0 when none was kept).
+    /// </summary>
     public static T getMaterialType<T>(this Material material) where T : struct
     {
+        string name = material.shader != null ? material.shader.name : null;
+        if (!string.IsNullOrEmpty(name))
+        {
+            name = name.Substring(name.LastIndexOf('/') + 1);
+            T byShader;
+            if (Enum.IsDefined(typeof(T), name) && Enum.TryParse(name, out byShader))
+                return byShader;
+        }
         return (T)Enum.ToObject(typeof(T), material.GetInt(MaterialTypeProperty));
     }
 

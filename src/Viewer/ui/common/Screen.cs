@@ -1,17 +1,37 @@
 namespace ui.common
 {
-    /// <summary>A full screen of the iGUI interface: a panel that each screen shows or minimizes on the screen state changes.</summary>
+    /// <summary>
+    /// A full screen of the iGUI interface: a panel that each screen shows or minimizes on the screen
+    /// state changes. AnimationType picks how the next move goes: OnMiddle slides it over the panel's
+    /// duration, NoAnimation puts it at its end at once. Start places the screen at its serialized state.
+    /// </summary>
     public abstract class Screen : Panel
     {
-        /// <summary>How the screen moves when it is shown or minimized.</summary>
-        public enum AnimationEnum { NoAnimation, OnMiddle, None = NoAnimation }
+        public enum AnimationEnum
+        {
+            NoAnimation,
+            OnMiddle
+        }
 
-        /// <summary>The animation of the screen's next show or minimize (screens set it on the state changes).</summary>
-        protected AnimationEnum AnimationType { get; set; }
+        private AnimationEnum animationType = AnimationEnum.OnMiddle;
+        private float animatedDuration = -1f;
 
-        /// <summary>Unity's Start message; screens that override it call it first.</summary>
+        public AnimationEnum AnimationType
+        {
+            get { return animationType; }
+            set
+            {
+                if (animatedDuration < 0f)
+                    animatedDuration = duration;
+                animationType = value;
+                duration = value == AnimationEnum.NoAnimation ? 0f : animatedDuration;
+            }
+        }
+
         protected virtual void Start()
         {
+            if (Holder != null)
+                Reset();
         }
     }
 }
