@@ -21,6 +21,7 @@ public class AdvancedCamera : MonoBehaviour
 		NavisFly,
 		NavisMove,
 		Game,
+		YawPitchRoll,
 	}
 
     // Main properties

@@ -5,7 +5,7 @@ using UnityEngine;
 public enum GamepadButtons { A, B, X, Y, LB, RB, LT, RT, Back, Start, LeftStick, RightStick, RightAxisUp, RightAxisDown, RightAxisLeft, RightAxisRight }
 
 // The input messages InputSystem sends each frame through Events (the camera navigation listens).
-public class MouseMove { public Vector2 pixelPosition, pixelDelta, normalizedDelta; }
+public class MouseMove { public Vector3 pixelPosition, pixelDelta; public Vector2 normalizedDelta; }
 public class MouseWheel { public float delta; }
 public class KeyboardButtonsHolded { public HashSet<KeyCode> buttons; }
 public class KeyboardButtonsUp { public HashSet<KeyCode> buttons; }
@@ -56,7 +56,7 @@ public sealed class InputSystem : MonoBehaviour
 
     HashSet<KeyCode> heldKeys = new HashSet<KeyCode>();
     HashSet<GamepadButtons> heldButtons = new HashSet<GamepadButtons>();
-    Vector2 lastMouse;
+    Vector3 lastMouse;
     bool mouseKnown;
 
     public static InputSystem Instance { get { return aux.Singleton<InputSystem>.Instance; } }
@@ -73,7 +73,7 @@ public sealed class InputSystem : MonoBehaviour
     void Update()
     {
         Vector3 mouse = Input.mousePosition;
-        var position = new Vector2(mouse.x, mouse.y);
+        var position = new Vector3(mouse.x, mouse.y, 0f);
         if (mouseKnown && position != lastMouse)
         {
             var delta = position - lastMouse;
