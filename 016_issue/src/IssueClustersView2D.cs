@@ -149,7 +149,7 @@ public partial class IssueClustersView2D : MonoBehaviour
 	{
 		for (int i = 0; i < issues.Count; i++)
 		{
-			string id = SheetIssuePins.IssueInfo.GetId(issues[i]);
+			string id = SheetIssuePins.IssueInfo.GetId(issues[i], null);
 			if (id2cluster.TryGetValue(id, out IssueCluster cluster))
             {
 				cluster.RefreshAppearance();

@@ -191,7 +191,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 
 	private void OnMessageTextChanged(TextControl text)
 	{
-		NewProjectTitle = ((InputControl)text).Title;
+		NewProjectTitle = ((TextControl)text).Title;
 	}
 
 	/// <summary>
@@ -221,7 +221,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 
 	private void Refresh()
 	{
-		((InputControl)textField).Title = NewProjectTitle;
+		((TextControl)textField).Title = NewProjectTitle;
 	}
 
 	public void FireRepositionRequest()

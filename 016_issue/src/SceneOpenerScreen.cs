@@ -29,13 +29,13 @@ public sealed class SceneOpenerScreen : MonoBehaviour
         // The current project is cleared before opening, so the URL's project replaces it.
         LoadedProject.Instance = null;
         ProjectOpener open = Singleton<ProjectOpener>.Instance;
-        open.Open(string.Empty, url);
+        open.Open(string.Empty, new ralveto.ProjectReference(url));
     }
 
     public void StartAppWithUrl(string url)
     {
         Debug.Log("Start application with Url: " + url);
-        Singleton<ProjectOpener>.Instance.Open(string.Empty, url);
+        Singleton<ProjectOpener>.Instance.Open(string.Empty, new ralveto.ProjectReference(url));
     }
 
     void Update()

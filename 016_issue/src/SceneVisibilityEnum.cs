@@ -7,5 +7,8 @@ public enum SceneVisibilityEnum
     ForciblyHide,
     ForciblyVisible,
     ForciblyMakeTransparentAll,
-    ForciblyMakeTransparentVisibleObjects
+    ForciblyMakeTransparentVisibleObjects,
+    // The clash toolbar's transparency toggle (on, off); Scene shows every node for both.
+    ClashSetMode,
+    Visible
 }

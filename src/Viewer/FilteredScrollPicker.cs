@@ -72,15 +72,6 @@ public class PickerItemView : MonoBehaviour, IView5
 
 public class PickerListBuilder : ReusableItemController5<PickerItemModel, PickerItemView>
 {
-    /// <summary>The content height count rows take, with spacing and the top and bottom paddings.</summary>
-    public float GetHeightForXElements(int count)
-    {
-        if (count <= 0)
-        {
-            return top + bottom;
-        }
-        return top + count * elemHeight + (count - 1) * spacing + bottom;
-    }
 }
 
 /// <summary>

@@ -177,7 +177,7 @@ namespace section
             
             Vector3d transformenCrop = sheetDoc.transform.TransformPoint(viewport.cropBox.transform.Orig);
 
-            transformenCrop = (transformenCrop.ToVector3() + moveDelta).ToVimVector3d();
+            transformenCrop = (transformenCrop.ToVector3().ToV3() + moveDelta).ToVimVector3d();
 
             viewport.cropBox.transform.Orig = sheetDoc.transform.TransformPointInv(transformenCrop);
 

@@ -10,25 +10,13 @@ using UnityEngine;
 /// </summary>
 public class MarkerComponent
 {
-    /// <summary>The markups shown for the selected state: over the snapshot, or over the sheet for an issue made on one.</summary>
-    public class Markups
-    {
-        public readonly List<vim.Marker.Markup> markupsOverTexture;
-        public readonly List<vim.Marker.Markup> markupsOverSheet;
-
-        public Markups(List<vim.Marker.Markup> overTexture, List<vim.Marker.Markup> overSheet)
-        {
-            markupsOverTexture = overTexture ?? new List<vim.Marker.Markup>();
-            markupsOverSheet = overSheet ?? new List<vim.Marker.Markup>();
-        }
-    }
-
     public vim.Marker data { get; private set; }
 
     /// <summary>The issue as shown: its past state in the history view, else its data.</summary>
     public vim.Marker selectedData { get { return replacementData ?? data; } }
     public vim.Marker.Comment selectedComment { get; private set; }
-    public Markups selectedMarkups { get; private set; }
+    /// <summary>The markups shown for the selected state: over the snapshot, and over the sheet (with the pin) for an issue made on one.</summary>
+    public markup.IssueMarkupPacks selectedMarkups { get; private set; }
 
     public readonly EventedProperty<bool> IsSelectedInMainList = new EventedProperty<bool>(false);
     public readonly EventedProperty<bool> IsSelectedInStamp3d = new EventedProperty<bool>(false);
@@ -96,8 +84,25 @@ public class MarkerComponent
     {
         var d = selectedData;
         var markupsComment = selectedComment as vim.Marker.MarkupsComment;
-        var markups = markupsComment != null ? markupsComment.Markups : d.Markups;
-        selectedMarkups = d.IsOverTexture() || markupsComment != null ? new Markups(markups, null) : new Markups(null, markups);
+        var packs = d.GetMarkupsPack();
+        if (markupsComment == null)
+        {
+            selectedMarkups = packs;
+            return;
+        }
+        // A comment's markups are drawn over its picture; an issue made on a sheet keeps its pin there.
+        var raw = new List<markup.IRawData>();
+        if (markupsComment.Markups != null)
+        {
+            foreach (var m in markupsComment.Markups)
+            {
+                var r = MarkupHelper.CreateRaw(m);
+                if (r != null)
+                    raw.Add(r);
+            }
+        }
+        var overSheet = MarkersHelper.IsMarkerCreatedOnSheet(d) && d.IsOverTexture() ? packs.markupsOverSheet : null;
+        selectedMarkups = new markup.IssueMarkupPacks(overSheet, new markup.RegularMarkupsPack(raw));
     }
 
     /// <summary>Makes the issue's bubble in the scene (a stamp, clash or marker pin), once.</summary>

@@ -418,8 +418,8 @@ public partial class SheetFullViewScreen : ISheetViewTest
             var issue = issueTracker.markersList.selectedIssue;
             if (issue == null)
                 return null;
-            var markups = new List<vim.Marker.Markup>(issue.selectedMarkups.markupsOverTexture);
-            markups.AddRange(issue.selectedMarkups.markupsOverSheet);
+            var markups = SheetModeBase.UnpackForSave(issue.selectedMarkups.markupsOverTexture);
+            markups.AddRange(SheetModeBase.UnpackForSave(issue.selectedMarkups.markupsOverSheet));
             return markups;
         }
     }

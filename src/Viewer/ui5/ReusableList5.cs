@@ -100,6 +100,16 @@ public class ReusableItemController5<M, V> : MonoBehaviour where M : ViewModelBa
             m.Release();
     }
 
+    /// <summary>The content height count rows take, with spacing and the top and bottom paddings.</summary>
+    public float GetHeightForXElements(int count)
+    {
+        if (count <= 0)
+        {
+            return top + bottom;
+        }
+        return top + count * elemHeight + (count - 1) * spacing + bottom;
+    }
+
     public float GetContentHeight()
     {
         var content = scrollView != null ? scrollView.content : null;

@@ -169,7 +169,7 @@ namespace ui.clashgroup
 		static public Status GetClashStatusData(Marker marker, Marker.ClashItem clashItem)
 		{
 			Status status = null;
-			if (marker.clash.version >= Marker.Version.v141 && navisStatus2Data.ContainsKey(clashItem.navisworks_status))
+			if (marker.clash.version >= Marker.Clash.Version.ClashDetectiveV2 && navisStatus2Data.ContainsKey(clashItem.navisworks_status))
 			{
 				status = navisStatus2Data[clashItem.navisworks_status];
 			}

@@ -971,7 +971,7 @@ namespace ui.screens
 
                 Singleton<Markers2>.Instance.UserFinishedMarkerCreation(returnData.createIssueTemplate,
                                                                         new SnapshotAndPreview(
-                                                                            returnData.screenShotTexture.texture),
+                                                                            returnData.screenShotTexture),
                                                                         issue3DHasChanged, null,
                                                                         returnData.texture, null, null, markups,
                                                                         camPos,

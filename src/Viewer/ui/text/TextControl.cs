@@ -62,6 +62,22 @@ namespace ui.text
             set { SetValue(value); }
         }
 
+        /// <summary>On a text field the title is the typed text (016 reads and clears fields through Title).</summary>
+        public override string Title
+        {
+            get { return Value; }
+            set { Value = value; }
+        }
+
+        /// <summary>The hint the field shows while it is empty.</summary>
+        public string EmptyText { get; private set; }
+
+        public void ChangeEmptyText(string text)
+        {
+            EmptyText = text;
+            VisibleText = value.Length == 0 ? (EmptyText ?? string.Empty) : value;
+        }
+
         private bool SetValue(string next)
         {
             next = next ?? string.Empty;
@@ -71,7 +87,7 @@ namespace ui.text
                 return false;
             value = next;
             caret = Math.Min(caret, value.Length);
-            VisibleText = value;
+            VisibleText = value.Length == 0 && EmptyText != null ? EmptyText : value;
             return true;
         }
 
