@@ -9,7 +9,7 @@ using iGUI;
 /// Button that steps through toggleStates on each click, wrapping from the last entry back to the
 /// first, and runs the onClick action of the state it lands on.
 /// </summary>
-public class iGUIToggleButton : iGUIButton
+public partial class iGUIToggleButton : iGUIButton
 {
 	[Serializable]
 	public class ToggleState

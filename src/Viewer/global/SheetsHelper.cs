@@ -30,32 +30,91 @@ public static class SheetsHelper
     }
 
     /// <summary>
-    /// Unlinks sheets from their service files in a project copy: skipped is the list of sheets that keep
-    /// their link (null: all are unlinked); parent is the task that runs before this one.
+    /// Unlinks the sheets of a project copy from their service (ZENROVEX) files: each linked sheet gets
+    /// its body stored again from the local copy of the file, so the copy keeps no link to the service.
+    /// A sheet that cannot be unlinked is put to skip (true: leave it and go on; false: the copy fails;
+    /// no skip: the copy fails). parent runs first; project is the one the copy is made from.
     /// </summary>
-    public class TaskUnlinkFromZENROVEX
+    public class TaskUnlinkFromZENROVEX : amazon.lib.RevisionControl.ITaskSheetsUnlinkFromZENROVEX
     {
         public readonly TaskUnlinkFromZENROVEX parent;
-        public readonly List<string> skipped;
+        public readonly Action<Sheet, amazon.lib.ResultInfo, Action<bool>> skip;
         public readonly ralveto.Project project;
 
-        public TaskUnlinkFromZENROVEX(TaskUnlinkFromZENROVEX parent, List<string> skipped, ralveto.Project project)
+        public TaskUnlinkFromZENROVEX(TaskUnlinkFromZENROVEX parent, Action<Sheet, amazon.lib.ResultInfo, Action<bool>> skip, ralveto.Project project)
         {
             this.parent = parent;
-            this.skipped = skipped;
+            this.skip = skip;
             this.project = project;
         }
 
-        /// <summary>Unlinks the sheets of target (the copy) that are not skipped; the parent's first.</summary>
-        public void Run(ralveto.Project target)
+        public async System.Threading.Tasks.Task<amazon.lib.RevisionControl.TaskSheetsUnlinkFromZENROVEXRes> DoAsync(List<Sheet> sheets, bool tryLoad, ralveto.ProgressAsyncInterface progress)
         {
             if (parent != null)
-                parent.Run(target);
-            if (target == null)
-                return;
-            foreach (var sheet in target.GetListSheets())
-                if (IsConnectedToZENROVEX(sheet) && (skipped == null || !skipped.Contains(sheet.UUID)))
-                    sheet.Update(null, null, null, DocumentContentSubType._default, sheet.PageNumber, sheet.PageOCR, sheet.Rotation, sheet.sheet, null);
+            {
+                var parentRes = await parent.DoAsync(sheets, tryLoad, progress);
+                if (!parentRes.resInfo.IsOk)
+                    return parentRes;
+            }
+            var linked = sheets == null ? new List<Sheet>() : sheets.Where(IsConnectedToZENROVEX).ToList();
+            for (int i = 0; i < linked.Count; i++)
+            {
+                if (progress != null)
+                {
+                    if (progress.isCancelRequest())
+                        return Res(new amazon.lib.ResultInfo(amazon.lib.Result.Canceled));
+                    progress.set((float)i / linked.Count, linked[i].ToString());
+                }
+                var res = Unlink(linked[i]);
+                if (res.IsOk)
+                    continue;
+                if (skip == null || !await AskSkip(linked[i], res))
+                    return Res(res);
+            }
+            if (progress != null)
+                progress.set(1f);
+            return Res(amazon.lib.ResultInfo.Ok);
+        }
+
+        static amazon.lib.RevisionControl.TaskSheetsUnlinkFromZENROVEXRes Res(amazon.lib.ResultInfo info)
+        {
+            return new amazon.lib.RevisionControl.TaskSheetsUnlinkFromZENROVEXRes { resInfo = info };
+        }
+
+        /// <summary>The skip question is asked on the main thread (it may show a message box).</summary>
+        System.Threading.Tasks.Task<bool> AskSkip(Sheet sheet, amazon.lib.ResultInfo res)
+        {
+            var answer = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            vim.MainThreadActions.Add(() =>
+            {
+                try { skip(sheet, res, go => answer.TrySetResult(go)); }
+                catch (Exception e) { answer.TrySetException(e); }
+            });
+            return answer.Task;
+        }
+
+        /// <summary>Stores the sheet's body again from the local copy of its file (and thumbnail).</summary>
+        static amazon.lib.ResultInfo Unlink(Sheet sheet)
+        {
+            try
+            {
+                var body = sheet.Body;
+                DocumentContentSubType subType;
+                switch (sheet.BodyType)
+                {
+                    case Sheet.BodyTypeEnum.PDF: subType = DocumentContentSubType.sheet_pdf; break;
+                    case Sheet.BodyTypeEnum.DWF: subType = DocumentContentSubType.sheet_dwf; break;
+                    default: return new amazon.lib.ResultInfo(amazon.lib.Result.WrongParameters, "A " + sheet.BodyType + " sheet cannot be stored from a file");
+                }
+                if (!body.IsLocalExistByIndex(1))
+                    return new amazon.lib.ResultInfo(amazon.lib.Result.NotFound, "The file of the sheet is not here");
+                string thumb = body.IsLocalExistByIndex(0) ? body.FullLocalPathByIndex(0) : null;
+                return sheet.UpdateRegular(thumb, body.FullLocalPathByIndex(1), subType, sheet.PageNumber, sheet.PageOCR, sheet.Rotation, sheet.sheet, null);
+            }
+            catch (Exception e)
+            {
+                return new amazon.lib.ResultInfo(amazon.lib.Result.UnexpectedError, e.Message, e);
+            }
         }
     }
 
