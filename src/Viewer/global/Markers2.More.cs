@@ -87,6 +87,8 @@ public partial class Markers2
         public static class Fields
         {
             public const vim.Marker.Field SHEET_GUID = vim.Marker.Field.Sheet;
+            /// <summary>A new chat message (the API reports a posted comment as a Header change).</summary>
+            public const vim.Marker.Field CHAT_DATA_TIME_NEW_MESSAGE = vim.Marker.Field.Header;
         }
     }
 
