@@ -1194,7 +1194,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
                         RevisionControl.MarkesrApi_FlushCache();
                         ViewerMaster.instance.RequestExportToExcel(vim.Marker.api.CurrentProjectReference(),
                             LoadedProject.Instance.Title,
-                            markers,
+                            markers.ConvertAll(m => m.GUID.ToString()),
                             path,
                             (ResultInfo resInfo) => {
                                 finish(api, resInfo, markers_err);

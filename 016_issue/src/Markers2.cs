@@ -2601,7 +2601,7 @@ public partial class Markers2 : MonoBehaviour
                 Scene.vimRoot.SetStates(data.visSelect.group);
                 // Scenes whose format version is below 0x10002 get the default discipline filter
                 // instead of the stored one.
-                Scene.vimRoot.DisciplineFilter = (int)Scene.vimRoot.SceneFormatVersion < 0x10002 ? default(vim.SViewPoint.ViewDiscipline) : data.visSelect.discipline;
+                Scene.vimRoot.DisciplineFilter = (int)Scene.vimRoot.SceneFormatVersion < 0x10002 ? default(vim.SViewPoint.ViewDiscipline) : (vim.SViewPoint.ViewDiscipline)data.visSelect.discipline;
             }
             else
             {
@@ -2693,7 +2693,7 @@ public partial class Markers2 : MonoBehaviour
                 Func<int, MarkersHelper.ClashIds> GetClashIds;
                 // Clash data with a version below 1 is read through the old id layout, and version
                 // 1 or higher through the new one.
-                if (data.clash.version < 1)
+                if ((int)data.clash.version < 1)
                 {
                     GetClashIds = ((int indx) => { return MarkersHelper.GetClashIDsOldVersionNoCheck(data, indx); });
                 }
@@ -2919,7 +2919,7 @@ public partial class Markers2 : MonoBehaviour
         {
             Func<int, MarkersHelper.ClashIds> GetClashIds;
 
-            if (data.clash.version < 1)
+            if ((int)data.clash.version < 1)
             {
                 GetClashIds = ((int indx) => { return MarkersHelper.GetClashIDsOldVersionNoCheck(data, indx); });
             }
