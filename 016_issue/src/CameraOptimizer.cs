@@ -7,7 +7,7 @@ using System.Collections;
 /// save rendering and memory.
 /// </summary>
 [RequireComponent(typeof(Camera))]
-public class CameraOptimizer : MonoBehaviour
+public partial class CameraOptimizer : MonoBehaviour
 {
 	private Camera targetCamera;
 	private System.Collections.IEnumerator disableEnumerator;
