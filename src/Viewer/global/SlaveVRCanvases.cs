@@ -33,7 +33,7 @@ public sealed class ArrowsSlaveVRCanves : MonoBehaviour
 
     /// <summary>
     /// screenPoint: the master's point on the follower's screen (z below 0 when it is behind the
-    /// follower, which mirrors it). forward: the master's view direction, which the arrows turn to.
+    /// follower, which mirrors it); forward is the master's view direction.
     /// </summary>
     public void UpdatePosition(Vector3 screenPoint, Vector3 forward)
     {
@@ -49,8 +49,6 @@ public sealed class ArrowsSlaveVRCanves : MonoBehaviour
         Show(right, toRight);
         Show(down, below);
         Show(up, above);
-        if (forward.sqrMagnitude > 1e-6f)
-            transform.rotation = Quaternion.LookRotation(forward.normalized, Vector3.up);
     }
 
     private static void Show(GameObject arrow, bool visible)
