@@ -15,7 +15,9 @@ namespace ViewerHost
     /// Platform's Awake); then the example does what the user's clicks would: it goes forward to the
     /// gallery, the settings and a message box, back through the history, into a loaded project's
     /// scene (ProjectOpener.AfterLoad rebuilds the history) and back to the gallery and the start.
-    /// Exit code 0 when every screen came in the expected order, 1 otherwise.
+    /// Screens made here without the scene's prefabs throw from their handlers; as in the engine, that
+    /// is logged and the click still took effect. Exit code 0 when every screen came in the expected
+    /// order, 1 otherwise (--log shows the engine's whole log).
     /// </summary>
     static class Program
     {
@@ -71,7 +73,7 @@ namespace ViewerHost
             // A project loaded in 3D: the scene screen comes up, then ProjectOpener.AfterLoad makes
             // the history initialization, gallery, scene; back goes to the gallery and the start.
             Forward(features, ScreensEnum.SCENE_SCREEN);
-            aux.Singleton<ProjectOpener>.Instance.FireAfterLoad();
+            UserAction("project loaded", () => aux.Singleton<ProjectOpener>.Instance.FireAfterLoad());
             Back(features);
             Back(features);
             EngineLoop.Frame();
@@ -109,15 +111,33 @@ namespace ViewerHost
 
         static void Forward(FeaturesController features, ScreensEnum to)
         {
-            bool changed = features.ChangeCurrentState(to);
-            Console.WriteLine("forward to {0}: {1}", to, changed ? "ok" : "refused");
+            UserAction("forward to " + to, () => features.ChangeCurrentState(to));
+            Console.WriteLine("forward to {0}: {1}", to, features.CurrentState == to ? "ok" : "refused");
         }
 
         static void Back(FeaturesController features)
         {
             ScreensEnum from = features.CurrentState;
-            bool more = features.RevertState();
+            bool more = true;
+            UserAction("back from " + from, () => more = features.RevertState());
             Console.WriteLine("back from {0} to {1}{2}", from, features.CurrentState, more ? "" : " (history used up)");
+        }
+
+        /// <summary>
+        /// A user's click: as in the engine, an exception of a handler it reaches (a screen whose scene
+        /// references are absent here) is logged and the application goes on.
+        /// </summary>
+        static void UserAction(string what, Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                Console.WriteLine("  ({0}: a handler threw {1})", what, e.GetType().Name);
+            }
         }
     }
 }
