@@ -134,7 +134,7 @@ public class LastLoginSaver : MonoBehaviour
 			ResultInfo result;
 			if (Singleton<RevisionControl>.Instance.RestoreTicket(t, s, regionNode, out result))
 				Debug.Log("Restored ticket: " + s);
-			else if (result.res == ResultCode.AuthenticationRequired)
+			else if (result.res == Result.OLD_TICKET)
 			{
 				SaveLastAuthentication(null, regionNode);
 				PlayerPrefs.Save();

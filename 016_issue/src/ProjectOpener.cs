@@ -698,7 +698,7 @@ public sealed class ProjectOpener : MonoBehaviour {
         yield return 1; // skip frame -> update progress
         // The publish-issues dialog appears only in the editor or in development mode, and only
         // after a consolidated-build sync.
-        if( (Application.platform==RuntimePlatform.WindowsEditor || amazon.lib.Debug.IsDevelopmentMode()) && showPublish)
+        if( (Application.platform==RuntimePlatform.WindowsEditor || UnityEngine.Debug.isDebugBuild) && showPublish)
             DorviLin.ViewerMaster.instance.ShowPublishIssuesDialog();
 	}
     /// <summary>

@@ -675,6 +675,31 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
         return this;
     }
 
+    /// <summary>The viewer scene of the project; no sheet is unlinked from its CDE file on the way, so
+    /// skipSheetsUnlinkFromZENROVEX is never asked.</summary>
+    public IDisposable RequestViewerScene(Project project, Action<Project.Sheet, ResultInfo, Action<bool>> skipSheetsUnlinkFromZENROVEX = null)
+    {
+        if (project == null)
+            return null;
+
+        Progress = 0.0f;
+
+        progressAsync = new ProgressAsync(progress => { Progress = progress.Get(); }, false);
+        var myProgress = progressAsync;
+
+        amazon.lib.RevisionControl.Prj4_RequestViewerScene(project, result =>
+        {
+            if (myProgress == progressAsync)
+            {
+                Result = result;
+                Done = true;
+            }
+            myProgress.TaskEnded = true;
+        }, myProgress, -1, 1);
+
+        return this;
+    }
+
     public IDisposable RequestAllCadsContent(Project project)
     {
         if (project == null)

@@ -103,7 +103,7 @@ public class SheetCreateViewportMode : SheetModeBase
         sheetData.sceneBind = 0;
         sheetData.outline = null;
         sheetData.titleBlocksExtents = null;
-        sheetData.deprecatedDocExtents = new vim.Vector2();
+        sheetData.deprecatedDocExtents = new vim.Vector2d();
         sheetDocument.UpdateSSheet(sheetData);
     }
 

@@ -597,7 +597,7 @@ public class SuperTopToolbar : MonoBehaviour, IToggleConsumer, IConsumer
 		if (modeIssueTracker.CurrentState == 1) return;
 		if (Singleton<Markers2>.Instance.IsMarkersEnabledForView())
 		{
-			Singleton<IssueTrackerScreen>.Instance.guiMarkers.markersList.SortMarkers(forceSort: true);
+			Singleton<IssueTrackerScreen>.Instance.guiMarkers.markersList.SortMarkers();
 
 			// Sheet and scene screens open the tracker through their own handlers. Everywhere else
 			// it opens the selected issue's markup, or else opens the scene in markup mode.

@@ -63,6 +63,13 @@ namespace amazon.lib
             WriteError("Exception", ex);
         }
 
+        /// <summary>Keeps the line just written with the errors (HasErrors, bug reports).</summary>
+        public static void OffHighPriority()
+        {
+            lock (sync)
+                if (lines.Count > 0) errors.Add(lines[lines.Count - 1]);
+        }
+
         public static void Warning(string text)
         {
             Write("Warning: " + text);

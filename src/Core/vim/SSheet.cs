@@ -23,6 +23,8 @@ namespace vim
         public BoundingBox2 outline { get; set; }
         public BoundingBox2 titleBlocksExtents { get; set; }
         public SheetType type { get; set; }
+        /// <summary>The page size of sheets of old scenes; not sent any more.</summary>
+        public Vector2d deprecatedDocExtents { get; set; }
         public string filePath { get; set; }
         public string srcTileDescPath { get; set; }
         public const string IMAGE_EXT = ".png";
