@@ -27,6 +27,9 @@ namespace ViewerHost
         {
             // The engine's console shows errors only; the screens are printed below.
             Debug.ConsoleLevel = args.Length > 0 && args[0] == "--log" ? LogType.Log : LogType.Error;
+            // The player has its SQLite plugin loaded before the scene; sqlite-net-pcl's provider is set
+            // here (Platform's InitLog asks SQLite's version before any connection would set it).
+            SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
 
             // The scene's objects (in Unity, the scene file holds them). Inactive, so nothing wakes
             // before the scene is complete.
