@@ -1,0 +1,82 @@
+using System.Reflection;
+using application.logic;
+using UnityEngine;
+using Xunit;
+
+// The stand-in engine's scene and frames are static, as the engine's are: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Viewer.Tests
+{
+    public class StartupTests
+    {
+        static StartupTests()
+        {
+            // The player has its SQLite plugin loaded; Platform's InitLog reads SQLite's version.
+            SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
+        }
+
+        private static GameObject Inactive(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        [Fact]
+        public void PlatformBringsTheFirstScreenUp()
+        {
+            // The scene's objects, inactive until the scene is complete, as examples/ViewerHost does.
+            GameObject logic = Inactive("Logic");
+            FeaturesController features = logic.AddComponent<FeaturesController>();
+            GameObject app = Inactive("Application");
+            Platform platform = app.AddComponent<Platform>();
+            Initializer initializer = app.AddComponent<Initializer>();
+            GameObject sheetsTouch = Inactive("SheetsTouch");
+            ZoomSheetsHandler zoom = sheetsTouch.AddComponent<ZoomSheetsHandler>();
+            typeof(Initializer).GetField("_zoomGesture", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .SetValue(initializer, zoom);
+            try
+            {
+                foreach (GameObject go in new[] { logic, app, sheetsTouch })
+                    go.SetActive(true);
+                Assert.Equal(ScreensEnum.INITIALIZATiON, features.CurrentState);
+
+                for (int frame = 0; frame < 3; frame++)
+                    EngineLoop.Frame();
+                Assert.True(platform.Initialized);
+                Assert.Equal(ScreensEnum.INITIALIZATiON, features.CurrentState);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
+
+        [Fact]
+        public void BackReturnsThroughTheHistoryUntilItIsUsedUp()
+        {
+            // Not woken (inactive): the history alone, without the project opener Awake subscribes to.
+            GameObject go = Inactive("Logic");
+            FeaturesController features = go.AddComponent<FeaturesController>();
+            try
+            {
+                Assert.True(features.ChangeCurrentState(ScreensEnum.PROJECTS_GALLERY_SCREEN));
+                Assert.True(features.ChangeCurrentState(ScreensEnum.SETTINGS_SCREEN));
+
+                Assert.True(features.RevertState());
+                Assert.Equal(ScreensEnum.PROJECTS_GALLERY_SCREEN, features.CurrentState);
+                // The last entry is restored, and RevertState says the history is used up.
+                Assert.False(features.RevertState());
+                Assert.Equal(ScreensEnum.NONE, features.CurrentState);
+                // Nothing left: the screen stays.
+                Assert.False(features.RevertState());
+                Assert.Equal(ScreensEnum.NONE, features.CurrentState);
+            }
+            finally
+            {
+                Object.Destroy(go);
+            }
+        }
+    }
+}
