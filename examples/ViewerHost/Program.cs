@@ -38,6 +38,7 @@ namespace ViewerHost
             GameObject app = Inactive("Application");
             Platform platform = app.AddComponent<Platform>();
             Initializer initializer = app.AddComponent<Initializer>();
+            app.AddComponent<ApplicationQuitter>();
             GameObject sheetsTouch = Inactive("SheetsTouch");
             ZoomSheetsHandler zoom = sheetsTouch.AddComponent<ZoomSheetsHandler>();
             // The scene's reference from the Initializer to the pinch gesture.
@@ -93,7 +94,11 @@ namespace ViewerHost
                 asExpected = visited[i] == expected[i];
             Console.WriteLine(asExpected ? "screens as expected" : "screens NOT as expected: " + string.Join(", ", visited));
 
-            // The player quits: every object is destroyed (OnDisable, OnDestroy).
+            // The player quits: Application.Quit asks ApplicationQuitter (wantsToQuit), which runs
+            // Platform.OnAppQuit (the spell checker saves its word lists, ...); then every object is
+            // destroyed (OnDisable, OnDestroy).
+            Application.Quit();
+            Console.WriteLine("quit: {0}", Application.QuitRequested ? "accepted" : "refused");
             EngineLoop.Reset();
             return asExpected ? 0 : 1;
         }
