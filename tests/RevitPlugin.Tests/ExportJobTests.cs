@@ -12,31 +12,27 @@ using SQLite;
 using vim;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace RevitPlugin.Tests
 {
-    /// <summary>A Revit session that has loaded the add-in (once per process, as the host does).</summary>
-    public class RevitSession : IDisposable
+    /// <summary>A Revit session that has loaded the add-in (once per process, as the host does); the add-in joins the service played by HostPlugins.Tests' Service, whose app makes the sheets' previews.</summary>
+    public class RevitSession : HostPlugins.Tests.Service
     {
         /// <summary>Where the add-in records this program as a CAD the service may start (it adds it when missing).</summary>
         const string CadKey = @"SOFTWARE\Daltalia LLC\Evvirel4\CADs\Revit 2020";
         readonly bool hadCadKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CadKey) != null;
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "revit-" + Path.GetRandomFileName());
+        public string Folder => WorkingFolder;
         public readonly UIApplication Session = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
         public readonly UIControlledApplication Host;
         public readonly RevitToEvvirel Addin = new RevitToEvvirel();
 
-        public RevitSession()
+        public RevitSession() : base(AppType.Revit)
         {
-            // No service runs here: the add-in's connection attempts fail at once.
-            Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", "1");
-            ralveto.Utils.GlobalConfig.WorkingFolder = Folder;
             Host = new UIControlledApplication(Session);
             Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, Addin.OnStartup(Host));
+            WaitJoined();
         }
 
-        public void Dispose()
+        protected override void Unload()
         {
             Addin.OnShutdown(Host);
             ralveto.Utils.LogHelper.CloseLog();
@@ -153,6 +149,36 @@ namespace RevitPlugin.Tests
                 Assert.Equal("Ground floor", sheet.sheet.name);
                 Assert.Equal("Level 1", sheet.sheet.viewPorts.Single().viewRange.LevelCut.Name);
                 Assert.True(File.Exists(sheet.LocalPath));
+            }
+        }
+
+        /// <summary>A vector sheet (DWFX) goes in once the service's preview generator has made its thumbnail, which the export waits for.</summary>
+        [Fact]
+        public void VectorSheet_WaitsForItsThumbnail()
+        {
+            PressExport();
+            var args = PrepareExport("vector", new ExportParams { model3d = true, sheets = true, all_sheets = true, positioning = PositioningType.PROJECT_BASE });
+            var reply = RequestExport(args);
+            Assert.True(reply.res == 0, reply.error_message);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("vector")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                Assert.Equal("A101", back.GetListSheets().Single().sheet.number);
+            }
+        }
+
+        /// <summary>Views without sheets: PlansExporter has no sheet to print (NotSince); the model still goes in.</summary>
+        [Fact]
+        public void ViewsWithoutSheets_ExportTheSceneAndViews()
+        {
+            PressExport();
+            var args = PrepareExport("views", new ExportParams { model3d = true, views_within_model = true, positioning = PositioningType.PROJECT_BASE });
+            var reply = RequestExport(args);
+            Assert.True(reply.res == 0, reply.error_message);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("views")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                Assert.Equal(2u, back.Prj4_GetCads().Single(c => c.id == args.document_cad_id).link.root.stats.objects);
             }
         }
 

@@ -236,8 +236,11 @@ namespace Evvirel
                 if (!string.IsNullOrEmpty(warning))
                     Log.Write("Sheets: {0}", warning);
                 InitialProject.planesExp = plans;
-                if (!sheetsResult.IsSucceeded)
+                // NotSince: no sheet to print (views only, or none printable); the views and the scene still go in.
+                if (!sheetsResult.IsSucceeded && sheetsResult.res != amazon.lib.Result.NotSince)
                     result = sheetsResult;
+                // A vector sheet's thumbnail is made by the preview generator; the project takes a sheet only with its thumbnail.
+                Previews_WaitUntilFinished();
                 cancel = exportProgress.isCanceled || !result.IsSucceeded;
             }
 
@@ -406,6 +409,14 @@ namespace Evvirel
         {
             if (CadMaster != null)
                 CadMaster.ProjectPath = projectFolder;
+        }
+
+        void Previews_WaitUntilFinished()
+        {
+            var finished = new System.Threading.ManualResetEvent(false);
+            CadMaster?.CmdWaitPreview(() => finished.Set());
+            while (CadMaster != null && !finished.WaitOne(1000))
+                exportProgress.Step(-1, "Waiting for thumbnails");
         }
 
         public void Previews_Request(string dwfxPath, string thumbPath) => CadMaster?.CmdRequestPreview(dwfxPath, thumbPath);
