@@ -243,17 +243,27 @@ namespace HostPlugins.Tests
     {
         public ServiceApp(RouterServer.Peer peer) : base(peer, new AppConfig { type = AppType.Share }) { }
 
+        /// <summary>The thumbnails are made one after another on a thread of their own, as the generator renders them.</summary>
+        System.Threading.Tasks.Task queue = System.Threading.Tasks.Task.FromResult(0);
+
         public void rpcMakePreview(AppCommon from, byte[] data)
         {
             var paths = MsgArg.Deserialize(data).asStrings.list;
-            if (File.Exists(paths[0]))
-                using (var thumb = new System.Drawing.Bitmap(248, 175))
-                    thumb.Save(paths[1], System.Drawing.Imaging.ImageFormat.Png);
+            lock (this)
+                queue = queue.ContinueWith(_ =>
+                {
+                    Thread.Sleep(300);
+                    if (File.Exists(paths[0]))
+                        using (var thumb = new System.Drawing.Bitmap(248, 175))
+                            thumb.Save(paths[1], System.Drawing.Imaging.ImageFormat.Png);
+                });
         }
 
+        /// <summary>Answers once the thumbnails asked before are made.</summary>
         public void rpcWaitPreview(AppCommon from, byte[] data, Action<byte[]> answer)
         {
-            answer(null);
+            lock (this)
+                queue.ContinueWith(_ => answer(null));
         }
     }
 }
