@@ -48,7 +48,7 @@ namespace InventorPlugin.Tests
 
         /// <summary>
         /// A bracket assembly: one occurrence of a plate part (two faceted faces, a part number), painted red
-        /// on the occurrence, seen by a perspective camera.
+        /// on the occurrence, with a supplier attribute, seen by a perspective camera.
         /// </summary>
         static AssemblyDocument Bracket(string folder)
         {
@@ -65,7 +65,10 @@ namespace InventorPlugin.Tests
 
             var bracket = new AssemblyDocument { DisplayName = "bracket.iam", FullFileName = Path.Combine(folder, "bracket.iam") };
             bracket.AllReferencedDocuments.Add(plate);
-            bracket.ComponentDefinition.Occurrences.Add(new ComponentOccurrence { Name = "Plate:1", Definition = plate.ComponentDefinition, Appearance = red });
+            var occurrence = new ComponentOccurrence { Name = "Plate:1", Definition = plate.ComponentDefinition, Appearance = red };
+            occurrence.AttributeSets.Sets.Add(new AttributeSet { Name = "Supplier" });
+            occurrence.AttributeSets.Sets[0].Add(new Inventor.Attribute { Name = "Vendor", ValueType = ValueTypeEnum.kStringType, Value = "Acme Steel" });
+            bracket.ComponentDefinition.Occurrences.Add(occurrence);
             bracket.Views.Add(new View());
             return bracket;
         }
@@ -95,6 +98,7 @@ namespace InventorPlugin.Tests
                 {
                     Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'Plate:1'"));
                     Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'PL-100'"));
+                    Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = 'Acme Steel'"));
                 }
                 Assert.True(System.IO.File.Exists(back.Prj4_GetTrumbUrlOrFilePath()));
                 Assert.Equal("bracket.iam", back.HomeViewPoint.sViewPoint.name);

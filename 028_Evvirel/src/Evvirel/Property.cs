@@ -52,7 +52,8 @@ namespace Evvirel
             string group = "Attributes";
             try
             {
-                foreach (Attribute att in attributes)
+                foreach (AttributeSet set in attributes)
+                foreach (Attribute att in set)
                 {
                     switch (att.ValueType)
                     {
