@@ -77,24 +77,24 @@ namespace Bridges.Tests
             return answer.Wait();
         }
 
-        const string Wall = @"{""ID"":""wall-1"",""MATRIX"":[{""X"":1.0,""Y"":0.0,""Z"":0.0},{""X"":0.0,""Y"":1.0,""Z"":0.0},{""X"":0.0,""Y"":0.0,""Z"":1.0},{""X"":1000.0,""Y"":0.0,""Z"":0.0}],
-            ""POS"":[0.0,0.0,0.0, 4000.0,0.0,0.0, 4000.0,0.0,3000.0],""UVs"":[0.0,0.0,1.0,0.0,1.0,1.0],
+        const string Wall = @"{""ID"":""wall-1"",""MATRIX"":[{""X"":1,""Y"":0,""Z"":0},{""X"":0,""Y"":1,""Z"":0},{""X"":0,""Y"":0,""Z"":1},{""X"":1000,""Y"":0,""Z"":0}],
+            ""POS"":[0,0,0, 4000,0,0, 4000,0,3000],""UVs"":[0,0,1,0,1,1],
             ""PROPS"":[{""KEY"":""name"",""VAL"":""north wall""},{""KEY"":""Category name"",""VAL"":""Walls""},{""KEY"":""Record>Fire rating"",""VAL"":""EI60""}],
-            ""SUR"":[{""FIRST"":0,""COUNT"":1,""MAT_NAME"":""Plaster"",""R"":0.9,""G"":0.9,""B"":0.8,""TRANSP"":0.0,""DIFF_TEXTURE"":"""",""BMAP_TEXTURE"":"""",""MASK_TEXTURE"":"""",""BUMP_TEXTURE"":"""",""BUMP_AMOUNT"":0.0}]}";
+            ""SUR"":[{""FIRST"":0,""COUNT"":1,""MAT_NAME"":""Plaster"",""R"":0.9,""G"":0.9,""B"":0.8,""TRANSP"":0,""DIFF_TEXTURE"":"""",""BMAP_TEXTURE"":"""",""MASK_TEXTURE"":"""",""BUMP_TEXTURE"":"""",""BUMP_AMOUNT"":0}]}";
 
         /// <summary>The plug-in's answer to the export settings: stories, a wall, a saved view, the printed sheet, then the end.</summary>
         void PushOffice(LitJson.JsonData request)
         {
             bridge.OnProgressBarInit(1);
-            bridge.OnStories(@"{""STORIES"":[{""ID"":1,""NAME"":""Ground"",""ELEVATION"":0.0},{""ID"":2,""NAME"":""Roof"",""ELEVATION"":3048.0}]}");
+            bridge.OnStories(@"{""STORIES"":[{""ID"":1,""NAME"":""Ground"",""ELEVATION"":0},{""ID"":2,""NAME"":""Roof"",""ELEVATION"":3048}]}");
             Assert.Equal(0, bridge.OnMesh(Wall));
-            bridge.OnViewPoints(@"{""VIEWPOINTS"":[{""NAME"":""Lobby"",""ID"":""vp-lobby"",""POS_X"":3048.0,""POS_Y"":-3048.0,""POS_Z"":1600.0,""DIR_X"":0.0,""DIR_Y"":1.0,""DIR_Z"":0.0,""UP_X"":0.0,""UP_Y"":0.0,""UP_Z"":1.0}]}");
+            bridge.OnViewPoints(@"{""VIEWPOINTS"":[{""NAME"":""Lobby"",""ID"":""vp-lobby"",""POS_X"":3048,""POS_Y"":-3048,""POS_Z"":1600,""DIR_X"":0,""DIR_Y"":1,""DIR_Z"":0,""UP_X"":0,""UP_Y"":0,""UP_Z"":1}]}");
             if ((bool)request["IS_SHEETS_EXPORT"])
             {
                 File.WriteAllBytes(Path.Combine((string)request["PDF_PATH"], "A-101.pdf"), new byte[] { 0x25, 0x50, 0x44, 0x46 });
                 File.WriteAllBytes(Path.Combine((string)request["THUMB_PATH"], "A-101.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
                 Assert.Equal(0, bridge.OnSheetProgress("A-101"));
-                bridge.OnSheets(@"{""SHEETS"":[{""NAME"":""Plan"",""NUMBER"":""A-101"",""ID"":""sheet-a101"",""PATH"":""C:/print/A-101.pdf"",""WIDTH"":841.0,""HEIGTH"":594.0,""PORTS"":[]}]}");
+                bridge.OnSheets(@"{""SHEETS"":[{""NAME"":""Plan"",""NUMBER"":""A-101"",""ID"":""sheet-a101"",""PATH"":""C:/print/A-101.pdf"",""WIDTH"":841,""HEIGTH"":594,""PORTS"":[]}]}");
             }
             File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "vzt_thumb.jpg"), new byte[] { 0xFF, 0xD8, 0x01, 0xFF, 0xD9 });
             bridge.OnFinish(false);

@@ -97,9 +97,9 @@ namespace Evvirel
                     minPt = new vim.Vector2d() { x = 0, y = 0 }
                 };
 
-                var resol_w = (double)((double)jd["WIDTH"]);
+                var resol_w = (double)((double)jd["WIDTH"].AsDouble());
                 // The key is read as "HEIGTH"; any rename must match the JSON.
-                var resol_h = (double)((double)jd["HEIGTH"]);
+                var resol_h = (double)((double)jd["HEIGTH"].AsDouble());
                 bool planFlag = true;
                 double offsetX, offsetY;
 
@@ -116,9 +116,9 @@ namespace Evvirel
                         // Offsets are divided by m_scale (304.8), so PLEFT 3048 gives x = -10.
                         trd.Orig = new vim.Vector3d()
                         {
-                            x = -(double)((double)port["PLEFT"]) / SceneDesc.m_scale,
-                            y = ((double)((double)port["ELEVATION"]) / SceneDesc.m_scale),
-                            z = -(double)((double)port["PBOTTOM"]) / SceneDesc.m_scale
+                            x = -(double)((double)port["PLEFT"].AsDouble()) / SceneDesc.m_scale,
+                            y = ((double)((double)port["ELEVATION"].AsDouble()) / SceneDesc.m_scale),
+                            z = -(double)((double)port["PBOTTOM"].AsDouble()) / SceneDesc.m_scale
                         };
                         var cropD = new vim.BoundingBoxXYZ()
                         {
@@ -132,7 +132,7 @@ namespace Evvirel
                         offsetX = (size.x - resol_w) / 2;
                         offsetY = (size.y - resol_h) / 2;
 
-                        double scale_p = (double)port["PSCALE"];
+                        double scale_p = (double)port["PSCALE"].AsDouble();
 
                         var vPort = new vim.SViewPort()
                         {
@@ -162,24 +162,24 @@ namespace Evvirel
                         planFlag = false;
                         vim.Vector3d boxMin = new vim.Vector3d()
                         {
-                            x = planFlag ? (double)((double)port["PLEFT"]) + (size.x / 2) : (double)((double)port["MIN_PTX"]),
+                            x = planFlag ? (double)((double)port["PLEFT"].AsDouble()) + (size.x / 2) : (double)((double)port["MIN_PTX"].AsDouble()),
                             y = 0,
-                            z = planFlag ? (double)((double)port["PBOTTOM"]) + (size.y / 2) : (double)((double)port["MIN_PTY"])
+                            z = planFlag ? (double)((double)port["PBOTTOM"].AsDouble()) + (size.y / 2) : (double)((double)port["MIN_PTY"].AsDouble())
                         },
                             boxMax = new vim.Vector3d()
                             {
-                                x = planFlag ? (double)((double)port["PRIGHT"]) + (size.x / 2) : boxMin.x + ((double)((double)port["PRIGHT"]) - (double)((double)port["PLEFT"])),
+                                x = planFlag ? (double)((double)port["PRIGHT"].AsDouble()) + (size.x / 2) : boxMin.x + ((double)((double)port["PRIGHT"].AsDouble()) - (double)((double)port["PLEFT"].AsDouble())),
                                 y = 0,
-                                z = planFlag ? (double)((double)port["PTOP"]) + (size.y / 2) : boxMin.z + ((double)((double)port["PTOP"]) - (double)((double)port["PBOTTOM"]))
+                                z = planFlag ? (double)((double)port["PTOP"].AsDouble()) + (size.y / 2) : boxMin.z + ((double)((double)port["PTOP"].AsDouble()) - (double)((double)port["PBOTTOM"].AsDouble()))
                             };
 
                         // MATRIX is a flat array of nine values: the X, Y and Z axes in that
                         // order.
                         JsonData matrix = port["MATRIX"];
 
-                        vimexp.Vector3d xAxis = new vimexp.Vector3d() { x = (double)matrix[0], y = (double)matrix[1], z = (double)matrix[2] };
-                        vimexp.Vector3d yAxis = new vimexp.Vector3d() { x = (double)matrix[3], y = (double)matrix[4], z = (double)matrix[5] };
-                        vimexp.Vector3d zAxis = new vimexp.Vector3d() { x = (double)matrix[6], y = (double)matrix[7], z = (double)matrix[8] };
+                        vimexp.Vector3d xAxis = new vimexp.Vector3d() { x = (double)matrix[0].AsDouble(), y = (double)matrix[1].AsDouble(), z = (double)matrix[2].AsDouble() };
+                        vimexp.Vector3d yAxis = new vimexp.Vector3d() { x = (double)matrix[3].AsDouble(), y = (double)matrix[4].AsDouble(), z = (double)matrix[5].AsDouble() };
+                        vimexp.Vector3d zAxis = new vimexp.Vector3d() { x = (double)matrix[6].AsDouble(), y = (double)matrix[7].AsDouble(), z = (double)matrix[8].AsDouble() };
 
                         // The basis swaps y and z and flips signs to match the viewer's axis
                         // order, as Position_Component does.
@@ -199,20 +199,20 @@ namespace Evvirel
                         // direction. BOX_BACK gives depth.
                         var trl = new vim.Vector3d
                         {
-                            x = (xAxis.x >= 0) ? -(double)((double)port["BOX_LEFT"]) / SceneDesc.m_scale : -(double)((double)port["BOX_RIGHT"]) / SceneDesc.m_scale,
-                            y = (double)((double)port["BOX_BACK"]) / SceneDesc.m_scale,
-                            z = (xAxis.z >= 0) ? -(double)((double)port["BOX_BOTTOM"]) / SceneDesc.m_scale : -(double)((double)port["BOX_TOP"]) / SceneDesc.m_scale
+                            x = (xAxis.x >= 0) ? -(double)((double)port["BOX_LEFT"].AsDouble()) / SceneDesc.m_scale : -(double)((double)port["BOX_RIGHT"].AsDouble()) / SceneDesc.m_scale,
+                            y = (double)((double)port["BOX_BACK"].AsDouble()) / SceneDesc.m_scale,
+                            z = (xAxis.z >= 0) ? -(double)((double)port["BOX_BOTTOM"].AsDouble()) / SceneDesc.m_scale : -(double)((double)port["BOX_TOP"].AsDouble()) / SceneDesc.m_scale
                         };
 
                         // Elevation is added to the depth coordinate only.
                         crop.transform.Orig = new vim.Vector3d
                         {
                             x = (trl.x),
-                            y = (trl.y) + ((double)((double)port["ELEVATION"]) / SceneDesc.m_scale),
+                            y = (trl.y) + ((double)((double)port["ELEVATION"].AsDouble()) / SceneDesc.m_scale),
                             z = (trl.z)
                         };
 
-                        double scale = (double)port["PSCALE"];
+                        double scale = (double)port["PSCALE"].AsDouble();
 
                         if (planFlag)
                         {

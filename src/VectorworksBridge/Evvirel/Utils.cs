@@ -60,6 +60,12 @@ namespace Evvirel
         }
     }
 
+    /// <summary>A number of the plug-in's JSON as a double: the served LitJson hands a whole number ("X":0) as int or long, and its (double) cast takes a double only.</summary>
+    static class JsonNumber
+    {
+        public static double AsDouble(this LitJson.JsonData d) => d.IsInt ? (int)d : d.IsLong ? (long)d : (double)d;
+    }
+
     class Logging
     {
         /// <summary>Routes trace output to the service log listener under the "vectorworks" name.</summary>
