@@ -96,6 +96,8 @@ namespace MellaLor
                     // Keyed by the zero-based position index, so a vertex repeated within a face
                     // throws on Add and the face is dropped by the catch.
                     Dictionary<int, vim.Vector3d> polygon = new Dictionary<int, vim.Vector3d>();
+                    // The texture coordinate index each corner names (f v/t ...), by its position index.
+                    Dictionary<int, int> polygonUVs = new Dictionary<int, int>();
 
                     foreach (string w in words)
                     {
@@ -112,6 +114,8 @@ namespace MellaLor
                                 index -= 1;
                                 Vector3d vp = cache_Positions[index];
                                 polygon.Add(index, new vim.Vector3d(vp.x, vp.y, vp.z));
+                                if (vw.Length > 1 && int.TryParse(vw[1], out int uv))
+                                    polygonUVs[index] = uv - 1;
                             }
                         }
                     }
@@ -127,12 +131,15 @@ namespace MellaLor
                             foreach (int idx in indexes)
                             {
                                 AddPoint(cache_Positions[idx],updateBox: true);
-                                // The UV is looked up by the position index, which assumes UVs
-                                // line up one-to-one with positions.
+                                // The UV is the one the corner names; a corner that names none
+                                // takes the UV at its position index.
                                 if (cache_UVS.Count > 0)
                                 {
-                                    UV0.Add(cache_UVS[idx].x);
-                                    UV0.Add(cache_UVS[idx].y);
+                                    int uv;
+                                    if (!polygonUVs.TryGetValue(idx, out uv))
+                                        uv = idx;
+                                    UV0.Add(cache_UVS[uv].x);
+                                    UV0.Add(cache_UVS[uv].y);
                                 }
                                 Indexes.Add((uint)Indexes.Count);
                             }

@@ -23,13 +23,13 @@ namespace Importers.Tests
                 File.WriteAllBytes(prj.Input("brick.jpg"), new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
                 File.WriteAllText(prj.Input("house.mtl"),
                     "newmtl Brick\nKd 0.5 0.25 0.1\nmap_Kd brick.jpg\n\nnewmtl Glass\nKd 0.2 0.3 0.9\nd 0.25\n");
-                // A box of six quads and a pentagon roof (an n-gon: triangulated).
+                // A box of six quads and a pentagon roof (an n-gon: triangulated; its corners name their texture coordinates).
                 File.WriteAllText(prj.Input("house.obj"), string.Join("\n",
                     "mtllib house.mtl",
                     "v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1",
                     "v 0 0 2", "v 2 0 2", "v 3 0 3", "v 1 0 4", "v -1 0 3",
-                    "o Roof", "usemtl Glass", "f 9 10 11 12 13",
                     "vt 0 0", "vt 1 0", "vt 1 1", "vt 0 1",
+                    "o Roof", "usemtl Glass", "f 9/1 10/2 11/3 12/4 13/1",
                     "o Box", "usemtl Brick",
                     "f 1/1 2/2 3/3 4/4", "f 5/1 8/4 7/3 6/2", "f 1/1 5/2 6/3 2/4", "f 2/1 6/2 7/3 3/4", "f 3/1 7/2 8/3 4/4", "f 4/1 8/2 5/3 1/4", ""));
                 var host = Host.Export<MellaLor.Importer>(prj, "house.obj");
