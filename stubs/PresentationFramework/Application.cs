@@ -18,9 +18,17 @@ namespace System.Windows
         public int ApplicationExitCode { get; set; }
     }
 
+    /// <summary>When WPF ends a program by itself; here only Shutdown ends Run (no windows), as OnExplicitShutdown.</summary>
+    public enum ShutdownMode
+    {
+        OnLastWindowClose, OnMainWindowClose, OnExplicitShutdown
+    }
+
     public class Application : DispatcherObject
     {
         public static Application Current { get; private set; }
+
+        public ShutdownMode ShutdownMode { get; set; }
 
         int exitCode;
         bool shuttingDown;

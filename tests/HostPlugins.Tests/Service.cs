@@ -35,7 +35,7 @@ namespace HostPlugins.Tests
         public ExportArgs ExportAnswer;
         public readonly AutoResetEvent Exported = new AutoResetEvent(false);
 
-        protected Service(AppType cad)
+        protected Service(params AppType[] cads)
         {
             Current = this;
             Directory.CreateDirectory(WorkingFolder);
@@ -45,7 +45,7 @@ namespace HostPlugins.Tests
             Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
             probe.Stop();
 
-            router = new RouterServer(this) { NewApp = (peer, connect) => connect.config.type == cad ? Mirror = new CadMirror(peer, connect.config) : new AppServer(peer, connect.config) };
+            router = new RouterServer(this) { NewApp = (peer, connect) => Array.IndexOf(cads, connect.config.type) >= 0 ? Mirror = new CadMirror(peer, connect.config) : new AppServer(peer, connect.config) };
             new ServiceApp(new ServicePeer(router) { connected = true });
             Assert.True(router.Start());
 
@@ -56,7 +56,7 @@ namespace HostPlugins.Tests
                 d = Dispatcher.CurrentDispatcher;
                 ready.Set();
                 Dispatcher.Run();
-            }) { IsBackground = true, Name = cad.ToString() };
+            }) { IsBackground = true, Name = cads[0].ToString() };
             thread.Start();
             ready.WaitOne();
             main = d;
@@ -183,6 +183,16 @@ namespace HostPlugins.Tests
     public class CadMirror : AppServer
     {
         public CadMirror(RouterServer.Peer peer, AppConfig config) : base(peer, config) { }
+
+        /// <summary>What the CAD app last told the other apps (its open document, an importer's file loaded).</summary>
+        public vim.SMarkerApi Posted;
+
+        public override void OnInputMsg(AppCommon from, Router.Msg msg)
+        {
+            base.OnInputMsg(from, msg);
+            if ((msg.type & 63) == 0)
+                Posted = vim.SMarkerApi.Deserialize(msg.buf);
+        }
 
         static void Hear(string method)
         {

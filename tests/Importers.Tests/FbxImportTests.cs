@@ -12,7 +12,7 @@ namespace Importers.Tests
         /// A cube of six quads (two materials, the red one textured) under a "Building" node moved 10 m
         /// along X, and a point light; the file's unit is the metre.
         /// </summary>
-        const string Cube = @"; FBX 7.4.0 project file
+        internal const string Cube = @"; FBX 7.4.0 project file
 FBXHeaderExtension:  {
 	FBXHeaderVersion: 1003
 }

@@ -55,7 +55,7 @@ namespace Importers.Tests
         }
 
         /// <summary>A wall of another authoring tool: an extruded rectangle (4 m by 0.2 m, 3 m high), red, with a quantity.</summary>
-        const string Wall = @"ISO-10303-21;
+        internal const string Wall = @"ISO-10303-21;
 HEADER;
 FILE_DESCRIPTION(('ViewDefinition [ReferenceView]'),'2;1');
 FILE_NAME('wall.ifc','2026-01-01T00:00:00',('Ann'),('Studio'),'tool','tool','');

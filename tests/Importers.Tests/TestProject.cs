@@ -5,8 +5,6 @@ using ralveto.db;
 using vim;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Importers.Tests
 {
     /// <summary>
