@@ -767,7 +767,8 @@ namespace BribeRo
                 var msgArg = MsgArg.Deserialize(data);
                 int appTag = msgArg.asInt.val;
                 ulong wndId = msgArg.asUInt64.val;
-                bool exportLink = msgArg.asBool.val;
+                // asBool: the CAD's night button (CmdNight) rather than its export button (CmdExport).
+                bool night = msgArg.asBool.val;
 
                 ralveto.ProjectReference _projectReference = default(ralveto.ProjectReference);
                 // A project reference is built only when at least two strings are sent; otherwise
@@ -779,8 +780,7 @@ namespace BribeRo
                 }
 
                 var appCad = DorviLin.ServiceClient.Singleton.GetApp(appTag) as AppCadMirrorClient;
-                // The bool flag picks the export type: true gives Link, false gives Markers.
-                requestExport(appCad, (IntPtr)wndId, exportLink ? ExportType.Link : ExportType.Markers, _projectReference, answer);
+                requestExport(appCad, (IntPtr)wndId, night ? ExportType.Night : ExportType.Export, _projectReference, answer);
             }
             catch (Exception ex)
             {

@@ -399,7 +399,8 @@ namespace BribeRo
 
         /// <summary>
         /// Sends the project's marker changes to the CAD peer in batches on a pool thread, with a
-        /// cancellable wait dialog. The answer gets (total, sent), or (-1, -1) when cancelled.
+        /// cancellable wait dialog, then tells it the export's end. The answer gets the result and
+        /// the viewer's peer id (-1: none), or (-1, -1) when cancelled.
         /// </summary>
         void doExportClashes(AppCadMirrorClient appCad, Project project, Action<int, int> answer)
         {
@@ -467,11 +468,6 @@ namespace BribeRo
                                         if (answerClashesParts == null)
                                             return;
                                     }
-
-                                    // Passes the batch count so far as progress. The first call
-                                    // disposes the API and clears it, so the next loop check
-                                    // returns.
-                                    doAnswer(total_count, it, prs);
 
                                     prog = (State.FileTransferring - 10) + (prog * 10 / total_count);
                                     //update progress

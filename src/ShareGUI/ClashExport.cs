@@ -26,7 +26,7 @@ namespace BribeRo
         }
 
         /// <summary>Tells the clash program its clashes are being updated (RPC_LOCKSTATE), then goes on.</summary>
-        public static void DoCadMirror_SendToEvvirel_SetLock(this AppCadMirrorClient appCad, Project project, Result res, ResultInfo resInfo, ProgressAsyncInterface prs, Action<Result, ResultInfo, ProgressAsyncInterface> next)
+        public static void DoCadMirror_SendToEvvirel_SetLock(this AppCommon appCad, Project project, Result res, ResultInfo resInfo, ProgressAsyncInterface prs, Action<Result, ResultInfo, ProgressAsyncInterface> next)
         {
             if (!resInfo.IsOk)
             {
@@ -38,16 +38,16 @@ namespace BribeRo
         }
 
         /// <summary>Sends one part of the issue changes (SMarkerOperations) to the clash program.</summary>
-        public static void DoCadMirror_SendToEvvirel_UpdateClashesParts(this AppCadMirrorClient appCad, byte[] operations)
+        public static void DoCadMirror_SendToEvvirel_UpdateClashesParts(this AppCommon appCad, byte[] operations)
         {
             appCad.rpc.action("rpcActionClashesParts", operations);
         }
 
         /// <summary>Tells the clash program the export ended with resInfo; done answers the export.</summary>
-        public static void DoCadMirror_SendToEvvirel_SetStateDone(this AppCadMirrorClient appCad, ResultInfo resInfo, Action<int, int, ProgressAsyncInterface> done)
+        public static void DoCadMirror_SendToEvvirel_SetStateDone(this AppCommon appCad, ResultInfo resInfo, Action<int, int, ProgressAsyncInterface> done)
         {
             appCad.rpc.request("rpcRequestClashes", SMarkerApi.SerializeToBytes(new SMarkerApi { code = SMarkerApi.Code.RPC_LOCKSTATE, result = (int)resInfo.res }),
-                (rpcRes, data) => vim.MainThreadActions.Add(() => done(resInfo.IsOk ? 0 : -1, 0, null)));
+                (rpcRes, data) => vim.MainThreadActions.Add(() => done(resInfo.IsOk && rpcRes == RPC.Result.Ok ? 0 : -1, -1, null)));
         }
     }
 }

@@ -4,6 +4,7 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using Autodesk.Navisworks.Api.Plugins;
 using vim;
+using BribeRo;
 using ClashTest = Autodesk.Navisworks.Api.Clash.ClashTest;
 using Xunit;
 
@@ -95,6 +96,49 @@ namespace NavisPlugin.Tests
             Assert.Equal(ClashResultStatus.Resolved, result.Status);
             Assert.Equal("anna", result.AssignedTo);
             Assert.Equal("moved the duct", result.Comments.Single().Body);
+        }
+
+        /// <summary>
+        /// The ShareGUI's clash export (doExportClashes, through ClashExport): the project's issue
+        /// changes go to Navisworks in a part, written into the clash results, between the lock
+        /// state's start and end, each answered, so the next clash request is served.
+        /// </summary>
+        [Fact]
+        public void ClashExport_WritesTheIssueChangesIntoTheResults_AndEndsTheLock()
+        {
+            var test = host.Run(() => Model());
+            var result = (ClashResult)test.Children.Single();
+            var issue = Ask(new SMarkerApi { code = SMarkerApi.Code.GetHtmlClashesPreview }).markers.Single();
+            issue.clash.navisworks_status = (int)Marker.Clash.NavisworksClashStatus.Approved;
+            issue.clash.assigned = "bob";
+            MarkerAPI.Cache.FolderStorage.SetWorkingFolder(host.WorkingFolder);
+            amazon.lib.RevisionControl.cloudProjectsPath = host.WorkingFolder;
+            UserInfo.CurrentUser = new UserInfo(new amazon.lib.Ticket("bob@example.test&token&&&&2099-01-01T00:00:00Z"), "bob@example.test", null);
+            using (var prj = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath("clashes")))
+            {
+                Assert.NotNull(prj.initProjectV4("clashes"));
+                int state = -2;
+                prj.RequestMarkersData_KeepOpenAndCall((res, resInfo, api, prs) =>
+                    host.Mirror.DoCadMirror_SendToEvvirel_SetLock(prj, res, resInfo, prs, (res2, resInfo2, prs2) =>
+                    {
+                        Marker.api.addImportClashOp(new SMarkerOperation { code = SMarkerOperation.Code.Add, in_marker = issue });
+                        Marker.api.AddComments(Marker.api.GetLoaded(issue.GUID), new System.Collections.Generic.List<Marker.Comment> { new Marker.TextComment("bob", "ok as built") });
+                        var ops = new SMarkerOperations { operations = Marker.api.getCache().getLogChanges().ToList() };
+                        Assert.NotEmpty(ops.operations);
+                        host.Mirror.DoCadMirror_SendToEvvirel_UpdateClashesParts(SMarkerOperations.SerializeToBytes(ops));
+                        host.Mirror.DoCadMirror_SendToEvvirel_SetStateDone(resInfo2, (r, viewer, p) => { state = r; api.Dispose(); });
+                    }));
+                for (int i = 0; i < 1000 && state == -2; ++i)
+                {
+                    WorkersQueue.update();
+                    System.Threading.Thread.Sleep(10);
+                }
+                Assert.Equal(0, state);
+            }
+            Assert.Equal(ClashResultStatus.Approved, result.Status);
+            Assert.Equal("bob", result.AssignedTo);
+            Assert.Equal("ok as built", result.Comments.Single().Body);
+            Assert.Equal(0, Ask(new SMarkerApi { code = SMarkerApi.Code.ClashesGetShort }).result);
         }
 
         [Fact]

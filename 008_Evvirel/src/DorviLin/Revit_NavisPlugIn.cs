@@ -515,12 +515,52 @@ namespace DorviLin
                                 });
                             break;
 
+                        // The ShareGUI's clash export holds (result 1) and then releases (its
+                        // result) the clash results; the state is answered back.
+                        case SMarkerApi.Code.RPC_LOCKSTATE:
+                            doAnswer(SMarkerApi.SerializeToBytes(new SMarkerApi { code = recv.code, result = recv.result }));
+                            break;
+
                         // Unknown codes never answer, so the RPC-active flag stays set.
                         default:
                             break;
                     }
                 }
             ));
+        }
+
+        /// <summary>
+        /// A part of the ShareGUI's clash export (SMarkerOperations): the status and assignee of the
+        /// issues the operations carry, and the comments they add, written back into the clash
+        /// results they came from.
+        /// </summary>
+        public void rpcActionClashesParts(AppCommon from, byte[] data)
+        {
+            var markers = new List<SMarker>();
+            foreach (var op in SMarkerOperations.Deserialize(data).operations ?? new List<SMarkerOperation>())
+            {
+                var m = op.in_marker;
+                if (m == null)
+                    continue;
+                // A comment operation names its issue only; an issue of a clash bears the clash
+                // result's GUID (ClashesGetShort), and its status stays as it is (-1).
+                if (m.clash == null)
+                    m.clash = new SMarker.Clash { guid = m.GUID.ToString(), navisworks_status = (int)Marker.Clash.NavisworksClashStatus.mult };
+                // The write-back adds the comments it is given: the text ones of this operation
+                // (the others record a change of the issue, which the status and assignee carry).
+                m.comments = op.in_comments == null ? null : op.in_comments.Where(c => c.type == SMarker.Comment.CommentType.Text).ToList();
+                markers.Add(m);
+            }
+            Evvirel.MarkersApp.Instance.dispatcher.BeginInvoke(
+                System.Windows.Threading.DispatcherPriority.Normal,
+                (Action)(() =>
+                {
+                    if (Evvirel.MarkersApp.Instance is null) return;
+                    // One operation after another, in their order.
+                    foreach (var m in markers)
+                        Evvirel.MarkersApp.Instance.OpClashesUpdate(new List<SMarker> { m }, null, res => { });
+                    SLog.Write("rpcActionClashesParts: {0} operations", markers.Count);
+                }));
         }
 
         public AppNavisMaster(AppType app_type, string cad_custom_id) :

@@ -113,7 +113,8 @@ namespace vim
         public PositioningType positioning { get; set; }
         public bool point_cloud { get; set; }
         public bool levels { get; set; }
-        public bool views_within_model { get; set; }
+        /// <summary>The views (saved viewpoints) with the model: the ShareGUI's "views" option by the name the plug-ins read.</summary>
+        public bool views_within_model { get { return views; } set { views = value; } }
         public bool rooms { get; set; }
         public bool grids { get; set; }
         public bool phases { get; set; }

@@ -56,7 +56,21 @@ namespace DorviLin
         public override void OnInputMsg(AppCommon from, Router.Msg msg)
         {
             base.OnInputMsg(from, msg);
-            documentActive = AppCadMirrorClient.DocumentActive(documentActive, msg);
+            var active = AppCadMirrorClient.DocumentActive(documentActive, msg);
+            if (active != documentActive)
+                modelActive = active == null ? null : vim.SMarkerApi.Deserialize(msg.buf).model_name;
+            documentActive = active;
+        }
+
+        /// <summary>The model name announced with documentActive.</summary>
+        public string modelActive;
+
+        /// <summary>An app that joins later (a ShareGUI started for this CAD's request) hears of its open document.</summary>
+        public override void OnReplicated(AppServer to)
+        {
+            base.OnReplicated(to);
+            if (!string.IsNullOrEmpty(documentActive))
+                Post(vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.CD_ACTIVE_FILE, file_name = documentActive, model_name = modelActive }), 0, to);
         }
 
         public AppCadMirrorServer(RouterServer.Peer peer, AppConfig config) : base(peer, config)
