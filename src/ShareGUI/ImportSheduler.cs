@@ -19,6 +19,8 @@ namespace BribeRo
         public string cad_file_path;
         public string project_title;
         public string model_name;
+        /// <summary>The model's night options (its export options).</summary>
+        public vim.ExportParams export_params;
 
         public ImportTaskDefine(DateTime date, Project.Cad cad)
         {
@@ -31,6 +33,7 @@ namespace BribeRo
             cad_file_path = cad.import_local.cad_file_path;
             project_title = cad.project.Title;
             model_name = cad.GetModelName();
+            export_params = cad.import_local.export_params ?? new vim.ExportParams { model3d = true };
         }
 
         public string Key { get { return (folderName + "|" + cad_uuid).ToLowerInvariant(); } }
@@ -250,9 +253,10 @@ namespace BribeRo
             }
 
             /// <summary>
-            /// Starts the task's CAD through the service (its location under the CADs registry key),
-            /// waits for it to open the model, then has it export into the project as the export
-            /// window's flow does.
+            /// Starts the task's CAD through the service (its location under the CADs registry key)
+            /// with the model to open in its night-export setting (EVVIREL_EXPORT_FILE, as WelraRio
+            /// starts it), waits for it to open the model, then has it export into the project
+            /// without a window (exportNight), and closes it.
             /// </summary>
             void launchCad(ImportTask task, Action<RPC.Result, ResultInfo> done)
             {
@@ -266,7 +270,25 @@ namespace BribeRo
                     done(RPC.Result.Ok, new ResultInfo(Result.NotFound, "CAD location not found: " + td.cad_id));
                     return;
                 }
-                var arg = new MsgArg { asStrings = new MsgStrings { list = new List<string> { cadPath, String.Format("\"{0}\"", td.cad_file_path) } } };
+                var p = td.export_params;
+                var nightEnv = new vim.ExportNightEnv
+                {
+                    path = td.cad_file_path,
+                    view_uuid = p.view_uuid,
+                    suppress_popups = p.night_suppress_all_popups,
+                    file_descrip = vim.ObjectDescripData.ToDictionary(p.file_descrip),
+                };
+                if (p.night_worksets != null && p.night_worksets.Count > 0)
+                {
+                    nightEnv.worksetUUIDs = p.night_worksets.Select(w => w.uuid).ToList();
+                    nightEnv.sync_with_central = true;
+                    nightEnv.sync_with_central_relinquish = p.night_sync_with_central_relinquish;
+                }
+                var arg = new MsgArg
+                {
+                    asStrings = new MsgStrings { list = new List<string> { cadPath, LitJson.JsonMapper.ToJson(nightEnv), "EVVIREL_EXPORT_FILE" } },
+                    asBool = new MsgArgBool { val = true },
+                };
                 THIS.rpc.request(THIS.appShare, "rpcRequestLaunchCad", arg.SerializeToBytes(), (res_launch, data_launch) =>
                 {
                     vim.MainThreadActions.Add(() =>
@@ -288,11 +310,10 @@ namespace BribeRo
                 var td = task.taskDefine;
                 if (String.Equals(task.appCad.documentActive, td.cad_file_path, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    THIS.requestExport(task.appCad, IntPtr.Zero, ExportType.Export, new ProjectReference(td.bucketName, ProjectReference.MakeFilePath(td.folderName), null), data =>
+                    exportNight(task, (res, resInfo) =>
                     {
-                        var args = data == null ? null : vim.ExportArgs.Deserialize(data);
-                        vim.MainThreadActions.Add(() => done(RPC.Result.Ok, args == null ? new ResultInfo(Result.Failed, "no answer")
-                            : new ResultInfo((Result)args.res, args.error_message)));
+                        THIS.appShare.rpc.action("rpcActionCloseCad", MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = task.appCad.PeerID } }));
+                        done(res, resInfo);
                     });
                     return;
                 }
@@ -307,6 +328,72 @@ namespace BribeRo
                     return;
                 }
                 vim.MainThreadActions.Add(1.0, () => waitCad(task, startLoading, done));
+            }
+
+            /// <summary>
+            /// The export of a due task, as the export flow does it after its windows (Export
+            /// doExport), unattended: the project's database locked, an import branch, the CAD's
+            /// rpcExport of the model's scene with its night options (is_night), then the editor
+            /// (hidden), whose end commits the branch to the viewer revision.
+            /// </summary>
+            void exportNight(ImportTask task, Action<RPC.Result, ResultInfo> done)
+            {
+                var td = task.taskDefine;
+                var projectReference = new ProjectReference(td.bucketName, ProjectReference.MakeFilePath(td.folderName), null);
+                THIS.lockDB(projectReference, (rpcLock, lockProgress) => vim.MainThreadActions.Add(() =>
+                {
+                    Project project = null;
+                    Action<RPC.Result, ResultInfo, string> end = (res, resInfo, custom) =>
+                    {
+                        if (project != null)
+                        {
+                            if (res != RPC.Result.Ok || !resInfo.IsOk)
+                                THIS.doDeleteBranch(project);
+                            project.Dispose();
+                        }
+                        if (lockProgress != null)
+                            lockProgress.CancelRequest();
+                        done(res, resInfo);
+                    };
+                    if (rpcLock != RPC.Result.Ok)
+                    {
+                        end(rpcLock, ResultInfo.Ok, null);
+                        return;
+                    }
+                    project = RevisionControl.TryOpenProject(projectReference, false);
+                    var cad = project == null ? null : project.Prj4_GetCad(td.cad_uuid, null);
+                    var moveImportToViewerArgs = cad == null ? null : _doCreateBranch(project);
+                    if (moveImportToViewerArgs == null)
+                    {
+                        end(RPC.Result.Ok, new ResultInfo(Result.NotFound, cad == null ? "model not found: " + td.cad_uuid : "Not create import branch"), null);
+                        return;
+                    }
+                    moveImportToViewerArgs.imported_cad_id = cad.id;
+                    moveImportToViewerArgs.import_local = cad.import_local;
+                    var exportArgs = new vim.ExportArgs
+                    {
+                        project_folder_name = td.folderName,
+                        project_revision_id = project.currentProjectRev.id,
+                        document_cad_id = cad.id,
+                        export_params = td.export_params,
+                        bucket_name = td.bucketName,
+                        scene_merge_params = cad.import_local.scene_merge_params,
+                        is_night = true,
+                    };
+                    var progress = new RPC.ProgressAsync(null, true);
+                    SLog.Write("ImportSheduler.Stage: export {0} {1}", td.folderName, td.cad_file_path);
+                    task.appCad.rpc.task("rpcExport", vim.ExportArgs.SerializeToBytes(exportArgs), (res, data) => vim.MainThreadActions.Add(() =>
+                    {
+                        var answer = res == RPC.Result.Ok && data != null ? vim.ExportArgs.Deserialize(data) : null;
+                        if (answer == null || answer.res != (int)Result.ok)
+                        {
+                            end(res, answer == null ? new ResultInfo(Result.exportResultDataNull, "exporter return data == null") : new ResultInfo((Result)answer.res, answer.error_message), null);
+                            return;
+                        }
+                        SLog.Write("ImportSheduler.Stage: editor");
+                        THIS.doLaunchEditor(project, moveImportToViewerArgs, new MsgArg { asBool = new MsgArgBool { val = true } }, progress, end, false);
+                    }), progress);
+                }));
             }
 
             /// <summary>Writes the run into the history, then goes on with the next due task.</summary>

@@ -24,7 +24,7 @@ namespace ShareGUI.Tests
             amazon.lib.RevisionControl.cloudProjectsPath = Dir;
             vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(Dir);
             vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
-            new App();
+            new BribeRo.App();
             Gui = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 1 });
         }
 
