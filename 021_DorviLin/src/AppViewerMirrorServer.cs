@@ -96,58 +96,6 @@ namespace DorviLin
 
         }
 
-        public void rpcRequestLaunchEditor(AppCommon from, byte[] data, Action<byte[]> answer)
-        {
-            var projectId = MsgArg.Deserialize(data).asString;
-
-            ServiceServer.Singleton.appShare.LaunchEditor(projectId, (AppServer appEditor) =>
-            {
-                if (appEditor == null)
-                {
-                    answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = -1 }));
-                    return;
-                }
-                answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = appEditor.PeerID }));
-            });
-
-
-        }
-
-        byte[] resInfoToMsgArg(ResultInfo resInfo)
-        {
-            return MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = (int)resInfo.res }, asString = resInfo.info });
-        }
-
-        public void rpcTaskEdit(AppCommon from, byte[] data, System.Action<byte[]> answer, ralveto.ProgressAsyncInterface progress)
-        {
-            ServiceServer.Singleton.appShare.LaunchServiceGUI((AppServer appGUI) =>
-            {
-                if (appGUI == null)
-                {
-                    answer(resInfoToMsgArg(new ResultInfo(Result.Error, "BribeRo not launch", null)));
-                    return;
-                }
-
-                var arg = MsgArg.Deserialize(data);
-                var note = arg.asBool.val;
-                var bins = arg.asBinary;
-
-                appGUI.rpc.task("rpcTaskEdit", MsgArg.SerializeToBytes(new MsgArg
-                {
-                    asInt= new MsgArgInt { val = from.PeerID },
-                    asBool = new MsgArgBool { val = note },
-                    asBinary = bins
-                }), (RPC.Result res, byte[] _data) =>
-                {
-                    if (res == RPC.Result.Ok)
-                        answer(_data);
-                    else
-                        answer(resInfoToMsgArg(new ResultInfo(Result.Error, "rpc error", null)));
-                }, progress);
-
-            });
-        }
-
         public void rpcRequestImport(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             var importFilePath = MsgArg.Deserialize(data).asString;
@@ -261,31 +209,5 @@ namespace DorviLin
                 });
             });
         }
-
-        public void rpcRequestLaunchCad(AppCommon from, byte[] data, Action<byte[]> answer)
-        {
-            var arg = MsgArg.Deserialize(data);
-
-            var cad_id = arg.asStrings.list[0];
-            var importFilePath = arg.asStrings.list[1];
-            bool cadFocus = false;
-            if (arg.asBool != null)
-                cadFocus = arg.asBool.val;
-            string projectPath = null;
-            if (arg.asStrings.list.Count > 2)
-                projectPath = arg.asStrings.list[2];
-
-            ServiceServer.Singleton.appShare.LaunchCad(cad_id, importFilePath, projectPath, cadFocus, (AppServer appCad) =>
-            {
-                if (appCad == null)
-                {
-                    answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = -1 }));
-                    return;
-                }
-
-                answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = appCad.PeerID }));
-            });
-        }
-
     }
 }

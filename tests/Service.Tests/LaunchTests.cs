@@ -95,6 +95,25 @@ namespace Service.Tests
             ServiceServer.Singleton.Exit = exit;
         }
 
+        /// <summary>A due night export: the ShareGUI's scheduler has the service start the task's CAD with its model (ImportSheduler.launchCad).</summary>
+        [Fact]
+        public void TheShareGuiHasTheServiceStartTheCadOfANightExport()
+        {
+            AppMirrorClient gui;
+            using (var cad = new LaunchedProgram(AppType.Revit, @"Software\Daltalia LLC\Evvirel4\CADs\Revit"))
+            using (var process = service.StartApp(AppType.ShareGUI, out gui))
+            {
+                var launch = new MsgArg { asStrings = new MsgStrings { list = { cad.Script, "\"/m/night tower.rvt\"" } } };
+                RPC.Result result;
+                var data = Rpc.RequestBytes(gui, gui, "rpcRequestRelay", new MsgArg { asString = "rpcRequestLaunchCad", asBinary = launch.SerializeToBytes() }.SerializeToBytes(), out result);
+                var app = (AppCadMirrorServer)ServiceServer.Singleton.router.peers[MsgArgInt.Deserialize(data).val].app;
+                Assert.Equal("/m/night tower.rvt", cad.Starts[0].Split('|')[2]);
+                Assert.True(SpinWait.SpinUntil(() => app.documentActive == "/m/night tower.rvt", ServiceFixture.Wait));
+                app.peer.abort();
+                process.Kill();
+            }
+        }
+
         [Fact]
         public void AProgramWithNoPathIsReportedAtOnce()
         {

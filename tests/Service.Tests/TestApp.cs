@@ -27,10 +27,11 @@ namespace Service.Tests
             answer(MsgArg.SerializeToBytes(new MsgArg { asInt = MsgArg.Deserialize(data).asInt }));
         }
 
-        /// <summary>Sends the request named in asString to the service as this app's own (as AppCadMasterClient's commands do) and answers its answer.</summary>
+        /// <summary>Sends the request named in asString (its data: asBinary) to the service as this app's own (as AppCadMasterClient's commands do) and answers its answer.</summary>
         public void rpcRequestRelay(AppCommon from, byte[] data, Action<byte[]> answer)
         {
-            rpc.request(appShare, MsgArg.Deserialize(data).asString, new MsgArg { asUInt64 = new MsgArgUInt64 { val = 7 } }.SerializeToBytes(), (res, answerData) => answer(answerData));
+            var arg = MsgArg.Deserialize(data);
+            rpc.request(appShare, arg.asString, arg.asBinary ?? new MsgArg { asUInt64 = new MsgArgUInt64 { val = 7 } }.SerializeToBytes(), (res, answerData) => answer(answerData));
         }
 
         /// <summary>As the ShareGUI writing a project's issues: writes the arguments it got to the output file.</summary>

@@ -71,35 +71,4 @@ namespace DorviLin
         {
         }
     }
-    /// <summary>
-    /// The service's mirror of the export-automation app (WelraRio, a CAD-type app): the service
-    /// also starts the CAD program that exports for it and closes it again.
-    /// </summary>
-    public class AppWelraRioMirrorServer : AppCadMirrorServer
-    {
-        /// <summary>
-        /// asStrings: the program, its argument and the variable that carries the argument to it;
-        /// asBool: keep the process so that rpcActionCloseCad can close it. Answers the CAD app's
-        /// peer id once it has joined, or -1.
-        /// </summary>
-        public void rpcRequestLaunchCad(AppCommon from, byte[] data, Action<byte[]> answer)
-        {
-            var arg = MsgArg.Deserialize(data);
-            var list = arg.asStrings.list;
-            ServiceServer.Singleton.appShare.LaunchCad(list[0], list.Count > 1 ? list[1] : null, list.Count > 2 ? list[2] : null, arg.asBool != null && arg.asBool.val,
-                appCad => answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = appCad == null ? -1 : appCad.PeerID })));
-        }
-
-        /// <summary>asInt: the peer id of a CAD app this service started.</summary>
-        public void rpcActionCloseCad(AppCommon from, byte[] data)
-        {
-            var peer = ServiceServer.Singleton.router.peers[MsgArg.Deserialize(data).asInt.val];
-            if (peer != null && peer.app != null)
-                ServiceServer.Singleton.appShare.CloseAppProcess(peer.app);
-        }
-
-        public AppWelraRioMirrorServer(RouterServer.Peer peer, AppConfig config) : base(peer, config)
-        {
-        }
-    }
 }

@@ -47,8 +47,6 @@ namespace DorviLin
             var mirror = ServiceClient.NewAppMirror(msgConnect);
             if (mirror == null)
                 return null;
-            if (config.type == AppType.WelraRio)
-                return new AppWelraRioMirrorServer(peer, config);
             if (mirror is AppViewerMirrorClient)
                 return new AppViewerMirrorServer(peer, config);
             if (mirror is AppCadMirrorClient)
