@@ -233,7 +233,7 @@ namespace CloudServer
                 ["created"] = p.created, ["updated"] = h != null ? h.created : p.created,
                 ["deleteProject"] = m.access >= 100, ["archiveProject"] = m.access >= 100, ["shareProject"] = m.access >= 50,
                 ["preview"] = p.preview, ["smallPreview"] = p.preview,
-                ["isLocal"] = S3Url == null, ["localPath"] = S3Url == null ? StorageDir : null,
+                ["isLocal"] = S3Url == null, ["localPath"] = S3Url == null ? Path.GetFullPath(StorageDir) : null,
                 ["frozen"] = false, ["archived"] = p.archived, ["viewpoint"] = viewpointNumber(p),
                 ["license_id"] = 0, ["licenseRole"] = m.role,
                 ["owner"] = new JObject { ["fullname"] = p.owner },
@@ -430,11 +430,11 @@ namespace CloudServer
             return revisionRow(r);
         }
 
-        /// <summary>Committed revisions numbered from "from" (exclusive) to "to" (inclusive; 0 or less: all).</summary>
+        /// <summary>Committed revisions numbered from "from" to "to" (both inclusive; "to" 0 or less: all).</summary>
         IEnumerable<Revision> committed(Project p, Call c)
         {
             int from = c.Int("from", 0), to = c.Int("to", 0);
-            return p.revisions.Where(r => r.committed && r.number > from && (to <= 0 || r.number <= to)).OrderBy(r => r.number);
+            return p.revisions.Where(r => r.committed && r.number >= from && (to <= 0 || r.number <= to)).OrderBy(r => r.number);
         }
 
         IEnumerable<JObject> rows(Project p, Call c, string kind)

@@ -163,6 +163,8 @@ namespace Core.Tests.Cloud
         public void ARevisionCommittedOnOneComputerIsDownloadedOnAnother()
         {
             Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            useComputer("b");
+            sync(here(), null).Dispose(); // B holds a copy before A commits
             var dirA = useComputer("a");
             var project = sync(here(), null);
             Assert.NotNull(project);
