@@ -163,6 +163,8 @@ namespace Core.Tests.Cloud
         public void ARevisionCommittedOnOneComputerIsDownloadedOnAnother()
         {
             Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            useComputer("b");
+            sync(here(), null).Dispose(); // B holds a copy before A commits
             var dirA = useComputer("a");
             var project = sync(here(), null);
             Assert.NotNull(project);
@@ -180,6 +182,7 @@ namespace Core.Tests.Cloud
             var copy = sync(here(), null);
             try
             {
+                copy.Prj4_SelectRevisonById(copy.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.ProjectBranchTypeMain));
                 var sheet = copy.GetListSheets().Single();
                 Assert.Equal(new[] { "Sheets", "A101" }, sheet.path);
                 Assert.False(sheet.Body.IsLocalExist(Project.ContentSubtype.Sheet));
