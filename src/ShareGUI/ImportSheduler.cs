@@ -312,7 +312,7 @@ namespace BribeRo
                 {
                     exportNight(task, (res, resInfo) =>
                     {
-                        THIS.appShare.rpc.action("rpcActionCloseCad", MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = task.appCad.PeerID } }));
+                        THIS.rpc.action("rpcActionCloseCad", MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = task.appCad.PeerID } }), THIS.appShare);
                         done(res, resInfo);
                     });
                     return;

@@ -147,7 +147,6 @@ namespace ShareGUI.Tests
                 return exitCode == 0;
             });
 
-            File.WriteAllLines("/tmp/run-sg/night.log", log);
             // The CAD answered its rpcExport, then the editor was asked for: none is installed here.
             lock (log)
             {
