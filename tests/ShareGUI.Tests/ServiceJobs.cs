@@ -32,9 +32,13 @@ namespace ShareGUI.Tests
 
         static ServiceJobs()
         {
-            // Mono keeps HKCU in files; this run's programs are named in a registry of its own.
-            var userStore = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic);
-            userStore.SetValue(null, Path.Combine(Path.GetTempPath(), "sharegui-registry-" + Process.GetCurrentProcess().Id));
+            // Mono keeps HKCU in files; this run's programs are named in a registry of its own
+            // (the keys the other tests opened are looked up again there).
+            var keyHandler = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            Func<string, FieldInfo> field = name => keyHandler.GetField(name, BindingFlags.Static | BindingFlags.NonPublic);
+            field("user_store").SetValue(null, Path.Combine(Path.GetTempPath(), "sharegui-registry-" + Process.GetCurrentProcess().Id));
+            ((System.Collections.Hashtable)field("key_to_handler").GetValue(null)).Clear();
+            ((System.Collections.Hashtable)field("dir_to_handler").GetValue(null)).Clear();
         }
 
         public ServiceJobs()
