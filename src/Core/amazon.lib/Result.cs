@@ -59,12 +59,12 @@ namespace amazon.lib
         PLAY4_DATA_ERROR = -166, PLAY4_REQUEST_ERROR = -167, ProcoreAttachToClosedIssueException = -168, ProcoreCreationIssueException = -169,
         ProcoreException = -170, PROJECT_IS_WAS_UNLOADED = -171, ProjectError = -172, ProjectIsEmpty = -173, propertyServerDisconnected = -174,
         ProtocolConflict = -175, ReadingError = -176, RequestEntityTooLarge = -177, RES_AMAZON_AUTHENTICATOR_RATE_LIMIT_EXCEEDED = -178,
-        RES_AUTHENTICATION_OUT_OF_DATE = -179, RES_INCORRECT_LOGIN = -180, RES_INCORRECT_USER_STATUS = -181, RES_LICENSE = -182,
+        RES_AUTHENTICATION_OUT_OF_DATE = -179, RES_INCORRECT_LOGIN = INCORRECT_AUTH, RES_INCORRECT_USER_STATUS = -181, RES_LICENSE = -182,
         RES_UNABLE_CONNECT_TO_REMOTE_SERVER = -183, RES_UNABLE_RESOLVE_HOST = -184, ResultExceptionError = -185,
         REVISION_NOT_FOUND = -186, Rollback = -187, rpcError = -188, ServerRejectsAccessWithErrorSpecifiedInTokenDecodeError = -189,
         ServerRejectsCachedCredentials = -190, StatusBreakBeforeEnd = -191, SyncQuotaLimited = -192, TokenInvalid = -193,
         TwoFactorRequested = -194, TwoFactorRequired = -195, Unvailable = -196, UploadTooLong = -197, UrlError = -198,
         USE_CACHE = -199, UserCloudStorageInMismatch = -200, UserNotFound = -201, UserRoleDenied = -202, WritingDenied = -203,
-        WrongPassword = -204
+        WrongPassword = INCORRECT_AUTH
     }
 }

@@ -147,8 +147,8 @@ namespace amazon.lib
 		// ------------------- sign-in steps -------------------
 
 		/// <summary>
-		/// Signs in like RequestLogin; a user with two-factor sign-in is answered the key and method
-		/// of the code that was sent (and no ticket yet): Request2fa finishes with the code.
+		/// Signs in like RequestLogin; a user with two-factor sign-in is answered TwoFactorRequired with the
+		/// key and method of the code that was sent (and no ticket yet): Request2fa finishes with the code.
 		/// </summary>
 		public static void RequestLogin2fa(string userName, char[] password, ServerNode region, bool rememberMy, Action<ServerNode, string, string, ResultInfo> answer)
 		{
@@ -174,7 +174,7 @@ namespace amazon.lib
 					{
 						twoFactor.TryGetValue("key", out key);
 						twoFactor.TryGetValue("method", out method);
-						return ResultInfo.Ok;
+						return new ResultInfo(Result.TwoFactorRequired);
 					}
 					var ticket = Web.TicketFromLogin(userName, data, ref region2, out rr);
 					return ticket == null && rr.IsOk ? new ResultInfo(Result.INCORRECT_AUTH) : rr;
@@ -228,7 +228,7 @@ namespace amazon.lib
 		public static void Request2faOneTime(string userName, char[] password, string method, Action<string, ResultInfo> answer)
 		{
 			RequestLogin2fa(userName, password, null, false, (region, key, m, res) =>
-				answer(key, res.IsOk && key == null ? new ResultInfo(Result.NO_AUTH_DATA, "signed in without a code") : res));
+				answer(key, res.res == Result.TwoFactorRequired ? ResultInfo.Ok : res.IsOk ? new ResultInfo(Result.NO_AUTH_DATA, "signed in without a code") : res));
 		}
 
 		/// <summary>Sends the code of a two-factor sign-in again.</summary>

@@ -50,9 +50,14 @@ namespace DorviLin
         {
         }
 
+        static bool initialized;
+
+        /// <summary>Joins the service (the app is registered with the client once; a later start joins again).</summary>
         public static void Initialize()
         {
-            ServiceClient.Singleton.Init(instance, newAppMirror);
+            if (!initialized)
+                ServiceClient.Singleton.Init(instance, newAppMirror);
+            initialized = true;
             ServiceClient.Singleton.Begin(30, true, connected => SLog.Write("ViewerMaster: connected {0}", connected));
         }
 
@@ -128,7 +133,7 @@ namespace DorviLin
             if (appShare.IsLockHost(lockProject, folder))
                 return false;
             lockedFolder = folder;
-            projectLock = rpc.requestLock(appShare, "rpc" + lockProject, MsgArg.SerializeToBytes(new MsgArg { asString = folder }),
+            projectLock = appShare.rpc.requestLock("rpc" + lockProject, MsgArg.SerializeToBytes(new MsgArg { asString = folder }),
                 res => SLog.Write("ViewerMaster: project {0} locked: {1}", folder, res));
             return true;
         }
@@ -218,7 +223,7 @@ namespace DorviLin
         public void ActivateImportSheduler()
         {
             if (connected)
-                rpc.action("rpcActionActivateImportSheduler", null, appShare);
+                appShare.rpc.action("rpcActionActivateImportSheduler", null);
         }
 
         /// <summary>Has the ShareGUI show the dialog that publishes the issues made in the CAD hosts.</summary>
@@ -254,7 +259,7 @@ namespace DorviLin
                 if (done != null) done();
                 return;
             }
-            rpc.request(CurrentUploaderApp, "rpcRequestUploaderStop", MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = onlyMine } }),
+            CurrentUploaderApp.rpc.request("rpcRequestUploaderStop", MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = onlyMine } }),
                 (res, data) => { if (done != null) MainThreadActions.Add(done); });
         }
 
@@ -266,7 +271,7 @@ namespace DorviLin
                 answer(null);
                 return;
             }
-            WithUploader(gui => rpc.request(gui, "rpcRequestClipboardGetImage", null, (res, data) => answer(data)));
+            WithUploader(gui => gui.rpc.request("rpcRequestClipboardGetImage", null, (res, data) => answer(data)));
         }
 
         /// <summary>
@@ -284,7 +289,7 @@ namespace DorviLin
                 if (app == this || app == appShare || app.config.type == AppType.Viewer || app.config.type == AppType.Share)
                     return true;
                 any = true;
-                rpc.request(app, "rpcRequestMarker", SMarkerApi.SerializeToBytes(msg), (res, data) =>
+                app.rpc.request("rpcRequestMarker", SMarkerApi.SerializeToBytes(msg), (res, data) =>
                 {
                     int result = data != null ? SMarkerApi.Deserialize(data).result : -1;
                     MainThreadActions.Add(() => onFinish(result));

@@ -16,8 +16,11 @@ namespace config
         public static string Revision { get; set; } = "0";
         public static string RevisionHash { get; set; } = string.Empty;
         public static settings.ServerModeEnum ServerMode { get; set; } = settings.ServerModeEnum.Production;
-        /// <summary>Whether the viewer joins the local service (the DorviLin link to the CAD hosts) at start.</summary>
-        public static bool RunDorviLin { get; set; }
+        /// <summary>
+        /// Whether the viewer joins the local service (the DorviLin link to the CAD hosts) at start: the
+        /// desktop player does (the service starts it and hands it projects); the mobile players have no service.
+        /// </summary>
+        public static bool RunDorviLin { get; set; } = !UnityEngine.Application.isMobilePlatform;
         /// <summary>Where the bundled demo project is installed (placeholders are resolved by Platform.ReplacePathes).</summary>
         public static string DefaultProject { get; set; } = "${CachePath}/demo_project";
         public static string ProjectToOpen { get; set; } = string.Empty;

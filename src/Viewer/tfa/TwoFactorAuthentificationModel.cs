@@ -23,7 +23,7 @@ namespace tfa
         /// <summary>The code can be sent again (it came by e-mail or SMS).</summary>
         public bool CanResend { get { return Method == "email" || Method == "sms"; } }
 
-        public static TwoFactorAuthentificationModel Create(string key, string method, string login, char[] password, ServerNode region, bool remember)
+        public static TwoFactorAuthentificationModel Create(string method, string key, string login, char[] password, ServerNode region, bool remember)
         {
             if (string.IsNullOrEmpty(key))
                 return null;

@@ -99,7 +99,7 @@ namespace Core.Tests.Cloud
             cloud.Server.AddUser("bob@example.test", "pw-2", twoFactor: true);
             var first = call<Tuple<string, string, ResultInfo>>(done =>
                 RevisionControl.RequestLogin2fa("bob@example.test", "pw-2".ToCharArray(), null, false, (r, key, method, res) => done(Tuple.Create(key, method, res))));
-            Assert.True(first.Item3.IsOk);
+            Assert.Equal(Result.TwoFactorRequired, first.Item3.res);
             Assert.NotNull(first.Item1);
             Assert.Equal("email", first.Item2);
             Assert.False(UserInfo.IsLogin);
