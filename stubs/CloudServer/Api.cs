@@ -24,6 +24,9 @@ namespace CloudServer
                 case "userLogin2faResend": return resend(c);
             }
             c.user = auth(c);
+            JToken viewerAnswer;
+            if (dispatchViewer(method, c, out viewerAnswer))
+                return viewerAnswer;
             if (method.StartsWith("issue"))
                 return dispatchIssue(method, c);
             switch (method)

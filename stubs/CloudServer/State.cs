@@ -69,5 +69,8 @@ namespace CloudServer
         [Newtonsoft.Json.JsonIgnore] public HashSet<string> room = new HashSet<string>();
         public List<string> issueTags = new List<string>();
         public JObject externalLinks = new JObject();
+        /// <summary>The RFIs of the linked Procore project, and settings kept for the settings transfer (by option name).</summary>
+        public List<JObject> rfis = new List<JObject>();
+        public JObject settings = new JObject();
     }
 }

@@ -24,8 +24,10 @@ namespace vim
 
         public MarkerFilterPreset() { Rules = new List<Rule>(); }
 
+        /// <summary>A new preset: it gets its own id, as a new MarkerPreset does.</summary>
         public MarkerFilterPreset(string name, ShareEnum share, List<Rule> rules, SortingPreset sorting)
         {
+            GUID = Guid.NewGuid();
             Name = name;
             Share = share;
             Rules = rules ?? new List<Rule>();

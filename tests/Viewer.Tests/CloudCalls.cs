@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using amazon.lib;
+using vim;
+using Xunit;
+
+namespace Viewer.Tests
+{
+    /// <summary>The cloud replacement (stubs/CloudServer) in a fresh folder with one signed-in user; answers come through the main-thread queue.</summary>
+    public sealed class CloudCalls : IDisposable
+    {
+        public const string Email = "ann@example.test";
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "viewer-cloud-" + Guid.NewGuid().ToString("N"));
+        public readonly CloudServer.Server Server;
+
+        public CloudCalls()
+        {
+            Server = new CloudServer.Server(Path.Combine(Dir, "server"));
+            Server.AddUser(Email, "pw");
+            Server.Start();
+            Web.EvvirelDomain = Server.Url;
+            ResultInfo res;
+            var data = Web.Request(Web.Methods.userLogin, out res, "email", Email, "password", "pw");
+            Assert.True(res.IsOk, res.ToString());
+            UserInfo.CurrentUser = new UserInfo(new Ticket(Email + "&" + (string)data["token"] + "&&&&" + data["expiration"]), Email, null);
+        }
+
+        /// <summary>Starts a call and runs the main-thread queue, as the viewer's frames do, until it answers.</summary>
+        public static T Call<T>(Action<Action<T>> start)
+        {
+            bool done = false;
+            T result = default(T);
+            start(r => { result = r; done = true; });
+            var sw = Stopwatch.StartNew();
+            while (!done)
+            {
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "no answer");
+                WorkersQueue.update();
+                System.Threading.Thread.Sleep(5);
+            }
+            return result;
+        }
+
+        public void Dispose()
+        {
+            UserInfo.CurrentUser = null;
+            Server.Dispose();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+}
