@@ -1,10 +1,16 @@
 // Stand-in for the viewer's native vector document plug-in (it opened PDF and DWF sheets, rendered their
 // pages and the markups drawn over them into textures on a render thread, and made page previews). No
-// such renderer runs here: a document cannot be opened (AsyncGetDocument answers Error), so a sheet shows
-// no page; render requests do nothing and their textures stay blank. Markup pages and render buffers are
-// handed out as handles so that the markup views work; text is measured from its length and size.
+// renderer runs here: a document opens with what the project's sheet data says of it (the sheets of the
+// loaded project whose file it is: its page count, each page's size from the sheet's outline, in points,
+// and the sheet's viewports on the page); a PDF that no sheet names yet (an import) gives its pages and
+// their MediaBox. Nothing is drawn: render requests do nothing and their textures stay blank. Markup pages
+// and render buffers are handed out as handles so that the markup views work; text is measured from its
+// length and size.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 public sealed class VectorDocumentProcessor
@@ -86,16 +92,100 @@ public sealed class VectorDocumentProcessor
 
     #region documents and pages
 
+    /// <summary>A page of an open document: its size (points) and viewports.</summary>
+    sealed class Page
+    {
+        public Vector2 extents;
+        public DocumentViewport[] viewports = new DocumentViewport[0];
+    }
+
+    static readonly Dictionary<IntPtr, Page[]> documents = new Dictionary<IntPtr, Page[]>();
+    static readonly Dictionary<IntPtr, Page> pages = new Dictionary<IntPtr, Page>();
+
+    /// <summary>Feet of a sheet's outline in points (72 per inch).</summary>
+    const float PointsPerFoot = 864f;
+
+    /// <summary>The pages of the document at path: from the loaded project's sheets kept in that file, else from the PDF itself; null if neither knows it.</summary>
+    static Page[] ReadDocument(string path)
+    {
+        string full = Path.GetFullPath(path);
+        var sheets = LoadedProject.Instance == null ? new List<ralveto.Project.Sheet>()
+            : LoadedProject.Instance.GetListSheets().Where(s => s.Body != null && s.Body.IsLocalExistByIndex(1)
+                && string.Equals(Path.GetFullPath(s.Body.FullLocalPathByIndex(1)), full, StringComparison.OrdinalIgnoreCase)).ToList();
+        Page[] result = sheets.Count > 0 ? new Page[sheets.Max(s => s.PageNumber) + 1] : ReadPdf(path);
+        if (result == null)
+            return null;
+        foreach (var sheet in sheets)
+        {
+            vim.SSheet data = sheet.sheet;
+            var page = new Page();
+            if (data != null && data.outline != null)
+            {
+                Vector2 size = SheetsHelper.GetSheetSize(data) * PointsPerFoot;
+                page.extents = size;
+                page.viewports = (data.viewPorts ?? new List<vim.SViewPort>()).Where(p => p.boxMin != null && p.boxMax != null).Select(p =>
+                {
+                    Rect uv = SheetsHelper.GetPortRectUV(data, p);
+                    double scale = p.cropBoxScale > 0 ? p.cropBoxScale : 1;
+                    return new DocumentViewport { minX = uv.xMin * size.x, minY = uv.yMin * size.y, maxX = uv.xMax * size.x, maxY = uv.yMax * size.y, scaleX = scale, scaleY = scale };
+                }).ToArray();
+            }
+            result[sheet.PageNumber] = page;
+        }
+        for (int i = 0; i < result.Length; i++)
+            if (result[i] == null)
+                result[i] = new Page();
+        return result;
+    }
+
+    /// <summary>The pages of a PDF file (each "/Type /Page" object, sized by its MediaBox or the last one seen); null for a file that is not a PDF.</summary>
+    static Page[] ReadPdf(string path)
+    {
+        string text = File.ReadAllText(path, System.Text.Encoding.GetEncoding(28591));
+        if (!text.StartsWith("%PDF"))
+            return null;
+        var result = new List<Page>();
+        Vector2 size = new Vector2(612, 792);
+        foreach (Match m in Regex.Matches(text, @"/Type\s*/Page(?![s\w])[^>]*?(/MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+))?"))
+        {
+            if (m.Groups[1].Success)
+                size = new Vector2(float.Parse(m.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture) - float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture),
+                    float.Parse(m.Groups[5].Value, System.Globalization.CultureInfo.InvariantCulture) - float.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
+            result.Add(new Page { extents = size });
+        }
+        return result.ToArray();
+    }
+
     public void AsyncGetDocument(string path, int pageIdx, Action<OpenResultCode, VectorDocumentData, VectorDocumentPageDesc> callback)
     {
-        var document = new VectorDocumentData(path, 0, IntPtr.Zero, new Vector2[0]);
+        Page[] doc = File.Exists(path) ? ReadDocument(path) : null;
+        IntPtr handle = doc != null && doc.Length > 0 ? NewHandle() : IntPtr.Zero;
+        if (handle != IntPtr.Zero)
+            documents[handle] = doc;
+        var document = new VectorDocumentData(path, doc != null ? doc.Length : 0, handle, doc != null ? doc.Select(p => p.extents).ToArray() : new Vector2[0]);
         document.Retain();
-        callback(System.IO.File.Exists(path) ? OpenResultCode.Error : OpenResultCode.FileNotFound, document, null);
+        VectorDocumentPageDesc page;
+        if (!File.Exists(path))
+            callback(OpenResultCode.FileNotFound, document, null);
+        else if (doc == null)
+            callback(OpenResultCode.UnsupportedFormat, document, null);
+        else if (!document.GetPage(pageIdx, out page))
+            callback(OpenResultCode.PageNotFound, document, null);
+        else
+            callback(OpenResultCode.Success, document, page);
     }
 
     public void AsyncGetPage(string path, int pageIdx, Action<VectorDocumentPageDesc> callback)
     {
-        callback(null);
+        Page[] doc = File.Exists(path) ? ReadDocument(path) : null;
+        if (doc == null || pageIdx < 0 || pageIdx >= doc.Length)
+        {
+            callback(null);
+            return;
+        }
+        IntPtr handle = NewHandle();
+        pages[handle] = doc[pageIdx];
+        callback(new VectorDocumentPageDesc(handle, pageIdx, doc[pageIdx].extents));
     }
 
     public void DropDocument(VectorDocumentData document, bool immediateClose)
@@ -103,12 +193,35 @@ public sealed class VectorDocumentProcessor
         document.Dispose();
     }
 
-    public static void DoCloseDocument(IntPtr document) { }
-    public static void DoOpenPage(IntPtr document, int pageIdx, ref IntPtr page) { page = IntPtr.Zero; }
-    public static void DoClosePage(IntPtr page) { }
-    public static void DoGetPageExtents(IntPtr page, out Vector2 extents) { extents = Vector2.zero; }
+    public static void DoCloseDocument(IntPtr document) { documents.Remove(document); }
+
+    public static void DoOpenPage(IntPtr document, int pageIdx, ref IntPtr page)
+    {
+        Page[] doc;
+        page = IntPtr.Zero;
+        if (documents.TryGetValue(document, out doc) && pageIdx >= 0 && pageIdx < doc.Length)
+        {
+            page = Instance.NewHandle();
+            pages[page] = doc[pageIdx];
+        }
+    }
+
+    public static void DoClosePage(IntPtr page) { pages.Remove(page); }
+
+    public static void DoGetPageExtents(IntPtr page, out Vector2 extents)
+    {
+        Page p;
+        extents = pages.TryGetValue(page, out p) ? p.extents : Vector2.zero;
+    }
+
+    /// <summary>The page's drawing: not read here, so no paths.</summary>
     public static void DoDumpPageSegments(IntPtr page, out PathPoint[] points) { points = new PathPoint[0]; }
-    public static void DoGetViewportData(IntPtr page, out DocumentViewport[] viewports) { viewports = new DocumentViewport[0]; }
+
+    public static void DoGetViewportData(IntPtr page, out DocumentViewport[] viewports)
+    {
+        Page p;
+        viewports = pages.TryGetValue(page, out p) ? p.viewports : new DocumentViewport[0];
+    }
 
     /// <summary>Makes a page's picture and its title block's picture: no renderer, so none is made.</summary>
     public void AsyncGetSheetPreview(string path, int pageIdx, int rotation, string thumbPath, string thumbPathOCR, Func<bool> stillWanted, Action<bool> callback)
