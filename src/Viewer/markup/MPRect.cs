@@ -64,6 +64,18 @@ namespace markup
             renderShapeChanged = true;
         }
 
+        /// <summary>Takes a record's box: its four corners give the centre, size and angle.</summary>
+        public override void FromVim(SMarker.Markup data)
+        {
+            base.FromVim(data);
+            if (points.Count != 4)
+                return;
+            Vector2 w = points[1] - points[0], h = points[3] - points[0];
+            center = (points[0] + points[2]) * 0.5f;
+            size = new Vector2(w.magnitude, h.magnitude);
+            angle = Mathf.Atan2(w.y, w.x) * Mathf.Rad2Deg;
+        }
+
         public void SetCanEditText(bool value)
         {
             canEditText = value;

@@ -440,8 +440,8 @@ namespace markup
         }
 
         /// <summary>
-        /// The shape of the markup kinds written here (pen, polyline, callout) for a record; null
-        /// for the other kinds.
+        /// The shape of a record: pen, polyline, callout, arrow (a line when it has no arrowheads),
+        /// rectangle, ellipse or text box; null for a record of no kind.
         /// </summary>
         public static MPShape Create(SMarker.Markup data, Vector2 imgSize)
         {
@@ -451,8 +451,16 @@ namespace markup
                 case SMarker.MarkupType.Pen: shape = new MPPen(imgSize); break;
                 case SMarker.MarkupType.Polyline: shape = new MPPolyline(imgSize); break;
                 case SMarker.MarkupType.Callout: shape = new MPCallout(imgSize); break;
+                case SMarker.MarkupType.Arrow:
+                    bool heads = data.arrow != null && (data.arrow.startType != 0 || data.arrow.endType != 0);
+                    shape = new MPArrow(new ArrowMarkupData(Vector2.zero, Vector2.zero), null, heads);
+                    break;
+                case SMarker.MarkupType.Rect: shape = new MPRect(new RectMarkupData(eRectType.RECT, Vector2.zero), null); break;
+                case SMarker.MarkupType.Ellipse: shape = new MPRect(new RectMarkupData(eRectType.ELLIPSE, Vector2.zero), null); break;
+                case SMarker.MarkupType.Text: shape = new MPRect(new RectMarkupData(eRectType.TEXT, Vector2.zero), null); break;
                 default: return null;
             }
+            shape.ChangeImageSize(imgSize);
             shape.FromVim(data);
             return shape;
         }

@@ -5,8 +5,8 @@ namespace markup
 {
     /// <summary>
     /// A shape drawn over a sheet as one vector markup (a rectangle, a line, a link bubble): its
-    /// style and its points in sheet units (the sheet is 1 wide). Overlays of the sheet view are not
-    /// saved with issues: they convert to no raw data.
+    /// style and its points in sheet units (the sheet is 1 wide). Its raw data is the issue markup
+    /// record of the same kind.
     /// </summary>
     public abstract class SingleShapeData : IDrawbleMarkup, IVectorMarkupDrawablePart
     {
@@ -133,9 +133,19 @@ namespace markup
         {
         }
 
+        /// <summary>The issue's markup record of the shape: the same kind, style, text and points.</summary>
         public IRawData Convert2Raw()
         {
-            return null;
+            var kinds = new[] { vim.SMarker.MarkupType.Rect, vim.SMarker.MarkupType.Ellipse, vim.SMarker.MarkupType.Arrow, vim.SMarker.MarkupType.Text, vim.SMarker.MarkupType.Polyline };
+            var data = new vim.SMarker.Markup
+            {
+                type = kinds[MarkupType],
+                stroke = new vim.SMarker.MarkupStroke { color = (int)eStrokeColor, thickness = strokeThickness, type = (int)eStrokeType },
+                fill = new vim.SMarker.MarkupFill { color = (int)eFillColor, opacity = eOpacity == OpacityTypeEnum.None ? 1f : Opacity },
+                text_data = new vim.SMarker.MarkupText { text = Text ?? string.Empty, color = (int)eStrokeColor, size = FontSize },
+                points = new List<vim.SMarker.Vector2>(System.Array.ConvertAll(GetPoints(), p => new vim.SMarker.Vector2 { x = p.x, y = p.y })),
+            };
+            return aux.MarkupHelper.CreateRaw(new vim.Marker.Markup(data));
         }
     }
 }

@@ -136,6 +136,7 @@ public class LegacySheetView : MonoBehaviour, ISheetView
         return Rect.MinMaxRect(min.x, min.y, Mathf.Max(min.x, max.x), Mathf.Max(min.y, max.y));
     }
 
+    /// <summary>A legacy sheet is one picture: no vector document draws it (its markups go over the picture).</summary>
     public IVectorTexureView GetVectorTexureView()
     {
         return null;
