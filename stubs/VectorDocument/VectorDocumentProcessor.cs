@@ -138,23 +138,31 @@ public sealed class VectorDocumentProcessor
         return result;
     }
 
-    /// <summary>The pages of a PDF file (each "/Type /Page" object, sized by its MediaBox or the last one seen); null for a file that is not a PDF.</summary>
+    /// <summary>
+    /// The pages of a PDF file: each object of "/Type /Page", sized by its MediaBox (or the first one of
+    /// the file, which its page tree hands down; else US Letter); null for a file that is not a PDF.
+    /// </summary>
     static Page[] ReadPdf(string path)
     {
         string text = File.ReadAllText(path, System.Text.Encoding.GetEncoding(28591));
         if (!text.StartsWith("%PDF"))
             return null;
+        var box = new Regex(@"/MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)");
+        Func<Match, Vector2> size = m => new Vector2(Number(m.Groups[3].Value) - Number(m.Groups[1].Value), Number(m.Groups[4].Value) - Number(m.Groups[2].Value));
+        Match first = box.Match(text);
+        Vector2 inherited = first.Success ? size(first) : new Vector2(612, 792);
         var result = new List<Page>();
-        Vector2 size = new Vector2(612, 792);
-        foreach (Match m in Regex.Matches(text, @"/Type\s*/Page(?![s\w])[^>]*?(/MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+))?"))
+        foreach (Match obj in Regex.Matches(text, @"\bobj\b(.*?)\bendobj\b", RegexOptions.Singleline))
         {
-            if (m.Groups[1].Success)
-                size = new Vector2(float.Parse(m.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture) - float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture),
-                    float.Parse(m.Groups[5].Value, System.Globalization.CultureInfo.InvariantCulture) - float.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
-            result.Add(new Page { extents = size });
+            if (!Regex.IsMatch(obj.Groups[1].Value, @"/Type\s*/Page(?![s\w])"))
+                continue;
+            Match own = box.Match(obj.Groups[1].Value);
+            result.Add(new Page { extents = own.Success ? size(own) : inherited });
         }
         return result.ToArray();
     }
+
+    static float Number(string s) { return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
 
     public void AsyncGetDocument(string path, int pageIdx, Action<OpenResultCode, VectorDocumentData, VectorDocumentPageDesc> callback)
     {
