@@ -11,6 +11,7 @@ namespace Viewer.Tests
         readonly CloudCalls cloud = new CloudCalls();
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "viewer-local-" + Guid.NewGuid().ToString("N"));
         public ralveto.Project Project;
+        readonly string workingFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
 
         public LocalProject()
         {
@@ -52,6 +53,8 @@ namespace Viewer.Tests
         public void Dispose()
         {
             if (Project != null) Close();
+            ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
+            MarkerAPI.Cache.FolderStorage.SetWorkingFolder(workingFolder);
             cloud.Dispose();
             try { Directory.Delete(Dir, true); } catch (Exception) { }
         }
