@@ -45,7 +45,6 @@ namespace Viewer.Tests
                 {
                     Environment.SetEnvironmentVariable("EVVIREL_DIALOG_OPEN", null);
                     LoadedProject.SetLoadedProject(null);
-                    EngineLoop.Reset();
                 }
             }
         }
