@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using amazon.lib;
 using vim;
@@ -7,7 +6,7 @@ using Xunit;
 
 namespace Viewer.Tests
 {
-    /// <summary>The cloud replacement (stubs/CloudServer) in a fresh folder with one signed-in user; answers come through the main-thread queue.</summary>
+    /// <summary>The viewer started as examples/ViewerHost starts it, and the cloud replacement (stubs/CloudServer) in a fresh folder with one signed-in user.</summary>
     public sealed class CloudCalls : IDisposable
     {
         public const string Email = "ann@example.test";
@@ -16,6 +15,7 @@ namespace Viewer.Tests
 
         public CloudCalls()
         {
+            ViewerJobsTests.StartViewer();
             Server = new CloudServer.Server(Path.Combine(Dir, "server"));
             Server.AddUser(Email, "pw");
             Server.Start();
@@ -26,25 +26,20 @@ namespace Viewer.Tests
             UserInfo.CurrentUser = new UserInfo(new Ticket(Email + "&" + (string)data["token"] + "&&&&" + data["expiration"]), Email, null);
         }
 
-        /// <summary>Starts a call and runs the main-thread queue, as the viewer's frames do, until it answers.</summary>
+        /// <summary>Starts a call and plays the viewer's frames (each runs the answers that arrived) until it answers.</summary>
         public static T Call<T>(Action<Action<T>> start)
         {
             bool done = false;
             T result = default(T);
             start(r => { result = r; done = true; });
-            var sw = Stopwatch.StartNew();
-            while (!done)
-            {
-                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "no answer");
-                WorkersQueue.update();
-                System.Threading.Thread.Sleep(5);
-            }
+            ViewerJobsTests.FramesUntil(() => done);
             return result;
         }
 
         public void Dispose()
         {
             UserInfo.CurrentUser = null;
+            ViewerJobsTests.StopViewer();
             Server.Dispose();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }

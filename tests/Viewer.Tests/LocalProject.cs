@@ -53,8 +53,6 @@ namespace Viewer.Tests
         public void Dispose()
         {
             if (Project != null) Close();
-            // The objects the viewer's singletons made meanwhile go, as at the end of a scene.
-            UnityEngine.EngineLoop.Reset();
             ralveto.Utils.GlobalConfig.WorkingFolder = workingFolder;
             MarkerAPI.Cache.FolderStorage.SetWorkingFolder(workingFolder);
             cloud.Dispose();
