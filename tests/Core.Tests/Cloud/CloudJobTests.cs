@@ -99,7 +99,7 @@ namespace Core.Tests.Cloud
             cloud.Server.AddUser("bob@example.test", "pw-2", twoFactor: true);
             var first = call<Tuple<string, string, ResultInfo>>(done =>
                 RevisionControl.RequestLogin2fa("bob@example.test", "pw-2".ToCharArray(), null, false, (r, key, method, res) => done(Tuple.Create(key, method, res))));
-            Assert.True(first.Item3.IsOk);
+            Assert.Equal(Result.TwoFactorRequired, first.Item3.res);
             Assert.NotNull(first.Item1);
             Assert.Equal("email", first.Item2);
             Assert.False(UserInfo.IsLogin);
@@ -163,6 +163,8 @@ namespace Core.Tests.Cloud
         public void ARevisionCommittedOnOneComputerIsDownloadedOnAnother()
         {
             Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            useComputer("b");
+            sync(here(), null).Dispose(); // B holds a copy before A commits
             var dirA = useComputer("a");
             var project = sync(here(), null);
             Assert.NotNull(project);
@@ -180,6 +182,7 @@ namespace Core.Tests.Cloud
             var copy = sync(here(), null);
             try
             {
+                copy.Prj4_SelectRevisonById(copy.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.ProjectBranchTypeMain));
                 var sheet = copy.GetListSheets().Single();
                 Assert.Equal(new[] { "Sheets", "A101" }, sheet.path);
                 Assert.False(sheet.Body.IsLocalExist(Project.ContentSubtype.Sheet));
