@@ -5,13 +5,6 @@ using vim.Vimexp2;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
 using Bentley.GeometryNET;
-using Bentley.GeometryNET.Structs;
-using Bentley.DgnPlatformNET.DgnEC;
-using Bentley.ECObjects;
-using Bentley.ECObjects.Instance;
-using Bentley.ECObjects.Schema;
-using Bentley.ECObjects.Values;
-using Bentley.ECObjects.XML;
 using amazon.lib;
 using Bentley.MstnPlatformNET;
 using DorviLin;
@@ -299,7 +292,7 @@ namespace Evvirel
     /// Document-level properties for a model, with strings kept in the current scene's shared
     /// string store.
     /// </summary>
-    class PropComponent : vProp_Component
+    partial class PropComponent : vProp_Component
     {
         public string m_atID { get; private set; }
 

@@ -20,9 +20,7 @@ using DorviLin;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
 using Bentley.GeometryNET;
-using Bentley.GeometryNET.Structs;
 using System.Windows.Interop;
-using Bentley.MstnPlatformNET.WinForms;
 using System.Windows.Forms;
 
 
@@ -41,17 +39,18 @@ namespace Evvirel
     /// Entry object for the service. Its constructor registers the assembly resolver, logging, the
     /// dispatcher and the service client, so it has to run on the UI thread.
     /// </summary>
-    public class BentleyToEvvirel: IProgressBarHolder
+    public partial class BentleyToEvvirel: IProgressBarHolder
     {
         public BentleyToEvvirel()
         {
             _docId = "Empty_scene_On_Merge";
-            vim.HostApp.set(vim.HostApp.Runtime.CADPlugin, vim.HostApp.Id.VimCatExe, false);
+            vim.HostApp.set(vim.HostApp.Runtime.PC, vim.HostApp.Id.Bentley, false);
 
             // The resolver has to be attached before any embedded localisation assembly is first
             // loaded.
             AppDomain.CurrentDomain.AssemblyResolve += ResolveEmbeddedLocAssembly.GetEventHandler("VelraLia");
             Instance = this;
+            DorviLin.MarkersApp.Instance = this;
             dispatcher = Dispatcher.CurrentDispatcher;
             Logging.InitializeTraceListener();
             SLog.Write("Bentley plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);

@@ -4,7 +4,7 @@ using vimexp;
 
 namespace Evvirel
 {
-    class Scene : vimexp.Scene
+    partial class Scene : vimexp.Scene
     {
         /// <summary>
         /// Starts empty for each scene; maps integer keys to exporter GUIDs.

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using Bentley.MstnPlatformNET;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
-using Bentley.DgnPlatformNET.DgnEC;
 
 using vim;
 using Bentley.GeometryNET;
@@ -309,7 +308,7 @@ namespace Evvirel
                 name = name,
                 guid = name,
                 camera = camera_trans,
-                viewType = SViewPoint.ViewType.View,
+                viewType = SViewPoint.ViewType.CAD,
                 phaseFilter = 0,
                 existBind = true,
                 path = path,
@@ -380,7 +379,7 @@ namespace Evvirel
 
             var camera_trans = new vim.SMarker.CameraTransform()
             {
-                type = SMarker.CameraTransform.CameraType.Orthographic,
+                type = SMarker.CameraTransform.CameraType.Orthogonal,
                 position_bind = pos,
                 forward_bind = fwd,
                 up_bind = up,

@@ -37,7 +37,7 @@ namespace Evvirel
             SceneDesc sceneDesc = new SceneDesc(model);
             ralveto.Utils.SetUnitScale(sceneDesc.GetUnitScale());
 
-            m_vib_project = Vimexp2.InitialProject.OpenProject(export_args, sceneDesc.data, (SiteLocation)null);
+            m_vib_project = vim.Vimexp2.InitialProject.OpenProject(export_args, sceneDesc.data, (SiteLocation)null);
 
             var cadbasepoints = new ModelBasePoints()
             {
@@ -94,9 +94,9 @@ namespace Evvirel
             {
                 scene.Close(m_vib_project, cancel);
             }
-            string loc = m_vib_project.LinkLoc;
+            var loc = m_vib_project.LinkLoc;
 
-            amazon.lib.ResultInfo closeResult = Vimexp2.InitialProject.Close(cancel, true);
+            amazon.lib.ResultInfo closeResult = vim.Vimexp2.InitialProject.Close(cancel, true);
             if (result.IsOk && !closeResult.IsOk)
             {
                 result = closeResult;
