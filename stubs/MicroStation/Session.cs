@@ -33,7 +33,9 @@ namespace Bentley.MstnPlatformNET
 
     public class Session
     {
-        public static Session Instance { get; } = new Session();
+        static Session instance;
+        /// <summary>Made on first use (after the native callbacks below exist, which it registers).</summary>
+        public static Session Instance => instance ?? (instance = new Session());
 
         /// <summary>The design files of the session (in memory), by path.</summary>
         public readonly Dictionary<string, DgnFile> Files = new Dictionary<string, DgnFile>(StringComparer.OrdinalIgnoreCase);
@@ -111,7 +113,10 @@ namespace Bentley.MstnPlatformNET
         void LoadAddIn(string path, string[] args)
         {
             var assembly = File.Exists(path) ? Assembly.LoadFrom(path) : Assembly.Load(path);
-            var type = assembly.GetTypes().First(t => typeof(AddIn).IsAssignableFrom(t) && t.GetCustomAttribute<AddInAttribute>() != null);
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }   // e.g. its WPF windows under Mono
+            var type = types.First(t => typeof(AddIn).IsAssignableFrom(t) && t.GetCustomAttribute<AddInAttribute>() != null);
             var addIn = (AddIn)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new object[] { IntPtr.Zero }, null);
             AddIns.Add(addIn);
             var table = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("commands.xml", StringComparison.OrdinalIgnoreCase));

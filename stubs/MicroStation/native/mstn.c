@@ -1,6 +1,6 @@
-/* Stand-in for MicroStation's native view calls (stdmdlbltin.dll) and the plug-in's native helper
-   (EvvirelTools.dll) that turns the view camera: each entry point hands on to the managed stand-in host
-   (Bentley.MstnPlatformNET.Session), which registered its callbacks with mstn_set_host. */
+/* Stand-in for MicroStation's native library (stdmdlbltin.dll, here libstdmdlbltin.so): its view calls hand on to
+   the managed stand-in host (Bentley.MstnPlatformNET.Session), which registered its callbacks with mstn_set_host;
+   mstn_get_camera/mstn_set_camera are the view camera calls EvvirelTools (evvireltools.c) makes. */
 typedef void (*get_camera_fn)(double *result, int view);
 typedef void (*set_camera_fn)(double px, double py, double pz, double tx, double ty, double tz,
                               double ux, double uy, double uz, double angle);
@@ -17,13 +17,16 @@ void mstn_set_host(get_camera_fn g, set_camera_fn s, clip_by_info_fn ci, clip_by
     get_camera = g; set_camera = s; clip_by_info = ci; clip_by_view = cv;
 }
 
-void GetCameraPosition(double *result, int view)
+/* The camera of a view of the active view group (-1: the selected view): eye, target, up, angle. */
+void mstn_get_camera(double *result, int view)
 {
+    int i;
+    for (i = 0; i < 10; i++) result[i] = 0;
     if (get_camera) get_camera(result, view);
 }
 
-void SetCameraPosition(double px, double py, double pz, double tx, double ty, double tz,
-                       double ux, double uy, double uz, double angle)
+void mstn_set_camera(double px, double py, double pz, double tx, double ty, double tz,
+                     double ux, double uy, double uz, double angle)
 {
     if (set_camera) set_camera(px, py, pz, tx, ty, tz, ux, uy, uz, angle);
 }
