@@ -88,7 +88,8 @@ namespace Bentley.MstnPlatformNET
         /// <summary>
         /// The key-in line: "mdl load PATH [args]" loads an add-in assembly (makes its AddIn class and runs it,
         /// registers the key-ins of its commands.xml); "update view ..." redraws (nothing here); an add-in's
-        /// key-in runs its handler with the rest of the line.
+        /// key-in runs its handler with the rest of the line; "model active NAME" activates a model of the open file,
+        /// "rd=PATH" opens a design file of the session.
         /// </summary>
         public void Keyin(string line)
         {
@@ -101,6 +102,17 @@ namespace Bentley.MstnPlatformNET
             }
             if (line.StartsWith("update view", StringComparison.OrdinalIgnoreCase))
                 return;
+            if (line.StartsWith("model active ", StringComparison.OrdinalIgnoreCase))
+            {
+                string name = line.Substring(13).Trim();
+                ActivateModel(activeFile.Models.First(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)));
+                return;
+            }
+            if (line.StartsWith("rd=", StringComparison.OrdinalIgnoreCase))
+            {
+                OpenDesignFile(line.Substring(3).Trim());
+                return;
+            }
             foreach (var k in keyins.OrderByDescending(k => k.Key.Length))
                 if (line.Equals(k.Key, StringComparison.OrdinalIgnoreCase) || line.StartsWith(k.Key + " ", StringComparison.OrdinalIgnoreCase))
                 {
