@@ -230,6 +230,12 @@ namespace Bentley.DgnPlatformNET
 
         public string GetFileName() => fileName;
 
+        /// <summary>Saves it: its content stays in the session; on disk it is a placeholder naming it (folders list it).</summary>
+        public void Save()
+        {
+            System.IO.File.WriteAllText(fileName, "MicroStation stand-in design file (in memory): " + System.IO.Path.GetFileName(fileName) + "\n");
+        }
+
         public DgnModel CreateModel(string name, DgnModelType type, bool is3d)
         {
             var model = new DgnModel { File = this, Id = Models.Count, Name = name, TreatAs3d = is3d };
@@ -323,10 +329,6 @@ namespace Bentley.DgnPlatformNET
         public string Name { get; set; }
         public DgnModelRef RootModel { get; set; }
         public readonly ViewInformation[] Views = new ViewInformation[8];
-
-        public ViewGroup()
-        {
-        }
 
         public ViewInformation OpenView(int number)
         {

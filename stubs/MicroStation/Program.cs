@@ -52,8 +52,8 @@ namespace Bentley.MstnPlatformNET
 
     /// <summary>
     /// The example design file: a 3D model (metres, 1000 units of resolution each) with a slab and two walls on two
-    /// levels, an attached site file, a view group with two views, a named view clipped by a solid, and an A2 sheet
-    /// showing the model.
+    /// levels, an attached site file (with an A4 sheet of its own), a view group with two views, a named view clipped by a
+    /// solid, and an A2 sheet showing the model; both files saved in the folder given.
     /// </summary>
     static class Example
     {
@@ -75,6 +75,10 @@ namespace Bentley.MstnPlatformNET
             model.AddElement(Solid(walls, new DPoint3d(0, 7800, 300), new DPoint3d(10000, 8000, 3000), 0x002020C0, "Wall"));
             var clip = model.AddElement(Solid(walls, new DPoint3d(0, 0, 0), new DPoint3d(5000, 8000, 3000), 0x00FFFFFF, "Clip volume"));
             model.Attach(ground, site.GetFileName(), "site");
+            var sitePlan = site.CreateModel("Site plan", DgnModelType.Sheet, false);
+            sitePlan.Info.SheetDefinition = new SheetDefinition { Width = 297000, Height = 210000 };
+            sitePlan.Attach(ground, site.GetFileName(), "Ground");
+            site.Save();
 
             var group = file.GetViewGroups().Add(new ViewGroup { Name = "Views", RootModel = model });
             var top = group.OpenView(0);
@@ -95,6 +99,7 @@ namespace Bentley.MstnPlatformNET
             plan.AddElement(new Type2Element { TypeName = "Drawing Boundary", Description = "Boundary of Plan view" }).Facets.Add(
                 new PolyfaceHeader().AddFace(new DPoint3d(40000, 40000, 0), new DPoint3d(200000, 40000, 0), new DPoint3d(200000, 150000, 0), new DPoint3d(40000, 150000, 0)));
             file.LastActiveModelId = model.Id;
+            file.Save();
             return file;
         }
 
