@@ -100,7 +100,10 @@ namespace ShareGUI.Tests
         [Fact]
         public void TheCadsExportButton_ReachesTheExportFlow_WithItsOpenDocument()
         {
-            new System.Windows.Application();
+            // The export starts on the WPF application's thread: one that is gone, as no window can open here.
+            var wpf = new Thread(() => new System.Windows.Application());
+            wpf.Start();
+            wpf.Join();
             cad = Process.Start("sh", "-c '" + Navis("export").Replace("'", "") + "'");
             JoinWhenStarted();
             var field = typeof(AppShareGUIMaster).GetField("export", BindingFlags.Instance | BindingFlags.NonPublic);
