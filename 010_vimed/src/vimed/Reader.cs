@@ -551,8 +551,10 @@ namespace vimed
                         break;
                     }
                     offs += count;
-                    // Rebuilt per page, so parents are resolved only within the same page.
+                    // Rebuilt per page (with the root, so no earlier page or scene is walked again), so
+                    // parents are resolved only within the same page.
                     Components = new Dictionary<long, PosComponent>();
+                    m_compRoot = new PosComponent();
 
                     int backup_need_count = 0;
                     foreach (var item in queryResult)

@@ -80,9 +80,9 @@ namespace dwf
                     bool bFound = false;
                     for(int i=0; i<n; i++) {
                         var target = properties[i];
-                        // A property is skipped when either its category or its name hash matches
-                        // an existing one, not only when both match.
-                        if (target.HashCategory == p.HashCategory ||
+                        // A property is skipped when both its category and its name hash match
+                        // an existing one.
+                        if (target.HashCategory == p.HashCategory &&
                             target.HashName == p.HashName)
                         {
                             bFound = true;

@@ -19,10 +19,11 @@ namespace Core.Tests.Projects
             "<dwf:Resource role='content definition' href='/s1/contentdefinition.xml'/>" +
             "</dwf:Toc></dwf:Section></dwf:Sections></dwf:Manifest>";
 
-        // Instance I2 comes before I1, which lists it as a child.
+        // Instance I2 comes before I1, which lists it as a child; O1 inherits P1's General/Phase, its own General/Name wins.
         const string ObjectDefinition =
             "<dwf:SpaceObjectDefinition xmlns:dwf='DWF-ObjectDefinition:7.0' version='7.0'>" +
-            "<dwf:Properties id='P1'><dwf:Property category='Identity' name='Material' value='Steel'/></dwf:Properties>" +
+            "<dwf:Properties id='P1'><dwf:Property category='Identity' name='Material' value='Steel'/>" +
+            "<dwf:Property category='General' name='Phase' value='New'/><dwf:Property category='General' name='Name' value='Old'/></dwf:Properties>" +
             "<dwf:Objects><dwf:Object id='O1'><dwf:Properties refs='P1'>" +
             "<dwf:Property category='General' name='Name' value='Wall 1'/></dwf:Properties></dwf:Object></dwf:Objects>" +
             "<dwf:Instances><dwf:Instance id='I2' object='O1'/><dwf:Instance id='I1' object='O1' children='I2'/></dwf:Instances>" +
@@ -91,7 +92,7 @@ namespace Core.Tests.Projects
 
             using (var db = new SQLiteConnection(dbPath, true))
             {
-                Assert.Equal(new[] { "General/Name=Wall 1", "Identity/Material=Steel" }, Properties(db, "O1"));
+                Assert.Equal(new[] { "General/Name=Wall 1", "General/Phase=New", "Identity/Material=Steel" }, Properties(db, "O1"));
                 Assert.Equal(new[] { "Global/Level=L2", "Shared/Fire=60", "Type/Family=Door" }, Properties(db, "G1"));
                 Assert.Equal((long)vim.Hash.Int("O1"), Parent(db, "I1"));
                 Assert.Equal((long)vim.Hash.Int("G1"), Parent(db, "R1"));
@@ -118,7 +119,7 @@ namespace Core.Tests.Projects
             new dwf.DWFPackage(package).ParseAllObjectDefinitions(new dwf.ObjectDBWriter(dbPath));
 
             using (var db = new SQLiteConnection(dbPath, true))
-                Assert.Equal(new[] { "General/Name=Wall 1", "Identity/Material=Steel" }, Properties(db, "O1"));
+                Assert.Equal(new[] { "General/Name=Wall 1", "General/Phase=New", "Identity/Material=Steel" }, Properties(db, "O1"));
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace Core.Tests.Scenes
             using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(args.project_folder_name)))
             {
                 prj.Prj4_SelectRevisonById(args.project_revision_id);
-                string rel = Path.Combine(".scene", "house.rvt", "house.vimed");
+                string rel = Path.Combine(".scene", "house.rvt", "house" + args.document_cad_id + ".vimed");
                 string path = Path.Combine(prj.CurrentBranchFolderPath(), rel);
                 File.WriteAllBytes(path, archive);
                 var body = new VimedsLocation { list = new List<ItemLocation> { ralveto.Utils.LocalItemLocation(rel, prj.CurrentBranchFolderPath()) } };
@@ -106,7 +106,7 @@ namespace Core.Tests.Scenes
                     location = VimedsLocation.SerializeToBytes(body), project_revision_id = args.project_revision_id });
                 Assert.True(prj.MoveImportToViewer(new MoveImportToViewerArgs { import_revision_id = args.project_revision_id, imported_cad_id = args.document_cad_id }).IsOk);
                 prj.Prj4_selectViewerRevision();
-                return prj.Prj4_GetCads().Single().body.FullLocalPathByIndex(0);
+                return prj.Prj4_GetCads().Single(c => c.id == args.document_cad_id).body.FullLocalPathByIndex(0);
             }
         }
 
@@ -149,6 +149,36 @@ namespace Core.Tests.Scenes
                 rec = new Recorder();
                 Assert.NotNull(Reader.Parse(projectPath, rec));
                 Assert.Empty(rec.calls);
+            }
+            finally
+            {
+                ralveto.Utils.GlobalConfig.WorkingFolder = savedFolder;
+            }
+        }
+
+        [Fact]
+        public void Parse_StreamsEachSceneItsOwnObjectsOnly()
+        {
+            string savedFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
+            ralveto.Utils.GlobalConfig.WorkingFolder = ExportTests.WorkingFolder();
+            try
+            {
+                var args = ExportTests.PrepareExport("two");
+                AddBody(args, Archive(ExportTests.ExportHouse(args), units: 0));
+                ExportArgs annex;
+                using (var prj = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("two")))
+                {
+                    prj.Prj4_selectViewerRevision();
+                    Assert.True(prj.CreateRevisionBranch(ProjectBranchType.import, true, false));
+                    annex = new ExportArgs { project_folder_name = "two", project_revision_id = prj.currentProjectRev.id, export_params = args.export_params,
+                        document_cad_id = prj.Prj4_AddCad(new List<string> { "Models", "annex.rvt" }).id };
+                }
+                AddBody(annex, Archive(ExportTests.ExportHouse(annex), units: 0));
+
+                var rec = new Recorder();
+                Assert.NotNull(Reader.Parse(ralveto.ProjectReference.MakeFilePath("two"), rec));
+                Assert.Equal(2, rec.calls.Count(c => c == "objects 2"));
+                Assert.Equal(4, rec.objects.Count);
             }
             finally
             {
