@@ -56,7 +56,7 @@ namespace Importers.Tests
                 Assert.Contains("FILE_SCHEMA(('IFC2X3'));", ifc);
                 Assert.Equal(1, Count(ifc, "IFCPROJECT"));
                 Assert.Matches("=IFCBUILDING\\('[^']{22}',#\\d+,'House',\\$,\\$,#\\d+,\\$,'house.rvt',.ELEMENT.", ifc);
-                Assert.Matches("=IFCBUILDINGSTOREY\\(.*'Level 1'.*,3.5\\);", ifc);
+                Assert.Matches("=IFCBUILDINGSTOREY\\(.*'Level 1'.*,(3499\\.9+\\d*|3500\\.)\\);", ifc); // 3.5 m in the file's millimetres
                 Assert.Equal(2, Count(ifc, "IFCBUILDINGELEMENTPROXY"));
                 Assert.Contains("'Wall 1'", ifc);
                 Assert.Contains("=IFCPROPERTYSINGLEVALUE('Category',$,IFCLABEL('Walls'),$);", ifc);
@@ -87,6 +87,7 @@ namespace Importers.Tests
                 Assert.Equal(0, res.res);
                 string ifc = File.ReadAllText(Path.Combine(prj.Input("listed"), "House.ifc"));
                 Assert.Contains("FILE_SCHEMA(('IFC4'));", ifc);
+                Assert.Matches("=IFCBUILDINGSTOREY\\(.*,(3499\\.9+\\d*|3500\\.)\\);", ifc);
                 Assert.Equal(1, Count(ifc, "IFCTRIANGULATEDFACESET"));
                 Assert.Equal(2, Count(ifc, "IFCBUILDINGELEMENTPROXY"));
 

@@ -323,7 +323,7 @@ namespace Evvirel
                 {
                     var storey = model.Instances.New<IfcBuildingStorey>();
                     storey.Name = pair.Value.name;
-                    storey.Elevation = pair.Value.elevation;
+                    storey.Elevation = pair.Value.elevation * m_scale;
                     // The level keys must match the numbers stored in the objects' "LevelId"
                     // property; a duplicate key throws here.
                     m_levels.Add(pair.Key, storey);

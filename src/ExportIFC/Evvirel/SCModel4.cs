@@ -116,7 +116,7 @@ namespace Evvirel
                 var group = model.Instances.New<IfcRelAggregates>(r => { r.Name = "Object Association"; r.RelatingObject = m_building; });
                 foreach (var pair in levels)
                 {
-                    var storey = model.Instances.New<IfcBuildingStorey>(s => { s.Name = pair.Value.name; s.Elevation = pair.Value.elevation; });
+                    var storey = model.Instances.New<IfcBuildingStorey>(s => { s.Name = pair.Value.name; s.Elevation = pair.Value.elevation * m_scale; });
                     m_levels.Add(pair.Key, storey);
                     group.RelatedObjects.Add(storey);
                 }
