@@ -2522,7 +2522,7 @@ namespace Evvirel
 					guid = vplan.UniqueId,
 					name = vplan.Name,
 					camera = camera,
-					viewType = vim.SViewPoint.ViewType.Sheet,
+					viewType = vplan is View3D ? vim.SViewPoint.ViewType.view3d : vim.SViewPoint.ViewType.Sheet,
 					discipline = vplan.HasViewDiscipline() ? (vim.SViewPoint.ViewDiscipline)(int)vplan.Discipline : vim.SViewPoint.ViewDiscipline.Architectural,
 					itemPosition = viewIndex,
 					owningSourceId = id,

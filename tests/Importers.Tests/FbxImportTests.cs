@@ -10,7 +10,7 @@ namespace Importers.Tests
     {
         /// <summary>
         /// A cube of six quads (two materials, the red one textured) under a "Building" node moved 10 m
-        /// along X, and a point light; the file's unit is the metre.
+        /// along X, a point light and a camera; the file's unit is the metre.
         /// </summary>
         const string Cube = @"; FBX 7.4.0 project file
 FBXHeaderExtension:  {
@@ -86,6 +86,8 @@ Objects:  {
 			P: ""Lcl Translation"", ""Lcl Translation"", """", ""A"",0,3,0
 		}
 	}
+	Model: 900, ""Model::Eye"", ""Camera"" {
+	}
 }
 Connections:  {
 	C: ""OO"",200,0
@@ -96,6 +98,7 @@ Connections:  {
 	C: ""OP"",600,400, ""DiffuseColor""
 	C: ""OO"",800,0
 	C: ""OO"",700,800
+	C: ""OO"",900,0
 }
 ";
 
@@ -126,6 +129,8 @@ Connections:  {
                     using (var db = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadOnly, true))
                         foreach (var text in new[] { "Cube", "Walls", "Building", "Lamp" })
                             Assert.True(db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = ?", text) > 0, text);
+                    // The camera is the home view.
+                    Assert.Equal("Eye", back.HomeViewPoint.sViewPoint.name);
                     return 0;
                 });
             }

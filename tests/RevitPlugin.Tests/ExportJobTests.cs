@@ -139,6 +139,7 @@ namespace RevitPlugin.Tests
         [Fact]
         public void SheetsExport_WritesTheSheetImageAndTheModelViewpoint()
         {
+            var section = house.Doc.Add(new ViewSection { Name = "Section A" });
             PressExport();
             // The export dialog's choice: the sheet goes out as an image.
             var args = PrepareExport("sheets", new ExportParams { model3d = true, sheets = true, all_sheets = true, views_within_model = true, positioning = PositioningType.PROJECT_BASE,
@@ -153,6 +154,9 @@ namespace RevitPlugin.Tests
                 Assert.Equal("Ground floor", sheet.sheet.name);
                 Assert.Equal("Level 1", sheet.sheet.viewPorts.Single().viewRange.LevelCut.Name);
                 Assert.True(File.Exists(sheet.LocalPath));
+                // The 3D view is kept as the home view; the section (not 3D) stays out.
+                Assert.Equal("{3D}", back.HomeViewPoint.sViewPoint.name);
+                Assert.Null(back.GetViewPoint(section.UniqueId));
             }
         }
 

@@ -37,10 +37,13 @@ namespace vim
         public enum ViewType
         {
             oldViewpoint = 0,
+            // A 3D view: Revit's 3D views and the FBX camera (view3d), the other hosts' views (CAD), the
+            // viewer's own (View3DPerspective). The project keeps these (SViewPoints.SaveToProject), the
+            // editor lists them and they go to the cloud (ThreeD); plan views (Sheet) stay out.
             view3d = 1,
             ThreeD = view3d,
             Sheet = 2,
-            CAD = 3,
+            CAD = view3d,
             // The AutoCAD exporter's name of its home view (a host view: CAD).
             DEFAULT = CAD,
             // The Navisworks exporter's names (008).
