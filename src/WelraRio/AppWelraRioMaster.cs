@@ -21,6 +21,9 @@ namespace DorviLin
             try
             {
                 avail_mem_pc = new PerformanceCounter("Memory", "Available Bytes");
+                // Mono has no "Memory" counter (it reads 0): there this machine's free memory is Mono's own counter.
+                if (avail_mem_pc.NextValue() == 0)
+                    avail_mem_pc = new PerformanceCounter("Mono Memory", "Available Physical Memory");
             }
             catch (Exception e)
             {

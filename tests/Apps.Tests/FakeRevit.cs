@@ -12,7 +12,7 @@ namespace Apps.Tests
     /// The Revit that the service starts for WelraRio's export (this program with the argument
     /// "revit"): joins the service as the Revit app, tells the other apps that the model named in
     /// the night-export environment (EVVIREL_EXPORT_FILE) is open, and exports it: marks the 3D
-    /// model done in the export's state file (in the branch folder) and answers OK.
+    /// model (and a batch of its two sheets) done in the export's state file (in the branch folder) and answers OK.
     /// </summary>
     class FakeRevit : AppCadMasterClient, IMarkersApp
     {
@@ -27,7 +27,14 @@ namespace Apps.Tests
         public void OnExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
         {
             var args = ExportArgs.Deserialize(data);
-            new vimexp.ExportStateFile(args.branch_folder).SetModel3D();
+            var state = new vimexp.ExportStateFile(args.branch_folder);
+            state.SetModel3D();
+            // Two sheets, one batch (of the state's size) per request.
+            if (args.export_params.sheets)
+            {
+                state.SetSheetIndex(state.sheet_index + state.sheet_batch_size);
+                state.SetHasMoreSheets(state.sheet_index < 2);
+            }
             answer(ExportArgs.SerializeToBytes(new ExportArgs { res = 0 }));
         }
 

@@ -55,13 +55,14 @@ namespace Apps.Tests
             System.IO.Directory.CreateDirectory(dir);
             string script = System.IO.Path.Combine(dir, "revit.sh");
             string started = System.IO.Path.Combine(dir, "started");
-            System.IO.File.WriteAllText(script, "#!/bin/sh\necho \"$EVVIREL_EXPORT_FILE\" > \"" + started + "\"\nexec mono \"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Apps.Tests.exe") + "\" revit\n");
+            System.IO.File.WriteAllText(script, "#!/bin/sh\necho \"$EVVIREL_EXPORT_FILE\" >> \"" + started + "\"\nexec mono \"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Apps.Tests.exe") + "\" revit\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
             string key = @"Software\Daltalia LLC\Evvirel4\CADs\" + cadId;
             using (var k = Registry.CurrentUser.CreateSubKey(key))
                 k.SetValue("Location", script);
             try
             {
+                Environment.SetEnvironmentVariable("EVVIREL_SHEETS_PER_EXPORT", "1");
                 using (new LocalService())
                 {
                     string model = System.IO.Path.Combine(dir, "House.rvt");
@@ -70,17 +71,18 @@ namespace Apps.Tests
                         cad_host_app_id = (int)HostApp.Id.Revit,
                         cad_id = cadId,
                         cad_file_path = model,
-                        exportArgs = new ExportArgs { branch_folder = dir, export_params = new ExportParams { model3d = true } }
+                        exportArgs = new ExportArgs { branch_folder = dir, export_params = new ExportParams { model3d = true, sheets = true } }
                     }, joinService: true);
                     Assert.Equal((int)amazon.lib.Result.OK, answer.res);
-                    // Revit was started with the model in its night-export environment; the export
-                    // state file says the 3D model is done.
-                    Assert.Equal(model, LitJson.JsonMapper.ToObject<ExportNightEnv>(System.IO.File.ReadAllText(started)).path);
+                    // Revit was started once (free memory is plenty for the second batch) with the model in
+                    // its night-export environment; the export state file says the 3D model is done.
+                    Assert.Equal(model, LitJson.JsonMapper.ToObject<ExportNightEnv>(Assert.Single(System.IO.File.ReadAllLines(started))).path);
                     Assert.True(new vimexp.ExportStateFile(dir).model3d_completed);
                 }
             }
             finally
             {
+                Environment.SetEnvironmentVariable("EVVIREL_SHEETS_PER_EXPORT", null);
                 Registry.CurrentUser.DeleteSubKeyTree(key, false);
                 System.IO.Directory.Delete(dir, true);
             }
