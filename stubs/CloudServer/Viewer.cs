@@ -239,7 +239,7 @@ namespace CloudServer
             return new JObject { ["uuid"] = targetId, ["token"] = tk, ["rights"] = rights };
         }
 
-        /// <summary>Copies the options of each request from the source into its target (with the token of a rights answer); answers the targets' rights now.</summary>
+        /// <summary>Copies the options of each request that the user may copy from the source into its target (with the token of a rights answer); answers the targets' rights now.</summary>
         JToken transfer(Call c)
         {
             var source = project(c, 50);
@@ -253,10 +253,9 @@ namespace CloudServer
                 var rights = (JObject)transferRights(c.user, source, targetId)["rights"];
                 var target = state.projects[targetId];
                 bool replace = (bool?)r["replaceExistingValues"] ?? false;
-                foreach (string o in r["options"])
+                // An option the user may not copy there is left as it is (the answer's rights say why).
+                foreach (string o in r["options"].Select(x => (string)x).Where(x => (string)rights[x] == "ALLOWED"))
                 {
-                    if ((string)rights[o] != "ALLOWED")
-                        throw new ApiError(Code.Forbidden, "no right to copy " + o + " into " + targetId);
                     if (o == "tags")
                         target.issueTags.AddRange(source.issueTags.Where(t => !target.issueTags.Contains(t)));
                     else if (o == "usersAndPermissions")
