@@ -15,6 +15,8 @@ namespace Viewer.Tests
 
         public CloudCalls()
         {
+            // These jobs need no local service: the player does not look for one (nor start one).
+            config.StartupSettings.RunDorviLin = false;
             ViewerJobsTests.StartViewer();
             Server = new CloudServer.Server(Path.Combine(Dir, "server"));
             Server.AddUser(Email, "pw");
@@ -40,6 +42,7 @@ namespace Viewer.Tests
         {
             UserInfo.CurrentUser = null;
             ViewerJobsTests.StopViewer();
+            config.StartupSettings.RunDorviLin = true;
             Server.Dispose();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
