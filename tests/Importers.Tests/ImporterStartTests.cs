@@ -39,6 +39,7 @@ namespace Importers.Tests
                 var start = new ProcessStartInfo("mono", $"\"{Path.Combine(root, "src", program, "bin", "Debug", program + ".exe")}\" \"{prj.Input(file)}\"") { UseShellExecute = false };
                 start.EnvironmentVariables["HOME"] = prj.Folder;
                 using (var importer = Process.Start(start))
+                try
                 {
                     // The service hands the file over once the importer told it has loaded it.
                     Assert.True(SpinWait.SpinUntil(() => service.Mirror?.Posted?.file_name == prj.Input(file) || importer.HasExited, HostPlugins.Tests.Service.Wait) && !importer.HasExited, program + " did not load the file");
@@ -46,6 +47,11 @@ namespace Importers.Tests
                     Assert.Equal(0, service.Export(prj.Args).res);
                     Assert.True(importer.WaitForExit(60000));
                     Assert.Equal(0, importer.ExitCode);
+                }
+                finally
+                {
+                    if (!importer.HasExited)
+                        importer.Kill();
                 }
                 Assert.Equal(faces, prj.Read((back, cad) => cad.link.root.stats.faces));
             }
