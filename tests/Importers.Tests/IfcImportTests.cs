@@ -49,6 +49,7 @@ namespace Importers.Tests
                     // The file's length unit is the scene's: a metre of the export is 1000 units here.
                     var def = Core.Tests.Scenes.ExportTests.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
                     Assert.Equal("Level 1", def.levels.Single().name);
+                    Assert.Equal("current view", back.HomeViewPoint.sViewPoint.name);
                     return 0;
                 });
             }

@@ -36,11 +36,12 @@ namespace vim
         public List<string> path { get; set; }
         public enum ViewType
         {
-            oldViewpoint = 0,
-            // A 3D view: Revit's 3D views and the FBX camera (view3d), the other hosts' views (CAD), the
-            // viewer's own (View3DPerspective). The project keeps these (SViewPoints.SaveToProject), the
-            // editor lists them and they go to the cloud (ThreeD); plan views (Sheet) stay out.
+            // A 3D view: Revit's 3D views and the FBX camera (view3d), the other hosts' views (CAD), the IFC
+            // importer's camera (oldViewpoint), the viewer's own (View3DPerspective). The project keeps these
+            // (SViewPoints.SaveToProject), the editor lists them and they go to the cloud (ThreeD); plan views
+            // (Sheet) stay out.
             view3d = 1,
+            oldViewpoint = view3d,
             ThreeD = view3d,
             Sheet = 2,
             CAD = view3d,
