@@ -50,6 +50,11 @@ namespace ViewerHost
                 Console.WriteLine("screen: {0} -> {1}", from, to);
             };
 
+            // For the jobs below the screens, the toolbars whose scene references are absent stay in the
+            // scene hidden (never woken), so a screen change does not stop in their handlers.
+            if (Array.IndexOf(args, "--job") >= 0)
+                Jobs.HideToolbars();
+
             // Loading the scene: each object wakes (Awake, OnEnable of its components).
             foreach (GameObject go in new[] { logic, app, sheetsTouch })
             {
@@ -63,6 +68,17 @@ namespace ViewerHost
             {
                 EngineLoop.Frame();
                 Console.WriteLine("frame {0}: screen {1}, platform initialized: {2}", frame, features.CurrentState, platform.Initialized);
+            }
+
+            // Jobs below the screens (--job NAME ARGS...): each calls what its button calls, frames play
+            // until its answer came, and the answer is printed; exit code 0 when every job did its work.
+            int at = Array.IndexOf(args, "--job");
+            if (at >= 0)
+            {
+                bool ok = Jobs.Run(args, at);
+                Application.Quit();
+                EngineLoop.Reset();
+                return ok ? 0 : 1;
             }
 
             // Forward, as the user opens the gallery, the settings, and a message comes up.
@@ -135,7 +151,7 @@ namespace ViewerHost
         /// A user's click: as in the engine, an exception of a handler it reaches (a screen whose scene
         /// references are absent here) is logged and the application goes on.
         /// </summary>
-        static void UserAction(string what, Action action)
+        internal static void UserAction(string what, Action action)
         {
             try
             {

@@ -95,10 +95,23 @@ namespace amazon.lib
 			}, "service", service);
 		}
 
-		/// <summary>The links of a project to linked services, from the "externalLinks" of its header.</summary>
+		/// <summary>
+		/// The links of a project to linked services, from the "externalLinks" of its header. The Forge link
+		/// holds the ids the attach sent (relatedId, externalCompanyId: forge.cs) in its ...String members.
+		/// </summary>
 		public static ProjectExternalLinks ProjectExternalLinksFromJson(JsonData externalLinks)
 		{
-			return JsonMapper.TryToObject<ProjectExternalLinks>(externalLinks.ToJson()) as ProjectExternalLinks;
+			var links = JsonMapper.TryToObject<ProjectExternalLinks>(externalLinks.ToJson()) as ProjectExternalLinks;
+			JsonData forge;
+			if (links != null && links.forge != null && externalLinks.TryGetValue("forge", out forge))
+			{
+				string id;
+				if (forge.TryGetValue("relatedId", out id))
+					links.forge.relatedIdString = id;
+				if (forge.TryGetValue("externalCompanyId", out id))
+					links.forge.externalCompanyIdString = id;
+			}
+			return links;
 		}
 	}
 }

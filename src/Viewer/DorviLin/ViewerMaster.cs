@@ -48,6 +48,11 @@ namespace DorviLin
 
         ViewerMaster() : base("viewer", 0L)
         {
+            LoadedProject.OnProjectWasChanged += (from, to) =>
+            {
+                if (connected)
+                    postProject(to);
+            };
         }
 
         static bool initialized;
@@ -74,6 +79,8 @@ namespace DorviLin
             base.OnConnected(app);
             if (app == appShare)
                 appShare.eventOnLockHost += onLockHost;
+            if (app == this && LoadedProject.Instance != null)
+                postProject(LoadedProject.Instance);
         }
 
         public override void OnDisconnected(AppClient app)
@@ -298,6 +305,188 @@ namespace DorviLin
             });
             if (!any)
                 onFinish(-1);
+        }
+
+        // ------------------- what the CAD hosts and the ShareGUI ask of the viewer -------------------
+
+        /// <summary>
+        /// Tells the other apps (and the service's mirror) the open project, or that none is open, and
+        /// whether the viewer is ready for a CAD's issue (the CAD holds its issue until then).
+        /// </summary>
+        void postProject(ralveto.Project project)
+        {
+            var msg = new MsgViewer { code = project == null ? MsgViewer.Code.CurProjectClose : MsgViewer.Code.CurProjectOpen };
+            if (project != null)
+            {
+                var reference = project.GetProjectReference();
+                msg.projectRef = new ProjectRef { bucketName = reference.BucketName, filePath = reference.FilePath };
+                msg.projectTitle = project.Title;
+            }
+            PostBroadcast(MsgViewer.SerializeToBytes(msg));
+            rpc.actionBroadcast("rpcOnGuiReady", MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = project != null } }));
+        }
+
+        /// <summary>A CAD's new issue (AppCadMasterClient.PostMarker): made in the open project, with the CAD's snapshot and camera.</summary>
+        public void rpcMarker(AppCommon from, byte[] data)
+        {
+            var smarker = SMarkerApi.Deserialize(data).marker;
+            if (smarker != null)
+                MainThreadActions.Add(() => CreateExternalIssue(smarker));
+        }
+
+        /// <summary>The issue of a CAD's marker in the open project (null when none is open).</summary>
+        public static MarkerComponent CreateExternalIssue(SMarker smarker)
+        {
+            if (LoadedProject.Instance == null)
+                return null;
+            var texture = new UnityEngine.Texture2D(2, 2);
+            if (smarker.snapshot != null && smarker.snapshot.buffer_original != null)
+                texture.LoadImage(smarker.snapshot.buffer_original);
+            var template = NN<IssueTemplateData>.TryCreate(new IssueTemplateData(smarker.title)).Value;
+            return aux.Singleton<Markers2>.Instance.UserFinishedExternalMarkerCreation(template, new aux.LocalTexture(texture), smarker, null);
+        }
+
+        /// <summary>A CAD or the ShareGUI (data: the CAD's peer) has the viewer show its issues.</summary>
+        public void rpcActivateMarkers(AppCommon from, byte[] data)
+        {
+            MainThreadActions.Add(() =>
+            {
+                if (LoadedProject.Instance != null)
+                    ui.screens.SceneScreen.Instance.OpenIssueTracker();
+            });
+        }
+
+        RPC.ProgressAsync importClashes;
+
+        /// <summary>
+        /// The ShareGUI's clash import into the project this viewer has open: the viewer holds the lock,
+        /// asks for the issues ("start"; "closed" when no issues are open here, so the ShareGUI writes the
+        /// project itself), takes them in batches (rpcImportClashes actions) and says "end" after the last.
+        /// </summary>
+        public void rpcImportClashes(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+        {
+            var task = (RPC.ProgressAsync)progress;
+            progress.AddCancelRequestListener(() => answer(null));
+            MainThreadActions.Add(() =>
+            {
+                if (!Marker.api.IsOpen())
+                {
+                    task.post("closed");
+                    return;
+                }
+                importClashes = task;
+                task.post("start");
+            });
+        }
+
+        /// <summary>A batch of the clash import's issue operations; null after the last.</summary>
+        public void rpcImportClashes(AppCommon from, byte[] data)
+        {
+            MainThreadActions.Add(() =>
+            {
+                if (data != null)
+                {
+                    foreach (var op in SMarkerOperations.Deserialize(data).operations)
+                        Marker.api.addImportClashOp(op);
+                    return;
+                }
+                Marker.api.FlushCache();
+                if (importClashes != null)
+                    importClashes.post("end");
+                importClashes = null;
+            });
+        }
+
+        /// <summary>
+        /// The ShareGUI reads the project's issues (loadMarkers): the viewer writes its issue changes to the
+        /// project ("flushed") and holds the lock until the ShareGUI is done; "viewer_busy" while opening.
+        /// </summary>
+        public void rpcFlushMarkesCache(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+        {
+            var task = (RPC.ProgressAsync)progress;
+            progress.AddCancelRequestListener(() => answer(null));
+            MainThreadActions.Add(() =>
+            {
+                if (aux.Singleton<ProjectOpener>.Instance.Buzy)
+                {
+                    task.post("viewer_busy");
+                    return;
+                }
+                if (Marker.api.IsOpen())
+                    Marker.api.FlushCache();
+                task.post("flushed");
+            });
+        }
+
+        static byte[] resultArg(ResultInfo res)
+        {
+            return MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = (int)res.res }, asString = res.info });
+        }
+
+        /// <summary>The ShareGUI's import revision goes into the viewer's branch of the open project (it is written here, where the project is open).</summary>
+        public void rpcRequestMoveImportToViewer(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var args = MoveImportToViewerArgs.Deserialize(data);
+            MainThreadActions.Add(() =>
+            {
+                var project = LoadedProject.Instance;
+                answer(resultArg(project == null ? new ResultInfo(Result.NoData, "no project open") : project.MoveImportToViewer(args)));
+            });
+        }
+
+        /// <summary>After the ShareGUI synced the project, the open project's viewer branch takes the new revision.</summary>
+        public void rpcRequestUpdateViewerRevizionBranch(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            MainThreadActions.Add(() =>
+            {
+                var project = LoadedProject.Instance;
+                bool done = project != null && project.UpdateViewerRevizionBranch(true);
+                answer(resultArg(done ? ResultInfo.Ok : new ResultInfo(Result.Error, "can't update viewer revision")));
+            });
+        }
+
+        /// <summary>An issue of the open project for a browser link (ShareGUI's issue_tracker command); no answer data when it is not there.</summary>
+        public void rpcRequestCommentRead(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var id = Id_holder.Deserialize(data).id;
+            MainThreadActions.Add(() =>
+            {
+                Marker marker = findIssue(id);
+                answer(marker == null ? null : VimComment.SerializeToBytes(new VimComment { id = id, title = marker.Title }));
+            });
+        }
+
+        public void rpcRequestCommentDelete(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var id = Id_holder.Deserialize(data).id;
+            MainThreadActions.Add(() =>
+            {
+                Marker marker = findIssue(id);
+                if (marker != null)
+                    Marker.api.Delete(marker);
+                answer(null);
+            });
+        }
+
+        static Marker findIssue(ulong id)
+        {
+            if (LoadedProject.Instance == null || !Marker.api.IsOpen())
+                return null;
+            List<Marker> loaded;
+            Marker.api.GetAllLoaded(out loaded);
+            return loaded.Find(m => (ulong)m.Id == id);
+        }
+
+        /// <summary>Before the ShareGUI reads an issue again, the viewer leaves a panel or box over its scene.</summary>
+        public void rpcRequestCloseControlPanel(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            MainThreadActions.Add(() =>
+            {
+                var features = aux.Singleton<application.logic.FeaturesController>.Instance;
+                if (LoadedProject.Instance != null && features.CurrentState != application.logic.ScreensEnum.SCENE_SCREEN)
+                    features.ChangeCurrentState(application.logic.ScreensEnum.SCENE_SCREEN);
+                answer(null);
+            });
         }
     }
 }

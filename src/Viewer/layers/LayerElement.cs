@@ -75,6 +75,9 @@ namespace layers
         {
             if (Model != null && Model.View == this)
                 Model.View = null;
+            if (Model != null)
+                Model.changed -= ApplyToScene;
+            layer.changed += ApplyToScene;
             VisibilityChange = null;
             OpacityChange = null;
 
@@ -87,6 +90,18 @@ namespace layers
             Opaque = layer.OpaqueSilence;
             Passive = layer.PassiveSilence;
             layer.View = this;
+        }
+
+        /// <summary>
+        /// The layer's state in the scene: its level's objects hidden, transparent or shown (as the object
+        /// tree's level rows set them). The "current level" row (no level id) has no group of its own.
+        /// </summary>
+        void ApplyToScene()
+        {
+            if (Model == null || Model.Id < 0 || Scene.vimRoot == null)
+                return;
+            var flags = !Model.Visible ? vim.VisGroup.Flags.None : Model.Opaque ? vim.VisGroup.Flags.AllVisible : vim.VisGroup.Flags.AllTransparent;
+            Scene.vimRoot.ChangeState(scene.NodeId.CreateGroup(-1, Model.Id), flags);
         }
 
         protected virtual void SetTitle(string title)

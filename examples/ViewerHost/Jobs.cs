@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using amazon.lib;
+using UnityEngine;
+
+namespace ViewerHost
+{
+    /// <summary>
+    /// The viewer's jobs run below its screens (the scene file's references are not here): each calls the
+    /// controller or handler its button calls, on the start-up state, and plays frames until it is done.
+    ///   signin EMAIL PASSWORD [MAILDIR]  LoginScreen's sign-in (RevisionControl.LoginAsync); a two-factor
+    ///                                    user's code is read from MAILDIR/EMAIL (the cloud replacement's mail/)
+    ///   open PATH|BUCKET                 ProjectOpener.Open of a local project file or a cloud project
+    /// </summary>
+    static class Jobs
+    {
+        public static void HideToolbars()
+        {
+            var hidden = new GameObject("Toolbars (hidden)");
+            hidden.SetActive(false);
+            hidden.AddComponent<MainBottomToolbar>();
+            hidden.AddComponent<SuperTopToolbar>();
+            hidden.AddComponent<GUIMarkers>();
+        }
+
+        public static bool Run(string[] args, int at)
+        {
+            bool ok = true;
+            while (at >= 0 && at + 1 < args.Length)
+            {
+                int next = Array.IndexOf(args, "--job", at + 1);
+                var job = args.Skip(at + 1).Take((next < 0 ? args.Length : next) - at - 1).ToArray();
+                bool done = false;
+                Program.UserAction(job[0], () => done = run(job));
+                Console.WriteLine("job {0}: {1}", job[0], done ? "done" : "FAILED");
+                ok &= done;
+                at = next;
+            }
+            return ok;
+        }
+
+        /// <summary>Plays frames (the answers run in them) until done, for at most 60 s.</summary>
+        static bool FramesUntil(Func<bool> done)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(60);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end)
+                    return false;
+                EngineLoop.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        static bool run(string[] job)
+        {
+            switch (job[0])
+            {
+                case "signin": return signIn(job[1], job[2], job.Length > 3 ? job[3] : null);
+                case "open": return open(job[1]);
+            }
+            Console.WriteLine("unknown job " + job[0]);
+            return false;
+        }
+
+        static bool signIn(string email, string password, string mailDir)
+        {
+            var control = aux.Singleton<RevisionControl>.Instance;
+            threading.IAsyncProcess login = control.LoginAsync(email, password, null);
+            FramesUntil(() => login.IsCompleted);
+            Console.WriteLine("  sign-in: {0}", login.Result);
+            if (login.Result.res == Result.TwoFactorRequired)
+            {
+                // LoginScreen's two-factor branch: the model, then the code the user got.
+                var pair = (KeyValuePair<string, string>)login.ResultObject;
+                var model = tfa.TwoFactorAuthentificationModel.Create(pair.Key, pair.Value, email, password.ToCharArray(), control.Region, true);
+                Console.WriteLine("  asked for the code sent by {0}", model == null ? "(unsupported)" : model.Method);
+                string mail = mailDir == null ? null : Path.Combine(mailDir, email);
+                if (model == null || mail == null || !File.Exists(mail))
+                    return false;
+                ResultInfo? submitted = null;
+                model.Submit(File.ReadAllText(mail).Trim(), res => submitted = res);
+                FramesUntil(() => submitted != null);
+                Console.WriteLine("  code: {0}", submitted);
+            }
+            Console.WriteLine("  signed in: {0}", vim.UserInfo.IsLogin ? vim.UserInfo.CurrentUserEMail : "no");
+            return vim.UserInfo.IsLogin;
+        }
+
+        static bool open(string what)
+        {
+            var reference = what.EndsWith(".vimproj") ? new ralveto.ProjectReference(Path.GetFullPath(what)) : new ralveto.ProjectReference(what, null);
+            var opener = aux.Singleton<ProjectOpener>.Instance;
+            Console.WriteLine("  open {0}: {1}", aux.ProjectHelper.Uri(reference), opener.Open(what, reference));
+            // The open runs as the progress screen's process (ProgressScreen.Run) until LoadingHasFinished.
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !opener.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, project: {1}", opener.OperationResult, project == null ? "none" : project.Title);
+            if (project == null)
+                return false;
+            List<vim.Marker> issues;
+            vim.Marker.api.GetAllLoaded(out issues);
+            Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");
+            var share = DorviLin.ViewerMaster.instance.appShare;
+            string folder = ralveto.ProjectReference.GetFolderName(project.GetProjectReference().FilePath);
+            bool locked = share != null && FramesUntil(() => share.IsLockHost("LockHostProject", folder));
+            Console.WriteLine("  project lock held: {0}", locked);
+            return true;
+        }
+    }
+}
