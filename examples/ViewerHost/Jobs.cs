@@ -13,6 +13,8 @@ namespace ViewerHost
     ///   signin EMAIL PASSWORD [MAILDIR]  LoginScreen's sign-in (RevisionControl.LoginAsync); a two-factor
     ///                                    user's code is read from MAILDIR/EMAIL (the cloud replacement's mail/)
     ///   open PATH|BUCKET                 ProjectOpener.Open of a local project file or a cloud project
+    ///   cad-issue TITLE                  waits for a CAD app's new issue (its rpcMarker) in the open project
+    ///   show-in-cad TITLE                the issue's "show in CAD" (Markers2.SendMarkerSelectionOutside)
     /// </summary>
     static class Jobs
     {
@@ -23,6 +25,15 @@ namespace ViewerHost
             hidden.AddComponent<MainBottomToolbar>();
             hidden.AddComponent<SuperTopToolbar>();
             hidden.AddComponent<GUIMarkers>();
+            // The stamps' panel and its list and gestures, as the scene holds them (the issues' logic makes
+            // the stamps mode, which takes them).
+            var stamps = new GameObject("Stamps (hidden)");
+            stamps.SetActive(false);
+            var ui = stamps.AddComponent<StampsMode3DUI>();
+            ui.list = stamps.AddComponent<StampsListUI>();
+            ui.gestureSystem = stamps.AddComponent<GestureSystem>();
+            // The scene's 3D camera (an issue takes its view).
+            new GameObject("MainCamera").AddComponent<Camera>();
         }
 
         public static bool Run(string[] args, int at)
@@ -61,6 +72,8 @@ namespace ViewerHost
             {
                 case "signin": return signIn(job[1], job[2], job.Length > 3 ? job[3] : null);
                 case "open": return open(job[1]);
+                case "cad-issue": return FramesUntil(() => issue(job[1]) != null);
+                case "show-in-cad": return showInCad(job[1]);
             }
             Console.WriteLine("unknown job " + job[0]);
             return false;
@@ -88,6 +101,23 @@ namespace ViewerHost
             }
             Console.WriteLine("  signed in: {0}", vim.UserInfo.IsLogin ? vim.UserInfo.CurrentUserEMail : "no");
             return vim.UserInfo.IsLogin;
+        }
+
+        static vim.Marker issue(string title)
+        {
+            List<vim.Marker> issues;
+            vim.Marker.api.GetAllLoaded(out issues);
+            return issues.FirstOrDefault(m => m.Title == title);
+        }
+
+        static bool showInCad(string title)
+        {
+            int? answer = null;
+            // Markers2.SendMarkerSelectionOutside asks the CAD apps through ViewerMaster.OpMarkerView.
+            DorviLin.ViewerMaster.instance.OpMarkerView(issue(title), false, DorviLin.ClashView.None, -1, null, res => answer = res);
+            FramesUntil(() => answer != null);
+            Console.WriteLine("  CAD answered: {0}", answer);
+            return answer >= 0;
         }
 
         static bool open(string what)
