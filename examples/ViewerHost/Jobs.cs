@@ -131,6 +131,7 @@ namespace ViewerHost
             Console.WriteLine("  result: {0}, project: {1}", opener.OperationResult, project == null ? "none" : project.Title);
             if (project == null)
                 return false;
+            Console.WriteLine("  revision: {0} ({1} branch)", project.currentProjectRev.number, project.currentProjectRev.branch_type);
             List<vim.Marker> issues;
             vim.Marker.api.GetAllLoaded(out issues);
             Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");

@@ -35,6 +35,19 @@ namespace Viewer.Tests
             touch.SetActive(false);
             typeof(Initializer).GetField("_zoomGesture", BindingFlags.Instance | BindingFlags.NonPublic)
                 .SetValue(initializer, touch.AddComponent<ZoomSheetsHandler>());
+            // The scene's stamps panel (the issues' logic makes the stamps mode with it) and 3D camera.
+            var stamps = new GameObject("Stamps");
+            stamps.SetActive(false);
+            var stampsUI = stamps.AddComponent<StampsMode3DUI>();
+            stampsUI.list = stamps.AddComponent<StampsListUI>();
+            stampsUI.gestureSystem = stamps.AddComponent<GestureSystem>();
+            new GameObject("MainCamera").AddComponent<Camera>();
+            // The toolbars whose own references are absent here stay hidden (a screen change would stop in them).
+            var toolbars = new GameObject("Toolbars");
+            toolbars.SetActive(false);
+            toolbars.AddComponent<MainBottomToolbar>();
+            toolbars.AddComponent<SuperTopToolbar>();
+            toolbars.AddComponent<GUIMarkers>();
             foreach (GameObject go in new[] { logic, app, touch })
                 go.SetActive(true);
             for (int frame = 0; frame < 3; frame++)
@@ -67,7 +80,7 @@ namespace Viewer.Tests
         }
 
         [Fact]
-        public void TheDesktopPlayerJoinsTheServiceRunsAnswersEachFrameAndHoldsItsProjectLock()
+        public void TheDesktopPlayerJoinsTheServiceRunsAnswersEachFrameAndOpensALocalProject()
         {
             var random = new System.Random();
             for (int attempt = 0; ; attempt++)
@@ -89,23 +102,42 @@ namespace Viewer.Tests
                 System.Threading.ThreadPool.QueueUserWorkItem(_ => vim.MainThreadActions.Add(() => ran = true));
                 FramesUntil(() => ran, "main-thread action");
 
-                // Opening a project takes its lock in the service, which the ShareGUI and CAD hosts see.
-                using (var project = ralveto.Project.OpenOrCreate(Path.Combine(dir, "Tower", "Tower.vimproj")))
+                // A local project with an issue, opened as the gallery opens it: on its viewer revision, with
+                // its issues, and its lock taken in the service (which the ShareGUI and the CAD hosts see).
+                vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
+                // A new name: the viewer's issue cache is kept by project name.
+                string name = "Tower" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                string path = Path.Combine(dir, name, name + ".vimproj");
+                using (var project = ralveto.Project.OpenOrCreate(path))
                 {
-                    Assert.NotNull(project.initProjectV4("Tower"));
-                    Assert.True(ViewerMaster.instance.LoadedProjectLock(project, false));
-                    FramesUntil(() => ViewerMaster.instance.appShare.IsLockHost("LockHostProject", "tower"), "project lock");
-                    ViewerMaster.instance.LoadedProjectUnLock();
+                    Assert.NotNull(project.initProjectV4(name));
+                    project.UpdateViewerRevizionBranch(false);
+                    project.Prj4_selectViewerRevision();
+                    Assert.True(vim.Marker.api.OpenProject(project).IsOk);
+                    var camera = new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective, new vim.Vector3(1, 2, 3), new vim.Vector3(1, 0, 0), new vim.Vector3(0, 0, 1), 60, 1);
+                    Assert.True(vim.Marker.api.Add(new vim.Marker("ann@example.test", new vim.Marker.Bind(new vim.Marker.Bind3d(1)), camera, null, null, null, null, null, null) { Title = "Leak" }, vim.SMarkerOperation.Src.Regular));
+                    vim.Marker.api.FlushCache();
+                    vim.Marker.api.CloseProject();
                 }
+                Assert.True(aux.Singleton<ProjectOpener>.Instance.Open(name, new ralveto.ProjectReference(path)));
+                FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && LoadedProject.Instance != null, "project");
+                Assert.Equal(ralveto.db.ProjectBranchType.viewer, LoadedProject.Instance.currentProjectRev.branch_type);
+                List<vim.Marker> issues;
+                vim.Marker.api.GetAllLoaded(out issues);
+                Assert.Equal("Leak", Assert.Single(issues).Title);
+                FramesUntil(() => ViewerMaster.instance.appShare.IsLockHost("LockHostProject", name), "project lock");
             }
             finally
             {
+                LoadedProject.Instance = null;
+                vim.UserInfo.CurrentUser = null;
                 ViewerMaster.OnAppQuit();
                 StopViewer();
                 ServiceServer.Singleton.End();
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
         [Fact]
         public void SignInAsksATwoFactorUserForTheMailedCodeAndNamesAWrongPassword()
         {
@@ -144,6 +176,82 @@ namespace Viewer.Tests
                 server.Dispose();
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
+        }
+        [Fact]
+        public void ACadsNewIssueArrivesInTheOpenProject()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
+            config.StartupSettings.RunDorviLin = false;
+            vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
+            try
+            {
+                StartViewer();
+                string name = "Harbor" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                var project = ralveto.Project.OpenOrCreate(Path.Combine(dir, name, name + ".vimproj"));
+                Assert.NotNull(project.initProjectV4(name));
+                project.UpdateViewerRevizionBranch(false);
+                project.Prj4_selectViewerRevision();
+                LoadedProject.Instance = project;
+                Assert.True(vim.Marker.api.IsOpen());
+
+                // What AppCadMasterClient.PostMarker sends to the viewer's app.
+                var issue = new vim.SMarker { GUID = Guid.NewGuid(), version = 1, title = "Crack in the slab" };
+                ViewerMaster.instance.rpcMarker(null, vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.MarkerNew, marker = issue }));
+                List<vim.Marker> issues = null;
+                FramesUntil(() => { vim.Marker.api.GetAllLoaded(out issues); return issues.Count == 1; }, "issue");
+                Assert.Equal("Crack in the slab", issues[0].Title);
+            }
+            finally
+            {
+                config.StartupSettings.RunDorviLin = true;
+                LoadedProject.Instance = null;
+                StopViewer();
+                vim.UserInfo.CurrentUser = null;
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void ALayerRowHidesItsLevelInTheScene()
+        {
+            var root = new GameObject("vimRoot", typeof(Scene2)).GetComponent<Scene2>();
+            Scene.vimRoot = root;
+            var row = new GameObject("layer").AddComponent<layers.LayerElement>();
+            try
+            {
+                var level = new layers.LayerState(3, "Level 3") { PassiveSilence = false, VisibleSilence = true, OpaqueSilence = true };
+                row.Initialize(level);
+                var node = scene.NodeId.CreateGroup(-1, 3);
+                // The state the row's visibility and opacity toggles write.
+                level.Visible = false;
+                Assert.Equal(vim.VisGroup.Flags.None, root.GetFlags(node));
+                level.Visible = true;
+                level.Opaque = false;
+                Assert.Equal(vim.VisGroup.Flags.AllTransparent, root.GetFlags(node));
+            }
+            finally
+            {
+                Scene.vimRoot = null;
+                StopViewer();
+            }
+        }
+
+        [Fact]
+        public void TheForgeLinkOfADownloadedProjectKeepsTheIdsTheAttachSent()
+        {
+            var header = LitJson.JsonMapper.ToObject("{\"forge\":{\"relatedId\":\"p-7\",\"externalCompanyId\":\"hub-2\",\"externalProjectName\":\"Tower\"}}");
+            var forge = amazon.lib.AccountManager.ProjectExternalLinksFromJson(header).forge;
+            Assert.Equal("p-7", forge.relatedIdString);
+            Assert.Equal("hub-2", forge.externalCompanyIdString);
+            Assert.Equal("Tower", forge.externalProjectName);
+        }
+        [Fact]
+        public void TheViewerTakesCoresAwsSdk()
+        {
+            // A commit's storage client: its type loads only against the SDK build Core is compiled with.
+            Type client = typeof(amazon.lib.RevisionControl).Assembly.GetType("amazon.lib.WebStorage.S3Sharp+LocalClient");
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(client.TypeHandle);
+            Assert.NotNull(Activator.CreateInstance(client, Path.GetTempPath()));
         }
     }
 }

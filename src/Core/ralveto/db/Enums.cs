@@ -147,8 +147,9 @@ namespace ralveto.db
         // names of the ShareGUI (005): the import branch an edit or export works in
         ClashInBranch = import,
         Test = import,
-        // names of the viewer (016): the main branch, and the cloud's revision timeline
-        ProjectBranchTypeMain = main,
+        // names of the viewer (016): the branch it opens a project on (its latest viewer revision, a new
+        // one when there is none: ProjectOpener.selectRevison), and the cloud's revision timeline
+        ProjectBranchTypeMain = viewer,
         Timeline = cloud,
         UPDATED = cloud + 1,
         UPLOADED,
