@@ -15,6 +15,8 @@ namespace ViewerHost
     ///   open PATH|BUCKET                 ProjectOpener.Open of a local project file or a cloud project
     ///   cad-issue TITLE                  waits for a CAD app's new issue (its rpcMarker) in the open project
     ///   show-in-cad TITLE                the issue's "show in CAD" (Markers2.SendMarkerSelectionOutside)
+    ///   gallery TITLE                    the projects gallery's list, then its item's click (ProjectsGalleryController.Open)
+    ///   sheets                           the sheets gallery of the open project, then its first item's click
     /// </summary>
     static class Jobs
     {
@@ -74,6 +76,8 @@ namespace ViewerHost
                 case "open": return open(job[1]);
                 case "cad-issue": return FramesUntil(() => issue(job[1]) != null);
                 case "show-in-cad": return showInCad(job[1]);
+                case "gallery": return gallery(job[1]);
+                case "sheets": return sheets();
             }
             Console.WriteLine("unknown job " + job[0]);
             return false;
@@ -120,9 +124,41 @@ namespace ViewerHost
             return answer >= 0;
         }
 
+        static bool gallery(string title)
+        {
+            var screen = aux.Singleton<ui.screens.gallery.mvc.ProjectsScreen>.Instance;
+            aux.Singleton<application.logic.FeaturesController>.Instance.ChangeCurrentState(application.logic.ScreensEnum.PROJECTS_GALLERY_SCREEN);
+            FramesUntil(() => screen.Controller.IsVisible && !screen.Controller.IsLoading);
+            Console.WriteLine("  gallery: {0} ({1})", string.Join(", ", screen.Controller.Projects.Select(p => p.name)), screen.Controller.LastResult);
+            var item = screen.Controller.Projects.FirstOrDefault(p => p.name == title);
+            if (item == null)
+                return false;
+            Console.WriteLine("  open {0}: {1}", item.bucketName, screen.Controller.Open(item));
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning);
+            Console.WriteLine("  result: {0}, project: {1}", aux.Singleton<ProjectOpener>.Instance.OperationResult, LoadedProject.Instance == null ? "none" : LoadedProject.Instance.Title);
+            return LoadedProject.Instance != null;
+        }
+
+        static bool sheets()
+        {
+            var screen = aux.Singleton<ui.screens.gallery.mvc.SheetsScreen>.Instance;
+            aux.Singleton<application.logic.FeaturesController>.Instance.ChangeCurrentState(application.logic.ScreensEnum.SHEETS_GALLERY_SCREEN);
+            FramesUntil(() => screen.Controller.IsVisible);
+            Console.WriteLine("  sheets: {0}", string.Join(", ", screen.Controller.Sheets.Select(s => aux.DocumentHelper.GetFullName(s))));
+            if (screen.Controller.Sheets.Count == 0)
+                return false;
+            screen.Controller.Open(screen.Controller.Sheets[0]);
+            var features = aux.Singleton<application.logic.FeaturesController>.Instance;
+            FramesUntil(() => features.CurrentState == application.logic.ScreensEnum.SHEET_FULLVIEW_SCREEN);
+            Console.WriteLine("  screen: {0}", features.CurrentState);
+            return features.CurrentState == application.logic.ScreensEnum.SHEET_FULLVIEW_SCREEN;
+        }
+
         static bool open(string what)
         {
-            var reference = what.EndsWith(".vimproj") ? new ralveto.ProjectReference(Path.GetFullPath(what)) : new ralveto.ProjectReference(what, null);
+            // A bucket opens as a start-up argument's does (Platform.OpenPassedProject): into its cache path.
+            var reference = what.EndsWith(".vimproj") ? new ralveto.ProjectReference(Path.GetFullPath(what))
+                : new ralveto.ProjectReference(what, RevisionControl.ProjectCachePath(what, -1), null);
             var opener = aux.Singleton<ProjectOpener>.Instance;
             Console.WriteLine("  open {0}: {1}", aux.ProjectHelper.Uri(reference), opener.Open(what, reference));
             // The open runs as the progress screen's process (ProgressScreen.Run) until LoadingHasFinished.

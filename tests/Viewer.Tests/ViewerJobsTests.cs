@@ -61,6 +61,9 @@ namespace Viewer.Tests
         /// </summary>
         internal static void StopViewer()
         {
+            // The open project closes (which leaves the player read-only until the next open).
+            LoadedProject.Instance = null;
+            LoadedProject.LoadedProjectIsReadOnly = false;
             // Twice: singletons that the first pass's OnDestroy handlers ask for are made anew meanwhile.
             EngineLoop.Reset();
             EngineLoop.Reset();
@@ -129,7 +132,6 @@ namespace Viewer.Tests
             }
             finally
             {
-                LoadedProject.Instance = null;
                 vim.UserInfo.CurrentUser = null;
                 ViewerMaster.OnAppQuit();
                 StopViewer();
@@ -204,7 +206,6 @@ namespace Viewer.Tests
             finally
             {
                 config.StartupSettings.RunDorviLin = true;
-                LoadedProject.Instance = null;
                 StopViewer();
                 vim.UserInfo.CurrentUser = null;
                 try { Directory.Delete(dir, true); } catch (IOException) { }

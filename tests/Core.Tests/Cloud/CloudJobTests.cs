@@ -182,7 +182,7 @@ namespace Core.Tests.Cloud
             var copy = sync(here(), null);
             try
             {
-                copy.Prj4_SelectRevisonById(copy.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.ProjectBranchTypeMain));
+                copy.Prj4_SelectRevisonById(copy.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.main));
                 var sheet = copy.GetListSheets().Single();
                 Assert.Equal(new[] { "Sheets", "A101" }, sheet.path);
                 Assert.False(sheet.Body.IsLocalExist(Project.ContentSubtype.Sheet));

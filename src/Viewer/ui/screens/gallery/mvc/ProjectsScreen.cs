@@ -58,6 +58,13 @@ namespace ui.screens.gallery.mvc
 				OnRebuilt?.Invoke();
 			});
 		}
+
+		/// <summary>An item's click: its project opens (from its local copy, or from the cloud into it).</summary>
+		public bool Open(ProjectInfo item)
+		{
+			var reference = new ralveto.ProjectReference(item.bucketName, global::RevisionControl.ProjectCachePath(item.bucketName, -1), item.localStorage);
+			return Singleton<ProjectOpener>.Instance.Open(item.name, reference);
+		}
 	}
 
 	/// <summary>The projects gallery screen; shown while FeaturesController is in PROJECTS_GALLERY_SCREEN.</summary>
