@@ -597,6 +597,21 @@ public sealed class ProjectOpener : MonoBehaviour {
                 // "No changes after checkout" counts as success for this step.
                 if( !OperationResult.IsOk && OperationResult.res != Result.NoChangesAftherCheckout)
                     yield break;
+                // Nothing is loaded (closed above): the cloud project is synced into its local copy, as
+                // makeCurrent does, and becomes the loaded one; an unknown project ends with its error.
+                if( LoadedProject.Instance == null) {
+                    using( RevisionControl rc = Singleton<RevisionControl>.Instance.SyncV4( null, reference, revision, true)) {
+                        while( !Singleton<RevisionControl>.Instance.Done)
+                            yield return progressOffset + progressScale * Singleton<RevisionControl>.Instance.Progress;
+                        OperationResult = Singleton<RevisionControl>.Instance.Result;
+                    }
+                    if( Singleton<RevisionControl>.Instance.Project == null) {
+                        showOperationResult();
+                        yield break;
+                    }
+                    SelectRevison( Singleton<RevisionControl>.Instance.Project, revision);
+                    Singleton<RevisionControl>.Instance.Project = null;
+                }
                 progressOffset += progressScale;
                 progressScale = 1f - progressOffset;
                 #endregion Synchronization process

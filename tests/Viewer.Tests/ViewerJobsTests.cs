@@ -70,6 +70,19 @@ namespace Viewer.Tests
             typeof(vim.HostApp).GetField("isEnterprise", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
+        /// <summary>The local service (021) in this process, on a free port.</summary>
+        internal static void StartService()
+        {
+            var random = new System.Random();
+            for (int attempt = 0; ; attempt++)
+            {
+                Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", random.Next(32700, 33400).ToString());
+                if (ServiceServer.Singleton.Begin())
+                    break;
+                Assert.True(attempt < 20, "no free port for the service");
+            }
+        }
+
         /// <summary>Plays frames (each runs the answers that arrived) until done, for at most 20 s.</summary>
         internal static void FramesUntil(Func<bool> done, string what = "answer")
         {
@@ -85,14 +98,7 @@ namespace Viewer.Tests
         [Fact]
         public void TheDesktopPlayerJoinsTheServiceRunsAnswersEachFrameAndOpensALocalProject()
         {
-            var random = new System.Random();
-            for (int attempt = 0; ; attempt++)
-            {
-                Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", random.Next(32700, 33400).ToString());
-                if (ServiceServer.Singleton.Begin())
-                    break;
-                Assert.True(attempt < 20, "no free port for the service");
-            }
+            StartService();
             string dir = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
             try
             {
@@ -179,6 +185,7 @@ namespace Viewer.Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
         [Fact]
         public void ACadsNewIssueArrivesInTheOpenProject()
         {
@@ -246,6 +253,7 @@ namespace Viewer.Tests
             Assert.Equal("hub-2", forge.externalCompanyIdString);
             Assert.Equal("Tower", forge.externalProjectName);
         }
+
         [Fact]
         public void TheViewerTakesCoresAwsSdk()
         {
@@ -253,6 +261,42 @@ namespace Viewer.Tests
             Type client = typeof(amazon.lib.RevisionControl).Assembly.GetType("amazon.lib.WebStorage.S3Sharp+LocalClient");
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(client.TypeHandle);
             Assert.NotNull(Activator.CreateInstance(client, Path.GetTempPath()));
+        }
+
+        [Fact]
+        public void ACloudProjectNeverDownloadedOpensFromTheCloud()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+            var server = new CloudServer.Server(dir);
+            server.AddUser("ann@example.test", "pw-1");
+            string id = server.AddProject("Tower", "ann@example.test");
+            server.Start();
+            amazon.lib.Web.EvvirelDomain = server.Url;
+            StartService();
+            try
+            {
+                StartViewer();
+                FramesUntil(() => ViewerMaster.instance.appShare != null, "service");
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
+                FramesUntil(() => login.IsCompleted);
+                Assert.True(login.Result.IsOk, login.Result.ToString());
+                // The project's bucket and where its local copy goes on this computer (none there yet).
+                var reference = new ralveto.ProjectReference(id, Path.Combine(dir, "copy", id + ".vimproj"), null);
+                Assert.False(File.Exists(reference.FilePath));
+                Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("Tower", reference));
+                FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && LoadedProject.Instance != null, "project");
+                Assert.Equal("Tower", LoadedProject.Instance.Title);
+                Assert.Equal(id, LoadedProject.Instance.GetProjectReference().BucketName);
+            }
+            finally
+            {
+                ViewerMaster.OnAppQuit();
+                StopViewer();
+                ServiceServer.Singleton.End();
+                vim.UserInfo.CurrentUser = null;
+                server.Dispose();
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
         }
     }
 }

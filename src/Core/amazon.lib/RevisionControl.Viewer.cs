@@ -41,18 +41,12 @@ namespace amazon.lib
 		}
 
 		/// <summary>
-		/// True when the markers of the cloud project are to be synchronized before it opens: it is a cloud
-		/// project with a local copy (markers of a project never opened come with its download).
+		/// True when the cloud project is to be synchronized before it opens (ProjectOpener.SyncAndOpen: false
+		/// stands for a local project that needs none): every cloud project, downloaded or not.
 		/// </summary>
 		public static bool CheckMarkerServiceForSynchronizationNeed(ProjectReference reference, int revision)
 		{
-			if (!IsCloudProject(reference))
-				return false;
-			ProjectItem item = GetProjectsListItem(reference);
-			if (item != null)
-				return item.HasCache;
-			string path = string.IsNullOrEmpty(reference.FilePath) ? ProjectReference.MakeFilePath(reference.BucketName) : reference.FilePath;
-			return File.Exists(path);
+			return IsCloudProject(reference);
 		}
 
 		/// <summary>
