@@ -17,6 +17,9 @@ namespace ViewerHost
     ///   show-in-cad TITLE                the issue's "show in CAD" (Markers2.SendMarkerSelectionOutside)
     ///   gallery TITLE                    the projects gallery's list, then its item's click (ProjectsGalleryController.Open)
     ///   sheets                           the sheets gallery of the open project, then its first item's click
+    ///   issue TITLE                      a new issue at the 3D view (Markers2's creation, as a CAD's issue is made)
+    ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
+    ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
     /// </summary>
     static class Jobs
     {
@@ -78,6 +81,15 @@ namespace ViewerHost
                 case "show-in-cad": return showInCad(job[1]);
                 case "gallery": return gallery(job[1]);
                 case "sheets": return sheets();
+                case "sync": return sync();
+                case "issue":
+                    var shot = new Texture2D(4, 4);
+                    DorviLin.ViewerMaster.CreateExternalIssue(new vim.SMarker { GUID = Guid.NewGuid(), version = 1, title = job[1],
+                        snapshot = new vim.SMarker.Snapshot { filename = "snapshot.png", buffer_original = shot.EncodeToPNG(), buffer_small = shot.EncodeToPNG() } });
+                    return FramesUntil(() => issue(job[1]) != null);
+                case "sleep":
+                    DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
+                    return FramesUntil(() => DateTime.UtcNow > until);
             }
             Console.WriteLine("unknown job " + job[0]);
             return false;
@@ -139,6 +151,16 @@ namespace ViewerHost
             return LoadedProject.Instance != null;
         }
 
+        static bool sync()
+        {
+            aux.Singleton<ProjectOpener>.Instance.SyncLoadedProject();
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !aux.Singleton<ProjectOpener>.Instance.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, revision: {1}", aux.Singleton<ProjectOpener>.Instance.OperationResult, project == null ? -1 : project.currentProjectRev.number);
+            Console.WriteLine("  sheets: {0}", project == null ? "" : string.Join(", ", project.GetListSheets().Select(s => string.Join("/", s.path))));
+            return project != null && aux.Singleton<ProjectOpener>.Instance.OperationResult.IsSucceeded;
+        }
+
         static bool sheets()
         {
             var screen = aux.Singleton<ui.screens.gallery.mvc.SheetsScreen>.Instance;
@@ -167,7 +189,8 @@ namespace ViewerHost
             Console.WriteLine("  result: {0}, project: {1}", opener.OperationResult, project == null ? "none" : project.Title);
             if (project == null)
                 return false;
-            Console.WriteLine("  revision: {0} ({1} branch)", project.currentProjectRev.number, project.currentProjectRev.branch_type);
+            Console.WriteLine("  revision: {0} ({1} branch), sheets: {2}", project.currentProjectRev.number, project.currentProjectRev.branch_type,
+                string.Join(", ", project.GetListSheets().Select(s => string.Join("/", s.path))));
             List<vim.Marker> issues;
             vim.Marker.api.GetAllLoaded(out issues);
             Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");
