@@ -236,7 +236,7 @@ namespace DorviLin
         /// <summary>Has the ShareGUI show the dialog that publishes the issues made in the CAD hosts.</summary>
         public void ShowPublishIssuesDialog()
         {
-            WithUploader(gui => rpc.action("rpcActionActivateMarkers", null, gui));
+            WithUploader(gui => gui.rpc.action("rpcActionActivateMarkers", null));
         }
 
         /// <summary>Starts the ShareGUI (once) and gives it to then (not called when it cannot start).</summary>
