@@ -24,6 +24,9 @@ namespace DorviLin
         {
         }
 
+        /// <summary>The app whose edit task this app was started for (rpcTaskEdit): it holds the project's DB lock while it waits.</summary>
+        public AppCommon startedFor;
+
         public void rpcRequestLaunchEditor(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             var projectId = MsgArg.Deserialize(data).asString;
@@ -58,6 +61,8 @@ namespace DorviLin
 
                 var arg = MsgArg.Deserialize(data);
                 var note = arg.asBool.val;
+                if (appGUI is AppMirrorServer)
+                    ((AppMirrorServer)appGUI).startedFor = from;
                 var bins = arg.asBinary;
 
                 appGUI.rpc.task("rpcTaskEdit", MsgArg.SerializeToBytes(new MsgArg

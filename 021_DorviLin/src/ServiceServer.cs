@@ -70,6 +70,21 @@ namespace DorviLin
         }
 
         /// <summary>
+        /// Whether the project database is locked already for the asking app: by the app it was
+        /// started for (rpcTaskEdit), which waits on it, so the asker works under that lock and takes
+        /// none of its own. The answer is one byte, 1 for locked.
+        /// </summary>
+        public void rpcRequestCheckDBState(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var mirror = from as AppMirrorServer;
+            bool locked = false;
+            lock (mapLockHostDB)
+                foreach (var lockHost in mapLockHostDB.Values)
+                    locked |= mirror != null && mirror.startedFor != null && lockHost.IsHeldBy(mirror.startedFor);
+            answer(BitConverter.GetBytes(locked));
+        }
+
+        /// <summary>
         /// Tells a newly replicated app who holds each lock. Idle locks are skipped because of the
         /// onlyActive flag.
         /// </summary>
@@ -112,6 +127,11 @@ namespace DorviLin
                     });
                 if (to != null) { ServiceServer.Singleton.appShare.rpc.action("rpcActionLockHost", data, to, false); }
                 else ServiceServer.Singleton.appShare.rpc.actionBroadcast("rpcActionLockHost", data);
+            }
+
+            public bool IsHeldBy(AppCommon app)
+            {
+                lock (this) return this.queue.Count > 0 && this.queue.First.Value.app == app;
             }
 
             /// <summary>
@@ -708,6 +728,54 @@ namespace DorviLin
         }
 
         #endregion AppLaunch
+
+        #region export_ifc
+
+        /// <summary>
+        /// The viewer's IFC export (RevisionControl.ExportToIFC): asString is the exporter's program,
+        /// asObject the job (MsgIFC). The exporter is started, gets the job as its rpcExport takes it
+        /// (vim.ArgsExportIFC) and reports its progress to the asker; the answer's asMessage is the
+        /// exporter's result, "-1" when the export failed.
+        /// </summary>
+        public void exportToIfc(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+        {
+            var arg = MsgArg.Deserialize(data);
+            var job = (MsgIFC)arg.asObject;
+            var export = new ArgsExportIFC
+            {
+                project_path = job.filePath,
+                ifc_path = job.ifc_path,
+                ifc_type = job.ifc_type,
+                visibilityRoot = job.visibilityRoot,
+                domain = job.domain,
+                users = job.users,
+                date_by = job.Dateby,
+                timeoutSec = job.timeoutSec,
+                minDate = job.minDate.HasValue ? job.minDate.Value.Value : (DateTime?)null,
+                maxDate = job.maxDate.HasValue ? job.maxDate.Value.Value : (DateTime?)null,
+            };
+            Action<string> done = message => answer(MsgArg.SerializeToBytes(new MsgArg { asMessage = message }));
+            this.LaunchCad(arg.asString, null, null, false, exporter =>
+            {
+                if (exporter == null)
+                {
+                    done("-1");
+                    return;
+                }
+                exporter.rpc.task("rpcExport", ArgsExportIFC.SerializeToBytes(export), (res, resData) =>
+                {
+                    var result = res == RPC.Result.Ok && resData != null ? ArgsExportIFC.Deserialize(resData) : null;
+                    if (result == null || result.res != 0)
+                    {
+                        SLog.Write("exportToIfc {0}: {1} {2}", job.ifc_path, res, result == null ? null : result.error_message);
+                        done("-1");
+                        return;
+                    }
+                    done(result.res.ToString());
+                }, progress);
+            });
+        }
+        #endregion export_ifc
 
         #region request_validateUNC
 

@@ -32,10 +32,10 @@ namespace BribeRo
             requestFindViewer(projectReference, answer);
         }
 
-        /// <summary>Asks the service whether the project database is locked (its answer: a bool).</summary>
+        /// <summary>Asks the service's app whether the project database is locked already for this app (its answer: a bool).</summary>
         void rpcRequestCheckDBState(Action<RPC.Result, byte[]> answer)
         {
-            rpc.request(appShare, "rpcRequestCheckDBState", null, answer);
+            appShare.rpc.request("rpcRequestCheckDBState", null, answer);
         }
 
         /// <summary>Asks the service to start an editor; its answer is the editor's peer id (MsgArgInt, negative for none).</summary>

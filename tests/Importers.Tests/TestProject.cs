@@ -6,6 +6,7 @@ using vim;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Service.Tests")]
 
 namespace Importers.Tests
 {

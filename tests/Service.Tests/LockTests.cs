@@ -82,6 +82,34 @@ namespace Service.Tests
             }
         }
 
+        /// <summary>An edit task (rpcTaskEdit) goes to a ShareGUI the service starts, which works under the asker's DB lock while it is held.</summary>
+        [Fact]
+        public void AnEditTaskKnowsTheDbLockOfTheAppThatAskedIt()
+        {
+            Func<MsgArg> edit = () =>
+            {
+                var done = new BlockingCollection<byte[]>();
+                var arg = new MsgArg { asBool = new MsgArgBool { val = true }, asStrings = new MsgStrings { list = { "b1", "/p/gamma.vimproj" } } };
+                service.Me.rpc.task(service.Me.appShare, "rpcTaskEdit", arg.SerializeToBytes(), (res, data) => done.Add(data), new ProgressAsync());
+                byte[] answer;
+                Assert.True(done.TryTake(out answer, ServiceFixture.Wait));
+                return MsgArg.Deserialize(answer);
+            };
+            using (var gui = new LaunchedProgram(AppType.ShareGUI, @"Software\Daltalia LLC\Evvirel4\Service", "LocationGUI"))
+            {
+                var events = new BlockingCollection<string>();
+                var db = requestLock("rpcLockHostDB", "gamma", events);
+                Assert.Equal("lock", next(events));
+                var locked = edit();
+                Assert.Equal("b1|/p/gamma.vimproj", locked.asString);
+                Assert.Equal(new byte[] { 1 }, locked.asBinary);
+                db.CancelRequest();
+                Assert.Equal("end Ok", next(events));
+                Assert.Equal(new byte[] { 0 }, edit().asBinary);
+            }
+            ServiceFixture.Drop<AppShareGUIMirrorServer>();
+        }
+
         [Fact]
         public void ALockHeldByAnAppThatDropsGoesToTheNextInLine()
         {

@@ -66,5 +66,24 @@ namespace Service.Tests
             }
             service.Me.appShare.eventOnOnline -= onOnline;
         }
+
+        [Fact]
+        public void ASignInMadeInOneAppReachesAnotherAndSoDoesTheSignOut()
+        {
+            AppMirrorClient one, two;
+            using (var first = service.StartApp(AppType.Revit, out one))
+            using (var second = service.StartApp(AppType.Viewer, out two))
+            {
+                var login = new MsgArg { asStrings = new MsgStrings { list = { ServiceFixture.Email, ServiceFixture.Password } } };
+                Assert.Equal((int)amazon.lib.Result.Ok, Rpc.Request(one, one, "rpcRequestSignIn", login).asInt.val);
+                Assert.Equal(ServiceFixture.Email, call(two, "rpcRequestOnlineSeen", null).email);
+                Assert.Equal(ServiceFixture.Email, vim.UserInfo.CurrentUserEMail);
+
+                Assert.Equal((int)amazon.lib.Result.Ok, Rpc.Request(one, one, "rpcRequestSignIn", new MsgArg()).asInt.val);
+                Assert.Null(call(two, "rpcRequestOnlineSeen", null).email);
+                first.Kill();
+                second.Kill();
+            }
+        }
     }
 }

@@ -18,13 +18,14 @@ namespace Service.Tests
         readonly string key, name;
         readonly object old;
 
-        public LaunchedProgram(AppType type, string key, string name = "Location")
+        /// <summary>program: another program to run (with the script's arguments only) instead of Program as an app of type.</summary>
+        public LaunchedProgram(AppType type, string key, string name = "Location", string program = null)
         {
             dir = Path.Combine(Path.GetTempPath(), "service-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Script = Path.Combine(dir, type + ".sh");
             Log = Path.Combine(dir, type + ".log");
-            File.WriteAllText(Script, "#!/bin/sh\necho \"$EVVIREL_CLIENT|$EVVIREL_CAD_FILE|$*\" >> \"" + Log + "\"\nexec mono \"" + ServiceFixture.Program + "\" " + type + " \"$@\"\n");
+            File.WriteAllText(Script, "#!/bin/sh\necho \"$EVVIREL_CLIENT|$EVVIREL_CAD_FILE|$*\" >> \"" + Log + "\"\nexec mono \"" + (program ?? ServiceFixture.Program) + "\" " + (program == null ? type + " " : "") + "\"$@\"\n");
             Process.Start("chmod", "+x \"" + Script + "\"").WaitForExit();
             this.key = key;
             this.name = name;

@@ -48,6 +48,13 @@ namespace Service.Tests
             answer(MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64 { val = (ulong)DateTime.Now.AddSeconds(4).Ticks } }));
         }
 
+        /// <summary>As the ShareGUI's edit task: answers the project it got and whether the service says its DB is locked already.</summary>
+        public void rpcTaskEdit(AppCommon from, byte[] data, Action<byte[]> answer, ralveto.ProgressAsyncInterface progress)
+        {
+            var project = string.Join("|", MsgArg.Deserialize(data).asStrings.list);
+            appShare.rpc.request("rpcRequestCheckDBState", null, (res, state) => answer(new MsgArg { asString = project, asBinary = state }.SerializeToBytes()));
+        }
+
         MsgOnline lastOnline = new MsgOnline();
 
         /// <summary>The last online state the service sent this app.</summary>
@@ -60,6 +67,20 @@ namespace Service.Tests
         public void rpcRequestSignedIn(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             webShareOnlineRequestState(() => answer(MsgArg.SerializeToBytes(new MsgArg { asString = vim.UserInfo.IsLogin ? vim.UserInfo.CurrentUserEMail : null })));
+        }
+
+        /// <summary>Signs in (asStrings: e-mail, password), or out without them, through this process's RevisionControl, as an app's sign-in screen does; answers the result.</summary>
+        public void rpcRequestSignIn(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            var login = MsgArg.Deserialize(data).asStrings;
+            Action<amazon.lib.ResultInfo> done = res => answer(new MsgArg { asInt = new MsgArgInt { val = (int)res.res } }.SerializeToBytes());
+            webShareOnlineRequestState(() =>
+            {
+                if (login == null)
+                    amazon.lib.RevisionControl.RequestLogout(done);
+                else
+                    amazon.lib.RevisionControl.RequestLogin(login.list[0], login.list[1].ToCharArray(), null, false, (region, res) => done(res));
+            });
         }
 
         public override void OnConnected(AppClient app)

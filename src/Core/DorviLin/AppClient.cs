@@ -1,4 +1,7 @@
 using System;
+using amazon.lib;
+using LitJson;
+using vim;
 
 namespace DorviLin
 {
@@ -60,7 +63,10 @@ namespace DorviLin
         {
             base.OnConnected(app);
             if (app is AppShareMirrorClient)
+            {
                 appShare = (AppShareMirrorClient)app;
+                webShareOnlineDelegates();
+            }
             if (ActionOnConnected != null)
                 ActionOnConnected(app);
         }
@@ -102,6 +108,66 @@ namespace DorviLin
         void webShareOnlineApply(MsgOnline msg)
         {
             amazon.lib.Web.ShareOnlineSetMsg(msg);
+        }
+
+        /// <summary>
+        /// Hands this process's sign-in, two-factor step, sign-out and ticket check (RevisionControl's,
+        /// once the process mirrors the service's online state) to the service, which does them for
+        /// every app and tells them all.
+        /// </summary>
+        void webShareOnlineDelegates()
+        {
+            RevisionControl.sharedOnlineLoginDelegate = (userName, password, region, rememberMy, answer) =>
+                webShareOnlineRequest("rpcRequestOnlineLogin", new MsgOnline { email = userName, pwd = new string(password), region = regionToJson(region), remember_me = rememberMy },
+                    (res, msg) => answer(regionFromJson(msg.region) ?? region, res));
+            RevisionControl.sharedOnlineLogin2faDelegate = (userName, password, region, rememberMy, answer) =>
+                webShareOnlineRequest("rpcRequestOnlineLogin2fa", new MsgOnline { email = userName, pwd = new string(password), region = regionToJson(region), remember_me = rememberMy },
+                    (res, msg) => answer(regionFromJson(msg.region) ?? region, msg.key, msg.method, res));
+            RevisionControl.sharedOnline2faDelegate = (userName, region, rememberMy, key, code, method, answer) =>
+                webShareOnlineRequest("rpcRequestOnline2fa", new MsgOnline { email = userName, region = regionToJson(region), remember_me = rememberMy, key = key, code = code, method = method },
+                    (res, msg) => answer(res));
+            RevisionControl.sharedOnlineLogoutDelegate = answer => webShareOnlineRequest("rpcRequestOnlineLogout", new MsgOnline(), (res, msg) => answer(res));
+            Web.sharedOnlineForceCheckTicketDelegate = () =>
+            {
+                var share = appShare;
+                if (share != null)
+                    share.rpc.action("rpcActionOnlineForceCheckTicket", null, share);
+            };
+        }
+
+        static string regionToJson(ServerNode region)
+        {
+            return region == null ? null : JsonMapper.ToJson(region);
+        }
+
+        static ServerNode regionFromJson(string region)
+        {
+            return string.IsNullOrEmpty(region) ? null : JsonMapper.ToObject<ServerNode>(region);
+        }
+
+        /// <summary>
+        /// Asks the service's app for a sign-in step; on the main thread, takes the online state it
+        /// answers into this process, then answers its result and message.
+        /// </summary>
+        void webShareOnlineRequest(string method, MsgOnline request, Action<ResultInfo, MsgOnline> answer)
+        {
+            var share = appShare;
+            if (share == null)
+            {
+                MainThreadActions.Add(() => answer(new ResultInfo(RPC.Result.Disconnected), new MsgOnline()));
+                return;
+            }
+            share.rpc.request(method, MsgOnline.SerializeToBytes(request), (res, data) =>
+            {
+                bool answered = res == RPC.Result.Ok && data != null;
+                var msg = answered ? MsgOnline.Deserialize(data) : new MsgOnline();
+                MainThreadActions.Add(() =>
+                {
+                    if (answered)
+                        webShareOnlineApply(msg);
+                    answer(answered ? new ResultInfo((Result)msg.res, msg.res_info) : new ResultInfo(res), msg);
+                });
+            });
         }
 
         public AppMasterClient(AppConfig config) : base(config)

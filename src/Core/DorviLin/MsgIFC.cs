@@ -28,9 +28,11 @@ namespace DorviLin
     /// <summary>
     /// An IFC export job for the service (RevisionControl.ExportToIFC): which project (bucket,
     /// local storage, file), who exports it, and which issues go along (domain, date range by
-    /// date_by, users), with the exporter's time limit. Fields: 1 bucketName, 2 localStoragePath,
-    /// 3 filePath, 4 authorName, 5 authorEMail, 6 domain, 7 minDate ticks, 8 minDate kind,
-    /// 9 maxDate ticks, 10 maxDate kind, 11 Dateby, 12 users (repeated), 13 timeoutSec.
+    /// date_by, users), with the exporter's time limit, and the viewer's choices: the output path,
+    /// the IFC type (vim.ArgsExportIFC.IFCType) and the scenes shown. Fields: 1 bucketName,
+    /// 2 localStoragePath, 3 filePath, 4 authorName, 5 authorEMail, 6 domain, 7 minDate ticks,
+    /// 8 minDate kind, 9 maxDate ticks, 10 maxDate kind, 11 Dateby, 12 users (repeated),
+    /// 13 timeoutSec, 14 ifc_path, 15 ifc_type, 16 visibilityRoot.
     /// </summary>
     public class MsgIFC : ProtoMessage<MsgIFC>
     {
@@ -45,6 +47,9 @@ namespace DorviLin
         public int Dateby { get; set; }
         public List<string> users { get; set; }
         public int timeoutSec { get; set; }
+        public string ifc_path { get; set; }
+        public int ifc_type { get; set; }
+        public vim.VisGroup visibilityRoot { get; set; }
 
         protected override bool ReadField(Key key, Stream stream)
         {
@@ -63,6 +68,9 @@ namespace DorviLin
                 case 11: Dateby = (int)ProtocolParser.ReadUInt64(stream); return true;
                 case 12: (users ?? (users = new List<string>())).Add(ProtocolParser.ReadString(stream)); return true;
                 case 13: timeoutSec = (int)ProtocolParser.ReadUInt64(stream); return true;
+                case 14: ifc_path = ProtocolParser.ReadString(stream); return true;
+                case 15: ifc_type = (int)ProtocolParser.ReadUInt64(stream); return true;
+                case 16: visibilityRoot = vim.VisGroup.DeserializeLengthDelimited(stream); return true;
             }
             return false;
         }
@@ -89,6 +97,9 @@ namespace DorviLin
             if (users != null)
                 foreach (var u in users) WriteString(stream, 12, u ?? "");
             WriteVarint(stream, 13, (ulong)(long)timeoutSec);
+            WriteString(stream, 14, ifc_path);
+            WriteVarint(stream, 15, (ulong)(long)ifc_type);
+            WriteBytes(stream, 16, visibilityRoot == null ? null : vim.VisGroup.SerializeToBytes(visibilityRoot));
         }
     }
 }

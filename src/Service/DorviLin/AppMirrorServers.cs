@@ -43,11 +43,22 @@ namespace DorviLin
             toShareGui("rpcRequestLinkViewer", data, answer);
         }
 
-        /// <summary>The ShareGUI makes the plug-in's sheet previews: its peer id, or -1.</summary>
+        /// <summary>
+        /// The ShareGUI makes the plug-in's sheet previews, started as this CAD app's preview
+        /// generator (rpcPreviewInit, which ends it with the CAD): its peer id, or -1.
+        /// </summary>
         public void rpcRequestPreviewGenerator(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             ServiceServer.Singleton.appShare.LaunchServiceGUI(appGUI =>
-                answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = appGUI == null ? -1 : appGUI.PeerID })));
+            {
+                if (appGUI == null)
+                {
+                    answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = -1 }));
+                    return;
+                }
+                appGUI.rpc.request("rpcPreviewInit", MsgArgInt.SerializeToBytes(new MsgArgInt { val = PeerID }), (res, answerData) =>
+                    answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = res == RPC.Result.Ok ? appGUI.PeerID : -1 })));
+            });
         }
 
         /// <summary>The document open in the CAD program, as it last announced it.</summary>

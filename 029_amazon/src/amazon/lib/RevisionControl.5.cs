@@ -720,6 +720,9 @@ namespace amazon.lib
 
                                     Dateby = args_export.date_by,
                                     users = args_export.users,
+                                    ifc_path = args_export.ifc_path,
+                                    ifc_type = args_export.ifc_type,
+                                    visibilityRoot = args_export.visibilityRoot,
 
                                     timeoutSec = args_export.timeoutSec
                                 }
