@@ -50,6 +50,23 @@ namespace Service.Tests
         }
 
         [Fact]
+        public void ACadAppsPreviewGeneratorIsAShareGuiSetUpForIt()
+        {
+            AppMirrorClient cad;
+            using (var gui = new LaunchedProgram(AppType.ShareGUI, @"Software\Daltalia LLC\Evvirel4\Service", "LocationGUI"))
+            using (var process = service.StartApp(AppType.Revit, out cad))
+            {
+                RPC.Result result;
+                var data = Rpc.RequestBytes(cad, cad, "rpcRequestRelay", new MsgArg { asString = "rpcRequestPreviewGenerator" }.SerializeToBytes(), out result);
+                var generator = ServiceFixture.WaitFor(() => ServiceClient.Singleton.GetApp(MsgArgInt.Deserialize(data).val));
+                Assert.Equal(AppType.ShareGUI, generator.config.type);
+                Assert.Equal(cad.PeerID, MsgArgInt.Deserialize(Rpc.RequestBytes(generator, generator, "rpcWaitPreview", null, out result)).val);
+                process.Kill();
+            }
+            ServiceFixture.Drop<AppShareGUIMirrorServer>();
+        }
+
+        [Fact]
         public void AViewerAppHasTheShareGuiWriteItsIssueSpreadsheet()
         {
             using (var gui = new LaunchedProgram(AppType.ShareGUI, @"Software\Daltalia LLC\Evvirel4\Service", "LocationGUI"))

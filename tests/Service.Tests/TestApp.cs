@@ -55,6 +55,21 @@ namespace Service.Tests
             appShare.rpc.request("rpcRequestCheckDBState", null, (res, state) => answer(new MsgArg { asString = project, asBinary = state }.SerializeToBytes()));
         }
 
+        int previewFor = -1;
+
+        /// <summary>As the ShareGUI made a CAD app's preview generator: keeps the CAD's peer id.</summary>
+        public void rpcPreviewInit(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            previewFor = MsgArgInt.Deserialize(data).val;
+            answer(null);
+        }
+
+        /// <summary>As the preview generator's wait: answers the CAD it was set up for (-1: none, it would wait for ever).</summary>
+        public void rpcWaitPreview(AppCommon from, byte[] data, Action<byte[]> answer)
+        {
+            answer(MsgArgInt.SerializeToBytes(new MsgArgInt { val = previewFor }));
+        }
+
         MsgOnline lastOnline = new MsgOnline();
 
         /// <summary>The last online state the service sent this app.</summary>
