@@ -603,7 +603,7 @@ namespace DorviLin
                     SLog.Write("  arg: {0}", args);
                     processPtr = Process.Start(location, args);
                 }
-                SLog.Write(string.Format("process '{0}' #{1} started", processPtr.ProcessName, processPtr.Id));
+                SLog.Write(string.Format("process '{0}' #{1} started", location, processPtr.Id));
             }
             catch (Exception ex)
             {
