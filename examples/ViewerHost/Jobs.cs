@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using amazon.lib;
+using UnityEngine;
+
+namespace ViewerHost
+{
+    /// <summary>
+    /// The viewer's jobs run below its screens (the scene file's references are not here): each calls the
+    /// controller or handler its button calls, on the start-up state, and plays frames until it is done.
+    ///   signin EMAIL PASSWORD [MAILDIR]  LoginScreen's sign-in (RevisionControl.LoginAsync); a two-factor
+    ///                                    user's code is read from MAILDIR/EMAIL (the cloud replacement's mail/)
+    ///   open PATH|BUCKET                 ProjectOpener.Open of a local project file or a cloud project
+    ///   cad-issue TITLE                  waits for a CAD app's new issue (its rpcMarker) in the open project
+    ///   show-in-cad TITLE                the issue's "show in CAD" (Markers2.SendMarkerSelectionOutside)
+    ///   gallery TITLE                    the projects gallery's list, then its item's click (ProjectsGalleryController.Open)
+    ///   sheets                           the sheets gallery of the open project, then its first item's click
+    ///   issue TITLE                      a new issue at the 3D view (Markers2's creation, as a CAD's issue is made)
+    ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
+    ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
+    /// </summary>
+    static class Jobs
+    {
+        public static void HideToolbars()
+        {
+            var hidden = new GameObject("Toolbars (hidden)");
+            hidden.SetActive(false);
+            hidden.AddComponent<MainBottomToolbar>();
+            hidden.AddComponent<SuperTopToolbar>();
+            hidden.AddComponent<GUIMarkers>();
+            // The stamps' panel and its list and gestures, as the scene holds them (the issues' logic makes
+            // the stamps mode, which takes them).
+            var stamps = new GameObject("Stamps (hidden)");
+            stamps.SetActive(false);
+            var ui = stamps.AddComponent<StampsMode3DUI>();
+            ui.list = stamps.AddComponent<StampsListUI>();
+            ui.gestureSystem = stamps.AddComponent<GestureSystem>();
+            // The scene's 3D camera (an issue takes its view).
+            new GameObject("MainCamera").AddComponent<Camera>();
+        }
+
+        public static bool Run(string[] args, int at)
+        {
+            bool ok = true;
+            while (at >= 0 && at + 1 < args.Length)
+            {
+                int next = Array.IndexOf(args, "--job", at + 1);
+                var job = args.Skip(at + 1).Take((next < 0 ? args.Length : next) - at - 1).ToArray();
+                bool done = false;
+                Program.UserAction(job[0], () => done = run(job));
+                Console.WriteLine("job {0}: {1}", job[0], done ? "done" : "FAILED");
+                ok &= done;
+                at = next;
+            }
+            return ok;
+        }
+
+        /// <summary>Plays frames (the answers run in them) until done, for at most 60 s.</summary>
+        static bool FramesUntil(Func<bool> done)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(60);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end)
+                    return false;
+                EngineLoop.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        static bool run(string[] job)
+        {
+            switch (job[0])
+            {
+                case "signin": return signIn(job[1], job[2], job.Length > 3 ? job[3] : null);
+                case "open": return open(job[1]);
+                case "cad-issue": return FramesUntil(() => issue(job[1]) != null);
+                case "show-in-cad": return showInCad(job[1]);
+                case "gallery": return gallery(job[1]);
+                case "sheets": return sheets();
+                case "sync": return sync();
+                case "issue":
+                    var shot = new Texture2D(4, 4);
+                    DorviLin.ViewerMaster.CreateExternalIssue(new vim.SMarker { GUID = Guid.NewGuid(), version = 1, title = job[1],
+                        snapshot = new vim.SMarker.Snapshot { filename = "snapshot.png", buffer_original = shot.EncodeToPNG(), buffer_small = shot.EncodeToPNG() } });
+                    return FramesUntil(() => issue(job[1]) != null);
+                case "sleep":
+                    DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
+                    return FramesUntil(() => DateTime.UtcNow > until);
+            }
+            Console.WriteLine("unknown job " + job[0]);
+            return false;
+        }
+
+        static bool signIn(string email, string password, string mailDir)
+        {
+            var control = aux.Singleton<RevisionControl>.Instance;
+            threading.IAsyncProcess login = control.LoginAsync(email, password, null);
+            FramesUntil(() => login.IsCompleted);
+            Console.WriteLine("  sign-in: {0}", login.Result);
+            if (login.Result.res == Result.TwoFactorRequired)
+            {
+                // LoginScreen's two-factor branch: the model, then the code the user got.
+                var pair = (KeyValuePair<string, string>)login.ResultObject;
+                var model = tfa.TwoFactorAuthentificationModel.Create(pair.Key, pair.Value, email, password.ToCharArray(), control.Region, true);
+                Console.WriteLine("  asked for the code sent by {0}", model == null ? "(unsupported)" : model.Method);
+                string mail = mailDir == null ? null : Path.Combine(mailDir, email);
+                if (model == null || mail == null || !File.Exists(mail))
+                    return false;
+                ResultInfo? submitted = null;
+                model.Submit(File.ReadAllText(mail).Trim(), res => submitted = res);
+                FramesUntil(() => submitted != null);
+                Console.WriteLine("  code: {0}", submitted);
+            }
+            Console.WriteLine("  signed in: {0}", vim.UserInfo.IsLogin ? vim.UserInfo.CurrentUserEMail : "no");
+            return vim.UserInfo.IsLogin;
+        }
+
+        static vim.Marker issue(string title)
+        {
+            List<vim.Marker> issues;
+            vim.Marker.api.GetAllLoaded(out issues);
+            return issues.FirstOrDefault(m => m.Title == title);
+        }
+
+        static bool showInCad(string title)
+        {
+            int? answer = null;
+            // Markers2.SendMarkerSelectionOutside asks the CAD apps through ViewerMaster.OpMarkerView.
+            DorviLin.ViewerMaster.instance.OpMarkerView(issue(title), false, DorviLin.ClashView.None, -1, null, res => answer = res);
+            FramesUntil(() => answer != null);
+            Console.WriteLine("  CAD answered: {0}", answer);
+            return answer >= 0;
+        }
+
+        static bool gallery(string title)
+        {
+            var screen = aux.Singleton<ui.screens.gallery.mvc.ProjectsScreen>.Instance;
+            aux.Singleton<application.logic.FeaturesController>.Instance.ChangeCurrentState(application.logic.ScreensEnum.PROJECTS_GALLERY_SCREEN);
+            FramesUntil(() => screen.Controller.IsVisible && !screen.Controller.IsLoading);
+            Console.WriteLine("  gallery: {0} ({1})", string.Join(", ", screen.Controller.Projects.Select(p => p.name)), screen.Controller.LastResult);
+            var item = screen.Controller.Projects.FirstOrDefault(p => p.name == title);
+            if (item == null)
+                return false;
+            Console.WriteLine("  open {0}: {1}", item.bucketName, screen.Controller.Open(item));
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning);
+            Console.WriteLine("  result: {0}, project: {1}", aux.Singleton<ProjectOpener>.Instance.OperationResult, LoadedProject.Instance == null ? "none" : LoadedProject.Instance.Title);
+            return LoadedProject.Instance != null;
+        }
+
+        static bool sync()
+        {
+            aux.Singleton<ProjectOpener>.Instance.SyncLoadedProject();
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !aux.Singleton<ProjectOpener>.Instance.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, revision: {1}", aux.Singleton<ProjectOpener>.Instance.OperationResult, project == null ? -1 : project.currentProjectRev.number);
+            Console.WriteLine("  sheets: {0}", project == null ? "" : string.Join(", ", project.GetListSheets().Select(s => string.Join("/", s.path))));
+            return project != null && aux.Singleton<ProjectOpener>.Instance.OperationResult.IsSucceeded;
+        }
+
+        static bool sheets()
+        {
+            var screen = aux.Singleton<ui.screens.gallery.mvc.SheetsScreen>.Instance;
+            aux.Singleton<application.logic.FeaturesController>.Instance.ChangeCurrentState(application.logic.ScreensEnum.SHEETS_GALLERY_SCREEN);
+            FramesUntil(() => screen.Controller.IsVisible);
+            Console.WriteLine("  sheets: {0}", string.Join(", ", screen.Controller.Sheets.Select(s => aux.DocumentHelper.GetFullName(s))));
+            if (screen.Controller.Sheets.Count == 0)
+                return false;
+            screen.Controller.Open(screen.Controller.Sheets[0]);
+            var features = aux.Singleton<application.logic.FeaturesController>.Instance;
+            FramesUntil(() => features.CurrentState == application.logic.ScreensEnum.SHEET_FULLVIEW_SCREEN);
+            Console.WriteLine("  screen: {0}", features.CurrentState);
+            return features.CurrentState == application.logic.ScreensEnum.SHEET_FULLVIEW_SCREEN;
+        }
+
+        static bool open(string what)
+        {
+            // A bucket opens as a start-up argument's does (Platform.OpenPassedProject): into its cache path.
+            var reference = what.EndsWith(".vimproj") ? new ralveto.ProjectReference(Path.GetFullPath(what))
+                : new ralveto.ProjectReference(what, RevisionControl.ProjectCachePath(what, -1), null);
+            var opener = aux.Singleton<ProjectOpener>.Instance;
+            Console.WriteLine("  open {0}: {1}", aux.ProjectHelper.Uri(reference), opener.Open(what, reference));
+            // The open runs as the progress screen's process (ProgressScreen.Run) until LoadingHasFinished.
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !opener.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, project: {1}", opener.OperationResult, project == null ? "none" : project.Title);
+            if (project == null)
+                return false;
+            Console.WriteLine("  revision: {0} ({1} branch), sheets: {2}", project.currentProjectRev.number, project.currentProjectRev.branch_type,
+                string.Join(", ", project.GetListSheets().Select(s => string.Join("/", s.path))));
+            List<vim.Marker> issues;
+            vim.Marker.api.GetAllLoaded(out issues);
+            Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");
+            var share = DorviLin.ViewerMaster.instance.appShare;
+            string folder = ralveto.ProjectReference.GetFolderName(project.GetProjectReference().FilePath);
+            bool locked = share != null && FramesUntil(() => share.IsLockHost("LockHostProject", folder));
+            Console.WriteLine("  project lock held: {0}", locked);
+            return true;
+        }
+    }
+}
