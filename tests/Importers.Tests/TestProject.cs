@@ -5,6 +5,8 @@ using ralveto.db;
 using vim;
 using Xunit;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Service.Tests")]
+
 namespace Importers.Tests
 {
     /// <summary>
