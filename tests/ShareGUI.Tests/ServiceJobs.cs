@@ -155,11 +155,10 @@ namespace ShareGUI.Tests
             });
 
             // The CAD answered its rpcExport, then the editor was asked for: none is installed here.
+            // The service logs the next wake-up once the ShareGUI's answer reaches it.
+            WaitFor(() => { lock (log) return log.Exists(l => l.Contains("ImportSheduler.doSleep")); });
             lock (log)
-            {
                 Assert.Contains(log, l => l.Contains("ImportSheduler.Stage: editor"));
-                Assert.Contains(log, l => l.Contains("ImportSheduler.doSleep"));
-            }
             using (var db = new ralveto.WorkingFolderDB())
                 db.try_transaction_rollback(dbc =>
                 {
