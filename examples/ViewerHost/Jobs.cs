@@ -18,6 +18,7 @@ namespace ViewerHost
     ///   gallery TITLE                    the projects gallery's list, then its item's click (ProjectsGalleryController.Open)
     ///   sheets                           the sheets gallery of the open project, then its first item's click
     ///   issue TITLE                      a new issue at the 3D view (Markers2's creation, as a CAD's issue is made)
+    ///   thumbnail FILE                   the project settings' new thumbnail (ProjectSettingsModel.ApplyChanges)
     ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
     /// </summary>
@@ -86,7 +87,19 @@ namespace ViewerHost
                     var shot = new Texture2D(4, 4);
                     DorviLin.ViewerMaster.CreateExternalIssue(new vim.SMarker { GUID = Guid.NewGuid(), version = 1, title = job[1],
                         snapshot = new vim.SMarker.Snapshot { filename = "snapshot.png", buffer_original = shot.EncodeToPNG(), buffer_small = shot.EncodeToPNG() } });
-                    return FramesUntil(() => issue(job[1]) != null);
+                    if (!FramesUntil(() => issue(job[1]) != null))
+                        return false;
+                    // A cloud project's issue goes up to the cloud (its server number).
+                    bool posted = LoadedProject.Instance.IsLocal || FramesUntil(() => issue(job[1]).isPosted && !vim.Marker.api.IsUploading());
+                    Console.WriteLine("  issue {0}: {1}", job[1], LoadedProject.Instance.IsLocal ? "local" : posted ? "posted as " + issue(job[1]).Id : "not posted");
+                    return posted;
+                case "thumbnail":
+                    // The project settings' thumbnail (ProjectSettingsModel.ApplyChanges), committed by the next sync.
+                    var settings = new ProjectSettingsModel(LoadedProject.Instance) { ThumbnailFilePath = Path.GetFullPath(job[1]) };
+                    threading.IAsyncProcess change = settings.ApplyChanges();
+                    FramesUntil(() => change.IsCompleted);
+                    Console.WriteLine("  thumbnail: {0}", change.Result);
+                    return change.Result.IsOk;
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -158,6 +171,9 @@ namespace ViewerHost
             var project = LoadedProject.Instance;
             Console.WriteLine("  result: {0}, revision: {1}", aux.Singleton<ProjectOpener>.Instance.OperationResult, project == null ? -1 : project.currentProjectRev.number);
             Console.WriteLine("  sheets: {0}", project == null ? "" : string.Join(", ", project.GetListSheets().Select(s => string.Join("/", s.path))));
+            List<vim.Marker> issues;
+            vim.Marker.api.GetAllLoaded(out issues);
+            Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");
             return project != null && aux.Singleton<ProjectOpener>.Instance.OperationResult.IsSucceeded;
         }
 
@@ -198,6 +214,9 @@ namespace ViewerHost
             string folder = ralveto.ProjectReference.GetFolderName(project.GetProjectReference().FilePath);
             bool locked = share != null && FramesUntil(() => share.IsLockHost("LockHostProject", folder));
             Console.WriteLine("  project lock held: {0}", locked);
+            var room = amazon.lib.Notifier.NetworkBaseClient.Instance;
+            if (!project.IsLocal)
+                Console.WriteLine("  notification room: {0}", room != null && FramesUntil(() => room.IsReady) ? "entered" : "not entered");
             return true;
         }
     }

@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Linq;
+using DorviLin;
+using Xunit;
+
+namespace Viewer.Tests
+{
+    /// <summary>The viewer's cloud jobs seen from another computer (the core library, as tests/Core.Tests' computers).</summary>
+    public class ViewerCloudTests
+    {
+        /// <summary>The other computer's client of the notification rooms (its issue and file lists need its room).</summary>
+        sealed class RoomClient : amazon.lib.Notifier.NetworkBaseClient
+        {
+            public override amazon.lib.Notifier.NetworkUser CreateUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
+            {
+                return new amazon.lib.Notifier.NetworkUser(userId, firstName, lastName, avatarUrl, eMail);
+            }
+        }
+
+        [Fact]
+        public void AnIssueAndTheThumbnailSavedInTheViewerReachAnotherComputer()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+            var server = new CloudServer.Server(dir);
+            server.AddUser("ann@example.test", "pw-1");
+            string id = server.AddProject("Tower", "ann@example.test");
+            server.Start();
+            amazon.lib.Web.EvvirelDomain = server.Url;
+            config.StartupSettings.RunDorviLin = false;
+            ralveto.Project copy = null;
+            string working = ralveto.Utils.GlobalConfig.WorkingFolder, markers = vim.MarkerAPI.Cache.FolderStorage.folder_path, files = vim.MiscFilesAPI.Cache.FolderStorage.folder_path;
+            try
+            {
+                ViewerJobsTests.StartViewer();
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted);
+                Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("Tower", new ralveto.ProjectReference(id, Path.Combine(dir, "a", id + ".vimproj"), null)));
+                ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && LoadedProject.Instance != null, "project");
+                ViewerJobsTests.FramesUntil(() => amazon.lib.Notifier.NetworkBaseClient.Instance.IsReady, "notification room");
+
+                // A new issue (as a CAD's is made) goes up; the settings' thumbnail goes with the next sync.
+                var issue = ViewerMaster.CreateExternalIssue(new vim.SMarker { GUID = Guid.NewGuid(), version = 1, title = "Leak" });
+                ViewerJobsTests.FramesUntil(() => issue.data.isPosted && !vim.Marker.api.IsUploading(), "issue upload");
+                string png = Path.Combine(dir, "thumb.png");
+                File.WriteAllBytes(png, new UnityEngine.Texture2D(4, 4).EncodeToPNG());
+                threading.IAsyncProcess change = new ProjectSettingsModel(LoadedProject.Instance) { ThumbnailFilePath = png }.ApplyChanges();
+                ViewerJobsTests.FramesUntil(() => change.IsCompleted);
+                Assert.True(change.Result.IsOk, change.Result.ToString());
+                aux.Singleton<ProjectOpener>.Instance.SyncLoadedProject();
+                ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !aux.Singleton<ProjectOpener>.Instance.Buzy, "sync");
+                ViewerJobsTests.StopViewer();
+
+                // The other computer: its own copy and issue cache, in the project's room.
+                string other = Path.Combine(dir, "b");
+                Directory.CreateDirectory(other);
+                ralveto.Utils.GlobalConfig.WorkingFolder = other;
+                vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(other);
+                vim.MiscFilesAPI.Cache.FolderStorage.SetWorkingFolder(other);
+                var room = new RoomClient();
+                bool synced = false;
+                amazon.lib.RevisionControl.SyncV4(null, new ralveto.ProjectReference(id, Path.Combine(other, id + ".vimproj"), null), -1, false,
+                    (p, res, updated) => { copy = p; synced = true; }, new ralveto.ProgressAsync());
+                ViewerJobsTests.FramesUntil(() => { room.Update(); return synced; }, "copy");
+                vim.UserInfo.ProjectOpen(copy);
+                Assert.True(vim.Marker.api.OpenProject(copy).IsOk);
+                vim.MiscFilesAPI.Instance.OpenProject(copy);
+                ViewerJobsTests.FramesUntil(() => { room.Update(); return room.IsReady; }, "room");
+                amazon.lib.ResultInfo? listed = null;
+                vim.Marker.api.SyncList((res, progress) => { if (progress == 100) listed = res; });
+                ViewerJobsTests.FramesUntil(() => { room.Update(); return listed != null; }, "issue list");
+                Assert.True(listed.Value.IsOk, listed.ToString());
+                Assert.Equal("Leak", vim.Marker.api.GetLoaded(issue.data.GUID).Title);
+                int shots = -1;
+                vim.MiscFilesAPI.Instance.SyncList(ralveto.Project.FileType.Screenshot, (res, progress) => { if (progress == 100 || res != amazon.lib.Result.Ok) shots = 0; });
+                ViewerJobsTests.FramesUntil(() => { room.Update(); return shots == 0; }, "screenshots");
+                Assert.Single(vim.MiscFilesAPI.Instance.GetAllLoaded(ralveto.Project.FileType.Screenshot));
+            }
+            finally
+            {
+                vim.Marker.api.CloseProject();
+                vim.MiscFilesAPI.Instance.CloseProject();
+                vim.UserInfo.ProjectOpen(null);
+                if (copy != null) copy.Dispose();
+                ralveto.Utils.GlobalConfig.WorkingFolder = working;
+                vim.MarkerAPI.Cache.FolderStorage.folder_path = markers;
+                vim.MiscFilesAPI.Cache.FolderStorage.folder_path = files;
+                config.StartupSettings.RunDorviLin = true;
+                ViewerJobsTests.StopViewer();
+                vim.UserInfo.CurrentUser = null;
+                server.Dispose();
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+    }
+}
