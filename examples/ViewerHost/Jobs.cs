@@ -20,6 +20,8 @@ namespace ViewerHost
     ///   issue TITLE                      a new issue at the 3D view (Markers2's creation, as a CAD's issue is made)
     ///   thumbnail FILE                   the project settings' new thumbnail (ProjectSettingsModel.ApplyChanges)
     ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
+    ///   link BOXFOLDER FORGEPROJECT      connects the open project to a Box folder (ConnectBoxFolderRequest) and a Forge project (ForgeIntegrationScreen)
+    ///   linked                           the documents gallery's Box shortcuts and Forge top folders of the open project, each listed
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
     /// </summary>
     static class Jobs
@@ -100,6 +102,8 @@ namespace ViewerHost
                     FramesUntil(() => change.IsCompleted);
                     Console.WriteLine("  thumbnail: {0}", change.Result);
                     return change.Result.IsOk;
+                case "linked": return linked();
+                case "link": return link(job[1], job[2]);
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -162,6 +166,76 @@ namespace ViewerHost
             FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning);
             Console.WriteLine("  result: {0}, project: {1}", aux.Singleton<ProjectOpener>.Instance.OperationResult, LoadedProject.Instance == null ? "none" : LoadedProject.Instance.Title);
             return LoadedProject.Instance != null;
+        }
+
+        /// <summary>The documents gallery's loader of a folder (MainGalleryMode's items panel): prints what it is given.</summary>
+        public class GalleryList : zenrovex.maingallery.IMainGalleryItemsLoader
+        {
+            public List<string> Items;
+            public string Error;
+            public void HandleLoadingStarted(zenrovex.maingallery.PathSource pathSource) { }
+            public void HandleItemsLoaded(List<zenrovex.maingallery.IMainGalleryItemModel> items, string folderName, bool isOffline, bool isWaitingForAdditionalData)
+            {
+                Items = items.Select(i => i.Title).ToList();
+            }
+            public void HandleLoadError(string errorText, string errorActionText = null) { Error = errorText ?? "error"; }
+
+            /// <summary>Loads the folder and plays frames until its items or error came.</summary>
+            public static GalleryList Of(zenrovex.maingallery.BaseOpenData folder)
+            {
+                var list = new GalleryList();
+                folder.LoadIn(list);
+                FramesUntil(() => list.Items != null || list.Error != null);
+                return list;
+            }
+        }
+
+        /// <summary>The folders linked to the open project in the Box and Forge galleries (their home), each listed.</summary>
+        static bool linked()
+        {
+            int lists = 0;
+            foreach (var shortcut in BoxHelper.GetShortcuts())
+            {
+                var list = GalleryList.Of(zenrovex.maingallery.BoxOpenData.GetForShortcut(shortcut, null, null, null));
+                Console.WriteLine("  Box {0}: {1}", shortcut.name, list.Error ?? string.Join(", ", list.Items));
+                lists += list.Items != null ? 1 : 0;
+            }
+            List<amazon.lib.Forge.FolderInfo> top = null;
+            bool answered = false;
+            new zenrovex.util.ForgeTopFoldersLoader().Load(folders => { top = folders; answered = true; });
+            FramesUntil(() => answered);
+            foreach (var folder in top ?? new List<amazon.lib.Forge.FolderInfo>())
+            {
+                var list = GalleryList.Of(zenrovex.maingallery.ForgeOpenData.GetForFolder(folder.id));
+                Console.WriteLine("  Forge {0}: {1}", folder.name, list.Error ?? string.Join(", ", list.Items));
+                lists += list.Items != null ? 1 : 0;
+            }
+            Console.WriteLine("  linked folders listed: {0}", lists);
+            return lists > 0;
+        }
+
+        static T answer<T>(Action<Action<T>> request)
+        {
+            bool done = false;
+            T result = default(T);
+            request(r => { result = r; done = true; });
+            FramesUntil(() => done);
+            return result;
+        }
+
+        static bool link(string boxFolder, string forgeProject)
+        {
+            var root = answer<amazon.lib.Box.Folder>(done => BoxHelper.RequestFolder("0", (p, res, f) => done(f)));
+            var folder = root == null ? null : root.item_collection.entries.FirstOrDefault(e => e.name == boxFolder);
+            var boxed = folder == null ? new ResultInfo(Result.NotFound, boxFolder) : answer<ResultInfo>(done => BoxHelper.RequestAddShortcut(folder.id, folder.name, done));
+            Console.WriteLine("  Box {0}: {1}", boxFolder, boxed);
+            var hubs = answer<amazon.lib.Forge.AnswerHubs>(done => amazon.lib.Forge.RequestHubs((res, a) => done(a)));
+            var hub = hubs == null ? null : hubs.hubs.FirstOrDefault();
+            var projects = hub == null ? null : answer<amazon.lib.Forge.AnswerProjects>(done => amazon.lib.Forge.RequestProjects(hub.id, (res, a) => done(a)));
+            var site = projects == null ? null : projects.projects.FirstOrDefault(x => x.name == forgeProject);
+            var forged = site == null ? new ResultInfo(Result.NotFound, forgeProject) : answer<ResultInfo>(done => amazon.lib.Forge.RequestAttachCurrentProjectToForge(hub, site, done));
+            Console.WriteLine("  Forge {0}: {1}", forgeProject, forged);
+            return boxed.IsOk && forged.IsOk;
         }
 
         static bool sync()

@@ -92,5 +92,85 @@ namespace Viewer.Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
+        /// <summary>The documents gallery's items panel: what a folder's loader hands it.</summary>
+        sealed class Listing : zenrovex.maingallery.IMainGalleryItemsLoader
+        {
+            public System.Collections.Generic.List<string> Items;
+            public void HandleLoadingStarted(zenrovex.maingallery.PathSource pathSource) { }
+            public void HandleItemsLoaded(System.Collections.Generic.List<zenrovex.maingallery.IMainGalleryItemModel> items, string folderName, bool isOffline, bool isWaitingForAdditionalData)
+            {
+                Items = items.Select(i => i.Title).ToList();
+            }
+            public void HandleLoadError(string errorText, string errorActionText = null) { Items = new System.Collections.Generic.List<string> { "error: " + errorText }; }
+
+            public static System.Collections.Generic.List<string> Of(zenrovex.maingallery.BaseOpenData folder)
+            {
+                var listing = new Listing();
+                folder.LoadIn(listing);
+                ViewerJobsTests.FramesUntil(() => listing.Items != null, "folder");
+                return listing.Items;
+            }
+        }
+
+        static T answer<T>(Action<Action<T>> request)
+        {
+            bool done = false;
+            T result = default(T);
+            request(r => { result = r; done = true; });
+            ViewerJobsTests.FramesUntil(() => done);
+            return result;
+        }
+
+        [Fact]
+        public void TheBoxAndForgeGalleriesListTheFoldersLinkedOnAnotherComputer()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+            var server = new CloudServer.Server(dir);
+            server.AddUser("ann@example.test", "pw-1");
+            string id = server.AddProject("Tower", "ann@example.test");
+            server.ConnectService("ann@example.test", "box");
+            server.ConnectService("ann@example.test", "forge");
+            Directory.CreateDirectory(Path.Combine(server.BoxDir, "Docs"));
+            File.WriteAllText(Path.Combine(server.BoxDir, "Docs", "spec.txt"), "box spec");
+            Directory.CreateDirectory(Path.Combine(server.DataDir, "forge", "Site A", "Plans"));
+            server.Start();
+            amazon.lib.Web.EvvirelDomain = server.Url;
+            config.StartupSettings.RunDorviLin = false;
+            try
+            {
+                ViewerJobsTests.StartViewer();
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted && amazon.lib.Box.IsLoggedIn && amazon.lib.Forge.IsLoggedIn, "sign-in");
+
+                // Another computer links the project to a Box folder and a Forge project (the core library's calls).
+                var other = answer<ralveto.Project>(done => amazon.lib.RevisionControl.SyncV4(null, new ralveto.ProjectReference(id, Path.Combine(dir, "b", id + ".vimproj"), null), -1, false, (p, res, updated) => done(p), new ralveto.ProgressAsync()));
+                vim.UserInfo.ProjectOpen(other);
+                var docs = answer<amazon.lib.Box.Folder>(done => amazon.lib.Box.RequestFolderInfo(other, "0", (p, res, f) => done(f))).item_collection.entries.Single();
+                Assert.True(answer<amazon.lib.ResultInfo>(done => amazon.lib.Box.RequestAttachCurrentProjectToBox(new vim.ProjectExternalLinks.Shortcut { name = "Docs", path_id = docs.id }, done)).IsOk);
+                var hub = answer<amazon.lib.Forge.AnswerHubs>(done => amazon.lib.Forge.RequestHubs((res, a) => done(a))).hubs.Single();
+                var site = answer<amazon.lib.Forge.AnswerProjects>(done => amazon.lib.Forge.RequestProjects(hub.id, (res, a) => done(a))).projects.Single();
+                Assert.True(answer<amazon.lib.ResultInfo>(done => amazon.lib.Forge.RequestAttachCurrentProjectToForge(hub, site, done)).IsOk);
+                vim.UserInfo.ProjectOpen(null);
+                other.Dispose();
+
+                // The viewer opens the project; its galleries' home lists the linked folders' contents.
+                Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("Tower", new ralveto.ProjectReference(id, Path.Combine(dir, "a", id + ".vimproj"), null)));
+                ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && LoadedProject.Instance != null, "project");
+                var shortcut = Assert.Single(BoxHelper.GetShortcuts());
+                Assert.Equal(new[] { "spec.txt" }, Listing.Of(zenrovex.maingallery.BoxOpenData.GetForShortcut(shortcut, null, null, null)));
+                var top = answer<System.Collections.Generic.List<amazon.lib.Forge.FolderInfo>>(done => new zenrovex.util.ForgeTopFoldersLoader().Load(done));
+                Assert.Equal(new[] { "Plans" }, Listing.Of(zenrovex.maingallery.ForgeOpenData.GetForFolder(Assert.Single(top).id)));
+            }
+            finally
+            {
+                vim.UserInfo.ProjectOpen(null);
+                config.StartupSettings.RunDorviLin = true;
+                ViewerJobsTests.StopViewer();
+                vim.UserInfo.CurrentUser = null;
+                server.Dispose();
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
     }
 }

@@ -233,10 +233,13 @@ namespace DorviLin
                 appShare.rpc.action("rpcActionActivateImportSheduler", null);
         }
 
-        /// <summary>Has the ShareGUI show the dialog that publishes the issues made in the CAD hosts.</summary>
+        /// <summary>
+        /// Shows the issues to publish: the issue tracker, as a CAD's or the ShareGUI's rpcActivateMarkers has
+        /// it shown (no app has another handler of it).
+        /// </summary>
         public void ShowPublishIssuesDialog()
         {
-            WithUploader(gui => gui.rpc.action("rpcActionActivateMarkers", null));
+            rpcActivateMarkers(this, null);
         }
 
         /// <summary>Starts the ShareGUI (once) and gives it to then (not called when it cannot start).</summary>
