@@ -12,7 +12,7 @@ namespace Importers.Tests
         /// A cube of six quads (two materials, the red one textured) under a "Building" node moved 10 m
         /// along X, a point light and a camera; the file's unit is the metre.
         /// </summary>
-        const string Cube = @"; FBX 7.4.0 project file
+        internal const string Cube = @"; FBX 7.4.0 project file
 FBXHeaderExtension:  {
 	FBXHeaderVersion: 1003
 }

@@ -5,7 +5,7 @@ using ralveto.db;
 using vim;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Service.Tests")]
 
 namespace Importers.Tests
 {
