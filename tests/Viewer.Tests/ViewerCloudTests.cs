@@ -172,5 +172,67 @@ namespace Viewer.Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
+        [Fact]
+        public void AnIssueRaisedOnAnotherComputerIsListedOnceTheViewerIsInTheProjectsRoom()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+            var server = new CloudServer.Server(dir);
+            server.AddUser("ann@example.test", "pw-1");
+            string id = server.AddProject("Tower", "ann@example.test");
+            server.Start();
+            amazon.lib.Web.EvvirelDomain = server.Url;
+            config.StartupSettings.RunDorviLin = false;
+            string working = ralveto.Utils.GlobalConfig.WorkingFolder, markers = vim.MarkerAPI.Cache.FolderStorage.folder_path;
+            try
+            {
+                // The other computer raises the issue in its copy, in the project's room.
+                string other = Path.Combine(dir, "b");
+                Directory.CreateDirectory(other);
+                ralveto.Utils.GlobalConfig.WorkingFolder = other;
+                vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(other);
+                ViewerJobsTests.StartViewer();
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted);
+                var room = new RoomClient();
+                Action<Func<bool>> until = done => ViewerJobsTests.FramesUntil(() => { room.Update(); return done(); });
+                ralveto.Project copy = null;
+                amazon.lib.ResultInfo? synced = null;
+                amazon.lib.RevisionControl.SyncV4(null, new ralveto.ProjectReference(id, Path.Combine(other, id + ".vimproj"), null), -1, false, (p, res, updated) => { copy = p; synced = res; }, new ralveto.ProgressAsync());
+                until(() => synced != null);
+                Assert.True(copy != null, synced.ToString());
+                vim.UserInfo.ProjectOpen(copy);
+                Assert.True(vim.Marker.api.OpenProject(copy).IsOk);
+                until(() => { room.Update(); return room.IsReady; });
+                var raised = new vim.Marker("ann@example.test", null, new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective, new vim.Vector3(1, 2, 3), new vim.Vector3(0, 0, 1), new vim.Vector3(0, 1, 0), 60, 1), null, null, null, null, null, null) { Title = "Crack" };
+                Assert.True(vim.Marker.api.Add(raised, vim.SMarkerOperation.Src.Regular));
+                until(() => raised.isPosted && !vim.Marker.api.IsUploading());
+                vim.Marker.api.CloseProject();
+                vim.UserInfo.ProjectOpen(null);
+                copy.Dispose();
+                ralveto.Utils.GlobalConfig.WorkingFolder = working;
+                vim.MarkerAPI.Cache.FolderStorage.folder_path = markers;
+
+                // A viewer (started anew: its own network client) opens the project: the issue list, synced as it
+                // loads, is synced again once it is in the room.
+                ViewerJobsTests.StartViewer();
+                login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted);
+                Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("Tower", new ralveto.ProjectReference(id, Path.Combine(dir, "a", id + ".vimproj"), null)));
+                ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && LoadedProject.Instance != null, "project");
+                ViewerJobsTests.FramesUntil(() => vim.Marker.api.GetLoaded(raised.GUID) != null, "the other computer's issue");
+            }
+            finally
+            {
+                ralveto.Utils.GlobalConfig.WorkingFolder = working;
+                vim.MarkerAPI.Cache.FolderStorage.folder_path = markers;
+                vim.UserInfo.ProjectOpen(null);
+                config.StartupSettings.RunDorviLin = true;
+                ViewerJobsTests.StopViewer();
+                vim.UserInfo.CurrentUser = null;
+                server.Dispose();
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
     }
 }

@@ -248,8 +248,14 @@ namespace amazon.lib.Notifier
                 OnConnectEstablished();
             if (to == ClientState.Disconnected && wasConnected && OnConnectLost != null)
                 OnConnectLost();
-            if (IsReady && !wasReady && OnRoomReadyEstablished != null)
-                OnRoomReadyEstablished();
+            if (IsReady && !wasReady)
+            {
+                // The issue and file lists need the room: a sync deferred while out of it runs now.
+                vim.Marker.api.OnConnectionEstablished();
+                vim.MiscFilesAPI.Instance.OnConnectionEstablished();
+                if (OnRoomReadyEstablished != null)
+                    OnRoomReadyEstablished();
+            }
         }
 
         /// <summary>A property of the followed master's player changed: the matching OnUpdate* runs.</summary>
