@@ -12,6 +12,7 @@ namespace ViewerHost
     /// controller or handler its button calls, on the start-up state, and plays frames until it is done.
     ///   signin EMAIL PASSWORD [MAILDIR]  LoginScreen's sign-in (RevisionControl.LoginAsync); a two-factor
     ///                                    user's code is read from MAILDIR/EMAIL (the cloud replacement's mail/)
+    ///   signout                          the sign-out (RevisionControl.LogoutAsync, as LogoutWithSyncQuestion runs it)
     ///   open PATH|BUCKET                 ProjectOpener.Open of a local project file or a cloud project
     ///   cad-issue TITLE                  waits for a CAD app's new issue (its rpcMarker) in the open project
     ///   show-in-cad TITLE                the issue's "show in CAD" (Markers2.SendMarkerSelectionOutside)
@@ -61,7 +62,7 @@ namespace ViewerHost
         }
 
         /// <summary>Plays frames (the answers run in them) until done, for at most 60 s.</summary>
-        static bool FramesUntil(Func<bool> done)
+        internal static bool FramesUntil(Func<bool> done)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(60);
             while (!done())
@@ -79,6 +80,11 @@ namespace ViewerHost
             switch (job[0])
             {
                 case "signin": return signIn(job[1], job[2], job.Length > 3 ? job[3] : null);
+                case "signout":
+                    threading.IAsyncProcess logout = aux.Singleton<RevisionControl>.Instance.LogoutAsync();
+                    FramesUntil(() => logout.IsCompleted);
+                    Console.WriteLine("  sign-out: {0}, signed in: {1}", logout.Result, vim.UserInfo.IsLogin ? vim.UserInfo.CurrentUserEMail : "no");
+                    return logout.Result.IsOk && !vim.UserInfo.IsLogin;
                 case "open": return open(job[1]);
                 case "cad-issue": return FramesUntil(() => issue(job[1]) != null);
                 case "show-in-cad": return showInCad(job[1]);

@@ -75,6 +75,8 @@ namespace ViewerHost
             int at = Array.IndexOf(args, "--job");
             if (at >= 0)
             {
+                // The user's clicks come once the player is initialized (joined to the service, with its online state).
+                Jobs.FramesUntil(() => platform.Initialized && (!config.StartupSettings.RunDorviLin || DorviLin.ViewerMaster.instance.appShare != null));
                 bool ok = Jobs.Run(args, at);
                 Application.Quit();
                 EngineLoop.Reset();

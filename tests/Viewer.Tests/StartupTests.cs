@@ -36,6 +36,8 @@ namespace Viewer.Tests
             ZoomSheetsHandler zoom = sheetsTouch.AddComponent<ZoomSheetsHandler>();
             typeof(Initializer).GetField("_zoomGesture", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                 .SetValue(initializer, zoom);
+            // No local service here: the player does not look for one (with it, it waits for the service's online state).
+            config.StartupSettings.RunDorviLin = false;
             try
             {
                 foreach (GameObject go in new[] { logic, app, sheetsTouch })
@@ -49,6 +51,7 @@ namespace Viewer.Tests
             }
             finally
             {
+                config.StartupSettings.RunDorviLin = true;
                 EngineLoop.Reset();
             }
         }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using application.logic;
 using DorviLin;
@@ -11,7 +14,7 @@ namespace Viewer.Tests
 {
     /// <summary>
     /// The viewer's jobs below its screens, from the start-up state examples/ViewerHost builds, with the
-    /// local service (021) and the cloud replacement (stubs/CloudServer) in this process.
+    /// local service (examples/ServiceHost) and the cloud replacement (stubs/CloudServer, in this process).
     /// </summary>
     public class ViewerJobsTests
     {
@@ -61,6 +64,8 @@ namespace Viewer.Tests
         /// </summary>
         internal static void StopViewer()
         {
+            // A new player process does not mirror a service until it joins one.
+            amazon.lib.Web.ShareOnlineMirror = null;
             // The open project closes (which leaves the player read-only until the next open).
             LoadedProject.Instance = null;
             LoadedProject.LoadedProjectIsReadOnly = false;
@@ -70,17 +75,46 @@ namespace Viewer.Tests
             typeof(vim.HostApp).GetField("isEnterprise", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
-        /// <summary>The local service (021) in this process, on a free port.</summary>
-        internal static void StartService()
+        /// <summary>
+        /// The local service, examples/ServiceHost (copied beside the tests), in a process and HOME of its own
+        /// on a free port, reaching the cloud at cloudUrl: the viewer mirrors its online state, so they do
+        /// not share a process.
+        /// </summary>
+        internal static Process StartService(string home, string cloudUrl = null)
         {
-            var random = new System.Random();
-            for (int attempt = 0; ; attempt++)
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", ((IPEndPoint)free.LocalEndpoint).Port.ToString());
+            free.Stop();
+            var listening = new System.Threading.ManualResetEvent(false);
+            Process service = Program("ServiceHost.exe", home, cloudUrl);
+            service.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("ServiceHost: listening")) listening.Set(); };
+            service.ErrorDataReceived += (s, e) => { };
+            service.BeginOutputReadLine();
+            service.BeginErrorReadLine();
+            Assert.True(listening.WaitOne(TimeSpan.FromSeconds(60)), "the service did not start");
+            return service;
+        }
+
+        /// <summary>A program beside the tests (mono EXE ARGS) in HOME, with this process's service port and the cloud's address.</summary>
+        internal static Process Program(string exe, string home, string cloudUrl, params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + string.Join(" ", args))
             {
-                Environment.SetEnvironmentVariable("EVVIREL_SERVICE_PORT", random.Next(32700, 33400).ToString());
-                if (ServiceServer.Singleton.Begin())
-                    break;
-                Assert.True(attempt < 20, "no free port for the service");
-            }
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.EnvironmentVariables["HOME"] = home;
+            if (cloudUrl != null)
+                start.EnvironmentVariables["EVVIREL_CLOUD_URL"] = cloudUrl;
+            return Process.Start(start);
+        }
+
+        internal static void StopService(Process service)
+        {
+            try { service.Kill(); } catch (InvalidOperationException) { }
+            service.WaitForExit(10000);
         }
 
         /// <summary>Plays frames (each runs the answers that arrived) until done, for at most 20 s.</summary>
@@ -98,8 +132,9 @@ namespace Viewer.Tests
         [Fact]
         public void TheDesktopPlayerJoinsTheServiceRunsAnswersEachFrameAndOpensALocalProject()
         {
-            StartService();
             string dir = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Process service = StartService(dir);
             try
             {
                 Assert.True(config.StartupSettings.RunDorviLin);
@@ -110,6 +145,10 @@ namespace Viewer.Tests
                 bool ran = false;
                 System.Threading.ThreadPool.QueueUserWorkItem(_ => vim.MainThreadActions.Add(() => ran = true));
                 FramesUntil(() => ran, "main-thread action");
+                // The service's online state (nobody signed in there) is taken before the user below is set.
+                bool mirrored = false;
+                ViewerMaster.instance.webShareOnlineRequestState(() => mirrored = true);
+                FramesUntil(() => mirrored, "online state");
 
                 // A local project with an issue, opened as the gallery opens it: on its viewer revision, with
                 // its issues, and its lock taken in the service (which the ShareGUI and the CAD hosts see).
@@ -141,7 +180,7 @@ namespace Viewer.Tests
                 vim.UserInfo.CurrentUser = null;
                 ViewerMaster.OnAppQuit();
                 StopViewer();
-                ServiceServer.Singleton.End();
+                StopService(service);
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
@@ -272,7 +311,7 @@ namespace Viewer.Tests
             string id = server.AddProject("Tower", "ann@example.test");
             server.Start();
             amazon.lib.Web.EvvirelDomain = server.Url;
-            StartService();
+            Process service = StartService(dir, server.Url);
             try
             {
                 StartViewer();
@@ -292,7 +331,7 @@ namespace Viewer.Tests
             {
                 ViewerMaster.OnAppQuit();
                 StopViewer();
-                ServiceServer.Singleton.End();
+                StopService(service);
                 vim.UserInfo.CurrentUser = null;
                 server.Dispose();
                 try { Directory.Delete(dir, true); } catch (IOException) { }

@@ -57,13 +57,23 @@ namespace DorviLin
 
         static bool initialized;
 
-        /// <summary>Joins the service (the app is registered with the client once; a later start joins again).</summary>
+        /// <summary>
+        /// Joins the service (the app is registered with the client once; a later start joins again) and
+        /// mirrors its online state: the sign-in, two-factor step and sign-out go through the service,
+        /// and Platform waits for its state.
+        /// </summary>
         public static void Initialize()
         {
             if (!initialized)
                 ServiceClient.Singleton.Init(instance, newAppMirror);
             initialized = true;
-            ServiceClient.Singleton.Begin(30, true, connected => SLog.Write("ViewerMaster: connected {0}", connected));
+            amazon.lib.Web.ShareOnlineMirror = true;
+            ServiceClient.Singleton.Begin(30, true, connected =>
+            {
+                SLog.Write("ViewerMaster: connected {0}", connected);
+                if (connected)
+                    instance.webShareOnlineRequestState(() => { });
+            });
         }
 
         public static void OnAppQuit()
@@ -77,6 +87,7 @@ namespace DorviLin
         public override void OnConnected(AppClient app)
         {
             base.OnConnected(app);
+            webShareOnlineOnConnected(app);
             if (app == appShare)
                 appShare.eventOnLockHost += onLockHost;
             if (app == this && LoadedProject.Instance != null)

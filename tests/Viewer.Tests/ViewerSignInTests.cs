@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using DorviLin;
+using Xunit;
+
+namespace Viewer.Tests
+{
+    /// <summary>The viewer's sign-in and sign-out go through the local service, so another app of the service (the console) sees them.</summary>
+    public class ViewerSignInTests
+    {
+        const string Email = "ann@example.test";
+
+        /// <summary>The console's projects command (BelteRel.exe, copied beside the tests), run to its end.</summary>
+        static (int code, string output) projects(string home, string cloudUrl)
+        {
+            using (Process console = ViewerJobsTests.Program("BelteRel.exe", home, cloudUrl, "projects"))
+            {
+                var output = console.StandardOutput.ReadToEndAsync();
+                var error = console.StandardError.ReadToEndAsync();
+                Assert.True(console.WaitForExit(180000), "the console did not end");
+                return (console.ExitCode, output.Result + error.Result);
+            }
+        }
+
+        [Fact]
+        public void TheViewersSignInAndSignOutReachTheConsoleAndAViewerStartsSignedInAsTheServiceIs()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "viewer-signin-" + Guid.NewGuid().ToString("N"));
+            var cloud = new CloudServer.Server(Path.Combine(home, "cloud"));
+            cloud.AddUser(Email, "pw-1");
+            cloud.AddProject("Tower", Email);
+            cloud.Start();
+            amazon.lib.Web.EvvirelDomain = cloud.Url;
+            Process service = ViewerJobsTests.StartService(home, cloud.Url);
+            try
+            {
+                // LoginScreen's sign-in.
+                ViewerJobsTests.StartViewer();
+                ViewerJobsTests.FramesUntil(() => ViewerMaster.instance.appShare != null, "service");
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync(Email, "pw-1", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted);
+                Assert.True(login.Result.IsOk, login.Result.ToString());
+                var listed = projects(home, cloud.Url);
+                Assert.True(listed.code == 0 && listed.output.Contains("'Tower'"), listed.output);
+
+                // The player quits; the next one starts signed in, as the service is.
+                ViewerMaster.OnAppQuit();
+                ViewerJobsTests.StopViewer();
+                vim.UserInfo.CurrentUser = null;
+                ViewerJobsTests.StartViewer();
+                ViewerJobsTests.FramesUntil(() => vim.UserInfo.CurrentUserEMail == Email, "service's sign-in");
+
+                // The sign-out.
+                threading.IAsyncProcess logout = aux.Singleton<RevisionControl>.Instance.LogoutAsync();
+                ViewerJobsTests.FramesUntil(() => logout.IsCompleted);
+                Assert.True(logout.Result.IsOk, logout.Result.ToString());
+                var refused = projects(home, cloud.Url);
+                Assert.True(refused.code == 6 && refused.output.Contains("No login"), refused.output);
+            }
+            finally
+            {
+                ViewerMaster.OnAppQuit();
+                ViewerJobsTests.StopViewer();
+                ViewerJobsTests.StopService(service);
+                vim.UserInfo.CurrentUser = null;
+                cloud.Dispose();
+                try { Directory.Delete(home, true); } catch (IOException) { }
+            }
+        }
+    }
+}
