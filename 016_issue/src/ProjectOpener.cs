@@ -567,7 +567,7 @@ public sealed class ProjectOpener : MonoBehaviour {
 		// Progress budget: marker sync uses 0 to 0.2, and download uses the remaining 0.2 to 1.
 		// Example: download at 50% reports 0.2 + 0.8 × 0.5 = 0.6.
 		float progressScale = 0.2f;
-        IDisposable process;
+        IDisposable process = null;
         
 		if( amazon.lib.RevisionControl.IsCloudProject(reference)) {    // the project is from cloud -> need sync and open cache
 			SynchronizationCheckerProcess proc = null;
@@ -617,6 +617,7 @@ public sealed class ProjectOpener : MonoBehaviour {
                 #endregion Synchronization process
 
                 #region Download process
+                try {
 				Action<Project.Sheet, ResultInfo, Action<bool>> future = null;
                 Action<Project, Project.IContent, ItemLocation, ResultInfo, Action<bool?>> skipRequest = null;
 				bool isAllContent = amazon.lib.RevisionControl.IsExistCloudProject(reference, false);
@@ -703,6 +704,9 @@ public sealed class ProjectOpener : MonoBehaviour {
 						// no-changes, rollback and cancel.
 						showOperationResult();
 					}
+                }
+                } finally {    // a request's Done stays raised until it is disposed: the next open's sync would end at once
+                    if( process != null) process.Dispose();
                 }
                 #endregion Download process
             }
