@@ -190,8 +190,8 @@ namespace vim
 
             public MarkupsComment() { Markups = new List<Markup>(); }
 
-            public MarkupsComment(string author, List<Markup> markups, string mime, long size, string sub_markups,
-                Stream data_original, Stream data_small, string filename, int sub_markups_type)
+            public MarkupsComment(string author, List<Markup> markups, string mime, long size, string filename,
+                Stream data_original, Stream data_small, string sub_markups, int sub_markups_type)
             {
                 Author = Reporter = author;
                 Markups = markups;
