@@ -43,7 +43,7 @@ namespace Bentley.MstnPlatformNET
                     if (l.Trim().Length > 0)
                         dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { keyin(l); Console.WriteLine("done: " + l); }));
                 }
-                dispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
+                dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(dispatcher.InvokeShutdown)); // Mono's WindowsBase lacks BeginInvokeShutdown
             }) { IsBackground = true }.Start();
             Dispatcher.Run();
             return exitCode;
