@@ -12,8 +12,9 @@ namespace EditorHost
     /// starts Belbevik.exe -server NAME (it joins the service as the editor) and reads its frames:
     /// an id byte (bit 7: a reply is wanted, bit 6: protobuf), a 4-byte little-endian length, the
     /// payload. An edit (SSaveVimProj EDIT_PROJECT) is answered at once with its result Ok, as the
-    /// host does when its edit ends; other frames are read and left. It ends when
-    /// Belbevik closes its pipe or quits, or when this process is stopped (Belbevik with it).
+    /// host does when its edit ends, and Belbevik is then told to quit (QUIT, acknowledged); other
+    /// frames are read and left. It ends once that QUIT is acknowledged (closing its pipes ends
+    /// Belbevik), when Belbevik closes its pipe, or when this process is stopped (Belbevik with it).
     /// </summary>
     static class Program
     {
@@ -48,6 +49,8 @@ namespace EditorHost
                     byte[] payload = len == 0 ? new byte[0] : readExactly(fromApp, len);
                     if (payload == null)
                         break;
+                    if (head[0] == (128 | BelbevikProtoExportVimProjApi))
+                        break; // QUIT acknowledged: Belbevik has handled the edit's answer
                     if (head[0] != ProtoSaveVimProjApi)
                         continue;
                     SSaveVimProj msg = SSaveVimProj.Deserialize(new MemoryStream(payload));
@@ -57,9 +60,14 @@ namespace EditorHost
                         var ms = new MemoryStream();
                         SSaveVimProj.Serialize(ms, new SSaveVimProj { code = SSaveVimProj.Code.EDIT_PROJECT, res = SSaveVimProj.ResultCode.Ok, res2 = 0 });
                         write(toApp, BelbevikProtoExportVimProjApi, ms.ToArray());
+                        // The edit this host was started for is answered: Belbevik is told to quit.
+                        ms = new MemoryStream();
+                        SSaveVimProj.Serialize(ms, new SSaveVimProj { code = SSaveVimProj.Code.QUIT, out_flags = 32 });
+                        write(toApp, 128 | BelbevikProtoExportVimProjApi, ms.ToArray());
                     }
                 }
             }
+            belbevik.WaitForExit(10000);
             stop();
             return 0;
         }
