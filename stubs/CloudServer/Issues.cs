@@ -1,7 +1,9 @@
 // Stand-in for the vendor's cloud web API: the issues of a project (the JSON form of vim.SMarker,
-// each field {"value", "timestamp"}), their comments, read marks and the project's issue tags.
+// each field {"value", "timestamp"}), their comments, read marks and the project's issue tags, and the
+// files sent with them (an issue's snapshot, a comment's attachment or markups picture), served by link.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -108,8 +110,9 @@ namespace CloudServer
             i["_readBy"] = new JObject { [c.user.email] = 0 };
             p.issues.Add(i);
             addTags(p, i);
+            takeSnapshot(p, c, i, null);
             if (c["comments"] != null)
-                addComments(i, JArray.Parse(c["comments"]), c.user);
+                addComments(p, c, i, JArray.Parse(c["comments"]));
             return issueJson(i, c.user);
         }
 
@@ -117,6 +120,7 @@ namespace CloudServer
         JObject issueEdit(Project p, Call c)
         {
             var i = mayChange(p, c);
+            var snapshot = i["snapshot"];
             foreach (var f in JObject.Parse(c.Need("data")).Properties())
             {
                 var old = i[f.Name] as JObject;
@@ -124,6 +128,8 @@ namespace CloudServer
                     continue;
                 i[f.Name] = f.Value;
             }
+            if (i["snapshot"] != snapshot)
+                takeSnapshot(p, c, i, snapshot);
             touch(i);
             addTags(p, i);
             return issueJson(i, c.user);
@@ -132,25 +138,60 @@ namespace CloudServer
         JObject commentsAdd(Project p, Call c)
         {
             var i = issue(p, c);
-            var added = addComments(i, JArray.Parse(c.Need("comments")), c.user);
+            var added = addComments(p, c, i, JArray.Parse(c.Need("comments")));
             touch(i);
             return new JObject { ["issue"] = issueJson(i, c.user), ["comments"] = new JArray(added) };
         }
 
-        /// <summary>Numbers the comments (id: their order in the issue) and records who wrote them; one already there (same uuid) is not added twice.</summary>
-        static List<JObject> addComments(JObject i, JArray comments, User user)
+        /// <summary>Keeps a file sent with an issue call under files/ and answers its link (original and small alike).</summary>
+        JObject keepFile(Project p, Call c, string field)
+        {
+            var rel = "files/" + p.id + "/" + ++state.nextId;
+            Directory.CreateDirectory(Path.Combine(DataDir, "files", p.id));
+            File.WriteAllBytes(Path.Combine(DataDir, rel), c.files[field]);
+            return new JObject { ["original"] = Url + rel, ["small"] = Url + rel };
+        }
+
+        /// <summary>The snapshot sent ("snapshot" file): its name becomes the snapshot's value and its links the issue's preview; sent without one, the name kept stays.</summary>
+        void takeSnapshot(Project p, Call c, JObject i, JToken kept)
+        {
+            var snapshot = i["snapshot"] as JObject;
+            if (snapshot != null && c.files.ContainsKey("snapshot"))
+            {
+                snapshot["value"] = c.heads["snapshot"].Item1;
+                i["preview"] = keepFile(p, c, "snapshot");
+            }
+            else if (snapshot != null && snapshot["value"] == null && kept != null)
+                snapshot["value"] = kept["value"];
+        }
+
+        /// <summary>
+        /// Numbers the comments (id: their order in the issue) and records who wrote them; one already there (same uuid)
+        /// is not added twice. A comment's file (sent under its uuid, also for one already there) is kept: its links and MIME type go with it.
+        /// </summary>
+        List<JObject> addComments(Project p, Call c, JObject i, JArray comments)
         {
             var list = (JArray)i["_comments"];
             var added = new List<JObject>();
             foreach (JObject cm in comments)
             {
-                var known = list.FirstOrDefault(x => (string)x["uuid"] == (string)cm["uuid"]);
-                if (known != null) { added.Add((JObject)known); continue; }
-                cm["id"] = list.Count + 1;
-                cm["author"] = new JObject { ["email"] = user.email };
-                if (cm["created"] == null) cm["created"] = stamp();
-                list.Add(cm);
-                added.Add(cm);
+                var uuid = (string)cm["uuid"];
+                var known = (JObject)list.FirstOrDefault(x => (string)x["uuid"] == uuid);
+                if (known == null)
+                {
+                    cm["id"] = list.Count + 1;
+                    cm["author"] = new JObject { ["email"] = c.user.email };
+                    if (cm["created"] == null) cm["created"] = stamp();
+                    list.Add(cm);
+                    known = (JObject)list.Last;     // the array keeps a copy of a token from another
+                }
+                // The file may come with a later call than the comment (sent first with its issue).
+                if (c.files.ContainsKey(uuid))
+                {
+                    known["preview"] = keepFile(p, c, uuid);
+                    known["mimetype"] = c.heads[uuid].Item2;
+                }
+                added.Add(known);
             }
             i["commented"] = stamp();
             return added;

@@ -1,4 +1,4 @@
-// Stand-in for the vendor's cloud web API: reads multipart/form-data bodies (fields and files).
+// Stand-in for the vendor's cloud web API: reads multipart/form-data bodies (fields and files, with their names and types).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -8,7 +8,7 @@ namespace CloudServer
 {
     static class Multipart
     {
-        public static void Parse(byte[] body, string boundary, NameValueCollection form, Dictionary<string, byte[]> files)
+        public static void Parse(byte[] body, string boundary, NameValueCollection form, Dictionary<string, byte[]> files, Dictionary<string, Tuple<string, string>> heads)
         {
             var delim = Encoding.ASCII.GetBytes("--" + boundary.Trim('"'));
             int pos = indexOf(body, delim, 0);
@@ -28,7 +28,11 @@ namespace CloudServer
                 var data = new byte[Math.Max(0, dataLen)];
                 Array.Copy(body, dataStart, data, 0, data.Length);
                 if (filename != null)
+                {
                     files[name] = data;
+                    int type = head.IndexOf("Content-Type:", StringComparison.OrdinalIgnoreCase);
+                    heads[name] = Tuple.Create(filename, type < 0 ? null : head.Substring(type + 13).Split('\r')[0].Trim());
+                }
                 else
                     form.Add(name, Encoding.UTF8.GetString(data));
                 pos = next;

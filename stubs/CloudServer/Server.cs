@@ -219,6 +219,8 @@ namespace CloudServer
         {
             public NameValueCollection form = new NameValueCollection();
             public Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+            /// <summary>An uploaded file's name and MIME type, by its field.</summary>
+            public Dictionary<string, Tuple<string, string>> heads = new Dictionary<string, Tuple<string, string>>();
             public User user;
 
             public Call(HttpListenerRequest req)
@@ -232,7 +234,7 @@ namespace CloudServer
                 form.Add(System.Web.HttpUtility.ParseQueryString(req.Url.Query));
                 var type = req.ContentType ?? "";
                 if (type.StartsWith("multipart/form-data"))
-                    Multipart.Parse(body, type.Substring(type.IndexOf("boundary=") + 9), form, files);
+                    Multipart.Parse(body, type.Substring(type.IndexOf("boundary=") + 9), form, files, heads);
                 else
                     form.Add(System.Web.HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body)));
             }

@@ -14,7 +14,7 @@ namespace amazon.lib
 		/// The issues of a cloud project on the server (vim.Marker.api takes it at start-up,
 		/// Win.Configure): each operation of MarkerAPI is one call of the web API, made on a pool
 		/// thread and answered on the main thread. Issues travel in SMarker's JSON form, each
-		/// field with its timestamp.
+		/// field with its timestamp; the files MarkerAPI prepared for the upload go with them.
 		/// </summary>
 		public class MarkersWeb : MarkerAPI.Web
 		{
@@ -59,7 +59,7 @@ namespace amazon.lib
 				switch (op.code)
 				{
 					case SMarkerOperation.Code.Add:
-						data = Web.Request(Web.Methods.issueAdd, out res, Web.PROJECT_ID_TAG, project, Web.ISSUE_ID_TAG, issue,
+						data = Web.Upload(Web.Methods.issueAdd, files(op.in_marker.snapshot, null), out res, Web.PROJECT_ID_TAG, project, Web.ISSUE_ID_TAG, issue,
 							"data", SMarker.ToJson(op.in_marker, true, false), "comments", SMarker.ToJson(op.in_marker.comments ?? new List<SMarker.Comment>(), false));
 						if (res.IsOk) op.out_marker = SMarker.FromJson(data);
 						break;
@@ -68,14 +68,14 @@ namespace amazon.lib
 						if (res.IsOk) op.out_marker = SMarker.FromJson(data);
 						break;
 					case SMarkerOperation.Code.Change:
-						data = Web.Request(Web.Methods.issueEdit, out res, Web.PROJECT_ID_TAG, project, Web.ISSUE_ID_TAG, issue, "data", SMarker.ToJson(op.in_marker, true, false));
+						data = Web.Upload(Web.Methods.issueEdit, files(op.in_marker.snapshot, null), out res, Web.PROJECT_ID_TAG, project, Web.ISSUE_ID_TAG, issue, "data", SMarker.ToJson(op.in_marker, true, false));
 						if (res.IsOk) op.out_marker = SMarker.FromJson(data);
 						break;
 					case SMarkerOperation.Code.Delete:
 						Web.Request(Web.Methods.issueRemove, out res, Web.PROJECT_ID_TAG, project, Web.ISSUE_ID_TAG, issue);
 						break;
 					case SMarkerOperation.Code.AddComments:
-						data = Web.Request(Web.Methods.issueCommentsAdd, out res, Web.PROJECT_ID_TAG, project, Web.ISSUE_ID_TAG, issue, "comments", SMarker.ToJson(op.in_comments, false));
+						data = Web.Upload(Web.Methods.issueCommentsAdd, files(null, op.in_comments), out res, Web.PROJECT_ID_TAG, project, Web.ISSUE_ID_TAG, issue, "comments", SMarker.ToJson(op.in_comments, false));
 						if (res.IsOk) op.out_comments = SMarker.CommentsFromJson(data["comments"]);
 						break;
 					case SMarkerOperation.Code.GetComments:
@@ -113,6 +113,35 @@ namespace amazon.lib
 				if (res.res == Result.DataNotFound && op.in_marker != null)
 					res = new ResultInfo(Result.NoSuchMarker, res.info);
 				return res;
+			}
+
+			/// <summary>
+			/// The files MarkerAPI's upload prepared (uploadStep): the snapshot as "snapshot", a comment's
+			/// attachment or markups picture under the comment's uuid, each with its MIME type; null when none.
+			/// </summary>
+			static List<Web.MultipartFormDataItem> files(SMarker.Snapshot snapshot, List<SMarker.Comment> comments)
+			{
+				var items = new List<Web.MultipartFormDataItem>();
+				if (snapshot != null && !string.IsNullOrEmpty(snapshot.data_path_original))
+					items.Add(new Web.MultipartFormDataItem { name = "snapshot", filename = snapshot.filename, content_type = snapshot.data_mime_type, content_file_path = snapshot.data_path_original });
+				foreach (var c in comments ?? new List<SMarker.Comment>())
+					if (!string.IsNullOrEmpty(c.data_path_original))
+						items.Add(new Web.MultipartFormDataItem { name = c.guid, filename = c.filename, content_type = c.mime_type, content_file_path = c.data_path_original });
+				return items.Count > 0 ? items : null;
+			}
+
+			/// <summary>A snapshot or attachment fetched by its link (the answer on the main thread).</summary>
+			public override void Request_DownloadFile(string url, string outputFileName, Action<ResultInfo> answer, ProgressAsyncInterface progress = null)
+			{
+				if (string.IsNullOrEmpty(url))
+				{
+					if (answer != null) answer(new ResultInfo(Result.invalid_url));
+					return;
+				}
+				Web.DownloadFileTry(url, outputFileName, Web.DEFAULT_TIMEOUT, (res, metadata, sync) =>
+				{
+					if (answer != null) MainThreadActions.Add(() => answer(res));
+				}, progress);
 			}
 
 			public override void Request_ProjectTeam(ProjectReference projectReference, Action<ResultInfo, ProjectReference, List<Project.TeamUser>> answer)

@@ -492,6 +492,48 @@ namespace Core.Tests.Cloud
         }
 
         [Fact]
+        public void AnIssuesPictureAndACommentsAttachmentReachAnotherComputerWithTheirFiles()
+        {
+            var room = new RoomClient();
+            Assert.True(signIn(CloudFixture.Email, CloudFixture.Password).IsOk);
+            useComputer("a");
+            var a = sync(here(), null);
+            useComputer("b");
+            var b = sync(here(), null);
+            try
+            {
+                openIssues("a", a, room);
+                byte[] png = { 137, 80, 78, 71, 13, 10, 26, 10, 1, 2 }, notes = System.Text.Encoding.UTF8.GetBytes("crack width 2 mm");
+                var raised = new Marker(CloudFixture.Email, null, null, new Marker.Snapshot("view.png", new System.IO.MemoryStream(png), null, 0), null, null, null, null, null);
+                Assert.True(Marker.api.Add(raised, SMarkerOperation.Src.Regular));
+                Marker.api.AddComments(raised, new List<Marker.Comment> { new Marker.AttachmentComment(CloudFixture.Email, "text/plain", notes.Length, "notes.txt", new System.IO.MemoryStream(notes), null, false) });
+                pumpUntil(() => raised.isPosted && !Marker.api.IsUploading());
+                Assert.Equal("view.png", raised.snapshot.Filename);    // the uploading computer keeps its picture's name
+                Marker.api.CloseProject();
+
+                openIssues("b", b, room);
+                Assert.True(syncIssues().IsOk);
+                var listed = Marker.api.GetLoaded(raised.GUID);
+                var shot = call<Tuple<ResultInfo, string>>(done => Marker.api.RequestSnapshot(listed, false, (res, path, name, type) => done(Tuple.Create(res, path))));
+                Assert.True(shot.Item1.IsOk, shot.Item1.ToString());
+                Assert.Equal(png, System.IO.File.ReadAllBytes(shot.Item2));
+                Assert.True(call<ResultInfo>(done => Marker.api.SyncComments(listed, (res, progress, m) => { if (progress == 100) done(res); })).IsOk);
+                var attachment = listed.orderComments.OfType<Marker.AttachmentComment>().Single();
+                Assert.Equal("text/plain", attachment.MimeType);
+                var file = call<Tuple<ResultInfo, string>>(done => Marker.api.RequestAttachment(listed, attachment, false, (res, path) => done(Tuple.Create(res, path))));
+                Assert.True(file.Item1.IsOk, file.Item1.ToString());
+                Assert.Equal(notes, System.IO.File.ReadAllBytes(file.Item2));
+            }
+            finally
+            {
+                Marker.api.CloseProject();
+                UserInfo.ProjectOpen(null);
+                a.Dispose();
+                b.Dispose();
+            }
+        }
+
+        [Fact]
         public void BoxAndForgeFilesAreLinkedToTheProjectAndDownloaded()
         {
             cloud.Server.ConnectService(CloudFixture.Email, "box");
