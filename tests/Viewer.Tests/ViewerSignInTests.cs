@@ -11,16 +11,20 @@ namespace Viewer.Tests
     {
         const string Email = "ann@example.test";
 
-        /// <summary>The console's projects command (BelteRel.exe, copied beside the tests), run to its end.</summary>
+        /// <summary>The console's projects command (BelteRel.exe, copied beside the tests), run to its end; made once
+        /// more when Mono 6.8 hangs in its shutdown after Main has returned (now and then, under load).</summary>
         static (int code, string output) projects(string home, string cloudUrl)
         {
-            using (Process console = ViewerJobsTests.Program("BelteRel.exe", home, cloudUrl, "projects"))
-            {
-                var output = console.StandardOutput.ReadToEndAsync();
-                var error = console.StandardError.ReadToEndAsync();
-                Assert.True(console.WaitForExit(180000), "the console did not end");
-                return (console.ExitCode, output.Result + error.Result);
-            }
+            for (int attempt = 1; ; attempt++)
+                using (Process console = ViewerJobsTests.Program("BelteRel.exe", home, cloudUrl, "projects"))
+                {
+                    var output = console.StandardOutput.ReadToEndAsync();
+                    var error = console.StandardError.ReadToEndAsync();
+                    if (console.WaitForExit(90000))
+                        return (console.ExitCode, output.Result + error.Result);
+                    console.Kill();
+                    Assert.True(attempt < 2, "the console did not end");
+                }
         }
 
         [Fact]
