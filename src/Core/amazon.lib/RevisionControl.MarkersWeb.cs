@@ -130,18 +130,10 @@ namespace amazon.lib
 				return items.Count > 0 ? items : null;
 			}
 
-			/// <summary>A snapshot or attachment fetched by its link (the answer on the main thread).</summary>
+			/// <summary>A snapshot or attachment fetched by its link, as the project's other files are (MiscFilesWeb's download).</summary>
 			public override void Request_DownloadFile(string url, string outputFileName, Action<ResultInfo> answer, ProgressAsyncInterface progress = null)
 			{
-				if (string.IsNullOrEmpty(url))
-				{
-					if (answer != null) answer(new ResultInfo(Result.invalid_url));
-					return;
-				}
-				Web.DownloadFileTry(url, outputFileName, Web.DEFAULT_TIMEOUT, (res, metadata, sync) =>
-				{
-					if (answer != null) MainThreadActions.Add(() => answer(res));
-				}, progress);
+				new MiscFilesWeb().Request_DownloadFile(url, outputFileName, res => { if (answer != null) answer(new ResultInfo(res)); });
 			}
 
 			public override void Request_ProjectTeam(ProjectReference projectReference, Action<ResultInfo, ProjectReference, List<Project.TeamUser>> answer)
