@@ -98,7 +98,8 @@ namespace vim
 
         public partial class Sheet
         {
-            public string UUID { get { return data.uuid; } }
+            /// <summary>The sheet's UUID: of its document, or of its revision's sheet when linked by revision.</summary>
+            public string UUID { get { return data.uuid ?? data.revision?.uuid; } }
             public string Guid { get { return data.guid; } }
             public string PortId { get { return data.portId; } }
             public SMarker.Vector2 ViewMarker { get { return data.viewMarker; } }
