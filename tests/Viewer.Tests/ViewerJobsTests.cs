@@ -284,6 +284,37 @@ namespace Viewer.Tests
         }
 
         [Fact]
+        public void TheObjectTreeHidesADoorAndMakesTheWallsTransparentAndASecondClickRestoresThem()
+        {
+            var root = new GameObject("vimRoot", typeof(Scene2)).GetComponent<Scene2>();
+            Scene.vimRoot = root;
+            var panel = new GameObject("objectTree");
+            panel.SetActive(false);
+            var tree = panel.AddComponent<SceneObjectTreeController>();
+            // The rows' eye and transparency buttons (SceneNodeView's events, on the row's node id).
+            Action<string, scene.NodeId> click = (handler, id) => typeof(SceneObjectTreeController)
+                .GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(scene.NodeId) }, null).Invoke(tree, new object[] { id });
+            try
+            {
+                // A door (category 7) and a wall (category 3) on level 1; what the scene answers the builder for each object.
+                scene.NodeId door = scene.NodeId.CreateObject(0, 1, 7, -1, 4), wall = scene.NodeId.CreateObject(0, 1, 3, -1, 5), walls = scene.NodeId.CreateGroup(-1, -1, 3);
+                click("ChangeVisibilityHandler", door);
+                click("ChangeTransparencyHandler", walls);
+                Assert.Equal(vim.VisGroup.Flags.Hidden, root.GetFlags(door));
+                Assert.Equal(vim.VisGroup.Flags.IsTransparent, root.GetFlags(wall));
+                click("ChangeVisibilityHandler", door);
+                click("ChangeTransparencyHandler", walls);
+                Assert.Equal(vim.VisGroup.Flags.Visible, root.GetFlags(door));
+                Assert.Equal(vim.VisGroup.Flags.Visible, root.GetFlags(wall));
+            }
+            finally
+            {
+                Scene.vimRoot = null;
+                StopViewer();
+            }
+        }
+
+        [Fact]
         public void TheForgeLinkOfADownloadedProjectKeepsTheIdsTheAttachSent()
         {
             var header = LitJson.JsonMapper.ToObject("{\"forge\":{\"relatedId\":\"p-7\",\"externalCompanyId\":\"hub-2\",\"externalProjectName\":\"Tower\"}}");

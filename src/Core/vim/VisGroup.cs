@@ -21,19 +21,21 @@ namespace vim
         {
             None = 0,
             Visible = 1,
-            Hidden = 2,
+            /// <summary>What 016 writes to hide a node (None) and reads as hidden (an object's flags 0).</summary>
+            Hidden = None,
             Ghost = 4,
-            GroupVisible = 8,
-            GroupHidden = 16,
-            GroupVisibleMixed = GroupVisible | GroupHidden,
+            // A node's state as 016's object tree reads it back (GetHierarchyFlags): visible, transparent, hidden.
+            GroupVisible = Ghost,
+            GroupHidden = Hidden,
+            GroupVisibleMixed = Visible,
             Undefined = 32,
-            Undefined2 = 64,
+            Undefined2 = Ghost,
             Default = Visible,
-            AllVisible = Visible | GroupVisible,
+            AllVisible = Visible,
             /// <summary>001's IFC export: the scenes listed under a VISIBILITY_INVISIBLE_PROPETIES group are the only ones exported.</summary>
             WhiteList = 128,
             /// <summary>The Revit sheets window's sheet tree (ExportParams.sheetGroup): a sheet taken into the export, one exported as an image, a choice made by sheet sets.</summary>
-            FLAG_HIDDEN = Hidden,
+            FLAG_HIDDEN = 2,
             FLAG_RASTERIZED = 256,
             FLAG_SELECT_SHEET_SETS = 512,
             // names of the viewer (016): node states of its object tree
@@ -47,8 +49,8 @@ namespace vim
             IsTransparent = Ghost,
             /// <summary>Turns ghosted nodes back to visible, leaving the others as they are.</summary>
             Opaque = 1024,
-            AllOpaque = AllVisible | Opaque,
-            AllTransparent = Ghost | GroupVisible,
+            AllOpaque = Opaque,
+            AllTransparent = Ghost,
         }
 
         /// <summary>VISIBILITY_INVISIBLE_PROPETIES: a group listing scenes by unique id (001's IFC export filter).</summary>
