@@ -21,8 +21,11 @@ namespace ViewerHost
     ///   issue TITLE                      a new issue at the 3D view (Markers2's creation, as a CAD's issue is made)
     ///   thumbnail FILE                   the project settings' new thumbnail (ProjectSettingsModel.ApplyChanges)
     ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
-    ///   link BOXFOLDER FORGEPROJECT      connects the open project to a Box folder (ConnectBoxFolderRequest) and a Forge project (ForgeIntegrationScreen)
+    ///   link BOXFOLDER FORGEPROJECT [PROCORECOMPANY/PROJECT]  connects the open project to a Box folder (ConnectBoxFolderRequest),
+    ///                                    a Forge project (ForgeIntegrationScreen) and a Procore project (ProcoreIntegrationScreen)
     ///   linked                           the documents gallery's Box shortcuts and Forge top folders of the open project, each listed
+    ///   rfi TITLE SUBJECT                the issue elevated to a new Procore RFI (the multi-edit's CreateNewRFIPopup.Create)
+    ///   rfi-link TITLE                   waits for the issue's Procore RFI record (synced from the cloud) and prints it
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
     /// </summary>
     static class Jobs
@@ -109,7 +112,13 @@ namespace ViewerHost
                     Console.WriteLine("  thumbnail: {0}", change.Result);
                     return change.Result.IsOk;
                 case "linked": return linked();
-                case "link": return link(job[1], job[2]);
+                case "link": return link(job[1], job[2]) && (job.Length < 4 || linkProcore(job[3]));
+                case "rfi": return rfi(job[1], job[2]);
+                case "rfi-link":
+                    bool read = FramesUntil(() => issue(job[1]) != null && ProcoreHelper.IsProcoreRFI(issue(job[1])));
+                    var record = read ? issue(job[1]).procore.data : null;
+                    Console.WriteLine("  issue {0}: {1}", job[1], read ? "RFI " + record.RFINumber + " " + record.RFISubject + " " + record.RFILink : "no RFI");
+                    return read;
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -242,6 +251,38 @@ namespace ViewerHost
             var forged = site == null ? new ResultInfo(Result.NotFound, forgeProject) : answer<ResultInfo>(done => amazon.lib.Forge.RequestAttachCurrentProjectToForge(hub, site, done));
             Console.WriteLine("  Forge {0}: {1}", forgeProject, forged);
             return boxed.IsOk && forged.IsOk;
+        }
+
+        static bool linkProcore(string companyProject)
+        {
+            var names = companyProject.Split('/');
+            var companies = answer<List<Procore.Company>>(done => ProcoreHelper.RequestOrganizations((res, l) => done(l)));
+            var company = companies == null ? null : companies.FirstOrDefault(c => c.Name == names[0]);
+            var projects = company == null ? null : answer<List<Procore.Project>>(done => ProcoreHelper.RequestProjects(company, (res, l) => done(l)));
+            var project = projects == null ? null : projects.FirstOrDefault(p => p.Name == names[names.Length - 1]);
+            var linked = project == null ? new ResultInfo(Result.NotFound, companyProject) : answer<ResultInfo>(done => ProcoreHelper.RequestAttachProject(company, project, done));
+            Console.WriteLine("  Procore {0}: {1}", companyProject, linked);
+            return linked.IsOk;
+        }
+
+        /// <summary>The new-RFI popup as the scene holds it (its subject field and Create button), shown for the issue.</summary>
+        static bool rfi(string title, string subject)
+        {
+            var go = new GameObject("CreateNewRFIPopup");
+            go.SetActive(false);
+            var popup = go.AddComponent<CreateNewRFIPopup>();
+            foreach (var field in new[] { "holder", "subjectField", "createButton" })
+                typeof(CreateNewRFIPopup).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .SetValue(popup, field == "subjectField" ? go.AddComponent<iGUI.iGUITextfield>() : go.AddComponent<iGUI.iGUIElement>());
+            go.SetActive(true);
+            bool? finished = null;
+            popup.Show(new List<vim.Marker> { issue(title) }, ok => finished = ok);
+            popup.Subject = subject;
+            popup.Create();
+            FramesUntil(() => finished != null);
+            var rfis = answer<List<amazon.lib.MarkerWebAPI.Rfi>>(done => amazon.lib.MarkerWebAPI.RfiApi.RequestSearch(LoadedProject.Instance.GetProjectReference(), subject, (res, l) => done(l)));
+            Console.WriteLine("  new RFI: {0}; on the cloud: {1}", finished == true ? "created" : "FAILED", rfis == null ? "" : string.Join(", ", rfis.Select(r => r.number + " " + r.subject)));
+            return finished == true && rfis != null && rfis.Count > 0;
         }
 
         static bool sync()

@@ -52,13 +52,7 @@ namespace CloudServer
                     return true;
                 }
                 case "issueRfiElevate": answer = rfiElevate(c); return true;
-                case "issueAdd":
-                case "issueEdit":
-                    // The issue is stored as usual; one sent with a new RFI's Procore record creates that RFI.
-                    answer = dispatchIssue(method, c);
-                    rfiCreate(project(c, 0), c);
-                    answer = dispatchIssue("issueGet", c);
-                    return true;
+                case "issueRfiCreate": answer = rfiCreate(c); return true;
                 case "projectSettingsTransferShow":
                 {
                     var source = project(c, 50);
@@ -180,19 +174,16 @@ namespace CloudServer
             return rfi;
         }
 
-        /// <summary>An issue sent with an RFI record that has no id yet: the RFI is made (draft or open) and the issue takes its record.</summary>
-        void rfiCreate(Project p, Call c)
+        /// <summary>A new RFI (open) of the linked Procore project made of the issues (its subject, question and manager given); the answer is its link.</summary>
+        JToken rfiCreate(Call c)
         {
-            var i = issue(p, c);
-            var value = i["procore"] == null ? null : i["procore"]["value"] as JObject;
-            if (value == null || (string)value["type"] != "rfi" || !string.IsNullOrEmpty((string)value["id"]))
-                return;
-            var subject = (string)value["RFISubject"];
-            var rfi = p.rfis.FirstOrDefault(r => (string)r["subject"] == subject && (string)r["_creator"] == c.user.email)
-                ?? newRfi(p, subject, value["RFIDraft"] != null && (bool)value["RFIDraft"]);
-            rfi["_creator"] = c.user.email;
-            i["procore"] = new JObject { ["value"] = rfiRecord(rfi), ["timestamp"] = stamp() };
-            touch(i);
+            var p = project(c, 50);
+            procoreProject(c, p);
+            var rfi = newRfi(p, c.Need("subject"), false);
+            rfi["question"] = c.Need("question");
+            rfi["manager_id"] = c["manager_id"];
+            rfiLink(p, rfi, c);
+            return new JObject { ["link"] = rfi["link"] };
         }
 
         /// <summary>Links the issues to an existing RFI (its manager set when given).</summary>
@@ -204,6 +195,13 @@ namespace CloudServer
                 throw new ApiError(Code.NotFound, "no such rfi");
             if (c["manager_id"] != null)
                 rfi["manager_id"] = c["manager_id"];
+            rfiLink(p, rfi, c);
+            return null;
+        }
+
+        /// <summary>The call's issues take the RFI's record.</summary>
+        void rfiLink(Project p, JObject rfi, Call c)
+        {
             foreach (string uuid in JArray.Parse(c.Need("issues")))
             {
                 var i = p.issues.FirstOrDefault(x => (string)x["uuid"] == uuid);
@@ -212,7 +210,6 @@ namespace CloudServer
                 i["procore"] = new JObject { ["value"] = rfiRecord(rfi), ["timestamp"] = stamp() };
                 touch(i);
             }
-            return null;
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace Viewer.Tests
     public class ViewerCloudTests
     {
         /// <summary>The other computer's client of the notification rooms (its issue and file lists need its room).</summary>
-        sealed class RoomClient : amazon.lib.Notifier.NetworkBaseClient
+        internal sealed class RoomClient : amazon.lib.Notifier.NetworkBaseClient
         {
             public override amazon.lib.Notifier.NetworkUser CreateUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
             {

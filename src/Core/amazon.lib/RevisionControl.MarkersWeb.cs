@@ -166,6 +166,24 @@ namespace amazon.lib
 					MainThreadActions.Add(() => answer(res, projectReference, tags));
 				});
 			}
+
+			/// <summary>A new Procore RFI made of the uploaded issues (MarkerAPI.RequestProcoreCreate); the answer is its link.</summary>
+			public override void Request_ProcoreCreate(ProjectReference projectReference, string subject, string question, string manager, List<string> marker_guids, Action<ResultInfo, ProjectReference, string> answer)
+			{
+				ThreadPool.QueueUserWorkItem(_ =>
+				{
+					string link = null;
+					var res = Try(() =>
+					{
+						ResultInfo r;
+						var data = Web.Request(Web.Methods.issueRfiCreate, out r, Web.PROJECT_ID_TAG, projectReference.BucketName,
+							"subject", subject, "question", question, "manager_id", manager ?? "", "issues", JsonMapper.ToJson(marker_guids));
+						if (r.IsOk) link = (string)data["link"];
+						return r;
+					}, "Request_ProcoreCreate", 1);
+					MainThreadActions.Add(() => answer(res, projectReference, link));
+				});
+			}
 		}
 	}
 }

@@ -39,7 +39,7 @@ namespace amazon.lib
             procoreLoggedIn, procoreCompanies, procoreProjects, procoreFolder, projectAttachProcore, projectDetachProcore, projectChangeSettingsProcore, externalServiceConnections, externalServiceConnectionDelete,
             statisticsSyncProject, statisticsCrashFeedbackBatch, statisticsTrackEvent, errorReport,
             notifierJoin, notifierLeave,
-            issueRfiAccess, issueRfiSearch, issueRfiElevate,
+            issueRfiAccess, issueRfiSearch, issueRfiElevate, issueRfiCreate,
             issueAdd, issueGet, issueEdit, issueRemove, issueGetChanges, issueCommentsAdd, issueGetComments, issueRead, issueTagsEdit,
         }
 

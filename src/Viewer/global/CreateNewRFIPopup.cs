@@ -7,28 +7,22 @@ using vim;
 
 /// <summary>
 /// Elevates issues to one new Procore RFI: the user gives its subject (the first issue's title by
-/// default) and whether it stays a draft; each issue gets the Procore record of the RFI and is sent,
-/// the server creates the RFI on the Procore side.
+/// default, also its question); the server creates the RFI from the uploaded issues
+/// (MarkerAPI.RequestProcoreCreate) and gives each issue its Procore record.
 /// </summary>
 public sealed class CreateNewRFIPopup : MonoBehaviour
 {
     public static CreateNewRFIPopup Instance { get { return Singleton<CreateNewRFIPopup>.Instance; } }
 
-    public const string RFIType = "rfi";
-
     [SerializeField] private iGUIElement holder;
     [SerializeField] private iGUITextfield subjectField;
-    [SerializeField] private iGUIElement draftToggle;
     [SerializeField] private iGUIElement createButton;
     [SerializeField] private iGUIElement cancelButton;
-    [SerializeField] private Color toggledColor = new Color(0.75f, 0.85f, 1f);
 
     private List<Marker> issues = new List<Marker>();
     private Action<bool> finalizer;
 
     public bool IsVisible { get { return holder != null && holder.enabled; } }
-
-    public bool IsDraft { get; private set; }
 
     public string Subject
     {
@@ -42,8 +36,6 @@ public sealed class CreateNewRFIPopup : MonoBehaviour
             createButton.clickCallback += e => Create();
         if (cancelButton != null)
             cancelButton.clickCallback += e => Close(false);
-        if (draftToggle != null)
-            draftToggle.clickCallback += e => SetDraft(!IsDraft);
         if (subjectField != null)
             subjectField.valueChangeCallback += e => RefreshCreate();
         if (holder != null)
@@ -58,17 +50,9 @@ public sealed class CreateNewRFIPopup : MonoBehaviour
         issues = toElevate.FindAll(m => m != null && !ProcoreHelper.IsProcore(m));
         finalizer = onFinish;
         Subject = issues.Count > 0 ? issues[0].notNullTitle() : string.Empty;
-        SetDraft(false);
         if (holder != null)
             holder.setEnabled(true);
         RefreshCreate();
-    }
-
-    public void SetDraft(bool draft)
-    {
-        IsDraft = draft;
-        if (draftToggle != null)
-            draftToggle.setBackgroundColor(draft ? toggledColor : Color.white);
     }
 
     private bool CanCreate()
@@ -87,17 +71,7 @@ public sealed class CreateNewRFIPopup : MonoBehaviour
         if (!CanCreate())
             return;
         string subject = Subject.Trim();
-        foreach (var issue in issues)
-        {
-            issue.procore = new Marker.Procore(new SMarker.Procore
-            {
-                type = RFIType,
-                RFISubject = subject,
-                RFIDraft = IsDraft
-            });
-            Marker.api.Change(issue, SMarkerOperation.Src.UI_EDIT);
-        }
-        Close(true);
+        Marker.api.RequestProcoreCreate(subject, subject, null, issues, null, (res, link) => Close(res.IsOk));
     }
 
     private void Close(bool success)

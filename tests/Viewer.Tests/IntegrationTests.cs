@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using amazon.lib;
+using Xunit;
+
+namespace Viewer.Tests
+{
+    /// <summary>
+    /// The viewer signed in as ann, whose Box, Forge and Procore accounts are connected in the cloud replacement,
+    /// with the project Tower open and linked to the Box folder Docs, the Forge project Site A and the Procore project Acme/Harbor.
+    /// </summary>
+    public sealed class LinkedProject : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "linked-" + Guid.NewGuid().ToString("N"));
+        public readonly CloudServer.Server Server;
+        public readonly string Id;
+
+        public LinkedProject()
+        {
+            Server = new CloudServer.Server(Dir);
+            Server.AddUser("ann@example.test", "pw-1");
+            Id = Server.AddProject("Tower", "ann@example.test");
+            foreach (var service in new[] { "box", "forge", "procore" })
+                Server.ConnectService("ann@example.test", service);
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Server.BoxDir, "Docs")).FullName, "spec.txt"), "box spec");
+            Directory.CreateDirectory(Path.Combine(Server.DataDir, "forge", "Site A", "Plans"));
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Server.ProcoreDir, "Acme", "Harbor", "Drawings")).FullName, "A-101.pdf"), "sheet");
+            Server.Start();
+            Web.EvvirelDomain = Server.Url;
+            config.StartupSettings.RunDorviLin = false;
+            ViewerJobsTests.StartViewer();
+            threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
+            ViewerJobsTests.FramesUntil(() => login.IsCompleted && Box.IsLoggedIn && Forge.IsLoggedIn && Procore.IsLoggedIn, "sign-in");
+            Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("Tower", new ralveto.ProjectReference(Id, Path.Combine(Dir, "a", Id + ".vimproj"), null)));
+            ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && LoadedProject.Instance != null, "project");
+            ViewerJobsTests.FramesUntil(() => amazon.lib.Notifier.NetworkBaseClient.Instance.IsReady, "notification room");
+            // The connect screens' calls.
+            var docs = CloudCalls.Call<Box.Folder>(done => BoxHelper.RequestFolder("0", (p, res, f) => done(f))).item_collection.entries[0];
+            Assert.True(CloudCalls.Call<ResultInfo>(done => BoxHelper.RequestAddShortcut(docs.id, docs.name, done)).IsOk);
+            var hub = CloudCalls.Call<Forge.AnswerHubs>(done => Forge.RequestHubs((res, a) => done(a))).hubs[0];
+            var site = CloudCalls.Call<Forge.AnswerProjects>(done => Forge.RequestProjects(hub.id, (res, a) => done(a))).projects[0];
+            Assert.True(CloudCalls.Call<ResultInfo>(done => Forge.RequestAttachCurrentProjectToForge(hub, site, done)).IsOk);
+            var company = CloudCalls.Call<List<Procore.Company>>(done => ProcoreHelper.RequestOrganizations((res, l) => done(l)))[0];
+            var harbor = CloudCalls.Call<List<Procore.Project>>(done => ProcoreHelper.RequestProjects(company, (res, l) => done(l)))[0];
+            Assert.True(CloudCalls.Call<ResultInfo>(done => ProcoreHelper.RequestAttachProject(company, harbor, done)).IsOk);
+        }
+
+        public void Dispose()
+        {
+            vim.UserInfo.ProjectOpen(null);
+            config.StartupSettings.RunDorviLin = true;
+            ViewerJobsTests.StopViewer();
+            vim.UserInfo.CurrentUser = null;
+            Server.Dispose();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+
+    public class IntegrationTests
+    {
+        [Fact]
+        public void ANewRfiMadeFromAnIssueIsOnTheCloudWithItsNumberAndAnotherComputerReadsTheIssuesRfiLink()
+        {
+            string working = ralveto.Utils.GlobalConfig.WorkingFolder, markers = vim.MarkerAPI.Cache.FolderStorage.folder_path;
+            ralveto.Project copy = null;
+            using (var linked = new LinkedProject())
+            try
+            {
+                var issue = DorviLin.ViewerMaster.CreateExternalIssue(new vim.SMarker { GUID = Guid.NewGuid(), version = 1, title = "Pipe clash" });
+                ViewerJobsTests.FramesUntil(() => issue.data.isPosted && !vim.Marker.api.IsUploading(), "issue upload");
+
+                // The popup as the scene holds it (its subject field and Create button), shown by the multi-edit's "new RFI".
+                var go = new UnityEngine.GameObject("CreateNewRFIPopup");
+                go.SetActive(false);
+                var popup = go.AddComponent<CreateNewRFIPopup>();
+                var create = go.AddComponent<iGUI.iGUIElement>();
+                Action<string, object> set = (name, value) => typeof(CreateNewRFIPopup).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(popup, value);
+                set("holder", go.AddComponent<iGUI.iGUIElement>());
+                set("subjectField", go.AddComponent<iGUI.iGUITextfield>());
+                set("createButton", create);
+                go.SetActive(true);
+                bool? finished = null;
+                popup.Show(new List<vim.Marker> { issue.data }, ok => finished = ok);
+                popup.Subject = "  ";
+                Assert.True(create.passive);
+                popup.Subject = "Pipe clash at grid C";
+                Assert.False(create.passive);
+                popup.Create();
+                ViewerJobsTests.FramesUntil(() => finished != null, "new RFI");
+                Assert.True(finished.Value);
+                var rfi = Assert.Single(CloudCalls.Call<List<amazon.lib.MarkerWebAPI.Rfi>>(done => amazon.lib.MarkerWebAPI.RfiApi.RequestSearch(LoadedProject.Instance.GetProjectReference(), "grid C", (res, l) => done(l))));
+                Assert.Equal("1", rfi.number);
+                ViewerJobsTests.StopViewer();
+
+                // Another computer: its copy and issue cache, in the project's room.
+                string other = Path.Combine(linked.Dir, "b");
+                ralveto.Utils.GlobalConfig.WorkingFolder = Directory.CreateDirectory(other).FullName;
+                vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(other);
+                var room = new ViewerCloudTests.RoomClient();
+                Action<Func<bool>> until = done => ViewerJobsTests.FramesUntil(() => { room.Update(); return done(); });
+                bool synced = false;
+                amazon.lib.RevisionControl.SyncV4(null, new ralveto.ProjectReference(linked.Id, Path.Combine(other, linked.Id + ".vimproj"), null), -1, false, (p, res, u) => { copy = p; synced = true; }, new ralveto.ProgressAsync());
+                until(() => synced);
+                vim.UserInfo.ProjectOpen(copy);
+                Assert.True(vim.Marker.api.OpenProject(copy).IsOk);
+                until(() => room.IsReady);
+                ResultInfo? listed = null;
+                vim.Marker.api.SyncList((res, progress) => { if (progress == 100) listed = res; });
+                until(() => listed != null);
+                var record = vim.Marker.api.GetLoaded(issue.data.GUID).procore.data;
+                Assert.Equal(new[] { "rfi", "1", "Pipe clash at grid C" }, new[] { record.type, record.RFINumber, record.RFISubject });
+                Assert.StartsWith(linked.Server.Url + "procore/rfis/", record.RFILink);
+            }
+            finally
+            {
+                vim.Marker.api.CloseProject();
+                if (copy != null) copy.Dispose();
+                ralveto.Utils.GlobalConfig.WorkingFolder = working;
+                vim.MarkerAPI.Cache.FolderStorage.folder_path = markers;
+            }
+        }
+    }
+}
