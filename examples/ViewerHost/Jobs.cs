@@ -23,7 +23,8 @@ namespace ViewerHost
     ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
     ///   link BOXFOLDER FORGEPROJECT [PROCORECOMPANY/PROJECT]  connects the open project to a Box folder (ConnectBoxFolderRequest),
     ///                                    a Forge project (ForgeIntegrationScreen) and a Procore project (ProcoreIntegrationScreen)
-    ///   linked                           the documents gallery's Box shortcuts and Forge top folders of the open project, each listed
+    ///   linked                           the documents gallery's home (every connected service's shortcuts of the open project), each
+    ///                                    opened, and the names of the Box and Procore integration lists
     ///   rfi TITLE SUBJECT                the issue elevated to a new Procore RFI (the multi-edit's CreateNewRFIPopup.Create)
     ///   rfi-link TITLE                   waits for the issue's Procore RFI record (synced from the cloud) and prints it
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
@@ -205,27 +206,25 @@ namespace ViewerHost
             }
         }
 
-        /// <summary>The folders linked to the open project in the Box and Forge galleries (their home), each listed.</summary>
+        /// <summary>The documents gallery's home (HomeFolderMode's shortcuts of every connected service) of the open project, each opened, and the Box and Procore integration lists' names.</summary>
         static bool linked()
         {
+            // Forge's top folders come a moment after the project's links.
+            DateTime until = DateTime.UtcNow.AddSeconds(3);
+            FramesUntil(() => DateTime.UtcNow > until);
+            var items = new List<zenrovex.homefolder.IHomeFolderItemModel>();
+            foreach (var cde in ZenrovexHelper.CDEs)
+                cde.nn.GetGalleryHomeFolderShortcuts(items);
             int lists = 0;
-            foreach (var shortcut in BoxHelper.GetShortcuts())
+            foreach (var item in items)
             {
-                var list = GalleryList.Of(zenrovex.maingallery.BoxOpenData.GetForShortcut(shortcut, null, null, null));
-                Console.WriteLine("  Box {0}: {1}", shortcut.name, list.Error ?? string.Join(", ", list.Items));
+                var list = GalleryList.Of(item.GetOpenData());
+                Console.WriteLine("  {0}: {1}", item.Title, list.Error ?? string.Join(", ", list.Items));
                 lists += list.Items != null ? 1 : 0;
             }
-            List<amazon.lib.Forge.FolderInfo> top = null;
-            bool answered = false;
-            new zenrovex.util.ForgeTopFoldersLoader().Load(folders => { top = folders; answered = true; });
-            FramesUntil(() => answered);
-            foreach (var folder in top ?? new List<amazon.lib.Forge.FolderInfo>())
-            {
-                var list = GalleryList.Of(zenrovex.maingallery.ForgeOpenData.GetForFolder(folder.id));
-                Console.WriteLine("  Forge {0}: {1}", folder.name, list.Error ?? string.Join(", ", list.Items));
-                lists += list.Items != null ? 1 : 0;
-            }
-            Console.WriteLine("  linked folders listed: {0}", lists);
+            Func<Func<string>, string> name = label => { try { return label(); } catch (InvalidOperationException e) { return e.Message; } };
+            Console.WriteLine("  integration lists: {0}, {1}", name(() => new integration.box.BoxListSubview().IntegrationSortingLabel), name(() => new integration.procore.ProcoreListSubview().IntegrationSortingLabel));
+            Console.WriteLine("  home shortcuts listed: {0}", lists);
             return lists > 0;
         }
 

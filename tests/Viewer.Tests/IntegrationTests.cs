@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using amazon.lib;
 using Xunit;
@@ -119,6 +120,40 @@ namespace Viewer.Tests
                 if (copy != null) copy.Dispose();
                 ralveto.Utils.GlobalConfig.WorkingFolder = working;
                 vim.MarkerAPI.Cache.FolderStorage.folder_path = markers;
+            }
+        }
+
+        [Fact]
+        public void TheDocumentsGalleryHomeListsBoxForgeAndProcoreWithTheProjectsShortcutsEachOpeningItsFolder()
+        {
+            using (new LinkedProject())
+            {
+                // The gallery's home view as the scene holds it.
+                var go = new UnityEngine.GameObject("HomeFolderModeView");
+                go.SetActive(false);
+                var view = go.AddComponent<zenrovex.homefolder.HomeFolderModeView>();
+                var button = go.AddComponent<UnityEngine.UI.Button>();
+                var row = new UnityEngine.GameObject("Row").AddComponent<UnityEngine.UI.Button>();
+                row.gameObject.SetActive(false);
+                var fields = new Dictionary<string, object> { ["canvas"] = go.AddComponent<UnityEngine.Canvas>(), ["refreshBtn"] = button, ["backNavButton"] = button, ["forwardNavButton"] = button,
+                    ["itemsParent"] = go.transform, ["itemPrefab"] = row, ["noItemsLabel"] = go.AddComponent<ZText>() };
+                foreach (var field in fields)
+                    typeof(zenrovex.homefolder.HomeFolderModeView).GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(view, field.Value);
+                go.SetActive(true);
+
+                // The gallery's home mode on its view, as Gallery.ShowHomeFolder shows it (the gallery's screen needs the scene's
+                // bottom toolbar), until Forge's top folders have come; each shortcut's folder as the main gallery loads it.
+                var rows = (System.Collections.IList)typeof(zenrovex.homefolder.HomeFolderModeView).GetField("rows", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(view);
+                ViewerJobsTests.FramesUntil(() =>
+                {
+                    new zenrovex.homefolder.HomeFolderMode(new zenrovex.navhistory.NavigationHistory(), null, new zenrovex.homefolder.HomeOpenData(null)).Activate(view);
+                    return rows.Count == 3;
+                }, "home shortcuts");
+                var items = rows.Cast<KeyValuePair<zenrovex.homefolder.IHomeFolderItemModel, UnityEngine.UI.Button>>().Select(r => r.Key).ToList();
+                Assert.Equal(new[] { "Box: Docs", "Autodesk Forge: Site A", "Procore: Harbor" }, items.Select(i => i.Title));
+                Assert.Equal(new[] { "spec.txt", "Plans", "Drawings" }, items.Select(i => string.Join(",", ViewerCloudTests.Listing.Of(i.GetOpenData()))));
+                Assert.Equal("Box", new integration.box.BoxListSubview().IntegrationSortingLabel);
+                Assert.Equal("Procore", new integration.procore.ProcoreListSubview().IntegrationSortingLabel);
             }
         }
     }

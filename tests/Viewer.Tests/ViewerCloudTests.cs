@@ -94,7 +94,7 @@ namespace Viewer.Tests
         }
 
         /// <summary>The documents gallery's items panel: what a folder's loader hands it.</summary>
-        sealed class Listing : zenrovex.maingallery.IMainGalleryItemsLoader
+        internal sealed class Listing : zenrovex.maingallery.IMainGalleryItemsLoader
         {
             public System.Collections.Generic.List<string> Items;
             public void HandleLoadingStarted(zenrovex.maingallery.PathSource pathSource) { }
