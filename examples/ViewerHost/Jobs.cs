@@ -18,6 +18,8 @@ namespace ViewerHost
     ///   show-in-cad TITLE                the issue's "show in CAD" (Markers2.SendMarkerSelectionOutside)
     ///   gallery TITLE                    the projects gallery's list, then its item's click (ProjectsGalleryController.Open)
     ///   sheets                           the sheets gallery of the open project, then its first item's click
+    ///   import-sheets [SHEET]            the sheets import of the files EVVIREL_DIALOG_OPEN names (for SHEET: the full view's
+    ///                                    update with a file), its screen's pages, then their confirmation (SheetsImportController)
     ///   issue TITLE                      a new issue at the 3D view (Markers2's creation, as a CAD's issue is made)
     ///   thumbnail FILE                   the project settings' new thumbnail (ProjectSettingsModel.ApplyChanges)
     ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
@@ -94,6 +96,7 @@ namespace ViewerHost
                 case "show-in-cad": return showInCad(job[1]);
                 case "gallery": return gallery(job[1]);
                 case "sheets": return sheets();
+                case "import-sheets": return importSheets(job.Length > 1 ? job[1] : null);
                 case "sync": return sync();
                 case "issue":
                     var shot = new Texture2D(4, 4);
@@ -310,6 +313,34 @@ namespace ViewerHost
             FramesUntil(() => features.CurrentState == application.logic.ScreensEnum.SHEET_FULLVIEW_SCREEN);
             Console.WriteLine("  screen: {0}", features.CurrentState);
             return features.CurrentState == application.logic.ScreensEnum.SHEET_FULLVIEW_SCREEN;
+        }
+
+        /// <summary>
+        /// A sheets import of the files the open dialog answers (EVVIREL_DIALOG_OPEN): SheetsImport as the full view's
+        /// update button starts it for the sheet named (else for new sheets), then the import screen's pages and confirmation.
+        /// </summary>
+        static bool importSheets(string replaced)
+        {
+            var features = aux.Singleton<application.logic.FeaturesController>.Instance;
+            var screen = aux.Singleton<SheetsImportScreen>.Instance;
+            var project = LoadedProject.Instance;
+            // The error box's message (a file that is no document), which has no window here.
+            Action<string, string> shown = (message, title) => Console.WriteLine("  error: {0}", message);
+            aux.Trace.ErrorReceiver += shown;
+            SheetsImport.Instance.SelectFilesFromFileSystemAndImport(new List<string>(), replaced == null ? null : project.GetListSheets().First(s => aux.DocumentHelper.GetFullName(s) == replaced));
+            aux.Trace.ErrorReceiver -= shown;
+            if (features.CurrentState != application.logic.ScreensEnum.SHEETS_IMPORT_SCREEN)
+            {
+                Console.WriteLine("  no document to import (screen: {0})", features.CurrentState);
+                return false;
+            }
+            foreach (var page in screen.Controller.Models)
+                Console.WriteLine("  page {0} of {1}: {2} {3}x{4}{5}", page.pageIndx + 1, page.fileName, page.sheetName, page.sheetSize.x, page.sheetSize.y,
+                    page.doc2Replace == null ? "" : " replaces " + aux.DocumentHelper.GetFullName(page.doc2Replace) + (SheetsImport.IsShouldKeepViewports(page, page.doc2Replace) ? " (keeps its viewports)" : ""));
+            screen.Controller.Import();
+            FramesUntil(() => features.CurrentState == application.logic.ScreensEnum.SHEETS_GALLERY_SCREEN);
+            Console.WriteLine("  screen: {0}, sheets: {1}", features.CurrentState, string.Join(", ", project.GetListSheets().Select(s => aux.DocumentHelper.GetFullName(s) + " (" + s.Revisions().Count + " revisions)")));
+            return features.CurrentState == application.logic.ScreensEnum.SHEETS_GALLERY_SCREEN;
         }
 
         static bool open(string what)

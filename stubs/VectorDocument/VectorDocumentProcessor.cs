@@ -2,8 +2,9 @@
 // pages and the markups drawn over them into textures on a render thread, and made page previews). No
 // renderer runs here: a document opens with what the project's sheet data says of it (the sheets of the
 // loaded project whose file it is: its page count, each page's size from the sheet's outline, in points,
-// and the sheet's viewports on the page); a PDF that no sheet names yet (an import) gives its pages and
-// their MediaBox. Nothing is drawn: render requests do nothing and their textures stay blank. Markup pages
+// and the sheet's viewports on the page); a PDF that no sheet names yet (an import) gives its pages, their
+// MediaBox and their labels (the catalog's /PageLabels). Nothing is drawn: render requests do nothing and
+// their textures stay blank, a page's previews are blank PNGs of its proportions. Markup pages
 // and render buffers are handed out as handles so that the markup views work; text is measured from its
 // length and size.
 using System;
@@ -92,10 +93,11 @@ public sealed class VectorDocumentProcessor
 
     #region documents and pages
 
-    /// <summary>A page of an open document: its size (points) and viewports.</summary>
+    /// <summary>A page of an open document: its size (points), viewports and label.</summary>
     sealed class Page
     {
         public Vector2 extents;
+        public string label = "";
         public DocumentViewport[] viewports = new DocumentViewport[0];
     }
 
@@ -159,6 +161,17 @@ public sealed class VectorDocumentProcessor
             Match own = box.Match(obj.Groups[1].Value);
             result.Add(new Page { extents = own.Success ? size(own) : inherited });
         }
+        // Page labels: the /Nums of /PageLabels, each range from its page on: its prefix, then its decimal number (/S /D, from /St).
+        Match nums = Regex.Match(text, @"/PageLabels\s*<<\s*/Nums\s*\[(.*?)\]", RegexOptions.Singleline);
+        foreach (Match range in Regex.Matches(nums.Groups[1].Value, @"(\d+)\s*<<(.*?)>>", RegexOptions.Singleline))
+        {
+            int from = int.Parse(range.Groups[1].Value);
+            Match start = Regex.Match(range.Groups[2].Value, @"/St\s+(\d+)");
+            bool numbered = Regex.IsMatch(range.Groups[2].Value, @"/S\s*/D");
+            for (int i = from; i < result.Count; i++)
+                result[i].label = Regex.Match(range.Groups[2].Value, @"/P\s*\((.*?)\)").Groups[1].Value
+                    + (numbered ? (i - from + (start.Success ? int.Parse(start.Groups[1].Value) : 1)).ToString() : "");
+        }
         return result.ToArray();
     }
 
@@ -216,6 +229,13 @@ public sealed class VectorDocumentProcessor
 
     public static void DoClosePage(IntPtr page) { pages.Remove(page); }
 
+    /// <summary>The page's label (empty when it has none).</summary>
+    public static void DoGetPageLabel(IntPtr page, out string label)
+    {
+        Page p;
+        label = pages.TryGetValue(page, out p) ? p.label : "";
+    }
+
     public static void DoGetPageExtents(IntPtr page, out Vector2 extents)
     {
         Page p;
@@ -231,10 +251,19 @@ public sealed class VectorDocumentProcessor
         viewports = pages.TryGetValue(page, out p) ? p.viewports : new DocumentViewport[0];
     }
 
-    /// <summary>Makes a page's picture and its title block's picture: no renderer, so none is made.</summary>
+    /// <summary>Makes a page's picture and its title block's picture: blank PNGs (the page's proportions, 256 wide), as no renderer draws them.</summary>
     public void AsyncGetSheetPreview(string path, int pageIdx, int rotation, string thumbPath, string thumbPathOCR, Func<bool> stillWanted, Action<bool> callback)
     {
-        callback(false);
+        Page[] doc = File.Exists(path) ? ReadDocument(path) : null;
+        if (doc == null || pageIdx < 0 || pageIdx >= doc.Length || doc[pageIdx].extents.x <= 0 || !stillWanted())
+        {
+            callback(false);
+            return;
+        }
+        Vector2 size = doc[pageIdx].extents;
+        File.WriteAllBytes(thumbPath, new Texture2D(256, Mathf.Max(1, Mathf.RoundToInt(256 * size.y / size.x))).EncodeToPNG());
+        File.WriteAllBytes(thumbPathOCR, new Texture2D(64, 16).EncodeToPNG());
+        callback(true);
     }
 
     #endregion

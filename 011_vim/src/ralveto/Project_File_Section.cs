@@ -885,6 +885,7 @@ namespace ralveto
                     {
                         uuid = Guid.NewGuid().ToString("N"),
                         project_revision_id = project.currentProjectRev.id,
+                        document_part_id = part_id,
                         type = DocumentContentType.body,
                         sub_type = qSubType,
                         location = SheetLocation.SerializeToBytes(sheet_location)
@@ -894,9 +895,9 @@ namespace ralveto
                         {
                             Responce qrb = project.queryViewDocumentPartContent(part_id, DocumentContentType.body);
                             int content_id;
-                            // With no body in the current view a new row is added; otherwise the
-                            // latest row is rewritten with a new uuid.
-                            if (qrb == null)
+                            // With no body in the current revision a new row is added (the sheet's new
+                            // revision); otherwise that row is rewritten with a new uuid.
+                            if (qrb == null || qrb.project_revision_id != project.currentProjectRev.id)
                             {
                                 int res = dbc.Insert(body_part_content);
                                 if (res == 0)
@@ -918,11 +919,6 @@ namespace ralveto
                                     Log.Write(Result.SQLError.ToString());
                                     return new ResultInfo(Result.SQLError);
                                 }
-                                // The row was updated in place and is then deleted by the same id,
-                                // so the body row for this revision is removed while the in-memory
-                                // body still points at content_id; any change here must keep both
-                                // steps consistent with how queries find the body.
-                                dbc.Delete<DocumentPartContent>(qrb.content_id);
                                 content_id = qrb.content_id;
                             }
                             //new body
@@ -942,6 +938,7 @@ namespace ralveto
                     {
                         uuid = Guid.NewGuid().ToString("N"),
                         project_revision_id = project.currentProjectRev.id,
+                        document_id = id,
                         type = DocumentContentType.body,
                         sub_type = qSubType,
                         location = SheetLocation.SerializeToBytes(sheet_location)
@@ -951,7 +948,7 @@ namespace ralveto
                         {
                             Responce qrb = project.queryViewDocumentContent(id, DocumentContentType.body);
                             int content_id;
-                            if (qrb == null)
+                            if (qrb == null || qrb.project_revision_id != project.currentProjectRev.id)
                             {
                                 int res = dbc.Insert(body_content_2);
                                 if (res == 0)
@@ -973,11 +970,6 @@ namespace ralveto
                                     Log.Write(Result.SQLError.ToString());
                                     return new ResultInfo(Result.SQLError);
                                 }
-                                // The row was updated in place and is then deleted by the same id,
-                                // so the body row for this revision is removed while the in-memory
-                                // body still points at content_id; any change here must keep both
-                                // steps consistent with how queries find the body.
-                                dbc.Delete<DocumentContent>(qrb.content_id);
                                 content_id = qrb.content_id;
                             }
                             //new body

@@ -101,7 +101,12 @@ public class SheetsImport
         for (int i = 0; i < doc.TotalPagesCount; ++i)
         {
             var extents = doc.PagesExtents != null && i < doc.PagesExtents.Length ? doc.PagesExtents[i] : Vector2.zero;
-            desc.previewDescs.Add(new VectorDocumentImportResult.PagePreviewDesc { extents = extents, isDWF = ext.StartsWith(".dwf") });
+            // The page's label, which the page's model parses for its name (empty when it has none).
+            VectorDocumentPageDesc page;
+            string label = "";
+            if (doc.GetPage(i, out page))
+                VectorDocumentProcessor.DoGetPageLabel(page.Handle, out label);
+            desc.previewDescs.Add(new VectorDocumentImportResult.PagePreviewDesc { extents = extents, isDWF = ext.StartsWith(".dwf"), sheetNameOCR = label });
         }
         return desc;
     }
