@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using DorviLin;
@@ -136,10 +137,12 @@ namespace Viewer.Tests
             Directory.CreateDirectory(Path.Combine(server.DataDir, "forge", "Site A", "Plans"));
             server.Start();
             amazon.lib.Web.EvvirelDomain = server.Url;
-            config.StartupSettings.RunDorviLin = false;
+            Process service = ViewerJobsTests.StartService(dir, server.Url);
             try
             {
+                // Signed in through the service, whose sign-in the viewer mirrors.
                 ViewerJobsTests.StartViewer();
+                ViewerJobsTests.FramesUntil(() => ViewerMaster.instance.appShare != null, "service");
                 threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
                 ViewerJobsTests.FramesUntil(() => login.IsCompleted && amazon.lib.Box.IsLoggedIn && amazon.lib.Forge.IsLoggedIn, "sign-in");
 
@@ -165,8 +168,9 @@ namespace Viewer.Tests
             finally
             {
                 vim.UserInfo.ProjectOpen(null);
-                config.StartupSettings.RunDorviLin = true;
+                ViewerMaster.OnAppQuit();
                 ViewerJobsTests.StopViewer();
+                ViewerJobsTests.StopService(service);
                 vim.UserInfo.CurrentUser = null;
                 server.Dispose();
                 try { Directory.Delete(dir, true); } catch (IOException) { }

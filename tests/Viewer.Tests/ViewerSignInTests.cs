@@ -55,9 +55,13 @@ namespace Viewer.Tests
                 ViewerJobsTests.StartViewer();
                 ViewerJobsTests.FramesUntil(() => vim.UserInfo.CurrentUserEMail == Email, "service's sign-in");
 
-                // The sign-out.
+                // The sign-out, made by the service, reaches the viewer's listeners.
+                bool? signedOut = null;
+                Action<bool> onLogout = error => signedOut = error;
+                RevisionControl.OnCurrentUserLogout += onLogout;
                 threading.IAsyncProcess logout = aux.Singleton<RevisionControl>.Instance.LogoutAsync();
-                ViewerJobsTests.FramesUntil(() => logout.IsCompleted);
+                ViewerJobsTests.FramesUntil(() => logout.IsCompleted && signedOut == false, "sign-out event");
+                RevisionControl.OnCurrentUserLogout -= onLogout;
                 Assert.True(logout.Result.IsOk, logout.Result.ToString());
                 var refused = projects(home, cloud.Url);
                 Assert.True(refused.code == 6 && refused.output.Contains("No login"), refused.output);

@@ -30,7 +30,9 @@ namespace amazon.lib
         /// <summary>
         /// Takes the service's online state into this process (an app that mirrors the
         /// service): from now on ShareOnlineMirror is set, the connection and proxy are the
-        /// service's, and the current user is the one signed in there (none when no ticket).
+        /// service's, and the current user is the one signed in there (none when no ticket). A new
+        /// user raises the sign-in and ready events (its caps came with it), a user gone the sign-out
+        /// (on the main thread); a repeat of the same ticket raises nothing.
         /// </summary>
         public static void ShareOnlineSetMsg(MsgOnline msg)
         {
@@ -42,6 +44,8 @@ namespace amazon.lib
             }
             if (string.IsNullOrEmpty(msg.ticket))
             {
+                if (UserInfo.CurrentUser != null)
+                    MainThreadActions.Add(() => RevisionControl.InvokeOnCurrentUserLogout(msg.doesErrorHappenLogout));
                 UserInfo.CurrentUser = null;
             }
             else if (UserInfo.CurrentTicket == null || UserInfo.CurrentTicket.Value != msg.ticket)
@@ -52,6 +56,7 @@ namespace amazon.lib
                 var caps = string.IsNullOrEmpty(msg.caps) ? user.Caps : JsonMapper.ToObject<UserInfo.Capabilities>(msg.caps);
                 user.SetShared(caps);
                 UserInfo.CurrentUser = user;
+                MainThreadActions.Add(() => { RevisionControl.InvokeOnCurrentUserLogin(); RevisionControl.InvokeOnCurrentUserReady(); });
             }
             setConnected(msg.connected != 0);
         }
