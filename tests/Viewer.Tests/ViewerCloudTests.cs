@@ -164,6 +164,9 @@ namespace Viewer.Tests
                 Assert.Equal(new[] { "spec.txt" }, Listing.Of(zenrovex.maingallery.BoxOpenData.GetForShortcut(shortcut, null, null, null)));
                 var top = answer<System.Collections.Generic.List<amazon.lib.Forge.FolderInfo>>(done => new zenrovex.util.ForgeTopFoldersLoader().Load(done));
                 Assert.Equal(new[] { "Plans" }, Listing.Of(zenrovex.maingallery.ForgeOpenData.GetForFolder(Assert.Single(top).id)));
+                // The project's lock in the service is given back before the player quits (the next player's open finds it free).
+                ViewerMaster.instance.LoadedProjectUnLock();
+                ViewerJobsTests.FramesUntil(() => !ViewerMaster.instance.appShare.IsLockHost("LockHostProject", id), "unlock");
             }
             finally
             {
