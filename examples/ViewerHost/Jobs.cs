@@ -21,8 +21,12 @@ namespace ViewerHost
     ///   issue TITLE                      a new issue at the 3D view (Markers2's creation, as a CAD's issue is made)
     ///   thumbnail FILE                   the project settings' new thumbnail (ProjectSettingsModel.ApplyChanges)
     ///   sync                             the project menu's sync (ProjectOpener.SyncLoadedProject)
-    ///   link BOXFOLDER FORGEPROJECT      connects the open project to a Box folder (ConnectBoxFolderRequest) and a Forge project (ForgeIntegrationScreen)
-    ///   linked                           the documents gallery's Box shortcuts and Forge top folders of the open project, each listed
+    ///   link BOXFOLDER FORGEPROJECT [PROCORECOMPANY/PROJECT]  connects the open project to a Box folder (ConnectBoxFolderRequest),
+    ///                                    a Forge project (ForgeIntegrationScreen) and a Procore project (ProcoreIntegrationScreen)
+    ///   linked                           the documents gallery's home (every connected service's shortcuts of the open project), each
+    ///                                    opened, and the names of the Box and Procore integration lists
+    ///   rfi TITLE SUBJECT                the issue elevated to a new Procore RFI (the multi-edit's CreateNewRFIPopup.Create)
+    ///   rfi-link TITLE                   waits for the issue's Procore RFI record (synced from the cloud) and prints it
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
     /// </summary>
     static class Jobs
@@ -109,7 +113,13 @@ namespace ViewerHost
                     Console.WriteLine("  thumbnail: {0}", change.Result);
                     return change.Result.IsOk;
                 case "linked": return linked();
-                case "link": return link(job[1], job[2]);
+                case "link": return link(job[1], job[2]) && (job.Length < 4 || linkProcore(job[3]));
+                case "rfi": return rfi(job[1], job[2]);
+                case "rfi-link":
+                    bool read = FramesUntil(() => issue(job[1]) != null && ProcoreHelper.IsProcoreRFI(issue(job[1])));
+                    var record = read ? issue(job[1]).procore.data : null;
+                    Console.WriteLine("  issue {0}: {1}", job[1], read ? "RFI " + record.RFINumber + " " + record.RFISubject + " " + record.RFILink : "no RFI");
+                    return read;
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -196,27 +206,25 @@ namespace ViewerHost
             }
         }
 
-        /// <summary>The folders linked to the open project in the Box and Forge galleries (their home), each listed.</summary>
+        /// <summary>The documents gallery's home (HomeFolderMode's shortcuts of every connected service) of the open project, each opened, and the Box and Procore integration lists' names.</summary>
         static bool linked()
         {
+            // Forge's top folders come a moment after the project's links.
+            DateTime until = DateTime.UtcNow.AddSeconds(3);
+            FramesUntil(() => DateTime.UtcNow > until);
+            var items = new List<zenrovex.homefolder.IHomeFolderItemModel>();
+            foreach (var cde in ZenrovexHelper.CDEs)
+                cde.nn.GetGalleryHomeFolderShortcuts(items);
             int lists = 0;
-            foreach (var shortcut in BoxHelper.GetShortcuts())
+            foreach (var item in items)
             {
-                var list = GalleryList.Of(zenrovex.maingallery.BoxOpenData.GetForShortcut(shortcut, null, null, null));
-                Console.WriteLine("  Box {0}: {1}", shortcut.name, list.Error ?? string.Join(", ", list.Items));
+                var list = GalleryList.Of(item.GetOpenData());
+                Console.WriteLine("  {0}: {1}", item.Title, list.Error ?? string.Join(", ", list.Items));
                 lists += list.Items != null ? 1 : 0;
             }
-            List<amazon.lib.Forge.FolderInfo> top = null;
-            bool answered = false;
-            new zenrovex.util.ForgeTopFoldersLoader().Load(folders => { top = folders; answered = true; });
-            FramesUntil(() => answered);
-            foreach (var folder in top ?? new List<amazon.lib.Forge.FolderInfo>())
-            {
-                var list = GalleryList.Of(zenrovex.maingallery.ForgeOpenData.GetForFolder(folder.id));
-                Console.WriteLine("  Forge {0}: {1}", folder.name, list.Error ?? string.Join(", ", list.Items));
-                lists += list.Items != null ? 1 : 0;
-            }
-            Console.WriteLine("  linked folders listed: {0}", lists);
+            Func<Func<string>, string> name = label => { try { return label(); } catch (InvalidOperationException e) { return e.Message; } };
+            Console.WriteLine("  integration lists: {0}, {1}", name(() => new integration.box.BoxListSubview().IntegrationSortingLabel), name(() => new integration.procore.ProcoreListSubview().IntegrationSortingLabel));
+            Console.WriteLine("  home shortcuts listed: {0}", lists);
             return lists > 0;
         }
 
@@ -242,6 +250,38 @@ namespace ViewerHost
             var forged = site == null ? new ResultInfo(Result.NotFound, forgeProject) : answer<ResultInfo>(done => amazon.lib.Forge.RequestAttachCurrentProjectToForge(hub, site, done));
             Console.WriteLine("  Forge {0}: {1}", forgeProject, forged);
             return boxed.IsOk && forged.IsOk;
+        }
+
+        static bool linkProcore(string companyProject)
+        {
+            var names = companyProject.Split('/');
+            var companies = answer<List<Procore.Company>>(done => ProcoreHelper.RequestOrganizations((res, l) => done(l)));
+            var company = companies == null ? null : companies.FirstOrDefault(c => c.Name == names[0]);
+            var projects = company == null ? null : answer<List<Procore.Project>>(done => ProcoreHelper.RequestProjects(company, (res, l) => done(l)));
+            var project = projects == null ? null : projects.FirstOrDefault(p => p.Name == names[names.Length - 1]);
+            var linked = project == null ? new ResultInfo(Result.NotFound, companyProject) : answer<ResultInfo>(done => ProcoreHelper.RequestAttachProject(company, project, done));
+            Console.WriteLine("  Procore {0}: {1}", companyProject, linked);
+            return linked.IsOk;
+        }
+
+        /// <summary>The new-RFI popup as the scene holds it (its subject field and Create button), shown for the issue.</summary>
+        static bool rfi(string title, string subject)
+        {
+            var go = new GameObject("CreateNewRFIPopup");
+            go.SetActive(false);
+            var popup = go.AddComponent<CreateNewRFIPopup>();
+            foreach (var field in new[] { "holder", "subjectField", "createButton" })
+                typeof(CreateNewRFIPopup).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .SetValue(popup, field == "subjectField" ? go.AddComponent<iGUI.iGUITextfield>() : go.AddComponent<iGUI.iGUIElement>());
+            go.SetActive(true);
+            bool? finished = null;
+            popup.Show(new List<vim.Marker> { issue(title) }, ok => finished = ok);
+            popup.Subject = subject;
+            popup.Create();
+            FramesUntil(() => finished != null);
+            var rfis = answer<List<amazon.lib.MarkerWebAPI.Rfi>>(done => amazon.lib.MarkerWebAPI.RfiApi.RequestSearch(LoadedProject.Instance.GetProjectReference(), subject, (res, l) => done(l)));
+            Console.WriteLine("  new RFI: {0}; on the cloud: {1}", finished == true ? "created" : "FAILED", rfis == null ? "" : string.Join(", ", rfis.Select(r => r.number + " " + r.subject)));
+            return finished == true && rfis != null && rfis.Count > 0;
         }
 
         static bool sync()

@@ -11,7 +11,7 @@ namespace Viewer.Tests
     public class ViewerCloudTests
     {
         /// <summary>The other computer's client of the notification rooms (its issue and file lists need its room).</summary>
-        sealed class RoomClient : amazon.lib.Notifier.NetworkBaseClient
+        internal sealed class RoomClient : amazon.lib.Notifier.NetworkBaseClient
         {
             public override amazon.lib.Notifier.NetworkUser CreateUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
             {
@@ -95,7 +95,7 @@ namespace Viewer.Tests
         }
 
         /// <summary>The documents gallery's items panel: what a folder's loader hands it.</summary>
-        sealed class Listing : zenrovex.maingallery.IMainGalleryItemsLoader
+        internal sealed class Listing : zenrovex.maingallery.IMainGalleryItemsLoader
         {
             public System.Collections.Generic.List<string> Items;
             public void HandleLoadingStarted(zenrovex.maingallery.PathSource pathSource) { }
