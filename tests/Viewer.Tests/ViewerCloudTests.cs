@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using DorviLin;
@@ -136,10 +137,12 @@ namespace Viewer.Tests
             Directory.CreateDirectory(Path.Combine(server.DataDir, "forge", "Site A", "Plans"));
             server.Start();
             amazon.lib.Web.EvvirelDomain = server.Url;
-            config.StartupSettings.RunDorviLin = false;
+            Process service = ViewerJobsTests.StartService(dir, server.Url);
             try
             {
+                // Signed in through the service, whose sign-in the viewer mirrors.
                 ViewerJobsTests.StartViewer();
+                ViewerJobsTests.FramesUntil(() => ViewerMaster.instance.appShare != null, "service");
                 threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync("ann@example.test", "pw-1", null);
                 ViewerJobsTests.FramesUntil(() => login.IsCompleted && amazon.lib.Box.IsLoggedIn && amazon.lib.Forge.IsLoggedIn, "sign-in");
 
@@ -161,12 +164,16 @@ namespace Viewer.Tests
                 Assert.Equal(new[] { "spec.txt" }, Listing.Of(zenrovex.maingallery.BoxOpenData.GetForShortcut(shortcut, null, null, null)));
                 var top = answer<System.Collections.Generic.List<amazon.lib.Forge.FolderInfo>>(done => new zenrovex.util.ForgeTopFoldersLoader().Load(done));
                 Assert.Equal(new[] { "Plans" }, Listing.Of(zenrovex.maingallery.ForgeOpenData.GetForFolder(Assert.Single(top).id)));
+                // The project's lock in the service is given back before the player quits (the next player's open finds it free).
+                ViewerMaster.instance.LoadedProjectUnLock();
+                ViewerJobsTests.FramesUntil(() => !ViewerMaster.instance.appShare.IsLockHost("LockHostProject", id), "unlock");
             }
             finally
             {
                 vim.UserInfo.ProjectOpen(null);
-                config.StartupSettings.RunDorviLin = true;
+                ViewerMaster.OnAppQuit();
                 ViewerJobsTests.StopViewer();
+                ViewerJobsTests.StopService(service);
                 vim.UserInfo.CurrentUser = null;
                 server.Dispose();
                 try { Directory.Delete(dir, true); } catch (IOException) { }
