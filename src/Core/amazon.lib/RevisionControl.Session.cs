@@ -131,8 +131,7 @@ namespace amazon.lib
 		/// <summary>Removes the local copy of a project (its folder), keeping nothing of it.</summary>
 		public static void DeleteCaches(ProjectReference reference)
 		{
-			var path = string.IsNullOrEmpty(reference.FilePath) ? ProjectReference.MakeFilePath(reference.BucketName) : reference.FilePath;
-			var dir = Path.GetDirectoryName(path);
+			var dir = string.IsNullOrEmpty(reference.FilePath) ? ProjectReference.MakeProjectDir(reference.BucketName) : Path.Combine(Path.GetDirectoryName(reference.FilePath), reference.FolderName);
 			try
 			{
 				if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))

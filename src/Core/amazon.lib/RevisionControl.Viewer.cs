@@ -22,8 +22,7 @@ namespace amazon.lib
 		{
 			if (reference == null)
 				return null;
-			int index = projectsListIndexOf(reference);
-			return index >= 0 ? projectsList[index] : null;
+			return projectsList.Find(item => item.Reference.EqualsCloudOrLocal(reference));
 		}
 
 		/// <summary>

@@ -23,7 +23,7 @@ namespace ralveto
 		}
 
 		/// <summary>
-		/// Size in bytes of the project's local data (the folder of its file, or of its cache for a cloud
+		/// Size in bytes of the project's local data (its own folder beside its file, or of its cache for a cloud
 		/// project; 0 when there is none), counted in the background and answered on the main thread.
 		/// </summary>
 		public static void RequestProjectCacheSize(ProjectReference reference, Action<ProjectReference, long> callback)
@@ -33,8 +33,7 @@ namespace ralveto
 				long size = 0;
 				try
 				{
-					string path = reference == null ? null : !string.IsNullOrEmpty(reference.FilePath) ? reference.FilePath : ProjectReference.MakeFilePath(reference.BucketName);
-					string dir = string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path);
+					string dir = reference == null ? null : !string.IsNullOrEmpty(reference.FilePath) ? Path.Combine(Path.GetDirectoryName(reference.FilePath), reference.FolderName) : ProjectReference.MakeProjectDir(reference.BucketName);
 					if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
 						size = new DirectoryInfo(dir).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
 				}

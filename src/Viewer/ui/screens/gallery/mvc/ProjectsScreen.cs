@@ -43,6 +43,8 @@ namespace ui.screens.gallery.mvc
 		{
 			var generation = ++rebuildGeneration;
 			IsLoading = true;
+			// The projects list (local copies and cloud entries) gives an item's info its entry.
+			Singleton<ProjectManager>.Instance.RequestProjectList();
 			amazon.lib.RevisionControl.RequestListProjects(0, pageSize, true, (result, list, total) =>
 			{
 				if (generation != rebuildGeneration)
@@ -59,11 +61,28 @@ namespace ui.screens.gallery.mvc
 			});
 		}
 
-		/// <summary>An item's click: its project opens (from its local copy, or from the cloud into it).</summary>
-		public bool Open(ProjectInfo item)
+		/// <summary>An item's click: its project opens (from its local copy, or from the cloud into it; loadFullCache: all its content, "download for field").</summary>
+		public bool Open(ProjectInfo item, bool loadFullCache = false)
 		{
 			var reference = new ralveto.ProjectReference(item.bucketName, global::RevisionControl.ProjectCachePath(item.bucketName, -1), item.localStorage);
-			return Singleton<ProjectOpener>.Instance.Open(item.name, reference);
+			return Singleton<ProjectOpener>.Instance.Open(item.name, reference, loadFullCache);
+		}
+
+		/// <summary>
+		/// An item's info: the project details popup for its entry of the projects list (cache size, open,
+		/// download for field, "Clear cache": its local copy removed); false while the list has no entry for it.
+		/// </summary>
+		public bool Info(ProjectInfo item)
+		{
+			var listed = global::RevisionControl.GetProjectsListItem(new ralveto.ProjectReference(item.bucketName, null, item.localStorage));
+			if (listed == null)
+				return false;
+			ProjectInfoPopup.Instance.Show(new VisualStateAdapter(listed, null), () => Open(item), () => Open(item, true), () =>
+			{
+				amazon.lib.RevisionControl.DeleteCaches(listed.Reference);
+				ProjectInfoPopup.Instance.UpdateData();
+			});
+			return true;
 		}
 	}
 
