@@ -27,6 +27,9 @@ namespace ViewerHost
     ///   rfi TITLE SUBJECT                the issue elevated to a new Procore RFI (the multi-edit's CreateNewRFIPopup.Create)
     ///   rfi-link TITLE                   waits for the issue's Procore RFI record (synced from the cloud) and prints it
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
+    ///   info TITLE [clear]               the projects gallery item's info (ProjectInfoPopup): its cache size; clear: its "Clear cache"
+    ///   profile [FIRST LAST]             the profile tab's save of that name (RequestUserEdit), then its account data (RequestUserData)
+    ///   language [NAME]                  the general settings' language choice; prints the translator's current language
     /// </summary>
     static class Jobs
     {
@@ -119,6 +122,13 @@ namespace ViewerHost
                     var record = read ? issue(job[1]).procore.data : null;
                     Console.WriteLine("  issue {0}: {1}", job[1], read ? "RFI " + record.RFINumber + " " + record.RFISubject + " " + record.RFILink : "no RFI");
                     return read;
+                case "info": return info(job[1], job.Length > 2 && job[2] == "clear");
+                case "profile": return profile(job.Length > 2 ? job[1] : null, job.Length > 2 ? job[2] : null);
+                case "language":
+                    if (job.Length > 1)
+                        SettingsService.Instance.CurrentSettings.CurrentLanguage = (settings.SupportedLanguageEnum)Enum.Parse(typeof(settings.SupportedLanguageEnum), job[1]);
+                    Console.WriteLine("  translator: {0}", Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage);
+                    return job.Length < 2 || Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage == job[1];
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -166,6 +176,40 @@ namespace ViewerHost
             FramesUntil(() => answer != null);
             Console.WriteLine("  CAD answered: {0}", answer);
             return answer >= 0;
+        }
+
+        static bool info(string title, bool clear)
+        {
+            var gallery = aux.Singleton<ui.screens.gallery.mvc.ProjectsScreen>.Instance.Controller;
+            aux.Singleton<application.logic.FeaturesController>.Instance.ChangeCurrentState(application.logic.ScreensEnum.PROJECTS_GALLERY_SCREEN);
+            FramesUntil(() => gallery.IsVisible && !gallery.IsLoading);
+            var item = gallery.Projects.FirstOrDefault(p => p.name == title);
+            var popup = ProjectInfoPopup.Instance;
+            if (item == null || !FramesUntil(() => gallery.Info(item)) || !FramesUntil(() => !popup.IsGettingSizeProcessActive))
+                return false;
+            Console.WriteLine("  {0}: cache size {1} bytes", title, popup.DataSize);
+            if (!clear)
+                return true;
+            // The popup's "Clear cache" button (the scene file's element is not here).
+            ((Action)typeof(ProjectInfoPopup).GetField("_deleteDataCallback", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(popup))();
+            FramesUntil(() => !popup.IsGettingSizeProcessActive);
+            Console.WriteLine("  cleared: cache size {0} bytes", popup.DataSize);
+            return popup.DataSize == 0;
+        }
+
+        static bool profile(string first, string last)
+        {
+            ResultInfo? edited = null;
+            if (first != null)
+                amazon.lib.RevisionControl.RequestUserEdit(new Dictionary<string, string> { { "firstname", first }, { "lastname", last } }, res => edited = res);
+            FramesUntil(() => first == null || edited != null);
+            Console.WriteLine("  saved: {0}", edited);
+            amazon.lib.RevisionControl.UserDataInfo data = null;
+            Result? got = null;
+            amazon.lib.RevisionControl.RequestUserData((res, info) => { got = res; data = info; });
+            FramesUntil(() => got != null);
+            Console.WriteLine("  profile: {0} {1} <{2}> ({3})", data?.firstname, data?.lastname, data?.email, got);
+            return data != null && (first == null || data.firstname == first && data.lastname == last);
         }
 
         static bool gallery(string title)

@@ -32,7 +32,9 @@ namespace CloudServer
             switch (method)
             {
                 case "userLogout": state.tickets.Remove(token(c)); return null;
-                case "userAuthCheck": return new JObject { ["email"] = c.user.email, ["uid"] = c.user.uid, ["avatar"] = "", ["fullname"] = c.user.email };
+                case "userAuthCheck": return new JObject { ["email"] = c.user.email, ["uid"] = c.user.uid, ["avatar"] = "", ["fullname"] = fullname(c.user) };
+                case "userGet": return userJson(c["user_id"] == null ? c.user : state.users.Values.FirstOrDefault(u => u.uid == c["user_id"] || u.email == c["user_id"]) ?? throw new ApiError(Code.NotFound, "no such user"));
+                case "userEdit": return userEdit(c);
                 case "regionServices": return services(c);
                 case "userRegionSetDefault": c.user.region = c["region"] ?? c.user.region; return null;
                 // Licences: this stand-in grants none, so every licence check refuses.
@@ -195,8 +197,44 @@ namespace CloudServer
             {
                 ["storage"] = new JObject { ["protocol"] = s3.Scheme, ["host"] = s3.Host, ["port"] = s3.Port, ["buckets"] = new JObject { ["projects"] = "projects" } },
                 ["caps"] = new JObject { ["issues"] = true, ["screenSharing"] = false },
-                ["fullname"] = c.user.email,
+                ["fullname"] = fullname(c.user),
             };
+        }
+
+        static string fullname(User u)
+        {
+            var name = (u.firstname + " " + u.lastname).Trim();
+            return name.Length > 0 ? name : u.email;
+        }
+
+        static JObject userJson(User u)
+        {
+            return new JObject { ["email"] = u.email, ["uid"] = u.uid, ["firstname"] = u.firstname, ["lastname"] = u.lastname, ["avatar"] = "", ["receiveemails"] = u.receiveemails };
+        }
+
+        /// <summary>The profile's fields that were sent (a new password with the current one; a new e-mail moves the account, its tickets and memberships).</summary>
+        JObject userEdit(Call c)
+        {
+            var u = c.user;
+            if (c["password"] != null && c["oldpassword"] != u.password)
+                throw new ApiError(Code.NotAuthorized, "wrong password");
+            var email = (c["email"] ?? u.email).ToLowerInvariant();
+            if (email != u.email)
+            {
+                if (state.users.ContainsKey(email))
+                    throw new ApiError(Code.Conflict, "e-mail taken");
+                foreach (var t in state.tickets.Values.Where(t => t.email == u.email))
+                    t.email = email;
+                foreach (var m in state.projects.Values.SelectMany(p => p.team).Where(m => m.email == u.email))
+                    m.email = email;
+                state.users.Remove(u.email);
+                state.users[u.email = email] = u;
+            }
+            u.password = c["password"] ?? u.password;
+            u.firstname = c["firstname"] ?? u.firstname;
+            u.lastname = c["lastname"] ?? u.lastname;
+            u.receiveemails = c["receiveemails"] != null ? c["receiveemails"] == "1" : u.receiveemails;
+            return userJson(u);
         }
 
         JObject access()

@@ -20,6 +20,9 @@ namespace CloudServer
     {
         public string email, password, uid, region = "local";
         public bool twoFactor;
+        /// <summary>The profile (userGet/userEdit).</summary>
+        public string firstname = "", lastname = "";
+        public bool receiveemails;
         /// <summary>Accounts at linked services ("box", "forge") that the user connected, with their login.</summary>
         public Dictionary<string, string> services = new Dictionary<string, string>();
     }

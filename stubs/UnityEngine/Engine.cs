@@ -127,6 +127,8 @@ namespace UnityEngine
             if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
             QuitRequested = true;
             quitting?.Invoke();
+            // The player writes its preferences to disk as it quits.
+            PlayerPrefs.Save();
         }
         public static void Quit(int exitCode) { Quit(); }
         public static void OpenURL(string url) { Debug.Log("OpenURL (no browser here): " + url); }

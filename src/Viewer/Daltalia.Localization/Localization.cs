@@ -143,7 +143,7 @@ namespace Daltalia.Localization
         }
     }
 
-    /// <summary>The scene's translator: it reads StreamingAssets/Localization.csv when the build ships one.</summary>
+    /// <summary>The scene's translator: it reads StreamingAssets/Localization.csv when the build ships one, and follows the settings' language.</summary>
     public class LocalizationImpl : Localization
     {
         public static LocalizationImpl Instance { get { return aux.Singleton<LocalizationImpl>.Instance; } }
@@ -153,6 +153,9 @@ namespace Daltalia.Localization
         void Awake()
         {
             Load(File.Exists(TablePath) ? File.ReadAllText(TablePath) : string.Empty);
+            var settings = SettingsService.Instance.CurrentSettings;
+            SetCurrentLanguage(settings.CurrentLanguage.ToString());
+            settings.OnCurrentLanguageWasChanged += language => SetCurrentLanguage(language.ToString());
         }
     }
 }
