@@ -66,7 +66,7 @@ namespace CloudServer
                 case "projectGetDocumentPartContents": return page(c, p => rows(p, c, "documentPartContents"));
                 case "projectTeam": return new JObject { ["entities"] = new JArray(project(c, 0).team.Select(memberJson)) };
                 case "projectTeamRoleInvite": return invite(c);
-                case "projectTeamRoleEdit": member(c).role = c.Int("role_id", 0); return null;
+                case "projectTeamRoleEdit": { var m = member(c); m.role = c.Int("role_id", 0); m.access = accessOfRole(m.role); return null; }
                 case "projectTeamRoleDelete": { var p = project(c, 100); p.team.Remove(member(c)); return null; }
                 case "projectChangeOwner": return changeOwner(c);
                 case "viewpointAdd": return addViewpoint(project(c, 10), formObject(c));

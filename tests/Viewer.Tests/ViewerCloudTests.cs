@@ -93,6 +93,44 @@ namespace Viewer.Tests
             }
         }
 
+        [Fact]
+        public void AMemberMovedToAnotherRoleInTheViewerHasThatRolesRightsOnAnotherComputer()
+        {
+            using (var cloud = new CloudCalls())
+            {
+                cloud.Server.AddUser("bob@example.test", "pw-2");
+                string id = cloud.Server.AddProject("Tower", CloudCalls.Email);
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync(CloudCalls.Email, "pw", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted);
+                var tower = answer<ralveto.Project>(done => amazon.lib.RevisionControl.SyncV4(null, new ralveto.ProjectReference(id, Path.Combine(cloud.Dir, "a", id + ".vimproj"), null), -1, false, (p, res, updated) => done(p), new ralveto.ProgressAsync()));
+                try
+                {
+                    LoadedProject.Instance = tower;
+                    var team = project.settings.ProjectTeamManager.Instance;
+                    Func<int, project.settings.IRightLevelDescriptor> level = n => new project.settings.RightLevelDescriptor(new amazon.lib.RevisionControl.EdAccessRoleHeader(n, "level " + n));
+                    // ShareProjectScreen2: the invitation as a guest, then the member's new level (editor).
+                    threading.IAsyncProcess invite = team.Invite(new[] { "bob@example.test" }, level(1));
+                    ViewerJobsTests.FramesUntil(() => invite.IsCompleted && team.TeamMap.ContainsKey("bob@example.test"), "invitation");
+                    threading.IAsyncProcess change = team.Change(team.TeamMap["bob@example.test"], level(3));
+                    ViewerJobsTests.FramesUntil(() => change.IsCompleted);
+                    Assert.True(change.Result.IsOk, change.Result.ToString());
+
+                    // Bob signs in on another computer: the project's header there.
+                    amazon.lib.ResultInfo res;
+                    var data = amazon.lib.Web.Request(amazon.lib.Web.Methods.userLogin, out res, "email", "bob@example.test", "password", "pw-2");
+                    vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("bob@example.test&" + (string)data["token"] + "&&&&" + data["expiration"]), "bob@example.test", null);
+                    var header = amazon.lib.Web.Request(amazon.lib.Web.Methods.projectGet, out res, amazon.lib.Web.PROJECT_ID_TAG, id);
+                    Assert.Equal(50, (int)header["accessLevel"]);
+                    Assert.Equal(7, (int)header["permissions"]["edit3d"]);
+                }
+                finally
+                {
+                    LoadedProject.Instance = null;
+                    tower.Dispose();
+                }
+            }
+        }
+
         /// <summary>The documents gallery's items panel: what a folder's loader hands it.</summary>
         sealed class Listing : zenrovex.maingallery.IMainGalleryItemsLoader
         {
