@@ -43,6 +43,10 @@ namespace ViewerHost
             ZoomSheetsHandler zoom = sheetsTouch.AddComponent<ZoomSheetsHandler>();
             // The scene's reference from the Initializer to the pinch gesture.
             Wire(initializer, "_zoomGesture", zoom);
+            // The login screen's e-mail field: once the player is initialized it takes the ticket of the
+            // service's sign-in (a player started while the service is signed in).
+            GameObject loginField = Inactive("LoginField");
+            loginField.AddComponent<LastLoginSaver>();
 
             features.CurrentStateChanged += (from, to) =>
             {
@@ -56,7 +60,7 @@ namespace ViewerHost
                 Jobs.HideToolbars();
 
             // Loading the scene: each object wakes (Awake, OnEnable of its components).
-            foreach (GameObject go in new[] { logic, app, sheetsTouch })
+            foreach (GameObject go in new[] { logic, app, sheetsTouch, loginField })
             {
                 go.SetActive(true);
                 Console.WriteLine("awake: {0}", go.name);

@@ -216,7 +216,7 @@ namespace CloudServer
         }
 
         /// <summary>
-        /// The user's rights for copying from source into target (null: a new project of the user's): owners
+        /// The user's rights for copying from source into target (its uuid; null: a new project of the user's): owners
         /// of the target may copy every option, its editors all but the users and permissions, others none.
         /// </summary>
         JObject transferRights(User user, Project source, string targetId)
@@ -224,8 +224,8 @@ namespace CloudServer
             int access = 100;
             if (targetId != null)
             {
-                Project t;
-                if (!state.projects.TryGetValue(targetId, out t) || t.removed)
+                var t = state.projects.Values.FirstOrDefault(x => x.uuid == targetId);
+                if (t == null || t.removed)
                     throw new ApiError(Code.NotFound, "no such project " + targetId);
                 var m = t.team.FirstOrDefault(x => x.email == user.email);
                 access = m == null ? 0 : m.access;
@@ -251,7 +251,7 @@ namespace CloudServer
                     throw new ApiError(Code.Forbidden, "the rights on " + targetId + " are to be asked again");
                 transferTokens.Remove(tk);
                 var rights = (JObject)transferRights(c.user, source, targetId)["rights"];
-                var target = state.projects[targetId];
+                var target = state.projects.Values.First(x => x.uuid == targetId);
                 bool replace = (bool?)r["replaceExistingValues"] ?? false;
                 // An option the user may not copy there is left as it is (the answer's rights say why).
                 foreach (string o in r["options"].Select(x => (string)x).Where(x => (string)rights[x] == "ALLOWED"))

@@ -51,7 +51,13 @@ namespace Viewer.Tests
             toolbars.AddComponent<MainBottomToolbar>();
             toolbars.AddComponent<SuperTopToolbar>();
             toolbars.AddComponent<GUIMarkers>();
-            foreach (GameObject go in new[] { logic, app, touch })
+            // The login screen's e-mail field, in a player joined to the service (it takes the service's ticket;
+            // without a service it would keep the tests' tickets in the player's prefs).
+            var login = new GameObject("LoginField");
+            login.SetActive(false);
+            if (config.StartupSettings.RunDorviLin)
+                login.AddComponent<LastLoginSaver>();
+            foreach (GameObject go in new[] { logic, app, touch, login })
                 go.SetActive(true);
             for (int frame = 0; frame < 3; frame++)
                 EngineLoop.Frame();
@@ -66,6 +72,7 @@ namespace Viewer.Tests
         {
             // A new player process does not mirror a service until it joins one.
             amazon.lib.Web.ShareOnlineMirror = null;
+            amazon.lib.Web.SharedOnlineStateUpdated = false;
             // The open project closes (which leaves the player read-only until the next open).
             LoadedProject.Instance = null;
             LoadedProject.LoadedProjectIsReadOnly = false;

@@ -48,12 +48,16 @@ namespace Viewer.Tests
                 var listed = projects(home, cloud.Url);
                 Assert.True(listed.code == 0 && listed.output.Contains("'Tower'"), listed.output);
 
-                // The player quits; the next one starts signed in, as the service is.
+                // The player quits; the next one starts signed in, as the service is: its login field takes the
+                // ticket, and the transfer picker lists the projects.
                 ViewerMaster.OnAppQuit();
                 ViewerJobsTests.StopViewer();
                 vim.UserInfo.CurrentUser = null;
                 ViewerJobsTests.StartViewer();
-                ViewerJobsTests.FramesUntil(() => vim.UserInfo.CurrentUserEMail == Email, "service's sign-in");
+                ViewerJobsTests.FramesUntil(() => aux.Singleton<RevisionControl>.Instance.Ticket != null, "service's sign-in");
+                Assert.Equal(Email, vim.UserInfo.CurrentUserEMail);
+                var picker = CloudCalls.Call<System.Collections.Generic.List<settings.transfer.ProjectWrapper>>(done => new settings.transfer.CloudProjectsLoader(done));
+                Assert.Equal("Tower", Assert.Single(picker).Title);
 
                 // The sign-out.
                 threading.IAsyncProcess logout = aux.Singleton<RevisionControl>.Instance.LogoutAsync();

@@ -13,7 +13,7 @@ namespace amazon.lib
         public static event Action<bool?, bool?> OnIsConnectedChanged;
         /// <summary>When set, the connection check asks it instead of the server.</summary>
         public static Func<bool> checkConnectUpdateDelegate;
-        /// <summary>True once the connection state has been learned at least once.</summary>
+        /// <summary>True once the service's online state has been taken (ShareOnlineSetMsg).</summary>
         public static bool SharedOnlineStateUpdated { get; set; }
 
         public enum ProjectPage { OVERVIEW, TEAM, REPORTING }

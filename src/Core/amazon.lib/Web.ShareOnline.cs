@@ -30,7 +30,8 @@ namespace amazon.lib
         /// <summary>
         /// Takes the service's online state into this process (an app that mirrors the
         /// service): from now on ShareOnlineMirror is set, the connection and proxy are the
-        /// service's, and the current user is the one signed in there (none when no ticket).
+        /// service's, and the current user is the one signed in there (none when no ticket);
+        /// SharedOnlineStateUpdated then tells Platform the state has come.
         /// </summary>
         public static void ShareOnlineSetMsg(MsgOnline msg)
         {
@@ -54,6 +55,7 @@ namespace amazon.lib
                 UserInfo.CurrentUser = user;
             }
             setConnected(msg.connected != 0);
+            SharedOnlineStateUpdated = true;
         }
     }
 }

@@ -103,7 +103,6 @@ namespace amazon.lib
             bool? before = IsConnected;
             LastConnected = connected;
             IsConnected = connected;
-            SharedOnlineStateUpdated = true;
             if (before == connected)
                 return;
             try

@@ -17,7 +17,7 @@ namespace settings.transfer
         public ProjectWrapper(amazon.lib.RevisionControl.ProjectItem project)
         {
             Reference = project.Reference;
-            Uuid = project.BucketName;
+            Uuid = project.CloudUUID;
             Title = project.Title;
         }
 
