@@ -26,6 +26,9 @@ namespace ViewerHost
     ///   linked                           the documents gallery's Box shortcuts and Forge top folders of the open project, each listed
     ///   rfi TITLE SUBJECT                the issue elevated to a new Procore RFI (the multi-edit's CreateNewRFIPopup.Create)
     ///   rfi-link TITLE                   waits for the issue's Procore RFI record (synced from the cloud) and prints it
+    ///   transfer SOURCE [TARGET...]      the settings transfer of every option: the picker's project list (CloudProjectsLoader), the
+    ///                                    targets (none named: the open project, as the import screen takes it), their rights, the transfer
+    ///   team EMAIL LEVEL                 ShareProjectScreen2 on the open project: EMAIL invited at LEVEL, or the member moved to LEVEL (ProjectTeamManager)
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
     /// </summary>
     static class Jobs
@@ -119,6 +122,8 @@ namespace ViewerHost
                     var record = read ? issue(job[1]).procore.data : null;
                     Console.WriteLine("  issue {0}: {1}", job[1], read ? "RFI " + record.RFINumber + " " + record.RFISubject + " " + record.RFILink : "no RFI");
                     return read;
+                case "transfer": return transfer(job[1], job.Skip(2).ToList());
+                case "team": return team(job[1], int.Parse(job[2]));
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -283,6 +288,42 @@ namespace ViewerHost
             var rfis = answer<List<amazon.lib.MarkerWebAPI.Rfi>>(done => amazon.lib.MarkerWebAPI.RfiApi.RequestSearch(LoadedProject.Instance.GetProjectReference(), subject, (res, l) => done(l)));
             Console.WriteLine("  new RFI: {0}; on the cloud: {1}", finished == true ? "created" : "FAILED", rfis == null ? "" : string.Join(", ", rfis.Select(r => r.number + " " + r.subject)));
             return finished == true && rfis != null && rfis.Count > 0;
+        }
+
+        static bool transfer(string source, List<string> targets)
+        {
+            var listed = answer<List<settings.transfer.ProjectWrapper>>(done => new settings.transfer.CloudProjectsLoader(done));
+            Console.WriteLine("  projects: {0}", string.Join(", ", listed.Select(p => p.Title)));
+            var options = new settings.transfer.Options(true);
+            options.SetSourceProject(listed.FirstOrDefault(p => p.Title == source));
+            // ImportSettingsProjectPicker's target: the open project's item of the list.
+            string open = LoadedProject.Instance == null ? null : RevisionControl.GetProjectsListItem(LoadedProject.Instance.GetProjectReference()).CloudUUID;
+            options.SetTargetProjects(listed.Where(p => targets.Count > 0 ? targets.Contains(p.Title) : p.Uuid == open).ToList());
+            Console.WriteLine("  from {0} to {1}", source, string.Join(", ", options.targetProjects.Select(p => p.Title)));
+            if (options.sourceProject == null || options.targetProjects.Count == 0)
+                return false;
+            // The options picker's rights (OptionRightsLoader, taken by ApplyRightsData), then TransferRequestHandler's requests.
+            var rights = answer<List<TransferSettings.Responce>>(done => new settings.transfer.OptionRightsLoader(options.sourceProject.Reference, options.targetProjects.ConvertAll(p => p.Uuid)).Load(done));
+            foreach (var target in options.targetProjects)
+                target.Rights = rights == null ? null : rights.FirstOrDefault(r => r.UUID == target.Uuid);
+            var requests = settings.transfer.TransferRequestHandler.GetRequestsForTargets(options);
+            var res = answer<ResultInfo>(done => TransferSettings.RequestRequest(options.sourceProject.Reference, requests, (r, list) => done(r)));
+            Console.WriteLine("  transfer ({0}) to {1} project(s): {2}", requests.Count > 0 ? string.Join(", ", requests[0].options) : "", requests.Count, res);
+            return res.IsOk && requests.Count == options.targetProjects.Count;
+        }
+
+        static bool team(string email, int level)
+        {
+            var manager = global::project.settings.ProjectTeamManager.Instance;
+            if (manager == null || !FramesUntil(() => manager.Team.Count > 0))
+                return false;
+            var right = new global::project.settings.RightLevelDescriptor(new amazon.lib.RevisionControl.EdAccessRoleHeader(level, "level " + level));
+            bool updated = false;
+            manager.OnTeamChanged += () => updated = true;
+            threading.IAsyncProcess process = manager.TeamMap.ContainsKey(email) ? manager.Change(manager.TeamMap[email], right) : manager.Invite(new[] { email }, right);
+            FramesUntil(() => process.IsCompleted && (updated || !process.Result.IsOk));
+            Console.WriteLine("  {0} at level {1}: {2}; team: {3}", email, level, process.Result, string.Join(", ", manager.Team.Select(u => u.EMail + " (" + u.AccessLevel + ")")));
+            return process.Result.IsOk;
         }
 
         static bool sync()
