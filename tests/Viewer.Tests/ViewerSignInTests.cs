@@ -59,9 +59,13 @@ namespace Viewer.Tests
                 var picker = CloudCalls.Call<System.Collections.Generic.List<settings.transfer.ProjectWrapper>>(done => new settings.transfer.CloudProjectsLoader(done));
                 Assert.Equal("Tower", Assert.Single(picker).Title);
 
-                // The sign-out.
+                // The sign-out, made by the service, reaches the viewer's listeners.
+                bool? signedOut = null;
+                Action<bool> onLogout = error => signedOut = error;
+                RevisionControl.OnCurrentUserLogout += onLogout;
                 threading.IAsyncProcess logout = aux.Singleton<RevisionControl>.Instance.LogoutAsync();
-                ViewerJobsTests.FramesUntil(() => logout.IsCompleted);
+                ViewerJobsTests.FramesUntil(() => logout.IsCompleted && signedOut == false, "sign-out event");
+                RevisionControl.OnCurrentUserLogout -= onLogout;
                 Assert.True(logout.Result.IsOk, logout.Result.ToString());
                 var refused = projects(home, cloud.Url);
                 Assert.True(refused.code == 6 && refused.output.Contains("No login"), refused.output);

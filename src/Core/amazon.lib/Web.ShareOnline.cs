@@ -30,8 +30,10 @@ namespace amazon.lib
         /// <summary>
         /// Takes the service's online state into this process (an app that mirrors the
         /// service): from now on ShareOnlineMirror is set, the connection and proxy are the
-        /// service's, and the current user is the one signed in there (none when no ticket);
-        /// SharedOnlineStateUpdated then tells Platform the state has come.
+        /// service's, and the current user is the one signed in there (none when no ticket). A new
+        /// user raises the sign-in and ready events (its caps came with it), a user gone the sign-out
+        /// (on the main thread); a repeat of the same ticket raises nothing. SharedOnlineStateUpdated
+        /// then tells Platform the state has come.
         /// </summary>
         public static void ShareOnlineSetMsg(MsgOnline msg)
         {
@@ -43,6 +45,8 @@ namespace amazon.lib
             }
             if (string.IsNullOrEmpty(msg.ticket))
             {
+                if (UserInfo.CurrentUser != null)
+                    MainThreadActions.Add(() => RevisionControl.InvokeOnCurrentUserLogout(msg.doesErrorHappenLogout));
                 UserInfo.CurrentUser = null;
             }
             else if (UserInfo.CurrentTicket == null || UserInfo.CurrentTicket.Value != msg.ticket)
@@ -53,6 +57,7 @@ namespace amazon.lib
                 var caps = string.IsNullOrEmpty(msg.caps) ? user.Caps : JsonMapper.ToObject<UserInfo.Capabilities>(msg.caps);
                 user.SetShared(caps);
                 UserInfo.CurrentUser = user;
+                MainThreadActions.Add(() => { RevisionControl.InvokeOnCurrentUserLogin(); RevisionControl.InvokeOnCurrentUserReady(); });
             }
             setConnected(msg.connected != 0);
             SharedOnlineStateUpdated = true;
