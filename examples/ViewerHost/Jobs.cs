@@ -31,6 +31,9 @@ namespace ViewerHost
     ///                                    targets (none named: the open project, as the import screen takes it), their rights, the transfer
     ///   team EMAIL LEVEL                 ShareProjectScreen2 on the open project: EMAIL invited at LEVEL, or the member moved to LEVEL (ProjectTeamManager)
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
+    ///   info TITLE [clear]               the projects gallery item's info (ProjectInfoPopup): its cache size; clear: its "Clear cache"
+    ///   profile [FIRST LAST]             the profile tab's save of that name (RequestUserEdit), then its account data (RequestUserData)
+    ///   language [NAME]                  the general settings' language choice; prints the translator's current language
     /// </summary>
     static class Jobs
     {
@@ -125,6 +128,13 @@ namespace ViewerHost
                     return read;
                 case "transfer": return transfer(job[1], job.Skip(2).ToList());
                 case "team": return team(job[1], int.Parse(job[2]));
+                case "info": return info(job[1], job.Length > 2 && job[2] == "clear");
+                case "profile": return profile(job.Length > 2 ? job[1] : null, job.Length > 2 ? job[2] : null);
+                case "language":
+                    if (job.Length > 1)
+                        SettingsService.Instance.CurrentSettings.CurrentLanguage = (settings.SupportedLanguageEnum)Enum.Parse(typeof(settings.SupportedLanguageEnum), job[1]);
+                    Console.WriteLine("  translator: {0}", Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage);
+                    return job.Length < 2 || Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage == job[1];
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -172,6 +182,40 @@ namespace ViewerHost
             FramesUntil(() => answer != null);
             Console.WriteLine("  CAD answered: {0}", answer);
             return answer >= 0;
+        }
+
+        static bool info(string title, bool clear)
+        {
+            var gallery = aux.Singleton<ui.screens.gallery.mvc.ProjectsScreen>.Instance.Controller;
+            aux.Singleton<application.logic.FeaturesController>.Instance.ChangeCurrentState(application.logic.ScreensEnum.PROJECTS_GALLERY_SCREEN);
+            FramesUntil(() => gallery.IsVisible && !gallery.IsLoading);
+            var item = gallery.Projects.FirstOrDefault(p => p.name == title);
+            var popup = ProjectInfoPopup.Instance;
+            if (item == null || !FramesUntil(() => gallery.Info(item)) || !FramesUntil(() => !popup.IsGettingSizeProcessActive))
+                return false;
+            Console.WriteLine("  {0}: cache size {1} bytes", title, popup.DataSize);
+            if (!clear)
+                return true;
+            // The popup's "Clear cache" button (the scene file's element is not here).
+            ((Action)typeof(ProjectInfoPopup).GetField("_deleteDataCallback", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(popup))();
+            FramesUntil(() => !popup.IsGettingSizeProcessActive);
+            Console.WriteLine("  cleared: cache size {0} bytes", popup.DataSize);
+            return popup.DataSize == 0;
+        }
+
+        static bool profile(string first, string last)
+        {
+            ResultInfo? edited = null;
+            if (first != null)
+                amazon.lib.RevisionControl.RequestUserEdit(new Dictionary<string, string> { { "firstname", first }, { "lastname", last } }, res => edited = res);
+            FramesUntil(() => first == null || edited != null);
+            Console.WriteLine("  saved: {0}", edited);
+            amazon.lib.RevisionControl.UserDataInfo data = null;
+            Result? got = null;
+            amazon.lib.RevisionControl.RequestUserData((res, info) => { got = res; data = info; });
+            FramesUntil(() => got != null);
+            Console.WriteLine("  profile: {0} {1} <{2}> ({3})", data?.firstname, data?.lastname, data?.email, got);
+            return data != null && (first == null || data.firstname == first && data.lastname == last);
         }
 
         static bool gallery(string title)
