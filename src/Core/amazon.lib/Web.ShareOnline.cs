@@ -32,7 +32,8 @@ namespace amazon.lib
         /// service): from now on ShareOnlineMirror is set, the connection and proxy are the
         /// service's, and the current user is the one signed in there (none when no ticket). A new
         /// user raises the sign-in and ready events (its caps came with it), a user gone the sign-out
-        /// (on the main thread); a repeat of the same ticket raises nothing.
+        /// (on the main thread); a repeat of the same ticket raises nothing. SharedOnlineStateUpdated
+        /// then tells Platform the state has come.
         /// </summary>
         public static void ShareOnlineSetMsg(MsgOnline msg)
         {
@@ -59,6 +60,7 @@ namespace amazon.lib
                 MainThreadActions.Add(() => { RevisionControl.InvokeOnCurrentUserLogin(); RevisionControl.InvokeOnCurrentUserReady(); });
             }
             setConnected(msg.connected != 0);
+            SharedOnlineStateUpdated = true;
         }
     }
 }
