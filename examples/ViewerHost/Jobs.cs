@@ -24,6 +24,7 @@ namespace ViewerHost
     ///   link BOXFOLDER FORGEPROJECT      connects the open project to a Box folder (ConnectBoxFolderRequest) and a Forge project (ForgeIntegrationScreen)
     ///   linked                           the documents gallery's Box shortcuts and Forge top folders of the open project, each listed
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
+    ///   saveas TITLE                     the project menu's save as with the name typed (ShowSaveAsDialog's answer)
     /// </summary>
     static class Jobs
     {
@@ -110,6 +111,7 @@ namespace ViewerHost
                     return change.Result.IsOk;
                 case "linked": return linked();
                 case "link": return link(job[1], job[2]);
+                case "saveas": return saveAs(job[1]);
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -255,6 +257,19 @@ namespace ViewerHost
             vim.Marker.api.GetAllLoaded(out issues);
             Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");
             return project != null && aux.Singleton<ProjectOpener>.Instance.OperationResult.IsSucceeded;
+        }
+
+        static bool saveAs(string title)
+        {
+            var opener = aux.Singleton<ProjectOpener>.Instance;
+            Console.WriteLine("  save as {0}: {1}", title, opener.Dublicate(title, null, false, true, new CommonSkipContext()));
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !opener.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, project: {1} in {2}", opener.OperationResult, project == null ? "none" : project.Title, project == null ? "" : project.Prj4_FolderPath());
+            if (project != null)
+                Console.WriteLine("  sheets: {0}; files: {1}", string.Join(", ", project.GetListSheets().Select(s => string.Join("/", s.path))),
+                    string.Join(", ", Directory.GetFiles(project.Prj4_FolderPath(), "*", SearchOption.AllDirectories).Select(Path.GetFileName)));
+            return opener.OperationResult.IsOk && project != null && project.Title == title;
         }
 
         static bool sheets()

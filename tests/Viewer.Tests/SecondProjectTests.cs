@@ -9,7 +9,7 @@ namespace Viewer.Tests
 {
     public class SecondProjectTests
     {
-        static ralveto.Project sync(ralveto.ProjectReference reference, ralveto.Project open)
+        internal static ralveto.Project sync(ralveto.ProjectReference reference, ralveto.Project open)
         {
             ralveto.Project project = null;
             bool done = false;

@@ -1098,6 +1098,11 @@ namespace ralveto
 						sql = string.Format("CREATE INDEX {0}.ViewDCid_id ON ViewDC(d_id)", db_name);
 						dbc.Execute(sql);
 
+						// Prj4_AllContent's names for these rows: each content with its revision, and the revision's rank.
+						sql = string.Format("CREATE VIEW IF NOT EXISTS {0}.MaxViewDC AS SELECT r_id as id, dc_id FROM ViewDC", db_name);
+						dbc.Execute(sql);
+						dbc.Execute("CREATE TEMP VIEW IF NOT EXISTS MaxViewDocumentContentResponceUetails AS SELECT id, number, branch_type FROM ProjectRev");
+
 						// Only number and branch_type are kept, because isEquals compares nothing
 						// else; a different ProjectRev with the same pair is treated as the same
 						// view.
@@ -1151,6 +1156,9 @@ namespace ralveto
 						// ViewDPC.dp_idにインデックスを作成
 						sql = string.Format("CREATE INDEX {0}.ViewDPCidp_id ON ViewDPC(dp_id)", db_name);
 						dbc.Execute(sql);
+						sql = string.Format("CREATE VIEW IF NOT EXISTS {0}.MaxViewDPC AS SELECT r_id as id, dpc_id FROM ViewDPC", db_name);
+						dbc.Execute(sql);
+						dbc.Execute("CREATE TEMP VIEW IF NOT EXISTS MaxViewDocumentPartContentResponceUetails2 AS SELECT id, number, branch_type FROM ProjectRev");
 
 						revViewDocumentPartContent = new ralveto.db.ProjectRev() { number = projectRev.number, branch_type = projectRev.branch_type };
 

@@ -280,9 +280,9 @@ namespace ralveto
 			{
 				{
 					// Keeps only content whose revision ranks no higher than the revision in the
-					// details row. Each content object is tied to that details revision id, not to
-					// the content's own revision.
-					var responces = dbc.Query<Responce>("SELECT (pr.number + pr.branch_type) AS response_number, pr.id AS project_revision_id, pr.number AS project_cevizion_number, pr.branch_folder AS branch_folder, d.id AS id, d.uuid AS uuid, d.external_uuid AS external_uuid, dc.id AS content_id, dc.location AS location,"
+					// details row, which is the content's own revision (memDB.MaxViewDC); each
+					// content object is tied to that revision id.
+					var responces = dbc.Query<Responce>("SELECT (pr.number + pr.branch_type) AS response_number, pr.id AS project_revision_id, pr.number AS project_cevizion_number, pr.branch_folder AS branch_folder, d.id AS id, d.uuid AS uuid, d.external_uuid AS external_uuid, dc.id AS content_id, dc.location AS location, d.type AS doc_type, dc.type AS doc_content_type, dc.sub_type AS doc_sub_type,"
 						+ " ru.number AS uuid_response_number, ru.id AS uuid_project_revision_id"
 						+ " FROM DocumentContent dc, memDB.MaxViewDC md INNER JOIN MaxViewDocumentContentResponceUetails ru ON md.id = ru.id"
 						+ " INNER JOIN Document d ON dc.document_id == d.id INNER JOIN ProjectRev pr ON dc.project_revision_id == pr.id WHERE (pr.number + pr.branch_type) <= (ru.number + ru.branch_type) AND dc.id = md.dc_id; ");
@@ -304,7 +304,7 @@ namespace ralveto
 					// ranking rule and the same cad.body filter on the document external_uuid.
 					var responces = dbc.Query<Responce>("SELECT (Tpr.number + Tpr.branch_type) AS response_number, Tpr.id AS project_revision_id, Tpr.branch_folder AS branch_folder, "
 						+ " Td.id AS doc_id, Td.uuid AS uuid, Td.external_uuid AS external_uuid, "
-						+ " Tdp.id AS part_id, Tdp.uuid AS part_uuid, Tdp.external_uuid as part_external_uuid, Tdpc.id AS content_id, Tdpc.location AS location, "
+						+ " Tdp.id AS part_id, Tdp.uuid AS part_uuid, Tdp.external_uuid as part_external_uuid, Tdpc.id AS content_id, Tdpc.location AS location, Tdp.type AS part_type, Tdpc.type AS part_content_type, Tdpc.sub_type AS part_sub_type, "
 						+ " ru.number AS uuid_response_number, ru.id AS uuid_project_revision_id "
 						+ " FROM DocumentPartContent Tdpc INNER JOIN DocumentPart Tdp ON Tdpc.document_part_id == Tdp.id INNER JOIN Document Td ON Tdp.document_id == Td.id "
 						+ " INNER JOIN ProjectRev Tpr ON Tdpc.project_revision_id == Tpr.id, memDB.MaxViewDPC md "
@@ -327,6 +327,12 @@ namespace ralveto
 			{
 				return null;
 			}
+			// The revision's own contents (viewer scene, settings, thumbnail) belong to the project's
+			// content too: a full download takes them and GC keeps them.
+			for (int t = 0; t < (int)ContentType.count; t++)
+				all_content.Add(GetContent((ContentType)t, null));
+			// Contents with no files of their own (paths, links, views) are made as null.
+			all_content.RemoveAll(c => c == null);
 			return all_content;
 		}
 
@@ -341,7 +347,7 @@ namespace ralveto
 			memDB.MakeViewDocumentPartContent(currentProjectRev);
 			ResultInfo ri = try_transaction_rollback(delegate (SQLiteConnection dbc)
 			{
-				var responces = dbc.Query<Responce>("SELECT (pr.number + pr.branch_type) AS response_number, pr.id AS project_revision_id, pr.number AS project_cevizion_number, pr.branch_folder AS branch_folder, d.id AS id, d.uuid AS uuid, d.external_uuid AS external_uuid, dc.id AS content_id, dc.location AS location,"
+				var responces = dbc.Query<Responce>("SELECT (pr.number + pr.branch_type) AS response_number, pr.id AS project_revision_id, pr.number AS project_cevizion_number, pr.branch_folder AS branch_folder, d.id AS id, d.uuid AS uuid, d.external_uuid AS external_uuid, dc.id AS content_id, dc.location AS location, d.type AS doc_type, dc.type AS doc_content_type, dc.sub_type AS doc_sub_type,"
 					+ " ru.number AS uuid_response_number, ru.id AS uuid_project_revision_id"
 					+ " FROM DocumentContent dc, memDB.MaxViewDC md INNER JOIN MaxViewDocumentContentResponceUetails ru ON md.id = ru.id"
 					+ " INNER JOIN Document d ON dc.document_id == d.id INNER JOIN ProjectRev pr ON dc.project_revision_id == pr.id WHERE (pr.number + pr.branch_type) <= (ru.number + ru.branch_type) AND dc.id = md.dc_id AND d.type = ?;", DocumentType.cad);
@@ -358,6 +364,7 @@ namespace ralveto
 			{
 				return null;
 			}
+			all_content.RemoveAll(c => c == null);
 			return all_content;
 		}
 

@@ -160,12 +160,13 @@ namespace vim {
 				syncList_execute = true;
 				Dictionary<Guid, MarkerPreset> existMap = null;
 				List<MarkerPreset> addedList = null;
-				// The callback runs once per part, and sync_complete marks the last one.
+				// The callback runs once per part, and sync_complete marks the last one (a failed
+				// answer, e.g. a web that serves no presets, is the last one too).
 				// syncList_execute stays set until then, so remote operations keep being buffered
 				// for the whole fetch.
 				THIS.web.PresetsOperationExec (op, (ResultInfo res, MarkerPresetOperation _op) => {
 					if (!THIS.projectReference.Equals (_op.projectReference)) return;
-					if (_op.sync_complete) syncList_execute = false;
+					if (_op.sync_complete || !res.IsOk) syncList_execute = false;
 					if (res.IsOk) {
 						var cacheData = THIS.cache.presets;
 						// The set of loaded presets without a pending Add is taken once, on the
@@ -207,7 +208,7 @@ namespace vim {
 						}
 					}
 					// Callers and listeners hear about the sync only once, after the last part.
-					if (_op.sync_complete) {
+					if (_op.sync_complete || !res.IsOk) {
 						cacheOpInExecSyncList = null;
 						sendSynced();
 						doSyncListEvent(res, answer);
