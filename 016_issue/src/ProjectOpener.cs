@@ -620,7 +620,8 @@ public sealed class ProjectOpener : MonoBehaviour {
                 try {
 				Action<Project.Sheet, ResultInfo, Action<bool>> future = null;
                 Action<Project, Project.IContent, ItemLocation, ResultInfo, Action<bool?>> skipRequest = null;
-				bool isAllContent = amazon.lib.RevisionControl.IsExistCloudProject(reference, false);
+				// A download for field takes the whole content; so does every later open once its date is kept.
+				bool isAllContent = loadFullCache || amazon.lib.RevisionControl.IsExistCloudProject(reference, false);
                 // Skip callbacks are used only for a normal open, never for a full-cache download.
                 if( !loadFullCache && skipContext != null) {
                     future = skipContext.SkipUnlinkFromZENROVEX; 
@@ -708,6 +709,9 @@ public sealed class ProjectOpener : MonoBehaviour {
                 } finally {    // a request's Done stays raised until it is disposed: the next open's sync would end at once
                     if( process != null) process.Dispose();
                 }
+                // The whole content is here: the date of this download for field (the project's info shows it).
+                if( loadFullCache)
+                    LoadedProject.Instance.LastDateLoadFullCache = DateTime.Now;
                 #endregion Download process
             }
 		}

@@ -29,6 +29,8 @@ namespace ViewerHost
     ///   rfi-link TITLE                   waits for the issue's Procore RFI record (synced from the cloud) and prints it
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
     ///   saveas TITLE                     the project menu's save as with the name typed (ShowSaveAsDialog's answer)
+    ///   field                            the project menu's "Download for field" (ProjectHelper.LoadFullCache)
+    ///   exe                              the project menu's export to EXE (its save dialog answers EVVIREL_DIALOG_SAVE)
     /// </summary>
     static class Jobs
     {
@@ -122,6 +124,12 @@ namespace ViewerHost
                     Console.WriteLine("  issue {0}: {1}", job[1], read ? "RFI " + record.RFINumber + " " + record.RFISubject + " " + record.RFILink : "no RFI");
                     return read;
                 case "saveas": return saveAs(job[1]);
+                case "field":
+                    aux.ProjectHelper.LoadFullCache(LoadedProject.Instance.GetProjectReference(), LoadedProject.Instance.Title);
+                    return menuJobDone(() => LoadedProject.Instance != null && LoadedProject.Instance.LastDateLoadFullCache != default(DateTime));
+                case "exe":
+                    aux.ProjectHelper.ShowExportToExeDialog();
+                    return menuJobDone(() => File.Exists(Environment.GetEnvironmentVariable("EVVIREL_DIALOG_SAVE")));
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -297,6 +305,20 @@ namespace ViewerHost
             vim.Marker.api.GetAllLoaded(out issues);
             Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");
             return project != null && aux.Singleton<ProjectOpener>.Instance.OperationResult.IsSucceeded;
+        }
+
+        /// <summary>Waits for the project menu's job (the progress screen's process), prints its result and the loaded project's files.</summary>
+        static bool menuJobDone(Func<bool> done)
+        {
+            var opener = aux.Singleton<ProjectOpener>.Instance;
+            FramesUntil(() => opener.Buzy);
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !opener.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, project: {1}, downloaded for field: {2}", opener.OperationResult, project == null ? "none" : project.Title,
+                project == null ? "" : project.LastDateLoadFullCache.ToString());
+            if (project != null)
+                Console.WriteLine("  files: {0}", string.Join(", ", Directory.GetFiles(project.Prj4_FolderPath(), "*", SearchOption.AllDirectories).Select(Path.GetFileName)));
+            return opener.OperationResult.IsSucceeded && done();
         }
 
         static bool saveAs(string title)

@@ -83,5 +83,57 @@ namespace Viewer.Tests
                 Assert.Equal(new[] { "A-101", "A-102" }, copy.GetListSheets().Select(s => s.path.Single()).OrderBy(s => s));
             });
         }
+
+        [Fact]
+        public void DownloadForFieldLeavesEveryContentFileInTheLocalCopyAndItsDate()
+        {
+            withCloudProject((dir, id) =>
+            {
+                // The project menu's "Download for field" on the loaded project.
+                aux.ProjectHelper.LoadFullCache(LoadedProject.Instance.GetProjectReference(), LoadedProject.Instance.Title);
+                var opener = aux.Singleton<ProjectOpener>.Instance;
+                ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !opener.Buzy, "download for field");
+                var project = LoadedProject.Instance;
+                Assert.True(opener.OperationResult.IsSucceeded, opener.OperationResult.ToString());
+                Assert.NotEqual(default(DateTime), project.LastDateLoadFullCache);
+                Assert.Equal(2, Directory.GetFiles(Path.Combine(project.Prj4_FolderPath(), ".sheets", ".pdfs")).Length);
+            });
+        }
+
+        [Fact]
+        public void SaveAsOfALocalProjectMakesTheCopy()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
+            string working = ralveto.Utils.GlobalConfig.WorkingFolder, markers = vim.MarkerAPI.Cache.FolderStorage.folder_path;
+            config.StartupSettings.RunDorviLin = false;
+            vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
+            try
+            {
+                ViewerJobsTests.StartViewer();
+                // A local project outside the viewer's working folder, loaded as the open leaves it.
+                ralveto.Utils.GlobalConfig.WorkingFolder = Path.Combine(dir, "work");
+                vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(Path.Combine(dir, "work"));
+                string path = Path.Combine(dir, "Harbor.vimproj");
+                var project = ralveto.Project.OpenOrCreate(path);
+                Assert.NotNull(project.initProjectV4("Harbor"));
+                project.UpdateViewerRevizionBranch(false);
+                project.Prj4_selectViewerRevision();
+                LoadedProject.Instance = project;
+                saveAs("Harbor copy");
+                var copy = LoadedProject.Instance;
+                Assert.Equal("Harbor copy", copy.Title);
+                Assert.NotEqual(path, copy.GetProjectReference().FilePath);
+                Assert.True(File.Exists(Path.Combine(copy.Prj4_FolderPath(), ".db")));
+            }
+            finally
+            {
+                config.StartupSettings.RunDorviLin = true;
+                ViewerJobsTests.StopViewer();
+                ralveto.Utils.GlobalConfig.WorkingFolder = working;
+                vim.MarkerAPI.Cache.FolderStorage.folder_path = markers;
+                vim.UserInfo.CurrentUser = null;
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
     }
 }

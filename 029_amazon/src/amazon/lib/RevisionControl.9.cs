@@ -199,7 +199,7 @@ namespace amazon.lib
                         progress.CancelRequest();
                     });
                 }
-                ResultInfo resInfo = ralveto.Utils.DirectoryCopy(Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, srcRef.FolderName), folderPath, true, progress);
+                ResultInfo resInfo = ralveto.Utils.DirectoryCopy(Path.Combine(Path.GetDirectoryName(srcRef.FilePath), srcRef.FolderName), folderPath, true, progress);
                 if (!resInfo.IsOk)
                 {
                     res.resInfo = resInfo;
