@@ -156,5 +156,32 @@ namespace Viewer.Tests
                 Assert.Equal("Procore", new integration.procore.ProcoreListSubview().IntegrationSortingLabel);
             }
         }
+
+        [Fact]
+        public void TheProcoreSignInWindowEndsAsSignedInOnceTheAccountIsConnectedInTheBrowserAndAsNotOnCancel()
+        {
+            using (var cloud = new CloudCalls())
+            {
+                Directory.CreateDirectory(Path.Combine(cloud.Server.ProcoreDir, "Acme", "Harbor"));
+                Assert.True(CloudCalls.Call<ResultInfo>(Procore.RequestLoggedOut).IsOk);
+                // The window as the scene holds it.
+                var go = new UnityEngine.GameObject("IntegrationLoginWindow");
+                go.SetActive(false);
+                var window = go.AddComponent<IntegrationLoginWindow>();
+                foreach (var field in new Dictionary<string, object> { ["canvas"] = go.AddComponent<UnityEngine.Canvas>(), ["messageLabel"] = go.AddComponent<ZText>(), ["cancelBtn"] = go.AddComponent<UnityEngine.UI.Button>() })
+                    typeof(IntegrationLoginWindow).GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, field.Value);
+                go.SetActive(true);
+                bool? loggedIn = null;
+                window.LoginToProcore(ok => loggedIn = ok);
+                window.Cancel();
+                Assert.False(loggedIn);
+
+                // The user opens the sign-in page and connects the account while the window waits; the companies list follows.
+                window.LoginToProcore(ok => loggedIn = ok);
+                new System.Net.WebClient().DownloadString(Procore.LoggedInUrl());
+                ViewerJobsTests.FramesUntil(() => loggedIn == true, "connection");
+                Assert.Equal("Acme", CloudCalls.Call<List<Procore.Company>>(done => ProcoreHelper.RequestOrganizations((res, l) => done(l))).Single().Name);
+            }
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace amazon.lib
 	/// </summary>
 	public static class AccountManager
 	{
-		internal static void OnConnectionEstablished()
+		public static void OnConnectionEstablished()
 		{
 			Web.RequestTry(Web.Methods.externalServiceConnections, (res, data, sync) =>
 			{

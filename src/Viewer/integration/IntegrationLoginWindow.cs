@@ -7,8 +7,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// Modal sign-in to a connected service (Box, Procore, Forge): opens the service's sign-in page in
-/// the browser and waits for the service's logged-in event, or for Cancel / Escape. An existing
-/// session answers at once unless a new sign-in is forced.
+/// the browser and waits for the service's logged-in event (the connections asked again every 2 s),
+/// or for Cancel / Escape. An existing session answers at once unless a new sign-in is forced.
 /// </summary>
 public sealed class IntegrationLoginWindow : MonoBehaviour, IToggleConsumer
 {
@@ -32,6 +32,17 @@ public sealed class IntegrationLoginWindow : MonoBehaviour, IToggleConsumer
 		cancelBtn.onClick.AddListener(Cancel);
 		triggers = new List<TriggerData> { TriggerData.Generate(cancelBtn, new HotKeyConfig(KeyCode.Escape)) };
 		Input2.Instance.RegisterMainLogic(this);
+	}
+
+	float nextAsk;
+
+	void Update()
+	{
+		// While the window waits, the connections are asked again: the account is connected in the browser.
+		if (finishCallback == null || Time.realtimeSinceStartup < nextAsk)
+			return;
+		nextAsk = Time.realtimeSinceStartup + 2f;
+		amazon.lib.AccountManager.OnConnectionEstablished();
 	}
 
 	void OnDestroy()
