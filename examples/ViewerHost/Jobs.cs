@@ -27,7 +27,13 @@ namespace ViewerHost
     ///                                    opened, and the names of the Box and Procore integration lists
     ///   rfi TITLE SUBJECT                the issue elevated to a new Procore RFI (the multi-edit's CreateNewRFIPopup.Create)
     ///   rfi-link TITLE                   waits for the issue's Procore RFI record (synced from the cloud) and prints it
+    ///   transfer SOURCE [TARGET...]      the settings transfer of every option: the picker's project list (CloudProjectsLoader), the
+    ///                                    targets (none named: the open project, as the import screen takes it), their rights, the transfer
+    ///   team EMAIL LEVEL                 ShareProjectScreen2 on the open project: EMAIL invited at LEVEL, or the member moved to LEVEL (ProjectTeamManager)
     ///   sleep SECONDS                    frames go on (another computer commits meanwhile)
+    ///   info TITLE [clear]               the projects gallery item's info (ProjectInfoPopup): its cache size; clear: its "Clear cache"
+    ///   profile [FIRST LAST]             the profile tab's save of that name (RequestUserEdit), then its account data (RequestUserData)
+    ///   language [NAME]                  the general settings' language choice; prints the translator's current language
     ///   saveas TITLE                     the project menu's save as with the name typed (ShowSaveAsDialog's answer)
     ///   field                            the project menu's "Download for field" (ProjectHelper.LoadFullCache)
     ///   exe                              the project menu's export to EXE (its save dialog answers EVVIREL_DIALOG_SAVE)
@@ -123,6 +129,15 @@ namespace ViewerHost
                     var record = read ? issue(job[1]).procore.data : null;
                     Console.WriteLine("  issue {0}: {1}", job[1], read ? "RFI " + record.RFINumber + " " + record.RFISubject + " " + record.RFILink : "no RFI");
                     return read;
+                case "transfer": return transfer(job[1], job.Skip(2).ToList());
+                case "team": return team(job[1], int.Parse(job[2]));
+                case "info": return info(job[1], job.Length > 2 && job[2] == "clear");
+                case "profile": return profile(job.Length > 2 ? job[1] : null, job.Length > 2 ? job[2] : null);
+                case "language":
+                    if (job.Length > 1)
+                        SettingsService.Instance.CurrentSettings.CurrentLanguage = (settings.SupportedLanguageEnum)Enum.Parse(typeof(settings.SupportedLanguageEnum), job[1]);
+                    Console.WriteLine("  translator: {0}", Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage);
+                    return job.Length < 2 || Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage == job[1];
                 case "saveas": return saveAs(job[1]);
                 case "field":
                     aux.ProjectHelper.LoadFullCache(LoadedProject.Instance.GetProjectReference(), LoadedProject.Instance.Title);
@@ -177,6 +192,40 @@ namespace ViewerHost
             FramesUntil(() => answer != null);
             Console.WriteLine("  CAD answered: {0}", answer);
             return answer >= 0;
+        }
+
+        static bool info(string title, bool clear)
+        {
+            var gallery = aux.Singleton<ui.screens.gallery.mvc.ProjectsScreen>.Instance.Controller;
+            aux.Singleton<application.logic.FeaturesController>.Instance.ChangeCurrentState(application.logic.ScreensEnum.PROJECTS_GALLERY_SCREEN);
+            FramesUntil(() => gallery.IsVisible && !gallery.IsLoading);
+            var item = gallery.Projects.FirstOrDefault(p => p.name == title);
+            var popup = ProjectInfoPopup.Instance;
+            if (item == null || !FramesUntil(() => gallery.Info(item)) || !FramesUntil(() => !popup.IsGettingSizeProcessActive))
+                return false;
+            Console.WriteLine("  {0}: cache size {1} bytes", title, popup.DataSize);
+            if (!clear)
+                return true;
+            // The popup's "Clear cache" button (the scene file's element is not here).
+            ((Action)typeof(ProjectInfoPopup).GetField("_deleteDataCallback", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(popup))();
+            FramesUntil(() => !popup.IsGettingSizeProcessActive);
+            Console.WriteLine("  cleared: cache size {0} bytes", popup.DataSize);
+            return popup.DataSize == 0;
+        }
+
+        static bool profile(string first, string last)
+        {
+            ResultInfo? edited = null;
+            if (first != null)
+                amazon.lib.RevisionControl.RequestUserEdit(new Dictionary<string, string> { { "firstname", first }, { "lastname", last } }, res => edited = res);
+            FramesUntil(() => first == null || edited != null);
+            Console.WriteLine("  saved: {0}", edited);
+            amazon.lib.RevisionControl.UserDataInfo data = null;
+            Result? got = null;
+            amazon.lib.RevisionControl.RequestUserData((res, info) => { got = res; data = info; });
+            FramesUntil(() => got != null);
+            Console.WriteLine("  profile: {0} {1} <{2}> ({3})", data?.firstname, data?.lastname, data?.email, got);
+            return data != null && (first == null || data.firstname == first && data.lastname == last);
         }
 
         static bool gallery(string title)
@@ -292,6 +341,42 @@ namespace ViewerHost
             var rfis = answer<List<amazon.lib.MarkerWebAPI.Rfi>>(done => amazon.lib.MarkerWebAPI.RfiApi.RequestSearch(LoadedProject.Instance.GetProjectReference(), subject, (res, l) => done(l)));
             Console.WriteLine("  new RFI: {0}; on the cloud: {1}", finished == true ? "created" : "FAILED", rfis == null ? "" : string.Join(", ", rfis.Select(r => r.number + " " + r.subject)));
             return finished == true && rfis != null && rfis.Count > 0;
+        }
+
+        static bool transfer(string source, List<string> targets)
+        {
+            var listed = answer<List<settings.transfer.ProjectWrapper>>(done => new settings.transfer.CloudProjectsLoader(done));
+            Console.WriteLine("  projects: {0}", string.Join(", ", listed.Select(p => p.Title)));
+            var options = new settings.transfer.Options(true);
+            options.SetSourceProject(listed.FirstOrDefault(p => p.Title == source));
+            // ImportSettingsProjectPicker's target: the open project's item of the list.
+            string open = LoadedProject.Instance == null ? null : RevisionControl.GetProjectsListItem(LoadedProject.Instance.GetProjectReference()).CloudUUID;
+            options.SetTargetProjects(listed.Where(p => targets.Count > 0 ? targets.Contains(p.Title) : p.Uuid == open).ToList());
+            Console.WriteLine("  from {0} to {1}", source, string.Join(", ", options.targetProjects.Select(p => p.Title)));
+            if (options.sourceProject == null || options.targetProjects.Count == 0)
+                return false;
+            // The options picker's rights (OptionRightsLoader, taken by ApplyRightsData), then TransferRequestHandler's requests.
+            var rights = answer<List<TransferSettings.Responce>>(done => new settings.transfer.OptionRightsLoader(options.sourceProject.Reference, options.targetProjects.ConvertAll(p => p.Uuid)).Load(done));
+            foreach (var target in options.targetProjects)
+                target.Rights = rights == null ? null : rights.FirstOrDefault(r => r.UUID == target.Uuid);
+            var requests = settings.transfer.TransferRequestHandler.GetRequestsForTargets(options);
+            var res = answer<ResultInfo>(done => TransferSettings.RequestRequest(options.sourceProject.Reference, requests, (r, list) => done(r)));
+            Console.WriteLine("  transfer ({0}) to {1} project(s): {2}", requests.Count > 0 ? string.Join(", ", requests[0].options) : "", requests.Count, res);
+            return res.IsOk && requests.Count == options.targetProjects.Count;
+        }
+
+        static bool team(string email, int level)
+        {
+            var manager = global::project.settings.ProjectTeamManager.Instance;
+            if (manager == null || !FramesUntil(() => manager.Team.Count > 0))
+                return false;
+            var right = new global::project.settings.RightLevelDescriptor(new amazon.lib.RevisionControl.EdAccessRoleHeader(level, "level " + level));
+            bool updated = false;
+            manager.OnTeamChanged += () => updated = true;
+            threading.IAsyncProcess process = manager.TeamMap.ContainsKey(email) ? manager.Change(manager.TeamMap[email], right) : manager.Invite(new[] { email }, right);
+            FramesUntil(() => process.IsCompleted && (updated || !process.Result.IsOk));
+            Console.WriteLine("  {0} at level {1}: {2}; team: {3}", email, level, process.Result, string.Join(", ", manager.Team.Select(u => u.EMail + " (" + u.AccessLevel + ")")));
+            return process.Result.IsOk;
         }
 
         static bool sync()
