@@ -258,11 +258,12 @@ namespace ViewerHost
         /// <summary>The documents gallery's home (HomeFolderMode's shortcuts of every connected service) of the open project, each opened, and the Box and Procore integration lists' names.</summary>
         static bool linked()
         {
-            // Forge's top folders come a moment after the project's links.
+            // Forge's top folders come a moment after the project's links (asked as the services' list is made).
+            var cdes = ZenrovexHelper.CDEs;
             DateTime until = DateTime.UtcNow.AddSeconds(3);
             FramesUntil(() => DateTime.UtcNow > until);
             var items = new List<zenrovex.homefolder.IHomeFolderItemModel>();
-            foreach (var cde in ZenrovexHelper.CDEs)
+            foreach (var cde in cdes)
                 cde.nn.GetGalleryHomeFolderShortcuts(items);
             int lists = 0;
             foreach (var item in items)
