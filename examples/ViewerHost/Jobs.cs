@@ -34,6 +34,9 @@ namespace ViewerHost
     ///   info TITLE [clear]               the projects gallery item's info (ProjectInfoPopup): its cache size; clear: its "Clear cache"
     ///   profile [FIRST LAST]             the profile tab's save of that name (RequestUserEdit), then its account data (RequestUserData)
     ///   language [NAME]                  the general settings' language choice; prints the translator's current language
+    ///   saveas TITLE                     the project menu's save as with the name typed (ShowSaveAsDialog's answer)
+    ///   field                            the project menu's "Download for field" (ProjectHelper.LoadFullCache)
+    ///   exe                              the project menu's export to EXE (its save dialog answers EVVIREL_DIALOG_SAVE)
     /// </summary>
     static class Jobs
     {
@@ -135,6 +138,13 @@ namespace ViewerHost
                         SettingsService.Instance.CurrentSettings.CurrentLanguage = (settings.SupportedLanguageEnum)Enum.Parse(typeof(settings.SupportedLanguageEnum), job[1]);
                     Console.WriteLine("  translator: {0}", Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage);
                     return job.Length < 2 || Daltalia.Localization.LocalizationImpl.Instance.CurrentLanguage == job[1];
+                case "saveas": return saveAs(job[1]);
+                case "field":
+                    aux.ProjectHelper.LoadFullCache(LoadedProject.Instance.GetProjectReference(), LoadedProject.Instance.Title);
+                    return menuJobDone(() => LoadedProject.Instance != null && LoadedProject.Instance.LastDateLoadFullCache != default(DateTime));
+                case "exe":
+                    aux.ProjectHelper.ShowExportToExeDialog();
+                    return menuJobDone(() => File.Exists(Environment.GetEnvironmentVariable("EVVIREL_DIALOG_SAVE")));
                 case "sleep":
                     DateTime until = DateTime.UtcNow.AddSeconds(int.Parse(job[1]));
                     return FramesUntil(() => DateTime.UtcNow > until);
@@ -381,6 +391,33 @@ namespace ViewerHost
             vim.Marker.api.GetAllLoaded(out issues);
             Console.WriteLine("  issues: {0}", vim.Marker.api.IsOpen() ? string.Join(", ", issues.Select(m => m.Title)) : "not open");
             return project != null && aux.Singleton<ProjectOpener>.Instance.OperationResult.IsSucceeded;
+        }
+
+        /// <summary>Waits for the project menu's job (the progress screen's process), prints its result and the loaded project's files.</summary>
+        static bool menuJobDone(Func<bool> done)
+        {
+            var opener = aux.Singleton<ProjectOpener>.Instance;
+            FramesUntil(() => opener.Buzy);
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !opener.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, project: {1}, downloaded for field: {2}", opener.OperationResult, project == null ? "none" : project.Title,
+                project == null ? "" : project.LastDateLoadFullCache.ToString());
+            if (project != null)
+                Console.WriteLine("  files: {0}", string.Join(", ", Directory.GetFiles(project.Prj4_FolderPath(), "*", SearchOption.AllDirectories).Select(Path.GetFileName)));
+            return opener.OperationResult.IsSucceeded && done();
+        }
+
+        static bool saveAs(string title)
+        {
+            var opener = aux.Singleton<ProjectOpener>.Instance;
+            Console.WriteLine("  save as {0}: {1}", title, opener.Dublicate(title, null, false, true, new CommonSkipContext()));
+            FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !opener.Buzy);
+            var project = LoadedProject.Instance;
+            Console.WriteLine("  result: {0}, project: {1} in {2}", opener.OperationResult, project == null ? "none" : project.Title, project == null ? "" : project.Prj4_FolderPath());
+            if (project != null)
+                Console.WriteLine("  sheets: {0}; files: {1}", string.Join(", ", project.GetListSheets().Select(s => string.Join("/", s.path))),
+                    string.Join(", ", Directory.GetFiles(project.Prj4_FolderPath(), "*", SearchOption.AllDirectories).Select(Path.GetFileName)));
+            return opener.OperationResult.IsOk && project != null && project.Title == title;
         }
 
         static bool sheets()
