@@ -42,7 +42,9 @@ namespace CloudServer
                     HttpListenerContext ctx;
                     try { ctx = listener.GetContext(); }
                     catch (Exception) { return; }
-                    ThreadPool.QueueUserWorkItem(_ => serve(ctx));
+                    // serve answers every error; what still throws is the answer's write to a client that has gone,
+                    // which must not end the server
+                    ThreadPool.QueueUserWorkItem(_ => { try { serve(ctx); } catch (Exception) { } });
                 }
             }) { IsBackground = true, Name = "S3Server" }.Start();
         }
