@@ -158,6 +158,31 @@ namespace Viewer.Tests
         }
 
         [Fact]
+        public void AnIssuesSheetRevisionLinkedToABoxFileTakesTheFilesNameAndVersionAndDownloadsIt()
+        {
+            using (var linked = new LinkedProject())
+            {
+                var docs = CloudCalls.Call<Box.Folder>(done => BoxHelper.RequestFolder("0", (p, res, f) => done(f))).item_collection.entries[0];
+                var spec = CloudCalls.Call<Box.Folder>(done => BoxHelper.RequestFolder(docs.id, (p, res, f) => done(f))).item_collection.entries[0];
+                var sheet = SheetIssueTests.AddSheet(LoadedProject.Instance, linked.Dir, "A-101");
+                // The issue's sheet record as it keeps a revision linked to the Box file, read back as Markers2 reads it.
+                var data = SheetsHelper.GetReivisionVimData(SheetRevision.GenerateLastVersion(NN<ralveto.Project.Sheet>.TryCreate(sheet).Value).nn);
+                data.zenrovex_link = new vim.SMarker.ZENROVEXLink { provider = "box", file_id = spec.id, name = spec.name };
+                var revision = Markers2.TryGetRevisionByVimData(data);
+                Assert.Equal("spec.txt", revision.zenrovex.GetName());
+                var file = (IZenrovexFile)typeof(SheetZenrovexRevizion).GetField("file", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(revision.zenrovex);
+                var process = new LoadingProcess(file);
+                bool finished = false;
+                process.OnFinished += () => finished = true;
+                process.Load();
+                ViewerJobsTests.FramesUntil(() => finished, "download");
+                Assert.Equal("box spec", File.ReadAllText(file.FilePath.Value));
+                Assert.Equal(spec.file_version.id, revision.zenrovex.HistoryID.Value);
+                Assert.Equal(spec.file_version.id, revision.zenrovex.TryGetFullRevisionDataWithCurrentProject().VersionId);
+            }
+        }
+
+        [Fact]
         public void TheProcoreSignInWindowEndsAsSignedInOnceTheAccountIsConnectedInTheBrowserAndAsNotOnCancel()
         {
             using (var cloud = new CloudCalls())
