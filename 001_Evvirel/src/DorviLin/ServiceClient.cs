@@ -195,6 +195,8 @@ namespace DorviLin
 					if (res)
 					{
 						SLog.Write("ServiceClient: Connecting...");
+						// Success is held back until the Share app appears in OnConnected.
+						if (result != null) appMaster.ActionOnConnected += connectOn;
 						var data = new MsgConnect() { config = appMaster.config, connect = true, master = true, environment = Environment.GetEnvironmentVariable("EVVIREL_CLIENT") };
 						var msg = new Router.Msg() { type = MsgConnectType, buf = MsgConnect.SerializeToBytes(data) };
 						router.write(msg);
@@ -216,12 +218,7 @@ namespace DorviLin
 
 				if (result != null)
 				{
-					if (res)
-					{
-						// Success is held back until the Share app appears in OnConnected.
-						appMaster.ActionOnConnected += connectOn;
-					}
-					else result(res);
+					if (! res) result(res);
 				}
 			};
 
