@@ -266,6 +266,7 @@ namespace Evvirel
             using (var txn = model.BeginTransaction("Create Group"))
             {
                 var assem = model.Instances.New<IfcElementAssembly>();
+                if (gr_props != null) ApplyGroupProperties(gr_props, assem);
                 var group = model.Instances.New<IfcRelAggregates>(
                         rdbp =>
                         {
@@ -288,6 +289,46 @@ namespace Evvirel
                 }
                 m_groups.Push(group);
                 txn.Commit();
+            }
+        }
+        private void ApplyGroupProperties(ObjectDescripData props, IfcElementAssembly element)
+        {
+            var psets = new Dictionary<string, Xbim.Ifc2x3.Kernel.IfcPropertySet>();
+            var pset_nogrp = model.Instances.New<Xbim.Ifc2x3.Kernel.IfcPropertySet>(ps =>
+            {
+                ps.Name = "IfcPropertySet";
+                ps.Description = "Property Set";
+            });
+            psets.Add("_nogroup_", pset_nogrp);
+            foreach (var entry in props.descriptions)
+            {
+                if (entry.key == "Name")
+                {
+                    element.Name = entry.value;
+                    pset_nogrp.Name = "_" + entry.value;
+                    continue;
+                }
+                Xbim.Ifc2x3.Kernel.IfcPropertySet cur_pset = pset_nogrp;
+                if (entry.group != null && !psets.TryGetValue(entry.group, out cur_pset))
+                {
+                    var grp_name = entry.group;
+                    cur_pset = model.Instances.New<Xbim.Ifc2x3.Kernel.IfcPropertySet>(ps => { ps.Name = grp_name; });
+                    psets.Add(entry.group, cur_pset);
+                }
+                cur_pset.HasProperties.Add(model.Instances.New<IfcPropertySingleValue>(psv =>
+                {
+                    psv.Name = entry.key;
+                    psv.NominalValue = new IfcLabel(entry.value);
+                }));
+            }
+            foreach (var pset in psets.Values)
+            {
+                model.Instances.New<Xbim.Ifc2x3.Kernel.IfcRelDefinesByProperties>(rdbp =>
+                {
+                    rdbp.Name = "Property Association";
+                    rdbp.RelatedObjects.Add(element);
+                    rdbp.RelatingPropertyDefinition = pset;
+                });
             }
         }
         /// <summary>
