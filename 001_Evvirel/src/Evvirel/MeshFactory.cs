@@ -30,8 +30,8 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// Returns null if starting the transaction or creating the set throws. If Generate throws,
-        /// the partly built object is returned and the transaction is disposed uncommitted.
+        /// Returns null if starting the transaction, creating the set or Generate throws; the
+        /// transaction is then disposed uncommitted.
         /// </summary>
         public TriangulatedFaceSet CreateTriangulatedFaceSet(MeshData mesh)
         {
@@ -50,6 +50,7 @@ namespace Evvirel
             catch(Exception e)
             {
                 Log.Write("CreateTriangulatedFaceSet Exception {0}", e.Message);
+                tMesh = null;
             }
 
             return tMesh;
