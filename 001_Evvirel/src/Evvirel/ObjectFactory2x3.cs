@@ -137,6 +137,7 @@ namespace Evvirel
             }
             catch (Exception e)
             {
+                throw;
             }
 
             return element;
