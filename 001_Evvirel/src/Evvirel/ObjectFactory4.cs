@@ -126,6 +126,7 @@ namespace Evvirel
             }
             catch (Exception e)
             {
+                element = null;
             }
 
             return element;
