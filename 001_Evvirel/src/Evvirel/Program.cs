@@ -140,6 +140,7 @@ namespace Evvirel
                     catch (Exception e)
                     {
                         Log.Write("Failed to create new threads for models: {0}", e.ToString());
+                        throw;
                     }
                 }
                 else
