@@ -192,6 +192,8 @@ namespace DorviLin
                             // The environment variable is passed through as is, and may be null.
                             msgConnect.environment = System.Environment.GetEnvironmentVariable("EVVIREL_CLIENT");
                             var msg = new Router.Msg();
+                            if (result != null)
+                                appMaster.ActionOnConnected += connectOn;
                             msg.buf = MsgConnect.SerializeToBytes(msgConnect);
                             msg.type = (int)Router.MsgType.MsgConnect;
                             this.router.write(msg);
@@ -211,9 +213,7 @@ namespace DorviLin
                     }
                     if (result != null)
                     {
-                        if (res)
-                            appMaster.ActionOnConnected += connectOn;
-                        else
+                        if (!res)
                             result(res);
                     }
                 };
@@ -250,6 +250,7 @@ namespace DorviLin
                 this.wait_connect = false;
                 disconnectedApps = new List<AppClient>(this.apps);
                 this.apps.Clear();
+                this.apps.Add(this.appMaster);
                 this.appMap.Clear();
             }
             //lock is not needed here
