@@ -109,10 +109,10 @@ namespace Evvirel
                     {
                         foreach (PosComponent p in pos.Childs)
                         { 
-                            p.Parent = ppos; 
+                            p.Parent = un_pos; 
                         }
                     }
-                    ppos.Childs = pos.Childs;
+                    un_pos.Childs = pos.Childs;
 
                     return RetFlags.Ok;
                 }
