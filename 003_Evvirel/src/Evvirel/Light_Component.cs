@@ -23,6 +23,11 @@ namespace Evvirel
             {
                 data.light_type = vimexp.Component.LightType.Spot;
                 data.spot_angle = (float)lobj.LightGeometry.SpotAngleRadians;
+
+                Transform st = Transform.Rotation(Rhino.Geometry.Vector3d.XAxis, lobj.LightGeometry.Direction, Point3d.Origin);
+                data.rotation.m00 = -(float)st.M00; data.rotation.m01 = -(float)st.M02; data.rotation.m02 = (float)st.M01;
+                data.rotation.m10 = -(float)st.M20; data.rotation.m11 = -(float)st.M22; data.rotation.m12 = (float)st.M21;
+                data.rotation.m20 = (float)st.M10; data.rotation.m21 = (float)st.M12; data.rotation.m22 = -(float)st.M11;
             }
             else if (lobj.LightGeometry.IsPointLight) 
             { 
