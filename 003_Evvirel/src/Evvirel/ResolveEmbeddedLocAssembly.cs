@@ -55,6 +55,8 @@ namespace Evvirel
                 }
                 using (Stream stream = executingAssembly.GetManifestResourceStream(resName))
                 {
+                    if (stream == null)
+                        return null;
                     // A single Read is assumed to fill the buffer.
                     var assemblyData = new Byte[stream.Length];
                     stream.Read(assemblyData, 0, assemblyData.Length);
