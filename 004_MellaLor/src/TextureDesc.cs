@@ -108,13 +108,15 @@ namespace MellaLor
                 string path = "";
                 // Tokens after the command are joined with single spaces, so paths that contain
                 // spaces survive the split.
+                // Leading option tokens are dropped one at a time until the remaining tokens name
+                // an existing file.
                 for (int i = 1; i < words.Length; i++) // skip index = 0 (its command)
                 {
-                    // after command goes full path
-                    path += words[i];
-                    if (i < words.Length - 1)
+                    // after command and any options goes full path
+                    path = string.Join(" ", words, i, words.Length - i);
+                    if (File.Exists(Path.Combine(Path.GetDirectoryName(scene.file_name), path)))
                     {
-                        path += " ";
+                        break;
                     }
                 }
                 // Relative texture paths are resolved against the folder of the scene file.
