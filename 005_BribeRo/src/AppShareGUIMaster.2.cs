@@ -29,8 +29,13 @@ namespace BribeRo
 #if false
         private void tryUpdate(ralveto.ProjectReference projectReference, ExportType exportType, bool dbIsLocked, Action<DorviLin.RPC.Result, amazon.lib.ResultInfo, ralveto.ProgressAsyncInterface, ralveto.Project> answer)
         {
+            int viewerUpdateRan = 0;
             Action<ralveto.ProgressAsyncInterface, ralveto.Project> viewerUpdate = (progress, project) =>
             {
+                if (Interlocked.Exchange(ref viewerUpdateRan, 1) != 0)
+                {
+                    return;
+                }
                 if (dbIsLocked)
                 {
                     vim.MoveImportToViewerArgs moveImportToViewer = null;
@@ -46,8 +51,8 @@ namespace BribeRo
                     }
                     if (moveImportToViewer != null)
                     {
-                        // doLaunchEditor is passed null args here, while it reads args.asBool
-                        // immediately.
+                        // doLaunchEditor is passed null args here, so the editor starts in
+                        // non-silent mode.
                         doLaunchEditor(project, moveImportToViewer, null, progress, (RPC.Result rpcRes, ResultInfo resLaunch, string sEditorStart) =>
                         {
                             answer(rpcRes, new ResultInfo { res = resLaunch.res, info = resLaunch.info }, progress, project);
@@ -66,8 +71,8 @@ namespace BribeRo
             };
 
             // If the markers window is open, its wait callback also reads the project and runs
-            // viewerUpdate, independently of the thread-pool path below, so viewerUpdate can run
-            // from both paths.
+            // viewerUpdate, independently of the thread-pool path below, so viewerUpdate runs only
+            // for whichever path reaches it first.
             if (App.THIS.markersWindow != null)
             {
                 App.THIS.markersWindow.show_wait(() =>
@@ -75,12 +80,14 @@ namespace BribeRo
                     // Вернуть заблокированную DB
                     if (dbIsLocked)
                     {
-                        OpLockDB(() =>
+                        if (OpLockDB(() =>
                         {
                             // Считываем project таким способом, чтобы никто не мешал
                             return ralveto.Project.readProjectForSave(projectReference, errorMsg: "viewerUpdate");
-                        }, out Project updated_project);
-                        viewerUpdate(null, updated_project);
+                        }, out Project updated_project))
+                        {
+                            viewerUpdate(null, updated_project);
+                        }
                     }
                     else
                     {
@@ -482,8 +489,8 @@ namespace BribeRo
 #if false
         private void doLaunchEditor(ralveto.Project project, vim.MoveImportToViewerArgs moveImportToViewerArgs, MsgArg args, ProgressAsyncInterface progress, Action<RPC.Result, ResultInfo, string> doAnswer, bool low_mem = false)
         {
-            bool silent = args.asBool.val;
-            var camData = args.asBinary;
+            bool silent = args?.asBool.val ?? false;
+            var camData = args?.asBinary;
 
             // Silent mode starts the editor hidden; low_mem adds a suffix to the chosen flag, for
             // example "-hide_low_mem".
