@@ -936,9 +936,9 @@ namespace BribeRo
                                                 // retried once in low-memory mode. Any other error
                                                 // ends the export with the editor message.
                                                 System.Threading.Thread.Sleep(500);
-                                                // The low-memory retry also fails on a template
-                                                // error, so it may call itself again without limit.
-                                                if ((Result)_appCad.error == Result.editor_template_read_error)
+                                                // A template error in low-memory mode is not
+                                                // retried again and ends the export.
+                                                if (!low_mem && (Result)_appCad.error == Result.editor_template_read_error)
                                                 {
                                                     doLaunchEditor(exportArgs, progress, doAnswer, true);
                                                 }
@@ -1014,14 +1014,14 @@ namespace BribeRo
 
                     if (rpcRes != DorviLin.RPC.Result.Ok)
                     {
-                        // statProps is shared across the run, so a second doAnswer call would
-                        // throw on the duplicate key in Add.
-                        statProps.Add("rpcRes", rpcRes.ToString());
+                        // statProps is shared across the run, so a second doAnswer call
+                        // overwrites the existing key.
+                        statProps["rpcRes"] = rpcRes.ToString();
                         Statistic.Add(StatActionType.EndExportError, exportTime, statProps);
                     }
                     else if (!resInfo.IsOk)
                     {
-                        statProps.Add("resInfo", resInfo.ToString());
+                        statProps["resInfo"] = resInfo.ToString();
                         Statistic.Add(resInfo.res == Result.cancel ? StatActionType.CancelExport : StatActionType.EndExportError, exportTime, statProps);
                     }
                     else
