@@ -78,9 +78,10 @@ namespace BribeRo
             }
 
             public void Start() {
-                // _state starts as Noninitialized, so assigning Noninitialized here does not
-                // trigger Activate. Activation depends on the setter seeing a change of value.
-                State = vim.UserInfo.IsLogin ? StateEnum.Noninitialized : StateEnum.Unlogged;
+                // _state starts as Noninitialized, so assigning Noninitialized here would not
+                // trigger Activate through the setter; in that case Activate is called directly.
+                if (vim.UserInfo.IsLogin && State == StateEnum.Noninitialized) Activate();
+                else State = vim.UserInfo.IsLogin ? StateEnum.Noninitialized : StateEnum.Unlogged;
                 if (!vim.UserInfo.IsLogin) {
                     SLog.Write("user isn't logged in");
                     MessageBox.Show("You aren't logged in Evvirel", "Evvirel");
@@ -183,10 +184,13 @@ namespace BribeRo
                         return;
                     }
 
-                    // A fourth parameter that does not parse leaves issueId at -1, and the cast to
-                    // ulong turns that into the largest ulong value.
+                    // A fourth parameter that does not parse finishes this manager, as when no
+                    // issue id is given.
                     var issueId = -1;
-                    if (!int.TryParse(parameters[3], out issueId)) issueId = -1;
+                    if (!int.TryParse(parameters[3], out issueId)) {
+                        State = StateEnum.Finished;
+                        return;
+                    }
 
                     // Runs after the polling read succeeds. It reads the issue again and, if the
                     // issue was created for unrecognized content, offers to delete it. Every path
