@@ -148,9 +148,9 @@ namespace BribeRo
             {
                 int size = Marshal.SizeOf(typeof(T));
                 ptr = Marshal.AllocHGlobal(size);
-                // The third argument makes StructureToPtr free old contents at ptr first, on a
-                // fresh AllocHGlobal block that holds no valid structure yet.
-                Marshal.StructureToPtr(obj, ptr, true);
+                // The third argument is false: a fresh AllocHGlobal block holds no valid structure
+                // yet, so there are no old contents at ptr to free.
+                Marshal.StructureToPtr(obj, ptr, false);
                 byte[] bytes = new byte[size];
                 Marshal.Copy(ptr, bytes, 0, size);
                 return bytes;
