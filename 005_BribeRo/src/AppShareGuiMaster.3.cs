@@ -50,6 +50,8 @@ namespace BribeRo
                         answer(null);
                     });
                 }
+                else
+                    answer(null);
             }));
         }
 
@@ -391,10 +393,14 @@ namespace BribeRo
                 fileHeader.bfSize = fileSize;
                 fileHeader.bfReserved1 = 0;
                 fileHeader.bfReserved2 = 0;
-                // Pixel data starts after both headers and the palette, which has 4 bytes per
-                // colour entry. A 40-byte info header with biClrUsed = 256 puts the pixels at the
-                // file header size + 40 + 1024.
-                fileHeader.bfOffBits = fileHeaderSize + infoHeaderSize + infoHeader.biClrUsed * 4;
+                // Pixel data starts after both headers, any colour masks and the palette, which has
+                // 4 bytes per colour entry. A 40-byte info header with biClrUsed = 256 puts the
+                // pixels at the file header size + 40 + 1024.
+                int colours = infoHeader.biClrUsed;
+                if (colours == 0 && infoHeader.biBitCount <= 8)
+                    colours = 1 << infoHeader.biBitCount;
+                int masksSize = (infoHeaderSize == 40 && infoHeader.biCompression == 3) ? 12 : 0;
+                fileHeader.bfOffBits = fileHeaderSize + infoHeaderSize + masksSize + colours * 4;
 
                 byte[] fileHeaderBytes = BinaryStructConverter.ToByteArray<BITMAPFILEHEADER>(fileHeader);
 
