@@ -1846,9 +1846,8 @@ namespace BribeRo
             var textBox = e.Source as TextBox;
             if (textBox == null) return;
             double r = 0;
-            // Parsed with the thread culture, not the UI culture used for output. The two can
-            // differ.
-            double.TryParse(textBox.Text, out r);
+            // Parsed with the UI culture, the same culture used for output.
+            double.TryParse(textBox.Text, System.Globalization.NumberStyles.Number, CultureInfo.CurrentUICulture, out r);
             textBox.Text = r.ToString(CultureInfo.CurrentUICulture);
         }
 
@@ -1949,7 +1948,7 @@ namespace BribeRo
             {
                 progress_cancel_Click(null, null);
             }
-            return true;
+            return false;
         }
 
         private void progress_WindowClosed()
@@ -2251,8 +2250,9 @@ namespace BribeRo
             exportParams.view = null;
             if (night_views.Items.Count > 0 && night_views.SelectedIndex >= 0)
             {
-                exportParams.view = exportViewsAndWorksets.views[night_views.SelectedIndex].name;
-                exportParams.view_uuid = exportViewsAndWorksets.views[night_views.SelectedIndex].uuid;
+                ExportNightViewsAndWorksets viewsAndWorksets = exportViewsAndWorksets != null ? exportViewsAndWorksets : fakeViews;
+                exportParams.view = viewsAndWorksets.views[night_views.SelectedIndex].name;
+                exportParams.view_uuid = viewsAndWorksets.views[night_views.SelectedIndex].uuid;
             }
             // No workset list clears the saved worksets. A list with no saved choice defaults to
             // the worksets that are open. An existing choice is kept.
