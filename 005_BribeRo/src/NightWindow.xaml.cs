@@ -745,7 +745,7 @@ namespace BribeRo {
 
         private void log_Click(object sender, RoutedEventArgs e) {
             string cacheLogFilePath = null;
-            if(cur_task != null) {
+            if(cur_task != null && cur_task.import != null) {
                 cacheLogFilePath = ImportSheduler.copySessionLogFilesToTmp(cur_task.date, cur_task.import.date);
             }
             if(String.IsNullOrEmpty(cacheLogFilePath)) {
@@ -781,6 +781,7 @@ namespace BribeRo {
             // Progress events can come from any thread, so the update is posted to the UI
             // dispatcher. The value is read from the field, not the argument.
             System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => {
+                if(progressa == null) return;
                 string pmsg;
                 float valf = progressa.Get(out pmsg);
                 if(valf < 0.0f) valf = 0.0f;
