@@ -39,6 +39,10 @@ namespace BribeRo
         private delegate int ConvertRTLDelegate(IntPtr pSrcBytes, [In, Out] ref int dataBytesLen);
         private delegate void LogFuncDelegate(bool error, IntPtr pStr);
 
+        // Held for the lifetime of the process because the plugin stores these callbacks.
+        private static readonly GetClockTickDelegate clockTickDelegate = Dummy;
+        private static readonly LogFuncDelegate logFuncDelegate = Log;
+
         [DllImport(PDFRenderPlugin, EntryPoint = "Lib_Init")]
         static extern int Lib_Init(int previewWidth, int previewHeight, GetClockTickDelegate unused, ConvertRTLDelegate unused2, LogFuncDelegate logFunc);
         [DllImport(PDFRenderPlugin, EntryPoint = "Lib_Deinit")]
@@ -319,7 +323,7 @@ namespace BribeRo
             {
                 // Previews are sized 224x175. A non-zero result is logged and rethrown to the
                 // caller.
-                int result = Lib_Init(previewWidth, previewHeight, Dummy, null, Log);
+                int result = Lib_Init(previewWidth, previewHeight, clockTickDelegate, null, logFuncDelegate);
                 if (result != 0)
                 {
                     throw new Exception("Error during init");
@@ -360,28 +364,32 @@ namespace BribeRo
             while (threadRun)
             {
                 Action task;
+                Action new_action = null;
                 lock (tasksList)
                 {
                     // The task is taken under the lock but run outside it, so producers are not
                     // blocked during native work.
                     task = (tasksList.Count > 0) ? tasksList.Dequeue() : null;
+                    if (task == null)
+                    {
+                        new_action = Interlocked.Exchange(ref callbackAfterWait, null);
+                    }
                 }
 
                 if (task != null)
                 {
                     threadExecuteTask(task);
                 }
+                else if (new_action != null)
+                {
+                    // The callback runs on the UI thread through the application dispatcher.
+                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new_action);
+                }
                 else
                 {
                     // The auto-reset event stays signalled until it is consumed. A callback set
                     // while tasks were running is therefore posted as soon as the queue drains.
                     threadNewTaskEvent.WaitOne();
-                    Action new_action = Interlocked.Exchange(ref callbackAfterWait, null);
-                    if (new_action != null)
-                    {
-                        // The callback runs on the UI thread through the application dispatcher.
-                        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new_action);
-                    }
                 }
             }
         }
@@ -393,7 +401,14 @@ namespace BribeRo
         [HandleProcessCorruptedStateExceptions, SecurityCritical]
         private void threadExecuteTask(Action task)
         {
-            InitLib();
+            try
+            {
+                InitLib();
+            }
+            catch (Exception)
+            {
+                return;
+            }
             try
             { 
                 task();
