@@ -318,8 +318,8 @@ namespace vim.Vimexp2
                         }
                     }
                     else if ((historyPos.data_position.AlmostEqual(pos.data_position, 0.005) &&
-                        ((historyPos.data_rotation == null && pos.data_rotation == null) ||
-                        (historyPos.data_rotation.AlmostEqual(pos.data_rotation, 1e-06))) &&
+                        (((historyPos.data_rotation == null || historyPos.data_rotation.IsIdentity) && (pos.data_rotation == null || pos.data_rotation.IsIdentity)) ||
+                        (historyPos.data_rotation != null && pos.data_rotation != null && historyPos.data_rotation.AlmostEqual(pos.data_rotation, 1e-06))) &&
                         historyPos.data_scale.AlmostEqual(pos.data_scale) && isListsEquals(historyPos.data_model_ids, pos.data_model_ids)) == false)
                     {
                         blobs_collis++;
@@ -360,7 +360,7 @@ namespace vim.Vimexp2
 
             // IFC guids go to the separate vimexp.db, which exists only when a path was given to
             // the constructor.
-            if (!string.IsNullOrEmpty(pos.IfcGuid))
+            if (dbVimexp != null && !string.IsNullOrEmpty(pos.IfcGuid))
             {
                 var ifc = new IfcGuid()
                 {
@@ -710,8 +710,8 @@ namespace vim.Vimexp2
         }
 
         /// <summary>
-        /// Order matters: flush what is left in the cache, close the ThreadSaver, commit vimexp.db,
-        /// then stop the worker and wait for it. The worker drains the queue before it exits.
+        /// Order matters: flush what is left in the cache, stop the worker and wait for it, then
+        /// close the ThreadSaver and commit vimexp.db. The worker drains the queue before it exits.
         /// </summary>
         public amazon.lib.ResultInfo Close(bool cancel = false)
         {
@@ -721,6 +721,11 @@ namespace vim.Vimexp2
                 // ids.
                 Log.FlushRepeats("pos.data_authoring_tool_id : {0}");
                 FlushCache();
+                if (tDBSaver != null)
+                {
+                    dbSaverTerminate = true;
+                    tDBSaver.Join();
+                }
                 Thread parameterfulThread2 = new Thread(m_saver.Close);
                 parameterfulThread2.Start(cancel);
                 parameterfulThread2.Join();
@@ -735,12 +740,6 @@ namespace vim.Vimexp2
                         Log.WriteError("dbVimexp.Commit", ex);
                     }
                     dbVimexp.Dispose();
-                }
-
-                if (tDBSaver != null)
-                {
-                    dbSaverTerminate = true;
-                    tDBSaver.Join();
                 }
             }
             return m_saver.m_result_operation;
