@@ -280,6 +280,7 @@ namespace vim.Vimexp2
                 p -= this.vOffset;
                 Positions [ i ] = p;
             }
+            ResetBBox();
         }
 
         #region EZC
@@ -580,11 +581,12 @@ namespace vim.Vimexp2
                 Utils.WriteListDoubleToFloat( Normals, writer, null );
                 Utils.WriteListDoubleToFloat( Tangents, writer, null );
 
-                // After a closing save, the box is built before the point data is dropped; bbox
-                // and NumPoints then rely on the cached box.
+                // After a closing save, the box is built and the point count kept before the point
+                // data is dropped; bbox and NumPoints then rely on them.
                 if ( this.closeMesh )
                 {
                     ensureBBox();
+                    numPointsAfterClose = Positions.Count;
                     Positions = null;
                     Normals = null;
                     UV0 = null;
@@ -669,6 +671,10 @@ namespace vim.Vimexp2
             this.Indexes.Clear();
             if ( this.UV0 != null )
                 UV0.Clear();
+            if ( this.Colors != null )
+                Colors.Clear();
+            if ( this.Tangents != null )
+                Tangents.Clear();
 
             for ( UInt32 p = 0; p < rp.Length / 3; p++ )
             {
