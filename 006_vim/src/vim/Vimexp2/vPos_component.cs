@@ -201,7 +201,8 @@ namespace vim.Vimexp2
                         scale = this.data.scale,
                         parent_id = this.data.parent_id,
                         prop_id = this.data.prop_id,
-                        authoring_tool_id = this.data.authoring_tool_id
+                        authoring_tool_id = this.data.authoring_tool_id,
+                        model_id = this.data.model_id != null ? new List<Guid>( this.data.model_id ) : null
                     };
                     sceneDef.components.Add( cloned );
                 }
@@ -391,11 +392,14 @@ namespace vim.Vimexp2
         }
 
         /// <summary>
-        /// Places this transform into master's space; it expects master to have a rotation.
+        /// Places this transform into master's space; a missing rotation counts as identity.
         /// </summary>
         private void Rel2Abs( vPos_component master )
         {
-            this.data.rotationD = master.data.rotationD * this.data.rotationD;
+            if ( master == null )
+                return;
+            if ( master.data.rotationD != null )
+                this.data.rotationD = this.data.rotationD != null ? master.data.rotationD * this.data.rotationD : master.data.rotationD.Copy();
             this.data.position = master.TransformPoint( this.data.position );
         }
 
@@ -476,8 +480,8 @@ namespace vim.Vimexp2
         }
 
         /// <summary>
-        /// Walks up the parents from the nearest one; it expects every parent to be a
-        /// vPos_component.
+        /// Walks up the parents from the nearest one; parents that are not a
+        /// vPos_component are skipped.
         /// </summary>
         public vPos_component AbsTransform()
         {
@@ -492,8 +496,8 @@ namespace vim.Vimexp2
         {
             get
             {
-                // Position tolerance is 0.005 on each axis; this expects a rotation to be set.
-                return data_position.AlmostEqual( vimexp.Vector3d.ZERO, 0.005 ) && data_rotation.IsIdentity;
+                // Position tolerance is 0.005 on each axis; a missing rotation counts as identity.
+                return data_position.AlmostEqual( vimexp.Vector3d.ZERO, 0.005 ) && ( data_rotation == null || data_rotation.IsIdentity );
             }
         }
     }
