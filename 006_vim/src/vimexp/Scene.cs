@@ -183,6 +183,7 @@ namespace vimexp
                 if (min_valid == 0) min_valid = 0;
                 int max_iter = 10;
                 int num_pts;
+                vim.BoundingBoxXYZ accepted = null;
                 do
                 {
                     Vector3d ctmp = new Vector3d();
@@ -215,12 +216,15 @@ namespace vimexp
                     }
 
                     // Stop when a pass would drop more than 10% of the points kept by the previous
-                    // pass. tbbox then holds the result of this rejected pass.
+                    // pass. tbbox then goes back to the last accepted pass, if there was one.
                     if (num_pts < min_valid)
                     {
                         Log.Write("too many far point");
+                        if (accepted != null)
+                            tbbox = accepted;
                         break;
                     }
+                    accepted = tbbox;
 
                     // The 90% floor is taken from this pass's count, so each pass can drop at most
                     // 10% more than the last.
