@@ -169,7 +169,7 @@ namespace vimexp
 						suffix = " km";
 						break;
 					case Units.MICROINCHES:
-						scale = 12000;
+						scale = 12000000;
 						suffix = " ui";
 						break;
 					case Units.MICROMETERS:
@@ -181,7 +181,7 @@ namespace vimexp
 						suffix = " mi";
 						break;
 					case Units.MILS:
-						scale = 0.00016457883369330455;
+						scale = 12000;
 						suffix = " Mils";
 						break;
 					// Unknown units get scale 1 and keep empty suffixes.
