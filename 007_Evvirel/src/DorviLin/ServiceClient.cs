@@ -313,11 +313,12 @@ namespace DorviLin
             {
                 connected = false;
                 wait_connect = false;
-                // The app list is copied and cleared under the lock, and the notifications run
+                // The app list is copied and reset to the master under the lock, and the notifications run
                 // outside it, so handlers can use the client without deadlocking. Every app is
                 // told about every other app, including itself.
                 disconnectedApps = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
             foreach (var app in disconnectedApps)
