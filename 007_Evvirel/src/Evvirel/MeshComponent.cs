@@ -136,8 +136,10 @@ namespace Evvirel
                 var tsp1 = MutablePositions();
 
                 // The first strip lies horizontally, perpendicular to the beam and the global Z
-                // axis.
+                // axis; a vertical beam uses the global Y axis instead.
                 var v = new Vector(beam.StartPoint - beam.EndPoint).Cross(new Vector(0, 0, 1));
+                if (v.GetLength() == 0.0)
+                    v = new Vector(beam.StartPoint - beam.EndPoint).Cross(new Vector(0, 1, 0));
                 v.Normalize();
                 Point point1 = beam.StartPoint;
                 Point offset_point1 = point1 + v * thickness;
@@ -156,15 +158,15 @@ namespace Evvirel
                 Indexes.Add(1);
                 Indexes.Add(2);
                 Indexes.Add(2);
+                Indexes.Add(1);
                 Indexes.Add(3);
-                Indexes.Add(0);
 
                 Indexes.Add(1);
                 Indexes.Add(0);
                 Indexes.Add(2);
                 Indexes.Add(3);
+                Indexes.Add(1);
                 Indexes.Add(2);
-                Indexes.Add(0);
 
                 // The second strip is perpendicular to both the beam axis and the first strip, so
                 // the two form a cross section.
@@ -187,15 +189,15 @@ namespace Evvirel
                 Indexes.Add(5);
                 Indexes.Add(6);
                 Indexes.Add(6);
+                Indexes.Add(5);
                 Indexes.Add(7);
-                Indexes.Add(4);
 
                 Indexes.Add(5);
                 Indexes.Add(4);
                 Indexes.Add(6);
                 Indexes.Add(7);
+                Indexes.Add(5);
                 Indexes.Add(6);
-                Indexes.Add(4);
 
                 SurfaceDef surface = new SurfaceDef();
                 surface.first_face = 0;
@@ -245,7 +247,7 @@ namespace Evvirel
                                 if (Math.Abs(new Vector(tekla_point1 - tekla_point2).GetNormal().Dot(new Vector(0.0, 0.0, 1.0))) > 0.9)
                                     main_v = new Vector(0.0, 1.0, 0.0);
                                 else
-                                    main_v = new Vector(tekla_point1.Y - tekla_point2.Y, tekla_point1.X - tekla_point2.X, tekla_point1.Z - tekla_point2.Z);
+                                    main_v = new Vector(tekla_point1.Y - tekla_point2.Y, tekla_point2.X - tekla_point1.X, 0.0);
                                 main_v.Normalize();
 
                                 var v = new Vector(tekla_point1 - tekla_point2).Cross(main_v).GetNormal();
