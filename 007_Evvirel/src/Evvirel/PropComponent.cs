@@ -133,7 +133,6 @@ namespace Evvirel
             AddProperty("Extra Length", ConvertDistance(boltarray.ExtraLength), null);
             AddProperty("Length", ConvertDistance(boltarray.Length), null);
             AddProperty("Tolerance", ConvertDistance(boltarray.Tolerance), null);
-            AddProperty("Tolerance", boltarray.ToString(), null);
             for (int i = 0; i < boltarray.GetBoltDistXCount(); i++)
             {
                 sPointAX = sPointAX + ConvertDistance(boltarray.GetBoltDistX(i)) + "; ";
