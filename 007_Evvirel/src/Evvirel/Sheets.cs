@@ -629,13 +629,15 @@ namespace Evvirel
                     margins["internal"] = 5;
                 }
                 else
-                if (!File.Exists(fmd_file))
                 {
-                    // search in user custom
-                    fmd_file = Path.GetFullPath(Path.Combine(current_env, @"..\..\common\system\DrawingSizes.dat"));
                     if (!File.Exists(fmd_file))
                     {
-                        fmd_file = Path.GetFullPath(Path.Combine(current_env, @"..\drawing_settings\DrawingSizes.dat"));
+                        // search in user custom
+                        fmd_file = Path.GetFullPath(Path.Combine(current_env, @"..\..\common\system\DrawingSizes.dat"));
+                        if (!File.Exists(fmd_file))
+                        {
+                            fmd_file = Path.GetFullPath(Path.Combine(current_env, @"..\drawing_settings\DrawingSizes.dat"));
+                        }
                     }
                     if (File.Exists(fmd_file))
                     {
