@@ -74,7 +74,7 @@ namespace Evvirel
                     // negative z, all divided by the scene scale.
                     vimgrid.start = new vimexp.Vector3 { x = (float)(_orig.X / scale), y = (float)(_orig.Z / scale), z = -(float)(_orig.Y / scale) };
                     vimgrid.dir = new vimexp.Vector3 { x = (float)grid_plane.Plane.AxisY.GetNormal().X, y = (float)grid_plane.Plane.AxisY.GetNormal().Z, z = -(float)grid_plane.Plane.AxisY.GetNormal().Y };
-                    vimgrid.length = (float)(Math.Abs(grid_plane.Plane.AxisY.Y + 2 * labelOffset) / scale);
+                    vimgrid.length = (float)(Math.Abs(grid_plane.Plane.AxisY.GetLength() + 2 * labelOffset) / scale);
                     vim_grids.Add(vimgrid);
                 }
             }
@@ -89,7 +89,7 @@ namespace Evvirel
                     _orig = new Vector(_orig - (grid_plane.Plane.AxisX.GetNormal() * labelOffset));
                     vimgrid.start = new vimexp.Vector3 { x = (float)(_orig.X / scale), y = (float)(_orig.Z / scale), z = -(float)(_orig.Y / scale) };
                     vimgrid.dir = new vimexp.Vector3 { x = (float)grid_plane.Plane.AxisX.GetNormal().X, y = (float)grid_plane.Plane.AxisX.GetNormal().Z, z = -(float)grid_plane.Plane.AxisX.GetNormal().Y };
-                    vimgrid.length = (float)(Math.Abs(grid_plane.Plane.AxisX.X + 2 * labelOffset) / scale);
+                    vimgrid.length = (float)(Math.Abs(grid_plane.Plane.AxisX.GetLength() + 2 * labelOffset) / scale);
                     vim_grids.Add(vimgrid);
                 }
             }
@@ -134,7 +134,7 @@ namespace Evvirel
             var res = new List<double>();
             try
             {
-                foreach (var offset in str.Split(' '))
+                foreach (var offset in str.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     var line = offset.Split('*');
                     double size = 0.0;
