@@ -185,11 +185,11 @@ namespace Evvirel
           bp_matrix[2, 1] = -((Point) ey).Z;
           bp_matrix[2, 2] = ((Point) ey).Y;
 
-          // The translation row uses (X, -Z, Y)/scale. The reference model rows below use (X, Z,
+          // The translation row uses (X, Z, -Y)/scale. The reference model rows below use (X, Z,
           // -Y)/scale.
           bp_matrix[3, 0] = pos.X / scale;
-          bp_matrix[3, 1] = -(pos.Z / scale);
-          bp_matrix[3, 2] = pos.Y / scale;
+          bp_matrix[3, 1] = pos.Z / scale;
+          bp_matrix[3, 2] = -(pos.Y / scale);
         }
 
         if (model != null)
@@ -198,9 +198,9 @@ namespace Evvirel
           rm.m30 = model.Position.X / scale;
           rm.m31 = model.Position.Z / scale;
           rm.m32 = -model.Position.Y / scale;
-          // Only positive rotations build the Y-axis rotation. Zero or negative angles keep the
-          // identity rotation.
-          if (model.Rotation > 0)
+          // Nonzero rotations build the Y-axis rotation. A zero angle keeps the identity
+          // rotation.
+          if (model.Rotation != 0)
           {
             double grd = model.Rotation * Math.PI / 180;
             var rm_ex = new vim.Vector3d() { x = Math.Cos(grd), y = 0, z = -Math.Sin(grd) };
