@@ -386,7 +386,7 @@ namespace Evvirel
             {
                 // With no horizontal plane, bottom and top planes at the work area Z limits are
                 // added.
-                var plane = new vim.SPlane() { distBind = minZ, normalBind = new vim.Vector3() { x = 0, y = 1, z = 0 } };
+                var plane = new vim.SPlane() { distBind = -minZ, normalBind = new vim.Vector3() { x = 0, y = 1, z = 0 } };
                 plane.dist = (float)plane.distBind;
                 plane.normal = plane.normalBind;
                 var tr_plane = new vim.SPlane() { distBind = maxZ, normalBind = new vim.Vector3() { x = 0, y = -1, z = 0 } };
@@ -404,7 +404,7 @@ namespace Evvirel
               {
                 plane = new vim.SPlane()
                 {
-                  distBind = minZ,
+                  distBind = -minZ,
                   normalBind = new vim.Vector3() { x = 0, y = 1, z = 0 }
                 };
               }
