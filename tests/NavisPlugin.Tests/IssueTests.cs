@@ -27,6 +27,8 @@ namespace NavisPlugin.Tests
             });
             Assert.Equal(0, host.Press("ID_Tab_1_Panel_1_Button_2"));
             host.WaitHeard("rpcRequestLinkViewer");
+            // Answered after the link answer (no viewer) reached the plug-in: an action while the link is asked is held, not asked again.
+            host.Ask("rpcRequestProcessMemory", null);
             // A new issue (the current view with its sections) waits for the viewer it asks for.
             host.Run(() => Autodesk.Navisworks.Api.ComApi.ComApiBridge.State.CurrentView = new InwOpAnonView(new Viewpoint { Position = new Point3D(1, 1, 1) }, new[] { new[] { 0.0, 0, 1, 2 } }));
             Assert.Equal(0, host.Press("ID_Tab_1_Panel_1_Button_3"));

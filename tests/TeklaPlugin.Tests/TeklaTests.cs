@@ -173,6 +173,8 @@ namespace TeklaPlugin.Tests
             host.Run(() => Frame(host.WorkingFolder));
             Assert.True(host.RunPlugin(TalbeRex.UserAction.IssueTracker));
             host.WaitHeard("rpcRequestLinkViewer");
+            // Answered after the link answer (no viewer) reached the plug-in: an action while the link is asked is held, not asked again.
+            host.Ask("rpcRequestProcessMemory", null);
             Assert.True(host.RunPlugin(TalbeRex.UserAction.NewIssue));
             host.WaitHeard("rpcRequestLinkViewer");
         }

@@ -205,6 +205,7 @@ namespace DorviLin
                     return;
                 }
                 linkedViewer = null;
+                linkedViewerWaitLoading = true;
                 Process process = Process.GetCurrentProcess();
                 MsgArg msg = new MsgArg() {
                     asUInt64 = new MsgArgUInt64() {
@@ -243,7 +244,8 @@ namespace DorviLin
                                                             }
                                                             if (marker != null)
                                                                 PostMarker(marker, linkedWaitConvertToWorld);
-                                                        }
+                                                        } else
+                                                            linkedViewerWaitLoading = false;
                                                     } else {
                                                         linkedViewerWaitLoading = false;
                                                         return;
@@ -467,9 +469,9 @@ namespace DorviLin
                     linkedPreviewGen.rpc.request("rpcWaitPreview", null, (res, data) => {
                         answer();
                     });
-                    // The callback is also remembered here, so each later queue flush issues the
-                    // wait request again and answer can run more than once.
-                    callbackAfterWait = answer;
+                    // A stored callback is served by this request, so later queue flushes do not
+                    // issue the wait request again.
+                    callbackAfterWait = null;
                 } else {
                     if (previewGenIsLoading) {
                         callbackAfterWait = answer;
@@ -483,8 +485,8 @@ namespace DorviLin
 
         /// <summary>
         /// The callback fills linkedPreviewGen and flushes the queue. If the answer is empty,
-        /// negative or names an unknown peer, previewGenIsLoading stays true, so no new generator
-        /// request is sent from CmdRequestPreview.
+        /// negative or names an unknown peer, previewGenIsLoading is cleared so CmdRequestPreview
+        /// can request again, and a stored wait callback runs.
         /// </summary>
         void ActivatePreviewGenerator() {
             ServiceClient.Singleton.appMaster.rpc.request(ServiceClient.Singleton.appMaster.appShare,
@@ -501,9 +503,18 @@ namespace DorviLin
                                                                 this.previewGenIsLoading = false;
                                                                 ContinueRequestPreview();
                                                             }
+                                                            return;
                                                         }
                                                     }
                                                 }
+                                                Action pending;
+                                                lock (previewLock) {
+                                                    previewGenIsLoading = false;
+                                                    pending = callbackAfterWait;
+                                                    callbackAfterWait = null;
+                                                }
+                                                if (pending != null)
+                                                    pending();
                                             });
         }
         #endregion
