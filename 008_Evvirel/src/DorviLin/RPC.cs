@@ -304,7 +304,7 @@ namespace DorviLin
 
         string taskKey(Router.Msg msg, MsgRPC msgRPC)
         {
-            return msgRPC.method + msg.src_peer_id.ToString() + msgRPC.marker.ToString();
+            return msgRPC.method + ":" + msg.src_peer_id.ToString() + ":" + msgRPC.marker.ToString();
         }
         void taskRemoveFromMap(Router.Msg msg, MsgRPC msgRPC)
         {
@@ -372,6 +372,7 @@ namespace DorviLin
                 var msgRPC_Disconnected = makeMsgRPC();
                 msgRPC_Disconnected.result = (int)Result.Dublicate;
                 owner.Post(makeMsg(msgRPC_Disconnected));
+                return;
             }
             Action<byte[]> answer = (byte[] data) =>
             {
