@@ -110,12 +110,15 @@ namespace Evvirel
                 return false;
             }
             // Scales the rotated unit template: half the extent for radius and the full extent for
-            // length, then offsets the translation to the minimum coordinate.
+            // length, then offsets the translation to the minimum coordinate along the axis and to
+            // the axis centre across it.
             var hhh = (float)(zMax - zMin) / 2.0f;
             m._13 *= hhh;
             m._22 *= hhh;
             m._31 *= (float)(xMax - xMin);
             m._41 = (float)xMin;
+            m._42 = (float)diffY;
+            m._43 = (float)diffZ;
             return true;
         }
 
@@ -166,11 +169,16 @@ namespace Evvirel
             {
                 return false;
             }
-            // No rotation for this axis: diameter/2 for x and z scale, full height along y,
-            // translated to yMin.
-            m._11 = m._22 = (float)(xMax - xMin) / 2;
-            m._33 = (float)(yMax - yMin);
-            m._43 = (float)yMin;
+            // Template axis turned onto y by setting the entries directly: diameter/2 for x and z
+            // scale, full height along y, translated to yMin and to the axis centre.
+            m._11 = (float)(xMax - xMin) / 2;
+            m._22 = 0f;
+            m._23 = -(float)(xMax - xMin) / 2;
+            m._32 = (float)(yMax - yMin);
+            m._33 = 0f;
+            m._41 = (float)diffX;
+            m._42 = (float)yMin;
+            m._43 = (float)diffZ;
             return true;
         }
 
@@ -222,9 +230,12 @@ namespace Evvirel
             {
                 return false;
             }
-            m._11 = m._23 = (float)(yMax - yMin) / 2f;
-            m._32 = (float)(zMax - zMin);
-            m._42 = (float)zMin;
+            m._11 = m._22 = (float)(yMax - yMin) / 2f;
+            m._23 = m._32 = 0f;
+            m._33 = (float)(zMax - zMin);
+            m._41 = (float)diffX;
+            m._42 = (float)diffY;
+            m._43 = (float)zMin;
             return true;
         }
     }
