@@ -291,7 +291,7 @@ namespace Evvirel
     /// This transform is remapped from Navisworks axes (Z up) to vimexp axes, where the new y takes
     /// the old z and the new z takes the old -y, matching ToEvvirel. Unlike GetTransform, the
     /// basis rows are reordered as well as their components. For example, a translation of (1, 2,
-    /// 3) becomes Orig (-1, 3, -2).
+    /// 3) becomes Orig (1, 3, -2).
     /// </summary>
     public static vim.Transform_d GetVimTransform(ModelItem modelitem)
     {
@@ -315,7 +315,7 @@ namespace Evvirel
       };
 
       tr.Orig = new vim.Vector3d() {
-        x = -modelitem.Transform.Translation.X,
+        x = modelitem.Transform.Translation.X,
         y = modelitem.Transform.Translation.Z,
         z = -modelitem.Transform.Translation.Y
       };
