@@ -412,15 +412,9 @@ namespace Evvirel
                     return; // something wrong
                 }
 
-                { // calculating first_face and removing Colors for triangles topology
-                    // Start indices of the remaining surfaces are rebuilt to be contiguous after
-                    // the removals; only surfaces[0] keeps its old start.
-                    int face_count = data.surfaces[0].startPointIndex;
-                    for (int idx = 1; idx < data.surfaces.Count; ++idx)
-                    {
-                        data.surfaces[idx].startPointIndex = face_count;
-                        face_count += data.surfaces[idx].numPoints;
-                    }
+                { // removing Colors for triangles topology
+                    // The remaining surfaces keep their start indices: the moved surfaces' points
+                    // stay in Positions, so each start still finds its own points.
                     if (data.topology == MeshDesc.TopologyType.Triangles)
                     {
                         // Triangle meshes carry no per-vertex colors, so colors left over from the
@@ -645,6 +639,8 @@ namespace Evvirel
             if (transform != null)
             {
                 transform.Mul(ref V3);
+                if (null == vimexpProject.currentModelMatrix)
+                    V3 = new Vector3d(V3.x, V3.z, -V3.y);
             }
             else
             { // flip coord y to z
