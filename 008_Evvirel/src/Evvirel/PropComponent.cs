@@ -210,14 +210,15 @@ namespace Evvirel
 
 		
 		/// <summary>
-		/// The isSpace overload never assigns the state field. The "Family Name" call passes that
-		/// field, so it uses whatever state holds at that moment.
+		/// The isSpace overload assigns the state field from the argument. The "Family Name" call
+		/// passes the argument.
 		/// </summary>
 		public PropComponent(ModelItem mi, ref State st, bool isSpace)
 		{
+			state = st;
 			List<PropertyCategory> mat_props = null;
 			CreateProperyComponent(mi, ref st, mat_props);
-			AddProperty("Family Name", "Rooms", null, false, ref state);
+			AddProperty("Family Name", "Rooms", null, false, ref st);
 			base.CalculateGuid();
 		}
 
