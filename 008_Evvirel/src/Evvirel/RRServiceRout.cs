@@ -100,8 +100,8 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// Lists visible root models for export; fewer than two visible items means the level is
-        /// only a wrapper, so it goes down into the first item's children.
+        /// Lists visible root models for export; a level with fewer than two items is only a
+        /// wrapper, so it goes down into the first item's children, as Export does.
         /// </summary>
         public static List<ExportElement> GetRootItemsForExport(ModelItemEnumerableCollection miColl, List<ExportElement> rootItems)
         {
@@ -130,9 +130,9 @@ namespace Evvirel
                             count++;
                         }
                     }
-                    // Recursion runs until some level has two or more visible items; if the first
+                    // Recursion runs until some level has two or more items; if the first
                     // item has no children, the loop adds nothing and the list stays empty.
-                    if (count < 2)
+                    if (miColl.Count() < 2)
                     {
                         rootItems.Clear();
                         rootItems = GetRootItemsForExport(miColl.First.Children, rootItems);
