@@ -246,7 +246,6 @@ namespace Evvirel
                             Log.Write("modelItem.HasGeometry && modelItem.HasChildren");
 
                         posComponent_active = new PosComponent(posComponent_current, modelItem, propComponent);
-                        rscene.Add(posComponent_active);
                     }
                     else
                         posComponent_active = posComponent_current;
@@ -300,7 +299,9 @@ namespace Evvirel
                         bPositionInserted = true;
                     }
 
-                    ((PosComponent)posComponent_active.Parent).mesh_instance_hash = modelItem.InstanceHashCode;
+                    if (posComponent_active != posComponent_current)
+                        rscene.Add(posComponent_active);
+                    posComponent_current.mesh_instance_hash = modelItem.InstanceHashCode;
                     posComponent_active.SetGeometryTransform(m_current_mesh.m_transform);
 
                     current_mod = rscene.CreateMODs(m_current_mesh, posComponent_active);
@@ -325,6 +326,7 @@ namespace Evvirel
                         retFlag |= retFlag1;
 
                 }
+                state.parentProps = saveParent;
 
                 // The node is registered only after its children, so a repeated instance inside
                 // its own subtree is exported in full rather than linked.
