@@ -195,6 +195,8 @@ namespace Evvirel
                                     IntPtr hbitmap = new IntPtr(pic0.Handle);
                                     IntPtr hbitmaph = new IntPtr(pic1.Handle);
 
+                                    try
+                                    {
                                     img = System.Drawing.Image.FromHbitmap(hbitmap);
                                     imgThumb = System.Drawing.Image.FromHbitmap(hbitmaph);
 
@@ -244,6 +246,12 @@ namespace Evvirel
                                     imgThumb.Save(vsheets.GetThumbPath(pathNewSheet));
                                     
                                     vsheets.Add(savedSheet);
+                                    }
+                                    finally
+                                    {
+                                        img?.Dispose();
+                                        imgThumb?.Dispose();
+                                    }
                                 }
                                 pic0 = null;
                                 pic1 = null;
@@ -292,14 +300,23 @@ namespace Evvirel
 
             var direction = new Vector3D(basedirtr.A, basedirtr.B, basedirtr.C);
 
-            // Up is built from the horizontal part of the direction, so roll is ignored. For
+            // Up is built from the horizontal part of the direction, so roll is ignored; when there
+            // is no horizontal part, the camera's own rotated up axis is used instead. For
             // direction (1, 0, 0): (1, 0, 0) turns to (0, -1, 0), and its cross with the direction
             // gives up (0, 0, 1).
             var up = new Vector3D(direction.X, direction.Y, 0);
+            if (up.X == 0 && up.Y == 0)
+            {
+                var upr = Utils.MultiplyRotation3D(rot, Utils.MultiplyRotation3D(new Rotation3D(0, 1, 0, 0), rot.Invert()));
+                up = new Vector3D(upr.A, upr.B, upr.C);
+            }
+            else
+            {
             up = up.Normalize();
             up = new Vector3D(up.Y, -up.X, 0);
             up = up.Cross(direction);
             up = up.Normalize();
+            }
 
             // fov and scale are fixed values, whatever the viewpoint holds.
             var sc = new vim.CameraTransform()
