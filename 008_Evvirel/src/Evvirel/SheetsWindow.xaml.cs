@@ -427,7 +427,7 @@ namespace Evvirel
             {
                 SNode category = treeView.SelectedItem as SNode;
 
-                if (category == null)
+                if (category == null || string.IsNullOrEmpty(category.ThumbStr))
                 {
                     makePreviewFail();
                     return;
