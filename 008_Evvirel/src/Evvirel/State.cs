@@ -61,7 +61,7 @@ namespace Evvirel
             // upper-cased category wins; otherwise Ceiling stays.
             for (var e = ObjectDesc.ObjectType.unknown; e <= ObjectDesc.ObjectType.Windows; e++)
             {
-                if (upperCat_name.IndexOf(e.ToString()) > -1)
+                if (upperCat_name.IndexOf(e.ToString().ToUpper()) > -1)
                 {
                     this.objType = e;
                     break;
