@@ -288,7 +288,7 @@ namespace Evvirel
                 // model's vertical extent, facing each other.
                 if (horizontals.Count == 0)
                 {
-                    vim.SPlane newP = new vim.SPlane { distBind =  minZ, normalBind = new vim.Vector3 { x = 0, y = 1, z = 0 } };
+                    vim.SPlane newP = new vim.SPlane { distBind = -minZ, normalBind = new vim.Vector3 { x = 0, y = 1, z = 0 } };
                     newP.dist = (float)newP.distBind;
                     newP.normal = newP.normalBind;
                     vim.SPlane newP2 = new vim.SPlane { distBind = maxZ, normalBind = new vim.Vector3 { x = 0, y = -1, z = 0 } };
@@ -469,7 +469,7 @@ namespace Evvirel
             if (norm.Dot(norm2) > dot)
             {
                 dot = norm.Dot(norm2);
-                dist = minZ;
+                dist = -minZ;
             }
             norm = new Autodesk.Navisworks.Api.Vector3D(0, 0, -1);
             if (norm.Dot(norm2) > dot)
@@ -671,9 +671,9 @@ namespace Evvirel
               }
             CameraTransform cameraTransform = new CameraTransform
             {
-                type = (int)viewpoint.Camera.Projection == 0 ?
-                                CameraTransform.CameraType.CameraOrtographic :
-                                CameraTransform.CameraType.CameraPerspective,
+                type = viewpoint.Camera.Projection == nwEProjection.eProjection_PERSPECTIVE ?
+                                CameraTransform.CameraType.CameraPerspective :
+                                CameraTransform.CameraType.CameraOrtographic,
                 positionBind = position,
                 forwardBind = new vim.Vector3 { x = (float)-forwDir.X, y = (float)forwDir.Z, z = (float)-forwDir.Y },
                 upBind = new vim.Vector3 { x = (float)-up.X, y = (float)up.Z, z = (float)-up.Y },
