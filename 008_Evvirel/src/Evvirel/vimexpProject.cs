@@ -633,16 +633,14 @@ namespace Evvirel
                         pc2 = new PropComponent(pcomp, parent_prop);
                         _new.PropComp = pc2;
                         _new.data_prop_id = pc2.Id;
-                        parent_prop = pc2;
                         state.current_scene.Add(pc2);
                     }
                     else
                     {
                         _new.data_prop_id = item.data_prop_id;
                         _new.PropComp = item.PropComp;
-                        parent_prop = null;
                     }
-                    CopyPositionsHierarhy(_new, item, parent_prop, state);
+                    CopyPositionsHierarhy(_new, item, pc2, state);
                     state.current_scene.Add(_new, _new.IfcGuid);
                 }
             }
@@ -665,7 +663,7 @@ namespace Evvirel
                         }
 
                         MeshObjectDesc new_mod = new MeshObjectDesc(obj.data.mesh_id, obj.m_matlinkerId, 
-                            obj.m_propId,
+                            prop_id,
                             obj.data.object_type);
                         state.current_scene.Add(new_mod);
                         pos_to.data_model_id = new_mod.Id;
