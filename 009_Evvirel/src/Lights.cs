@@ -25,7 +25,7 @@ namespace Evvirel
             if (vimexpProject.m_current_scene.m_lc.TryGetValue(s_guid, out light))
             {
                 vimexpProject.m_current_scene.AddBBoxPoint(null, light_pos);
-                light_pos.data_model_id = light.Id;
+                light_pos.data_model_id = light.m_mod;
                 return;
             }
 
@@ -45,6 +45,7 @@ namespace Evvirel
 
             mesh = new MeshObjectDesc(Guid.Empty, new_light.Id, prop.Id, ObjectDesc.ObjectType.Light);
             vimexpProject.m_current_scene.Add(mesh);
+            new_light.m_mod = mesh.Id;
 
             // A new position without a parent. Its placement is set in AddBBoxPoint.
             light_pos = new Position_Component(null, prop.Id); //set more correct pos before serializing in AddBBoxPoint
