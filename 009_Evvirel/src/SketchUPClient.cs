@@ -98,6 +98,8 @@ namespace Evvirel
 
            if (!exportParams.export_params.model3d)
             {
+                this.exportProgress = null;
+                m_addin.RunCancelEvent();
                 answer(ExportArgs.SerializeToBytes(new ExportArgs { res = 4, error_message = "Nothing selected" }));
                 return;
             }
