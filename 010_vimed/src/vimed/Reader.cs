@@ -254,11 +254,12 @@ namespace vimed
             if (version >= 36)
             {
                 // Absolute offset of the scene definition; -1 means none, giving scale 1.0 with
-                // sceneDef left unset.
+                // sceneDef cleared.
                 long sceneDefSeek = br.ReadInt64();
                 long defaultSeek = arch.Position;
                 if(sceneDefSeek == -1)
                 {
+                    sceneDef = null;
                     return 1.0;
                 }
                 arch.Seek(sceneDefSeek, SeekOrigin.Begin);
@@ -300,6 +301,11 @@ namespace vimed
             if (version == 34)
             {
                 amazon.lib.Log.Write("Not supported version 34");
+                return false;
+            }
+            if (sceneDef == null)
+            {
+                objectFamilies = new Dictionary<vimexp.Guid, MeshObjectFamily>();
                 return false;
             }
 
