@@ -107,7 +107,7 @@ namespace dwf
         {
             try
             {
-                FileStream stream = new FileStream(fileName, FileMode.Open);
+                FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
                 // Determine the initial format
                 byte[] headerCheck = new byte[headerDWF.Length];
