@@ -25,7 +25,7 @@ namespace dwf
 
     public void ProcessFile(string fileName)
     {
-      var fstream = File.Open(fileName, FileMode.Open);
+      var fstream = File.Open(fileName, FileMode.Open, FileAccess.Read);
       ProcessFile(fstream);
     }
 
