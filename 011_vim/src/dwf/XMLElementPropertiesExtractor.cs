@@ -45,7 +45,7 @@ namespace dwf {
 		}
 
         public void Process (string fileName) {
-            using (var fstream = File.Open (fileName, FileMode.Open))
+            using (var fstream = File.Open (fileName, FileMode.Open, FileAccess.Read))
                 Process (fstream);
         }
 
@@ -83,7 +83,12 @@ namespace dwf {
 								// Moves into the next level of the path; with no such descendant
 								// the element is closed and scanning continues among siblings.
 								if (!reader.ReadToDescendant(NodePath[reader.Depth + 1]))
-									reader.ReadEndElement(); // empty element
+								{
+									if (reader.IsEmptyElement)
+										reader.Read(); // self-closing element
+									else
+										reader.ReadEndElement(); // empty element
+								}
 							}
 						}
 						else
