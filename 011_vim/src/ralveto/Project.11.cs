@@ -749,9 +749,8 @@ namespace ralveto {
 				if (indx != 0)
 					return true;
 
-				// Reads location without a null check, so the location must be set before it is
-				// called.
-				return string.IsNullOrEmpty( location.file_name );
+				// A missing location counts as empty.
+				return location == null || string.IsNullOrEmpty( location.file_name );
 			}
 
 			protected override string localPath( string path, string branchFolder = null )
