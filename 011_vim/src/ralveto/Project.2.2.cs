@@ -501,9 +501,8 @@ namespace ralveto {
 			}
 
 			public override bool UpdateLocation( int indx, ItemLocation location ) {
-				// Indexes up to 2 are accepted even when the list has fewer items; writing past
-				// the end then throws.
-				if( indx < 0 || indx > 2 )
+				// Only indexes up to 2 that exist in the item list are accepted.
+				if( indx < 0 || indx > 2 || indx >= this.location.items.Count )
 					return false;
 
 				this.location.items[indx] = location;
