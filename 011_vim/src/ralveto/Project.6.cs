@@ -734,8 +734,8 @@ namespace ralveto
                                 if(dbcPrjMain != null)
                                 {
                                     var responce_main = queryContent(db.ContentType.p_settings, dbcPrjMain);
-                                    var dbc_settings_main = dbc.Table<db.Content>().Where(row => row.id == responce_main.content_id).First();
-                                    if (Utils.IsEquals(dbc_settings_main.location, db_settings.location))
+                                    var dbc_settings_main = responce_main != null ? dbc.Table<db.Content>().Where(row => row.id == responce_main.content_id).First() : null;
+                                    if (dbc_settings_main != null && Utils.IsEquals(dbc_settings_main.location, db_settings.location))
                                     {
                                         dbc.Delete(dbc_settings);
                                         do_viewer_branch_changed(is_viewer_branch_changed());
