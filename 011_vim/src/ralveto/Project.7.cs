@@ -746,7 +746,8 @@ namespace ralveto
 				{
 					var folder = new Folder(this, doc);
 					result = folder;
-					documentsCacheAdd(doc.external_uuid, folder, false);
+					if (revision == null)
+						documentsCacheAdd(doc.external_uuid, folder, false);
 					return ResultInfo.Ok;
 				}
 
