@@ -921,8 +921,9 @@ namespace ralveto
 								{
 									vp.body_responce = body;
 									vp.SetLink(queryViewDocumentContent(vp.id, DocumentContentType.link, null));
-									// Viewpoints found as document parts are cached but not added
+									// Viewpoints found as document parts are cached and added
 									// to the returned list.
+									lst.Add(vp);
 									documentsCacheAdd(row.part_external_uuid, vp);
 								}
 							}
