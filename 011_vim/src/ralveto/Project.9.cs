@@ -552,9 +552,9 @@ namespace ralveto
 					catch (Exception ex)
 					{
 						Log.Write(ex.ToString());
-						// On failure the connection stays open but the rest of the setup is
-						// skipped.
-						return;
+						// On failure the connection is dropped so a fresh database is created
+						// below.
+						if (sqliteConnection != null) { try { sqliteConnection.Close(); } catch { } sqliteConnection = null; }
 					}
 				}
 				if (sqliteConnection == null)
