@@ -310,7 +310,7 @@ namespace ralveto
             if (projectRev.branch_type == ProjectBranchType.main)
                 return ProjectBranchType.main;
             else
-                return (ProjectBranchType)((int)currentProjectRev.branch_type - 1);
+                return (ProjectBranchType)((int)projectRev.branch_type - 1);
         }
 
         protected List<Responce> queryViewDocuments(DocumentType type, DocumentContentType content_type, ProjectRev projectRev = null)
