@@ -586,7 +586,7 @@ namespace ralveto
                     {
                         var link_location = LinkLocation.Deserialize(responce_link.location);
                         if (link_location.root != null)
-                            link_location.root.traverseChilds((n) => lst.Add(n.unique_id, n), 99999);
+                            link_location.root.traverseChilds((n) => { if (!lst.ContainsKey(n.unique_id)) lst.Add(n.unique_id, n); }, 99999);
                     }
                 }
                 return ResultInfo.Ok;
@@ -760,9 +760,9 @@ namespace ralveto
                 }
                 catch (Exception ex)
                 {
-                    // A failed write is only logged; the row below is still saved and points at
-                    // the file name even if the file was not written.
+                    // A failed write is logged and nothing is saved to the database.
                     Log.Write("ERROR at Prj4_UpdateEditorSceneSettingsJson : [{0}]", ex.Message);
+                    return false;
                 }
             }
 
