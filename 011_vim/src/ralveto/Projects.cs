@@ -147,9 +147,9 @@ namespace ralveto
 
                     created = System.DateTime.Now.ToUniversalTime(),
 
-                    project_version = main_revision == null ? "v4.00" : currentProjectRev.project_version,
-                    home_viewpoint_uuid = main_revision == null ? null : currentProjectRev.home_viewpoint_uuid,
-                    number = main_revision == null ? 0 : currentProjectRev.number,
+                    project_version = main_revision == null ? "v4.00" : main_revision.project_version,
+                    home_viewpoint_uuid = main_revision == null ? null : main_revision.home_viewpoint_uuid,
+                    number = main_revision == null ? 0 : main_revision.number,
                 };
                 dbc.Insert(rev);
                 // Commit is called explicitly here before the in-memory switch, so the current
