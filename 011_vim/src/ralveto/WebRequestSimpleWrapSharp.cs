@@ -68,6 +68,9 @@ namespace ralveto
 			}
 			catch (Exception e) {
 				ExceptionMessage = e.Message;
+				var webException = e as WebException;
+				if (webException != null && webException.Response != null)
+					webException.Response.Close();
 			}
 			return this;
 		}
