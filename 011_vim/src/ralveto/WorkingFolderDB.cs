@@ -229,7 +229,7 @@ namespace ralveto {
 
 			import.Normalise();
 
-			try_transaction_commit_retry((SQLiteConnection dbc) => {
+			amazon.lib.ResultInfo commitResult = try_transaction_commit_retry((SQLiteConnection dbc) => {
 				var list = findCadLink(dbc, import.cad_id, import.cad_file_path);
 				if (list != null) {//already exist in DB
 					if (list.Count == 1) {
@@ -272,6 +272,9 @@ namespace ralveto {
 				res = import;
 				return amazon.lib.ResultInfo.Ok;
 			});
+
+			if (commitResult.res != amazon.lib.Result.Ok)
+				return null;
 
 			updated = update;
 			inserted = insert;
