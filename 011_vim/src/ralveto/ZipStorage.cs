@@ -334,9 +334,8 @@ namespace ralveto
         {
             try {
 
-                // Its return value is not checked here; a failure surfaces when zFile is used
-                // next.
-                CreateNewZIP(destinationZIP, date, compress);
+                // If the archive cannot be created, nothing is added and false is returned.
+                if ( !CreateNewZIP(destinationZIP, date, compress) ) return false;
 
                 zFile.BeginUpdate();
                 zFile.Add( new MyStream(stream, disposeStream), entryName
@@ -422,6 +421,7 @@ namespace ralveto
                 }
             }
             // No entry matched, so the data is added as a new entry.
+            if ( stream == null && writeFunc == null ) return false;
             zFile.TryBeginUpdate();
             zFile.Add(new MyStream(stream, disposeStream, writeFunc, getLength), entryName, compressionMethod);
             return true;
@@ -674,7 +674,7 @@ namespace ralveto
             ZipStorage storage = new ZipStorage();
             // baseDir is the archive's directory, so entry names are stored relative to it.
             storage.zipManager = new ZipManager(Path.GetDirectoryName(destinationZIP));
-            storage.zipManager.CreateNewZIP(destinationZIP, date, compress);
+            if ( !storage.zipManager.CreateNewZIP(destinationZIP, date, compress) ) return null;
             return storage;
         }
 
