@@ -92,9 +92,8 @@ namespace ralveto {
 
                         var cur_responce = queryContent((ContentType)i, null);
                         // Matching project_revision_id means both sides resolve to the same stored
-                        // row, so no new row is needed. cur_responce is used without a null check
-                        // here.
-                        if (rev_responce.project_revision_id == cur_responce.project_revision_id) continue;
+                        // row, so no new row is needed. A type missing now is always written.
+                        if (cur_responce != null && rev_responce.project_revision_id == cur_responce.project_revision_id) continue;
 
                         ralveto.db.Content content = new ralveto.db.Content() {
                             uuid = System.Guid.NewGuid().ToString("N"),
@@ -132,7 +131,7 @@ namespace ralveto {
 
                     // Same rule as above: an identical source revision id means the content is
                     // unchanged.
-                    if (cur_responce.project_revision_id == revision_responce.project_revision_id) continue;
+                    if (cur_responce != null && cur_responce.project_revision_id == revision_responce.project_revision_id) continue;
 
                     ralveto.db.Content regist_content = new ralveto.db.Content() {
                         uuid = System.Guid.NewGuid().ToString("N"),
@@ -438,13 +437,14 @@ namespace ralveto {
                     // source.
                     foreach (db.Document doc in dbc.Table<ralveto.db.Document>())
                     {
-                        // A document that is not cad gets a path-removal row here whenever it has
-                        // a path. If the source still has it, the second pass adds its contents
-                        // again.
+                        // A document that is not cad gets a path-removal row here when it has a
+                        // path and the source, by external_uuid, has none. The second pass
+                        // updates the contents of documents still in the source.
                         if(doc.type != DocumentType.cad)
                         {// cad 以外ならパスあるかチェックする
                             var cur_res = this.queryDocumentContent(doc.id, DocumentContentType.path, null);
-                            if(cur_res != null && cur_res.location != null)
+                            var from_path = from.queryDocumentContentExternal(doc.external_uuid, DocumentContentType.path, null);
+                            if(cur_res != null && cur_res.location != null && (from_path == null || from_path.location == null))
                             {
                                 ralveto.db.DocumentContent dc = new ralveto.db.DocumentContent() {
                                     uuid = System.Guid.NewGuid().ToString("N"),
