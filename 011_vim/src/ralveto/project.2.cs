@@ -466,7 +466,8 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 
                 firstFrame = JsonMapper.ToJson(cameraStream[0]);
 
-                double k = (double)last["timer"];
+                var timer = last["timer"];
+                double k = timer.IsDouble ? (double)timer : timer.IsLong ? (double)(long)timer : (double)(int)timer;
                 track_duration = (int)(1000 * k + 0.5);
             }
             // The stream is rewound after reading so the caller can reuse it. Parse errors are
