@@ -181,9 +181,9 @@ namespace vim
 		{
 			if (stream == null)
 				return 0;
-			// GetBuffer returns the whole backing array, which may be longer than the data; only
-			// the first Length bytes are hashed.
-			byte[] buffer = (byte[])stream.GetBuffer();
+			// ToArray copies the stream's data whether or not its backing array is exposable; the
+			// first Length bytes are hashed.
+			byte[] buffer = stream.ToArray();
 			if (buffer == null)
 				return 0;
 			// The cast to int assumes the stream holds under 2 GB.
