@@ -109,6 +109,7 @@ public class HostApp
             case Id.ImportFBX:    return true;
             case Id.ImportIFC:    return true;
             case Id.ImportOBJ:    return true;
+            case Id.ExportIFC:    return true;
             case Id.Rhino:        return true;
             case Id.Tekla:        return true;
             case Id.WelraRio: return true;
