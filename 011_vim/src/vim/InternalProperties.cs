@@ -447,10 +447,13 @@ namespace vim
                 return false;
             }
             /// <summary>
-            /// Both arrays must be non-null. Lengths are compared first, then byte by byte.
+            /// Two null arrays are equal, and a null array never equals a non-null one. Lengths
+            /// are compared first, then byte by byte.
             /// </summary>
             public static bool IsEquals(byte[] a0, byte[] a1)
             {
+                if (a0 == null || a1 == null)
+                    return a0 == a1;
                 if (a0.Length != a1.Length)
                     return false;
                 for(var i = 0; i < a0.Length; i++)
