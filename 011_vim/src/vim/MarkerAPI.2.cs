@@ -1189,8 +1189,7 @@ public static bool IsLocalCoordSystem     => HostApp.id == HostApp.Id.Viewer ;
 
         public event Action<List<MarkerChanged>> OnMarkersChangedOnSceneReload;
         /// <summary>
-        /// Unlike the other post methods, this one does not check enable_events or whether anyone
-        /// is subscribed.
+        /// Unlike the other post methods, this one does not check enable_events.
         /// </summary>
         void postOnMarkersChangedOnSceneReload(List<MarkerChanged> changes)
         {
@@ -1199,7 +1198,7 @@ public static bool IsLocalCoordSystem     => HostApp.id == HostApp.Id.Viewer ;
             {
             if(prjRef == projectReference)
             {
-                    OnMarkersChangedOnSceneReload(changes);
+                    OnMarkersChangedOnSceneReload?.Invoke(changes);
             }
             });
         }
