@@ -690,6 +690,7 @@ namespace vim
 			Marker.Field changes = Marker.Field.None;
 			SMarker.Snapshot snapshot_orig = orig.snapshot;
 			DateTime t_snapshot_orig = orig.t_snapshot;
+			List<string> tags_orig = orig.tags != null ? new List<string>(orig.tags) : new List<string>();
 			// diff returns null when nothing differs. The snapshot originals are kept first, so a
 			// rejected upload can be rolled back.
 			SMarker changed = marker.diff(projectReference, src, cache, orig, changesComment, ref changes);
@@ -792,8 +793,8 @@ namespace vim
 						postOnMarkerChanged(marker, Marker.Field.Tags);
 
 						// Unknown tags are also removed from the outgoing copy. If the tags that
-						// remain equal the marker's tags, for example both {a,b}, then Tags is not
-						// counted as a difference.
+						// remain equal the tags stored before the change, for example both {a,b},
+						// then Tags is not counted as a difference.
 						if (changed.tags != null)
 						{
 							for (int i = 0; i < changed.tags.Count; i++)
@@ -806,11 +807,11 @@ namespace vim
 							}
 
 							bool useDiff = true;
-							if (marker.Tags.Count == changed.tags.Count)
+							if (tags_orig.Count == changed.tags.Count)
 							{
 								foreach (string tag in changed.tags)
 								{
-									if (!marker.tagsSet.Contains(tag))
+									if (!tags_orig.Contains(tag))
 									{
 										useDiff = false;
 										break;
