@@ -14,6 +14,7 @@ namespace vim {
 			SMarker s_marker = new SMarker() { GUID = marker.GUID };
 			s_marker.update_guid();
 			List<SMarker.Comment> in_comments = new List<SMarker.Comment>( comments.Count );
+			List<Marker.Comment> accepted_comments = new List<Marker.Comment>( comments.Count );
 			bool is_updated = false;
 			bool is_text_only = true;
 
@@ -68,6 +69,7 @@ namespace vim {
 						is_text_only = false;
 					}
 					in_comments.Add( c.create() );
+					accepted_comments.Add( c );
 				}
 			}
 
@@ -79,7 +81,7 @@ namespace vim {
 				Marker.MarkupsComment markupsComment = null;
 				// When several markups are present, the last one in the batch is the one applied
 				// to the marker.
-				foreach( Marker.Comment comment in comments ) {
+				foreach( Marker.Comment comment in accepted_comments ) {
 					if( comment is Marker.MarkupsComment )
 						markupsComment = comment as Marker.MarkupsComment;
 				}
@@ -98,7 +100,7 @@ namespace vim {
 				src = src,
 			};
 			// добавим комментарий и получим его GUID
-			int added_comment_guid = marker.addComments( comments );
+			int added_comment_guid = marker.addComments( accepted_comments );
 			if( added_comment_guid == 0 ) { // ошибка добавления комментария
 				// The attachment streams are released because no operation will take ownership of
 				// them.
