@@ -103,6 +103,11 @@ namespace vim {
                 // CopyToFolder only does work for an archive-backed cache; a folder-backed cache
                 // already lives on disk and is left untouched.
                 String prev_guid = cacheId.guid;
+                List<SMarker> prev_changed_markers = markersList.Where(m => m.changed).ToList();
+                List<SMarker> prev_deleted = new List<SMarker>(markersDeleted);
+                bool prev_log_changed = log_changed, prev_tags_changed = tags_changed, prev_permissions_changed = permissions_changed;
+                bool prev_cloud_sync_changed = cloud_sync_changed, prev_save_id = bSaveCacheId, prev_cache_changed = changed;
+                SMarkerCacheId prev_cacheId = cacheId;
                 // cacheId.guid is briefly set to the target folder name, so the path helpers
                 // unpack every snapshot and attachment under that folder and not under the cache's
                 // own id.
@@ -142,15 +147,24 @@ namespace vim {
                 // folder copy has no id of its own.
                 this.bSaveCacheId = false;
 
-                // Note: cacheId is left null once the copy is done, so any path helper that reads
-                // cacheId.guid while the archive is in use will fail until the id is loaded or
-                // made again.
+                // Note: cacheId is null only while the folder is written; it is put back together
+                // with the archive storage.
                 cacheId = null;
 
                 save();
                 // The archive storage is put back, so after the copy this cache still points at
                 // the archive and not at the new folder.
                 this.storage = prev_storage;
+                cacheId = prev_cacheId;
+                foreach (SMarker sm in this.markersList) sm.changed = false;
+                foreach (SMarker sm in prev_changed_markers) sm.changed = true;
+                markersDeleted.AddRange(prev_deleted);
+                log_changed = prev_log_changed;
+                tags_changed = prev_tags_changed;
+                permissions_changed = prev_permissions_changed;
+                cloud_sync_changed = prev_cloud_sync_changed;
+                bSaveCacheId = prev_save_id;
+                Changed = prev_cache_changed;
             }
 
             public void ConvertCloudToLocal() {
