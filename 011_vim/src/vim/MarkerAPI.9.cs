@@ -620,7 +620,15 @@ namespace vim
 									// issue rather than the later value of next.
 									Marker m = markers[next]; // нужно, чтобы не попало в замыкание
 									System.Threading.Tasks.Task.Run(async () => {
-										await markerDowloadAsync(m, hostQueue, pr);
+										try
+										{
+											await markerDowloadAsync(m, hostQueue, pr);
+										}
+										catch (Exception ex)
+										{
+											Log.Write("{0}", ex.ToString());
+											hostQueue.Add(new QueueItem() { op = QueueItem.Op.End, operation = new Operation() { marker = m }, resInfo = new ResultInfo(Result.UnexpectedError) });
+										}
 									});
 								}
 								next++;
@@ -677,9 +685,8 @@ namespace vim
 										else
 										{
 											// With no skip callback, missing or forbidden
-											// snapshots and attachments leave skip null so the
-											// step is retried, and every other failure aborts the
-											// run.
+											// snapshots and attachments are skipped, and every
+											// other failure aborts the run.
 											switch (msg.operation.code)
 											{
 												case Operation.Code.Snapshot:
@@ -690,6 +697,10 @@ namespace vim
 														if(msg.resInfo.res == Result.MissingObject || msg.resInfo.res == Result.Forbidden)
 														{
 															msg.skip = true;
+														}
+														else
+														{
+															msg.skip = false;
 														}
 													}
 													break;
