@@ -121,7 +121,7 @@ namespace vim {
 				THIS.web.FilterPresetsOperationExec(op, (ResultInfo res, MarkerFilterPresetOperation _op) => {
 					// A reply for a project that has since been closed or replaced is dropped
 					// before it can clear upload_op or touch this project's state.
-					if (!THIS.projectReference.Equals(_op.projectReference)) return;
+					if (!object.Equals(THIS.projectReference, _op.projectReference)) return;
 					op.execute = false;
 					upload_op = null;
 					switch (res.res) {
@@ -192,7 +192,7 @@ namespace vim {
 				};
 				syncList_execute = true;
 				THIS.web.FilterPresetsOperationExec(op, (ResultInfo res, MarkerFilterPresetOperation _op) => {
-					if (!THIS.projectReference.Equals(_op.projectReference)) return;
+					if (!object.Equals(THIS.projectReference, _op.projectReference)) return;
 					syncList_execute = false;
 					if (res.IsOk) {
 						var cacheData = THIS.cache.filterPresets;
