@@ -1108,15 +1108,13 @@ namespace vim
                             newSMarker.tags = null;
                             newSMarker.t_tags = DateTime.MinValue;
                             List<string> tags = bcf_tags(file_name, bcfFolder.markup.Topic);
-                            // Tags are added straight onto the marker here, before the permission
-                            // check, and the check only decides whether the whole update counts.
-                            if (cm._addTags(tags, modified))
+                            // A tag the marker lacks needs the edit-tags right: without it the whole update
+                            // is rejected before any tag is added onto the marker.
+                            if (tags.Exists(tag => !cm.tagsSet.Contains(tag)) && !IsEnable(cm, Marker.OP.EditTags))
                             {
-                                if (!IsEnable(cm, Marker.OP.EditTags))
-                                {
-                                    break;
-                                }
+                                break;
                             }
+                            cm._addTags(tags, modified);
 
                             if (snapshotUpdate)
                             {
