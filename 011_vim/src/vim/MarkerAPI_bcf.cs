@@ -68,12 +68,25 @@ namespace vim
             {
                 vpi.Lines = new bcf.Line[lines.Count];
                 for (int i = 0; i < lines.Count; i++)
+                {
                     // left <--> right handed coord systems
+                    var start = new Vector3d(-lines[i].start.x, -lines[i].start.z, lines[i].start.y);
+                    var end = new Vector3d(-lines[i].end.x, -lines[i].end.z, lines[i].end.y);
+                    if (version == 0)
+                    {
+                        var linefwd = new Vector3(0, 0, 1);
+                        var lineup = new Vector3(0, 0, 1);
+                        convertToWorld(ref start, ref linefwd, ref lineup, fromWorld: false);
+                        linefwd = new Vector3(0, 0, 1);
+                        lineup = new Vector3(0, 0, 1);
+                        convertToWorld(ref end, ref linefwd, ref lineup, fromWorld: false);
+                    }
                     vpi.Lines[i] = new bcf.Line()
                     {
-                        StartPoint = new bcf.Point { X = -Foot2M(lines[i].start.x), Y = -Foot2M(lines[i].start.z), Z = Foot2M(lines[i].start.y) },
-                        EndPoint = new bcf.Point { X = -Foot2M(lines[i].end.x), Y = -Foot2M(lines[i].end.z), Z = Foot2M(lines[i].end.y) }
+                        StartPoint = new bcf.Point { X = Foot2M(start.x), Y = Foot2M(start.y), Z = Foot2M(start.z) },
+                        EndPoint = new bcf.Point { X = Foot2M(end.x), Y = Foot2M(end.y), Z = Foot2M(end.z) }
                     };
+                }
             }
 
             vpi.Components = new bcf.Components();
