@@ -1375,6 +1375,8 @@ namespace vim
                                 SMiscFileItem in_item = op.in_items[i];
                                 SMiscFileItem out_item = op.out_items == null ? null : op.out_items[i];
                                 SMiscFileItem item = Get(in_item.Key);
+                                if (item == null)
+                                    continue;
                                 if (item.viewpoint == null && in_item.viewpoint != null)
                                     item.viewpoint = in_item.viewpoint;
                                 if (item.viewpoint != null)
@@ -1801,6 +1803,8 @@ namespace vim
             {
                 uploadList = null;
             }
+            else
+                uploadStep(false);
         }
 
         /// <summary>
@@ -2068,6 +2072,7 @@ namespace vim
                     {
                         if (change_cache_res == Result.Ok)
                         {
+                            if (op_.out_items != null)
                             foreach (var out_item in op_.out_items)
                             {
                                 Project.MiscFileItem item = GetLoaded(out_item.Key);
@@ -2963,7 +2968,8 @@ namespace vim
                 item.viewpoint = vp;
                 lst.Add(item);
             }
-            ChangeBatch(lst, answer);
+            if (lst.Count > 0)
+                ChangeBatch(lst, answer);
         }
 
         public void DeleteView(SViewPoint vp, Action<Result, Project.MiscFileItem> answer = null)
@@ -3013,7 +3019,8 @@ namespace vim
                 }
                 lst.Add(item);
             }
-            DeleteBatch(lst, answer);
+            if (lst.Count > 0)
+                DeleteBatch(lst, answer);
         }
 
         /// <summary>
@@ -3033,7 +3040,6 @@ namespace vim
                 System.Threading.ManualResetEvent eventVP = new System.Threading.ManualResetEvent(false);
                 Instance.RequestItem(item, ItemSubtype.View, (res3, path, item2) =>
                 {
-                    eventVP.Set();
                     if (res3 == Result.Ok)
                     {
                         using (FileStream fs = File.OpenRead(path))
@@ -3041,6 +3047,7 @@ namespace vim
                             vp = SViewPoint.Deserialize(fs);
                         }
                     }
+                    eventVP.Set();
                 });
                 if (eventVP != null)
                 {
