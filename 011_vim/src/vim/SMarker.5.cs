@@ -360,7 +360,7 @@ namespace vim
                                 {
                                     // protoBuff
                                     SMarker.Base64Wrap wrap = JsonMapper.TryToObject<SMarker.Base64Wrap>(JsonMapper.ToJson(jLines)) as SMarker.Base64Wrap;
-                                    if (!String.IsNullOrEmpty(wrap.protoBase64))
+                                    if (wrap != null && !String.IsNullOrEmpty(wrap.protoBase64))
                                     {
                                         try
                                         {
@@ -380,7 +380,7 @@ namespace vim
                                 {
                                     // protoBuff
                                     SMarker.Base64Wrap wrap = JsonMapper.TryToObject<SMarker.Base64Wrap>(JsonMapper.ToJson(jLines)) as SMarker.Base64Wrap;
-                                    if (!String.IsNullOrEmpty(wrap.protoBase64))
+                                    if (wrap != null && !String.IsNullOrEmpty(wrap.protoBase64))
                                     {
                                         try
                                         {
