@@ -67,7 +67,7 @@ namespace vim
                 roots.ForEach(rev => rev.traverseChilds(node =>
                 {
                     // Nodes with unique_id 0 are skipped, so they never become merge targets.
-                    if (node.unique_id != 0 && !evvirelScenesWithinCad.Any(item => item.evvirelScene.cad_model_id == node.cad_model_id || item.evvirelScene.unique_id == node.unique_id))
+                    if (node.unique_id != 0 && !evvirelScenesWithinCad.Any(item => (!string.IsNullOrEmpty(node.cad_model_id) && item.evvirelScene.cad_model_id == node.cad_model_id) || item.evvirelScene.unique_id == node.unique_id))
                         evvirelScenesWithinCad.Add(new EvvirelSceneItem(node, -1));
                 }, 99999));
             }
