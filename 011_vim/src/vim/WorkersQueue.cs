@@ -130,6 +130,7 @@ namespace vim
                 case Worker.State.Busy: current = null; break;
                 default: return;
             }
+            worker.requestCancel = true;
             worker.doCancel();
             worker.state = Worker.State.Canceled;
             worker.end();
