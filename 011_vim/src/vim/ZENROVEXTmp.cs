@@ -65,9 +65,9 @@ namespace vim
                     bool copy_file = true;
                     FileInfo fi1 = new FileInfo(from_full_path);
                     FileInfo fi2 = new FileInfo(dest);
-                    // An existing file with the same length is treated as the same file and not
-                    // copied. Equal size with different content keeps the stale file.
-                    if (fi1.Length == fi2.Length)
+                    // An existing file with the same length and last write time is treated as the
+                    // same file and not copied.
+                    if (fi1.Length == fi2.Length && fi1.LastWriteTimeUtc == fi2.LastWriteTimeUtc)
                     {
                         copy_file = false;
                     }
