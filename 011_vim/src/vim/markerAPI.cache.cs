@@ -489,7 +489,7 @@ namespace vim
                     log.Clear();
                     var op = new MarkerPresetOperation {
                         code = MarkerPresetOperation.Code.Add,
-                        in_presets = list
+                        in_presets = list.Select(p => new MarkerPreset(p)).ToList()
                     };
                     log.AddLast(op);
 
