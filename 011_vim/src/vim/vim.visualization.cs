@@ -753,10 +753,11 @@ namespace vim
 			{
 				// links is cleared on the snapshot so it does not appear inside the snapshot
 				// value. It is written as a separate "links" property only when original is
-				// non-empty. After this call m.snapshot.links stays empty.
+				// non-empty. The original links are put back once the snapshot is written.
 				var l = m.snapshot.links;
 				m.snapshot.links = new SMarker.Snapshot.LinksStruct();
 				toJson("snapshot", m.snapshot, m.t_snapshot, w, online, debug);
+				m.snapshot.links = l;
 				if(!string.IsNullOrEmpty(l.original))
 				{
 					toJson("links", l, w);
