@@ -151,7 +151,22 @@ namespace Evvirel
             // the long sleeps below. Every call back into the CAD application goes through
             // MarkersApp's dispatcher instead.
             Task.Factory.StartNew(() => {
-                OnExport2(from, data, answer, progress);
+                try
+                {
+                    OnExport2(from, data, answer, progress);
+                }
+                catch (Exception e)
+                {
+                    Log.WriteError("OnExport", e);
+                    if (exportProgress != null)
+                    {
+                        exportProgress.End(new ResultInfo(Result.RESULT_FAIL_COMMON, e.Message, null), null);
+                    }
+                    else
+                    {
+                        answer(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs { res = -3, error_message = e.ToString() }));
+                    }
+                }
             });
         }
 
@@ -265,7 +280,7 @@ namespace Evvirel
                     // skipped silently.
                     int res = 0;
 
-                    string sheet_name = Utilites.GetNameByGuid(m_sheetComponents.nodes, sheet_for_open);
+                    string sheet_name = m_sheetComponents != null ? Utilites.GetNameByGuid(m_sheetComponents.nodes, sheet_for_open) : sheet_for_open;
 
                     // PerformStep returns true when the user cancelled. Any sheets not yet printed
                     // are then dropped, but Finish still runs.
@@ -1074,7 +1089,7 @@ namespace Evvirel
 
                 sheetsEvvirel.sing0.updateProperties(args.is_online, args.avatarUrl);
 
-                if (sheetsEvvirel.ShowDialog() == true) { }
+                bool? dialogResult = sheetsEvvirel.ShowDialog();
                 var selected = sheetsEvvirel.GetSelectedSheets();
 
                 // An empty selection clears both the list and the all-sheets flag, so OnExport2
@@ -1100,7 +1115,7 @@ namespace Evvirel
                 vim.ExportSheetsDialog result = new vim.ExportSheetsDialog
                 {
                     export_params = export_params,
-                    is_cancel = false,
+                    is_cancel = dialogResult != true && !sheetsEvvirel.prev,
                     is_prev = sheetsEvvirel.prev
                 };
 
