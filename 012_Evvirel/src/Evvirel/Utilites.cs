@@ -63,7 +63,8 @@ namespace Evvirel
         }
         /// <summary>
         /// Finds the distance for a plane facing norm2. A section within about 8 degrees of norm2
-        /// wins (dot above 0.99).
+        /// wins (dot above 0.99). The distance comes back negated, as the box faces below give it,
+        /// so callers flip its sign.
         /// </summary>
         public static void GetSuitablePlane(List<vim.SMarker.Plane> verticals, vim.Vector3d norm2, double maxX, double minX, double maxZ, double minZ, out double dist2)
         {
@@ -74,7 +75,7 @@ namespace Evvirel
                 norm1 = new vim.Vector3d(pln.normal_bind.x, pln.normal_bind.y, pln.normal_bind.z);
                 if (norm1.Dot(norm2) > 0 && 1 - norm1.Dot(norm2) < 0.01)
                 {
-                    dist2 = pln.dist_bind;
+                    dist2 = -pln.dist_bind;
                     return;
                 }
             }
@@ -211,14 +212,14 @@ namespace Evvirel
                         norm *= -1.0;
                         double dist3;
                         GetSuitablePlane(vertical, norm, max.x, min.x, max.z, min.z, out dist3);
-                        tmpPln = vim.SMarker.Plane.Create(new vim.Vector3 { x = (float)norm.x, y = (float)norm.y, z = (float)norm.z }, dist3);
+                        tmpPln = vim.SMarker.Plane.Create(new vim.Vector3 { x = (float)norm.x, y = (float)norm.y, z = (float)norm.z }, -dist3);
                         right_left.Add(tmpPln);
                         // The opposite direction crossed with up gives the front/back axis at
                         // right angles to the chosen side.
                         System.Windows.Media.Media3D.Vector3D right = System.Windows.Media.Media3D.Vector3D.CrossProduct(new System.Windows.Media.Media3D.Vector3D(norm.x, norm.y, norm.z), new System.Windows.Media.Media3D.Vector3D(0, 1, 0));
                         norm = new vim.Vector3d { x = right.X, y = right.Y, z = right.Z };
                         GetSuitablePlane(vertical, norm, max.x, min.x, max.z, min.z, out dist3);
-                        // The sign is flipped here, unlike the opposite side plane above.
+                        // The sign is flipped here, as for the opposite side plane above.
                         tmpPln = vim.SMarker.Plane.Create(new vim.Vector3 { x = (float)norm.x, y = (float)norm.y, z = (float)norm.z }, -dist3);
                         front_back.Add(tmpPln);
                         norm *= -1.0;
