@@ -150,11 +150,11 @@ namespace Evvirel
                         plane_left.normalBind = new Vector3 { x = -1, y = 0, z = 0 };
 
                         vim.SPlane plane_behind = new vim.SPlane();
-                        plane_behind.distBind = -(offset.z + depth);
+                        plane_behind.distBind = -(offset.z - depth);
                         plane_behind.normalBind = new Vector3 { x = 0, y = 0, z = -1 };
 
                         vim.SPlane plane_front = new vim.SPlane();
-                        plane_front.distBind = (offset.z - depth);
+                        plane_front.distBind = (offset.z + depth);
                         plane_front.normalBind = new Vector3 { x = 0, y = 0, z = 1 };
 
                         // All six box planes are added together, and only when the height is
