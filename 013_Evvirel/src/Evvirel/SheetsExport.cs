@@ -53,6 +53,10 @@ namespace Evvirel
         private delegate int ConvertRTLDelegate(IntPtr pSrcBytes, ref int dataBytesLen);
         private delegate void LogFuncDelegate(bool error, IntPtr pStr);
 
+        // Held for the process lifetime so native code keeps valid callback pointers.
+        private static readonly GetClockTickDelegate s_clockTickCallback = Dummy;
+        private static readonly LogFuncDelegate s_logCallback = Log;
+
         /// <summary>
         /// jstr must be an object with a "SHEETS" array. A parse error here propagates, while
         /// AddSheet logs and skips its own failures.
@@ -286,7 +290,7 @@ namespace Evvirel
                     int pCount = 0;
                     int test = 0;
                     // Preview size 224×175. The return value is ignored.
-                    Lib_Init(224, 175, Dummy, null, Log);
+                    Lib_Init(224, 175, s_clockTickCallback, null, s_logCallback);
                     //Getting sheet Width and Height from pdf file
                     var r2 = Lib_Parse_CStr(MarshalStringToNative(sheetPath, handleStringBuffer), ref pageHandle, ref pCount, ref test);
                     if (r2 == 0)
