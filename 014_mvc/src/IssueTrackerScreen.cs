@@ -104,7 +104,7 @@ public class IssueTrackerScreen : MonoBehaviour
     {
         selectedMarkups = mrkp;
         IsChangeMarkupOnNewCommnets = changeMarkupOnNewComments;
-        if (forceUpdate || (!silent && currentHandler != null && markupCommentGuid != commentGuid))
+        if (currentHandler != null && (forceUpdate || (!silent && markupCommentGuid != commentGuid)))
         {
             currentHandler.HandleSelectedMarkupChanged();
         }
