@@ -243,8 +243,8 @@ public class MarkerSortingFilter : MonoBehaviour, IFilterSet
             }
         }
 
-        // After every refresh the first button is switched on.
-        if (toggleFilters.Any())
+        // After a refresh the first button is switched on when no button is on.
+        if (toggleFilters.Any() && !toggleFilters.Any(t => t.IsOn()))
         {
             toggleFilters[0].Toggle(true);
         }
