@@ -26,6 +26,11 @@ public class MarkerStatus : MonoBehaviour
         content = new GUIContent ();
     }
 
+    void OnDestroy ()
+    {
+        Singleton<LocalizationImpl>.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+    }
+
     void HandleOnLanguageWasChanged ()
     {
         // Null until the first Refresh, so a language change before then does nothing.
