@@ -152,7 +152,7 @@ namespace ui.screens.gallery.mvc
                 {
                     UnityEngine.Debug.LogException(e);
                 }
-                if (model == null) { yield return 1; }
+                if (model == null) { yield return 1; yield break; }
 
                 // Handlers are attached before the movie is queued so that no start or progress
                 // event is missed. They are detached once progress reaches 1.
