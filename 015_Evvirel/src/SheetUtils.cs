@@ -106,10 +106,9 @@ namespace Evvirel
                                         if (instance.GetLinkDocument().IsModelInCloud)
                                         {
                                             ModelPath cmp = instance.GetLinkDocument().GetCloudModelPath();
-                                            // Dictionary.Add throws on a duplicate path, e.g. two
-                                            // instances of the same link; the catch then stops the
-                                            // scan and drops the remaining links.
-                                            guids.Add(instance.GetLinkDocument().PathName, new List<Guid>() { cmp.GetProjectGUID(), cmp.GetModelGUID() });
+                                            // A repeated path, e.g. two instances of the same link,
+                                            // keeps a single entry and the scan continues.
+                                            guids[instance.GetLinkDocument().PathName] = new List<Guid>() { cmp.GetProjectGUID(), cmp.GetModelGUID() };
                                         }
 
                                     }
