@@ -248,7 +248,7 @@ public class AdvancedCamera : MonoBehaviour
 
     public void InjectGamepadButtonsUp(HashSet<GamepadButtons> buttons)
     {
-        if (!IsGameNavigationCompatible())
+        if (!IsGameOrCompatableNavigation())
             return;
 
         if (!flyMode)
@@ -1246,11 +1246,11 @@ public class AdvancedCamera : MonoBehaviour
                 var d = _collisionSide ? _collisionPlane.normal : -_collisionPlane.normal;
                 if (SceneBuilder.Instance != null)
                 {
-                    _characterController2.Move(d * _collisionPlane.GetDistanceToPoint(_transform.position));
+                    _characterController2.Move(d * Mathf.Abs(_collisionPlane.GetDistanceToPoint(_transform.position)));
                 }
                 else
                 {
-                    _characterController1.Move(d * _collisionPlane.GetDistanceToPoint(_transform.position));
+                    _characterController1.Move(d * Mathf.Abs(_collisionPlane.GetDistanceToPoint(_transform.position)));
                 }
 
                 OnPositionChanged(_transform.position);
@@ -1449,6 +1449,8 @@ public class AdvancedCamera : MonoBehaviour
                 {
                     superSphere.maxSpeedFactorWithCollisions = value;
                 }
+                else
+                    _constantSpeedFactor = value;
             }
             else
                 _constantSpeedFactor = value;
