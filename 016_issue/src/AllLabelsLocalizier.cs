@@ -36,6 +36,14 @@ public class AllLabelsLocalizier : MonoBehaviour {
 		InstanceOnLanguageChanged();
 	}
 
+	void OnDestroy()
+	{
+		if (keys != null)
+		{
+			Singleton<LocalizationImpl>.Instance.OnLanguageWasChanged -= InstanceOnLanguageChanged;
+		}
+	}
+
 	void InstanceOnLanguageChanged ()
 	{
 		for (int i = 0; i < labels.Length; i++)
