@@ -78,9 +78,12 @@ public sealed class ApplicationQuitter : MonoBehaviour {
 	}
 
 	void ShowQuitConfirmation(Action onQuit, Action onCancel) {
+        waitingForAnAnswer = true;
         confirmationEscQuitWereShown = true;
 
         Action<bool> closeAppResult = (bool quitAnyway) => {
+            waitingForAnAnswer = false;
+
             if (quitAnyway) {
                 onQuit();
             }
