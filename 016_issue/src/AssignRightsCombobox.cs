@@ -130,6 +130,7 @@ public sealed class AssignRightsCombobox : UIBehaviour
     {
         showTextMode = true;
         SelectRights(null, text);
+        RefreshText();
     }
 
     public void Refresh()
