@@ -70,6 +70,8 @@ public partial class CameraOptimizer : MonoBehaviour
                 {
 			        // Disabling is delayed by the coroutine; if EnableCamera runs within 0.5 s it
 			        // stops the coroutine, so a quick screen change never blanks the view.
+			        if (disableEnumerator != null)
+			            StopCoroutine(disableEnumerator);
 			        disableEnumerator = DisableCamera();
 					StartCoroutine(disableEnumerator);
 					break;
