@@ -68,6 +68,7 @@ public class ConnectionStatusMonitor : MonoBehaviour
             net.Client.OnConnectEstablished += Refresh;
             net.Client.OnConnectLost += Refresh;
         }
+        RefreshValues();
     }
 
     void Refresh()
