@@ -154,16 +154,15 @@ public class DecriptionRow : MonoBehaviour, SearchableItem
 
         if (value.IsClipped)
         {
-            // expandButton is used before its null check, so a row without a button cannot take
-            // clipped text.
-            expandButton.CurrentState = 1;
+            // A row without an expand button still takes clipped text; it just cannot expand.
+            if (expandButton != null) expandButton.CurrentState = 1;
             if (expandButton != null) expandButton.enabled = true;
             // The extra 20 adds padding below the measured value height.
             fullHeight = value.RequiredHeight() + 20;
         }
         else
         {
-            expandButton.CurrentState = 0;
+            if (expandButton != null) expandButton.CurrentState = 0;
             if (expandButton != null) expandButton.enabled = false;
             fullHeight = initialHeight;
         }
