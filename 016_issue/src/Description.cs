@@ -426,12 +426,14 @@ public class Description : MonoBehaviour
         setBlockerRoutine = StartCoroutine(SetBlocker(isBlockerActive));
     }
 
+    Coroutine updateTableRoutine;
     public void UpdateTable(DescriptionsWrapper properties)
     {
         if (!scrollview) return;
+        if (updateTableRoutine != null) StopCoroutine(updateTableRoutine);
         ClearTable();
 
-        StartCoroutine(UpdateTableAsync(properties));
+        updateTableRoutine = StartCoroutine(UpdateTableAsync(properties));
     }
 
     IEnumerator UpdateTableAsync(DescriptionsWrapper properties)
