@@ -291,11 +291,14 @@ public class DescriptionsWrapper
 				if (entry.isCategory)
 				{
 					var groupRow = AddGroup(groupPrefab);
-					groupRow.SetName(entry.CategoryName);
-					groupRow.transform.parent = parent;
-					// The group takes the index of its first child, and each child advances the
-					// index.
-					groupRow.SetOrder(index);
+					if (groupRow != null)
+					{
+						groupRow.SetName(entry.CategoryName);
+						groupRow.transform.parent = parent;
+						// The group takes the index of its first child, and each child advances the
+						// index.
+						groupRow.SetOrder(index);
+					}
 
 					foreach (var categoryItem in entry.props)
 					{
@@ -304,14 +307,20 @@ public class DescriptionsWrapper
 						itemRow.transform.parent = parent;
 						itemRow.SetOrder(index);
 						items.Add(itemRow);
-						groupRow.AddDescription(itemRow);
+						if (groupRow != null)
+						{
+							groupRow.AddDescription(itemRow);
+						}
 						index++;
 					}
-					if (isVR)
+					if (isVR && groupRow != null)
 					{
 						groupRow.Expand(false);
 					}
-					groups.Add(groupRow);
+					if (groupRow != null)
+					{
+						groups.Add(groupRow);
+					}
 				}
 				else
 				{
