@@ -140,7 +140,8 @@ public class EcoScore : MonoBehaviour
         }
 
         // A missing or non-string "thumb" value leads to an empty address, so no download begins.
-        var url = (string)thumb["thumb"];
+        JsonData thumbValue = ((IDictionary)thumb).Contains("thumb") ? thumb["thumb"] : null;
+        var url = thumbValue != null && thumbValue.IsString ? (string)thumbValue : string.Empty;
 
         if (String.IsNullOrEmpty(url))
         {
@@ -157,9 +158,9 @@ public class EcoScore : MonoBehaviour
             return "";
         }
 
-        JsonData prop = obj[name];
+        JsonData prop = obj.IsObject && ((IDictionary)obj).Contains(name) ? obj[name] : null;
         // Anything that is not a string, numbers included, becomes empty.
-        return !prop.IsString ? string.Empty : (string)prop;
+        return prop == null || !prop.IsString ? string.Empty : (string)prop;
     }
 
     private static string DescriptionAnalizer(string value, out string url)
