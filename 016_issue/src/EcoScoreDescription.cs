@@ -190,7 +190,8 @@ public class EcoScoreDescription : MonoBehaviour
             return string.Empty;
         }
 
-        var url = (string)thumb["thumb"];
+        JsonData thumbValue = ((IDictionary)thumb).Contains("thumb") ? thumb["thumb"] : null;
+        var url = thumbValue != null && thumbValue.IsString ? (string)thumbValue : null;
 
         if (String.IsNullOrEmpty(url))
         {
@@ -207,8 +208,8 @@ public class EcoScoreDescription : MonoBehaviour
             return "";
         }
 
-        JsonData prop = obj[name];
-        return !prop.IsString ? string.Empty : (string)prop;
+        JsonData prop = ((IDictionary)obj).Contains(name) ? obj[name] : null;
+        return prop == null || !prop.IsString ? string.Empty : (string)prop;
     }
 
     private static string DescriptionAnalizer(string value, out string url)
