@@ -46,7 +46,7 @@ public class EffectsService : MonoBehaviour
         SettingsService.Instance.CurrentSettings.HDRChanged += HDRChangedHandler;
         // Toggling post effects only re-evaluates antialiasing, because that effect depends on
         // both HDR and this flag.
-        SettingsService.Instance.CurrentSettings.ArePostEffectsEnabled.OnChanged += b => RefreshAntialiasingPostEffect();
+        SettingsService.Instance.CurrentSettings.ArePostEffectsEnabled.OnChanged += PostEffectsEnabledChangedHandler;
 
         SettingsService.Instance.CurrentSettings.AntiAliasingChanged += AntiAliasingChangedHandler;
 
@@ -81,6 +81,27 @@ public class EffectsService : MonoBehaviour
         FOVChangedHandler(SettingsService.Instance.CurrentSettings.FOV);
         VisibilityDistanceChangedHandler(SettingsService.Instance.CurrentSettings.VisibilityDistance);
         CameraHeightChangedHandler(SettingsService.Instance.CurrentSettings.CameraHeight);
+    }
+
+    private void OnDestroy()
+    {
+        var settings = SettingsService.Instance.CurrentSettings;
+        settings.SSAOChanged -= SSAOChangedHandler;
+        settings.HDRChanged -= HDRChangedHandler;
+        settings.ArePostEffectsEnabled.OnChanged -= PostEffectsEnabledChangedHandler;
+        settings.AntiAliasingChanged -= AntiAliasingChangedHandler;
+        settings.SunShaftsChanged -= SunShaftsChangedHandler;
+        settings.FogChanged -= FogChangedHandler;
+        settings.OnAreTotalRealtimeShadowsEnabledWasChanged -= RealTimeShadowsFlagWasChangedHandler;
+        settings.FOVChanged -= FOVChangedHandler;
+        settings.VisibilityDistanceChanged -= VisibilityDistanceChangedHandler;
+        settings.CameraHeightChanged -= CameraHeightChangedHandler;
+        settings.HDRAllowedChanged -= HDRAllowedChangedHandler;
+    }
+
+    private void PostEffectsEnabledChangedHandler(bool value)
+    {
+        RefreshAntialiasingPostEffect();
     }
 
     void SSAOChangedHandler(bool value)
