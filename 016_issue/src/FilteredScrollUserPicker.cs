@@ -123,9 +123,9 @@ public sealed class FilteredScrollUserPicker : FilteredScroll<PickUserListBuilde
 			newitem.isFiltered = !filter.PassFilter(newitem);
             items.Add(newitem);
 
-			// Restores the selection by reference, so an equal user in a new list object is not
+			// Restores the selection by e-mail, so an equal user in a new list object is
 			// re-selected.
-			if (currUser == userlist[i])
+			if (currUser != null && userlist[i] != null && currUser.EMail == userlist[i].EMail)
 			{
 				SelectedUser = newitem;
 			}
