@@ -935,7 +935,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 
         if (markersList.IsInMultiSelectMode())
         {
-            markersList.HideMultiSelectView();
+            HideMultiSelectView();
         }
 
         ShowExportView(isUpdateBCF);
