@@ -158,16 +158,16 @@ public class GlassReflectionManager : MonoBehaviour
 
     void FindReflectedObjects()
     {
-        // The materials property returns per-renderer instances. Materials already added through
-        // RegisterMaterial can be listed twice.
+        // The list is rebuilt from the shared materials of every renderer; each material is listed once.
+        reflectedMaterials.Clear();
         foreach (var iri in GameObject.FindObjectsOfType(typeof(MeshRenderer)))
         {
-            foreach(var material in ((MeshRenderer)iri).materials)
+            foreach(var material in ((MeshRenderer)iri).sharedMaterials)
             {
                 var type = material.getMaterialType<MaterialType>();
                 if (type == MaterialType._Opaque2Layers || type == MaterialType._Opaque2LayersTexture)
                 {
-                    if (material.GetFloat("_Emission") < 1)
+                    if (material.GetFloat("_Emission") < 1 && !reflectedMaterials.Contains(material))
                         reflectedMaterials.Add(material);
                 }
             }
@@ -182,6 +182,8 @@ public class GlassReflectionManager : MonoBehaviour
         if (tex == null)
             return;
 
+        if (cubemap != null)
+            Destroy(cubemap);
         cubemap = new Cubemap(tex.width, TextureFormat.RGB24, false);
 
 
