@@ -175,7 +175,7 @@ namespace ImportAndSync {
 
 
 
-    private IList<IImporterSourceModel> models;
+    private IList<IImporterSourceModel> models = new List<IImporterSourceModel>();
     private IList<IImporterSourceModel> modelsRemoved;
     private bool ScheduleChanged;
     private bool SourceChanged;
