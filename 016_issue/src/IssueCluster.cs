@@ -163,9 +163,9 @@ public partial class IssueClustersView2D
             T result = getter();
 
             // Switching kind recycles the old bubble first, so only one bubble is ever shown per
-            // cluster. The old kind's cached field is not reset, so switching back later gets that
-            // recycled instance rather than spawning a new one.
-            if (result == null)
+            // cluster. A cached instance that is not the current bubble has been recycled, so a new
+            // one is spawned in its place.
+            if (result == null || !object.ReferenceEquals(result, currentBubble))
             {
                 Recycle();
                 result = CreateBubble(prefab, parentTransform);
