@@ -635,6 +635,7 @@ public class IssueFiltersPanel : MonoBehaviour, FilterRequest<MarkerElement2> {
         // Does nothing when the second panel is already closed, and so fires no event.
         if(NeedSecondPanelOpened) {
             this.sortingHeader.SetState(false);
+            this.sortingElement.SetActive(false);
             this.filterEditViews.ClearCurrentView();
             NeedSecondPanelOpened = false;
         }
