@@ -468,11 +468,11 @@ public class IssueSheetCache
 
         foreach (var comp in comps)
         {
-            // GetMarkerSheets may compute and cache the marker's sheets here; the entry is removed
-            // right after.
-            foreach (Sheet sheet in GetMarkerSheets(comp, null))
+            // Every cached sheet list is searched, so removal does not depend on the marker's
+            // current position.
+            foreach (var list in sheet2Markers.Values)
             {
-                if (sheet2Markers.TryGetValue(sheet.UUID, out var list))
+                if (list != null)
                 {
                     var index = list.FindIndex(m => m.marker.data.GUID == comp.data.GUID);
                     if (index >= 0)
