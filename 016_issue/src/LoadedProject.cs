@@ -379,7 +379,9 @@ public static class LoadedProject {
 			}
 		} 
 		else {
-			vim.Marker.api.SetPermissions(Instance.GetProjectReference(), BelbevikProjectInfo.Permisions, true);
+			if (BelbevikProjectInfo != null) {
+				vim.Marker.api.SetPermissions(Instance.GetProjectReference(), BelbevikProjectInfo.Permisions, true);
+			}
 			vim.Marker.api.TeamUpdate();
 		}
 	}
