@@ -45,8 +45,8 @@ public class LocationService : MonoBehaviour
         Vector3 shift;
         shift = new Vector3();
 
-        double z = (sceneCenterLocation.Longtitude - this.location.Longtitude) * k1 + shift.z;
-        double x = (sceneCenterLocation.Latitude - this.location.Latitude) * k2 + shift.x;
+        double z = (this.location.Longtitude - sceneCenterLocation.Longtitude) * k1 + shift.z;
+        double x = (this.location.Latitude - sceneCenterLocation.Latitude) * k2 + shift.x;
 
         res.x = (float)x;
         res.z = (float)z;
