@@ -1731,12 +1731,10 @@ public partial class Markers2 : MonoBehaviour
     /// Builds a sheet camera looking along forward3d. The check is whether the view direction is
     /// near horizontal: |dot(forward, up)| below 0.7 means the angle from vertical is more than
     /// about 45 degrees. In that case up is rebuilt perpendicular to forward and flipped to point
-    /// upward. The "right" argument passed to the camera is then forward itself. Otherwise the
-    /// world right and up axes are used.
+    /// upward. The camera always looks along forward. Otherwise the world up axis is used.
     /// </summary>
     private vim.Marker.CameraTransform GetSheet3dPos(UnityEngine.Camera cam, Vector3 position3d, Vector3 forward3d)
     {
-        Vector3 right = Vector3.right;
         Vector3 up = Vector3.up;
 
         Vector3 forward = forward3d.normalized;
@@ -1749,10 +1747,9 @@ public partial class Markers2 : MonoBehaviour
                 up *= -1;
             }
             up.Normalize();
-            right = forward;
         }
 
-        var trans = new vim.Marker.CameraTransform(position3d.ToMrkrV3(), right.ToMrkrV3(), up.ToMrkrV3(), cam.fieldOfView);
+        var trans = new vim.Marker.CameraTransform(position3d.ToMrkrV3(), forward.ToMrkrV3(), up.ToMrkrV3(), cam.fieldOfView);
 
         return trans;
     }
