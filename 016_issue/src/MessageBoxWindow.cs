@@ -64,6 +64,10 @@ public class MessageBoxWindow : MonoBehaviour, IToggleConsumer
 		{
 			if(Visible == value)
 			{
+				if(value)
+				{
+					Refresh();
+				}
 				return;
 			}
 			// Leaving the message-box screen state here keeps FeaturesController in step when the
