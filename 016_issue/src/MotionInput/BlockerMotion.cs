@@ -23,6 +23,11 @@ namespace MotionInput
             _motion.MotionEvent += MotionEventHandler;
         }
 
+        private void OnDestroy()
+        {
+            _motion.MotionEvent -= MotionEventHandler;
+        }
+
         private void MotionEventHandler( object sender, MotionEventData data )
         {
             // A disabled MonoBehaviour still gets event callbacks, so the enabled flag is checked
