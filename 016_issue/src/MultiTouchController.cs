@@ -159,7 +159,7 @@ public class MultiTouchController : TouchController
 				{
 					if (idToTouch.ContainsKey(touch.fingerId))
 					{
-						touchesEnded.Add(touch);
+						touchesEnded.Add(idToTouch[touch.fingerId]);
 						updateEnded();
 					}
 				}
