@@ -118,7 +118,7 @@ public sealed class MultipageDocumentView : DocumentViewBase
     }
 
     if (finalizeBoundsCheck)
-      hasChanged = ChangePosition(Position + CalculateOffsetToSuitInBounds(Position), false);
+      hasChanged |= ChangePosition(Position + CalculateOffsetToSuitInBounds(Position), false);
 
     return hasChanged;
   }
