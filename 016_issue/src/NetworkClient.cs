@@ -578,7 +578,7 @@ public partial class NetworkClient : amazon.lib.Notifier.NetworkBaseClient
         {
             // Flags are trusted only when there is exactly one byte per pair, e.g. 6 ints need 3
             // bytes; otherwise they are dropped.
-            hasAuxData = highlightedObjsWithColors.Count == auxData.Length * 2;
+            hasAuxData = highlightedObjsWithColors != null && highlightedObjsWithColors.Count == auxData.Length * 2;
             if (!hasAuxData)
             {
                 auxData = null;
