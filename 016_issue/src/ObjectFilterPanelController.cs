@@ -206,7 +206,7 @@ public sealed class ObjectFilterPanelController :
 
         foreach (RadioGroupItem5 disciplineGroupElement in disciplineGroup)
             disciplineGroupElement.IsSelected.Value =
-                disciplineFilter.Has((Marker.DisciplineEnum) (int) disciplineGroupElement.Id);
+                disciplineFilter.Has((SViewPoint.ViewDiscipline) (int) disciplineGroupElement.Id);
     }
 
 
