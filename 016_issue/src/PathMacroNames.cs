@@ -6,8 +6,8 @@ using System;
 /// </summary>
 public enum PathMacroNames
 {
-    Desktop = Environment.SpecialFolder.Desktop,
-    MyDocuments = Environment.SpecialFolder.MyDocuments,
+    Desktop = (int)Environment.SpecialFolder.Desktop,
+    MyDocuments = (int)Environment.SpecialFolder.MyDocuments,
     /// <summary>
     /// Set to 100 to keep it apart from the SpecialFolder values used above.
     /// </summary>
