@@ -935,9 +935,10 @@ public sealed class ProjectOpener : MonoBehaviour {
         if( OperationResult.res == Result.O_EXLOCK) {
             // Braces are doubled so a later composite format treats them as literal text.
             string info = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
-            // The lock message reads the loaded project's storage path, so a project must be
-            // loaded when this result is reported.
-            Trace.Error( NetworkHelper.ToMessage( OperationResult.res, ProjectTitle, LoadedProject.Instance.GetProjectReference().LocalStoragePath, info));
+            // The lock message reads the loaded project's storage path. Without a loaded project
+            // the path is left empty.
+            string storagePath = LoadedProject.Instance != null ? LoadedProject.Instance.GetProjectReference().LocalStoragePath : string.Empty;
+            Trace.Error( NetworkHelper.ToMessage( OperationResult.res, ProjectTitle, storagePath, info));
             return;
         }
         if( OperationResult.res != Result.Ok && OperationResult.res != Result.NoChangesAftherCheckout && 
@@ -1020,17 +1021,21 @@ public sealed class ProjectOpener : MonoBehaviour {
         }
         if( rightsChanged) {
             OperationResult = ResultInfo.Ok;
+            bool answered = false;
             Action<bool> callback = delegate(bool syncAnyway) {
                 if( !syncAnyway)
                     OperationResult = new ResultInfo( Result.Cancel, null);
+                answered = true;
             };
             doBreakSynchronization = delegate() {
                 OperationResult = new ResultInfo( Result.Cancel, null);
             };
             Trace.Confirmation( UserText.SyncRightChanges, UserText.SyncAnyway, UserText.Cancel, callback);
-            // The user's answer is read one frame after the prompt. Cancel from the prompt or from
-            // a break stops the sync and shows the cancel result.
+            // The process waits until the user answers the prompt or a break occurs. Cancel from
+            // the prompt or from a break stops the sync and shows the cancel result.
             yield return 0;
+            while( !answered && OperationResult.res != Result.Cancel)
+                yield return 0;
             doBreakSynchronization = null;
             if( OperationResult.res == Result.Cancel) {
                 showOperationResult();
