@@ -216,16 +216,9 @@ public class ProjectOptimizationTab : ui5.TabScreen
 	{
 		if (IsVisible)
 		{
-			if (Model == null)
-			{
-				Model = new project.settings.ProjectOptimizationModel(LoadedProject.Instance);
-			}
-			else
-			{
-				// An existing model is resubscribed here, so repeated calls without an unsubscribe
-				// would add duplicate handlers.
-				Subscribe(Model);
-			}
+			// An existing model is replaced by one for the current project; the setter moves the
+			// handlers to it.
+			Model = new project.settings.ProjectOptimizationModel(LoadedProject.Instance);
 		}
 	}
 }
