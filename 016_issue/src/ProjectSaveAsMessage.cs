@@ -152,6 +152,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 
 	private void Start()
 	{
+		StartCoroutine(CheckIfKeyboardIsOut());
 	}
 
 	public void Show(string str, System.Action<string> onFinish, System.Action onCancel = null)
