@@ -18,6 +18,7 @@ public sealed class ProjectSettingsModel : IDisposable
     private bool      _isRequestInProgress;
     private string    _projectTitle = string.Empty;
     private string    _thumbnailFilePath = string.Empty;
+    private string    _lastDefaultThumbnailPath = string.Empty;
 
     public ProjectSettingsModel(ralveto.Project project)
     {
@@ -130,13 +131,16 @@ public sealed class ProjectSettingsModel : IDisposable
     {
         _projectTitle = Project != null ? Project.Title : String.Empty;
         _thumbnailFilePath = DefaultThumbnailPath;
+        _lastDefaultThumbnailPath = _thumbnailFilePath;
     }
     
     private void UpdateThumbnail()
     {
         // A thumbnail the user has already replaced is kept; only an unedited path follows the
         // project's thumbnail.
-        if (IsThumbnailChanged)
+        bool isEdited = false == string.Equals(_lastDefaultThumbnailPath, _thumbnailFilePath, StringComparison.OrdinalIgnoreCase);
+        _lastDefaultThumbnailPath = DefaultThumbnailPath;
+        if (isEdited)
         {
             return;
         }
