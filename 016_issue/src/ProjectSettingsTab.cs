@@ -153,8 +153,8 @@ public sealed class ProjectSettingsTab : TabScreen
     }
 
     /// <summary>
-    /// The static LoadedProject and Web events are subscribed here and never removed in the shown
-    /// code, so they stay bound for the tab's whole lifetime.
+    /// The static LoadedProject and Web events are subscribed here and removed in OnDestroy, so
+    /// they stay bound for the tab's whole lifetime.
     /// </summary>
     protected override void Awake()
     {
@@ -162,7 +162,7 @@ public sealed class ProjectSettingsTab : TabScreen
 
         // The project-changed event passes the previous and the new project; only the new one
         // matters here.
-        LoadedProject.OnProjectWasChanged += (from, to) => HandleLoadedProjectChanged(to);
+        LoadedProject.OnProjectWasChanged += HandleLoadedProjectWasChanged;
         LoadedProject.OnProjectPropertiesWereChanged += HandleLoadedProjectChanged;
 
         projectNameElement.onValueChanged.AddListener(HandleProjectTitleWasChanged);
@@ -188,6 +188,19 @@ public sealed class ProjectSettingsTab : TabScreen
         // the current connection state.
         Web.OnConnectionLost += Refresh;
         Web.OnConnectionEstablished += Refresh;
+    }
+
+    private void OnDestroy()
+    {
+        LoadedProject.OnProjectWasChanged -= HandleLoadedProjectWasChanged;
+        LoadedProject.OnProjectPropertiesWereChanged -= HandleLoadedProjectChanged;
+        Web.OnConnectionLost -= Refresh;
+        Web.OnConnectionEstablished -= Refresh;
+    }
+
+    private void HandleLoadedProjectWasChanged(Project from, Project to)
+    {
+        HandleLoadedProjectChanged(to);
     }
 
     /// <summary>
