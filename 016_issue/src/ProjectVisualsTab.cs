@@ -214,7 +214,16 @@ public class ProjectVisualsTab : TabScreen
 		pointSizeSlider.minValue = 0f;
 		pointSizeSlider.maxValue = 1f;
 
-		pointSizeSlider.onValueChanged.AddListener(value => Model.CloudPointSize = normilized2range(fromQuadraticSlider(value), 0.01f, 2f));
+		pointSizeSlider.onValueChanged.AddListener(value =>
+		{
+			if (Model == null)
+				return;
+
+			var size = normilized2range(fromQuadraticSlider(value), 0.01f, 2f);
+			// Skips writes that only differ by float noise from the round trip through the slider.
+			if (!Mathf.Approximately(Model.CloudPointSize, size))
+				Model.CloudPointSize = size;
+		});
 		pointSizeInputElement.onEndEdit.AddListener(str =>
 		{
 			float size;
@@ -233,6 +242,9 @@ public class ProjectVisualsTab : TabScreen
 
 		UnityAction<float> action = normalizedValue =>
 		{
+			if (Model == null)
+				return;
+
 			var value = normilized2range(fromQuadraticSlider(normalizedValue), 0.01f, 2f);
 			// Skips writes that only differ by float noise from the round trip through the slider.
 			if (Mathf.Approximately(Model.DistanceBetweenCloudPoints, value))
@@ -458,10 +470,7 @@ public class ProjectVisualsTab : TabScreen
 		if (!IsVisible)
 			return;
 		
-		if (Model == null)
-			Model = new VisualTabModelImpl(LoadedProject.Instance);
-		else
-			Subscribe(Model);
+		Model = new VisualTabModelImpl(LoadedProject.Instance);
 	}
 
 	static float Normalize(float value, float min, float max)
