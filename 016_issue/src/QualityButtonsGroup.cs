@@ -36,6 +36,11 @@ public class QualityButtonsGroup : MonoBehaviour
 		OnQualityChanged(SettingsService.Instance.CurrentSettings.OverallQuality);
 	}
 
+	private void OnDestroy()
+	{
+		SettingsService.Instance.CurrentSettings.OverallQualityChanged -= OnQualityChanged;
+	}
+
 	private void OnQualityChanged(QualityLevel q)
 	{
 		int index = (int)q;
