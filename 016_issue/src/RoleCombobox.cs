@@ -183,13 +183,22 @@ public sealed class RoleCombobox : UIBehaviour
         // is updated when the language changes.
         HasNoAccessDescriptor = new RightLevelDescriptor(new amazon.lib.RevisionControl.EdAccessRoleHeader(-1, UserText.GetLocalizedString("Has no access")));
 
-        Singleton<Daltalia.Localization.LocalizationImpl>.Instance.OnLanguageWasChanged += () =>
-        {
-            HasNoAccessDescriptor.ed.Name = UserText.GetLocalizedString("Has no access");
-            Refresh();
-        };
+        Singleton<Daltalia.Localization.LocalizationImpl>.Instance.OnLanguageWasChanged += HandleLanguageWasChanged;
 
         UpdateContentHeight(maxVisibleElements);
+    }
+
+    private void HandleLanguageWasChanged()
+    {
+        HasNoAccessDescriptor.ed.Name = UserText.GetLocalizedString("Has no access");
+        Refresh();
+    }
+
+    protected override void OnDestroy()
+    {
+        Singleton<Daltalia.Localization.LocalizationImpl>.Instance.OnLanguageWasChanged -= HandleLanguageWasChanged;
+
+        base.OnDestroy();
     }
 
     public void ResetModel()
