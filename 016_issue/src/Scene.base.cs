@@ -669,6 +669,30 @@ public abstract class Scene : MonoBehaviour
 		return VisGroup.Flags.Default;
 	}
 
+	VisGroup.Flags GetIndividualFlags(NodeId id, NodeVisibility sceneStates, NodeVisibility levelStates, NodeVisibility categoryStates, NodeVisibility objectStates)
+	{
+		if (id == scene.NodeId.InvalidRoot)
+		{
+			return VisGroup.Flags.Default;
+		}
+		switch (id.NodeType)
+		{
+			case NodeTypeEnum.Root:
+				NodeVisibility root = id.TreeType == TreeTypeEnum.ByCategory ? categoryStates : id.TreeType == TreeTypeEnum.ByLevel ? levelStates : id.TreeType == TreeTypeEnum.ByScene ? sceneStates : objectStates;
+				VisGroup.Flags ret = GetIndividualFlags(root);
+				return ret == VisGroup.Flags.Default ? VisGroup.Flags.Visible : ret;
+			case NodeTypeEnum.Scene:
+				return GetIndividualFlags(sceneStates, id.SceneId);
+			case NodeTypeEnum.Level:
+				return GetIndividualFlags(levelStates, levelId: id.LevelId);
+			case NodeTypeEnum.Category:
+				return GetIndividualFlags(categoryStates, categoryId: id.CategoryId);
+			case NodeTypeEnum.Object:
+				return GetIndividualFlags(objectStates, id);
+		}
+		return VisGroup.Flags.Default;
+	}
+
 	/// <summary>
 	/// Потоко-безопасная функция определения видимости. Параметры индексы, а не id.
 	/// </summary>
@@ -881,9 +905,9 @@ public abstract class Scene : MonoBehaviour
 	/// </summary>
 	VisGroup.Flags GetHierarchyFlags(NodeId id, NodeVisibility sceneStates, NodeVisibility levelStates, NodeVisibility categoryStates, NodeVisibility objectStates)
 	{
-		// Reads the live trees even when called with the thread-safe snapshot, so the object's own
-		// override is not taken from the snapshot.
-		VisGroup.Flags thisFlags = GetIndividualFlags(id);
+		// Reads the node's own override from the trees passed in, so a snapshot caller never
+		// touches the live trees.
+		VisGroup.Flags thisFlags = GetIndividualFlags(id, sceneStates, levelStates, categoryStates, objectStates);
 
 		switch (id.NodeType)
 		{
