@@ -3192,7 +3192,7 @@ public partial class SceneBuilder
 
 		public void	reportPlanesOverlappingNodex(NodeOverlapCallback nodeCallback, Plane[] planes)
 		{
-			walkStacklessQuantizedTreeNoEx(nodeCallback, planes, 0, m_curNodeIndex);
+			walkStacklessQuantizedTree(nodeCallback, planes, 0, m_curNodeIndex);
 		}
 
 		private void	walkStacklessQuantizedTree(NodeOverlapCallback nodeCallback, Plane[] planes, int startNodeIndex, int endNodeIndex)
