@@ -625,9 +625,9 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                 Vector3 aabb_min, aabb_max;
                 if (!obj.GetAABB(out aabb_min, out aabb_max))
                     continue;
-                // This is the inverse of the separating test. It is true when the AABB overlaps
+                // This is the separating test. It is true when the AABB lies outside
                 // the cube of half-size thread_maxDistance around the camera.
-                if (!((areaMin.x > aabb_max.x) | (areaMax.x < aabb_min.x) |
+                if (((areaMin.x > aabb_max.x) | (areaMax.x < aabb_min.x) |
                     (areaMin.y > aabb_max.y) | (areaMax.y < aabb_min.y) |
                     (areaMin.z > aabb_max.z) | (areaMax.z < aabb_min.z)))
                 {
@@ -897,6 +897,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
 
             // Occlusion culling is turned off whenever shadow planes are in use.
             threadMOC_enabled = (planesForShadows == null);
+            threadMOC_use = false;
 
             // -------------------------------------------------------------
             if (threadFrustumPlanesClip != null)
