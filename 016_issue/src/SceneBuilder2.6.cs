@@ -1072,8 +1072,8 @@ public sealed partial class SceneBuilder2 : SceneBuilder
 
         public bool Add(T item)
         {
-            // When full, the set keeps only its largest max_size items. The rightmost node is the
-            // current maximum, and a new item is accepted only if it compares greater than it.
+            // When full, the set keeps only its smallest max_size items. The rightmost node is the
+            // current maximum, and a new item is accepted only if it compares less than it.
             // With max_size > 0, count is at least 1 here, so root is not null. A max_size of 0 or
             // less means no cap.
             if (max_size > 0 && count >= max_size)
@@ -1081,7 +1081,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                 // remove last item if greather then added
                 var tmp = root;
                 while (tmp.Right != null) tmp = tmp.Right;
-                if (comparer.Compare(item, tmp.Item) <= 0) return false;
+                if (comparer.Compare(item, tmp.Item) >= 0) return false;
                 remove(tmp.Item);
             }
             return add(item);
