@@ -569,9 +569,9 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                                                     // remains visible; otherwise the whole chunk is
                                                     // removed. Example: chunk 0..100 and range 30..50
                                                     // give chunks 0..30 and 50..100.
-                                                    if (surface_info.index_count < chunk.count)
+                                                    if (surface_info.start_index + surface_info.index_count - chunk.start < chunk.count)
                                                     {
-                                                        int t = surface_info.index_count;
+                                                        int t = surface_info.start_index + surface_info.index_count - chunk.start;
                                                         chunk.start += t;
                                                         chunk.count -= t;
                                                         chunkList[i] = chunk;
@@ -623,7 +623,8 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                                     if (chunk1.start + chunk1.count >= chunk2.start)
                                     {
                                         int t = (chunk2.start + chunk2.count) - (chunk1.start + chunk1.count);
-                                        chunk1.count += t;
+                                        if (t > 0)
+                                            chunk1.count += t;
                                         chunkList[i - 1] = chunk1;
                                         chunkList.RemoveAt(i);
                                         count--;
