@@ -368,6 +368,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                                 continue;
 
                             }
+                            ress.Add(new List<Obj>());
                         }
                         else
                         {
