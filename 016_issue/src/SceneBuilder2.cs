@@ -436,6 +436,7 @@ public sealed partial class SceneBuilder2 : SceneBuilder {
 			if (SB.sharedFileStream != null) {
 				SB.sharedFileStream.Close();
 				SB.sharedFileStream = null;
+				SB.sharedFileName = null;
 			}
 			// The file is opened read-only but shared for read and write, so other handles on the
 			// same file can stay open.
