@@ -1486,9 +1486,9 @@ public sealed class SceneBuilder3 : SceneBuilder {
 		{
 			for (int t = 0; t < texturesCount; t++) {
 				TextureMem texture = textureMem(cadPart, t);
-				// Load here returns true when a texture needs no further work. The loop stops
-				// there and reports false.
-				if (texture != null && texture.Load(cadPart))
+				// Load here returns false when no buffer was free. The loop stops there and
+				// reports false.
+				if (texture != null && !texture.Load(cadPart))
 					return false;
 			}
 			return true;
@@ -1498,7 +1498,7 @@ public sealed class SceneBuilder3 : SceneBuilder {
 		{
 			for (int t = 0; t < texturesCount; t++) {
 				TextureMem texture = textureMem(cadPart, t);
-				if (texture != null && texture.Update(cadPart))
+				if (texture != null && !texture.Update(cadPart))
 					return false;
 			}
 			return true;
@@ -4293,9 +4293,9 @@ public sealed class SceneBuilder3 : SceneBuilder {
 			Vector3 _cUp = matrix_inverse.MultiplyPoint3x4(cUp);
 			Vector3 _cDown = matrix_inverse.MultiplyPoint3x4(cDown);
 
-			Vector3 testR = matrix_inverse.MultiplyPoint3x4(new Vector3(1.0f, 0.0f, 0.0f));
+			Vector3 testR = matrix_inverse.MultiplyVector(new Vector3(1.0f, 0.0f, 0.0f));
 
-			// The radius is scaled by the length the inverse matrix gives a unit point.
+			// The radius is scaled by the length the inverse matrix gives a unit vector.
 			float _r = r * testR.magnitude;
 
 			for (int j = 0; j < obj.fragment_count; j++) {
@@ -4485,7 +4485,7 @@ public sealed class SceneBuilder3 : SceneBuilder {
 				break;
 			}
 			try {
-				if (!buf.load(cadPart, def, verticesOffset, indexesOffset)) {
+				if (!buf.load(cadPart, def, 0, 0)) {
 					vertices = null;
 					indexes = null;
 					break;
@@ -4497,6 +4497,9 @@ public sealed class SceneBuilder3 : SceneBuilder {
 					indexes[indexesOffset++] = buf.surface[n] + baseVertex;
 			} catch (Exception e) {
 				Log.Write(e.ToString());
+				vertices = null;
+				indexes = null;
+				break;
 			} finally {
 				buf.clear();
 			}
