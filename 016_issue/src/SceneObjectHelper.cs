@@ -140,7 +140,7 @@ public static class SceneObjectHelper
             visGroup44.childs.Add(new VisGroup { flags = VisGroup.Flags.Visible, type = VisGroup.GroupType.Scene });
             visGroup44.childs.Add(new VisGroup { flags = VisGroup.Flags.Visible, type = VisGroup.GroupType.Level });
             VisGroup categorys44 = new VisGroup { flags = VisGroup.Flags.Visible, type = VisGroup.GroupType.Category };
-            foreach (var category in rootGroup.childs)
+            foreach (var category in rootGroup.childs ?? new List<VisGroup>())
             {
                 // If every category is default, categorys44.childs stays null rather than becoming
                 // an empty list.
