@@ -805,6 +805,7 @@ public sealed class SceneObjectTreeController : TreeController
             bool isHalfVisible = flags == VisGroup.Flags.GroupVisibleMixed || flags == VisGroup.Flags.GroupVisible;
             // State 2 means the children are mixed, 1 means (partly) visible and 0 means hidden.
             changeVisibilityElement.State = mixingMode.Has(MixingModeEnum.Visibility) ? 2 : (isHalfVisible ? 1 : 0);
+            changeVisibilityElement.Interactable = true;
             bool isHalfTransparent = flags == VisGroup.Flags.GroupVisible;
             changeTransparencyElement.State = mixingMode.Has(MixingModeEnum.Transparency) ? 2 : (isHalfTransparent ? 1 : 0);
 
@@ -1178,7 +1179,7 @@ public sealed class SceneObjectTreeController : TreeController
                 int modelId = HierarchyLoader.Instance.SearchResult[nodeIndex];
                 node = HierarchyLoader.Instance.GetSearchResult(modelId);
 
-                if (!IsNodeFiltered(node.Id))
+                if (node != null && !IsNodeFiltered(node.Id))
                 {
                     return node;
                 }
