@@ -62,6 +62,8 @@ public partial class SceneSheet : MonoBehaviour
     private VectorDocumentData DocumentDesc { get; set; }
     private VectorDocumentPageDesc PageDesc { get; set; }
     private string SheetPath { get; set; }
+    private string pendingSheetUUID;
+    private string pendingPortId;
     private IntPtr RenderBufferHandle { get; set; }
 
     /// <summary> A root transform in a hierarchy of tiles and pivot points </summary>
@@ -261,6 +263,10 @@ public partial class SceneSheet : MonoBehaviour
                 pivotPoint2.gameObject.SetActive(false);
             }
         }
+        else if (IsActive())
+        {
+            CreatePivotPointsForSheetReposition();
+        }
     }
 
     /// <summary> Calls MoveSheet if IsActive() is true. </summary>
@@ -341,6 +347,8 @@ public partial class SceneSheet : MonoBehaviour
 
         string requestedSheetUUID = sheetDoc.UUID;
         string requestedPortId = port.Id;
+        pendingSheetUUID = requestedSheetUUID;
+        pendingPortId = requestedPortId;
 
         Action successFinalizer = () =>
         {
@@ -404,10 +412,10 @@ public partial class SceneSheet : MonoBehaviour
                     openCallback =
                         (result, newDocumentDesc, newPageDesc) =>
                         {
-                            // The requested UUID and port id are captured at call time. If the
-                            // sheet or port changed meanwhile, the loaded document is released and
-                            // dropped.
-                            if (requestedSheetUUID != sheetDoc.UUID || requestedPortId != port.Id) // sheet was loaded too late
+                            // The requested UUID and port id are captured at call time. If a
+                            // newer request for another sheet or port was made meanwhile, the
+                            // loaded document is released and dropped.
+                            if (requestedSheetUUID != pendingSheetUUID || requestedPortId != pendingPortId) // sheet was loaded too late
                             {
                                 newDocumentDesc.Release();
                                 Debug.Log("SceneSheet: sheet loaded too late 2");
@@ -462,7 +470,7 @@ public partial class SceneSheet : MonoBehaviour
         {
             // Checks the same identity again for the content request, because SetSheet may be
             // called again before this asynchronous callback runs.
-            if (requestedSheetUUID != sheetDoc.UUID || requestedPortId != port.Id) // sheet was loaded too late
+            if (requestedSheetUUID != pendingSheetUUID || requestedPortId != pendingPortId) // sheet was loaded too late
             {
                 Debug.Log("SceneSheet: sheet loaded too late");
                 return;
@@ -994,8 +1002,8 @@ public partial class SceneSheet : MonoBehaviour
 
             TileParams[,] parentTiles = (zoom > 0) ? tilesByZoom[zoom - 1] : null;
 
-            int parentUpperY = (zoom > 0) ? parentTiles.GetUpperBound(1) : 0;
-            int parentUpperX = (zoom > 0) ? parentTiles.GetUpperBound(0) : 0;
+            int parentUpperY = (zoom > 0) ? parentTiles.GetUpperBound(0) : 0;
+            int parentUpperX = (zoom > 0) ? parentTiles.GetUpperBound(1) : 0;
 
             Vector2 renderRectSizeOnSheet = Vector2.zero;
             Vector2 vecRectMin = Vector2.zero;
