@@ -22,12 +22,15 @@ public sealed class SettingsInformationTextController : MonoBehaviour
         bool wasVisible = text.enabled;
 
         string infoMessage = GetInfoMessage();
-        // A non-empty message shows the text. Nothing here hides it again when the message becomes
-        // empty.
+        // A non-empty message shows the text. An empty message hides it again.
         if (!string.IsNullOrEmpty(infoMessage))
         {
             text.Title          = infoMessage;
             text.enabled        = true;
+        }
+        else
+        {
+            text.enabled        = false;
         }
 
         // The layout is refreshed only when visibility actually flipped, which avoids relayout on
