@@ -146,6 +146,7 @@ public class SettingsScreenAnimation : MonoBehaviour
         if (count > 1)
         {
             int modifiedAmount = count - 1;
+            int visible = 0;
 
             for (int i = 0; i < switchButtons.Count; i++)
             {
@@ -155,9 +156,9 @@ public class SettingsScreenAnimation : MonoBehaviour
                 if (element.container.enabled)
                 {
                     element.container.setWidth(tabWidth);
-                    // X is the fraction i/(count-1) of the original button index. For example, i=2
+                    // X is the fraction v/(count-1) of the visible button index. For example, v=2
                     // with three visible tabs gives 1.0.
-                    element.container.setX(i / (float) modifiedAmount);
+                    element.container.setX(visible++ / (float) modifiedAmount);
 
                     element.clickCallback += (x) => AnimateTo((Settings)t);
                 }
