@@ -187,6 +187,9 @@ namespace DorviLin
 						Msg msg = new Msg();
 						msg.buf = MsgConnect.SerializeToBytes(msg_connect);
 						msg.type = MsgType.Connect;
+						// result(true) waits for the share app, not for this connect message.
+						if (result != null)
+							appMaster.ActionOnConnected += connectOn;
 						router.write(msg);
 					}
 					else
@@ -205,13 +208,7 @@ namespace DorviLin
 				}
 				if (result != null)
 				{
-					if (res)
-					{
-						// Subscribes outside the lock; result(true) waits for the share app, not
-						// for this connect message.
-						appMaster.ActionOnConnected += connectOn;
-					}
-					else result(res);
+					if (!res) result(res);
 				}
 			};
             
@@ -253,6 +250,7 @@ namespace DorviLin
 				apps_local = new List<AppClient>(apps);
 
 				apps.Clear();
+				apps.Add(appMaster);
 				appMap.Clear();
 			}
 			foreach (var a in apps_local)
