@@ -127,6 +127,8 @@ public class ServiceClient {
 						buf = MsgConnect.SerializeToBytes (msg_connect),
 						type = MsgType.Connect
 					};
+					if (result != null)
+						appMaster.ActionOnConnected += connectOn;
 					router.write (msg);
 				} else {
 					wait_connect = false;
@@ -139,14 +141,10 @@ public class ServiceClient {
 					error_message = res_message;
 				}
 			}
-			// On success the result is deferred until a Share app connects; on failure it is
-			// reported at once.
-			if (result != null) {
-				if (res)
-					appMaster.ActionOnConnected += connectOn;
-				else
-					result (res);
-			}
+			// On success the result is deferred until a Share app connects (subscribed above, before
+			// the connect message); on failure it is reported at once.
+			if (result != null && !res)
+				result (res);
 		};
 		SLog.Write ($"ServiceClient: Start Connecting..., tryStartService = {tryStartService}");
 		lock (this) {
@@ -179,6 +177,7 @@ public class ServiceClient {
 			// deadlocking.
 			apps2 = new List<AppClient> (apps);
 			apps.Clear ();
+			apps.Add (appMaster);
 			appMap.Clear ();
 		}
 		// Every app is told about every app, itself included, because the whole router link is
