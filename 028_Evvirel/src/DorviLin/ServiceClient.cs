@@ -158,6 +158,8 @@ namespace DorviLin {
               buf = MsgConnect.SerializeToBytes(m),
               type = (int)SharedMessageProvider.Type.Connect
             };
+            if (result != null)
+              appMaster.ActionOnConnected += connectOn;
             router.write(msg);
           }
           else {
@@ -171,15 +173,10 @@ namespace DorviLin {
             error_message = res_message;
           }
         }
-        if (result == null)
-          return;
-        // On success the result is deferred until a Share app connects; on failure it is reported
-        // right away.
-        if (res) {
-          appMaster.ActionOnConnected += connectOn;
-          return;
-        }
-        result(res);
+        // On success the result is deferred until a Share app connects (subscribed above, before the
+        // connect message); on failure it is reported right away.
+        if (result != null && !res)
+          result(res);
       };
       SLog.Write("ServiceClient: Start Connecting..., tryStartService = {0}", tryStartService);
       // Set before starting the load so that WaitConnect keeps polling until the connect reply or
@@ -211,6 +208,7 @@ namespace DorviLin {
         wait_connect = false;
         old_apps = new List<AppClient>(apps);
         apps.Clear();
+        apps.Add(appMaster);
         appMap.Clear();
       }
       foreach (var app in old_apps)
