@@ -258,6 +258,8 @@ namespace DorviLin
                         m.buf = MsgConnect.SerializeToBytes(msg);
                         m.type = 63;
 
+                        if (result != null)
+                            appMaster.ActionOnConnected += connectOn;
                         router.write(m);
                     }
                     else
@@ -279,16 +281,9 @@ namespace DorviLin
 
                 // Result is invoked outside the lock so the caller's code cannot deadlock against
                 // router callbacks.
-                if (result != null)
+                if (result != null && !res)
                 {
-                    if (res)
-                    {
-                        appMaster.ActionOnConnected += connectOn;
-                    }
-                    else
-                    {
-                        result.Invoke(res);
-                    }
+                    result.Invoke(res);
                 }
             };
 
@@ -334,6 +329,7 @@ namespace DorviLin
                 wait_connect = false;
                 appsTmp = new List<AppClient>(apps);
                 this.apps.Clear();
+                this.apps.Add(appMaster);
                 this.appMap.Clear();
             }
             foreach (AppClient app1 in appsTmp)
