@@ -193,6 +193,8 @@ namespace DorviLin
                         var msg = new MsgConnect() { config = appMaster.config, connect = true, master = true, environment = Environment.GetEnvironmentVariable("EVVIREL_CLIENT", EnvironmentVariableTarget.Process), };
                         var msg_io = new Router.Msg() { buf = MsgConnect.SerializeToBytes(msg), type = (int)Router.Msg.Type.Internal };
 
+                        if (result != null)
+                            appMaster.ActionOnConnected += connectOn;
                         router.write(msg_io);
                     }
                     else
@@ -210,17 +212,10 @@ namespace DorviLin
                     }
                 }
 
-                if (result != null)
-                {
-                    if (res)
-                    {
-                        // Success is reported to the caller only after the share application
-                        // appears, not when the router link opens.
-                        appMaster.ActionOnConnected += connectOn;
-                    }
-                    else
-                        result(res);
-                }
+                // Success is reported to the caller only after the share application appears, not
+                // when the router link opens (subscribed above, before the connect message).
+                if (result != null && !res)
+                    result(res);
             };
 
             SLog.Write("ServiceClient: Start Connecting..., tryStartService = {0}", tryStartService);
@@ -262,6 +257,7 @@ namespace DorviLin
 
                 a = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
             
