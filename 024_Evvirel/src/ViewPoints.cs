@@ -359,7 +359,7 @@ namespace Evvirel
                     vim.SPlane planeFloat_y1 = new vim.SPlane();
                     // With no horizontal planes the model's height range bounds the box, bottom
                     // facing up and top facing down.
-                    planeFloat_y1.distBind = minZ;
+                    planeFloat_y1.distBind = -minZ;
                     planeFloat_y1.normalBind = new vim.Vector3() { x = 0, y = 1, z = 0 };
                     planeFloat_y1.dist = (float)planeFloat_y1.distBind;
                     planeFloat_y1.normal = planeFloat_y1.normalBind;
@@ -574,7 +574,7 @@ namespace Evvirel
             if (n1.Dot(norm2) > (double)sproductNew)
             {
                 sproductNew = n1.Dot(norm2);
-                sproduc_dist = minZ;
+                sproduc_dist = -minZ;
             }
             n1 = new Vector3D(0, 0, -1);
             if (n1.Dot(norm2) > (double)sproductNew)
@@ -751,12 +751,21 @@ namespace Evvirel
 
             Vector3D forward1 = new Vector3D(postRot.A, postRot.B, postRot.C);
             // Up is built from the horizontal right vector crossed with forward, so it stays
-            // square with forward; a straight-down view gives a zero horizontal part.
+            // square with forward; a straight-down view has no horizontal part, so the camera's
+            // own rotated up axis is used instead.
             Vector3D tempUpVector = new Vector3D(forward1.X, forward1.Y, 0);
-            tempUpVector = tempUpVector.Normalize();
-            tempUpVector = new Vector3D(tempUpVector.Y, -tempUpVector.X, 0);
-            tempUpVector = tempUpVector.Cross(forward1);
-            tempUpVector = tempUpVector.Normalize();
+            if (tempUpVector.X == 0 && tempUpVector.Y == 0)
+            {
+                Rotation3D upRot = Utils.MultiplyRotation3D(avViewRot, Utils.MultiplyRotation3D(new Rotation3D(0, 1, 0, 0), avViewRot.Invert()));
+                tempUpVector = new Vector3D(upRot.A, upRot.B, upRot.C);
+            }
+            else
+            {
+                tempUpVector = tempUpVector.Normalize();
+                tempUpVector = new Vector3D(tempUpVector.Y, -tempUpVector.X, 0);
+                tempUpVector = tempUpVector.Cross(forward1);
+                tempUpVector = tempUpVector.Normalize();
+            }
 
             vim.Vector3d position = new vim.Vector3d
             {
