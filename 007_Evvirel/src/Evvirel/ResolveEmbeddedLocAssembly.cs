@@ -65,6 +65,8 @@ namespace Evvirel
 
                     using (var stream = parent.GetManifestResourceStream(resourceName))
                     {
+                        if (stream == null)
+                            return null;
                         // Load the assembly
                         var data = new byte[stream.Length];
                         // A single Read is relied on to fill the whole buffer.
