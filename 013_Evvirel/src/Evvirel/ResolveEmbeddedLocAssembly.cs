@@ -63,6 +63,8 @@ namespace Evvirel
 
                 using (var stream = executingAssembly.GetManifestResourceStream(resourceName))
                 {
+                    if (stream == null)
+                        return null;
                     var bytes = new byte[stream.Length];
                     // A single Read call is relied on to fill the whole buffer.
                     stream.Read(bytes, 0, bytes.Length);
