@@ -59,6 +59,8 @@ namespace Evvirel
                 }
                 using (Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(text2))
                 {
+                    if (manifestResourceStream == null)
+                        return null;
                     byte[] buf;
                     buf = new byte[manifestResourceStream.Length];
                     // A single Read call is assumed to fill the whole buffer.
