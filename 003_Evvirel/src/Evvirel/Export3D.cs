@@ -892,7 +892,7 @@ namespace Evvirel {
                 case Rhino.UnitSystem.Inches: data.units = vimexp.Units.INCHES; m_scale = 12; break;
                 case Rhino.UnitSystem.Yards: data.units = vimexp.Units.YARDS; m_scale = 0.333333; break;
                 case Rhino.UnitSystem.Kilometers: data.units = vimexp.Units.KILOMETERS; m_scale = 0.0003047999902; break;
-                case Rhino.UnitSystem.Microinches: data.units = vimexp.Units.MICROINCHES; m_scale = 12000; break;
+                case Rhino.UnitSystem.Microinches: data.units = vimexp.Units.MICROINCHES; m_scale = 12000000; break;
                 case Rhino.UnitSystem.Microns: data.units = vimexp.Units.MICROMETERS; m_scale = 304799.9902464; break;
 
                 default: data.units = vimexp.Units.FEET; m_scale = 1; break;
