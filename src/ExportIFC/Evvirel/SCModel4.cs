@@ -88,6 +88,7 @@ namespace Evvirel
             using (var txn = model.BeginTransaction("Create Group"))
             {
                 var assem = model.Instances.New<IfcElementAssembly>();
+                if (gr_props != null) m_iprops.ParseProperties(gr_props, assem);
                 if (m_groups.Count > 0)
                     m_groups.Peek().RelatedObjects.Add(assem);
                 else
