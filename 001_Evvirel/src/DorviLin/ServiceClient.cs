@@ -259,6 +259,7 @@ namespace DorviLin
 				wait_connect = false;
 				appsl = new List<AppClient>( apps );
 				apps.Clear();
+				apps.Add( appMaster );
 				appMap.Clear();
 			}
 
