@@ -58,6 +58,26 @@ namespace Importers.Tests
         }
 
         [Fact]
+        public void ATextureMapWithOptionsBeforeItsFileName_IsLinked()
+        {
+            using (var prj = new TestProject("objopt", "wall.obj"))
+            {
+                File.WriteAllBytes(prj.Input("brick.jpg"), new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
+                File.WriteAllText(prj.Input("wall.mtl"), "newmtl Brick\nKd 0.5 0.25 0.1\nmap_Kd -s 2 2 1 brick.jpg\n");
+                File.WriteAllText(prj.Input("wall.obj"), "mtllib wall.mtl\nv 0 0 0\nv 1 0 0\nv 1 1 0\nvt 0 0\nvt 1 0\nvt 1 1\no Wall\nusemtl Brick\nf 1/1 2/2 3/3\n");
+                var host = Host.Export<MellaLor.Importer>(prj, "wall.obj");
+
+                Assert.Equal(0, host.Answer.res);
+                prj.Read((back, cad) =>
+                {
+                    var def = ReadSceneDef(cad.property.FullLocalPathByIndex(cad.link.root.index));
+                    Assert.Equal(def.textures.Single().id, def.materials.Single(m => m.name == "Brick").diffuse_map_id);
+                    return 0;
+                });
+            }
+        }
+
+        [Fact]
         public void APointCloudBecomesOnePlaceholderObjectPerPartAndItsPreviewThePreview()
         {
             using (var prj = new TestProject("cloud", "site.rcp"))
