@@ -64,9 +64,9 @@ namespace vim.Vimexp2
                 case vimexp.Units.MICROMETERS:
                     return 304800.00000000006;
                 case vimexp.Units.MILS:
-                    return 0.00016457883369330455;
-                case vimexp.Units.MICROINCHES:
                     return 12000.0;
+                case vimexp.Units.MICROINCHES:
+                    return 12000000.0;
 
                 default:
                     return 1.0;
