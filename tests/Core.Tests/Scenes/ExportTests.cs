@@ -201,5 +201,59 @@ namespace Core.Tests.Scenes
                 return vimexp.SceneDef.Deserialize(br.ReadBytes(br.ReadInt32()));
             }
         }
+
+        class UnrotatedPos : HostPos
+        {
+            public UnrotatedPos(vimexp.Guid objectDesc, vimexp.Guid props, double x, double y, double z, string elementId)
+                : base(objectDesc, props, x, y, z, elementId) { data.rotationD = null; }
+        }
+
+        /// <summary>Two objects placed at one point, one with its rotation left unset and one with the identity: the same placement blob, both written.</summary>
+        [Fact]
+        public void ExportSession_TwoObjectsAtOnePoint_OneWithoutRotation_AreBothWritten()
+        {
+            string savedFolder = ralveto.Utils.GlobalConfig.WorkingFolder;
+            ralveto.Utils.GlobalConfig.WorkingFolder = WorkingFolder();
+            try
+            {
+                var args = PrepareExport("stack");
+                var sceneDesc = new vimexp.SceneDesc { id = vimexp.Guid.NewGuid(), units = vimexp.Units.METERS, location = new vimexp.ProjectLocation() };
+                var prj = InitialProject.OpenProject(args, sceneDesc);
+                Assert.NotNull(prj);
+                var scene = new HostScene(prj.AddScene("house.rvt", "/models/house.rvt", null));
+                scene.SceneDesc = new SceneDescriptor { data = sceneDesc };
+                var mesh = new vMesh();
+                mesh.AddPoint(0, 0, 0); mesh.AddPoint(1, 0, 0); mesh.AddPoint(0, 1, 0);
+                mesh.Indexes.AddRange(new uint[] { 0, 1, 2 });
+                mesh.data.surfaces.Add(new vimexp.SurfaceDef { first_face = 0, face_count = 1 });
+                mesh.CalculateGuid();
+                scene.Add(mesh);
+                var desc = new vMeshObjDesc();
+                desc.data.mesh_id = mesh.Id;
+                scene.Add(desc);
+                var post = new HostProps(scene.m_StringsStore, "Name", "Post", "Category", "Columns");
+                scene.Add(post);
+                scene.Add(new UnrotatedPos(desc.Id, post.Id, 10, 20, 0, "elem-1"));
+                scene.Add(new HostPos(desc.Id, post.Id, 10, 20, 0, "elem-2"));
+
+                Assert.True(scene.Close(prj, false).IsOk);
+                Assert.True(InitialProject.Close(false, true).IsOk);
+
+                using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("stack")))
+                {
+                    back.Prj4_SelectRevisonById(args.project_revision_id);
+                    var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
+                    using (var db = new SQLiteConnection(cad.property.FullLocalPathByIndex(cad.link.root.index), SQLiteOpenFlags.ReadOnly, true))
+                    {
+                        Assert.Equal(2, db.ExecuteScalar<int>("SELECT count(*) FROM ObjectsInSceneHierarchy"));
+                        Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(DISTINCT BlobId) FROM ObjectsInSceneHierarchy"));
+                    }
+                }
+            }
+            finally
+            {
+                ralveto.Utils.GlobalConfig.WorkingFolder = savedFolder;
+            }
+        }
     }
 }
