@@ -223,5 +223,52 @@ namespace TeklaPlugin.Tests
             Assert.Equal(-3, answer.res);
             Assert.False(string.IsNullOrEmpty(answer.error_message));
         }
+
+        /// <summary>A round column (a profile with no box solid here) is drawn as two crossed strips with a width in plan, not as a line.</summary>
+        [Fact]
+        public void ExportAction_DrawsARoundColumnAsCrossedStrips()
+        {
+            var args = host.PrepareExport("tekla-post", "post", new ExportParams { model3d = true, view = "3D" });
+            host.Run(() =>
+            {
+                Assert.True(new ModelHandler().CreateNewSingleUserModel("post", host.WorkingFolder));
+                using (var thumb = new Bitmap(64, 48))
+                    thumb.Save(Path.Combine(host.WorkingFolder, "post", "thumbnail.png"), System.Drawing.Imaging.ImageFormat.Png);
+                var column = new Beam(new Point(0, 0, 0), new Point(0, 0, 3000)) { Name = "POST", Type = Beam.BeamTypeEnum.COLUMN };
+                column.Profile.ProfileString = "D400";
+                column.Material.MaterialString = "C30/37";
+                Assert.True(column.Insert());
+                var view = new View { Name = "3D" };
+                Assert.True(view.Insert());
+                ViewHandler.ShowView(view);
+            });
+
+            var answer = host.ExportBy(() => Assert.True(host.RunPlugin(TalbeRex.UserAction.Expor)), args);
+
+            Assert.Equal(0, answer.res);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("tekla-post")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
+                string dbPath = cad.property.FullLocalPathByIndex(cad.link.root.index);
+                string path = Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single();
+                var def = Service.ReadSceneDef(path);
+                Assert.Equal(1, def.mesh_blobs.count);
+                using (var br = new BinaryReader(File.OpenRead(path)))
+                {
+                    // The mesh's description (its blob), then at its storage offset: the indexes, then x, y, z of each point.
+                    br.BaseStream.Position = def.mesh_blobs.offset;
+                    var mesh = vimexp.MeshDesc.Deserialize(br.ReadBytes(br.ReadInt32()));
+                    br.BaseStream.Position = mesh.storage.offset;
+                    int indexes = br.ReadInt32();
+                    br.BaseStream.Position += 4 * indexes;
+                    var xyz = Enumerable.Range(0, br.ReadInt32()).Select(i => br.ReadSingle()).ToArray();
+                    var xs = xyz.Where((v, i) => i % 3 == 0).ToArray();
+                    var zs = xyz.Where((v, i) => i % 3 == 2).ToArray();
+                    Assert.True(xs.Max() - xs.Min() > 0);
+                    Assert.True(zs.Max() - zs.Min() > 0);
+                }
+            }
+        }
     }
 }
