@@ -643,12 +643,20 @@ namespace Evvirel
 
             // The up vector is built by projecting forward onto the horizontal plane, turning it a
             // quarter turn about Z, and crossing it with forward. A straight-down or straight-up
-            // forward gives a zero horizontal part, so Normalize has nothing to scale.
+            // forward has no horizontal part, so the camera's own rotated up axis is used instead.
             Autodesk.Navisworks.Api.Vector3D up = new Autodesk.Navisworks.Api.Vector3D( forwDir.X, forwDir.Y, 0);
-            up = up.Normalize();
-            up = new Autodesk.Navisworks.Api.Vector3D( up.Y, -up.X, 0.0);
-            up = up.Cross(forwDir);
-            up = up.Normalize();
+            if (up.X == 0 && up.Y == 0)
+            {
+                Autodesk.Navisworks.Api.Rotation3D upTrans = Utils.MultiplyRotation3D(rot, Utils.MultiplyRotation3D(new Autodesk.Navisworks.Api.Rotation3D(0, 1, 0, 0), rot.Invert()));
+                up = new Autodesk.Navisworks.Api.Vector3D(upTrans.A, upTrans.B, upTrans.C);
+            }
+            else
+            {
+                up = up.Normalize();
+                up = new Autodesk.Navisworks.Api.Vector3D( up.Y, -up.X, 0.0);
+                up = up.Cross(forwDir);
+                up = up.Normalize();
+            }
 
             vim.Vector3d position = new vim.Vector3d();
             position.x = viewPos.X ;
