@@ -65,6 +65,22 @@ namespace NavisPlugin.Tests
             }
         }
 
+        [Fact]
+        public void ExportButton_GivesAViewLookingStraightDownAnUpVector()
+        {
+            var args = host.PrepareExport("plan", "site.nwf", new ExportParams { model3d = true });
+            // A new document's view looks straight down, as a plan view does.
+            host.Run(() => ClashTests.Model());
+
+            Assert.Equal(0, host.ExportByButton(args).res);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("plan")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var up = back.HomeViewPoint.sViewPoint.camera.upBind;
+                Assert.Equal(1, up.x * up.x + up.y * up.y + up.z * up.z, 3);
+            }
+        }
+
         static string[] Strings(string db)
         {
             using (var c = new SQLiteConnection(db, SQLiteOpenFlags.ReadOnly, true))
