@@ -992,7 +992,6 @@ namespace Evvirel
                                     amazon.lib.Log.Write("modelItem.HasGeometry && modelItem.HasChildren");
                                 scene_node = new PosComponent(posobj, modelItem, prop1, null, true);
                                 scene_node.PropComp = prop1;
-                                state.current_scene.Add(scene_node, prop1.GetIfcGuidForNodeType(scene_node.m_node_type));
                             }
 
                             var boxsize = mgeom.BoundingBox.Size.LengthSquared;
@@ -1009,8 +1008,10 @@ namespace Evvirel
                                 render_appearance, ref childOk);
                             if (mesh == null)
                                 return RetFlags.NoMesh;
+                            if (scene_node != posobj)
+                                state.current_scene.Add(scene_node, prop1.GetIfcGuidForNodeType(scene_node.m_node_type));
 
-                            ((PosComponent)scene_node.Parent).mesh_instance_hash = modelItem.InstanceHashCode;
+                            posobj.mesh_instance_hash = modelItem.InstanceHashCode;
 
                             scene_node.SetGeometryTransform(mesh.m_transform);
 
