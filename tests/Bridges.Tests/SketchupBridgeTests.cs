@@ -118,6 +118,31 @@ namespace Bridges.Tests
         }
 
         [Fact]
+        public void ExportRequest_WithoutTheModel_IsAnswered_AndTheNextExportIsTaken()
+        {
+            var cancelled = 0;
+            SU::Evvirel.EventDel onCancel = code => cancelled++;
+            addin.OnCancelEvent += onCancel;
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    sketchup.Host.Run(() => addin.OnButtonExport(0, 0, 0, 0, 0));
+                    Service.WaitCommandEnded();
+                    var answer = new Answer<byte[]>();
+                    var args = new ExportArgs { export_params = new ExportParams { model3d = false } };
+                    ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, ExportArgs.SerializeToBytes(args), answer.Set, new ralveto.ProgressAsync(null, false));
+                    Assert.Equal(4, ExportArgs.Deserialize(answer.Wait()).res);
+                }
+            }
+            finally
+            {
+                addin.OnCancelEvent -= onCancel;
+            }
+            Assert.Equal(2, cancelled);
+        }
+
+        [Fact]
         public void ExportRequest_ThatCannotBeRead_IsAnsweredWithTheError()
         {
             sketchup.Host.Run(() => addin.OnButtonExport(0, 0, 0, 0, 0));
