@@ -125,7 +125,7 @@ public class EcoScore : MonoBehaviour
             return string.Empty;
         }
 
-        JsonData images = obj["images"];
+        JsonData images = ((IDictionary)obj).Contains("images") ? obj["images"] : null;
 
         if (images == null || !images.IsArray || images.Count < 1)
         {
