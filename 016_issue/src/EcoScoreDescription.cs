@@ -176,7 +176,7 @@ public class EcoScoreDescription : MonoBehaviour
             return string.Empty;
         }
 
-        JsonData images = obj["images"];
+        JsonData images = ((IDictionary)obj).Contains("images") ? obj["images"] : null;
 
         if (images == null || !images.IsArray || images.Count < 1)
         {
