@@ -812,12 +812,12 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 
         if (markersList.IsInDeleteMode())
         {
-            markersList.HideDeleteView();
+            HideDeleteView();
         }
 
         if (markersList.IsInExportMode())
         {
-            markersList.HideExportView();
+            HideExportView();
         }
 
         ShowMultiSelectView();
@@ -930,7 +930,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 
         if (markersList.IsInDeleteMode())
         {
-            markersList.HideDeleteView();
+            HideDeleteView();
         }
 
         if (markersList.IsInMultiSelectMode())
@@ -1375,12 +1375,12 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 
         if (markersList.IsInExportMode())
         {
-            markersList.HideExportView();
+            HideExportView();
         }
 
         if (markersList.IsInMultiSelectMode())
         {
-            markersList.HideMultiSelectView();
+            HideMultiSelectView();
         }
 
         ShowDeleteView();
