@@ -86,5 +86,51 @@ namespace Viewer.Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
+        [Fact]
+        public void AnIssueMovedToAnotherSheetIsNoLongerPinnedOnTheFirst()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
+            string path = Path.Combine(dir, "Moves", "Moves" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".vimproj");
+            config.StartupSettings.RunDorviLin = false;
+            vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
+            try
+            {
+                ViewerJobsTests.StartViewer();
+                var project = Project.OpenOrCreate(path);
+                Assert.NotNull(project.initProjectV4("Moves"));
+                project.UpdateViewerRevizionBranch(false);
+                project.Prj4_selectViewerRevision();
+                AddSheet(project, dir, "A-101");
+                AddSheet(project, dir, "A-201");
+                LoadedProject.Instance = project;
+                Project.Sheet a101 = SheetsHelper.GetSheets().Single(s => s.path.Last() == "A-101");
+                Project.Sheet a201 = SheetsHelper.GetSheets().Single(s => s.path.Last() == "A-201");
+                var door = PinIssue(a101, "Door", new Vector2(100, 100));
+                Assert.Equal("Door", Assert.Single(Markers2.Instance.GetSheetMarkers(a101)).marker.data.Title);
+                Assert.Empty(Markers2.Instance.GetSheetMarkers(a201));
+
+                // The issue's pin put on A-201, as the full view's update (SheetFullscreenLogic) passes it.
+                var raw = new List<markup.IRawData> { new markup.PinRawData(new markup.PinEditableShape(new Vector2(400, 300), new Vector2(50, 60))) };
+                aux.MarkupHelper.ExtractDataFor2DIssue(raw, null, out var markups, out var pinData);
+                var revision = SheetRevision.GenerateLastVersion(NN<Project.Sheet>.TryCreate(a201).Value).nn;
+                var sheetData = SheetsHelper.GetSheetData(a201, SheetsHelper.GetReivisionVimData(revision), pinData.pos);
+                var shot = new Texture2D(4, 4).EncodeToPNG();
+                Markers2.Instance.UserFinished2DMarkerUpdate(door, pinData.GetApplyData(), sheetData, null, markups, null, new aux.SnapshotAndPreview(shot, shot));
+
+                Assert.Equal(a201.UUID, door.data.sheet.UUID);
+                // The change reaches the issue tracker's caches in a frame (Markers2's OnMarkerChanged handler).
+                ViewerJobsTests.FramesUntil(() => Markers2.Instance.GetSheetMarkers(a201).Any(), "change");
+                Assert.Equal("Door", Assert.Single(Markers2.Instance.GetSheetMarkers(a201)).marker.data.Title);
+                Assert.Empty(Markers2.Instance.GetSheetMarkers(a101));
+            }
+            finally
+            {
+                config.StartupSettings.RunDorviLin = true;
+                ViewerJobsTests.StopViewer();
+                vim.UserInfo.CurrentUser = null;
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
     }
 }
