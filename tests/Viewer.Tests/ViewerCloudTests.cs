@@ -279,5 +279,50 @@ namespace Viewer.Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
+        [Fact]
+        public void ASyncAfterTheUsersRightsChangedWaitsForTheAnswerToItsQuestion()
+        {
+            using (var cloud = new CloudCalls())
+            {
+                cloud.Server.AddUser("bob@example.test", "pw-2");
+                string id = cloud.Server.AddProject("Tower", "bob@example.test");
+                // Ann an editor of Bob's project, as his invitation makes her (the server's team).
+                var state = (CloudServer.State)typeof(CloudServer.Server).GetField("state", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cloud.Server);
+                var ann = new CloudServer.Member { id = 100, email = CloudCalls.Email, role = 3, access = 50 };
+                state.projects[id].team.Add(ann);
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync(CloudCalls.Email, "pw", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted);
+                try
+                {
+                    Assert.True(aux.Singleton<ProjectOpener>.Instance.Open("Tower", new ralveto.ProjectReference(id, Path.Combine(cloud.Dir, "a", id + ".vimproj"), null)));
+                    ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && LoadedProject.Instance != null, "project");
+                    string png = Path.Combine(cloud.Dir, "thumb.png");
+                    File.WriteAllBytes(png, new UnityEngine.Texture2D(4, 4).EncodeToPNG());
+                    threading.IAsyncProcess change = new ProjectSettingsModel(LoadedProject.Instance) { ThumbnailFilePath = png }.ApplyChanges();
+                    ViewerJobsTests.FramesUntil(() => change.IsCompleted);
+                    Assert.True(change.Result.IsOk, change.Result.ToString());
+
+                    // Bob makes Ann a guest (projectTeamRoleEdit), then she syncs: the sync asks her first.
+                    ann.role = 1;
+                    ann.access = 10;
+                    aux.Singleton<ProjectOpener>.Instance.SyncLoadedProject();
+                    ViewerJobsTests.FramesUntil(() => ui.screens.ProgressScreen.Information == aux.UserText.SyncRightChanges, "question");
+                    for (int frame = 0; frame < 30; frame++)
+                    {
+                        UnityEngine.EngineLoop.Frame();
+                        System.Threading.Thread.Sleep(10);
+                    }
+                    Assert.True(ui.screens.ProgressScreen.Instance.IsRunning, "the sync went on unanswered: " + aux.Singleton<ProjectOpener>.Instance.OperationResult);
+                    aux.Trace.EmulateUserAction(MessageBoxWindow.UserDecisionEnum.Cancel);
+                    ViewerJobsTests.FramesUntil(() => !ui.screens.ProgressScreen.Instance.IsRunning && !aux.Singleton<ProjectOpener>.Instance.Buzy, "sync");
+                    Assert.Equal(amazon.lib.Result.Cancel, aux.Singleton<ProjectOpener>.Instance.OperationResult.res);
+                }
+                finally
+                {
+                    LoadedProject.Instance = null;
+                }
+            }
+        }
     }
 }
