@@ -84,9 +84,7 @@ namespace amazon.lib.WebStorage
             Metadata = null;
             // An empty destDir lets key be a full or working-directory-relative path on its own.
             string file = string.IsNullOrEmpty(destDir) ? key : Path.Combine(destDir, key);
-            // FileMode.Open with no access argument asks for read/write access, so a read-only
-            // file or one locked by another writer makes this throw.
-            var stream = File.Open(file, FileMode.Open);
+            var stream = File.Open(file, FileMode.Open, FileAccess.Read);
             fi = new System.IO.FileInfo(file);
             string dir = Path.GetDirectoryName(file);
             string nameWO = Path.GetFileName(key);
