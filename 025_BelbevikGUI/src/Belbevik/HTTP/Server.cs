@@ -120,7 +120,7 @@ namespace Belbevik.HTTP
 					}
 				}
 
-			    rp.fs = File.Open(url, FileMode.Open);
+			    rp.fs = File.Open(url, FileMode.Open, FileAccess.Read);
 
 
 				if (mime != "")
