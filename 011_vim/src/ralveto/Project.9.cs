@@ -13,7 +13,7 @@ namespace ralveto
 		/// <summary>
 		/// Returns the view point whose external uuid matches, or null. With no revision given the
 		/// current one is used and the documents cache is checked first; an explicit revision
-		/// bypasses the cache lookup but still stores what it finds.
+		/// bypasses the cache.
 		/// </summary>
 		public ViewPoint GetViewPoint(string external_uuid, ralveto.db.ProjectRev revision = null)
 		{
@@ -43,7 +43,8 @@ namespace ralveto
 						point.body_responce = body_content;
 						point.SetLink(queryDocumentContent(point.id, ralveto.db.DocumentContentType.link, rev));
 						viewPoint = point;
-						documentsCacheAdd(path_content.external_uuid, point, false);
+						if (revision == null)
+							documentsCacheAdd(path_content.external_uuid, point, false);
 						return AResultInfo.Ok;
 					}
 				}
@@ -60,7 +61,8 @@ namespace ralveto
 						// The link is still read by the owning document id, not by the part id.
 						point.SetLink(queryDocumentContent(point.id, ralveto.db.DocumentContentType.link, rev));
 						viewPoint = point;
-						documentsCacheAdd(path_content.part_external_uuid, point, false);
+						if (revision == null)
+							documentsCacheAdd(path_content.part_external_uuid, point, false);
 					}
 				}
 				return AResultInfo.Ok;
