@@ -98,6 +98,18 @@ namespace Core.Tests.Projects
             }
         }
 
+        [Fact]
+        public void Track_WhoseLastTimerIsAWholeNumber_KeepsItsDuration()
+        {
+            var dir = TestDir.Create();
+            using (var prj = ProjectTests.NewProject(dir))
+            {
+                const string walk = "{\"cameraStream\":[{\"timer\":0,\"x\":1},{\"timer\":4,\"x\":2}]}";
+                Assert.True(prj.Prj4_AddTrack("Walk", new MemoryStream(System.Text.Encoding.UTF8.GetBytes(walk)), new MemoryStream(new byte[] { 137, 80, 78, 71 }), null));
+                Assert.Equal(4000, prj.GetTracks().Single().body.DurationMS);
+            }
+        }
+
         static vim.VimedTreeNode Scene(string file, ulong id, string cadModelId = null) =>
             new vim.VimedTreeNode { source_id = file, unique_id = id, cad_model_id = cadModelId, childs = new List<vim.VimedTreeNode>() };
 
