@@ -126,6 +126,22 @@ namespace Core.Tests.Projects
         }
 
         [Fact]
+        public void ViewerRevisionContent_IsFoundWhileAMainRevisionIsSelected()
+        {
+            var dir = TestDir.Create();
+            using (var prj = NewProject(dir))
+            {
+                AddMainRevisions(prj);
+                Assert.True(prj.UpdateViewerRevizionBranch(false));
+                prj.Prj4_selectViewerRevision();
+                var viewer = prj.currentProjectRev;
+                prj.Prj4_SelectRevisonById(prj.Prj4_QueryLastRevision(ProjectBranchType.main));
+
+                Assert.Equal("2.items", prj.GetContent(ContentType.v_scene_items, viewer).GetLocation(0).file_name);
+            }
+        }
+
+        [Fact]
         public void CopyFrom3D_MakesALocalProjectOfAMainRevision()
         {
             var dir = TestDir.Create();
