@@ -693,6 +693,7 @@ namespace ralveto
 				// This replaces the current storage of this project with the new zip, so later
 				// operations target destinationZIP.
 				createZIPStorage( destinationZIP, date, compress );
+				if (storage == null) return false;
 				Add( stream, entryName );
 			}
 			catch (System.IO.IOException ex)
