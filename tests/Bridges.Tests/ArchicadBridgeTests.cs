@@ -134,6 +134,22 @@ namespace Bridges.Tests
         }
 
         [Fact]
+        public void ExportWithRooms_WritesEachRoomTheAddOnPushes()
+        {
+            PressExport("/projects/rooms.pln");
+            var args = Projects.PrepareExport("rooms", "rooms.pln", new ExportParams { model3d = true, rooms = true, positioning = PositioningType.ORIGIN });
+            pushModel = () =>
+            {
+                PushHouse();
+                bridge.CreateRoom(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 1, 1, 0 }, new[] { "Id", "R-1", "Name", "Kitchen" });
+            };
+
+            var reply = RequestExport(ExportArgs.SerializeToBytes(args));
+
+            Assert.True(reply.res == 0, reply.error_message + "\n" + amazon.lib.Log.FullLog(0));
+        }
+
+        [Fact]
         public void SheetsExport_PrintsEachChosenSheetThroughTheAddOn_AndAddsItToTheProject()
         {
             // The add-on hands over its layout book when the document opens: a root, and a folder with one layout.
