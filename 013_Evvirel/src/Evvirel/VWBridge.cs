@@ -619,7 +619,7 @@ namespace Evvirel
                 SheetsWindow sWindow = new SheetsWindow(project, selected_sheets);
 
                 sWindow.sing0.updateProperties(args.is_online, args.avatarUrl);
-                sWindow.ShowDialog();
+                bool? dialogResult = sWindow.ShowDialog();
 
                 List<SSheet> sSheets = sWindow.GetSelectedSheets();
                 // Choosing nothing clears both the sheet list and the all-sheets flag.
@@ -644,7 +644,7 @@ namespace Evvirel
                 ExportSheetsDialog ret2 = new ExportSheetsDialog
                 {
                     export_params = exportParams,
-                    is_cancel = false,
+                    is_cancel = dialogResult != true,
                     is_prev = false
                 };
                 answer(vim.ExportSheetsDialog.SerializeToBytes(ret2));
