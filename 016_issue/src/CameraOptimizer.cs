@@ -148,6 +148,8 @@ public partial class CameraOptimizer : MonoBehaviour
 		{
 			case ui.screens.SettingsWindow.WindowStateEnum.Opaque:
 				{    
+				    if (disableEnumerator != null)
+				        StopCoroutine(disableEnumerator);
 				    disableEnumerator = DisableCamera();
 					StartCoroutine(disableEnumerator);
 					break;
