@@ -172,6 +172,30 @@ namespace Bridges.Tests
         }
 
         [Fact]
+        public void NewIssueWithAClipBox_GivesSectionsThatLeaveRoomBetweenOppositeSides()
+        {
+            string preview = Path.Combine(folder, "clip.png");
+            using (var image = new Bitmap(400, 300))
+                image.Save(preview, System.Drawing.Imaging.ImageFormat.Png);
+            // A clip box away from the origin: offsets 1524/3048/0 mm, width 1000, depth 2000, height 3000.
+            string json = @"{""PREVIEW"":""" + preview + @""",""IS3D"":true,""POS_X"":3048.0,""POS_Y"":0.0,""POS_Z"":1524.0,""DIR_X"":0.0,""DIR_Y"":1.0,""DIR_Z"":0.0,
+                ""UP_X"":0.0,""UP_Y"":0.0,""UP_Z"":1.0,""HAS_CLIPPING"":true,""CLIP"":[0,1524.0,3048.0,0.0,0.0,1000.0,2000.0,3000.0],""HAS_SELECTION"":false}";
+            vectorworks.Host.Run(() => bridge.OnNewIssue(OnIssueView, json));
+            Service.WaitCommandEnded();
+
+            var reply = SMarkerApi.Deserialize(Request((m, a) => m.rpcRequestMarker(null, SMarkerApi.SerializeToBytes(new SMarkerApi { code = SMarkerApi.Code.MARKER_NEW }), a)));
+
+            // The viewer keeps each plane's positive side (n·p + d >= 0): two opposite planes leave room only when their distances add up above zero.
+            var cuts = reply.marker.sectioncuts;
+            Assert.Equal(6, cuts.Count);
+            foreach (var cut in cuts)
+            {
+                var opposite = cuts.Single(o => o.normal_bind.x == -cut.normal_bind.x && o.normal_bind.y == -cut.normal_bind.y && o.normal_bind.z == -cut.normal_bind.z);
+                Assert.True(cut.dist_bind + opposite.dist_bind > 0, "no room between the planes facing " + cut.normal_bind.x + "," + cut.normal_bind.y + "," + cut.normal_bind.z);
+            }
+        }
+
+        [Fact]
         public void IssueShownInTheViewer_IsHandedToThePlugInToShowInVectorworks()
         {
             vectorworks.Host.Run(() => bridge.OnIssueTracker(OnIssueView));
