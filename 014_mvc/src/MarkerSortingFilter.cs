@@ -101,6 +101,11 @@ public class MarkerSortingFilter : MonoBehaviour, IFilterSet
         };
     }
 
+    void OnDestroy ()
+    {
+        Singleton<LocalizationImpl>.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+    }
+
     void HandleOnLanguageWasChanged ()
     {
         SetCaptionKey(localizationKey);
