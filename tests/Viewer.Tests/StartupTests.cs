@@ -81,5 +81,36 @@ namespace Viewer.Tests
                 Object.Destroy(go);
             }
         }
+
+        [Fact]
+        public void CameraStaysOnWhenTwoHidingScreensAreFollowedQuicklyByTheScene()
+        {
+            // The history alone (not woken); the main camera with its optimizer wakes.
+            GameObject logic = Inactive("Logic");
+            FeaturesController features = logic.AddComponent<FeaturesController>();
+            GameObject cameraObject = Inactive("Main Camera");
+            Camera camera = cameraObject.AddComponent<Camera>();
+            cameraObject.AddComponent<CameraOptimizer>();
+            // The settings window is in the scene, not shown.
+            Inactive("Settings").AddComponent<ui.screens.SettingsWindow>();
+            try
+            {
+                cameraObject.SetActive(true);
+                EngineLoop.Frame();
+
+                // The gallery, then the sheets gallery, then back to the 3D scene, all within half a second.
+                features.ChangeCurrentState(ScreensEnum.PROJECTS_GALLERY_SCREEN);
+                features.ChangeCurrentState(ScreensEnum.SHEETS_GALLERY_SCREEN);
+                features.ChangeCurrentState(ScreensEnum.SCENE_SCREEN);
+                for (int frame = 0; frame < 60; frame++)
+                    EngineLoop.Frame();
+
+                Assert.True(camera.enabled);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
     }
 }
