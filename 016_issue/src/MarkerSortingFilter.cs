@@ -57,6 +57,11 @@ public class MarkerSortingFilter : MonoBehaviour
 		RefreshLocale();
     }
 
+    void OnDestroy()
+    {
+		aux.Singleton<LocalizationImpl>.Instance.OnLanguageWasChanged -= RefreshLocale;
+    }
+
     public void SetContainersPassive(bool passive)
     {
         listBuilder.SetScrollContainerPassive(passive);
