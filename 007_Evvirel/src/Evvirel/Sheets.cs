@@ -28,6 +28,10 @@ namespace Evvirel
         private delegate int GetClockTickDelegate();
         private delegate void LogFuncDelegate(bool error, IntPtr pStr);
 
+        // Held for the process lifetime so native code keeps valid callback pointers.
+        private static readonly GetClockTickDelegate s_clockTickCallback = Dummy;
+        private static readonly LogFuncDelegate s_logCallback = Log;
+
         [DllImport("PDFRenderPlugin.dll", EntryPoint = "Lib_Init")]
         private static extern int Lib_Init(int previewWidth, int previewHeight, GetClockTickDelegate unused,
             ConvertRTLDelegate unused2, LogFuncDelegate logFunc);
@@ -823,7 +827,7 @@ namespace Evvirel
                     int test = 0;
                     // The preview size passed here plays no part in reading page extents; Log
                     // discards all native messages and Dummy always reports a zero clock tick.
-                    Lib_Init(224, 175, Dummy, null, Log);
+                    Lib_Init(224, 175, s_clockTickCallback, null, s_logCallback);
                     if (Lib_Parse_CStr(MarshalStringToNative(sheetPath, handleStringBuffer), ref handle, ref pagesCount, ref test) == 0)
                     {
                         IntPtr pageHandle = IntPtr.Zero;
