@@ -38,18 +38,7 @@ public class ProjectOptimizationTab : ui5.TabScreen
 		base.Awake();
 		// On a project change the model is rebuilt for the new project, or dropped when the
 		// project closes, then the tab redraws.
-		LoadedProject.OnProjectWasChanged += delegate(ralveto.Project from, ralveto.Project to)
-		{
-			if (to != null)
-			{
-				Initialize();
-			}
-			else
-			{
-				Model = null;
-			}
-			FireReqestToRefresh();
-		};
+		LoadedProject.OnProjectWasChanged += HandleProjectWasChanged;
 		cloudCompresionGroupElement.OnItemWasClicked += delegate(ulong id)
 		{
 			// Handlers below assume Model is set; the blockers and interactable state set in
@@ -73,6 +62,24 @@ public class ProjectOptimizationTab : ui5.TabScreen
 			Model.LastHopeOptimization = (project.settings.LastHopeOptimizationEnum)id;
 		};
 		((UnityEvent)applyChangesBtton.onClick).AddListener(HandlerOnApplyChangesClick);
+	}
+
+	private void OnDestroy()
+	{
+		LoadedProject.OnProjectWasChanged -= HandleProjectWasChanged;
+	}
+
+	private void HandleProjectWasChanged(ralveto.Project from, ralveto.Project to)
+	{
+		if (to != null)
+		{
+			Initialize();
+		}
+		else
+		{
+			Model = null;
+		}
+		FireReqestToRefresh();
 	}
 
 	private void HandlerOnApplyChangesClick()
