@@ -170,15 +170,7 @@ public class ProjectVisualsTab : TabScreen
 		base.Awake();
 
 		// Subscribed for the tab's whole life; a closed project drops the model.
-		LoadedProject.OnProjectWasChanged += (from, to) => 
-		{
-			if (to != null)
-				Initialize();
-			else
-				Model = null;
-
-			FireReqestToRefresh();
-		};
+		LoadedProject.OnProjectWasChanged += HandleProjectWasChanged;
 		
 		isSketchModeActiveElement.OnItemWasClicked += id => 
 		{
@@ -266,6 +258,21 @@ public class ProjectVisualsTab : TabScreen
 		});
 
 		watermarkController.Initialize();
+	}
+
+	void OnDestroy()
+	{
+		LoadedProject.OnProjectWasChanged -= HandleProjectWasChanged;
+	}
+
+	void HandleProjectWasChanged(ralveto.Project from, ralveto.Project to)
+	{
+		if (to != null)
+			Initialize();
+		else
+			Model = null;
+
+		FireReqestToRefresh();
 	}
 
 	float toQuadraticSlider(float value)
