@@ -13,8 +13,17 @@ public sealed class SettingsInformationTextController : MonoBehaviour
     {
         // There is no initial Refresh, so the text first updates on the first modifiability
         // change.
-        SettingsService.Instance.CurrentSettings.RealtimeShadowsModifiabilityWasChanged +=
-            value => Refresh();
+        SettingsService.Instance.CurrentSettings.RealtimeShadowsModifiabilityWasChanged += HandleModifiabilityWasChanged;
+    }
+
+    private void OnDestroy()
+    {
+        SettingsService.Instance.CurrentSettings.RealtimeShadowsModifiabilityWasChanged -= HandleModifiabilityWasChanged;
+    }
+
+    void HandleModifiabilityWasChanged(bool value)
+    {
+        Refresh();
     }
 
     void Refresh()
