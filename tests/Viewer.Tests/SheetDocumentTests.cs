@@ -50,5 +50,42 @@ namespace Viewer.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AWideViewportOfAVectorSheetOpensIn3D()
+        {
+            using (var local = new LocalProject())
+            using (var project = Project.OpenOrCreate(Path.Combine(local.Dir, "house.vimproj")))
+            {
+                Assert.NotNull(project.initProjectV4("House"));
+                project.Prj4_selectViewerRevision();
+                string pdf = Path.Combine(local.Dir, "A101.pdf");
+                File.WriteAllText(pdf, "%PDF-1.4 ground floor");
+                File.WriteAllBytes(pdf + ".png", new byte[] { 137, 80, 78, 71 });
+                var sheet = project.AddSheet(new List<string> { "Sheets", "A101" }, pdf + ".png", pdf, DocumentContentSubType.sheet_pdf, 1, null, 0, null);
+                // A 2 x 1.5 ft sheet whose one viewport is wider than tall (its tile grids are not square).
+                var port = new vim.SViewPort { Id = "vp", boxMin = new vim.Vector3(0.25f, 0.5f, 0), boxMax = new vim.Vector3(1.75f, 1f, 0), cropBoxScale = 96 };
+                Assert.True(sheet.UpdateSSheet(new vim.SSheet("A101", 1)
+                {
+                    outline = new vim.BoundingBox2 { minPt = new vim.Vector2d { x = 0, y = 0 }, maxPt = new vim.Vector2d { x = 2, y = 1.5 } },
+                    viewPorts = new List<vim.SViewPort> { port },
+                }));
+                LoadedProject.SetLoadedProject(project);
+                new UnityEngine.GameObject("MainCamera").AddComponent<UnityEngine.Camera>();
+                try
+                {
+                    // As the sheet view's "in 3D" button (Sheet2SceneButtons) sets it, the camera left where it is.
+                    var listed = project.GetListSheets().Single();
+                    SceneSheet.Instance.UseDocumentLink(listed.Body.FullLocalPathByIndex(1));
+                    SceneSheet.Instance.SetSheet(listed, port, UnityEngine.Vector3.zero);
+                    ViewerJobsTests.FramesUntil(() => SceneSheet.Instance.IsVisible(), "sheet in 3D");
+                }
+                finally
+                {
+                    LoadedProject.SetLoadedProject(null);
+                    ViewerJobsTests.StopViewer();
+                }
+            }
+        }
     }
 }
