@@ -93,7 +93,7 @@ namespace vim {
 				op.execute = true;
 				op.projectReference = THIS.projectReference;
 				THIS.web.PresetsOperationExec (op, (ResultInfo res, MarkerPresetOperation _op) => {
-					if (!THIS.projectReference.Equals (_op.projectReference)) return;
+					if (!object.Equals (THIS.projectReference, _op.projectReference)) return;
 					op.execute = false;
 					upload_op = null;
 					switch (res.res) {
@@ -165,7 +165,7 @@ namespace vim {
 				// syncList_execute stays set until then, so remote operations keep being buffered
 				// for the whole fetch.
 				THIS.web.PresetsOperationExec (op, (ResultInfo res, MarkerPresetOperation _op) => {
-					if (!THIS.projectReference.Equals (_op.projectReference)) return;
+					if (!object.Equals (THIS.projectReference, _op.projectReference)) return;
 					if (_op.sync_complete || !res.IsOk) syncList_execute = false;
 					if (res.IsOk) {
 						var cacheData = THIS.cache.presets;
