@@ -1274,7 +1274,7 @@ namespace vim
 					foreach (var p in list)
 						p.Share = MarkerFilterPreset.ShareEnum.Personal;
 
-					var op2 = new MarkerFilterPresetOperation() { code = MarkerFilterPresetOperation.Code.Add, in_presets = list };
+					var op2 = new MarkerFilterPresetOperation() { code = MarkerFilterPresetOperation.Code.Add, in_presets = list.ConvertAll(p => new MarkerFilterPreset(p)) };
 
 					log.AddLast(op2);
 
