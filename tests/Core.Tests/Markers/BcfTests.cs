@@ -85,5 +85,36 @@ namespace Core.Tests.Markers
             Assert.Equal("bob@example.test", folder.markup.Topic.AssignedTo);
             Assert.Contains(folder.markup.Comment, c => c.Comment1 == "Moving it");
         }
+
+        [Fact]
+        public void AVersion0IssuesMarkupLineExportsWhereItsCameraDoes()
+        {
+            env.Open();
+            var png = new MemoryStream();
+            using (var bmp = new Bitmap(8, 6))
+                bmp.Save(png, ImageFormat.Png);
+            png.Position = 0;
+            // an issue stored in local coordinates (version 0) with a line drawn from its camera's position
+            var m = new Marker("a@x.com", null,
+                new Marker.CameraTransform(Marker.CameraTransform.CameraType.Perspective, new Vector3(1, 2, 3), new Vector3(0, 0, 1), new Vector3(0, 1, 0), 60, 1),
+                new Marker.Snapshot("shot.png", png, null, 0), null, null, null,
+                new List<Marker.Line> { new Marker.Line(0xff0000, new Vector3(1, 2, 3), new Vector3(2, 2, 3)) }, null);
+            m.Title = "Line";
+            Assert.True(Marker.api.Add(m, SMarkerOperation.Src.Regular));
+            List<Marker> all;
+            Marker.api.GetAllLoaded(out all);
+            Assert.Single(all).Version = 0;
+
+            string outPath = Path.Combine(env.Dir, "lines.bcfzip");
+            var res = Marker.api.NewTaskExportFile().DoAsync(all, asBCF: true, file_name: outPath).Result;
+            Assert.True(res.resInfo.IsOk, res.resInfo.ToString());
+            var back = new bcf.BCFFile();
+            Assert.True(back.Load(outPath));
+            var vi = new List<bcf.VisualizationInfo>(Assert.Single(back.folders).viewpoints.Values).Find(v => v.Lines != null && v.Lines.Length == 1 && v.PerspectiveCamera != null);
+            Assert.NotNull(vi);
+            Assert.Equal(vi.PerspectiveCamera.CameraViewPoint.X, vi.Lines[0].StartPoint.X, 3);
+            Assert.Equal(vi.PerspectiveCamera.CameraViewPoint.Y, vi.Lines[0].StartPoint.Y, 3);
+            Assert.Equal(vi.PerspectiveCamera.CameraViewPoint.Z, vi.Lines[0].StartPoint.Z, 3);
+        }
     }
 }
