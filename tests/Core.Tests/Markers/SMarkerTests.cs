@@ -91,5 +91,15 @@ namespace Core.Tests.Markers
             Assert.Equal(4, m.orderComments.Count);
             Assert.Equal("edited", ((Marker.TextComment)m.orderComments[3]).Text);
         }
+
+        [Fact]
+        public void Json_ASecondWriteStillCarriesTheSnapshotLinks()
+        {
+            SMarker s = NewIssue().create();
+            s.snapshot.links = new SMarker.Snapshot.LinksStruct { original = "https://files.example.test/o.png", small = "https://files.example.test/s.png" };
+            SMarker.ToJson(s, true, false);                              // an upload that is then sent again
+            Assert.Contains("https://files.example.test/o.png", SMarker.ToJson(s, true, false));
+            Assert.Equal("https://files.example.test/s.png", s.snapshot.links.small);
+        }
     }
 }
