@@ -515,7 +515,7 @@ namespace Evvirel
                                         SheetsWindow win = new SheetsWindow(ssheets, sheetGuidList);
                                         win.sing0.updateProperties(args.is_online, args.avatarUrl);
 
-                        win.ShowDialog();
+                        bool? dialogResult = win.ShowDialog();
 
                                         List<vim.SSheet> sel_sheets = win.GetSelectedSheets();
 
@@ -539,7 +539,7 @@ namespace Evvirel
                                             exportParams.all_sheets = count == exportParams.string_sheets.Count;
                                         }
 
-                            vim.ExportSheetsDialog answ = new vim.ExportSheetsDialog() { export_params = exportParams, is_cancel = false, is_prev = win.prev };
+                            vim.ExportSheetsDialog answ = new vim.ExportSheetsDialog() { export_params = exportParams, is_cancel = dialogResult != true && !win.prev, is_prev = win.prev };
 
                                         answer.Invoke(vim.ExportSheetsDialog.SerializeToBytes(answ));
 
