@@ -265,7 +265,7 @@ namespace Evvirel
                         export_params.all_sheets    = (all_size == export_params.string_sheets.Count);
                     }
 
-                    vim.ExportSheetsDialog update_ans = new vim.ExportSheetsDialog() { export_params = export_params, is_cancel = false, is_prev = win.prev };
+                    vim.ExportSheetsDialog update_ans = new vim.ExportSheetsDialog() { export_params = export_params, is_cancel = dlg_res != true && !win.prev, is_prev = win.prev };
                     answer.Invoke(vim.ExportSheetsDialog.SerializeToBytes(update_ans));
                 }));
             } 
