@@ -235,7 +235,7 @@ namespace Evvirel
                     }
                     SheetsWindow sheetsW = new SheetsWindow(sheets, slist, ep);
                     sheetsW.sing0.updateProperties(args.is_online, args.avatarUrl);
-                    sheetsW.ShowDialog();
+                    bool? dialogResult = sheetsW.ShowDialog();
                     bool all = true;
                     List<vim.SSheet> sh_list = sheetsW.GetSelectedSheets(ref all);
                     // An empty selection is sent as null, not as an empty list.
@@ -254,7 +254,7 @@ namespace Evvirel
                     }
                     ep.all_sheets = all;
                     ep.sheets_from_linked_docs = sheetsW.proceedLinkedDocs;
-                    ExportSheetsDialog dialog = new ExportSheetsDialog() { export_params = ep, is_cancel = false, is_prev = sheetsW.prev };
+                    ExportSheetsDialog dialog = new ExportSheetsDialog() { export_params = ep, is_cancel = dialogResult != true && !sheetsW.prev, is_prev = sheetsW.prev };
                     byte[] answerBin = ExportSheetsDialog.SerializeToBytes(dialog);
                     answer(answerBin);
                     return;
