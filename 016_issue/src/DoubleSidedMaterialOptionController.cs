@@ -10,9 +10,16 @@ internal sealed class DoubleSidedMaterialOptionController : iGUIAction {
 		SettingsService.Instance.CurrentSettings.OnDobleSidedMaterialsOptionWasChanged += Refresh;
 		// Shadow modifiability also drives whether this option can be edited, so the toggle
 		// refreshes on that event too.
-		SettingsService.Instance.CurrentSettings.RealtimeShadowsModifiabilityWasChanged += (value) => {
-			Refresh(); 
-		};
+		SettingsService.Instance.CurrentSettings.RealtimeShadowsModifiabilityWasChanged += OnShadowsModifiabilityChanged;
+		Refresh ();
+	}
+
+	void OnDestroy () {
+		SettingsService.Instance.CurrentSettings.OnDobleSidedMaterialsOptionWasChanged -= Refresh;
+		SettingsService.Instance.CurrentSettings.RealtimeShadowsModifiabilityWasChanged -= OnShadowsModifiabilityChanged;
+	}
+
+	void OnShadowsModifiabilityChanged (bool value) {
 		Refresh ();
 	}
 
