@@ -10,11 +10,18 @@ public class iActionEndDragQualitySlider : iGUIAction
 	{
 		slider = GetComponent<iGUIIntHorizontalSlider>();
 		// Keeps the slider in step when the quality is changed elsewhere.
-		aux.Singleton<SettingsService>.Instance.CurrentSettings.OverallQualityChanged += (settings.QualityLevel  OverallQuality) => 
-		{
-			slider.setValue((int)OverallQuality);
-		};
+		aux.Singleton<SettingsService>.Instance.CurrentSettings.OverallQualityChanged += OnQualityChanged;
 		slider.setValue((int)aux.Singleton<SettingsService>.Instance.CurrentSettings.OverallQuality);
+	}
+
+	void OnDestroy()
+	{
+		aux.Singleton<SettingsService>.Instance.CurrentSettings.OverallQualityChanged -= OnQualityChanged;
+	}
+
+	void OnQualityChanged(settings.QualityLevel OverallQuality)
+	{
+		slider.setValue((int)OverallQuality);
 	}
 
 	public override void act(iGUIElement caller)
