@@ -110,6 +110,7 @@ public class ChatMessageController : MonoBehaviour
     private void Start()
     {
         attachmentsController.Initialize();
+        StartCoroutine(CheckIfKeyboardIsOut());
     }
 
     public bool isTextFocused()
