@@ -641,32 +641,7 @@ public abstract class Scene : MonoBehaviour
 
 	VisGroup.Flags GetIndividualFlags(NodeId id)
 	{
-		if (id == scene.NodeId.InvalidRoot)
-		{
-			return VisGroup.Flags.Default;
-		}
-		switch (id.NodeType)
-		{
-			case NodeTypeEnum.Root:
-				NodeVisibility root = CurrentStates(id.TreeType);
-				// A root with no stored tree yields Default here, which is reported as Visible.
-				VisGroup.Flags ret = GetIndividualFlags(root);
-				if (ret == VisGroup.Flags.Default)
-				{
-					return VisGroup.Flags.Visible;
-				}
-				return ret;
-			case NodeTypeEnum.Scene:
-				return GetIndividualFlags(SceneStates, id.SceneId);
-			case NodeTypeEnum.Level:
-				return GetIndividualFlags(LevelStates, levelId: id.LevelId);
-			case NodeTypeEnum.Category:
-				return GetIndividualFlags(CategoryStates, categoryId: id.CategoryId);
-			case NodeTypeEnum.Object:
-				return GetIndividualFlags(ObjectStates, id);
-		}
-
-		return VisGroup.Flags.Default;
+		return GetIndividualFlags(id, SceneStates, LevelStates, CategoryStates, ObjectStates);
 	}
 
 	VisGroup.Flags GetIndividualFlags(NodeId id, NodeVisibility sceneStates, NodeVisibility levelStates, NodeVisibility categoryStates, NodeVisibility objectStates)
@@ -679,8 +654,13 @@ public abstract class Scene : MonoBehaviour
 		{
 			case NodeTypeEnum.Root:
 				NodeVisibility root = id.TreeType == TreeTypeEnum.ByCategory ? categoryStates : id.TreeType == TreeTypeEnum.ByLevel ? levelStates : id.TreeType == TreeTypeEnum.ByScene ? sceneStates : objectStates;
+				// A root with no stored tree yields Default here, which is reported as Visible.
 				VisGroup.Flags ret = GetIndividualFlags(root);
-				return ret == VisGroup.Flags.Default ? VisGroup.Flags.Visible : ret;
+				if (ret == VisGroup.Flags.Default)
+				{
+					return VisGroup.Flags.Visible;
+				}
+				return ret;
 			case NodeTypeEnum.Scene:
 				return GetIndividualFlags(sceneStates, id.SceneId);
 			case NodeTypeEnum.Level:
@@ -690,6 +670,7 @@ public abstract class Scene : MonoBehaviour
 			case NodeTypeEnum.Object:
 				return GetIndividualFlags(objectStates, id);
 		}
+
 		return VisGroup.Flags.Default;
 	}
 
