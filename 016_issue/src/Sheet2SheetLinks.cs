@@ -313,7 +313,7 @@ public class Sheet2SheetLinks : MarkupShapeDrawer5Base<SingleShapeData>
             .Where(a => a.sheetData != null && a.sheetData.viewPorts != null && a.sheetData.number == sheetNumber)
             .SelectMany(a => a.sheetData.viewPorts, (a, viewport) => new { a, viewport })
             .Where(a => a.viewport.detailNumber == detailNumber)
-            .OrderBy(a => distanceSquared(a.a.sheet.transform.TransformPoint(a.viewport.cropBox.transform.Orig), uiLink.referenceViewportOrigin))
+            .OrderBy(a => a.viewport.cropBox == null ? System.Double.MaxValue : distanceSquared(a.a.sheet.transform.TransformPoint(a.viewport.cropBox.transform.Orig), uiLink.referenceViewportOrigin))
             .Select(a => new { sheet = a.a.sheet, viewport = a.viewport })
             .FirstOrDefault();
 
