@@ -60,7 +60,7 @@ public class SheetIssuePins : MonoBehaviour, IGestureHandler
 
     private Markers2 markers2;
 
-    private Rect currentImageRect = new Rect(0, 0, Screen.width, Screen.height);
+    private Rect currentImageRect;
 
     private DateTime lastMoveTime;
 
@@ -74,6 +74,7 @@ public class SheetIssuePins : MonoBehaviour, IGestureHandler
 
     private void Awake()
     {
+        currentImageRect = new Rect(0, 0, Screen.width, Screen.height);
         clustersView.Init();
 
         markersList = Singleton<GUIMarkersList>.Instance;
