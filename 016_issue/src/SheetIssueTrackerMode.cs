@@ -335,17 +335,17 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
         ralveto.Project.Sheet doc, MarkerComponent issue, SheetRevision sheetRevision)
     {
         // The result is used only if it is still the latest request, the same issue is selected,
-        // and the open sheet has not changed; otherwise the progress indicator is left for the
-        // newer request.
-        if (token == currentVersionRequest && markersList.selectedIssue == issue)
+        // and the open sheet has not changed; the latest request always ends the progress
+        // indicator.
+        if (token == currentVersionRequest)
         {
+            currentVersionRequest = null;
+            ToggleCompareProgress(false);
             var thisSheetUUID = doc.UUID;
             var targetSheetUUID = shared.sheetData?.sheetDoc.nn.UUID;
 
-            if (thisSheetUUID == targetSheetUUID)
+            if (thisSheetUUID == targetSheetUUID && markersList.selectedIssue == issue)
             {
-                currentVersionRequest = null;
-                ToggleCompareProgress(false);
                 // A null revision ends the loading indicator without raising OnCompareIssue.
                 if (sheetRevision != null)
                 {
@@ -475,7 +475,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
         // sheet, and in 2D otherwise.
         if (change.previousIssueWasNull && change.issue != null)
         {
-            bool createdInThisSheet = MarkersHelper.IsMarkerCreatedOnSheet(change.issue.markerComponent.selectedData, sheetDocument.UUID);
+            bool createdInThisSheet = sheetDocument != null && MarkersHelper.IsMarkerCreatedOnSheet(change.issue.markerComponent.selectedData, sheetDocument.UUID);
             if (createdInThisSheet)
             {
                 issueModes.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
