@@ -49,7 +49,7 @@ public class SheetLoader
 
         System.Action<string> setSheet = null;
 
-        if (sheetDocument.BodyType == Sheet.BodyTypeEnum.PDF)
+        if (sheetDocument.BodyType != Sheet.BodyTypeEnum.PDF)
         {
             setSheet = (string sheetPath) =>
             {
