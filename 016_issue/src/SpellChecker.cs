@@ -310,9 +310,20 @@ public class SpellChecker : IDisposable
 	private void SaveWords(ICollection<string> collection, string path)
 	{
 		int count = collection.Count;
-		// An empty list writes nothing and leaves any older file in place.
+		// An empty list writes nothing and removes any older file.
 		if(count <= 0)
 		{
+			try
+			{
+				if(File.Exists(path))
+				{
+					File.Delete(path);
+				}
+			}
+			catch(Exception e)
+			{
+				Debug.LogException(e);
+			}
 			return;
 		}
 		try
