@@ -387,13 +387,14 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
     {
         if (issue != null)
         {
-            // The issue field is read when the lambda runs, after confirmation, so it is the issue
-            // shown at that moment.
+            // The issue is captured when the button is clicked, so the issue deleted after
+            // confirmation is the one that was shown then.
+            var issueToDelete = issue;
             Action<bool> action = (bool ok) =>
             {
                 if (ok)
                 {
-                    Markers2.Instance.DeleteMarkers(new List<MarkerComponent> { issue });
+                    Markers2.Instance.DeleteMarkers(new List<MarkerComponent> { issueToDelete });
                 }
             };
 
