@@ -49,8 +49,8 @@ public static class StringExtension {
         if (text == null)
             return 0;
         
-        // Position 0 and positions at or past the end both give 0, the start of the text.
-        if (caretPosition == 0 || caretPosition >= text.Length)
+        // Position 0 and positions past the end both give 0, the start of the text.
+        if (caretPosition == 0 || caretPosition > text.Length)
             return 0;
 
         // The right-to-left regex finds the nearest separator run ending before the caret; the
