@@ -13,9 +13,9 @@ namespace Stub
         private void Update()
         {
             var cameraTranform = aux.UnityHelpers.Camera3d.transform;
-            // The camera forward is negated, so the object's forward points back toward the
+            // The camera forward is copied, so the object's forward points the same way as the
             // camera.
-            _GUITransform.forward = -cameraTranform.forward;
+            _GUITransform.forward = cameraTranform.forward;
         }
     }
 }
