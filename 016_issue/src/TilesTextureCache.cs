@@ -227,6 +227,11 @@ public class TilesTextureCache
             {
                 FinishedRequest(key, texture);
             }
+            else if (texture == null && IsRequestValid(key) && requestsById[key] == request)
+            {
+                WithdrawRequest(key);
+                texturesForLateRemoval.Remove(key);
+            }
             queuedTexKeys.Remove(key);
             tempTextureHolder = null;
             ProcessNextInQueue(false);
