@@ -389,7 +389,7 @@ sealed public class ToolTip : MonoBehaviour
 
 		                                      	// The panel stays visible only on the scene screen
 		                                      	// with an object selected.
-		                                      	IsVisible = isToolTipVisible;
+		                                      	IsVisible = isToolTipVisible && SceneObject != null;
 		                                      };
 
 		SceneLoader.Instance.SceneClosed += () =>
