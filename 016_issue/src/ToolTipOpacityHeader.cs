@@ -27,11 +27,20 @@ public class ToolTipOpacityHeader : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Each loaded scene adds another Refresh handler to the scene root; nothing here removes it.
+	/// Each loaded scene subscribes Refresh to the scene root once; it is removed on destroy.
 	/// </summary>
 	private void SubscribeToScene()
 	{
+		Scene.vimRoot.OnVisiblityWasChanged -= Refresh;
 		Scene.vimRoot.OnVisiblityWasChanged += Refresh;
+	}
+
+	private void OnDestroy()
+	{
+		SceneLoader.Instance.SceneLoaded -= SubscribeToScene;
+
+		if (Scene.vimRoot != null)
+			Scene.vimRoot.OnVisiblityWasChanged -= Refresh;
 	}
 
 	public bool IsVisible
