@@ -270,12 +270,8 @@ public class TrianlgesHelper
         {
             r |= PointProjectsInsideTriangle(ref output, b.verts[i], ref a);
         }
-        // A vertex that projects inside the other triangle is taken as the answer, and edge pairs
-        // are then skipped.
-        if (r)
-        {
-            return true;
-        }
+        // Edge pairs are always tested too, since two edges can be closer than any vertex
+        // projection.
         r |= segment2segment(ref output, a.verts[0], a.verts[1], b.verts[0], b.verts[1]);
         r |= segment2segment(ref output, a.verts[0], a.verts[1], b.verts[1], b.verts[2]);
         r |= segment2segment(ref output, a.verts[0], a.verts[1], b.verts[2], b.verts[0]);
@@ -419,9 +415,12 @@ public class TrianlgesHelper
                 ;
         }
 
-        // Closest-approach parameters of the two lines, clamped to each segment independently.
-        float s = (b * e - c * d) / den;
-        float t = (a * e - b * d) / den;
+        // Closest-approach parameters of the two lines; s is clamped, t follows from s, and s is
+        // recomputed when t has to be clamped.
+        float s = Mathf.Clamp01((b * e - c * d) / den);
+        float t = (b * s + e) / c;
+        if (t < 0) { t = 0; s = Mathf.Clamp01(-d / a); }
+        else if (t > 1) { t = 1; s = Mathf.Clamp01((b - d) / a); }
 
         Vector3 p1 = e1 + Mathf.Clamp01(s) * d1;
         Vector3 p2 = v1 + Mathf.Clamp01(t) * d2;
