@@ -33,8 +33,14 @@ public class UnityDispatcher : MonoBehaviour
         bool done = false;
         BeginInvoke(() =>
         {
-            action();
-            done = true;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                done = true;
+            }
         });
         // done is written on the main thread and polled here without a lock.
         while (!done)
@@ -80,8 +86,15 @@ public class UnityDispatcher : MonoBehaviour
         bool done = false;
         // The entry appears only once the coroutine starts, so a missing key means it has not
         // started yet.
-        while (!ActionsInProgreess.TryGetValue(enumerator, out done) || !done)
+        while (true)
         {
+            lock (coroutineLocker)
+            {
+                if (ActionsInProgreess.TryGetValue(enumerator, out done) && done)
+                {
+                    break;
+                }
+            }
             Thread.Sleep(0);
         }
     } 
@@ -95,14 +108,19 @@ public class UnityDispatcher : MonoBehaviour
         {
             ActionsInProgreess[enumerator] = false;
         }
-        while (enumerator.MoveNext())
+        try
         {
-            yield return new WaitForEndOfFrame();
+            while (enumerator.MoveNext())
+            {
+                yield return new WaitForEndOfFrame();
+            }
         }
-
-        lock (coroutineLocker)
+        finally
         {
-            ActionsInProgreess[enumerator] = true;
+            lock (coroutineLocker)
+            {
+                ActionsInProgreess[enumerator] = true;
+            }
         }
     } 
 
