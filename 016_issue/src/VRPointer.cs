@@ -20,9 +20,8 @@ public sealed class VRPointer : MonoBehaviour {
 
   public void Awake() {
 
-    // Sorted ascending by Weight, so FirstOrDefault on stop picks the lowest-weight online proxy,
-    // not the highest.
-    _proxyList.Sort((x, y) => x.Weight.CompareTo(y.Weight));
+    // Sorted descending by Weight, so FirstOrDefault on stop picks the highest-weight online proxy.
+    _proxyList.Sort((x, y) => y.Weight.CompareTo(x.Weight));
 
     _proxyList.ForEach( x => {
 
