@@ -25,10 +25,14 @@ namespace VectorVisualization.Vim5.Daltalia.Qualiity.Activity
                 this.currentRoutingSlip = this.routingSlips.Dequeue();
                 Debug.Log(string.Format("Processing currentRoutingSlip "));
                 // An already completed slip is dequeued but never started, so currentRoutingSlip
-                // stays set and the queue stops.
+                // is cleared and the queue moves on.
                 if (!this.currentRoutingSlip.IsCompleted)
                 {
                     StartCoroutine(this.currentRoutingSlip.Process(this, this.OnRoutingSlipFinishExecution));
+                }
+                else
+                {
+                    this.currentRoutingSlip = null;
                 }
             }
         }
@@ -41,7 +45,7 @@ namespace VectorVisualization.Vim5.Daltalia.Qualiity.Activity
                 Debug.Log(string.Format("Activity Type: {0} Result: {1}", log.ActivityType, log.Result));
                 if (log.Result == WorkResult.Failed)
                 {
-                    Debug.Log(string.Format("Error Message: " + log.ErrorMessage));
+                    Debug.Log(string.Format("Error Message: {0}", log.ErrorMessage));
                 }
             }
 
