@@ -970,6 +970,8 @@ public sealed class ViewpointsTreeController
 			return null;
 
 		int index = SearchResult.IndexOf( node );
+		if( index < 0 && !isFoward )
+			return null;
 
 		// Steps over filtered entries; the loop stops at either end of the results so the index
 		// never leaves the list.
@@ -1745,7 +1747,7 @@ public sealed class ViewpointsTreeController
 
 				parent.RemoveChild( sn );
 				parent.AddChild( sn, dropIndex < currentIndex ? dropIndex : dropIndex - 1 );
-				if( dropIndex < currentIndex )
+				if( dropIndex >= 0 && dropIndex < currentIndex )
 					++dropIndex;
 				continue;
 			}
