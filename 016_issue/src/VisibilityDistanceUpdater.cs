@@ -24,6 +24,11 @@ public class VisibilityDistanceUpdater : MonoBehaviour
 		}
 	}
 
+	void OnDestroy()
+	{
+		Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistanceChanged -= this.UpdateValue;
+	}
+
 	void UpdateValue(float value) 
 	{
 		// Divides feet by 3.28084 to get metres, e.g. 32.81 ft shows as 10.00 m.
