@@ -70,6 +70,8 @@ public class WebCameraPhotoTaker : MonoBehaviour, IToggleConsumer
 	private int currentCamera = -1;
 	
 	private WebCamTexture wct;
+
+	private bool needsFit;
 	
 	private EventedProperty<bool> VisibleProp = new EventedProperty<bool>();
 
@@ -124,6 +126,16 @@ public class WebCameraPhotoTaker : MonoBehaviour, IToggleConsumer
 			Apply();
 		};
 		iGUIHelper.RegisterMsg(VisibleProp, false, this);
+	}
+
+	void Update()
+	{
+		// The real feed size is known only once the first frame has arrived.
+		if (needsFit && wct != null && wct.didUpdateThisFrame)
+		{
+			needsFit = false;
+			SetTexureAndFit(wct);
+		}
 	}
 
 	#region IToggleConsumer implementation
@@ -224,6 +236,7 @@ public class WebCameraPhotoTaker : MonoBehaviour, IToggleConsumer
 		wct = new WebCamTexture(name);
 		wct.Play();
 		SetTexureAndFit(wct);
+		needsFit = true;
 	}
 
 	private void OnUserClosed()
