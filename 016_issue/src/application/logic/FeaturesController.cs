@@ -181,10 +181,10 @@ namespace application.logic
                     validStateFounded = true;
                 }
 
-                // This returns false once the stack is empty, even when the state was just
-                // restored from the last entry. If no entry is valid, the whole history is used
+                // This returns false once the stack is empty and no state was restored from it.
+                // If no entry is valid, the whole history is used
                 // up.
-                if (history.Count <= 0)
+                if (!validStateFounded && history.Count <= 0)
                 {
                     return false;
                 }
