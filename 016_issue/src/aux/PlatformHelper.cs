@@ -38,21 +38,21 @@ namespace aux
 		[StructLayout(LayoutKind.Sequential)]
 		struct Point
 		{
-			long x;
-			long y;
+			int x;
+			int y;
 		}
 
 		/// <summary>
-		/// Fields are declared long, so the marshalled WINDOWPLACEMENT size and the showCmd offset
+		/// Fields are declared int, so the marshalled WINDOWPLACEMENT size and the showCmd offset
 		/// follow these declarations.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential)]
 		struct Rectangle
 		{
-			long left;
-			long top;
-			long right;
-			long bottom;
+			int left;
+			int top;
+			int right;
+			int bottom;
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
