@@ -819,10 +819,12 @@ namespace aux
 	public class CacheTexture : ITextureObject
 	{
 		public Texture2D texture { get; private set; }
+		private readonly SynchronizationContext mainContext;
 
 		public CacheTexture(Texture2D texture)
 		{
 			this.texture = texture;
+			mainContext = SynchronizationContext.Current;
 
 			if (texture == null)
 			{
@@ -837,12 +839,15 @@ namespace aux
 		}
 
 		/// <summary>
-		/// The finaliser runs on the GC thread, so the release is deferred through
-		/// LocalTextureCache when it reaches the main thread.
+		/// The finaliser runs on the GC thread, so the release is posted to the synchronization
+		/// context captured at construction.
 		/// </summary>
 		~CacheTexture()
 		{
-			Unuse();
+			var tex = texture;
+			texture = null;
+			if (tex != null && mainContext != null)
+				mainContext.Post(_ => TextureCache.UnUse(tex), null);
 		}
 
 		void Unuse()
