@@ -547,7 +547,7 @@ namespace aux {
       byte b = (byte)(color        & 255);
       byte g = (byte)(color >> 8   & 255);
       byte r = (byte)(color >> 16  & 255);
-      byte a = (byte)(color        & 255);
+      byte a = (byte)(color >> 24  & 255);
       return new Color32(b, g, r, a);
     }
 
@@ -555,7 +555,7 @@ namespace aux {
       byte b = (byte)(color       & 255);
       byte r = (byte)(color >> 16 & 255);
       byte g = (byte)(color >> 8  & 255);
-      byte a = (byte)(color       & 255);
+      byte a = (byte)(color >> 24 & 255);
       return new Color32(r, g, b, a);
     }
 
