@@ -312,9 +312,8 @@ namespace documents {
                 FakeNode = null;
             } else if (child is CatalogNode) {
                 var childCatalog = child as CatalogNode;
-                // Each recursive delete removes a child, so this loop skips every other child and
-                // reports only part of the subtree.
-                for (int cnt = 0; cnt < childCatalog.ChildrenCount; cnt++) {
+                // Each recursive delete removes a child, so this loop walks from the last index down.
+                for (int cnt = childCatalog.ChildrenCount - 1; cnt >= 0; cnt--) {
                     listOfDelete.AddRange(childCatalog.DeleteChild(cnt));
                 }
             }
@@ -330,7 +329,7 @@ namespace documents {
             var listOfDelete = new List<DocumentNode>() { child };
             if (child is CatalogNode) {
                 var childCatalog = child as CatalogNode;
-                for (int cnt = 0; cnt < childCatalog.ChildrenCount; cnt++) {
+                for (int cnt = childCatalog.ChildrenCount - 1; cnt >= 0; cnt--) {
                     listOfDelete.AddRange(childCatalog.DeleteChild(cnt));
                 }
             }
