@@ -241,7 +241,7 @@ namespace documents
                 {
                     var parentCatalog = item.Parent as CatalogNode;
                     parentCatalog.ReorderChildrenContainer();//SUB-5181
-                    if (item.NodeType == DocumentNodeTypeEnum.FakeCatalog)
+                    if (item.NodeType == DocumentNodeTypeEnum.FakeCatalog && parentCatalog.Parent is CatalogNode)
                         (parentCatalog.Parent as CatalogNode).ReorderChildrenContainer();
                 }
                 FireOnWasChanged();
@@ -276,7 +276,7 @@ namespace documents
                 {
                     var parentCatalog = item.Parent as CatalogNode;
                     parentCatalog.ReorderChildrenContainer();//SUB-5181
-                    if (item.NodeType == DocumentNodeTypeEnum.FakeCatalog)
+                    if (item.NodeType == DocumentNodeTypeEnum.FakeCatalog && parentCatalog.Parent is CatalogNode)
                         (parentCatalog.Parent as CatalogNode).ReorderChildrenContainer();
                 }
                 FireOnWasChanged();
