@@ -857,9 +857,10 @@ namespace documents
             ICollection<ralveto.Project.IDocument> folderDeletedDocuments = GetHierarchyDocuments(nodes);
             RelocateHomeViewpointIfNeeded(folderDeletedDocuments, nodes);
 
-            // With no documents under the nodes the base deletion is used.
+            // With no documents under the nodes the base deletion is used; the home viewpoint's
+            // node is left out of it.
             if (folderDeletedDocuments == null || folderDeletedDocuments.Count == 0)
-                return base.DeleteNodes(nodes);
+                return base.DeleteNodes(nodes.Where(node => node != HomeViewPoint).ToList());
 
             var deletedNodes = new HashSet<DocumentNode>();
             foreach (ralveto.Project.IDocument document in folderDeletedDocuments)
