@@ -18,8 +18,13 @@ public class iGUIActionSunShaftsButtonClick2 : iGUIAction
 		owner = GetComponent <iGUIToggleButtonController>();
 		// Subscribing comes before the first Set, so later changes are tracked, and the direct
 		// call covers the value already in effect at Start.
-		SettingsService.Instance.CurrentSettings.SunShaftsChanged += enabled => Set(enabled);
+		SettingsService.Instance.CurrentSettings.SunShaftsChanged += Set;
 		Set(SettingsService.Instance.CurrentSettings.SunShafts);
+	}
+
+	void OnDestroy ()
+	{
+		SettingsService.Instance.CurrentSettings.SunShaftsChanged -= Set;
 	}
 
     void Set(bool enabled)
