@@ -123,6 +123,11 @@ namespace info
             listBuilder.SetScrollContainerPassive(visible);
         }
 
+        private void OnDestroy()
+        {
+            IGUIMsgWithScroll_VisibilityObserver.OnChangedS -= HandleMessageBoxWithScroll;
+        }
+
         private ConsumersQueueAll queue;
         private void InitHotkeys()
         {
