@@ -34,6 +34,10 @@ namespace input2
                             // The trigger key is consumed before the callback, so later consumers
                             // this frame cannot fire on it too.
                             inputData.ConsumeKey(hotkeyData.downKey);
+                            if (hotkeyData.downKey == KeyCode.Return)
+                            {
+                                inputData.ConsumeKey(KeyCode.KeypadEnter);
+                            }
 
                             // consumeAllIfTriggered clears all input, so no later trigger or
                             // consumer this frame sees any key.
