@@ -205,6 +205,7 @@ namespace integration.procore
 			currentMode.Deactivate();
 			currentMode = CreateMode(isVisible);
 			currentMode.Activate();
+			RefreshTitleLabel();
 		}
 
 		protected override void ProcessStateChanging(ScreensEnum from, ScreensEnum to)
