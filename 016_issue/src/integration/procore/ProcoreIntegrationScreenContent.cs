@@ -130,8 +130,7 @@ namespace integration.procore
                 // pick; this relies on Refresh having selected that single item.
                 if (wrappedCompanies.Count == 1)
                     OnOrganizationSelected();
-                else
-                    organization.comboBox.OnUserSelectedItem += OnOrganizationSelected;
+                organization.comboBox.OnUserSelectedItem += OnOrganizationSelected;
             }
 
             // Clear the handle in both the data and error paths so the next load sees no pending
