@@ -86,7 +86,7 @@ namespace issue
                 int counter = 0;
                 // The format pads the counter with zeros to the number of entries, for example 3
                 // entries give "001", "002", "003", so the strings sort in order as text.
-                string orderPlaceholder = dict.Count == 0 ? "#" : new String('#', dict.Count);
+                string orderPlaceholder = dict.Count == 0 ? "#" : new String('0', dict.Count);
 
                 foreach (var pair in dict)
                 {
