@@ -35,9 +35,9 @@ namespace issue
 
             public void ApplyRule(IFilteringRule rule)
             {
-                // Applying a rule adds its ids to the current selection instead of replacing it,
+                // Applying a rule replaces the current selection with its ids,
                 // and takes over its mode.
-                ToggleItemsState(rule.ids, true, false, rule.filterMode);
+                ToggleItemsState(rule.ids, true, true, rule.filterMode);
             }
 
             public IFilteringRule GetCurrentRule()
