@@ -44,13 +44,13 @@ namespace issue
                     {
                         // A second click on the already selected type does nothing, so the
                         // selection cannot be cleared and no event fires.
-                        if (presenter.data.sortingType == selectionHolder.current.data.sortingType)
+                        if (selectionHolder.current != null && presenter.data.sortingType == selectionHolder.current.data.sortingType)
                         {
                             return;
                         }
 
-                        // Throws if no type has been selected yet, because current is read before
-                        // any Set call.
+                        // If no type has been selected yet, current is empty before any Set call
+                        // and the click selects this type.
                         selectionHolder.Set(presenter);
                         if (OnSortingTypeChanged != null)
                         {
