@@ -120,7 +120,14 @@ namespace issue.filter.date
 
 			var converter = new RuleConverter();   
 		
-            return JsonConvert.DeserializeObject<IDateFilterRule>(json, converter);
+            try
+            {
+                return JsonConvert.DeserializeObject<IDateFilterRule>(json, converter);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
 		}
     }
 }
