@@ -21,9 +21,9 @@ namespace issue.filter.date
 
           case DateDataUnits.Weeks:
             // Weeks are aligned to Monday, e.g. Wednesday gives Monday plus 7*offset days; a
-            // Sunday base goes forward six days to the next Monday.
+            // Sunday base goes back six days to the Monday of its week.
             baseDate = baseDate
-              .AddDays(1 - (Int32)baseDate.DayOfWeek)
+              .AddDays(-(((Int32)baseDate.DayOfWeek + 6) % 7))
               .AddDays(7*TimeOffset);
             break;
 
