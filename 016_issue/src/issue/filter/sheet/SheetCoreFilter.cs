@@ -171,8 +171,8 @@ namespace issue.filter.sheet
     }
 
     /// <summary>
-    /// A rule whose only id is the mode marker leaves the mode and selection untouched, because
-    /// nothing is left to apply after filtering.
+    /// A rule with no sheet ids left after filtering leaves the mode untouched and is passed to the
+    /// base filter as is, so it clears the selection.
     /// </summary>
     public void ApplyRule(IFilteringRule rule)
     {
@@ -180,7 +180,10 @@ namespace issue.filter.sheet
       var filtered=FilterRule(rule, out hasCreatedOnModeInIds);
 
       if (!filtered.ids.Any())
+      {
+        this.baseFilter.ApplyRule(filtered);
         return;
+      }
 
       // A saved rule without the marker is treated as SeenOn, so rules saved in SeenOn mode
       // restore correctly.
