@@ -39,6 +39,7 @@ namespace layers
         iGUIElement parentHolder;
         Area cbSortHolder;
         int activeLayerID;
+        Coroutine buildListRoutine;
 
         int maxItemCount = 30;
         Guid selectedItemID = Guid.Empty;
@@ -83,6 +84,13 @@ namespace layers
         void BeforeClose()
         {
             objectsFilterView.TextField.Value = string.Empty;
+
+            if (buildListRoutine != null)
+            {
+                StopCoroutine(buildListRoutine);
+                buildListRoutine = null;
+                DeactivateProgressIndicator();
+            }
 
             ClearAllItems();
 
@@ -373,7 +381,11 @@ namespace layers
             // loading does not read as "no matches".
             ActivateProgressIndicator();
             var viewer = BuildList(activeLayerID, callback);
-            StartCoroutine(viewer);
+            if (buildListRoutine != null)
+            {
+                StopCoroutine(buildListRoutine);
+            }
+            buildListRoutine = StartCoroutine(viewer);
         }
 
         void ClearAllItems()
