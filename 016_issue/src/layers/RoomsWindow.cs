@@ -227,7 +227,7 @@ namespace layers
 			{
 				itemsByParentID.Sort((CategoryItemWrapper l1, CategoryItemWrapper l2) =>
 				{
-					return string.Compare(l1.Number, l2.Number, StringComparison.OrdinalIgnoreCase);
+					return CompareNumberStrings(l1, l2);
 				});
 			}
 			// Rows are respawned after resorting, so the old highlight is cleared first.
