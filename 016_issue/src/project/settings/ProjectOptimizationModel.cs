@@ -337,7 +337,7 @@ namespace project.settings {
 
                 int compressMethod = 1; //0 -fast 1 - mid
                 if(!json.TryGetValue("settings", out LitJson.JsonData compSetting))
-                    compSetting = new LitJson.JsonData();
+                    json["settings"] = compSetting = new LitJson.JsonData();
                 if(!compSetting.TryGetValue("compMethod", ref compressMethod))
                     compressMethod = 1;
 
@@ -347,7 +347,7 @@ namespace project.settings {
                 bool allowIPadLH = false;
                 bool bPurgeTextures = false;
                 if(!json.TryGetValue("lm_settings", out LitJson.JsonData mobileJson))
-                    mobileJson = new LitJson.JsonData();
+                    json["lm_settings"] = mobileJson = new LitJson.JsonData();
                 mobileJson.TryGetValue("lhOpt", out optimizationLH);
                 mobileJson.TryGetValue("lCompMethod", ref compressMethodLH);
                 mobileJson.TryGetValue("TexOptDesktop", out allowDesktopLH);
