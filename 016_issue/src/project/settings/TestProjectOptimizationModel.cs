@@ -40,7 +40,7 @@ namespace project.settings {
         /// <summary>
         /// Gets a value indicating whether this is a group of settings for cloud compresion type is to do active.
         /// </summary>
-        public bool IsCloudCompresionGroupActive => LastHopeOptimization != LastHopeOptimizationEnum.On && !project.IsLocal;
+        public bool IsCloudCompresionGroupActive => LastHopeOptimization != LastHopeOptimizationEnum.On && project != null && !project.IsLocal;
 
         #endregion
 
