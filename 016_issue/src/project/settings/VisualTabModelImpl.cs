@@ -76,11 +76,11 @@ namespace project.settings
         public const float maxCloudPointSize = 2.0f;
         private const float defaultCloudPointSize = 0.1f;
         /// <summary>
-        /// Starts at zero rather than the default; the default is only applied when the lm_settings
-        /// block exists but lacks the size key.
+        /// Starts at the default, which is also applied when the lm_settings block exists but
+        /// lacks the size key.
         /// </summary>
-        private float _cloudPointSize = 0f;
-        private float _cloudPointSize0 = 0f;
+        private float _cloudPointSize = defaultCloudPointSize;
+        private float _cloudPointSize0 = defaultCloudPointSize;
 
         public const float minDistanceBetweenCloudPoints = 0.01f;
         public const float maxDistanceBetweenCloudPoints = 2.0f;
@@ -616,6 +616,7 @@ namespace project.settings
             // later in the callback.
             Load();
             IsChanged = false;
+            IsChangedBakingRequired = false;
 
             FierOnModelWasChanged();
         }
