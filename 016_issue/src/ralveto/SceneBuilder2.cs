@@ -397,7 +397,7 @@ using ralveto;
 			                test_clash_planes[i] = plane;
 		                }
                         var bvh = Instance.bvhColliders;
-                        if (bvh != null)
+                        if (bvh != null && bvhNodeIndex >= 0)
                         {
                             var node = bvh.m_quantizedContiguousNodes[bvhNodeIndex];
                             QuantizedBvh.Code code = bvh.testPlanesCode(ref node, test_clash_planes);
