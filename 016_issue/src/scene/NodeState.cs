@@ -108,12 +108,21 @@ public partial struct NodeId
 	}
 
 	/// <summary>
-	/// Hashes by Index while equality ignores it, so equal ids with different Index values get
-	/// different hashes in dictionaries and sets.
+	/// Hashes the same fields that equality compares, so equal ids get equal hashes in
+	/// dictionaries and sets.
 	/// </summary>
 	public override int GetHashCode()
 	{
-		return Index;
+		unchecked
+		{
+			int hash = (int)TreeType;
+			hash = hash * 31 + SceneId;
+			hash = hash * 31 + LevelId;
+			hash = hash * 31 + CategoryId;
+			hash = hash * 31 + FamilyId;
+			hash = hash * 31 + ObjectId;
+			return hash;
+		}
 	}
 
 	static public bool operator ==(NodeId x, NodeId y)
