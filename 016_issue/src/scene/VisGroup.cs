@@ -166,9 +166,8 @@ internal sealed class GroupNodeMem : SceneNode
  	public INode GetChildByNodeIndex(int index)
  	{
 		if (childs == null) return null;
-		// Rejects index values at or above the child count before searching, so a node index
-		// larger than the list size is never found.
-		if (index < 0 || index >= childs.Count) return null;
+		// Rejects negative index values before searching.
+		if (index < 0) return null;
 		for (int i = 0; i < childs.Count; ++i)
 		{
 			if (index == childs[i].Id.Index) return childs[i];
