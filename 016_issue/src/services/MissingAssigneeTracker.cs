@@ -67,7 +67,7 @@ namespace services {
             teamEmails.Clear();
 
             foreach (var user in users) {
-                var email = user.EMail;
+                var email = AccountController.ValidateEmail(user.EMail);
                 // Current team members are removed from Emails.
                 Emails.Remove(email);
 
