@@ -32,6 +32,7 @@ namespace services
             RefreshDataFromStamps();
             var markers = Markers2.Instance.markers;
             AddDataFromMarkers(markers);
+            OnUpdated?.Invoke();
         }
 
         private void AddDataFromMarkers(List<MarkerComponent> markers)
