@@ -96,8 +96,8 @@ namespace settings.transfer
         }
 
         /// <summary>
-        /// Cancel must not be called after the worker has ended: Clear has already nulled worker by
-        /// then, so a second Clear would fail on worker.OnEnded.
+        /// Cancel may be called after the worker has ended or more than once: Clear does nothing
+        /// once worker has been nulled.
         /// </summary>
         public void Cancel()
         {
@@ -107,6 +107,11 @@ namespace settings.transfer
 
         void Clear()
         {
+            if (worker == null)
+            {
+                return;
+            }
+
             worker.OnEnded -= HandleWorkerEnded;
             ProjectManager.Instance.AddedProjects -= HandleProjectsChanged;
             ProjectManager.Instance.ChangedProjects -= HandleProjectsChanged;
