@@ -31,7 +31,9 @@ namespace settings.transfer
 
         List<TriggerData> triggers;
 
-        public bool IsActive => canvas.isActiveAndEnabled;
+        // Input2 keeps the blocker registered for good; once the canvas is destroyed the box
+        // reads as inactive, so it is neither asked further nor given input.
+        public bool IsActive => canvas != null && canvas.isActiveAndEnabled;
 
         void Start()
         {
