@@ -132,8 +132,8 @@ namespace settings.transfer.import
         {
             get { return _options; }
             // Replacing the options drops any rights, pending request and error tied to the old
-            // source project. The fields are cleared directly, so the old request is not cancelled
-            // here and no repaint is fired for them.
+            // source project. The old request is cancelled; the other fields are cleared directly
+            // and no repaint is fired for them.
             private set
             {
                 if (_options == value)
@@ -143,7 +143,7 @@ namespace settings.transfer.import
 
                 _options = value;
                 
-                _optionsRightsRequest = null;
+                OptionsRightsRequest = null;
                 _optionsRights = null;
                 _optionsError = string.Empty;
                 
@@ -384,11 +384,17 @@ namespace settings.transfer.import
         }
 
         /// <summary>
-        /// Checkbox states: 2 forbidden, 1 checked, 0 unchecked. OptionsRights must be non-null
-        /// here, and Repaint calls this on every pass.
+        /// Checkbox states: 2 forbidden, 1 checked, 0 unchecked. Before OptionsRights are loaded
+        /// only the warning marker is hidden, and Repaint calls this on every pass.
         /// </summary>
         private void Repaint(MultistateCheckbox5 checkboxElement, MonoBehaviour warningElement, OptionType type)
         {
+            if (OptionsRights == null)
+            {
+                warningElement.gameObject.SetActive(false);
+                return;
+            }
+
             var rights = OptionsRights.GetRights(type);
             checkboxElement.State = rights == amazon.lib.TransferSettings.Responce.Right.FORBIDDEN
                 ? 2
