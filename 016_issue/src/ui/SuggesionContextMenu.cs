@@ -193,6 +193,8 @@ namespace ui
 
 		public void Show(Vector2 initialPosition, float lineHight, string word, bool isCorrect, ICollection<string>suggesions, Action addAction, Action removeAction, Action<string> finilizer)
 		{
+			// A popup that is still open is dismissed first, so its own finalizer runs once.
+			IsVisible = false;
 			this.word = word;
 			// The gap keeps the popup half a line plus 3 units away from the click point, for
 			// example a 20-unit line gives 13.
