@@ -78,6 +78,12 @@ namespace ui.clashgroup
 			IGUIMsgWithScroll_VisibilityObserver.OnChangedS += HandleMessageBoxWithScroll;
 		}
 
+		private
+		void OnDestroy()
+		{
+			IGUIMsgWithScroll_VisibilityObserver.OnChangedS -= HandleMessageBoxWithScroll;
+		}
+
 		private void HandleMessageBoxWithScroll(bool visible)
 		{
 			iGUIHelper.SetScrollsContainerPassive(scrollView, visible);
