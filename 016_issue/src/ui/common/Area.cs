@@ -334,7 +334,7 @@ namespace ui.common
     public void refreshRectSelf()
     {
       // The scaled centre at first uses the origin as pivot; non-static rects are then rescaled
-      // around the centre of the root rect shifted by the scroll offset.
+      // around the centre of the root rect shifted by the scroll offset, when a root is set.
       rect = this.generateRect(containerRect, positionAndSize);
       m_center = getRectCenter(rect);
 
@@ -343,7 +343,7 @@ namespace ui.common
       scaledRect  = rect.scaleRect(Vector2.zero, realDpiScale);
       scaledCenter = m_center.scalePoint(Vector2.zero, realDpiScale);
 
-      if (isRectStatic)
+      if (isRectStatic || root == null)
       {
         return;
       }
