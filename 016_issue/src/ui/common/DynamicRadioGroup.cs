@@ -107,8 +107,8 @@ namespace ui.common
 
         public float ViewWidth
         {
-            // Width is capped by the maximum view height, not by maxElemWidth.
-            get { return (Mathf.Min(scrollView.rect.width, MaxViewHeight)); }
+            // Width is capped by maxElemWidth.
+            get { return (Mathf.Min(scrollView.rect.width, maxElemWidth)); }
         }
 
         public float ViewHeight
@@ -262,8 +262,9 @@ namespace ui.common
             var isSelected = (long) model.Id == SelectedItemId;
             nodeView.Selected = isSelected;
             
-            // Assumes every model here implements INamed; a non-named model would throw.
-            var title = (model as INamed).Title;
+            // Models that do not implement INamed get an empty title.
+            var namedModel = model as INamed;
+            var title = namedModel != null ? namedModel.Title : string.Empty;
             var width = scrollView.rect.width - scrollView.padding.horizontal;
             nodeView.Repaint(y, width, siblingIndex, title);
         }
