@@ -205,7 +205,10 @@ namespace ui.common
             // If Tooltip has never been set, the current label tooltip becomes the raw tooltip so
             // the hotkeys get appended to it.
             if (this.tooltipInitialized)
+            {
+                this.ComputeVisibleTooltip(this.Tooltip);
                 return;
+            }
             this.Tooltip = this.label.tooltip;
         }
 
