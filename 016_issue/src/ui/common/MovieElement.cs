@@ -351,7 +351,7 @@ namespace ui.common
           bool success = string.IsNullOrEmpty(www.error);
           this.Movie = success ? www.GetMovieTexture() : (MovieTexture) null;
           this.IsProgressVisible = false;
-          if (success)
+          if (success && !this.IsPlaying)
             this.Play();
         }
       }
