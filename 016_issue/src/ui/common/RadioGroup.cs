@@ -32,8 +32,9 @@ namespace ui.common
 
         public bool Passive
         {
-            // Getter reads Active while the setter writes Passive.
-            get { return Holder.Active; }
+            // Getter and setter both use the holder's Passive flag (read through Interactable, as
+            // Area's Passive getter is private).
+            get { return !Holder.Interactable; }
             set { Holder.Passive = value; }
         }
 
