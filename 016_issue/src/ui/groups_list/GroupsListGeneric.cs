@@ -651,7 +651,7 @@ namespace ui.groups_list
                     {
                         var comon = wrappers[index];
                         wrappers.RemoveAt(index);
-                        wrappers.Insert(i, comon);
+                        wrappers.Insert(index < i ? i - 1 : i, comon);
                     }
                 }
                 else
