@@ -379,6 +379,7 @@ namespace ui.screens
                 if (_loginCoroutine == value)
                     return;
                 _loginCoroutine = value;
+                Refresh();
             }
         }
 
