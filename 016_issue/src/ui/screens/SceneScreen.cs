@@ -1364,7 +1364,7 @@ namespace ui.screens
             // its callback; the return stops the normal open below.
             if (VRManager.VRForced)
             {
-                if (data.texture == null)
+                if (originalTexture == null)
                 {
                     Action<Texture2D> setCaptorForMarkupEdit =
                         (texture) =>
