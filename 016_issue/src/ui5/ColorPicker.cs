@@ -312,6 +312,7 @@ namespace ui5
                     _baseColor.g /= hsvColor.v;
                     _baseColor.b /= hsvColor.v;
                 }
+                _baseColor.a = value.a;
                 _brightness = hsvColor.v;
 
                 Refresh();
