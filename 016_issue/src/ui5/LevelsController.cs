@@ -219,24 +219,22 @@ namespace ui5
                 if (_model == value)
                     return;
 
+                if (_model != null)
+                {
+                    _model.DBModel.OrderedAppliedLevels.OnChanged -= AppliedLevelsChangedHandler;
+                    _model.SelectedLevel.OnChanged -= SelectedLevelChangedHandler;
+                }
+
                 _model = value;
                 if (_model != null)
                 {
-                    // Handlers are added on each new model and never removed from the previous
+                    // Handlers are added on each new model and removed from the previous
                     // one.
-                    _model.DBModel.OrderedAppliedLevels.OnChanged += delegate(IList<LevelDef> levels)
-                    {
-                        IsOffsetModePresent = DetermineIsOffsetModePresent(levels);
-                        ResetHeight();
-                        FireRefreshRequest();
-                    };
+                    _model.DBModel.OrderedAppliedLevels.OnChanged += AppliedLevelsChangedHandler;
 
                     IsOffsetModePresent = DetermineIsOffsetModePresent(_model.DBModel.OrderedAppliedLevels.Value);
 
-                    _model.SelectedLevel.OnChanged += delegate(LevelDef selectedLevel)
-                    {
-                        FireRefreshRequest();
-                    };
+                    _model.SelectedLevel.OnChanged += SelectedLevelChangedHandler;
                 }
                 else
                 {
@@ -257,6 +255,8 @@ namespace ui5
 
             foreach (var level in levels)
             {
+                if (level == null)
+                    continue;
                 // The offset toggle is shown only when some level has a non-zero base or survey
                 // offset.
                 if (!Mathf.Approximately(level.offsetToBase, 0f) || !Mathf.Approximately(level.offsetToSurvey, 0f))
@@ -363,6 +363,18 @@ namespace ui5
         }
 
         //[Hook / Handling Events]
+
+        private void AppliedLevelsChangedHandler(IList<LevelDef> levels)
+        {
+            IsOffsetModePresent = DetermineIsOffsetModePresent(levels);
+            ResetHeight();
+            FireRefreshRequest();
+        }
+
+        private void SelectedLevelChangedHandler(LevelDef selectedLevel)
+        {
+            FireRefreshRequest();
+        }
 
         private void NodeWasClickedHandler(int nodeId)
         {
