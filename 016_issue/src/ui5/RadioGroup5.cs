@@ -66,10 +66,10 @@ namespace ui5
               return null;
           }
 
-          // Unlike Awake and Repaint, this loop does not skip null entries.
+          // Like Awake and Repaint, this loop skips null entries.
           foreach (var element in this.elements)
           {
-              if (element.Id == id)
+              if (element != null && element.Id == id)
               {
                   return element;
               }
@@ -95,6 +95,11 @@ namespace ui5
             for (int i = 0; i < this.elements.Count; i++)
             {
               // присвоение порядка сортировки элемента
+                if (this.elements[i] == null)
+                {
+                    continue;
+                }
+
                 this.elements[i].SiblingIndex.Value = i;
             }
         }
