@@ -43,8 +43,8 @@ namespace ui5
                 return this._selectedItemId;
             }
 
-            // Setting a new selection notifies listeners first and then repaints immediately, not
-            // on the next LateUpdate.
+            // Setting a new selection notifies listeners first and then repaints immediately when
+            // visible, otherwise on the next LateUpdate in which the holder is visible.
             set
             {
                 if (this._selectedItemId == value)
@@ -54,7 +54,14 @@ namespace ui5
 
                 this._selectedItemId = value;
                 this.FireOnSelectedItemWasChanged();
-                this.Repaint();
+                if (UIHelper.IsVisible(this.Holder))
+                {
+                    this.Repaint();
+                }
+                else
+                {
+                    this.FireRepaintRequest();
+                }
             }
         }
 
