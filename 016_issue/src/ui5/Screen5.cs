@@ -286,6 +286,13 @@ namespace ui5
             var backUp = this.AnimationType;
             this.AnimationType = Screen5.AnimationEnum.None;
             this.IsMinimized = true;
+            // Runs the armed animation now, while the type is still None; a wait here could be
+            // stopped by StopAllCoroutines and leave the type at None.
+            if (this.AnimationState == AnimationStateEnum.ReadyToStart)
+            {
+                this.Animate();
+            }
+
             this.AnimationType = backUp;
         }
     }
