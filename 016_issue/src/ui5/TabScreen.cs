@@ -37,11 +37,23 @@ namespace ui5
             Screen = GetComponentInParent<EditProjectScreen>();
         }
 
+        private Action<Project> onProjectPropertiesWereChanged;
+
         protected virtual void Start()
         {
             // Property changes only set a flag; the actual Refresh runs later in LateUpdate, and
             // only while the tab is visible.
-            LoadedProject.OnProjectPropertiesWereChanged += new Action<Project>(project => FireReqestToRefresh());
+            onProjectPropertiesWereChanged = new Action<Project>(project => FireReqestToRefresh());
+            LoadedProject.OnProjectPropertiesWereChanged += onProjectPropertiesWereChanged;
+        }
+
+        protected virtual void OnDestroy()
+        {
+            if (onProjectPropertiesWereChanged != null)
+            {
+                LoadedProject.OnProjectPropertiesWereChanged -= onProjectPropertiesWereChanged;
+                onProjectPropertiesWereChanged = null;
+            }
         }
 
         #region Apply Changes
