@@ -93,8 +93,8 @@ namespace ui5
         }
 
         /// <summary>
-        /// A running animation is aborted first. Passing the current tab again changes nothing, so
-        /// the old hide target is kept.
+        /// A running animation is aborted first. Passing the current tab again keeps it shown; the
+        /// old hide target is dropped once its switch has finished, as that tab is already back.
         /// </summary>
         private void Set(ITabScreen element)
         {
@@ -102,7 +102,11 @@ namespace ui5
                 AbortAnimation();
 
             if (toShowElement == element)
+            {
+                if (AnimationState == AnimationStateEnum.Finished)
+                    toHideElement = null;
                 return;
+            }
             toHideOriginalParent = toShowOriginalParent;
             toHideElement = toShowElement;
             toShowElement = element;
