@@ -199,7 +199,7 @@ namespace ui5
             {
                 this.CenterKeyPressedHandler();
             }
-            else if (Input.GetKeyDown(this.activateKey) || Input.GetKey(this.altActivateKey))
+            else if (Input.GetKeyDown(this.activateKey) || Input.GetKeyDown(this.altActivateKey))
             {
                 this.ActivateKeyPressHandler();
             }
