@@ -176,7 +176,7 @@ namespace ui6 {
             float topRenderEdge = cOffset - renderDistance;
             float bottomRenderEdge = cOffset + scrollViewTransform.rect.height + renderDistance;
 
-            float topElemOffset = bottom;
+            float topElemOffset = top;
             bool isFirstElem = true;
 
             for (int i = 0; i < holder.Count; i++) {
@@ -209,7 +209,7 @@ namespace ui6 {
                 isFirstElem = false;
             }
 
-            float requiredHeight = topElemOffset + top;
+            float requiredHeight = topElemOffset + bottom;
             // The return value of UIHelper.SetAreaHeight decides whether another pass runs on the
             // next frame.
             listIsDirty = UIHelper.SetAreaHeight(requiredHeight, scrollView, content, scrollViewTransform);
