@@ -9,6 +9,7 @@ namespace ui6.styles {
 
         bool isHover;
         bool isInteractable;
+        bool isStyled;
 
         protected abstract void Refresh(bool isHover, bool isInteractable);
 
@@ -33,10 +34,11 @@ namespace ui6.styles {
 
         /// <summary>
         /// Button raises no event when interactable changes, so it is polled each frame.
-        /// isInteractable starts false, so an interactable button is styled on its first Update.
+        /// The button is always styled on its first Update.
         /// </summary>
         private void Update() {
-            if (isInteractable != thisButton.interactable) {
+            if (!isStyled || isInteractable != thisButton.interactable) {
+                isStyled = true;
                 isInteractable = thisButton.interactable;
                 Refresh();
             }
