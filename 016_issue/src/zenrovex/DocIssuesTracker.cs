@@ -90,9 +90,10 @@ namespace zenrovex {
 			// On a project switch the map is rebuilt from the current markers, or emptied when no
 			// project is loaded.
 			LoadedProject.OnProjectWasChanged += delegate ( Project from, Project to ) {
-				if( to != null )
+				if( to != null ) {
+					Reset();
 					Fill();
-				else
+				} else
 					Reset();
 			};
 			Singleton<Markers2>.Instance.OnMarkersAdded += IssuesWereAdded;
