@@ -66,7 +66,7 @@ namespace zenrovex.treetrace
 			}
 		}
 
-		private void Start()
+		private void Awake()
 		{
 			elementPrefab.GAME_OBJ.CreatePool();
 			homeElementPrefab.GAME_OBJ.CreatePool();
@@ -142,9 +142,8 @@ namespace zenrovex.treetrace
 
 		private void Refresh()
 		{
-			// Skipped while the canvas is inactive; OnEnable refreshes again later. This runs
-			// before the pools and lists are created in Start, which is why the null checks below
-			// are needed.
+			// Skipped while the canvas is inactive; OnEnable refreshes again later. The pools and
+			// lists are created in Awake; the null checks below guard against running before it.
 			if (!canvas.isActiveAndEnabled)
 			{
 				return;
