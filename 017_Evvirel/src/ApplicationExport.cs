@@ -394,9 +394,15 @@ namespace Evvirel
           {
             // Every PushTransform must be matched by a PopTransform.
             Component_position pos = TransformStack.PushTransform(Matrix3d.Identity, ent.LayerId);
-            vimexpProject.m_current_scene.Add(pos);
-            ent.ViewportDraw(new EvvirelViewportDraw(myColor, ent, null, tr, null));
-            TransformStack.PopTransform();
+            try
+            {
+              vimexpProject.m_current_scene.Add(pos);
+              ent.ViewportDraw(new EvvirelViewportDraw(myColor, ent, null, tr, null));
+            }
+            finally
+            {
+              TransformStack.PopTransform();
+            }
           }
 
           if (ent is Autodesk.AutoCAD.DatabaseServices.PointCloudEx)
@@ -414,10 +420,16 @@ namespace Evvirel
           {
             Autodesk.AutoCAD.DatabaseServices.BlockReference block = ent as Autodesk.AutoCAD.DatabaseServices.BlockReference;
             Component_position transform_pos = TransformStack.PushTransform(Matrix3d.Identity, ent.LayerId);
-            vimexpProject.m_current_scene.Add(transform_pos);
-            int i_nb_meshes = vimexpProject.m_current_scene.m_meshes.Count;
-            ent.WorldDraw(new EvvirelWorldDraw(myColor, ent, null, null));
-            TransformStack.PopTransform();
+            try
+            {
+              vimexpProject.m_current_scene.Add(transform_pos);
+              int i_nb_meshes = vimexpProject.m_current_scene.m_meshes.Count;
+              ent.WorldDraw(new EvvirelWorldDraw(myColor, ent, null, null));
+            }
+            finally
+            {
+              TransformStack.PopTransform();
+            }
           }
           else if (ent is Autodesk.AutoCAD.DatabaseServices.Solid3d)
             Utils.ExportSolid(ent, myColor, null);
