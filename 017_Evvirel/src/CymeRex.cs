@@ -49,6 +49,14 @@ namespace Evvirel
             for (int i = 0, j = 0; i < faces.Count; i += j + 1)
             {
                 j = faces[i];
+
+                // A negative count marks a hole loop. Its indices are stepped over.
+                if (j < 0)
+                {
+                    j = -j;
+                    continue;
+                }
+
                 Autodesk.AutoCAD.Geometry.Point3d item = identity * points[faces[i + 1]];
                 Autodesk.AutoCAD.Geometry.Point3d item2 = identity * points[faces[i + 2]];
                 Autodesk.AutoCAD.Geometry.Point3d item3 = identity * points[faces[i + 3]];
@@ -59,9 +67,17 @@ namespace Evvirel
                 list.Add(item2);
                 list.Add(item3);
                 list.Add(item4);
-                // A count of 4 gives two triangles. Any count other than 4 gives only the first
-                // triangle, and indices past the fourth are never read.
-                AddRectangle(list, j);
+                // A count of 4 gives two triangles. Larger faces add a fan of triangles from the
+                // first vertex over the remaining indices.
+                AddRectangle(list, System.Math.Min(j, 4));
+
+                for (int k = 4; k < j; k++)
+                {
+                    list.Add(item);
+                    list.Add(identity * points[faces[i + k]]);
+                    list.Add(identity * points[faces[i + k + 1]]);
+                    AddRectangle(list, 3);
+                }
             }
 
             // Triangles added by this call. UV generation below walks exactly this range.
@@ -188,13 +204,13 @@ namespace Evvirel
 
         /// <summary>
         /// Splits the arc into 8 equal angular steps. For StartAngle 0 and EndAngle PI each step is
-        /// PI/8. An EndAngle below StartAngle gives a negative step, and the segments then run
-        /// backwards.
+        /// PI/8. An EndAngle below StartAngle is measured across angle zero, so the step stays
+        /// positive.
         /// </summary>
         public Component_Mesh(Autodesk.AutoCAD.DatabaseServices.Arc arc)
         {
             System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
-            double num = (arc.EndAngle - arc.StartAngle) / 8.0;
+            double num = (arc.EndAngle - arc.StartAngle + (arc.EndAngle < arc.StartAngle ? 2 * System.Math.PI : 0.0)) / 8.0;
             Autodesk.AutoCAD.Geometry.Vector3d startVector = default(Autodesk.AutoCAD.Geometry.Vector3d);
             Autodesk.AutoCAD.Geometry.Vector3d vector = startVector;
             Autodesk.AutoCAD.Geometry.Matrix3d matrixByNormal = Utils.GetMatrixByNormal(arc.Normal);
@@ -497,11 +513,11 @@ namespace Evvirel
                     GetPoint(i * 3, ref point);
                     // Points are stored as (X, Z, -Y). This rebuilds the drawing's (X, Y, Z) from
                     // a stored (x, y, z).
-                    Autodesk.AutoCAD.Geometry.Vector3d vector = new Autodesk.AutoCAD.Geometry.Vector3d(point.x, point.z, -point.y);
+                    Autodesk.AutoCAD.Geometry.Vector3d vector = new Autodesk.AutoCAD.Geometry.Vector3d(point.x, -point.z, point.y);
                     GetPoint(i * 3 + 1, ref point);
-                    Autodesk.AutoCAD.Geometry.Vector3d vector2 = new Autodesk.AutoCAD.Geometry.Vector3d(point.x, point.z, -point.y);
+                    Autodesk.AutoCAD.Geometry.Vector3d vector2 = new Autodesk.AutoCAD.Geometry.Vector3d(point.x, -point.z, point.y);
                     GetPoint(i * 3 + 2, ref point);
-                    Autodesk.AutoCAD.Geometry.Vector3d vector3 = new Autodesk.AutoCAD.Geometry.Vector3d(point.x, point.z, -point.y);
+                    Autodesk.AutoCAD.Geometry.Vector3d vector3 = new Autodesk.AutoCAD.Geometry.Vector3d(point.x, -point.z, point.y);
                     // The face normal picks the dominant axis for box-style projection. Its sign
                     // depends on the winding order.
                     Autodesk.AutoCAD.Geometry.Vector3d vector4 = (vector2 - vector).CrossProduct(vector2 - vector3);
