@@ -25,6 +25,7 @@ namespace Evvirel
         Autodesk.Aec.DatabaseServices.Geo m_geo = null;
         public ObjectId m_acad_current_matId = ObjectId.Null;
         public Dictionary<Autodesk.Aec.Modeler.Body, ObjectId> m_bodies = null;
+        Stack<bool> m_pushedTransforms = new Stack<bool>();
 
         /// <summary>
         /// An AEC Geo entity takes priority over the geo argument, so the geo passed in is used
@@ -145,6 +146,8 @@ namespace Evvirel
                 // of these lines.
                 pos.data_model_id = m_desc_.Id;
                 vimexpProject.m_current_scene.AddBBoxPoint(m_mesh, pos);
+                if (m_mesh.vOffset.LenghtSquared != 0)
+                    pos.UpdateByOffset(m_mesh.vOffset);
                 vimexpProject.m_current_scene.Add(m_desc_);
                 vimexpProject.m_current_scene.Add(pos);
                 return true;
@@ -406,9 +409,10 @@ namespace Evvirel
 
         public override bool PopModelTransform()
         {
-            // Each pop must match a matrix push. The normal overload of PushModelTransform pushes
-            // nothing, so a pop after it would take off the stack's previous entry.
-            TransformStack.PopTransform();
+            // Each pop must match a matrix push. Pushes that put nothing on the stack are tracked
+            // so their pops leave the stack's previous entry in place.
+            if (m_pushedTransforms.Count == 0 || m_pushedTransforms.Pop())
+                TransformStack.PopTransform();
             return true;
         }
 
@@ -419,13 +423,14 @@ namespace Evvirel
 
         public override bool PushModelTransform(Autodesk.AutoCAD.Geometry.Vector3d normal)
         {
-            return true;
+            return PushModelTransform(Autodesk.AutoCAD.Geometry.Matrix3d.PlaneToWorld(normal));
         }
 
         public override bool PushModelTransform(Autodesk.AutoCAD.Geometry.Matrix3d matrix)
         {
             // Every matrix push also adds a position to the scene, not only meshes drawn under it.
             Component_position pos = TransformStack.PushTransform(matrix, m_entity.LayerId);
+            m_pushedTransforms.Push(true);
             vimexpProject.m_current_scene.Add(pos);
             return true;
         }
@@ -436,26 +441,31 @@ namespace Evvirel
         /// </summary>
         public override Autodesk.AutoCAD.Geometry.Matrix3d PushOrientationTransform(OrientationBehavior behavior)
         {
+            m_pushedTransforms.Push(false);
             return Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
         }
 
         public override Autodesk.AutoCAD.Geometry.Matrix3d PushPositionTransform(PositionBehavior behavior, Autodesk.AutoCAD.Geometry.Point3d offset)
         {
+            m_pushedTransforms.Push(false);
             return Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
         }
 
         public override Autodesk.AutoCAD.Geometry.Matrix3d PushPositionTransform(PositionBehavior behavior, Autodesk.AutoCAD.Geometry.Point2d offset)
         {
+            m_pushedTransforms.Push(false);
             return Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
         }
 
         public override Autodesk.AutoCAD.Geometry.Matrix3d PushScaleTransform(ScaleBehavior behavior, Autodesk.AutoCAD.Geometry.Point3d extents)
         {
+            m_pushedTransforms.Push(false);
             return Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
         }
 
         public override Autodesk.AutoCAD.Geometry.Matrix3d PushScaleTransform(ScaleBehavior behavior, Autodesk.AutoCAD.Geometry.Point2d extents)
         {
+            m_pushedTransforms.Push(false);
             return Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
         }
 
