@@ -526,7 +526,7 @@ namespace Evvirel
 
         public override bool PushModelTransform(Vector3d normal)
         {
-            return true;
+            return PushModelTransform(Matrix3d.PlaneToWorld(normal));
         }
 
         /// <summary>
