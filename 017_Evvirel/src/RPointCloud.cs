@@ -81,9 +81,9 @@ namespace Evvirel
                     double deg = m_pc.Rotation;
                     Letvek dirr = Letvek.ZAxis;
                     Matrix3d ffq = Matrix3d.Rotation( deg, dirr, new Point3d() );
-                    // The product applies the displacement first, then the rotation about world Z
-                    // through the origin.
-                    Matrix3d cqf = ffq * Matrix3d.Displacement( m_pc.Location.GetAsVector() );
+                    // The product applies the rotation about world Z through the origin first, then
+                    // the displacement to the insertion point.
+                    Matrix3d cqf = Matrix3d.Displacement( m_pc.Location.GetAsVector() ) * ffq;
                     Component_position postransform = new Component_position( cqf, null );
                     vimexpProject.m_current_scene.Add( postransform );
 
