@@ -102,14 +102,14 @@ namespace Evvirel
         public vim.SSheets Sheets { get; set; }
 
         /// <summary>
-        /// Assigning DialogResult closes the window and raises OnClosing again. Because _makeResult
-        /// is never set here, the guard never trips, so that nested call reaches this assignment
-        /// too.
+        /// Assigning DialogResult closes the window and raises OnClosing again. _makeResult is set
+        /// first, so that nested call returns without overwriting the result.
         /// </summary>
         private void makeResult(bool res)
         {
             if (_makeResult) return;
 
+            _makeResult = true;
             this.DialogResult = res;
         }
         private void buttonOk_Click(object sender, System.Windows.RoutedEventArgs e)
