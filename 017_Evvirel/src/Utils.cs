@@ -134,6 +134,8 @@ namespace Evvirel
                 catch (Exception)
                 {
                 }
+                foreach (DBObject faceObj in DBOC)
+                    faceObj.Dispose();
             }
             return temp;
         }
@@ -364,6 +366,8 @@ namespace Evvirel
                                 ent.Explode(sub);
                                 foreach (var pline in sub)
                                     temp |= BoundsToBrep(pline as Entity, position, ref minp, rt);
+                                foreach (DBObject subObj in sub)
+                                    subObj.Dispose();
                             }
                             else
                             {
