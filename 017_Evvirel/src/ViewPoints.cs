@@ -61,11 +61,11 @@ namespace Evvirel
                     Vector3d FullBoundsMin = ( acCurDb.Extmin.GetAsVector() );
                     Vector3d FullBoundsItems = ( FullBoundsMax + FullBoundsMin ) / 2;
                     Vector3d virtualCamPos = new Vector3d( FullBoundsMax.X, FullBoundsMin.Y, FullBoundsMax.Z );
-                    dir = ( FullBoundsItems - virtualCamPos ).GetNormal();
+                    dir = ( virtualCamPos - FullBoundsItems ).GetNormal();
                     // diag is the corner-to-centre distance, so pos lands on the corner (max X,
                     // min Y, max Z).
                     double diag = ( virtualCamPos - FullBoundsItems ).Length;
-                    pos = FullBoundsItems - dir * diag;
+                    pos = FullBoundsItems + dir * diag;
                     dir = dir * ( -1 );
                     up = new Vector3d( 0, 1, 0 );
                 }
