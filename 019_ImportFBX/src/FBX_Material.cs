@@ -11,6 +11,7 @@ public class FBX_Material : vim.Vimexp2.SceneMaterial {
 	public FBX_Material(MaterialWrap fmat, FBX_Scene scene) {
 		data.name = fmat.Name;
 		data.diffuse_color = new vimexp.Vector3 { x = 0.8f, y = 0.8f, z = 0.8f };
+		bool diffuseResolved = false;
 
 		if (!string.IsNullOrEmpty(fmat.DiffuseTexture)) {
 			var trez = new TextureDesc(fmat.DiffuseTexture);
@@ -22,8 +23,10 @@ public class FBX_Material : vim.Vimexp2.SceneMaterial {
 				scene.Add(trez);
 
 				data.diffuse_color = new vimexp.Vector3 { x = 1f, y = 1f, z = 1f }; // texture alredy wich color
+				diffuseResolved = true;
 			}
-		}else{
+		}
+		if(!diffuseResolved){
 			if(!string.IsNullOrEmpty(fmat.DiffuseTexture))
 				amazon.lib.Log.WriteOnce(5, "Can't find diffuse texture file: '{0}'", fmat.DiffuseTexture);
 			data.diffuse_color = new vimexp.Vector3 {
