@@ -50,6 +50,7 @@ namespace ImportIFC
             HostApp.set( HostApp.Runtime.PC, HostApp.Id.ImportIFC );
 
             ralveto.Utils.LogHelper.InitializeLog("ifc");
+            Dispatcher.UnhandledException += Dispatcher_UnhandledException;
             SLog.Write( $"IFC plugin revizion: { typeof(ralveto.Utils).Assembly.GetName().Version }" );
 
             /// connect to master
