@@ -109,12 +109,13 @@ namespace ImportIFC
 		/// Replaces the geometry with a box of 12 triangles (36 corners), each corner on its own
 		/// index. In x and z the box spans ±1 around the centre of the other mesh's bounding box.
 		/// In y it spans ±1 around that box's minimum y. Only the other mesh's first material is
-		/// kept, and it may be null.
+		/// kept, if it has one.
 		/// </summary>
 		public void SetRoomMesh(IFC_Mesh_Component other, double scale)
 		{
 			vimexp.Vector3d center = other.bbox.GetCenter();
-			_skinMaterials.Add(other.GetFirstMaterial());
+			if (other.GetFirstMaterial() != null)
+				_skinMaterials.Add(other.GetFirstMaterial());
 
 			double[] verts =
 			{
