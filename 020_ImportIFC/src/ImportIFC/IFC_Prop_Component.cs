@@ -145,7 +145,7 @@ namespace ImportIFC
 					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("LongName"), 11, out LongName);
 					string strLongName = System.Runtime.InteropServices.Marshal.PtrToStringUni(LongName);
 					// An empty LongName keeps the plain name, and a differing one gives
-					// "LongName[Name]". When the two are equal, no Name property is added.
+					// "LongName[Name]". When the two are equal, the plain name is used.
 					if (string.IsNullOrEmpty(strLongName))
 					{
 						AddProperty(Constants.Name, strName, strGroup);
@@ -153,6 +153,10 @@ namespace ImportIFC
 					else if (strLongName != strName)
 					{
 						AddProperty(Constants.Name, String.Format("{0}[{1}]", strLongName, strName), strGroup);
+					}
+					else
+					{
+						AddProperty(Constants.Name, strName, strGroup);
 					}
 				}
 
@@ -263,7 +267,7 @@ namespace ImportIFC
 					{
 						name = BuildPropertyText(propertyI, "IFCQUANTITYCOUNT", out sValue);
 					}
-					else if (IsInstanceOf(propertyI, "IFCQUANTITYWEIGTH"))
+					else if (IsInstanceOf(propertyI, "IFCQUANTITYWEIGHT"))
 					{
 						name = BuildPropertyText(propertyI, "IFCQUANTITYWEIGTH", out sValue);
 					}
@@ -387,7 +391,7 @@ namespace ImportIFC
 					break;
 				case "IFCQUANTITYWEIGTH":
 					IntPtr WeigthValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("WeigthValue"), 11, out WeigthValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("WeightValue"), 11, out WeigthValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(WeigthValue);
 					if (string.IsNullOrEmpty(strUnit) && vizIFC_Loader.m_scene._dicUnits.Keys.Contains("MASSUNIT"))
 					{
