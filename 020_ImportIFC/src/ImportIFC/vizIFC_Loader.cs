@@ -30,6 +30,7 @@ namespace ImportIFC
         public static ResultInfo LoadIfc(vim.ExportArgs exportArgs, String ifc_file_path, Evvirel.ProgressBar _pb)
         {
             pb = _pb;
+            m_scene = null;
             if (!File.Exists(ifc_file_path))
                 return new ResultInfo(Result.ERROR, "Scene file doesn't exist : " + ifc_file_path);
 
@@ -122,8 +123,8 @@ namespace ImportIFC
                 }
                 finally
                 {
-                    // m_scene is static and is not reset, so after an earlier import it can still
-                    // hold the previous scene here.
+                    // m_scene is static and is reset at the start of each import, so it holds only
+                    // a scene created by this run.
                     if (m_scene != null)
                         res = m_scene.Close(m_vib_project, pb.isCanceled);      // закрыть файл с информацией о сцене
                     // This result replaces the one from m_scene.Close, so a scene-close failure is
