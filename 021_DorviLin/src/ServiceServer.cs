@@ -170,7 +170,7 @@ namespace DorviLin
 
         private byte[] onlineGetMsg(bool doesErrorHappen = false) 
         {
-            MsgOnline msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
+            MsgOnline msg = Web.ShareOnlineGetMsg(doesErrorHappen: doesErrorHappen);
             return MsgOnline.SerializeToBytes(msg);
         }
 
@@ -580,7 +580,7 @@ namespace DorviLin
 
                 // A variable set for an earlier CAD launch would leak into this child through
                 // inheritance, so it is blanked unless this launch sets one itself.
-                if (string.IsNullOrEmpty(envVariable) && !string.IsNullOrEmpty(lastEnvVariable))
+                if ((string.IsNullOrEmpty(envVariable) || string.IsNullOrEmpty(args)) && !string.IsNullOrEmpty(lastEnvVariable))
                 {
                     Environment.SetEnvironmentVariable(lastEnvVariable, string.Empty, EnvironmentVariableTarget.Process);
                     lastEnvVariable = null;
