@@ -177,7 +177,7 @@ namespace Evvirel
 
             // The arc is split into 8 equal steps from StartAngle to EndAngle. For an arc from 0
             // to PI, each step is PI/8.
-            var angle = (arc.EndAngle - arc.StartAngle) / 8;
+            var angle = (arc.EndAngle - arc.StartAngle + (arc.EndAngle < arc.StartAngle ? 2 * System.Math.PI : 0)) / 8;
             Vector3d normol = new Vector3d();
             Vector3d normol1 = normol;
             Matrix3d mat = Utils.GetMatrixByNormal(arc.Normal);
@@ -480,7 +480,7 @@ namespace Evvirel
         /// </summary>
         void CalcTexCoords(ref Vector3d A, ProjectionType pt, Matrix3d solidMapper, Matrix3d tr_tex)
         {
-            A = A.TransformBy(solidMapper);
+            A = new Point3d(A.X, A.Y, A.Z).TransformBy(solidMapper).GetAsVector();
             switch (pt)
             {
                 case ProjectionType.PlaneZX:
@@ -502,7 +502,7 @@ namespace Evvirel
                     A = new Vector3d(-A.X, -A.Y, 0);
                     break;
             }
-            A = A.TransformBy(tr_tex);
+            A = new Point3d(A.X, A.Y, A.Z).TransformBy(tr_tex).GetAsVector();
         }
 
         ProjectionType GetProjectionType(Vector3d v)
