@@ -576,11 +576,11 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// This overload does not push onto TransformStack.
+        /// This overload pushes the plane-to-world transform of the normal onto TransformStack.
         /// </summary>
         public override bool PushModelTransform(Vector3d normal)
         {
-            return true;
+            return PushModelTransform(Matrix3d.PlaneToWorld(normal));
         }
 
         public override bool PushModelTransform(Matrix3d matrix)
