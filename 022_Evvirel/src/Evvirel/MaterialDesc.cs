@@ -44,7 +44,7 @@ namespace Evvirel
                     z = br_color.ColorValue.B / 255f
                 };
             }
-            else
+            else if (ent != null)
             {
                 // take color from object
                 if (ent.Color.IsByAci)
