@@ -77,7 +77,7 @@ namespace Evvirel
                     // The root transform combines a rotation about the world Z axis through the
                     // origin with the cloud's insertion location.
                     Matrix3d matrix = Matrix3d.Rotation(ang, dir, p);
-                    matrix *= Matrix3d.Displacement(m_pc.Location.GetAsVector());
+                    matrix = Matrix3d.Displacement(m_pc.Location.GetAsVector()) * matrix;
 
                     root_component_position = new Component_position(matrix, null);
 
