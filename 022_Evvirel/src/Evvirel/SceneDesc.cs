@@ -35,7 +35,7 @@ namespace Evvirel
                 case UnitsValue.Feet:
                     data.units = Units.FOOT;
                     break;
-                case UnitsValue.MicroInches:
+                case UnitsValue.Decimeters:
                     data.units = Units.DECIMETER;
                     break;
                 case UnitsValue.Yards:
