@@ -239,7 +239,10 @@ namespace Evvirel
 		public static void CLoseAllDocuments()
 		{
 			DocumentCollection docs = Application.DocumentManager;
-			foreach (Document doc in docs)
+			List<Document> docList = new List<Document>();
+			foreach (Document d in docs)
+				docList.Add(d);
+			foreach (Document doc in docList)
 			{
 				string CommandInProgress = doc.CommandInProgress;
 				// Cancels a running command before closing, because a document with an active
@@ -615,22 +618,22 @@ namespace Evvirel
 			Vector3d yAxis = xAxis.CrossProduct(dir);
 			yAxis = yAxis.GetNormal();
 
-			// Column-major layout: the new X axis, Y axis and dir form the first three columns,
-			// with no translation.
+			// Column-major layout: yAxis, xAxis and dir form the first three columns, a right-handed
+			// frame (yAxis cross xAxis is dir; a dir of +Z gives the identity), with no translation.
 			double[] val =
 			{
-				xAxis.X,
 				yAxis.X,
+				xAxis.X,
 				dir.X,
 				0,
 
-				xAxis.Y,
 				yAxis.Y,
+				xAxis.Y,
 				dir.Y,
 				0,
 
-				xAxis.Z,
 				yAxis.Z,
+				xAxis.Z,
 				dir.Z,
 				0,
 
