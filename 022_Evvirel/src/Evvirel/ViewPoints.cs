@@ -78,12 +78,12 @@ namespace Evvirel
                     // 5).
                     var extentsSlope = new Vector3d(ext1Vector.X, ext2Vector.Y, ext1Vector.Z);
 
-                    Vector3d cameraDir = extCenter - extentsSlope;
+                    Vector3d cameraDir = extentsSlope - extCenter;
                     viewDir = cameraDir.GetNormal();
 
                     cameraDir = extentsSlope - extCenter;
                     var cameraDistance = cameraDir.Length;
-                    viewPoint = extCenter - viewDir * cameraDistance;
+                    viewPoint = extCenter + viewDir * cameraDistance;
                     viewDir = viewDir * -1.0;
                     viewUp = new Vector3d(0.0, 1.0, 0.0);
                 }
