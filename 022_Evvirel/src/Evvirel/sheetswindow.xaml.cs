@@ -109,11 +109,12 @@ namespace Evvirel
 
 		void makeResult(bool res)
 		{
-			// _makeResult is never set in the shown code, so DialogResult is assigned on each
-			// call; OnClosing then overwrites the button's value with false.
+			// _makeResult is set before DialogResult is assigned, because assigning it closes the
+			// window and OnClosing calls back in; only the first value is kept.
 			if (_makeResult)
 				return;
 
+			_makeResult = true;
 			DialogResult = res;
 		}
 
