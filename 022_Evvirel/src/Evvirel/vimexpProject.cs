@@ -73,6 +73,7 @@ namespace Evvirel
         public static public_lib.ResultInfo Close(bool cancel, bool export3d)
         {
             public_lib.ResultInfo scenes_result = public_lib.ResultInfo.Ok;
+            bool any_scene_ok = false;
             if (m_scenes != null)
             {
                 foreach (var item in m_scenes)
@@ -81,7 +82,12 @@ namespace Evvirel
                     {
                         public_lib.ResultInfo res_info = item.Value.Close(m_vib_project, cancel);
                         if (res_info.IsOk)
+                        {
                             scenes_result = public_lib.ResultInfo.Ok; // The idea is to have one valid scene.
+                            any_scene_ok = true;
+                        }
+                        else if (!any_scene_ok)
+                            scenes_result = res_info;
                     }
                     catch (System.Exception ex)
                     {
