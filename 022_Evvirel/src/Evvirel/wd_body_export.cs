@@ -370,8 +370,8 @@ namespace Evvirel
         {
         }
         /// <summary>
-        /// Each pop must match a push of a matrix; the push that takes a normal pushes nothing, so
-        /// a pop after it would unbalance the stack.
+        /// Each pop must match a push of a matrix; the push that takes a normal pushes the matrix
+        /// of its plane, so the stack stays balanced.
         /// </summary>
         public override bool PopModelTransform()
         {
@@ -385,7 +385,7 @@ namespace Evvirel
 
         public override bool PushModelTransform(Vector3d normal)
         {
-            return true;
+            return PushModelTransform(Matrix3d.PlaneToWorld(normal));
         }
         /// <summary>
         /// Each pushed matrix is added to the scene as a position, so nested transforms are kept in
