@@ -49,6 +49,10 @@ namespace Evvirel
                         {
                             pc.data_prop_id = DocStack.CurrentScene.m_prop_instance.Id;
                         }
+                        else
+                        {
+                            pc.data_prop_id = DocStack.CurrentScene.m_prop_element.Id;
+                        }
 
                         DocStack.CurrentScene.Add(pc);
 
