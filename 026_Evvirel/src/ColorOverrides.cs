@@ -248,13 +248,16 @@ namespace Evvirel
             //---if the filter overrides transparency only, we have to try to find override in category overrides
             double transparency = 0;
             // A transparency-only filter on the category is merged into the single matched
-            // material. This changes the shared cached MaterialDesc in place.
+            // material. The merge is made on a new MaterialDesc that keeps its colour; its id is
+            // then computed from the merged data.
             if (m_transparency_override.TryGetValue(DocStack.CurrentScene.m_current_categoryId, out transparency) &&  matOverridesToCurrentElement.Count == 1)
             {
-                objMaterialDesc = matOverridesToCurrentElement[0];
+                objMaterialDesc = new MaterialDesc(new List<MaterialDesc> { matOverridesToCurrentElement[0] });
+                objMaterialDesc.data.diffuse_color = matOverridesToCurrentElement[0].data.diffuse_color;
 
                 objMaterialDesc.data.transparency = 0.01f * (float)transparency;
                     
+                objMaterialDesc.Id = default(vimexp.Guid);
                 objMaterialDesc.CalculateId();
 
                 return objMaterialDesc;
