@@ -100,8 +100,12 @@ namespace Evvirel
         {
             // Duplicated Documents not supported
             // (ex. Revit working set issue with meeting room furnitures)
+            // The top entry is pushed again, so the matching pop removes only that copy.
             if (m_docstack.Count > 0 && m_docstack.Peek().doc == doc)
+            {
+                m_docstack.Push(m_docstack.Peek());
                 return true;
+            }
 
             // A scene that is missing, invisible or already exported causes a false return without
             // pushing anything. The caller must then not call a pop.
