@@ -679,6 +679,7 @@ namespace Evvirel
 						desc = MeshObjectDesc.CreateLightDesc(scene.m_prop_type.Id, scene.m_current_light);
 						if (scene.AddBBoxPoint((MeshComponent)null, position))
 						{
+							scene.Add(desc);
 							position.data_model_id = desc.Id;
 						}
 					}
