@@ -87,7 +87,7 @@ namespace Evvirel
 			{
 				// Reinterprets the string's UTF-16 bytes as ASCII, so every character is followed
 				// by a NUL byte in the result.
-				string photometricInfo = System.Text.Encoding.ASCII.GetString(System.Text.Encoding.Unicode.GetBytes(lightWebParameter.AsString()));
+				string photometricInfo = System.Text.Encoding.ASCII.GetString(System.Text.Encoding.Unicode.GetBytes(lightWebParameter.AsString() ?? string.Empty));
 				// Values of 20 characters or fewer are not parsed as photometric data.
 				if (photometricInfo.Length > 20)
 				{
