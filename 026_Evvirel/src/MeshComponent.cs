@@ -43,10 +43,11 @@ namespace Evvirel
             // counts, so a tilted surface goes to the first axis that passes.
             if (Math.Abs(normal.X) > maxOffset)
             {
-                points[0] = new XYZ(points[0].X - maxOffset, DocStack.CurrentScene.m_current_decal["top_left-1"].x, DocStack.CurrentScene.m_current_decal["top_left-1"].y);
-                points[1] = new XYZ(points[1].X - maxOffset, DocStack.CurrentScene.m_current_decal["top_right-1"].x, DocStack.CurrentScene.m_current_decal["top_right-1"].y);
-                points[2] = new XYZ(points[2].X - maxOffset, DocStack.CurrentScene.m_current_decal["bottom_left-1"].x, DocStack.CurrentScene.m_current_decal["bottom_left-1"].y);
-                points[3] = new XYZ(points[3].X - maxOffset, DocStack.CurrentScene.m_current_decal["bottom_right-1"].x, DocStack.CurrentScene.m_current_decal["bottom_right-1"].y);
+                yNormal = -normal.X;
+                points[0] = new XYZ(points[0].X + maxOffset * normal.X, DocStack.CurrentScene.m_current_decal["top_left-1"].x, DocStack.CurrentScene.m_current_decal["top_left-1"].y);
+                points[1] = new XYZ(points[1].X + maxOffset * normal.X, DocStack.CurrentScene.m_current_decal["top_right-1"].x, DocStack.CurrentScene.m_current_decal["top_right-1"].y);
+                points[2] = new XYZ(points[2].X + maxOffset * normal.X, DocStack.CurrentScene.m_current_decal["bottom_left-1"].x, DocStack.CurrentScene.m_current_decal["bottom_left-1"].y);
+                points[3] = new XYZ(points[3].X + maxOffset * normal.X, DocStack.CurrentScene.m_current_decal["bottom_right-1"].x, DocStack.CurrentScene.m_current_decal["bottom_right-1"].y);
             }
             else if (Math.Abs(normal.Y) > maxOffset)
             {
