@@ -166,9 +166,9 @@ namespace Evvirel
                         }
                         break;
                     case PhaseFilterEnum.New:
-                        // The key for New here is "new + phase", but GetPhaseFilterView maps "show
-                        // new" to New, so a round trip may not hit the same filter.
-                        if (filter.Name.ToLower().Contains("new + phase"))
+                        // The key for New here is "show new", the same key GetPhaseFilterView maps
+                        // to New.
+                        if (filter.Name.ToLower().Contains("show new"))
                         {
                             view.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER).Set(filter.Id);
                             return;
