@@ -557,6 +557,7 @@ namespace Evvirel
 					Log.Write("WARNING sheet '{0}' not exported [{1}]", view.id, ex.Message);
 				}
 
+				if (view.sheet == null) continue;
 				view.makeThumbFromPng = true;
 				// Revit names the PNG itself, so it is located by its expected name and moved to a
 				// random name to avoid clashes between documents.
@@ -745,7 +746,7 @@ namespace Evvirel
 							else if (id_bottom.IntegerValue == PlanViewRange.LevelBelow.IntegerValue && lvlBelow != null)
 							{
 								svp.viewRange.LevelBottom.Name = lvlBelow.Name;
-								svp.viewRange.LevelBottom.CutOffset -= (lvlBelow.ProjectElevation - savedOffset);
+								svp.viewRange.LevelBottom.CutOffset += (lvlBelow.ProjectElevation - savedOffset);
 							}
 						}
 
