@@ -174,11 +174,14 @@ namespace Evvirel
                             case "vt":
                                 // Stored three per entry, which is why UV indices are multiplied
                                 // by 3 when read back.
-                                for (int j = words.Length - 3; j < words.Length; j++)
+                                int vt_first = Math.Max(1, words.Length - 3);
+                                for (int j = vt_first; j < words.Length; j++)
                                 {
                                     double.TryParse(words[j], NumberStyles.Currency, CultureInfo.InvariantCulture, out y);
                                     uvs.Add(y);
                                 }
+                                for (int j = words.Length - vt_first; j < 3; j++)
+                                    uvs.Add(0);
                                 break;
                             case "f":
                                 int v_cn = 0;   // vertices count
