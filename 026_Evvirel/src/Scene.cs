@@ -296,7 +296,7 @@ namespace Evvirel
                 hash = vim.Hash.incLong(hash, prop.Key.Value);
                 // Values that contain the document name are hashed with the scene id in its place.
                 // This ties the id to the scene rather than to the file name.
-                if (null != prop.Value && prop.Value.Contains(docName))
+                if (null != prop.Value && !string.IsNullOrEmpty(docName) && prop.Value.Contains(docName))
                     hash = vim.Hash.incLong(hash, prop.Value.Replace(docName, DocStack.CurrentScene.SceneId));
                 else 
                     hash = vim.Hash.incLong(hash, prop.Value);
