@@ -110,6 +110,8 @@ namespace Evvirel
         {
             if (type == EType.None)
                 return other.type == EType.None ? (0) : (1);
+            if (other.type == EType.None)
+                return -1;
 
             if (type == other.type && type == EType.Integer)
             {
