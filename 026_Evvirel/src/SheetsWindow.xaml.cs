@@ -1300,6 +1300,7 @@ namespace Evvirel
         sheetsByCategories.Clear();
         nodeTreesByCategories.Clear();
         uiSheets.Clear();
+        selectableCategories.Clear();
 
         foreach (var sheet in sheets_list)
         {
