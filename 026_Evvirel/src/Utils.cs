@@ -644,6 +644,10 @@ namespace Evvirel
 			continue;
 		    }
 		    BoundingBoxXYZ tmp = elem.get_BoundingBox(view);
+		    if (tmp == null)
+		    {
+			continue;
+		    }
 		    // Element boxes are in their own transform's coordinates, so corners are taken to
 		    // model space before merging.
 		    XYZ max = tmp.Transform.OfPoint(tmp.Max);
@@ -1494,8 +1498,7 @@ namespace Evvirel
 		    {
 			if (i > 0)
 			    bottomLevel = levels.ElementAt(i - 1) as Level;
-			if (i < levels.Count - 1)
-			    topLevel = levels.ElementAt(i + 1) as Level;
+			topLevel = i < levels.Count - 1 ? levels.ElementAt(i + 1) as Level : null;
 			// Levels within one foot of the elevation count as a match; with none matching, the
 			// last level and its neighbours are returned.
 			if (Math.Abs(level.Elevation - current_level_elevation) < 1)
