@@ -101,7 +101,8 @@ namespace Evvirel
                     if (exportProgress.isCanceled)
                     {
                         final_res = new ResultInfo((amazon.lib.Result)CanceledResult, "Export was canceled", null);
-                        // Returning inside the try still runs the finally blocks, so End reports
+                        vim_prj.Close(/*delete_the_file*/ true, false);
+                        // Returning inside the try still runs the outer finally, so End reports
                         // the cancel.
                         return;
                     }
