@@ -571,11 +571,11 @@ namespace Evvirel
             plane4.normalBind = new Vector3() { x = -1, y = 0f, z = 0f };
 
             SPlane plane5 = new SPlane();
-            plane5.distBind = -(tlow.y + (range.YSize / scale)); ;
+            plane5.distBind = -tlow.y;
             plane5.normalBind = new Vector3() { x = 0f, y = 0f, z = -1 };
 
             SPlane plane6 = new SPlane();
-            plane6.distBind = tlow.y;
+            plane6.distBind = tlow.y + (range.YSize / scale);
             plane6.normalBind = new Vector3() { x = 0f, y = 0f, z = 1 };
 
             svp.sections.planes.Add(plane1);
@@ -641,11 +641,11 @@ namespace Evvirel
             plane4.normalBind = new Vector3() { x = -1, y = 0f, z = 0f };
 
             SPlane plane5 = new SPlane();
-            plane5.distBind = -(tlow.y + (range.YSize / scale)); ;
+            plane5.distBind = -tlow.y;
             plane5.normalBind = new Vector3() { x = 0f, y = 0f, z = -1 };
 
             SPlane plane6 = new SPlane();
-            plane6.distBind = tlow.y;
+            plane6.distBind = tlow.y + (range.YSize / scale);
             plane6.normalBind = new Vector3() { x = 0f, y = 0f, z = 1 };
 
             svp.sections.planes.Add(plane1);
