@@ -4879,7 +4879,7 @@ namespace amazon.lib
 				long maxTempSize = load_setting.zenrovex.MaxTempSizeMB * 1024L * 1024L;
 				gc_unlinked.Sort((GCLastOpenFile f0, GCLastOpenFile f1) =>
 				{
-					long diff = (f0.last_open - f1.last_open).Ticks;
+					long diff = (f1.last_open - f0.last_open).Ticks;
 					if (diff < 0)
 						return -1;
 					else if (diff > 0)
@@ -4892,7 +4892,7 @@ namespace amazon.lib
 				{
 					totalSize += fileToDel.file.Length;
 
-					// Files are summed oldest first, and the newest ones are kept; every file
+					// Files are summed newest first, and the newest ones are kept; every file
 					// beyond the limit is deleted, e.g. a 500 MB limit keeps the most recent 500
 					// MB.
 					if (totalSize > maxTempSize)
