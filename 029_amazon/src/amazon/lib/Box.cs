@@ -1416,6 +1416,7 @@ namespace amazon.lib
 					catch(Exception ex)
 					{
 						Log.Write("{0}",ex.ToString());
+						if(t.IsFaulted) answer(project,RevisionControl.ProcessAsyncExceptonInfo(t.Exception.GetBaseException()));
 					}
 				});
 			}));
@@ -1816,7 +1817,7 @@ namespace amazon.lib
 					return task_res;
 				}
 				// With no linked folders there is nothing to sync, and the result is Ok.
-				if((project.Params.ExternalLinks.box==null)||(project.Params.ExternalLinks.box.shortcuts==null)||(project.Params.ExternalLinks.box.shortcuts.Count==0))
+				if((project.Params.ExternalLinks==null)||(project.Params.ExternalLinks.box==null)||(project.Params.ExternalLinks.box.shortcuts==null)||(project.Params.ExternalLinks.box.shortcuts.Count==0))
 				{
 					doAnswer(new ResultInfo(Result.OK));
 					return task_res;
