@@ -40,6 +40,7 @@ namespace amazon.lib
         long beginTransfered;
         long beginTransfered2;
         long totalTransfered;
+        long totalTransfered2;
 
         int numElements;
         ScoreCounter.objType category;
@@ -75,6 +76,7 @@ namespace amazon.lib
             this.beginTransfered2 = this.startTransfered2;
 
             this.totalTransfered = totalTransfered;
+            this.totalTransfered2 = ToUncompressedSize(totalTransfered, compressRatio);
 
             this.numElements = numElements;
             this.startTimeMs = currentTimeMs;
@@ -140,7 +142,7 @@ namespace amazon.lib
             {
                 // A completed counter reports the total instead of the last value it saw.
                 long real_len = Completed ? totalTransfered : transferred;
-                long real_len2 = Completed ? totalTransfered : transferred2;
+                long real_len2 = Completed ? totalTransfered2 : transferred2;
 
                 // When nothing was transferred, the declared size is reported instead, so each
                 // counter adds something on dispose.
@@ -160,7 +162,7 @@ namespace amazon.lib
             if (scoreCounter != null)
             {
                 long real_len = Completed ? totalTransfered : transferred;
-                long real_len2 = Completed ? totalTransfered : transferred2;
+                long real_len2 = Completed ? totalTransfered2 : transferred2;
 
                 long d_len = real_len > 0 ? real_len - startTransfered : size;
                 long d_len2 = real_len2 > 0 ? real_len2 - startTransfered2 : size2;
