@@ -384,6 +384,7 @@ namespace amazon.lib
                 progressCallback += progressHandler;
                 var resCommitInfo = Commit(null, false, "", null, belbevikProject, null, belbevikProgress, checkPermissions);
                 res = resCommitInfo;
+                ok = resCommitInfo.IsOk;
                 progressCallback -= progressHandler;
                 progressAsync.RemCancelRequestListener(cancelHandler);
                 if (resCommitInfo.IsOk)
@@ -408,10 +409,9 @@ namespace amazon.lib
                         resInfo = new ResultInfo(Result.CANCELED);
                     }
                     progressAsync.RemCancelRequestListener(cancelHandler);
-                    // ok stays true when the first update succeeded, so a failed refresh after a
-                    // commit does not turn the whole sync into a failure. res still carries the
-                    // refresh result.
-                    ok = ok || resInfo.IsOk;
+                    // ok stays true only when the refresh after the commit also succeeded. res
+                    // carries the refresh result.
+                    ok = ok && resInfo.IsOk;
                     res = resInfo;
                 }
             }
