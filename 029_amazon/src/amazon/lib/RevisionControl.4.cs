@@ -515,8 +515,8 @@ namespace amazon.lib
 		}
 
 		/// <summary>
-		/// The answer is sent only if DoAsync completes; exceptions from the task are only logged,
-		/// so the caller is then never answered.
+		/// The answer is sent when DoAsync completes; if the task fails, the caller is answered
+		/// with a failed result and a null reference.
 		/// </summary>
 		public static void Prj4_RequestDublicate(ProjectReference srcRef, int revision, bool exclude_editor_content, Action<ResultInfo, ProjectReference> answer, ProgressAsyncInterface progressAsync, bool answerInMainThread = true, ITaskSheetsUnlinkFromZENROVEX taskSheetsUnlinkFromZENROVEX = null)
 		{
@@ -540,6 +540,17 @@ namespace amazon.lib
 					catch (Exception ex)
 					{
 						Log.Write("{0}", ex.ToString());
+						if (answer != null && (t.IsFaulted || t.IsCanceled))
+						{
+							var errInfo = new ResultInfo(Result.ComondLocal, null, ex);
+							if (answerInMainThread == true)
+								MainThreadActions.Add(() =>
+								{
+									answer(errInfo, null);
+								});
+							else
+								answer(errInfo, null);
+						}
 					}
 				});
 			});
