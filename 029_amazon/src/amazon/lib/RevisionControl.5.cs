@@ -890,7 +890,11 @@ namespace amazon.lib
                                     }
                                     catch { }
                                 }
-                                else System.IO.File.Move(outputFileNameTmp, outputFileName);
+                                else
+                                {
+                                    if (System.IO.File.Exists(outputFileName)) System.IO.File.Delete(outputFileName);
+                                    System.IO.File.Move(outputFileNameTmp, outputFileName);
+                                }
                             }
                             catch (Exception exc)
                             {
