@@ -131,8 +131,9 @@ namespace amazon.lib
                             {
                                 try
                                 {
-                                    // This uses the outer ar rather than ar1; both refer to the
-                                    // same read started above.
+                                    // The end call takes the client's own result (ar, not ar1), which
+                                    // is assigned once BeginReadingAnObject returns.
+                                    SpinWait.SpinUntil(() => ar != null);
                                     if ((op.project as BelbevikProject).client.EndReadingAnObject(ar))
                                     {
                                         op.sheets = SSheets.Deserialize(fs);
