@@ -88,9 +88,6 @@ namespace amazon.lib
 									if (_is_null || is_null_data) {
 										Log.Write("FAILED : {0} : null data", op);
 										info.res = Result.ErrorUnexpected;
-										if (answer != null) {
-											answer (info.res, op);
-										}
 										return info;//exit operation if data is invalid
 									}
 
@@ -373,9 +370,13 @@ namespace amazon.lib
 			public override bool start ()
 			{
 				if (fileType == Project.FileType.Viewpoint) {
+					MiscFilesAPI.Instance.OnMiscFileAdded -= RevisionControl.AddVP;
 					MiscFilesAPI.Instance.OnMiscFileAdded += RevisionControl.AddVP;
+					MiscFilesAPI.Instance.OnMiscFileDeleted -= RevisionControl.DeleteVP;
 					MiscFilesAPI.Instance.OnMiscFileDeleted += RevisionControl.DeleteVP;
+					MiscFilesAPI.Instance.OnMiscFileChanged -= RevisionControl.ChangeVP;
 					MiscFilesAPI.Instance.OnMiscFileChanged += RevisionControl.ChangeVP;
+					MiscFilesAPI.Instance.OnChangeHomeViewpoint -= RevisionControl.ChangeHomeVP;
 					MiscFilesAPI.Instance.OnChangeHomeViewpoint += RevisionControl.ChangeHomeVP;
 				} else if (fileType == Project.FileType.Sheet) {
 					// Removing the handler before adding it keeps it from being attached twice
