@@ -617,6 +617,11 @@ namespace amazon.lib
                         progress.CancelRequest();
                     };
 
+                    progress.CancelRequested += () =>
+                    {
+                        progress_copy.CancelRequest();
+                    };
+
                     progress_copy.ActivitySet += (prs) =>
                     {
                         string act;
