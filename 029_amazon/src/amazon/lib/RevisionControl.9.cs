@@ -147,7 +147,7 @@ namespace amazon.lib
                 Action CancelCopyProject = () =>
                 {
                     if (folderPath != null) Directory.Delete(folderPath, true);
-                    if (folderMarkersPath != null) Directory.Delete(folderMarkersPath, true);
+                    if (folderMarkersPath != null && Directory.Exists(folderMarkersPath)) Directory.Delete(folderMarkersPath, true);
                 };
 
                 string projectName = srcRef.FolderName;
@@ -308,7 +308,8 @@ namespace amazon.lib
                         }
                     }
 
-                    res.resInfo = project.CloudToLocal(revision, exclude_editor_content);
+                    if (res.resInfo.IsOk)
+                        res.resInfo = project.CloudToLocal(revision, exclude_editor_content);
 
                     if (res.resInfo.IsOk)
                     {
