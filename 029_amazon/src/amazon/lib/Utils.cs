@@ -165,6 +165,7 @@ namespace amazon.lib
         // convert viewer style to editor style
         private static ResultInfo saveViewerScene4(ralveto.Project prj, bool useLossyCompression)
         {
+            bool copied = false;
             while(true) {
                 try {
                     var p4Folder = prj.CurrentBranchFolderPath();
@@ -185,13 +186,18 @@ namespace amazon.lib
                 } catch(FileNotFoundException _ex) {
                     Log.Write("INFO: saveViewerScene4 : [{0}]", _ex.ToString());
                     return ResultInfo.Ok;
-                } catch(DirectoryNotFoundException) {
+                } catch(DirectoryNotFoundException dnf_ex) {
                     var srs_pth = Path.Combine(prj.Prj4_FolderPath(), ".scene/viewer/");
                     var dest_pth = Path.Combine(prj.CurrentBranchFolderPath(), ".scene/viewer/");
+                    if(copied || !Directory.Exists(srs_pth)) {
+                        Log.WriteError("saveViewerScene4", dnf_ex);
+                        return new ResultInfo(Result.ERROR_NOT_FOUND, dnf_ex.Message);
+                    }
                     if(Directory.Exists(srs_pth)) {
                         try {
                             Log.Write("INFO: copy viewer scene from main to branch");
                             ralveto.Utils.DirectoryCopy(srs_pth, dest_pth, true);
+                            copied = true;
                         } catch(Exception __ex) {
                             Log.WriteError("saveViewerScene4.dirCopy", __ex);
                             return new ResultInfo(Result.ERROR_COMMON, __ex.ToString());
@@ -893,7 +899,7 @@ namespace amazon.lib
                     bbMin[i] = bbMax[i] = vertices[i];
                 }
                 var iNum = vertices.Length / 3;
-                int ptr = 0;
+                int ptr = 3;
                 for (int v = 1; v < iNum; v++)
                 {
                     for (int e = 0; e < 3; e++)
@@ -1065,7 +1071,7 @@ namespace amazon.lib
                     bbMin[i] = bbMax[i] = vertices[i];
                 }
                 var iNum = vertices.Length / 3;
-                int ptr = 0;
+                int ptr = 3;
                 for (int v = 1; v < iNum; v++)
                 {
                     for (int e = 0; e < 3; e++)
@@ -2070,8 +2076,7 @@ namespace amazon.lib
                     vim.ProjectDef projectDef_ = null;
                     xa = RevisionControl.Try(() =>
                     {
-                        LoadProjectInfo(prj, out projectDef_, null, null, false, fromSave: true);
-                        return ResultInfo.Ok;
+                        return LoadProjectInfo(prj, out projectDef_, null, null, false, fromSave: true);
                     }, "tryLoadProjectInfo");
                     projectDef = projectDef_;
                 }
@@ -2280,11 +2285,11 @@ namespace amazon.lib
                     if(!String.IsNullOrEmpty(vsd.ref_scene_id)) {
                         // A node referring to an earlier scene reuses that scene's index and adds
                         // no locations.
-                        if(!scenes.TryGetValue(vsd.ref_scene_id, out node_index)) {
+                        if(!scenes.TryGetValue(vsd.ref_scene_id, out int ref_node_index)) {
                             Log.Write("Can't find scene with id='{0}' in scenes list(cur sz={1})", vsd.ref_scene_id, scenes.Count);
                         } else {
                             // this node added above
-                            return node_index;
+                            return ref_node_index;
                         }
                     }
 
