@@ -412,6 +412,7 @@ namespace amazon.lib.WebStorage
             ForceUpdateListFiles = 4
         }
 
+        [ThreadStatic]
         static ProcessFlags flags = ProcessFlags.None;
 
         /// <summary>
@@ -472,19 +473,19 @@ namespace amazon.lib.WebStorage
             , ProcessFlags _flags
             , string funcName)
         {
-            // A non-None value means an outer Process or ProcessExisting call is still running.
-            // The call reuses that call's client and skips the lock, the statistics and the
-            // connection step.
+            // A non-None value means an outer Process or ProcessExisting call is still running on
+            // this thread. The call reuses that call's client and skips the lock, the statistics and
+            // the connection step.
             if (flags != ProcessFlags.None)
             {
                 return process(func, funcName);
             }
-            // flags is set before the lock is taken and is reset only by Cleanup, so every exit
+            // flags is set once the lock is taken and is reset only by Cleanup, so every exit
             // path below must reach Cleanup or the finally block.
-            flags = _flags;
-            SyncCanceled = false;
             lock (processLock)
             {
+                flags = _flags;
+                SyncCanceled = false;
                 try
                 {    
                     Statistics.Instance.Start();
@@ -543,50 +544,50 @@ namespace amazon.lib.WebStorage
             {
                 return process(func, funcName);
             }
-            flags = _flags;
-            SyncCanceled = false;
-            // The header is fetched again when forced or when a different project is cached;
-            // otherwise the cached header is reused without a server call.
-            if (((flags & ProcessFlags.ForceUpdateListFiles) != 0) || (!reference.Equals(Client.projectPersistance.projectReference)))
-            {
-                try { 
-                    BelbevikProject.ClearProjectInfoCache();
-                    ret = BelbevikProject.GetHeader(reference, out Client.projectPersistance.remoteHeader);
-                }
-                catch
-                {
-                    // Reset flags before rethrowing. A leftover value would make every later call
-                    // take the nested path and never connect.
-                    flags = ProcessFlags.None;
-                    throw;
-                }
-            }
-            else
-            {
-                Log.Write("reusing remoteHeader :) {0}", Client.projectPersistance.remoteHeader);
-                ret.res = Result.OK;
-            }
-
-            // These early returns happen before the lock and its finally block, so they call
-            // Cleanup themselves.
-            if(ret.res != Result.OK)
-            {
-                Cleanup();
-                return ret;
-            }
-
-            // Write access is checked only when a user opens the project for commit. Reads and a
-            // null user skip the check.
-            if (user != null && !openRead && (Client.RemoteHeader.accessLevel < BelbevikProjectAccessLevel.WriteAccess))
-            {
-                string err = "You have no rigth to commit changes";
-                RevisionControl.ErrorMessage = err;
-                Cleanup();
-                return new ResultInfo(Result.E_ACTION, err, null);
-            }
-
             lock (processLock)
             {
+                flags = _flags;
+                SyncCanceled = false;
+                // The header is fetched again when forced or when a different project is cached;
+                // otherwise the cached header is reused without a server call.
+                if (((flags & ProcessFlags.ForceUpdateListFiles) != 0) || (!reference.Equals(Client.projectPersistance.projectReference)))
+                {
+                    try { 
+                        BelbevikProject.ClearProjectInfoCache();
+                        ret = BelbevikProject.GetHeader(reference, out Client.projectPersistance.remoteHeader);
+                    }
+                    catch
+                    {
+                        // Reset flags before rethrowing. A leftover value would make every later call
+                        // take the nested path and never connect.
+                        flags = ProcessFlags.None;
+                        throw;
+                    }
+                }
+                else
+                {
+                    Log.Write("reusing remoteHeader :) {0}", Client.projectPersistance.remoteHeader);
+                    ret.res = Result.OK;
+                }
+
+                // These early returns happen before the try and its finally block, so they call
+                // Cleanup themselves.
+                if(ret.res != Result.OK)
+                {
+                    Cleanup();
+                    return ret;
+                }
+
+                // Write access is checked only when a user opens the project for commit. Reads and a
+                // null user skip the check.
+                if (user != null && !openRead && (Client.RemoteHeader.accessLevel < BelbevikProjectAccessLevel.WriteAccess))
+                {
+                    string err = "You have no rigth to commit changes";
+                    RevisionControl.ErrorMessage = err;
+                    Cleanup();
+                    return new ResultInfo(Result.E_ACTION, err, null);
+                }
+
                 try
                 {
                     Statistics.Instance.Start();
