@@ -3657,7 +3657,7 @@ namespace amazon.lib
             /// </summary>
             private Task<bool?> requestSkipAsync(string folder_id, string file_id, ItemInfo file, VersionInfo file_version, ResultInfo resInfo)
             {
-                var tcs = new TaskCompletionSource<bool?>();
+                var tcs = new TaskCompletionSource<bool?>(TaskCreationOptions.RunContinuationsAsynchronously);
                 lock (tcs_access)
                 {
                     if (cancel_request)
