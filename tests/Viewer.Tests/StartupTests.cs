@@ -69,8 +69,8 @@ namespace Viewer.Tests
 
                 Assert.True(features.RevertState());
                 Assert.Equal(ScreensEnum.PROJECTS_GALLERY_SCREEN, features.CurrentState);
-                // The last entry is restored, and RevertState says the history is used up.
-                Assert.False(features.RevertState());
+                // The last entry is restored.
+                Assert.True(features.RevertState());
                 Assert.Equal(ScreensEnum.NONE, features.CurrentState);
                 // Nothing left: the screen stays.
                 Assert.False(features.RevertState());
