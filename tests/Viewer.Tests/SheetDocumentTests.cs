@@ -87,5 +87,18 @@ namespace Viewer.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ATileHiddenBeforeItRendersIsDrawnWhenShownAgain()
+        {
+            // As SceneSheet's vector tiles: a tile no longer visible when its turn comes renders nothing.
+            var cache = new TilesTextureCache();
+            cache.GetTextureQueued("sheet", "0_0", rendered => { rendered(null); return null; }, t => { }, t => { });
+
+            var texture = new UnityEngine.Texture2D(4, 4);
+            UnityEngine.Texture2D shown = null;
+            cache.GetTextureQueued("sheet", "0_0", rendered => { rendered(texture); return texture; }, t => { }, t => shown = t);
+            Assert.Same(texture, shown);
+        }
     }
 }
