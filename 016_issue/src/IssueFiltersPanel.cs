@@ -290,6 +290,10 @@ public class IssueFiltersPanel : MonoBehaviour, FilterRequest<MarkerElement2> {
         this.sortingElement.SetContainersPassive(visible);
     }
 
+    void OnDestroy() {
+        IGUIMsgWithScroll_VisibilityObserver.OnChangedS -= HandleMessageBoxWithScroll;
+    }
+
 
     private void HandlePresetClicked(MarkerFilterPresetModel presetModel) {
         ApplyPreset(presetModel.core);
