@@ -186,6 +186,11 @@ namespace layers
 			iGUIHelper.SetScrollsContainerPassive(scrollView, visible);
 		}
 
+		void OnDestroy()
+		{
+			IGUIMsgWithScroll_VisibilityObserver.OnChangedS -= HandleMessageBoxWithScroll;
+		}
+
 		void Start()
 		{
 			if (sortingComboBox != null)
