@@ -55,10 +55,20 @@ public class MarkerMessageContent : MonoBehaviour
 
     void Start()
     {
-        IGUIMsgWithScroll_VisibilityObserver.OnChangedS += (bool isPassive) => { scroll.passive = isPassive; };
+        IGUIMsgWithScroll_VisibilityObserver.OnChangedS += HandleMessageBoxWithScroll;
 
         MainBottomToolbarExpanderer.Instance.OnValidateWasFired += UpdateLayout;
         UpdateLayout();
+    }
+
+    void HandleMessageBoxWithScroll(bool isPassive)
+    {
+        scroll.passive = isPassive;
+    }
+
+    void OnDestroy()
+    {
+        IGUIMsgWithScroll_VisibilityObserver.OnChangedS -= HandleMessageBoxWithScroll;
     }
 
     void UpdateLayout()
