@@ -95,5 +95,22 @@ namespace Viewer.Tests
             Assert.Contains(KeyCode.M, input.consumed);
             Assert.False(input.IsKeyDown(KeyCode.M));
         }
+
+        [Fact]
+        public void KeypadEnterFiresOnlyTheFirstReturnHotkey()
+        {
+            var log = new List<string>();
+            var input = new FrameInput();
+            input.down.Add(KeyCode.KeypadEnter);
+            var options = HotkeyOptions.PartialMatch_NotBlocker_Letter;
+
+            Strategy.Consume(input, new List<TriggerData>
+            {
+                new TriggerData("apply", () => log.Add("apply"), new HotKeyConfig(KeyCode.Return, options)),
+                new TriggerData("open", () => log.Add("open"), new HotKeyConfig(KeyCode.Return, options)),
+            });
+
+            Assert.Equal(new[] { "apply" }, log);
+        }
     }
 }
