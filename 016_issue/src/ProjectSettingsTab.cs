@@ -190,8 +190,9 @@ public sealed class ProjectSettingsTab : TabScreen
         Web.OnConnectionEstablished += Refresh;
     }
 
-    private void OnDestroy()
+    protected override void OnDestroy()
     {
+        base.OnDestroy();
         LoadedProject.OnProjectWasChanged -= HandleLoadedProjectWasChanged;
         LoadedProject.OnProjectPropertiesWereChanged -= HandleLoadedProjectChanged;
         Web.OnConnectionLost -= Refresh;
