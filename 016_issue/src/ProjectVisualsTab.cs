@@ -260,8 +260,9 @@ public class ProjectVisualsTab : TabScreen
 		watermarkController.Initialize();
 	}
 
-	void OnDestroy()
+	protected override void OnDestroy()
 	{
+		base.OnDestroy();
 		LoadedProject.OnProjectWasChanged -= HandleProjectWasChanged;
 	}
 
