@@ -64,8 +64,9 @@ public class ProjectOptimizationTab : ui5.TabScreen
 		((UnityEvent)applyChangesBtton.onClick).AddListener(HandlerOnApplyChangesClick);
 	}
 
-	private void OnDestroy()
+	protected override void OnDestroy()
 	{
+		base.OnDestroy();
 		LoadedProject.OnProjectWasChanged -= HandleProjectWasChanged;
 	}
 
