@@ -83,8 +83,6 @@ namespace ui5
          syncSettingsController.Init();
          syncSchedulerViewController.Init();
          syncSchedulerViewController.OnBackgroundProcessWasStarted += ApplyChangesProcess;
-         // This handler is never unsubscribed, so it stays attached for the lifetime of the tab.
-         LoadedProject.OnProjectPropertiesWereChanged += project => FireReqestToRefresh();
       }
 
       protected override void Refresh()
