@@ -100,32 +100,47 @@ namespace ui.controlls.minimap
 				if (_model == value) {
 					return;
 				}
+				if (_model != null) {
+					_model.SelectedLevel.OnChanged -= SelectedLevelChangedHandler;
+					_model.IsEyeOffsetEnabled.OnChanged -= IsEyeOffsetEnabledChangedHandler;
+					_model.IsGridEnabled.OnChanged -= IsGridEnabledChangedHandler;
+				}
 				_model = value;
 				if (_model != null) {
-					// Handlers are attached to each new model and never detached; the old model is
-					// simply dropped when replaced.
-					_model.SelectedLevel.OnChanged += level => { SetClippingLevel(LevelElevation(level), true); };
-					_model.IsEyeOffsetEnabled.OnChanged += enabled => {
-						if (_model.SelectedLevel.Value != null) {
-							// Adds delta again on top of what LevelElevation already adds, so this
-							// path clips one delta higher than a level change does.
-							SetClippingLevel(LevelElevation(_model.SelectedLevel.Value) + delta, true);
-						}
-					};
-					_model.IsGridEnabled.OnChanged += enabled => {
-						if (enabled) {
-							// The grid sits 0.1 above the clipping plane so it is not cut away by
-							// it.
-							grid.Create(true, SceneBuilder.Instance.MapClippingLevel + 0.1f, 0);
-						}
-						else {
-							grid.Clear();
-						}
-						DisableScreenshot.Call();
-					};
+					// Handlers are attached to each new model and detached from the old one.
+					_model.SelectedLevel.OnChanged += SelectedLevelChangedHandler;
+					_model.IsEyeOffsetEnabled.OnChanged += IsEyeOffsetEnabledChangedHandler;
+					_model.IsGridEnabled.OnChanged += IsGridEnabledChangedHandler;
 				}
 				MapScreen.Instance.Model.Value = _model;
 			}
+		}
+
+		private void SelectedLevelChangedHandler(LevelDef level)
+		{
+			SetClippingLevel(LevelElevation(level), true);
+		}
+
+		private void IsEyeOffsetEnabledChangedHandler(bool enabled)
+		{
+			if (_model.SelectedLevel.Value != null) {
+				// Adds delta again on top of what LevelElevation already adds, so this
+				// path clips one delta higher than a level change does.
+				SetClippingLevel(LevelElevation(_model.SelectedLevel.Value) + delta, true);
+			}
+		}
+
+		private void IsGridEnabledChangedHandler(bool enabled)
+		{
+			if (enabled) {
+				// The grid sits 0.1 above the clipping plane so it is not cut away by
+				// it.
+				grid.Create(true, SceneBuilder.Instance.MapClippingLevel + 0.1f, 0);
+			}
+			else {
+				grid.Clear();
+			}
+			DisableScreenshot.Call();
 		}
 
 		private void Awake()
