@@ -566,8 +566,9 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// Builds a rotation whose columns are y, x and dir. When dir points along X, the cross
-        /// product with X would be zero, so -Y is used as the y axis instead.
+        /// Builds a rotation whose columns are x, y and dir, a right-handed frame (a dir of +Z gives
+        /// the identity). When dir points along X, the cross product with X would be zero, so -Y is
+        /// used as the y axis instead.
         /// </summary>
         public static Matrix3d GetMatrixByNormal(Vector3d dir)
         {
@@ -575,9 +576,9 @@ namespace Evvirel
             Vector3d xVector = yVector.CrossProduct(dir).GetNormal();
             double[] vd = new double[]
             {
-                yVector.X, xVector.X, dir.X, 0,
-                yVector.Y, xVector.Y, dir.Y, 0,
-                yVector.Z, xVector.Z, dir.Z, 0,
+                xVector.X, yVector.X, dir.X, 0,
+                xVector.Y, yVector.Y, dir.Y, 0,
+                xVector.Z, yVector.Z, dir.Z, 0,
                 0,         0,         0,     1
             };
             return new Matrix3d(vd);
