@@ -542,7 +542,7 @@ namespace Evvirel
         /// </summary>
         private void CalcTexCoords(ref Autodesk.AutoCAD.Geometry.Vector3d A, ProjectionType pt, Autodesk.AutoCAD.Geometry.Matrix3d solidMapper, Autodesk.AutoCAD.Geometry.Matrix3d tr_tex)
         {
-            A = A.TransformBy(solidMapper);
+            A = new Autodesk.AutoCAD.Geometry.Point3d(A.X, A.Y, A.Z).TransformBy(solidMapper).GetAsVector();
 
             switch (pt)
             {
@@ -567,7 +567,7 @@ namespace Evvirel
                     break;
             }
 
-            A = A.TransformBy(tr_tex);
+            A = new Autodesk.AutoCAD.Geometry.Point3d(A.X, A.Y, A.Z).TransformBy(tr_tex).GetAsVector();
         }
 
         /// <summary>
