@@ -36,7 +36,7 @@ namespace Evvirel
             {
                 data.diffuse_color = new vimexp.Vector3() { x = (float)br_color.ColorValue.R / 255, y = (float)br_color.ColorValue.G / 255, z = (float)br_color.ColorValue.B / 255 };                
             }
-            else
+            else if ( ent != null )
             {
                 if ( ent.Color.IsByAci )
                 {
