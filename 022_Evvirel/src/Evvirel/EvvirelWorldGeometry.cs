@@ -546,7 +546,7 @@ namespace Evvirel
         /// <returns>The <see cref="bool"/>.</returns>
         public override bool PushModelTransform(Vector3d normal)
         {
-            return true;
+            return PushModelTransform(Matrix3d.PlaneToWorld(normal));
         }
 
         /// <summary>
