@@ -378,7 +378,7 @@ namespace Evvirel
                     vim.SPlane planeFloat_y;
                     // One horizontal plane: the missing side is added from the model bounds,
                     // opposite in direction to the existing one.
-                    if (svp_sections_y[0].normal.y < 0.0)
+                    if (svp_sections_y[0].normalBind.y < 0.0)
                     {
                         planeFloat_y = new vim.SPlane();
                         planeFloat_y.distBind = -minZ;
@@ -449,13 +449,13 @@ namespace Evvirel
                         {
                             sproduc = Math.Abs(n1.Dot(val_x));
                             hnormNew = n1;
-                            sproduc_dist = plane.dist;
+                            sproduc_dist = plane.distBind;
                         }
                         if (Math.Abs(n1.Dot(val_z)) > (double)sproduc)
                         {
                             sproduc = Math.Abs(n1.Dot(val_z));
                             hnormNew = n1;
-                            sproduc_dist = plane.dist;
+                            sproduc_dist = plane.distBind;
                         }
                     }
                     // Dropping Y and normalizing keeps the box vertical even for slightly tilted
@@ -546,12 +546,12 @@ namespace Evvirel
             Vector3D n1 = new Vector3D();
             foreach (var plane in verticals)
             {
-                n1 = new Vector3D(plane.normal.x, plane.normal.y, plane.normal.z);
+                n1 = new Vector3D(plane.normalBind.x, plane.normalBind.y, plane.normalBind.z);
                 // The positive dot test rules out planes facing the opposite way, whose 1 - dot
                 // would be near 2.
                 if (n1.Dot(norm2) > 0.0 && 1 - n1.Dot(norm2) < 0.01)
                 {
-                    dist2 = plane.dist;
+                    dist2 = plane.distBind;
                     return;
                 }
             }
