@@ -303,7 +303,7 @@ namespace Evvirel
                     // With one horizontal plane, the opposite plane is added to close the box: a
                     // downward-facing plane gets a floor at the bottom, and an upward-facing one
                     // gets a ceiling at the top.
-                    if (horizontals[0].normal.y < 0)
+                    if (horizontals[0].normalBind.y < 0)
                     {
                         newP3 = new vim.SPlane { distBind = -minZ, normalBind = new vim.Vector3 { x = 0, y = 1, z = 0 } };
                     }
@@ -356,13 +356,13 @@ namespace Evvirel
                         {
                             dot = Math.Abs(norm.Dot(x));
                             biggerVec = norm;
-                            dist = vert.dist;
+                            dist = vert.distBind;
                         }
                         if (Math.Abs(norm.Dot(z)) > dot)
                         {
                             dot = Math.Abs(norm.Dot(z));
                             biggerVec = norm;
-                            dist = vert.dist;
+                            dist = vert.distBind;
                         }
                     }
 
@@ -442,10 +442,10 @@ namespace Evvirel
             Autodesk.Navisworks.Api.Vector3D norm = new Autodesk.Navisworks.Api.Vector3D();
             foreach (SPlane vert in verticals)
             {
-                norm = new Autodesk.Navisworks.Api.Vector3D(vert.normal.x, vert.normal.y, vert.normal.z);
+                norm = new Autodesk.Navisworks.Api.Vector3D(vert.normalBind.x, vert.normalBind.y, vert.normalBind.z);
                 if (norm.Dot(norm2) > 0.0 && 1 - norm.Dot(norm2) < 0.01)
                 {
-                    dist2 = (double)vert.dist;
+                    dist2 = vert.distBind;
                     return;
                 }
             }
