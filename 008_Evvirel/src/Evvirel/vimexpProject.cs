@@ -125,6 +125,8 @@ namespace Evvirel
                 ret = amazon.lib.ResultInfo.Ok;
                 if (m_scenes != null && m_scenes.Count > 0)
                 {
+                    // Ok only once a scene closes Ok.
+                    ret = new amazon.lib.ResultInfo(amazon.lib.Result.NO_SCENE);
                     foreach (var item in m_scenes)
                     {
                         try
