@@ -10,6 +10,7 @@ using SQLite;
 using vim;
 using Color = Autodesk.AutoCAD.Colors.Color;
 using Vector3d = Autodesk.AutoCAD.Geometry.Vector3d;
+using MeshDesc = vimexp.MeshDesc;
 using Xunit;
 
 namespace AutocadPlugin.Tests
@@ -107,6 +108,65 @@ namespace AutocadPlugin.Tests
                 var home = back.HomeViewPoint.sViewPoint;
                 Assert.Equal("Home view", home.name);
                 Assert.Equal(-1, home.camera.forwardBind.y, 3);
+            }
+        }
+
+        /// <summary>A pentagonal prism: each pentagon cap is meshed as three triangles, not one.</summary>
+        [Fact]
+        public void ExportCommand_MeshesFacesOfMoreThanFourCorners()
+        {
+            var pentagon = new Autodesk.AutoCAD.DatabaseServices.Polyline { Closed = true };
+            for (int i = 0; i < 5; i++)
+                pentagon.AddVertexAt(i, new Point2d(1000 * Math.Cos(i * 2 * Math.PI / 5), 1000 * Math.Sin(i * 2 * Math.PI / 5)), 0, 0, 0);
+            var prism = new Solid3d();
+            prism.Extrude((Region)Region.CreateFromCurves(new DBObjectCollection { pentagon })[0], 500, 0);
+
+            var mesh = ExportOneEntity("prism", prism, out _);
+
+            // Two caps of three triangles and five sides of two.
+            Assert.Equal(16, mesh.surfaces.Sum(f => f.face_count));
+        }
+
+        /// <summary>
+        /// Exports a drawing holding only the entity; answers its one mesh and the mesh's points as
+        /// stored (x, z, -y of the drawing).
+        /// </summary>
+        MeshDesc ExportOneEntity(string name, Entity entity, out float[] xyz)
+        {
+            var args = host.PrepareExport(name, name + ".dwg", new ExportParams { model3d = true });
+            host.Run(() =>
+            {
+                var doc = Application.DocumentManager.Add(null);
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var blocks = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+                    ((BlockTableRecord)tr.GetObject(blocks[BlockTableRecord.ModelSpace], OpenMode.ForWrite)).AppendEntity(entity);
+                    tr.Commit();
+                }
+                string path = Path.Combine(Host.Current.WorkingFolder, name + ".dwg");
+                doc.Database.SaveAs(path, DwgVersion.Current);
+                doc.CloseAndDiscard();
+                Application.DocumentManager.Open(path, false);
+            });
+
+            Assert.Equal(0, host.ExportBy("EvvirelExport4", args).res);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath(name)))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
+                string path = Directory.GetFiles(Path.GetDirectoryName(cad.property.FullLocalPathByIndex(cad.link.root.index)), "*.vimexp").Single();
+                var def = ReadSceneDef(path);
+                using (var br = new BinaryReader(File.OpenRead(path)))
+                {
+                    // The mesh's blob, then at its storage offset the indexes and the points.
+                    br.BaseStream.Position = def.mesh_blobs.offset;
+                    var mesh = MeshDesc.Deserialize(br.ReadBytes(br.ReadInt32()));
+                    br.BaseStream.Position = mesh.storage.offset;
+                    int indexes = br.ReadInt32();
+                    br.BaseStream.Position += 4 * indexes;
+                    xyz = Enumerable.Range(0, br.ReadInt32()).Select(i => br.ReadSingle()).ToArray();
+                    return mesh;
+                }
             }
         }
 
