@@ -128,6 +128,21 @@ namespace AutocadPlugin.Tests
         }
 
         /// <summary>
+        /// An arc with thickness from 337.5 to 22.5 degrees (across angle zero) is meshed where it
+        /// lies: around +X, not mirrored about the diagonal, nor as the rest of the circle.
+        /// </summary>
+        [Fact]
+        public void ExportCommand_MeshesAnArcWhereItLies()
+        {
+            var arc = new Arc(Point3d.Origin, 1000, 15 * Math.PI / 8, Math.PI / 8) { Thickness = 100 };
+
+            ExportOneEntity("arc", arc, out var xyz);
+
+            Assert.All(xyz.Where((v, i) => i % 3 == 0), x => Assert.True(x > 900, "x " + x));
+            Assert.All(xyz.Where((v, i) => i % 3 == 2), z => Assert.True(Math.Abs(z) < 400, "y " + -z));
+        }
+
+        /// <summary>
         /// Exports a drawing holding only the entity; answers its one mesh and the mesh's points as
         /// stored (x, z, -y of the drawing).
         /// </summary>
