@@ -187,6 +187,8 @@ namespace Evvirel
 				}
 				catch (System.Exception)
 				{}
+				foreach (DBObject curve in curves)
+					curve.Dispose();
 			}
 			return isIntersect;
 		}
@@ -365,6 +367,8 @@ namespace Evvirel
 								{
 									isIntersect |= BoundsToBrep(ent as Entity, position, ref deltaMove, line);
 								}
+								foreach (DBObject ent in explodedEntities)
+									ent.Dispose();
 							}
 							else
 							{
