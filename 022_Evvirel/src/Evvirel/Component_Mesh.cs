@@ -47,6 +47,11 @@ namespace Evvirel
             // followed by the next record at i + 5.
             for (int i = 0; i < faces.Count;) {
                 var count = faces[i];
+                // A negative count marks a hole loop; its indices are stepped over.
+                if (count < 0) {
+                    i += (-count + 1);
+                    continue;
+                }
                 var p0 = trans * points[faces[i + 1]];
                 var p1 = trans * points[faces[i + 2]];
                 var p2 = trans * points[faces[i + 3]];
@@ -57,7 +62,14 @@ namespace Evvirel
                 pts.Add(p1);
                 pts.Add(p2);
                 pts.Add(p3);
-                AddRectangle(pts,count);
+                AddRectangle(pts, System.Math.Min(count, 4));
+                // Faces of more than four corners go on as a fan from the first corner.
+                for (int k = 4; k < count; k++) {
+                    pts.Add(p0);
+                    pts.Add(trans * points[faces[i + k]]);
+                    pts.Add(trans * points[faces[i + k + 1]]);
+                    AddRectangle(pts, 3);
+                }
                 i += (count+1);
             }
             // Counts only the triangles this call added, for example 40 points before and 52 after
@@ -439,16 +451,16 @@ namespace Evvirel
                 Vector3d v_a, v_b, v_c;
                 vim.Vector3d v = default(vim.Vector3d);
                 
-                // Reads the triangle back in the mesh's Y-up space and converts it to Z-up (x, z,
-                // -y) to undo AddPoint's mapping before projecting.
+                // Reads the triangle back in the mesh's Y-up space and converts it to Z-up (x, -z,
+                // y) to undo AddPoint's mapping before projecting.
                 for (int i = surface.first_face; i < surface.first_face + surface.face_count; i++)
                 {
                     GetPoint(i * 3, ref v);
-                    v_a = new Vector3d(v.x, v.z, -v.y);
+                    v_a = new Vector3d(v.x, -v.z, v.y);
                     GetPoint(i * 3 + 1, ref v);
-                    v_b =new Vector3d( v.x, v.z, -v.y);
+                    v_b =new Vector3d( v.x, -v.z, v.y);
                     GetPoint(i * 3 + 2, ref v);
-                    v_c = new Vector3d(v.x, v.z, -v.y);
+                    v_c = new Vector3d(v.x, -v.z, v.y);
 
                     
                     // The face normal picks the projection plane. All three vertices share that
