@@ -220,7 +220,8 @@ namespace Evvirel
         {
             var DocCol = Application.DocumentManager;
             {
-                foreach (Document doc in DocCol)
+                // Closing removes the drawing from DocCol, so a copy of the list is walked.
+                foreach (Document doc in DocCol.Cast<Document>().ToList())
                 {
                     // A running command other than "CD" is cancelled with two escape characters
                     // before the drawing is closed. Two are sent so that nested prompts are
