@@ -1769,7 +1769,7 @@ namespace amazon.lib
 			/// </summary>
 			private Task<bool?> requestSkipAsync(ItemShort item_short,FileVersionShort file_version,ResultInfo resInfo)
 			{
-				TaskCompletionSource<bool?> tcs=new TaskCompletionSource<bool?>();
+				TaskCompletionSource<bool?> tcs=new TaskCompletionSource<bool?>(TaskCreationOptions.RunContinuationsAsynchronously);
 				lock(tcs_access)
 				{
 					if(cancel_request)
