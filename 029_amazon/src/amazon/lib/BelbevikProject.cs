@@ -4144,7 +4144,7 @@ namespace amazon.lib
 			/// </summary>
 			System.Threading.Tasks.Task<bool?> requestSkipAsync(ralveto.Project.IContent content, vim.ItemLocation item_location, ResultInfo resInfo)
 			{
-				var tcs = new TaskCompletionSource<bool?>();
+				var tcs = new TaskCompletionSource<bool?>(TaskCreationOptions.RunContinuationsAsynchronously);
 				lock (tcs_access)
 				{
 					if (cancel_request)
