@@ -4281,14 +4281,14 @@ namespace amazon.lib
                 {
                     try
                     {
-                        // A faulted task rethrows here and is only logged, so the answer is not
-                        // called in that case.
+                        // A faulted task rethrows here; it is logged and answered with its error.
                         TaskDownloadFilesMAO.Res taskRes = t.Result;
                         answer(taskRes.project, taskRes.resInfo);
                     }
                     catch (Exception e)
                     {
                         Log.Write("{0}", e.ToString());
+                        if (t.IsFaulted) answer(project, RevisionControl.ProcessAsyncExceptonInfo(t.Exception.GetBaseException()));
                     }
                 });
             });
