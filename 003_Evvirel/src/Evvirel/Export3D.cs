@@ -160,6 +160,7 @@ namespace Evvirel
                     if (exportProgress.isCanceled)
                     {
                         res = new ResultInfo(Result.Cancel, "Export was canceled");
+                        vimexpProject.Close(true);
                         // A return inside the try still runs the outer finally, so the cancel
                         // result is reported through exportProgress.End.
                         return;
