@@ -70,12 +70,12 @@ namespace Belbevik.HTTP
 					path = path.Substring(1);
 				} 
 
-				path = Path.GetDirectoryName(path);
+				path = path.Length > 0 ? Path.GetDirectoryName(path) : path;
 
                 string p = Path.Combine(path, url);
 
 
-				while (!File.Exists(p))
+				while (!File.Exists(p) && !string.IsNullOrEmpty(path))
 				{
 					path = Path.GetDirectoryName(path);
 					if (path == null)
@@ -120,7 +120,7 @@ namespace Belbevik.HTTP
 					}
 				}
 
-			    rp.fs = File.Open(url, FileMode.Open, FileAccess.Read);
+			    rp.fs = File.Open(url, FileMode.Open, FileAccess.Read, FileShare.Read);
 
 
 				if (mime != "")
