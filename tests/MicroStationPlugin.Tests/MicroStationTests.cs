@@ -114,6 +114,25 @@ namespace MicroStationPlugin.Tests
             }
         }
 
+        /// <summary>A named view's clip solid goes out as three slabs (opposite planes), each as thick as the solid: none is turned inside out.</summary>
+        [Fact]
+        public void ExportKeyin_NamedViewClippedBySolid_KeepsTheSolidInside()
+        {
+            var args = host.PrepareExport("microstation-clip", "tower.dgn", new ExportParams { model3d = true, views = true, view = "Views : 1" });
+            host.Run(() => Tower(host.WorkingFolder));
+            Assert.Equal(0, host.ExportBy(() => host.Run(() => Session.Instance.Keyin("EVVIREL EXPORT")), args).res);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("microstation-clip")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var planes = back.GetViewPoint("North").sViewPoint.sections.planes;
+                foreach (var p in planes)
+                {
+                    var opposite = planes.Single(q => q.normalBind.x == -p.normalBind.x && q.normalBind.y == -p.normalBind.y && q.normalBind.z == -p.normalBind.z);
+                    Assert.True(p.distBind + opposite.distBind > 0);
+                }
+            }
+        }
+
         /// <summary>An issue shown back: the active view turns to its camera (scene axes back to the design's, in units of resolution).</summary>
         [Fact]
         public void IssueShown_TurnsTheActiveViewToItsCamera()
