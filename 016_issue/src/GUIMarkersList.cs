@@ -204,6 +204,11 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		this.viewBuilder.SetScrollsContainerPassive(visible);
 	}
 
+	private void OnDestroy()
+	{
+		IGUIMsgWithScroll_VisibilityObserver.OnChangedS -= new Action<bool>(this.HandleMessageBoxWithScroll);
+	}
+
 	private void HandleArrow(bool down, IReusableData inputData)
 	{
 		if (this.isClashGroupMode)
