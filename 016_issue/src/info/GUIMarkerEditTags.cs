@@ -143,6 +143,11 @@ namespace info
             listBuilder.SetScrollContainerPassive(visible);
         }
 
+        private void OnDestroy()
+        {
+            IGUIMsgWithScroll_VisibilityObserver.OnChangedS -= HandleMessageBoxWithScroll;
+        }
+
         private event Action<List<string>> OnDone;
 
         bool IToggleConsumer.IsActive
