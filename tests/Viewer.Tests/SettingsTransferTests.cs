@@ -60,5 +60,21 @@ namespace Viewer.Tests
                 Assert.Equal(Result.Forbidden, answer.res);
             }
         }
+
+        [Fact]
+        public void TheFinishedProjectListCanBeCancelledAsThePickersNextLoadDoes()
+        {
+            using (var cloud = new CloudCalls())
+            {
+                cloud.Server.AddProject("Source", CloudCalls.Email);
+                threading.IAsyncProcess login = aux.Singleton<RevisionControl>.Instance.LoginAsync(CloudCalls.Email, "pw", null);
+                ViewerJobsTests.FramesUntil(() => login.IsCompleted);
+                CloudProjectsLoader loader = null;
+                var listed = CloudCalls.Call<List<ProjectWrapper>>(done => loader = new CloudProjectsLoader(done));
+                Assert.Equal("Source", listed.Single().Title);
+                // ImportSettingsProjectPicker.LoadProjectList cancels the previous (finished) loader.
+                loader.Cancel();
+            }
+        }
     }
 }
