@@ -36,6 +36,7 @@ public class App : System.Windows.Application{
 		vim.HostApp.set(vim.HostApp.Runtime.Standalone, vim.HostApp.Id.ImportFBX);
 
 		ralveto.Utils.LogHelper.InitializeLog("fbx", null, null);
+		Dispatcher.UnhandledException += Dispatcher_UnhandledException;
 
 		DorviLin.SLog.Write("FBX plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);
 
