@@ -45,6 +45,7 @@ namespace MellaLor
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
             vim.HostApp.@set(vim.HostApp.Runtime.PC, vim.HostApp.Id.ImportOBJ, false);
             LogHelper.InitializeLog("obj");
+            Dispatcher.UnhandledException += Dispatcher_UnhandledException;
             SLog.Write($"OBJ plugin revizion: {typeof(ralveto.Utils).Assembly.GetName().Version}");
             ServiceClient.Singleton.Init(new AppMaster());
             ServiceClient.Singleton.Begin(30, true);
