@@ -121,6 +121,23 @@ END-ISO-10303-21;
         }
 
         [Fact]
+        public void AWeightQuantityBecomesAPropertyOfItsProduct()
+        {
+            using (var prj = new TestProject("weight", "wall.ifc"))
+            {
+                File.WriteAllText(prj.Input("wall.ifc"), Wall.Replace("(#41));", "(#41,#43));\n#43=IFCQUANTITYWEIGHT('Gross weight',$,$,1200.,$);"));
+
+                Assert.Equal(0, Host.Export<ImportIFC.Importer>(prj, "wall.ifc").Answer.res);
+                prj.Read((back, cad) =>
+                {
+                    using (var db = new SQLiteConnection(cad.property.FullLocalPathByIndex(cad.link.root.index), SQLiteOpenFlags.ReadOnly, true))
+                        Assert.True(db.ExecuteScalar<int>("SELECT count(*) FROM StringsDictionary WHERE Value = ?", "Gross weight") > 0);
+                    return 0;
+                });
+            }
+        }
+
+        [Fact]
         public void AFileThatIsNotIfcIsAnsweredWithAnError()
         {
             using (var prj = new TestProject("broken", "model.ifc"))
