@@ -137,6 +137,25 @@ Connections:  {
         }
 
         [Fact]
+        public void AMaterialWhoseTextureFileIsMissingKeepsItsColour()
+        {
+            using (var prj = new TestProject("fbx", "cube.fbx"))
+            {
+                File.WriteAllText(prj.Input("cube.fbx"), Cube);
+
+                Assert.Equal(0, Host.Export<ImportFBX.Importer>(prj, "cube.fbx").Answer.res);
+                prj.Read((back, cad) =>
+                {
+                    string dbPath = cad.property.FullLocalPathByIndex(cad.link.root.index);
+                    var def = Core.Tests.Scenes.ExportTests.ReadSceneDef(Directory.GetFiles(Path.GetDirectoryName(dbPath), "*.vimexp").Single());
+                    var brick = def.materials.Single(m => m.name == "Brick");
+                    Assert.Equal(new[] { 1f, 0f, 0f }, new[] { brick.diffuse_color.x, brick.diffuse_color.y, brick.diffuse_color.z });
+                    return 0;
+                });
+            }
+        }
+
+        [Fact]
         public void ABinaryOrBrokenFileIsAnsweredWithAnError()
         {
             using (var prj = new TestProject("fbx", "model.fbx"))
