@@ -233,6 +233,20 @@ namespace RevitPlugin.Tests
             }
         }
 
+        /// <summary>The sheets window collects again (the linked-documents box toggled): each category is offered once.</summary>
+        [Fact]
+        public void SheetsWindowChoice_CollectedAgain_OffersEachCategoryOnce()
+        {
+            var sheets = new List<ViewSheet>();
+            Evvirel.Utils.getDocsSheets(house.Doc, sheets);
+            var choice = new SheetsChoice(sheets, house.Session.ActiveUIDocument, ExportParams.Deserialize(new byte[0]));
+            choice.prepareSheetData(sheets, true);
+            choice.Async_CollectUISheets(choice.treeSelection).Wait();
+            var first = choice.selectableCategories.ToList();
+            choice.Async_CollectUISheets(choice.treeSelection).Wait();
+            Assert.Equal(first, choice.selectableCategories);
+        }
+
         /// <summary>
         /// A night export (asked by the ShareGUI's schedule once the model it names is the one open
         /// here, which the add-in tells on each view activated) of a workshared model opens it with the
