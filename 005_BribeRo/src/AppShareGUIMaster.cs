@@ -93,7 +93,7 @@ namespace BribeRo
                 }));
             }));
         }
-#endif // rival of AppShareGUIMaster.7.cs loadMarkers (the fuller copy is built)
+#endif // rival of AppShareGUIMaster.ImportShedulerAndLoadMarkers.cs loadMarkers (the fuller copy is built)
 
         /// <summary>
         /// Saves marker changes. When this process holds the lock they go to the project file. When

@@ -152,7 +152,7 @@ namespace BribeRo
                 }
             });
         }
-#endif // rival of AppShareGuiMaster.8.cs tryUpdate (the fuller copy is built)
+#endif // rival of AppShareGUIMaster.UpdateAndEdit.cs tryUpdate (the fuller copy is built)
 
         public string projectFolder(ralveto.ProjectReference projectReference)
         {
@@ -512,7 +512,7 @@ namespace BribeRo
                 }
             );
         }
-#endif // rival of AppShareGuiMaster.8.cs doLaunchEditor (the fuller copy is built)
+#endif // rival of AppShareGUIMaster.UpdateAndEdit.cs doLaunchEditor (the fuller copy is built)
 
 #if false
         public void rpcTaskEdit(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
@@ -604,7 +604,7 @@ namespace BribeRo
                 });
             }));
         }
-#endif // rival of AppShareGuiMaster.8.cs rpcTaskEdit (the edit job there is built)
+#endif // rival of AppShareGUIMaster.UpdateAndEdit.cs rpcTaskEdit (the edit job there is built)
 
         public static vim.HostApp.Id HostAppId(DorviLin.AppType appType)
         {

@@ -964,7 +964,7 @@ namespace BribeRo
 
 
             }
-#endif // rival of AppShareGuiMaster.8.cs doLaunchEditor (the editor launch there is built)
+#endif // rival of AppShareGUIMaster.UpdateAndEdit.cs doLaunchEditor (the editor launch there is built)
             /// <summary>
             /// The params objects are taken out while logging so they stay out of the JSON, then
             /// put back, leaving exportArgs unchanged.
