@@ -835,20 +835,20 @@ namespace BribeRo
         /// </summary>
         private void UpdateEnable()
         {
-            bool b0 = UseProxy.IsChecked == true;
-            bool b1 = UseSystem.IsChecked == true;
+            bool useProxy = UseProxy.IsChecked == true;
+            bool useSystemProxy = UseSystem.IsChecked == true;
 
-            UseSystem.IsEnabled = b0;
+            UseSystem.IsEnabled = useProxy;
 
-            Address.IsEnabled = b0 && !b1;
-            lAddress.IsEnabled = b0 && !b1;
-            Port.IsEnabled = b0 && !b1;
-            lPort.IsEnabled = b0 && !b1;
+            Address.IsEnabled = useProxy && !useSystemProxy;
+            lAddress.IsEnabled = useProxy && !useSystemProxy;
+            Port.IsEnabled = useProxy && !useSystemProxy;
+            lPort.IsEnabled = useProxy && !useSystemProxy;
 
-            Username.IsEnabled = b0;
-            lUsername.IsEnabled = b0;
-            Password.IsEnabled = b0;
-            lPassword.IsEnabled = b0;
+            Username.IsEnabled = useProxy;
+            lUsername.IsEnabled = useProxy;
+            Password.IsEnabled = useProxy;
+            lPassword.IsEnabled = useProxy;
         }
 
         private void UseProxy_Checked(object sender, RoutedEventArgs e)
@@ -1614,7 +1614,7 @@ namespace BribeRo
             if (exportViews != null && exportViews.views != null)
             {
                 exportViews.views.Sort(viewsCompare);
-                int num = 0;
+                int index = 0;
                 int current = -1;
                 string current_name = exportParams.view;
                 if (string.IsNullOrEmpty(current_name) && exportViews.current_view != null)
@@ -1630,9 +1630,9 @@ namespace BribeRo
                     comboBox.Items.Add(view.name);
                     if (string.Compare(view.name, current_name, true) == 0)
                     {
-                        current = num;
+                        current = index;
                     }
-                    num++;
+                    index++;
                 }
                 if (current >= 0)
                 {
