@@ -89,21 +89,21 @@ namespace Evvirel
                         type = vim.SMarker.CameraTransform.CameraType.Perspective,
                         position_bind = new vim.Vector3d
                         {
-                            x = -(double)mIssue["POS_X"].AsDouble() / SCALE_INCH_TO_MM,
-                            y = (double)mIssue["POS_Z"].AsDouble() / SCALE_INCH_TO_MM,
-                            z = -(double)mIssue["POS_Y"].AsDouble() / SCALE_INCH_TO_MM
+                            x = -mIssue["POS_X"].AsDouble() / SCALE_INCH_TO_MM,
+                            y = mIssue["POS_Z"].AsDouble() / SCALE_INCH_TO_MM,
+                            z = -mIssue["POS_Y"].AsDouble() / SCALE_INCH_TO_MM
                         },
                         forward_bind = new vim.Vector3
                         {
-                            x = -(float)(double)mIssue["DIR_X"].AsDouble(),
-                            y = (float)(double)mIssue["DIR_Z"].AsDouble(),
-                            z = -(float)(double)mIssue["DIR_Y"].AsDouble()
+                            x = -(float)mIssue["DIR_X"].AsDouble(),
+                            y = (float)mIssue["DIR_Z"].AsDouble(),
+                            z = -(float)mIssue["DIR_Y"].AsDouble()
                         },
                         up_bind = new vim.Vector3
                         {
-                            x = -(float)(double)mIssue["UP_X"].AsDouble(),
-                            y = (float)(double)mIssue["UP_Z"].AsDouble(),
-                            z = -(float)(double)mIssue["UP_Y"].AsDouble()
+                            x = -(float)mIssue["UP_X"].AsDouble(),
+                            y = (float)mIssue["UP_Z"].AsDouble(),
+                            z = -(float)mIssue["UP_Y"].AsDouble()
                         },
                         fov = 45,
                         viewToWorldScale = 1,
@@ -123,15 +123,15 @@ namespace Evvirel
                         // negated.
                         vim.Vector3d offset = new vim.Vector3d
                         {
-                            x = (double)mIssue["CLIP"][1].AsDouble() / SCALE_INCH_TO_MM,
-                            y = (double)mIssue["CLIP"][3].AsDouble() / SCALE_INCH_TO_MM,
-                            z = (double)mIssue["CLIP"][2].AsDouble() / SCALE_INCH_TO_MM
+                            x = mIssue["CLIP"][1].AsDouble() / SCALE_INCH_TO_MM,
+                            y = mIssue["CLIP"][3].AsDouble() / SCALE_INCH_TO_MM,
+                            z = mIssue["CLIP"][2].AsDouble() / SCALE_INCH_TO_MM
                         };
-                        double height = (double)mIssue["CLIP"][7].AsDouble() / SCALE_INCH_TO_MM,
-                            width = (double)mIssue["CLIP"][5].AsDouble() / SCALE_INCH_TO_MM,
-                            depth = (double)mIssue["CLIP"][6].AsDouble() / SCALE_INCH_TO_MM;
+                        double height = mIssue["CLIP"][7].AsDouble() / SCALE_INCH_TO_MM,
+                            width = mIssue["CLIP"][5].AsDouble() / SCALE_INCH_TO_MM,
+                            depth = mIssue["CLIP"][6].AsDouble() / SCALE_INCH_TO_MM;
                         // The rotation is read but not applied to the planes.
-                        double angle_z = (double)mIssue["CLIP"][4].AsDouble();
+                        double angle_z = mIssue["CLIP"][4].AsDouble();
 
                         vim.SPlane plane_bot = new vim.SPlane();
                         plane_bot.distBind = -offset.y;

@@ -29,17 +29,17 @@ namespace Evvirel
 
             data.diffuse_color = new vimexp.Vector3()
             {
-                x = (float)(double)(double)surData["R"].AsDouble(),
-                y = (float)(double)(double)surData["G"].AsDouble(),
-                z = (float)(double)(double)surData["B"].AsDouble()
+                x = (float)surData["R"].AsDouble(),
+                y = (float)surData["G"].AsDouble(),
+                z = (float)surData["B"].AsDouble()
             };
-            data.transparency = (float)(double)(double)surData["TRANSP"].AsDouble();
+            data.transparency = (float)surData["TRANSP"].AsDouble();
 
             string diffuseTexture = (string)surData["DIFF_TEXTURE"];
             string bumpTexture = (string)surData["BMAP_TEXTURE"];
             string maskTexture = (string)surData["MASK_TEXTURE"];
             string bumpmap = (string)surData["BUMP_TEXTURE"];
-            data.bumpamount = (float)(double)(double)surData["BUMP_AMOUNT"].AsDouble();
+            data.bumpamount = (float)surData["BUMP_AMOUNT"].AsDouble();
 
             // Falls back to the bump-map texture as the diffuse map when the diffuse file does not
             // exist.
@@ -62,9 +62,9 @@ namespace Evvirel
                     data.diffuse_color = new vimexp.Vector3() { x = 1, y = 1, z = 1 };
                 }
 
-                data.scale = new vimexp.Vector2 { x = (float)(double)(double)surData["SCALE"].AsDouble(), y = (float)(double)(double)surData["SCALE"].AsDouble() };
-                data.offset = new vimexp.Vector2 { x = (float)(double)(double)surData["OFF_X"].AsDouble(), y = (float)(double)(double)surData["OFF_Y"].AsDouble() };
-                data.angle = (float)(double)(double)surData["ROTATION"].AsDouble();
+                data.scale = new vimexp.Vector2 { x = (float)surData["SCALE"].AsDouble(), y = (float)surData["SCALE"].AsDouble() };
+                data.offset = new vimexp.Vector2 { x = (float)surData["OFF_X"].AsDouble(), y = (float)surData["OFF_Y"].AsDouble() };
+                data.angle = (float)surData["ROTATION"].AsDouble();
 
                 vimexpProject.m_current_scene.Add(textureDesc);
             }
@@ -82,9 +82,9 @@ namespace Evvirel
                 data.bump_map_id = textureDesc.Id;
                 // A dedicated bump map overwrites the texture scale, offset and rotation with the
                 // same surface values.
-                data.scale = new vimexp.Vector2 { x = (float)(double)(double)surData["SCALE"].AsDouble(), y = (float)(double)(double)surData["SCALE"].AsDouble() };
-                data.offset = new vimexp.Vector2 { x = (float)(double)(double)surData["OFF_X"].AsDouble(), y = (float)(double)(double)surData["OFF_Y"].AsDouble() };
-                data.angle = (float)(double)(double)surData["ROTATION"].AsDouble();
+                data.scale = new vimexp.Vector2 { x = (float)surData["SCALE"].AsDouble(), y = (float)surData["SCALE"].AsDouble() };
+                data.offset = new vimexp.Vector2 { x = (float)surData["OFF_X"].AsDouble(), y = (float)surData["OFF_Y"].AsDouble() };
+                data.angle = (float)surData["ROTATION"].AsDouble();
                 vimexpProject.m_current_scene.Add(textureDesc);
             }
 
@@ -177,7 +177,7 @@ namespace Evvirel
                 sb.Append(item);
             }
 
-            Id = vimexp.Utils.IntToGUID((UInt32)vim.Hash.Int(sb.ToString()));
+            Id = vimexp.Utils.IntToGUID(vim.Hash.Int(sb.ToString()));
         }
     }
 }

@@ -26,14 +26,14 @@ namespace Evvirel
             // Positions come in flat xyz triples; any trailing partial triple is ignored.
             for (int i = 0; i < meshObject["POS"].Count / 3; i++)
             {
-                AddPoint(new vimexp.Vector3d((double)(double)meshObject["POS"][i * 3].AsDouble(),
-                    (double)(double)meshObject["POS"][i * 3 + 2].AsDouble(),
-                    -(double)(double)meshObject["POS"][i * 3 + 1].AsDouble()), true);
+                AddPoint(new vimexp.Vector3d(meshObject["POS"][i * 3].AsDouble(),
+                    meshObject["POS"][i * 3 + 2].AsDouble(),
+                    -meshObject["POS"][i * 3 + 1].AsDouble()), true);
                 Indexes.Add((UInt32)Indexes.Count);
             }
             for (int j = 0; j < meshObject["UVs"].Count; j++)
             {
-                UV0.Add((double)(double)meshObject["UVs"][j].AsDouble());
+                UV0.Add(meshObject["UVs"][j].AsDouble());
             }
 
             m_porps = new Dictionary<string, string>();

@@ -26,11 +26,11 @@ namespace Evvirel
         {
             base.Id = vimexp.Guid.NewGuid();
             this.data.authoring_tool_id = authoring_tool_id;
-            Vector3d axisX = new Vector3d() { x = (double)jmat[0]["X"].AsDouble(), y = (double)jmat[0]["Y"].AsDouble(), z = (double)jmat[0]["Z"].AsDouble() };
-            Vector3d axisY = new Vector3d() { x = (double)jmat[1]["X"].AsDouble(), y = (double)jmat[1]["Y"].AsDouble(), z = (double)jmat[1]["Z"].AsDouble() };
-            Vector3d axisZ = new Vector3d() { x = (double)jmat[2]["X"].AsDouble(), y = (double)jmat[2]["Y"].AsDouble(), z = (double)jmat[2]["Z"].AsDouble() };
+            Vector3d axisX = new Vector3d() { x = jmat[0]["X"].AsDouble(), y = jmat[0]["Y"].AsDouble(), z = jmat[0]["Z"].AsDouble() };
+            Vector3d axisY = new Vector3d() { x = jmat[1]["X"].AsDouble(), y = jmat[1]["Y"].AsDouble(), z = jmat[1]["Z"].AsDouble() };
+            Vector3d axisZ = new Vector3d() { x = jmat[2]["X"].AsDouble(), y = jmat[2]["Y"].AsDouble(), z = jmat[2]["Z"].AsDouble() };
             // Source Y and Z are swapped, matching the axis remap of the rotation below.
-            this.data.position = new Vector3d() { x = (double)jmat[3]["X"].AsDouble(), y = (double)jmat[3]["Z"].AsDouble(), z = (double)jmat[3]["Y"].AsDouble() };
+            this.data.position = new Vector3d() { x = jmat[3]["X"].AsDouble(), y = jmat[3]["Z"].AsDouble(), z = jmat[3]["Y"].AsDouble() };
             this.data.rotationD = Matrix3x3d.CreateIdentity();
             // Columns take each axis as (x, z, -y). Rows come from X, Z and negated Y. Change both
             // together or orientation breaks.

@@ -89,7 +89,7 @@ namespace Evvirel
                 sht.sceneBind = sceneId;
                 // Only the file name of PATH is used; the PDF is looked up in the project's sheet
                 // folder.
-                sht.TempFilePath = Path.Combine(((ralveto.Project)Evvirel.vimexpProject.m_vib_project).GetSheetFolderPath(),
+                sht.TempFilePath = Path.Combine(Evvirel.vimexpProject.m_vib_project.GetSheetFolderPath(),
                     Path.GetFileName((string)jd["PATH"]));
 
                 // Size is in millimetres. A missing or unreadable PDF gives 0×0, and the sheet is
@@ -101,13 +101,13 @@ namespace Evvirel
                     minPt = new vim.Vector2d() { x = 0, y = 0 }
                 };
 
-                var resol_w = (double)((double)jd["WIDTH"].AsDouble());
+                var resol_w = jd["WIDTH"].AsDouble();
                 // The key is read as "HEIGTH"; any rename must match the JSON.
-                var resol_h = (double)((double)jd["HEIGTH"].AsDouble());
+                var resol_h = jd["HEIGTH"].AsDouble();
                 bool planFlag = true;
                 double offsetX, offsetY;
 
-                foreach (JsonData port in (JsonData)jd["PORTS"])
+                foreach (JsonData port in jd["PORTS"])
                 {
                     var planC = (bool)port["ISPLAN2D"];
                     if (planC)
@@ -120,9 +120,9 @@ namespace Evvirel
                         // Offsets are divided by m_scale (304.8), so PLEFT 3048 gives x = -10.
                         trd.Orig = new vim.Vector3d()
                         {
-                            x = -(double)((double)port["PLEFT"].AsDouble()) / SceneDesc.m_scale,
-                            y = ((double)((double)port["ELEVATION"].AsDouble()) / SceneDesc.m_scale),
-                            z = -(double)((double)port["PBOTTOM"].AsDouble()) / SceneDesc.m_scale
+                            x = -port["PLEFT"].AsDouble() / SceneDesc.m_scale,
+                            y = (port["ELEVATION"].AsDouble() / SceneDesc.m_scale),
+                            z = -port["PBOTTOM"].AsDouble() / SceneDesc.m_scale
                         };
                         var cropD = new vim.BoundingBoxXYZ()
                         {
@@ -136,7 +136,7 @@ namespace Evvirel
                         offsetX = (size.x - resol_w) / 2;
                         offsetY = (size.y - resol_h) / 2;
 
-                        double scale_p = (double)port["PSCALE"].AsDouble();
+                        double scale_p = port["PSCALE"].AsDouble();
 
                         var vPort = new vim.SViewPort()
                         {
@@ -166,24 +166,24 @@ namespace Evvirel
                         planFlag = false;
                         vim.Vector3d boxMin = new vim.Vector3d()
                         {
-                            x = planFlag ? (double)((double)port["PLEFT"].AsDouble()) + (size.x / 2) : (double)((double)port["MIN_PTX"].AsDouble()),
+                            x = planFlag ? port["PLEFT"].AsDouble() + (size.x / 2) : port["MIN_PTX"].AsDouble(),
                             y = 0,
-                            z = planFlag ? (double)((double)port["PBOTTOM"].AsDouble()) + (size.y / 2) : (double)((double)port["MIN_PTY"].AsDouble())
+                            z = planFlag ? port["PBOTTOM"].AsDouble() + (size.y / 2) : port["MIN_PTY"].AsDouble()
                         },
                             boxMax = new vim.Vector3d()
                             {
-                                x = planFlag ? (double)((double)port["PRIGHT"].AsDouble()) + (size.x / 2) : boxMin.x + ((double)((double)port["PRIGHT"].AsDouble()) - (double)((double)port["PLEFT"].AsDouble())),
+                                x = planFlag ? port["PRIGHT"].AsDouble() + (size.x / 2) : boxMin.x + (port["PRIGHT"].AsDouble() - port["PLEFT"].AsDouble()),
                                 y = 0,
-                                z = planFlag ? (double)((double)port["PTOP"].AsDouble()) + (size.y / 2) : boxMin.z + ((double)((double)port["PTOP"].AsDouble()) - (double)((double)port["PBOTTOM"].AsDouble()))
+                                z = planFlag ? port["PTOP"].AsDouble() + (size.y / 2) : boxMin.z + (port["PTOP"].AsDouble() - port["PBOTTOM"].AsDouble())
                             };
 
                         // MATRIX is a flat array of nine values: the X, Y and Z axes in that
                         // order.
                         JsonData matrix = port["MATRIX"];
 
-                        vimexp.Vector3d xAxis = new vimexp.Vector3d() { x = (double)matrix[0].AsDouble(), y = (double)matrix[1].AsDouble(), z = (double)matrix[2].AsDouble() };
-                        vimexp.Vector3d yAxis = new vimexp.Vector3d() { x = (double)matrix[3].AsDouble(), y = (double)matrix[4].AsDouble(), z = (double)matrix[5].AsDouble() };
-                        vimexp.Vector3d zAxis = new vimexp.Vector3d() { x = (double)matrix[6].AsDouble(), y = (double)matrix[7].AsDouble(), z = (double)matrix[8].AsDouble() };
+                        vimexp.Vector3d xAxis = new vimexp.Vector3d() { x = matrix[0].AsDouble(), y = matrix[1].AsDouble(), z = matrix[2].AsDouble() };
+                        vimexp.Vector3d yAxis = new vimexp.Vector3d() { x = matrix[3].AsDouble(), y = matrix[4].AsDouble(), z = matrix[5].AsDouble() };
+                        vimexp.Vector3d zAxis = new vimexp.Vector3d() { x = matrix[6].AsDouble(), y = matrix[7].AsDouble(), z = matrix[8].AsDouble() };
 
                         // The basis swaps y and z and flips signs to match the viewer's axis
                         // order, as Position_Component does.
@@ -203,20 +203,20 @@ namespace Evvirel
                         // direction. BOX_BACK gives depth.
                         var trl = new vim.Vector3d
                         {
-                            x = (xAxis.x >= 0) ? -(double)((double)port["BOX_LEFT"].AsDouble()) / SceneDesc.m_scale : -(double)((double)port["BOX_RIGHT"].AsDouble()) / SceneDesc.m_scale,
-                            y = (double)((double)port["BOX_BACK"].AsDouble()) / SceneDesc.m_scale,
-                            z = (xAxis.z >= 0) ? -(double)((double)port["BOX_BOTTOM"].AsDouble()) / SceneDesc.m_scale : -(double)((double)port["BOX_TOP"].AsDouble()) / SceneDesc.m_scale
+                            x = (xAxis.x >= 0) ? -port["BOX_LEFT"].AsDouble() / SceneDesc.m_scale : -port["BOX_RIGHT"].AsDouble() / SceneDesc.m_scale,
+                            y = port["BOX_BACK"].AsDouble() / SceneDesc.m_scale,
+                            z = (xAxis.z >= 0) ? -port["BOX_BOTTOM"].AsDouble() / SceneDesc.m_scale : -port["BOX_TOP"].AsDouble() / SceneDesc.m_scale
                         };
 
                         // Elevation is added to the depth coordinate only.
                         crop.transform.Orig = new vim.Vector3d
                         {
                             x = (trl.x),
-                            y = (trl.y) + ((double)((double)port["ELEVATION"].AsDouble()) / SceneDesc.m_scale),
+                            y = (trl.y) + (port["ELEVATION"].AsDouble() / SceneDesc.m_scale),
                             z = (trl.z)
                         };
 
-                        double scale = (double)port["PSCALE"].AsDouble();
+                        double scale = port["PSCALE"].AsDouble();
 
                         if (planFlag)
                         {
@@ -255,7 +255,7 @@ namespace Evvirel
                 // The preview goes to <sheet folder>/.thumbnails/<PDF name>.png. The sheet is
                 // added only if every step above succeeded.
                 var shID = Path.GetFileNameWithoutExtension(sht.TempFilePath);
-                var thumbPath = Path.Combine(((ralveto.Project)Evvirel.vimexpProject.m_vib_project).GetSheetFolderPath(),
+                var thumbPath = Path.Combine(Evvirel.vimexpProject.m_vib_project.GetSheetFolderPath(),
                 ".thumbnails", shID + ".png");
                 (ServiceClient.Singleton.appMaster as AppCadMasterClient).CmdRequestPreview(sht.TempFilePath, thumbPath);
                 vsheets.Add(sht);

@@ -193,8 +193,8 @@ namespace Evvirel
                         {
                             Id = vimexp.Utils.LongToGUID((ulong)(int)DataItem["ID"], 0),
                             name = s,
-                            elevation = (float)((double)(double)DataItem["ELEVATION"].AsDouble() / cutter),
-                            project_elevation = (float)((double)(double)DataItem["ELEVATION"].AsDouble() / cutter)
+                            elevation = (float)(DataItem["ELEVATION"].AsDouble() / cutter),
+                            project_elevation = (float)(DataItem["ELEVATION"].AsDouble() / cutter)
                         });
                     }
                 }

@@ -24,9 +24,9 @@ namespace Evvirel
                     guid = (string)v["ID"],
                     camera = new vim.CameraTransform
                     {
-                        positionBind = new vim.Vector3d(-(double)v["POS_X"].AsDouble() / SCALE_INCH_TO_MM, (double)v["POS_Z"].AsDouble() / SCALE_INCH_TO_MM, -(double)v["POS_Y"].AsDouble() / SCALE_INCH_TO_MM),
-                        forwardBind = new vim.Vector3(-(float)(double)v["DIR_X"].AsDouble(), (float)(double)v["DIR_Z"].AsDouble(), -(float)(double)v["DIR_Y"].AsDouble()),
-                        upBind = new vim.Vector3(-(float)(double)v["UP_X"].AsDouble(), (float)(double)v["UP_Z"].AsDouble(), -(float)(double)v["UP_Y"].AsDouble()),
+                        positionBind = new vim.Vector3d(-v["POS_X"].AsDouble() / SCALE_INCH_TO_MM, v["POS_Z"].AsDouble() / SCALE_INCH_TO_MM, -v["POS_Y"].AsDouble() / SCALE_INCH_TO_MM),
+                        forwardBind = new vim.Vector3(-(float)v["DIR_X"].AsDouble(), (float)v["DIR_Z"].AsDouble(), -(float)v["DIR_Y"].AsDouble()),
+                        upBind = new vim.Vector3(-(float)v["UP_X"].AsDouble(), (float)v["UP_Z"].AsDouble(), -(float)v["UP_Y"].AsDouble()),
                         type = vim.CameraTransform.CameraType.Perspective,
                         fov = 45,
                         viewToWorldScale = 1
