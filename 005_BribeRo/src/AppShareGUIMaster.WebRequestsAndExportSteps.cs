@@ -232,7 +232,7 @@ namespace BribeRo
             }
             req.UserAgent = _req.UserAgent;
             
-            req.Progress = (ProgressAsyncInterface)progress;
+            req.Progress = progress;
 
             req.ResponseFilePath = _req.ResponseFilePath;
 

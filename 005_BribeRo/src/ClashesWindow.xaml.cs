@@ -1423,8 +1423,8 @@ namespace BribeRo
 
         void tclashes_reset_props()
         {
-            tclashes_clashPropsLists = new List<string>[(int)vim.Marker.Clash.numClashProps];
-            tclashes_clashPropsCounts = new Dictionary<string, int>[(int)vim.Marker.Clash.numClashProps];
+            tclashes_clashPropsLists = new List<string>[vim.Marker.Clash.numClashProps];
+            tclashes_clashPropsCounts = new Dictionary<string, int>[vim.Marker.Clash.numClashProps];
             for (int iprop = 0; iprop < vim.Marker.Clash.numClashProps; ++iprop)
             {
                 tclashes_clashPropsLists[iprop] = new List<string>();

@@ -46,7 +46,7 @@ namespace Evvirel
                                 sceneBind = docId,
                                 owningSourceId = Path.GetFileNameWithoutExtension(scene_name),
                                 TempFilePath = Path.Combine(
-                                    ((vimexpProject.m_vib_project as ralveto.Project).GetSheetFolderPath()),
+                                    vimexpProject.m_vib_project.GetSheetFolderPath(),
                                     Path.GetFileName(jSheetData["pfd_path"].GetString()))
                             };
             // A preview is requested only when the sheet file already exists in the sheet folder.
@@ -55,7 +55,7 @@ namespace Evvirel
             if (File.Exists(sheet.TempFilePath))
             {
                 var filename_without_ext = Path.GetFileNameWithoutExtension(sheet.TempFilePath);
-                var pic_path = Path.Combine(((vimexpProject.m_vib_project as ralveto.Project).GetSheetFolderPath()), ".thumbnails", filename_without_ext + ".png");
+                var pic_path = Path.Combine(vimexpProject.m_vib_project.GetSheetFolderPath(), ".thumbnails", filename_without_ext + ".png");
                 (ServiceClient.Singleton.appMaster as AppCadMasterClient).CmdRequestPreview(sheet.TempFilePath, pic_path);
             }
 
