@@ -410,8 +410,7 @@ namespace BribeRo
                 msBitmap.Write(dibBuffer, 0, dibBuffer.Length);
                 msBitmap.Seek(0, System.IO.SeekOrigin.Begin);
 
-                BitmapFrame bitmapFrame = BitmapFrame.Create(msBitmap);
-                return bitmapFrame;
+                return BitmapFrame.Create(msBitmap);
             }
             return null;
         }
