@@ -320,7 +320,7 @@ namespace BribeRo
                 }
             }
 
-            void checkNeddedConvert2to4(ralveto.ProjectReference projectReference, Action<amazon.lib.ResultInfo, bool> answer)
+            void checkNeededConvert2to4(ralveto.ProjectReference projectReference, Action<amazon.lib.ResultInfo, bool> answer)
             {
                 try
                 {
@@ -388,7 +388,7 @@ namespace BribeRo
                             link(projectItem.Reference);
                         }
                         else {
-                            checkNeddedConvert2to4(projectItem.Reference, (amazon.lib.ResultInfo res, bool nedded) =>
+                            checkNeededConvert2to4(projectItem.Reference, (amazon.lib.ResultInfo res, bool needed) =>
                             {
                                 Viz.MainThreadActions.Add(() =>
                                 {
@@ -399,7 +399,7 @@ namespace BribeRo
                                     }
                                     else 
                                     {
-                                        if (nedded)
+                                        if (needed)
                                         {
                                             checkLock399(projectItem.Reference);
                                         }

@@ -82,7 +82,7 @@ namespace BribeRo
 	/// Takes the callback before nulling the field so it runs exactly once; a second doEnd would
 	/// then call a null delegate. The working-folder database is disposed before the callback runs.
 	/// </summary>
-	void doEnd(byte[] responce = null) {
+	void doEnd(byte[] response = null) {
 	  Action<byte[]> __end = ended;
 	  ended = null;
 	  if (wfDB != null) {
@@ -90,7 +90,7 @@ namespace BribeRo
 	    wfDB = null;
 	  }
 	  state = State.ended;
-	  __end(responce);	  
+	  __end(response);	  
 	}
 
 	/// <summary>
@@ -98,8 +98,8 @@ namespace BribeRo
 	/// the next run; 1 tick is 100 ns.
 	/// </summary>
 	void tryEnd(DateTime tWakeup) {
-	byte[] responce = MsgArg.SerializeToBytes(new MsgArg() { asUInt64 = new MsgArgUInt64() { val = (ulong)tWakeup.Ticks } });
-	doEnd(responce);
+	byte[] response = MsgArg.SerializeToBytes(new MsgArg() { asUInt64 = new MsgArgUInt64() { val = (ulong)tWakeup.Ticks } });
+	doEnd(response);
 	}
 
 	/// <summary>

@@ -191,11 +191,11 @@ namespace BribeRo
 		{
 			// Clearing the scheduler, answering and exiting are queued together on the main-thread
 			// list, so the answer is passed on before OpAppExit(0) is called.
-			Action<byte[]> doExit = delegate(byte[] responce) {
+			Action<byte[]> doExit = delegate(byte[] response) {
 			
 				MainThreadActions.Add(() => {
 					importSheduler = null;
-					answer(responce);
+					answer(response);
 					App.OpAppExit(0);
 				});
 			};
@@ -223,9 +223,9 @@ namespace BribeRo
 
                     bool activateGUI = MsgArg.Deserialize(data).asBool.val;
 
-                    importSheduler = new ImportSheduler(this, delegate (byte[] responce)
+                    importSheduler = new ImportSheduler(this, delegate (byte[] response)
                     {
-                        doExit(responce);
+                        doExit(response);
                     });
                     
                     // The scheduler begins only after the online state request calls back, using

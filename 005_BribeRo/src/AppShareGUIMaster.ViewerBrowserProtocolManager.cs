@@ -148,10 +148,10 @@ namespace BribeRo
                 var req = amazon.lib.RevisionControl.Request_GetProjectsList(vim.UserInfo.CurrentTicket);
                 // projectItems is filled by ProjectsListAddedHandler. The lookup below runs only
                 // after the request worker ends.
-                req.OnEnded += OnGetProjectsWokerIsEnded;
+                req.OnEnded += OnGetProjectsWorkerIsEnded;
             }
 
-            private void OnGetProjectsWokerIsEnded(vim.WorkersQueue.Worker worker) {
+            private void OnGetProjectsWorkerIsEnded(vim.WorkersQueue.Worker worker) {
                 var projRef = FindProjectReference(bucketName);
                 if (projRef == null) {
                     State = StateEnum.Finished;

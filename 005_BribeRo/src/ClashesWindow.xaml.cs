@@ -42,9 +42,9 @@ namespace BribeRo
         bool tclashes_edit = false;
 
         // Correspondance Threshold
-        const float fullGuidCorrespondance = 1f;
-        const float correspoindanceByTwoItems = 0.8f;
-        const float correspoindanceByOneItem = 0.4f;
+        const float fullGuidCorrespondence = 1f;
+        const float correspondenceByTwoItems = 0.8f;
+        const float correspondenceByOneItem = 0.4f;
         const float addForSameGroupNames = 0.1f;
         const float pairThresholdValue = 0.21f;
         bool encouteredUnexpectedError = false;
@@ -2041,7 +2041,7 @@ namespace BribeRo
                     if (value == 1)
                     {
                         clahSimilarity++;
-                        //FullGuidCorrespondance
+                        //FullGuidCorrespondence
                         break;
                     }
                 }
@@ -2049,7 +2049,7 @@ namespace BribeRo
 
             float correspondence = 0;
 
-            foreach (ValueWithIndex vwi in GetMaxIndexes(subMatrix, 0, fullGuidCorrespondance))
+            foreach (ValueWithIndex vwi in GetMaxIndexes(subMatrix, 0, fullGuidCorrespondence))
             {
                 correspondence += vwi.value;
             }
@@ -2081,7 +2081,7 @@ namespace BribeRo
             // Если GUID'ы равны, то независимо от того, были ли равны AuthoringToolId, значения равны
             if (!string.IsNullOrEmpty(aMrkItem.Guid) && !string.IsNullOrEmpty(bMrkItem.Guid) && aMrkItem.Guid == bMrkItem.Guid)
             {
-                return fullGuidCorrespondance;
+                return fullGuidCorrespondence;
             }
 
             // Информацию об authoringIds берем из старого формата, если этой информации нет в clash объекте.
@@ -2095,13 +2095,13 @@ namespace BribeRo
                 // Если AuthoringToolId'ы совпадают
                 if ((aId0 == bId0 && aId1 == bId1) || (aId0 == bId1 && aId1 == bId0))
                 {
-                    return correspoindanceByTwoItems;
+                    return correspondenceByTwoItems;
                 }
 
                 // Если только один из AuthoringToolId'ов совпадает
                 if (aId0 == bId0 || aId0 == bId1 || aId1 == bId0 || aId1 == bId1)
                 {
-                    return correspoindanceByOneItem;
+                    return correspondenceByOneItem;
                 }
             }
 
@@ -2197,7 +2197,7 @@ namespace BribeRo
             Comparison<ValueWithIndex> comparer = (ValueWithIndex x, ValueWithIndex y) => x.value.CompareTo(y.value);
             maxValues.Sort(comparer);
 
-            float correspondance = 0;
+            float correspondence = 0;
 
             // cyclic resort
             while (maxValues.Count > 0)
@@ -2230,7 +2230,7 @@ namespace BribeRo
                     continue;
                 }
 
-                correspondance += tempValue.value;
+                correspondence += tempValue.value;
                 bHasPair[tempValue.bIndex] = true;
                 maxValues.RemoveAt(lastIndex);
 

@@ -137,8 +137,8 @@ namespace Evvirel
             // by 3 by 10 gives 60, which is Mesh.
             double width = base.bbox.maxPt.x - base.bbox.minPt.x;
             double length = base.bbox.maxPt.y - base.bbox.minPt.y;
-            double heigth = base.bbox.maxPt.z - base.bbox.minPt.z;
-            if (width * length * heigth > 40.0)
+            double height = base.bbox.maxPt.z - base.bbox.minPt.z;
+            if (width * length * height > 40.0)
                 return ObjectDesc.ObjectType.Mesh;
             else
                 return ObjectDesc.ObjectType.HelpGeometry;
