@@ -57,7 +57,7 @@ namespace Evvirel
             try
             {
                 if (mIssue == null) return;
-                double SCALE_INCH_TO_MM = 304.8;
+                double MM_PER_FOOT = 304.8;
 
                 vim.SMarker marker = new vim.SMarker();
                 marker.GUID = Guid.NewGuid();
@@ -89,9 +89,9 @@ namespace Evvirel
                         type = vim.SMarker.CameraTransform.CameraType.Perspective,
                         position_bind = new vim.Vector3d
                         {
-                            x = -mIssue["POS_X"].AsDouble() / SCALE_INCH_TO_MM,
-                            y = mIssue["POS_Z"].AsDouble() / SCALE_INCH_TO_MM,
-                            z = -mIssue["POS_Y"].AsDouble() / SCALE_INCH_TO_MM
+                            x = -mIssue["POS_X"].AsDouble() / MM_PER_FOOT,
+                            y = mIssue["POS_Z"].AsDouble() / MM_PER_FOOT,
+                            z = -mIssue["POS_Y"].AsDouble() / MM_PER_FOOT
                         },
                         forward_bind = new vim.Vector3
                         {
@@ -123,13 +123,13 @@ namespace Evvirel
                         // negated.
                         vim.Vector3d offset = new vim.Vector3d
                         {
-                            x = mIssue["CLIP"][1].AsDouble() / SCALE_INCH_TO_MM,
-                            y = mIssue["CLIP"][3].AsDouble() / SCALE_INCH_TO_MM,
-                            z = mIssue["CLIP"][2].AsDouble() / SCALE_INCH_TO_MM
+                            x = mIssue["CLIP"][1].AsDouble() / MM_PER_FOOT,
+                            y = mIssue["CLIP"][3].AsDouble() / MM_PER_FOOT,
+                            z = mIssue["CLIP"][2].AsDouble() / MM_PER_FOOT
                         };
-                        double height = mIssue["CLIP"][7].AsDouble() / SCALE_INCH_TO_MM,
-                            width = mIssue["CLIP"][5].AsDouble() / SCALE_INCH_TO_MM,
-                            depth = mIssue["CLIP"][6].AsDouble() / SCALE_INCH_TO_MM;
+                        double height = mIssue["CLIP"][7].AsDouble() / MM_PER_FOOT,
+                            width = mIssue["CLIP"][5].AsDouble() / MM_PER_FOOT,
+                            depth = mIssue["CLIP"][6].AsDouble() / MM_PER_FOOT;
                         // The rotation is read but not applied to the planes.
                         double angle_z = mIssue["CLIP"][4].AsDouble();
 

@@ -13,7 +13,7 @@ namespace Evvirel
         /// </summary>
         public static void AddViewPoints(string json, VSHEETS vsheets, ulong sceneId)
         {
-            const double SCALE_INCH_TO_MM = 304.8;
+            const double MM_PER_FOOT = 304.8;
             JsonData views = JsonMapper.ToObject(json)["VIEWPOINTS"];
             for (int i = 0; i < views.Count; i++)
             {
@@ -24,7 +24,7 @@ namespace Evvirel
                     guid = (string)v["ID"],
                     camera = new vim.CameraTransform
                     {
-                        positionBind = new vim.Vector3d(-v["POS_X"].AsDouble() / SCALE_INCH_TO_MM, v["POS_Z"].AsDouble() / SCALE_INCH_TO_MM, -v["POS_Y"].AsDouble() / SCALE_INCH_TO_MM),
+                        positionBind = new vim.Vector3d(-v["POS_X"].AsDouble() / MM_PER_FOOT, v["POS_Z"].AsDouble() / MM_PER_FOOT, -v["POS_Y"].AsDouble() / MM_PER_FOOT),
                         forwardBind = new vim.Vector3(-(float)v["DIR_X"].AsDouble(), (float)v["DIR_Z"].AsDouble(), -(float)v["DIR_Y"].AsDouble()),
                         upBind = new vim.Vector3(-(float)v["UP_X"].AsDouble(), (float)v["UP_Z"].AsDouble(), -(float)v["UP_Y"].AsDouble()),
                         type = vim.CameraTransform.CameraType.Perspective,
