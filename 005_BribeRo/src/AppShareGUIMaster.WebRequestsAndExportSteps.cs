@@ -705,7 +705,7 @@ namespace BribeRo
                         
                         answer(rpcRes, res);
                     });
-                }, (ralveto.ProgressAsyncInterface) progress);
+                }, progress);
             }
             
             
@@ -1138,7 +1138,7 @@ namespace BribeRo
                                     }
                                 }
                             });
-                        }, (ralveto.ProgressAsyncInterface) progress);
+                        }, progress);
                 });
             }
 

@@ -46,7 +46,7 @@ namespace Evvirel
             if (!m_materials.ContainsKey(material.data.name))
             {
                 m_materials.Add(material.data.name, material.Id);
-                base.Add((SceneMaterial)material);
+                base.Add(material);
             }
             m_matId = material.Id;
         }
