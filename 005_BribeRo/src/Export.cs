@@ -34,29 +34,29 @@ namespace BribeRo
                 answer(true);
                 return;
             }
-            // ok stays true only if every other scene exists in the cloud; ok2 stays true only if
-            // every other scene missing from the cloud can still be edited.
-            bool ok = true;
-            bool ok2 = true;
+            // allInCloud stays true only if every other scene exists in the cloud; missingAreEditable
+            // stays true only if every other scene missing from the cloud can still be edited.
+            bool allInCloud = true;
+            bool missingAreEditable = true;
             foreach (Project.Cad scene in cads)
             {
                 // The selected scene is skipped, so its own cloud state never affects the result
                 // here.
                 if (scene.UUID != selected_cad.UUID && !scene.IsCloudExist())
                 {
-                    ok = false;
+                    allInCloud = false;
                     if (!project.IsEnableEdit(scene))
-                        ok2 = false;
+                        missingAreEditable = false;
                 }
             }
-            if (ok)
+            if (allInCloud)
             {
                 answer(true);
                 return;
             }
             // Scenes missing from the cloud can only be offered for removal when every one of them
             // is editable; otherwise the view-only warning is shown and answer is not called.
-            if (ok2)
+            if (missingAreEditable)
             {
                 // Navisworks host types are passed to the dialog as not being a CAD host.
                 bool is_cad = appCad.config.type != AppType.NavisworksPlugIn && appCad.config.type != AppType.NavisworksViewer && appCad.config.type != AppType.NavisworksWebExport;
