@@ -57,23 +57,23 @@ namespace Evvirel
                     continue;
                 }
 
-                Autodesk.AutoCAD.Geometry.Point3d item = identity * points[faces[i + 1]];
-                Autodesk.AutoCAD.Geometry.Point3d item2 = identity * points[faces[i + 2]];
-                Autodesk.AutoCAD.Geometry.Point3d item3 = identity * points[faces[i + 3]];
+                Autodesk.AutoCAD.Geometry.Point3d corner1 = identity * points[faces[i + 1]];
+                Autodesk.AutoCAD.Geometry.Point3d corner2 = identity * points[faces[i + 2]];
+                Autodesk.AutoCAD.Geometry.Point3d corner3 = identity * points[faces[i + 3]];
                 // A three-vertex face has no fourth index, so a placeholder point keeps the list
                 // at four entries. AddRectangle ignores it when vertexCount is 3.
-                Autodesk.AutoCAD.Geometry.Point3d item4 = (4 > faces[i]) ? new Autodesk.AutoCAD.Geometry.Point3d() : (identity * points[faces[i + 4]]);
-                list.Add(item);
-                list.Add(item2);
-                list.Add(item3);
-                list.Add(item4);
+                Autodesk.AutoCAD.Geometry.Point3d corner4 = (4 > faces[i]) ? new Autodesk.AutoCAD.Geometry.Point3d() : (identity * points[faces[i + 4]]);
+                list.Add(corner1);
+                list.Add(corner2);
+                list.Add(corner3);
+                list.Add(corner4);
                 // A count of 4 gives two triangles. Larger faces add a fan of triangles from the
                 // first vertex over the remaining indices.
                 AddRectangle(list, System.Math.Min(j, 4));
 
                 for (int k = 4; k < j; k++)
                 {
-                    list.Add(item);
+                    list.Add(corner1);
                     list.Add(identity * points[faces[i + k]]);
                     list.Add(identity * points[faces[i + k + 1]]);
                     AddRectangle(list, 3);
@@ -114,21 +114,21 @@ namespace Evvirel
             {
                 for (int j = 0; (j < columns - 1); j++)
                 {
-                    Autodesk.AutoCAD.Geometry.Point3d item = identity * points[(i * columns + j)];
-                    Autodesk.AutoCAD.Geometry.Point3d item2 = identity * points[(i * columns + j + 1)];
-                    Autodesk.AutoCAD.Geometry.Point3d item3 = identity * points[((i + 1) * columns + j + 1)];
-                    Autodesk.AutoCAD.Geometry.Point3d item4 = identity * points[((i + 1) * columns + j)];
-                    list.Add(item);
-                    list.Add(item2);
-                    list.Add(item3);
-                    list.Add(item4);
+                    Autodesk.AutoCAD.Geometry.Point3d corner1 = identity * points[(i * columns + j)];
+                    Autodesk.AutoCAD.Geometry.Point3d corner2 = identity * points[(i * columns + j + 1)];
+                    Autodesk.AutoCAD.Geometry.Point3d corner3 = identity * points[((i + 1) * columns + j + 1)];
+                    Autodesk.AutoCAD.Geometry.Point3d corner4 = identity * points[((i + 1) * columns + j)];
+                    list.Add(corner1);
+                    list.Add(corner2);
+                    list.Add(corner3);
+                    list.Add(corner4);
                     AddRectangle(list);
                     // The same quad is added again with reversed winding, so the cell is visible
                     // from both sides.
-                    list.Add(item2);
-                    list.Add(item);
-                    list.Add(item4);
-                    list.Add(item3);
+                    list.Add(corner2);
+                    list.Add(corner1);
+                    list.Add(corner4);
+                    list.Add(corner3);
                     AddRectangle(list);
                 }
             }
@@ -210,16 +210,16 @@ namespace Evvirel
         public Component_Mesh(Autodesk.AutoCAD.DatabaseServices.Arc arc)
         {
             System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
-            double num = (arc.EndAngle - arc.StartAngle + (arc.EndAngle < arc.StartAngle ? 2 * System.Math.PI : 0.0)) / 8.0;
+            double stepAngle = (arc.EndAngle - arc.StartAngle + (arc.EndAngle < arc.StartAngle ? 2 * System.Math.PI : 0.0)) / 8.0;
             Autodesk.AutoCAD.Geometry.Vector3d startVector = default(Autodesk.AutoCAD.Geometry.Vector3d);
             Autodesk.AutoCAD.Geometry.Vector3d vector = startVector;
             Autodesk.AutoCAD.Geometry.Matrix3d matrixByNormal = Utils.GetMatrixByNormal(arc.Normal);
 
             for (int i = 0; (i < 8); i++)
             {
-                startVector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(arc.StartAngle + i * num), System.Math.Sin(arc.StartAngle + i * num), 0.0);
+                startVector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(arc.StartAngle + i * stepAngle), System.Math.Sin(arc.StartAngle + i * stepAngle), 0.0);
                 startVector = (startVector * arc.Radius).TransformBy(matrixByNormal);
-                vector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(arc.StartAngle + (i + 1) * num), System.Math.Sin(arc.StartAngle + (i + 1) * num), 0.0);
+                vector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(arc.StartAngle + (i + 1) * stepAngle), System.Math.Sin(arc.StartAngle + (i + 1) * stepAngle), 0.0);
                 vector = (vector * arc.Radius).TransformBy(matrixByNormal);
                 Autodesk.AutoCAD.Geometry.Point3d point3d = arc.Center.Add(startVector);
                 Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3d + arc.Normal * arc.Thickness;
@@ -247,12 +247,12 @@ namespace Evvirel
         {
             // A zero or negative thickness is replaced by 0.1 so the line still becomes a thin
             // visible strip along its normal.
-            double num = (line.Thickness > 0.0) ? line.Thickness : 0.1;
+            double thickness = (line.Thickness > 0.0) ? line.Thickness : 0.1;
             System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
             Autodesk.AutoCAD.Geometry.Point3d startPoint = line.StartPoint;
-            Autodesk.AutoCAD.Geometry.Point3d point3d = startPoint + line.Normal * num;
+            Autodesk.AutoCAD.Geometry.Point3d point3d = startPoint + line.Normal * thickness;
             Autodesk.AutoCAD.Geometry.Point3d endPoint = line.EndPoint;
-            Autodesk.AutoCAD.Geometry.Point3d point3d2 = endPoint + line.Normal * num;
+            Autodesk.AutoCAD.Geometry.Point3d point3d2 = endPoint + line.Normal * thickness;
             list.Add(point3d);
             list.Add(startPoint);
             list.Add(endPoint);
@@ -276,15 +276,15 @@ namespace Evvirel
         public Component_Mesh(Autodesk.AutoCAD.DatabaseServices.Polyline polyline)
         {
             System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
-            double num = (polyline.Thickness > 0.0) ? polyline.Thickness : 0.1;
+            double thickness = (polyline.Thickness > 0.0) ? polyline.Thickness : 0.1;
 
             // With fewer than two vertices the loop does not run.
             for (int i = 0; (i < polyline.NumberOfVertices - 1); i++)
             {
                 Autodesk.AutoCAD.Geometry.Point3d point3dAt = polyline.GetPoint3dAt(i);
-                Autodesk.AutoCAD.Geometry.Point3d point3d = point3dAt + polyline.Normal * num;
+                Autodesk.AutoCAD.Geometry.Point3d point3d = point3dAt + polyline.Normal * thickness;
                 Autodesk.AutoCAD.Geometry.Point3d point3dAt2 = polyline.GetPoint3dAt(i + 1);
-                Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3dAt2 + polyline.Normal * num;
+                Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3dAt2 + polyline.Normal * thickness;
                 list.Add(point3d);
                 list.Add(point3dAt);
                 list.Add(point3dAt2);
@@ -301,9 +301,9 @@ namespace Evvirel
             if (polyline.Closed)
             {
                 Autodesk.AutoCAD.Geometry.Point3d point3dAt3 = polyline.GetPoint3dAt(polyline.NumberOfVertices - 1);
-                Autodesk.AutoCAD.Geometry.Point3d point3d3 = point3dAt3 + polyline.Normal * num;
+                Autodesk.AutoCAD.Geometry.Point3d point3d3 = point3dAt3 + polyline.Normal * thickness;
                 Autodesk.AutoCAD.Geometry.Point3d point3dAt4 = polyline.GetPoint3dAt(0);
-                Autodesk.AutoCAD.Geometry.Point3d point3d4 = point3dAt4 + polyline.Normal * num;
+                Autodesk.AutoCAD.Geometry.Point3d point3d4 = point3dAt4 + polyline.Normal * thickness;
                 list.Add(point3d3);
                 list.Add(point3dAt3);
                 list.Add(point3dAt4);
@@ -331,21 +331,21 @@ namespace Evvirel
             m_mats = new System.Collections.Generic.List<vimexp.Guid>();
             m_surfase_transform = new System.Collections.Generic.Stack<Autodesk.AutoCAD.Geometry.Matrix3d>();
             m_bodies = new System.Collections.Generic.Dictionary<Autodesk.Aec.Modeler.Body, Autodesk.AutoCAD.DatabaseServices.ObjectId>();
-            double num = 0.1;
+            double height = 0.1;
 
             // Any failure while reading vertices is swallowed. Strips already added are kept, and
             // the surface below still covers them.
             try
             {
                 System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
-                Autodesk.AutoCAD.DatabaseServices.ObjectId[] array = line3d.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>().ToArray<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
+                Autodesk.AutoCAD.DatabaseServices.ObjectId[] vertexIds = line3d.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>().ToArray<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
 
-                if (array.Length > 1)
+                if (vertexIds.Length > 1)
                 {
-                    for (int i = 0; (i < array.Length - 1); i++)
+                    for (int i = 0; (i < vertexIds.Length - 1); i++)
                     {
-                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d polylineVertex3d = vimexpProject.m_current_scene.current_transaction.GetObject(array[i], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
-                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d polylineVertex3d2 = vimexpProject.m_current_scene.current_transaction.GetObject(array[i + 1], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
+                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d polylineVertex3d = vimexpProject.m_current_scene.current_transaction.GetObject(vertexIds[i], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
+                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d polylineVertex3d2 = vimexpProject.m_current_scene.current_transaction.GetObject(vertexIds[i + 1], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
 
                         // Non-vertex objects are skipped, and so is the segment joining them.
                         if ((polylineVertex3d != null) && (polylineVertex3d2 != null))
@@ -357,9 +357,9 @@ namespace Evvirel
                             lhs.CrossProduct(vector).GetNormal();
                             Autodesk.AutoCAD.Geometry.Point3d point3d = polylineVertex3d.Position;
                             // Extrusion is always along world +Z, whatever the segment direction.
-                            Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3d + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, num);
+                            Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3d + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, height);
                             Autodesk.AutoCAD.Geometry.Point3d position = polylineVertex3d2.Position;
-                            Autodesk.AutoCAD.Geometry.Point3d point3d3 = position + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, num);
+                            Autodesk.AutoCAD.Geometry.Point3d point3d3 = position + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, height);
                             list.Add(point3d2);
                             list.Add(point3d);
                             list.Add(position);
