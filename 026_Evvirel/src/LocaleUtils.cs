@@ -30,34 +30,34 @@ namespace Evvirel
                 CultureInfo cultureInfo = new AssemblyName(args.Name).CultureInfo;
                 string[] manifestResourceNames = executingAssembly.GetManifestResourceNames();
                 string name = cultureInfo.Name;
-                string text2;
+                string resourceName;
                 // The neutral culture maps to "<ns>.Resources.<asm>.dll". Otherwise the lookup
                 // tries the full culture name, then the same name with '-' replaced by '_', then
                 // the two-letter language. For example, with "de-DE" it tries "de-DE", then
                 // "de_DE", then "de". If none exist, it returns null.
                 if (string.IsNullOrEmpty(name))
                 {
-                    text2 = namespaceName + ".Resources." + assemblyName + ".dll";
+                    resourceName = namespaceName + ".Resources." + assemblyName + ".dll";
                 }
                 else
                 {
-                    text2 = namespaceName + ".Resources." + name + "." + assemblyName + ".dll";
-                    if (!manifestResourceNames.Contains(text2))
+                    resourceName = namespaceName + ".Resources." + name + "." + assemblyName + ".dll";
+                    if (!manifestResourceNames.Contains(resourceName))
                     {
                         name = name.Replace('-', '_');
-                        text2 = namespaceName + ".Resources." + name + "." + assemblyName + ".dll";
-                        if (!manifestResourceNames.Contains(text2))
+                        resourceName = namespaceName + ".Resources." + name + "." + assemblyName + ".dll";
+                        if (!manifestResourceNames.Contains(resourceName))
                         {
                             name = cultureInfo.TwoLetterISOLanguageName;
-                            text2 = namespaceName + ".Resources." + name + "." + assemblyName + ".dll";
-                            if (!manifestResourceNames.Contains(text2))
+                            resourceName = namespaceName + ".Resources." + name + "." + assemblyName + ".dll";
+                            if (!manifestResourceNames.Contains(resourceName))
                             {
                                 return null;
                             }
                         }
                     }
                 }
-                using (Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(text2))
+                using (Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(resourceName))
                 {
                     if (manifestResourceStream == null)
                         return null;

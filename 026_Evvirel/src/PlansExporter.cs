@@ -107,13 +107,13 @@ namespace Evvirel
 					{
 						Utils.traverseLinkDocs(docum, Transform.Identity, (Document d, Transform tr) =>
 						{
-							var flag = d == docum;
+							var setHomeVP = d == docum;
 
 							using (new ralveto.Utils.LogStopwatch("gathering views for doc : " + System.IO.Path.GetFileName(d.PathName), null, false, false))
 							{
-								addViews<ImageView>(d, viewpoints, progress, ref flag);
-								if (!progress.isCanceled) addViews<ViewSection>(d, viewpoints, progress, ref flag);
-								if (!progress.isCanceled) addViews<View3D>(d, viewpoints, progress, ref flag);
+								addViews<ImageView>(d, viewpoints, progress, ref setHomeVP);
+								if (!progress.isCanceled) addViews<ViewSection>(d, viewpoints, progress, ref setHomeVP);
+								if (!progress.isCanceled) addViews<View3D>(d, viewpoints, progress, ref setHomeVP);
 
 								if (progress.isCanceled) return false;
 							}
@@ -130,8 +130,8 @@ namespace Evvirel
 				else
 				{
 					View3D view3d = Utils.Get3DView(docum);
-					bool flag = true;
-					addView(view3d, docum, viewpoints, ref flag);
+					bool setHomeVP = true;
+					addView(view3d, docum, viewpoints, ref setHomeVP);
 				}
 
 				if (!export_params.sheets || selectedSheets == null || selectedSheets.Count == 0)
@@ -1676,13 +1676,13 @@ namespace Evvirel
 						{
 							Utils.traverseLinkDocs(docum, Transform.Identity, (Document d, Transform tr) =>
 							{
-								var flag = d == docum;
+								var setHomeVP = d == docum;
 
 								using (new ralveto.Utils.LogStopwatch("gathering views for doc : " + Utils.GetDocId(d), null, false, false))
 								{
-									addViews<ImageView>(d, viewpoints, progress, ref flag);
-									if (!progress.isCanceled) addViews<ViewSection>(d, viewpoints, progress, ref flag);
-									if (!progress.isCanceled) addViews<View3D>(d, viewpoints, progress, ref flag);
+									addViews<ImageView>(d, viewpoints, progress, ref setHomeVP);
+									if (!progress.isCanceled) addViews<ViewSection>(d, viewpoints, progress, ref setHomeVP);
+									if (!progress.isCanceled) addViews<View3D>(d, viewpoints, progress, ref setHomeVP);
 
 									if (progress.isCanceled) return false;
 								}
@@ -1700,8 +1700,8 @@ namespace Evvirel
 					else if (((ralveto.Project)project).HomeViewPoint == null)
 					{
 						View3D view3d = Utils.Get3DView(docum);
-						bool flag = true;
-						addView(view3d, docum, viewpoints, ref flag);
+						bool setHomeVP = true;
+						addView(view3d, docum, viewpoints, ref setHomeVP);
 					}
 					else
 					{
@@ -1784,12 +1784,12 @@ namespace Evvirel
 
 						using (var swExport = new ralveto.Utils.LogStopwatch("exporting docs images", () => phDoSheets.SetValue(1, null), false, false))
 						{
-							ExportParams.ExportFlags e2 = export_params.exportFlags;
+							ExportParams.ExportFlags exportFlags = export_params.exportFlags;
 							if (export_params.export_dwf_to_pdf)
 							{
-								e2 |= ExportParams.ExportFlags.enableDWFtoPDFConvertation;
+								exportFlags |= ExportParams.ExportFlags.enableDWFtoPDFConvertation;
 							}
-							IsSheetBindingOnly = e2.HasFlag(ExportParams.ExportFlags.onlySheetBinding);
+							IsSheetBindingOnly = exportFlags.HasFlag(ExportParams.ExportFlags.onlySheetBinding);
 							Log.Write("exporting path : '{0}'", ImageOptionsFilePath);
 							Log.Write(string.Format("IsSheetBindingOnly = {0}", IsSheetBindingOnly));
 
@@ -1937,8 +1937,8 @@ namespace Evvirel
 											if (!progress.isCanceled) export_params_state.SetSheetIndex(++views_found);
 										};
 
-										exportPNG(imageSheets, activeDoc, beforePrint, afterPrint, e2);
-										exportDWFX(vectorSheets, _dwfxExportOptions, activeDoc, beforePrint, afterPrint, e2);
+										exportPNG(imageSheets, activeDoc, beforePrint, afterPrint, exportFlags);
+										exportDWFX(vectorSheets, _dwfxExportOptions, activeDoc, beforePrint, afterPrint, exportFlags);
 									}
 									catch (System.Exception ex)
 									{

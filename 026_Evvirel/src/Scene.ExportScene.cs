@@ -81,15 +81,15 @@ namespace Evvirel
         {
             try
             {
-                var b1 = LabelUtils.GetLabelFor(BuiltInParameter.ALL_MODEL_FAMILY_NAME);
+                var label = LabelUtils.GetLabelFor(BuiltInParameter.ALL_MODEL_FAMILY_NAME);
 
-                if (String.IsNullOrEmpty(b1))
+                if (String.IsNullOrEmpty(label))
                 {
-                    b1 = LabelUtils.GetLabelFor(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM);
+                    label = LabelUtils.GetLabelFor(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM);
                 }
   
-                Log.Write("getLocalizedFamilyName = '" + b1 + "'");
-                return b1;
+                Log.Write("getLocalizedFamilyName = '" + label + "'");
+                return label;
             }
             catch (Exception exp)
             {

@@ -1021,9 +1021,9 @@ namespace Evvirel
         //sheet node
         return getter(curNode);
 
-      bool e1 = false;
-      bool e2 = false;
-      bool e3 = false;
+      bool anyChecked = false;
+      bool anyIndeterminate = false;
+      bool anyUnchecked = false;
       foreach (var subNode in curNode.Children)
       {
         bool? sRes = false;
@@ -1032,18 +1032,18 @@ namespace Evvirel
           sRes = FixTreeNodesStates(subNode, getter, setter);
         }
         if (sRes == true)
-          e1 = true;
+          anyChecked = true;
         else if (sRes == null)
-          e2 = true;
-        else e3 = true;
+          anyIndeterminate = true;
+        else anyUnchecked = true;
       }
 
-      if (e1 && !e2 && !e3)
+      if (anyChecked && !anyIndeterminate && !anyUnchecked)
       {
         setter(curNode, true);
         return true;
       }
-      else if (e2 || (e1 && e3))
+      else if (anyIndeterminate || (anyChecked && anyUnchecked))
       {
         setter(curNode, null);
         return null;
