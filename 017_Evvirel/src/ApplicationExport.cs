@@ -305,7 +305,7 @@ namespace Evvirel
           {
             ObjectId[] acIdArray = acSSPrompt.Value.GetObjectIds();
             
-            exportProgress.Maximum = (int)acSSPrompt.Value.Count;
+            exportProgress.Maximum = acSSPrompt.Value.Count;
             exportProgress.Value = 0;
             
 

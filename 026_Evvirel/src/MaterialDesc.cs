@@ -375,7 +375,7 @@ namespace Evvirel
             // The scan runs from the last type down to 0, so when the class contains several type
             // names, the highest enum value wins. A match on value 0 does not end the search,
             // because it keeps looking for a more specific type.
-            for (MaterialType i = MaterialType.GRASS_HIGH; i >= (MaterialType)0; --i)
+            for (MaterialType i = MaterialType.GRASS_HIGH; i >= MaterialType.GENERIC; --i)
             {
                 if (materialClass.Contains(i.ToString()))
                 {
@@ -387,7 +387,7 @@ namespace Evvirel
             }
             // The asset name is checked only when no nonzero type was found in the class. Here the
             // first match is taken, even if it is 0.
-            for (MaterialType i = MaterialType.GRASS_HIGH; i >= (MaterialType)0; --i)
+            for (MaterialType i = MaterialType.GRASS_HIGH; i >= MaterialType.GENERIC; --i)
             {
                 if (assetName.Contains(i.ToString()))
                 {

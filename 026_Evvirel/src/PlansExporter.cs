@@ -1292,7 +1292,7 @@ namespace Evvirel
 				{
 
 					string sheetUidEx = Utils.GetSheetUuidEx(vsheet);
-					ralveto.Project.Sheet s = ((ralveto.Project)project).GetSheet(sheetUidEx, null);
+					ralveto.Project.Sheet s = project.GetSheet(sheetUidEx, null);
 					if (s != null)
 					{
 						if (s.UUID == sheetUidEx)
@@ -1601,7 +1601,7 @@ namespace Evvirel
 
 		public ResultInfo GetListOfPlans2D(ExportParams export_params, List<ViewSheet> selectedSheets, Document docum, ProgressBar progress, out string warningMessage)
 		{
-			MarkersApp.Instance.Previews_SetProjectPath(((ralveto.Project)project).Prj4_FolderPath());
+			MarkersApp.Instance.Previews_SetProjectPath(project.Prj4_FolderPath());
 
 			Dictionary<string, List<Guid>> linked_model_guids = new Dictionary<string, List<Guid>>();
 			ResultInfo result = ResultInfo.Ok;
@@ -1635,7 +1635,7 @@ namespace Evvirel
 						m_wsUUIDs.Add(ws.UniqueId);
 					}
 				}
-				vimexp.ExportStateFile export_params_state = new vimexp.ExportStateFile(((ralveto.Project)project).CurrentBranchFolderPath());
+				vimexp.ExportStateFile export_params_state = new vimexp.ExportStateFile(project.CurrentBranchFolderPath());
 
 				if (!export_params.overwrite_sheets_with_same_name)
 				{
@@ -1697,7 +1697,7 @@ namespace Evvirel
 						}
 						export_params_state.SetViews();
 					}
-					else if (((ralveto.Project)project).HomeViewPoint == null)
+					else if (project.HomeViewPoint == null)
 					{
 						View3D view3d = Utils.Get3DView(docum);
 						bool setHomeVP = true;
@@ -2144,7 +2144,7 @@ namespace Evvirel
 
 		bool isSheetZENROVEXLinked(string s_guid)
 		{
-				ralveto.Project.Sheet s = ((ralveto.Project)project).GetSheet(s_guid, null);
+				ralveto.Project.Sheet s = project.GetSheet(s_guid, null);
 				return (s != null) && s.Body.IsZENROVEXLink(ralveto.Project.ContentSubtype.Sheet);
 		}
 
