@@ -94,8 +94,7 @@ namespace Evvirel
             if (m_positions.Count > 0)
             {
                 var parentPosition = m_positions.Peek();
-                var pos = new Component_position(parentPosition);
-                return pos;
+                return new Component_position(parentPosition);
             }
             else
             {

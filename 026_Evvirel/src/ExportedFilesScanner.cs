@@ -28,8 +28,7 @@ namespace Evvirel
             // .thumbnails subfolder of targetDir.
             var filename_png = Path.ChangeExtension(Path.GetFileName(sourceFilePath), ".png");
             var pathRelative = Path.Combine(".thumbnails", filename_png);
-            var pngPath = Path.Combine(targetDir, pathRelative);
-            return pngPath;
+            return Path.Combine(targetDir, pathRelative);
         }
 
         static bool IsFileReady(string file_path)

@@ -613,8 +613,7 @@ namespace Evvirel
 			double angle = (rot == ViewportRotation.Clockwise) ? (Math.PI / 2) : -(Math.PI / 2);
 			Transform rotation = Transform.CreateRotationAtPoint(XYZ.BasisZ, angle, pt);
 
-			Transform ret2 = ret.Multiply(rotation);
-			return ret2;
+			return ret.Multiply(rotation);
 		}
 
 		bool fillViewport(View view, Viewport viewport, SViewPort svp)

@@ -662,8 +662,7 @@ namespace Evvirel
 
         public static IList<Element> ApplyElementParameterFilter(FilteredElementCollector fe_collection, ElementParameterFilter epf)
         {
-            IList<Element> el = new List<Element>();
-            return el;
+            return new List<Element>();
         }
 
         /// <summary>

@@ -71,14 +71,12 @@ namespace Evvirel
                 DocStack.CurrentScene.Add(_parent);
             }
 
-            var ret = new PropComponent("PointCloud" + idx, _parent, categoryName, familyName);
-            return ret;
+            return new PropComponent("PointCloud" + idx, _parent, categoryName, familyName);
         }
 
         public static PropComponent CreateFake(PropComponent _parent)
         {
-            var ret = new PropComponent("grids helper", _parent);
-            return ret;
+            return new PropComponent("grids helper", _parent);
         }
 
         public static PropComponent Create(Document doc)

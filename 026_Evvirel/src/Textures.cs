@@ -39,8 +39,7 @@ namespace Evvirel
             fileName = TryGetJPGTexture(fileName);
             if (string.IsNullOrEmpty(fileName) == false)
             {
-                vimexp.Guid texId = GetTextureGuid(fileName);
-                return texId;
+                return GetTextureGuid(fileName);
             }
 
             return vimexp.Guid.Empty;
