@@ -11,7 +11,7 @@ using vim;
 using vimexp;
 using SurfaceDef = vimexp.SurfaceDef;
 
-using Letvek = Autodesk.AutoCAD.Geometry.Vector3d;
+using Vector3d = Autodesk.AutoCAD.Geometry.Vector3d;
 
 using amazon;
 
@@ -79,7 +79,7 @@ namespace Evvirel
                     vimexpProject.m_current_scene.Add( pobj );
 
                     double deg = m_pc.Rotation;
-                    Letvek dirr = Letvek.ZAxis;
+                    Vector3d dirr = Vector3d.ZAxis;
                     Matrix3d ffq = Matrix3d.Rotation( deg, dirr, new Point3d() );
                     // The product applies the rotation about world Z through the origin first, then
                     // the displacement to the insertion point.
