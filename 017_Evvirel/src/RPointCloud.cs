@@ -79,12 +79,12 @@ namespace Evvirel
                     vimexpProject.m_current_scene.Add( pobj );
 
                     double deg = m_pc.Rotation;
-                    Vector3d dirr = Vector3d.ZAxis;
-                    Matrix3d ffq = Matrix3d.Rotation( deg, dirr, new Point3d() );
+                    Vector3d zAxis = Vector3d.ZAxis;
+                    Matrix3d rotation = Matrix3d.Rotation( deg, zAxis, new Point3d() );
                     // The product applies the rotation about world Z through the origin first, then
                     // the displacement to the insertion point.
-                    Matrix3d cqf = Matrix3d.Displacement( m_pc.Location.GetAsVector() ) * ffq;
-                    Component_position postransform = new Component_position( cqf, null );
+                    Matrix3d placement = Matrix3d.Displacement( m_pc.Location.GetAsVector() ) * rotation;
+                    Component_position postransform = new Component_position( placement, null );
                     vimexpProject.m_current_scene.Add( postransform );
 
                     // The origin is scaled by the cloud scale after the axis swap.

@@ -82,11 +82,11 @@ namespace Evvirel
             // project that is already current is not reopened.
             if (PlantProject.DefaultProject != pass.value)
             {
-                PlantProject ppp = PlantProject.LoadProject(pass.value, true, "", "");
-                if (ppp != null)
+                PlantProject plantProject = PlantProject.LoadProject(pass.value, true, "", "");
+                if (plantProject != null)
                 {
                     Log.Write("Plant3d project opened: {0}", pass.value);
-                    PlantApplication.SetCurrentProject(ppp, true);
+                    PlantApplication.SetCurrentProject(plantProject, true);
                 }
             }
         }
