@@ -18,8 +18,6 @@ using Guid = vimexp.Guid;
 using Units = Autodesk.Revit.DB.Units;
 using Level = Autodesk.Revit.DB.Level;
 
-using syst = vimexp;
-using system2 = vim;
 
 namespace Evvirel
 {
