@@ -174,23 +174,23 @@ namespace Evvirel
 
             for (int i = 0; (i < 16); i++)
             {
-                Autodesk.AutoCAD.Geometry.Vector3d vector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(i * System.Math.PI / 8.0), System.Math.Sin(i * System.Math.PI / 8.0), 0.0);
-                vector = (vector * circle.Radius).TransformBy(matrixByNormal);
-                Autodesk.AutoCAD.Geometry.Point3d point3d = circle.Center.Add(vector);
-                Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3d + circle.Normal * circle.Thickness;
-                Autodesk.AutoCAD.Geometry.Vector3d vector2 = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos((i + 1) * System.Math.PI / 8.0), System.Math.Sin((i + 1) * System.Math.PI / 8.0), 0.0);
-                vector2 = (vector2 * circle.Radius).TransformBy(matrixByNormal);
-                Autodesk.AutoCAD.Geometry.Point3d point3d3 = circle.Center.Add(vector2);
-                Autodesk.AutoCAD.Geometry.Point3d point3d4 = point3d3 + circle.Normal * circle.Thickness;
-                list.Add(point3d2);
-                list.Add(point3d);
-                list.Add(point3d3);
-                list.Add(point3d4);
+                Autodesk.AutoCAD.Geometry.Vector3d offset1 = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(i * System.Math.PI / 8.0), System.Math.Sin(i * System.Math.PI / 8.0), 0.0);
+                offset1 = (offset1 * circle.Radius).TransformBy(matrixByNormal);
+                Autodesk.AutoCAD.Geometry.Point3d bottom1 = circle.Center.Add(offset1);
+                Autodesk.AutoCAD.Geometry.Point3d top1 = bottom1 + circle.Normal * circle.Thickness;
+                Autodesk.AutoCAD.Geometry.Vector3d offset2 = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos((i + 1) * System.Math.PI / 8.0), System.Math.Sin((i + 1) * System.Math.PI / 8.0), 0.0);
+                offset2 = (offset2 * circle.Radius).TransformBy(matrixByNormal);
+                Autodesk.AutoCAD.Geometry.Point3d bottom2 = circle.Center.Add(offset2);
+                Autodesk.AutoCAD.Geometry.Point3d top2 = bottom2 + circle.Normal * circle.Thickness;
+                list.Add(top1);
+                list.Add(bottom1);
+                list.Add(bottom2);
+                list.Add(top2);
                 AddRectangle(list);
-                list.Add(point3d);
-                list.Add(point3d2);
-                list.Add(point3d4);
-                list.Add(point3d3);
+                list.Add(bottom1);
+                list.Add(top1);
+                list.Add(top2);
+                list.Add(bottom2);
                 AddRectangle(list);
             }
 
@@ -212,28 +212,28 @@ namespace Evvirel
             System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
             double stepAngle = (arc.EndAngle - arc.StartAngle + (arc.EndAngle < arc.StartAngle ? 2 * System.Math.PI : 0.0)) / 8.0;
             Autodesk.AutoCAD.Geometry.Vector3d startVector = default(Autodesk.AutoCAD.Geometry.Vector3d);
-            Autodesk.AutoCAD.Geometry.Vector3d vector = startVector;
+            Autodesk.AutoCAD.Geometry.Vector3d endVector = startVector;
             Autodesk.AutoCAD.Geometry.Matrix3d matrixByNormal = Utils.GetMatrixByNormal(arc.Normal);
 
             for (int i = 0; (i < 8); i++)
             {
                 startVector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(arc.StartAngle + i * stepAngle), System.Math.Sin(arc.StartAngle + i * stepAngle), 0.0);
                 startVector = (startVector * arc.Radius).TransformBy(matrixByNormal);
-                vector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(arc.StartAngle + (i + 1) * stepAngle), System.Math.Sin(arc.StartAngle + (i + 1) * stepAngle), 0.0);
-                vector = (vector * arc.Radius).TransformBy(matrixByNormal);
-                Autodesk.AutoCAD.Geometry.Point3d point3d = arc.Center.Add(startVector);
-                Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3d + arc.Normal * arc.Thickness;
-                Autodesk.AutoCAD.Geometry.Point3d point3d3 = arc.Center.Add(vector);
-                Autodesk.AutoCAD.Geometry.Point3d point3d4 = point3d3 + arc.Normal * arc.Thickness;
-                list.Add(point3d2);
-                list.Add(point3d);
-                list.Add(point3d3);
-                list.Add(point3d4);
+                endVector = new Autodesk.AutoCAD.Geometry.Vector3d(System.Math.Cos(arc.StartAngle + (i + 1) * stepAngle), System.Math.Sin(arc.StartAngle + (i + 1) * stepAngle), 0.0);
+                endVector = (endVector * arc.Radius).TransformBy(matrixByNormal);
+                Autodesk.AutoCAD.Geometry.Point3d bottom1 = arc.Center.Add(startVector);
+                Autodesk.AutoCAD.Geometry.Point3d top1 = bottom1 + arc.Normal * arc.Thickness;
+                Autodesk.AutoCAD.Geometry.Point3d bottom2 = arc.Center.Add(endVector);
+                Autodesk.AutoCAD.Geometry.Point3d top2 = bottom2 + arc.Normal * arc.Thickness;
+                list.Add(top1);
+                list.Add(bottom1);
+                list.Add(bottom2);
+                list.Add(top2);
                 AddRectangle(list);
-                list.Add(point3d);
-                list.Add(point3d2);
-                list.Add(point3d4);
-                list.Add(point3d3);
+                list.Add(bottom1);
+                list.Add(top1);
+                list.Add(top2);
+                list.Add(bottom2);
                 AddRectangle(list);
             }
 
@@ -250,17 +250,17 @@ namespace Evvirel
             double thickness = (line.Thickness > 0.0) ? line.Thickness : 0.1;
             System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
             Autodesk.AutoCAD.Geometry.Point3d startPoint = line.StartPoint;
-            Autodesk.AutoCAD.Geometry.Point3d point3d = startPoint + line.Normal * thickness;
+            Autodesk.AutoCAD.Geometry.Point3d startTop = startPoint + line.Normal * thickness;
             Autodesk.AutoCAD.Geometry.Point3d endPoint = line.EndPoint;
-            Autodesk.AutoCAD.Geometry.Point3d point3d2 = endPoint + line.Normal * thickness;
-            list.Add(point3d);
+            Autodesk.AutoCAD.Geometry.Point3d endTop = endPoint + line.Normal * thickness;
+            list.Add(startTop);
             list.Add(startPoint);
             list.Add(endPoint);
-            list.Add(point3d2);
+            list.Add(endTop);
             AddRectangle(list);
             list.Add(startPoint);
-            list.Add(point3d);
-            list.Add(point3d2);
+            list.Add(startTop);
+            list.Add(endTop);
             list.Add(endPoint);
             AddRectangle(list);
             vimexp.SurfaceDef surfaceDef = new vimexp.SurfaceDef();
@@ -281,38 +281,38 @@ namespace Evvirel
             // With fewer than two vertices the loop does not run.
             for (int i = 0; (i < polyline.NumberOfVertices - 1); i++)
             {
-                Autodesk.AutoCAD.Geometry.Point3d point3dAt = polyline.GetPoint3dAt(i);
-                Autodesk.AutoCAD.Geometry.Point3d point3d = point3dAt + polyline.Normal * thickness;
-                Autodesk.AutoCAD.Geometry.Point3d point3dAt2 = polyline.GetPoint3dAt(i + 1);
-                Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3dAt2 + polyline.Normal * thickness;
-                list.Add(point3d);
-                list.Add(point3dAt);
-                list.Add(point3dAt2);
-                list.Add(point3d2);
+                Autodesk.AutoCAD.Geometry.Point3d start = polyline.GetPoint3dAt(i);
+                Autodesk.AutoCAD.Geometry.Point3d startTop = start + polyline.Normal * thickness;
+                Autodesk.AutoCAD.Geometry.Point3d end = polyline.GetPoint3dAt(i + 1);
+                Autodesk.AutoCAD.Geometry.Point3d endTop = end + polyline.Normal * thickness;
+                list.Add(startTop);
+                list.Add(start);
+                list.Add(end);
+                list.Add(endTop);
                 AddRectangle(list);
-                list.Add(point3dAt);
-                list.Add(point3d);
-                list.Add(point3d2);
-                list.Add(point3dAt2);
+                list.Add(start);
+                list.Add(startTop);
+                list.Add(endTop);
+                list.Add(end);
                 AddRectangle(list);
             }
 
             // A closed polyline gets one extra strip from the last vertex back to the first.
             if (polyline.Closed)
             {
-                Autodesk.AutoCAD.Geometry.Point3d point3dAt3 = polyline.GetPoint3dAt(polyline.NumberOfVertices - 1);
-                Autodesk.AutoCAD.Geometry.Point3d point3d3 = point3dAt3 + polyline.Normal * thickness;
-                Autodesk.AutoCAD.Geometry.Point3d point3dAt4 = polyline.GetPoint3dAt(0);
-                Autodesk.AutoCAD.Geometry.Point3d point3d4 = point3dAt4 + polyline.Normal * thickness;
-                list.Add(point3d3);
-                list.Add(point3dAt3);
-                list.Add(point3dAt4);
-                list.Add(point3d4);
+                Autodesk.AutoCAD.Geometry.Point3d last = polyline.GetPoint3dAt(polyline.NumberOfVertices - 1);
+                Autodesk.AutoCAD.Geometry.Point3d lastTop = last + polyline.Normal * thickness;
+                Autodesk.AutoCAD.Geometry.Point3d first = polyline.GetPoint3dAt(0);
+                Autodesk.AutoCAD.Geometry.Point3d firstTop = first + polyline.Normal * thickness;
+                list.Add(lastTop);
+                list.Add(last);
+                list.Add(first);
+                list.Add(firstTop);
                 AddRectangle(list);
-                list.Add(point3dAt3);
-                list.Add(point3d3);
-                list.Add(point3d4);
-                list.Add(point3dAt4);
+                list.Add(last);
+                list.Add(lastTop);
+                list.Add(firstTop);
+                list.Add(first);
                 AddRectangle(list);
             }
 
@@ -344,31 +344,31 @@ namespace Evvirel
                 {
                     for (int i = 0; (i < vertexIds.Length - 1); i++)
                     {
-                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d polylineVertex3d = vimexpProject.m_current_scene.current_transaction.GetObject(vertexIds[i], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
-                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d polylineVertex3d2 = vimexpProject.m_current_scene.current_transaction.GetObject(vertexIds[i + 1], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
+                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d vertex = vimexpProject.m_current_scene.current_transaction.GetObject(vertexIds[i], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
+                        Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d nextVertex = vimexpProject.m_current_scene.current_transaction.GetObject(vertexIds[i + 1], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d;
 
                         // Non-vertex objects are skipped, and so is the segment joining them.
-                        if ((polylineVertex3d != null) && (polylineVertex3d2 != null))
+                        if ((vertex != null) && (nextVertex != null))
                         {
-                            Autodesk.AutoCAD.Geometry.Vector3d lhs = new Autodesk.AutoCAD.Geometry.Vector3d(polylineVertex3d.Position.X, polylineVertex3d.Position.Y, polylineVertex3d.Position.Z);
-                            Autodesk.AutoCAD.Geometry.Vector3d vector = new Autodesk.AutoCAD.Geometry.Vector3d(polylineVertex3d2.Position.X, polylineVertex3d2.Position.Y, polylineVertex3d2.Position.Z);
+                            Autodesk.AutoCAD.Geometry.Vector3d lhs = new Autodesk.AutoCAD.Geometry.Vector3d(vertex.Position.X, vertex.Position.Y, vertex.Position.Z);
+                            Autodesk.AutoCAD.Geometry.Vector3d vector = new Autodesk.AutoCAD.Geometry.Vector3d(nextVertex.Position.X, nextVertex.Position.Y, nextVertex.Position.Z);
                             // The result of this expression is discarded and does not affect the
                             // strip.
                             lhs.CrossProduct(vector).GetNormal();
-                            Autodesk.AutoCAD.Geometry.Point3d point3d = polylineVertex3d.Position;
+                            Autodesk.AutoCAD.Geometry.Point3d start = vertex.Position;
                             // Extrusion is always along world +Z, whatever the segment direction.
-                            Autodesk.AutoCAD.Geometry.Point3d point3d2 = point3d + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, height);
-                            Autodesk.AutoCAD.Geometry.Point3d position = polylineVertex3d2.Position;
-                            Autodesk.AutoCAD.Geometry.Point3d point3d3 = position + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, height);
-                            list.Add(point3d2);
-                            list.Add(point3d);
-                            list.Add(position);
-                            list.Add(point3d3);
+                            Autodesk.AutoCAD.Geometry.Point3d startTop = start + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, height);
+                            Autodesk.AutoCAD.Geometry.Point3d end = nextVertex.Position;
+                            Autodesk.AutoCAD.Geometry.Point3d endTop = end + new Autodesk.AutoCAD.Geometry.Vector3d(0.0, 0.0, height);
+                            list.Add(startTop);
+                            list.Add(start);
+                            list.Add(end);
+                            list.Add(endTop);
                             AddRectangle(list);
-                            list.Add(point3d);
-                            list.Add(point3d2);
-                            list.Add(point3d3);
-                            list.Add(position);
+                            list.Add(start);
+                            list.Add(startTop);
+                            list.Add(endTop);
+                            list.Add(end);
                             AddRectangle(list);
                         }
                     }
