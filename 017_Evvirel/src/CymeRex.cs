@@ -34,14 +34,14 @@ namespace Evvirel
             // Every triangle adds three points, so NumPoints / 3 is the index of the next
             // triangle. This surface starts there and can follow earlier ones.
             surfaceDef.first_face = base.NumPoints / 3;
-            Autodesk.AutoCAD.Geometry.Matrix3d identity = Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
+            Autodesk.AutoCAD.Geometry.Matrix3d surfaceTransform = Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
 
             // Stack enumerates from the top down, so Reverse yields the bottom (first pushed)
             // matrix first. With A pushed before B the result is Identity * A * B, and a point is
             // transformed by B and then by A.
             foreach (Autodesk.AutoCAD.Geometry.Matrix3d matrix3d in m_surfase_transform.Reverse())
             {
-                identity *= matrix3d;
+                surfaceTransform *= matrix3d;
             }
 
             // Each step jumps past the count slot and its j indices. With faces = {3,0,1,2,
@@ -57,12 +57,12 @@ namespace Evvirel
                     continue;
                 }
 
-                Autodesk.AutoCAD.Geometry.Point3d corner1 = identity * points[faces[i + 1]];
-                Autodesk.AutoCAD.Geometry.Point3d corner2 = identity * points[faces[i + 2]];
-                Autodesk.AutoCAD.Geometry.Point3d corner3 = identity * points[faces[i + 3]];
+                Autodesk.AutoCAD.Geometry.Point3d corner1 = surfaceTransform * points[faces[i + 1]];
+                Autodesk.AutoCAD.Geometry.Point3d corner2 = surfaceTransform * points[faces[i + 2]];
+                Autodesk.AutoCAD.Geometry.Point3d corner3 = surfaceTransform * points[faces[i + 3]];
                 // A three-vertex face has no fourth index, so a placeholder point keeps the list
                 // at four entries. AddRectangle ignores it when vertexCount is 3.
-                Autodesk.AutoCAD.Geometry.Point3d corner4 = (4 > faces[i]) ? new Autodesk.AutoCAD.Geometry.Point3d() : (identity * points[faces[i + 4]]);
+                Autodesk.AutoCAD.Geometry.Point3d corner4 = (4 > faces[i]) ? new Autodesk.AutoCAD.Geometry.Point3d() : (surfaceTransform * points[faces[i + 4]]);
                 list.Add(corner1);
                 list.Add(corner2);
                 list.Add(corner3);
@@ -74,8 +74,8 @@ namespace Evvirel
                 for (int k = 4; k < j; k++)
                 {
                     list.Add(corner1);
-                    list.Add(identity * points[faces[i + k]]);
-                    list.Add(identity * points[faces[i + k + 1]]);
+                    list.Add(surfaceTransform * points[faces[i + k]]);
+                    list.Add(surfaceTransform * points[faces[i + k + 1]]);
                     AddRectangle(list, 3);
                 }
             }
@@ -103,21 +103,21 @@ namespace Evvirel
             System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> list = new System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d>();
             vimexp.SurfaceDef surfaceDef = new vimexp.SurfaceDef();
             surfaceDef.first_face = base.NumPoints / 3;
-            Autodesk.AutoCAD.Geometry.Matrix3d identity = Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
+            Autodesk.AutoCAD.Geometry.Matrix3d surfaceTransform = Autodesk.AutoCAD.Geometry.Matrix3d.Identity;
 
             foreach (Autodesk.AutoCAD.Geometry.Matrix3d matrix3d in m_surfase_transform.Reverse())
             {
-                identity *= matrix3d;
+                surfaceTransform *= matrix3d;
             }
 
             for (int i = 0; (i < rows - 1); i++)
             {
                 for (int j = 0; (j < columns - 1); j++)
                 {
-                    Autodesk.AutoCAD.Geometry.Point3d corner1 = identity * points[(i * columns + j)];
-                    Autodesk.AutoCAD.Geometry.Point3d corner2 = identity * points[(i * columns + j + 1)];
-                    Autodesk.AutoCAD.Geometry.Point3d corner3 = identity * points[((i + 1) * columns + j + 1)];
-                    Autodesk.AutoCAD.Geometry.Point3d corner4 = identity * points[((i + 1) * columns + j)];
+                    Autodesk.AutoCAD.Geometry.Point3d corner1 = surfaceTransform * points[(i * columns + j)];
+                    Autodesk.AutoCAD.Geometry.Point3d corner2 = surfaceTransform * points[(i * columns + j + 1)];
+                    Autodesk.AutoCAD.Geometry.Point3d corner3 = surfaceTransform * points[((i + 1) * columns + j + 1)];
+                    Autodesk.AutoCAD.Geometry.Point3d corner4 = surfaceTransform * points[((i + 1) * columns + j)];
                     list.Add(corner1);
                     list.Add(corner2);
                     list.Add(corner3);
@@ -471,9 +471,9 @@ namespace Evvirel
                 // Axis lengths of the mapper transform are its scale factors. The diagonal below
                 // divides by them, and lengths up to 1E-05 are left at 1 to avoid dividing by near
                 // zero.
-                double length = mapper.Transform.CoordinateSystem3d.Xaxis.Length;
-                double length2 = mapper.Transform.CoordinateSystem3d.Yaxis.Length;
-                double length3 = mapper.Transform.CoordinateSystem3d.Zaxis.Length;
+                double xLength = mapper.Transform.CoordinateSystem3d.Xaxis.Length;
+                double yLength = mapper.Transform.CoordinateSystem3d.Yaxis.Length;
+                double zLength = mapper.Transform.CoordinateSystem3d.Zaxis.Length;
                 double[] values = new double[]
                 {
                     1.0,
@@ -494,18 +494,18 @@ namespace Evvirel
                     1.0
                 };
 
-                if (length > 1E-05)
-                    values[0] = values[0] / length;
+                if (xLength > 1E-05)
+                    values[0] = values[0] / xLength;
 
-                if (length2 > 1E-05)
-                    values[5] = values[5] / length2;
+                if (yLength > 1E-05)
+                    values[5] = values[5] / yLength;
 
-                if (length3 > 1E-05)
-                    values[10] = values[10] / length3;
+                if (zLength > 1E-05)
+                    values[10] = values[10] / zLength;
                 
                 // For instance, a mapper with an X axis of length 2 gives values[0] = 0.5.
-                Autodesk.AutoCAD.Geometry.Matrix3d matrix3d2 = new Autodesk.AutoCAD.Geometry.Matrix3d(values);
-                Autodesk.AutoCAD.Geometry.Matrix3d tr_tex = matrix3d2 * mapper.Transform;
+                Autodesk.AutoCAD.Geometry.Matrix3d inverseScale = new Autodesk.AutoCAD.Geometry.Matrix3d(values);
+                Autodesk.AutoCAD.Geometry.Matrix3d tr_tex = inverseScale * mapper.Transform;
                 vim.Vector3d point = default(vim.Vector3d);
 
                 for (int i = surface.first_face; (i < surface.first_face + surface.face_count); i++)
