@@ -40,13 +40,13 @@ namespace Evvirel
             {
                 if ( ent.Color.IsByAci )
                 {
-                    Color cef = Autodesk.AutoCAD.Colors.Color.FromColorIndex( ColorMethod.ByAci, ent.Color.ColorIndex );
-                    data.diffuse_color = new vimexp.Vector3() { x = (float)cef.ColorValue.R / 255, y = (float)cef.ColorValue.G / 255, z = (float)cef.ColorValue.B / 255 };
+                    Color aciColor = Autodesk.AutoCAD.Colors.Color.FromColorIndex( ColorMethod.ByAci, ent.Color.ColorIndex );
+                    data.diffuse_color = new vimexp.Vector3() { x = (float)aciColor.ColorValue.R / 255, y = (float)aciColor.ColorValue.G / 255, z = (float)aciColor.ColorValue.B / 255 };
                 }
                 else if ( ent.Color.IsByLayer )
                 {
-                    Color cef2 = Utils.GetColorByLayer( ent, br_color ); ;
-                    data.diffuse_color = new vimexp.Vector3() { x = (float)cef2.ColorValue.R / 255, y = (float)cef2.ColorValue.G / 255, z = (float)cef2.ColorValue.B / 255 };
+                    Color layerColor = Utils.GetColorByLayer( ent, br_color ); ;
+                    data.diffuse_color = new vimexp.Vector3() { x = (float)layerColor.ColorValue.R / 255, y = (float)layerColor.ColorValue.G / 255, z = (float)layerColor.ColorValue.B / 255 };
                 }
                 else if ( ent.Color.IsByColor )
                 {
@@ -57,11 +57,11 @@ namespace Evvirel
                 // that colour is used.
                 if ( ent.Color.IsByBlock )
                 {
-                    Color cef3 = Autodesk.AutoCAD.Colors.Color.FromColorIndex( ColorMethod.ByBlock, ent.Color.ColorIndex );
+                    Color blockColor = Autodesk.AutoCAD.Colors.Color.FromColorIndex( ColorMethod.ByBlock, ent.Color.ColorIndex );
                     if ( ent.Color.ColorIndex == 0 && br_color != null )
-                        cef3 = br_color;
+                        blockColor = br_color;
 
-                    data.diffuse_color = new vimexp.Vector3() { x = (float)cef3.ColorValue.R / 255, y = (float)cef3.ColorValue.G / 255, z = (float)cef3.ColorValue.B / 255 };
+                    data.diffuse_color = new vimexp.Vector3() { x = (float)blockColor.ColorValue.R / 255, y = (float)blockColor.ColorValue.G / 255, z = (float)blockColor.ColorValue.B / 255 };
                 }
             }            
 
@@ -76,30 +76,30 @@ namespace Evvirel
             if ( matId == ObjectId.Null ) 
                 return;
 
-            Autodesk.AutoCAD.DatabaseServices.Material ccd141 = ( Autodesk.AutoCAD.DatabaseServices.Material ) vimexpProject.m_current_scene.current_transaction.GetObject( matId, OpenMode.ForRead );
-            data.name = ccd141.Name;
+            Autodesk.AutoCAD.DatabaseServices.Material acadMaterial = ( Autodesk.AutoCAD.DatabaseServices.Material ) vimexpProject.m_current_scene.current_transaction.GetObject( matId, OpenMode.ForRead );
+            data.name = acadMaterial.Name;
             // Opacity 1 gives transparency 0. Opacity 0.25 gives 0.75 and switches material_type
             // to 4.
-            data.transparency = 1f - (float)ccd141.Opacity.Percentage;
+            data.transparency = 1f - (float)acadMaterial.Opacity.Percentage;
             if (data.transparency > 0f)
                 data.material_type = 4;
-            data.glossness = (float)(ccd141.Reflectivity);
-            if ( ccd141.Diffuse.Color.Method == Autodesk.AutoCAD.GraphicsInterface.Method.Override )
+            data.glossness = (float)(acadMaterial.Reflectivity);
+            if ( acadMaterial.Diffuse.Color.Method == Autodesk.AutoCAD.GraphicsInterface.Method.Override )
             {
-                data.diffuse_color = new vimexp.Vector3() { x = (float)ccd141.Diffuse.Color.Color.Red / 255, y = ( float )ccd141.Diffuse.Color.Color.Green / 255, z = (float)ccd141.Diffuse.Color.Color.Blue / 255 };
+                data.diffuse_color = new vimexp.Vector3() { x = (float)acadMaterial.Diffuse.Color.Color.Red / 255, y = ( float )acadMaterial.Diffuse.Color.Color.Green / 255, z = (float)acadMaterial.Diffuse.Color.Color.Blue / 255 };
             }
             // The diffuse map's mapper is preferred; the bump mapper is only the fallback.
-            if ( ccd141.Diffuse.Map != null && ccd141.Diffuse.Map.Mapper != null )
+            if ( acadMaterial.Diffuse.Map != null && acadMaterial.Diffuse.Map.Mapper != null )
             {
-                m_mapper = ccd141.Diffuse.Map.Mapper;
+                m_mapper = acadMaterial.Diffuse.Map.Mapper;
             }
             else
             {
-                if ( ccd141.Bump.Mapper != null )
-                    m_mapper = ccd141.Bump.Mapper;
+                if ( acadMaterial.Bump.Mapper != null )
+                    m_mapper = acadMaterial.Bump.Mapper;
             }
-            data.diffuse_map_id = Textures.GetDiffTexture( ccd141 );
-            data.bump_map_id = Textures.GetBumpTexture( ccd141 );
+            data.diffuse_map_id = Textures.GetDiffTexture( acadMaterial );
+            data.bump_map_id = Textures.GetBumpTexture( acadMaterial );
             // Whenever a diffuse texture exists, the diffuse colour is forced to white.
             if ( data.diffuse_map_id != System.Guid.Empty )
             {

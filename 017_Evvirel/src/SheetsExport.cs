@@ -572,9 +572,9 @@ namespace Evvirel
                     }
                     else
                     {
-                        SSheets circus = sheetsComponents.GetComponentByPath(pfile.Category);
+                        SSheets categorySheets = sheetsComponents.GetComponentByPath(pfile.Category);
                         SSheet sheet = new SSheet(pfile.Name, (int)vim.Hash.Int(pfile.FileLogicalPath.ToString()));
-                        circus.sheets.Add(sheet);
+                        categorySheets.sheets.Add(sheet);
                     }
                 }
             }
