@@ -148,10 +148,10 @@ namespace Evvirel
             }
           }
 
-          foreach (KeyValuePair<string, Dictionary<string, string>> psToPropVal2 in psToPropVal)
+          foreach (KeyValuePair<string, Dictionary<string, string>> propSetEntry in psToPropVal)
           {
-            string psDefName = psToPropVal2.Key;
-            foreach (KeyValuePair<string, string> propDefNameToPropVal in psToPropVal2.Value)
+            string psDefName = propSetEntry.Key;
+            foreach (KeyValuePair<string, string> propDefNameToPropVal in propSetEntry.Value)
             {
               // A CodeName value overwrites the ungrouped Name entry. All other properties are
               // grouped under their set definition name.
