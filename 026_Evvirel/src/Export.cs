@@ -939,7 +939,7 @@ namespace Evvirel
 				// A surface above 1,000,000 points or 256,000 facets is split by
 				// ProcessHugeSurface, which hands each closed chunk to the action above instead of
 				// merging into the current mesh.
-				if (node.NumberOfPoints > 1000000 || node.NumberOfFacets > 256000)
+				if (node.NumberOfPoints > 1000000 || node.NumberOfFacets > MeshComponent.maxFacesPerMesh)
 				{
 					if ((logFlags & LogFlags.Polymesh) != 0)
 						Log.Write("OnPolymesh {0} (large surface)", m_isInstanceExist);
