@@ -481,9 +481,9 @@ namespace Evvirel
 
       if (item != null)
       {
-        var item2 = FindTviFromObjectRecursive(treeView, item);
-        if (item2 != null)
-          item2.IsSelected = false;
+        var selectedTvi = FindTviFromObjectRecursive(treeView, item);
+        if (selectedTvi != null)
+          selectedTvi.IsSelected = false;
       }
 
       bool matchCase = false;
