@@ -430,8 +430,7 @@ namespace ImportIFC
 			// Name:
 			IntPtr Name = IntPtr.Zero;
 			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Name"), 11, out Name);
-			string strName = System.Runtime.InteropServices.Marshal.PtrToStringUni(Name);
-			return strName;
+			return System.Runtime.InteropServices.Marshal.PtrToStringUni(Name);
 		}
 
 

@@ -82,7 +82,7 @@ namespace Evvirel
 
             // The options built here are the ones returned, so defaults from SetDefaults do not
             // apply. MaxPerFace 3 asks for triangles, which AddPointsIntoMesh relies on.
-            FacetOptions options = new FacetOptions()
+            return new FacetOptions()
             {
                 VertexColorsRequired = true, //For mats->color const.
                     NormalsRequired = false,
@@ -90,7 +90,6 @@ namespace Evvirel
                 CurvedSurfaceMaxPerFace = 3,
                     ParamsRequired = false //For mat->UV_Map
         };
-            return options;
         }
 
         public override void AnnounceElementMatSymbology(ElementMatSymbology matSymb)

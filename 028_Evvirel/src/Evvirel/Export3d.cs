@@ -76,8 +76,7 @@ namespace Evvirel
 
         ResultInfo ExportDrawingDocument(DrawingDocument drawDoc, Property doc_Property)
         {
-            ResultInfo res = ResultInfo.Ok;
-            return res;
+            return ResultInfo.Ok;
         }
 
 
