@@ -24,18 +24,18 @@ namespace ImportFBX {
 			try {
 				using (MemoryMappedFile mmf = MemoryMappedFile.CreateFromFile(filePath, FileMode.Open, MapName, length)) {
 					using (MemoryMappedViewAccessor accessor = mmf.CreateViewAccessor(offset, length)) {
-						var go = true;
-						var bts = 65536;
-						var buf = new byte[bts];
+						var reading = true;
+						var chunkSize = 65536;
+						var buffer = new byte[chunkSize];
 						var pos = (long)0;
-						while (go) {
-							var act = pos < length ? accessor.ReadArray(pos, buf, 0, bts) : 0;
-							if (act > 0) {
-								writer.Write(buf, 0, act);
-								pos += act;
+						while (reading) {
+							var read = pos < length ? accessor.ReadArray(pos, buffer, 0, chunkSize) : 0;
+							if (read > 0) {
+								writer.Write(buffer, 0, read);
+								pos += read;
 							} else {
 								writer.Flush();
-								go = false;
+								reading = false;
 							}
 						}
 					}

@@ -18,14 +18,14 @@ internal static class ViewPoints {
 		  
 		// Translation comes from row 3; forward and up come from rows 0 and 1. X is negated to
 		// flip handedness, and position is divided by scale.
-		var mtrx = node.World3D;
+		var matrix = node.World3D;
 
 		var planes = new VSHEETS();
 		 
 		var cameraTransform = new vim.CameraTransform {
-			position	= new vim.Vector3 {x = (float)(-mtrx.m30)/scale,y = (float)(mtrx.m31)/scale, z = (float)(mtrx.m32)/scale},
-			forward		= new vim.Vector3 {x = -(float)mtrx.m00,		y = (float)(mtrx.m01),	z = (float)(mtrx.m02)},
-			up			= new vim.Vector3 {x = -(float)mtrx.m10,		y = (float)(mtrx.m11),	z = (float)(mtrx.m12)},
+			position	= new vim.Vector3 {x = (float)(-matrix.m30)/scale,y = (float)(matrix.m31)/scale, z = (float)(matrix.m32)/scale},
+			forward		= new vim.Vector3 {x = -(float)matrix.m00,		y = (float)(matrix.m01),	z = (float)(matrix.m02)},
+			up			= new vim.Vector3 {x = -(float)matrix.m10,		y = (float)(matrix.m11),	z = (float)(matrix.m12)},
 			fov = 45f, type = vim.CameraTransform.CameraType.Perspective, viewToWorldScale = 1
 		};
  
