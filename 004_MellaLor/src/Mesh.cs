@@ -341,16 +341,16 @@ namespace MellaLor
             {
                 // Find 2 most far points
                 int n = 0; 
-                double max_dist = 0;
+                double max_area_sq = 0;
                 // The edge from vertex 0 to vertex 1 is paired with the vertex that makes the
                 // largest triangle area with it, giving the plane's axes.
                 vim.Vector3d v = outerPolygon.Values.ElementAt(1) - outerPolygon.Values.ElementAt(0);
                 for(int i=2; i < outerPolygon.Count; i++)
                 {
-                    double f = v.Cross(outerPolygon.Values.ElementAt(i) - outerPolygon.Values.ElementAt(0)).LenghtSq();
-                    if(max_dist < f)
+                    double area_sq = v.Cross(outerPolygon.Values.ElementAt(i) - outerPolygon.Values.ElementAt(0)).LenghtSq();
+                    if(max_area_sq < area_sq)
                     {
-                        max_dist = f;
+                        max_area_sq = area_sq;
                         n = i;
                     }
                 }
@@ -394,24 +394,24 @@ namespace MellaLor
                     Log.Write("Exception occurred during Poly2Tri.P2T.Triangulate: {0}", ex.ToString());
                 }
                 // add points to  mesh
-                foreach (Poly2Tri.DelaunayTriangle p2 in wirePolygon.Triangles)
+                foreach (Poly2Tri.DelaunayTriangle triangle in wirePolygon.Triangles)
                 {
-                    foreach(Poly2Tri.TriangulationPoint tp in p2.Points)
+                    foreach(Poly2Tri.TriangulationPoint tp in triangle.Points)
                     {
                         int points_index = 0;
-                        double max_distance = double.MaxValue;
+                        double nearest_distance = double.MaxValue;
                         // Rebuilds the 3D point from the 2D result. Poly2Tri X was stored as z and
                         // Y as y.
                         vim.Vector3d vp = plane_rotate.transformVector(new vim.Vector3d(origX, tp.Y, tp.X));
-                        foreach(KeyValuePair<int,vim.Vector3d> v2 in outerPolygon)
+                        foreach(KeyValuePair<int,vim.Vector3d> corner in outerPolygon)
                         {
                             // Closest match by squared distance to an original vertex, so no new
                             // vertices are ever made.
-                            double d = (v2.Value - vp).LenghtSq();
-                            if (d < max_distance)
+                            double d = (corner.Value - vp).LenghtSq();
+                            if (d < nearest_distance)
                             {
-                                max_distance = d;
-                                points_index = v2.Key;
+                                nearest_distance = d;
+                                points_index = corner.Key;
                             }
                         }
                         result.Add(points_index);
