@@ -52,8 +52,8 @@ namespace Evvirel
         private ralveto.ProgressAsyncInterface progress;
         private double progress_factor;
 
-        private double progres_mesh_factor;
-        private double progres_obj_factor;
+        private double progress_mesh_factor;
+        private double progress_obj_factor;
 
         private int mesh_count;
         private int obj_count;
@@ -84,7 +84,7 @@ namespace Evvirel
         public void OnSetObjectsCount(int count)
         {
             obj_count = count;
-            progres_obj_factor = 0.34 / count;           
+            progress_obj_factor = 0.34 / count;           
         }
         /// <summary>
         /// Meshes share 60% of the span; with 1% per scene start, the total is 0.95 times
@@ -94,7 +94,7 @@ namespace Evvirel
         public void OnSetMeshCount(int count)
         {
             mesh_count = count;
-            progres_mesh_factor = 0.6 / count;
+            progress_mesh_factor = 0.6 / count;
         }
 
         public ExportHandler4(IfcStore model, ArgsExportIFC.IFCType ifc_type, string dir_project, bool federate, List<string> scenes_for_export,
@@ -156,7 +156,7 @@ namespace Evvirel
                     // Progress advances before the mesh is added, so a mesh that fails still
                     // counts. Unlike objects, there is no lower bound on this counter.
                     mesh_count--;
-                    progress.inc((float)(progres_mesh_factor * progress_factor), "mesh parse");
+                    progress.inc((float)(progress_mesh_factor * progress_factor), "mesh parse");
                 }
 
                 current_scene.AddMeshToModel(mesh);
@@ -177,7 +177,7 @@ namespace Evvirel
                 if (progress != null && obj_count > 0)
                 {
                     obj_count--;
-                    progress.inc((float)(progres_obj_factor * progress_factor), "obj parse");
+                    progress.inc((float)(progress_obj_factor * progress_factor), "obj parse");
                 }
 
                 current_scene.CreateObject(obj);
@@ -286,8 +286,8 @@ namespace Evvirel
         private string dir_project;
         private ralveto.ProgressAsyncInterface progress;
         private double progress_factor;
-        private double progres_mesh_factor;
-        private double progres_obj_factor;
+        private double progress_mesh_factor;
+        private double progress_obj_factor;
         private int mesh_count;
         private int obj_count;
 
@@ -309,12 +309,12 @@ namespace Evvirel
         public void OnSetObjectsCount(int count)
         {
             obj_count = count;
-            progres_obj_factor = 0.34 / count;
+            progress_obj_factor = 0.34 / count;
         }
         public void OnSetMeshCount(int count)
         {
             mesh_count = count;
-            progres_mesh_factor = 0.6 / count;
+            progress_mesh_factor = 0.6 / count;
         }
 
         public ExportHandler2x3(IfcStore model, ArgsExportIFC.IFCType ifc_type, string dir_project, bool federate, List<string> scenes_for_export,
@@ -363,7 +363,7 @@ namespace Evvirel
                 if (progress != null)
                 {
                     mesh_count--;
-                    progress.inc((float)(progres_mesh_factor * progress_factor), "mesh parse");
+                    progress.inc((float)(progress_mesh_factor * progress_factor), "mesh parse");
                 }
 
                 current_scene.AddMeshToModel(mesh);
@@ -383,7 +383,7 @@ namespace Evvirel
                 if (progress != null && obj_count > 0)
                 {
                     obj_count--;
-                    progress.inc((float)(progres_obj_factor * progress_factor), "obj parse");
+                    progress.inc((float)(progress_obj_factor * progress_factor), "obj parse");
                 }
 
                 current_scene.CreateObject(obj);
