@@ -46,7 +46,7 @@ namespace Evvirel
 
             ralveto.Utils.LogHelper.InitializeLog("Inventor", null);
             Log.Write("Autodesk Inventor " + addInSiteObject.Application.SoftwareVersion.DisplayName);
-            HostApp.set(default(HostApp.Runtime), HostApp.Id.Inventor, false);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.Inventor, false);
             AppDomain.CurrentDomain.AssemblyResolve += ResolveEmbeddedLocAssembly.GetEventHandler("VelraLia");
 
             appMaster = new AppInventorMaster();
