@@ -62,7 +62,7 @@ namespace MellaLor
                 // Swaps axes to y-up: source (x, y, z) becomes (x, z, -y). This matches
                 // AddPosition.
                 var origin_pos = new Vector3d(points_origin[0], points_origin[2], -points_origin[1]);
-                string sHierStruct1 = LocResources.Resources.PointCloudCategory;
+                string category = LocResources.Resources.PointCloudCategory;
                 var mainProp = new Propetry(scene, path);
                 scene.Add(mainProp);
                 // One placeholder object is made per 64000-point chunk, counting up. For example,
@@ -70,7 +70,7 @@ namespace MellaLor
                 while (points_left < point_count[0]) 
                 {
                     var mesh = createPointMesh(path, nPropNumber, PointCloudSource.Recap);
-                    var masterProp = new Propetry("Object" + nPropNumber, scene, sHierStruct1, mainProp);
+                    var masterProp = new Propetry("Object" + nPropNumber, scene, category, mainProp);
                     scene.HandleObect(mesh, linker, masterProp, origin_pos);
                     points_left += 64000;
                     nPropNumber++;

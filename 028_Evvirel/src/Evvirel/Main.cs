@@ -264,9 +264,9 @@ namespace Evvirel
                 ep.all_sheets = false;
                 ep.int_sheets = null;
                 ep.string_sheets = null;
-                ExportSheetsDialog dialog1 = new ExportSheetsDialog() { export_params = ep, is_cancel = false, is_prev = false };
-                var answerBin1 = ExportSheetsDialog.SerializeToBytes(dialog1);
-                answer(answerBin1);
+                ExportSheetsDialog noSheetsDialog = new ExportSheetsDialog() { export_params = ep, is_cancel = false, is_prev = false };
+                var noSheetsAnswer = ExportSheetsDialog.SerializeToBytes(noSheetsDialog);
+                answer(noSheetsAnswer);
             }));
         }
 

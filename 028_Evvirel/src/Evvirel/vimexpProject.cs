@@ -28,9 +28,9 @@ namespace Evvirel
 
             // The scene id is built from the active file name with illegal characters removed,
             // then hashed.
-            string sceneId_ = model.GetDgnFile().GetFileName();
+            string docPath = model.GetDgnFile().GetFileName();
 
-            sceneId_ = Utils.RemoveIllegalCharters(sceneId_);
+            docPath = Utils.RemoveIllegalCharters(docPath);
 
             SProjectLocation project_location = GetProjectLocation();
 
@@ -47,13 +47,13 @@ namespace Evvirel
 
             m_vib_project.BaseTransform = ralveto.Utils.GetModelAbsoluteLocation(cadbasepoints, export_args.export_params.positioning);
 
-            string sceneId1 = vim.Hash.Long(sceneId_).ToString();
+            string hashedSceneId = vim.Hash.Long(docPath).ToString();
 
             var mergeModel = export_args.scene_merge_params != null ? export_args.scene_merge_params.models[0] : null;
             // The return value is ignored.
-            m_vib_project.findVimedTreeNode(sceneId1, Transform_d.CreateIdentity(), (CadModelMergeData)null);
-            var scene = m_vib_project.AddScene(sceneId1, sceneId_, Transform_d.CreateIdentity(), (VimedTreeNode)null, mergeModel);
-            m_current_scene = new Scene(scene, sceneDesc, sceneId_);
+            m_vib_project.findVimedTreeNode(hashedSceneId, Transform_d.CreateIdentity(), (CadModelMergeData)null);
+            var scene = m_vib_project.AddScene(hashedSceneId, docPath, Transform_d.CreateIdentity(), (VimedTreeNode)null, mergeModel);
+            m_current_scene = new Scene(scene, sceneDesc, docPath);
 
             // Keyed by the scene's own id, while AddScene keys by docId; both go into one
             // dictionary, and a duplicate key here throws.
