@@ -38,44 +38,44 @@ namespace ImportIFC
 			// Each loop stops at the first nonzero engine result.
 			int descriptionNo = 0;
 			IntPtr SPFFHeaderItem;
-			while (IfcEngine.GetSPFFHeaderItem(model.Model, 0, descriptionNo++, 11, out SPFFHeaderItem) == 0)
+			while (IfcEngine.GetSPFFHeaderItem(model.Model, 0, descriptionNo++, IfcEngine.sdaiUNICODE, out SPFFHeaderItem) == 0)
 			{
 				AddProperty("Description " + descriptionNo, System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 			}
 
 			descriptionNo = 0;
-			while (IfcEngine.GetSPFFHeaderItem(model.Model, 4, descriptionNo++, 11, out SPFFHeaderItem) == 0)
+			while (IfcEngine.GetSPFFHeaderItem(model.Model, 4, descriptionNo++, IfcEngine.sdaiUNICODE, out SPFFHeaderItem) == 0)
 			{
 				AddProperty("Author", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 			}
 
 			// Single-valued header fields always read index 0, and the return code is not checked.
-			IfcEngine.GetSPFFHeaderItem(model.Model, 1, 0, 11, out SPFFHeaderItem);
+			IfcEngine.GetSPFFHeaderItem(model.Model, 1, 0, IfcEngine.sdaiUNICODE, out SPFFHeaderItem);
 			AddProperty("ImplementationLevel", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 
-			IfcEngine.GetSPFFHeaderItem(model.Model, 2, 0, 11, out SPFFHeaderItem);
+			IfcEngine.GetSPFFHeaderItem(model.Model, 2, 0, IfcEngine.sdaiUNICODE, out SPFFHeaderItem);
 			AddProperty("Project Name", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 
-			IfcEngine.GetSPFFHeaderItem(model.Model, 3, 0, 11, out SPFFHeaderItem);
+			IfcEngine.GetSPFFHeaderItem(model.Model, 3, 0, IfcEngine.sdaiUNICODE, out SPFFHeaderItem);
 			AddProperty("Time Stamp", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 
 			descriptionNo = 0;
-			while (IfcEngine.GetSPFFHeaderItem(model.Model, 5, descriptionNo++, 11, out SPFFHeaderItem) == 0)
+			while (IfcEngine.GetSPFFHeaderItem(model.Model, 5, descriptionNo++, IfcEngine.sdaiUNICODE, out SPFFHeaderItem) == 0)
 			{
 				AddProperty("Organization", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 			}
 
-			IfcEngine.GetSPFFHeaderItem(model.Model, 6, 0, 11, out SPFFHeaderItem);
+			IfcEngine.GetSPFFHeaderItem(model.Model, 6, 0, IfcEngine.sdaiUNICODE, out SPFFHeaderItem);
 			AddProperty("PreprocessorVersion", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 
-			IfcEngine.GetSPFFHeaderItem(model.Model, 7, 0, 11, out SPFFHeaderItem);
+			IfcEngine.GetSPFFHeaderItem(model.Model, 7, 0, IfcEngine.sdaiUNICODE, out SPFFHeaderItem);
 			AddProperty("OriginatingSystem", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 
-			IfcEngine.GetSPFFHeaderItem(model.Model, 8, 0, 11, out SPFFHeaderItem);
+			IfcEngine.GetSPFFHeaderItem(model.Model, 8, 0, IfcEngine.sdaiUNICODE, out SPFFHeaderItem);
 			AddProperty("Authorization", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 
 			descriptionNo = 0;
-			while (IfcEngine.GetSPFFHeaderItem(model.Model, 9, descriptionNo++, 11, out SPFFHeaderItem) == 0)
+			while (IfcEngine.GetSPFFHeaderItem(model.Model, 9, descriptionNo++, IfcEngine.sdaiUNICODE, out SPFFHeaderItem) == 0)
 			{
 				AddProperty("FileSchemas", System.Runtime.InteropServices.Marshal.PtrToStringUni(SPFFHeaderItem), strGroup);
 			}
@@ -99,7 +99,7 @@ namespace ImportIFC
 				//Type
 				long iType = IfcEngine.sdaiGetInstanceType(iInstance);
 				IntPtr TypeName = IntPtr.Zero;
-				IfcEngine.engiGetEntityName(iType, 11, out TypeName);
+				IfcEngine.engiGetEntityName(iType, IfcEngine.sdaiUNICODE, out TypeName);
 				m_type = System.Runtime.InteropServices.Marshal.PtrToStringUni(TypeName);
 
 				// For spaces the Name property is added further down, derived from LongName.
@@ -115,7 +115,7 @@ namespace ImportIFC
 
 				//Name
 				IntPtr Name = IntPtr.Zero;
-				IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Name"), 11, out Name);
+				IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Name"), IfcEngine.sdaiUNICODE, out Name);
 				string strName = System.Runtime.InteropServices.Marshal.PtrToStringUni(Name);
 				// An empty name falls back to the type, e.g. "IfcWall NoName".
 				if (string.IsNullOrEmpty(strName))
@@ -128,13 +128,13 @@ namespace ImportIFC
 
 				//Global ID
 				IntPtr Id = IntPtr.Zero;
-				IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("GlobalID"), 11, out Id);
+				IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("GlobalID"), IfcEngine.sdaiUNICODE, out Id);
 				m_batid = System.Runtime.InteropServices.Marshal.PtrToStringUni(Id);
 				AddProperty("GlobalID", m_batid, strGroup);
 
 				//Description
 				IntPtr Description = IntPtr.Zero;
-				IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Description"), 11, out Description);
+				IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Description"), IfcEngine.sdaiUNICODE, out Description);
 				string strDescription = System.Runtime.InteropServices.Marshal.PtrToStringUni(Description);
 
 				AddProperty("Description", strDescription, strGroup);
@@ -142,7 +142,7 @@ namespace ImportIFC
 				if (m_type == "IfcSpace")
 				{
 					IntPtr LongName = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("LongName"), 11, out LongName);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("LongName"), IfcEngine.sdaiUNICODE, out LongName);
 					string strLongName = System.Runtime.InteropServices.Marshal.PtrToStringUni(LongName);
 					// An empty LongName keeps the plain name, and a differing one gives
 					// "LongName[Name]". When the two are equal, the plain name is used.
@@ -166,7 +166,7 @@ namespace ImportIFC
 				if (m_type == "IfcBuildingStorey")
 				{
 					IntPtr pszElevation = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Elevation"), 11, out pszElevation);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Elevation"), IfcEngine.sdaiUNICODE, out pszElevation);
 					if (pszElevation != IntPtr.Zero)
 					{
 						string strElevation = System.Runtime.InteropServices.Marshal.PtrToStringUni(pszElevation);
@@ -208,12 +208,12 @@ namespace ImportIFC
 		{
 			//1. Property Sets
 			IntPtr setD = IntPtr.Zero;
-			IfcEngine.sdaiGetAttrBN(iChildInstance, Encoding.Unicode.GetBytes("IsDefinedBy"), 2, out setD);
+			IfcEngine.sdaiGetAttrBN(iChildInstance, Encoding.Unicode.GetBytes("IsDefinedBy"), IfcEngine.sdaiAGGR, out setD);
 			long setCount = IfcEngine.sdaiGetMemberCount((long)setD);
 			for (long j = 0; j < setCount; j++)
 			{
 				long iPSetRel = 0;
-				IfcEngine.engiGetAggrElement((long)setD, j, 6, out iPSetRel);
+				IfcEngine.engiGetAggrElement((long)setD, j, IfcEngine.sdaiINSTANCE, out iPSetRel);
 
 				if (IsInstanceOf(iPSetRel, "IFCRELDEFINESBYPROPERTIES"))
 				{
@@ -226,7 +226,7 @@ namespace ImportIFC
 		private void LoadRelDefinesByProperties(long iInstance)
 		{
 			IntPtr RelatingPropertyDefinition = IntPtr.Zero;
-			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("RelatingPropertyDefinition"), 6, out RelatingPropertyDefinition);
+			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("RelatingPropertyDefinition"), IfcEngine.sdaiINSTANCE, out RelatingPropertyDefinition);
 
 			string strGroup = string.Empty;
 			string sValue = string.Empty;
@@ -238,7 +238,7 @@ namespace ImportIFC
 				strGroup = BuildItemText(RelatingPropertyDefinition.ToInt64());
 
 				IntPtr Quantities = IntPtr.Zero;
-				IfcEngine.sdaiGetAttrBN(RelatingPropertyDefinition.ToInt64(), Encoding.Unicode.GetBytes("Quantities"), 2, out Quantities);
+				IfcEngine.sdaiGetAttrBN(RelatingPropertyDefinition.ToInt64(), Encoding.Unicode.GetBytes("Quantities"), IfcEngine.sdaiAGGR, out Quantities);
 				if (Quantities == IntPtr.Zero)
 				{
 					return;
@@ -248,7 +248,7 @@ namespace ImportIFC
 				for (long i = 0; i < nHasProperties; i++)
 				{
 					long propertyI = 0;
-					IfcEngine.engiGetAggrElement((long)Quantities, i, 6, out propertyI);
+					IfcEngine.engiGetAggrElement((long)Quantities, i, IfcEngine.sdaiINSTANCE, out propertyI);
 					string name = string.Empty;
 
 					if (IsInstanceOf(propertyI, "IFCQUANTITYLENGTH"))
@@ -291,7 +291,7 @@ namespace ImportIFC
 				strGroup = BuildItemText(RelatingPropertyDefinition.ToInt64());
 
 				IntPtr HasProperties = IntPtr.Zero;
-				IfcEngine.sdaiGetAttrBN(RelatingPropertyDefinition.ToInt64(), Encoding.Unicode.GetBytes("HasProperties"), 2, out HasProperties);
+				IfcEngine.sdaiGetAttrBN(RelatingPropertyDefinition.ToInt64(), Encoding.Unicode.GetBytes("HasProperties"), IfcEngine.sdaiAGGR, out HasProperties);
 				if (HasProperties == IntPtr.Zero)
 				{
 					return;
@@ -301,7 +301,7 @@ namespace ImportIFC
 				for (long i = 0; i < nHasProperties; i++)
 				{
 					long iProp = 0;
-					IfcEngine.engiGetAggrElement((long)HasProperties, i, 6, out iProp);
+					IfcEngine.engiGetAggrElement((long)HasProperties, i, IfcEngine.sdaiINSTANCE, out iProp);
 					if (IsInstanceOf(iProp, "IFCPROPERTYSINGLEVALUE"))
 					{
 						string name = BuildPropertyText(iProp, "IFCPROPERTYSINGLEVALUE", out sValue);
@@ -337,17 +337,17 @@ namespace ImportIFC
 			// baseType Type:
 			long iTypeSpace = IfcEngine.sdaiGetInstanceType(iInstance);
 			IntPtr pszBaseTypeName = IntPtr.Zero;
-			IfcEngine.engiGetEntityName(iTypeSpace, 11, out pszBaseTypeName);
+			IfcEngine.engiGetEntityName(iTypeSpace, IfcEngine.sdaiUNICODE, out pszBaseTypeName);
 			String strBaseTypeName = System.Runtime.InteropServices.Marshal.PtrToStringUni(pszBaseTypeName);
 
 			// Name:
 			IntPtr Name = IntPtr.Zero;
-			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Name"), 11, out Name);
+			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Name"), IfcEngine.sdaiUNICODE, out Name);
 			string strName = System.Runtime.InteropServices.Marshal.PtrToStringUni(Name);
 
 			string strUnit = string.Empty;
 			IntPtr Unit = IntPtr.Zero;
-			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Unit"), 11, out Unit);
+			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Unit"), IfcEngine.sdaiUNICODE, out Unit);
 			if (Unit != IntPtr.Zero)
 			{
 				strUnit = System.Runtime.InteropServices.Marshal.PtrToStringUni(Unit);
@@ -358,7 +358,7 @@ namespace ImportIFC
 			{
 				case "IFCQUANTITYLENGTH":
 					IntPtr LengthValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("LengthValue"), 11, out LengthValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("LengthValue"), IfcEngine.sdaiUNICODE, out LengthValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(LengthValue);
 					if (string.IsNullOrEmpty(strUnit) && vizIFC_Loader.m_scene._dicUnits.Keys.Contains("LENGTHUNIT"))
 					{
@@ -368,7 +368,7 @@ namespace ImportIFC
 
 				case "IFCQUANTITYAREA":
 					IntPtr AreaValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("AreaValue"), 11, out AreaValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("AreaValue"), IfcEngine.sdaiUNICODE, out AreaValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(AreaValue);
 					if (string.IsNullOrEmpty(strUnit) && vizIFC_Loader.m_scene._dicUnits.Keys.Contains("AREAUNIT"))
 					{
@@ -377,7 +377,7 @@ namespace ImportIFC
 					break;
 				case "IFCQUANTITYVOLUME":
 					IntPtr VolumeValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("VolumeValue"), 11, out VolumeValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("VolumeValue"), IfcEngine.sdaiUNICODE, out VolumeValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(VolumeValue);
 					if (string.IsNullOrEmpty(strUnit) && vizIFC_Loader.m_scene._dicUnits.Keys.Contains("VOLUMEUNIT"))
 					{
@@ -386,12 +386,12 @@ namespace ImportIFC
 					break;
 				case "IFCQUANTITYCOUNT":
 					IntPtr CountValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("CountValue"), 11, out CountValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("CountValue"), IfcEngine.sdaiUNICODE, out CountValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(CountValue);
 					break;
 				case "IFCQUANTITYWEIGTH":
 					IntPtr WeigthValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("WeightValue"), 11, out WeigthValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("WeightValue"), IfcEngine.sdaiUNICODE, out WeigthValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(WeigthValue);
 					if (string.IsNullOrEmpty(strUnit) && vizIFC_Loader.m_scene._dicUnits.Keys.Contains("MASSUNIT"))
 					{
@@ -400,7 +400,7 @@ namespace ImportIFC
 					break;
 				case "IFCQUANTITYTIME":
 					IntPtr TimeValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("TimeValue"), 11, out TimeValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("TimeValue"), IfcEngine.sdaiUNICODE, out TimeValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(TimeValue);
 					if (string.IsNullOrEmpty(strUnit) && vizIFC_Loader.m_scene._dicUnits.Keys.Contains("TIMEUNIT"))
 					{
@@ -409,7 +409,7 @@ namespace ImportIFC
 					break;
 				case "IFCPROPERTYSINGLEVALUE":
 					IntPtr NominalValue = IntPtr.Zero;
-					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("NominalValue"), 11, out NominalValue);
+					IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("NominalValue"), IfcEngine.sdaiUNICODE, out NominalValue);
 					value = System.Runtime.InteropServices.Marshal.PtrToStringUni(NominalValue);
 					break;
 				default:
@@ -429,7 +429,7 @@ namespace ImportIFC
 
 			// Name:
 			IntPtr Name = IntPtr.Zero;
-			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Name"), 11, out Name);
+			IfcEngine.sdaiGetAttrBN(iInstance, Encoding.Unicode.GetBytes("Name"), IfcEngine.sdaiUNICODE, out Name);
 			return System.Runtime.InteropServices.Marshal.PtrToStringUni(Name);
 		}
 

@@ -77,7 +77,7 @@ namespace ImportIFC
 			for (long i = 0; i < count; i++)
 			{
 				long iInstanceObject = 0;
-				IfcEngine.x86_64.engiGetAggrElement(ifcProject, i, 6, out iInstanceObject);
+				IfcEngine.x86_64.engiGetAggrElement(ifcProject, i, IfcEngine.x86_64.sdaiINSTANCE, out iInstanceObject);
 
 				var newParent = new IFC_Prop_Component(iInstanceObject, this);
 				CheckMeshes(iInstanceObject, null);
@@ -152,7 +152,7 @@ namespace ImportIFC
 		private void LoadIsDecomposedBy(long iParentInstance)
 		{
 			IntPtr IsDecomposedBy = IntPtr.Zero;
-			IfcEngine.x86_64.sdaiGetAttrBN(iParentInstance, Encoding.Unicode.GetBytes("IsDecomposedBy"), 2, out IsDecomposedBy);
+			IfcEngine.x86_64.sdaiGetAttrBN(iParentInstance, Encoding.Unicode.GetBytes("IsDecomposedBy"), IfcEngine.x86_64.sdaiAGGR, out IsDecomposedBy);
 			if (IsDecomposedBy == IntPtr.Zero)
 			{
 				return;
@@ -167,12 +167,12 @@ namespace ImportIFC
 			for (long j = 0; j < nIsDecomposedBy; j++)
 			{
 				long iRel = 0;
-				IfcEngine.x86_64.engiGetAggrElement((long)IsDecomposedBy, j, 6, out iRel);
+				IfcEngine.x86_64.engiGetAggrElement((long)IsDecomposedBy, j, IfcEngine.x86_64.sdaiINSTANCE, out iRel);
 
 				if (IsInstanceOf(iRel, "IFCRELAGGREGATES"))
 				{
 					IntPtr RelatedObjects = IntPtr.Zero;
-					IfcEngine.x86_64.sdaiGetAttrBN(iRel, Encoding.Unicode.GetBytes("RelatedObjects"), 2, out RelatedObjects);
+					IfcEngine.x86_64.sdaiGetAttrBN(iRel, Encoding.Unicode.GetBytes("RelatedObjects"), IfcEngine.x86_64.sdaiAGGR, out RelatedObjects);
 					long nRelatedObjects = IfcEngine.x86_64.sdaiGetMemberCount((long)RelatedObjects);
 					for (long i = 0; i < nRelatedObjects; i++)
 					{
@@ -182,7 +182,7 @@ namespace ImportIFC
 						}
 
 						long iInstanceObject = 0;
-						IfcEngine.x86_64.engiGetAggrElement((long)RelatedObjects, i, 6, out iInstanceObject);
+						IfcEngine.x86_64.engiGetAggrElement((long)RelatedObjects, i, IfcEngine.x86_64.sdaiINSTANCE, out iInstanceObject);
 
 						CheckMeshes(iInstanceObject, null);
 						LoadIsDecomposedBy(iInstanceObject);
@@ -200,7 +200,7 @@ namespace ImportIFC
 		{
 			//2. contains elements
 			IntPtr ContainsElements = IntPtr.Zero;
-			IfcEngine.x86_64.sdaiGetAttrBN(iParentInstance, Encoding.Unicode.GetBytes("ContainsElements"), 2, out ContainsElements);
+			IfcEngine.x86_64.sdaiGetAttrBN(iParentInstance, Encoding.Unicode.GetBytes("ContainsElements"), IfcEngine.x86_64.sdaiAGGR, out ContainsElements);
 			if (ContainsElements == IntPtr.Zero)
 			{
 				return;
@@ -215,12 +215,12 @@ namespace ImportIFC
 			for (long j = 0; j < nContainsElements; j++)
 			{
 				long iRel = 0;
-				IfcEngine.x86_64.engiGetAggrElement((long)ContainsElements, j, 6, out iRel);
+				IfcEngine.x86_64.engiGetAggrElement((long)ContainsElements, j, IfcEngine.x86_64.sdaiINSTANCE, out iRel);
 
 				if (IsInstanceOf(iRel, "IFCRELCONTAINEDINSPATIALSTRUCTURE"))
 				{
 					IntPtr RelatedElements = IntPtr.Zero;
-					IfcEngine.x86_64.sdaiGetAttrBN(iRel, Encoding.Unicode.GetBytes("RelatedElements"), 2, out RelatedElements);
+					IfcEngine.x86_64.sdaiGetAttrBN(iRel, Encoding.Unicode.GetBytes("RelatedElements"), IfcEngine.x86_64.sdaiAGGR, out RelatedElements);
 					long nRelatedElements = IfcEngine.x86_64.sdaiGetMemberCount((long)RelatedElements);
 					for (long i = 0; i < nRelatedElements; i++)
 					{
@@ -230,7 +230,7 @@ namespace ImportIFC
 						}
 
 						long iInstanceObject = 0;
-						IfcEngine.x86_64.engiGetAggrElement((long)RelatedElements, i, 6, out iInstanceObject);
+						IfcEngine.x86_64.engiGetAggrElement((long)RelatedElements, i, IfcEngine.x86_64.sdaiINSTANCE, out iInstanceObject);
 
 						CheckMeshes(iInstanceObject, null);
 
