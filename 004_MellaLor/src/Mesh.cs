@@ -339,7 +339,7 @@ namespace MellaLor
 
             try
             {
-                // Find 2 most far points
+                // Find the vertex farthest from the line of the first edge
                 int n = 0; 
                 double max_area_sq = 0;
                 // The edge from vertex 0 to vertex 1 is paired with the vertex that makes the
