@@ -24,11 +24,8 @@ namespace VelraLia
                 // Inventor expects the CLSID wrapped in braces, for example
                 // "{f409fa58-7b49-4c96-a10b-c389d58fb9df}", when it tags ribbon panels with their
                 // owning add-in.
-                string ret =
-                    "{" + ((GuidAttribute)System.Attribute.GetCustomAttribute(typeof(StandardAddInServer),
-                        typeof(GuidAttribute))).Value + "}";
-
-                return ret;
+                return "{" + ((GuidAttribute)System.Attribute.GetCustomAttribute(typeof(StandardAddInServer),
+                    typeof(GuidAttribute))).Value + "}";
             }
         }
 
