@@ -1,5 +1,5 @@
 // Protocol buffers messages of an export request, in the generated SilentOrbit form of the messages
-// beside them (vim.2.cs ExportArgs, CustomTypes.cs).
+// beside them (vim.ExportArgs.cs ExportArgs, CustomTypes.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
