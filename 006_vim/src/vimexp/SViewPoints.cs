@@ -67,7 +67,7 @@ namespace vimexp
                 List<SViewPoint> l = planeExp.Viewpoints.viewpoints;
                 if ( l != null )
                 {
-                    // VPGTR-61842 Exclude Plan views from import to project
+                    // Exclude Plan views from import to project: only CAD views are kept
                     l.RemoveAll((vp) => vp.viewType != SViewPoint.ViewType.CAD );
 
                     // A copy of the parameter made for the lambda, because sourceId is reassigned
@@ -120,7 +120,7 @@ namespace vimexp
                             System.IO.Path.GetFileName(s.TempFilePath);
 
                         // sheets pathname/place
-                        // fix for VPGTR-43160, use .vimx file name
+                        // use the owning .vimx file name where the sheet has one
                         string sID = String.IsNullOrEmpty(s.owningSourceId) ? sourceId : Path.GetFileNameWithoutExtension(s.owningSourceId);
 
                         Project.Sheet psheet = prj.GetSheet(s.guid);

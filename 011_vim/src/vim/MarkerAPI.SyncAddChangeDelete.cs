@@ -132,12 +132,11 @@ namespace vim
 										continue;
 									}
 
-									// Begin: For FORGERY-30
+									// A server marker with no creation time is not added.
 									if (sm.created == DateTime.MinValue)
 									{
 										continue;
 									}
-									// End
 
 									//new marker
 									m = new Marker(sm);
