@@ -128,11 +128,11 @@ namespace vim
 				instance.links = new System.Collections.Generic.List<SheetLink>();
 			instance.creationType = SViewPort.CreationType.Unknown;
 			// The end offset is absolute: prefix 40 read at position 100 gives an end at 140.
-			long num = (long) ProtocolParser.ReadUInt32(stream);
-			num += stream.Position;
+			long limit = (long) ProtocolParser.ReadUInt32(stream);
+			limit += stream.Position;
 			while(true)
 			{
-				if(stream.Position < num)
+				if(stream.Position < limit)
 				{
 					int keyByte = stream.ReadByte();
 					if(keyByte == -1)
@@ -215,7 +215,7 @@ namespace vim
 				{
 					// Stopping exactly on the end is the only normal exit; overshooting means a
 					// nested field ran past the record.
-					if(stream.Position == num)
+					if(stream.Position == limit)
 						break;
 					throw new System.InvalidOperationException("Read past max limit");
 				}
@@ -234,10 +234,10 @@ namespace vim
 			if (instance.links == null)
 				instance.links = new System.Collections.Generic.List<SheetLink>();
 			instance.creationType = SViewPort.CreationType.Unknown;
-			long num = stream.Position + (long) length;
+			long limit = stream.Position + (long) length;
 			while(true)
 			{
-				if(stream.Position < num)
+				if(stream.Position < limit)
 				{
 					int keyByte = stream.ReadByte();
 					if(keyByte == -1)
@@ -318,7 +318,7 @@ namespace vim
 				}
 				else
 				{
-					if(stream.Position == num)
+					if(stream.Position == limit)
 						break;
 					throw new System.InvalidOperationException("Read past max limit");
 				}

@@ -61,16 +61,16 @@ namespace vim
                 var br = new BinaryReader(stream);
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                     {
                         return instance;
                     }
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 9: instance.scene_id = br.ReadUInt64(); continue;
                     }
-                    Key key = ProtocolParser.ReadKey((byte)num, stream);
+                    Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     uint field = key.Field;
                     if (field == 0u)
                     {
@@ -87,21 +87,21 @@ namespace vim
             public static Bind3d DeserializeLengthDelimited(Stream stream, Bind3d instance)
             {
                 var br = new BinaryReader(stream);
-                long num = (long)ProtocolParser.ReadUInt32(stream);
-                num += stream.Position;
-                while (stream.Position < num)
+                long limit = (long)ProtocolParser.ReadUInt32(stream);
+                limit += stream.Position;
+                while (stream.Position < limit)
                 {
-                    int num2 = stream.ReadByte();
-                    if (num2 == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                     {
                         throw new EndOfStreamException();
                     }
-                    switch (num2)
+                    switch (keyByte)
                     {
                         case 9: instance.scene_id = br.ReadUInt64(); continue;
 
                     }
-                    Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                    Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     uint field = key.Field;
                     if (field == 0u)
                     {
@@ -109,7 +109,7 @@ namespace vim
                     }
                     ProtocolParser.SkipKey(stream, key);
                 }
-                if (stream.Position != num)
+                if (stream.Position != limit)
                 {
                     throw new InvalidOperationException("Read past max limit");
                 }
@@ -122,19 +122,19 @@ namespace vim
             public static Bind3d DeserializeLength(Stream stream, int length, Bind3d instance)
             {
                 var br = new BinaryReader(stream);
-                long num = stream.Position + (long)length;
-                while (stream.Position < num)
+                long limit = stream.Position + (long)length;
+                while (stream.Position < limit)
                 {
-                    int num2 = stream.ReadByte();
-                    if (num2 == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                     {
                         throw new EndOfStreamException();
                     }
-                    switch (num2)
+                    switch (keyByte)
                     {
                         case 9: instance.scene_id = br.ReadUInt64();  continue;
                     }
-                    Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                    Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     uint field = key.Field;
                     if (field == 0u)
                     {
@@ -142,7 +142,7 @@ namespace vim
                     }
                     ProtocolParser.SkipKey(stream, key);
                 }
-                if (stream.Position != num)
+                if (stream.Position != limit)
                 {
                     throw new InvalidOperationException("Read past max limit");
                 }

@@ -105,14 +105,14 @@ namespace vim
                     instance.markups = new List<Markup>();
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
                     // Single-byte keys are (field << 3) | wire type. For example, 8 is field 1
                     // varint, 18 is field 2 length-delimited and 122 is field 15 length-delimited.
                     // Field 16 and above need a two-byte key and arrive through the default
                     // branch.
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             // The varint is truncated to int and cast straight to the enum, so
@@ -179,8 +179,8 @@ namespace vim
                                 SMarker.Diff.DeserializeLengthDelimited(stream, instance.new_marker);
                             break;
                         default:
-                            // ReadKey finishes the multi-byte varint key whose first byte is num.
-                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            // ReadKey finishes the multi-byte varint key whose first byte is keyByte.
+                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             // Two-byte keys, e.g. field 16 varint is 16 << 3 = 128, written as
                             // 0x80 0x01. Field 17 length-delimited is 138, written as 0x8A 0x01.
                             switch (key.Field)
@@ -259,12 +259,12 @@ namespace vim
                         else
                             throw new global::System.InvalidOperationException("Read past max limit");
                     }
-                    int num = stream.ReadByte();
+                    int keyByte = stream.ReadByte();
                     // End of stream before limit is an error here, since the prefix promised more
                     // bytes.
-                    if (num == -1)
+                    if (keyByte == -1)
                         throw new global::System.IO.EndOfStreamException();
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             instance.type = (SMarker.Comment.CommentType)(int)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
@@ -318,7 +318,7 @@ namespace vim
                                 SMarker.Diff.DeserializeLengthDelimited(stream, instance.new_marker);
                             break;
                         default:
-                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             switch (key.Field)
                             {
                                 case 0:
@@ -382,10 +382,10 @@ namespace vim
                         else
                             throw new global::System.InvalidOperationException("Read past max limit");
                     }
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new global::System.IO.EndOfStreamException();
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             instance.type = (SMarker.Comment.CommentType)(int)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
@@ -439,7 +439,7 @@ namespace vim
                                 SMarker.Diff.DeserializeLengthDelimited(stream, instance.new_marker);
                             break;
                         default:
-                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             switch (key.Field)
                             {
                                 case 0:

@@ -56,10 +56,10 @@ namespace vim
                 {
                     while (true)
                     {
-                        int num = stream.ReadByte();
-                        if (num == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             break;
-                        switch (num)
+                        switch (keyByte)
                         {
                             case 10:
                                 instance.key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -70,7 +70,7 @@ namespace vim
                             default:
                                 // Field 0 throws; any other unknown field is skipped by its wire
                                 // type.
-                                global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                                global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                                 if (key.Field == 0)
                                     throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                                 global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -97,10 +97,10 @@ namespace vim
                             else
                                 throw new InvalidOperationException("Read past max limit");
                         }
-                        int num = stream.ReadByte();
-                        if (num == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num)
+                        switch (keyByte)
                         {
                             case 10:
                                 instance.key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -109,7 +109,7 @@ namespace vim
                                 instance.value = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream);
                                 break;
                             default:
-                                global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                                global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                                 if (key.Field == 0)
                                     throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                                 global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -134,10 +134,10 @@ namespace vim
                             else
                                 throw new InvalidOperationException("Read past max limit");
                         }
-                        int num = stream.ReadByte();
-                        if (num == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num)
+                        switch (keyByte)
                         {
                             case 10:
                                 instance.key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -146,7 +146,7 @@ namespace vim
                                 instance.value = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBytes(stream);
                                 break;
                             default:
-                                global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                                global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                                 if (key.Field == 0)
                                     throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                                 global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -192,16 +192,16 @@ namespace vim
                     instance.list = new List<KeyValue>();
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 10:
                             instance.list.Add(KeyValue.DeserializeLengthDelimited(stream));
                             break;
                         default:
-                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             if (key.Field == 0)
                                 throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                             global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -225,16 +225,16 @@ namespace vim
                         else
                             throw new InvalidOperationException("Read past max limit");
                     }
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new EndOfStreamException();
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 10:
                             instance.list.Add(KeyValue.DeserializeLengthDelimited(stream));
                             break;
                         default:
-                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             if (key.Field == 0)
                                 throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                             global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -257,16 +257,16 @@ namespace vim
                         else
                             throw new InvalidOperationException("Read past max limit");
                     }
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         throw new EndOfStreamException();
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 10:
                             instance.list.Add(KeyValue.DeserializeLengthDelimited(stream));
                             break;
                         default:
-                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+                            global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                             if (key.Field == 0)
                                 throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                             global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);

@@ -132,13 +132,13 @@ namespace vim
             {
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
                     // Tag bytes are (field number << 3) | wire type. 8 is field 1 as a varint, 24
                     // is field 3 as a varint and 34 is field 4 with a length prefix. Field 2 has
                     // no case, so it is skipped like any unknown field.
-                    switch (num)
+                    switch (keyByte)
                     {
                     case 8:
                             // The int was widened to ulong when written, so -1 goes out as a
@@ -157,7 +157,7 @@ namespace vim
                         // never occurs in valid data, so seeing it means the reader has lost its
                         // place in the stream.
                         default:
-                        Key key = ProtocolParser.ReadKey((byte)num, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0U)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         ProtocolParser.SkipKey(stream, key);
@@ -172,19 +172,19 @@ namespace vim
                 // The varint prefix counts the bytes of this message only, and reading stops at
                 // that offset so the bytes after it stay for the caller. Stream.Position is read,
                 // so the stream must support it.
-                long num1 = (long)ProtocolParser.ReadUInt32(stream);
+                long messageLength = (long)ProtocolParser.ReadUInt32(stream);
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
+                        int keyByte = stream.ReadByte();
                         // Running out of bytes before the announced length is an error here. In
                         // the unbounded Deserialize, end of stream is the normal stop.
-                        if (num3 == -1)
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                         case 8:
                                 instance.sceneState = (int)ProtocolParser.ReadUInt64(stream);
@@ -196,7 +196,7 @@ namespace vim
                                 instance.activeName = ProtocolParser.ReadString(stream);
                                 continue;
                             default:
-                            Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -208,8 +208,8 @@ namespace vim
                         break;
                 }
                 // A value that starts before the limit but ends past it leaves Position beyond
-                // num2. The instance already holds that value when this throws.
-                if (stream.Position != num2)
+                // limit. The instance already holds that value when this throws.
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
 
                 return instance;
@@ -221,17 +221,17 @@ namespace vim
             /// </summary>
             public static SMarker.PhaseSelect DeserializeLength(Stream stream, int length, SMarker.PhaseSelect instance)
             {
-                long num1 = (long)length;
+                long messageLength = (long)length;
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
-                        if (num3 == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                         case 8:
                                 instance.sceneState = (int)ProtocolParser.ReadUInt64(stream);
@@ -243,7 +243,7 @@ namespace vim
                                 instance.activeName = ProtocolParser.ReadString(stream);
                                 continue;
                             default:
-                            Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             uint field = key.Field;
                             if (field == 0U)
                                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -254,7 +254,7 @@ namespace vim
                     else
                         break;
                 }
-                if (stream.Position != num2)
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
 
                 return instance;
@@ -396,12 +396,12 @@ namespace vim
             {
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
                     // 42 is (5 << 3) | 2, the type string. 56 is (7 << 3) | 0, the RFIDraft
                     // varint.
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 10:
                             instance.id = ProtocolParser.ReadString(stream);
@@ -431,7 +431,7 @@ namespace vim
                             instance.officialReply = ProtocolParser.ReadString(stream);
                             continue;
                         default:
-                            Key key = ProtocolParser.ReadKey((byte)num, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             if (key.Field == 0U)
                                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
                             ProtocolParser.SkipKey(stream, key);
@@ -443,17 +443,17 @@ namespace vim
 
             public static vim.SMarker.Procore DeserializeLengthDelimited(Stream stream, vim.SMarker.Procore instance)
             {
-                long num1 = (long)ProtocolParser.ReadUInt32(stream);
+                long messageLength = (long)ProtocolParser.ReadUInt32(stream);
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
-                        if (num3 == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                             case 10:
                                 instance.id = ProtocolParser.ReadString(stream);
@@ -483,7 +483,7 @@ namespace vim
                                 instance.officialReply = ProtocolParser.ReadString(stream);
                                 continue;
                             default:
-                                Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                                Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                 uint field = key.Field;
                                 if (field == 0U)
                                     throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -494,24 +494,24 @@ namespace vim
                     else
                         break;
                 }
-                if (stream.Position != num2)
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
                 return instance;
             }
 
             public static vim.SMarker.Procore DeserializeLength(Stream stream, int length, vim.SMarker.Procore instance)
             {
-                long num1 = (long)length;
+                long messageLength = (long)length;
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
-                        if (num3 == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                             case 10:
                                 instance.id = ProtocolParser.ReadString(stream);
@@ -541,7 +541,7 @@ namespace vim
                                 instance.officialReply = ProtocolParser.ReadString(stream);
                                 continue;
                             default:
-                                Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                                Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                 uint field = key.Field;
                                 if (field == 0U)
                                     throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -552,7 +552,7 @@ namespace vim
                     else
                         break;
                 }
-                if (stream.Position != num2)
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
                 return instance;
             }
@@ -677,10 +677,10 @@ namespace vim
                 BinaryReader binaryReader = new BinaryReader(stream);
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 8:
                             instance.visibility = ProtocolParser.ReadBool(stream);
@@ -695,7 +695,7 @@ namespace vim
                             instance.index = (int)ProtocolParser.ReadUInt64(stream);
                             continue;
                         default:
-                            Key key = ProtocolParser.ReadKey((byte)num, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             if (key.Field == 0U)
                                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
                             ProtocolParser.SkipKey(stream, key);
@@ -708,17 +708,17 @@ namespace vim
             public static SMarker.Pin DeserializeLengthDelimited(Stream stream, SMarker.Pin instance)
             {
                 BinaryReader binaryReader = new BinaryReader(stream);
-                long num1 = (long)ProtocolParser.ReadUInt32(stream);
+                long messageLength = (long)ProtocolParser.ReadUInt32(stream);
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
-                        if (num3 == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                             case 8:
                                 instance.visibility = ProtocolParser.ReadBool(stream);
@@ -730,7 +730,7 @@ namespace vim
                                 instance.index = (int)ProtocolParser.ReadUInt64(stream);
                                 continue;
                             default:
-                                Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                                Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                 uint field = key.Field;
                                 if (field == 0U)
                                     throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -741,7 +741,7 @@ namespace vim
                     else
                         break;
                 }
-                if (stream.Position != num2)
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
                 return instance;
             }
@@ -749,17 +749,17 @@ namespace vim
             public static SMarker.Pin DeserializeLength(Stream stream, int length, SMarker.Pin instance)
             {
                 BinaryReader binaryReader = new BinaryReader(stream);
-                long num1 = (long)length;
+                long messageLength = (long)length;
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
-                        if (num3 == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                             case 8:
                                 instance.visibility = ProtocolParser.ReadBool(stream);
@@ -771,7 +771,7 @@ namespace vim
                                 instance.index = (int)ProtocolParser.ReadUInt64(stream);
                                 continue;
                             default:
-                                Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                                Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                 uint field = key.Field;
                                 if (field == 0U)
                                     throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -782,7 +782,7 @@ namespace vim
                     else
                         break;
                 }
-                if (stream.Position != num2)
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
                 return instance;
             }
@@ -910,10 +910,10 @@ namespace vim
                     instance.items = new List<SMarker.ZENROVEXLink>();
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                         break;
-                    switch (num)
+                    switch (keyByte)
                     {
                         case 10:
                             // Each item reads its own length prefix and stops at its own end, so
@@ -921,7 +921,7 @@ namespace vim
                             instance.items.Add(SMarker.ZENROVEXLink.DeserializeLengthDelimited(stream));
                             continue;
                         default:
-                            Key key = ProtocolParser.ReadKey((byte)num, stream);
+                            Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                             if (key.Field == 0U)
                                 throw new IOException("Invalid field id: 0, something went wrong in the stream");
                             ProtocolParser.SkipKey(stream, key);
@@ -935,23 +935,23 @@ namespace vim
             {
                 if (instance.items == null)
                     instance.items = new List<SMarker.ZENROVEXLink>();
-                long num1 = (long)ProtocolParser.ReadUInt32(stream);
+                long messageLength = (long)ProtocolParser.ReadUInt32(stream);
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
-                        if (num3 == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                             case 10:
                                 instance.items.Add(SMarker.ZENROVEXLink.DeserializeLengthDelimited(stream));
                                 continue;
                             default:
-                                Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                                Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                 uint field = key.Field;
                                 if (field == 0U)
                                     throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -962,7 +962,7 @@ namespace vim
                     else
                         break;
                 }
-                if (stream.Position != num2)
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
                 return instance;
             }
@@ -971,23 +971,23 @@ namespace vim
             {
                 if (instance.items == null)
                     instance.items = new List<SMarker.ZENROVEXLink>();
-                long num1 = (long)length;
+                long messageLength = (long)length;
                 long position = stream.Position;
-                long num2 = position + num1;
+                long limit = position + messageLength;
                 while (true)
                 {
-                    if (stream.Position < num2)
+                    if (stream.Position < limit)
                     {
-                        int num3 = stream.ReadByte();
-                        if (num3 == -1)
+                        int keyByte = stream.ReadByte();
+                        if (keyByte == -1)
                             throw new EndOfStreamException();
-                        switch (num3)
+                        switch (keyByte)
                         {
                             case 10:
                                 instance.items.Add(SMarker.ZENROVEXLink.DeserializeLengthDelimited(stream));
                                 continue;
                             default:
-                                Key key = ProtocolParser.ReadKey((byte)num3, stream);
+                                Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                 uint field = key.Field;
                                 if (field == 0U)
                                     throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -998,7 +998,7 @@ namespace vim
                     else
                         break;
                 }
-                if (stream.Position != num2)
+                if (stream.Position != limit)
                     throw new InvalidOperationException("Read past max limit");
                 return instance;
             }
@@ -1020,11 +1020,11 @@ namespace vim
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
                             SMarker.ZENROVEXLink.Serialize(memoryStream, zenrovexLink);
-                            uint num = (uint)memoryStream.Length;
-                            ProtocolParser.WriteUInt32(stream, num);
+                            uint length = (uint)memoryStream.Length;
+                            ProtocolParser.WriteUInt32(stream, length);
                             // GetBuffer returns the internal array, which can be longer than the
-                            // data, so only num bytes are copied.
-                            stream.Write(memoryStream.GetBuffer(), 0, (int)num);
+                            // data, so only length bytes are copied.
+                            stream.Write(memoryStream.GetBuffer(), 0, (int)length);
                         }
                     }
                 }

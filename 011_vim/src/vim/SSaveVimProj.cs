@@ -127,10 +127,10 @@ namespace vim
       // absent field then reads as Ok and Save rather than as a leftover value.
       instance.res = SSaveVimProj.ResultCode.Ok;
       instance.code = SSaveVimProj.Code.Save;
-      int num;
-      while ((num = stream.ReadByte()) != -1)
+      int keyByte;
+      while ((keyByte = stream.ReadByte()) != -1)
       {
-        switch (num)
+        switch (keyByte)
         {
           // Each case byte is a whole key, (field << 3) | wire type. For example 10 = field 1,
           // wire type 2 (length-delimited), 40 = field 5, wire type 0 (varint) and 122 = field 15,
@@ -207,7 +207,7 @@ namespace vim
             // Keys that are not matched as a single byte land here. That covers field 16 (camera,
             // two-byte key 130 1), field 0 and unknown fields. Unknown fields are skipped, so a
             // newer sender can add fields without breaking this reader.
-            Key key = ProtocolParser.ReadKey((byte) num, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             switch (key.Field)
             {
               case 0:
@@ -244,16 +244,16 @@ namespace vim
       instance.code = SSaveVimProj.Code.Save;
       // For example, a prefix of 12 read at Position 100 gives an end of 112, and the loop stops
       // once Position reaches 112.
-      long num1 = (long) ProtocolParser.ReadUInt32(stream);
-      long num2 = stream.Position + num1;
-      while (stream.Position < num2)
+      long messageLength = (long) ProtocolParser.ReadUInt32(stream);
+      long limit = stream.Position + messageLength;
+      while (stream.Position < limit)
       {
-        int num4 = stream.ReadByte();
+        int keyByte = stream.ReadByte();
         // Running out of data inside the declared length is an error. It is not treated as a
         // normal end of message.
-        if (num4 == -1)
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num4)
+        switch (keyByte)
         {
           case 10:
             instance.projectPath = ProtocolParser.ReadString(stream);
@@ -316,7 +316,7 @@ namespace vim
               SSaveVimProj.SProgress.DeserializeLengthDelimited(stream, instance.progress);
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num4, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             switch (key.Field)
             {
               case 0:
@@ -340,7 +340,7 @@ namespace vim
       }
       // A field whose value crosses the declared end leaves Position past it, and that is rejected
       // here. The check runs only after the loop, so the overrun has already been read.
-      if (stream.Position != num2)
+      if (stream.Position != limit)
         throw new InvalidOperationException("Read past max limit");
       return instance;
     }
@@ -353,14 +353,14 @@ namespace vim
     {
       instance.res = SSaveVimProj.ResultCode.Ok;
       instance.code = SSaveVimProj.Code.Save;
-      long num1 = (long) length;
-      long num2 = stream.Position + num1;
-      while (stream.Position < num2)
+      long messageLength = (long) length;
+      long limit = stream.Position + messageLength;
+      while (stream.Position < limit)
       {
-        int num4 = stream.ReadByte();
-        if (num4 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num4)
+        switch (keyByte)
         {
           case 10:
             instance.projectPath = ProtocolParser.ReadString(stream);
@@ -423,7 +423,7 @@ namespace vim
               SSaveVimProj.SProgress.DeserializeLengthDelimited(stream, instance.progress);
             continue;
           default:
-            Key key = ProtocolParser.ReadKey((byte) num4, stream);
+            Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
             switch (key.Field)
             {
               case 0:
@@ -445,7 +445,7 @@ namespace vim
             continue;
         }
       }
-      if (stream.Position != num2)
+      if (stream.Position != limit)
         throw new InvalidOperationException("Read past max limit");
       return instance;
     }
@@ -479,9 +479,9 @@ namespace vim
           SPlanesExport.Serialize((Stream) memoryStream, instance.planesExp);
           // GetBuffer returns the internal array, which may be longer than the data. Only Length
           // bytes are copied. For example, a 5-byte message may sit in a 256-byte buffer.
-          uint num = (uint) memoryStream.Length;
-          ProtocolParser.WriteUInt32(stream, num);
-          stream.Write(memoryStream.GetBuffer(), 0, (int) num);
+          uint length = (uint) memoryStream.Length;
+          ProtocolParser.WriteUInt32(stream, length);
+          stream.Write(memoryStream.GetBuffer(), 0, (int) length);
         }
       }
       if (instance.siteLocation != null)
@@ -490,9 +490,9 @@ namespace vim
         using (MemoryStream memoryStream = new MemoryStream())
         {
           vim.SiteLocationSerializer.Serialize((Stream) memoryStream, instance.siteLocation);
-          uint num = (uint) memoryStream.Length;
-          ProtocolParser.WriteUInt32(stream, num);
-          stream.Write(memoryStream.GetBuffer(), 0, (int) num);
+          uint length = (uint) memoryStream.Length;
+          ProtocolParser.WriteUInt32(stream, length);
+          stream.Write(memoryStream.GetBuffer(), 0, (int) length);
         }
       }
       stream.WriteByte((byte) 40);
@@ -524,9 +524,9 @@ namespace vim
         using (MemoryStream memoryStream = new MemoryStream())
         {
           ProjectDef.Serialize((Stream) memoryStream, instance.project_def);
-          uint num = (uint) memoryStream.Length;
-          ProtocolParser.WriteUInt32(stream, num);
-          stream.Write(memoryStream.GetBuffer(), 0, (int) num);
+          uint length = (uint) memoryStream.Length;
+          ProtocolParser.WriteUInt32(stream, length);
+          stream.Write(memoryStream.GetBuffer(), 0, (int) length);
         }
       }
       if (instance.export_args != null)
@@ -535,9 +535,9 @@ namespace vim
         using (MemoryStream memoryStream = new MemoryStream())
         {
           ExportArgs.Serialize((Stream) memoryStream, instance.export_args);
-          uint num = (uint) memoryStream.Length;
-          ProtocolParser.WriteUInt32(stream, num);
-          stream.Write(memoryStream.GetBuffer(), 0, (int) num);
+          uint length = (uint) memoryStream.Length;
+          ProtocolParser.WriteUInt32(stream, length);
+          stream.Write(memoryStream.GetBuffer(), 0, (int) length);
         }
       }
       stream.WriteByte((byte) 104);
@@ -553,9 +553,9 @@ namespace vim
         using (MemoryStream memoryStream = new MemoryStream())
         {
           SSaveVimProj.SProgress.Serialize((Stream) memoryStream, instance.progress);
-          uint num = (uint) memoryStream.Length;
-          ProtocolParser.WriteUInt32(stream, num);
-          stream.Write(memoryStream.GetBuffer(), 0, (int) num);
+          uint length = (uint) memoryStream.Length;
+          ProtocolParser.WriteUInt32(stream, length);
+          stream.Write(memoryStream.GetBuffer(), 0, (int) length);
         }
       }
       // Camera is the last field written, so a null camera simply ends the message.
@@ -568,9 +568,9 @@ namespace vim
       using (MemoryStream memoryStream = new MemoryStream())
       {
         vim.CameraTransform.Serialize((Stream) memoryStream, instance.camera);
-        uint num = (uint) memoryStream.Length;
-        ProtocolParser.WriteUInt32(stream, num);
-        stream.Write(memoryStream.GetBuffer(), 0, (int) num);
+        uint length = (uint) memoryStream.Length;
+        ProtocolParser.WriteUInt32(stream, length);
+        stream.Write(memoryStream.GetBuffer(), 0, (int) length);
       }
     }
 
@@ -641,10 +641,10 @@ namespace vim
         // Only code is reset to its default. value and message keep any previous contents when
         // absent from the stream.
         instance.code = SSaveVimProj.Code.Save;
-        int num;
-        while ((num = stream.ReadByte()) != -1)
+        int keyByte;
+        while ((keyByte = stream.ReadByte()) != -1)
         {
-          switch (num)
+          switch (keyByte)
           {
             // Key 13 = field 1, wire type 5 (fixed32). ReadSingle reads 4 little-endian bytes,
             // which is protobuf's byte order for fixed32.
@@ -658,7 +658,7 @@ namespace vim
               instance.code = (SSaveVimProj.Code) ProtocolParser.ReadUInt64(stream);
               continue;
             default:
-              Key key = ProtocolParser.ReadKey((byte) num, stream);
+              Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               switch (key.Field)
               {
                 // Field number 0 is never valid in protobuf, so it signals a corrupt or misaligned
@@ -679,14 +679,14 @@ namespace vim
         // open. Length checking works the same way as in the outer class.
         BinaryReader binaryReader = new BinaryReader(stream);
         instance.code = SSaveVimProj.Code.Save;
-        long num1 = (long) ProtocolParser.ReadUInt32(stream);
-        long num2 = stream.Position + num1;
-        while (stream.Position < num2)
+        long messageLength = (long) ProtocolParser.ReadUInt32(stream);
+        long limit = stream.Position + messageLength;
+        while (stream.Position < limit)
         {
-          int num4 = stream.ReadByte();
-          if (num4 == -1)
+          int keyByte = stream.ReadByte();
+          if (keyByte == -1)
             throw new EndOfStreamException();
-          switch (num4)
+          switch (keyByte)
           {
             case 13:
               instance.value = binaryReader.ReadSingle();
@@ -698,7 +698,7 @@ namespace vim
               instance.code = (SSaveVimProj.Code) ProtocolParser.ReadUInt64(stream);
               continue;
             default:
-              Key key = ProtocolParser.ReadKey((byte) num4, stream);
+              Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               switch (key.Field)
               {
                 case 0:
@@ -709,7 +709,7 @@ namespace vim
           }
         }
         // A field that runs past the declared length is rejected after the loop.
-        if (stream.Position != num2)
+        if (stream.Position != limit)
           throw new InvalidOperationException("Read past max limit");
         return instance;
       }
@@ -718,14 +718,14 @@ namespace vim
       {
         BinaryReader binaryReader = new BinaryReader(stream);
         instance.code = SSaveVimProj.Code.Save;
-        long num1 = (long) length;
-        long num2 = stream.Position + num1;
-        while (stream.Position < num2)
+        long messageLength = (long) length;
+        long limit = stream.Position + messageLength;
+        while (stream.Position < limit)
         {
-          int num4 = stream.ReadByte();
-          if (num4 == -1)
+          int keyByte = stream.ReadByte();
+          if (keyByte == -1)
             throw new EndOfStreamException();
-          switch (num4)
+          switch (keyByte)
           {
             case 13:
               instance.value = binaryReader.ReadSingle();
@@ -737,7 +737,7 @@ namespace vim
               instance.code = (SSaveVimProj.Code) ProtocolParser.ReadUInt64(stream);
               continue;
             default:
-              Key key = ProtocolParser.ReadKey((byte) num4, stream);
+              Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
               switch (key.Field)
               {
                 case 0:
@@ -747,7 +747,7 @@ namespace vim
               continue;
           }
         }
-        if (stream.Position != num2)
+        if (stream.Position != limit)
           throw new InvalidOperationException("Read past max limit");
         return instance;
       }

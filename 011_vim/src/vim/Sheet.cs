@@ -27,26 +27,26 @@ namespace vim
                     // type. For example, 53 is field 6 with wire type 5 (fixed 32-bit), and 66 is
                     // field 8 with wire type 2 (length-delimited). Only fields 1 to 15 fit in one
                     // byte.
-                    int num = stream.ReadByte();
+                    int keyByte = stream.ReadByte();
                     // End of stream between fields is the normal end of a top-level message.
-                    if (num == -1)
+                    if (keyByte == -1)
                     {
                         return instance;
                     }
                     // Keys 66, 74, 80, 93 and 114 (fields 8, 9, 10, 11 and 14) are handled in the
                     // else branches below, and the switch covers the rest. A field added here must
                     // also be added to DeserializeLengthDelimited and DeserializeLength.
-                    if (num != 66)
+                    if (keyByte != 66)
                     {
-                        if (num != 74)
+                        if (keyByte != 74)
                         {
-                            if (num != 80)
+                            if (keyByte != 80)
                             {
-                                if (num != 93)
+                                if (keyByte != 93)
                                 {
-                                    if (num != 114)
+                                    if (keyByte != 114)
                                     {
-                                        switch (num)
+                                        switch (keyByte)
                                         {
                                             case 10: instance.name = ProtocolParser.ReadString(stream); continue; // 1
                                             case 18: instance.number = ProtocolParser.ReadString(stream); continue; // 2
@@ -68,7 +68,7 @@ namespace vim
                                         // For any other key, read the full key (a multi-byte
                                         // varint for fields 16 and up) and skip its value, so
                                         // fields this reader does not handle are passed over.
-                                        var key = ProtocolParser.ReadKey((byte)num, stream);
+                                        var key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                         // Field 0 never occurs in protobuf, so a zero field means
                                         // the reader has lost its place in the stream.
                                         if (key.Field == 0u)
@@ -101,30 +101,30 @@ namespace vim
             public static Sheet DeserializeLengthDelimited(Stream stream, Sheet instance)
             {
                 var br = new BinaryReader(stream);
-                long num = (long)ProtocolParser.ReadUInt32(stream);
-                // num becomes the absolute end offset. If the prefix ends at position 101 and
+                long limit = (long)ProtocolParser.ReadUInt32(stream);
+                // limit becomes the absolute end offset. If the prefix ends at position 101 and
                 // reads 20, the fields must end exactly at 121.
-                num += stream.Position;
-                while (stream.Position < num)
+                limit += stream.Position;
+                while (stream.Position < limit)
                 {
-                    int num2 = stream.ReadByte();
+                    int keyByte = stream.ReadByte();
                     // Here a stream that ends before the declared length is an error, unlike in
                     // the top-level reader.
-                    if (num2 == -1)
+                    if (keyByte == -1)
                     {
                         throw new EndOfStreamException();
                     }
-                    if (num2 != 66)
+                    if (keyByte != 66)
                     {
-                        if (num2 != 74)
+                        if (keyByte != 74)
                         {
-                            if (num2 != 80)
+                            if (keyByte != 80)
                             {
-                                if (num2 != 93)
+                                if (keyByte != 93)
                                 {
-                                    if (num2 != 114)
+                                    if (keyByte != 114)
                                     {
-                                        switch (num2)
+                                        switch (keyByte)
                                         {
                                             case 10: instance.name = ProtocolParser.ReadString(stream); continue; // 1
                                             case 18: instance.number = ProtocolParser.ReadString(stream); continue; // 2
@@ -144,7 +144,7 @@ namespace vim
                                                     SheetRevision.DeserializeLengthDelimited(stream, instance.revision);
                                                 continue;
                                         }
-                                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                         uint field = key.Field;
                                         if (field == 0u)
                                          throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -167,9 +167,9 @@ namespace vim
                     else
                         instance.portId = ProtocolParser.ReadString(stream); // 8
                 }
-                // If a field's value runs over the declared end, Position ends up past num. That
+                // If a field's value runs over the declared end, Position ends up past limit. That
                 // is rejected rather than silently consuming bytes of whatever follows.
-                if (stream.Position != num)
+                if (stream.Position != limit)
                 {
                     throw new InvalidOperationException("Read past max limit");
                 }
@@ -183,25 +183,25 @@ namespace vim
             public static Sheet DeserializeLength(Stream stream, int length, Sheet instance)
             {
                 var br = new BinaryReader(stream);
-                long num = stream.Position + (long)length;
-                while (stream.Position < num)
+                long limit = stream.Position + (long)length;
+                while (stream.Position < limit)
                 {
-                    int num2 = stream.ReadByte();
-                    if (num2 == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                     {
                         throw new EndOfStreamException();
                     }
-                    if (num2 != 66)
+                    if (keyByte != 66)
                     {
-                        if (num2 != 74)
+                        if (keyByte != 74)
                         {
-                            if (num2 != 80)
+                            if (keyByte != 80)
                             {
-                                if (num2 != 93)
+                                if (keyByte != 93)
                                 {
-                                    if (num2 != 114)
+                                    if (keyByte != 114)
                                     {
-                                        switch (num2)
+                                        switch (keyByte)
                                         {
                                             case 10: instance.name = ProtocolParser.ReadString(stream); continue; // 1
                                             case 18: instance.number = ProtocolParser.ReadString(stream); continue; // 2
@@ -219,7 +219,7 @@ namespace vim
                                                     SheetRevision.DeserializeLengthDelimited(stream, instance.revision);
                                                 continue;
                                         }
-                                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                                         uint field = key.Field;
                                         if (field == 0u)
                                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
@@ -242,7 +242,7 @@ namespace vim
                     else
                         instance.portId = ProtocolParser.ReadString(stream); // 8
                 }
-                if (stream.Position != num)
+                if (stream.Position != limit)
                 {
                     throw new InvalidOperationException("Read past max limit");
                 }
@@ -478,12 +478,12 @@ namespace vim
             {
                 while (true)
                 {
-                    int num = stream.ReadByte();
-                    if (num == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                     {
                         break;
                     }
-                    switch (num)
+                    switch (keyByte)
                     {
                         // A repeated field 1 merges into the existing revision instead of
                         // replacing it.
@@ -495,7 +495,7 @@ namespace vim
                         case 24: instance.mode_param1 = (int)ProtocolParser.ReadUInt64(stream); continue; // 3
                         case 42: Vector2.DeserializeLengthDelimited(stream, ref instance.offset); continue; // 5
                     }
-                    Key key = ProtocolParser.ReadKey((byte)num, stream);
+                    Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     uint field = key.Field;
                     if (field == 0u)
                     {
@@ -512,16 +512,16 @@ namespace vim
             /// </summary>
             public static CompareSheet DeserializeLengthDelimited(Stream stream, CompareSheet instance)
             {
-                long num = (long)ProtocolParser.ReadUInt32(stream);
-                num += stream.Position;
-                while (stream.Position < num)
+                long limit = (long)ProtocolParser.ReadUInt32(stream);
+                limit += stream.Position;
+                while (stream.Position < limit)
                 {
-                    int num2 = stream.ReadByte();
-                    if (num2 == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                     {
                         throw new EndOfStreamException();
                     }
-                    switch (num2)
+                    switch (keyByte)
                     {
                         case 10:
                             if (instance.revision == null) instance.revision = SheetRevision.DeserializeLengthDelimited(stream);
@@ -530,7 +530,7 @@ namespace vim
                         case 24: instance.mode_param1 = (int)ProtocolParser.ReadUInt64(stream); continue; // 3
                         case 42: Vector2.DeserializeLengthDelimited(stream, ref instance.offset); continue; // 5
                     }
-                    Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                    Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     uint field = key.Field;
                     if (field == 0u)
                     {
@@ -538,7 +538,7 @@ namespace vim
                     }
                     ProtocolParser.SkipKey(stream, key);
                 }
-                if (stream.Position != num)
+                if (stream.Position != limit)
                 {
                     throw new InvalidOperationException("Read past max limit");
                 }
@@ -547,15 +547,15 @@ namespace vim
 
             public static CompareSheet DeserializeLength(Stream stream, int length, CompareSheet instance)
             {
-                long num = stream.Position + (long)length;
-                while (stream.Position < num)
+                long limit = stream.Position + (long)length;
+                while (stream.Position < limit)
                 {
-                    int num2 = stream.ReadByte();
-                    if (num2 == -1)
+                    int keyByte = stream.ReadByte();
+                    if (keyByte == -1)
                     {
                         throw new EndOfStreamException();
                     }
-                    switch (num2)
+                    switch (keyByte)
                     {
                         case 10:
                             if (instance.revision == null) instance.revision = SheetRevision.DeserializeLengthDelimited(stream);
@@ -564,7 +564,7 @@ namespace vim
                         case 24: instance.mode_param1 = (int)ProtocolParser.ReadUInt64(stream); continue; // 3
                         case 42: Vector2.DeserializeLengthDelimited(stream, ref instance.offset); continue; // 5
                     }
-                    Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                    Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     uint field = key.Field;
                     if (field == 0u)
                     {
@@ -572,7 +572,7 @@ namespace vim
                     }
                     ProtocolParser.SkipKey(stream, key);
                 }
-                if (stream.Position != num)
+                if (stream.Position != limit)
                 {
                     throw new InvalidOperationException("Read past max limit");
                 }
