@@ -17,35 +17,35 @@ namespace vim
             SMarker marker = new SMarker();
 
             JsonData jsubvalue;
-            string text = (string)null;
-            int num = (int)0;
+            string stringValue = (string)null;
+            int intValue = (int)0;
 
             // The uuid, id, version, author, comments, created and unread keys are read directly
             // and never set a flag in fromJsonFields. Only the wrapped parts below are flagged.
-            if (json.TryGetValue("uuid", out text))
-                marker.guid = text;
+            if (json.TryGetValue("uuid", out stringValue))
+                marker.guid = stringValue;
             // The guid is assigned first so that update_GUID works from the server's uuid. When
             // the JSON has no uuid, it runs on whatever guid the new instance already holds.
             marker.update_GUID(); // update all GUIDs
 
-            if (json.TryGetValue("id", out num))
-                marker.id = num;
-            if (json.TryGetValue("version", out num))
-                marker.version = num;
+            if (json.TryGetValue("id", out intValue))
+                marker.id = intValue;
+            if (json.TryGetValue("version", out intValue))
+                marker.version = intValue;
 
             if (json.TryGetValue("author", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("email", out text))
-                    marker.author = text;
+                if (jsubvalue.TryGetValue("email", out stringValue))
+                    marker.author = stringValue;
             }
 
-            if (json.TryGetValue("comments", out num))
-                marker.last_order_comments = num;
+            if (json.TryGetValue("comments", out intValue))
+                marker.last_order_comments = intValue;
 
             if (json.TryGetValue("created", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text)) {
+                if (jsubvalue.TryGetValue("value", out stringValue)) {
                     // An unparseable date leaves created at its default and is not logged.
                     try {
-                        DateTime created = DateTime.Parse(text, DateTimeFormatInfo.InvariantInfo);
+                        DateTime created = DateTime.Parse(stringValue, DateTimeFormatInfo.InvariantInfo);
                         // A parsed date equal to dateZero is stored as DateTime.MinValue, so the
                         // server's zero date and "no date" compare the same. The same rule is
                         // applied to deadline, commented and updated.
@@ -58,7 +58,7 @@ namespace vim
                 }
             }
 
-            bool flag;
+            bool boolValue;
             float val;
             JsonData value;
 
@@ -185,8 +185,8 @@ namespace vim
 
             // Last Editor
             if (json.TryGetValue("reporter", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text))
-                    marker.reporter = text;
+                if (jsubvalue.TryGetValue("value", out stringValue))
+                    marker.reporter = stringValue;
                 marker.t_reporter = timestampFromJson(jsubvalue);
                 
                 marker.fromJsonFields |= Field.Reporter;
@@ -202,8 +202,8 @@ namespace vim
 
             // Title
             if (json.TryGetValue("title", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text))
-                    marker.title = text;
+                if (jsubvalue.TryGetValue("value", out stringValue))
+                    marker.title = stringValue;
                 marker.t_title = timestampFromJson(jsubvalue);
                 
                 marker.fromJsonFields |= Field.Title;
@@ -211,8 +211,8 @@ namespace vim
 
             // Status
             if (json.TryGetValue("status", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text)) {
-                    marker.status = toStatusEnum(text);
+                if (jsubvalue.TryGetValue("value", out stringValue)) {
+                    marker.status = toStatusEnum(stringValue);
                 }    
                 marker.t_status = timestampFromJson(jsubvalue);
                 
@@ -221,8 +221,8 @@ namespace vim
 
             // Priority
             if (json.TryGetValue("priority", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text)) {
-                    marker.priority = toPriorityEnum(text);
+                if (jsubvalue.TryGetValue("value", out stringValue)) {
+                    marker.priority = toPriorityEnum(stringValue);
                 }    
                 marker.t_priority = timestampFromJson(jsubvalue);
                 
@@ -231,8 +231,8 @@ namespace vim
 
             // Assignee
             if (json.TryGetValue("assignee", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text))
-                    marker.assigned = text;
+                if (jsubvalue.TryGetValue("value", out stringValue))
+                    marker.assigned = stringValue;
                 marker.t_assigned = timestampFromJson(jsubvalue);
                 
                 marker.fromJsonFields |= Field.Assigned;
@@ -250,9 +250,9 @@ namespace vim
 
             // Visibility
             if (json.TryGetValue("visibility", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out num)) {
+                if (jsubvalue.TryGetValue("value", out intValue)) {
                     // Only 0 means Watchers. Every other number, including negatives, means All.
-                    if (num == 0)
+                    if (intValue == 0)
                         marker.visibility = VisibilityEnum.Watchers;
                     else
                         marker.visibility = VisibilityEnum.All;
@@ -274,9 +274,9 @@ namespace vim
 
             // Deadline
             if (json.TryGetValue("deadline", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text)) {
+                if (jsubvalue.TryGetValue("value", out stringValue)) {
                     try {
-                        DateTime deadline = DateTime.Parse(text, DateTimeFormatInfo.InvariantInfo);
+                        DateTime deadline = DateTime.Parse(stringValue, DateTimeFormatInfo.InvariantInfo);
                         if (deadline == dateZero)
                             deadline = DateTime.MinValue;
                         marker.deadline = deadline;
@@ -293,8 +293,8 @@ namespace vim
             // depend on whether the snapshot already exists.
             if (json.TryGetValue("snapshot", out jsubvalue)) {
                 marker.snapshot = new Snapshot();
-                if (jsubvalue.TryGetValue("value", out text))
-                    marker.snapshot.filename = text;
+                if (jsubvalue.TryGetValue("value", out stringValue))
+                    marker.snapshot.filename = stringValue;
                 marker.t_snapshot = timestampFromJson(jsubvalue);
                 
                 marker.fromJsonFields |= Field.Snapshot;
@@ -303,8 +303,8 @@ namespace vim
                 // backgroundType is dropped when no snapshot key came first. It neither creates a
                 // snapshot nor sets a flag.
                 if (marker.snapshot != null)
-                    if (jsubvalue.TryGetValue("value", out num))
-                        marker.snapshot.sub_markups_type = num;
+                    if (jsubvalue.TryGetValue("value", out intValue))
+                        marker.snapshot.sub_markups_type = intValue;
             }
             if (json.TryGetValue("preview", out jsubvalue)) {
                 // A preview without a snapshot key still produces a snapshot. It gets the name
@@ -315,20 +315,20 @@ namespace vim
                     marker.t_snapshot = DateTime.MinValue;
                     marker.snapshot.filename = "snapshot.png";
                 }
-                if (jsubvalue.TryGetValue("original", out text))
-                    marker.snapshot.links.original = text;
-                if (jsubvalue.TryGetValue("small", out text))
-                    marker.snapshot.links.small = text;
+                if (jsubvalue.TryGetValue("original", out stringValue))
+                    marker.snapshot.links.original = stringValue;
+                if (jsubvalue.TryGetValue("small", out stringValue))
+                    marker.snapshot.links.small = stringValue;
                 
                 // The Snapshot flag is set here too, so it is raised by either the snapshot key or
                 // the preview key.
                 marker.fromJsonFields |= Field.Snapshot;
             }
             if (json.TryGetValue("unread", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("comments", out num))
-                    marker.unread_comments = num;    
-                if (jsubvalue.TryGetValue("issue", out flag))
-                    marker.unread = flag;
+                if (jsubvalue.TryGetValue("comments", out intValue))
+                    marker.unread_comments = intValue;    
+                if (jsubvalue.TryGetValue("issue", out boolValue))
+                    marker.unread = boolValue;
             }
 
             // Markups
@@ -433,16 +433,16 @@ namespace vim
                         
             // StampColor
             if (json.TryGetValue("stampColor", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out num))
-                    marker.stamp_color = num;
+                if (jsubvalue.TryGetValue("value", out intValue))
+                    marker.stamp_color = intValue;
                 marker.t_stamp_color = timestampFromJson(jsubvalue);    
                 marker.fromJsonFields |= Field.StampColor;
             }                        
                         
             // StampAbbr
             if (json.TryGetValue("stampAbbr", out jsubvalue)) {
-                if (jsubvalue.TryGetValue("value", out text))
-                    marker.stamp_abbr = text;
+                if (jsubvalue.TryGetValue("value", out stringValue))
+                    marker.stamp_abbr = stringValue;
                 marker.t_stamp_abbr = timestampFromJson(jsubvalue);
                 
                 marker.fromJsonFields |= Field.StampAbbr;
@@ -504,10 +504,10 @@ namespace vim
             }
 
             // dates
-            if (json.TryGetValue("commented", out text)) {
-                if (text != null) {
+            if (json.TryGetValue("commented", out stringValue)) {
+                if (stringValue != null) {
                     try {
-                        DateTime commented = DateTime.Parse(text, DateTimeFormatInfo.InvariantInfo);
+                        DateTime commented = DateTime.Parse(stringValue, DateTimeFormatInfo.InvariantInfo);
                         if (commented == dateZero)
                             commented = DateTime.MinValue;
                         marker.commented = commented;
@@ -516,10 +516,10 @@ namespace vim
                 }
             }
 
-            if (json.TryGetValue("updated", out text)) {
-                if (text != null) {
+            if (json.TryGetValue("updated", out stringValue)) {
+                if (stringValue != null) {
                     try {
-                        DateTime updated = DateTime.Parse(text, DateTimeFormatInfo.InvariantInfo);
+                        DateTime updated = DateTime.Parse(stringValue, DateTimeFormatInfo.InvariantInfo);
                         if (updated == dateZero)
                             updated = DateTime.MinValue;
                         marker.updated = updated;
