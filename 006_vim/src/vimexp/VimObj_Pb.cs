@@ -290,8 +290,8 @@ namespace vimexp
 		/// </summary>
 		public static SceneDef Deserialize(Stream stream, SceneDef instance)
 		{
-			instance.major_version = (int)1;
-			instance.minor_version = (int)0;
+			instance.major_version = 1;
+			instance.minor_version = 0;
 			// Lists are created only when null. When an instance is reused, repeated fields are
 			// appended to its existing items.
 			if(instance.textures == null)
@@ -416,8 +416,8 @@ namespace vimexp
 
 		public static SceneDef DeserializeLengthDelimited(Stream stream, SceneDef instance)
 		{
-			instance.major_version = (int)1;
-			instance.minor_version = (int)0;
+			instance.major_version = 1;
+			instance.minor_version = 0;
 			if(instance.textures == null)
 				instance.textures = new List<TextureDesc>();
 			if(instance.materials == null)
@@ -540,8 +540,8 @@ namespace vimexp
 
 		public static SceneDef DeserializeLength(Stream stream, int length, SceneDef instance)
 		{
-			instance.major_version = (int)1;
-			instance.minor_version = (int)0;
+			instance.major_version = 1;
+			instance.minor_version = 0;
 			if(instance.textures == null)
 				instance.textures = new List<TextureDesc>();
 			if(instance.materials == null)

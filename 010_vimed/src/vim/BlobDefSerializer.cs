@@ -201,17 +201,17 @@ namespace vim
 			var binaryWriter = new System.IO.BinaryWriter(stream);
 		    if (instance.path != null)
 		    {
-		        stream.WriteByte((byte)10);
+		        stream.WriteByte(10);
 		        SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.path));
 		    }
 
 		    if (instance.format != (BlobDef.Format)0)
 		    {
-		        stream.WriteByte((byte)16);
+		        stream.WriteByte(16);
 		        SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.format);
 		    }
 
-		    stream.WriteByte((byte)25);
+		    stream.WriteByte(25);
 		    binaryWriter.Write(instance.hash);
 		}
 		

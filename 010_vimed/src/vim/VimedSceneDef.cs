@@ -97,11 +97,11 @@ namespace vim
 		{
 			var binaryReader = new System.IO.BinaryReader(stream);
 		    // Defaults used when the stream leaves a field out: major 1, minor 0 and units 3.
-		    instance.major_version = (int)1;
-		    instance.minor_version = (int)0;
+		    instance.major_version = 1;
+		    instance.minor_version = 0;
 			if(instance.blobs == null)
 				instance.blobs = new System.Collections.Generic.List<BlobDef>();
-		    instance.units = (int)3;
+		    instance.units = 3;
 			while(true)
 			{
 				// A clean end of stream here is the normal end of an unbounded record. A read that
@@ -243,11 +243,11 @@ case 17:
 		public static VimedSceneDef DeserializeLengthDelimited(System.IO.Stream stream, VimedSceneDef instance)
 		{
 			var binaryReader = new System.IO.BinaryReader(stream);
-		    instance.major_version = (int)1;
-		    instance.minor_version = (int)0;
+		    instance.major_version = 1;
+		    instance.minor_version = 0;
 			if(instance.blobs == null)
 				instance.blobs = new System.Collections.Generic.List<BlobDef>();
-		    instance.units = (int)3;
+		    instance.units = 3;
 			// The limit is measured from the position just after the prefix, so the stream must
 			// support Position.
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -385,11 +385,11 @@ case 17:
 		public static VimedSceneDef DeserializeLength(System.IO.Stream stream, int length, VimedSceneDef instance)
 		{
 			var binaryReader = new System.IO.BinaryReader(stream);
-		    instance.major_version = (int)1;
-		    instance.minor_version = (int)0;
+		    instance.major_version = 1;
+		    instance.minor_version = 0;
 			if(instance.blobs == null)
 				instance.blobs = new System.Collections.Generic.List<BlobDef>();
-		    instance.units = (int)3;
+		    instance.units = 3;
 			// The limit is relative to the current position, so the stream must be positioned at
 			// the record's first byte.
 			long limit = stream.Position + length;
@@ -523,16 +523,16 @@ case 17:
 			// The BinaryWriter is not flushed or disposed. BinaryWriter.Write(ulong) passes bytes
 			// straight to the stream, and disposing the writer would close the caller's stream.
 			var binaryWriter = new System.IO.BinaryWriter(stream);
-		    stream.WriteByte((byte)8);
+		    stream.WriteByte(8);
 		    // Negative versions are cast to ulong and become ten-byte varints.
 		    SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.major_version);
 
-		    stream.WriteByte((byte)16);
+		    stream.WriteByte(16);
 		    SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.minor_version);
 
 		    if (instance.textures != null)
 		    {
-		        stream.WriteByte((byte)26);
+		        stream.WriteByte(26);
 
 		        // Each section is serialized into a buffer first because its byte length must be
 		        // written before its contents.
@@ -547,7 +547,7 @@ case 17:
 
 		    if (instance.materials != null)
 		    {
-		        stream.WriteByte((byte)34);
+		        stream.WriteByte(34);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -560,7 +560,7 @@ case 17:
 
 		    if (instance.meshes != null)
 		    {
-		        stream.WriteByte((byte)42);
+		        stream.WriteByte(42);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -573,7 +573,7 @@ case 17:
 
 		    if (instance.levels != null)
 		    {
-		        stream.WriteByte((byte)50);
+		        stream.WriteByte(50);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -586,7 +586,7 @@ case 17:
 
 		    if (instance.mesh_protos != null)
 		    {
-		        stream.WriteByte((byte)58);
+		        stream.WriteByte(58);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -599,7 +599,7 @@ case 17:
 
 		    if (instance.mesh_inst != null)
 		    {
-		        stream.WriteByte((byte)66);
+		        stream.WriteByte(66);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -612,7 +612,7 @@ case 17:
 
 		    if (instance.light_protos != null)
 		    {
-		        stream.WriteByte((byte)74);
+		        stream.WriteByte(74);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -625,7 +625,7 @@ case 17:
 
 		    if (instance.light_inst != null)
 		    {
-		        stream.WriteByte((byte)82);
+		        stream.WriteByte(82);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -638,7 +638,7 @@ case 17:
 
 		    if (instance.groups != null)
 		    {
-		        stream.WriteByte((byte)90);
+		        stream.WriteByte(90);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -651,7 +651,7 @@ case 17:
 
 		    if (instance.grids != null)
 		    {
-		        stream.WriteByte((byte)98);
+		        stream.WriteByte(98);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -664,7 +664,7 @@ case 17:
 
 		    if (instance.linked_scenes != null)
 		    {
-		        stream.WriteByte((byte)106);
+		        stream.WriteByte(106);
 
 		        using (var ms = new System.IO.MemoryStream())
 		        {
@@ -681,7 +681,7 @@ case 17:
 		        // encoding for a repeated embedded message.
 		        foreach (var i in instance.blobs)
 		        {
-		            stream.WriteByte((byte)114);
+		            stream.WriteByte(114);
 
 		            using (var ms = new System.IO.MemoryStream())
 		            {
@@ -693,7 +693,7 @@ case 17:
 		        }
 		    }
 
-		    stream.WriteByte((byte)121);
+		    stream.WriteByte(121);
 		    binaryWriter.Write(instance.tangents_hash);
 
 		    // The key for field 16 varint is 16 << 3 = 128, which as a varint is the two bytes

@@ -171,7 +171,7 @@ namespace vim {
     {
       if (instance.key != null)
       {
-        stream.WriteByte((byte)10);
+        stream.WriteByte(10);
         // Encoding.UTF8.GetBytes writes no byte-order mark, so the length is the raw UTF-8 byte
         // count.
         SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.key));
@@ -179,7 +179,7 @@ namespace vim {
       
       if (instance.value != null)
       {
-        stream.WriteByte((byte)18);
+        stream.WriteByte(18);
         SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.value));
       }
     }

@@ -189,7 +189,7 @@ namespace vim
 		public static void Serialize(System.IO.Stream stream, Transform_d instance)
 		{
 
-			stream.WriteByte((byte)10);
+			stream.WriteByte(10);
 			using (var ms = new MemoryStream())
 			{
 				Vector3d.Serialize(ms, instance.BasisX);
@@ -199,7 +199,7 @@ namespace vim
 				stream.Write(ms.GetBuffer(), 0, (int)msLength);
 			}
 			
-			stream.WriteByte((byte)18);
+			stream.WriteByte(18);
 			using (var ms = new MemoryStream())
 			{
 				Vector3d.Serialize(ms, instance.BasisY);
@@ -209,7 +209,7 @@ namespace vim
 				stream.Write(ms.GetBuffer(), 0, (int)msLength);
 			}
 			
-			stream.WriteByte((byte)26);
+			stream.WriteByte(26);
 			using (var ms = new MemoryStream())
 			{
 				Vector3d.Serialize(ms, instance.BasisZ);
@@ -219,7 +219,7 @@ namespace vim
 				stream.Write(ms.GetBuffer(), 0, (int)msLength);
 			}
 			
-			stream.WriteByte((byte)34);
+			stream.WriteByte(34);
 			using (var ms = new MemoryStream())
 			{
 				Vector3d.Serialize(ms, instance.Orig);
@@ -696,10 +696,10 @@ namespace vim
 		{
 			System.IO.BinaryWriter bw = new System.IO.BinaryWriter(stream);
 				
-			stream.WriteByte((byte)9);
+			stream.WriteByte(9);
 			bw.Write(instance.x);
 			
-			stream.WriteByte((byte)17);
+			stream.WriteByte(17);
 			bw.Write(instance.y);
 		}
 

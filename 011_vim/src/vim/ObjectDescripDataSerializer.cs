@@ -172,7 +172,7 @@ namespace vim {
       {
         foreach(var element in instance.descriptions)
         {
-          stream.WriteByte((byte)10);
+          stream.WriteByte(10);
           // Each entry is written into a scratch stream first because its length prefix must come
           // before its bytes.
           using (var ms = new System.IO.MemoryStream())

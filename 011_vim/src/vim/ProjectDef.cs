@@ -49,14 +49,14 @@ namespace vim {
    {
     // Tag bytes are (field << 3) | wire type. For example, 18 = (2 << 3) | 2 marks field 2 as
     // length-delimited, and 64 = (8 << 3) | 0 marks field 8 as a varint. Field 7 is never written.
-    stream.WriteByte((byte) 18);
+    stream.WriteByte(18);
     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, global::System.Text.Encoding.UTF8.GetBytes(instance.project_path));
    }
 
   
    if(instance.prms != null)
    {
-    stream.WriteByte((byte) 26);
+    stream.WriteByte(26);
     using (var memStream = new global::System.IO.MemoryStream())
     {
      global::vim.ProjectParams.Serialize(memStream, instance.prms);
@@ -69,21 +69,21 @@ namespace vim {
   
    if(instance.project_root_path != null)
    {
-    stream.WriteByte((byte) 34);
+    stream.WriteByte(34);
     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, global::System.Text.Encoding.UTF8.GetBytes(instance.project_root_path));
    }
 
   
    if(instance.viewer_scene_def_name != null)
    {
-    stream.WriteByte((byte) 42);
+    stream.WriteByte(42);
     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, global::System.Text.Encoding.UTF8.GetBytes(instance.viewer_scene_def_name));
    }
 
   
    if(instance.scene_desc != null)
    {
-    stream.WriteByte((byte) 50);
+    stream.WriteByte(50);
     using (var memStream = new global::System.IO.MemoryStream())
     {
      global::vim.SceneDescContent.Serialize(memStream, instance.scene_desc);
@@ -98,21 +98,21 @@ namespace vim {
     // checkout has no null check and is always written, false included, so a reader always gets
     // tag 64 followed by a one-byte varint. This differs from the other fields, which are omitted
     // when null.
-    stream.WriteByte((byte) 64);
+    stream.WriteByte(64);
     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBool(stream, instance.checkout);
    }
 
   
    if(instance.exported_cad_guid != null)
    {
-    stream.WriteByte((byte) 74);
+    stream.WriteByte(74);
     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, global::System.Text.Encoding.UTF8.GetBytes(instance.exported_cad_guid));
    }
 
   
    if(instance.viewer_prop_db_path != null)
    {
-    stream.WriteByte((byte) 82);
+    stream.WriteByte(82);
     global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, global::System.Text.Encoding.UTF8.GetBytes(instance.viewer_prop_db_path));
    }
 

@@ -71,10 +71,10 @@ namespace vim
 			// The four integer fields start at -1 so a field absent from the stream reads back as
 			// -1 rather than 0. Any earlier value on a reused instance is overwritten by this
 			// reset.
-			instance.revision = (int)-1;
-			instance.need_commit = (int)-1;
-			instance.need_bake = (int)-1;
-			instance.no_sync_vimed = (int)-1;
+			instance.revision = -1;
+			instance.need_commit = -1;
+			instance.need_bake = -1;
+			instance.no_sync_vimed = -1;
 			// An existing list on a reused instance is kept, and entries from field 15 are
 			// appended to it, so deserializing into the same instance twice duplicates the ids.
 			if(instance.source_id_list == null)
@@ -224,10 +224,10 @@ namespace vim
 		}
 		public static ProjectParams DeserializeLengthDelimited(Stream stream, ProjectParams instance)
 		{
-			instance.revision = (int)-1;
-			instance.need_commit = (int)-1;
-			instance.need_bake = (int)-1;
-			instance.no_sync_vimed = (int)-1;
+			instance.revision = -1;
+			instance.need_commit = -1;
+			instance.need_bake = -1;
+			instance.no_sync_vimed = -1;
 			if(instance.source_id_list == null)
 				instance.source_id_list = new List<string>();
 			// The message is prefixed by its byte length as a varint; limit is the absolute stream
@@ -372,10 +372,10 @@ namespace vim
 		
 		public static ProjectParams DeserializeLength(Stream stream, int length, ProjectParams instance)
 		{
-			instance.revision = (int)-1;
-			instance.need_commit = (int)-1;
-			instance.need_bake = (int)-1;
-			instance.no_sync_vimed = (int)-1;
+			instance.revision = -1;
+			instance.need_commit = -1;
+			instance.need_bake = -1;
+			instance.no_sync_vimed = -1;
 			if(instance.source_id_list == null)
 				instance.source_id_list = new List<string>();
 			// The caller supplies the length, so no length prefix is read; otherwise this matches

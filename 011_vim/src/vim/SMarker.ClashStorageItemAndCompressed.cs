@@ -218,7 +218,7 @@ namespace vim
 				public static void Serialize(Stream stream, ClashStorageItem instance)
 				{
 					BinaryWriter bw = new BinaryWriter(stream);
-					stream.WriteByte((byte)10);
+					stream.WriteByte(10);
 					// The centre goes to a scratch buffer first because its length prefix has to
 					// be written before its bytes.
 					using (MemoryStream ms_for_center = new MemoryStream())
@@ -230,33 +230,33 @@ namespace vim
 						// byte count must therefore come from Length, not from the buffer size.
 						stream.Write(ms_for_center.GetBuffer(), 0, (int)length_for_center);
 					}
-					stream.WriteByte((byte)21);
+					stream.WriteByte(21);
 					bw.Write(instance.distance);
-					stream.WriteByte((byte)24);
+					stream.WriteByte(24);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.isrc0);
-					stream.WriteByte((byte)32);
+					stream.WriteByte(32);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.isrc1);
-					stream.WriteByte((byte)40);
+					stream.WriteByte(40);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.icategory0);
-					stream.WriteByte((byte)48);
+					stream.WriteByte(48);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.icategory1);
-					stream.WriteByte((byte)56);
+					stream.WriteByte(56);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.discipline0);
-					stream.WriteByte((byte)64);
+					stream.WriteByte(64);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.discipline1);
-					stream.WriteByte((byte)72);
+					stream.WriteByte(72);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.ilevel);
-					stream.WriteByte((byte)80);
+					stream.WriteByte(80);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.igrid1);
-					stream.WriteByte((byte)88);
+					stream.WriteByte(88);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.igrid2);
-					stream.WriteByte((byte)96);
+					stream.WriteByte(96);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.iauthoring_tool_id0);
-					stream.WriteByte((byte)104);
+					stream.WriteByte(104);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.iauthoring_tool_id1);
-					stream.WriteByte((byte)112);
+					stream.WriteByte(112);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.iname);
-					stream.WriteByte((byte)120);
+					stream.WriteByte(120);
 					ProtocolParser.WriteUInt64(stream, (ulong)instance.navisworks_status);
 					// This is the key for field 16 as a varint. 16 << 3 = 128, which needs two
 					// varint bytes: 0x80 then 0x01.
@@ -477,7 +477,7 @@ namespace vim
 					{
 						foreach (ClashStorageItem compressItem in instance.items)
 						{
-							stream.WriteByte((byte)10);
+							stream.WriteByte(10);
 							using (MemoryStream ms_for_items = new MemoryStream())
 							{
 								ClashStorageItem.Serialize(ms_for_items, compressItem);
@@ -493,7 +493,7 @@ namespace vim
 						// string. Each string is written under key 18 (field 2, length-delimited).
 						foreach (string @string in instance.strings)
 						{
-							stream.WriteByte((byte)18);
+							stream.WriteByte(18);
 							ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(@string));
 						}
 					}

@@ -17,8 +17,8 @@ namespace vim
             SMarker marker = new SMarker();
 
             JsonData jsubvalue;
-            string stringValue = (string)null;
-            int intValue = (int)0;
+            string stringValue = null;
+            int intValue = 0;
 
             // The uuid, id, version, author, comments, created and unread keys are read directly
             // and never set a flag in fromJsonFields. Only the wrapped parts below are flagged.

@@ -185,12 +185,12 @@ namespace vim
                     // is still written, as the tag plus a zero length, so the two stay distinct.
                     if (instance.original != null)
                     {
-                        stream.WriteByte((byte)10);
+                        stream.WriteByte(10);
                         ProtocolParser.WriteBytes(stream, Encoding.UTF8.GetBytes(instance.original));
                     }
                     if (instance.small == null)
                         return;
-                    stream.WriteByte((byte)18);
+                    stream.WriteByte(18);
                     ProtocolParser.WriteBytes(stream, Encoding.UTF8.GetBytes(instance.small));
                 }
 
@@ -354,7 +354,7 @@ namespace vim
                 // Links is always written, even when both strings are null, so an empty struct
                 // costs two bytes: 0x0A 0x00. The body goes into a scratch stream first because
                 // its length prefix must come before it.
-                stream.WriteByte((byte)10);
+                stream.WriteByte(10);
                 using (var memoryStream = new MemoryStream())
                 {
                     SMarker.Snapshot.LinksStruct.Serialize(memoryStream, instance.links);
@@ -367,24 +367,24 @@ namespace vim
                 }
                 if (instance.filename != null)
                 {
-                    stream.WriteByte((byte)18);
+                    stream.WriteByte(18);
                     ProtocolParser.WriteBytes(stream, Encoding.UTF8.GetBytes(instance.filename));
                 }
                 if (instance.buffer_original != null)
                 {
-                    stream.WriteByte((byte)26);
+                    stream.WriteByte(26);
                     ProtocolParser.WriteBytes(stream, instance.buffer_original);
                 }
                 if (instance.buffer_small != null)
                 {
-                    stream.WriteByte((byte)34);
+                    stream.WriteByte(34);
                     ProtocolParser.WriteBytes(stream, instance.buffer_small);
                 }
                 // sub_markups_type is always written, even when zero, so it is never absent on
                 // read-back. A negative value is sign-extended to 64 bits and takes ten varint
                 // bytes; for example, -1 becomes 0xFFFFFFFFFFFFFFFF. The (int) cast on read keeps
                 // the low 32 bits, which restores -1.
-                stream.WriteByte((byte)40);
+                stream.WriteByte(40);
                 ProtocolParser.WriteUInt64(stream, (ulong)instance.sub_markups_type);
             }
 

@@ -186,7 +186,7 @@ namespace vim
 			{
 				if (instance.group != null)
 				{
-					stream.WriteByte((byte)10);
+					stream.WriteByte(10);
 					// The group is serialized to a scratch buffer first, so its length prefix can
 					// be written ahead of it.
 					using (MemoryStream ms_for_group = new MemoryStream())
@@ -197,11 +197,11 @@ namespace vim
 						stream.Write(ms_for_group.GetBuffer(), 0, (int)length_for_group);
 					}
 				}
-				stream.WriteByte((byte)16);
+				stream.WriteByte(16);
 				// Casting a negative int to ulong sign-extends it into a ten-byte varint, and
 				// reading narrows it back to the same int.
 				ProtocolParser.WriteUInt64(stream, (ulong)instance.discipline);
-				stream.WriteByte((byte)24);
+				stream.WriteByte(24);
 				ProtocolParser.WriteUInt64(stream, (ulong)instance.sceneVisibility);
 			}
 
@@ -408,7 +408,7 @@ namespace vim
 			{
 				if (instance.group != null)
 				{
-					stream.WriteByte((byte)10);
+					stream.WriteByte(10);
 					using (MemoryStream ms_for_group = new MemoryStream())
 					{
 						ColorGroup.Serialize(ms_for_group, instance.group);

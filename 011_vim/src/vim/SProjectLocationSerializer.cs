@@ -193,13 +193,13 @@ namespace vim {
     public static void Serialize(System.IO.Stream stream, vim.SProjectLocation instance)
     {
       var bw = new System.IO.BinaryWriter(stream);
-      stream.WriteByte((byte)9);
+      stream.WriteByte(9);
       bw.Write(instance.EastWest);
-      stream.WriteByte((byte)17);
+      stream.WriteByte(17);
       bw.Write(instance.NorthSouth);
-      stream.WriteByte((byte)25);
+      stream.WriteByte(25);
       bw.Write(instance.Angle);
-      stream.WriteByte((byte)33);
+      stream.WriteByte(33);
       bw.Write(instance.Elevation);
     }
   

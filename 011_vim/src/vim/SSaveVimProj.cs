@@ -459,21 +459,21 @@ namespace vim
     {
       if (instance.projectPath != null)
       {
-        stream.WriteByte((byte) 10);
+        stream.WriteByte(10);
         // Strings are written as UTF-8 with a varint byte-length prefix. The prefix counts bytes,
         // not characters.
         ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.projectPath));
       }
       if (instance.origFilePath != null)
       {
-        stream.WriteByte((byte) 18);
+        stream.WriteByte(18);
         ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.origFilePath));
       }
       // A sub-message is first serialized into a scratch buffer because its byte length must be
       // written as a prefix before its content.
       if (instance.planesExp != null)
       {
-        stream.WriteByte((byte) 26);
+        stream.WriteByte(26);
         using (MemoryStream memoryStream = new MemoryStream())
         {
           SPlanesExport.Serialize((Stream) memoryStream, instance.planesExp);
@@ -486,7 +486,7 @@ namespace vim
       }
       if (instance.siteLocation != null)
       {
-        stream.WriteByte((byte) 34);
+        stream.WriteByte(34);
         using (MemoryStream memoryStream = new MemoryStream())
         {
           vim.SiteLocationSerializer.Serialize((Stream) memoryStream, instance.siteLocation);
@@ -495,32 +495,32 @@ namespace vim
           stream.Write(memoryStream.GetBuffer(), 0, (int) length);
         }
       }
-      stream.WriteByte((byte) 40);
+      stream.WriteByte(40);
       ProtocolParser.WriteUInt64(stream, (ulong) instance.res);
       if (instance.ErrorMessage != null)
       {
-        stream.WriteByte((byte) 50);
+        stream.WriteByte(50);
         ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.ErrorMessage));
       }
       if (instance.workingFloder != null)
       {
-        stream.WriteByte((byte) 58);
+        stream.WriteByte(58);
         ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.workingFloder));
       }
-      stream.WriteByte((byte) 64);
+      stream.WriteByte(64);
       ProtocolParser.WriteUInt64(stream, (ulong) instance.code);
-      stream.WriteByte((byte) 72);
+      stream.WriteByte(72);
       // A negative int becomes a 10-byte varint after the cast to ulong. Readers truncate back to
       // int.
       ProtocolParser.WriteUInt64(stream, (ulong) instance.out_flags);
       if (instance.sourceId != null)
       {
-        stream.WriteByte((byte) 82);
+        stream.WriteByte(82);
         ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.sourceId));
       }
       if (instance.project_def != null)
       {
-        stream.WriteByte((byte) 90);
+        stream.WriteByte(90);
         using (MemoryStream memoryStream = new MemoryStream())
         {
           ProjectDef.Serialize((Stream) memoryStream, instance.project_def);
@@ -531,7 +531,7 @@ namespace vim
       }
       if (instance.export_args != null)
       {
-        stream.WriteByte((byte) 98);
+        stream.WriteByte(98);
         using (MemoryStream memoryStream = new MemoryStream())
         {
           ExportArgs.Serialize((Stream) memoryStream, instance.export_args);
@@ -540,16 +540,16 @@ namespace vim
           stream.Write(memoryStream.GetBuffer(), 0, (int) length);
         }
       }
-      stream.WriteByte((byte) 104);
+      stream.WriteByte(104);
       ProtocolParser.WriteUInt64(stream, (ulong) instance.res2);
       if (instance.bucketName != null)
       {
-        stream.WriteByte((byte) 114);
+        stream.WriteByte(114);
         ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.bucketName));
       }
       if (instance.progress != null)
       {
-        stream.WriteByte((byte) 122);
+        stream.WriteByte(122);
         using (MemoryStream memoryStream = new MemoryStream())
         {
           SSaveVimProj.SProgress.Serialize((Stream) memoryStream, instance.progress);
@@ -759,17 +759,17 @@ namespace vim
       public static void Serialize(Stream stream, SSaveVimProj.SProgress instance)
       {
         BinaryWriter binaryWriter = new BinaryWriter(stream);
-        stream.WriteByte((byte) 13);
+        stream.WriteByte(13);
         // BinaryWriter writes the 4 little-endian bytes of the float, matching the fixed32 wire
         // type named by key 13.
         binaryWriter.Write(instance.value);
         if (instance.message != null)
         {
-          stream.WriteByte((byte) 18);
+          stream.WriteByte(18);
           ProtocolParser.WriteBytes(stream, System.Text.Encoding.UTF8.GetBytes(instance.message));
         }
         // Key 24 = field 3, varint. code is always written, even Save (0).
-        stream.WriteByte((byte) 24);
+        stream.WriteByte(24);
         ProtocolParser.WriteUInt64(stream, (ulong) instance.code);
       }
 

@@ -147,7 +147,7 @@ namespace vim {
             // These defaults apply when a file leaves the field out. A file that never wrote a
             // version is therefore treated as 1.0.
             instance.major_version = 1;
-            instance.minor_version = (int)0;
+            instance.minor_version = 0;
             if(instance.blobs == null)
                 instance.blobs = new System.Collections.Generic.List<BlobDef>();
             if(instance.objectsCollider == null)
@@ -184,7 +184,7 @@ namespace vim {
                 instance.db_scenes = new System.Collections.Generic.List<DBSceneDef>();
             // The value -1 means no room type is set. Serialize writes -1 as a 64-bit varint, and
             // the (int) cast on read truncates it back to -1, so the value survives a round trip.
-            instance.roomsIndexInSemanticTypes = (int)-1;
+            instance.roomsIndexInSemanticTypes = -1;
             if(instance.objectsCollider44 == null)
                 instance.objectsCollider44 = new System.Collections.Generic.List<ObjectColliderDef44>();
             if(instance.phases == null)
@@ -392,7 +392,7 @@ namespace vim {
         public static SceneDef DeserializeLengthDelimited(System.IO.Stream stream, SceneDef instance)
         {
             instance.major_version = 1;
-            instance.minor_version = (int)0;
+            instance.minor_version = 0;
             if(instance.blobs == null)
                 instance.blobs = new System.Collections.Generic.List<BlobDef>();
             if(instance.objectsCollider == null)
@@ -427,7 +427,7 @@ namespace vim {
                 instance.sorted_tree_obects = new System.Collections.Generic.List<SortedTreeObjectsDef>();
             if(instance.db_scenes == null)
                 instance.db_scenes = new System.Collections.Generic.List<DBSceneDef>();
-            instance.roomsIndexInSemanticTypes = (int)-1;
+            instance.roomsIndexInSemanticTypes = -1;
             if(instance.objectsCollider44 == null)
                 instance.objectsCollider44 = new System.Collections.Generic.List<ObjectColliderDef44>();
             if(instance.phases == null)
@@ -616,7 +616,7 @@ namespace vim {
         public static SceneDef DeserializeLength(System.IO.Stream stream, int length, SceneDef instance)
         {
             instance.major_version = 1;
-            instance.minor_version = (int)0;
+            instance.minor_version = 0;
             if(instance.blobs == null)
                 instance.blobs = new System.Collections.Generic.List<BlobDef>();
             if(instance.objectsCollider == null)
@@ -651,7 +651,7 @@ namespace vim {
                 instance.sorted_tree_obects = new System.Collections.Generic.List<SortedTreeObjectsDef>();
             if(instance.db_scenes == null)
                 instance.db_scenes = new System.Collections.Generic.List<DBSceneDef>();
-            instance.roomsIndexInSemanticTypes = (int)-1;
+            instance.roomsIndexInSemanticTypes = -1;
             if(instance.objectsCollider44 == null)
                 instance.objectsCollider44 = new System.Collections.Generic.List<ObjectColliderDef44>();
             if(instance.phases == null)

@@ -204,13 +204,13 @@ namespace vim {
     {
       // The writer is not disposed or flushed, which leaves the stream open for the caller.
       var bw = new System.IO.BinaryWriter(stream);
-      stream.WriteByte((byte)9);
+      stream.WriteByte(9);
       bw.Write(instance.Latitude);
-      stream.WriteByte((byte)17);
+      stream.WriteByte(17);
       bw.Write(instance.Longitude);
-      stream.WriteByte((byte)25);
+      stream.WriteByte(25);
       bw.Write(instance.Angle);
-      stream.WriteByte((byte)33);
+      stream.WriteByte(33);
       bw.Write(instance.Elevation);
     }
   

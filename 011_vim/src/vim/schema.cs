@@ -195,7 +195,7 @@ namespace vim
 		public static void Serialize(System.IO.Stream stream, BoundingBoxXYZ instance)
 		{
 
-			stream.WriteByte((byte)10);
+			stream.WriteByte(10);
 			using (var ms = new MemoryStream())
 			{
 				vim.Vector3d.Serialize(ms, instance.minPt);
@@ -205,7 +205,7 @@ namespace vim
 				stream.Write(ms.GetBuffer(), 0, (int)msLength);
 			}
 			
-			stream.WriteByte((byte)18);
+			stream.WriteByte(18);
 			using (var ms = new MemoryStream())
 			{
 				vim.Vector3d.Serialize(ms, instance.maxPt);
@@ -219,7 +219,7 @@ namespace vim
 			// reader leaves transform unchanged.
 			if (instance.transform != null)
 			{
-				stream.WriteByte((byte)26);
+				stream.WriteByte(26);
 				using (var ms = new MemoryStream())
 				{
 					vim.Transform_d.Serialize(ms, instance.transform);
