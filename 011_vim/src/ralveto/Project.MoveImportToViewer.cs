@@ -212,9 +212,9 @@ namespace ralveto
 					// same type. A content whose location equals the viewer's is dropped instead
 					// of moved. An import thumbnail is dropped whenever the viewer already has
 					// one.
-					var query3 = dbc.Table<ralveto.db.Content>().Where(row => (row.project_revision_id == from.id && row.content_type > ralveto.db.ContentType.v_scene_SIZE));
-					if (query3 != null)
-						foreach (var item in query3)
+					var importContents = dbc.Table<ralveto.db.Content>().Where(row => (row.project_revision_id == from.id && row.content_type > ralveto.db.ContentType.v_scene_SIZE));
+					if (importContents != null)
+						foreach (var item in importContents)
 						{
 							if (item.content_type == ralveto.db.ContentType.thumb)
 							{
@@ -255,49 +255,49 @@ namespace ralveto
 					// Its other rows in the import revision and all its rows in the viewer are
 					// removed. The marker moves to the viewer only if the part still has other
 					// rows; otherwise the part row and the marker are deleted.
-					var query7 = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
+					var removedPartMarkers = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
 						(row.project_revision_id == from.id
 						&& row.type == ralveto.db.DocumentContentType.path
 						&& row.location == null
 					));
-					if (query7 != null)
-						foreach (var item in query7)
+					if (removedPartMarkers != null)
+						foreach (var item in removedPartMarkers)
 						{
 							var dp = dbc.Table<ralveto.db.DocumentPart>().Where(row => (row.id == item.document_part_id)).First();
 
 							addRemovedDocument(dp.external_uuid);
 
-							var query8 = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
+							var otherPartContents = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
 								(row.project_revision_id == from.id
 								&& row.type != ralveto.db.DocumentContentType.path
 								&& row.document_part_id == item.document_part_id)
 							);
-							if (query8 != null)
-								foreach (var item2 in query8)
+							if (otherPartContents != null)
+								foreach (var partContent in otherPartContents)
 								{
-									dbc.Delete<ralveto.db.DocumentPartContent>(item2.id);
+									dbc.Delete<ralveto.db.DocumentPartContent>(partContent.id);
 								}
 
-							query8 = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
+							otherPartContents = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
 								(row.project_revision_id == to.id
 								&& row.document_part_id == item.document_part_id)
 							);
-							if (query8 != null)
-								foreach (var item2 in query8)
+							if (otherPartContents != null)
+								foreach (var partContent in otherPartContents)
 								{
-									dbc.Delete<ralveto.db.DocumentPartContent>(item2.id);
+									dbc.Delete<ralveto.db.DocumentPartContent>(partContent.id);
 								}
 
-							query8 = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
+							otherPartContents = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
 								(row.id != item.id
 								&& row.document_part_id == item.document_part_id)
 							);
 
-							bool query8t = false;
-							if (query8 != null)
-								query8t = query8.Count() > 0;
+							bool hasOtherRows = false;
+							if (otherPartContents != null)
+								hasOtherRows = otherPartContents.Count() > 0;
 
-							if (query8t)
+							if (hasOtherRows)
 							{
 								item.project_revision_id = to.id;
 								dbc.Update(item);
@@ -311,55 +311,55 @@ namespace ralveto
 
 					// This is the same deletion-marker handling for documents. The document row is
 					// kept while any of its parts still exist.
-					var query9 = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
+					var removedDocumentMarkers = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
 						(row.project_revision_id == from.id
 						&& row.type == ralveto.db.DocumentContentType.path
 						&& row.location == null
 					));
-					if (query9 != null)
-						foreach (var item in query9)
+					if (removedDocumentMarkers != null)
+						foreach (var item in removedDocumentMarkers)
 						{
-							var query8 = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
+							var otherDocumentContents = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
 								(row.project_revision_id == from.id
 								&& row.type != ralveto.db.DocumentContentType.path
 								&& row.document_id == item.document_id)
 							);
-							if (query8 != null)
-								foreach (var item2 in query8)
+							if (otherDocumentContents != null)
+								foreach (var documentContent in otherDocumentContents)
 								{
-									dbc.Delete<ralveto.db.DocumentContent>(item2.id);
+									dbc.Delete<ralveto.db.DocumentContent>(documentContent.id);
 								}
 
-							query8 = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
+							otherDocumentContents = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
 								(row.project_revision_id == to.id
 								&& row.document_id == item.document_id)
 							);
-							if (query8 != null)
-								foreach (var item2 in query8)
+							if (otherDocumentContents != null)
+								foreach (var documentContent in otherDocumentContents)
 								{
-									dbc.Delete<ralveto.db.DocumentContent>(item2.id);
+									dbc.Delete<ralveto.db.DocumentContent>(documentContent.id);
 								}
 
-							query8 = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
+							otherDocumentContents = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
 								(row.id != item.id
 								&& row.document_id == item.document_id)
 							);
 
-							bool query8t = false;
-							if (query8 != null)
-								query8t = query8.Count() > 0;
+							bool hasOtherRows = false;
+							if (otherDocumentContents != null)
+								hasOtherRows = otherDocumentContents.Count() > 0;
 
-							if (query8t)
+							if (hasOtherRows)
 							{
 								item.project_revision_id = to.id;
 								dbc.Update(item);
 							}
 							else
 							{
-								var query10 = dbc.Table<ralveto.db.DocumentPart>().Where(row => (row.document_id == item.document_id));
-								if (query10 != null) query8t = query10.Count() > 0;
+								var documentParts = dbc.Table<ralveto.db.DocumentPart>().Where(row => (row.document_id == item.document_id));
+								if (documentParts != null) hasOtherRows = documentParts.Count() > 0;
 
-								if (query8t)
+								if (hasOtherRows)
 								{
 									item.project_revision_id = to.id;
 									dbc.Update(item);
@@ -376,20 +376,20 @@ namespace ralveto
 					// the viewer's current state.
 					memDB.MakeViewDocumentContent(to);
 
-					var query4 = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
+					var importDocumentContents = dbc.Table<ralveto.db.DocumentContent>().Where(row =>
 						(row.project_revision_id == from.id
 					));
-					if (query4 != null)
-						foreach (var item in query4)
+					if (importDocumentContents != null)
+						foreach (var item in importDocumentContents)
 						{
-							ralveto.db.Responce responce6 = queryViewDocumentContent(item.document_id, item.type, to);
+							ralveto.db.Responce viewerDocumentContent = queryViewDocumentContent(item.document_id, item.type, to);
 
-							if (responce6 != null)
+							if (viewerDocumentContent != null)
 							{
 								// Identical subtype and location mean the import row adds nothing,
 								// so it is deleted instead of moved.
-								if ((responce6.sub_type == item.sub_type)
-									&& Utils.IsEquals(responce6.location, item.location))
+								if ((viewerDocumentContent.sub_type == item.sub_type)
+									&& Utils.IsEquals(viewerDocumentContent.location, item.location))
 								{
 									dbc.Delete<ralveto.db.DocumentContent>(item.id);
 									continue;
@@ -397,7 +397,7 @@ namespace ralveto
 
 								// Only a row owned by the viewer revision is replaced. A row
 								// inherited from another revision is left alone.
-								if (responce6.project_revision_id == to.id) dbc.Delete<ralveto.db.DocumentContent>(responce6.content_id);
+								if (viewerDocumentContent.project_revision_id == to.id) dbc.Delete<ralveto.db.DocumentContent>(viewerDocumentContent.content_id);
 							}
 
 							item.project_revision_id = to.id;
@@ -419,10 +419,10 @@ namespace ralveto
 								if (document.type == ralveto.db.DocumentType.cad
 									&& item.type == ralveto.db.DocumentContentType.path)
 								{
-									var ll1 = dbc.Table<ralveto.db.ImportLocal>().Where(row => (row.document_id == item.document_id)).FirstOrDefault();
-									if (ll1 != null)
+									var importLocal = dbc.Table<ralveto.db.ImportLocal>().Where(row => (row.document_id == item.document_id)).FirstOrDefault();
+									if (importLocal != null)
 									{
-										dbc.Delete(ll1);
+										dbc.Delete(importLocal);
 									}
 								}
 
@@ -430,9 +430,9 @@ namespace ralveto
 
 						}
 
-					var query5 = dbc.Table<ralveto.db.Document>().Where(row => (row.created_project_revision_id == from.id));
-					if (query5 != null)
-						foreach (var item in query5)
+					var createdDocuments = dbc.Table<ralveto.db.Document>().Where(row => (row.created_project_revision_id == from.id));
+					if (createdDocuments != null)
+						foreach (var item in createdDocuments)
 						{
 							item.created_project_revision_id = to.id;
 							dbc.Update(item);
@@ -578,12 +578,12 @@ namespace ralveto
 					// Rebuilt again before the next steps, because the deduplication changed rows.
 					memDB.MakeViewDocumentPartContent(to);
 
-					var query6 = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
+					var importPartBodies = dbc.Table<ralveto.db.DocumentPartContent>().Where(row =>
 						(row.project_revision_id == from.id
 						&& row.type == ralveto.db.DocumentContentType.body
 					));
-					if (query6 != null)
-						foreach (var item in query6)
+					if (importPartBodies != null)
+						foreach (var item in importPartBodies)
 						{
 							var heLayoutPart = dbc.Table<ralveto.db.DocumentPart>().Where(row => (row.id == item.document_part_id)).First();
 							// For sheets that already have a viewer path, the new body takes on
@@ -635,25 +635,25 @@ namespace ralveto
 
 					memDB.MakeViewDocumentPartContent(to);
 
-					var query2 = dbc.Table<ralveto.db.DocumentPartContent>().Where(row => (row.project_revision_id == from.id));
-					if (query2 != null)
-						foreach (var item in query2)
+					var importPartContents = dbc.Table<ralveto.db.DocumentPartContent>().Where(row => (row.project_revision_id == from.id));
+					if (importPartContents != null)
+						foreach (var item in importPartContents)
 						{
-							ralveto.db.Responce responce3 = queryViewDocumentPartContent(item.document_part_id, item.type, to);
+							ralveto.db.Responce viewerPartContent = queryViewDocumentPartContent(item.document_part_id, item.type, to);
 
 
-							if (responce3 != null)
+							if (viewerPartContent != null)
 							{
-								if ((responce3.sub_type == item.sub_type)
-								   && Utils.IsEquals(responce3.location, item.location))
+								if ((viewerPartContent.sub_type == item.sub_type)
+								   && Utils.IsEquals(viewerPartContent.location, item.location))
 								{
 									dbc.Delete<ralveto.db.DocumentPartContent>(item.id);
 									continue;
 								}
 
-								if (responce3.project_revision_id == to.id)
+								if (viewerPartContent.project_revision_id == to.id)
 								{
-									dbc.Delete<ralveto.db.DocumentPartContent>(responce3.content_id);
+									dbc.Delete<ralveto.db.DocumentPartContent>(viewerPartContent.content_id);
 								}
 							}
 
@@ -675,9 +675,9 @@ namespace ralveto
 									// not moved either.
 									if (part_content.Pathes() < 1 || !part_content.IsZENROVEXLinkByIndex(1))
 									{
-										if (responce3 != null && document_part.type == ralveto.db.DocumentPartType.sheet)
+										if (viewerPartContent != null && document_part.type == ralveto.db.DocumentPartType.sheet)
 										{
-											var oldSheetContent = createDocumentPartContent(responce3.content_id, document_part.type, item.type, responce3.sub_type, responce3.location, responce3.project_revision_id);
+											var oldSheetContent = createDocumentPartContent(viewerPartContent.content_id, document_part.type, item.type, viewerPartContent.sub_type, viewerPartContent.location, viewerPartContent.project_revision_id);
 											SheetContent shc_part = part_content as SheetContent;
 											SheetContent shc_old = oldSheetContent as SheetContent;
 
@@ -693,9 +693,9 @@ namespace ralveto
 							}
 						}
 
-					var query11 = dbc.Table<ralveto.db.DocumentPart>().Where(row => (row.created_project_revision_id == from.id));
-					if (query11 != null)
-						foreach (var item in query11)
+					var createdParts = dbc.Table<ralveto.db.DocumentPart>().Where(row => (row.created_project_revision_id == from.id));
+					if (createdParts != null)
+						foreach (var item in createdParts)
 						{
 							item.created_project_revision_id = to.id;
 							dbc.Update(item);
