@@ -120,8 +120,8 @@ namespace vimed
         static void ReadTags(BinaryReader arch)
         {
             int n = arch.ReadInt32();
-            int num = arch.ReadInt32();
-            for (int i = 0; i < num; i++)
+            int tagCount = arch.ReadInt32();
+            for (int i = 0; i < tagCount; i++)
             {
                 string tag = ReadString(arch);
             }

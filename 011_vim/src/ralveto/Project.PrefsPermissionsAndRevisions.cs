@@ -704,7 +704,7 @@ namespace ralveto {
         }
 
         public int Prj4_selectViewerRevisionReNew() {
-            int num = 0;
+            int revisionNumber = 0;
             try_transaction_rollback(dbc => {
                 // Takes the first viewer row found; no more than one viewer revision is expected
                 // per project.
@@ -715,19 +715,19 @@ namespace ralveto {
                 if(this._currentProjectRev == null) {
                     int last_revision_id = this.Prj4_PropAsInt(db.ProjectPropType.last_revision_id);
 
-                    // No viewer revision exists, so this falls back to last_revision_id. num stays
+                    // No viewer revision exists, so this falls back to last_revision_id. revisionNumber stays
                     // 0 in that case, even when a revision is found.
                     this._currentProjectRev = dbc.Table<db.ProjectRev>()
                         .Where(row => row.id == last_revision_id)
                         .First();
                 } else {
-                    num = this._currentProjectRev.number;
+                    revisionNumber = this._currentProjectRev.number;
                 }
 
                 this.updateLocalParams();
                 return Ok;
             });
-            return num;
+            return revisionNumber;
         }
 
         public int Prj4_QueryLastRevision(db.ProjectBranchType branchType) {
@@ -755,7 +755,7 @@ namespace ralveto {
         }
 
         public int Prj4_QueryLastRevisionNumber(db.ProjectBranchType branchType) {
-            int num = 0;
+            int revisionNumber = 0;
             try_transaction_rollback(dbc => {
 
                 List<db.Responce> rs = dbc.Query<db.Responce>(
@@ -764,22 +764,22 @@ namespace ralveto {
                 // This is the same query as Prj4_QueryLastRevision, but it keeps the number rather
                 // than the id. If the branch has no revisions the result stays 0, the same as a
                 // real revision number 0.
-                if(rs != null && rs.Count > 0) num = (int)rs[0].number;
+                if(rs != null && rs.Count > 0) revisionNumber = (int)rs[0].number;
 
                 return Ok;
             });
-            return num;
+            return revisionNumber;
         }
 
         public int Prj4_SelectRevisonById(int project_revision_id) {
-            var num = SelectRevisonById(project_revision_id, true);
+            var revisionNumber = SelectRevisonById(project_revision_id, true);
             // The project-open notice to UserInfo is sent once per Project instance, on the first
             // selection by id or the first viewer creation.
             if(!this._currentProjectRev_isSelected) {
                 vim.UserInfo.ProjectOpen(this);
                 this._currentProjectRev_isSelected = true;
             }
-            return num;
+            return revisionNumber;
         }
 
         public bool Prj4_CreateViewerRevision() {

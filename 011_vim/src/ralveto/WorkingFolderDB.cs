@@ -451,8 +451,8 @@ namespace ralveto {
 			//3. create new table in 4.8.3
 			this.try_transaction_commit((SQLiteConnection dbc) => {
 				//check
-				List<ralveto.db.Responce> list1 = dbc.Query<ralveto.db.Responce>("SELECT name AS author FROM sqlite_master WHERE type='table' AND name='WorkingFolderProp'");
-				bool exist = list1 != null && list1.Count > 0;
+				List<ralveto.db.Responce> propTables = dbc.Query<ralveto.db.Responce>("SELECT name AS author FROM sqlite_master WHERE type='table' AND name='WorkingFolderProp'");
+				bool exist = propTables != null && propTables.Count > 0;
 				if (exist)
 					return new amazon.lib.ResultInfo(amazon.lib.Result.NoChanges);
 				//new

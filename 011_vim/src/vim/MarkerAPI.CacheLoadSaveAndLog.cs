@@ -1008,14 +1008,14 @@ namespace vim {
                     try {
                         lock (storage.UpdateMonitor) {
                             String filename = sc.filename;
-                            Stream s2 = storage.OpenEntry(s.guid + "/" + sc.guid + "/" + ((small) ? "small_" : "") + filename);
-                            if (s2 != null) {
-                                using(s2) {
+                            Stream entryStream = storage.OpenEntry(s.guid + "/" + sc.guid + "/" + ((small) ? "small_" : "") + filename);
+                            if (entryStream != null) {
+                                using(entryStream) {
                                     string path = Path.GetDirectoryName(full_path);
                                     if (!Directory.Exists(path)) Directory.CreateDirectory(path);
                                     using (FileStream sx = new FileStream(full_path, FileMode.Create, FileAccess.Write)) {
-                                        if (s2.CanSeek) s2.Seek(0, SeekOrigin.Begin);
-                                        StreamUtils.Copy(s2, sx, new byte[56636]);
+                                        if (entryStream.CanSeek) entryStream.Seek(0, SeekOrigin.Begin);
+                                        StreamUtils.Copy(entryStream, sx, new byte[56636]);
                                     }
                                 }
                                 result = true;

@@ -2632,14 +2632,14 @@ namespace vim
                     // The message is the operation, prefixed with its length as a varint. When a
                     // view is known, a second length-prefixed view follows. Views not yet
                     // uploaded, with belbevik id below zero on both markers, are not broadcast.
-                    using (MemoryStream stream1 = new MemoryStream())
+                    using (MemoryStream messageStream = new MemoryStream())
                     {
                         using (MemoryStream stream = new MemoryStream())
                         {
                             SMiscFileOperation.Serialize(stream, op);
                             uint sz1 = (uint)stream.Length;
-                            SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream1, sz1);
-                            stream1.Write(stream.GetBuffer(), 0, (int)sz1);
+                            SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(messageStream, sz1);
+                            messageStream.Write(stream.GetBuffer(), 0, (int)sz1);
                         }
 
                         if (item != null)
@@ -2651,14 +2651,14 @@ namespace vim
                                 {
                                     SViewPoint.Serialize(stream, vp);
                                     uint sz2 = (uint)stream.Length;
-                                    SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream1, sz2);
-                                    stream1.Write(stream.GetBuffer(), 0, (int)sz2);
+                                    SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(messageStream, sz2);
+                                    messageStream.Write(stream.GetBuffer(), 0, (int)sz2);
                                 }
                             }
                             else
                                 Log.Write("OnMiscFileOperation : null vp");
                         }
-                        OnMiscFileOperation(stream1.ToArray());
+                        OnMiscFileOperation(messageStream.ToArray());
                     }
                 }
                 catch (Exception ex)

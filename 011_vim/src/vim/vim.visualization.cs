@@ -448,11 +448,11 @@ namespace vim
 		/// </summary>
 		internal static void toJson(DateTime value, JsonWriter w)
 	    {
-	        DateTime value1 = value;
-	        if (value1 == DateTime.MinValue)
-	            value1 = dateZero;
+	        DateTime date = value;
+	        if (date == DateTime.MinValue)
+	            date = dateZero;
 	      
-	    	JsonMapper.ToJson(value1.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo), w);
+	    	JsonMapper.ToJson(date.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo), w);
 	    }
 
 		/// <summary>
