@@ -207,9 +207,9 @@ namespace vim.Vimexp2
 
             // Init runs on its own thread and is joined at once. Any exception it records is
             // rethrown here, so construction fails as a whole.
-            Thread parameterfulThread = new Thread(m_saver.Init);
-            parameterfulThread.Start();
-            parameterfulThread.Join();
+            Thread initThread = new Thread(m_saver.Init);
+            initThread.Start();
+            initThread.Join();
             if (m_saver.Exception != null)
             {
                 throw m_saver.Exception;
@@ -726,9 +726,9 @@ namespace vim.Vimexp2
                     dbSaverTerminate = true;
                     tDBSaver.Join();
                 }
-                Thread parameterfulThread2 = new Thread(m_saver.Close);
-                parameterfulThread2.Start(cancel);
-                parameterfulThread2.Join();
+                Thread closeThread = new Thread(m_saver.Close);
+                closeThread.Start(cancel);
+                closeThread.Join();
                 if (dbVimexp != null)
                 {
                     try
