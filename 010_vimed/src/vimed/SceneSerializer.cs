@@ -137,8 +137,7 @@ namespace vimed
             CheckAvailable(arch, strLen, 1);
             byte[] buf = arch.ReadBytes(strLen);
 
-            string str = Encoding.UTF8.GetString(buf);
-            return str;
+            return Encoding.UTF8.GetString(buf);
         }
 
         /// <summary>

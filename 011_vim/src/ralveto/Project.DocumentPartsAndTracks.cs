@@ -290,8 +290,7 @@ namespace ralveto {
 								dbc.Delete<DocumentPartContent>(a.id);
 							}
 						}
-						ResultInfo r = ResultInfo.Ok;
-						return r;
+						return ResultInfo.Ok;
 					});
 					if( res.IsOk )
 						UpdateAfterSynk();

@@ -780,8 +780,7 @@ namespace ralveto
 
         public amazon.lib.ResultInfo UpdateAbbreviate(string abbreviate)
         {
-            var res = Prj4_PropSet(db.ProjectPropType.abbreviate, abbreviate);
-            return res;
+            return Prj4_PropSet(db.ProjectPropType.abbreviate, abbreviate);
         }
 
         public string GetAbbreviate()

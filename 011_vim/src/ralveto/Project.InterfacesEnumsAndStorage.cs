@@ -157,8 +157,7 @@ namespace ralveto {
     /// MemberwiseClone is enough because every field is a value type or an immutable string.
     /// </summary>
     public Object Clone() {
-      ProjectEntry clone = (ProjectEntry)this.MemberwiseClone();
-      return clone;
+      return this.MemberwiseClone();
     }
   }
 

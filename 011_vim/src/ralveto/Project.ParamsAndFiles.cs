@@ -198,8 +198,7 @@ namespace ralveto
         {
             // A deep copy made through JSON; Hidden members such as localDate are not copied.
             string s = JsonMapper.ToJson(this);
-            var pp = JsonMapper.ToObject<ProjectParams>(s);
-            return pp;
+            return JsonMapper.ToObject<ProjectParams>(s);
         }
 
         /// <summary>

@@ -549,8 +549,7 @@ namespace ralveto
 		{
 			get
 			{
-				var v = Prj4_PropAsDateTime(ProjectPropType.lastDateUpdateDB);
-				return v;
+				return Prj4_PropAsDateTime(ProjectPropType.lastDateUpdateDB);
 			}
 			set
 			{

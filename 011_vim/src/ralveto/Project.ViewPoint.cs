@@ -300,8 +300,7 @@ namespace ralveto
 			{
 				get
 				{
-					var ret = sViewPoint.existBind ? (Vector3)transform.TransformPoint(sViewPoint.sheetPositionBind) : transform.TransformPoint(sViewPoint.sheetPosition);
-					return ret;
+					return sViewPoint.existBind ? (Vector3)transform.TransformPoint(sViewPoint.sheetPositionBind) : transform.TransformPoint(sViewPoint.sheetPosition);
 				}
 			}
 

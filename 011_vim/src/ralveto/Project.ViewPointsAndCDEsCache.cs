@@ -758,8 +758,7 @@ namespace ralveto
 			}
 			if (__currentProjectRev != null)
 				__currentProjectRev = dbc.Table<ralveto.db.ProjectRev>().Where(row => row.id == __currentProjectRev.id).First();
-			AResultInfo ai = new AResultInfo(Result.Ok, null);
-			return ai;
+			return new AResultInfo(Result.Ok, null);
 		}
 	}
 }

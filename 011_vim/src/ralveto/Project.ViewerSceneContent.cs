@@ -245,8 +245,7 @@ namespace ralveto
 						"Left join StringsDictionary dv on dv.Id = pv.ValueId " +
 						"Left join StringsDictionary dgr on dgr.Id = pv.GroupKeyId";
 
-						List<UserPropertyKeysValues> result = userPropsDB.Query<UserPropertyKeysValues>(sql);
-						return result;
+						return userPropsDB.Query<UserPropertyKeysValues>(sql);
 					}
 				}
 				catch (Exception ex)

@@ -589,8 +589,7 @@ namespace ralveto
 
 				public List<UserPropertyKeysValues> GetUserProps(string famName)
 				{
-					var filtered = userProps.FindAll(e => e.Guid == famName);
-					return filtered;
+					return userProps.FindAll(e => e.Guid == famName);
 				}
 
 				/// <summary>

@@ -662,8 +662,7 @@ namespace ralveto
 			if (storage is FolderStorage && !File.Exists( (storage as FolderStorage).EntryFullFileName( fileName ) ))
 				return null;
 
-				Stream stream = storage.OpenEntry( fileName );
-			return stream;
+			return storage.OpenEntry( fileName );
 		}
 
 

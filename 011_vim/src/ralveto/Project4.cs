@@ -112,8 +112,7 @@ namespace ralveto
         }
         public ResultInfo Prj4_UpdateTrumbUrl(string url)
         {
-            ResultInfo rinfo = Prj4_PropSet(ProjectPropType.thumb_url, url);
-            return rinfo;
+            return Prj4_PropSet(ProjectPropType.thumb_url, url);
         }
         public string/*url or filepath*/ Prj4_GetTrumbUrlOrFilePath()
         {

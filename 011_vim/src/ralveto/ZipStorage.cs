@@ -610,8 +610,7 @@ namespace ralveto
         public override Stream OpenEntry(string path)
         {
             DateTime date;
-            Stream stream = zipManager.GetFileStream(path, out date, false, null);
-            return stream;
+            return zipManager.GetFileStream(path, out date, false, null);
         }
 
         public override object UpdateMonitor

@@ -634,8 +634,7 @@ namespace ralveto {
                         id = ProjectPropType.last_update_revision_number,
                         asInt = 0
                     });
-                    var resAct = ResultInfo.Ok;
-                    return resAct;
+                    return ResultInfo.Ok;
                 });
                 memDB.IsIgnoreChanges = false;
                 memDB.InvalidAll();

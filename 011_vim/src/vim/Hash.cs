@@ -187,8 +187,7 @@ namespace vim
 			if (buffer == null)
 				return 0;
 			// The cast to int assumes the stream holds under 2 GB.
-			ulong hash = incLong(0, buffer, (int)stream.Length);
-			return hash;
+			return incLong(0, buffer, (int)stream.Length);
 		}
 
 		/// <summary>

@@ -1493,15 +1493,13 @@ namespace vim
             {
                 if (sheets == null || sheets.sheets == null)
                     return null;
-                var s = sheets.sheets.Find((sheet) => { return sheet.id.ToString() == sheetId; });
-                return s;
+                return sheets.sheets.Find((sheet) => { return sheet.id.ToString() == sheetId; });
             }
             public SSheet FindSheetByGuid(string guid)
             {
                 if (sheets == null || sheets.sheets == null)
                     return null;
-                var s = sheets.sheets.Find((sheet) => { return sheet.guid.ToString() == guid; });
-                return s;
+                return sheets.sheets.Find((sheet) => { return sheet.guid.ToString() == guid; });
             }
 
             public Dictionary<string, string> GetSheetDescriptions(string sheetId)
