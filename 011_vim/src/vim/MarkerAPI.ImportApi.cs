@@ -1530,7 +1530,7 @@ namespace vim
 
                     // Runs for created and updated markers alike. A rejected update still reaches
                     // this call.
-                    checkIAmWathcher(cm, SMarkerOperation.Src.Import);
+                    checkIAmWatcher(cm, SMarkerOperation.Src.Import);
                 }
                 catch (Exception ex)
                 {

@@ -390,7 +390,7 @@ namespace vim
 							}
 							check_add();
 
-							checkIAmWathcher(marker, src);
+							checkIAmWatcher(marker, src);
 						}
 					}
 

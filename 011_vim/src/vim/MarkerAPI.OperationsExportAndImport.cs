@@ -619,7 +619,7 @@ namespace vim
                 return false;
             }
         }
-        private void checkIAmWathcher(Marker marker, SMarkerOperation.Src src)
+        private void checkIAmWatcher(Marker marker, SMarkerOperation.Src src)
         {
             // The watcher is added only when the user has the EditIAmWathcher right, and a Change
             // is sent only if tryAddLocalUserAsWatcher reports the watcher list actually changed.

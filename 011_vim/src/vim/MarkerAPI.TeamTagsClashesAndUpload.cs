@@ -523,7 +523,7 @@ namespace vim
 			cache.Changed = true;
 		}
 
-		private void tryReSynk()
+		private void tryReSync()
 		{
 			ralveto.ProjectReference pReference = projectReference;
 
@@ -1071,7 +1071,7 @@ namespace vim
                     if(syncList_requestResync)
                     {
                         syncList_requestResync = false;
-                        tryReSynk();
+                        tryReSync();
                     }
                 }
             }
