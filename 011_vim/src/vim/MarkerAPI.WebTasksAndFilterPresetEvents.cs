@@ -226,7 +226,7 @@ namespace vim
 				public BlockingCollection<QueueItem> src;
 			};
 
-			private async System.Threading.Tasks.Task markerDowloadAsync(Marker m, BlockingCollection<QueueItem> hostQueue, ralveto.ProgressAsyncInterface progress)
+			private async System.Threading.Tasks.Task markerDownloadAsync(Marker m, BlockingCollection<QueueItem> hostQueue, ralveto.ProgressAsyncInterface progress)
 			{
 				using (BlockingCollection<QueueItem> queue = new BlockingCollection<QueueItem>())
 				{
@@ -622,7 +622,7 @@ namespace vim
 									System.Threading.Tasks.Task.Run(async () => {
 										try
 										{
-											await markerDowloadAsync(m, hostQueue, pr);
+											await markerDownloadAsync(m, hostQueue, pr);
 										}
 										catch (Exception ex)
 										{
