@@ -495,7 +495,7 @@ namespace vim
 						code = SMarkerOperation.Code.Add,
 						in_marker = marker.create(),
 						src = src,
-						uploading_fields = 4096L,
+						uploading_fields = (long)SMarker.Field.Snapshot,
 						result = new SMarkerOperation.Result(ri)
 					};
 					cache.ErrorsAdd(errorOp);
@@ -540,7 +540,7 @@ namespace vim
 						code = SMarkerOperation.Code.Add,
 						in_marker = marker.create(),
 						src = src,
-						uploading_fields = 256L,
+						uploading_fields = (long)SMarker.Field.Tags,
 						result = new SMarkerOperation.Result(new ResultInfo(Result.AccessDenied, "Create tags"))
 					};
 
@@ -780,7 +780,7 @@ namespace vim
 							code = SMarkerOperation.Code.Change,
 							in_marker = marker.create(),
 							src = src,
-							uploading_fields = 256L,
+							uploading_fields = (long)SMarker.Field.Tags,
 							result = new SMarkerOperation.Result(new ResultInfo(Result.AccessDenied, "Create tags"))
 						};
 
@@ -911,7 +911,7 @@ namespace vim
 				code = SMarkerOperation.Code.Change,
 				in_marker = in_marker,
 				src = SMarkerOperation.Src.Regular,
-				uploading_fields = 67108864L
+				uploading_fields = (long)SMarker.Field.Procore
 			};
 
 			marker.isPosted = false;
