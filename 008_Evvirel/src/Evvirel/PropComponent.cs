@@ -229,10 +229,10 @@ namespace Evvirel
 		/// </summary>
 		internal PropComponent(ModelItem mi, ref State st, List<PropertyCategory> mat_props = null)
 		{
-			long num = 0L;
+			long startMs = 0L;
 			if (vimexpProject.stats._sw != null)
 			{
-				num = vimexpProject.stats._sw.ElapsedMilliseconds;
+				startMs = vimexpProject.stats._sw.ElapsedMilliseconds;
 			}
 			try
 			{
@@ -262,9 +262,9 @@ namespace Evvirel
 			}
 			finally
 			{
-				if (num != 0L)
+				if (startMs != 0L)
 				{
-					vimexpProject.stats.tm_props += vimexpProject.stats._sw.ElapsedMilliseconds - num;
+					vimexpProject.stats.tm_props += vimexpProject.stats._sw.ElapsedMilliseconds - startMs;
 				}
 			}
 		}
@@ -276,29 +276,29 @@ namespace Evvirel
 		/// </summary>
 		public void AddPropertyForce(string s_name, string s_value, string s_group, ref State st)
 		{
-			uint num = uint.MaxValue;
-			uint num2 = uint.MaxValue;
-			uint num3 = uint.MaxValue;
+			uint groupIndex = uint.MaxValue;
+			uint nameIndex = uint.MaxValue;
+			uint valueIndex = uint.MaxValue;
 			if (st.isRemoteExport)
 			{
-				num = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_group, false);
-				num2 = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_name, false);
-				num3 = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_value, true);
+				groupIndex = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_group, false);
+				nameIndex = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_name, false);
+				valueIndex = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_value, true);
 			}
 			else
 			{
-				num = vimexpProject.m_current_scene.m_StringsStore.AddStringToDict(s_group, false);
-				num2 = vimexpProject.m_current_scene.m_StringsStore.AddStringToDict(s_name, false);
-				num3 = vimexpProject.m_current_scene.m_StringsStore.AddStringToDict(s_value, true);
+				groupIndex = vimexpProject.m_current_scene.m_StringsStore.AddStringToDict(s_group, false);
+				nameIndex = vimexpProject.m_current_scene.m_StringsStore.AddStringToDict(s_name, false);
+				valueIndex = vimexpProject.m_current_scene.m_StringsStore.AddStringToDict(s_value, true);
 			}
 			// The key is derived from the group and name string indices only. The same group and
 			// name always map to one slot, whatever the value.
-			uint index = Hash.incInt(num, (int)num2);
+			uint index = Hash.incInt(groupIndex, (int)nameIndex);
 			if (Props.ContainsKey(index))
 			{
 				Props.Remove(index);
 			}
-			Props.Add(index, new GroupKeyValue(num, num2, num3));
+			Props.Add(index, new GroupKeyValue(groupIndex, nameIndex, valueIndex));
 		}
 
 		
@@ -362,9 +362,8 @@ namespace Evvirel
 		/// </summary>
 		internal void CollectCategoryProps(PropertyCategory category, string cat_name, bool isMaterialCategory, ref State st, bool procees_family = true)
 		{
-			string a = cat_name;
-			bool flag2 = !isMaterialCategory && cat_name == "Item";
-			procees_family = (procees_family && flag2 && string.IsNullOrEmpty(st.familyName));
+			bool isItemCategory = !isMaterialCategory && cat_name == "Item";
+			procees_family = (procees_family && isItemCategory && string.IsNullOrEmpty(st.familyName));
 			using (IEnumerator<DataProperty> enumerator = category.Properties.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
@@ -388,10 +387,10 @@ namespace Evvirel
 							{
 								set_authoring_tool_id(null, null, value.ToDisplayString());
 							}
-							string text = Utils.DataTypeToString(value, true);
+							string valueText = Utils.DataTypeToString(value, true);
 							// In "Item", an empty material value is dropped, while empty values of
 							// other properties are kept.
-							if (text != null && (!flag2 || !string.IsNullOrEmpty(text) || !(name == "LcOaNodeMaterial")))
+							if (valueText != null && (!isItemCategory || !string.IsNullOrEmpty(valueText) || !(name == "LcOaNodeMaterial")))
 							{
 								if (vimexpProject.exportSettings.SFL_props)
 								{
@@ -400,7 +399,7 @@ namespace Evvirel
 										// Skips a layer that equals the level already recorded on
 										// a parent, so the same level is not repeated down the
 										// tree.
-										if (st.ExistParentProp(ExistPropsFlags.Level) && st.levelName == text)
+										if (st.ExistParentProp(ExistPropsFlags.Level) && st.levelName == valueText)
 										{
 											continue;
 										}
@@ -414,14 +413,13 @@ namespace Evvirel
 										if (string.IsNullOrEmpty(vimexpProject.m_current_scene.SourceFileUIKey))
 										{
 											vimexpProject.m_current_scene.SourceFileUIKey = dataProperty.DisplayName;
-											AddSourceFileData(dataProperty.DisplayName, text, a, ref st);
+											AddSourceFileData(dataProperty.DisplayName, valueText, cat_name, ref st);
 										}
 										vimexpProject.m_current_scene.stats.sourceFilenames++;
 										continue;
 									}
 								}
-								string prop_name = dataProperty.DisplayName;
-								AddProperty(prop_name, text, a, isMaterialCategory, ref st);
+								AddProperty(dataProperty.DisplayName, valueText, cat_name, isMaterialCategory, ref st);
 							}
 						}
 					}
@@ -445,10 +443,10 @@ namespace Evvirel
 					val = dataProperty.Value.ToInt32();
 					return true;
 				}
-				string text = Utils.DataTypeToString(dataProperty.Value, true);
-				if (text != null)
+				string valueText = Utils.DataTypeToString(dataProperty.Value, true);
+				if (valueText != null)
 				{
-					return int.TryParse(text, out val);
+					return int.TryParse(valueText, out val);
 				}
 			}
 			return false;
@@ -466,10 +464,10 @@ namespace Evvirel
 					val = dataProperty.Value.ToAnyDouble();
 					return true;
 				}
-				string text = Utils.DataTypeToString(dataProperty.Value, true);
-				if (text != null)
+				string valueText = Utils.DataTypeToString(dataProperty.Value, true);
+				if (valueText != null)
 				{
-					return double.TryParse(text, out val);
+					return double.TryParse(valueText, out val);
 				}
 			}
 			return false;
@@ -514,39 +512,39 @@ namespace Evvirel
 			{
 				return false;
 			}
-			string text = findStringProp(category.Properties, "Name");
-			if (text == null && state.st == SceneType.REVIT)
+			string levelName = findStringProp(category.Properties, "Name");
+			if (levelName == null && state.st == SceneType.REVIT)
 			{
-				text = findStringProp2(category.Properties, "LcRevitPropertyElementName");
+				levelName = findStringProp2(category.Properties, "LcRevitPropertyElementName");
 			}
-			if (text != null)
+			if (levelName != null)
 			{
-				Level level2 = vimexpProject.vLevels.FindByName(text);
-				int num;
-				bool flag = getIntProp(category.Properties, "Id", out num);
-				if (level2 == null)
+				Level known = vimexpProject.vLevels.FindByName(levelName);
+				int levelId;
+				bool hasId = getIntProp(category.Properties, "Id", out levelId);
+				if (known == null)
 				{
-					double num2;
-					getDoubleProp(category.Properties, "Elevation", out num2);
+					double elevation;
+					getDoubleProp(category.Properties, "Elevation", out elevation);
 					// A new level with no parsed Id or Elevation gets 0 for that value.
 					vimexpProject.vLevels.Add(new Level
 					{
-						name = text,
-						Id = new vimexp.Guid((ulong)num, 0UL),
-						elevation = (float)num2,
-						project_elevation = (float)num2
+						name = levelName,
+						Id = new vimexp.Guid((ulong)levelId, 0UL),
+						elevation = (float)elevation,
+						project_elevation = (float)elevation
 					});
 				}
-				else if (flag && (long)(level2.Id.lo & 4294967295UL) != num)
+				else if (hasId && (long)(known.Id.lo & 4294967295UL) != levelId)
 				{
-					level2.Id.lo &= 18446744069414584320UL;
-					level2.Id.lo |= (ulong)num;
+					known.Id.lo &= 18446744069414584320UL;
+					known.Id.lo |= (ulong)levelId;
 				}
 				// level 0 means none chosen yet. A lower lev_prty number replaces the current
 				// choice, for example Base Level (0) replaces Top Level (2).
-				if (flag && (level == 0 || level_priority > lev_prty))
+				if (hasId && (level == 0 || level_priority > lev_prty))
 				{
-					level = num;
+					level = levelId;
 					level_priority = lev_prty;
 				}
 			}
@@ -566,7 +564,7 @@ namespace Evvirel
 		{
 			PhaseDesc phaseDesc = new PhaseDesc();
 			vPhases phases = vimexpProject.m_current_scene.phases;
-			int num = 0;
+			int sequenceNumber = 0;
 			foreach (DataProperty dataProperty in category.Properties)
 			{
 				if (phaseDesc == null)
@@ -585,8 +583,8 @@ namespace Evvirel
 						}
 						if (name == "lcldrevit_parameter_-1012111")
 						{
-							int.TryParse(Utils.DataTypeToString(dataProperty.Value, true), out num);
-							if (num < phases.m_phases.Count)
+							int.TryParse(Utils.DataTypeToString(dataProperty.Value, true), out sequenceNumber);
+							if (sequenceNumber < phases.m_phases.Count)
 							{
 								phaseDesc = null;
 							}
@@ -612,23 +610,23 @@ namespace Evvirel
 						phaseDesc.id = id2;
 						break;
 					case "Sequence Number":
-						int.TryParse(Utils.DataTypeToString(dataProperty.Value, true), out num);
-						if (num < phases.m_phases.Count)
+						int.TryParse(Utils.DataTypeToString(dataProperty.Value, true), out sequenceNumber);
+						if (sequenceNumber < phases.m_phases.Count)
 						{
 							phaseDesc = null;
 						}
 						break;
 				}
 			}
-			if (phaseDesc != null && num >= 0)
+			if (phaseDesc != null && sequenceNumber >= 0)
 			{
 				// Pads with nulls up to the sequence number, so a phase numbered 3 in an empty
 				// list lands at index 3.
-				while (phases.m_phases.Count < num)
+				while (phases.m_phases.Count < sequenceNumber)
 				{
 					phases.m_phases.Add(null);
 				}
-				phases.m_phases.Insert(num, phaseDesc);
+				phases.m_phases.Insert(sequenceNumber, phaseDesc);
 			}
 		}
 
@@ -636,48 +634,48 @@ namespace Evvirel
 		private void CreateProperyComponent(ModelItem mi, ref State state, List<PropertyCategory> mat_props)
 		{
 			// Items with no display name fall back to the class display name.
-			string text = string.IsNullOrEmpty(mi.DisplayName) ? mi.ClassDisplayName : mi.DisplayName;
-			bool flag = false;
-			string text2;
-			// flag decides whether CollectCategoryProps may take a family name. Finding a category
-			// or a family name clears it.
+			string itemName = string.IsNullOrEmpty(mi.DisplayName) ? mi.ClassDisplayName : mi.DisplayName;
+			bool takeFamilyName = false;
+			string itemCategory;
+			// takeFamilyName decides whether CollectCategoryProps may take a family name. Finding a
+			// category or a family name clears it.
 			if (state.st == SceneType.REVIT)
 			{
 				if (mi.IsCollection)
 				{
-					flag = true;
+					takeFamilyName = true;
 				}
 			}
 			else
 			{
-				flag = (state.nodeType == NodeType.ND_OBJECT);
+				takeFamilyName = (state.nodeType == NodeType.ND_OBJECT);
 			}
 			if (!string.IsNullOrEmpty(state.categoryName))
 			{
 				m_ObjectType = state.objType;
-				text2 = state.categoryName;
-				AddProperty("Category name", text2, null, false, ref state);
+				itemCategory = state.categoryName;
+				AddProperty("Category name", itemCategory, null, false, ref state);
 			}
 			else if (state.nodeType == NodeType.ND_OBJECT)
 			{
-				text2 = Utils.GetItemCategory(mi, state.st);
-				if (!string.IsNullOrEmpty(text2))
+				itemCategory = Utils.GetItemCategory(mi, state.st);
+				if (!string.IsNullOrEmpty(itemCategory))
 				{
-					AddProperty("Category name", text2, null, false, ref state);
-					m_ObjectType = state.setCategory(text2);
-					flag = false;
+					AddProperty("Category name", itemCategory, null, false, ref state);
+					m_ObjectType = state.setCategory(itemCategory);
+					takeFamilyName = false;
 				}
 			}
-			string text3 = null;
+			string familyName = null;
 			if (!string.IsNullOrEmpty(state.familyName))
 			{
-				text3 = state.familyName;
+				familyName = state.familyName;
 			}
 			else if (state.nodeType == NodeType.ND_OBJECT && state.st == SceneType.REVIT)
 			{
-				state.familyName = (text3 = Utils.GetRevitFamilyName(mi));
+				state.familyName = (familyName = Utils.GetRevitFamilyName(mi));
 			}
-			AddProperty("Name", text, null, false, ref state);
+			AddProperty("Name", itemName, null, false, ref state);
 			if (state.isRoom)
 			{
 				AddProperty("Family Name", "Rooms", null, false, ref state);
@@ -692,22 +690,22 @@ namespace Evvirel
 					AddPropertyForce("Name", mi.Parent.DisplayName, null, ref state);
 				}
 			}
-			else if (!string.IsNullOrEmpty(text3))
+			else if (!string.IsNullOrEmpty(familyName))
 			{
-				AddProperty("Family Name", text3, null, false, ref state);
-				flag = false;
+				AddProperty("Family Name", familyName, null, false, ref state);
+				takeFamilyName = false;
 			}
-			bool flag2;
+			bool noProps;
 			// With NoProps set, only the basic properties above are written, unless material
 			// categories are being gathered.
-			if ((flag2 = vimexpProject.exportSettings.NoProps) && mat_props == null)
+			if ((noProps = vimexpProject.exportSettings.NoProps) && mat_props == null)
 			{
 				return;
 			}
-			// num is the chosen level Id (0 means none) and num2 is its priority. 100 ranks below
-			// every entry in levelsPrty.
-			int num = 0;
-			int num2 = 100;
+			// levelId is the chosen level Id (0 means none) and levelPriority is its priority. 100
+			// ranks below every entry in levelsPrty.
+			int levelId = 0;
+			int levelPriority = 100;
 			foreach (PropertyCategory propertyCategory in mi.PropertyCategories)
 			{
 				string name = propertyCategory.Name;
@@ -716,84 +714,83 @@ namespace Evvirel
 					string displayName = propertyCategory.DisplayName;
 					if (state.st != SceneType.AUTOCAD || !displayName.Contains("Entity Handle"))
 					{
-						string text4 = string.IsNullOrEmpty(displayName) ? name : displayName;
-						bool flag3 = name.ToLower().Contains("material") || text4 == "Material";
-						if (flag3)
+						string catName = string.IsNullOrEmpty(displayName) ? name : displayName;
+						bool isMaterialCategory = name.ToLower().Contains("material") || catName == "Material";
+						if (isMaterialCategory)
 						{
 							if (mat_props != null)
 							{
 								mat_props.Add(propertyCategory);
 							}
 						}
-						else if (!flag2)
+						else if (!noProps)
 						{
-							string a;
-							if ((a = text4) != null)
+							if (catName != null)
 							{
-								int num3;
-								if (a == "WorksetId")
+								int priority;
+								if (catName == "WorksetId")
 								{
 									continue;
 								}
-								if (a == "Id" || a == "ID")
+								if (catName == "Id" || catName == "ID")
 								{
-									DataProperty dataProperty = propertyCategory.Properties.FindPropertyByDisplayName("IntegerValue");
-									if (dataProperty == null)
+									DataProperty idProperty = propertyCategory.Properties.FindPropertyByDisplayName("IntegerValue");
+									if (idProperty == null)
 									{
 										continue;
 									}
-									string text5 = Utils.DataTypeToString(dataProperty.Value, true);
-									if (text5 == null)
+									string idText = Utils.DataTypeToString(idProperty.Value, true);
+									if (idText == null)
 									{
 										continue;
 									}
-									set_authoring_tool_id(text5, text + "  cat:" + text4, null);
+									set_authoring_tool_id(idText, itemName + "  cat:" + catName, null);
 									continue;
 								}
-								else if (a == "Element ID")
+								else if (catName == "Element ID")
 								{
-									DataProperty dataProperty2 = propertyCategory.Properties.FindPropertyByDisplayName("Value");
-									if (dataProperty2 == null)
+									DataProperty elementIdProperty = propertyCategory.Properties.FindPropertyByDisplayName("Value");
+									if (elementIdProperty == null)
 									{
 										continue;
 									}
-									Utils.DataTypeToString(dataProperty2.Value, true);
+									Utils.DataTypeToString(elementIdProperty.Value, true);
 									continue;
 								}
 								else
 								{
-									if (a == "LevelId")
+									if (catName == "LevelId")
 									{
-										int num4;
+										int idValue;
 										// LevelId is taken unless a priority-0 level is already
 										// set; once taken, it also locks in priority 0.
-										if ((num != 0 && num2 <= 0) || !getIntProp(propertyCategory.Properties, "IntegerValue", out num4))
+										if ((levelId != 0 && levelPriority <= 0) || !getIntProp(propertyCategory.Properties, "IntegerValue", out idValue))
 										{
 											continue;
 										}
-										num = num4;
-										num2 = 0;
+										levelId = idValue;
+										levelPriority = 0;
 										continue;
 									}
-									else if (a == "Phase" || a == "Phase Demolished")
+									else if (catName == "Phase" || catName == "Phase Demolished")
 									{
 										// For Phase and Phase Demolished, the category Id is
 										// stored as "DemolishedPhaseId".
 										parsePhases(propertyCategory);
-										DataProperty dataProperty3 = propertyCategory.Properties.FindPropertyByDisplayName("Id");
-										if (dataProperty3 == null)
+										DataProperty phaseIdProperty = propertyCategory.Properties.FindPropertyByDisplayName("Id");
+										if (phaseIdProperty == null)
 										{
 											continue;
 										}
-										string text6 = Utils.DataTypeToString(dataProperty3.Value, true);
-										if (text6 == null)
+										string phaseId = Utils.DataTypeToString(phaseIdProperty.Value, true);
+										if (phaseId == null)
 										{
 											continue;
 										}
-										AddProperty("DemolishedPhaseId", text6, string.Empty, flag3, ref state);
+										AddProperty("DemolishedPhaseId", phaseId, string.Empty, isMaterialCategory, ref state);
 										continue;
 									}
-									else if (a == "Phase Created")
+									else if (catName == "Phase Created")
 									{
 										if (!state.isRemoteExport)
 										{
@@ -801,75 +798,75 @@ namespace Evvirel
 										}
 										continue;
 									}
-									else if (a == "CreatedPhaseId" || a == "DemolishedPhaseId")
+									else if (catName == "CreatedPhaseId" || catName == "DemolishedPhaseId")
 									{
-										DataProperty dataProperty4 = propertyCategory.Properties.FindPropertyByDisplayName("IntegerValue");
-										if (dataProperty4 == null)
+										DataProperty valueProperty = propertyCategory.Properties.FindPropertyByDisplayName("IntegerValue");
+										if (valueProperty == null)
 										{
 											continue;
 										}
-										string text7 = Utils.DataTypeToString(dataProperty4.Value, true);
-										if (text7 == null)
+										string valueText = Utils.DataTypeToString(valueProperty.Value, true);
+										if (valueText == null)
 										{
 											continue;
 										}
-										AddProperty(text4, text7, string.Empty, flag3, ref state);
+										AddProperty(catName, valueText, string.Empty, isMaterialCategory, ref state);
 										continue;
 									}
 									else
 									{
-										if (!(a == "IFC"))
+										if (!(catName == "IFC"))
 										{
-											if (levelsPrty.TryGetValue(text4, out num3) && !state.isRemoteExport)
+											if (levelsPrty.TryGetValue(catName, out priority) && !state.isRemoteExport)
 											{
-												parseLevel(propertyCategory, num3, ref num, ref num2);
+												parseLevel(propertyCategory, priority, ref levelId, ref levelPriority);
 												continue;
 											}
-											CollectCategoryProps(propertyCategory, text4, flag3, ref state, flag);
+											CollectCategoryProps(propertyCategory, catName, isMaterialCategory, ref state, takeFamilyName);
 											continue;
 										}
 										else
 										{
 											// An IFC LONGNAME takes precedence over NAME as the
 											// item's name.
-											DataProperty dataProperty5 = propertyCategory.Properties.FindPropertyByDisplayName("LONGNAME");
-											if (dataProperty5 != null)
+											DataProperty nameProperty = propertyCategory.Properties.FindPropertyByDisplayName("LONGNAME");
+											if (nameProperty != null)
 											{
-												string text8 = Utils.DataTypeToString(dataProperty5.Value, true);
-												if (text8 == null)
+												string longName = Utils.DataTypeToString(nameProperty.Value, true);
+												if (longName == null)
 												{
 													continue;
 												}
-												AddPropertyForce("Name", text8, null, ref state);
+												AddPropertyForce("Name", longName, null, ref state);
 												continue;
 											}
 											else
 											{
-												dataProperty5 = propertyCategory.Properties.FindPropertyByDisplayName("NAME");
-												if (dataProperty5 == null)
+												nameProperty = propertyCategory.Properties.FindPropertyByDisplayName("NAME");
+												if (nameProperty == null)
 												{
 													continue;
 												}
-												string text9 = Utils.DataTypeToString(dataProperty5.Value, true);
-												if (text9 == null)
+												string shortName = Utils.DataTypeToString(nameProperty.Value, true);
+												if (shortName == null)
 												{
 													continue;
 												}
-												AddPropertyForce("Name", text9, null, ref state);
+												AddPropertyForce("Name", shortName, null, ref state);
 												continue;
 											}
 										}
 									}
 								}
 							}
-							CollectCategoryProps(propertyCategory, text4, flag3, ref state, flag);
+							CollectCategoryProps(propertyCategory, catName, isMaterialCategory, ref state, takeFamilyName);
 						}
 					}
 				}
 			}
 			// Without a level Id, the level is taken from state.levelName, and the low 32 bits of
-			// that level's Guid are used as its Id. A level newly added here leaves num at 0.
-			if (num == 0 && !string.IsNullOrEmpty(state.levelName) && vimexpProject.exportArgs.export_params.levels)
+			// that level's Guid are used as its Id. A level newly added here leaves levelId at 0.
+			if (levelId == 0 && !string.IsNullOrEmpty(state.levelName) && vimexpProject.exportArgs.export_params.levels)
 			{
 				Level level = vimexpProject.vLevels.FindByName(state.levelName);
 				if (level == null)
@@ -883,13 +880,13 @@ namespace Evvirel
 				}
 				else
 				{
-					num = (int)(vimexp.Utils.GUIDToLong(level.Id) & 4294967295L);
+					levelId = (int)(vimexp.Utils.GUIDToLong(level.Id) & 4294967295L);
 				}
 			}
 			// LevelId and LevelName are exclusive; a name is written only when no Id was found.
-			if (num != 0)
+			if (levelId != 0)
 			{
-				AddProperty("LevelId", num.ToString(), string.Empty, false, ref state);
+				AddProperty("LevelId", levelId.ToString(), string.Empty, false, ref state);
 				return;
 			}
 			if (!string.IsNullOrEmpty(state.levelName))
@@ -918,17 +915,16 @@ namespace Evvirel
 			}
 			if (ifc_guid != null)
 			{
-				int num = 9999;
-				string key;
-				if ((key = nameForLog) == null || !ifcGuidPrty.TryGetValue(key, out num))
+				int priority = 9999;
+				if (nameForLog == null || !ifcGuidPrty.TryGetValue(nameForLog, out priority))
 				{
-					num = 9999;
+					priority = 9999;
 				}
-				if (!string.IsNullOrEmpty(ifcGuid) && num >= ifcGuidGroupPrty)
+				if (!string.IsNullOrEmpty(ifcGuid) && priority >= ifcGuidGroupPrty)
 				{
 					return;
 				}
-				ifcGuidGroupPrty = num;
+				ifcGuidGroupPrty = priority;
 				ifcGuid = ifc_guid;
 			}
 		}
@@ -950,9 +946,9 @@ namespace Evvirel
 			base.RecomputeGuid();
 			if (base.Childs != null)
 			{
-				foreach (vProp_Component vProp_Component in base.Childs)
+				foreach (vProp_Component child in base.Childs)
 				{
-					(vProp_Component as PropComponent).traverseChildsRecomputeGuid();
+					(child as PropComponent).traverseChildsRecomputeGuid();
 				}
 			}
 		}
