@@ -147,7 +147,7 @@ namespace Evvirel
             exportProgress = new ProgressBar(this, answer, progress);
             // The export touches the document, views and viewports, so it is queued on the host's
             // dispatcher thread instead of running on the service thread.
-            MarkersApp.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Delegate)new Action(() =>
+            MarkersApp.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 var strerr = new StringBuilder();
                 Exception exception = null;
@@ -524,12 +524,12 @@ namespace Evvirel
 
                     if (rmesh.TextureCoordinates.Count > 0)
                     {
-                        UV0.Add((double)rmesh.TextureCoordinates[face.A].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.A].Y);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.B].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.B].Y);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.C].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.C].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.A].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.A].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.B].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.B].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.C].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.C].Y);
                     }
                 }
                 else
@@ -542,18 +542,18 @@ namespace Evvirel
                     Indexes.Add((uint)face.D + offset);
                     if (rmesh.TextureCoordinates.Count > 0)
                     {
-                        UV0.Add((double)rmesh.TextureCoordinates[face.A].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.A].Y);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.B].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.B].Y);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.C].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.C].Y);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.A].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.A].Y);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.C].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.C].Y);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.D].X);
-                        UV0.Add((double)rmesh.TextureCoordinates[face.D].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.A].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.A].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.B].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.B].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.C].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.C].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.A].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.A].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.C].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.C].Y);
+                        UV0.Add(rmesh.TextureCoordinates[face.D].X);
+                        UV0.Add(rmesh.TextureCoordinates[face.D].Y);
                     }
                 }
             }

@@ -54,7 +54,7 @@ namespace Evvirel
             SProjectLocation sl = new SProjectLocation();
             ModelBasePoints mbp = new ModelBasePoints() { survey_point = sl };
 
-            m_vib_project = vim.Vimexp2.InitialProject.OpenProject(args, m_SceneDesc.data, (SiteLocation)null);
+            m_vib_project = vim.Vimexp2.InitialProject.OpenProject(args, m_SceneDesc.data, null);
             m_vib_project.UpdateCurrentCadBasePoints(mbp);
             m_vib_project.BaseTransform = ralveto.Utils.GetModelAbsoluteLocation(mbp, args.export_params.positioning);
 
@@ -63,8 +63,8 @@ namespace Evvirel
             string doc_path = !string.IsNullOrEmpty(RhinoDoc.ActiveDoc.Path) ? RhinoDoc.ActiveDoc.Path : (!string.IsNullOrEmpty(m_file_opened) ? m_file_opened : "unnamed");
             string scene_name = Path.GetFileName(doc_path);
 
-            m_scene = new Scene(m_vib_project.AddScene(scene_name, doc_path, (VimedTreeNode)null));
-            m_scene.SceneDesc = (vim.Vimexp2.SceneDescriptor)m_SceneDesc;
+            m_scene = new Scene(m_vib_project.AddScene(scene_name, doc_path, null));
+            m_scene.SceneDesc = m_SceneDesc;
         }
 
         /// <summary>
