@@ -49,21 +49,21 @@ namespace Evvirel
         var basePoints = loops[0];
 
         Vector ex, ez, ey;
-        var v = new Vector((Point) basePoints[1] - (Point) basePoints[0]);
+        var v = new Vector(basePoints[1] - basePoints[0]);
         var vectorIndex = 0;
         double refArea = 0;
         // The point that spans the largest triangle with the first edge is chosen, so the plane
         // normal comes from the least collinear triple and not from a nearly degenerate one.
         for (int i = 2; i < basePoints.Count; i++)
         {
-          var area = v.Cross(new Vector((Point) basePoints[i] - (Point) basePoints[0])).GetLength();
+          var area = v.Cross(new Vector(basePoints[i] - basePoints[0])).GetLength();
           if (refArea < area)
           {
             refArea = area;
             vectorIndex = i;
           }
         }
-        ez = new Vector((Point) basePoints[vectorIndex] - (Point) basePoints[0]);
+        ez = new Vector(basePoints[vectorIndex] - basePoints[0]);
         ey = v.Cross(ez);
         ey.Normalize();
         v.Normalize();
@@ -71,17 +71,17 @@ namespace Evvirel
         ex.Normalize();
 
         var m = new Matrix();
-        m[0, 0] = ((Point) ey).X;
-        m[0, 1] = ((Point) ey).Y;
-        m[0, 2] = ((Point) ey).Z;
+        m[0, 0] = ey.X;
+        m[0, 1] = ey.Y;
+        m[0, 2] = ey.Z;
 
-        m[1, 0] = ((Point) v).X;
-        m[1, 1] = ((Point) v).Y;
-        m[1, 2] = ((Point) v).Z;
+        m[1, 0] = v.X;
+        m[1, 1] = v.Y;
+        m[1, 2] = v.Z;
 
-        m[2, 0] = ((Point) ex).X;
-        m[2, 1] = ((Point) ex).Y;
-        m[2, 2] = ((Point) ex).Z;
+        m[2, 0] = ex.X;
+        m[2, 1] = ex.Y;
+        m[2, 2] = ex.Z;
 
         // The rows of m are orthonormal, so its transpose is its inverse and maps model points
         // into the local frame.
@@ -91,13 +91,13 @@ namespace Evvirel
         var bnd = new List<PolygonPoint>();
         for (int i = 0; i < basePoints.Count; i++)
         {
-          var pt = new Vector(minv * (Point) basePoints[i]);
+          var pt = new Vector(minv * basePoints[i]);
           // Only the last outer point's local X is kept. It is used as the shared plane offset
           // when points are mapped back, which assumes the loops are planar.
-          x_val = ((Point) pt).X;
+          x_val = pt.X;
           // Local Z and Y become the 2D polygon coordinates. The same (Z, Y) order must be kept
           // for holes and reversed when mapping back.
-          bnd.Add(new PolygonPoint(((Point) pt).Z, ((Point) pt).Y));
+          bnd.Add(new PolygonPoint(pt.Z, pt.Y));
         }
 
         var p = new Poly2Tri.Polygon(bnd);
@@ -108,8 +108,8 @@ namespace Evvirel
           var hole_bnd = new List<PolygonPoint>();
           foreach (var hole_pt in hole_loops)
           {
-            var pt = new Vector(minv * (Point) hole_pt);
-            hole_bnd.Add(new PolygonPoint(((Point) pt).Z, ((Point) pt).Y));
+            var pt = new Vector(minv * hole_pt);
+            hole_bnd.Add(new PolygonPoint(pt.Z, pt.Y));
           }
           var p_hole = new Poly2Tri.Polygon(hole_bnd);
           p.AddHole(p_hole);
@@ -124,7 +124,7 @@ namespace Evvirel
           foreach (var pt in t.Points)
           {
             // The mapping back goes through m and rebuilds (x_val, Y, X) from the 2D point (X, Y).
-            var pt_out = new Vector(m * (Point) new Vector(x_val, pt.Y, pt.X));
+            var pt_out = new Vector(m * new Vector(x_val, pt.Y, pt.X));
             countour.Add(pt_out);
             // Triangles are not indexed. Every corner gets its own vertex, so indices are always
             // 0..n-1 and shared corners are duplicated.
@@ -164,26 +164,26 @@ namespace Evvirel
         {
           pos = base_point.ConvertFromBasePoint(new Point(0, 0, 0));
           var orign = new Vector(pos);
-          var ex = new Vector(base_point.ConvertFromBasePoint(new Point(1, 0, 0)) - (Point) orign);
+          var ex = new Vector(base_point.ConvertFromBasePoint(new Point(1, 0, 0)) - orign);
           // Each basis vector is found by converting a unit offset from the base point and
           // normalizing it. This keeps the rotation part of the base point without its scale.
-          ex = new Vector(((Point) ex).X / ex.GetLength(), ((Point) ex).Y / ex.GetLength(), ((Point) ex).Z / ex.GetLength());
-          var ey = new Vector(base_point.ConvertFromBasePoint(new Point(0, 1, 0)) - (Point) orign);
-          ey = new Vector(((Point) ey).X / ey.GetLength(), ((Point) ey).Y / ey.GetLength(), ((Point) ey).Z / ey.GetLength());
-          var ez = new Vector(base_point.ConvertFromBasePoint(new Point(0, 0, 1)) - (Point) orign);
-          ez = new Vector(((Point) ez).X / ez.GetLength(), ((Point) ez).Y / ez.GetLength(), ((Point) ez).Z / ez.GetLength());
+          ex = new Vector(ex.X / ex.GetLength(), ex.Y / ex.GetLength(), ex.Z / ex.GetLength());
+          var ey = new Vector(base_point.ConvertFromBasePoint(new Point(0, 1, 0)) - orign);
+          ey = new Vector(ey.X / ey.GetLength(), ey.Y / ey.GetLength(), ey.Z / ey.GetLength());
+          var ez = new Vector(base_point.ConvertFromBasePoint(new Point(0, 0, 1)) - orign);
+          ez = new Vector(ez.X / ez.GetLength(), ez.Y / ez.GetLength(), ez.Z / ez.GetLength());
           bp_matrix = new Matrix();
-          bp_matrix[0, 0] = ((Point) ex).X;
-          bp_matrix[0, 1] = ((Point) ex).Z;
-          bp_matrix[0, 2] = -((Point) ex).Y;
+          bp_matrix[0, 0] = ex.X;
+          bp_matrix[0, 1] = ex.Z;
+          bp_matrix[0, 2] = -ex.Y;
 
-          bp_matrix[1, 0] = ((Point) ez).X;
-          bp_matrix[1, 1] = ((Point) ez).Z;
-          bp_matrix[1, 2] = -((Point) ez).Y;
+          bp_matrix[1, 0] = ez.X;
+          bp_matrix[1, 1] = ez.Z;
+          bp_matrix[1, 2] = -ez.Y;
 
-          bp_matrix[2, 0] = -((Point) ey).X;
-          bp_matrix[2, 1] = -((Point) ey).Z;
-          bp_matrix[2, 2] = ((Point) ey).Y;
+          bp_matrix[2, 0] = -ey.X;
+          bp_matrix[2, 1] = -ey.Z;
+          bp_matrix[2, 2] = ey.Y;
 
           // The translation row uses (X, Z, -Y)/scale. The reference model rows below use (X, Z,
           // -Y)/scale.
