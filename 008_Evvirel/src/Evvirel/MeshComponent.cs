@@ -336,7 +336,7 @@ namespace Evvirel
             List<SurfaceDef>[] surfacesByTopology = new List<SurfaceDef>[Enum.GetValues(typeof(MeshDesc.TopologyType)).Length];
             for (var idx = 0; idx < surfacesByTopology.Length; ++idx) surfacesByTopology[idx] = new List<SurfaceDef>();
             Dictionary<MeshDesc.TopologyType, int> numPointByTopologyType = new Dictionary<MeshDesc.TopologyType, int>();
-            MeshDesc.TopologyType maxTopology=(MeshDesc.TopologyType)0;
+            MeshDesc.TopologyType maxTopology=MeshDesc.TopologyType.Triangles;
             int maxPointCount=0, trianglesNumPoints=0;
             foreach (var surf in data.surfaces)
             {
@@ -358,7 +358,7 @@ namespace Evvirel
 
                 
                 if ((MeshDesc.TopologyType)surf.topology != MeshDesc.TopologyType.Triangles)
-                    surfacesByTopology[(int)surf.topology].Add(surf);
+                    surfacesByTopology[surf.topology].Add(surf);
                 else
                     trianglesNumPoints++;
 

@@ -151,7 +151,7 @@ namespace Evvirel
         /// </summary>
         public void ConvertScene(SerScene s)
         {
-            RemoteScene s1 = (RemoteScene)this;
+            RemoteScene s1 = this;
             s.m_rStringStore = s1.m_rStringStore;
             s.m_scene_name = s1.m_scene_name;
             s.m_rpos = new List<rPosition>();

@@ -95,7 +95,7 @@ namespace Evvirel
             m_mod = new Dictionary<vimexp.Guid, MeshObjectDesc>();
             m_meshes = new Dictionary<int, MeshComponent>();
             m_meshes_guids = new Dictionary<vimexp.Guid, int>();
-            m_matStringsStore = new vim.Vimexp2.vStringsDictionary(sc, new vim.Vimexp2.Saver((string)null));
+            m_matStringsStore = new vim.Vimexp2.vStringsDictionary(sc, new vim.Vimexp2.Saver(null));
             m_StartedExportTime = DateTime.Now;
 
             m_sceneDesc = Evvirel.SceneDesc.NewSceneDesc();

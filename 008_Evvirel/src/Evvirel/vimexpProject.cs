@@ -522,7 +522,7 @@ namespace Evvirel
             }
             else
             {
-                m_current_scene = (Scene)m_scenes[scene.sceneId];
+                m_current_scene = m_scenes[scene.sceneId];
             }
             // refCount is set only once per scene, to the number of File items sharing this scene
             // id. The finally block in ExportModelItem closes the scene only when that count
