@@ -42,8 +42,7 @@ namespace Evvirel
 		{
 			var stream = new MemoryStream(bytes);
 			stream.Seek(0, SeekOrigin.Begin);
-			BitmapImage bimg = BitmapImageFromStream(stream);
-			return bimg;
+			return BitmapImageFromStream(stream);
 		}
 
 		public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -392,8 +392,7 @@ namespace Evvirel
                     fileModelItems = search.FindAll(Autodesk.Navisworks.Api.Application.ActiveDocument, false);
                 }
             }
-            var ct = fileModelItems.Where(x => isSameSceneId(x, scene_id)).Count();
-            return ct;
+            return fileModelItems.Where(x => isSameSceneId(x, scene_id)).Count();
         }
 
         private static vimexp.Project.Scene PushDocument(Autodesk.Navisworks.Api.ModelItem modelItem)
