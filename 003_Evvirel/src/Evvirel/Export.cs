@@ -60,7 +60,7 @@ namespace Evvirel
 
                 foreach (RhinoObject robj in objToExport)
                 {
-                    var tmp_res = ExportHierarhyObject(robj, null, null,pb);
+                    var tmp_res = ExportHierarchyObject(robj, null, null,pb);
                     if (tmp_res == RetFlags.Cancelled)
                     {
                         Log.Write("Export of the scene was aborted.");
@@ -85,7 +85,7 @@ namespace Evvirel
         /// m_definitions is not walked again, so those steps are skipped and the bar can stop short
         /// of its maximum.
         /// </summary>
-        private static RetFlags ExportHierarhyObject(RhinoObject robj, PosComponent parent, String def_name, ProgressBar pb)
+        private static RetFlags ExportHierarchyObject(RhinoObject robj, PosComponent parent, String def_name, ProgressBar pb)
         {
             if (pb.isCanceled == true)
                 return RetFlags.Cancelled;
@@ -121,7 +121,7 @@ namespace Evvirel
                 {
                     // The return value is ignored, so a cancel inside a block only stops its
                     // remaining children one by one.
-                    ExportHierarhyObject(obj, un_pos, def_name, pb);
+                    ExportHierarchyObject(obj, un_pos, def_name, pb);
                 }                
             }
             else

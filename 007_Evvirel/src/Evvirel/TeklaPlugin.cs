@@ -319,11 +319,11 @@ namespace Evvirel
             // The importer location is read from the current-user registry key first, then from
             // local machine. If neither has it, the part fails with Result.CAD and no process is
             // launched.
-            string impoter_location = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, hkey_root_path, "Location", false);
-            if (string.IsNullOrEmpty(impoter_location))
+            string importer_location = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, hkey_root_path, "Location", false);
+            if (string.IsNullOrEmpty(importer_location))
             {
-                impoter_location = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, hkey_root_path, "Location", false);
-                if (string.IsNullOrEmpty(impoter_location))
+                importer_location = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, hkey_root_path, "Location", false);
+                if (string.IsNullOrEmpty(importer_location))
                 {
                     string msg = string.Format("Location '{0}' not found", IMPORTER);
                     Log.Write(msg);
@@ -334,7 +334,7 @@ namespace Evvirel
 
             MsgArg msg_arg = new MsgArg();
             msg_arg.asStrings = new MsgStrings() { list = new List<string>(2) };
-            msg_arg.asStrings.list.Add(impoter_location);
+            msg_arg.asStrings.list.Add(importer_location);
             // The file path is quoted so that a path with spaces reaches the launched importer as
             // one argument.
             msg_arg.asStrings.list.Add(string.Format("\"{0}\"", ifc_file)); // make path with spaces
@@ -350,7 +350,7 @@ namespace Evvirel
                 {
                     if (res_launch != DorviLin.RPC.Result.Ok)
                     {
-                        do_answer.Invoke(Result.CAD, string.Format("DoPartExport: Error launch {0} '{1}'", impoter_location, ifc_file));
+                        do_answer.Invoke(Result.CAD, string.Format("DoPartExport: Error launch {0} '{1}'", importer_location, ifc_file));
                         return;
                     }
 
@@ -358,7 +358,7 @@ namespace Evvirel
                     int peer_id_cad = MsgArgInt.Deserialize(data_launch).val;
                     if (peer_id_cad < 0)
                     {
-                        do_answer.Invoke(Result.CAD, string.Format("DoPartExport: Error launch {0} '{1}'", impoter_location, ifc_file));
+                        do_answer.Invoke(Result.CAD, string.Format("DoPartExport: Error launch {0} '{1}'", importer_location, ifc_file));
                         return;
                     }
 
@@ -391,7 +391,7 @@ namespace Evvirel
 
                                     if (export_rpc_res != DorviLin.RPC.Result.Ok)
                                     {
-                                        do_answer.Invoke(Result.CAD, string.Format("DoPartExport: {0} '{1}' RPC error: {2}", impoter_location, ifc_file, export_rpc_res));
+                                        do_answer.Invoke(Result.CAD, string.Format("DoPartExport: {0} '{1}' RPC error: {2}", importer_location, ifc_file, export_rpc_res));
                                         return;
                                     }
                                     if (export_data == null)

@@ -40,9 +40,9 @@ namespace Evvirel
     /// <summary>
     /// Projects the outer loop (loops[0]) and any hole loops onto the plane of the outer loop,
     /// triangulates them in 2D and maps the result back to 3D. Needs at least three outer points.
-    /// Returns null on any failure, and then countour may already be cleared.
+    /// Returns null on any failure, and then contour may already be cleared.
     /// </summary>
-    static public int[] Triangulate(List<List<Vector>> loops, ref List<Vector> countour)
+    static public int[] Triangulate(List<List<Vector>> loops, ref List<Vector> contour)
     {
       try
       {
@@ -117,7 +117,7 @@ namespace Evvirel
         P2T.Triangulate(p);
 
         var indices = new List<int>();
-        countour.Clear();
+        contour.Clear();
 
         foreach (var t in p.Triangles)
         {
@@ -125,7 +125,7 @@ namespace Evvirel
           {
             // The mapping back goes through m and rebuilds (x_val, Y, X) from the 2D point (X, Y).
             var pt_out = new Vector(m * new Vector(x_val, pt.Y, pt.X));
-            countour.Add(pt_out);
+            contour.Add(pt_out);
             // Triangles are not indexed. Every corner gets its own vertex, so indices are always
             // 0..n-1 and shared corners are duplicated.
             indices.Add(indices.Count);
@@ -163,14 +163,14 @@ namespace Evvirel
         if (base_point != null)
         {
           pos = base_point.ConvertFromBasePoint(new Point(0, 0, 0));
-          var orign = new Vector(pos);
-          var ex = new Vector(base_point.ConvertFromBasePoint(new Point(1, 0, 0)) - orign);
+          var origin = new Vector(pos);
+          var ex = new Vector(base_point.ConvertFromBasePoint(new Point(1, 0, 0)) - origin);
           // Each basis vector is found by converting a unit offset from the base point and
           // normalizing it. This keeps the rotation part of the base point without its scale.
           ex = new Vector(ex.X / ex.GetLength(), ex.Y / ex.GetLength(), ex.Z / ex.GetLength());
-          var ey = new Vector(base_point.ConvertFromBasePoint(new Point(0, 1, 0)) - orign);
+          var ey = new Vector(base_point.ConvertFromBasePoint(new Point(0, 1, 0)) - origin);
           ey = new Vector(ey.X / ey.GetLength(), ey.Y / ey.GetLength(), ey.Z / ey.GetLength());
-          var ez = new Vector(base_point.ConvertFromBasePoint(new Point(0, 0, 1)) - orign);
+          var ez = new Vector(base_point.ConvertFromBasePoint(new Point(0, 0, 1)) - origin);
           ez = new Vector(ez.X / ez.GetLength(), ez.Y / ez.GetLength(), ez.Z / ez.GetLength());
           bp_matrix = new Matrix();
           bp_matrix[0, 0] = ex.X;

@@ -151,7 +151,7 @@ namespace Evvirel
         /// Checks the item plus up to three more ancestors (four lookups at most); a root item is
         /// checked once and the loop ends there.
         /// </summary>
-        public static string GetRevitElementID(ModelItem modelItem, string sName, string sPropery)
+        public static string GetRevitElementID(ModelItem modelItem, string sName, string sProperty)
         {
             int counter = 0;
 
@@ -159,7 +159,7 @@ namespace Evvirel
 
             while (true)
             {
-                idProp = modelItem.PropertyCategories.FindPropertyByName(sName, sPropery);
+                idProp = modelItem.PropertyCategories.FindPropertyByName(sName, sProperty);
 
                 // modelItem moves up before the found test, so after the loop it points at the
                 // parent of the item where idProp was found, or null.
@@ -178,7 +178,7 @@ namespace Evvirel
                 // ID takes precedence over the child's.
                 if (sName == "LcRevitId" && modelItem != null && modelItem.IsInsert)
                 {
-                    DataProperty idProp2 = modelItem.PropertyCategories.FindPropertyByName(sName, sPropery);
+                    DataProperty idProp2 = modelItem.PropertyCategories.FindPropertyByName(sName, sProperty);
                     if (idProp2 != null)
                         return idProp2.Value.ToDisplayString();
                 }

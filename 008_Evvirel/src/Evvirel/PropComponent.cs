@@ -217,7 +217,7 @@ namespace Evvirel
 		{
 			state = st;
 			List<PropertyCategory> mat_props = null;
-			CreateProperyComponent(mi, ref st, mat_props);
+			CreatePropertyComponent(mi, ref st, mat_props);
 			AddProperty("Family Name", "Rooms", null, false, ref st);
 			base.CalculateGuid();
 		}
@@ -245,7 +245,7 @@ namespace Evvirel
 				}
 				else
 				{
-					CreateProperyComponent(mi, ref st, mat_props);
+					CreatePropertyComponent(mi, ref st, mat_props);
 					SetUpElementId(mi);
 					// Properties are nested only under layer or group parents, which lets item
 					// properties inherit through that hierarchy.
@@ -360,10 +360,10 @@ namespace Evvirel
 		/// Family name is taken from the base-class user name only for the "Item" category, and
 		/// only when the state has no family name yet.
 		/// </summary>
-		internal void CollectCategoryProps(PropertyCategory category, string cat_name, bool isMaterialCategory, ref State st, bool procees_family = true)
+		internal void CollectCategoryProps(PropertyCategory category, string cat_name, bool isMaterialCategory, ref State st, bool process_family = true)
 		{
 			bool isItemCategory = !isMaterialCategory && cat_name == "Item";
-			procees_family = (procees_family && isItemCategory && string.IsNullOrEmpty(st.familyName));
+			process_family = (process_family && isItemCategory && string.IsNullOrEmpty(st.familyName));
 			using (IEnumerator<DataProperty> enumerator = category.Properties.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
@@ -377,7 +377,7 @@ namespace Evvirel
 						{
 							set_authoring_tool_id(null, null, value.ToDisplayString());
 						}
-						else if (procees_family && name == "LcOaSceneBaseClassUserName")
+						else if (process_family && name == "LcOaSceneBaseClassUserName")
 						{
 							AddProperty("Family Name", value.ToDisplayString(), null, false, ref st);
 						}
@@ -631,7 +631,7 @@ namespace Evvirel
 		}
 
 		
-		private void CreateProperyComponent(ModelItem mi, ref State state, List<PropertyCategory> mat_props)
+		private void CreatePropertyComponent(ModelItem mi, ref State state, List<PropertyCategory> mat_props)
 		{
 			// Items with no display name fall back to the class display name.
 			string itemName = string.IsNullOrEmpty(mi.DisplayName) ? mi.ClassDisplayName : mi.DisplayName;

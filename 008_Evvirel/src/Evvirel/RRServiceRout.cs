@@ -331,13 +331,13 @@ namespace Evvirel
                 t1.Wait();
                 if (t1.Result == 1.0)
                 {
-                    long lenght = 0;
-                    Stream airplanesStream = remoteExport.GetScenes(out lenght);
+                    long length = 0;
+                    Stream scenesData = remoteExport.GetScenes(out length);
                     SceneStream scenesStream = new SceneStream
                     {
-                        lenght = lenght,
+                        lenght = length,
                         client_guid = req.nw_clientId,
-                        FileByteStream = airplanesStream
+                        FileByteStream = scenesData
                     };
                     // Fire-and-forget: the result and any errors are not waited for here, and
                     // ReturnScenesToPoint only logs them.
