@@ -27,7 +27,7 @@ namespace Evvirel
         vProp_Component propComp;
 
         /// <summary>
-        /// Root, layer, family and type 11 nodes never carry an authoring-tool id.
+        /// Root, layer, family and category nodes never carry an authoring-tool id.
         /// </summary>
         internal static bool IsBATIdNodeType(NodeType nodeType)
         {
@@ -36,14 +36,14 @@ namespace Evvirel
                 case NodeType.Root:
                 case NodeType.Layer:
                 case NodeType.Family:
-                case (NodeType)11:
+                case NodeType.Category:
                     return false;
                 default: 
                     return true;
             }
         }
 
-        public ObjectDesc.ObjectType m_ObjectType = (ObjectDesc.ObjectType)1;
+        public ObjectDesc.ObjectType m_ObjectType = ObjectDesc.ObjectType.Walls;
 
         /// <summary>
         /// With null, the component gets an identity rotation and unit scale with no position set;

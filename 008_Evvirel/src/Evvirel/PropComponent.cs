@@ -535,7 +535,7 @@ namespace Evvirel
 						project_elevation = (float)elevation
 					});
 				}
-				else if (hasId && (long)(known.Id.lo & 4294967295UL) != levelId)
+				else if (hasId && (long)(known.Id.lo & uint.MaxValue) != levelId)
 				{
 					known.Id.lo &= 18446744069414584320UL;
 					known.Id.lo |= (ulong)levelId;
@@ -880,7 +880,7 @@ namespace Evvirel
 				}
 				else
 				{
-					levelId = (int)(vimexp.Utils.GUIDToLong(level.Id) & 4294967295L);
+					levelId = (int)(vimexp.Utils.GUIDToLong(level.Id) & uint.MaxValue);
 				}
 			}
 			// LevelId and LevelName are exclusive; a name is written only when no Id was found.
