@@ -77,14 +77,12 @@ namespace Evvirel
 
 			if (mi1 != null)
 			{
-				string s1 = string.Format("Item 1:\n    Name: {0}\n    Type: {1}\n    Layer: {2}\n", mi1.DisplayName, GetMIType(mi1), GetMILayer(mi1));
-				m_body += s1;
+				m_body += string.Format("Item 1:\n    Name: {0}\n    Type: {1}\n    Layer: {2}\n", mi1.DisplayName, GetMIType(mi1), GetMILayer(mi1));
 			}
 
 			if (mi2 != null)
 			{
-				string s2 = string.Format("Item 2:\n    Name: {0}\n    Type: {1}\n    Layer: {2}\n", mi2.DisplayName, GetMIType(mi2), GetMILayer(mi2));
-				m_body += s2;
+				m_body += string.Format("Item 2:\n    Name: {0}\n    Type: {1}\n    Layer: {2}\n", mi2.DisplayName, GetMIType(mi2), GetMILayer(mi2));
 			}
 
 			m_dateTime = DateTime.Now;

@@ -166,8 +166,7 @@ namespace Evvirel
 		
 		internal static void AddSourceFileData(string key, string name, string group, ref State st)
 		{
-			PropComponent value = new PropComponent(key, name, group, ref st);
-			vimexpProject.m_current_scene.Add(value);
+			vimexpProject.m_current_scene.Add(new PropComponent(key, name, group, ref st));
 		}
 		
 		/// <summary>
@@ -932,8 +931,7 @@ namespace Evvirel
 		
 		private void SetUpElementId(ModelItem mi)
 		{
-			string id = ClashUtils.TryFindAT_ID(m_sceneType, mi, true);
-			set_authoring_tool_id(id, null, null);
+			set_authoring_tool_id(ClashUtils.TryFindAT_ID(m_sceneType, mi, true), null, null);
 		}
 
 		
