@@ -196,8 +196,8 @@ namespace Evvirel
                     {
                         // Close receives true for any non-Ok result. A failure from Close replaces
                         // an Ok result but never overrides an earlier failure.
-                        var res1 = vimexpProject.Close(!res.IsOk);
-                        if (res.IsOk && !res1.IsOk) res = res1;
+                        var closeRes = vimexpProject.Close(!res.IsOk);
+                        if (res.IsOk && !closeRes.IsOk) res = closeRes;
                         // Cancel and NoData are expected outcomes, so they produce no error
                         // report.
                         if (!res.IsOk && res.res != Result.Cancel && res.res != Result.NoData)

@@ -210,10 +210,10 @@ namespace Evvirel
                 Dictionary<string, double> env_margins = GetEnvMargins(drawing.Layout.SheetSize, paperSize);
                 // The real PDF page size wins when known; only if printing failed is a size
                 // guessed from the paper table, the sheet outline and the frame margins.
-                Vector a4 = paperSize.X > 0 && paperSize.Y > 0 ? paperSize : GetPaperSize(papers, rbbox, env_margins, drawing.Layout.AutoSizeOptions);
+                Vector pageSize = paperSize.X > 0 && paperSize.Y > 0 ? paperSize : GetPaperSize(papers, rbbox, env_margins, drawing.Layout.AutoSizeOptions);
                 sheet.outline = new BoundingBox2
                 {
-                    maxPt = new Vector2d() { x = a4.X, y = a4.Y },
+                    maxPt = new Vector2d() { x = pageSize.X, y = pageSize.Y },
                     minPt = new Vector2d() { x = 0, y = 0 }
                 };
                 
@@ -258,11 +258,11 @@ namespace Evvirel
                         vim.Vector3d down_r = new vim.Vector3d { x = screen_cord_p1.X, y = 0, z = screen_cord_p1.Y };
 
                         // Casting to int truncates, so sizes that differ only by a fraction of a
-                        // millimetre still count as matching; the second half compares a4.X as a
-                        // double against the truncated height, so it needs an exact whole-number
-                        // match.
-                        bool is_suit_to_paper = (int)a4.X == (int)rbbox.Width && (int)a4.Y == (int)rbbox.Height ||
-                            (int)a4.Y == (int)rbbox.Width && a4.X == (int)rbbox.Height;
+                        // millimetre still count as matching; the second half compares pageSize.X
+                        // as a double against the truncated height, so it needs an exact
+                        // whole-number match.
+                        bool is_suit_to_paper = (int)pageSize.X == (int)rbbox.Width && (int)pageSize.Y == (int)rbbox.Height ||
+                            (int)pageSize.Y == (int)rbbox.Width && pageSize.X == (int)rbbox.Height;
 
                         vim.Transform_d tr = CalculateOriginValue(container, scale, rate, env_margins, is_suit_to_paper);
                         vim.BoundingBoxXYZ bbUp = new vim.BoundingBoxXYZ

@@ -349,13 +349,13 @@ namespace Evvirel
 
                     if (pair.Key == "Transparency")
                     {
-                        float tmp;
-                        float.TryParse(pair.Value.Replace(',', '.'), NumberStyles.Currency, CultureInfo.InvariantCulture, out tmp);
+                        float transparency;
+                        float.TryParse(pair.Value.Replace(',', '.'), NumberStyles.Currency, CultureInfo.InvariantCulture, out transparency);
                         // Values above 1 are read on a 0..255 scale, so 128 becomes about 0.502.
                         // Exactly 1, whether from 1 or 255, becomes 0, and an unparsable value
                         // also gives 0.
-                        tmp = tmp > 1 ? tmp / 255.0f : tmp;
-                        data.transparency = tmp == 1.0f ? 0.0f : tmp;
+                        transparency = transparency > 1 ? transparency / 255.0f : transparency;
+                        data.transparency = transparency == 1.0f ? 0.0f : transparency;
                     }
                     else
                     if (pair.Key.Contains("ao_samples"))
