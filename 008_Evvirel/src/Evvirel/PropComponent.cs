@@ -332,14 +332,14 @@ namespace Evvirel
 			}
 			else if (st.isRemoteExport)
 			{
-				uint incInt = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_group, false);
-				uint s = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_name, false);
-				uint value2 = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_value, true);
+				uint groupIndex = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_group, false);
+				uint nameIndex = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_name, false);
+				uint valueIndex = vimexpProject.m_remoteScene.m_rStringStore.AddStringToDict(s_value, true);
 				GroupKeyValue groupKeyValue;
 				// Keeps the first value for a group and name pair; later duplicates are ignored.
-				if (!Props.TryGetValue(Hash.incInt(incInt, s), out groupKeyValue))
+				if (!Props.TryGetValue(Hash.incInt(groupIndex, nameIndex), out groupKeyValue))
 				{
-					Props.Add(Hash.incInt(incInt, s), new GroupKeyValue(incInt, s, value2));
+					Props.Add(Hash.incInt(groupIndex, nameIndex), new GroupKeyValue(groupIndex, nameIndex, valueIndex));
 				}
 			}
 			else

@@ -164,10 +164,10 @@ namespace Evvirel
 
         private static ProgressBar m_progressBar = null;
 
-        static int GetItemsCount(Autodesk.Navisworks.Api.Interop.ComApi.InwOaPartition2 partrition)
+        static int GetItemsCount(Autodesk.Navisworks.Api.Interop.ComApi.InwOaPartition2 partition)
         {
             int result = 0;
-            var collection = partrition.Children();
+            var collection = partition.Children();
             foreach (Autodesk.Navisworks.Api.Interop.ComApi.InwOaNode item in collection)
             {
                 result += item.Fragments().Count;
