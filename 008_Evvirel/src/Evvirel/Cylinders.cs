@@ -76,7 +76,7 @@ namespace Evvirel
             var v = new Vector3D(0d, 0.707, 0.707);
             var v1 = new Vector3D(0d, 0.93, 0.34);
             var v2 = new Vector3D(0d, 0.984, 0.173);
-            var x = false;
+            var nearV2 = false;
             var top = false;
             var bottom = false;
 
@@ -100,21 +100,21 @@ namespace Evvirel
                 if (1d - nrm.Dot(v1) < 0.02)
                     top = true;
                 if (1d - nrm.Dot(v2) < 0.02)
-                    x = true;
+                    nearV2 = true;
 
                 if (Math.Abs(Math.Sqrt((p.y - diffY) * (p.y - diffY) + (p.z - diffZ) * (p.z - diffZ)) - divider) > delta)
                     return false;	// Exit if the diff between R and the diff R aren't close enough
             }
-            if (!bottom || !top || !x)
+            if (!bottom || !top || !nearV2)
             {
                 return false;
             }
             // Scales the rotated unit template: half the extent for radius and the full extent for
             // length, then offsets the translation to the minimum coordinate along the axis and to
             // the axis centre across it.
-            var hhh = (float)(zMax - zMin) / 2.0f;
-            m._13 *= hhh;
-            m._22 *= hhh;
+            var radius = (float)(zMax - zMin) / 2.0f;
+            m._13 *= radius;
+            m._22 *= radius;
             m._31 *= (float)(xMax - xMin);
             m._41 = (float)xMin;
             m._42 = (float)diffY;
@@ -141,7 +141,7 @@ namespace Evvirel
             var v = new Vector3D(0.707, 0d, 0.707);
             var v1 = new Vector3D(0.93, 0d, 0.34);
             var v2 = new Vector3D(0.984, 0d, 0.173);
-            var z = false;
+            var nearV2 = false;
             var top = false;
             var bottom = false;
             for (int i = 0; i < m_mesh.NumPoints; i++)
@@ -161,11 +161,11 @@ namespace Evvirel
                 if (1d - nrm.Dot(v1) < 0.02)
                     top = true;
                 if (1d - nrm.Dot(v2) < 0.02)
-                    z = true;
+                    nearV2 = true;
                 if (Math.Abs(Math.Sqrt((p.x - diffX) * (p.x - diffX) + (p.z - diffZ) * (p.z - diffZ)) - divider) > delta)
                     return false;	// Exit if the diff between R and the diff R aren't close enough
             }
-            if (!bottom || !top || !z)
+            if (!bottom || !top || !nearV2)
             {
                 return false;
             }
@@ -199,7 +199,7 @@ namespace Evvirel
             var v = new Vector3D(0.707, 0.707, 0d);
             var v1 = new Vector3D(0.93, 0.34, 0d);
             var v2 = new Vector3D(0.984, 0.173, 0d);
-            var z = false;
+            var nearV2 = false;
             var top = false;
             var bottom = false;
 
@@ -222,11 +222,11 @@ namespace Evvirel
                 if (1d - nrm.Dot(v1) < 0.02)
                     top = true;
                 if (1d - nrm.Dot(v2) < 0.02)
-                    z = true;
+                    nearV2 = true;
                 if (Math.Abs(Math.Sqrt((p.x - diffX) * (p.x - diffX) + (p.y - diffY) * (p.y - diffY)) - divider) > delta)
                     return false;	// Exit if the diff between R and the diff R aren't close enough
             }
-            if (!bottom || !top || !z)
+            if (!bottom || !top || !nearV2)
             {
                 return false;
             }
