@@ -306,7 +306,7 @@ namespace Evvirel
             {
                 float xScale = 1.0f;
                 float yScale = 1.0f;
-                float aa = 1.0f;
+                float aoSamples = 1.0f;
 
                 foreach (KeyValuePair<uint, uint> prop in prop_comp.matProps)
                 {
@@ -361,7 +361,7 @@ namespace Evvirel
                     if (pair.Key.Contains("ao_samples"))
                     {
                         // This value only acts as a gate: an ao_samples of 0 skips scaling.
-                        float.TryParse(pair.Value.Replace(',', '.'), NumberStyles.Currency, CultureInfo.InvariantCulture, out aa);
+                        float.TryParse(pair.Value.Replace(',', '.'), NumberStyles.Currency, CultureInfo.InvariantCulture, out aoSamples);
                     }
                     else
                     if (pair.Key.Contains("RealWorldScaleX"))
@@ -386,7 +386,7 @@ namespace Evvirel
                     }
                 }
 
-                if (xScale != 0 && yScale != 0 && aa != 0)
+                if (xScale != 0 && yScale != 0 && aoSamples != 0)
                 {
                     // When both exceed 10 they are divided by 12. For example, 24 and 36 become 2
                     // and 3, giving a scale of 0.5 and about 0.333.
