@@ -24,9 +24,9 @@ namespace Evvirel
         /// Name lists passed to GetAllReportProperties; they are filled by InitUserPropsArray,
         /// which must run before any constructor or user attributes come back empty.
         /// </summary>
-        static ArrayList m_user_prop_nasmes_string = new ArrayList();
-        static ArrayList m_user_prop_nasmes_double = new ArrayList();
-        static ArrayList m_user_prop_nasmes_int = new ArrayList();
+        static ArrayList m_user_prop_names_string = new ArrayList();
+        static ArrayList m_user_prop_names_double = new ArrayList();
+        static ArrayList m_user_prop_names_int = new ArrayList();
 
         //--------------------------------------------------------
         static string ConvertDistance(double dInput)
@@ -68,9 +68,9 @@ namespace Evvirel
                 CatalogHandler catalogHandler = new CatalogHandler();
 
                 // Cleared first so repeated calls do not duplicate names.
-                m_user_prop_nasmes_string.Clear();
-                m_user_prop_nasmes_double.Clear();
-                m_user_prop_nasmes_int.Clear();
+                m_user_prop_names_string.Clear();
+                m_user_prop_names_double.Clear();
+                m_user_prop_names_int.Clear();
                 {
                     if (catalogHandler.GetConnectionStatus())
                     {
@@ -85,30 +85,30 @@ namespace Evvirel
                             switch (item.Type)
                             {
                                 case Tekla.Structures.PropertyTypeEnum.TYPE_INT:
-                                    m_user_prop_nasmes_int.Add(item.Name);
+                                    m_user_prop_names_int.Add(item.Name);
                                     break;
                                 case Tekla.Structures.PropertyTypeEnum.TYPE_DOUBLE:
-                                    m_user_prop_nasmes_double.Add(item.Name);
+                                    m_user_prop_names_double.Add(item.Name);
                                     break;
                                 default:
-                                    m_user_prop_nasmes_string.Add(item.Name);
+                                    m_user_prop_names_string.Add(item.Name);
                                     break;
                             }
                         }
 
                         foreach (string name in property_names_string)
                         {
-                            m_user_prop_nasmes_string.Add(name);
+                            m_user_prop_names_string.Add(name);
                         }
 
                         foreach (string name in property_names_double)
                         {
-                            m_user_prop_nasmes_string.Add(name);
+                            m_user_prop_names_string.Add(name);
                         }
 
                         foreach (string name in property_names_int)
                         {
-                            m_user_prop_nasmes_string.Add(name);
+                            m_user_prop_names_string.Add(name);
                         }
                     }
                 }
@@ -156,7 +156,7 @@ namespace Evvirel
 
                 // The same table is reused for user properties, so it is cleared in between.
                 Hashtable dictInfoUser = new Hashtable();
-                if (modelObject.GetAllReportProperties(m_user_prop_nasmes_string, m_user_prop_nasmes_double, m_user_prop_nasmes_int, ref dictInfoUser))
+                if (modelObject.GetAllReportProperties(m_user_prop_names_string, m_user_prop_names_double, m_user_prop_names_int, ref dictInfoUser))
                 {
                     foreach (DictionaryEntry item in dictInfoUser)
                     {
@@ -256,7 +256,7 @@ namespace Evvirel
             }
 
             Hashtable dictInfoUser = new Hashtable();
-            if (modelObject.GetAllReportProperties(m_user_prop_nasmes_string, m_user_prop_nasmes_double, m_user_prop_nasmes_int, ref dictInfoUser))
+            if (modelObject.GetAllReportProperties(m_user_prop_names_string, m_user_prop_names_double, m_user_prop_names_int, ref dictInfoUser))
             {
                 foreach (DictionaryEntry item in dictInfoUser)
                 {
