@@ -80,8 +80,8 @@ namespace Evvirel
 
                     // Triangulate fills this list with the vertices its returned indexes refer to;
                     // a null result drops the face.
-                    var enteties = new List<Tekla.Structures.Geometry3d.Vector>();
-                    var triangles = Utils.Triangulate(loops, ref enteties);
+                    var contour = new List<Tekla.Structures.Geometry3d.Vector>();
+                    var triangles = Utils.Triangulate(loops, ref contour);
                     if (triangles != null)
                     {
                         // Offset of this face's first vertex, e.g. after two faces of 4 vertices
@@ -89,7 +89,7 @@ namespace Evvirel
                         uint starting_face = (uint)Positions.Count;
                         Vector3d vector3d = new Vector3d();
 
-                        foreach (Tekla.Structures.Geometry3d.Vector p in enteties)
+                        foreach (Tekla.Structures.Geometry3d.Vector p in contour)
                         {
                             // Axes are remapped from Z-up to Y-up: (x, y, z) becomes (x, z, -y);
                             // every constructor here uses the same mapping.

@@ -563,56 +563,56 @@ namespace Evvirel
                         using (StreamReader stReader = new StreamReader(fms_file))
                         {
                             string strLine;
-                            string[] splitedStr;
+                            string[] fields;
                             while ((strLine = stReader.ReadLine()) != null)
                             {
                                 // Удаляем лишние пробелы/комментарии
                                 strLine = strLine.Trim();
                                 if (strLine.Length == 0 || strLine.StartsWith("//")) continue;
-                                splitedStr = strLine.Split(' ');
-                                if (splitedStr.Length > 1) // Мы как минимум должны иметь 2 строки, остальное - не интересует.
+                                fields = strLine.Split(' ');
+                                if (fields.Length > 1) // Мы как минимум должны иметь 2 строки, остальное - не интересует.
                                 {
                                     // 1-ая таблица frame
-                                    if (splitedStr[0] == "dia_drframe.drframe1_en")
+                                    if (fields[0] == "dia_drframe.drframe1_en")
                                     {
-                                        frame1_en = splitedStr[1] == "1";
+                                        frame1_en = fields[1] == "1";
                                     }
                                     // 2-ая таблица frame
-                                    else if (splitedStr[0] == "dia_drframe.drframe2_en")
+                                    else if (fields[0] == "dia_drframe.drframe2_en")
                                     {
-                                        frame2_en = splitedStr[1] == "1";
+                                        frame2_en = fields[1] == "1";
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.x1") & frame1_en)
+                                    else if ((fields[0] == "dia_drframe.x1") & frame1_en)
                                     {
-                                        margins["ext_left"] = Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_left"] = Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.y1") & frame1_en)
+                                    else if ((fields[0] == "dia_drframe.y1") & frame1_en)
                                     {
-                                        margins["ext_up"] = Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_up"] = Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.x2") & frame1_en)
+                                    else if ((fields[0] == "dia_drframe.x2") & frame1_en)
                                     {
-                                        margins["ext_right"] += Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_right"] += Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.y2") & frame1_en)
+                                    else if ((fields[0] == "dia_drframe.y2") & frame1_en)
                                     {
-                                        margins["ext_down"] += Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_down"] += Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.x1_2") & frame2_en)
+                                    else if ((fields[0] == "dia_drframe.x1_2") & frame2_en)
                                     {
-                                        margins["ext_left"] += Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_left"] += Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.y1_2") & frame2_en)
+                                    else if ((fields[0] == "dia_drframe.y1_2") & frame2_en)
                                     {
-                                        margins["ext_up"] += Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_up"] += Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.x2_2") & frame2_en)
+                                    else if ((fields[0] == "dia_drframe.x2_2") & frame2_en)
                                     {
-                                        margins["ext_right"] += Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_right"] += Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
-                                    else if ((splitedStr[0] == "dia_drframe.y2_2") & frame2_en)
+                                    else if ((fields[0] == "dia_drframe.y2_2") & frame2_en)
                                     {
-                                        margins["ext_down"] += Double.Parse(splitedStr[1], CultureInfo.InvariantCulture);
+                                        margins["ext_down"] += Double.Parse(fields[1], CultureInfo.InvariantCulture);
                                     }
                                 }
                             }
@@ -648,24 +648,24 @@ namespace Evvirel
                         using (StreamReader stReader = new StreamReader(fmd_file))
                         {
                             string strLine;
-                            string[] splitedStr;
+                            string[] fields;
                             while ((strLine = stReader.ReadLine()) != null)
                             {
                                 // Удаляем лишние пробелы/комментарии
                                 strLine = strLine.Trim();
                                 if (strLine.Length == 0 || strLine.StartsWith("//")) continue;
-                                splitedStr = strLine.Split(',');
-                                if (splitedStr.Length > 3) // Мы как минимум должны иметь 4 колонки...
+                                fields = strLine.Split(',');
+                                if (fields.Length > 3) // Мы как минимум должны иметь 4 колонки...
                                 {
                                     // <DEFAULT> - внутренние отступы по периметру листа
-                                    if (splitedStr[0] == "<DEFAULT>")
+                                    if (fields[0] == "<DEFAULT>")
                                     {
-                                        margins["internal"] = Double.Parse(splitedStr[3], CultureInfo.InvariantCulture);
+                                        margins["internal"] = Double.Parse(fields[3], CultureInfo.InvariantCulture);
                                     }
                                     // <PAPERDEFAULT> -внешние отступы
-                                    else if (splitedStr[0] == "<PAPERDEFAULT>")
+                                    else if (fields[0] == "<PAPERDEFAULT>")
                                     {
-                                        double new_val = Double.Parse(splitedStr[3], CultureInfo.InvariantCulture);
+                                        double new_val = Double.Parse(fields[3], CultureInfo.InvariantCulture);
                                         // x2
                                         if (margins["ext_left"] == 0 && margins["ext_right"] == 0 && !frame2_en)
                                         {
@@ -722,26 +722,26 @@ namespace Evvirel
                     using (StreamReader stReader = new StreamReader(ini_file))
                     {
                         string strLine;
-                        string[] splitedStr;
+                        string[] fields;
                         while ((strLine = stReader.ReadLine()) != null)
                         {
                             // Удаляем лишние пробелы/комментарии
                             strLine = strLine.Trim();
                             if (strLine.Length == 0 || strLine.StartsWith("//")) continue;
-                            splitedStr = strLine.Split(',');
-                            if (splitedStr.Length > 2) // Мы как минимум должны иметь 3 колонки...
+                            fields = strLine.Split(',');
+                            if (fields.Length > 2) // Мы как минимум должны иметь 3 колонки...
                             {
-                                if (!string.IsNullOrEmpty(splitedStr[0]))
+                                if (!string.IsNullOrEmpty(fields[0]))
                                 {
                                     //try parseDouble
                                     double paperWidth;
                                     double paperLength;
                                     if (
-                                        double.TryParse(splitedStr[1], NumberStyles.Any, CultureInfo.InvariantCulture, out paperWidth) &&
-                                        double.TryParse(splitedStr[2], NumberStyles.Any, CultureInfo.InvariantCulture, out paperLength)
+                                        double.TryParse(fields[1], NumberStyles.Any, CultureInfo.InvariantCulture, out paperWidth) &&
+                                        double.TryParse(fields[2], NumberStyles.Any, CultureInfo.InvariantCulture, out paperLength)
                                         )
                                     {
-                                        paper_formats.Add(splitedStr[0], new Vector(paperWidth, paperLength, 0));
+                                        paper_formats.Add(fields[0], new Vector(paperWidth, paperLength, 0));
                                         Trace.Write(string.Format("paper added W: {0}, h: {1}", paperWidth.ToString(), paperLength.ToString()));
                                     }
                                 }

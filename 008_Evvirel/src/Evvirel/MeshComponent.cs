@@ -132,13 +132,13 @@ namespace Evvirel
                 bool f_durty = false;
                 Guid material_id = Guid.Empty;
                 int fragsCount = m_path.Fragments().Count;
-                int proccessCount = 0;
+                int processCount = 0;
                 long time = init_time;
                 // Only fragments whose path hashes equal the item's own path are used; once a
                 // match has been seen, the first non-matching fragment ends the loop.
                 foreach (InwOaFragment3 fr3 in m_path.Fragments())
                 {
-                    proccessCount++;
+                    processCount++;
                     int h2 = Utils.PathToHash(fr3.path, null);
                     if (path_hash_code != h2 && f_durty)
                         break;
@@ -153,13 +153,13 @@ namespace Evvirel
                             if (init_time != 0 && vimexpProject.stats._sw.ElapsedMilliseconds - init_time > limitCreateMeshTime)
                             {
                                 breakCreateMesh = true;
-                                Log.Write("CreateMesh time is longer than {0}s [{1}], frags {2}/{3}", limitCreateMeshTime / 1000, vimexpProject.CurrentItemPathStr(), proccessCount, fragsCount);
+                                Log.Write("CreateMesh time is longer than {0}s [{1}], frags {2}/{3}", limitCreateMeshTime / 1000, vimexpProject.CurrentItemPathStr(), processCount, fragsCount);
                             }
                         }
                         else if (init_time != 0 && vimexpProject.stats._sw.ElapsedMilliseconds - time > 500)
                         {
                             time = vimexpProject.stats._sw.ElapsedMilliseconds;
-                            if (vimexpProject.SetProgress(String.Format("process mesh : {0} of {1}", proccessCount, fragsCount)))
+                            if (vimexpProject.SetProgress(String.Format("process mesh : {0} of {1}", processCount, fragsCount)))
                                 return false;
                         }
                         Matrix4 t1 = CalculateTransform(m4, fr3);

@@ -31,7 +31,7 @@ namespace Evvirel
         private bool m_step_scene_root_updated = false;
         System.Globalization.CultureInfo m_culture = new System.Globalization.CultureInfo("en-US");
         internal Dictionary<int, PosComponent> m_hash_inst_toPosCom = new Dictionary<int, PosComponent>();
-        Dictionary<int, vimexp.Guid> m_pathes = new Dictionary<int, vimexp.Guid>();
+        Dictionary<int, vimexp.Guid> m_paths = new Dictionary<int, vimexp.Guid>();
         internal string SourceFileUIKey = null;
 
         string sceneName = "Unknown";
@@ -166,10 +166,10 @@ namespace Evvirel
 
             int hash = path.GetHashCode();
 
-            if (!m_pathes.ContainsKey(hash))
+            if (!m_paths.ContainsKey(hash))
             {
                 System.Guid gid = System.Guid.NewGuid();
-                m_pathes.Add(hash, (vimexp.Guid)gid);
+                m_paths.Add(hash, (vimexp.Guid)gid);
                 res |= GetAllInstansesOfPath((InwOaPath3)path.GetNextInstance());
                 return res;
             }

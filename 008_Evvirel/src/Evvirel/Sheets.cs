@@ -83,9 +83,9 @@ namespace Evvirel
         /// Selected open sheets are rendered to a full image plus a thumbnail. The remembered
         /// viewpoint sheet is reactivated at the end.
         /// </summary>
-        static public VSHEETS ExportSheets(VSHEETS vsheets, vim.ExportParams Exportparams, ProgressBar pb)
+        static public VSHEETS ExportSheets(VSHEETS vsheets, vim.ExportParams exportParams, ProgressBar pb)
         {
-            List<String> selected_sheets = Exportparams.string_sheets;
+            List<String> selected_sheets = exportParams.string_sheets;
 
             Autodesk.Navisworks.Api.DocumentInfo docSheets = Autodesk.Navisworks.Api.Application.ActiveDocument.DocumentInfo as Autodesk.Navisworks.Api.DocumentInfo;
             
@@ -176,7 +176,7 @@ namespace Evvirel
                         if (sheetInfo2.SheetType == Autodesk.Navisworks.Api.SheetType.OpenSheet)
                         {
                             sheetCount++;
-                            if (Exportparams.all_sheets || isSheetChecked(sheetInfo2, selected_sheets))
+                            if (exportParams.all_sheets || isSheetChecked(sheetInfo2, selected_sheets))
                             {
                                 // Two renders of the current view: the first is saved as the sheet
                                 // image, the second as its thumbnail.

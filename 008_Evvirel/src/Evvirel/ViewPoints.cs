@@ -60,7 +60,7 @@ namespace Evvirel
             return viewpoints;
         }
 
-        static bool SelectViewEvvirelScheduler(Autodesk.Navisworks.Api.SavedItem item, string sheduler_view)
+        static bool SelectViewEvvirelScheduler(Autodesk.Navisworks.Api.SavedItem item, string scheduler_view)
         {
             Autodesk.Navisworks.Api.FolderItem f_item = item as Autodesk.Navisworks.Api.FolderItem;
 
@@ -69,20 +69,20 @@ namespace Evvirel
                 foreach (var f_child in f_item.Children)
                 {
                     amazon.lib.Log.Write("Saved item select: {0}", f_child.DisplayName);
-                    if (SelectViewEvvirelScheduler(f_child, sheduler_view))
+                    if (SelectViewEvvirelScheduler(f_child, scheduler_view))
                         return true;
                 }
             }
             else
             {
-                if (item.DisplayName == sheduler_view)
+                if (item.DisplayName == scheduler_view)
                 {
                     // The saved viewpoint is applied before its overrides, so colours land on the
                     // view the report will capture.
                     Autodesk.Navisworks.Api.Application.ActiveDocument.ActiveView.CopyViewpointFrom((item as Autodesk.Navisworks.Api.SavedViewpoint).Viewpoint, (Autodesk.Navisworks.Api.ViewChange)1);
 
                     Autodesk.Navisworks.Api.SavedViewpoint s_item = item as Autodesk.Navisworks.Api.SavedViewpoint;
-                    amazon.lib.Log.Write("Viwpoint found: {0}", sheduler_view);
+                    amazon.lib.Log.Write("Viwpoint found: {0}", scheduler_view);
 
                     if (s_item != null && s_item.ContainsAppearanceOverrides)
                     {
@@ -116,16 +116,16 @@ namespace Evvirel
             return false;
         }
 
-        public static void SetEvvirelSchedulerView(string sheduler_view)
+        public static void SetEvvirelSchedulerView(string scheduler_view)
         {
             try
             {
                 // An empty name or "Default view" leaves the current view unchanged. "Default
                 // view" is the first entry GetListofViewPoints offers.
-                if (String.IsNullOrEmpty(sheduler_view))
+                if (String.IsNullOrEmpty(scheduler_view))
                     return;
 
-                if(sheduler_view == "Default view")
+                if(scheduler_view == "Default view")
                 {
                     return;
                 }
@@ -136,7 +136,7 @@ namespace Evvirel
                     amazon.lib.Log.Write("Saved view select: {0}", child.DisplayName);
                     // Only the first saved view with a matching display name is applied, and
                     // folders are searched depth-first.
-                    if (SelectViewEvvirelScheduler(child, sheduler_view))
+                    if (SelectViewEvvirelScheduler(child, scheduler_view))
                         break;
                 }
             }
