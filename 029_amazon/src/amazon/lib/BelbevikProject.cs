@@ -4714,7 +4714,7 @@ namespace amazon.lib
 
 						if ((item.location.cloud_flags & (int)(vim.ItemLocation.Flags.CLOUD_CMP_DEFLATE |
 														       vim.ItemLocation.Flags.CLOUD_CMP_DEFLATE2 |
-														       vim.ItemLocation.Flags.CLOUD_CMP_LZMA2)) != 0) // bug#1028: skip uncompress if not need flag set.
+														       vim.ItemLocation.Flags.CLOUD_CMP_LZMA2)) != 0) // skip uncompress if not need flag set.
 						{
 							string downloadPath2 = item.localPath + "_tm2_";
 							if ((item.location.cloud_flags & (int)(vim.ItemLocation.Flags.CLOUD_CMP_DEFLATE |

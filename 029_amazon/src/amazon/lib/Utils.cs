@@ -1366,7 +1366,7 @@ namespace amazon.lib
 
                     // log
                     {
-                        // [ASPRO-2148]: null childs for log -> avoid exception by serialize
+                        // null childs for log -> avoid exception by serialize
                         var node_childs_bak = node.childs;
                         try {
                             node.childs = null;
@@ -2161,7 +2161,7 @@ namespace amazon.lib
 
         private static void logNode(VimedTreeNode node, int prev_body_index, int vimedDesc_node_index)
         {
-            // [ASPRO-2148]: null childs for log -> avoid exception by serialize
+            // null childs for log -> avoid exception by serialize
             var node_childs_bak = node.childs;
             try {
                 node.childs = null;
@@ -2173,10 +2173,10 @@ namespace amazon.lib
 
         /// <summary>
         /// сохраняет вьюверную сцену в базу данных текущего редакторского проекта
-        // [ASPRO-2610/ASPRO-2616] : important to not change prev versions
+        // important to not change prev versions
         // for old links
         // but new links 
-        // by ASPRO-2616: links MUST be placed at the end because of Content can REPLACE itself by local file of old revision
+        // links MUST be placed at the end because of Content can REPLACE itself by local file of old revision
         /// </summary>
         public static ResultInfo SaveProjectInfo(SQLite.SQLiteConnection dbc, string p4Folder, ProjectDef projectDef, ralveto.Project prj, int project4_revision_id, string sRev, out int document_id_, bool convert) {
             document_id_ = 0;
@@ -2281,7 +2281,7 @@ namespace amazon.lib
                     // the same scene in all three, and that index becomes node.index.
                     int node_index = vimedLocs.list.Count;
                     // перепаривание нод с линтом source_id
-                    // A-ASPRO-2318 : process links with same source_id (from group or instances)
+                    // process links with same source_id (from group or instances)
                     if(!String.IsNullOrEmpty(vsd.ref_scene_id)) {
                         // A node referring to an earlier scene reuses that scene's index and adds
                         // no locations.
@@ -2318,7 +2318,7 @@ namespace amazon.lib
 
                     return node_index;
                 });
-                // always convert content due by ASPRO-2616
+                // always convert content
                 insertOrUpdateDocContent(doc == null ? null : doc.body, dbc, DocumentContentType.SCENE, vimedLocs, project4_revision_id, obj_doc_id);
                 insertOrUpdateDocContent(doc == null ? null : doc.property, dbc, DocumentContentType.OBJECT_PROPERTIES, propsLocs, project4_revision_id, obj_doc_id);
                 insertOrUpdateDocContent(doc == null ? null : doc.user_property, dbc, DocumentContentType.USER_PROPERTY, userPropsLocs, project4_revision_id, obj_doc_id);
