@@ -104,22 +104,22 @@ namespace Notifier.protocol
         /// </summary>
         public static ExternalServiceOperation DeserializeLengthDelimited(Stream stream, ExternalServiceOperation instance)
         {
-            long num = (long)ProtocolParser.ReadUInt32(stream);
-            num += stream.Position;
+            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -139,7 +139,7 @@ namespace Notifier.protocol
                     // Unknown fields are skipped so newer senders stay readable. Field zero means
                     // the stream is misaligned.
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {
@@ -154,21 +154,21 @@ namespace Notifier.protocol
 
         public static ExternalServiceOperation DeserializeLength(Stream stream, int length, ExternalServiceOperation instance)
         {
-            long num = stream.Position + (long)length;
+            long limit = stream.Position + (long)length;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -186,7 +186,7 @@ namespace Notifier.protocol
                         instance.login = ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {

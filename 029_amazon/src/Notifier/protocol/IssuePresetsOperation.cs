@@ -87,22 +87,22 @@ namespace Notifier.protocol
         /// </summary>
         public static IssuePresetsOperation DeserializeLengthDelimited(Stream stream, IssuePresetsOperation instance)
         {
-            long num = (long)ProtocolParser.ReadUInt32(stream);
-            num += stream.Position;
+            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -112,7 +112,7 @@ namespace Notifier.protocol
                         continue;
                     // Unknown fields are skipped; field zero means the stream is misaligned.
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {
@@ -127,21 +127,21 @@ namespace Notifier.protocol
 
         public static IssuePresetsOperation DeserializeLength(Stream stream, int length, IssuePresetsOperation instance)
         {
-            long num = stream.Position + (long)length;
+            long limit = stream.Position + (long)length;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -150,7 +150,7 @@ namespace Notifier.protocol
                         instance.presets = ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {

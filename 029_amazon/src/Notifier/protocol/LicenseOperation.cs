@@ -90,24 +90,24 @@ namespace Notifier.protocol
         /// </summary>
         public static LicenseOperation DeserializeLengthDelimited(Stream stream, LicenseOperation instance)
         {
-            long num = (long)ProtocolParser.ReadUInt32(stream);
-            num += stream.Position;
+            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
                     // Stopping exactly at the end is normal; going past it means a field crossed
                     // the declared boundary.
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -121,7 +121,7 @@ namespace Notifier.protocol
                     // Unknown fields are skipped so newer senders stay readable. Field zero means
                     // the stream is misaligned.
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {
@@ -136,21 +136,21 @@ namespace Notifier.protocol
 
         public static LicenseOperation DeserializeLength(Stream stream, int length, LicenseOperation instance)
         {
-            long num = stream.Position + (long)length;
+            long limit = stream.Position + (long)length;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -162,7 +162,7 @@ namespace Notifier.protocol
                         instance.license_id = (long)ProtocolParser.ReadUInt64(stream);
                         continue;
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {

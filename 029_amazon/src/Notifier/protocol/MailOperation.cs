@@ -131,26 +131,26 @@ namespace Notifier.protocol
         /// </summary>
         public static MailOperation DeserializeLengthDelimited(Stream stream, MailOperation instance)
         {
-            long num = (long)ProtocolParser.ReadUInt32(stream);
-            num += stream.Position;
+            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            limit += stream.Position;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
                     // Landing beyond the end means a field ran across the boundary, so this is an
                     // error rather than a normal stop.
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
+                int keyByte = stream.ReadByte();
                 // Running out of data inside the declared length is an error here, unlike in the
                 // unbounded reader.
-                if (num2 == -1)
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -171,7 +171,7 @@ namespace Notifier.protocol
                         instance.project_id = (long)ProtocolParser.ReadUInt64(stream);
                         continue;
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {
@@ -186,21 +186,21 @@ namespace Notifier.protocol
 
         public static MailOperation DeserializeLength(Stream stream, int length, MailOperation instance)
         {
-            long num = stream.Position + (long)length;
+            long limit = stream.Position + (long)length;
             while(true)
             {
-                if (stream.Position >= num)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position == num)
+                    if (stream.Position == limit)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (num2)
+                switch (keyByte)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -221,7 +221,7 @@ namespace Notifier.protocol
                         instance.project_id = (long)ProtocolParser.ReadUInt64(stream);
                         continue;
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         uint field = key.Field;
                         if (field == 0U)
                         {
