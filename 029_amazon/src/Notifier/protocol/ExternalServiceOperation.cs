@@ -88,8 +88,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -104,7 +103,7 @@ namespace Notifier.protocol
         /// </summary>
         public static ExternalServiceOperation DeserializeLengthDelimited(Stream stream, ExternalServiceOperation instance)
         {
-            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while(true)
             {
@@ -140,8 +139,7 @@ namespace Notifier.protocol
                     // the stream is misaligned.
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }
@@ -154,7 +152,7 @@ namespace Notifier.protocol
 
         public static ExternalServiceOperation DeserializeLength(Stream stream, int length, ExternalServiceOperation instance)
         {
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while(true)
             {
                 if (stream.Position >= limit)
@@ -187,8 +185,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }

@@ -71,8 +71,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -87,7 +86,7 @@ namespace Notifier.protocol
         /// </summary>
         public static IssuePresetsOperation DeserializeLengthDelimited(Stream stream, IssuePresetsOperation instance)
         {
-            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while(true)
             {
@@ -113,8 +112,7 @@ namespace Notifier.protocol
                     // Unknown fields are skipped; field zero means the stream is misaligned.
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }
@@ -127,7 +125,7 @@ namespace Notifier.protocol
 
         public static IssuePresetsOperation DeserializeLength(Stream stream, int length, IssuePresetsOperation instance)
         {
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while(true)
             {
                 if (stream.Position >= limit)
@@ -151,8 +149,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }

@@ -75,8 +75,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -90,7 +89,7 @@ namespace Notifier.protocol
         /// </summary>
         public static LicenseOperation DeserializeLengthDelimited(Stream stream, LicenseOperation instance)
         {
-            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while(true)
             {
@@ -122,8 +121,7 @@ namespace Notifier.protocol
                     // the stream is misaligned.
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }
@@ -136,7 +134,7 @@ namespace Notifier.protocol
 
         public static LicenseOperation DeserializeLength(Stream stream, int length, LicenseOperation instance)
         {
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while(true)
             {
                 if (stream.Position >= limit)
@@ -163,8 +161,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }

@@ -115,8 +115,7 @@ namespace Notifier.protocol
                     // and means the stream is misaligned.
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -131,7 +130,7 @@ namespace Notifier.protocol
         /// </summary>
         public static MailOperation DeserializeLengthDelimited(Stream stream, MailOperation instance)
         {
-            long limit = (long)ProtocolParser.ReadUInt32(stream);
+            long limit = ProtocolParser.ReadUInt32(stream);
             limit += stream.Position;
             while(true)
             {
@@ -172,8 +171,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }
@@ -186,7 +184,7 @@ namespace Notifier.protocol
 
         public static MailOperation DeserializeLength(Stream stream, int length, MailOperation instance)
         {
-            long limit = stream.Position + (long)length;
+            long limit = stream.Position + length;
             while(true)
             {
                 if (stream.Position >= limit)
@@ -222,8 +220,7 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        uint field = key.Field;
-                        if (field == 0U)
+                        if (key.Field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }
