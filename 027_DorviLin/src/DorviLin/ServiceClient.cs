@@ -182,9 +182,9 @@ public class ServiceClient {
 		}
 		// Every app is told about every app, itself included, because the whole router link is
 		// gone.
-		foreach (var obj1 in apps2) {
-			foreach (var obj2 in apps2) {
-				obj1.OnDisconnected (obj2);
+		foreach (var app in apps2) {
+			foreach (var other in apps2) {
+				app.OnDisconnected (other);
 			}
 		}
 	}
