@@ -135,7 +135,7 @@ namespace Belbevik.HTTP
 			}
 			else
 			{
-			    rp.status = 404;
+			    rp.status = (int)RespState.NOT_FOUND;
 
 			    string str = "<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.0 Transitional//EN\">\n";
 			    str += "<HTML><HEAD>\n";
