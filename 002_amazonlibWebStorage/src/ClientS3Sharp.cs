@@ -910,7 +910,7 @@ namespace amazon.lib.WebStorage
 					var response = THIS.client.EndListObjects(asyncResult);
 					if (response == null)
 						return;
-					fillListObjectFromResponce(response);
+					fillListObjectFromResponse(response);
 					var isTruncated = response.IsTruncated;
 					// Further pages after a truncated async page are fetched synchronously here,
 					// still under the lock.
@@ -966,7 +966,7 @@ namespace amazon.lib.WebStorage
 					k.name = fileName;
 				return k;
 			}
-			void fillListObjectFromResponce(Amazon.S3.Model.ListObjectsResponse response)
+			void fillListObjectFromResponse(Amazon.S3.Model.ListObjectsResponse response)
 			{
 				foreach (var entry in response.S3Objects)
 				{
@@ -982,7 +982,7 @@ namespace amazon.lib.WebStorage
 				while (nextMarker)
 				{
 					ListObjectsResponse response = THIS.client.ListObjects(request);
-					fillListObjectFromResponce(response);
+					fillListObjectFromResponse(response);
 					nextMarker = response.IsTruncated;
 					request.Marker = response.NextMarker;
 				}

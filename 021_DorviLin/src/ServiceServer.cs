@@ -298,16 +298,16 @@ namespace DorviLin
                     {
                         this.online_requesting = false;
                     }
-                    MsgOnline responce_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
+                    MsgOnline response_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
                     if (region != null)
                     {
                         // The region chosen by the server is sent back, so the client can send it
                         // again with the two-factor step.
-                        responce_msg.region = JsonMapper.ToJson(region);
+                        response_msg.region = JsonMapper.ToJson(region);
                     }
-                    responce_msg.res = (int)res.res;
-                    responce_msg.res_info = res.info;
-                    answer(MsgOnline.SerializeToBytes(responce_msg));
+                    response_msg.res = (int)res.res;
+                    response_msg.res_info = res.info;
+                    answer(MsgOnline.SerializeToBytes(response_msg));
                 });
             });
         }
@@ -343,18 +343,18 @@ namespace DorviLin
                     {
                         this.online_requesting = false;
                     }
-                    MsgOnline responce_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
+                    MsgOnline response_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
                     if (region != null)
                     {
-                        responce_msg.region = JsonMapper.ToJson(region);
+                        response_msg.region = JsonMapper.ToJson(region);
                     }
-                    responce_msg.res = (int)res.res;
-                    responce_msg.res_info = res.info;
+                    response_msg.res = (int)res.res;
+                    response_msg.res_info = res.info;
                     // The key and method returned here are needed by the later rpcRequestOnline2fa
                     // call, along with the user's code.
-                    responce_msg.key = key;
-                    responce_msg.method = method;
-                    answer(MsgOnline.SerializeToBytes(responce_msg));
+                    response_msg.key = key;
+                    response_msg.method = method;
+                    answer(MsgOnline.SerializeToBytes(response_msg));
                 });
             });
         }
@@ -393,10 +393,10 @@ namespace DorviLin
                         {
                             this.online_requesting = false;
                         }
-                        MsgOnline responce_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
-                        responce_msg.res = (int)res.res;
-                        responce_msg.res_info = res.info;
-                        answer(MsgOnline.SerializeToBytes(responce_msg));
+                        MsgOnline response_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
+                        response_msg.res = (int)res.res;
+                        response_msg.res_info = res.info;
+                        answer(MsgOnline.SerializeToBytes(response_msg));
                     });
             });
         }
@@ -419,10 +419,10 @@ namespace DorviLin
                     {
                         this.online_requesting = false;
                     }
-                    MsgOnline responce_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
-                    responce_msg.res = (int)res.res;
-                    responce_msg.res_info = res.info;
-                    answer(MsgOnline.SerializeToBytes(responce_msg));
+                    MsgOnline response_msg = Web.ShareOnlineGetMsg(doesErrorHappen: false);
+                    response_msg.res = (int)res.res;
+                    response_msg.res_info = res.info;
+                    answer(MsgOnline.SerializeToBytes(response_msg));
                 });
             });
         }
