@@ -386,8 +386,7 @@ namespace amazon.lib.WebStorage
                     }
                 }
                 // The response is empty; no ETag or version is copied from the OSS result.
-                var response = new Amazon.S3.Model.PutObjectResponse();
-                return response;
+                return new Amazon.S3.Model.PutObjectResponse();
             }
 
             /// <summary>

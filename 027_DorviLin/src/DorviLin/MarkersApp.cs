@@ -340,8 +340,7 @@ public partial class AppWelraRioMaster : AppCadMasterClient
 	{
 		get
 		{
-			var memory_constraint = Utils.GlobalConfig.GetNumSheetsPerExport(50);
-			return memory_constraint;
+			return Utils.GlobalConfig.GetNumSheetsPerExport(50);
 		}
 	}
 

@@ -3050,8 +3050,7 @@ namespace amazon.lib
 
 				fromRevisionNum = _toRevisionNum + 1;
 			}
-			ResultInfo result = _updateV4(fromRevisionNum, toRevisionNum, progress, true);
-			return result;
+			return _updateV4(fromRevisionNum, toRevisionNum, progress, true);
 		}
 
 		/// <summary>

@@ -45,8 +45,7 @@ namespace amazon.lib
 		}
 		static public string LoggedInUrl()
 		{
-			string url = Web.EvvirelDomain + Web.MakeMethodString(Web.Methods.boxLoggedIn, true);
-			return url;
+			return Web.EvvirelDomain + Web.MakeMethodString(Web.Methods.boxLoggedIn, true);
 		}
 		static public void RequestLoggedOut(System.Action<ResultInfo> answer)
 		{

@@ -36,8 +36,7 @@ namespace amazon.lib
             static public string GetCrashReportReqFileName()
             {
                 string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string reqFile = System.IO.Path.Combine(System.IO.Path.Combine(localAppData, HostApp.AppName), "crash_req.txt");
-                return reqFile;
+                return System.IO.Path.Combine(System.IO.Path.Combine(localAppData, HostApp.AppName), "crash_req.txt");
             }
             static public string CheckCrashreportAnswer()
             {

@@ -921,8 +921,7 @@ namespace amazon.lib
                                                     string user_uid = null;
                                                     var resAvatar = Try(() =>
                                                     {
-                                                        ResultInfo resGet = Web.GetAvatar(out avatar, out user_uid);
-                                                        return resGet;
+                                                        return Web.GetAvatar(out avatar, out user_uid);
                                                     }, "GetAvatarAndUser");
 
                                                     MainThreadActions.Add(() =>

@@ -952,9 +952,7 @@ namespace amazon.lib
                 return new ResultInfo(Result.BADPARAM, null, null);
             }
 
-            ResultInfo result = project.commitV4(project.currentProjectRev, progress, checkPermissions);
-
-            return result;
+            return project.commitV4(project.currentProjectRev, progress, checkPermissions);
         }
         #endregion
 

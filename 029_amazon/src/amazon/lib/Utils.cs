@@ -2392,8 +2392,7 @@ namespace amazon.lib
 
         internal static ITicket CreateTicket(string value)
         {
-            var result = new Ticket(value);
-            return result;
+            return new Ticket(value);
         }
 
         internal static ITicket CreateTicketAndCurrentUser(string email, string uncoded, string token, string avatar, string userId, string expires, string expiration, ServerNode region)
