@@ -913,7 +913,7 @@ namespace amazon.lib
                 else
                 {
                     System.IO.MemoryStream stream = new System.IO.MemoryStream();
-                    var res = Web.downloadStream((string)url, stream);
+                    var res = Web.downloadStream(url, stream);
                     if (res == Result.Ok)
                     {
                         stream.Position = 0;
