@@ -175,9 +175,9 @@ namespace Belbevik
 			{
 				// With a shared online mirror the current ticket is reused instead of a new one
 				// being created from the command line.
-				bool? b = amazon.lib.Web.ShareOnlineMirror;
+				bool? shareOnlineMirror = amazon.lib.Web.ShareOnlineMirror;
 
-				if (b == true)
+				if (shareOnlineMirror == true)
 				{
 					ticket = UserInfo.CurrentTicket;
 				}
@@ -1154,26 +1154,26 @@ namespace Belbevik
 
 
 
-		private static void MiscFiles_OnMiscFileDeleted(ralveto.Project.MiscFileItem obj)
+		private static void MiscFiles_OnMiscFileDeleted(ralveto.Project.MiscFileItem item)
 		{
-			post(new vim.SViewpointApi() { code = SViewpointApi.Code.DELETED, view = new vim.SViewPoint() { guid = obj.guid }, result = 0 });
+			post(new vim.SViewpointApi() { code = SViewpointApi.Code.DELETED, view = new vim.SViewPoint() { guid = item.guid }, result = 0 });
 		}
 
-		private static void MiscFiles_OnChangeHomeViewpoint(string obj)
+		private static void MiscFiles_OnChangeHomeViewpoint(string guid)
 		{
-			post(new vim.SViewpointApi() { code = SViewpointApi.Code.HOME_VIEWPOINT_CHANDED, view = new vim.SViewPoint() { guid = obj }, result = 0 });
+			post(new vim.SViewpointApi() { code = SViewpointApi.Code.HOME_VIEWPOINT_CHANDED, view = new vim.SViewPoint() { guid = guid }, result = 0 });
 		}
 
-		private static void MiscFiles_OnMiscFileChanged(ralveto.Project.MiscFileItem obj)
+		private static void MiscFiles_OnMiscFileChanged(ralveto.Project.MiscFileItem item)
 		{
-			vim.SViewPoint viewpoint = vim.MiscFilesAPI.Instance.GetView(obj);
+			vim.SViewPoint viewpoint = vim.MiscFilesAPI.Instance.GetView(item);
 			
 			post(new vim.SViewpointApi() { code = SViewpointApi.Code.CHANGED, view = viewpoint, result = 0 });
 		}
 
-		private static void MiscFiles_OnMiscFileAdded(ralveto.Project.MiscFileItem obj)
+		private static void MiscFiles_OnMiscFileAdded(ralveto.Project.MiscFileItem item)
 		{
-			vim.SViewPoint viewpoint = vim.MiscFilesAPI.Instance.GetView(obj);
+			vim.SViewPoint viewpoint = vim.MiscFilesAPI.Instance.GetView(item);
 			
 			post(new vim.SViewpointApi() { code = SViewpointApi.Code.ADDED, view = viewpoint, result = 0 });
 		}
