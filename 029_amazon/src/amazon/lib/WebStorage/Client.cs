@@ -30,7 +30,7 @@ namespace amazon.lib.WebStorage
         public DateTime ReadingObjectLastModified;
         
         // ------------------- BEGIN create client -------------------
-        internal class ProjectPersistance
+        internal class ProjectPersistence
         {
             public IMiscFileInfoHolder remotedFiles;
             public ProjectReference projectReference;
@@ -42,14 +42,14 @@ namespace amazon.lib.WebStorage
         /// header are cached at a time. ProcessExisting compares against this reference to decide
         /// whether to reload the header.
         /// </summary>
-        internal static ProjectPersistance projectPersistance = new ProjectPersistance();
+        internal static ProjectPersistence projectPersistence = new ProjectPersistence();
 
         public virtual bool IsListingObjectsAsync { get { return false; } }
         
         public static IMiscFileInfoHolder remotedFiles 
         {
-            get { return projectPersistance.remotedFiles; }
-            set { projectPersistance.remotedFiles = value; }
+            get { return projectPersistence.remotedFiles; }
+            set { projectPersistence.remotedFiles = value; }
         }
 
         public virtual IAsyncResult BeginDownloadFile(string keyOrPath, string filePath, AsyncCallback callback, object @object, EventArgs progress = null)
@@ -173,18 +173,18 @@ namespace amazon.lib.WebStorage
 // ------------------- END IDisposable members -------------------
 
 
-        internal static BelbevikProjectInfo RemoteHeader { get { return projectPersistance.remoteHeader; } }
+        internal static BelbevikProjectInfo RemoteHeader { get { return projectPersistence.remoteHeader; } }
 
         /// <summary>
         /// Clears the cache only when the closed project is the cached one; closing any other
         /// project leaves it intact.
         /// </summary>
-        internal static void OnProjectClosed(ProjectReference obj)
+        internal static void OnProjectClosed(ProjectReference closed)
         {
-            if (Equals(obj, projectPersistance.projectReference)) {
-                projectPersistance.projectReference = null;
+            if (Equals(closed, projectPersistence.projectReference)) {
+                projectPersistence.projectReference = null;
                 remotedFiles = null;
-                projectPersistance.remoteHeader = null;
+                projectPersistence.remoteHeader = null;
             }
         }
         
@@ -550,11 +550,11 @@ namespace amazon.lib.WebStorage
                 SyncCanceled = false;
                 // The header is fetched again when forced or when a different project is cached;
                 // otherwise the cached header is reused without a server call.
-                if (((flags & ProcessFlags.ForceUpdateListFiles) != 0) || (!reference.Equals(Client.projectPersistance.projectReference)))
+                if (((flags & ProcessFlags.ForceUpdateListFiles) != 0) || (!reference.Equals(Client.projectPersistence.projectReference)))
                 {
                     try { 
                         BelbevikProject.ClearProjectInfoCache();
-                        ret = BelbevikProject.GetHeader(reference, out Client.projectPersistance.remoteHeader);
+                        ret = BelbevikProject.GetHeader(reference, out Client.projectPersistence.remoteHeader);
                     }
                     catch
                     {
@@ -566,7 +566,7 @@ namespace amazon.lib.WebStorage
                 }
                 else
                 {
-                    Log.Write("reusing remoteHeader :) {0}", Client.projectPersistance.remoteHeader);
+                    Log.Write("reusing remoteHeader :) {0}", Client.projectPersistence.remoteHeader);
                     ret.res = Result.OK;
                 }
 
