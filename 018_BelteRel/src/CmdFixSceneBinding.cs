@@ -32,7 +32,7 @@ namespace BelteRel
 
             foreach (var opt in args.Options)
             {
-                if (opt.Name == "--project")
+                if (opt.Name == ParsedArgs.ProjectOption)
                 {
                     if (opt.Values.Count == 1)
                         argProject = opt.Values[0];
@@ -51,7 +51,7 @@ namespace BelteRel
             }
 
             if (!success)
-                Environment.ExitCode = 3;
+                Environment.ExitCode = (int)ExitCode.BadFormat;
 
             return success;
         }
@@ -193,7 +193,7 @@ namespace BelteRel
 
                 Console.WriteLine("Error: {0}", result.ToString());
 
-                Environment.ExitCode = 10;
+                Environment.ExitCode = (int)ExitCode.Error;
             }
             else
                 Console.WriteLine("Done!");

@@ -32,7 +32,7 @@ namespace BelteRel
             if (!res)
             {
                 Console.WriteLine("Bad format of command");
-                Environment.ExitCode = 3;
+                Environment.ExitCode = (int)ExitCode.BadFormat;
             }
 
             return res;
@@ -189,7 +189,7 @@ namespace BelteRel
 
                 Console.WriteLine("Export error: {0}", result);
 
-                Environment.ExitCode = 10;
+                Environment.ExitCode = (int)ExitCode.Error;
             }
             else
                 Console.WriteLine("Done!");

@@ -25,7 +25,7 @@ namespace BelteRel
             {
                 switch (opt.Name)
                 {
-                    case "--project":
+                    case ParsedArgs.ProjectOption:
                         if (opt.Values.Count != 1)
                             break;
 
@@ -56,7 +56,7 @@ namespace BelteRel
             if (!res)
             {
                 Console.WriteLine("Bad format of command");
-                Environment.ExitCode = 3;
+                Environment.ExitCode = (int)ExitCode.BadFormat;
             }
 
             return res;
@@ -143,7 +143,7 @@ namespace BelteRel
 
                 Console.WriteLine("Export error: {0}", result.ToString());
 
-                Environment.ExitCode = 10;
+                Environment.ExitCode = (int)ExitCode.Error;
             }
             else
                 Console.WriteLine("Done!");

@@ -26,7 +26,7 @@ namespace BelteRel
             {
                 switch (opt.Name)
                 {
-                    case "--project":
+                    case ParsedArgs.ProjectOption:
                         if (opt.Values.Count != 1)
                             break;
 
@@ -66,7 +66,7 @@ namespace BelteRel
             if (!res)
             {
                 Console.WriteLine("Bad format command");
-                Environment.ExitCode = 3;
+                Environment.ExitCode = (int)ExitCode.BadFormat;
             }
 
             return res;
@@ -160,7 +160,7 @@ namespace BelteRel
 
                 Console.WriteLine("Export error: {0}", result.ToString());
 
-                Environment.ExitCode = 10;
+                Environment.ExitCode = (int)ExitCode.Error;
             }
 
             projectClose();

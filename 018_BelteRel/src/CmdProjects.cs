@@ -17,7 +17,7 @@ namespace BelteRel
             {
                 System.Console.WriteLine("Unknown option: {0}", args.Options[0].Name);
 
-                System.Environment.ExitCode = 2;
+                System.Environment.ExitCode = (int)ExitCode.UnknownOption;
 
                 return false;
             }

@@ -27,7 +27,7 @@ namespace BelteRel
             {
                 switch (opt.Name)
                 {
-                    case "--project":
+                    case ParsedArgs.ProjectOption:
                         if (opt.Values.Count != 1)
                             break;
 
@@ -71,7 +71,7 @@ namespace BelteRel
             }
 
             if (!res)
-                Environment.ExitCode = 3;
+                Environment.ExitCode = (int)ExitCode.BadFormat;
 
             return res;
         }
@@ -130,7 +130,7 @@ namespace BelteRel
 
                 Console.WriteLine("Export error: {0}", result.ToString());
 
-                Environment.ExitCode = 10;
+                Environment.ExitCode = (int)ExitCode.Error;
             }
             else
                 Console.WriteLine("Done!");
