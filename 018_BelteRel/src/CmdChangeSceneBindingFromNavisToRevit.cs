@@ -56,14 +56,14 @@ namespace BelteRel
 
         public override void Exec()
         {
-            isRuning = true;
+            isRunning = true;
 
             fillProjects(delegate ()
             {
                 var prj = findProject(argProject);
                 if (prj == null)
                 {
-                    isRuning = false;
+                    isRunning = false;
                     return;
                 }
 
@@ -71,7 +71,7 @@ namespace BelteRel
                 {
                     if (project == null)
                     {
-                        isRuning = false;
+                        isRunning = false;
                         return;
                     }
 
@@ -215,7 +215,7 @@ namespace BelteRel
                 Console.WriteLine("Done!");
 
             projectClose();
-            isRuning = false;
+            isRunning = false;
         }
     }
 }

@@ -58,14 +58,14 @@ namespace BelteRel
 
         public override void Exec()
         {
-            isRuning = true;
+            isRunning = true;
 
             fillProjects(delegate ()
             {
                 var prj = findProject(argProject);
                 if (prj == null)
                 {
-                    isRuning = false;
+                    isRunning = false;
                     return;
                 }
 
@@ -73,7 +73,7 @@ namespace BelteRel
                 {
                     if (project == null)
                     {
-                        isRuning = false;
+                        isRunning = false;
                         return;
                     }
 
@@ -199,7 +199,7 @@ namespace BelteRel
                 Console.WriteLine("Done!");
 
             projectClose();
-            isRuning = false;
+            isRunning = false;
         }
     }
 }

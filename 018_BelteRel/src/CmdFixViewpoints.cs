@@ -40,16 +40,16 @@ namespace BelteRel
 
         public override void Exec()
         {
-            isRuning = true;
+            isRunning = true;
 
             // The project list is loaded first, then the project is opened; each step continues in
-            // a callback, and every early exit clears isRuning.
+            // a callback, and every early exit clears isRunning.
             fillProjects(delegate ()
             {
                 var prj = findProject(argProject);
                 if (prj == null)
                 {
-                    isRuning = false;
+                    isRunning = false;
                     return;
                 }
 
@@ -57,7 +57,7 @@ namespace BelteRel
                 {
                     if (project == null)
                     {
-                        isRuning = false;
+                        isRunning = false;
                         return;
                     }
 
@@ -178,7 +178,7 @@ namespace BelteRel
         }
 
         /// <summary>
-        /// Exit code 10 is set only on failure; the project is always closed and isRuning cleared,
+        /// Exit code 10 is set only on failure; the project is always closed and isRunning cleared,
         /// which ends the command.
         /// </summary>
         void OnExportFinish(ResultInfo result)
@@ -195,7 +195,7 @@ namespace BelteRel
                 Console.WriteLine("Done!");
 
             projectClose();
-            isRuning = false;
+            isRunning = false;
         }
 
         public CmdFixViewpoints(string name) : base(name) { }

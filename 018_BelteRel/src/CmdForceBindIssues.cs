@@ -64,14 +64,14 @@ namespace BelteRel
 
         public override void Exec()
         {
-            isRuning = true;
+            isRunning = true;
 
             fillProjects(delegate ()
             {
                 var prj = findProject(argProject);
                 if (prj == null)
                 {
-                    isRuning = false;
+                    isRunning = false;
                     return;
                 }
 
@@ -79,7 +79,7 @@ namespace BelteRel
                 {
                     if (project == null)
                     {
-                        isRuning = false;
+                        isRunning = false;
                         return;
                     }
 
@@ -149,7 +149,7 @@ namespace BelteRel
                 Console.WriteLine("Done!");
 
             projectClose();
-            isRuning = false;
+            isRunning = false;
         }
 
         public CmdForceBindIssues(string name) : base(name) { }

@@ -74,14 +74,14 @@ namespace BelteRel
 
         public override void Exec()
         {
-            isRuning = true;
+            isRunning = true;
 
             fillProjects(delegate ()
             {
                 var prj = findProject(argProject);
                 if (prj == null)
                 {
-                    isRuning = false;
+                    isRunning = false;
                     return;
                 }
 
@@ -89,7 +89,7 @@ namespace BelteRel
                 {
                     if (project == null)
                     {
-                        isRuning = false;
+                        isRunning = false;
                         return;
                     }
 
@@ -164,7 +164,7 @@ namespace BelteRel
             }
 
             projectClose();
-            isRuning = false;
+            isRunning = false;
         }
 
         public CmdIssues(string name) : base(name) { }

@@ -27,12 +27,12 @@ namespace BelteRel
 
         public override void Exec()
         {
-            isRuning = true;
+            isRunning = true;
 
             fillProjects(delegate ()
             {
                 showResult();
-                isRuning = false;
+                isRunning = false;
             });
         }
 

@@ -79,14 +79,14 @@ namespace BelteRel
         public override void Exec()
         {
 
-            isRuning = true;
+            isRunning = true;
 
             fillProjects(delegate ()
             {
                 var prj = findProject(argProject);
                 if (prj == null)
                 {
-                    isRuning = false;
+                    isRunning = false;
                     return;
                 }
 
@@ -94,7 +94,7 @@ namespace BelteRel
                 {
                     if (project == null)
                     {
-                        isRuning = false;
+                        isRunning = false;
                         return;
                     }
 
@@ -136,7 +136,7 @@ namespace BelteRel
                 Console.WriteLine("Done!");
 
             projectClose();
-            isRuning = false;
+            isRunning = false;
         }
 
         /// <summary>

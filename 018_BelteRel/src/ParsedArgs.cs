@@ -74,7 +74,7 @@ namespace BelteRel
         public virtual bool IsAsync { get; protected set; }
 
         protected List<RevisionControl.ProjectItem> projects = new List<RevisionControl.ProjectItem>();
-        protected bool isRuning = false;
+        protected bool isRunning = false;
 
 		public virtual HostApp.Id AsHostApp { get { return HostApp.Id.Console; } } 
 
@@ -95,9 +95,9 @@ namespace BelteRel
 
 		public virtual bool Update()
 		{
-			// The base returns isRuning, which starts false, so a subclass that never sets it ends
+			// The base returns isRunning, which starts false, so a subclass that never sets it ends
 			// right after Exec.
-			return isRuning;
+			return isRunning;
 		}
 
 		/// <summary>
