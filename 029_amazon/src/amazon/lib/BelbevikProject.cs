@@ -1216,7 +1216,7 @@ namespace amazon.lib
 
 			int minUploadTasks = 1;
 			int maxUploadTasks = ralveto.Utils.GlobalConfig.GetMaxUploadTasks();
-			int maxUploadAttemps = ralveto.Utils.GlobalConfig.GetNumUploadAttemps();
+			int maxUploadAttempts = ralveto.Utils.GlobalConfig.GetNumUploadAttemps();
 
 			List<Item> items;
 
@@ -1790,7 +1790,7 @@ namespace amazon.lib
 									{
 										// Counts the attempt before comparing, so with a limit of
 										// 3 the retries stop after the fourth exception.
-										go = (attempCount++ < context.maxUploadAttemps);
+										go = (attempCount++ < context.maxUploadAttempts);
 										if (ex is RevisionControl.UserCancelException || vim.BelbevikProgressArgs.Canceled)
 										{
 											go = false;
@@ -1801,7 +1801,7 @@ namespace amazon.lib
 										}
 										else if (go)
 										{
-											Log.Write("WARN attemp {2}/{3} uploading item '{1}' : [{0}]", ex.ToString(), context.project.toRelPath(contentPath.LocalPath), attempCount, context.maxUploadAttemps);
+											Log.Write("WARN attemp {2}/{3} uploading item '{1}' : [{0}]", ex.ToString(), context.project.toRelPath(contentPath.LocalPath), attempCount, context.maxUploadAttempts);
 											if (context.maxUploadTasks > context.minUploadTasks)
 											{
 												// Halves the parallel upload limit down to the
@@ -2042,7 +2042,7 @@ namespace amazon.lib
 			public ResultInfo Do()
 			{
 				using (new ralveto.Utils.LogStopwatch(string.Format(@"uploadContents to '{0}': {1} items (MaxUploadTasks={2}, NumUploadAttemps={3})",
-					project.Params.bucketName, all_content.Count, maxUploadTasks, maxUploadAttemps), 
+					project.Params.bucketName, all_content.Count, maxUploadTasks, maxUploadAttempts), 
 					delegate()
 					{
 						// Unsubscribes in the finishing callback, so a later cancel cannot reach

@@ -336,7 +336,7 @@ public static partial class RevisionControl {
         projectsListDoClearProjects();
     }
 
-    static void projectsListDoProjectTrumbChanged(Project project)
+    static void projectsListDoProjectThumbChanged(Project project)
     {
         int index = projectsListIndexOf(project.GetProjectReference());
         if(index >= 0) {
@@ -467,7 +467,7 @@ public static partial class RevisionControl {
         ResultInfo res = project.Prj4_UpdateTrumb(screenshotStream, contentType, project.IsLocal);
 
         // project trumb changed
-        projectsListDoProjectTrumbChanged(project);
+        projectsListDoProjectThumbChanged(project);
 
         if(answer != null)
             answer(res.res);

@@ -563,26 +563,26 @@ namespace amazon.lib
 		public static bool IsEditorAvalable()
 		{
 			if ((HostApp.runtime == HostApp.Runtime.Editor) || (HostApp.runtime == HostApp.Runtime.Standalone))
-			if (!isEditorAvalableChecked)
+			if (!isEditorAvailableChecked)
 			{
-					isEditorAvalableChecked = true;
+					isEditorAvailableChecked = true;
 					try
 					{
 						string exeLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
 						if (string.IsNullOrEmpty(exeLocation))
 							exeLocation = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
 
-						isEditorAvalable = true;
+						isEditorAvailable = true;
 						if (string.IsNullOrEmpty(exeLocation))
-							isEditorAvalable = false;
+							isEditorAvailable = false;
 					}
 					catch
 					{
-						isEditorAvalable = false;
+						isEditorAvailable = false;
 					}
 			}
 
-			return isEditorAvalable;
+			return isEditorAvailable;
 		}
 
 		/// <summary>

@@ -38,8 +38,8 @@ namespace amazon.lib
 		public static string cloudProjectsPath;
 
 		private static bool isInitLastCacheUpdates;
-		private static bool isEditorAvalable;
-		private static bool isEditorAvalableChecked;
+		private static bool isEditorAvailable;
+		private static bool isEditorAvailableChecked;
 
 		public static Func<string, bool> ExternalCheckLocalStorageFolder;
 

@@ -1037,7 +1037,7 @@ namespace amazon.lib
             var blobName = storage.sceneDef.blobs[coll_st.blob_index].path;
 
             var from_offset = coll_st.offset;
-            var lenght = coll_st.lenght;
+            var length = coll_st.lenght;
             using (var from = storage.OpenEntry(blobName))
             {
                 var fromR = new BinaryReader(from);
@@ -1113,7 +1113,7 @@ namespace amazon.lib
                 // Subtracts the float position bytes (12 per vertex) and then each index block.
                 // Whatever remains of the stored length is trailing data, which is copied
                 // verbatim.
-                lenght -= iNum * 12;// sizeof(float) * 3
+                length -= iNum * 12;// sizeof(float) * 3
                 // process surfaces
                 for (int sfi = 0; sfi < collider.surfaces.Count; ++sfi)
                 {
@@ -1121,10 +1121,10 @@ namespace amazon.lib
                     var indicesCount = sf.indicesCount;
                     var skiplen = (long)2 * indicesCount;
                     convertViewerSceneTo4_copy(fromR, to, skiplen, buff);
-                    lenght -= skiplen;
+                    length -= skiplen;
                 }
 
-                if(lenght>0) { convertViewerSceneTo4_copy(fromR, to, lenght, buff); }
+                if(length>0) { convertViewerSceneTo4_copy(fromR, to, length, buff); }
 
                 to.Flush();
 
