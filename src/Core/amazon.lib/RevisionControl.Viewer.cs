@@ -111,7 +111,7 @@ namespace amazon.lib
 				{
 					info = new UserDataInfo();
 					info.set(data);
-					InvokeOnCurrentUserDataCanged(info);
+					InvokeOnCurrentUserDataChanged(info);
 				}
 				if (answer != null)
 					MainThreadActions.Add(() => answer(res.res, info));
@@ -136,7 +136,7 @@ namespace amazon.lib
 				{
 					var info = new UserDataInfo();
 					info.set(data);
-					InvokeOnCurrentUserDataCanged(info);
+					InvokeOnCurrentUserDataChanged(info);
 				}
 				if (answer != null)
 					MainThreadActions.Add(() => answer(res));

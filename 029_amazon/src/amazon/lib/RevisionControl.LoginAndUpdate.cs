@@ -1000,7 +1000,7 @@ namespace amazon.lib
             }
         }
 
-        internal static void InvokeOnCurrentUserDataCanged(UserDataInfo ud)
+        internal static void InvokeOnCurrentUserDataChanged(UserDataInfo ud)
         {
             if (OnCurrentUserDataChanged != null)
             {
