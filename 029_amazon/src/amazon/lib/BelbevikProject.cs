@@ -1561,8 +1561,8 @@ namespace amazon.lib
 					int countItemsCompress = countItemsWithCompress;
 
 					Log.Write("{0} items to compress, {1} items to upload, sz<{2}", countItemsCompress, countItemsToUpload, Log.appendSizeString(null, totalSize));
-					if (ScoreCounter.InitIfNotExist((long)totalSize, SyncOperation.Commit))
-						ScoreCounter.AddTotal((long)totalSize);
+					if (ScoreCounter.InitIfNotExist(totalSize, SyncOperation.Commit))
+						ScoreCounter.AddTotal(totalSize);
 
 					//assign progress for all ReadyForUpload and ReadyForCompress items
 					foreach (var item in items)
@@ -1928,7 +1928,7 @@ namespace amazon.lib
 							contentPath.loc.cloud_size = new FileInfo(contentPath.UploadPath).Length;
 							// Removes the bytes saved by compression from the score total, e.g.
 							// 100 MB compressed to 60 MB removes 40 MB.
-							ScoreCounter.DecrementTotal((long)(contentPath.loc.size - contentPath.loc.cloud_size));
+							ScoreCounter.DecrementTotal(contentPath.loc.size - contentPath.loc.cloud_size);
 						}
 						catch (Exception ex)
 						{
