@@ -360,9 +360,9 @@ namespace amazon.lib
 
 		SortedTreeObjectsDef makeTree(SortedTreeObjectsDef.TreeType tree_type)
 		{
-			SortedTreeObjectsDef sorted_tree_obect = new SortedTreeObjectsDef();
-			sorted_tree_obect.tree_type = tree_type;
-			sorted_tree_obect.storage = new StorageDef
+			SortedTreeObjectsDef sorted_tree_object = new SortedTreeObjectsDef();
+			sorted_tree_object.tree_type = tree_type;
+			sorted_tree_object.storage = new StorageDef
 			{
 				format = StorageDef.Format.Binary,
 				offset = blobWriter.Seek(0, SeekOrigin.Current),
@@ -403,7 +403,7 @@ namespace amazon.lib
 				
 				// Jumps back to the collider's placeholder slot: 3 fields of 4 bytes, e.g.
 				// collider 5 is at offset + 60.
-				long offset = (long)(sorted_tree_obect.storage.offset + node.index_in_type * 3 * 4);
+				long offset = sorted_tree_object.storage.offset + node.index_in_type * 3 * 4;
 				blobWriter.Flush();
 				blobWriter.BaseStream.Position = offset;
 				blobWriter.Write(colliderNode.parent_node_index);
@@ -414,24 +414,24 @@ namespace amazon.lib
 			// Returns to where the group records begin, just after the collider slots.
 			blobWriter.BaseStream.Position = group_offset;
 
-			sorted_tree_obect.colliders_count      = colliders.Count;
-			sorted_tree_obect.group_nodes_count    = nodes.Count - group_nodes_count;
-			sorted_tree_obect.all_nodes_count      = nodes.Count;
+			sorted_tree_object.colliders_count      = colliders.Count;
+			sorted_tree_object.group_nodes_count    = nodes.Count - group_nodes_count;
+			sorted_tree_object.all_nodes_count      = nodes.Count;
 			if(nodes.Count > 0)
 			{
 				// Root sits at limb index 0 and is the first node ever created, so limb[0] holds
 				// it.
-				sorted_tree_obect.root_node_index      = limb[0].index;
+				sorted_tree_object.root_node_index      = limb[0].index;
 			}
 			else
 			{
-				sorted_tree_obect.root_node_index = -1;
+				sorted_tree_object.root_node_index = -1;
 			}
 			if (nodes.Count > 0)
 			{
 				// Child lists begin after all group records, each 8 ints (32 bytes); the offset is
 				// relative to the tree storage.
-				long children_offset = group_offset - sorted_tree_obect.storage.offset + sorted_tree_obect.group_nodes_count * 8 * 4;
+				long children_offset = group_offset - sorted_tree_object.storage.offset + sorted_tree_object.group_nodes_count * 8 * 4;
 				for (int i = group_nodes_count; i < nodes.Count; i++)
 				{
 					Node node = nodes[i];
@@ -492,7 +492,7 @@ namespace amazon.lib
 				// Re-sorts all nodes by name to produce the sorted index list that comes after the
 				// child lists.
 				nodes.Sort(compareNodes);
-				sorted_tree_obect.sorted_list_offset_div4 = (UInt32)(children_offset / 4);
+				sorted_tree_object.sorted_list_offset_div4 = (UInt32)(children_offset / 4);
 				for (int i = 0; i < nodes.Count; i++)
 				{
 					Node node = nodes[i];
@@ -502,8 +502,8 @@ namespace amazon.lib
 			}
 
 			blobWriter.Flush();
-			sorted_tree_obect.storage.lenght = blobWriter.Seek(0, SeekOrigin.Current) - sorted_tree_obect.storage.offset;
-			return sorted_tree_obect;
+			sorted_tree_object.storage.lenght = blobWriter.Seek(0, SeekOrigin.Current) - sorted_tree_object.storage.offset;
+			return sorted_tree_object;
 		}
 
 
@@ -534,7 +534,7 @@ namespace amazon.lib
 					List<ObjectColliderDef44> objectsCollider44 = new List<ObjectColliderDef44>(sceneDef.objectsCollider.Count);
 
 					StorageDef objectsColliderExt = new StorageDef();
-					List<SortedTreeObjectsDef> sorted_tree_obects = new List<SortedTreeObjectsDef>();
+					List<SortedTreeObjectsDef> sorted_tree_objects = new List<SortedTreeObjectsDef>();
 					
 					stringList = new StringListDef();
 					using (blobWriter = new BinaryWriter(storage.CreateEntry(entryName), Encoding.Unicode))
@@ -710,15 +710,15 @@ namespace amazon.lib
 							// One cached node per level; null means nothing is built there yet.
 							limb = new List<Node>() {null, null, null, null};
 
-							SortedTreeObjectsDef sorted_tree_obect = makeTree(SortedTreeObjectsDef.TreeType.Group);
-							sorted_tree_obects.Add(sorted_tree_obect);
+							SortedTreeObjectsDef sorted_tree_object = makeTree(SortedTreeObjectsDef.TreeType.Group);
+							sorted_tree_objects.Add(sorted_tree_object);
 
 						}
 					}
 
 
 					sceneDef.string_list = stringList;
-					sceneDef.sorted_tree_obects = sorted_tree_obects;
+					sceneDef.sorted_tree_obects = sorted_tree_objects;
 					sceneDef.objectsCollider44 = objectsCollider44;
 					sceneDef.objectsColliderExt = objectsColliderExt;
 					// The old collider list is dropped after the converted data is set; on an
