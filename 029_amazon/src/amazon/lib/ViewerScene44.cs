@@ -496,7 +496,7 @@ namespace amazon.lib
 				for (int i = 0; i < nodes.Count; i++)
 				{
 					Node node = nodes[i];
-					blobWriter.Write((Int32)(node.index));
+					blobWriter.Write(node.index);
 				}
 
 			}
