@@ -32,15 +32,15 @@ namespace amazon.lib
         long startTimeMs;
 
         long transferred;
-        long startTransfered;
+        long startTransferred;
 
         long transferred2;
-        long startTransfered2;
+        long startTransferred2;
 
-        long beginTransfered;
-        long beginTransfered2;
-        long totalTransfered;
-        long totalTransfered2;
+        long beginTransferred;
+        long beginTransferred2;
+        long totalTransferred;
+        long totalTransferred2;
 
         int numElements;
         ScoreCounter.objType category;
@@ -67,16 +67,16 @@ namespace amazon.lib
         /// Used to resume a transfer: the start counters record what was already sent, so only
         /// later bytes are reported.
         /// </summary>
-        public Counter(ScoreCounter instance, long startTransfered, long totalTransfered, float compressRatio, long currentTimeMs, int numElements = 1, ScoreCounter.objType category = ScoreCounter.objType.unknown)
+        public Counter(ScoreCounter instance, long startTransferred, long totalTransferred, float compressRatio, long currentTimeMs, int numElements = 1, ScoreCounter.objType category = ScoreCounter.objType.unknown)
         {
             scoreCounter = instance;
-            this.startTransfered = startTransfered;
-            this.beginTransfered = this.startTransfered;
-            this.startTransfered2 = ToUncompressedSize(startTransfered, compressRatio);
-            this.beginTransfered2 = this.startTransfered2;
+            this.startTransferred = startTransferred;
+            this.beginTransferred = this.startTransferred;
+            this.startTransferred2 = ToUncompressedSize(startTransferred, compressRatio);
+            this.beginTransferred2 = this.startTransferred2;
 
-            this.totalTransfered = totalTransfered;
-            this.totalTransfered2 = ToUncompressedSize(totalTransfered, compressRatio);
+            this.totalTransferred = totalTransferred;
+            this.totalTransferred2 = ToUncompressedSize(totalTransferred, compressRatio);
 
             this.numElements = numElements;
             this.startTimeMs = currentTimeMs;
@@ -123,15 +123,15 @@ namespace amazon.lib
             if (scoreCounter != null)
             {
                 // Amount to take back, e.g. transferred 800, begin 200, new count 100 gives 500.
-                long d_len = transferred - beginTransfered - correction_len;
-                long d_len2 = transferred2 - beginTransfered2 - correction_len2;
+                long d_len = transferred - beginTransferred - correction_len;
+                long d_len2 = transferred2 - beginTransferred2 - correction_len2;
 
                 scoreCounter.Sub(d_len, d_len2, numElements, startTimeMs, category);
             }
 
 
-            beginTransfered = (startTransfered = (transferred = correction_len));
-            beginTransfered2 = (startTransfered2 = (transferred2 = correction_len2));
+            beginTransferred = (startTransferred = (transferred = correction_len));
+            beginTransferred2 = (startTransferred2 = (transferred2 = correction_len2));
         }
 
         public bool Completed { get; set; }
@@ -141,13 +141,13 @@ namespace amazon.lib
             if (scoreCounter != null)
             {
                 // A completed counter reports the total instead of the last value it saw.
-                long real_len = Completed ? totalTransfered : transferred;
-                long real_len2 = Completed ? totalTransfered2 : transferred2;
+                long real_len = Completed ? totalTransferred : transferred;
+                long real_len2 = Completed ? totalTransferred2 : transferred2;
 
                 // When nothing was transferred, the declared size is reported instead, so each
                 // counter adds something on dispose.
-                long d_len = real_len > 0 ? real_len - startTransfered : size;
-                long d_len2 = real_len2 > 0 ? real_len2 - startTransfered2 : size2;
+                long d_len = real_len > 0 ? real_len - startTransferred : size;
+                long d_len2 = real_len2 > 0 ? real_len2 - startTransferred2 : size2;
 
                 scoreCounter.Add(d_len, d_len2, numElements, startTimeMs, category);
             }
@@ -161,16 +161,16 @@ namespace amazon.lib
         {
             if (scoreCounter != null)
             {
-                long real_len = Completed ? totalTransfered : transferred;
-                long real_len2 = Completed ? totalTransfered2 : transferred2;
+                long real_len = Completed ? totalTransferred : transferred;
+                long real_len2 = Completed ? totalTransferred2 : transferred2;
 
-                long d_len = real_len > 0 ? real_len - startTransfered : size;
-                long d_len2 = real_len2 > 0 ? real_len2 - startTransfered2 : size2;
+                long d_len = real_len > 0 ? real_len - startTransferred : size;
+                long d_len2 = real_len2 > 0 ? real_len2 - startTransferred2 : size2;
 
                 scoreCounter.Add(d_len, d_len2, numElements, startTimeMs, category);
             }
-            startTransfered = transferred;
-            startTransfered2 = transferred2;
+            startTransferred = transferred;
+            startTransferred2 = transferred2;
         }
     }
 
