@@ -2216,14 +2216,14 @@ namespace amazon.lib
 				var cache=project.cdesCache;
 				cache.try_transaction_commit((dbc)=>
 				{
-					HashSet<string> root_pathes_ids=new HashSet<string>();
+					HashSet<string> root_path_ids=new HashSet<string>();
 					if((project.Params.ExternalLinks!=null)&&(project.Params.ExternalLinks.box!=null)&&(project.Params.ExternalLinks.box.shortcuts!=null)&&(project.Params.ExternalLinks.box.shortcuts.Count>0))
 					{
 						foreach(var shortcut in project.Params.ExternalLinks.box.shortcuts)
 						{
-							if(!root_pathes_ids.Contains(shortcut.path_id))
+							if(!root_path_ids.Contains(shortcut.path_id))
 							{
-								root_pathes_ids.Add(shortcut.path_id);
+								root_path_ids.Add(shortcut.path_id);
 							}
 						}
 					}
@@ -2236,14 +2236,14 @@ namespace amazon.lib
 							// Roots and folders under a root are kept. need_del is set for a
 							// folder that is under a root, and only folders where it stays false
 							// are deleted.
-							if(!root_pathes_ids.Contains(folder.id)) 
+							if(!root_path_ids.Contains(folder.id)) 
 							{
 								bool need_del=false;
 								if((folder.path_collection!=null)&&(folder.path_collection.entries!=null))
 								{
 									foreach(ItemShort p in folder.path_collection.entries)
 									{
-										if(root_pathes_ids.Contains(p.id))
+										if(root_path_ids.Contains(p.id))
 										{
 											need_del=true;
 											break;
