@@ -510,7 +510,7 @@ public class AdvancedCamera : MonoBehaviour
         // Distance is the larger of the two fit distances, but never more than the far clip minus
         // the largest scene side, and never negative. This keeps the far side of the scene inside
         // the far clip.
-        var dist = Mathf.Min(Mathf.Max(dist_H, dist_V), Mathf.Max(0f, controlledCamera.farClipPlane - maxSide)/* @see #27390 .note-8 */);
+        var dist = Mathf.Min(Mathf.Max(dist_H, dist_V), Mathf.Max(0f, controlledCamera.farClipPlane - maxSide));
 
 		Debug.LogWarning(dist);
         if (flyRoutine != null)
@@ -669,7 +669,7 @@ public class AdvancedCamera : MonoBehaviour
         float dist_H = (sceneMax.z - sceneMin.z) / (2 * Mathf.Tan(hFOV * 0.5f)); // [метры] - рассто€ние по горизонтали, необходимое дл€ обзорности
         float dist_V = (sceneMax.y - sceneMin.y) / (2 * Mathf.Tan(vFOV * 0.5f));
 
-        var dist = Mathf.Min(Mathf.Max(dist_H, dist_V), Mathf.Max(0f, controlledCamera.farClipPlane - maxSide)/* @see #27390 .note-8 */);
+        var dist = Mathf.Min(Mathf.Max(dist_H, dist_V), Mathf.Max(0f, controlledCamera.farClipPlane - maxSide));
 
         FlyCamera(center - forward * dist, toRotation);
     }
@@ -718,7 +718,7 @@ public class AdvancedCamera : MonoBehaviour
         direct = -direct;
         var toRotation = Quaternion.LookRotation(direct, Vector3.up);
         // Caps distance so that half the scene height still fits before the far clip.
-        dist = Mathf.Min(dist, Mathf.Max(0f, controlledCamera.farClipPlane - (sceneMax.y - sceneMin.y) / 2)/* @see #27390 .note-8 */);
+        dist = Mathf.Min(dist, Mathf.Max(0f, controlledCamera.farClipPlane - (sceneMax.y - sceneMin.y) / 2));
         var toPos = center - direct.normalized * dist;
         FlyCamera(toPos, toRotation);
     }

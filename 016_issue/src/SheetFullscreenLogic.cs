@@ -1372,7 +1372,7 @@ public partial class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionR
     {
         SheetsHelper.ShowConfirmationCreateUnsyncedIssueMessageOrAct(shared.sheetDoc, () =>
         {
-            CreateNewIssue(); // Create Issue button (Bug 53513)
+            CreateNewIssue(); // Create Issue button
         });
     }
 
