@@ -126,12 +126,12 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		// A sub-clash bubble shows in 2D when it is the selected clash, or when no clash is
 		// selected in an open group, and only while the tracker is visible. With the 2D setting
 		// on, passing the filter also shows it.
-		bool flag = issueTrakerVisible && (clash == this.selectedClash || (this.isClashGroupMode && this.selectedClash == null));
+		bool shownAsSelected = issueTrakerVisible && (clash == this.selectedClash || (this.isClashGroupMode && this.selectedClash == null));
 		if (!showBubble2dSettingIsOn)
 		{
-			return flag;
+			return shownAsSelected;
 		}
-		return flag || passedFilter;
+		return shownAsSelected || passedFilter;
 	}
 
 	private void Awake()
@@ -330,13 +330,13 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	/// </summary>
 	private void OnFilterChanged()
 	{
-		bool flag = false;
+		bool selectedWasVisible = false;
 		if (this.selectedIssueElem != null)
 		{
-			flag = this.viewBuilder.IsElemVisible(this.selectedIssueElem);
+			selectedWasVisible = this.viewBuilder.IsElemVisible(this.selectedIssueElem);
 		}
 		this.RefreshAllIssuesFilteredState(true);
-		if (this.selectedIssueElem != null && flag)
+		if (this.selectedIssueElem != null && selectedWasVisible)
 		{
 			this.viewBuilder.FocusOnElem(this.selectedIssueElem, 0f, false, false);
 		}
@@ -349,19 +349,19 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	/// </summary>
 	private void RefreshNoElementsLabel()
 	{
-		bool enabled = this.noElementsLabel.enabled;
-		bool enabled2 = this.issuesIsLoadingIndicator.enabled;
-		bool flag;
+		bool labelWasEnabled = this.noElementsLabel.enabled;
+		bool loaderWasEnabled = this.issuesIsLoadingIndicator.enabled;
+		bool allFiltered;
 		if (this.markers.Any<MarkerElement2>())
 		{
-			flag = this.markers.TrueForAll((MarkerElement2 m) => m.isFiltered);
+			allFiltered = this.markers.TrueForAll((MarkerElement2 m) => m.isFiltered);
 		}
 		else
 		{
-			flag = true;
+			allFiltered = true;
 		}
-		bool flag2 = vim.Marker.api.IsSyncingList();
-		if (flag)
+		bool isSyncing = vim.Marker.api.IsSyncingList();
+		if (allFiltered)
 		{
 			if (this.markers.Any<MarkerElement2>())
 			{
@@ -369,7 +369,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 				this.noElementsLabel.setEnabled(true);
 				this.issuesIsLoadingIndicator.setEnabled(false);
 			}
-			else if (flag2)
+			else if (isSyncing)
 			{
 				this.issuesIsLoadingIndicator.setEnabled(true);
 				this.noElementsLabel.setEnabled(false);
@@ -386,7 +386,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			this.issuesIsLoadingIndicator.setEnabled(false);
 			this.noElementsLabel.setEnabled(false);
 		}
-		if (enabled != this.noElementsLabel.enabled || enabled2 != this.issuesIsLoadingIndicator.enabled)
+		if (labelWasEnabled != this.noElementsLabel.enabled || loaderWasEnabled != this.issuesIsLoadingIndicator.enabled)
 		{
 			this.container.refreshRect();
 		}
@@ -421,7 +421,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		{
 			if (SceneBuilder.Instance != null && this.selectedIssueElem != null && this.selectedIssueElem.markerComponent != null && UnityHelpers.Camera3d != null)
 			{
-				bool flag = false;
+				bool cameraMoved = false;
 				Transform transform = UnityHelpers.Camera3d.transform;
 				vim.Marker.CameraTransform camera = this.selectedIssueElem.markerComponent.selectedData.Camera;
 				BestLookAt2DIssue.LookTransform bestLookTransform = Singleton<Markers2>.Instance.TryGetBestIssueLookPosition(this.selectedIssueElem.markerComponent);
@@ -435,13 +435,13 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 				}
 				if (bestLookTransform != null)
 				{
-					flag = (!this.SamePostion(transform, bestLookTransform) || !this.SameRotation(transform, bestLookTransform));
+					cameraMoved = (!this.SamePostion(transform, bestLookTransform) || !this.SameRotation(transform, bestLookTransform));
 				}
-				if (this.selectedIssueElem.highlight == MarkerElement2.eHighlight.WEAK && !flag)
+				if (this.selectedIssueElem.highlight == MarkerElement2.eHighlight.WEAK && !cameraMoved)
 				{
 					this.selectedIssueElem.SetHighlight(MarkerElement2.eHighlight.STRONG);
 				}
-				else if (this.selectedIssueElem.highlight == MarkerElement2.eHighlight.STRONG && flag)
+				else if (this.selectedIssueElem.highlight == MarkerElement2.eHighlight.STRONG && cameraMoved)
 				{
 					this.selectedIssueElem.SetHighlight(MarkerElement2.eHighlight.WEAK);
 				}
@@ -453,46 +453,46 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	private bool SamePostion(Transform ctransform, BestLookAt2DIssue.LookTransform look)
 	{
 		// Position must match within 0.0001 on each axis.
-		float num = 0.0001f;
-		Vector3 vector = ctransform.position - look.bestPos;
-		return Mathf.Abs(vector.x) < num && Mathf.Abs(vector.y) < num && Mathf.Abs(vector.z) < num;
+		float tolerance = 0.0001f;
+		Vector3 delta = ctransform.position - look.bestPos;
+		return Mathf.Abs(delta.x) < tolerance && Mathf.Abs(delta.y) < tolerance && Mathf.Abs(delta.z) < tolerance;
 	}
 
 	private bool SameRotation(Transform ctransform, BestLookAt2DIssue.LookTransform look)
 	{
-		Vector3 vector = ctransform.forward - look.forward;
-		float num = 0.0001f;
+		Vector3 delta = ctransform.forward - look.forward;
+		float tolerance = 0.0001f;
 		// A view direction almost straight up or down (|dot with up| > 0.864) always counts as the
 		// same rotation. Otherwise forward must match within 0.0001 per axis.
-		return Mathf.Abs(Vector3.Dot(look.forward, Vector3.up)) > 0.864 || (Mathf.Abs(vector.x) < num && Mathf.Abs(vector.y) < num && Mathf.Abs(vector.z) < num);
+		return Mathf.Abs(Vector3.Dot(look.forward, Vector3.up)) > 0.864 || (Mathf.Abs(delta.x) < tolerance && Mathf.Abs(delta.y) < tolerance && Mathf.Abs(delta.z) < tolerance);
 	}
 
 	private void RefreshIssuesCountText()
 	{
 		if (!this.isClashGroupMode)
 		{
-			int num = 0;
-			int num2 = 0;
+			int selectedCount = 0;
+			int unfilteredCount = 0;
 			// Selected counts are shown only in delete, export and multi-select modes, and they
 			// count only unfiltered rows.
-			bool flag = this.currentMode != MarkerElement2.State.NORMAL;
+			bool inSelectMode = this.currentMode != MarkerElement2.State.NORMAL;
 			foreach (MarkerElement2 markerElement in this.markers)
 			{
 				if (!markerElement.isFiltered)
 				{
-					num2++;
-					if (flag && markerElement.IsSelected())
+					unfilteredCount++;
+					if (inSelectMode && markerElement.IsSelected())
 					{
-						num++;
+						selectedCount++;
 					}
 				}
 			}
-			if (flag)
+			if (inSelectMode)
 			{
-				this.issuesCountLabel.ShowSelectedView(num, num2);
+				this.issuesCountLabel.ShowSelectedView(selectedCount, unfilteredCount);
 				return;
 			}
-			this.issuesCountLabel.ShowNormalView(num2);
+			this.issuesCountLabel.ShowNormalView(unfilteredCount);
 			return;
 		}
 		else
@@ -537,8 +537,8 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 
 	private void HandleClashGroupClicked(MarkerElement2 marker)
 	{
-		bool flag = !this.isClashGroupMode;
-		Singleton<Markers2>.Instance.MarkerClashGroupIconClickedInGUI(marker.markerComponent, flag);
+		bool openClashMode = !this.isClashGroupMode;
+		Singleton<Markers2>.Instance.MarkerClashGroupIconClickedInGUI(marker.markerComponent, openClashMode);
 	}
 
 	public bool Contains(MarkerComponent comp)
@@ -558,36 +558,36 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 
 	public void DeleteMarkers(List<MarkerComponent> comps)
 	{
-		bool flag = false;
-		bool flag2 = false;
+		bool selectedRemoved = false;
+		bool multiSelectedRemoved = false;
 		foreach (MarkerComponent comp in comps)
 		{
 			// Elements are removed one by one, and the selection is cleared only after the loop so
 			// the selected element is not touched mid-removal.
-			int num = this.markers.FindIndex((MarkerElement2 m) => m.markerComponent == comp);
-			if (num >= 0)
+			int index = this.markers.FindIndex((MarkerElement2 m) => m.markerComponent == comp);
+			if (index >= 0)
 			{
-				MarkerElement2 markerElement = this.markers[num];
+				MarkerElement2 markerElement = this.markers[index];
 				this.viewBuilder.RemoveView(markerElement);
 				if (this.selectedIssueElem == markerElement)
 				{
-					flag = true;
+					selectedRemoved = true;
 				}
 				if (this.IsInMultiSelectMode() && markerElement.IsSelected())
 				{
-					flag2 = true;
+					multiSelectedRemoved = true;
 				}
-				this.markers.RemoveAt(num);
+				this.markers.RemoveAt(index);
 			}
 		}
 		// Clearing passes false because FireListChanged below already reports the list change.
-		if (flag)
+		if (selectedRemoved)
 		{
 			this.ClearSelectedMarkerInternal(false);
 		}
 		this.RefreshNoElementsLabel();
 		this.FireListChanged();
-		if (flag2 && this.OnMultiSelectedMarkersChanged != null)
+		if (multiSelectedRemoved && this.OnMultiSelectedMarkersChanged != null)
 		{
 			this.OnMultiSelectedMarkersChanged();
 		}
@@ -609,22 +609,22 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		}
 		else
 		{
-			int num = this.markers.FindIndex((MarkerElement2 m) => m == this.selectedIssueElem);
-			if (num >= 0)
+			int selectedIndex = this.markers.FindIndex((MarkerElement2 m) => m == this.selectedIssueElem);
+			if (selectedIndex >= 0)
 			{
-				int num2 = this.markers.FindIndex(num + 1, predicate);
-				if (num2 >= 0)
+				int nextIndex = this.markers.FindIndex(selectedIndex + 1, predicate);
+				if (nextIndex >= 0)
 				{
-					markerElement = this.markers[num2];
+					markerElement = this.markers[nextIndex];
 				}
-				else if (num > 0)
+				else if (selectedIndex > 0)
 				{
-					// num is greater than 0 here, so num - 1 is a valid start index for the
-					// backward search.
-					int num3 = this.markers.FindLastIndex(num - 1, predicate);
-					if (num3 >= 0)
+					// selectedIndex is greater than 0 here, so selectedIndex - 1 is a valid start index
+					// for the backward search.
+					int previousIndex = this.markers.FindLastIndex(selectedIndex - 1, predicate);
+					if (previousIndex >= 0)
 					{
-						markerElement = this.markers[num3];
+						markerElement = this.markers[previousIndex];
 					}
 				}
 			}
@@ -641,49 +641,49 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 
 	public void HandleMarkersChanged(List<Markers2.IssueChange> changes)
 	{
-		List<MarkerElement2> list = new List<MarkerElement2>();
-		List<bool> list2 = new List<bool>();
+		List<MarkerElement2> changedElements = new List<MarkerElement2>();
+		List<bool> wasFiltered = new List<bool>();
 		foreach (Markers2.IssueChange issueChange in changes)
 		{
 			MarkerElement2 markerElement = this.FindBy(issueChange.issue);
 			if (markerElement != null)
 			{
 				markerElement.Refresh(issueChange.issue);
-				list.Add(markerElement);
-				list2.Add(markerElement.isFiltered);
+				changedElements.Add(markerElement);
+				wasFiltered.Add(markerElement.isFiltered);
 			}
 		}
-		if (list.Count > 0)
+		if (changedElements.Count > 0)
 		{
-			this.RefreshIssuesFilteredState(list);
-			bool flag = false;
+			this.RefreshIssuesFilteredState(changedElements);
+			bool filteredChanged = false;
 			// Change detection compares each element's filtered state before and after
 			// refiltering, by position in the two parallel lists.
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < changedElements.Count; i++)
 			{
-				if (list[i].isFiltered != list2[i])
+				if (changedElements[i].isFiltered != wasFiltered[i])
 				{
-					flag = true;
+					filteredChanged = true;
 					break;
 				}
 			}
 			this.RefreshNoElementsLabel();
-			flag |= this.TryMoveChangedElementsUpInList(list);
-			bool flag2 = false;
+			filteredChanged |= this.TryMoveChangedElementsUpInList(changedElements);
+			bool clashListRefreshed = false;
 			Guid guid;
 			if (this.TryGetSelectedIssueGuid(out guid) && this.isClashGroupMode)
 			{
-				Markers2.IssueChange issueChange2 = changes.Find((Markers2.IssueChange ch) => ch.issue.data.GUID == guid);
+				Markers2.IssueChange selectedIssueChange = changes.Find((Markers2.IssueChange ch) => ch.issue.data.GUID == guid);
 				// When the open clash group's issue changed in its ARRAY_1 field, the clash list
 				// is rebuilt with force refresh, keeping the current clash. That call already
 				// raises OnStateChanged, so FireListChanged is then skipped.
-				if (issueChange2 != null && (issueChange2.fields & vim.Marker.Field.Clash) != vim.Marker.Field.NONE)
+				if (selectedIssueChange != null && (selectedIssueChange.fields & vim.Marker.Field.Clash) != vim.Marker.Field.NONE)
 				{
-					this.SelectMarkerInternal(this.selectedIssueElem, this.isClashGroupMode, this.selectedClashId, true, flag);
-					flag2 = true;
+					this.SelectMarkerInternal(this.selectedIssueElem, this.isClashGroupMode, this.selectedClashId, true, filteredChanged);
+					clashListRefreshed = true;
 				}
 			}
-			if (flag && !flag2)
+			if (filteredChanged && !clashListRefreshed)
 			{
 				this.FireListChanged();
 			}
@@ -697,13 +697,13 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	/// </summary>
 	public bool TryMoveChangedElementsUpInList(List<MarkerElement2> elems)
 	{
-		bool flag = false;
+		bool moved = false;
 		if (Singleton<IssueTrackerScreen>.Instance.Visible && this.isVisible())
 		{
-			bool flag2 = this.MarkerComparer.IsUnreadFirst();
-			bool flag3 = this.MarkerComparer.HasSortingOfType(SortingType.LastUpdateDate);
-			bool flag4 = this.MarkerComparer.HasSortingOfType(SortingType.LastCommentDate);
-			if (!(flag2 || flag3 || flag4))
+			bool unreadFirst = this.MarkerComparer.IsUnreadFirst();
+			bool byUpdateDate = this.MarkerComparer.HasSortingOfType(SortingType.LastUpdateDate);
+			bool byCommentDate = this.MarkerComparer.HasSortingOfType(SortingType.LastCommentDate);
+			if (!(unreadFirst || byUpdateDate || byCommentDate))
 			{
 				return false;
 			}
@@ -712,26 +712,26 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 				MarkerElement2 markerElement = elems[i];
 				if (markerElement != this.selectedIssueElem)
 				{
-					bool flag5;
-					if (!flag2 || !markerElement.markerComponent.CheckHasNotificationsChanged())
+					bool changed;
+					if (!unreadFirst || !markerElement.markerComponent.CheckHasNotificationsChanged())
 					{
-						flag5 = (flag3 && markerElement.markerComponent.CheckUpdateDateChanged()) || (flag4 && markerElement.markerComponent.CheckCommentDateChanged());
+						changed = (byUpdateDate && markerElement.markerComponent.CheckUpdateDateChanged()) || (byCommentDate && markerElement.markerComponent.CheckCommentDateChanged());
 					}
 					else
 					{
-						flag5 = true;
+						changed = true;
 					}
 					// The checkable values are refreshed after the change checks, so the same
 					// change is not detected again on the next update.
 					markerElement.markerComponent.RefreshCheckableValuesFromData();
-					if (flag5)
+					if (changed)
 					{
-						flag |= this.TryMoveIssueHigherInTheList(markerElement);
+						moved |= this.TryMoveIssueHigherInTheList(markerElement);
 					}
 				}
 			}
 		}
-		return flag;
+		return moved;
 	}
 
 	/// <summary>
@@ -758,10 +758,10 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 
 	private bool MoveMarkerToPosition(MarkerElement2 marker, int i)
 	{
-		int num = this.markers.IndexOf(marker);
-		if (num >= 0)
+		int currentIndex = this.markers.IndexOf(marker);
+		if (currentIndex >= 0)
 		{
-			this.markers.RemoveAt(num);
+			this.markers.RemoveAt(currentIndex);
 			// After RemoveAt the list is one shorter, so the target is clamped to the new count
 			// before the insert.
 			i = Mathf.Clamp(i, 0, this.markers.Count);
@@ -774,7 +774,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			{
 				// Moving a non-selected row shifts the rows between the old and new index, so the
 				// view compensates the scroll instead of jumping.
-				this.viewBuilder.CompensateFromElementMove(num, i);
+				this.viewBuilder.CompensateFromElementMove(currentIndex, i);
 			}
 			return true;
 		}
@@ -832,10 +832,10 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	{
 		// In a select mode the search bar is hidden and the list starts two rows of 48 down
 		// instead of three. The bottom margin is then (2+2)*48 = 192 or (3+2)*48 = 240.
-		int num = selected ? 2 : 3;
-		this.scrollContainer.setY((float)(num * 48));
+		int topRows = selected ? 2 : 3;
+		this.scrollContainer.setY((float)(topRows * 48));
 		this.searchBar.setEnabled(!selected);
-		this.scrollContainer.setMargin(new RectOffset(0, 0, 0, (num + 2) * 48));
+		this.scrollContainer.setMargin(new RectOffset(0, 0, 0, (topRows + 2) * 48));
 		this.RefreshIssuesCountText();
 		this.scrollContainer.container.refreshRect();
 	}
@@ -1028,17 +1028,17 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			{
 				// BinarySearch relies on the markers list being sorted by MarkerComparer. An equal
 				// match returns that index, and the new element is inserted before it. A miss
-				// returns the complement of the insertion point, so ~num gives the index, e.g. -3
+				// returns the complement of the insertion point, so ~index gives that point, e.g. -3
 				// becomes 2.
-				int num = this.markers.BinarySearch(markerElement, this.MarkerComparer);
-				if (num < 0)
+				int index = this.markers.BinarySearch(markerElement, this.MarkerComparer);
+				if (index < 0)
 				{
-					num = ~num;
-					this.markers.Insert(num, markerElement);
+					index = ~index;
+					this.markers.Insert(index, markerElement);
 				}
 				else
 				{
-					this.markers.Insert(num, markerElement);
+					this.markers.Insert(index, markerElement);
 				}
 			}
 		}
@@ -1083,9 +1083,9 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			// nothing was toggled. The toggle value for the whole range comes from
 			// UIHelper.ShiftToggle.
 			MarkerElement2 markerElement = this.lastMarkerToggled ?? this.selectedIssueElem;
-			bool flag;
-			List<MarkerElement2> list;
-			UIHelper.ShiftToggle<MarkerElement2>(this.markers, markerElement, clickedMarker, out list, out flag);
+			bool toggleState;
+			List<MarkerElement2> range;
+			UIHelper.ShiftToggle<MarkerElement2>(this.markers, markerElement, clickedMarker, out range, out toggleState);
 			Action<MarkerElement2> action = delegate(MarkerElement2 m)
 			{
 			};
@@ -1093,24 +1093,24 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			{
 				action = delegate(MarkerElement2 m)
 				{
-					m.ToggleSelectForDelete(flag);
+					m.ToggleSelectForDelete(toggleState);
 				};
 			}
 			else if (this.IsInExportMode())
 			{
 				action = delegate(MarkerElement2 m)
 				{
-					m.ToggleSelectForExport(flag);
+					m.ToggleSelectForExport(toggleState);
 				};
 			}
 			else if (this.IsInMultiSelectMode())
 			{
 				action = delegate(MarkerElement2 m)
 				{
-					m.ToggleMultiSelect(flag);
+					m.ToggleMultiSelect(toggleState);
 				};
 			}
-			list.ForEach(action);
+			range.ForEach(action);
 			this.RefreshIssuesCountText();
 			this.lastMarkerToggled = clickedMarker;
 		}
@@ -1217,9 +1217,9 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	{
 		// The previous issue, clash and clash mode are captured before anything changes, because
 		// the ChangeData flags and the scroll restore compare against them.
-		MarkerElement2 markerElement = this.selectedIssueElem;
-		ClashModel clashModel = this.selectedClash;
-		bool flag = this.isClashGroupMode;
+		MarkerElement2 previousElem = this.selectedIssueElem;
+		ClashModel previousClash = this.selectedClash;
+		bool wasClashGroupMode = this.isClashGroupMode;
 		// Clearing a selection that is already empty is a no-op, so no event fires.
 		if (this.selectedIssueElem == marker && marker == null)
 		{
@@ -1228,8 +1228,8 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		// Clash mode is forced off for a null marker or for an issue whose data has no clashes,
 		// whatever the caller asked for.
 		openClashMode = openClashMode && marker != null && MarkersHelper.HasClashes(marker.markerComponent.selectedData);
-		bool flag2 = this.selectedIssueElem == marker;
-		if (!flag2 && this.selectedIssueElem != null)
+		bool sameIssue = this.selectedIssueElem == marker;
+		if (!sameIssue && this.selectedIssueElem != null)
 		{
 			this.selectedIssueElem.SetHighlight(MarkerElement2.eHighlight.NONE);
 			this.selectedIssueElem.ToggleClashGroup(false);
@@ -1246,7 +1246,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 				// The list scroll position is saved only when entering clash mode from normal
 				// mode, so switching clashes inside the group keeps the original position for the
 				// return trip.
-				if (!flag)
+				if (!wasClashGroupMode)
 				{
 					this.lastScrollposWhenOpenClashGroup = this.viewBuilder.GetScrollPosition();
 				}
@@ -1274,8 +1274,8 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			Singleton<FeaturesHlp>.Instance.FlyMode = true;
 			// The list centres the issue only for a fresh mouse or external selection made outside
 			// clash mode. Arrow selection and clash-group navigation keep the current scroll.
-			bool centerIssue = !this.selectedIssueByArrow && !flag && !this.selectedIssueElem.isClashGroupOpened;
-			if (flag && !this.selectedIssueElem.isClashGroupOpened)
+			bool centerIssue = !this.selectedIssueByArrow && !wasClashGroupMode && !this.selectedIssueElem.isClashGroupOpened;
+			if (wasClashGroupMode && !this.selectedIssueElem.isClashGroupOpened)
 			{
 				this.viewBuilder.SetScrollPosition(this.lastScrollposWhenOpenClashGroup);
 				this.lastScrollposWhenOpenClashGroup = 0f;
@@ -1289,12 +1289,12 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		{
 			this.CloseClashGroup();
 		}
-		bool flag3 = flag != this.isClashGroupMode;
-		bool flag4 = markerElement != this.selectedIssueElem;
+		bool clashModeChanged = wasClashGroupMode != this.isClashGroupMode;
+		bool issueChanged = previousElem != this.selectedIssueElem;
 		// Filter state and scroll height are recomputed only when the mode flips, or when a
 		// different issue is chosen while in clash mode. In clash mode the scroll view shrinks to
 		// one element height, 117.
-		if (flag3 || (this.isClashGroupMode && flag4))
+		if (clashModeChanged || (this.isClashGroupMode && issueChanged))
 		{
 			if (this.isClashGroupMode)
 			{
@@ -1307,7 +1307,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			this.RefreshIssuesFilteredState(this.markers);
 			this.RefreshNoElementsLabel();
 		}
-		if (flag3)
+		if (clashModeChanged)
 		{
 			this.RefreshIssuesCountText();
 		}
@@ -1315,15 +1315,15 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		this.issuesFilterContainer.setEnabled(!this.isClashGroupMode);
 		// sameIssueClicked is set by OnMarkerAreaClicked around its MarkerClicked call. It is
 		// reset here so a later programmatic selection does not inherit it.
-		bool flag5 = this.sameIssueClicked || flag2;
+		bool reportSameIssue = this.sameIssueClicked || sameIssue;
 		this.sameIssueClicked = false;
 		// The old and new elements are refiltered individually, since their selected state can
 		// change whether they pass the filter.
-		if (markerElement != null)
+		if (previousElem != null)
 		{
 			this.RefreshIssuesFilteredState(new List<MarkerElement2>
 			{
-				markerElement
+				previousElem
 			});
 		}
 		if (marker != null)
@@ -1338,13 +1338,13 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			// The list-changed flag is raised by a mode flip or by the caller. The same-issue flag
 			// is true either for a click on the already-selected row or when the selection did not
 			// change.
-			GUIMarkersList.ChangeData changeData = new GUIMarkersList.ChangeData(this.selectedIssueElem, this.selectedClashId, flag4, clashModel != this.selectedClash, flag3, flag3 || markersListChanged, true, flag5);
-			changeData.previousIssueWasNull = (markerElement == null);
+			GUIMarkersList.ChangeData changeData = new GUIMarkersList.ChangeData(this.selectedIssueElem, this.selectedClashId, issueChanged, previousClash != this.selectedClash, clashModeChanged, clashModeChanged || markersListChanged, true, reportSameIssue);
+			changeData.previousIssueWasNull = (previousElem == null);
 			this.OnStateChanged(changeData);
 		}
 		// The custom cluster filter is cleared only after listeners have seen the state change out
 		// of clash mode.
-		if (flag && !this.isClashGroupMode)
+		if (wasClashGroupMode && !this.isClashGroupMode)
 		{
 			Singleton<IssueFiltersPanel>.Instance.ClearCustomClusterFilter();
 		}
