@@ -715,7 +715,7 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
 
             this.updateIgnorePrevTick = false;
 
-            int num1 = Environment.TickCount;
+            int frameStartTicks = Environment.TickCount;
 
             int backlightCount = this.backlightObjectsRequest.Count;
             if (backlightCount > 0)
@@ -868,7 +868,7 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
 
                 // workDeltaTime is the time spent on streaming work in this frame.
                 // computeUpdateObjects subtracts it from the frame delta.
-                this.workDeltaTime = SceneBuilder.DeltaTicks(Environment.TickCount, num1) * 0.001f;
+                this.workDeltaTime = SceneBuilder.DeltaTicks(Environment.TickCount, frameStartTicks) * 0.001f;
                 if (camera.enabled || VRManager.VRForced || IsAviMode)
                     renderUpdate();
             }
@@ -880,7 +880,7 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
     /// </summary>
     private void execWorks(int maxTicks, bool onlyUnload)
     {
-        int num1 = Environment.TickCount;
+        int startTicks = Environment.TickCount;
         // Queued mesh removals are flushed first under their own lock, before any loading work.
         lock (this.removeMeshList)
         {
@@ -892,14 +892,14 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
             }
         }
 
-        long num2 = 0;
+        long memGrown = 0;
 
         // Works through queued objects until maxTicks milliseconds have passed since the call
         // began. The time check is made before each object, so one long Update can overrun the
         // budget.
         while (true)
         {
-            if (SceneBuilder.DeltaTicks(Environment.TickCount, num1) <= maxTicks)
+            if (SceneBuilder.DeltaTicks(Environment.TickCount, startTicks) <= maxTicks)
             {
                 lock (this.worksList)
                 {
@@ -935,9 +935,9 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
 
                     this.threadLoadListEvent.Set();
 
-                    // num2 adds up the real memory grown by loads in this call. Nothing in the
+                    // memGrown adds up the real memory grown by loads in this call. Nothing in the
                     // shown code reads it.
-                    num2 += (this.strategy_cur_mem_real - strategyCurMemReal);
+                    memGrown += (this.strategy_cur_mem_real - strategyCurMemReal);
                 }
                 else if (this.workObject.IsUnloading)
                 {
@@ -961,16 +961,16 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
     /// </summary>
     private void updateTimer()
     {
-        int num1 = Environment.TickCount & int.MaxValue;
+        int ticks = Environment.TickCount & int.MaxValue;
         if (this.updateTickPrev < 0)
         {
-            this.updateTickPrev = num1;
+            this.updateTickPrev = ticks;
             this._upadteDeltaTime = Time.deltaTime;
         }
         else
         {
-            int num2 = num1 - this.updateTickPrev;
-            this.updateTickPrev = num1;
+            int elapsedTicks = ticks - this.updateTickPrev;
+            this.updateTickPrev = ticks;
             float deltaTime = Time.deltaTime;
             // When Unity reports a frame of more than 0.3 s, the wall-clock tick difference is
             // used instead. A value of 0 is bumped to 1 ms so later divisions stay finite.
@@ -978,13 +978,13 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
             {
                 // The tick counter was masked to 31 bits, so a negative difference means it
                 // wrapped past int.MaxValue.
-                if (num2 < 0)
-                    num2 = num1 + (int.MaxValue - this.updateTickPrev);
+                if (elapsedTicks < 0)
+                    elapsedTicks = ticks + (int.MaxValue - this.updateTickPrev);
 
-                if (num2 == 0)
-                    num2 = 1;
+                if (elapsedTicks == 0)
+                    elapsedTicks = 1;
 
-                this._upadteDeltaTime = num2 * 0.001f;
+                this._upadteDeltaTime = elapsedTicks * 0.001f;
             }
             else
                 this._upadteDeltaTime = deltaTime;

@@ -84,9 +84,9 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                                     List<ObjectColliderMem> objs = objectsColliderList.FindAll(_obj => _obj.evvirel_id == id);
                                     if (objs != null)
                                     {
-                                        foreach (ObjectColliderMem obj2 in objs)
+                                        foreach (ObjectColliderMem collider in objs)
                                         {
-                                            res.Add(obj2);
+                                            res.Add(collider);
                                         }
                                     }
                                 }
@@ -203,9 +203,9 @@ public sealed partial class SceneBuilder2 : SceneBuilder
                                 List<ObjectColliderMem> objs = objectsColliderList.FindAll(_obj => _obj.evvirel_id == id);
                                 if (objs != null)
                                 {
-                                    foreach (ObjectColliderMem obj2 in objs)
+                                    foreach (ObjectColliderMem collider in objs)
                                     {
-                                        res.Add(obj2);
+                                        res.Add(collider);
                                     }
                                 }
                             }
