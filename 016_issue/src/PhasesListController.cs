@@ -75,20 +75,20 @@ public class PhasesListController : ListController
 
 	protected override float RefreshNodes(float minY, float maxY)
 	{
-		int num = 0;
-		float num2 = 0f;
+		int siblingIndex = 0;
+		float y = 0f;
 		// Zero phases when there is no builder or it reports no phases, which resets the cached
 		// height.
-		int num3 = ((SceneBuilder.Instance != null && SceneBuilder.Instance.IsExistPhases) ? SceneBuilder.Instance.PhasesCount : 0);
-		for (int i = 0; i < num3; i++)
+		int count = ((SceneBuilder.Instance != null && SceneBuilder.Instance.IsExistPhases) ? SceneBuilder.Instance.PhasesCount : 0);
+		for (int i = 0; i < count; i++)
 		{
-			num2 = RefreshNode(i, num2, minY, maxY, ref num);
+			y = RefreshNode(i, y, minY, maxY, ref siblingIndex);
 		}
-		if (num2 > 0f)
+		if (y > 0f)
 		{
 			// Content height only grows while rows exist, so the scroll area does not shrink on
 			// each repaint; it resets only when nothing is laid out or caches are cleared.
-			heightCache = Mathf.Max(num2, heightCache);
+			heightCache = Mathf.Max(y, heightCache);
 		}
 		else
 		{
@@ -107,17 +107,17 @@ public class PhasesListController : ListController
 		}
 		if (!IsNodeFiltered(nodeId))
 		{
-			float num = y;
-			float num2 = y + elemHeight;
+			float top = y;
+			float bottom = y + elemHeight;
 			// A row is drawn only if it overlaps [minY, maxY]; e.g. elemHeight 30, row at y 90
 			// with minY 100 still draws since it ends at 120.
-			if (!(num2 < minY) && !(num > maxY))
+			if (!(bottom < minY) && !(top > maxY))
 			{
 				// Sibling index counts only rows actually drawn, keeping drawn rows in order among
 				// siblings.
 				RepaintNode(nodeId, y, siblingIndex++);
 			}
-			y = num2;
+			y = bottom;
 		}
 		return y;
 	}
@@ -248,32 +248,32 @@ public class PhasesListController : ListController
 			}
 			return 0;
 		}
-		int num = id;
+		int sibling = id;
 		if (isFoward)
 		{
 			do
 			{
-				num++;
+				sibling++;
 				// At either end the current id is returned, so navigation stops instead of
 				// wrapping.
-				if (num >= phasesCount)
+				if (sibling >= phasesCount)
 				{
 					return id;
 				}
 			}
-			while (IsNodeFiltered(num));
-			return num;
+			while (IsNodeFiltered(sibling));
+			return sibling;
 		}
 		do
 		{
-			num--;
-			if (num < 0)
+			sibling--;
+			if (sibling < 0)
 			{
 				return id;
 			}
 		}
-		while (IsNodeFiltered(num));
-		return num;
+		while (IsNodeFiltered(sibling));
+		return sibling;
 	}
 
 	private sealed class PhaseSearchRequest : SearchRequest5<int>

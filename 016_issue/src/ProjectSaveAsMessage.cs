@@ -75,10 +75,10 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 				FireRefreshRequest();
 				_content.text = _newProjectTitle;
 				// Measured at the field's unscaled width so wrapping matches what will be drawn.
-				float num = textField.Style.CalcHeight(_content, ((iGUIElement)textField).getAbsoluteRectNonScaled().width);
-				if (lastTextHeight != num)
+				float textHeight = textField.Style.CalcHeight(_content, ((iGUIElement)textField).getAbsoluteRectNonScaled().width);
+				if (lastTextHeight != textHeight)
 				{
-					lastTextHeight = num;
+					lastTextHeight = textHeight;
 					FireRepositionRequest();
 				}
 			}
@@ -232,34 +232,34 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 
 	private void RepositionContent()
 	{
-		float num = 0f;
-		float num2 = 0f;
-		((iGUIElement)textField).setY(num2);
-		num += num2;
+		float contentHeight = 0f;
+		float top = 0f;
+		((iGUIElement)textField).setY(top);
+		contentHeight += top;
 		GUIContent content = new GUIContent(((MultilineField)textField).Value);
 		GUIStyle style = ((Element)textField).Style;
 		Rect absoluteRectNonScaled = ((iGUIElement)textField).getAbsoluteRectNonScaled();
-		float num3 = style.CalcHeight(content, absoluteRectNonScaled.width);
+		float textHeight = style.CalcHeight(content, absoluteRectNonScaled.width);
 		// 18 px of padding is added to the measured text height.
-		num3 += 18f;
-		((iGUIElement)textField).setHeight(num3);
-		num += num3;
+		textHeight += 18f;
+		((iGUIElement)textField).setHeight(textHeight);
+		contentHeight += textHeight;
 		// The scroll position moves by the change in content height so the caret area stays in
 		// view, e.g. growing from 60 to 78 scrolls down 18.
-		float num4 = num - scroll.areaHeight;
-		scroll.areaHeight = num;
-		scroll.setVerticalScrollPosition(scroll.scrollPosition.y + num4);
-		int value = 128;
-		Rect absoluteRectNonScaled2 = ((iGUIElement)iosLayoutContainer).getAbsoluteRectNonScaled();
+		float heightChange = contentHeight - scroll.areaHeight;
+		scroll.areaHeight = contentHeight;
+		scroll.setVerticalScrollPosition(scroll.scrollPosition.y + heightChange);
+		int topMargin = 128;
+		Rect layoutRect = ((iGUIElement)iosLayoutContainer).getAbsoluteRectNonScaled();
 		// When the layout container has moved up past -30 the bottom margin becomes the on-screen
 		// keyboard height; otherwise it is 128.
-		int value2 = ((!(absoluteRectNonScaled2.y > -30f)) ? aux.Singleton<iOSLayoutCorrector>.Instance.TouchScreenKeyboardHeight : 128);
-		messageContainer.setMargin(new RectOffset(0, 0, value, value2));
+		int bottomMargin = ((!(layoutRect.y > -30f)) ? aux.Singleton<iOSLayoutCorrector>.Instance.TouchScreenKeyboardHeight : 128);
+		messageContainer.setMargin(new RectOffset(0, 0, topMargin, bottomMargin));
 		float height = ((iGUIElement)messageContainer).getAbsoluteRectNonScaled().height;
 		// The panel is the content plus 48 px above and below, capped at the available container
 		// height.
-		float num5 = Mathf.Min(48f + num + 48f, height);
-		((iGUIElement)message).setHeight(num5);
+		float panelHeight = Mathf.Min(48f + contentHeight + 48f, height);
+		((iGUIElement)message).setHeight(panelHeight);
 		messageContainer.container.refreshRect();
 	}
 
