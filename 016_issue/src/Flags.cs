@@ -32,12 +32,12 @@ public abstract class Flags : IGetEventedProperty<bool>, IHasValue<bool>
 		{
 			// Value is compared before and after the write, so setting a flag that leaves the
 			// result unchanged raises no event.
-			bool value = Value;
+			bool oldValue = Value;
 			flags[flagIndex] = flag;
-			bool value2 = Value;
-			if (!silent && value != value2 && this.OnChanged != null)
+			bool newValue = Value;
+			if (!silent && oldValue != newValue && this.OnChanged != null)
 			{
-				this.OnChanged(value2);
+				this.OnChanged(newValue);
 			}
 		}
 		else

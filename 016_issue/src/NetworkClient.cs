@@ -286,9 +286,9 @@ public partial class NetworkClient : amazon.lib.Notifier.NetworkBaseClient
 
     private void OnCameraHeightChanged(float height)
     {
-        Dictionary<int, Notifier.protocol.Obj> bytes1 = new Dictionary<int, Notifier.protocol.Obj>(1);
-        bytes1.Add(16, new Notifier.protocol.Obj(height));
-        LocalEvvirelPlayer.SetCustomProperties(bytes1);
+        Dictionary<int, Notifier.protocol.Obj> des = new Dictionary<int, Notifier.protocol.Obj>(1);
+        des.Add(16, new Notifier.protocol.Obj(height));
+        LocalEvvirelPlayer.SetCustomProperties(des);
     }
 
     private void OnBacklightObjectChanged(SceneBuilder.Obj obj)

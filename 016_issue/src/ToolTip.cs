@@ -95,8 +95,8 @@ sealed public class ToolTip : MonoBehaviour
 			var node = _sceneObject as ObjectBaseMem;
 			// A non-node object looks up index -1, which is expected to give no node and so
 			// NodeId.InvalidRoot.
-			var node2 = HierarchyLoader.Instance.GetSceneNode(node != null ? node.hash_index : -1);
-			visibilitySettings.Id = node2 != null ? node2.Id : NodeId.InvalidRoot;
+			var sceneNode = HierarchyLoader.Instance.GetSceneNode(node != null ? node.hash_index : -1);
+			visibilitySettings.Id = sceneNode != null ? sceneNode.Id : NodeId.InvalidRoot;
 
 			if (OnSceneObjectWasChanged != null)
 				OnSceneObjectWasChanged.Invoke(_sceneObject);
@@ -116,14 +116,14 @@ sealed public class ToolTip : MonoBehaviour
 		}
 
 		ObjectBaseMem node = SceneObject as ObjectBaseMem;
-		SceneNode node2 = (node == null) ? null : HierarchyLoader.Instance.GetSceneNode(node.hash_index);
-		string name = (node2 == null) ? String.Empty : node2.Title;
+		SceneNode sceneNode = (node == null) ? null : HierarchyLoader.Instance.GetSceneNode(node.hash_index);
+		string name = (sceneNode == null) ? String.Empty : sceneNode.Title;
 		// Debug builds append the created and demolished phase indices to the Name value.
-		string str2 = (Debug.isDebugBuild && node != null)
+		string phaseSuffix = (Debug.isDebugBuild && node != null)
 			? String.Format("_ph1:{0}_ph2:{1}", node.phase_created_index, node.phase_demolished_index)
 			: String.Empty;
 
-		Properties = CollectProperties(descriptor, name, str2);
+		Properties = CollectProperties(descriptor, name, phaseSuffix);
 	}
 
 	private ObjectHighlighter highlighter{ get { return aux.Singleton<ObjectHighlighter>.Instance; } }
@@ -226,8 +226,8 @@ sealed public class ToolTip : MonoBehaviour
 			LoadPropertiesFromDesctriptor(descriptor);
 
 			var node = newBacklightedObject != null ? newBacklightedObject.hash_index : (int?)null;
-			var node2 = HierarchyLoader.Instance.GetSceneNode(node ?? -1);
-			visibilitySettings.Id = node2 != null ? node2.Id : NodeId.InvalidRoot;
+			var sceneNode = HierarchyLoader.Instance.GetSceneNode(node ?? -1);
+			visibilitySettings.Id = sceneNode != null ? sceneNode.Id : NodeId.InvalidRoot;
 
 			BacklightObject(newBacklightedObject);
 		}

@@ -108,13 +108,13 @@ public class ZText : Text
 	/// </summary>
 	protected override string TextProcessing(string value, TextGenerationSettings settings)
 	{
-		var value2 = ShortenText2(value, settings);
+		var shortened = ShortenText2(value, settings);
 
 		// IsShorten is true whenever the drawn string differs from the input, including when it is
 		// cut down to the ellipsis alone.
-		IsShorten = value2 != value;
+		IsShorten = shortened != value;
 
-		return value2;
+		return shortened;
 	}
 
 	const string ellipsisString = "…";
