@@ -58,11 +58,10 @@ public sealed class DBMediator
 		{
 			new DBSceneModel(allScenes)
 		};
-		List<IUnique<ulong>> list2 = list;
 		foreach (DBSceneModel item in orderedEnumerable)
 		{
-			list2.Add(item);
+			list.Add(item);
 		}
-		return list2;
+		return list;
 	}
 }
