@@ -955,8 +955,7 @@ public partial class Markers2 : MonoBehaviour
         MarkersHelper.ConvertCompareDataViewerToVim(compareData.viewProps.modeSettings, out var modeMarker, out var positionMarker);
 
         var offset = TypeHelper.ToMrkrV2(compareData.viewProps.offsetPoints);
-        var cp_sheet = new vim.Marker.CompareSheet(refer_sheet, modeMarker, positionMarker, offset);
-        return cp_sheet;
+        return new vim.Marker.CompareSheet(refer_sheet, modeMarker, positionMarker, offset);
     }
 
     public void UserFinished3DMarkerUpdate(MarkerComponent issue, 
@@ -2988,8 +2987,7 @@ public partial class Markers2 : MonoBehaviour
         MemoryStream snapshotStream = new MemoryStream(snapshot.Snapshot);
         MemoryStream previewStream = new MemoryStream(snapshot.Preview);
         string mime = snapshot.MimeType;
-        var markupsComment = new vim.Marker.MarkupsComment(aux.Singleton<services.AccountController>.Instance.UserEmail, vimMarkups, mime, snapshotStream.Length, "snapshot", snapshotStream, previewStream, backgroundName, backgroundType);
-        return markupsComment;
+        return new vim.Marker.MarkupsComment(aux.Singleton<services.AccountController>.Instance.UserEmail, vimMarkups, mime, snapshotStream.Length, "snapshot", snapshotStream, previewStream, backgroundName, backgroundType);
     }
 
     public void SendMarkup(vim.Marker marker, List<vim.Marker.Markup> markups, issue.TextureInfo? newIssueBackground, aux.SnapshotAndPreview snapshot)

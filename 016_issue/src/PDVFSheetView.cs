@@ -53,8 +53,7 @@ public partial class PDVFSheetView : PDVFSheetViewBase
 
     protected override Rect GetJustifiedImgRect()
     {
-        Rect imgRect = img.getAbsoluteRectNonScaled();
-        return imgRect;
+        return img.getAbsoluteRectNonScaled();
     }
 
     public override void ZoomIn()

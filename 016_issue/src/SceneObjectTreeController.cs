@@ -1799,8 +1799,7 @@ public sealed class SceneObjectTreeController : TreeController
                 VisGroup.Flags flags = Scene.vimRoot.GetHierarchyFlags(categoryId);
                 // An object's row is active only when its category has some visibility flag and a
                 // scene exists, where -1 means no scene.
-                bool isActive = (flags != VisGroup.Flags.None) && (((int)flags) != -1);
-                return isActive;
+                return (flags != VisGroup.Flags.None) && (((int)flags) != -1);
 
             case NodeTypeEnum.Family:
                 return false;

@@ -382,8 +382,7 @@ public partial class SheetRuler : MarkupsShapeDrawer5WithUI<IEditableMarkup>, IG
     private string GetLocalizedTip()
     {
         var newMenuItemText = Singleton<LocalizationImpl>.Instance.Localize("New");
-        var s = string.Format(UserText.CtrlDragToCreateNew2dRulerTip, newMenuItemText, "Ctrl");
-        return s;
+        return string.Format(UserText.CtrlDragToCreateNew2dRulerTip, newMenuItemText, "Ctrl");
     }
     #endregion
 

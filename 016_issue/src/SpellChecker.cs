@@ -114,8 +114,7 @@ public class SpellChecker : IDisposable
 	{
 		try
 		{
-			string result = root.GetElementsByTagName("path").Item(0).InnerText;
-			return result;
+			return root.GetElementsByTagName("path").Item(0).InnerText;
 		}
 		catch(Exception e)
 		{

@@ -161,8 +161,7 @@ public class VRLazer {
                 return true;
             }
             // Any hit on the block raycaster stops the laser action.
-            bool res = !_lazerBlockRaycast.Raycast(GetRayFromController(), out RaycastHit _);
-            return res;
+            return !_lazerBlockRaycast.Raycast(GetRayFromController(), out RaycastHit _);
         }
         return false;
     }

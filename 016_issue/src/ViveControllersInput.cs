@@ -231,8 +231,7 @@ public class ViveControllersInput : BaseVRControllersInput {
         if(!IndexValid(indx)) return 0f;
         if (PadPressed(indx)) {
             Vector2 pad = PadValue(indx);
-            float vert = pad.y;
-            return vert;
+            return pad.y;
         }
         return 0f;
     }

@@ -28,8 +28,7 @@ namespace info
 
         protected override Option GetOption(int index)
         {
-            var option = index < colorOptions.Length ? colorOptions[index] : null;
-            return option;
+            return index < colorOptions.Length ? colorOptions[index] : null;
         }
 
         protected override string GetCaption(ColorTypeEnum value)
