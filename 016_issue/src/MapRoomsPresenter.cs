@@ -53,10 +53,10 @@ public sealed class MapRoomsPresenter : MonoBehaviour
 		{
 			SceneBuilder.Instance.Obj_ComputePos(value, out var pos);
 			float y = pos.y;
-			float num = ((model.SelectedLevel.Value != null) ? model.SelectedLevel.Value.elevation : model.CurrentLevel.elevation);
+			float levelElevation = ((model.SelectedLevel.Value != null) ? model.SelectedLevel.Value.elevation : model.CurrentLevel.elevation);
 			// Rooms match a level when they sit from 9.84252 below to 3.28084 above its elevation;
 			// the selected level takes precedence over the current one.
-			if (MapRoomsPresenter.IsObjectMatchHeight(y, num))
+			if (MapRoomsPresenter.IsObjectMatchHeight(y, levelElevation))
 			{
 				Vector2 pos2 = camera.WorldToScreenPoint(pos);
 				pos2 = pos2.AdoptCameraToUI();
@@ -140,7 +140,7 @@ public sealed class MapRoomsPresenter : MonoBehaviour
 
 	public static bool IsObjectMatchHeight(float objY, float height)
 	{
-		float num = objY - height;
-		return num > -9.84252f && num < 3.28084f;
+		float offset = objY - height;
+		return offset > -9.84252f && offset < 3.28084f;
 	}
 }

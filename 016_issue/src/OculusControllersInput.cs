@@ -43,13 +43,13 @@ public class OculusControllersInput : BaseVRControllersInput
 	{
 		// Without forced Oculus VR no laser is created and the component disables itself, so
 		// Update and LateUpdate never dereference a null lazerClick.
-		bool flag = VRManager.OculusVRForced;
-		if (flag)
+		bool oculusForced = VRManager.OculusVRForced;
+		if (oculusForced)
 		{
 			ViveLazerEndpoint reticleCanvasHolder = Object.Instantiate(reticleCanvasPrefab);
 			lazerClick = new VRLazer(reticleCanvasHolder, lineRenderer, raycastControllerTransform, RightTriggerDown, RightTriggerHold, _UIRaycaster, _laserBlockRaycast);
 		}
-		base.enabled = flag;
+		base.enabled = oculusForced;
 	}
 
 	public override void ToggleRaycast(bool enabled)
@@ -117,12 +117,12 @@ public class OculusControllersInput : BaseVRControllersInput
 			return true;
 		}
 		OVRInput.Controller activeController = OVRInput.GetActiveController();
-		bool flag = activeController == OVRInput.Controller.LTouch || activeController == OVRInput.Controller.RTouch || activeController == OVRInput.Controller.Touch;
-		if (flag)
+		bool touchActive = activeController == OVRInput.Controller.LTouch || activeController == OVRInput.Controller.RTouch || activeController == OVRInput.Controller.Touch;
+		if (touchActive)
 		{
 			controllersWereActiveThisSession = true;
 		}
-		return flag;
+		return touchActive;
 	}
 
 	private void Update()

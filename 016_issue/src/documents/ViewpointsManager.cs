@@ -188,13 +188,13 @@ namespace documents
             // or any component of the forward vector by more than 0.002. Small float drift after a
             // fly-to therefore does not drop the applied viewpoint.
             var res = Mathf.Abs(posDelta.x) > movementDelta || Mathf.Abs(posDelta.y) > movementDelta || Mathf.Abs(posDelta.z) > movementDelta;
-            var flag = Mathf.Abs(rotDelta.x) > rotationDelta || Mathf.Abs(rotDelta.y) > rotationDelta || Mathf.Abs(rotDelta.z) > rotationDelta;
-            if (res || flag)
+            var rotated = Mathf.Abs(rotDelta.x) > rotationDelta || Mathf.Abs(rotDelta.y) > rotationDelta || Mathf.Abs(rotDelta.z) > rotationDelta;
+            if (res || rotated)
             {
                 Debug.LogFormat("{0} (id: {1}) - camera was changed", node.Title, node.Id);
             }
 
-            return res || flag;
+            return res || rotated;
         }
         static bool CheckSectionCut(ViewpointNode node)
         {

@@ -286,8 +286,8 @@ namespace ui.common
     {
       // Floors the fraction to whole percent, for example 0.457 gives 45. With the "##" format, 0
       // prints as an empty string before "%".
-      int num = Mathf.FloorToInt(value.Get() * 100f);
-      this.progress.Title = string.Format("{0:##}%", (object) num);
+      int percent = Mathf.FloorToInt(value.Get() * 100f);
+      this.progress.Title = string.Format("{0:##}%", (object) percent);
     }
 
     private void RequestCachedDowloadUrlAnswer(Result result, string path)
@@ -425,8 +425,8 @@ namespace ui.common
         if (this.IsBigPlayButtonVisible == value)
           return;
         // The big button can never show while the movie is playing, whatever value is asked for.
-        bool flag = value && !this.IsPlaying;
-        this.bigPlayPauseButton.setEnabled(flag);
+        bool showButton = value && !this.IsPlaying;
+        this.bigPlayPauseButton.setEnabled(showButton);
       }
     }
   }
