@@ -80,7 +80,7 @@ namespace ui.common
         // Clears the shared audio player's clip before replacing the movie, so audio from the old
         // movie cannot keep playing.
         if (this._movie != null)
-          Singleton<AudioPlayer>.Instance.Clip = (AudioClip) null;
+          Singleton<AudioPlayer>.Instance.Clip = null;
         this._movie = value;
         if (this.OnMoviewChanged == null)
           return;
@@ -146,7 +146,7 @@ namespace ui.common
 
     private void ResetCheckerCoroutine()
     {
-      this.checkerCoroutine = (Coroutine) null;
+      this.checkerCoroutine = null;
     }
 
     private IEnumerator CheckMovieEnd()
@@ -160,7 +160,7 @@ namespace ui.common
         // Polls every frame. The loop also waits through a pause, so the stopped state is only
         // reached when the movie is neither playing nor paused.
         while (this.IsPaused || this.IsPlaying)
-          yield return (object) pause;
+          yield return pause;
       }
       this.IsBigPlayButtonVisible = true;
       this.IsPaused = false;
@@ -178,7 +178,7 @@ namespace ui.common
       if (this.loadCoroutine != null)
       {
         this.StopCoroutine(this.loadCoroutine);
-        this.loadCoroutine = (Coroutine) null;
+        this.loadCoroutine = null;
       }
       if (!((UnityEngine.Object) this.Movie == (UnityEngine.Object) null) && (this.IsPlaying || this.IsPaused))
       {
@@ -292,7 +292,7 @@ namespace ui.common
 
     private void RequestCachedDowloadUrlAnswer(Result result, string path)
     {
-      this.asyncDownloader = (ProgressAsyncInterface) null;
+      this.asyncDownloader = null;
       if (result != Result.Success || string.IsNullOrEmpty(path))
       {
         this.IsProgressVisible = false;
@@ -321,19 +321,19 @@ namespace ui.common
 
     private void ResetMovie()
     {
-      this.Movie = (MovieTexture) null;
+      this.Movie = null;
     }
 
     private void ResetAsncDownloader()
     {
       if (this.asyncDownloader != null)
         this.asyncDownloader.CancelRequest();
-      this.asyncDownloader = (ProgressAsyncInterface) null;
+      this.asyncDownloader = null;
     }
 
     private void ResetLoadCoroutine()
     {
-      this.loadCoroutine = (Coroutine) null;
+      this.loadCoroutine = null;
     }
 
     private IEnumerator LoadAsync(string url)
@@ -341,13 +341,13 @@ namespace ui.common
       using (new ActionDisposer(new System.Action(this.ResetLoadCoroutine)))
       {
         // Waits one frame before opening the file.
-        yield return (object) 0.0f;
+        yield return 0.0f;
         string str = ProjectHelper.ToUri(url);
         using (WWW www = new WWW(str))
         {
           this.IsProgressVisible = true;
           while (!www.isDone)
-            yield return (object) www.progress;
+            yield return www.progress;
           bool success = string.IsNullOrEmpty(www.error);
           this.Movie = success ? www.GetMovieTexture() : (MovieTexture) null;
           this.IsProgressVisible = false;
