@@ -119,15 +119,15 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 	{
 		get
 		{
-			return ((iGUIElement)container).enabled;
+			return container.enabled;
 		}
 		private set
 		{
-			if (((iGUIElement)container).enabled != value)
+			if (container.enabled != value)
 			{
-				((iGUIElement)container).enabled = value;
+				container.enabled = value;
 				// Focus goes to the text field on open so typing starts immediately.
-				if (((iGUIElement)container).enabled)
+				if (container.enabled)
 				{
 					((Area)textField).focus();
 					FireRefreshRequest();
@@ -185,7 +185,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 		// The callback runs before the dialog hides, so it sees the dialog still visible.
 		if (onFinish != null)
 		{
-			onFinish(((MultilineField)textField).Value);
+			onFinish(textField.Value);
 		}
 		IsVisible = false;
 	}
@@ -236,7 +236,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 		float top = 0f;
 		((iGUIElement)textField).setY(top);
 		contentHeight += top;
-		GUIContent content = new GUIContent(((MultilineField)textField).Value);
+		GUIContent content = new GUIContent(textField.Value);
 		GUIStyle style = ((Element)textField).Style;
 		Rect absoluteRectNonScaled = ((iGUIElement)textField).getAbsoluteRectNonScaled();
 		float textHeight = style.CalcHeight(content, absoluteRectNonScaled.width);
@@ -250,16 +250,16 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 		scroll.areaHeight = contentHeight;
 		scroll.setVerticalScrollPosition(scroll.scrollPosition.y + heightChange);
 		int topMargin = 128;
-		Rect layoutRect = ((iGUIElement)iosLayoutContainer).getAbsoluteRectNonScaled();
+		Rect layoutRect = iosLayoutContainer.getAbsoluteRectNonScaled();
 		// When the layout container has moved up past -30 the bottom margin becomes the on-screen
 		// keyboard height; otherwise it is 128.
 		int bottomMargin = ((!(layoutRect.y > -30f)) ? aux.Singleton<iOSLayoutCorrector>.Instance.TouchScreenKeyboardHeight : 128);
 		messageContainer.setMargin(new RectOffset(0, 0, topMargin, bottomMargin));
-		float height = ((iGUIElement)messageContainer).getAbsoluteRectNonScaled().height;
+		float height = messageContainer.getAbsoluteRectNonScaled().height;
 		// The panel is the content plus 48 px above and below, capped at the available container
 		// height.
 		float panelHeight = Mathf.Min(48f + contentHeight + 48f, height);
-		((iGUIElement)message).setHeight(panelHeight);
+		message.setHeight(panelHeight);
 		messageContainer.container.refreshRect();
 	}
 
@@ -269,12 +269,12 @@ public class ProjectSaveAsMessage : MonoBehaviour, IToggleConsumer, IConsumer
 	/// </summary>
 	private IEnumerator CheckIfKeyboardIsOut()
 	{
-		float lastContainerY = ((iGUIElement)iosLayoutContainer).getAbsoluteRectNonScaled().y;
+		float lastContainerY = iosLayoutContainer.getAbsoluteRectNonScaled().y;
 		while (true)
 		{
 			if (IsVisible)
 			{
-				float y = ((iGUIElement)iosLayoutContainer).getAbsoluteRectNonScaled().y;
+				float y = iosLayoutContainer.getAbsoluteRectNonScaled().y;
 				if (!Mathf.Approximately(lastContainerY, y))
 				{
 					lastContainerY = y;

@@ -53,13 +53,13 @@ public class UndoNotification : MonoBehaviour
 	private void Reposition()
 	{
 		GUIContent content = new GUIContent(notifLabel.LocalazedText);
-		GUIStyle style = ((Element)notifLabel).Style;
+		GUIStyle style = notifLabel.Style;
 		Rect absoluteRectNonScaled = ((iGUIElement)notifLabel).getAbsoluteRectNonScaled();
 		float height = style.CalcHeight(content, absoluteRectNonScaled.width);
 		// Total height is the text height plus the label's top offset, 9 px of padding and the
 		// button row, e.g. 40 + 12 + 9 + 48 = 109.
 		height += ((iGUIElement)notifLabel).positionAndSize.y + 9f + (float)btnsHeight;
-		((iGUIElement)container).setHeight(height);
+		container.setHeight(height);
 	}
 
 	private void DontNotifyBtn_clickCallback()
