@@ -255,8 +255,8 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		else if (this.selectedClashId == null || this.selectedClashId.GetId() != clashId.GetId())
 		{
 			this.selectedIssueByArrow = true;
-			Markers2.IssueClick issueClick2 = new Markers2.IssueClick(this.selectedIssueElem.markerComponent, false, true, clashId);
-			Singleton<Markers2>.Instance.MarkerClicked(issueClick2, true, Markers2.Reposition.REPOSITION_BY_DEFAULT_BEHAVIOUR);
+			Markers2.IssueClick clashClick = new Markers2.IssueClick(this.selectedIssueElem.markerComponent, false, true, clashId);
+			Singleton<Markers2>.Instance.MarkerClicked(clashClick, true, Markers2.Reposition.REPOSITION_BY_DEFAULT_BEHAVIOUR);
 		}
 	}
 

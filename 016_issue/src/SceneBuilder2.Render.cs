@@ -1168,7 +1168,7 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
         }
 
         int blobIndx = 0;
-        FileMap fileMap2 = null;
+        FileMap blobFileMap = null;
         foreach (ColliderMem colliderMem in colliders)
         {
             if (colliderMem.bvhPtr == System.IntPtr.Zero)
@@ -1177,15 +1177,15 @@ public sealed unsafe partial class SceneBuilder2 : SceneBuilder
             int colliderMemBlobIndx = colliderMem.def.storage.blob_index;
             // The lookup is only redone when the blob index changes, so colliders that share a
             // blob reuse the cached map entry.
-            if (blobIndx != colliderMemBlobIndx || fileMap2 == null)
+            if (blobIndx != colliderMemBlobIndx || blobFileMap == null)
             {
-                fileMap2 = fileMap[colliderMemBlobIndx];
+                blobFileMap = fileMap[colliderMemBlobIndx];
                 blobIndx = colliderMemBlobIndx;
             }
 
             // Collider data sits at the mapped base plus the entry offset, narrowed to 32 bits.
             // For example, a baseOffset of 16 and a storage offset of 4096 pass 4112.
-            SceneBuilder_Collider_SetData(colliderMem.bvhPtr, fileMap2.basePtr, (UInt32)((long)(System.UInt64)fileMap2.baseOffset + colliderMem.def.storage.offset), (int)colliderMem.def.storage.lenght);
+            SceneBuilder_Collider_SetData(colliderMem.bvhPtr, blobFileMap.basePtr, (UInt32)((long)(System.UInt64)blobFileMap.baseOffset + colliderMem.def.storage.offset), (int)colliderMem.def.storage.lenght);
         }
 
         return true;
