@@ -115,10 +115,10 @@ public class PresetsImportConflictsMessageBox : MonoBehaviour, IToggleConsumer
 			conflicts[currentConflict].Resolve(current);
 			// Resolve the shown conflict first, then advance; the dialog closes only after the
 			// last one is resolved.
-			int num = currentConflict + 1;
-			if (num < conflicts.Count)
+			int next = currentConflict + 1;
+			if (next < conflicts.Count)
 			{
-				ShowConflict(num);
+				ShowConflict(next);
 				return;
 			}
 			IsVisible = false;

@@ -123,9 +123,9 @@ public class ProjectOptimizationTab : ui5.TabScreen
 			((Selectable)applyChangesBtton).interactable = Model != null && Model.IsChanged;
 			// A warning or error message replaces the apply button until the model changes and
 			// clears the text.
-			bool flag = !string.IsNullOrEmpty(messageText.text);
-			((Component)messageText).gameObject.SetActive(flag);
-			((Component)applyChangesBtton).gameObject.SetActive(!flag);
+			bool hasMessage = !string.IsNullOrEmpty(messageText.text);
+			((Component)messageText).gameObject.SetActive(hasMessage);
+			((Component)applyChangesBtton).gameObject.SetActive(!hasMessage);
 		}
 	}
 

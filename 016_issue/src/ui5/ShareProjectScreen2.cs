@@ -464,13 +464,13 @@ namespace ui5
                         string msg = FailPrefix + " ";
                         msg += string.Format(UserText.InviteLicenseOverflow, exceeded.Count, user);
 
-                        string str2 = "<color=#FFFFFFFF>" +UserText.GetLocalizedString("TeamInviteLinkToManage") +"</color>";
-                        // The link range is measured on msg before str2 is appended, so it starts
+                        string manageLink = "<color=#FFFFFFFF>" +UserText.GetLocalizedString("TeamInviteLinkToManage") +"</color>";
+                        // The link range is measured on msg before manageLink is appended, so it starts
                         // at the first character of the coloured link text and ends just past its
-                        // closing tag. For example, if msg is 40 characters and str2 is 30, the
+                        // closing tag. For example, if msg is 40 characters and manageLink is 30, the
                         // link covers 40 to 70.
-                        var link = new UIHelper.Link(UIHelper.LinkTypeEnum.Web, msg.Length, (msg.Length + str2.Length), result.link);
-                        msg += str2;
+                        var link = new UIHelper.Link(UIHelper.LinkTypeEnum.Web, msg.Length, (msg.Length + manageLink.Length), result.link);
+                        msg += manageLink;
                         msg += ").";
                         messages.Add(new MessageController.MessageData {
                             text = msg, links = new List<UIHelper.Link> { link}
