@@ -435,7 +435,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 				}
 				if (bestLookTransform != null)
 				{
-					cameraMoved = (!this.SamePostion(transform, bestLookTransform) || !this.SameRotation(transform, bestLookTransform));
+					cameraMoved = (!this.SamePosition(transform, bestLookTransform) || !this.SameRotation(transform, bestLookTransform));
 				}
 				if (this.selectedIssueElem.highlight == MarkerElement2.eHighlight.WEAK && !cameraMoved)
 				{
@@ -450,7 +450,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		}
 	}
 
-	private bool SamePostion(Transform ctransform, BestLookAt2DIssue.LookTransform look)
+	private bool SamePosition(Transform ctransform, BestLookAt2DIssue.LookTransform look)
 	{
 		// Position must match within 0.0001 on each axis.
 		float tolerance = 0.0001f;

@@ -172,7 +172,7 @@ namespace ui.common
     {
       if (this.asyncDownloader != null)
       {
-        this.ResetAsncDownloader();
+        this.ResetAsyncDownloader();
         this.IsProgressVisible = false;
       }
       if (this.loadCoroutine != null)
@@ -271,18 +271,18 @@ namespace ui.common
       }
       if (this.asyncDownloader != null)
       {
-        this.ResetAsncDownloader();
+        this.ResetAsyncDownloader();
         this.IsProgressVisible = false;
       }
       // An empty URL just cancels the current work and leaves the progress readout hidden.
       if (string.IsNullOrEmpty(url))
         return;
       this.IsProgressVisible = true;
-      this.asyncDownloader = (ProgressAsyncInterface) new ProgressAsync(new System.Action<ProgressAsyncInterface>(this.UodateProgress), true);
+      this.asyncDownloader = (ProgressAsyncInterface) new ProgressAsync(new System.Action<ProgressAsyncInterface>(this.UpdateProgress), true);
       Web.RequestCachedDowloadUrl(url, new System.Action<Result, string>(this.RequestCachedDowloadUrlAnswer), true, this.asyncDownloader);
     }
 
-    private void UodateProgress(ProgressAsyncInterface value)
+    private void UpdateProgress(ProgressAsyncInterface value)
     {
       // Floors the fraction to whole percent, for example 0.457 gives 45. With the "##" format, 0
       // prints as an empty string before "%".
@@ -324,7 +324,7 @@ namespace ui.common
       this.Movie = null;
     }
 
-    private void ResetAsncDownloader()
+    private void ResetAsyncDownloader()
     {
       if (this.asyncDownloader != null)
         this.asyncDownloader.CancelRequest();
