@@ -121,12 +121,12 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 
 	public event Action<GUIMarkersList.ChangeData> OnStateChanged;
 
-	public bool IsSubClashBubbleVisibleIn2d(ClashModel clash, bool passedFilter, bool showBubble2dSettingIsOn, bool issueTrakerVisible)
+	public bool IsSubClashBubbleVisibleIn2d(ClashModel clash, bool passedFilter, bool showBubble2dSettingIsOn, bool issueTrackerVisible)
 	{
 		// A sub-clash bubble shows in 2D when it is the selected clash, or when no clash is
 		// selected in an open group, and only while the tracker is visible. With the 2D setting
 		// on, passing the filter also shows it.
-		bool shownAsSelected = issueTrakerVisible && (clash == this.selectedClash || (this.isClashGroupMode && this.selectedClash == null));
+		bool shownAsSelected = issueTrackerVisible && (clash == this.selectedClash || (this.isClashGroupMode && this.selectedClash == null));
 		if (!showBubble2dSettingIsOn)
 		{
 			return shownAsSelected;
@@ -806,7 +806,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		this.currentMode = MarkerElement2.State.DELETE;
 		this.barDeleteMarkers.setEnabled(true);
 		this.barDeleteMarkers.container.refreshRect();
-		this.ToggleTopSelecViewPart(true);
+		this.ToggleTopSelectViewPart(true);
 		this.markers.ForEach(delegate(MarkerElement2 m)
 		{
 			m.RefreshState(MarkerElement2.State.DELETE, false);
@@ -824,11 +824,11 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 		{
 			m.RefreshState(MarkerElement2.State.NORMAL, false);
 		});
-		this.ToggleTopSelecViewPart(false);
+		this.ToggleTopSelectViewPart(false);
 		this.barDeleteMarkers.setEnabled(false);
 	}
 
-	private void ToggleTopSelecViewPart(bool selected)
+	private void ToggleTopSelectViewPart(bool selected)
 	{
 		// In a select mode the search bar is hidden and the list starts two rows of 48 down
 		// instead of three. The bottom margin is then (2+2)*48 = 192 or (3+2)*48 = 240.
@@ -896,7 +896,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	{
 		this.currentMode = MarkerElement2.State.MULTI_EDIT;
 		this.barMultiSelectMarkers.setEnabled(true);
-		this.ToggleTopSelecViewPart(true);
+		this.ToggleTopSelectViewPart(true);
 		this.barMultiSelectMarkers.container.refreshRect();
 		this.markers.ForEach(delegate(MarkerElement2 m)
 		{
@@ -917,7 +917,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			m.RefreshState(this.currentMode, false);
 		});
 		this.barMultiSelectMarkers.setEnabled(false);
-		this.ToggleTopSelecViewPart(false);
+		this.ToggleTopSelectViewPart(false);
 	}
 
 	public void ToggleMultiSelectBar(bool visible)
@@ -964,7 +964,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 	{
 		this.currentMode = MarkerElement2.State.EXPORT;
 		this.barExportSelectMarkers.setEnabled(true);
-		this.ToggleTopSelecViewPart(true);
+		this.ToggleTopSelectViewPart(true);
 		this.barExportSelectMarkers.container.refreshRect();
 		this.markers.ForEach(delegate(MarkerElement2 m)
 		{
@@ -985,7 +985,7 @@ public class GUIMarkersList : MonoBehaviour, IToggleConsumer, IConsumer
 			m.RefreshState(this.currentMode, false);
 		});
 		this.barExportSelectMarkers.setEnabled(false);
-		this.ToggleTopSelecViewPart(false);
+		this.ToggleTopSelectViewPart(false);
 	}
 
 	private void OnExportDoneClicked()

@@ -334,7 +334,7 @@ public class SheetIssuePins : MonoBehaviour, IGestureHandler
         if (currentSheet != null)
         {
             var showBubblesSetting = currentMode == Mode.SHOW_ALL;
-            var issueTrakerVisible = Singleton<IssueTrackerScreen>.Instance.Visible;
+            var issueTrackerVisible = Singleton<IssueTrackerScreen>.Instance.Visible;
 
             List<IssueSheetCache.MarkerCreateData> sheetMarkers;
 
@@ -344,12 +344,12 @@ public class SheetIssuePins : MonoBehaviour, IGestureHandler
             {
                 MarkerComponent issue = markersList.selectedIssueElem.markerComponent;
                 sheetMarkers = new List<IssueSheetCache.MarkerCreateData>(markers2.GetSheetClashMarkers(currentSheet, issue));
-                var currentVisibleClashes = markersList.ClashesList.FindAll(c => markersList.IsSubClashBubbleVisibleIn2d(c, !c.isFiltered, showBubblesSetting, issueTrakerVisible));
+                var currentVisibleClashes = markersList.ClashesList.FindAll(c => markersList.IsSubClashBubbleVisibleIn2d(c, !c.isFiltered, showBubblesSetting, issueTrackerVisible));
                 IntersectLists(sheetMarkers, currentVisibleClashes, clash => IssueInfo.GetId(issue, clash.id));
             }
             else
             {
-                var elements = markersList.MarkersList.FindAll(m => IssueGameObjsctVisibilityProp.IsIssueBubbleVisible(!m.isFiltered, showBubblesSetting, m.markerComponent.IsSelectedInMainList.Value & issueTrakerVisible));
+                var elements = markersList.MarkersList.FindAll(m => IssueGameObjsctVisibilityProp.IsIssueBubbleVisible(!m.isFiltered, showBubblesSetting, m.markerComponent.IsSelectedInMainList.Value & issueTrackerVisible));
                 sheetMarkers = new List<IssueSheetCache.MarkerCreateData>(markers2.GetSheetMarkers(currentSheet));
                 IntersectLists(sheetMarkers, elements, m2 => IssueInfo.GetId(m2.markerComponent, null));
             }
