@@ -127,7 +127,7 @@ namespace ui.common
           if (!this.IsPaused)
             this.Movie.Stop();
           this.Movie.Play();
-          if ((UnityEngine.Object) this.Movie.audioClip != (UnityEngine.Object) null)
+          if (this.Movie.audioClip != null)
             Singleton<AudioPlayer>.Instance.Play(this.Movie.audioClip);
           else
             Singleton<AudioPlayer>.Instance.Stop();
@@ -154,7 +154,7 @@ namespace ui.common
       // The disposer clears checkerCoroutine on every exit, including an early yield break.
       using (new ActionDisposer(new System.Action(this.ResetCheckerCoroutine)))
       {
-        if ((UnityEngine.Object) this.Movie == (UnityEngine.Object) null || !this.Movie.isPlaying)
+        if (this.Movie == null || !this.Movie.isPlaying)
           yield break;
         WaitForEndOfFrame pause = new WaitForEndOfFrame();
         // Polls every frame. The loop also waits through a pause, so the stopped state is only
@@ -180,7 +180,7 @@ namespace ui.common
         this.StopCoroutine(this.loadCoroutine);
         this.loadCoroutine = null;
       }
-      if (!((UnityEngine.Object) this.Movie == (UnityEngine.Object) null) && (this.IsPlaying || this.IsPaused))
+      if (!(this.Movie == null) && (this.IsPlaying || this.IsPaused))
       {
         this.Movie.Stop();
         Singleton<AudioPlayer>.Instance.Stop();
@@ -203,7 +203,7 @@ namespace ui.common
       {
         // Only reports paused when there is a movie that is not currently playing, so the flag
         // cannot stay true while the movie plays.
-        return (UnityEngine.Object) this.Movie != (UnityEngine.Object) null && !this.Movie.isPlaying && this._isPaused;
+        return this.Movie != null && !this.Movie.isPlaying && this._isPaused;
       }
       private set
       {
@@ -211,7 +211,7 @@ namespace ui.common
           return;
         // A pause cannot be recorded without a movie or while it is playing. Pause calls
         // Movie.Pause first, so the movie has already stopped playing by then.
-        if ((UnityEngine.Object) this.Movie == (UnityEngine.Object) null || this.Movie.isPlaying)
+        if (this.Movie == null || this.Movie.isPlaying)
           value = false;
         this._isPaused = value;
       }
@@ -219,7 +219,7 @@ namespace ui.common
 
     public void Pause()
     {
-      if ((UnityEngine.Object) this.Movie == (UnityEngine.Object) null)
+      if (this.Movie == null)
         return;
       this.Movie.Pause();
       Singleton<AudioPlayer>.Instance.Pause();
@@ -233,7 +233,7 @@ namespace ui.common
     {
       get
       {
-        if (!((UnityEngine.Object) this.Movie == (UnityEngine.Object) null))
+        if (!(this.Movie == null))
           return this.Movie.isPlaying;
         return false;
       }
@@ -278,7 +278,7 @@ namespace ui.common
       if (string.IsNullOrEmpty(url))
         return;
       this.IsProgressVisible = true;
-      this.asyncDownloader = (ProgressAsyncInterface) new ProgressAsync(new System.Action<ProgressAsyncInterface>(this.UpdateProgress), true);
+      this.asyncDownloader = new ProgressAsync(new System.Action<ProgressAsyncInterface>(this.UpdateProgress), true);
       Web.RequestCachedDowloadUrl(url, new System.Action<Result, string>(this.RequestCachedDowloadUrlAnswer), true, this.asyncDownloader);
     }
 

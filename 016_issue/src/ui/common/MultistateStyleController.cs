@@ -75,7 +75,7 @@ namespace ui.common
       if (this.styleDataExtended == null)
         this.styleDataExtended = new StyleController.StyleData[1];
       base.OnValidate();
-      if (!(this.Button != (UnityEngine.Object) null))
+      if (!(this.Button != null))
         return;
       // Inspector edits to the state are pushed to the button, which raises CurrentStateChanged
       // and refreshes the style.
