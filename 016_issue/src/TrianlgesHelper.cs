@@ -32,24 +32,24 @@ public class TrianlgesHelper
     public static long discarded = 0;
 
     /// <summary>
-    /// Builds world-space triangles for obj1 and drops degenerate and near-duplicate small ones.
+    /// Builds world-space triangles for obj and drops degenerate and near-duplicate small ones.
     /// The array is sized for every triangle, but only the first trianglesCount entries are filled.
     /// Returns null with a count of 0 when the mesh can't be read.
     /// </summary>
-    private static Triangle[] GetTriangles(SceneBuilder.Obj obj1, out int trianglesCount)
+    private static Triangle[] GetTriangles(SceneBuilder.Obj obj, out int trianglesCount)
     {
         int s = 0;
         bool ns = false;
         Vector3 sp = new Vector3();
 
         trianglesCount = 0;
-        if (!SceneBuilder.Instance.Obj_GetMeshTriangles(obj1, out Vector3[] verticesArray, out int[] indicesArray))
+        if (!SceneBuilder.Instance.Obj_GetMeshTriangles(obj, out Vector3[] verticesArray, out int[] indicesArray))
         {
             trianglesCount = 0;
             return null;
         }
 
-        Matrix4x4 m1 = SceneBuilder.Instance.Obj_GetInstanceMatrix(obj1);
+        Matrix4x4 matrix = SceneBuilder.Instance.Obj_GetInstanceMatrix(obj);
 
         // A single struct is reused, but a fresh verts array is allocated per triangle, so stored
         // entries don't share vertices.
@@ -59,9 +59,9 @@ public class TrianlgesHelper
         for (int i = 0; i < indicesArray.Length; i += 3)
         {
             trItem.verts = new Vector3[3];
-            trItem.verts[0] = m1.MultiplyPoint(verticesArray[indicesArray[i]]);
-            trItem.verts[1] = m1.MultiplyPoint(verticesArray[indicesArray[i + 1]]);
-            trItem.verts[2] = m1.MultiplyPoint(verticesArray[indicesArray[i + 2]]);
+            trItem.verts[0] = matrix.MultiplyPoint(verticesArray[indicesArray[i]]);
+            trItem.verts[1] = matrix.MultiplyPoint(verticesArray[indicesArray[i + 1]]);
+            trItem.verts[2] = matrix.MultiplyPoint(verticesArray[indicesArray[i + 2]]);
 
 
             Vector3 e1 = trItem.verts[1] - trItem.verts[0];
