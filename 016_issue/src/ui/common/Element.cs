@@ -228,7 +228,7 @@ namespace ui.common
             // just "Ctrl+S".
             if (string.IsNullOrEmpty(hotkeys) || tooltip == hotkeys)
                 return tooltip;
-            return !string.IsNullOrEmpty(tooltip) ? string.Format("{0} ({1})", (object)tooltip, (object)hotkeys) : hotkeys;
+            return !string.IsNullOrEmpty(tooltip) ? string.Format("{0} ({1})", tooltip, hotkeys) : hotkeys;
         }
 
         protected override void Start()

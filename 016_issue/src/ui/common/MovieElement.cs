@@ -287,7 +287,7 @@ namespace ui.common
       // Floors the fraction to whole percent, for example 0.457 gives 45. With the "##" format, 0
       // prints as an empty string before "%".
       int percent = Mathf.FloorToInt(value.Get() * 100f);
-      this.progress.Title = string.Format("{0:##}%", (object) percent);
+      this.progress.Title = string.Format("{0:##}%", percent);
     }
 
     private void RequestCachedDowloadUrlAnswer(Result result, string path)
@@ -301,7 +301,7 @@ namespace ui.common
         if (result == Result.ErrorFileSize1)
           return;
         Debug.LogError((object) ("Error while downloading: " + this.MovieUrl + ", result: " + (object) result));
-        Trace.Error(string.Format(UserText.CantDownloadVideo, (object) this.MovieUrl));
+        Trace.Error(string.Format(UserText.CantDownloadVideo, this.MovieUrl));
       }
       else
       {
