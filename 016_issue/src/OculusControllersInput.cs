@@ -31,7 +31,7 @@ public class OculusControllersInput : BaseVRControllersInput
 
 	private const float showControllersFirstXSeconds = 8f;
 
-	private float showControllersTimeLeft = 8f;
+	private float showControllersTimeLeft = showControllersFirstXSeconds;
 
 	private bool controllersWereActiveThisSession;
 

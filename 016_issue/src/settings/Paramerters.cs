@@ -172,7 +172,7 @@ namespace settings
         private float _fov = 60;
         private float _visibilityDistance = 1000;
         private float _cameraHeight = defaultCameraHeight;
-        private float _cameraHeightSetByUser = 5.5f;
+        private float _cameraHeightSetByUser = defaultCameraHeight;
         private bool _isSmoothCameraTeleportationEnabled = true;
         private float _clashVisibilityDistance = 70f;
         public const float clashVisibilityDistance_Min = 1f;

@@ -9,9 +9,9 @@ namespace RulerSystem.Editor
     /// </summary>
     public sealed class RulerStartpositionModification : RulerModificatorBase
     {
-        [Range( 0f, 500f )]
+        [Range( 0f, MaxStartrCreationDistance )]
         [SerializeField]
-        private float _startrCreationDistance = 14f;
+        private float _startrCreationDistance = DefaultStartrCreationDistance;
 
         private float DistanceDivisionCoef = 2f/3f;
         [SerializeField]
