@@ -1,4 +1,4 @@
-// Stand-in for FbxWrapper, the managed wrapper over the Autodesk FBX SDK that 019_ImportFBX uses (no registry
+// Stand-in for FbxWrapper, the managed wrapper over the Autodesk FBX SDK that the FBX importer (src/ImportFBX) uses (no registry
 // serves either): the members the importer calls, over an ASCII FBX (7.x) file that FbxNode reads. A scene's
 // nodes are its models, joined by the file's connections; each has its local transform (translation, XYZ
 // Euler rotation in degrees, scaling), its geometric transform, its mesh (control points, polygons

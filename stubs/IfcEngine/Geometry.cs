@@ -1,4 +1,4 @@
-// Part of the stand-in for 020_ImportIFC's native IFC engine: the triangles of a product's body, placed by
+// Part of the stand-in for the IFC importer (src/ImportIFC)'s native IFC engine: the triangles of a product's body, placed by
 // its local placement chain. Items: IfcFacetedBrep (faces as fans of their outer loop), IfcTriangulatedFaceSet,
 // IfcExtrudedAreaSolid of a rectangle or polyline profile, IfcMappedItem (its map's items, moved by the
 // mapping). Booleans, curves and other solids give no triangles. Vertices are x, y, z, nx, ny, nz.

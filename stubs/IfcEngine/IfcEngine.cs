@@ -1,4 +1,4 @@
-// Stand-in for 020_ImportIFC's native IFC engine (the P/Invoke class IfcEngine.x86_64; no registry serves
+// Stand-in for the IFC importer (src/ImportIFC)'s native IFC engine (the P/Invoke class IfcEngine.x86_64; no registry serves
 // the engine): the calls the importer makes, over an IFC file read by StepModel. Handles are numbers:
 // a model, an instance (its #id, with the model in the upper bits), an entity, an aggregate; strings come
 // back as unmanaged UTF-16 strings, freed by cleanMemory or when the model closes. Geometry (Geometry.cs)

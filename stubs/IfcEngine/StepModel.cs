@@ -1,4 +1,4 @@
-// Part of the stand-in for 020_ImportIFC's native IFC engine (IfcEngine.x86_64): an IFC file (STEP physical
+// Part of the stand-in for the IFC importer (src/ImportIFC)'s native IFC engine (IfcEngine.x86_64): an IFC file (STEP physical
 // file, ISO 10303-21) read into instances, with the attribute names of the IFC entities the importer asks
 // for (the same order in IFC2x3 and IFC4 for these) and their inverse attributes.
 using System;

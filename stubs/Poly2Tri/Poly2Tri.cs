@@ -1,5 +1,5 @@
 // Stand-in for the Poly2Tri triangulation library (no registry serves it): the members that
-// 004_MellaLor's Mesh and 007's Utils call. A simple polygon is triangulated by ear clipping (holes are
+// the OBJ importer (src/ImportOBJ)'s Mesh and 007's Utils call. A simple polygon is triangulated by ear clipping (holes are
 // first joined to the outline by a bridge edge; no Steiner points); triangles come out counter-clockwise,
 // as Poly2Tri hands them.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for 004_MellaLor's P/Invoke binding to the native ReCap SDK helper (getProjectInfo), which
+// Stand-in for the OBJ importer (src/ImportOBJ)'s P/Invoke binding to the native ReCap SDK helper (getProjectInfo), which
 // no registry serves. A ReCap project (.rcp) is read as a zip archive whose scans are text entries
 // (.xyz or .pts: one point per line, "x y z" first, other columns ignored; a .pts count line has one
 // number only and is skipped). It answers the number of points and the origin of the cloud, the

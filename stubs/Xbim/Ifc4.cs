@@ -1,5 +1,5 @@
 // Stand-in for the IFC4 entities of Xbim.Essentials (not served by any registry), generated from the
-// IFC4 schema's attribute order: only the entities, attributes and inverses that 001_Evvirel uses. Each
+// IFC4 schema's attribute order: only the entities, attributes and inverses that the IFC exporter (src/ExportIFC) uses. Each
 // entity lists its attributes in schema order for the STEP writer (Xbim.Common.PersistEntity).
 using System.Collections.Generic;
 using Xbim.Common;

@@ -1,5 +1,5 @@
 // Stand-in for Xbim.Essentials (not served by any registry): the defined types (measures, labels), the
-// interfaces and the schema factories of IFC2x3 and IFC4 that 001_Evvirel uses.
+// interfaces and the schema factories of IFC2x3 and IFC4 that the IFC exporter (src/ExportIFC) uses.
 using Xbim.Common;
 using Xbim.Ifc;
 

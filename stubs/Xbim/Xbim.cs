@@ -1,6 +1,6 @@
 // Stand-in for Xbim.Essentials (not served by any registry): the in-memory IFC model (IfcStore) with its
 // entity collection, transactions and the writers of IFC files (STEP physical file, ISO 10303-21, and a
-// plain ifcXML), for the members that 001_Evvirel calls. Entities list their attributes in schema order
+// plain ifcXML), for the members that the IFC exporter (src/ExportIFC) calls. Entities list their attributes in schema order
 // (Ifc2x3.cs, Ifc4.cs); the writers walk them.
 using System;
 using System.Collections.Generic;
