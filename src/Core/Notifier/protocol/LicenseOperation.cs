@@ -75,7 +75,8 @@ namespace Notifier.protocol
                         continue;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        if (key.Field == 0U)
+                        uint field = key.Field;
+                        if (field == 0U)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         ProtocolParser.SkipKey(stream, key);
                         continue;
@@ -89,24 +90,24 @@ namespace Notifier.protocol
         /// </summary>
         public static LicenseOperation DeserializeLengthDelimited(Stream stream, LicenseOperation instance)
         {
-            long limit = ProtocolParser.ReadUInt32(stream);
-            limit += stream.Position;
+            long num = (long)ProtocolParser.ReadUInt32(stream);
+            num += stream.Position;
             while(true)
             {
-                if (stream.Position >= limit)
+                if (stream.Position >= num)
                 {
                     // Stopping exactly at the end is normal; going past it means a field crossed
                     // the declared boundary.
-                    if (stream.Position == limit)
+                    if (stream.Position == num)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int keyByte = stream.ReadByte();
-                if (keyByte == -1)
+                int num2 = stream.ReadByte();
+                if (num2 == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (keyByte)
+                switch (num2)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -120,8 +121,9 @@ namespace Notifier.protocol
                     // Unknown fields are skipped so newer senders stay readable. Field zero means
                     // the stream is misaligned.
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        if (key.Field == 0U)
+                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        uint field = key.Field;
+                        if (field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }
@@ -134,21 +136,21 @@ namespace Notifier.protocol
 
         public static LicenseOperation DeserializeLength(Stream stream, int length, LicenseOperation instance)
         {
-            long limit = stream.Position + length;
+            long num = stream.Position + (long)length;
             while(true)
             {
-                if (stream.Position >= limit)
+                if (stream.Position >= num)
                 {
-                    if (stream.Position == limit)
+                    if (stream.Position == num)
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int keyByte = stream.ReadByte();
-                if (keyByte == -1)
+                int num2 = stream.ReadByte();
+                if (num2 == -1)
                 {
                     throw new EndOfStreamException();
                 }
-                switch (keyByte)
+                switch (num2)
                 {
                     case 8:
                         instance.code = (int)ProtocolParser.ReadUInt64(stream);
@@ -160,8 +162,9 @@ namespace Notifier.protocol
                         instance.license_id = (long)ProtocolParser.ReadUInt64(stream);
                         continue;
                     default:
-                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
-                        if (key.Field == 0U)
+                        Key key = ProtocolParser.ReadKey((byte)num2, stream);
+                        uint field = key.Field;
+                        if (field == 0U)
                         {
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         }
