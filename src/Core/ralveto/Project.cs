@@ -329,7 +329,7 @@ namespace ralveto
 							string cloud_path = content.CloudPathByIndex( i );
 							// The fingerprint is hashed from the lower-cased path, so paths
 							// differing only in case map to the same CloudContent row.
-							string lpath = cloud_path.ToLowerInvariant();
+							string lpath = cloud_path?.ToLowerInvariant();
 							long cloud_fingerprint = (long)vim.Hash.Long( lpath );
 							if (!String.IsNullOrEmpty( cloud_path ))
 							{
