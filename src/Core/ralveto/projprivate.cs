@@ -196,10 +196,10 @@ namespace ralveto {
                                 default:
                                     continue;
                             }
-                            // subst3 is cut from subst, not subst2, and is taken up to pos + 1.
+                            // subst3 is the revision id, cut from subst2 up to the extension.
                             // The TryParse below is the only guard, so a name that gives a
-                            // non-integer there is skipped.
-                            var subst3 = subst.Substring(0, pos + 1);
+                            // non-integer there (or has no extension) is skipped.
+                            var subst3 = pos < 0 ? "" : subst2.Substring(0, pos);
                             if (!int.TryParse(subst3, out rev_id)) {
                                 continue;
                             }
