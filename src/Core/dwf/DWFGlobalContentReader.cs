@@ -187,7 +187,7 @@ namespace dwf
               unresolveds.Push(refs);
               propertyContainer.Push(tempObject);
             }
-            else if (name == DwfXml.Element_Properties)
+            else if (currentCollectionProvider != ProviderType.eProvideNone && name == DwfXml.Element_Properties)
             {
               DwfPropertySet tempPropertySet = new DwfPropertySet();
               string refs = String.Empty;
@@ -195,7 +195,7 @@ namespace dwf
               unresolveds.Push(refs);
               propertyContainer.Push(tempPropertySet);
             }
-            else if (name == DwfXml.Element_Property)
+            else if (currentCollectionProvider != ProviderType.eProvideNone && name == DwfXml.Element_Property)
             {
               DwfProperty newProper = new DwfProperty();
               newProper.ParseAttributes(reader, 0 == (providerFlags & ProviderType.eProvideCustomizeAttributes));
@@ -272,7 +272,7 @@ namespace dwf
               writeHandler.OnObject(currentContainer.id, unresolveds.Peek(), currentContainer.properties, currentContainer.hashEntity, currentContainer.parent);
               unresolveds.Pop();
             }
-            else if (name == DwfXml.Element_Properties)
+            else if (currentCollectionProvider != ProviderType.eProvideNone && name == DwfXml.Element_Properties)
             {
               // We've come to the end of a set of properties
               if (propertyContainer.Count == 0 || unresolveds.Count == 0)

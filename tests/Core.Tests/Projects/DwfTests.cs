@@ -122,6 +122,24 @@ namespace Core.Tests.Projects
                 Assert.Equal(new[] { "General/Name=Wall 1", "General/Phase=New", "Identity/Material=Steel" }, Properties(db, "O1"));
         }
 
+        // Classes are not read: their property sets are passed over and the objects after them are read.
+        [Fact]
+        public void SkippedClasses_WithPropertySets_LeaveTheRestRead()
+        {
+            var dir = TestDir.Create();
+            var entries = Dwf6Entries();
+            entries["content.xml"] = GlobalContent.Replace("<eCommon:SharedProperties>",
+                "<eCommon:Classes><eCommon:Class id='C1'><eCommon:Properties id='CP'>" +
+                "<eCommon:Property category='Class' name='Kind' value='Door'/></eCommon:Properties></eCommon:Class></eCommon:Classes><eCommon:SharedProperties>");
+            string package = WritePackage(dir, Encoding.ASCII.GetBytes("(DWF V06.00)"), entries);
+            string dbPath = Path.Combine(dir, "props.db");
+
+            new dwf.DWFPackage(package).ParseAllObjectDefinitions(new dwf.ObjectDBWriter(dbPath));
+
+            using (var db = new SQLiteConnection(dbPath, true))
+                Assert.Equal(new[] { "Global/Level=L2", "Shared/Fire=60", "Type/Family=Door" }, Properties(db, "G1"));
+        }
+
         [Fact]
         public void MissingSectionEntry_CommitsNothing()
         {
