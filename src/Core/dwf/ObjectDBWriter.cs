@@ -64,12 +64,12 @@ namespace dwf
         {
             public List<IDefinedProperty> properties;
             /// <summary>
-            /// The incoming list is adopted by reference when this container has none, so later
-            /// merges add into the caller's list.
+            /// The incoming list is copied when this container has none, so later merges leave the
+            /// caller's list as it was.
             /// </summary>
             public void MergeProperties(List<IDefinedProperty> otherProperties) {
                 if (properties == null) {
-                    properties = otherProperties;
+                    properties = new List<IDefinedProperty>(otherProperties);
                     return;
                 }
 

@@ -122,6 +122,28 @@ namespace Core.Tests.Projects
                 Assert.Equal(new[] { "General/Name=Wall 1", "General/Phase=New", "Identity/Material=Steel" }, Properties(db, "O1"));
         }
 
+        // G1 has no properties of its own and takes two shared sets; G2 takes only the first.
+        [Fact]
+        public void SharedSets_TakenTogether_StayApart()
+        {
+            var dir = TestDir.Create();
+            var entries = Dwf6Entries();
+            entries["content.xml"] = "<eCommon:Content xmlns:eCommon='DWF-Content:7.0' version='7.0'><eCommon:SharedProperties>" +
+                "<eCommon:Properties id='S1'><eCommon:Property category='Shared' name='Fire' value='60'/></eCommon:Properties>" +
+                "<eCommon:Properties id='S2'><eCommon:Property category='Shared' name='Sound' value='40'/></eCommon:Properties></eCommon:SharedProperties>" +
+                "<eCommon:Objects><eCommon:Object id='G1' refs='S1 S2'/><eCommon:Object id='G2' refs='S1'/></eCommon:Objects></eCommon:Content>";
+            string package = WritePackage(dir, Encoding.ASCII.GetBytes("(DWF V06.00)"), entries);
+            string dbPath = Path.Combine(dir, "props.db");
+
+            new dwf.DWFPackage(package).ParseAllObjectDefinitions(new dwf.ObjectDBWriter(dbPath));
+
+            using (var db = new SQLiteConnection(dbPath, true))
+            {
+                Assert.Equal(new[] { "Shared/Fire=60", "Shared/Sound=40" }, Properties(db, "G1"));
+                Assert.Equal(new[] { "Shared/Fire=60" }, Properties(db, "G2"));
+            }
+        }
+
         // Classes are not read: their property sets are passed over and the objects after them are read.
         [Fact]
         public void SkippedClasses_WithPropertySets_LeaveTheRestRead()
