@@ -122,7 +122,10 @@ namespace dwf
                     stream.Read(headerCheck, 0, headerZIP.Length);
                     bool isZip = headerCheck.SequenceEqual(headerZIP);
                     if(!isZip)
+                    {
+                        stream.Close();
                         throw new Exception("Invalid or unsupported data format");
+                    }
                 }
 
                 // Handle the OPEN the package
@@ -199,7 +202,8 @@ namespace dwf
         /// <summary>
         /// The handler gets OnBegin, then every object definition entry, then every global content
         /// entry, then every section content entry, then OnEnd. Any exception is printed and stops
-        /// the run, so OnEnd is skipped when reading fails.
+        /// the run, so OnEnd is skipped when reading fails. The package's file is closed at the end
+        /// either way.
         /// </summary>
         public void ParseAllObjectDefinitions(IParseDWFWriteHandler dwfWriterHandler)
         {
@@ -263,6 +267,11 @@ namespace dwf
             catch (Exception e)
             {
                 Console.Write(e.ToString());
+            }
+            finally
+            {
+                if (zipPackage != null)
+                    zipPackage.Close();
             }
         }
     }

@@ -162,6 +162,25 @@ namespace Core.Tests.Projects
                 Assert.Equal(new[] { "Global/Level=L2", "Shared/Fire=60", "Type/Family=Door" }, Properties(db, "G1"));
         }
 
+        // Once read, or refused as no package, the file is free to be written again.
+        [Fact]
+        public void Package_LeavesItsFileFree()
+        {
+            var dir = TestDir.Create();
+            string package = WritePackage(dir, Encoding.ASCII.GetBytes("(DWF V06.00)"), Dwf6Entries());
+            string notPackage = Path.Combine(dir, "notes.dwf");
+            File.WriteAllText(notPackage, "plain text");
+
+            var read = new dwf.DWFPackage(package);
+            read.ParseAllObjectDefinitions(new dwf.ObjectDBWriter(Path.Combine(dir, "props.db")));
+            var refused = new dwf.DWFPackage(notPackage);
+
+            foreach (var path in new[] { package, notPackage })
+                using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+            System.GC.KeepAlive(read);
+            System.GC.KeepAlive(refused);
+        }
+
         [Fact]
         public void MissingSectionEntry_CommitsNothing()
         {
