@@ -20,9 +20,9 @@ namespace vim
             {
                 // These codes finish through endOperationTags instead of the generic path below
                 // and skip the fromStorage conversion.
-                case SMarkerOperation.Code.NewIssue:
-                case SMarkerOperation.Code.Edit:
-                case SMarkerOperation.Code.Change:
+                case SMarkerOperation.Code.AddTags:
+                case SMarkerOperation.Code.EditTags:
+                case SMarkerOperation.Code.DelTags:
                     endOperationTags(op);
                     break;
                 default:

@@ -122,6 +122,20 @@ namespace Core.Tests.Markers
         }
 
         [Fact]
+        public void ARemoteChange_ReachesTheLoadedIssueAndTheCache()
+        {
+            Open();
+            var m = SMarkerTests.NewIssue();
+            Marker.api.Add(m, SMarkerOperation.Src.Regular);
+            SMarker server = m.create();                                 // the issue as another user changed it
+            server.title = "Leak fixed";
+            server.t_title = DateTime.UtcNow.AddMinutes(1);
+            Marker.api.RemoteMarkerOperation(new SMarkerOperation { code = SMarkerOperation.Code.Change, in_marker = server });
+            Assert.Equal("Leak fixed", Marker.api.GetLoaded(m.GUID).Title);
+            Assert.Equal("Leak fixed", Marker.api.getCache().Get(m.GUID).title);
+        }
+
+        [Fact]
         public void ACorruptCacheEntryIsSkipped_TheOthersLoad()
         {
             Open();
