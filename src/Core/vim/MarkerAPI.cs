@@ -398,7 +398,7 @@ namespace vim
         /// then rotated, and all four values are negated, so the two directions undo each other.
         /// Example: with offset (10,0,0), angle 0 and fromWorld, the point (10,0,0) becomes
         /// (0,0,0). The up and forward vectors are only rotated, never shifted. Without a location
-        /// the values become ±1 rather than 0, which moves the center by one unit on each axis.
+        /// all four values are 0, so the camera stays unchanged.
         /// </summary>
         private void convertToWorld(ref Vector3d center, ref Vector3 forward, ref Vector3 up, bool fromWorld)
         {
@@ -416,6 +416,7 @@ namespace vim
                 z *= mprojectLocation.Elevation;
                 angle *= mprojectLocation.Angle;
             }
+            else x = y = z = angle = 0;
 
             double sinangle = Math.Sin(angle);
             double cosangle = Math.Cos(angle);

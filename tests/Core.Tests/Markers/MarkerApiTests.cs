@@ -136,6 +136,26 @@ namespace Core.Tests.Markers
         }
 
         [Fact]
+        public void WithoutAProjectLocation_AVersion0IssuesCameraExportsToBcfUnmoved()
+        {
+            Open();                                                      // a local project: no location set
+            var m = SMarkerTests.NewIssue();                             // camera at (1, 2, 3) looking along +z, in feet
+            Marker.api.Add(m, SMarkerOperation.Src.Regular);
+            m.Version = 0;
+            string outPath = Path.Combine(Dir, "camera.bcfzip");
+            var res = Marker.api.NewTaskExportFile().DoAsync(new List<Marker> { m }, asBCF: true, file_name: outPath).Result;
+            Assert.True(res.resInfo.IsOk, res.resInfo.ToString());
+            var back = new bcf.BCFFile();
+            Assert.True(back.Load(outPath));
+            var camera = new List<bcf.VisualizationInfo>(Assert.Single(back.folders).viewpoints.Values).Find(v => v.PerspectiveCamera != null).PerspectiveCamera;
+            // BCF axes are (-x, -z, y) of the viewer's, in metres
+            Assert.Equal(-1 * 0.3048, camera.CameraViewPoint.X, 4);
+            Assert.Equal(-3 * 0.3048, camera.CameraViewPoint.Y, 4);
+            Assert.Equal(2 * 0.3048, camera.CameraViewPoint.Z, 4);
+            Assert.Equal(-1, camera.CameraDirection.Y, 4);
+        }
+
+        [Fact]
         public void ACorruptCacheEntryIsSkipped_TheOthersLoad()
         {
             Open();
