@@ -160,12 +160,15 @@ namespace vim {
 				syncList_execute = true;
 				Dictionary<Guid, MarkerPreset> existMap = null;
 				List<MarkerPreset> addedList = null;
+				bool failed = false;
 				// The callback runs once per part, and sync_complete marks the last one (a failed
-				// answer, e.g. a web that serves no presets, is the last one too).
+				// answer, e.g. a web that serves no presets, is the last one too: parts after it
+				// are dropped, so they cannot delete the presets the failed part held).
 				// syncList_execute stays set until then, so remote operations keep being buffered
 				// for the whole fetch.
 				THIS.web.PresetsOperationExec (op, (ResultInfo res, MarkerPresetOperation _op) => {
-					if (!object.Equals (THIS.projectReference, _op.projectReference)) return;
+					if (!object.Equals (THIS.projectReference, _op.projectReference) || failed) return;
+					failed = !res.IsOk;
 					if (_op.sync_complete || !res.IsOk) syncList_execute = false;
 					if (res.IsOk) {
 						var cacheData = THIS.cache.presets;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using amazon.lib;
 using vim;
 using Xunit;
 
@@ -69,6 +70,52 @@ namespace Core.Tests.Markers
             Assert.True(Marker.api.FilterPresets.Import(file, out presets, out order).IsOk);
             Assert.Equal("Mine", Assert.Single(presets).Name);
             Assert.Equal(4, order[a.GUID]);
+        }
+
+        /// <summary>A cloud that answers the issue presets' GetAll in the parts a test sets.</summary>
+        class PartsWeb : MarkerAPI.Web
+        {
+            public List<KeyValuePair<ResultInfo, List<MarkerPreset>>> parts;
+            public override bool MarkerOperationEnabled() { return true; }
+            public override bool MarkerWebOperationEnabled() { return true; }
+            public override void PresetsOperationExec(MarkerPresetOperation op, Action<ResultInfo, MarkerPresetOperation> answer)
+            {
+                if (op.code != MarkerPresetOperation.Code.GetAll) return;
+                for (int i = 0; i < parts.Count; i++)
+                {
+                    op.out_presets = parts[i].Value;
+                    op.sync_complete = i == parts.Count - 1;
+                    answer(parts[i].Key, op);
+                }
+            }
+        }
+
+        [Fact]
+        public void IssuePresets_ASyncWhosePartFailed_DeletesNoneOfThatPartsPresets()
+        {
+            var web = new PartsWeb();
+            Marker.api.SetWebAPI(web);
+            var project = ralveto.Project.OpenOrCreate(Path.Combine(env.Dir, "cloud.vim"));
+            Assert.True(Marker.api.OpenProject(new ralveto.ProjectReference("bucket-1", project.GetProjectReference().FilePath), project).IsOk);
+            try
+            {
+                MarkerPreset a = new MarkerPreset(MarkerPreset.NodeRole.Node, "Leak") { StampAbbr = "LK" }, b = new MarkerPreset(MarkerPreset.NodeRole.Node, "Crack") { StampAbbr = "CR" };
+                web.parts = new List<KeyValuePair<ResultInfo, List<MarkerPreset>>> { new KeyValuePair<ResultInfo, List<MarkerPreset>>(ResultInfo.Ok, new List<MarkerPreset> { a, b }) };
+                Marker.api.Presets.SyncList();
+                Assert.NotNull(Marker.api.Presets.GetLoaded(b.GUID));
+
+                web.parts = new List<KeyValuePair<ResultInfo, List<MarkerPreset>>> {      // b's part fails, the last one answers
+                    new KeyValuePair<ResultInfo, List<MarkerPreset>>(ResultInfo.Ok, new List<MarkerPreset> { a }),
+                    new KeyValuePair<ResultInfo, List<MarkerPreset>>(new ResultInfo(Result.NoConnections), null),
+                    new KeyValuePair<ResultInfo, List<MarkerPreset>>(ResultInfo.Ok, new List<MarkerPreset>()) };
+                Marker.api.Presets.SyncList();
+                Assert.NotNull(Marker.api.Presets.GetLoaded(b.GUID));
+            }
+            finally
+            {
+                Marker.api.CloseProject();
+                project.Dispose();
+            }
         }
 
         [Fact]
