@@ -1867,7 +1867,8 @@ namespace amazon.lib.WebStorage
 
             /// <summary>
             /// Copies inputStream into requestStream in 8 KB chunks, reporting cumulative progress
-            /// after each chunk. A null input writes nothing and leaves an empty file.
+            /// after each chunk to the request's progress callback, when it has one. A null input
+            /// writes nothing and leaves an empty file.
             /// </summary>
             private void writeStreamToService(PutObjectRequest request,
                 long reqDataLen,
@@ -1891,7 +1892,7 @@ namespace amazon.lib.WebStorage
                         numb += bytesRead;
                         requestStream.Write(data, 0, bytesRead);
                         // The total passed on is reqDataLen, which is 0 for a non-seekable stream.
-                        if (request != null)
+                        if (request != null && ((Amazon.Runtime.Internal.IAmazonWebServiceRequest)request).StreamUploadProgressCallback != null)
                         {
                             ((Amazon.Runtime.Internal.IAmazonWebServiceRequest)request).StreamUploadProgressCallback(this,
                                 new Amazon.Runtime.StreamTransferProgressArgs(bytesRead, numb, reqDataLen));
@@ -1949,6 +1950,11 @@ namespace amazon.lib.WebStorage
                 {
                     request.InputStream = new FileStream(request.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     closeFile = true;
+                }
+                // With neither a file nor a stream, the string body is stored, as the S3 service does.
+                else if (request.InputStream == null)
+                {
+                    request.InputStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(request.ContentBody ?? ""));
                 }
                 try
                 {

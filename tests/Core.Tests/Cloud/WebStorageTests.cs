@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using amazon.lib.WebStorage;
+using Xunit;
+
+namespace Core.Tests.Cloud
+{
+    /// <summary>
+    /// The storage adapters behind amazon.lib.WebStorage's client (S3Sharp's folder store),
+    /// called as the AWS SDK's IAmazonS3 is.
+    /// </summary>
+    public class WebStorageTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "store-" + Guid.NewGuid().ToString("N"));
+
+        public WebStorageTests()
+        {
+            if (vim.HostApp.id == vim.HostApp.Id.Unknown)
+                vim.HostApp.set(vim.HostApp.Runtime.PC, vim.HostApp.Id.Console, false);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        static Type adapter(string name)
+        {
+            return typeof(ClientConfig).Assembly.GetType("amazon.lib.WebStorage.S3Sharp+" + name, true);
+        }
+
+        /// <summary>IAmazonS3.PutObject with a request that carries only its key and a string body.</summary>
+        static void putString(object client, string bucket, string key, string body)
+        {
+            MethodInfo put = client.GetType().GetMethods().Single(m => m.Name == "PutObject" && m.GetParameters().Length == 1);
+            Type requestType = put.GetParameters()[0].ParameterType;
+            object request = Activator.CreateInstance(requestType);
+            requestType.GetProperty("BucketName").SetValue(request, bucket);
+            requestType.GetProperty("Key").SetValue(request, key);
+            requestType.GetProperty("ContentBody").SetValue(request, body);
+            try { put.Invoke(client, new[] { request }); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+        }
+
+        [Fact]
+        public void AnObjectPutWithAStringBodyIsStoredWithThatBody()
+        {
+            object local = Activator.CreateInstance(adapter("LocalClient"), dir);
+            putString(local, "projects", "p1/.files/note.txt", "first note");
+            Assert.Equal("first note", File.ReadAllText(Path.Combine(dir, "p1", ".files", "note.txt")));
+        }
+    }
+}
