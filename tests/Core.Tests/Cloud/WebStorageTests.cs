@@ -8,8 +8,8 @@ using Xunit;
 namespace Core.Tests.Cloud
 {
     /// <summary>
-    /// The storage adapters behind amazon.lib.WebStorage's client (S3Sharp's folder store),
-    /// called as the AWS SDK's IAmazonS3 is.
+    /// The storage adapters behind amazon.lib.WebStorage's client (S3Sharp's folder store and OSS
+    /// adapter), called as the AWS SDK's IAmazonS3 is.
     /// </summary>
     public class WebStorageTests : IDisposable
     {
@@ -47,9 +47,22 @@ namespace Core.Tests.Cloud
         [Fact]
         public void AnObjectPutWithAStringBodyIsStoredWithThatBody()
         {
+            // The folder store of a project kept in a local folder.
             object local = Activator.CreateInstance(adapter("LocalClient"), dir);
             putString(local, "projects", "p1/.files/note.txt", "first note");
             Assert.Equal("first note", File.ReadAllText(Path.Combine(dir, "p1", ".files", "note.txt")));
+
+            // The OSS adapter, against the local S3-compatible store.
+            using (var s3 = new CloudServer.S3Server(Path.Combine(dir, "s3"), 47172))
+            {
+                s3.Start();
+                var credentials = (CredentialsProvider)Activator.CreateInstance(typeof(CredentialsProvider), BindingFlags.Instance | BindingFlags.NonPublic, null,
+                    new object[] { null, "key", "secret", null, DateTime.MaxValue }, null);
+                object oss = Activator.CreateInstance(adapter("AliyunClient"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+                    new object[] { credentials, new ClientConfig { ServiceURL = s3.Url, MaxErrorRetry = 0 } }, null);
+                putString(oss, "projects", "p1/.files/note.txt", "second note");
+                Assert.Equal("second note", File.ReadAllText(Path.Combine(dir, "s3", "projects", "p1", ".files", "note.txt")));
+            }
         }
     }
 }

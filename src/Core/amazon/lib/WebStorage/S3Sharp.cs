@@ -355,6 +355,11 @@ namespace amazon.lib.WebStorage
                     // open and remains the caller's.
                     closeStream = true;
                 }
+                // With neither a file nor a stream, the string body is sent, as the S3 service does.
+                else if (request.InputStream == null)
+                {
+                    request.InputStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(request.ContentBody ?? ""));
+                }
                 try
                 {
                     string bucketName = request.BucketName;
