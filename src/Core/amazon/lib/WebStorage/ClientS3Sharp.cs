@@ -221,7 +221,10 @@ namespace amazon.lib.WebStorage
 					if (p != null)
 					{
 						BelbevikProgressArgs args;
-						if (key2Progress.TryGetValue(p.Key, out args))
+						bool found;
+						lock (key2Progress)
+							found = key2Progress.TryGetValue(p.Key, out args);
+						if (found)
 						{
 								args.Increment(((float)e.IncrementTransferred() / e.TotalBytes), null, false);
 						}
@@ -234,7 +237,10 @@ namespace amazon.lib.WebStorage
 			if (canceled)
 				throw new UserCancelException();
 			BelbevikProgressArgs args;
-			if (key2Progress.TryGetValue(e.Key, out args))
+			bool found;
+			lock (key2Progress)
+				found = key2Progress.TryGetValue(e.Key, out args);
+			if (found)
 			{
 				bool bSetProgressInfo = false;
 				if (args.counter == null && args.Value < 0.99f)
@@ -250,7 +256,8 @@ namespace amazon.lib.WebStorage
 				// The entry is removed once every byte has arrived, so a later download of the
 				// same key must register its progress again through BeginDownloadFile.
 				if (e.TransferredBytes == e.TotalBytes)
-					key2Progress.Remove(e.Key);
+					lock (key2Progress)
+						key2Progress.Remove(e.Key);
 			}
 		}
 
@@ -754,7 +761,8 @@ namespace amazon.lib.WebStorage
 				args = new BelbevikProgressArgs("DownloadFile", null, 0, 1, 1);
 			// The progress object is stored under the built key before the thread starts, so the
 			// first download event already finds it. A later download of the same key replaces it.
-			key2Progress[ui.key] = args;
+			lock (key2Progress)
+				key2Progress[ui.key] = args;
 			Log.Write("BeginDownloadFile : {0}", keyOrPath);
 			return new BeginDownloadFileFunc(ui, callback, @object);
 		}
