@@ -138,6 +138,17 @@ END-ISO-10303-21;
         }
 
         [Fact]
+        public void AFileWhoseSceneCannotBeWrittenIsAnsweredWithAnError()
+        {
+            using (var prj = new TestProject("bodiless", "wall.ifc"))
+            {
+                // The wall has no body, so the scene gets no mesh and its file is not written.
+                File.WriteAllText(prj.Input("wall.ifc"), Wall.Replace("#21,#24,$,$);", "#21,$,$,$);"));
+                Assert.Equal((int)amazon.lib.Result.NeedRepeat, Host.Export<ImportIFC.Importer>(prj, "wall.ifc").Answer.res);
+            }
+        }
+
+        [Fact]
         public void AFileThatIsNotIfcIsAnsweredWithAnError()
         {
             using (var prj = new TestProject("broken", "model.ifc"))

@@ -127,9 +127,11 @@ namespace ImportIFC
                     // a scene created by this run.
                     if (m_scene != null)
                         res = m_scene.Close(m_vib_project, pb.isCanceled);      // закрыть файл с информацией о сцене
-                    // This result replaces the one from m_scene.Close, so a scene-close failure is
-                    // not reported.
-                    res = vim.Vimexp2.InitialProject.Close(pb.isCanceled, true);
+                    // The project close result is kept only when the scene closed well, so a
+                    // scene-close failure is reported.
+                    ResultInfo project_res = vim.Vimexp2.InitialProject.Close(pb.isCanceled, true);
+                    if (res.IsOk)
+                        res = project_res;
                     sw.ExtInfo = res.ToString();
                 }
 
