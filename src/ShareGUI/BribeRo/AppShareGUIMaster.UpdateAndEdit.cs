@@ -123,9 +123,8 @@ namespace BribeRo
                                 }
                                 else
                                 {
-                                    // In this case the project is still handed back along with the
-                                    // -13 error. The cloud paths return null for the same error.
-                                    answer(RPC.Result.Ok, new ResultInfo((amazon.lib.Result)(-13), string.Format("Not supported project version: {0}", project.Params.version)), lockProgress, project);
+                                    // As on the cloud paths, no project goes with the -13 error.
+                                    answer(RPC.Result.Ok, new ResultInfo((amazon.lib.Result)(-13), string.Format("Not supported project version: {0}", project.Params.version)), lockProgress, null);
                                 }
                                 return;
                             }
