@@ -30,6 +30,16 @@ namespace BribeRo
             // lock rather than assuming it is held.
             bool dbIsLocked = false;
 
+            // The wait's Cancel and the background sync may both answer; only the first answer
+            // is passed on.
+            int answered = 0;
+            var answerFirst = answer;
+            answer = (rpcRes, resInfo, lockProgress, project) =>
+            {
+                if (Interlocked.Exchange(ref answered, 1) == 0)
+                    answerFirst(rpcRes, resInfo, lockProgress, project);
+            };
+
             // Runs after a successful cloud sync. A viewer mirror that reports success settles the
             // answer. If the viewer RPC fails or returns an error, the branch is updated locally
             // instead, and only that local failure is reported as -29.
@@ -169,7 +179,7 @@ namespace BribeRo
                                 }
                             }
                             // The callback passed to show_wait answers OK with no project. This
-                            // sits alongside the background sync, which may also answer.
+                            // sits alongside the background sync, whose later answer is dropped.
                             if (App.THIS.markersWindow != null)
                             {
                                 App.THIS.markersWindow.show_wait(() =>
