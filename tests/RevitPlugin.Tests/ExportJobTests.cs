@@ -283,6 +283,55 @@ namespace RevitPlugin.Tests
             Assert.Contains("Document Relinquish: " + house.Doc.PathName, amazon.lib.Log.FullLog(0));
         }
 
+        /// <summary>
+        /// View filters whose rules name a built-in parameter (a string rule on Mark, an id rule on
+        /// Phase) colour the linked model's walls that match them, though the linked model's first
+        /// wall has neither parameter.
+        /// </summary>
+        [Fact]
+        public void ViewFilter_OnALinkedModel_ColoursItsMatchingElement()
+        {
+            var walls = new Category(BuiltInCategory.OST_Walls, "Walls");
+            var annex = revit.Session.Application.NewProjectDocument(Path.Combine(folder, "annex.rvt"));
+            foreach (var parameter in new[] { null, new Parameter("Mark", StorageType.String, "M1", BuiltInParameter.ALL_MODEL_MARK), new Parameter("Phase", StorageType.ElementId, new ElementId(7), BuiltInParameter.VIEW_PHASE) })
+            {
+                var wall = annex.Add(new Wall { Name = "Annex wall", Category = walls });
+                if (parameter != null)
+                    wall.AddParameter(parameter);
+                wall.Geometry.Add(new KeyValuePair<ElementId, PolymeshTopology>(ElementId.InvalidElementId, House.Box(0, 0, 0, 4, 1, 3)));
+                wall.BoundingBox = new Autodesk.Revit.DB.BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(4, 1, 3) };
+            }
+            var linkType = house.Doc.Add(new RevitLinkType { Name = "annex.rvt", LinkDocument = annex });
+            house.Doc.Add(new RevitLinkInstance { Name = "annex.rvt", Category = new Category(BuiltInCategory.OST_RvtLinks, "RVT Links"), TypeId = linkType.Id, Transform = Transform.CreateTranslation(new XYZ(20, 0, 0)) });
+            using (var t = new Transaction(house.Doc, "filter"))
+            {
+                t.Start();
+                var marked = ParameterFilterElement.Create(house.Doc, "Marked", new List<ElementId> { walls.Id },
+                    new List<FilterRule> { ParameterFilterRuleFactory.CreateEqualsRule(new ElementId(BuiltInParameter.ALL_MODEL_MARK), "M1", false) });
+                var phased = ParameterFilterElement.Create(house.Doc, "Phased", new List<ElementId> { walls.Id },
+                    new List<FilterRule> { ParameterFilterRuleFactory.CreateEqualsRule(new ElementId(BuiltInParameter.VIEW_PHASE), new ElementId(7)) });
+                foreach (var filter in new[] { marked, phased })
+                    house.View.SetFilterOverrides(filter.Id, new OverrideGraphicSettings().SetProjectionFillPatternId(new ElementId(1)).SetProjectionFillColor(new Autodesk.Revit.DB.Color(255, 0, 0)));
+                t.Commit();
+            }
+            PressExport();
+
+            var args = PrepareExport("linked", new ExportParams { model3d = true, positioning = PositioningType.PROJECT_BASE });
+            var reply = RequestExport(args);
+            annex.Close(false);
+
+            Assert.True(reply.res == 0, reply.error_message);
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("linked")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
+                var scenes = Directory.GetFiles(Path.GetDirectoryName(Path.GetDirectoryName(cad.property.FullLocalPathByIndex(cad.link.root.index))), "*.vimexp", SearchOption.AllDirectories);
+                var materials = scenes.Select(ReadSceneDef).SelectMany(def => def.materials).Select(m => m.name).ToList();
+                Assert.Contains("Marked", materials);
+                Assert.Contains(materials, m => m.Contains("Phased"));
+            }
+        }
+
         /// <summary>An export into a project that is not on this computer ends with an error answer.</summary>
         [Fact]
         public void ExportIntoAMissingProject_AnswersAnError()

@@ -595,7 +595,10 @@ namespace Evvirel
                     Element param_el = DocStack.GetCurrent().GetElement(param_id);
                     if (param_el == null)
                     {
-                        param.Add(elem.get_Parameter((BuiltInParameter)param_id.IntegerValue));
+                        if (elem.get_Parameter((BuiltInParameter)param_id.IntegerValue) != null)
+                        {
+                            param.Add(elem.get_Parameter((BuiltInParameter)param_id.IntegerValue));
+                        }
                     }
                     else
                     {
@@ -765,7 +768,10 @@ namespace Evvirel
                         Element param_el = DocStack.GetCurrent().GetElement(param_id);
                         if (param_el == null)
                         {
-                            param.Add(elem.get_Parameter((BuiltInParameter)param_id.IntegerValue));
+                            if (elem.get_Parameter((BuiltInParameter)param_id.IntegerValue) != null)
+                            {
+                                param.Add(elem.get_Parameter((BuiltInParameter)param_id.IntegerValue));
+                            }
                         }
                         else
                         {
