@@ -117,6 +117,58 @@ namespace Bridges.Tests
             }
         }
 
+        /// <summary>An image (a 48 x 24 picture) goes out as a quad seen from both sides: on each side every corner takes one texture coordinate in both its triangles.</summary>
+        [Fact]
+        public void ExportedImage_MapsEachCornerOnceOnEachSide()
+        {
+            sketchup.Host.Run(() => addin.OnButtonExport(0, 0, 0, 0, 0));
+            Service.WaitCommandEnded();
+            var args = Projects.PrepareExport("image", "image.skp", new ExportParams { model3d = true, positioning = PositioningType.ORIGIN });
+            SU::Evvirel.EventDel stream = code =>
+            {
+                addin.dll_AddCamera(new double[] { 240, -240, 66 }, new double[] { -0.7, 0.7, 0 }, new double[] { 0, 0, 1 }, 0);
+                addin.dll_CreateImage("photo.jpg", new double[] { 48, 24, 0, 0, 0 }, new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+                addin.dll_CreatePositionComponent(null, "end");
+                addin.dll_Finish();
+            };
+            addin.OnExportEvent += stream;
+            try
+            {
+                var answer = new Answer<byte[]>();
+                ((AppCadMasterClient)ServiceClient.Singleton.appMaster).rpcExport(null, ExportArgs.SerializeToBytes(args), answer.Set, new ralveto.ProgressAsync(null, false));
+                var reply = ExportArgs.Deserialize(answer.Wait());
+                Assert.True(reply.res == 0, reply.error_message + "\n" + amazon.lib.Log.FullLog(0));
+            }
+            finally
+            {
+                addin.OnExportEvent -= stream;
+            }
+
+            using (var back = ralveto.Project.Open(ralveto.ProjectReference.MakeFilePath("image")))
+            {
+                back.Prj4_SelectRevisonById(args.project_revision_id);
+                var cad = back.Prj4_GetCads().Single(c => c.id == args.document_cad_id);
+                string path = Directory.GetFiles(Path.GetDirectoryName(cad.property.FullLocalPathByIndex(cad.link.root.index)), "*.vimexp").Single();
+                var def = Projects.ReadSceneDef(path);
+                using (var br = new BinaryReader(File.OpenRead(path)))
+                {
+                    // The mesh's blob, then at its storage offset the indexes, points, colours and texture coordinates.
+                    br.BaseStream.Position = def.mesh_blobs.offset;
+                    br.BaseStream.Position = vimexp.MeshDesc.Deserialize(br.ReadBytes(br.ReadInt32())).storage.offset;
+                    int indexes = br.ReadInt32();
+                    br.BaseStream.Position += 4 * indexes;
+                    var xyz = Enumerable.Range(0, br.ReadInt32()).Select(i => br.ReadSingle()).ToArray();
+                    int colours = br.ReadInt32();
+                    br.BaseStream.Position += 4 * colours;
+                    var uv = Enumerable.Range(0, br.ReadInt32()).Select(i => br.ReadSingle()).ToArray();
+                    Assert.Equal(12, uv.Length / 2);
+                    foreach (var side in new[] { 0, 6 })
+                        foreach (var corner in Enumerable.Range(side, 6).GroupBy(v => $"{xyz[3 * v]} {xyz[3 * v + 1]} {xyz[3 * v + 2]}"))
+                            Assert.Single(corner.Select(v => $"{uv[2 * v]} {uv[2 * v + 1]}").Distinct());
+                }
+            }
+        }
+
         [Fact]
         public void ExportRequest_WithoutTheModel_IsAnswered_AndTheNextExportIsTaken()
         {

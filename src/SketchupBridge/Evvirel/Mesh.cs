@@ -44,13 +44,13 @@ namespace Evvirel
             surface.face_count = 4;
             data.surfaces.Add(surface);
 
-            UV0.Add(0.0); UV0.Add(0.0);
+            UV0.Add(1.0); UV0.Add(0.0);
             base.AddPoint(0.0, 0.0, 0.0, true);
             UV0.Add(1.0); UV0.Add(1.0);
             base.AddPoint(0.0, 0.0, -height, true);
             UV0.Add(0.0); UV0.Add(1.0);
             base.AddPoint(width, 0.0, -height, true);
-            UV0.Add(1.0); UV0.Add(1.0);
+            UV0.Add(0.0); UV0.Add(1.0);
             base.AddPoint(width, 0.0, -height, true);
             UV0.Add(0.0); UV0.Add(0.0);
             base.AddPoint(width, 0.0, 0.0, true);
