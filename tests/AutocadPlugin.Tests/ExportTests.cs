@@ -143,6 +143,47 @@ namespace AutocadPlugin.Tests
         }
 
         /// <summary>
+        /// The camera of a top view (drawing in feet) is set a view height above the nearest
+        /// geometry under the view's centre: the upper of two stacked boxes, though the lower one
+        /// comes first in model space.
+        /// </summary>
+        [Fact]
+        public void OrthoCameraPosition_IsSetAboveTheNearestGeometry()
+        {
+            var z = host.Run(() =>
+            {
+                var doc = Application.DocumentManager.Add(null);
+                doc.Database.Insunits = UnitsValue.Feet;
+                try
+                {
+                    using (var tr = doc.Database.TransactionManager.StartTransaction())
+                    {
+                        var blocks = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+                        var model = (BlockTableRecord)tr.GetObject(blocks[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                        foreach (var height in new[] { 0, 10 })
+                        {
+                            var box = new Solid3d();
+                            box.CreateBox(2, 2, 2);
+                            box.TransformBy(Matrix3d.Displacement(new Vector3d(0, 0, height)));
+                            model.AppendEntity(box);
+                        }
+                        var view = new ViewTableRecord { Target = Point3d.Origin, ViewDirection = Vector3d.ZAxis, Height = 10, Width = 10 };
+                        // The plug-in's Utils is internal to it.
+                        var utils = typeof(Evvirel.AutocadToEvvirel).Assembly.GetType("Evvirel.Utils");
+                        return ((Point3d)utils.GetMethod("CalculateOrthoCameraPosition").Invoke(null, new object[] { tr, view, new Point3d(0, 0, 100) })).Z;
+                    }
+                }
+                finally
+                {
+                    doc.CloseAndDiscard();
+                }
+            });
+
+            // The upper box's top (11) and the view height (10).
+            Assert.Equal(21, z, 6);
+        }
+
+        /// <summary>
         /// Exports a drawing holding only the entity; answers its one mesh and the mesh's points as
         /// stored (x, z, -y of the drawing).
         /// </summary>

@@ -374,13 +374,6 @@ namespace Evvirel
                             {
                                 temp |= BoundsToBrep(ent, position, ref minp, rt);
                             }
-
-                            // The first entity that is hit ends the model-space scan. Entities
-                            // later in the table are not tested for a nearer hit.
-                            if (temp)
-                            {
-                                break;
-                            }
                         }
                         // Backs off from the hit point by the view height along the view
                         // direction, so that the geometry lies in front of the camera.

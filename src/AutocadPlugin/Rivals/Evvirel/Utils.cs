@@ -374,11 +374,6 @@ namespace Evvirel
 							{
 								isIntersect |= BoundsToBrep(e, position, ref deltaMove, line);
 							}
-							
-							if (isIntersect)
-							{
-								break;
-							}
 						}
 						if (isIntersect)
 						{
