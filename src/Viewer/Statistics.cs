@@ -64,6 +64,30 @@ public static class Statistics {
         collection.Clear();
     }
 
+    /// <summary>
+    /// The number of entries each type holds now, for ClearStatistic(counts) after they are sent.
+    /// </summary>
+    public static IDictionary<StatActionType, int> CountStatistic() {
+        var counts = new Dictionary<StatActionType, int>();
+        foreach (var g in collection)
+            counts.Add(g.Key, g.Value.Count);
+        return counts;
+    }
+
+    /// <summary>
+    /// Removes only the entries counted by CountStatistic (the oldest of each type), so entries added
+    /// since stay; a type left without entries is dropped.
+    /// </summary>
+    public static void ClearStatistic(IDictionary<StatActionType, int> counts) {
+        foreach (var c in counts) {
+            var entries = collection[c.Key];
+            for (int i = 0; i < c.Value; i++)
+                entries.RemoveAt(0);
+            if (entries.Count == 0)
+                collection.Remove(c.Key);
+        }
+    }
+
     public static void AddStat(
             StatActionType type,
             string key, string value

@@ -220,6 +220,7 @@ sealed class StatisticsManager : MonoBehaviour
 		using (new ActionDisposer(finishAction))
 		{
 			var data = Statistics.SerializeStatistic();
+			var sent = Statistics.CountStatistic();
 			Debug.LogFormat("Collected statistic:{0}", data);
 			// Empty statistics end the coroutine, but the disposer still resets the timer and
 			// clears the coroutine.
@@ -240,9 +241,9 @@ sealed class StatisticsManager : MonoBehaviour
 			if (res == Result.OK)
 			{
 				Debug.Log("ProjectStatistic : Sending completed successfully");
-				// Сообщения были успешно переданы, и мы в праве очистить накопленные
-				// на текущий момент сообщения
-				Statistics.ClearStatistic();
+				// Сообщения были успешно переданы, и мы в праве очистить отправленные
+				// сообщения; собранные во время отправки остаются
+				Statistics.ClearStatistic(sent);
 			}
 			else
 			{
