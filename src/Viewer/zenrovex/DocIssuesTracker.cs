@@ -97,6 +97,7 @@ namespace zenrovex {
 					Reset();
 			};
 			Singleton<Markers2>.Instance.OnMarkersAdded += IssuesWereAdded;
+			Singleton<Markers2>.Instance.OnMarkersDeleted += IssuesWereDeleted;
 			Singleton<Markers2>.Instance.OnMarkersChanged += IssuesWereChanged; 
 			// Fills once at construction so markers that already exist before the first event are
 			// tracked too.
