@@ -8,8 +8,9 @@ using static amazon.lib.Notifier.NetworkUser;
 public partial class NetworkClient
 {
     /// <summary>
-    /// Leaving Free for Master or Slave stores the local view first, and a Slave then takes the
-    /// master's stored properties. Returning to Free from Slave puts the stored view back.
+    /// Leaving Free for Master or Slave stores the local view first, and a Slave (also one that was
+    /// Master) then takes the master's stored properties. Returning to Free from Slave puts the stored
+    /// view back.
     /// </summary>
     protected override void OnCameraShare_LocalUser_State(amazon.lib.Notifier.NetworkUser.CameraShareState state)
     {
@@ -26,29 +27,33 @@ public partial class NetworkClient
                 }
 
                 // Only the first change out of Free stores the local view; Master to Slave keeps
-                // the view stored when Free was left.
-                if (LocalUser.CameraShare_StatePrev == CameraShareState.Free)
+                // the view stored when Free was left, and takes the master's state all the same.
+                bool leavingFree = LocalUser.CameraShare_StatePrev == CameraShareState.Free;
+                if (leavingFree || state == CameraShareState.Slave)
                 {
                     if (Singleton<NetworkControl>.Instance != null)
                     {
-                        // Reads Scene.vimRoot without a null check here, unlike the property
-                        // handlers.
-                        freeNVisSelect = new vim.NVisSelect()
+                        if (leavingFree)
                         {
-                            sceneVisibility = (int)Scene.vimRoot.SceneVisibility,
-                            discipline = (int)Scene.vimRoot.DisciplineFilter,
-                            group = Scene.vimRoot.GetNStates()
-                        };
-                        freeNColorSelect = new vim.NColorSelect()
-                        {
-                            group = Scene.vimRoot.GetNColors()
-                        };
-                        freeNPhaseSelect = new vim.NPhaseSelect()
-                        {
-                            sceneState = (int)Scene.vimRoot.ScenePhaseState,
-                            activeId = Scene.vimRoot.ActivePhaseId,
-                            filter = (int)Scene.vimRoot.PhaseFilter
-                        };
+                            // Reads Scene.vimRoot without a null check here, unlike the property
+                            // handlers.
+                            freeNVisSelect = new vim.NVisSelect()
+                            {
+                                sceneVisibility = (int)Scene.vimRoot.SceneVisibility,
+                                discipline = (int)Scene.vimRoot.DisciplineFilter,
+                                group = Scene.vimRoot.GetNStates()
+                            };
+                            freeNColorSelect = new vim.NColorSelect()
+                            {
+                                group = Scene.vimRoot.GetNColors()
+                            };
+                            freeNPhaseSelect = new vim.NPhaseSelect()
+                            {
+                                sceneState = (int)Scene.vimRoot.ScenePhaseState,
+                                activeId = Scene.vimRoot.ActivePhaseId,
+                                filter = (int)Scene.vimRoot.PhaseFilter
+                            };
+                        }
                         // Each part is stored before the master's value overwrites it.
                         if (state == CameraShareState.Slave)
                         {
@@ -95,7 +100,8 @@ public partial class NetworkClient
                             SceneBuilder.isolateController.SetCameraShareIsolation(state2);
                         }
                     }
-                    freeFOV = Singleton<SettingsService>.Instance.CurrentSettings.FOV;
+                    if (leavingFree)
+                        freeFOV = Singleton<SettingsService>.Instance.CurrentSettings.FOV;
                     if (state == CameraShareState.Slave)
                     {
                         var masterPlayer = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
@@ -106,7 +112,8 @@ public partial class NetworkClient
                         }
                     }
 
-                    freeDist = Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistance;
+                    if (leavingFree)
+                        freeDist = Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistance;
                     if (state == CameraShareState.Slave)
                     {
                         var masterPlayer = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
@@ -117,7 +124,8 @@ public partial class NetworkClient
                         }
                     }
 
-                    freeCameraHeight = Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight;
+                    if (leavingFree)
+                        freeCameraHeight = Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight;
                     if (state == CameraShareState.Slave)
                     {
                         var masterPlayer = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
@@ -175,23 +183,26 @@ public partial class NetworkClient
 
                     if (SceneBuilder.Instance != null)
                     {
-                        // Only section clipping is stored as active; clipping of any other kind
-                        // comes back as off when leaving Slave.
-                        freeClipping = SceneBuilder.Instance.Clipping
-                          && SceneBuilder.Instance.IsSectionClipping;
-                        freeIsClippingCube = SceneBuilder.Instance.IsClippingCube;
-                        if (freeClipping)
+                        if (leavingFree)
                         {
-                            if (freeIsClippingCube)
+                            // Only section clipping is stored as active; clipping of any other kind
+                            // comes back as off when leaving Slave.
+                            freeClipping = SceneBuilder.Instance.Clipping
+                              && SceneBuilder.Instance.IsSectionClipping;
+                            freeIsClippingCube = SceneBuilder.Instance.IsClippingCube;
+                            if (freeClipping)
                             {
-                                // Cloned so later edits to the live box do not change the stored
-                                // one.
-                                freeClippingBox = SceneBuilder.Instance.clippingBox.Clone();
-                            }
-                            else
-                            {
-                                freeClippingPlane = SceneBuilder.Instance.ClippingPlane;
-                                freeClippingPoint = Singleton<SectionPlaneModel>.Instance.GetCutGizmoPosition();
+                                if (freeIsClippingCube)
+                                {
+                                    // Cloned so later edits to the live box do not change the stored
+                                    // one.
+                                    freeClippingBox = SceneBuilder.Instance.clippingBox.Clone();
+                                }
+                                else
+                                {
+                                    freeClippingPlane = SceneBuilder.Instance.ClippingPlane;
+                                    freeClippingPoint = Singleton<SectionPlaneModel>.Instance.GetCutGizmoPosition();
+                                }
                             }
                         }
 
@@ -215,16 +226,19 @@ public partial class NetworkClient
                         }
                     }
 
-                    if (Singleton<SceneSheet>.Instance.IsVisible())
+                    if (leavingFree)
                     {
-                        freeSheetPort.SheetId = Singleton<SceneSheet>.Instance.currentSSheet.guid;
-                        freeSheetPort.PortId = Singleton<SceneSheet>.Instance.sheetPort.Id;
-                        freeSheetPortPosition = Singleton<SceneSheet>.Instance.GetSheetContainer().position;
-                    }
-                    else
-                    {
-                        // A null sheet id marks that no sheet was shown before following.
-                        freeSheetPort.SheetId = null;
+                        if (Singleton<SceneSheet>.Instance.IsVisible())
+                        {
+                            freeSheetPort.SheetId = Singleton<SceneSheet>.Instance.currentSSheet.guid;
+                            freeSheetPort.PortId = Singleton<SceneSheet>.Instance.sheetPort.Id;
+                            freeSheetPortPosition = Singleton<SceneSheet>.Instance.GetSheetContainer().position;
+                        }
+                        else
+                        {
+                            // A null sheet id marks that no sheet was shown before following.
+                            freeSheetPort.SheetId = null;
+                        }
                     }
 
                     if (state == CameraShareState.Slave)
