@@ -8,9 +8,9 @@ using static amazon.lib.Notifier.NetworkUser;
 public partial class NetworkClient
 {
     /// <summary>
-    /// Leaving Free for Master or Slave stores the local view first, and a Slave (also one that was
-    /// Master) then takes the master's stored properties. Returning to Free from Slave puts the stored
-    /// view back.
+    /// Leaving Free for Master or Slave, or Master for Slave, stores the local view first, and a
+    /// Slave then takes the master's stored properties. Returning to Free from Slave puts the
+    /// stored view back.
     /// </summary>
     protected override void OnCameraShare_LocalUser_State(amazon.lib.Notifier.NetworkUser.CameraShareState state)
     {
@@ -26,34 +26,31 @@ public partial class NetworkClient
                     cameraPostChangedTime = Time.realtimeSinceStartup;
                 }
 
-                // Only the first change out of Free stores the local view; Master to Slave keeps
-                // the view stored when Free was left, and takes the master's state all the same.
-                bool leavingFree = LocalUser.CameraShare_StatePrev == CameraShareState.Free;
-                if (leavingFree || state == CameraShareState.Slave)
+                // A change out of Free stores the local view, and so does Master to Slave (a master's
+                // view is the user's own) before the new master's is taken.
+                if (LocalUser.CameraShare_StatePrev == CameraShareState.Free
+                    || LocalUser.CameraShare_StatePrev == CameraShareState.Master && state == CameraShareState.Slave)
                 {
                     if (Singleton<NetworkControl>.Instance != null)
                     {
-                        if (leavingFree)
+                        // Reads Scene.vimRoot without a null check here, unlike the property
+                        // handlers.
+                        freeNVisSelect = new vim.NVisSelect()
                         {
-                            // Reads Scene.vimRoot without a null check here, unlike the property
-                            // handlers.
-                            freeNVisSelect = new vim.NVisSelect()
-                            {
-                                sceneVisibility = (int)Scene.vimRoot.SceneVisibility,
-                                discipline = (int)Scene.vimRoot.DisciplineFilter,
-                                group = Scene.vimRoot.GetNStates()
-                            };
-                            freeNColorSelect = new vim.NColorSelect()
-                            {
-                                group = Scene.vimRoot.GetNColors()
-                            };
-                            freeNPhaseSelect = new vim.NPhaseSelect()
-                            {
-                                sceneState = (int)Scene.vimRoot.ScenePhaseState,
-                                activeId = Scene.vimRoot.ActivePhaseId,
-                                filter = (int)Scene.vimRoot.PhaseFilter
-                            };
-                        }
+                            sceneVisibility = (int)Scene.vimRoot.SceneVisibility,
+                            discipline = (int)Scene.vimRoot.DisciplineFilter,
+                            group = Scene.vimRoot.GetNStates()
+                        };
+                        freeNColorSelect = new vim.NColorSelect()
+                        {
+                            group = Scene.vimRoot.GetNColors()
+                        };
+                        freeNPhaseSelect = new vim.NPhaseSelect()
+                        {
+                            sceneState = (int)Scene.vimRoot.ScenePhaseState,
+                            activeId = Scene.vimRoot.ActivePhaseId,
+                            filter = (int)Scene.vimRoot.PhaseFilter
+                        };
                         // Each part is stored before the master's value overwrites it.
                         if (state == CameraShareState.Slave)
                         {
@@ -100,8 +97,7 @@ public partial class NetworkClient
                             SceneBuilder.isolateController.SetCameraShareIsolation(state2);
                         }
                     }
-                    if (leavingFree)
-                        freeFOV = Singleton<SettingsService>.Instance.CurrentSettings.FOV;
+                    freeFOV = Singleton<SettingsService>.Instance.CurrentSettings.FOV;
                     if (state == CameraShareState.Slave)
                     {
                         var masterPlayer = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
@@ -112,8 +108,7 @@ public partial class NetworkClient
                         }
                     }
 
-                    if (leavingFree)
-                        freeDist = Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistance;
+                    freeDist = Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistance;
                     if (state == CameraShareState.Slave)
                     {
                         var masterPlayer = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
@@ -124,8 +119,7 @@ public partial class NetworkClient
                         }
                     }
 
-                    if (leavingFree)
-                        freeCameraHeight = Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight;
+                    freeCameraHeight = Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight;
                     if (state == CameraShareState.Slave)
                     {
                         var masterPlayer = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
@@ -183,26 +177,23 @@ public partial class NetworkClient
 
                     if (SceneBuilder.Instance != null)
                     {
-                        if (leavingFree)
+                        // Only section clipping is stored as active; clipping of any other kind
+                        // comes back as off when leaving Slave.
+                        freeClipping = SceneBuilder.Instance.Clipping
+                          && SceneBuilder.Instance.IsSectionClipping;
+                        freeIsClippingCube = SceneBuilder.Instance.IsClippingCube;
+                        if (freeClipping)
                         {
-                            // Only section clipping is stored as active; clipping of any other kind
-                            // comes back as off when leaving Slave.
-                            freeClipping = SceneBuilder.Instance.Clipping
-                              && SceneBuilder.Instance.IsSectionClipping;
-                            freeIsClippingCube = SceneBuilder.Instance.IsClippingCube;
-                            if (freeClipping)
+                            if (freeIsClippingCube)
                             {
-                                if (freeIsClippingCube)
-                                {
-                                    // Cloned so later edits to the live box do not change the stored
-                                    // one.
-                                    freeClippingBox = SceneBuilder.Instance.clippingBox.Clone();
-                                }
-                                else
-                                {
-                                    freeClippingPlane = SceneBuilder.Instance.ClippingPlane;
-                                    freeClippingPoint = Singleton<SectionPlaneModel>.Instance.GetCutGizmoPosition();
-                                }
+                                // Cloned so later edits to the live box do not change the stored
+                                // one.
+                                freeClippingBox = SceneBuilder.Instance.clippingBox.Clone();
+                            }
+                            else
+                            {
+                                freeClippingPlane = SceneBuilder.Instance.ClippingPlane;
+                                freeClippingPoint = Singleton<SectionPlaneModel>.Instance.GetCutGizmoPosition();
                             }
                         }
 
@@ -226,19 +217,16 @@ public partial class NetworkClient
                         }
                     }
 
-                    if (leavingFree)
+                    if (Singleton<SceneSheet>.Instance.IsVisible())
                     {
-                        if (Singleton<SceneSheet>.Instance.IsVisible())
-                        {
-                            freeSheetPort.SheetId = Singleton<SceneSheet>.Instance.currentSSheet.guid;
-                            freeSheetPort.PortId = Singleton<SceneSheet>.Instance.sheetPort.Id;
-                            freeSheetPortPosition = Singleton<SceneSheet>.Instance.GetSheetContainer().position;
-                        }
-                        else
-                        {
-                            // A null sheet id marks that no sheet was shown before following.
-                            freeSheetPort.SheetId = null;
-                        }
+                        freeSheetPort.SheetId = Singleton<SceneSheet>.Instance.currentSSheet.guid;
+                        freeSheetPort.PortId = Singleton<SceneSheet>.Instance.sheetPort.Id;
+                        freeSheetPortPosition = Singleton<SceneSheet>.Instance.GetSheetContainer().position;
+                    }
+                    else
+                    {
+                        // A null sheet id marks that no sheet was shown before following.
+                        freeSheetPort.SheetId = null;
                     }
 
                     if (state == CameraShareState.Slave)
