@@ -117,7 +117,7 @@ namespace ImportIFC
                 {
                     sw.ExceptionWasThrown = true;
                     Log.WriteError("LoadIfc", e);
-                    // The error result is returned, but the finally block overwrites res
+                    // The error result is returned, but the finally block may overwrite res
                     // afterwards; the value returned is the one computed here.
                     return res = ResultInfo.FromException(e, "Ifc import");
                 }
