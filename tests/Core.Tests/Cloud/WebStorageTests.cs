@@ -52,16 +52,16 @@ namespace Core.Tests.Cloud
             putString(local, "projects", "p1/.files/note.txt", "first note");
             Assert.Equal("first note", File.ReadAllText(Path.Combine(dir, "p1", ".files", "note.txt")));
 
-            // The OSS adapter, against the local S3-compatible store.
-            using (var s3 = new CloudServer.S3Server(Path.Combine(dir, "s3"), 47172))
+            // The OSS adapter, against the cloud replacement's S3-compatible store.
+            using (var cloud = new CloudServer.Server(Path.Combine(dir, "cloud")))
             {
-                s3.Start();
+                string url = cloud.StartS3();
                 var credentials = (CredentialsProvider)Activator.CreateInstance(typeof(CredentialsProvider), BindingFlags.Instance | BindingFlags.NonPublic, null,
                     new object[] { null, "key", "secret", null, DateTime.MaxValue }, null);
                 object oss = Activator.CreateInstance(adapter("AliyunClient"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
-                    new object[] { credentials, new ClientConfig { ServiceURL = s3.Url, MaxErrorRetry = 0 } }, null);
+                    new object[] { credentials, new ClientConfig { ServiceURL = url, MaxErrorRetry = 0 } }, null);
                 putString(oss, "projects", "p1/.files/note.txt", "second note");
-                Assert.Equal("second note", File.ReadAllText(Path.Combine(dir, "s3", "projects", "p1", ".files", "note.txt")));
+                Assert.Equal("second note", File.ReadAllText(Path.Combine(dir, "cloud", "s3", "projects", "p1", ".files", "note.txt")));
             }
         }
     }
