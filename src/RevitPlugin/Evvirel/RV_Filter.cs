@@ -153,7 +153,8 @@ namespace Evvirel
 
         /// <summary>
         /// Hides everything except the chosen elements. Each element gets a hidden filter on its
-        /// own category whose rules match every other element of that category. A final hidden
+        /// own category whose rules match every other element of that category; without rules the
+        /// filter is not hidden and the category stays visible. A final hidden
         /// filter then covers every category not used by a chosen element. All of this runs in one
         /// transaction.
         /// </summary>
@@ -239,7 +240,7 @@ namespace Evvirel
                                 }
                                 break;
                             // A filter with no rules matches every element of its category, so
-                            // hiding it hides the chosen element as well.
+                            // it is not hidden and the whole category stays visible.
                             default:
                                 break;
                         }
@@ -249,7 +250,10 @@ namespace Evvirel
                             // the final filter does not hide it outright.
                             doc_cats.Remove(element.Category.Id);
                             filter.SetRules(rules);
-                            view.SetFilterVisibility(filter.Id, false);
+                            if (rules.Count > 0)
+                            {
+                                view.SetFilterVisibility(filter.Id, false);
+                            }
                         }
                         catch (Exception ex)
                         {
