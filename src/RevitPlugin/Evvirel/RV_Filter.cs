@@ -194,6 +194,11 @@ namespace Evvirel
                                 // wall with a length of 12.0 hides walls of 11.85 but keeps one of
                                 // 12.05.
                                 rules.Add(ParameterFilterRuleFactory.CreateNotEqualsRule(new ElementId(BuiltInParameter.CURVE_ELEM_LENGTH), length, .1));
+                                // The rules are ANDed and so catch only walls of the same function;
+                                // walls of another function are caught by a second hidden filter.
+                                ParameterFilterElement other_function = ParameterFilterElement.Create(doc, string.Format("Evvirel_{0}_Isolate_Filter {1} Function", element.Category.Name, count), categories);
+                                other_function.SetRules(new List<FilterRule> { ParameterFilterRuleFactory.CreateNotEqualsRule(new ElementId(BuiltInParameter.FUNCTION_PARAM), function) });
+                                view.SetFilterVisibility(other_function.Id, false);
                                 break;
                             case "Floors":
                                 param = element.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
