@@ -332,6 +332,38 @@ namespace RevitPlugin.Tests
             }
         }
 
+        /// <summary>A view filter of two rules (Mark and Phase) colours the linked model's wall that has both values.</summary>
+        [Fact]
+        public void ViewFilterOfTwoRules_OnALinkedModel_ColoursTheWallMatchingBoth()
+        {
+            var walls = new Category(BuiltInCategory.OST_Walls, "Walls");
+            var annex = revit.Session.Application.NewProjectDocument(Path.Combine(folder, "annex.rvt"));
+            var wall = annex.Add(new Wall { Name = "Annex wall", Category = walls });
+            wall.AddParameter(new Parameter("Mark", StorageType.String, "M1", BuiltInParameter.ALL_MODEL_MARK));
+            wall.AddParameter(new Parameter("Phase", StorageType.ElementId, new ElementId(7), BuiltInParameter.VIEW_PHASE));
+            wall.Geometry.Add(new KeyValuePair<ElementId, PolymeshTopology>(ElementId.InvalidElementId, House.Box(0, 0, 0, 4, 1, 3)));
+            var linkType = house.Doc.Add(new RevitLinkType { Name = "annex.rvt", LinkDocument = annex });
+            house.Doc.Add(new RevitLinkInstance { Name = "annex.rvt", Category = new Category(BuiltInCategory.OST_RvtLinks, "RVT Links"), TypeId = linkType.Id, Transform = Transform.CreateTranslation(new XYZ(20, 0, 0)) });
+            using (var t = new Transaction(house.Doc, "filter"))
+            {
+                t.Start();
+                var both = ParameterFilterElement.Create(house.Doc, "Marked and phased", new List<ElementId> { walls.Id }, new List<FilterRule> {
+                    ParameterFilterRuleFactory.CreateEqualsRule(new ElementId(BuiltInParameter.ALL_MODEL_MARK), "M1", false),
+                    ParameterFilterRuleFactory.CreateEqualsRule(new ElementId(BuiltInParameter.VIEW_PHASE), new ElementId(7)) });
+                house.View.SetFilterOverrides(both.Id, new OverrideGraphicSettings().SetProjectionFillPatternId(new ElementId(1)).SetProjectionFillColor(new Autodesk.Revit.DB.Color(255, 0, 0)));
+                t.Commit();
+            }
+            PressExport();
+
+            var args = PrepareExport("linked2", new ExportParams { model3d = true, positioning = PositioningType.PROJECT_BASE });
+            var reply = RequestExport(args);
+            annex.Close(false);
+
+            Assert.True(reply.res == 0, reply.error_message);
+            var scenes = Directory.GetFiles(ralveto.ProjectReference.MakeProjectDir("linked2"), "*.vimexp", SearchOption.AllDirectories);
+            Assert.Contains(scenes.Select(ReadSceneDef).SelectMany(def => def.materials), m => m.name.Contains("Marked and phased"));
+        }
+
         /// <summary>An export into a project that is not on this computer ends with an error answer.</summary>
         [Fact]
         public void ExportIntoAMissingProject_AnswersAnError()

@@ -525,18 +525,17 @@ namespace Evvirel
                         else
                         {
                             IList<Element> elements_in_doc = collector_of_doc.ToElements();
-                            IList<ElementId> filter_params = pe.GetRuleParameters();
                             foreach (FilterRule rule in pe.GetRules())
                             {
                                 if (rule is FilterStringRule)
                                 {
-                                    elements_in_doc = ApplyStringRuleToCollection(elements_in_doc, rule as FilterStringRule, filter_params);
+                                    elements_in_doc = ApplyStringRuleToCollection(elements_in_doc, rule as FilterStringRule, new List<ElementId> { rule.GetRuleParameter() });
                                 }
                                 else
                                 {
                                     if (rule is FilterValueRule)
                                     {
-                                        elements_in_doc = ApplyValueRuleToCollection(elements_in_doc, rule as FilterValueRule, filter_params);
+                                        elements_in_doc = ApplyValueRuleToCollection(elements_in_doc, rule as FilterValueRule, new List<ElementId> { rule.GetRuleParameter() });
                                     }
                                 }
                             }
@@ -559,14 +558,13 @@ namespace Evvirel
                     else
                     {
                         IList<Element> elements_in_doc = collector_all_cat.ToElements();
-                        IList<ElementId> filter_params = pe.GetRuleParameters();
                         foreach (FilterRule rule in pe.GetRules())
                         {
                             // Without categories, only string rules are applied by hand in other
                             // documents, and value rules are not evaluated.
                             if (rule is FilterStringRule)
                             {
-                                elements_in_doc = ApplyStringRuleToCollection(elements_in_doc, rule as FilterStringRule, filter_params);
+                                elements_in_doc = ApplyStringRuleToCollection(elements_in_doc, rule as FilterStringRule, new List<ElementId> { rule.GetRuleParameter() });
                             }
                         }
                         foreach (Element elem in elements_in_doc)
