@@ -114,6 +114,17 @@ namespace InventorPlugin.Tests
             Assert.Equal(new[] { "Current View" }, views.views.Select(v => v.name));
         }
 
+        /// <summary>An occurrence without a readable definition stops the walk: the export fails, not a partial scene as success.</summary>
+        [Fact]
+        public void Export_OfAnAssemblyWithAnUnreadableOccurrence_AnswersTheFailure()
+        {
+            var args = host.PrepareExport("inventor-unreadable", "bracket.iam", new ExportParams { model3d = true });
+            var bracket = Bracket(host.WorkingFolder);
+            bracket.ComponentDefinition.Occurrences.Add(new ComponentOccurrence { Name = "Bolt:1" });
+            host.Run(() => host.App.Activate(bracket));
+            Assert.Equal(-3, host.Export(args).res);
+        }
+
         [Fact]
         public void Export_WithAnUnreadableRequest_AnswersTheFailure()
         {

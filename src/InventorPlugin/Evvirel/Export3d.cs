@@ -122,8 +122,9 @@ namespace Evvirel
             }
             catch (Exception ex)
             {
-                // Exceptions are only logged, and the result keeps its last value, usually Ok.
+                // An exception fails the export, so the caller deletes the partial file.
                 Log.Write("During Export3d exception ocurred: ", ex.ToString());
+                res = new ResultInfo(Result.Error, "Export 3D: exception: " + ex.Message, ex);
             }
             return res;
         }
