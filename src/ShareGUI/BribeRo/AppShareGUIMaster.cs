@@ -85,7 +85,7 @@ namespace BribeRo
                         {
                             lockMarkers();
                         }
-                        else if (res == RPC.Result.LoadModelInterrupted || res == RPC.Result.LoadModelCanceled)
+                        else // LoadModelInterrupted, LoadModelCanceled or any other RPC error
                         {
                             answer.Invoke(res, ResultInfo.Ok, lockProgress);
                         }
