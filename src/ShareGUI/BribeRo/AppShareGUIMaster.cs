@@ -354,11 +354,11 @@ namespace BribeRo
                     },
                     (RPC.Result res) =>
                     {
-                        if (lockViewerProgress != null && !lockViewerProgress.isCancelRequest())
+                        if (res != RPC.Result.Ok)
                         {
                             MainThreadActions.Add(new Action(() =>
                             {
-                                if (res != RPC.Result.Ok)
+                                if (lockViewerProgress == null || !lockViewerProgress.isCancelRequest())
                                 {
                                     SLog.Write("saveMarkers.requestLock: rpc.error: {0}", res);
                                     viewer = null;
