@@ -409,11 +409,14 @@ namespace BribeRo
             (res) =>
             {
                 // Cancelled requests also end with a non-Ok result, so those are skipped to avoid
-                // a second answer.
-                if ((res != RPC.Result.Ok) && (!lockProgress.isCancelRequest()))
+                // a second answer (checked on the main thread: an error before requestLock returns,
+                // e.g. disconnected, comes before lockProgress is this request's).
+                if (res != RPC.Result.Ok)
                 {
                     vim.MainThreadActions.Add(() =>
                     {
+                        if (lockProgress.isCancelRequest())
+                            return;
                         SLog.Write("loadMarkers.requestLock: rpc.error: {0}", res);
                         if (vim.Marker.api.IsOpen())
                         {
