@@ -122,8 +122,9 @@ namespace ralveto {
         /// Copies the viewer revision of another project ("from") into this project's current
         /// viewer revision. It copies revision metadata, then image, etransmittal and redline
         /// documents along with their files, and then marks this project as unshared. It has three
-        /// steps: read and merge inside from's rollback transaction, copy the files on disk, and
-        /// commit here. A failure in the file step returns early, and the commit step does not run.
+        /// steps: read from's rows inside its rollback transaction and write them here in a commit
+        /// transaction, copy the files on disk, and commit the revision state here. A failure in the
+        /// file step returns early, and the last commit step does not run.
         /// </summary>
         public ResultInfo Copy37ToViewer(Project from) {
             ralveto.db.ProjectRev cur = _currentProjectRev;
@@ -138,11 +139,11 @@ namespace ralveto {
                 return new ResultInfo(Result.UnexpectedError);
             }
             List<IContent> copy_contents = new List<IContent>();
-            // The work runs in from's transaction, which is always rolled back. dbc here is the
-            // source connection, yet updateRevisionFields and insertUpdateDocumentRevisions are
-            // called on this project with it.
-            var res = from.try_transaction_rollback(dbc => {
-                var qr = dbc.QueryCurrentProjectRev();
+            // from's rows are read through from_dbc in its transaction, which is always rolled
+            // back; the rows written here (revision fields, documents, relations) go through dbc,
+            // this project's connection, in a transaction that commits when the copy is Ok.
+            var res = from.try_transaction_rollback(from_dbc => try_transaction_commit(dbc => {
+                var qr = from_dbc.QueryCurrentProjectRev();
                 if (qr == null) {
                     return new ResultInfo(Result.UnexpectedError);
                 }
@@ -160,7 +161,7 @@ namespace ralveto {
                     // The overlay delta is read once for the whole loop. It sets the match window
                     // for _findMaxMatching and _findMinMatching.
                     double od = Prj4_overlayDelta;
-                    foreach (var doc in dbc.Table<db.Document>()) {
+                    foreach (var doc in from_dbc.Table<db.Document>()) {
                         // Unknown and CAD documents are not copied by this path.
                         if (doc.type == DocumentType.unknown || doc.type == DocumentType.cad) {
                             continue;
@@ -241,8 +242,8 @@ namespace ralveto {
                             // The clouds are merged only when a matching revision exists both
                             // above and below duty_rev within the overlay delta. Otherwise the
                             // document is still copied with no merge.
-                            ProjectRev rv_max = _findMaxMatching(dbc, duty_rev, od);
-                            ProjectRev rv_min = _findMinMatching(dbc, duty_rev, od);
+                            ProjectRev rv_max = _findMaxMatching(from_dbc, duty_rev, od);
+                            ProjectRev rv_min = _findMinMatching(from_dbc, duty_rev, od);
                             if (rv_max != null && rv_min != null) {
                                 var path_of_top = Prj4_pdfStatPathForRevision(path, rv_max);
                                 var path_of_bottom = Prj4_pdfStatPathForRevision(path, rv_min);
@@ -260,9 +261,9 @@ namespace ralveto {
                             }
                         }
                         // The content is only collected here. The files are copied after the
-                        // transaction, because the transaction is rolled back and must not hold
-                        // disk work. FileMode.OpenOrCreate means a path that disappears in between
-                        // becomes an empty file and does not raise an error.
+                        // transactions, which must not hold disk work. FileMode.OpenOrCreate
+                        // means a path that disappears in between becomes an empty file and does
+                        // not raise an error.
                         copy_contents.Add(createDocumentContent(new DocumentContent() {
                             revision_id = 0,
                             project_revision_id = cur.id,
@@ -275,7 +276,7 @@ namespace ralveto {
                     return merge_res;
                 }
                 return new ResultInfo(Result.Ok);
-            });
+            }));
             if (!res.IsOk) {
                 return res;
             }
