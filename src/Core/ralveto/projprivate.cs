@@ -743,14 +743,14 @@ namespace ralveto {
                         ProjectEntry.Deconstruct(key, out string dir, out string item);
                         ProjectEntry.Deconstruct(dir, out dir);
                         if (string.Equals(dir, old_guid_to_export)) {
-                            // A key is rewritten only once per run, so a second content that
-                            // shares a key keeps its old server_id.
+                            // A key's new name is made once per run, so every content that
+                            // shares the key gets the same new server_id.
                             if (!old_to_new.ContainsKey(key)) {
                                 var new_key = Path.Combine(new_guid_to_export, item);
                                 old_to_new.Add(key, new_key);
-                                dct.server_id = new_key;
-                                dbc.Update(dct);
                             }
+                            dct.server_id = old_to_new[key];
+                            dbc.Update(dct);
                         }
                     }
                 }

@@ -161,5 +161,24 @@ namespace Core.Tests.Projects
             }
             Assert.Null(Project.CopyAsync_from3D(new ProjectReference(source), dir, "dup2", "Dup", 7, false, null).Result);
         }
+
+        [Fact]
+        public void RenameGuids_MovesEveryContentOfAKeyToTheNewGuidFolder()
+        {
+            using (var prj = NewProject(TestDir.Create()))
+            {
+                string key = "store/" + Guid.Empty + "/plan.pdf";
+                foreach (var uuid in new[] { "a", "b" })
+                    prj.sqliteConnection.Insert(new DocumentContent { uuid = uuid, type = DocumentContentType.path, location = Location("plan.pdf"),
+                        server_id = key, project_revision_id = prj.currentProjectRev.id });
+
+                prj.RenameGuids();
+
+                var ids = prj.sqliteConnection.Table<DocumentContent>().Where(row => row.server_id != null).Select(row => row.server_id).ToList();
+                Assert.Equal(2, ids.Count);
+                Assert.DoesNotContain(key, ids);
+                Assert.Single(ids.Distinct());
+            }
+        }
     }
 }
