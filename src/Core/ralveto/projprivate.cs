@@ -593,10 +593,9 @@ namespace ralveto {
                     // is not reloaded from the row.
                     ar_rev.number = 0;
                     cur.number = 0;
-                    // The version bump reaches only cur. The row written is ar_rev, which keeps
-                    // its old project_version.
+                    // The version bump, like the number, goes to both the row and cur.
                     if (string.Compare(cur.project_version, "v4.00") < 0)
-                        cur.project_version = "v4.00";
+                        ar_rev.project_version = cur.project_version = "v4.00";
                     dbc.Update(ar_rev);
                     if (exclude_editor_content)
                         remove_editor_content(dbc);

@@ -162,6 +162,29 @@ namespace Core.Tests.Projects
             Assert.Null(Project.CopyAsync_from3D(new ProjectReference(source), dir, "dup2", "Dup", 7, false, null).Result);
         }
 
+        /// <summary>The viewer revision as a project older than v4.00 has it.</summary>
+        static ProjectRev OldViewerRevision(Project prj)
+        {
+            var rev = prj.currentProjectRev;
+            rev.project_version = "v3.70";
+            prj.sqliteConnection.Update(rev);
+            return rev;
+        }
+
+        static string StoredVersion(Project prj, ProjectRev rev) =>
+            prj.sqliteConnection.Table<ProjectRev>().Where(row => row.id == rev.id).First().project_version;
+
+        [Fact]
+        public void CloudToLocal_StoresTheV4VersionOfAnOlderProject()
+        {
+            using (var prj = NewProject(TestDir.Create()))
+            {
+                var rev = OldViewerRevision(prj);
+                Assert.True(prj.CloudToLocal(-1).IsOk);
+                Assert.Equal("v4.00", StoredVersion(prj, rev));
+            }
+        }
+
         [Fact]
         public void RenameGuids_MovesEveryContentOfAKeyToTheNewGuidFolder()
         {
