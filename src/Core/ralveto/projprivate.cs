@@ -359,10 +359,8 @@ namespace ralveto {
             if (string.Compare(cur.project_version, "v4.00") < 0)
                 return try_transaction_commit(dbc => {
                     var rev = dbc.Table<ralveto.db.ProjectRev>().Where(row => row.id == cur.id).First();
-                    // The version is set on the cached cur, while the row written back is rev,
-                    // which still has its old fields. Only fields that the two share would reach
-                    // the database.
-                    cur.project_version = "v4.00";
+                    // The version is set on the row written back and on the cached cur.
+                    rev.project_version = cur.project_version = "v4.00";
                     dbc.Update(rev);
                     if (exclude_editor_content)
                         remove_editor_content(dbc);

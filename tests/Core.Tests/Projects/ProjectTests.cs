@@ -175,6 +175,17 @@ namespace Core.Tests.Projects
             prj.sqliteConnection.Table<ProjectRev>().Where(row => row.id == rev.id).First().project_version;
 
         [Fact]
+        public void LocalToLocal_StoresTheV4VersionOfAnOlderProject()
+        {
+            using (var prj = NewProject(TestDir.Create()))
+            {
+                var rev = OldViewerRevision(prj);
+                Assert.True(prj.LocalToLocal().IsOk);
+                Assert.Equal("v4.00", StoredVersion(prj, rev));
+            }
+        }
+
+        [Fact]
         public void CloudToLocal_StoresTheV4VersionOfAnOlderProject()
         {
             using (var prj = NewProject(TestDir.Create()))
