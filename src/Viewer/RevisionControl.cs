@@ -595,6 +595,9 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
                         backgroudUpdateProjectProgress = null;
                         return;
                     }
+                    // The update has ended: its progress is released here, not in the main-thread
+                    // action, so a Cancel_BackgroudUpdateProject waiting on the main thread returns.
+                    backgroudUpdateProjectProgress = null;
                 }
 
                 MainThreadActions.Add(delegate()
@@ -608,7 +611,6 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
                         StartCoroutine(LoadedProject.OnProjectPropertiesWereChangedRequest());
                     }
                     backgroudUpdateProject = null;
-                    backgroudUpdateProjectProgress = null;
                 });
             }, backgroudUpdateProjectProgress
                );
@@ -617,7 +619,6 @@ public sealed partial class RevisionControl : MonoBehaviour, IDisposable
 
     /// <summary>
     /// Blocks the caller, polling every 10 ms until the completion callback clears the progress.
-    /// Calling it on the main thread while completion is queued to MainThreadActions never returns.
     /// </summary>
     public void Cancel_BackgroudUpdateProject()
     {

@@ -266,6 +266,41 @@ namespace Viewer.Tests
         }
 
         [Fact]
+        public void ClosingTheProjectAfterItsBackgroundUpdateAnsweredDoesNotFreeze()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
+            config.StartupSettings.RunDorviLin = false;
+            vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
+            try
+            {
+                StartViewer();
+                string name = "Harbor" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                var project = ralveto.Project.OpenOrCreate(Path.Combine(dir, name, name + ".vimproj"));
+                Assert.NotNull(project.initProjectV4(name));
+                project.UpdateViewerRevizionBranch(false);
+                project.Prj4_selectViewerRevision();
+                LoadedProject.Instance = project;
+                var control = aux.Singleton<RevisionControl>.Instance;
+                control.Request_BackgroudUpdateProject();
+                Assert.True(control.Is_BackgroudUpdateProject());
+                // The update answers on a worker thread (a local project has nothing to fetch) before the next frame.
+                System.Threading.Thread.Sleep(500);
+                // The cancel that closing the project runs on the main thread, with no frame played meanwhile.
+                var cancel = System.Threading.Tasks.Task.Run(() => control.Cancel_BackgroudUpdateProject());
+                bool returned = cancel.Wait(5000);
+                FramesUntil(() => cancel.IsCompleted, "cancel");
+                Assert.True(returned, "the cancel waited for a frame");
+            }
+            finally
+            {
+                config.StartupSettings.RunDorviLin = true;
+                StopViewer();
+                vim.UserInfo.CurrentUser = null;
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
         public void ALayerRowHidesItsLevelInTheScene()
         {
             var root = new GameObject("vimRoot", typeof(Scene2)).GetComponent<Scene2>();
