@@ -52,5 +52,20 @@ namespace Viewer.Tests
                 .Select(w => ((Row)w.GetType().GetProperty("commonPart").GetValue(w)).name);
             Assert.Equal(new[] { "[A]", "a1", "[B]", "b1", "b2" }, shown);
         }
+
+        [Fact]
+        public void AGroupWhoseOrderStartsWithAnothersStaysBelowThatGroupsRows()
+        {
+            var builder = new Builder();
+            var list = new GroupsListGeneric<Row>(builder, () => new Row());
+            list.SetGroup("a", new Group("1", "A"));
+            list.SetGroup("b", new Group("10", "B"));
+            list.AddRange(new[] { new Row { name = "a1", groupId = "a" }, new Row { name = "b1", groupId = "b" } });
+
+            var shown = Enumerable.Range(0, builder.rows.Count)
+                .Select(i => builder.rows.Get(i))
+                .Select(w => ((Row)w.GetType().GetProperty("commonPart").GetValue(w)).name);
+            Assert.Equal(new[] { "[A]", "a1", "[B]", "b1" }, shown);
+        }
     }
 }

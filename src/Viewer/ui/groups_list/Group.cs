@@ -10,7 +10,7 @@ namespace ui.groups_list
         public string visibleCaption;
 
         /// <summary>
-        /// The order is concatenated into sort keys. A null order is only logged, not rejected.
+        /// The order is the sort key of the group's rows. A null order is only logged, not rejected.
         /// </summary>
         public Group(string order, string visibleCaption = null)
         {

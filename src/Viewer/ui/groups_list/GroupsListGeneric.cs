@@ -13,17 +13,10 @@ namespace ui.groups_list
 {
     /// <summary>
     /// Delimiter rows and item rows live together in one wrappers list. It is sorted by groupOrder,
-    /// then by orderInGroup.
+    /// a group's delimiter before its items, then by orderInGroup.
     /// </summary>
     public class GroupsListGeneric<PRESENTER> : IToggleConsumer where PRESENTER : class, IToggleablePresenterInGroup
     {
-        /// <summary>
-        /// Appended to a group's order so its delimiter sorts before its items. For example, group
-        /// order "2" gives "20" for the delimiter and "21" for each item.
-        /// </summary>
-        const string GROUP_DELIMETER_ORDER = "0";
-        const string GROUP_ITEM_ORDER = "1";
-
         List<PresenterWrapper<PRESENTER>> wrappers = new List<PresenterWrapper<PRESENTER>>();
         Dictionary<string, Group> id2group = new Dictionary<string, Group>();
 
@@ -492,8 +485,7 @@ namespace ui.groups_list
         }
 
         /// <summary>
-        /// An unregistered groupId gets an empty order and no caption, so its sort key is just the
-        /// suffix.
+        /// An unregistered groupId gets an empty order and no caption, so its sort key is empty.
         /// </summary>
         Group GetItemGroup(PRESENTER presenter)
         {
@@ -510,7 +502,7 @@ namespace ui.groups_list
         PresenterWrapper<PRESENTER> CreateWrapper(DelimeterData delimeterData, Group group)
         {
             var result = new PresenterWrapper<PRESENTER>(delimeterData);
-            result.groupOrder = group.order + GROUP_DELIMETER_ORDER;
+            result.groupOrder = group.order;
             listBuilder.SetDirty();
             return result;
         }
@@ -518,7 +510,7 @@ namespace ui.groups_list
         PresenterWrapper<PRESENTER> CreateWrapper(PRESENTER presenter, Group group)
         {
             var result = new PresenterWrapper<PRESENTER>(presenter);
-            result.groupOrder = group.order + GROUP_ITEM_ORDER;
+            result.groupOrder = group.order;
             listBuilder.SetDirty();
             return result;
         }
@@ -691,6 +683,8 @@ namespace ui.groups_list
             var groupCompare = groupsComparer.Compare(x.groupOrder, y.groupOrder);
             if (groupCompare != 0)
                 return groupCompare;
+            if ((x.delimeterData != null) != (y.delimeterData != null))
+                return x.delimeterData != null ? -1 : 1;
             var xOrderInGroup = x.commonPart.orderInGroup;
             var yOrderInGroup = y.commonPart.orderInGroup;
             if (xOrderInGroup != null && yOrderInGroup != null)
