@@ -64,5 +64,24 @@ namespace Core.Tests.Cloud
                 Assert.Equal("second note", File.ReadAllText(Path.Combine(dir, "cloud", "s3", "projects", "p1", ".files", "note.txt")));
             }
         }
+
+        [Fact]
+        public void AnObjectPutFromAStreamThatCannotSeekIsStoredWhole()
+        {
+            // A stream read once from its start, as a download's response stream is.
+            var packed = new MemoryStream();
+            using (var zip = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionMode.Compress, true))
+                zip.Write(System.Text.Encoding.UTF8.GetBytes("streamed note"), 0, 13);
+            packed.Position = 0;
+            object local = Activator.CreateInstance(adapter("LocalClient"), dir);
+            MethodInfo put = local.GetType().GetMethods().Single(m => m.Name == "PutObject" && m.GetParameters().Length == 1);
+            Type requestType = put.GetParameters()[0].ParameterType;
+            object request = Activator.CreateInstance(requestType);
+            requestType.GetProperty("Key").SetValue(request, "p1/.files/streamed.txt");
+            requestType.GetProperty("InputStream").SetValue(request, new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionMode.Decompress));
+            try { put.Invoke(local, new[] { request }); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            Assert.Equal("streamed note", File.ReadAllText(Path.Combine(dir, "p1", ".files", "streamed.txt")));
+        }
     }
 }

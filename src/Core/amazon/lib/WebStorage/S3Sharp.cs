@@ -1883,9 +1883,10 @@ namespace amazon.lib.WebStorage
                 if (inputStream != null)
                 {
                     long numb = 0L;
-                    // Rewinds to the start so a stream that was already read is copied whole. This
-                    // requires a seekable stream, or setting Position throws.
-                    inputStream.Position = 0;
+                    // Rewinds a seekable stream to the start so a stream that was already read is
+                    // copied whole. A stream that cannot seek is copied from where it stands.
+                    if (inputStream.CanSeek)
+                        inputStream.Position = 0;
 
                     byte[] data = new byte[8192];
 
