@@ -216,7 +216,7 @@ namespace dwf
                 dictRefBacklinks.Remove(hashedId);
             }
 
-            if (string.IsNullOrEmpty(refs))
+            if (string.IsNullOrEmpty(refs) && propertyContainerRefs == null)
                 return;
 
             // Create the construct that wasn't there

@@ -162,6 +162,25 @@ namespace Core.Tests.Projects
                 Assert.Equal(new[] { "Global/Level=L2", "Shared/Fire=60", "Type/Family=Door" }, Properties(db, "G1"));
         }
 
+        // A shared set without refs of its own takes the sets nested in it.
+        [Fact]
+        public void NestedSharedSets_AreTakenWithTheSetAroundThem()
+        {
+            var dir = TestDir.Create();
+            var entries = Dwf6Entries();
+            entries["content.xml"] = "<eCommon:Content xmlns:eCommon='DWF-Content:7.0' version='7.0'><eCommon:SharedProperties>" +
+                "<eCommon:Properties id='S0'><eCommon:Properties id='SA'><eCommon:Properties id='SB'>" +
+                "<eCommon:Property category='Shared' name='Fire' value='60'/></eCommon:Properties></eCommon:Properties></eCommon:Properties>" +
+                "</eCommon:SharedProperties><eCommon:Objects><eCommon:Object id='G1' refs='SA'/></eCommon:Objects></eCommon:Content>";
+            string package = WritePackage(dir, Encoding.ASCII.GetBytes("(DWF V06.00)"), entries);
+            string dbPath = Path.Combine(dir, "props.db");
+
+            new dwf.DWFPackage(package).ParseAllObjectDefinitions(new dwf.ObjectDBWriter(dbPath));
+
+            using (var db = new SQLiteConnection(dbPath, true))
+                Assert.Equal(new[] { "Shared/Fire=60" }, Properties(db, "G1"));
+        }
+
         // Once read, or refused as no package, the file is free to be written again.
         [Fact]
         public void Package_LeavesItsFileFree()
