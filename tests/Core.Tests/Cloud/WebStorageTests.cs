@@ -83,5 +83,37 @@ namespace Core.Tests.Cloud
             catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
             Assert.Equal("streamed note", File.ReadAllText(Path.Combine(dir, "p1", ".files", "streamed.txt")));
         }
+
+        [Fact]
+        public void ADownloadIsEndedFromItsCallback()
+        {
+            // The S3 client of project p1, against the cloud replacement's S3-compatible store holding p1/.files/note.txt.
+            using (var cloud = new CloudServer.Server(Path.Combine(dir, "cloud")))
+            {
+                var config = new ClientConfig { ServiceURL = cloud.StartS3(), ProjectsBucket = "projects", BucketName = "p1",
+                    Timeout = TimeSpan.FromMinutes(1), ReadWriteTimeout = TimeSpan.FromMinutes(1), ConnectionLimit = 2 };
+                new System.Net.WebClient().UploadString(config.ServiceURL.TrimEnd('/') + "/projects/p1/.files/note.txt", "PUT", "first note");
+                var credentials = (CredentialsProvider)Activator.CreateInstance(typeof(CredentialsProvider), BindingFlags.Instance | BindingFlags.NonPublic, null,
+                    new object[] { null, "key", "secret", null, DateTime.MaxValue }, null);
+                Type clientType = typeof(Client).Assembly.GetType("amazon.lib.WebStorage.ClientS3Sharp", true);
+                var client = (Client)Activator.CreateInstance(clientType, config, credentials);
+                string output = Path.Combine(dir, "note.txt");
+                var ended = new System.Threading.ManualResetEvent(false);
+                object answer = null;
+                client.BeginDownloadFile("note.txt", output, ar =>
+                {
+                    try { answer = client.EndDownloadFile(ar); }
+                    catch (Exception e) { answer = e; }
+                    ended.Set();
+                }, null);
+
+                Assert.True(ended.WaitOne(30000));
+                Assert.Equal(amazon.lib.Result.Ok, answer);
+                Assert.Equal("first note", File.ReadAllText(output));
+                // Without a project's bucket no download starts, and ending it answers an error.
+                config.BucketName = null;
+                Assert.Equal(amazon.lib.Result.AccessError, client.EndDownloadFile(client.BeginDownloadFile("note.txt", output, null, null)));
+            }
+        }
     }
 }

@@ -263,8 +263,8 @@ namespace amazon.lib.WebStorage
 
 		/// <summary>
 		/// The AsyncCallback passed to BeginInvoke gets the delegate's own IAsyncResult, not the
-		/// BeginUploadFileFunc wrapper. This maps it back by looking through the pending write
-		/// tasks, so EndUploadFile accepts either one.
+		/// BeginUploadFileFunc or BeginDownloadFileFunc wrapper. This maps it back by looking through
+		/// the pending write and read tasks, so EndUploadFile and EndDownloadFile accept either one.
 		/// </summary>
 		private IAsyncResult FromInnerAsyncResult(IAsyncResult ar)
 		{
@@ -273,6 +273,15 @@ namespace amazon.lib.WebStorage
 				foreach (var task in listWriteTasks)
 				{
 					var t = task as BeginUploadFileFunc;
+					if (t != null && t.InnerAsyncResult == ar)
+						return t;
+				}
+			}
+			lock (listReadTasksLockObj)
+			{
+				foreach (var task in listReadTasks)
+				{
+					var t = task as BeginDownloadFileFunc;
 					if (t != null && t.InnerAsyncResult == ar)
 						return t;
 				}
@@ -614,14 +623,21 @@ namespace amazon.lib.WebStorage
 			IAsyncResult asyncResult;
 			DownloadInfo ui;
 
+			public IAsyncResult InnerAsyncResult
+			{
+				get { return asyncResult; }
+			}
+
 			public BeginDownloadFileFunc(DownloadInfo ui,
 				AsyncCallback callback = null, object state = null)
 			{
 				this.ui = ui;
 				func = threadedDownloadFile;
-				asyncResult = func.BeginInvoke(ui, callback, state);
+				// The delegate is started and the wrapper added under the list's lock, so a
+				// completion callback's FromInnerAsyncResult waits until it finds this entry.
 				lock (ui.THIS.listReadTasksLockObj)
 				{
+					asyncResult = func.BeginInvoke(ui, callback, state);
 					ui.THIS.listReadTasks.Add(this);
 				}
 			}
@@ -768,7 +784,19 @@ namespace amazon.lib.WebStorage
 		}
 		public override Result EndDownloadFile(IAsyncResult asyncResult)
 		{
+			if (asyncResult == null)
+			{
+				Log.Write("EndDownloadFile : asyncResult == null");
+				return Result.AccessError;
+			}
 			var s3AsyncResult = asyncResult as BeginDownloadFileFunc;
+			if (s3AsyncResult == null)
+				s3AsyncResult = FromInnerAsyncResult(asyncResult) as BeginDownloadFileFunc;
+			if (s3AsyncResult == null)
+			{
+				Log.Write("EndDownloadFile : s3AsyncResult == null");
+				return (Result.AccessError);
+			}
 			try
 			{
 				var res = s3AsyncResult.EndInvoke();
