@@ -18,10 +18,10 @@ namespace vim
 		/// <summary>
 		/// Imports every marker in the archive into the open project. Markers lose their server id,
 		/// author, links and times, so they are stored as new local markers. With renameGuids set,
-		/// the marker and its comments get fresh GUIDs. Any failure is logged and swallowed, so
-		/// callers get no result.
+		/// the marker and its comments get fresh GUIDs. Any failure is logged and swallowed; the
+		/// result is false then.
 		/// </summary>
-		private void import(string file_name, bool renameGuids, SMarkerOperation.Src src)
+		private bool import(string file_name, bool renameGuids, SMarkerOperation.Src src)
 		{
 			try
 			{
@@ -405,13 +405,17 @@ namespace vim
 			catch (Exception ex)
 			{
 				Log.Write("{0}", ex.ToString());
+				return false;
 			}
+			return true;
 		}
 
 		/// <summary>
 		/// Moves a local project's markers to the cloud. It exports them to a temporary archive,
-		/// deletes them, and reimports them with new GUIDs. Export must succeed before anything is
-		/// deleted. Import errors are only logged, so res reflects just the open step.
+		/// reimports them with new GUIDs, and deletes the originals. Export must succeed before
+		/// anything is imported, and the import before anything is deleted: after a failed import the
+		/// originals stay (beside any copies it made). Import errors are only logged, so res
+		/// reflects just the open step.
 		/// </summary>
 		public ResultInfo ConvertLocalToCloud(ProjectReference _projectReference)
 		{
@@ -436,10 +440,9 @@ namespace vim
 					return new ResultInfo(Result.IOError, null, null);
 				}
 
-				foreach (var marker in list)
-					Delete(marker);
-
-				import(tempName, true, SMarkerOperation.Src.Convert);
+				if (import(tempName, true, SMarkerOperation.Src.Convert))
+					foreach (var marker in list)
+						Delete(marker);
 
 				try
 				{
