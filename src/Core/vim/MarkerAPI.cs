@@ -470,8 +470,7 @@ namespace vim
         /// Writes the given markers to a BCF file. With update set, the existing file is loaded
         /// first and its folders are passed to bcf_export so fields the viewer does not model can
         /// be carried over. If that load fails, nothing is written and the method returns false. An
-        /// exception during export is only logged, and whatever was gathered up to that point is
-        /// still saved.
+        /// exception during export is logged, nothing is written and the method returns false.
         /// </summary>
         protected internal bool ExportToBCF(List<Marker> markers, string file_name, bool update)
         {
@@ -496,6 +495,7 @@ namespace vim
                 bcf_export(viewerSceneProps, markers, bcfFile, prev_bcfFile);
             } catch (Exception ex) {
                 Log.Write("{0}", ex.ToString());
+                return false;
             } finally {
                 if (project != null && !project.IsDisposed)
                     project.Prj4_ViewerScenePropsEndIfcGuid(viewerSceneProps);

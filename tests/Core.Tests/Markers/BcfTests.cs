@@ -87,6 +87,25 @@ namespace Core.Tests.Markers
         }
 
         [Fact]
+        public void AnExportFailingOnAnIssue_ReportsTheErrorAndLeavesTheFile()
+        {
+            env.Open();
+            Marker a = SMarkerTests.NewIssue(), b = SMarkerTests.NewIssue();
+            Marker.api.Add(a, SMarkerOperation.Src.Regular);
+            Marker.api.Add(b, SMarkerOperation.Src.Regular);
+            var both = new List<Marker> { a, b };
+            string outPath = Path.Combine(env.Dir, "two.bcfzip");
+            Assert.True(Marker.api.NewTaskExportFile().DoAsync(both, asBCF: true, file_name: outPath).Result.resInfo.IsOk);
+
+            Marker.api.Delete(b);                                        // deleted while still chosen for the export
+            var res = Marker.api.NewTaskExportFile().DoAsync(both, asBCF: true, file_name: outPath).Result;
+            Assert.False(res.resInfo.IsOk);
+            var back = new bcf.BCFFile();
+            Assert.True(back.Load(outPath));
+            Assert.Equal(2, back.folders.Count);
+        }
+
+        [Fact]
         public void AVersion0IssuesMarkupLineExportsWhereItsCameraDoes()
         {
             env.Open();
