@@ -878,7 +878,7 @@ namespace vim
                 if (prevFolders.TryGetValue(f.Name, out Folder output)) {
                     // restore comments on viewpoint images
                     foreach (var viewPoint in viewpoints) {
-                        for (int a = 0; a < output.markup.Viewpoints.Length; a++) {
+                        for (int a = 0; output.markup.Viewpoints != null && a < output.markup.Viewpoints.Length; a++) {
                             var pathExport = output.markup.Viewpoints[a];
                             if (viewPoint.Guid == pathExport.Guid) {
                                 if (viewPoint.Viewpoint == pathExport.Viewpoint) {

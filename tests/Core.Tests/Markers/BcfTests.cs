@@ -106,6 +106,26 @@ namespace Core.Tests.Markers
         }
 
         [Fact]
+        public void UpdatingATopicThatHadNoViewpoint_AddsTheIssuesViewpoint()
+        {
+            env.Open();
+            Marker m = SMarkerTests.NewIssue();
+            Marker.api.Add(m, SMarkerOperation.Src.Regular);
+            string path = Path.Combine(env.Dir, "plain.bcfzip");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                entry(zip, m.GUID + "/markup.bcf", Encoding.UTF8.GetBytes(
+                    "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Markup><Topic Guid=\"" + m.GUID + "\" TopicType=\"Issue\"><Title>Leak</Title></Topic></Markup>"));
+
+            var res = Marker.api.NewTaskExportFile().DoAsync(new List<Marker> { m }, asBCF: true, asUpdateBCF: true, file_name: path).Result;
+            Assert.True(res.resInfo.IsOk, res.resInfo.ToString());
+            var back = new bcf.BCFFile();
+            Assert.True(back.Load(path));
+            var folder = Assert.Single(back.folders);
+            Assert.Single(folder.markup.Viewpoints);
+            Assert.Equal("Issue", folder.markup.Topic.TopicType);
+        }
+
+        [Fact]
         public void AVersion0IssuesMarkupLineExportsWhereItsCameraDoes()
         {
             env.Open();
