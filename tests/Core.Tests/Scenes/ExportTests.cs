@@ -208,6 +208,18 @@ namespace Core.Tests.Scenes
                 : base(objectDesc, props, x, y, z, elementId) { data.rotationD = null; }
         }
 
+        /// <summary>An object placed without a rotation: its mesh counts in the scene's box where the object stands.</summary>
+        [Fact]
+        public void AnObjectWithoutRotation_CountsInTheBoxAtItsPosition()
+        {
+            var mesh = new vMesh();
+            mesh.AddPoint(0, 0, 0); mesh.AddPoint(1, 0, 0); mesh.AddPoint(0, 1, 0);
+            var box = new BoundingBoxXYZ();
+            ralveto.Extension.AddPoint(box, mesh, new UnrotatedPos(new vimexp.Guid(), new vimexp.Guid(), 10, 20, 0, "elem-1"));
+            Assert.Equal(10.5, box.GetCenter().x, 3);
+            Assert.Equal(20.5, box.GetCenter().y, 3);
+        }
+
         /// <summary>Two objects placed at one point, one with its rotation left unset and one with the identity: the same placement blob, both written.</summary>
         [Fact]
         public void ExportSession_TwoObjectsAtOnePoint_OneWithoutRotation_AreBothWritten()

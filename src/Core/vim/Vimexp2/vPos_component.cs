@@ -405,9 +405,9 @@ namespace vim.Vimexp2
 
         public vimexp.Vector3d TransformPoint( vimexp.Vector3d v )
         {
-            // With no rotation, the point is returned unchanged and the position is ignored.
+            // With no rotation, the point is only moved by the position.
             if ( this.data.rotationD == null )
-                return v;
+                return v + this.data.position;
 
             var P1 = this;
             vimexp.Vector3d tmp = new vimexp.Vector3d();
