@@ -200,9 +200,10 @@ namespace vimexp
         
 		/// <summary>
 		/// Merges date, site and UI settings into any JSON already in the stream and writes it back
-		/// from position 0; every error is only traced.
+		/// from position 0; every error is only traced. Returns the stream written, a new memory
+		/// stream when stream is null (a new file).
 		/// </summary>
-		public static void writeProjectSettings(Stream stream, SceneDesc sceneDef, vim.SiteLocation SiteLocation = null, int MeasureUnitsSettings = 0, bool isNew = false) {
+		public static Stream writeProjectSettings(Stream stream, SceneDesc sceneDef, vim.SiteLocation SiteLocation = null, int MeasureUnitsSettings = 0, bool isNew = false) {
 			try {
 				var data = new JsonData();
 				if(stream != null) {
@@ -281,6 +282,7 @@ namespace vimexp
 			} catch(Exception ex) {
 				Trace.TraceError("ERROR at writeSiteLocation : {0}", ex);
 			}
+			return stream;
 		}
     
 
