@@ -8,7 +8,8 @@ using ralveto.db;
 
 // Names used by the parts of the project code that were written for another generation of the project
 // format: Project.cs checkSchemaDB's 2.0.0 conversion and projprivate.cs Copy37ToViewer, ClearCloudFlags
-// and RenameGuids. No job of this build reaches their work: a new project has no ProjectInfo row to
+// and RenameGuids. No job of this build reaches the work of the first three (RenameGuids runs on a
+// local project's upload): a new project has no ProjectInfo row to
 // convert and no Config rows. Where their behaviour cannot be known from the code, they throw
 // NotSupportedException, which the transaction wrappers around every caller turn into an error result.
 // README lists them under "Limits of the build".

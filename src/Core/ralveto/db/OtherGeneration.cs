@@ -5,7 +5,8 @@ namespace ralveto.db
 {
     // Rows and columns named by the parts of the project code that were written for another
     // generation of the project format (Project.cs checkSchemaDB's 2.0.0 conversion, projprivate.cs
-    // Copy37ToViewer, ClearCloudFlags, RenameGuids). No job of this build reaches them; README names
+    // Copy37ToViewer, ClearCloudFlags, RenameGuids). No job of this build reaches them but RenameGuids,
+    // on a local project's upload; README names
     // them under "Limits of the build".
 
     /// <summary>Scheme version of a project database; a new project has none (the 2.0.0 conversion never runs).</summary>
