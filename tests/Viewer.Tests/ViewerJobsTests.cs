@@ -232,6 +232,18 @@ namespace Viewer.Tests
             }
         }
 
+        /// <summary>A started viewer with a new local project in dir loaded.</summary>
+        static void OpenLocalProject(string dir)
+        {
+            StartViewer();
+            string name = "Harbor" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var project = ralveto.Project.OpenOrCreate(Path.Combine(dir, name, name + ".vimproj"));
+            Assert.NotNull(project.initProjectV4(name));
+            project.UpdateViewerRevizionBranch(false);
+            project.Prj4_selectViewerRevision();
+            LoadedProject.Instance = project;
+        }
+
         [Fact]
         public void ACadsNewIssueArrivesInTheOpenProject()
         {
@@ -240,13 +252,7 @@ namespace Viewer.Tests
             vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
             try
             {
-                StartViewer();
-                string name = "Harbor" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                var project = ralveto.Project.OpenOrCreate(Path.Combine(dir, name, name + ".vimproj"));
-                Assert.NotNull(project.initProjectV4(name));
-                project.UpdateViewerRevizionBranch(false);
-                project.Prj4_selectViewerRevision();
-                LoadedProject.Instance = project;
+                OpenLocalProject(dir);
                 Assert.True(vim.Marker.api.IsOpen());
 
                 // What AppCadMasterClient.PostMarker sends to the viewer's app.
@@ -273,13 +279,7 @@ namespace Viewer.Tests
             vim.UserInfo.CurrentUser = new vim.UserInfo(new amazon.lib.Ticket("ann@example.test&token&&&&2099-01-01T00:00:00Z"), "ann@example.test", null);
             try
             {
-                StartViewer();
-                string name = "Harbor" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                var project = ralveto.Project.OpenOrCreate(Path.Combine(dir, name, name + ".vimproj"));
-                Assert.NotNull(project.initProjectV4(name));
-                project.UpdateViewerRevizionBranch(false);
-                project.Prj4_selectViewerRevision();
-                LoadedProject.Instance = project;
+                OpenLocalProject(dir);
                 var control = aux.Singleton<RevisionControl>.Instance;
                 control.Request_BackgroudUpdateProject();
                 Assert.True(control.Is_BackgroudUpdateProject());
